@@ -1,0 +1,7 @@
+/// <summary>
+/// Reuses the hospital dispensor unchanged, including its clothing reward.
+/// </summary>
+public class AirRescueJobDispensor : HospitalJobDispensor
+{
+    // Use all base class
+}

@@ -1,0 +1,159 @@
+using FMOD.Studio;
+using FMODUnity;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.Events;
+
+public class AutomaticAnimatedDoor : HawkNetworkSubBehaviour, IWobblySetBool
+{
+    [SerializeField]
+    private Animator animator;
+    [SerializeField]
+    private ColliderTriggerEvent[] detectionEvents;
+    [SerializeField]
+    private LayerMask allowedMask;
+    [SerializeField]
+    private bool bIsOpen;
+    [SerializeField]
+    private string animatorParmeterBoolIsOpen = "bIsOpen";
+
+    private byte RPC_CLIENT_SET_OPEN;
+
+    private List<Collider> objectsInTrigger = new List<Collider>();
+
+    public System.Func<Collider, bool> isAllowedFunc;
+
+    public override void NetworkStart(HawkNetworkObject networkObject)
+    {
+        base.NetworkStart(networkObject);
+
+        if (detectionEvents != null)
+        {
+            for (int i = 0; i < detectionEvents.Length; i++)
+            {
+                detectionEvents[i].onTriggerEnter.AddListener(OnTriggerEntered);
+                detectionEvents[i].onTriggerExit.AddListener(OnTriggerExited);
+            }
+        }
+
+        BuyableHouseLock @lock = GetComponent<BuyableHouseLock>();
+        if(@lock != null)
+        {
+            @lock.onLocked += OnLocked;
+            @lock.onUnlocked += OnUnlocked;
+            if (@lock.IsLocked())
+                OnLocked();
+        }
+
+        SetOpen_Internal(bIsOpen);
+    }
+
+    public override void RegisterRPCs(HawkNetworkObject networkObject)
+    {
+        base.RegisterRPCs(networkObject);
+
+        RPC_CLIENT_SET_OPEN = networkObject.RegisterRPC(ClientSetOpen);
+    }
+    void OnTriggerEntered(ColliderTriggerEvent arg0, Collider collider)
+    {
+        if (!HawkMathUtils.IsInLayerMask(collider.gameObject.layer, allowedMask))
+        {
+            return;
+        }
+        if(isAllowedFunc != null && !isAllowedFunc(collider))
+        {
+            return;
+        }
+        if (!objectsInTrigger.Contains(collider))
+        {
+            objectsInTrigger.Add(collider);
+            if (objectsInTrigger.Count == 1)
+            {
+                OnFirstTriggerEntered();
+            }
+        }
+    }
+
+    void OnTriggerExited(ColliderTriggerEvent arg0, Collider collider)
+    {
+        if (!HawkMathUtils.IsInLayerMask(collider.gameObject.layer, allowedMask))
+        {
+            return;
+        }
+        if (isAllowedFunc != null && !isAllowedFunc(collider))
+        {
+            return;
+        }
+        if (objectsInTrigger.RemoveAll((Collider x) => (x == collider || !x)) > 0)
+        {
+            if (objectsInTrigger.Count == 0)
+            {
+                OnLastTriggerExited();
+            }
+        }
+    }
+    void OnFirstTriggerEntered()
+    {
+        SetOpen(true);
+    }
+    void OnLastTriggerExited()
+    {
+        SetOpen(false);
+    }
+
+    bool bLocked;
+    void OnUnlocked()
+    {
+        bLocked = false;
+        if (objectsInTrigger.Count > 0)
+        {
+            SetOpen(true);
+        }
+    }
+    void OnLocked()
+    {
+        SetOpen(false);
+        bLocked = true;
+    }
+    public void SetOpen(bool bIsOpen)
+    {
+        if (networkObject == null || !networkObject.IsServer())
+        {
+            return;
+        }
+        if (bLocked)
+            return;
+        networkObject.SendRPC(RPC_CLIENT_SET_OPEN, true, RPCRecievers.Eeveryone, bIsOpen);
+        SetOpen_Internal(bIsOpen);
+    }
+    void SetOpen_Internal(bool bIsOpen)
+    {
+        this.bIsOpen = bIsOpen;
+
+        if (animator != null)
+        {
+            animator.SetBool(animatorParmeterBoolIsOpen, bIsOpen);
+        }
+    }
+
+    public void Set(bool bValue)
+    {
+        SetOpen(bValue);
+    }
+
+    public void Toggle()
+    {
+        SetOpen(!bIsOpen);
+    }
+
+    void ClientSetOpen(HawkNetReader reader, HawkRPCInfo info)
+    {
+        if (networkObject.IsServer())
+        {
+            return;
+        }
+        SetOpen_Internal(reader.ReadBoolean());
+    }
+}

@@ -1,0 +1,10 @@
+using UnityEngine;
+
+/// <summary>
+/// Marker component with no behaviour of its own.
+/// </summary>
+[DisallowMultipleComponent]
+public class CandyCane : MonoBehaviour
+{
+
+}

@@ -1,0 +1,210 @@
+using System.Collections;
+using System.Collections.Generic;
+using HawkNetworking;
+using UnityEngine;
+
+/// <summary>
+/// Moves every rigidbody touching this object, or its sensors, by this object's own movement and
+/// rotation each physics step. Runs only on the server.
+/// </summary>
+public class CarryRigidbodies : MonoBehaviour
+{
+	[SerializeField]
+	private bool bUseSensors;
+
+	[SerializeField]
+	private bool bDebug;
+
+	private Vector3 lastPosition;
+
+	private Quaternion lastRotation;
+
+	private Rigidbody rigidbody;
+
+	private Dictionary<Rigidbody, List<Collider>> rigidbodies = new Dictionary<Rigidbody, List<Collider>>();
+
+	private void Awake()
+	{
+		rigidbody = GetComponent<Rigidbody>();
+		// The coroutine resumes after each physics step, so each delta covers the step that has
+		// just run.
+		StartCoroutine(StartLateFixedUpdate());
+	}
+
+	// Start is called before the first frame update
+	private void Start()
+	{
+		lastPosition = base.transform.position;
+		// Without sensors, this object's own collision callbacks fill the carried set instead.
+		if (!bUseSensors)
+		{
+			return;
+		}
+		CarryRigidbodiesSensor[] componentsInChildren = GetComponentsInChildren<CarryRigidbodiesSensor>();
+		foreach (CarryRigidbodiesSensor carryRigidbodiesSensor in componentsInChildren)
+		{
+			carryRigidbodiesSensor.SetMaster(this);
+		}
+	}
+
+	private IEnumerator StartLateFixedUpdate()
+	{
+		while (true)
+		{
+			yield return new WaitForFixedUpdate();
+			LateFixedUpdate();
+		}
+	}
+
+	private void LateFixedUpdate()
+	{
+		if (!HawkNetworkManager.DefaultInstance.IsServer())
+		{
+			return;
+		}
+		Vector3 vector;
+		Quaternion quaternion;
+		if ((bool)rigidbody)
+		{
+			// The rigidbody pose is preferred when there is one, since it holds this step's
+			// physics result.
+			vector = rigidbody.position - lastPosition;
+			// This is the rotation made since the last step. For example, a turn from 30° to 40°
+			// about y gives a 10° delta.
+			quaternion = rigidbody.rotation * Quaternion.Inverse(lastRotation);
+			lastPosition = rigidbody.position;
+			lastRotation = rigidbody.rotation;
+		}
+		else
+		{
+			vector = base.transform.position - lastPosition;
+			quaternion = base.transform.rotation * Quaternion.Inverse(lastRotation);
+			lastPosition = base.transform.position;
+			lastRotation = base.transform.rotation;
+		}
+		string text = "";
+		foreach (Rigidbody key in rigidbodies.Keys)
+		{
+			if (!key)
+			{
+				continue;
+			}
+			if (bDebug)
+			{
+				text = text + key.gameObject.name + " ";
+			}
+			// Every rigidbody under a carried key moves, so a body built from several rigidbodies
+			// travels as one.
+			Rigidbody[] componentsInChildren = key.GetComponentsInChildren<Rigidbody>();
+			foreach (Rigidbody rigidbody in componentsInChildren)
+			{
+				if ((bool)rigidbody)
+				{
+					// The rotation is applied as three Euler-axis turns about the new platform
+					// position, then the translation follows. A body 1 m off a platform that
+					// turned 10° keeps its 1 m offset.
+					RotateRigidBodyAroundPoint(rigidbody, lastPosition, new Vector3(1f, 0f, 0f), quaternion.eulerAngles.x);
+					RotateRigidBodyAroundPoint(rigidbody, lastPosition, new Vector3(0f, 1f, 0f), quaternion.eulerAngles.y);
+					RotateRigidBodyAroundPoint(rigidbody, lastPosition, new Vector3(0f, 0f, 1f), quaternion.eulerAngles.z);
+					rigidbody.MovePosition(rigidbody.position + vector);
+				}
+			}
+		}
+		if (bDebug)
+		{
+			Debug.Log(text);
+		}
+	}
+
+	private void RotateRigidBodyAroundPoint(Rigidbody rb, Vector3 origin, Vector3 axis, float angle)
+	{
+		Quaternion quaternion = Quaternion.AngleAxis(angle, axis);
+		rb.MovePosition(quaternion * (rb.position - origin) + origin);
+		rb.MoveRotation(rb.rotation * quaternion);
+	}
+
+	private void OnCollisionEnter(Collision collision)
+	{
+		if (!bUseSensors)
+		{
+			OnSensorColliderEnter(collision.collider);
+		}
+	}
+
+	private void OnCollisionExit(Collision collision)
+	{
+		if (!bUseSensors)
+		{
+			OnSensorColliderExit(collision.collider);
+		}
+	}
+
+	public void OnSensorColliderEnter(Collider collider)
+	{
+		Rigidbody rigidbodyFromCollider = GetRigidbodyFromCollider(collider);
+		if ((bool)rigidbodyFromCollider)
+		{
+			Add(collider, rigidbodyFromCollider);
+		}
+	}
+
+	public void OnSensorColliderExit(Collider collider)
+	{
+		Rigidbody rigidbodyFromCollider = GetRigidbodyFromCollider(collider);
+		if ((bool)rigidbodyFromCollider)
+		{
+			Remove(collider, rigidbodyFromCollider);
+		}
+	}
+
+	private Rigidbody GetRigidbodyFromCollider(Collider collider)
+	{
+		Rigidbody result = null;
+		// A PlayerBody's own rigidbody is used as the key, so all its limb colliders count toward
+		// one entry.
+		PlayerBody componentElseParent = collider.GetComponentElseParent<PlayerBody>();
+		if ((bool)componentElseParent)
+		{
+			result = componentElseParent.GetComponent<Rigidbody>();
+		}
+		else
+		{
+			result = collider.GetComponentElseParent<Rigidbody>();
+		}
+		return result;
+	}
+
+	private void Add(Collider affectingCollider, Rigidbody rigidbody)
+	{
+		// The platform never carries itself, and only the server tracks contacts.
+		if (!HawkNetworkManager.DefaultInstance.IsServer() || this.rigidbody == rigidbody)
+		{
+			return;
+		}
+		// Each rigidbody lists the colliders touching it. A duplicate collider is ignored, and the
+		// entry is dropped only when its last collider leaves.
+		if (rigidbodies.TryGetValue(rigidbody, out var value))
+		{
+			if (!value.Contains(affectingCollider))
+			{
+				value.Add(affectingCollider);
+			}
+		}
+		else
+		{
+			rigidbodies.Add(rigidbody, new List<Collider> { affectingCollider });
+		}
+	}
+
+	private void Remove(Collider affectingCollider, Rigidbody rigidbody)
+	{
+		if (HawkNetworkManager.DefaultInstance.IsServer() && !(this.rigidbody == rigidbody) && rigidbodies.TryGetValue(rigidbody, out var value))
+		{
+			value.Remove(affectingCollider);
+			if (value.Count <= 0)
+			{
+				rigidbodies.Remove(rigidbody);
+			}
+		}
+	}
+}

@@ -1,0 +1,59 @@
+using HawkNetworking;
+using UnityEngine;
+
+[RequireComponent(typeof(ConveyorBeltPlatform))]
+public class ConveyorBeltActivateGameObject : MonoBehaviour
+{
+	[SerializeField]
+	private GameObject[] onGameObjects;
+
+	[SerializeField]
+	private GameObject[] offGameObjects;
+
+	private void Awake()
+	{
+		ConveyorBeltPlatform component = GetComponent<ConveyorBeltPlatform>();
+		// The current state is applied before subscribing, so the objects are correct even if no
+		// change event ever comes.
+		OnConveyorBeltOnChanged(component.IsOn());
+		component.onConveyorBeltOnChanged += OnConveyorBeltOnChanged;
+	}
+
+	private void OnConveyorBeltOnChanged(bool bOn)
+	{
+		// When on, onGameObjects are active and offGameObjects inactive; when off, the reverse.
+		// Null entries are skipped.
+		if (bOn)
+		{
+			for (int i = 0; i < onGameObjects.Length; i++)
+			{
+				if ((bool)onGameObjects[i])
+				{
+					onGameObjects[i].SetActive(value: true);
+				}
+			}
+			for (int j = 0; j < offGameObjects.Length; j++)
+			{
+				if ((bool)offGameObjects[j])
+				{
+					offGameObjects[j].SetActive(value: false);
+				}
+			}
+			return;
+		}
+		for (int k = 0; k < onGameObjects.Length; k++)
+		{
+			if ((bool)onGameObjects[k])
+			{
+				onGameObjects[k].SetActive(value: false);
+			}
+		}
+		for (int l = 0; l < offGameObjects.Length; l++)
+		{
+			if ((bool)offGameObjects[l])
+			{
+				offGameObjects[l].SetActive(value: true);
+			}
+		}
+	}
+}

@@ -1,0 +1,17 @@
+using UnityEngine;
+
+/// <summary>
+/// Forwards collisions from child colliders to the owning Fence.
+/// </summary>
+[DisallowMultipleComponent]
+public class FenceCollision : MonoBehaviour
+{
+	private void OnCollisionEnter(Collision collision)
+	{
+		Fence componentElseParent = UnityExtensions.GetComponentElseParent<Fence>(base.gameObject);
+		if ((bool)componentElseParent)
+		{
+			componentElseParent.OnFenceCollisionEnter(collision);
+		}
+	}
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Furniture variant; it keeps all the generic delivery behaviour.
+/// </summary>
+public class FurnitureDeliveryJobMission : DeliveryJobMission
+{
+}

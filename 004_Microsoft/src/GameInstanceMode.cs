@@ -1,0 +1,136 @@
+using HawkNetworking;
+using System;
+using UnityEngine;
+
+/// <summary>
+/// Wire form of the match type: one byte, so enum values must stay within 0..255.
+/// </summary>
+internal struct ServerTypeGameMessage : IHawkMessage
+{
+    public ServerTypeGame serverType;
+    public void Deserialize(HawkNetReader reader)
+    {
+        serverType = (ServerTypeGame)reader.ReadByte();
+    }
+
+    public void Serialize(HawkNetWriter writer)
+    {
+        writer.Write((byte)serverType);
+    }
+}
+
+[DisallowMultipleComponent]
+public class GameInstanceMode : MonoBehaviour
+{
+    /// <summary>
+    /// Static so the chosen type survives this component being disabled or replaced; defaults to
+    /// Normal.
+    /// </summary>
+    static ServerTypeGame ServerTypeGame = ServerTypeGame.Normal;
+    public static event Action<ServerTypeGame> onServerTypeGameChanged;
+
+    private void OnEnable()
+    {
+        WobblyNetworkManager.onMessageRecieved += OnMessageRecieved;
+        WobblyNetworkManager.onServerPlayerConnected += OnServerPlayerConnected;
+    }
+
+    private void OnDisable()
+    {
+        WobblyNetworkManager.onMessageRecieved -= OnMessageRecieved;
+        WobblyNetworkManager.onServerPlayerConnected -= OnServerPlayerConnected;
+    }
+
+    /// <summary>
+    /// The host already holds the value, so only joining remote players are sent the current type.
+    /// </summary>
+    private void OnServerPlayerConnected(HawkConnection player)
+    {
+        if(player.IsHost)
+        {
+            return;
+        }
+
+        UpdateClientServerGameType(player);
+    }
+
+    private void OnMessageRecieved(HawkConnection sender, int messageid, ArraySegment<byte> data)
+    {
+        // Message 104 carries the match type; only clients apply it, so the server never
+        // overwrites its own value from the network.
+        if(messageid == 104 && !HawkNetworkManager.DefaultInstance.IsServer())
+        {
+            ServerTypeGame desierializedTypeGame = data.Deserialize<ServerTypeGameMessage>().serverType;
+
+            SetServerTypeGame(desierializedTypeGame);
+        }
+    }
+
+    private void OnClientServerTypeGameChanged(ServerTypeGame serverTypeGame)
+    {
+
+    }
+
+    private void UpdateClientServerGameType()
+    {
+        if(HawkNetworkManager.DefaultInstance.IsServer())
+        {
+
+            ServerTypeGameMessage message = new ServerTypeGameMessage()
+            {
+                serverType = ServerTypeGame,
+            };
+
+            // Reliable ordered delivery to everyone but the server, so a type change is not lost
+            // or reordered.
+            HawkNetworkManager.DefaultInstance.HawkSendMessageOthers(HawkDeliveryMethod.ReliableOrdered, 104, message.SerializeNonAlloc());
+        }
+    }
+
+    private void UpdateClientServerGameType(HawkConnection networkingPlayer)
+    {
+        if (HawkNetworkManager.DefaultInstance.IsServer())
+        {
+
+            ServerTypeGameMessage message = new ServerTypeGameMessage()
+            {
+                serverType = ServerTypeGame,
+            };
+
+            // Sent only to the connecting player, who missed earlier broadcasts.
+            HawkNetworkManager.DefaultInstance.HawkSendMessage(HawkDeliveryMethod.ReliableOrdered, 104, message.SerializeNonAlloc(), new HawkConnection[] { networkingPlayer });
+        }
+    }
+
+    public static ServerTypeGame GetServerTypeGame()
+    {
+        return ServerTypeGame;
+    }
+
+    /// <summary>
+    /// On the server this also broadcasts to clients; the change event fires on both sides after
+    /// the value is stored.
+    /// </summary>
+    public void SetServerTypeGame(ServerTypeGame serverTypeGame)
+    {
+        ServerTypeGame = serverTypeGame;
+
+        if (HawkNetworkManager.DefaultInstance.IsServer())
+        {
+            UpdateClientServerGameType();
+        }
+        else
+        {
+            OnClientServerTypeGameChanged(serverTypeGame);
+        }
+
+        onServerTypeGameChanged?.Invoke(serverTypeGame);
+    }
+}
+
+public enum ServerTypeGame
+{
+    Normal = 0,
+
+    Race,
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Receives the PlayerVehicle that was destroyed.
+/// </summary>
+public interface IOnVehicleDestroy
+{
+	void OnVehicleDestroyed(PlayerVehicle playerVehicle);
+}

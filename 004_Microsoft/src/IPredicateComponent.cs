@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// A single condition check that takes no arguments.
+/// </summary>
+public interface IPredicateComponent
+{
+	bool IsTrue();
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Lets an object opt out of scene chunk object processing.
+/// </summary>
+public interface IProcessSceneChunkObjects
+{
+	bool IsProcessSceneChunkObjectAllowed();
+}

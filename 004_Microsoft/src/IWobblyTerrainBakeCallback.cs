@@ -1,0 +1,9 @@
+/// <summary>
+/// Hooks that run before and after terrain baking.
+/// </summary>
+public interface IWobblyTerrainBakeCallback
+{
+	void OnPreBakeTerrain();
+
+	void OnPostBakeTerrain();
+}

@@ -1,0 +1,45 @@
+using UnityEngine;
+
+[DisallowMultipleComponent]
+public class PlayerTransportBoat : MonoBehaviour
+{
+    [SerializeField]
+    private HingeJoint transportDoorHinge;
+
+    [SerializeField]
+    private float openTargetAngle = 75f;
+
+    [SerializeField]
+    private VehicleTriggerEvent vehicleTriggerEvent;
+
+    private void Awake()
+    {
+        if ((bool)vehicleTriggerEvent)
+        {
+            vehicleTriggerEvent.onFirstVehicleEntered += OnFirstVehicleEntered;
+            vehicleTriggerEvent.onLastVehicleExited += OnLastVehicleExited;
+        }
+    }
+
+    private void OnFirstVehicleEntered(PlayerVehicle playerVehicle)
+    {
+        if ((bool)transportDoorHinge)
+        {
+            // JointSpring is a struct, so it must be copied, edited and assigned back for the
+            // change to take effect.
+            JointSpring spring = transportDoorHinge.spring;
+            spring.targetPosition = openTargetAngle;
+            transportDoorHinge.spring = spring;
+        }
+    }
+
+    private void OnLastVehicleExited(PlayerVehicle playerVehicle)
+    {
+        if ((bool)transportDoorHinge)
+        {
+            JointSpring spring = transportDoorHinge.spring;
+            spring.targetPosition = 0f;
+            transportDoorHinge.spring = spring;
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using UnityEngine;
+
+/// <summary>
+/// Gives each vehicle spawned on the server a random colour, which is then replicated to clients.
+/// </summary>
+[DisallowMultipleComponentAttribute]
+[RequireComponent(typeof(PlayerVehicleCustomizeColour))]
+public class PlayerVehicleCustomizeColourRnd : MonoBehaviour
+{
+    void Start()
+    {
+        if(HawkNetworking.HawkNetworkManager.DefaultInstance.IsServer())
+        {
+            PlayerVehicleCustomizeColour vehicleCustomizeRnd = GetComponent<PlayerVehicleCustomizeColour>();
+            if(vehicleCustomizeRnd)
+            {
+                vehicleCustomizeRnd.RndPrimaryColour();
+            }
+        }
+    }
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// Marker base type for land vehicle movement.
+/// </summary>
+public abstract class PlayerVehicleLandMovement : PlayerVehicleMovement
+{
+    
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Limit spawner for PlayerVehicle. All behaviour comes from the base class.
+/// </summary>
+public class PlayerVehicleLimitSpawner : TypeObjectLimitSpawner<PlayerVehicle>
+{
+}

@@ -1,0 +1,3 @@
+public class PlayerVehicleSea : PlayerVehicle, IVehicleSea, IVehicle
+{
+}

@@ -1,0 +1,36 @@
+using System;
+using HawkNetworking;
+using UnityEngine;
+
+public class PowerPlantJobDispensor : JobDispensor<PowerPlantJobMission>
+{
+	[SerializeField]
+	private RewardClothesData rewardClothesData;
+
+	public override void OnServerJobCompleted(JobMission job)
+	{
+		base.OnServerJobCompleted(job);
+		rewardClothesData?.Reward(job.GetControllersOnJob());
+	}
+
+	protected override void OnValidate()
+	{
+		base.OnValidate();
+		if (jobMissionPrefabs != null && jobMissionPrefabs.Length > 1)
+		{
+			Array.Resize(ref jobMissionPrefabs, 1);
+		}
+	}
+
+	public override void OnServerJobStarted(JobMission job)
+	{
+		base.OnServerJobStarted(job);
+		SetServerAllowedDispenseJob(this, false);
+	}
+
+	public override void OnServerJobFinished(JobMission job)
+	{
+		base.OnServerJobFinished(job);
+		SetServerAllowedDispenseJob(this, true);
+	}
+}

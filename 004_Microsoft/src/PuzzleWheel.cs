@@ -1,0 +1,105 @@
+using HawkNetworking;
+using UnityEngine;
+
+[DisallowMultipleComponent]
+[RequireComponent(typeof(Rigidbody))]
+public class PuzzleWheel : MonoBehaviour
+{
+	[SerializeField]
+	private string wheelRotatorGuidStr;
+
+	private PuzzleWheelRotator rotator;
+
+	private Rigidbody rigidbody;
+
+	private Quaternion startRotation;
+
+	private System.Guid wheelRotatorGuid;
+
+	private void Start()
+	{
+		rigidbody = GetComponent<Rigidbody>();
+		startRotation = base.transform.rotation;
+		// An unparsable string leaves the default Guid.
+		System.Guid.TryParse(wheelRotatorGuidStr, out wheelRotatorGuid);
+		if ((bool)UnitySingleton<GUIDComponentManager>.Instance)
+		{
+			// Covers a rotator that was already registered. The callback below covers one assigned
+			// later.
+			GUIDComponent firstGUIDComponent = UnitySingleton<GUIDComponentManager>.Instance.GetFirstGUIDComponent(wheelRotatorGuid);
+			if ((bool)firstGUIDComponent)
+			{
+				OnAssigned(firstGUIDComponent);
+			}
+			UnitySingleton<GUIDComponentManager>.Instance.AddAssignedCallback(wheelRotatorGuid, OnAssigned);
+		}
+	}
+
+	private void OnDestroy()
+	{
+		if (UnitySingleton<GUIDComponentManager>.InstanceExists)
+		{
+			UnitySingleton<GUIDComponentManager>.GetRawInstance().RemoveAssignedCallback(wheelRotatorGuid, OnAssigned);
+		}
+		if ((bool)rotator)
+		{
+			rotator.onUpdatedRotation -= OnUpdatedRotation;
+		}
+	}
+
+	private void OnAssigned(GUIDComponent component)
+	{
+		// The callback can arrive after this object is destroyed; Unity's null check filters that.
+		if ((bool)this)
+		{
+			rotator = component.GetComponent<PuzzleWheelRotator>();
+			if ((bool)rotator)
+			{
+				rotator.onUpdatedRotation += OnUpdatedRotation;
+			}
+			base.enabled = true;
+		}
+	}
+
+	private void OnUpdatedRotation()
+	{
+		base.enabled = true;
+	}
+
+	private void FixedUpdate()
+	{
+		// The server moves the rigidbody in physics steps, while clients set the transform
+		// directly in Update. Each path runs only on its own side.
+		if (!HawkNetworkManager.DefaultInstance.IsServer())
+		{
+			return;
+		}
+		if ((bool)rotator)
+		{
+			Rigidbody rigidbody = rotator.GetRigidbody();
+			if ((bool)rigidbody && (bool)this.rigidbody)
+			{
+				// Applies the rotator's rotation inside the wheel's start frame.
+				this.rigidbody.MoveRotation(startRotation * rigidbody.rotation);
+			}
+		}
+		base.enabled = false;
+	}
+
+	private void Update()
+	{
+		if (HawkNetworkManager.DefaultInstance.IsServer())
+		{
+			return;
+		}
+		if ((bool)rotator)
+		{
+			Rigidbody rigidbody = rotator.GetRigidbody();
+			if ((bool)rigidbody && (bool)this.rigidbody)
+			{
+				this.rigidbody.transform.rotation = startRotation * rigidbody.transform.rotation;
+			}
+		}
+		base.enabled = false;
+	}
+}

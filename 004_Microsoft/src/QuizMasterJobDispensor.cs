@@ -1,0 +1,16 @@
+using UnityEngine;
+
+public class QuizMasterJobDispensor : JobDispensor<QuizMasterJobMission>
+{
+	public override void OnServerJobStarted(JobMission job)
+	{
+		base.OnServerJobStarted(job);
+		SetServerAllowedDispenseJob(this, false);
+	}
+
+	public override void OnServerJobFinished(JobMission job)
+	{
+		base.OnServerJobFinished(job);
+		SetServerAllowedDispenseJob(this, true);
+	}
+}

@@ -1,0 +1,8 @@
+/// <summary>
+/// Two kinds of thunder lighting.
+/// </summary>
+public enum ThunderLightingType
+{
+    Strike,
+    Sky
+}

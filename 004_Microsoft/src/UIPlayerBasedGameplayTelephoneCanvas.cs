@@ -1,0 +1,115 @@
+/// <summary>
+/// Phone-box screen for picking one of the player's own vehicles. Its buttons forward straight to
+/// the attached TelephoneBoxVehicleDisplay.
+/// </summary>
+public class UIPlayerBasedGameplayTelephoneCanvas : UIPlayerBasedCanvas
+{
+    [UnityEngine.SerializeField]
+    private TMPro.TextMeshProUGUI noVehiclesText;
+
+    [UnityEngine.SerializeField]
+    private UnityEngine.RectTransform selectionTransform;
+
+    [UnityEngine.SerializeField]
+    private UnityEngine.UI.Button cancelButton;
+
+    private TelephoneBoxVehicleDisplay vehicleDisplay;
+
+    public void Show(TelephoneBoxVehicleDisplay vehicleDisplay)
+    {
+        this.vehicleDisplay = vehicleDisplay;
+        // The canvas is shown before choosing what gets selected, so the selection step runs on an
+        // active canvas.
+        Show();
+        if ((bool)vehicleDisplay)
+        {
+            if (vehicleDisplay.HasVehicles())
+            {
+                if ((bool)selectionTransform)
+                {
+                    selectionTransform.gameObject.SetActive(value: true);
+                }
+
+                if ((bool)noVehiclesText)
+                {
+                    noVehiclesText.gameObject.SetActive(value: false);
+                }
+
+                // With vehicles, selection goes to the canvas's first selectable. With none, it
+                // goes to cancel instead, since the selection area is hidden and cancel is the
+                // only control left.
+                SetFirstSelected();
+                return;
+            }
+
+            if ((bool)selectionTransform)
+            {
+                selectionTransform.gameObject.SetActive(value: false);
+            }
+
+            if ((bool)noVehiclesText)
+            {
+                noVehiclesText.gameObject.SetActive(value: true);
+            }
+
+            if ((bool)cancelButton)
+            {
+                SetSelected(cancelButton.gameObject);
+            }
+        }
+    }
+
+    public override void Show()
+    {
+        base.Show();
+        SetCursorVisible(visible: true);
+        SetGameplayInputEnabled(enabled: false);
+        if ((bool)playerController)
+        {
+            playerController.SetMinimapVisible(visible: false);
+            PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
+            if ((bool)playerControllerInputHint)
+            {
+                playerControllerInputHint.HideInputHints(this);
+            }
+        }
+    }
+
+    public override void Hide()
+    {
+        base.Hide();
+        SetCursorVisible(visible: false);
+        SetGameplayInputEnabled(enabled: true);
+        if ((bool)playerController)
+        {
+            playerController.SetMinimapVisible(visible: true);
+            PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
+            if ((bool)playerControllerInputHint)
+            {
+                playerControllerInputHint.ShowInputHints(this);
+            }
+        }
+    }
+
+    public void Apply()
+    {
+        // The null-conditional is a plain reference check. A destroyed but still assigned Unity
+        // object gets through it, unlike the (bool) checks used elsewhere.
+        vehicleDisplay?.Apply();
+    }
+
+    public void Cancel()
+    {
+        vehicleDisplay?.Cancel();
+    }
+
+    public void NextVehicle()
+    {
+        vehicleDisplay?.NextVehicle();
+    }
+
+    public void PreviousVehicle()
+    {
+        vehicleDisplay?.PreviousVehicle();
+    }
+}

@@ -1,0 +1,185 @@
+using System.Collections.Generic;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.UI;
+
+/// <summary>
+/// Grid of map cards; picking one stores it on the canvas and returns to it.
+/// </summary>
+public class UIPlayerBasedOfficalModeArcadeMachineMapSelect : UIPlayerBasedElement
+{
+	[SerializeField]
+	private UIPlayerBasedOfficalModeArcadeMachineMapSelectOption selectOptionPrefab;
+
+	[SerializeField]
+	private RectTransform content;
+
+	[SerializeField]
+	private Button backButton;
+
+	private List<UIPlayerBasedOfficalModeArcadeMachineMapSelectOption> selectOptions = new List<UIPlayerBasedOfficalModeArcadeMachineMapSelectOption>();
+
+	private UIPlayerBasedOfficalModeArcadeMachineCanvas officalModeCanvas;
+
+	protected override void Awake()
+	{
+		base.Awake();
+		if ((bool)backButton)
+		{
+			backButton.onClick.AddListener(OnBackButtonClicked);
+		}
+	}
+
+	private void OnBackButtonClicked()
+	{
+		ReturnBack();
+	}
+
+	public void Show(UIPlayerBasedOfficalModeArcadeMachineCanvas officalModeCanvas, ArcadeOfficalModeSceneData[] sceneDatas)
+	{
+		this.officalModeCanvas = officalModeCanvas;
+		Show();
+		PopulateOptions(sceneDatas);
+	}
+
+	private void PopulateOptions(ArcadeOfficalModeSceneData[] sceneDatas)
+	{
+		ClearOptions();
+		ArcadeOfficalModeSceneData[] array = sceneDatas;
+		for (int i = 0; i < array.Length; i++)
+		{
+			ArcadeOfficalModeSceneData sceneData = array[i];
+			if (sceneData != null)
+			{
+				// Instantiated with worldPositionStays false so the card takes the grid's layout
+				// instead of the prefab's world position.
+				UIPlayerBasedOfficalModeArcadeMachineMapSelectOption uIPlayerBasedOfficalModeArcadeMachineMapSelectOption = Object.Instantiate(selectOptionPrefab, content, false);
+				if ((bool)uIPlayerBasedOfficalModeArcadeMachineMapSelectOption)
+				{
+					uIPlayerBasedOfficalModeArcadeMachineMapSelectOption.Set(sceneData.GetMapDisplayName(), sceneData.GetPreviewTextureReference());
+					// The lambda captures the per-iteration sceneData, so each card reports its
+					// own map.
+					uIPlayerBasedOfficalModeArcadeMachineMapSelectOption.onButtonPressed += delegate
+					{
+						OnMapSelected(sceneData);
+					};
+					selectOptions.Add(uIPlayerBasedOfficalModeArcadeMachineMapSelectOption);
+				}
+			}
+		}
+		// Explicit navigation is wired only when the content uses a GridLayoutGroup, and
+		// constraintCount is taken as the column count.
+		GridLayoutGroup component = content.GetComponent<GridLayoutGroup>();
+		if ((bool)component)
+		{
+			int constraintCount = component.constraintCount;
+			for (int j = 0; j < selectOptions.Count; j++)
+			{
+				// Column within the row; with 3 columns, index 4 is column 1.
+				int num = j % constraintCount;
+				Button button = null;
+				Button button2 = null;
+				Button button3 = null;
+				Button button4 = null;
+				Button button5 = null;
+				// Only the first and last columns get neighbours here, so a card in a middle
+				// column gets no left or right link.
+				if (num == 0)
+				{
+					button = GetOption(j)?.GetButton();
+					button2 = GetOption(j + 1)?.GetButton();
+					button4 = GetOption(j - constraintCount)?.GetButton();
+					button5 = GetOption(j + constraintCount)?.GetButton();
+				}
+				else if (num == constraintCount - 1)
+				{
+					button = GetOption(j)?.GetButton();
+					button3 = GetOption(j - 1)?.GetButton();
+					button4 = GetOption(j - constraintCount)?.GetButton();
+					button5 = GetOption(j + constraintCount)?.GetButton();
+				}
+				// Moving up from the top row or down from the bottom row lands on the back button.
+				if (!button4)
+				{
+					button4 = backButton;
+				}
+				if (!button5)
+				{
+					button5 = backButton;
+				}
+				if ((bool)button)
+				{
+					Navigation navigation = button.navigation;
+					navigation.mode = Navigation.Mode.Explicit;
+					navigation.selectOnLeft = button3;
+					navigation.selectOnRight = button2;
+					navigation.selectOnUp = button4;
+					navigation.selectOnDown = button5;
+					button.navigation = navigation;
+				}
+			}
+		}
+		if ((bool)backButton)
+		{
+			Navigation navigation2 = backButton.navigation;
+			navigation2.mode = Navigation.Mode.Explicit;
+			navigation2.selectOnLeft = null;
+			navigation2.selectOnRight = null;
+			// Up from back goes to the last card and down goes to the first, so focus loops
+			// through the grid.
+			navigation2.selectOnUp = GetOption(selectOptions.Count - 1)?.GetButton();
+			navigation2.selectOnDown = GetOption(0)?.GetButton();
+			backButton.navigation = navigation2;
+		}
+		// Focus starts on the first card, or on the back button when there are no cards.
+		UIPlayerBasedOfficalModeArcadeMachineMapSelectOption option = GetOption(0);
+		if ((bool)option && (bool)option.GetButton())
+		{
+			SetFirstSelected(option.GetButton().gameObject, force: true);
+		}
+		else if ((bool)backButton)
+		{
+			SetFirstSelected(backButton.gameObject, force: true);
+		}
+	}
+
+	private UIPlayerBasedOfficalModeArcadeMachineMapSelectOption GetOption(int index)
+	{
+		if (index < 0 || index >= selectOptions.Count)
+		{
+			return null;
+		}
+		return selectOptions[index];
+	}
+
+	private void ClearOptions()
+	{
+		foreach (UIPlayerBasedOfficalModeArcadeMachineMapSelectOption selectOption in selectOptions)
+		{
+			Object.Destroy(selectOption.gameObject);
+		}
+		selectOptions.Clear();
+	}
+
+	private void OnMapSelected(ArcadeOfficalModeSceneData sceneData)
+	{
+		if ((bool)officalModeCanvas)
+		{
+			officalModeCanvas.SetSelectedMap(sceneData);
+		}
+		ReturnBack();
+	}
+
+	/// <summary>
+	/// Hiding and re-showing the canvas makes it rebuild and show the newly selected map.
+	/// </summary>
+	private void ReturnBack()
+	{
+		Hide();
+		if ((bool)officalModeCanvas)
+		{
+			officalModeCanvas.Hide();
+			officalModeCanvas.Show();
+		}
+	}
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+[DisallowMultipleComponent]
+public class VehicleAIDontCustomize : MonoBehaviour
+{
+}

@@ -1,0 +1,43 @@
+using HawkNetworking;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+
+public class WizardPropSpellBookSpell_Rabbits : WizardPropSpellBookSpell
+{
+	[SerializeField]
+	private AssetReference[] petPrefabs;
+
+	[SerializeField]
+	private int amountOfRabbits = 10;
+
+	private void AnimationEvent_SpawnRabbits()
+	{
+		// Each of the amountOfRabbits iterations picks its own random prefab, so duplicates are
+		// expected.
+		for (int i = 0; i < amountOfRabbits; i++)
+		{
+			int num = UnityEngine.Random.Range(0, petPrefabs.Length);
+			AssetReference assetReference = petPrefabs[num];
+			if (assetReference != null)
+			{
+				NetworkPrefab.SpawnNetworkPrefab(assetReference, delegate(HawkNetworkBehaviour x)
+				{
+					if ((bool)x)
+					{
+						Pet pet = x as Pet;
+						if ((bool)pet)
+						{
+							// Pets are steered toward the book's position at cast time, not where
+							// they spawned.
+							pet.GetPetMovement().ServerSetTarget(base.transform.position);
+						}
+						// Each spawned object lasts its own random 15 to 25 seconds before
+						// vanishing.
+						float num2 = UnityEngine.Random.Range(15f, 25f);
+						VanishComponent.VanishAndDestroy(x.gameObject, num2);
+					}
+				}, base.transform.position, null, null, true, true, false, true);
+			}
+		}
+	}
+}

@@ -1,0 +1,36 @@
+using UnityEngine;
+
+public class WizardPropSpellBookSpell_Tenticle : WizardPropSpellBookSpell
+{
+	[SerializeField]
+	private GameObject[] turnOffObjectsWhenHide;
+
+	[SerializeField]
+	private GameObject tenticle;
+
+	/// <summary>
+	/// Hides the tentacle through its server call, then turns off the extra objects locally.
+	/// </summary>
+	private void AnimationEvent_HideTenticle()
+	{
+		SewerTenticle componentInChildren = GetComponentInChildren<SewerTenticle>();
+		if ((bool)componentInChildren)
+		{
+			componentInChildren.ServerSetTenticleVisible(bVisible: false);
+		}
+		GameObject[] array = turnOffObjectsWhenHide;
+		foreach (GameObject gameObject in array)
+		{
+			if ((bool)gameObject)
+			{
+				gameObject.SetActive(value: false);
+			}
+		}
+	}
+
+	protected override bool IsAllowedToClose()
+	{
+		// The book may close only once the tentacle object is inactive in the hierarchy.
+		return !tenticle.activeInHierarchy;
+	}
+}

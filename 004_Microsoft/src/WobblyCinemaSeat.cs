@@ -1,0 +1,75 @@
+using UnityEngine;
+using HawkNetworking;
+
+/// <summary>
+/// While a player sits, collisions between their character and the seat colliders are ignored, and
+/// the minimap is hidden for the local player.
+/// </summary>
+public class WobblyCinemaSeat : HawkNetworkSubBehaviour
+{
+	[SerializeField]
+	private ActionEnterExitInteract actionEnter;
+
+	[SerializeField]
+	private Transform colliderParent;
+
+	public override void NetworkStart(HawkNetworkObject networkObject)
+	{
+		base.NetworkStart(networkObject);
+		actionEnter.onPlayerEntered += OnPlayerEntered;
+		actionEnter.onPlayerExited += OnPlayerExited;
+	}
+
+	private void OnPlayerEntered(PlayerController controller)
+	{
+		if ((bool)controller && controller.IsLocal())
+		{
+			controller.SetMinimapVisible(bVisible: false);
+			// Locking the minimap with this seat as the key keeps other code from showing it again
+			// until UnlockMinimap(this) on exit.
+			controller.LockMinimap(this);
+		}
+		PlayerCharacter playerCharacter = controller.GetPlayerCharacter();
+		if ((bool)playerCharacter && (bool)colliderParent)
+		{
+			Collider[] componentsInChildren = playerCharacter.GetComponentsInChildren<Collider>();
+			Collider[] componentsInChildren2 = colliderParent.GetComponentsInChildren<Collider>();
+			Collider[] array = componentsInChildren;
+			foreach (Collider collider in array)
+			{
+				Collider[] array2 = componentsInChildren2;
+				foreach (Collider collider2 in array2)
+				{
+					// Every pair of character and seat colliders is ignored, so the cost is the
+					// product of the two counts. Exit restores the same pairs, which is why
+					// colliderParent must not change while seated.
+					Physics.IgnoreCollision(collider, collider2, ignore: true);
+				}
+			}
+		}
+	}
+
+	private void OnPlayerExited(PlayerController controller)
+	{
+		if ((bool)controller && controller.IsLocal())
+		{
+			controller.UnlockMinimap(this);
+			controller.SetMinimapVisible(bVisible: true);
+		}
+		PlayerCharacter playerCharacter = controller.GetPlayerCharacter();
+		if ((bool)playerCharacter && (bool)colliderParent)
+		{
+			Collider[] componentsInChildren = playerCharacter.GetComponentsInChildren<Collider>();
+			Collider[] componentsInChildren2 = colliderParent.GetComponentsInChildren<Collider>();
+			Collider[] array = componentsInChildren;
+			foreach (Collider collider in array)
+			{
+				Collider[] array2 = componentsInChildren2;
+				foreach (Collider collider2 in array2)
+				{
+					Physics.IgnoreCollision(collider, collider2, ignore: false);
+				}
+			}
+		}
+	}
+}

@@ -1,0 +1,9 @@
+/// <summary>
+/// Stored by integer value; None is the default when unset.
+/// </summary>
+public enum WobblyHoliday
+{
+    None,
+    Normal,
+    Christmas
+}

@@ -1,0 +1,14 @@
+public class WoodCutterJobDispensor : JobDispensor<WoodCutterJobMission>
+{
+	public override void OnServerJobStarted(JobMission job)
+	{
+		base.OnServerJobStarted(job);
+		SetServerAllowedDispenseJob(this, false);
+	}
+
+	public override void OnServerJobFinished(JobMission job)
+	{
+		base.OnServerJobFinished(job);
+		SetServerAllowedDispenseJob(this, true);
+	}
+}

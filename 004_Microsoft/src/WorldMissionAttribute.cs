@@ -1,0 +1,33 @@
+using System;
+using UnityEngine;
+
+/// <summary>
+/// Editor attribute that limits which WorldMission types a field accepts.
+/// </summary>
+public class WorldMissionAttribute : PropertyAttribute
+{
+    private Type[] missionOverrideTypes;
+
+    public WorldMissionAttribute(params Type[] missionOverrideTypes)
+    {
+        this.missionOverrideTypes = missionOverrideTypes;
+    }
+
+    public bool IsCorrectType(WorldMission worldMission)
+    {
+        // With no types given, every mission passes. Otherwise every listed type must be
+        // assignable to the mission's own type; a single failure rejects it.
+        if (missionOverrideTypes != null)
+        {
+            Type worldMissionType = worldMission.GetType();
+            for (int i = 0; i < missionOverrideTypes.Length; i++)
+            {
+                if (!worldMissionType.IsAssignableFrom(missionOverrideTypes[i]))
+                {
+                    return false;
+                }
+            }
+        }
+        return true;
+    }
+}
