@@ -77,7 +77,7 @@ public class SerializerDeserializerThread : MonoBehaviour
         mainThreadHandleDeserilizedMessages = new Action(MainThreadHandleDeserilizedMessages);
         mainThreadHandleSerializedMessages = new Action(MainThreadHandleSerializedMessages);
 
-        thread = new Thread(ThreadRun);
+        thread = new Thread(ThreadRun) { IsBackground = true };
         thread.Start();
     }
 
@@ -89,7 +89,7 @@ public class SerializerDeserializerThread : MonoBehaviour
 
         if (thread != null)
         {
-            thread.Abort();
+            lock (lockThread) Monitor.Pulse(lockThread); // Thread.Abort is unsupported on .NET: wake the worker so it sees bCloseThread
         }
     }
 

@@ -9,7 +9,7 @@ namespace HawkNetworking
     /// phase runs on this behaviour, then its HawkAction, then the sub-behaviours.
     /// </summary>
     [DisallowMultipleComponent]
-    public abstract class HawkNetworkBehaviour : MonoBehaviour
+    public abstract partial class HawkNetworkBehaviour : MonoBehaviour
     {
         private static bool ManagerInit = false;
         private static HawkNetworkManager ManagerSingleton;

@@ -256,7 +256,7 @@ namespace HawkNetworking
 
             MainThreadManager.TouchInstance();
 
-            sortNetworkBehavioursThread = new Thread(RunSortNetworkBehavioursBatch);
+            sortNetworkBehavioursThread = new Thread(RunSortNetworkBehavioursBatch) { IsBackground = true };
             sortNetworkBehavioursThread.Start();
 
             StartCoroutine(RegisterNetworkBehavioursBatch());
@@ -2991,7 +2991,7 @@ namespace HawkNetworking
 
             if (sortNetworkBehavioursThread != null)
             {
-                sortNetworkBehavioursThread.Abort();
+                sortNetworkBehavioursThread = null; // Thread.Abort is unsupported on .NET; the worker is a background thread
             }
         }
 

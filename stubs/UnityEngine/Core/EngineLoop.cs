@@ -95,6 +95,7 @@ namespace UnityEngine
             Time.Reset();
             SceneManager.Reset();
             Resources.Reset();
+            AddressableAssets.Addressables.ResetRegistry();
             PlayerPrefs.DeleteAll();
             Application.Reset();
         }

@@ -145,8 +145,8 @@ namespace UnityEngine.SceneManagement
         }
 
         public static Scene GetSceneAt(int index) => new Scene(s_Scenes.Values.Where(s => s.loaded && s != s_DontDestroy).ElementAt(index).handle);
-        public static Scene GetSceneByName(string name) => new Scene(s_Scenes.Values.FirstOrDefault(s => s.name == name && s != s_DontDestroy)?.handle ?? 0);
-        public static Scene GetSceneByPath(string scenePath) => new Scene(s_Scenes.Values.FirstOrDefault(s => s.path == scenePath)?.handle ?? 0);
+        public static Scene GetSceneByName(string name) => new Scene(s_Scenes.Values.FirstOrDefault(s => s.loaded && s.name == name && s != s_DontDestroy)?.handle ?? 0);
+        public static Scene GetSceneByPath(string scenePath) => new Scene(s_Scenes.Values.FirstOrDefault(s => s.loaded && s.path == scenePath)?.handle ?? 0);
         public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene(s_Scenes.Values.FirstOrDefault(s => s.loaded && s.buildIndex == buildIndex && s != s_DontDestroy)?.handle ?? 0);
 
         public static Scene CreateScene(string sceneName)
