@@ -115,7 +115,7 @@ public class ArcadeMachineSuperShoppingGame : MonoBehaviour
         {
             // Eases the curve toward the current node's value only while input is held; at one
             // frame of 0.02 s, a gap of 0.5 closes by 0.01.
-            float curveTarget = (trackNodes[trackSectionIndex - 1].curve - currentCurve) * Time.deltaTime;
+            float curveTarget = (trackNodes[Mathf.Max(trackSectionIndex - 1, 0)].curve - currentCurve) * Time.deltaTime;
             currentCurve += curveTarget;
         }
         for (int y = 0; y < horizon; y++)

@@ -22,7 +22,7 @@ public class ActionInteractEquipClothes : ActionInteract, IHawkNetworkSubBehavio
     public void RegisterRPCs(HawkNetworkObject networkObject)
     {
         RPC_SERVER_INTERACT = networkObject.RegisterRPC(ServerInteract);
-        RPC_CLIENT_EQUIP_CLOTHES = networkObject.RegisterRPC(ClientEquipClothes, RPCValidateMask.ONLY_SERVER);
+        RPC_CLIENT_EQUIP_CLOTHES = networkObject.RegisterRPC(ClientEquipClothes, RPCValidateMask.Server);
     }
 
     public void NetworkPost(HawkNetworkObject networkObject)
@@ -39,7 +39,7 @@ public class ActionInteractEquipClothes : ActionInteract, IHawkNetworkSubBehavio
         if (networkObject == null)
             return;
         
-        networkObject.SendRPC(RPC_SERVER_INTERACT, RPCRecievers.SERVERWITHNETOBJ, playerController.networkObject.GetNetworkID());
+        networkObject.SendRPC(RPC_SERVER_INTERACT, RPCRecievers.Server, playerController.networkObject.GetNetworkID());
     }
 
     private void ClientEquipClothes(HawkNetReader reader, HawkRPCInfo info)
@@ -87,7 +87,7 @@ public class ActionInteractEquipClothes : ActionInteract, IHawkNetworkSubBehavio
                             }
                         }
 
-                        networkObject.SendRPC(RPC_CLIENT_EQUIP_CLOTHES, RPCRecievers.ALL, playerCharacter.networkObject.GetNetworkID());
+                        networkObject.SendRPC(RPC_CLIENT_EQUIP_CLOTHES, RPCRecievers.All, playerCharacter.networkObject.GetNetworkID());
                     }
                 }
             }

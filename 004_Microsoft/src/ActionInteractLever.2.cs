@@ -6,7 +6,7 @@ using UnityEngine.Events;
 /// Receives the new pulled state once the pull or unpull animation has finished, not when the RPC
 /// arrives.
 /// </summary>
-public delegate void ActionInteractLeverCallback(bool bPulled);
+public delegate void ActionInteractLeverPulledCallback(bool bPulled);
 /// <summary>
 /// Lever whose pulled state is toggled only by the host. Clients ask the host to interact, the host
 /// broadcasts the new state, and each peer commits it from an animation event.
@@ -65,9 +65,9 @@ public class ActionInteractLever : HawkNetworkBehaviour
         base.RegisterRPCs(networkObject);
         // Only state-setting RPCs are limited to the server. ServerInteract can be sent by any
         // client and is gated by IsAllowedToInteract on the receiver.
-        RPC_CLIENT_SET_LEVER_PULLED = networkObject.RegisterRPC(ClientSetLeverPulled, RPCValidateMask.FromServer);
+        RPC_CLIENT_SET_LEVER_PULLED = networkObject.RegisterRPC(ClientSetLeverPulled, RPCValidateMask.Server);
         RPC_SERVER_INTERACT = networkObject.RegisterRPC(ServerInteract);
-        RPC_CLIENT_SET_INTERACTABLE = networkObject.RegisterRPC(ClientSetInteractable, RPCValidateMask.FromServer);
+        RPC_CLIENT_SET_INTERACTABLE = networkObject.RegisterRPC(ClientSetInteractable, RPCValidateMask.Server);
     }
 
     protected override void NetworkStart(HawkNetworkObject networkObject)

@@ -80,7 +80,7 @@ public class AncientTrialMissionHatDeliver : HawkNetworkSubBehaviour
         uint networkid = hatObject.networkObject.GetNetworkID();
         System.Guid assetID = hatObject.GetAssetId();
 
-        List<PlayerController> playerControllers = cutsceneRadius.GetPlayerControllers();
+        List<PlayerController> playerControllers = cutsceneRadius.GetPlayerControllers(false);
         for(int i = 0; i < playerControllers.Count; i++)
         {
             // Sent to the owner of each player controller in range, carrying the hat's network id

@@ -72,7 +72,7 @@ public class AncientTrialMissionIntro : HawkNetworkSubBehaviour
                 continue;
             }
 
-            WorldMissionManager.Instance.StartCutscene(this, localControllers[i]);
+            WorldMissionManager.Instance.StartCutscene(this, localControllers[i], false);
 
             CameraFocus previousCamera = localControllers[i].GetCurrentCameraFocus();
             // Only controllers that had a camera focus get it restored at the end. The others keep

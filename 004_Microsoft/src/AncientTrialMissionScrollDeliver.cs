@@ -90,7 +90,7 @@ public class AncientTrialMissionScrollDeliver : HawkNetworkSubBehaviour
 	{
 		if (deliverTrigger && controllersRadius)
 		{
-			List<PlayerController> nearbyControllers = controllersRadius.GetPlayerControllers();
+			List<PlayerController> nearbyControllers = controllersRadius.GetPlayerControllers(true);
 			UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, nearbyControllers, false, false);
 
 			// With nobody in range, PlayedAllScrollsDelivered is never called, so the cutscene is
@@ -133,7 +133,7 @@ public class AncientTrialMissionScrollDeliver : HawkNetworkSubBehaviour
 	{
 		if (deliverTrigger && controllersRadius)
 		{
-			List<PlayerController> nearbyControllers = controllersRadius.GetPlayerControllers();
+			List<PlayerController> nearbyControllers = controllersRadius.GetPlayerControllers(true);
 			UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, nearbyControllers, false, false);
 
 			if (scrollTableCamera)

@@ -118,7 +118,7 @@ public class AncientTrialMissionWhirlPoolHat : HawkNetworkBehaviour
 				{
 					// Only the network id goes to the server, which checks that the sender owns
 					// that player before reserving the hat.
-					networkObject.SendRPC(RPC_SERVER_REQUEST_INTERACTION, RPCRecievers.Authority, playerController.networkObject.GetNetworkID());
+					networkObject.SendRPC(RPC_SERVER_REQUEST_INTERACTION, RPCRecievers.Server, playerController.networkObject.GetNetworkID());
 				}
 			}
 		}
@@ -176,7 +176,7 @@ public class AncientTrialMissionWhirlPoolHat : HawkNetworkBehaviour
 		}
 
 		this.bIsAvaliable = bIsAvaliable;
-		networkObject.SendRPC(RPC_CLIENT_SET_AVALIABLE, true, RPCRecievers.AllClients, bIsAvaliable);
+		networkObject.SendRPC(RPC_CLIENT_SET_AVALIABLE, true, RPCRecievers.All, bIsAvaliable);
 
 		if (bIsAvaliable && guy2CharacterCustomize)
 		{
@@ -208,7 +208,7 @@ public class AncientTrialMissionWhirlPoolHat : HawkNetworkBehaviour
 			UnitySingleton<WorldMissionManager>.Instance.EndCutscene(this, controllers);
 
 			// Sent only after the cutscene ends, so the hat appears once the dialog finishes.
-			networkObject.SendRPC(RPC_SERVER_REQUEST_SPAWN_HAT, RPCRecievers.Authority, playerController.networkObject.GetNetworkID());
+			networkObject.SendRPC(RPC_SERVER_REQUEST_SPAWN_HAT, RPCRecievers.Server, playerController.networkObject.GetNetworkID());
 		}
 	}
 

@@ -184,7 +184,7 @@ public class AnimalAi : HawkNetworkSubBehaviour
 
         if (networkObject != null && networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_SET_NAVIGATION_AREA_GUID, true, RPCRecievers.OthersPersistent, navigationAreaGUID);
+            networkObject.SendRPC(RPC_CLIENT_SET_NAVIGATION_AREA_GUID, true, RPCRecievers.OthersBuffered, navigationAreaGUID);
         }
     }
 

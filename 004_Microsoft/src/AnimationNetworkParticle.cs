@@ -16,8 +16,8 @@ public class AnimationNetworkParticle : AnimationParticle, HawkNetworking.IHawkN
     {
         // Both handlers accept only host-sent calls; the handlers also check the sender again
         // before acting.
-        RPC_CLIENT_PLAY_PARTICLE = networkObject.RegisterRPC(ClientPlayParticle, HawkNetworking.RPCValidateMask.Host);
-        RPC_CLIENT_STOP_PARTICLE = networkObject.RegisterRPC(ClientStopParticle, HawkNetworking.RPCValidateMask.Host);
+        RPC_CLIENT_PLAY_PARTICLE = networkObject.RegisterRPC(ClientPlayParticle, HawkNetworking.RPCValidateMask.Server);
+        RPC_CLIENT_STOP_PARTICLE = networkObject.RegisterRPC(ClientStopParticle, HawkNetworking.RPCValidateMask.Server);
     }
     
     public void NetworkStart(HawkNetworking.HawkNetworkObject networkObject)

@@ -14,8 +14,8 @@ public class AnimationNetworkSound : AnimationSound, IHawkNetworkSubBehaviour
     
     public void RegisterRPCs(HawkNetworkObject networkObject)
     {
-        RPC_CLIENT_PLAY_SOUND = networkObject.RegisterRPC(ClientPlaySound, RPCValidateMask.Host);
-        RPC_CLIENT_STOP_SOUND = networkObject.RegisterRPC(ClientStopSound, RPCValidateMask.Host);
+        RPC_CLIENT_PLAY_SOUND = networkObject.RegisterRPC(ClientPlaySound, RPCValidateMask.Server);
+        RPC_CLIENT_STOP_SOUND = networkObject.RegisterRPC(ClientStopSound, RPCValidateMask.Server);
     }
     
     public void NetworkStart(HawkNetworkObject networkObject)

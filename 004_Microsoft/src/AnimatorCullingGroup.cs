@@ -1,5 +1,6 @@
 using UnityEngine;
 using UnityEngine.Assertions;
+using HawkNetworking;
 
 /// <summary>
 /// Pauses an animator unless it is inside its distance band for at least one local player's camera.

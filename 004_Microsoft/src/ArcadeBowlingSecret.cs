@@ -66,7 +66,7 @@ public class ArcadeBowlingSecret : HawkNetworkBehaviour
 
             // The server is included as a receiver so the host runs ClientActivate too. This sets
             // bActivated, which blocks further trigger entries.
-            networkObject.SendRPC(RPC_CLIENT_ACTIVATE, true, RPCRecievers.Server | RPCRecievers.Broadcast);
+            networkObject.SendRPC(RPC_CLIENT_ACTIVATE, true, RPCRecievers.All);
             StartCoroutine(ServerDelayDoorOpen());
         }
     }

@@ -112,7 +112,7 @@ public class ArcadeInstance : UnitySingleton<ArcadeInstance>
         {
             // The official mode is set only after all players loaded, so clients receive it once
             // in the lobby.
-            arcadeInstance.lobbyInstance.ServerSetArcadeMode(ArcadeMode.Official);
+            arcadeInstance.lobbyInstance.ServerSetArcadeMode(ArcadeMode.Lobby);
         }
         
         yield return new WaitForSeconds(0.1f);

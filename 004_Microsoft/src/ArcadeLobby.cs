@@ -105,11 +105,11 @@ public class ArcadeLobby : HawkNetworkBehaviour
             {
                 // Sends the host's current timestep, so every client counts down from the same
                 // start.
-                networkObject.SendRPC(RPC_CLIENT_START_COUNTDOWN_PROCESS, bMustBeZipped: true, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), true);
+                networkObject.SendRPC(RPC_CLIENT_START_COUNTDOWN_PROCESS, bClearBuffered: true, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), true);
             }
             else
             {
-                networkObject.SendRPC(RPC_CLIENT_START_COUNTDOWN_PROCESS, bMustBeZipped: true, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), false);
+                networkObject.SendRPC(RPC_CLIENT_START_COUNTDOWN_PROCESS, bClearBuffered: true, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), false);
             }
         }
     }

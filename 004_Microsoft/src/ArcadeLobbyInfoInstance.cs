@@ -222,7 +222,7 @@ public class ArcadeLobbyInfoInstance : MonoBehaviour
         // OnHawkMessageRecieved. Offline, it applies the change directly.
         if (HawkNetworkManager.DefaultInstance.IsConnected())
         {
-            HawkNetworkManager.DefaultInstance.HawkSendMessageAll(HawkDeliveryMethod.ReliableOrdered, 111, lobbyData.SerializeNonAlloc());
+            HawkNetworkManager.DefaultInstance.HawkSendMessageAll(HawkDeliveryMethod.Reliable, 111, lobbyData.SerializeNonAlloc());
         }
         else
         {
@@ -255,7 +255,7 @@ public class ArcadeLobbyInfoInstance : MonoBehaviour
         // 1.1 is above any real fraction, so the host can tell "loaded and ready" apart from
         // "downloaded" at 1.0.
         progressData.progress = 1.1f;
-        SendModDownloadProgressToServer(HawkDeliveryMethod.ReliableOrdered, progressData);
+        SendModDownloadProgressToServer(HawkDeliveryMethod.Reliable, progressData);
         SteamUpdateModInfo(modid);
     }
 
@@ -370,7 +370,7 @@ public class ArcadeLobbyInfoInstance : MonoBehaviour
         {
             // A newly accepted player gets the current state only when a mode is active. In mode
             // None the player gets no state.
-            HawkNetworkManager.DefaultInstance.HawkSendMessage(HawkDeliveryMethod.ReliableOrdered, 111, lobbyData.SerializeNonAlloc(), connection);
+            HawkNetworkManager.DefaultInstance.HawkSendMessage(HawkDeliveryMethod.Reliable, 111, lobbyData.SerializeNonAlloc(), connection);
         }
     }
 
@@ -398,7 +398,7 @@ public class ArcadeLobbyInfoInstance : MonoBehaviour
                 ResetModeInfo();
                 activeModDirectory = null;
                 instance.StopDownloadingMod();
-                instance.StartDownloadingMod(lobbyData.activeModID, bIncludeDependencies: true);
+                instance.StartDownloadingMod(lobbyData.activeModID, bAskPromptIfNotDownloaded: true);
             }
         }
         else if (string.IsNullOrEmpty(lobbyData.activeModID) || HawkNetworkManager.DefaultInstance.IsServer() || !HawkNetworkManager.DefaultInstance.IsConnected())

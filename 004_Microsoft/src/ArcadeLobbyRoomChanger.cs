@@ -79,7 +79,7 @@ public class ArcadeLobbyRoomChanger : HawkNetworkBehaviour
         }
 
         // Sent as a byte, so only the first 256 rooms can be addressed.
-        networkObject.SendRPC(RPC_CLIENT_SET_ROOM, true, RPCRecievers.Server | RPCRecievers.Broadcast, currentRoomIndex);
+        networkObject.SendRPC(RPC_CLIENT_SET_ROOM, true, RPCRecievers.All, currentRoomIndex);
     }
 
     void SetRoom(byte currentRoomIndex)

@@ -55,9 +55,9 @@ public class ArtStudioJobMission : JobMission
     {
         base.RegisterRPCs(networkObject);
 
-        this.RPC_CLIENT_SET_STUDIO_MODEL = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(this.ClientSetStudioModel), RPCValidateMask.AllowServer);
-        this.RPC_CLIENT_ON_SCULPTURE_COMPLETE = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(this.ClientOnSculptureComplete), RPCValidateMask.AllowServer);
-        this.RPC_CLIENT_BLOCK_COMPLETE = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(this.ClientBlockComplete), RPCValidateMask.AllowServer);
+        this.RPC_CLIENT_SET_STUDIO_MODEL = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(this.ClientSetStudioModel), RPCValidateMask.Server);
+        this.RPC_CLIENT_ON_SCULPTURE_COMPLETE = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(this.ClientOnSculptureComplete), RPCValidateMask.Server);
+        this.RPC_CLIENT_BLOCK_COMPLETE = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(this.ClientBlockComplete), RPCValidateMask.Server);
 
     }
 
@@ -214,7 +214,7 @@ public class ArtStudioJobMission : JobMission
 
                 // The network id is sent buffered, so clients that join later also resolve the
                 // current model.
-                this.networkObject.SendRPC(this.RPC_CLIENT_SET_STUDIO_MODEL, true, RPCRecievers.Everyone, new object[] { this.currentModel.networkObject.GetNetworkID() });
+                this.networkObject.SendRPC(this.RPC_CLIENT_SET_STUDIO_MODEL, true, RPCRecievers.AllBuffered, new object[] { this.currentModel.networkObject.GetNetworkID() });
                 this.ServerSendJobInformation();
             }
         }, this.spawnPoints);
@@ -224,7 +224,7 @@ public class ArtStudioJobMission : JobMission
     {
         this.jobInformation.canvasMode = ArtStudioLargeEaselCanvas.LargeEaselCanvasMode.Paint;
 
-        this.networkObject.SendRPC(this.RPC_CLIENT_BLOCK_COMPLETE, RPCRecievers.ServerAndSender);
+        this.networkObject.SendRPC(this.RPC_CLIENT_BLOCK_COMPLETE, RPCRecievers.All);
         this.ServerSendJobInformation();
     }
 

@@ -59,12 +59,12 @@ public class ArtStudioJobMissionModelSpawn
 					PlayerCharacterSpawnPoint spawnPoint = spawnPoints[spawnIndex % spawnPoints.Length];
 					if (spawnPoint)
 					{
-						gamemode.SpawnPlayerCharacter(character.GetPlayerController(), null, spawnPoint, bCollidePlayers: true);
+						gamemode.SpawnPlayerCharacter(character.GetPlayerController(), null, spawnPoint, bOwnerFocus: true);
 					}
 					spawnIndex++;
 				}
 			}
 			onComplete?.Invoke(x);
-		}, this.spawnTransform.position, this.spawnTransform.rotation, null, bNearbyOnly: false);
+		}, this.spawnTransform.position, this.spawnTransform.rotation, null, bUseChunkSystem: false);
 	}
 }

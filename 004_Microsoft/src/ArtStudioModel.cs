@@ -91,10 +91,10 @@ public class ArtStudioModel : HawkNetworkBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_SEND_MODEL_DATA = networkObject.RegisterRPC(ClientSendModelData, RPCValidateMask.ConfigValidate);
-        RPC_CLIENT_PLAY_SPLASH = networkObject.RegisterRPC(ClientPlaySplash, RPCValidateMask.ConfigValidate);
-        RPC_CLIENT_ON_WRONG_COLOR = networkObject.RegisterRPC(ClientOnWrongColor, RPCValidateMask.ConfigValidate);
-        RPC_CLIENT_ON_COLOR_SET_COMPLETED = networkObject.RegisterRPC(ClientOnColorSetCompleted, RPCValidateMask.ConfigValidate);
+        RPC_CLIENT_SEND_MODEL_DATA = networkObject.RegisterRPC(ClientSendModelData, RPCValidateMask.None);
+        RPC_CLIENT_PLAY_SPLASH = networkObject.RegisterRPC(ClientPlaySplash, RPCValidateMask.None);
+        RPC_CLIENT_ON_WRONG_COLOR = networkObject.RegisterRPC(ClientOnWrongColor, RPCValidateMask.None);
+        RPC_CLIENT_ON_COLOR_SET_COMPLETED = networkObject.RegisterRPC(ClientOnColorSetCompleted, RPCValidateMask.None);
     }
 
     protected override void NetworkStart(HawkNetworkObject networkObject)
@@ -385,7 +385,7 @@ public class ArtStudioModel : HawkNetworkBehaviour
         onMessageUpdated?.Invoke(message);
         onWrongMessageUpdated?.Invoke(wrongMessage);
         // Bystanders receive it; the server has already applied the same state locally just above.
-        networkObject.SendRPC(RPC_CLIENT_SEND_MODEL_DATA, true, RPCRecievers.Bystanders, message.SerializeNonAlloc(), wrongMessage.SerializeNonAlloc());
+        networkObject.SendRPC(RPC_CLIENT_SEND_MODEL_DATA, true, RPCRecievers.Others, message.SerializeNonAlloc(), wrongMessage.SerializeNonAlloc());
     }
 
     #region Getter

@@ -62,8 +62,8 @@ public class ArtStudioModelBlock : HawkNetworkSubBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_UPDATE_BLOCK_DATA = networkObject.RegisterRPC(ClientUpdateBlockData, RPCValidateMask.ConfigValidate);
-        RPC_CLIENT_PLAY_HIT = networkObject.RegisterRPC(ClientPlayHit, RPCValidateMask.ConfigValidate);
+        RPC_CLIENT_UPDATE_BLOCK_DATA = networkObject.RegisterRPC(ClientUpdateBlockData, RPCValidateMask.None);
+        RPC_CLIENT_PLAY_HIT = networkObject.RegisterRPC(ClientPlayHit, RPCValidateMask.None);
     }
 
     public override void NetworkStart(HawkNetworkObject networkObject)
@@ -210,7 +210,7 @@ public class ArtStudioModelBlock : HawkNetworkSubBehaviour
     {
         yield return null;
 
-        networkObject.SendRPC(RPC_CLIENT_UPDATE_BLOCK_DATA, true, RPCRecievers.Bystanders, HawkNetworkManager.DefaultInstance.GetTimestep(), blockDataPacket.SerializeNonAlloc());
+        networkObject.SendRPC(RPC_CLIENT_UPDATE_BLOCK_DATA, true, RPCRecievers.Others, HawkNetworkManager.DefaultInstance.GetTimestep(), blockDataPacket.SerializeNonAlloc());
     }
 
     public bool IsCompleted()

@@ -52,8 +52,8 @@ public class ArtStudioPaintBrush : HawkNetworking.HawkNetworkSubBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_APPLY_COLOR = networkObject.RegisterRPC(ClientApplyColor, HawkNetworking.RPCValidateMask.ClientOnly);
-        RPC_CLIENT_DRIP = networkObject.RegisterRPC(ClientDrip, HawkNetworking.RPCValidateMask.ClientOnly);
+        RPC_CLIENT_APPLY_COLOR = networkObject.RegisterRPC(ClientApplyColor, HawkNetworking.RPCValidateMask.Server);
+        RPC_CLIENT_DRIP = networkObject.RegisterRPC(ClientDrip, HawkNetworking.RPCValidateMask.Server);
     }
 
     public override void NetworkStart(HawkNetworking.HawkNetworkObject networkObject)
@@ -178,7 +178,7 @@ public class ArtStudioPaintBrush : HawkNetworking.HawkNetworkSubBehaviour
 
                 secondsTillNxtDrip = UnityEngine.Random.Range(0.7f, 2.0f);
 
-                networkObject.SendRPC(RPC_CLIENT_DRIP, HawkNetworking.RPCRecievers.AllClients);
+                networkObject.SendRPC(RPC_CLIENT_DRIP, HawkNetworking.RPCRecievers.All);
             }
         }
 
@@ -254,11 +254,11 @@ public class ArtStudioPaintBrush : HawkNetworking.HawkNetworkSubBehaviour
             c.a = 1;
             // Buffered so late joiners get the current state; the timestep lets clients drop older
             // updates that arrive late.
-            networkObject.SendRPC(RPC_CLIENT_APPLY_COLOR, true, HawkNetworking.RPCRecievers.AllClients_Buffered, HawkNetworking.HawkNetworkManager.DefaultInstance.GetTimestep(), true, c, timeLeft);
+            networkObject.SendRPC(RPC_CLIENT_APPLY_COLOR, true, HawkNetworking.RPCRecievers.AllBuffered, HawkNetworking.HawkNetworkManager.DefaultInstance.GetTimestep(), true, c, timeLeft);
         }
         else
         {
-            networkObject.SendRPC(RPC_CLIENT_APPLY_COLOR, true, HawkNetworking.RPCRecievers.AllClients_Buffered, HawkNetworking.HawkNetworkManager.DefaultInstance.GetTimestep(), false);
+            networkObject.SendRPC(RPC_CLIENT_APPLY_COLOR, true, HawkNetworking.RPCRecievers.AllBuffered, HawkNetworking.HawkNetworkManager.DefaultInstance.GetTimestep(), false);
         }
     }
 

@@ -85,8 +85,8 @@ public class ArtStudioPaintHolder : HawkNetworking.HawkNetworkBehaviour
     protected override void RegisterRPCs(HawkNetworking.HawkNetworkObject networkObject)
     {
         base.RegisterRPCs(networkObject);
-        RPC_CLIENT_SET_FILL = networkObject.RegisterRPC(ClientSetFill, HawkNetworking.RPCValidateMask.ClientOnly);
-        RPC_CLIENT_SPLASH = networkObject.RegisterRPC(ClientSplash, HawkNetworking.RPCValidateMask.ClientOnly);
+        RPC_CLIENT_SET_FILL = networkObject.RegisterRPC(ClientSetFill, HawkNetworking.RPCValidateMask.Server);
+        RPC_CLIENT_SPLASH = networkObject.RegisterRPC(ClientSplash, HawkNetworking.RPCValidateMask.Server);
     }
 
     protected override void NetworkStart(HawkNetworking.HawkNetworkObject networkObject)
@@ -186,7 +186,7 @@ public class ArtStudioPaintHolder : HawkNetworking.HawkNetworkBehaviour
 
         timeSinceLastSplash = Time.time;
 
-        networkObject.SendRPCUnreliable(RPC_CLIENT_SPLASH, HawkNetworking.RPCRecievers.AllClients);
+        networkObject.SendRPCUnreliable(RPC_CLIENT_SPLASH, HawkNetworking.RPCRecievers.All);
     }
 
     public void ServerFillColor(Color color)
@@ -204,7 +204,7 @@ public class ArtStudioPaintHolder : HawkNetworking.HawkNetworkBehaviour
         OnFillColor(timesFilled, color);
 
         // Update our clients with server state changes
-        networkObject.SendRPC(RPC_CLIENT_SET_FILL, true, HawkNetworking.RPCRecievers.Others_Buffered, HawkNetworking.HawkNetworkManager.DefaultInstance.GetTimestep(), timesFilled, color);
+        networkObject.SendRPC(RPC_CLIENT_SET_FILL, true, HawkNetworking.RPCRecievers.OthersBuffered, HawkNetworking.HawkNetworkManager.DefaultInstance.GetTimestep(), timesFilled, color);
     }
 
     public void ServerReset()
@@ -227,7 +227,7 @@ public class ArtStudioPaintHolder : HawkNetworking.HawkNetworkBehaviour
         // state.
         networkObject.ClearBuffered(RPC_CLIENT_SET_FILL);
 
-        networkObject.SendRPC(RPC_CLIENT_SET_FILL, HawkNetworking.RPCRecievers.NewPlayers_Buffered, HawkNetworking.HawkNetworkManager.DefaultInstance.GetTimestep(), timesFilled, color);
+        networkObject.SendRPC(RPC_CLIENT_SET_FILL, HawkNetworking.RPCRecievers.OthersBuffered, HawkNetworking.HawkNetworkManager.DefaultInstance.GetTimestep(), timesFilled, color);
     }
 
     private void OnFillColor(byte timesFilled, Color color)

@@ -33,7 +33,7 @@ public class ArtStudioPaintSplodge : HawkNetworking.HawkNetworkBehaviour
     protected override void RegisterRPCs(HawkNetworking.HawkNetworkObject networkObject)
     {
         base.RegisterRPCs(networkObject);
-        RPC_CLIENT_SET_COLOR = networkObject.RegisterRPC(ClientSetColor, HawkNetworking.RPCValidateMask.ClientOnly);
+        RPC_CLIENT_SET_COLOR = networkObject.RegisterRPC(ClientSetColor, HawkNetworking.RPCValidateMask.Server);
     }
 
     protected override void NetworkStart(HawkNetworking.HawkNetworkObject networkObject)
@@ -47,7 +47,7 @@ public class ArtStudioPaintSplodge : HawkNetworking.HawkNetworkBehaviour
             return;
 
         // Not buffered, so only clients present when it is sent get the colour.
-        networkObject.SendRPC(RPC_CLIENT_SET_COLOR, true, HawkNetworking.RPCRecievers.AllClients, color);
+        networkObject.SendRPC(RPC_CLIENT_SET_COLOR, true, HawkNetworking.RPCRecievers.All, color);
     }
 
     public void ServerDestroy()

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Events;
+using HawkNetworking;
 
 public class AutomaticAnimatedDoor : HawkNetworkSubBehaviour, IWobblySetBool
 {
@@ -125,7 +126,7 @@ public class AutomaticAnimatedDoor : HawkNetworkSubBehaviour, IWobblySetBool
         }
         if (bLocked)
             return;
-        networkObject.SendRPC(RPC_CLIENT_SET_OPEN, true, RPCRecievers.Eeveryone, bIsOpen);
+        networkObject.SendRPC(RPC_CLIENT_SET_OPEN, true, RPCRecievers.All, bIsOpen);
         SetOpen_Internal(bIsOpen);
     }
     void SetOpen_Internal(bool bIsOpen)

@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Events;
+using HawkNetworking;
 
 public class AutomaticAnimatedDoorLegacy : HawkNetworkSubBehaviour, IWobblySetBool
 {
@@ -53,7 +54,7 @@ public class AutomaticAnimatedDoorLegacy : HawkNetworkSubBehaviour, IWobblySetBo
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_SET_OPEN = networkObject.RegisterRPC(ClientSetOpen, RPCValidateMask.ClientAndServer);
+        RPC_CLIENT_SET_OPEN = networkObject.RegisterRPC(ClientSetOpen, RPCValidateMask.None);
     }
     void OnTriggerEntered(ColliderTriggerEvent arg0, Collider collider)
     {
@@ -117,7 +118,7 @@ public class AutomaticAnimatedDoorLegacy : HawkNetworkSubBehaviour, IWobblySetBo
         }
         if (bLocked)
             return;
-        networkObject.SendRPC(RPC_CLIENT_SET_OPEN, true, RPCRecievers.Eeveryone, bIsOpen);
+        networkObject.SendRPC(RPC_CLIENT_SET_OPEN, true, RPCRecievers.All, bIsOpen);
         SetOpen_Internal(bIsOpen);
     }
     void SetOpen_Internal(bool bIsOpen)

@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Events;
+using HawkNetworking;
 
 /// <summary>
 /// Automatic door used to automatic open for npc's and players
@@ -322,7 +323,7 @@ public class AutomaticDoubleDoor : AutomaticDoor, IHawkNetworkSubBehaviour
     }
     IEnumerator OpenOverTime()
     {
-        networkObject.SendRPC(RPC_CLIENT_SET_OPEN, RPCRecievers.Everyone, true);
+        networkObject.SendRPC(RPC_CLIENT_SET_OPEN, RPCRecievers.All, true);
         bIsOpen = true;
         progress = 1f - progress;
         yield return new WaitForSeconds(openDelay);
@@ -333,7 +334,7 @@ public class AutomaticDoubleDoor : AutomaticDoor, IHawkNetworkSubBehaviour
 
     IEnumerator CloseOverTime()
     {
-        networkObject.SendRPC(RPC_CLIENT_SET_OPEN, RPCRecievers.Everyone, false);
+        networkObject.SendRPC(RPC_CLIENT_SET_OPEN, RPCRecievers.All, false);
         yield return new WaitForSeconds(closeDelay);
         bIsOpen = false;
         enabled = true;
@@ -414,7 +415,7 @@ public class AutomaticDoubleDoor : AutomaticDoor, IHawkNetworkSubBehaviour
         }
         if (this.bMoving == bMoving)
             return;
-        networkObject.SendRPC(RPC_CLIENT_SET_MOVING, RPCRecievers.Clients, bMoving);
+        networkObject.SendRPC(RPC_CLIENT_SET_MOVING, RPCRecievers.All, bMoving);
         SetMoving_Internal(bMoving);
     }
     void SetMoving_Internal(bool bMoving)

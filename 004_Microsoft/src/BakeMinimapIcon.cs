@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using HawkNetworking;
 
 /// <summary>
 /// Links this icon to a baked minimap icon found by its GUID and passes its visibility on to it.

@@ -12,8 +12,8 @@ public class BananaPeel : HawkNetworkBehaviour
 	protected override void NetworkStart(HawkNetworkObject networkObject)
 	{
 		base.NetworkStart(networkObject);
-		this.RPC_CLIENT_TRIGGER = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(this.ClientTrigger), RPCValidateMask.Host);
-		this.RPC_CLIENT_SHRINK_DESTROY = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(this.ClientShrinkDestroy), RPCValidateMask.Host);
+		this.RPC_CLIENT_TRIGGER = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(this.ClientTrigger), RPCValidateMask.Server);
+		this.RPC_CLIENT_SHRINK_DESTROY = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(this.ClientShrinkDestroy), RPCValidateMask.Server);
 	}
 
 	private void OnTriggerEnter(Collider other)

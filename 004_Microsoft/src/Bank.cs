@@ -133,7 +133,7 @@ public class Bank : StaticObject {
                     UIPlayerBasedGameplayGenericCanvas genericCanvas = canvas.GetGenericCanvas();
 
                     if(genericCanvas) {
-                        genericCanvas.ShowMoney();
+                        genericCanvas.ShowMoney(null);
                     }
                 }
             }

@@ -12,7 +12,7 @@ public class BankAlarmSystem : HawkNetworkBehaviour
 	protected override void RegisterRPCs(HawkNetworkObject networkObject)
 	{
 		base.RegisterRPCs(networkObject);
-		this.RPC_CLIENT_SET_ALARM_ON = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(this.ClientSetAlarmOn), RPCValidateMask.Host);
+		this.RPC_CLIENT_SET_ALARM_ON = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(this.ClientSetAlarmOn), RPCValidateMask.Server);
 	}
 
 	protected override void NetworkStart(HawkNetworkObject networkObject)
@@ -71,7 +71,7 @@ public class BankAlarmSystem : HawkNetworkBehaviour
 			return;
 		}
 		// Buffered so that clients joining later also receive the current alarm state.
-		this.networkObject.SendRPC(this.RPC_CLIENT_SET_ALARM_ON, true, RPCRecievers.AllBufferedViaServer, new object[]
+		this.networkObject.SendRPC(this.RPC_CLIENT_SET_ALARM_ON, true, RPCRecievers.AllBuffered, new object[]
 		{
 			bOn
 		});

@@ -90,8 +90,8 @@ public class BankArea : HawkNetworkBehaviour
         
         // Both RPCs are sent from the server to a single owner, so only that client hears the
         // sting or sees the dialogue.
-        RPC_CLIENT_PLAY_DETECTION = networkObject.RegisterRPC(ClientPlayDetection, RPCValidateMask.LOCAL_CALL_ONLY);
-        RPC_CLIENT_PLAY_KICKEDOUT_ONESHOT = networkObject.RegisterRPC(ClientPlayKickedoutOneshot, RPCValidateMask.LOCAL_CALL_ONLY);
+        RPC_CLIENT_PLAY_DETECTION = networkObject.RegisterRPC(ClientPlayDetection, RPCValidateMask.Server);
+        RPC_CLIENT_PLAY_KICKEDOUT_ONESHOT = networkObject.RegisterRPC(ClientPlayKickedoutOneshot, RPCValidateMask.Server);
     }
 
     protected override void NetworkStart(HawkNetworkObject networkObject)

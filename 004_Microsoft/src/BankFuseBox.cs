@@ -24,7 +24,7 @@ public class BankFuseBox : HawkNetworkBehaviour
     {
         base.RegisterRPCs(networkObject);
         
-        RPC_CLIENT_UNLOCKED = networkObject.RegisterRPC(ClientUnlocked, RPCValidateMask.LOCAL_CALL_ONLY);
+        RPC_CLIENT_UNLOCKED = networkObject.RegisterRPC(ClientUnlocked, RPCValidateMask.None);
     }
     
     protected override void NetworkStart(HawkNetworkObject networkObject)
@@ -53,7 +53,7 @@ public class BankFuseBox : HawkNetworkBehaviour
         {
             // Any peer that sees the key enter sends the unlock; bUnlocked prevents repeats once
             // the RPC arrives.
-            networkObject.SendRPC(RPC_CLIENT_UNLOCKED, true, RPCRecievers.ALL_AND_SELF);
+            networkObject.SendRPC(RPC_CLIENT_UNLOCKED, true, RPCRecievers.All);
             VanishComponent.VanishAndDestroy(networkBehaviour.gameObject);
         }
     }

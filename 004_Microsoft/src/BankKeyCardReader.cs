@@ -24,7 +24,7 @@ public class BankKeyCardReader : HawkNetworkBehaviour
     {
         base.RegisterRPCs(networkObject);
         
-        RPC_CLIENT_UNLOCKED = networkObject.RegisterRPC(ClientUnlocked, RPCValidateMask.LOCAL_CALL_ONLY);
+        RPC_CLIENT_UNLOCKED = networkObject.RegisterRPC(ClientUnlocked, RPCValidateMask.None);
     }
     
     protected override void NetworkStart(HawkNetworkObject networkObject)
@@ -51,7 +51,7 @@ public class BankKeyCardReader : HawkNetworkBehaviour
         // reader.
         if (networkBehaviour && networkBehaviour.GetAssetIdRaw() == cardPrefab.AssetGUID)
         {
-            networkObject.SendRPC(RPC_CLIENT_UNLOCKED, true, RPCRecievers.ALL_AND_SELF);
+            networkObject.SendRPC(RPC_CLIENT_UNLOCKED, true, RPCRecievers.All);
             VanishComponent.VanishAndDestroy(networkBehaviour.gameObject);
         }
     }

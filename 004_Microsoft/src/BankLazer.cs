@@ -28,8 +28,8 @@ public class BankLazer : HawkNetworkBehaviour
     {
         base.RegisterRPCs(networkObject);
         
-        RPC_CLIENT_ON_ALERTED = networkObject.RegisterRPC(ClientOnAlerted, RPCValidateMask.LOCAL_CALL_ONLY);
-        RPC_CLIENT_SET_ON = networkObject.RegisterRPC(ClientSetOn, RPCValidateMask.LOCAL_CALL_ONLY);
+        RPC_CLIENT_ON_ALERTED = networkObject.RegisterRPC(ClientOnAlerted, RPCValidateMask.None);
+        RPC_CLIENT_SET_ON = networkObject.RegisterRPC(ClientSetOn, RPCValidateMask.None);
     }
 
     protected override void NetworkStart(HawkNetworkObject networkObject)
@@ -64,7 +64,7 @@ public class BankLazer : HawkNetworkBehaviour
         if (Time.time - timeSinceAlerted > 0.5f)
         {
             timeSinceAlerted = Time.time;
-            networkObject.SendRPC(RPC_CLIENT_ON_ALERTED, RPCRecievers.SERVER);
+            networkObject.SendRPC(RPC_CLIENT_ON_ALERTED, RPCRecievers.Server);
         }
     }
 
@@ -88,7 +88,7 @@ public class BankLazer : HawkNetworkBehaviour
 
         // The state changes only when the RPC arrives, so the server and clients apply it the same
         // way.
-        networkObject.SendRPC(RPC_CLIENT_SET_ON, true, RPCRecievers.ALL_AND_SELF, bOn);
+        networkObject.SendRPC(RPC_CLIENT_SET_ON, true, RPCRecievers.All, bOn);
     }
 
     private void SetOn_Internal(bool bOn)

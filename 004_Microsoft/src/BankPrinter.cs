@@ -88,7 +88,7 @@ public class BankPrinter : HawkNetworkBehaviour {
                 isActive = true;
                 // Buffered so late joiners also see the printer on; the owner is left out of this
                 // call.
-                this.networkObject.SendRPC(this.RPC_CLIENT_SET_ON, true, RPCRecievers.AllExceptOwner, new object[] { isActive });
+                this.networkObject.SendRPC(this.RPC_CLIENT_SET_ON, true, RPCRecievers.OthersBuffered, new object[] { isActive });
             }
         }
     }

@@ -89,7 +89,7 @@ public abstract class BaseActionEnterExitInteract : HawkNetworkSubBehaviour, IAc
             return;
      
         if (networkObject != null)
-            networkObject.SendRPC(RPC_SERVER_ENTER_ACTION, RPCRecievers.SERVERWITHNETOBJ, playerController.networkObject.GetNetworkID());
+            networkObject.SendRPC(RPC_SERVER_ENTER_ACTION, RPCRecievers.Server, playerController.networkObject.GetNetworkID());
     }
 
     public void RequestExit(PlayerController playerController)
@@ -98,7 +98,7 @@ public abstract class BaseActionEnterExitInteract : HawkNetworkSubBehaviour, IAc
             return;
         
         if (networkObject != null)
-            networkObject.SendRPC(RPC_SERVER_EXIT_ACTION, RPCRecievers.SERVERWITHNETOBJ, playerController.networkObject.GetNetworkID());
+            networkObject.SendRPC(RPC_SERVER_EXIT_ACTION, RPCRecievers.Server, playerController.networkObject.GetNetworkID());
     }
     
     public void ServerSuccessfullyEntered(PlayerController playerController)
@@ -112,7 +112,7 @@ public abstract class BaseActionEnterExitInteract : HawkNetworkSubBehaviour, IAc
             networkObject.SendRPC(RPC_CLIENT_SUCCESSFULLY_ENTERED, playerController.networkObject.GetOwner(),
                 playerController.networkObject.GetNetworkID());
             
-            networkObject.SendRPC(RPC_CLIENT_SUCCESSFULLY_ENTERED, RPCRecievers.SERVERWITHNETOBJ,
+            networkObject.SendRPC(RPC_CLIENT_SUCCESSFULLY_ENTERED, RPCRecievers.Server,
                 playerController.networkObject.GetNetworkID());
         }
     }
@@ -126,7 +126,7 @@ public abstract class BaseActionEnterExitInteract : HawkNetworkSubBehaviour, IAc
             networkObject.SendRPC(RPC_CLIENT_SUCCESSFULLY_EXITED, playerController.networkObject.GetOwner(),
                 playerController.networkObject.GetNetworkID());
             
-            networkObject.SendRPC(RPC_CLIENT_SUCCESSFULLY_EXITED, RPCRecievers.SERVERWITHNETOBJ,
+            networkObject.SendRPC(RPC_CLIENT_SUCCESSFULLY_EXITED, RPCRecievers.Server,
                 playerController.networkObject.GetNetworkID());
         }
     }
@@ -140,7 +140,7 @@ public abstract class BaseActionEnterExitInteract : HawkNetworkSubBehaviour, IAc
             networkObject.SendRPC(RPC_CLIENT_FAILED_REQUEST, playerController.networkObject.GetOwner(),
                 playerController.networkObject.GetNetworkID());
             
-            networkObject.SendRPC(RPC_CLIENT_FAILED_REQUEST, RPCRecievers.SERVERWITHNETOBJ,
+            networkObject.SendRPC(RPC_CLIENT_FAILED_REQUEST, RPCRecievers.Server,
                 playerController.networkObject.GetNetworkID());
         }
     }
@@ -278,7 +278,7 @@ public abstract class BaseActionEnterExitInteract : HawkNetworkSubBehaviour, IAc
         
         if (networkObject.IsServer()) {
             this.bLocked = bLocked;
-            networkObject.SendRPC(RPC_CLIENT_SET_LOCKED, true, RPCRecievers.KNOWNINSTANCES, bLocked);
+            networkObject.SendRPC(RPC_CLIENT_SET_LOCKED, true, RPCRecievers.All, bLocked);
         }
     }
 

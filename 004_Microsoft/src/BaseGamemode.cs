@@ -356,7 +356,7 @@ public abstract class BaseGamemode : MonoBehaviour {
 
     public void DisablePlayerGameplayInput(PlayerController playerController, bool bReset = false) {
         if (playerController) {
-            playerController.GetPlayerControllerInputManager()?.DisableGameplayInput(this, bReset: bReset);
+            playerController.GetPlayerControllerInputManager()?.DisableGameplayInput(this, bResetTransformInput: bReset);
         }
     }
     public void EnablePlayerGameplayInput(PlayerController playerController) {

@@ -49,7 +49,7 @@ public class Bath : HawkNetworkBehaviour {
         this.RPC_SERVER_INTERACT = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(this.ServerInteract));
         // Restricted to calls arriving as client messages, which is how the server's toggle is
         // delivered.
-        this.RPC_CLIENT_SET_FILL = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(this.ClientSetFill), RPCValidateMask.Client);
+        this.RPC_CLIENT_SET_FILL = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(this.ClientSetFill), RPCValidateMask.Server);
     }
 
     protected override void NetworkStart(HawkNetworkObject networkObject) {
@@ -197,7 +197,7 @@ public class Bath : HawkNetworkBehaviour {
 
     private void ServerInteract(HawkNetReader reader, HawkRPCInfo info) {
         // Buffered so late joiners get the current state; the owner is left out of this call.
-        this.networkObject.SendRPC(this.RPC_CLIENT_SET_FILL, true, RPCRecievers.AllExceptOwner, new object[] { !this.bFill });
+        this.networkObject.SendRPC(this.RPC_CLIENT_SET_FILL, true, RPCRecievers.OthersBuffered, new object[] { !this.bFill });
     }
 
     private void ClientSetFill(HawkNetReader reader, HawkRPCInfo info) {

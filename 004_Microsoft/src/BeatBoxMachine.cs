@@ -45,7 +45,7 @@ public class BeatBoxMachine : GrabStat, IHawkNetworkSubBehaviour {
 
         if(this.networkObject.IsServer()) {
             // Buffered so late joiners hear the music if it is still playing when they arrive.
-            this.networkObject.SendRPC(this.RPC_CLIENT_MUSIC_STATE, true, RPCRecievers.AllExceptServer, new object[] { true });
+            this.networkObject.SendRPC(this.RPC_CLIENT_MUSIC_STATE, true, RPCRecievers.OthersBuffered, new object[] { true });
         }
     }
 
@@ -56,7 +56,7 @@ public class BeatBoxMachine : GrabStat, IHawkNetworkSubBehaviour {
         this.eventInstance.clearHandle();
 
         if(this.networkObject.IsServer()) {
-            this.networkObject.SendRPC(this.RPC_CLIENT_MUSIC_STATE, true, RPCRecievers.AllExceptServer, new object[] { false });
+            this.networkObject.SendRPC(this.RPC_CLIENT_MUSIC_STATE, true, RPCRecievers.OthersBuffered, new object[] { false });
         }
     }
 

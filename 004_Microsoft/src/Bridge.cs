@@ -165,7 +165,7 @@ public class Bridge : StaticObject, IWobblySetBool
         bIsMoving = true;
 
         // The timestep lets clients drop moving-state messages older than one already handled.
-        networkObject.SendRPC(RPC_CLIENT_MOVING_STATE_CHANGED, RPCRecievers.Everyone, HawkNetworkManager.DefaultInstance.GetTimestep(), bIsMoving);
+        networkObject.SendRPC(RPC_CLIENT_MOVING_STATE_CHANGED, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), bIsMoving);
     }
 
     private void OnServerMovingStopped()
@@ -180,7 +180,7 @@ public class Bridge : StaticObject, IWobblySetBool
 
         bIsMoving = false;
 
-        networkObject.SendRPC(RPC_CLIENT_MOVING_STATE_CHANGED, RPCRecievers.Everyone, HawkNetworkManager.DefaultInstance.GetTimestep(), bIsMoving);
+        networkObject.SendRPC(RPC_CLIENT_MOVING_STATE_CHANGED, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), bIsMoving);
     }
 
     public void ToggleBridge()

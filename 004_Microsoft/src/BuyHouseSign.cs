@@ -392,7 +392,7 @@ public class BuyHouseSign : HawkNetworkBehaviour
                 {
                     // ClientsAndSelf includes the server, but ClientInitializeHouse returns early
                     // there.
-                    networkObject.SendRPC(RPC_CLIENT_INITIALIZE_HOUSE, true, RPCRecievers.ClientsAndSelf, house.networkObject.GetNetworkID());
+                    networkObject.SendRPC(RPC_CLIENT_INITIALIZE_HOUSE, true, RPCRecievers.All, house.networkObject.GetNetworkID());
                 }
                 else
                 {
@@ -402,7 +402,7 @@ public class BuyHouseSign : HawkNetworkBehaviour
                     (
                         delegate (HawkNetworkObject networkObject)
                         {
-                            this.networkObject.SendRPC(RPC_CLIENT_INITIALIZE_HOUSE, true, RPCRecievers.ClientsAndSelf, networkObject.GetNetworkID());
+                            this.networkObject.SendRPC(RPC_CLIENT_INITIALIZE_HOUSE, true, RPCRecievers.All, networkObject.GetNetworkID());
                         }
                     );
                 }

@@ -1,5 +1,6 @@
 using ModWobblyLife;
 using UnityEngine;
+using HawkNetworking;
 
 /// <summary>
 /// Free-fly camera driven by input axes, optionally held within lockDistance of the player.

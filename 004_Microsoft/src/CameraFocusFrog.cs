@@ -1,4 +1,5 @@
 using UnityEngine;
+using HawkNetworking;
 
 public class CameraFocusFrog : CameraFocus
 {
@@ -116,7 +117,7 @@ public class CameraFocusFrog : CameraFocus
         Quaternion rot = Quaternion.LookRotation(target - position, Vector3.up);
         
         // The collision is tested from the creature's pivot, not from the raised target.
-        if (HandleCollision(camera, transform.position, out float distanceCollision, ref position, allViewCollisions))
+        if (HandleCollision(camera, transform.position, out float distanceCollision, ref position, true))
         {
             float goToZoom = Mathf.Clamp(distanceCollision, 1, defaultDistance);
             distance = Mathf.Lerp(distance, goToZoom, Time.deltaTime * Lerp);

@@ -1,5 +1,6 @@
 using UnityEngine;
 using UnityEngine.Serialization;
+using HawkNetworking;
 
 public class CameraFocusVehicle : CameraFocus
 {
@@ -176,7 +177,7 @@ public class CameraFocusVehicle : CameraFocus
 
         // position is corrected by ref for this frame. The eased distance only changes the offset
         // from the next frame on, and it never goes below 1 or above defaultDistance.
-        if (HandleCollision(camera, target, out float distanceCollision, ref position, allViewCollisions))
+        if (HandleCollision(camera, target, out float distanceCollision, ref position, true))
         {
             float goToZoom = Mathf.Clamp(distanceCollision, 1, defaultDistance);
             distance = Mathf.Lerp(distance, goToZoom, Time.deltaTime * Lerp);

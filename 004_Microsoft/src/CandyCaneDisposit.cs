@@ -111,7 +111,7 @@ public class CandyCaneDisposit : HawkNetworkBehaviour {
 		if (controllersRadius) {
 			// The list is reused between calls to avoid allocating on each deposit. Every local
 			// controller within the radius gets credited, not only the one carrying the cane.
-			nonAlloc = controllersRadius.GetPlayerControllers(nonAlloc: nonAlloc);
+			nonAlloc = controllersRadius.GetPlayerControllers(true, nonAlloc: nonAlloc);
 			if (nonAlloc != null) {
 				for (int i = 0; i < nonAlloc.Count; i++) {
 					PlayerController playerController = nonAlloc[i];

@@ -28,9 +28,9 @@ public class CharacterRandomClothesUpdate : MonoBehaviour
             time = Time.time;
             if (characterCustomize)
             {
-                characterCustomize.RndClothing(ClothingSelectionType.Hat, null);
-                characterCustomize.RndClothing(ClothingSelectionType.Top, null);
-                characterCustomize.RndClothing(ClothingSelectionType.Bottom, null);
+                characterCustomize.RndClothing(ClothingSelectionType.Hat);
+                characterCustomize.RndClothing(ClothingSelectionType.Top);
+                characterCustomize.RndClothing(ClothingSelectionType.Bottom);
             }
         }
     }

@@ -60,7 +60,7 @@ public class Chicken : Animal
                 // Hides the old chicken at once, and persistent RPC also hides it for late joiners
                 // once the new object exists.
                 gameObject.SetActive(false);   
-                networkObject.SendRPC(RPC_CLIENT_CHANGE_CHICKEN, RPCRecievers.AllPersistent, networkBehaviour.networkObject.GetNetworkID());
+                networkObject.SendRPC(RPC_CLIENT_CHANGE_CHICKEN, RPCRecievers.AllBuffered, networkBehaviour.networkObject.GetNetworkID());
 
                 // Same colour
                 var colourSelection = GetComponent<PropColourSelection>();
@@ -85,8 +85,8 @@ public class Chicken : Animal
                 networkObject.Destroy(1);
             }
         }, transform.position, transform.rotation,
-        inControl: true, snapToGround: true, includeChildren: false,
-        isServerTransform: true);
+        bUseChunkSystem: true, bSendTransform: true, bCheckChunk: false,
+        bMarkAsReplaced: true);
     }
 
     private void ClientChangeChicken(HawkNetReader reader, HawkRPCInfo info)

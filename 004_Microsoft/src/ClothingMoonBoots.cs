@@ -66,7 +66,7 @@ public class ClothingMoonBoots : ClothingCustom
 		}
 		if (GetCustomBit(0))
 		{
-			SetCustomBit(0, bSet: false);
+			SetCustomBit(0, bOn: false);
 		}
 	}
 
@@ -123,7 +123,7 @@ public class ClothingMoonBoots : ClothingCustom
 				break;
 			}
 			playerBody.SetRagdollVelocityY(jumpForce);
-			SetCustomBit(0, bSet: true);
+			SetCustomBit(0, bOn: true);
 			cooldownCoroutine = StartCoroutine(Cooldown());
 			break;
 		}
@@ -149,7 +149,7 @@ public class ClothingMoonBoots : ClothingCustom
 			yield return null;
 		}
 		cooldownCoroutine = null;
-		SetCustomBit(0, bSet: false);
+		SetCustomBit(0, bOn: false);
 	}
 
 	protected override void ClothingUpdate(Rewired.Player player, bool bInputEnabled, bool bInEnteredAction)

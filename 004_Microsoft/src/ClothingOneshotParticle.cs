@@ -67,7 +67,7 @@ public class ClothingOneshotParticle : ClothingCustom
 		// Clears a bit left set from before, so a freshly worn piece does not replay the effect.
 		if (IsServer() && GetCustomBit(0))
 		{
-			SetCustomBit(0, bSet: false);
+			SetCustomBit(0, bOn: false);
 		}
 	}
 
@@ -126,7 +126,7 @@ public class ClothingOneshotParticle : ClothingCustom
 		yield return new WaitForSeconds(duration + 0.1f);
 		if (IsServer())
 		{
-			SetCustomBit(0, bSet: false);
+			SetCustomBit(0, bOn: false);
 		}
 		coroutine = null;
 	}
@@ -154,7 +154,7 @@ public class ClothingOneshotParticle : ClothingCustom
 	{
 		if (player.GetButtonDown(GetInputHintActionID()))
 		{
-			SetCustomBit(0, bSet: true);
+			SetCustomBit(0, bOn: true);
 		}
 	}
 

@@ -191,7 +191,7 @@ public class ClothingParachute : ClothingCustom
 	protected override void OnClothesReady(ClothingPiece clothingPiece, CharacterCustomize characterCustomize)
 	{
 		base.OnClothesReady(clothingPiece, characterCustomize);
-		SetCustomBit(0, bSet: false);
+		SetCustomBit(0, bOn: false);
 		SetChuteOut(bChuteOut: false);
 		bHasHadChuteOutBefore = false;
 		ragdollController = ((Component)characterCustomize).GetComponent<RagdollController>();
@@ -360,7 +360,7 @@ public class ClothingParachute : ClothingCustom
 			{
 				if (bVisible)
 				{
-					playerControllerInputHint.AddHint(this, "Sprint", boostText.GetLocalizedString());
+					playerControllerInputHint.AddHint(this, "Sprint", boostText.GetLocalizedString(), null);
 				}
 				else
 				{

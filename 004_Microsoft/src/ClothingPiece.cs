@@ -5,6 +5,7 @@ using TinfoilWar;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
+using HawkNetworking;
 
 /// <summary>
 /// Unity serialisable event that carries a colour.
@@ -685,6 +686,21 @@ public abstract partial class ClothingPiece : MonoBehaviour, ISerializationCallb
     public Color GetPrimaryColor()
     {
         return primaryColor;
+    }
+
+    public void SetPrimaryColor(Color color)
+    {
+        primaryColor = color;
+
+        // The block exists only after Awake; in edit mode (OnValidate) only the value is kept.
+        if (propertyBlock != null)
+        {
+            propertyBlock.SetColor(COLOR_PROPERTY_ID, primaryColor);
+            ApplyProperty();
+        }
+
+        onColorChanged?.Invoke(primaryColor);
+        onClothesModified.Invoke(this);
     }
 
     public void SetAllowedCustom(bool bAllowedCustom)

@@ -268,7 +268,7 @@ public class ClothingPoolingManager : UnitySingleton<ClothingPoolingManager>
                         onComplete?.Invoke(null);
                     }
                 }
-            }, transform);
+            }, transform, false);
         }
     }
 }

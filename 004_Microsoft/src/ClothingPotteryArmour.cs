@@ -36,7 +36,7 @@ public class ClothingPotteryArmour : ClothingCustom
 			// Breaks once per knockout; the timer starts at the knockout itself.
 			if (!bTriggeredBreak)
 			{
-				SetCustomBit(0, bSet: true);
+				SetCustomBit(0, bOn: true);
 				timeSinceBreak = Time.time;
 				bTriggeredBreak = true;
 			}
@@ -44,7 +44,7 @@ public class ClothingPotteryArmour : ClothingCustom
 		else if (bTriggeredBreak && Time.time - timeSinceBreak >= resetSeconds)
 		{
 			bTriggeredBreak = false;
-			SetCustomBit(0, bSet: false);
+			SetCustomBit(0, bOn: false);
 		}
 	}
 
@@ -52,7 +52,7 @@ public class ClothingPotteryArmour : ClothingCustom
 	{
 		base.OnClothesReady(clothingPiece, characterCustomize);
 		ragdollController = ((Component)characterCustomize).GetComponent<RagdollController>();
-		SetCustomBit(0, bSet: false);
+		SetCustomBit(0, bOn: false);
 		SetLocalClothingVisible(bClothingVisible: true);
 	}
 

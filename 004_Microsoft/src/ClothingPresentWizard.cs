@@ -86,7 +86,7 @@ public class ClothingPresentWizard : ClothingCustom
                         {
                             x.networkObject.Destroy();
                         }
-                    }, parentBone.position, parentBone.rotation, networkOwner: (HawkConnection)null, bRegisterServerPrefab: true, bInstantiateForServer: true, bIsInPreviewMode: false);
+                    }, parentBone.position, parentBone.rotation, owner: (HawkConnection)null, bUseChunkSystem: true, bSendTransform: true, bCheckChunk: false);
                 }
             }
         }

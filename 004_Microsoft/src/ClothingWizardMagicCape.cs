@@ -31,7 +31,7 @@ public class ClothingWizardMagicCape : ClothingCustom
 		// prompt returns and a new request can't be made within that second.
 		if (GetCustomBit(0) && Time.time - timeSinceDoorSpawn >= 1f)
 		{
-			SetCustomBit(0, bState: false);
+			SetCustomBit(0, bOn: false);
 		}
 		bool flag = IsAllowedCustom() && bInputEnabled && !bInEnteredAction && !GetCustomBit(0);
 		// Hide the prompt unless the ragdoll controller reports the active-ragdoll state.
@@ -144,7 +144,7 @@ public class ClothingWizardMagicCape : ClothingCustom
 	{
 		base.OnClothesReady(clothingPiece, characterCustomize);
 		ragdollController = characterCustomize.GetComponent<RagdollController>();
-		SetCustomBit(0, bState: false);
+		SetCustomBit(0, bOn: false);
 		SetInputHintVisible(bVisible: false);
 	}
 
@@ -152,7 +152,7 @@ public class ClothingWizardMagicCape : ClothingCustom
 	{
 		base.OnClothesDestroy(clothingPiece, characterCustomize);
 		SetInputHintVisible(bVisible: false);
-		SetCustomBit(0, bState: false);
+		SetCustomBit(0, bOn: false);
 		if ((bool)capeDoor)
 		{
 			capeDoor.ServerHide();
@@ -196,7 +196,7 @@ public class ClothingWizardMagicCape : ClothingCustom
 			// Hide the prompt at once and stamp the time that the one-second clear in
 			// ClothingUpdate measures from.
 			SetInputHintVisible(bVisible: false);
-			SetCustomBit(0, bState: true);
+			SetCustomBit(0, bOn: true);
 			timeSinceDoorSpawn = Time.time;
 		}
 	}

@@ -77,7 +77,7 @@ public class ConstructedBurger : DynamicObject
         //Sends client to create the necessary Modular Pieces, let it calculate as well
         if (networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CONSTRUCT_BURGER, true, RPCRecievers.Clients,
+            networkObject.SendRPC(RPC_CONSTRUCT_BURGER, true, RPCRecievers.All,
                 modularMessage.SerializeNonAlloc());
         }
         

@@ -158,7 +158,7 @@ public class ConstructionDestructable : HawkNetworkBehaviour, IExplode, IModExpl
             {
                 // Payload order is destructed flag, spawned-data flag, then serialized ids.
                 // ClientSetDestructed reads them in this order.
-                networkObject.SendRPC(RPC_CLIENT_SET_DESTRUCTED, true, RPCRecievers.Everyone, true, true, destructableData.SerializeNonAlloc());
+                networkObject.SendRPC(RPC_CLIENT_SET_DESTRUCTED, true, RPCRecievers.All, true, true, destructableData.SerializeNonAlloc());
             }
 
             onServerDestructedSpawnedData?.Invoke(destructableData);
@@ -166,7 +166,7 @@ public class ConstructionDestructable : HawkNetworkBehaviour, IExplode, IModExpl
         else
         {
             // Send a destruct rpc with no spawned data attached and deactivate the object
-            networkObject.SendRPC(RPC_CLIENT_SET_DESTRUCTED, true, RPCRecievers.Everyone, true, false);
+            networkObject.SendRPC(RPC_CLIENT_SET_DESTRUCTED, true, RPCRecievers.All, true, false);
             OnDestructed();
 
             // Null tells listeners that no debris was spawned.

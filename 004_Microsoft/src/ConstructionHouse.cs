@@ -170,7 +170,7 @@ public class ConstructionHouse : HawkNetworkBehaviour
 
         // The mode travels as a byte. ClientSetCurrentMode ignores it on the server, so the server
         // applies it itself below.
-        networkObject.SendRPC(RPC_CLIENT_SET_CURRENTMODE, true, RPCRecievers.Everything,
+        networkObject.SendRPC(RPC_CLIENT_SET_CURRENTMODE, true, RPCRecievers.All,
             (byte)mode);
 
         SetCurrentMode_Internal(mode);

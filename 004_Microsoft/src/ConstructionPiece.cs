@@ -93,7 +93,7 @@ public class ConstructionPiece : HawkNetworkBehaviour
 		// completion callbacks.
 		if (currentHit != hit && !(networkObject == null) && networkObject.IsServer())
 		{
-			networkObject.SendRPC(RPC_CLIENT_SET_HIT, true, RPCRecievers.MidReliableSequenced, hit);
+			networkObject.SendRPC(RPC_CLIENT_SET_HIT, true, RPCRecievers.All, hit);
 			OnHitChanged(hit);
 		}
 	}
@@ -139,7 +139,7 @@ public class ConstructionPiece : HawkNetworkBehaviour
 		{
 			ServerSetHit((byte)(currentHit + 1));
 			OnHammerHit(point);
-			networkObject.SendRPC(RPC_CLIENT_ON_HAMMER_HIT, RPCRecievers.NearReliableUnordered, point);
+			networkObject.SendRPC(RPC_CLIENT_ON_HAMMER_HIT, RPCRecievers.All, point);
 		}
 	}
 
@@ -226,7 +226,7 @@ public class ConstructionPiece : HawkNetworkBehaviour
 	{
 		if (this.bHasResources != bHasResources && !(networkObject == null) && networkObject.IsServer())
 		{
-			networkObject.SendRPC(RPC_CLIENT_SET_HAS_RESOURCES, true, RPCRecievers.MidReliableSequenced, bHasResources);
+			networkObject.SendRPC(RPC_CLIENT_SET_HAS_RESOURCES, true, RPCRecievers.All, bHasResources);
 			SetHasResources_Internal(bHasResources);
 		}
 	}

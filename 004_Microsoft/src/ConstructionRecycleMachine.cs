@@ -194,7 +194,7 @@ public class ConstructionRecycleMachine : HawkNetworkBehaviour
                         // index -1.
                         ResetMachine();
                     }
-                }, UpdateMode.AfterUpdate, forceRun: true);
+                }, UpdateMode.LateUpdate, bPostponeToNextFrameIfNecessary: true);
                 return;
             }
         }

@@ -79,7 +79,7 @@ public class ConstructionRecycleMachineCrusher : ConstructionRecycleMachineType
         }
         if (crushParticlePrefab)
         {
-            UnitySingleton<ParticleManager>.Instance.PopPlayPush(crushParticlePrefab, rubbleCrusherTransform.position, rubbleCrusherTransform.rotation, allowSoundRoom: SoundRoom.None);
+            UnitySingleton<ParticleManager>.Instance.PopPlayPush(crushParticlePrefab, rubbleCrusherTransform.position, rubbleCrusherTransform.rotation, soundRoom: SoundRoom.None);
         }
 
         if (uiConstruction)
@@ -92,7 +92,7 @@ public class ConstructionRecycleMachineCrusher : ConstructionRecycleMachineType
 
         if (shakeRadius)
         {
-            List<PlayerController> playerControllers = shakeRadius.GetPlayerControllers();
+            List<PlayerController> playerControllers = shakeRadius.GetPlayerControllers(true);
             for (int i = 0; i < playerControllers.Count; i++)
             {
                 playerControllers[i].ShakeCamera(shakeSettings);
@@ -308,7 +308,7 @@ public class ConstructionRecycleMachineCrusher : ConstructionRecycleMachineType
             return;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_SET_RUBBLE_READY_TO_SMASH, true, RPCRecievers.AllExceptServer, bReadyToSmash);
+        networkObject.SendRPC(RPC_CLIENT_SET_RUBBLE_READY_TO_SMASH, true, RPCRecievers.Others, bReadyToSmash);
         SetReadyToSmash_Internal(bReadyToSmash);
     }
 

@@ -44,7 +44,7 @@ public class ConstructionRecycleMachineCrusher_Rubble : HawkNetworkSubBehaviour
         }
 
         // Sent as a byte, so stage indices must stay within 0 to 255.
-        networkObject.SendRPC(RPC_CLIENT_SET_RUBBLE, true, RPCRecievers.AllExceptServer, (byte)rubble);
+        networkObject.SendRPC(RPC_CLIENT_SET_RUBBLE, true, RPCRecievers.Others, (byte)rubble);
         ShowRubble_Internal(rubble);
     }
 

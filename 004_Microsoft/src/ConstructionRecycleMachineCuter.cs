@@ -273,7 +273,7 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 	private IEnumerator MovePlankToTransformUsingConveyorBelt(int woodIndex, Transform target)
 	{
 		ServerSetReadyToCut(bReadyToCut: false);
-		conveyorBeltPlatform.SetIsOn(on: true);
+		conveyorBeltPlatform.SetIsOn(isOn: true);
 		MeshRenderer meshRenderer = woodRenderers[woodIndex];
 		while (true)
 		{
@@ -291,7 +291,7 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 		Vector3 b = meshRenderer.transform.position - woodGameObject.transform.position;
 		woodGameObject.transform.position = target.position - b;
 		ServerSetReadyToCut(bReadyToCut: true);
-		conveyorBeltPlatform.SetIsOn(on: false);
+		conveyorBeltPlatform.SetIsOn(isOn: false);
 	}
 
 	/// <summary>
@@ -346,7 +346,7 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 			return;
 		}
 		// Sent with history so players who join later also get the current index.
-		networkObject.SendRPC(RPC_CLIENT_SET_CURRENT_WOOD_INDEX, bHistory: true, RPCRecievers.All, index);
+		networkObject.SendRPC(RPC_CLIENT_SET_CURRENT_WOOD_INDEX, bClearBuffered: true, RPCRecievers.All, index);
 	}
 
 	private void ServerSetReadyToCut(bool bReadyToCut)
@@ -360,7 +360,7 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 		{
 			return;
 		}
-		networkObject.SendRPC(RPC_CLIENT_SET_IS_READY_TO_CUT, bHistory: true, RPCRecievers.All, bReadyToCut);
+		networkObject.SendRPC(RPC_CLIENT_SET_IS_READY_TO_CUT, bClearBuffered: true, RPCRecievers.All, bReadyToCut);
 	}
 
 	private void ClientSetIsReadyToCut(HawkNetReader reader, HawkRPCInfo info)

@@ -159,7 +159,7 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
 		if (!bOn)
 		{
 			// ClientTurnSetOn ignores the server, so the server applies the change itself here.
-			networkObject.SendRPC(RPC_CLIENT_TURN_SET_ON, bHistory: true, RPCRecievers.AllBuffered, true);
+			networkObject.SendRPC(RPC_CLIENT_TURN_SET_ON, bClearBuffered: true, RPCRecievers.AllBuffered, true);
 			OnTurnOn();
 		}
 	}
@@ -172,7 +172,7 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
 		}
 		if (bOn)
 		{
-			networkObject.SendRPC(RPC_CLIENT_TURN_SET_ON, bHistory: true, RPCRecievers.AllBuffered, false);
+			networkObject.SendRPC(RPC_CLIENT_TURN_SET_ON, bClearBuffered: true, RPCRecievers.AllBuffered, false);
 			OnTurnOff();
 		}
 	}
@@ -257,7 +257,7 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
 			clientBladeLastSentTime = Time.time;
 			if (networkObject.IsServer())
 			{
-				networkObject.SendRPCUnreliable(RPC_CLIENT_UPDATE_BLADE, RPCRecievers.ServerExceptOwner, bladeUpdate.SerializeNonAlloc());
+				networkObject.SendRPCUnreliable(RPC_CLIENT_UPDATE_BLADE, RPCRecievers.Others, bladeUpdate.SerializeNonAlloc());
 			}
 			else
 			{
@@ -279,7 +279,7 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
 		{
 			bladeUpdate = constructionRecycleMachineCuterBladeUpdate;
 		}
-		networkObject.SendRPCUnreliable(RPC_CLIENT_UPDATE_BLADE, RPCRecievers.ServerExceptOwner, constructionRecycleMachineCuterBladeUpdate.SerializeNonAlloc());
+		networkObject.SendRPCUnreliable(RPC_CLIENT_UPDATE_BLADE, RPCRecievers.Others, constructionRecycleMachineCuterBladeUpdate.SerializeNonAlloc());
 	}
 
 	private void ClientUpdateBlade(HawkNetReader reader, HawkRPCInfo info)
@@ -338,7 +338,7 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
 		if (networkObject.IsServer() && (bool)playerController && playerController.networkObject.GetOwner() == info.sender && !IsPendingCut())
 		{
 			bool flag = reader.ReadBoolean();
-			networkObject.SendRPC(RPC_CLIENT_CUT, RPCRecievers.Host, flag);
+			networkObject.SendRPC(RPC_CLIENT_CUT, RPCRecievers.All, flag);
 		}
 	}
 

@@ -26,14 +26,14 @@ public class ConstructionRecycleMachineSeat : HawkNetworkBehaviour {
         if (networkObject == null || !networkObject.IsServer()) {
             return;
         }
-        networkObject.SendRPC(RPC_CLIENT_PLAY_CHAIR1_SOUND, RPCRecievers.AllClients);
+        networkObject.SendRPC(RPC_CLIENT_PLAY_CHAIR1_SOUND, RPCRecievers.All);
     }
 
     public void ServerPlayChair2Sound() {
         if (networkObject == null || !networkObject.IsServer()) {
             return;
         }
-        networkObject.SendRPC(RPC_CLIENT_PLAY_CHAIR2_SOUND, RPCRecievers.AllClients);
+        networkObject.SendRPC(RPC_CLIENT_PLAY_CHAIR2_SOUND, RPCRecievers.All);
     }
 
     private void ClientPlayChair1Sound(HawkNetReader reader, HawkRPCInfo info) {

@@ -55,7 +55,7 @@ public class ConstructionResourceBag : HawkNetworkSubBehaviour
 
         // The index is sent before it is incremented, so clients show the same stage as the
         // server.
-        networkObject.SendRPC(RPC_CLIENT_SET_MESH_INDEX, true, RPCRecievers.Everything, nextMeshIndex);
+        networkObject.SendRPC(RPC_CLIENT_SET_MESH_INDEX, true, RPCRecievers.All, nextMeshIndex);
         SetMeshIndex_Internal(nextMeshIndex);
         nextMeshIndex++;
     }

@@ -93,7 +93,7 @@ public class ConstructionRoofComplete : HawkNetworkSubBehaviour
 
         // This goes to Everything, but ClientSetRoofComplete returns on the server, so the server
         // applies the state itself on the next line.
-        networkObject.SendRPC(RPC_CLIENT_SET_ROOF_COMPLETE, true, RPCRecievers.Everything,
+        networkObject.SendRPC(RPC_CLIENT_SET_ROOF_COMPLETE, true, RPCRecievers.All,
             bComplete);
 
         SetRoofComplete_Internal(bComplete);

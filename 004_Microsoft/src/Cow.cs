@@ -56,12 +56,12 @@ public class Cow : Animal, IExplode, IModExplode, IVehicleDamageOverride
 
                 RuntimeManager.PlayOneShotAttached(impactCowSound, networkBehaviour.gameObject);
 
-                networkObject.SendRPC(RPC_CLIENT_DYNAMIC_COW_SPAWNED, RPCRecievers.AllPersistent, networkBehaviour.networkObject.GetNetworkID());
+                networkObject.SendRPC(RPC_CLIENT_DYNAMIC_COW_SPAWNED, RPCRecievers.AllBuffered, networkBehaviour.networkObject.GetNetworkID());
                 networkBehaviour.networkObject.Destroy(5);
             }
         }, transform.position, transform.rotation,
-        inControl: false, snapToGround: true, includeChildren: false,
-        isServerTransform: true);
+        bUseChunkSystem: false, bSendTransform: true, bCheckChunk: false,
+        bMarkAsReplaced: true);
         // Static cow is destroyed after 3 s, after the spawn callback has had time to send its
         // RPC.
         networkObject.Destroy(3);

@@ -61,7 +61,7 @@ public class CowRideMachine : HawkNetworkBehaviour
     protected override void RegisterRPCs(HawkNetworkObject networkObject)
     {
         base.RegisterRPCs(networkObject);
-        RPC_CLIENT_UPDATE_COW_VALUE = networkObject.RegisterRPC(ClientUpdateCowValue, RPCValidateMask.SERVER);
+        RPC_CLIENT_UPDATE_COW_VALUE = networkObject.RegisterRPC(ClientUpdateCowValue, RPCValidateMask.Server);
         RPC_SERVER_FAILED = networkObject.RegisterRPC(ServerFailed);
         RPC_CLIENT_UPDATE_COUNTER = networkObject.RegisterRPC(ClientUpdateCounter, ClientUpdateCounterValidate);
     }
@@ -266,7 +266,7 @@ public class CowRideMachine : HawkNetworkBehaviour
         // disable enter exit when we animating
         if (actionEnterExitInteract)
         {
-            actionEnterExitInteract.SetInteractable(false, invoke: false);
+            actionEnterExitInteract.SetInteractable(false, bForce: false);
         }
 
         if (serverSyncPhysicsCoroutine != null)
@@ -287,7 +287,7 @@ public class CowRideMachine : HawkNetworkBehaviour
     {
         if (actionEnterExitInteract)
         {
-            actionEnterExitInteract.SetInteractable(true, invoke: false);
+            actionEnterExitInteract.SetInteractable(true, bForce: false);
         }
         if (serverSyncPhysicsCoroutine != null)
         {
@@ -332,7 +332,7 @@ public class CowRideMachine : HawkNetworkBehaviour
                 if (actionEnterExitInteract.GetDriverController())
                 {
                     cowValue = cowMadness;
-                    networkObject.SendRPCUnreliable(RPC_CLIENT_UPDATE_COW_VALUE, RPCRecievers.ALL, cowMadness);
+                    networkObject.SendRPCUnreliable(RPC_CLIENT_UPDATE_COW_VALUE, RPCRecievers.All, cowMadness);
                 }
             }
         }
@@ -409,7 +409,7 @@ public class CowRideMachine : HawkNetworkBehaviour
                                     // prompt whose glyph timed out without being answered cannot
                                     // reach this line, because the miss above ends the ride.
                                     currentActionIndex = nextAction;
-                                    networkObject.SendRPC(RPC_CLIENT_UPDATE_COUNTER, RPCRecievers.ALL, counter);
+                                    networkObject.SendRPC(RPC_CLIENT_UPDATE_COUNTER, RPCRecievers.All, counter);
                                 }
                             }
                         }
@@ -437,7 +437,7 @@ public class CowRideMachine : HawkNetworkBehaviour
     }
     void Failed()
     {
-        networkObject.SendRPC(RPC_SERVER_FAILED, RPCRecievers.SERVER);
+        networkObject.SendRPC(RPC_SERVER_FAILED, RPCRecievers.Server);
     }
 
     /// <summary>

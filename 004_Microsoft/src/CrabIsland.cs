@@ -40,7 +40,7 @@ public class CrabIsland : HawkNetworkBehaviour {
     }
 
     private void OnSystemComplete(BundleButtonSystem buttonSystem) {
-        networkObject.SendRPC(RPC_CLIENT_RAISE, true, RPCRecievers.AllClientsInRange);
+        networkObject.SendRPC(RPC_CLIENT_RAISE, true, RPCRecievers.All);
     }
 
     private void ClientRaise(HawkNetReader reader, HawkRPCInfo info) {

@@ -60,7 +60,7 @@ public class CrazyGolf : HawkNetworkBehaviour
 
         // Before the network object exists the sound is skipped, but the 0.5 s cooldown has
         // already started.
-        networkObject?.SendRPC(RPC_CLIENT_PLAY_HOLE_SOUND);
+        networkObject?.SendRPC(RPC_CLIENT_PLAY_HOLE_SOUND, RPCRecievers.All);
     }
 
     private void ClientPlayHoleSound(HawkNetReader reader, HawkRPCInfo info)

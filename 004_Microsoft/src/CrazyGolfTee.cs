@@ -82,7 +82,7 @@ public class CrazyGolfTee : HawkNetworkBehaviour
             rigidbody.isKinematic = true;
         }
         
-        networkObject.SendRPC(RPC_CLIENT_ON_PLACEMENT);
+        networkObject.SendRPC(RPC_CLIENT_ON_PLACEMENT, RPCRecievers.All);
 
         yield return new WaitForSeconds(1f);
 

@@ -334,7 +334,7 @@ public class DeliveryJobMission : JobMission
     {
         base.ServerJobCompleted(playerController);
 
-        RewardManager.Instance.ServerReward(playerController, RewardType.MoneyBag, moneyBagReward);
+        RewardManagerInstance.Instance.ServerReward(playerController, RewardType.MoneyBag, moneyBagReward);
     }
 
     /// <summary>

@@ -20,7 +20,7 @@ public class DeliveryJobMissionDestroyAnimationOverride : HawkNetworkSubBehaviou
         base.RegisterRPCs(networkObject);
 
         // Only the server may send this RPC.
-        RPC_CLIENT_PLAY = networkObject.RegisterRPC(ClientPlay, RPCValidateMask.SERVER);
+        RPC_CLIENT_PLAY = networkObject.RegisterRPC(ClientPlay, RPCValidateMask.Server);
     }
 
     public void DestroyOverride(Action destroyJob, DeliveryJobMission jobMission)

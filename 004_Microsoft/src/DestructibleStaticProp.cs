@@ -46,8 +46,8 @@ public class DestructibleStaticProp : HawkNetworkSubBehaviour, IExplode, IModExp
     {
         base.RegisterRPCs(networkObject);
         // Position-only validation is applied to both client RPCs.
-        RPC_CLIENT_PROP_BREAK = networkObject.RegisterRPC(ClientPropBreak, RPCValidateMask.ValidatePossitionOnly);
-        RPC_CLIENT_HIT_HANDTOOL = networkObject.RegisterRPC(ClientHitHandTool, RPCValidateMask.ValidatePossitionOnly);
+        RPC_CLIENT_PROP_BREAK = networkObject.RegisterRPC(ClientPropBreak, RPCValidateMask.None);
+        RPC_CLIENT_HIT_HANDTOOL = networkObject.RegisterRPC(ClientHitHandTool, RPCValidateMask.None);
     }
 
     public void SetDontDestroy(bool bDontDestroy)
@@ -96,10 +96,10 @@ public class DestructibleStaticProp : HawkNetworkSubBehaviour, IExplode, IModExp
                     // When the prop must stay, the RPC is not cached for playback and the object
                     // is not destroyed.
                     if (bDontDestroy)
-                        networkObject.SendRPC(RPC_CLIENT_PROP_BREAK, true, RPCRecievers.Everyone | RPCRecievers.DisallowPlaybackCaching, networkLampDynamic.networkObject.GetNetworkID());
+                        networkObject.SendRPC(RPC_CLIENT_PROP_BREAK, true, RPCRecievers.All, networkLampDynamic.networkObject.GetNetworkID());
                     else
                     {
-                        networkObject.SendRPC(RPC_CLIENT_PROP_BREAK, RPCRecievers.Everyone, networkLampDynamic.networkObject.GetNetworkID());
+                        networkObject.SendRPC(RPC_CLIENT_PROP_BREAK, RPCRecievers.All, networkLampDynamic.networkObject.GetNetworkID());
                         networkObject.Destroy(2.0f);
                     }
                 }

@@ -211,7 +211,7 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 	public void ServerSetTime(float seconds)
 	{
 		secondsLeft = seconds;
-		networkObject.SendRPC(RPC_CLIENT_SET_SECONDS_LEFT, unreliable: true, RPCRecievers.Server | RPCRecievers.Others, secondsLeft);
+		networkObject.SendRPC(RPC_CLIENT_SET_SECONDS_LEFT, bClearBuffered: true, RPCRecievers.All, secondsLeft);
 	}
 
 	public void OnServerEnteredBadArea()
@@ -287,7 +287,7 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 				NPCDialogScriptableObject nPCDialogScriptableObject = badAreaDialogs[b];
 				if ((bool)nPCDialogScriptableObject)
 				{
-					component.PlayDialog(nPCDialogScriptableObject, NPCDialogType.Normal, shouldInterrupt: false, this);
+					component.PlayDialog(nPCDialogScriptableObject, NPCDialogType.Normal, bClearPrevious: false, this);
 				}
 			}
 		}

@@ -266,7 +266,7 @@ public class DreamAlarmClockSleepArea : HawkNetworkBehaviour
 			{
 				playerCharacterInput.DisableControls(playerCharacter.GetPlayerController());
 			}
-			playerCharacter.SetIsInBed(_bIsInBed: true, CharacterBedMode.None);
+			playerCharacter.SetIsInBed(bIsInBed: true, CharacterBedMode.None);
 			RagdollController ragdollController = playerCharacter.GetRagdollController();
 			if ((bool)ragdollController)
 			{

@@ -102,7 +102,7 @@ public class DreamBedRoomStoryHolder : HawkNetworkBehaviour
         }
 
         // Clients other than the server play the completion animation trigger.
-        networkObject.SendRPC(RPC_CLIENT_COMPLETE, true, RPCRecievers.ALL_BUT_SERVER);
+        networkObject.SendRPC(RPC_CLIENT_COMPLETE, true, RPCRecievers.Others);
     }
   }
 

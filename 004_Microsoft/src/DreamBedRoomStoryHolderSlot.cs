@@ -105,7 +105,7 @@ public class DreamBedRoomStoryHolderSlot : HawkNetworkSubBehaviour
       connectedJoint.enableCollision = false;
     }
 
-    networkObject.SendRPC(RPC_CLIENT_ON_SLOT_PLACED, RPCRecievers.ALL);
+    networkObject.SendRPC(RPC_CLIENT_ON_SLOT_PLACED, RPCRecievers.All);
     serverOnChanged?.Invoke();
   }
 
@@ -134,7 +134,7 @@ public class DreamBedRoomStoryHolderSlot : HawkNetworkSubBehaviour
       }
     }
 
-    networkObject.SendRPC(RPC_CLIENT_ON_SLOT_UNPLACED, RPCRecievers.ALL);
+    networkObject.SendRPC(RPC_CLIENT_ON_SLOT_UNPLACED, RPCRecievers.All);
     serverOnChanged?.Invoke();
   }
 

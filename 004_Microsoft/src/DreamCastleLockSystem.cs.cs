@@ -41,7 +41,7 @@ public class DreamCastleLockSystem : HawkNetworkBehaviour
         // The message is kept between calls, so clearing it here is what makes the broadcast mean
         // "everything locked"; without it, later Unlock calls would resend stale indices.
         message.unlockedKeys.Clear();
-        networkObject.SendRPC(RPC_CLIENT_LOCK_SYSTEM_UPDATE, true, RPCRecievers.ServerAndShareOwners, message.SerializeNonAlloc());
+        networkObject.SendRPC(RPC_CLIENT_LOCK_SYSTEM_UPDATE, true, RPCRecievers.All, message.SerializeNonAlloc());
     }
 
     /// <summary>
@@ -63,7 +63,7 @@ public class DreamCastleLockSystem : HawkNetworkBehaviour
                 }
             }
         }
-        networkObject.SendRPC(RPC_CLIENT_LOCK_SYSTEM_UPDATE, true, RPCRecievers.ServerAndShareOwners, message.SerializeNonAlloc());
+        networkObject.SendRPC(RPC_CLIENT_LOCK_SYSTEM_UPDATE, true, RPCRecievers.All, message.SerializeNonAlloc());
     }
 
     /// <summary>

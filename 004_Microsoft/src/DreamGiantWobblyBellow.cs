@@ -21,7 +21,7 @@ public class DreamGiantWobblyBellow : HawkNetworkSubBehaviour
         base.RegisterRPCs(networkObject);
 
         // Only the server is accepted as the sender of this RPC.
-        RPC_CLIENT_TRIGGER_BELLOW = networkObject.RegisterRPC(ClientTriggerBellow, RPCValidateMask.SERVER);
+        RPC_CLIENT_TRIGGER_BELLOW = networkObject.RegisterRPC(ClientTriggerBellow, RPCValidateMask.Server);
     }
 
     public override void NetworkStart(HawkNetworkObject networkObject)
@@ -59,12 +59,12 @@ public class DreamGiantWobblyBellow : HawkNetworkSubBehaviour
     private IEnumerator ServerBellowUpdate()
     {
         // The first bellow fires immediately and then repeats every triggerBellowSeconds.
-        networkObject.SendRPC(RPC_CLIENT_TRIGGER_BELLOW, RPCRecievers.ALL);
+        networkObject.SendRPC(RPC_CLIENT_TRIGGER_BELLOW, RPCRecievers.All);
         WaitForSeconds waitForSeconds = new WaitForSeconds(triggerBellowSeconds);
         while (true)
         {
             yield return waitForSeconds;
-            networkObject.SendRPC(RPC_CLIENT_TRIGGER_BELLOW, RPCRecievers.ALL);
+            networkObject.SendRPC(RPC_CLIENT_TRIGGER_BELLOW, RPCRecievers.All);
         }
     }
 

@@ -24,7 +24,7 @@ public class DreamMagicCarpet : HawkNetworkBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_PLAY_STINGER = networkObject.RegisterRPC(ClientPlayStinger, RPCValidateMask.SERVER);
+        RPC_CLIENT_PLAY_STINGER = networkObject.RegisterRPC(ClientPlayStinger, RPCValidateMask.Server);
     }
 
     protected override void NetworkStart(HawkNetworkObject networkObject)
@@ -84,7 +84,7 @@ public class DreamMagicCarpet : HawkNetworkBehaviour
         if (networkObject == null || !networkObject.IsServer())
             return;
 
-        networkObject.SendRPC(RPC_CLIENT_PLAY_STINGER, RPCRecievers.ALL);
+        networkObject.SendRPC(RPC_CLIENT_PLAY_STINGER, RPCRecievers.All);
     }
 
     private void OnPlayerEntered(PlayerController playerController)

@@ -40,7 +40,7 @@ public class DreamMissionCastleComplete : HawkNetworkBehaviour
         base.RegisterRPCs(networkObject);
 
         // Clients only receive this from the server, never from their own owned sends.
-        RPC_CLIENT_CLOCK_DELIVERED = networkObject.RegisterRPC(ClientClockDelivered, RPCValidateMask.RECIEVER_CANNOT_BE_OWNER);
+        RPC_CLIENT_CLOCK_DELIVERED = networkObject.RegisterRPC(ClientClockDelivered, RPCValidateMask.Server);
         RPC_SERVER_GO_BACK_TO_NORMAL_WORLD = networkObject.RegisterRPC(ServerGoBackToNormalWorld);
     }
 

@@ -98,7 +98,7 @@ public class DreamPuzzleSystem : HawkNetworkBehaviour
         {
             if (networkObject != null)
             {
-                networkObject.SendRPC(RPC_SERVER_SPAWN_CLOCK_IF_NOT_ALREADY, RPCRecievers.ServerAndOwner);
+                networkObject.SendRPC(RPC_SERVER_SPAWN_CLOCK_IF_NOT_ALREADY, RPCRecievers.Server);
             }
         }
     }

@@ -30,7 +30,7 @@ public class DressAsClownPieInWobblyFace : HawkNetworkSubBehaviour
     BaseParticleInstance pieParticleInstance = null;
 
     [SerializeField]
-    SoundRoom soundRoom = null;
+    SoundRoom soundRoom = default;
 
     [SerializeField]
     PlayerNPCDialog wobblyNPCDialog = null;
@@ -78,7 +78,7 @@ public class DressAsClownPieInWobblyFace : HawkNetworkSubBehaviour
             networkBehaviour.networkObject.Destroy();
 
             //Server says that the pie hit
-            networkObject.SendRPC(RPC_CLIENT_PIE_HIT, true, RPCRecievers.ServerAndOwner);
+            networkObject.SendRPC(RPC_CLIENT_PIE_HIT, true, RPCRecievers.All);
 
             //Give a hat
             if (wobblyToChange)

@@ -1,4 +1,5 @@
 using UnityEngine;
+using HawkNetworking;
 
 /// <summary>
 /// Lights start disabled and are turned on only by their chunk while a nearby camera renders.

@@ -163,7 +163,7 @@ public class DynamicObject : HawkNetworkBehaviour, IWaterInteract, IExplode, IMo
         if (networkObject != null && networkObject.IsServer())
         {
             // Unreliable, since losing an impact sound is harmless. Only the server broadcasts.
-            networkObject.SendRPCUnreliable(RPC_CLIENT_PLAY_IMPACT_ONE_SHOT, RPCRecievers.ClientsIncludingHost, (byte) surface);
+            networkObject.SendRPCUnreliable(RPC_CLIENT_PLAY_IMPACT_ONE_SHOT, RPCRecievers.All, (byte) surface);
         }
     }
     

@@ -66,7 +66,7 @@ public class DynamicObjectImpactMovementSound : HawkNetworkSubBehaviour
         // Only the server broadcasts. Clients apply the index locally without re-sending it.
         if(networkObject != null && networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_SET_SELECTED_SOUND_INDEX, true, RPCRecievers.AllExcludingOwner, selectedSoundIndex);
+            networkObject.SendRPC(RPC_CLIENT_SET_SELECTED_SOUND_INDEX, true, RPCRecievers.Others, selectedSoundIndex);
         }
 
         // An out-of-range index is stored but leaves the current sounds unchanged.

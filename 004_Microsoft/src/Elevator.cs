@@ -505,7 +505,7 @@ public class Elevator : StaticObject, IGrabInteract, IModGrabbable
 
         if (networkObject != null && networkObject.IsServer() && bDoSendRPC)
         {
-            networkObject.SendRPC(RPC_CLIENT_MOVING, true, RPCRecievers.AllClients, bMoving);
+            networkObject.SendRPC(RPC_CLIENT_MOVING, true, RPCRecievers.All, bMoving);
         }
 
         onMovingChanged?.Invoke(bMoving);
@@ -518,7 +518,7 @@ public class Elevator : StaticObject, IGrabInteract, IModGrabbable
         {
             // The floor index goes out as a byte, so floor indices above 255 would wrap on
             // clients.
-            networkObject.SendRPC(RPC_CLIENT_REACHED_FLOOR, true, RPCRecievers.AllClients, (byte)floorNum);
+            networkObject.SendRPC(RPC_CLIENT_REACHED_FLOOR, true, RPCRecievers.All, (byte)floorNum);
         }
     }
 

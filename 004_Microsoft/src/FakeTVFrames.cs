@@ -134,7 +134,7 @@ public class FakeTVFrames : HawkNetworkSubBehaviour
 		{
 			this.bOn = bOn;
 			// Buffered so players joining later receive the latest on/off state.
-			networkObject.SendRPC(RPC_CLIENT_SET_ON, bBuffer: true, RPCRecievers.ServerAndClients, bOn);
+			networkObject.SendRPC(RPC_CLIENT_SET_ON, bClearBuffered: true, RPCRecievers.AllBuffered, bOn);
 			SetTVOn_Internal(bOn);
 		}
 	}

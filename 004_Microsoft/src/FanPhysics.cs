@@ -137,7 +137,7 @@ public class FanPhysics : HawkNetworkBehaviour, IWobblySetBool
 		if (bOn != bValue && networkObject != null && networkObject.IsServer())
 		{
 			// Buffered so late joiners get the current on/off state.
-			networkObject.SendRPC(RPC_CLIENT_SET_ON, bBuffer: true, RPCRecievers.ServerAndClients, bValue);
+			networkObject.SendRPC(RPC_CLIENT_SET_ON, bClearBuffered: true, RPCRecievers.AllBuffered, bValue);
 			Set_Internal(bValue);
 			if (bValue)
 			{

@@ -54,7 +54,7 @@ public class FarmCrop : HawkNetworkBehaviour
 				{
 					if ((bool)networkBehaviour)
 					{
-						networkObject.SendRPC(RPC_CLIENT_HARVEST, RPCRecievers.AllButMe, true, networkBehaviour.networkObject.GetNetworkID());
+						networkObject.SendRPC(RPC_CLIENT_HARVEST, RPCRecievers.Others, true, networkBehaviour.networkObject.GetNetworkID());
 						OnHarvestCrop(networkBehaviour);
 					}
 				}, spawnPoint.position, spawnPoint.rotation, null, !bDontDestroyHarvestedCropsOnChunkUnload);
@@ -62,7 +62,7 @@ public class FarmCrop : HawkNetworkBehaviour
 		}
 		else
 		{
-			networkObject.SendRPC(RPC_CLIENT_HARVEST, RPCRecievers.AllButMe, false);
+			networkObject.SendRPC(RPC_CLIENT_HARVEST, RPCRecievers.Others, false);
 			OnHarvestCrop(null);
 		}
 		// Returns false on every path, including a successful harvest.
@@ -76,7 +76,7 @@ public class FarmCrop : HawkNetworkBehaviour
 		{
 			// Growth is sent only while the crop's chunk is loaded; the host itself does not run
 			// it here.
-			networkObject.SendRPC(RPC_CLIENT_GROW, RPCRecievers.AllButMeShallow, startScale, endScale, time);
+			networkObject.SendRPC(RPC_CLIENT_GROW, RPCRecievers.Others, startScale, endScale, time);
 		}
 	}
 

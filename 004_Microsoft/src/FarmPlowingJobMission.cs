@@ -15,7 +15,7 @@ public class FarmPlowingJobMission : FarmDisplacementJobMission
     {
         // The ground can be worked only while the job is active, since outside it nothing is
         // allowed to impact it.
-        ApplyFarm(groundDisplacement, textureOverride, true, 0.1f, bOnJob ? MeshGroundAllowed.Everywhere : MeshGroundAllowed.None, MeshGroundImpactorType.Plow, true, 0.49f);
+        ApplyFarm(groundDisplacement, textureOverride, true, 0.1f, bOnJob ? MeshGroundAllowed.Everything : MeshGroundAllowed.None, MeshGroundImpactorType.Plow, true, 0.49f);
     }
 
     protected override void OnGroundPercentageUpdated(float raisedPercent, float flatternedPercent)

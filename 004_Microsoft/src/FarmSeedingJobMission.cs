@@ -14,7 +14,7 @@ public class FarmSeedingJobMission : FarmDisplacementJobMission
     protected override void OnFarmSetup(MeshGroundDisplacement groundDisplacement, bool bOnJob)
     {
         // Seeding is possible only while on the job; otherwise the ground accepts no impacts.
-        ApplyFarm(groundDisplacement, textureOverride, true, 0.1f, bOnJob ? MeshGroundAllowed.Everywhere : MeshGroundAllowed.None, MeshGroundImpactorType.Seed, false, 0.49f);
+        ApplyFarm(groundDisplacement, textureOverride, true, 0.1f, bOnJob ? MeshGroundAllowed.Everything : MeshGroundAllowed.None, MeshGroundImpactorType.Seed, false, 0.49f);
     }
 
     protected override void OnGroundPercentageUpdated(float raisedPercent, float flatternedPercent)

@@ -85,11 +85,11 @@ public class Fence : HawkNetworkBehaviour, IExplode, ModWobblyLife.IModExplode, 
 		{
 			// Kept fences are only hidden; buffered so late joiners also see them broken, and
 			// AllClients includes the host so it hides too.
-			networkObject.SendRPC(RPC_CLIENT_FENCE_DESTROY, bBuffer: true, RPCRecievers.AllClients);
+			networkObject.SendRPC(RPC_CLIENT_FENCE_DESTROY, bClearBuffered: true, RPCRecievers.AllBuffered);
 			return;
 		}
 		// Sent before the delayed destroy so clients play particles and hide it first.
-		networkObject.SendRPC(RPC_CLIENT_FENCE_DESTROY, RPCRecievers.AllButMeShallow);
+		networkObject.SendRPC(RPC_CLIENT_FENCE_DESTROY, RPCRecievers.Others);
 		networkObject.Destroy(0.5f);
 	}
 
@@ -147,7 +147,7 @@ public class Fence : HawkNetworkBehaviour, IExplode, ModWobblyLife.IModExplode, 
 
 	private void HandToolHit(Vector3 point)
 	{
-		networkObject.SendRPC(RPC_CLIENT_ON_HANDTOOL_HIT, RPCRecievers.AllButMeShallow, point);
+		networkObject.SendRPC(RPC_CLIENT_ON_HANDTOOL_HIT, RPCRecievers.Others, point);
 	}
 
 	public void Explode(ModWobblyLife.ExplodeData data)

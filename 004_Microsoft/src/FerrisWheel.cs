@@ -157,7 +157,7 @@ public class FerrisWheel : MonoBehaviour
 		this.bRunning = bRunning;
 		if (networkObject != null && networkObject.IsServer())
 		{
-			networkObject.SendRPC(RPC_CLIENT_STATE_RUNNING, bBuffer: true, RPCRecievers.ServerAndClients, bRunning);
+			networkObject.SendRPC(RPC_CLIENT_STATE_RUNNING, bClearBuffered: true, RPCRecievers.AllBuffered, bRunning);
 		}
 		if ((bool)wheelRigidbody)
 		{

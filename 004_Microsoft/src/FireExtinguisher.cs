@@ -146,7 +146,7 @@ public class FireExtinguisher : MonoBehaviour, IGrabInteract, IModGrabbable
                     // Pushes fuel far above zero so later steps in the one second before Destroy
                     // do not take the empty branch again.
                     fuelLeft = float.MaxValue;
-                    networkObject.SendRPC(RPC_CLIENT_DESTROY_PARTICLE, true, RPCRecievers.ConnectedClients);
+                    networkObject.SendRPC(RPC_CLIENT_DESTROY_PARTICLE, true, RPCRecievers.All);
                     networkObject.Destroy(1.0f);
                 }
             }
@@ -264,7 +264,7 @@ public class FireExtinguisher : MonoBehaviour, IGrabInteract, IModGrabbable
 
         // Owners are skipped because they start or stop the particle locally from their own grab
         // and release.
-        networkObject.SendRPC(RPC_CLIENT_SET_EXTINGUISHER, true, RPCRecievers.NonOwners, bIsOn);
+        networkObject.SendRPC(RPC_CLIENT_SET_EXTINGUISHER, true, RPCRecievers.Others, bIsOn);
     }
 
     #region RPCS

@@ -60,7 +60,7 @@ public class FireHydrant : HawkNetworkBehaviour, IExplode, IModExplode, IFenceBa
         if (!networkObject.IsServer() || bDestroyed)
             return;
 
-        networkObject.SendRPC(RPC_CLIENT_DESTROYED, true, RPCRecievers.ConnectedClients);
+        networkObject.SendRPC(RPC_CLIENT_DESTROYED, true, RPCRecievers.All);
         StartCoroutine(WaterFountainLifeEnumerator());
     }
 
@@ -68,11 +68,11 @@ public class FireHydrant : HawkNetworkBehaviour, IExplode, IModExplode, IFenceBa
     {
         // The start is sent buffered, and the buffer is cleared after the stop, so clients joining
         // after the fountain ends see no fountain.
-        networkObject.SendRPC(RPC_CLIENT_START_STOP_PARTICLE, true, RPCRecievers.ConnectedClients, true);
+        networkObject.SendRPC(RPC_CLIENT_START_STOP_PARTICLE, true, RPCRecievers.AllBuffered, true);
 
         yield return new WaitForSeconds(WaterFountainLife);
 
-        networkObject.SendRPC(RPC_CLIENT_START_STOP_PARTICLE, RPCRecievers.ConnectedClients, false);
+        networkObject.SendRPC(RPC_CLIENT_START_STOP_PARTICLE, RPCRecievers.All, false);
         networkObject.ClearBuffered(RPC_CLIENT_START_STOP_PARTICLE);
     }
 

@@ -52,8 +52,8 @@ public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverr
     }
     public void RegisterRPCs(HawkNetworkObject networkObject)
     {
-        RPC_CLIENT_SET_WATER_ON = networkObject.RegisterRPC(ClientSetWaterOn, RPCValidateMask.IsNotServer);
-        RPC_CLIENT_SET_WIRE_ON = networkObject.RegisterRPC(ClientSetWireOn, RPCValidateMask.IsNotServer);
+        RPC_CLIENT_SET_WATER_ON = networkObject.RegisterRPC(ClientSetWaterOn, RPCValidateMask.None);
+        RPC_CLIENT_SET_WIRE_ON = networkObject.RegisterRPC(ClientSetWireOn, RPCValidateMask.None);
     }
     public void NetworkPost(HawkNetworkObject networkObject)
     {
@@ -211,7 +211,7 @@ public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverr
             return;
         }
         SetWireOn_Internal(bOn);
-        networkObject.SendRPC(RPC_CLIENT_SET_WIRE_ON, true, RPCRecievers.AllBut, bOn);
+        networkObject.SendRPC(RPC_CLIENT_SET_WIRE_ON, true, RPCRecievers.Others, bOn);
     }
     public void SetWaterParticleOn(bool bOn)
     {
@@ -229,7 +229,7 @@ public class FireTruckHose : GrabStat, IHawkNetworkSubBehaviour, IHandJointOverr
             return;
         }
         SetWaterParticleOn_Internal(bOn);
-        networkObject.SendRPC(RPC_CLIENT_SET_WATER_ON, true, RPCRecievers.AllBut, bOn);
+        networkObject.SendRPC(RPC_CLIENT_SET_WATER_ON, true, RPCRecievers.Others, bOn);
     }
     private void SetWaterParticleOn_Internal(bool bOn)
     {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Localization;
+using HawkNetworking;
 
 [ExecuteAlways]
 [ExecuteInEditMode]

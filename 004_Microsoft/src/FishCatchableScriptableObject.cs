@@ -2,6 +2,7 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.Localization;
 using FMODUnity;
+using HawkNetworking;
 
 [CreateAssetMenu(fileName = "FishCatchableScriptableObject", menuName = "ScriptableObjects/Job/Fishing/FishCatchableScriptableObject", order = 1)]
 

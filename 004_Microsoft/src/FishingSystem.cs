@@ -1,6 +1,7 @@
 using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
+using HawkNetworking;
 
 /// <summary>
 /// State kept per handle. It waits secondsTillNextFind for a bite, then gives FishMissTime to catch

@@ -70,7 +70,7 @@ public class FlashLight : HawkNetworkSubBehaviour, IGrabInteract, ModWobblyLife.
         }
 
         // The timestep goes first so clients can drop updates that arrive out of order.
-        networkObject.SendRPC(RPC_CLIENT_SET_ON, true, RPCRecievers.AllClients, HawkNetworkManager.DefaultInstance.GetTimestep(), bOn);
+        networkObject.SendRPC(RPC_CLIENT_SET_ON, true, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), bOn);
         SetOn_Internal(bOn);
     }
 

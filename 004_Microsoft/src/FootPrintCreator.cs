@@ -23,7 +23,7 @@ public class FootPrintCreator : HawkNetworkSubBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_APPLY_FOOTSTEPS = networkObject.RegisterRPC(ClientApplyFootsteps, RPCValidateMask.ServerOnly);
+        RPC_CLIENT_APPLY_FOOTSTEPS = networkObject.RegisterRPC(ClientApplyFootsteps, RPCValidateMask.Server);
     }
 
     public override void NetworkStart(HawkNetworkObject networkObject)

@@ -240,6 +240,6 @@ public class ForkLift : MonoBehaviour
         // would count as still.
         bool bIsMoving = (int)input != 0;
         // Sent on every input change, including a repeat of the current direction.
-        networkObject.SendRPC(RPC_CLIENT_FORK_LIFT_MOVING, true, RPCRecievers.Everyone, bIsMoving);
+        networkObject.SendRPC(RPC_CLIENT_FORK_LIFT_MOVING, true, RPCRecievers.All, bIsMoving);
     }
 }

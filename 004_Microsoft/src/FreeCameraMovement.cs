@@ -52,7 +52,7 @@ public class FreeCameraMovement : MonoBehaviour
                 if( Time.time - time >= SendMovementUpdateInterval )
                 {
                     time = Time.time;
-                    networkObject.SendRPCUnreliable( RPC_CLIENT_UPDATE_MOVEMENT, RPCRecievers.AllClients, (Vector3)transform.position, (Quaternion)transform.rotation );
+                    networkObject.SendRPCUnreliable( RPC_CLIENT_UPDATE_MOVEMENT, RPCRecievers.All, (Vector3)transform.position, (Quaternion)transform.rotation );
                 }
             }
         }

@@ -188,7 +188,7 @@ public class GameInstance : UnitySingleton<GameInstance>
 
         PersistentContentManager.TouchInstance();
 
-        ConstantEventSystem.TouchInstance();
+        ConstantEventSystemInstance.TouchInstance();
         DynamicResolutionManager.TouchInstance();
         LocalPlayerManager.TouchInstance();
         PerFrameManager.TouchInstance();
@@ -388,7 +388,7 @@ public class GameInstance : UnitySingleton<GameInstance>
                 if (physicsPrecision != physicsPrecisionPacket.physicsPrecision)
                 {
                     physicsPrecisionPacket.physicsPrecision = physicsPrecision;
-                    networkManager.HawkSendMessageOthers(HawkDeliveryMethod.ReliableInOrder, (byte)MessageType.PhysicsPrecision, physicsPrecisionPacket.SerializeNonAlloc());
+                    networkManager.HawkSendMessageOthers(HawkDeliveryMethod.Reliable, (byte)MessageType.PhysicsPrecision, physicsPrecisionPacket.SerializeNonAlloc());
                 }
             }
         }
@@ -510,7 +510,7 @@ public class GameInstance : UnitySingleton<GameInstance>
         // directly.
         if (networkManager && !connection.Me)
         {
-            networkManager.HawkSendMessage(HawkDeliveryMethod.ReliableInOrder, (byte)MessageType.PhysicsPrecision, physicsPrecisionPacket.SerializeNonAlloc(), connection);
+            networkManager.HawkSendMessage(HawkDeliveryMethod.Reliable, (byte)MessageType.PhysicsPrecision, physicsPrecisionPacket.SerializeNonAlloc(), connection);
         }
     }
 

@@ -161,7 +161,7 @@ public class GameInstanceDebug : MonoBehaviour
         Label(position, "SCENES PENDING: " + HawkSceneManager.GetAwaitingLoadingCount(), style, out labelSize);
         position.y += labelSize.y;
 
-        SceneData activeScene = HawkSceneManager.GetActiveSceneData();
+        LoadUnloadSceneData activeScene = HawkSceneManager.GetActiveSceneData();
         if(activeScene != null)
         {
             Label(position, "ACTIVE SCENE: " + activeScene.GetName(), style, out labelSize);

@@ -26,7 +26,7 @@ public class GameInstanceMode : MonoBehaviour
     /// Static so the chosen type survives this component being disabled or replaced; defaults to
     /// Normal.
     /// </summary>
-    static ServerTypeGame ServerTypeGame = ServerTypeGame.Normal;
+    static ServerTypeGame ServerTypeGame = ServerTypeGame.None;
     public static event Action<ServerTypeGame> onServerTypeGameChanged;
 
     private void OnEnable()
@@ -83,7 +83,7 @@ public class GameInstanceMode : MonoBehaviour
 
             // Reliable ordered delivery to everyone but the server, so a type change is not lost
             // or reordered.
-            HawkNetworkManager.DefaultInstance.HawkSendMessageOthers(HawkDeliveryMethod.ReliableOrdered, 104, message.SerializeNonAlloc());
+            HawkNetworkManager.DefaultInstance.HawkSendMessageOthers(HawkDeliveryMethod.Reliable, 104, message.SerializeNonAlloc());
         }
     }
 
@@ -98,7 +98,7 @@ public class GameInstanceMode : MonoBehaviour
             };
 
             // Sent only to the connecting player, who missed earlier broadcasts.
-            HawkNetworkManager.DefaultInstance.HawkSendMessage(HawkDeliveryMethod.ReliableOrdered, 104, message.SerializeNonAlloc(), new HawkConnection[] { networkingPlayer });
+            HawkNetworkManager.DefaultInstance.HawkSendMessage(HawkDeliveryMethod.Reliable, 104, message.SerializeNonAlloc(), new HawkConnection[] { networkingPlayer });
         }
     }
 
@@ -128,7 +128,7 @@ public class GameInstanceMode : MonoBehaviour
     }
 }
 
-public enum ServerTypeGame
+public enum ServerTypeGameMode
 {
     Normal = 0,
 

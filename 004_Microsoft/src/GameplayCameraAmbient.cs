@@ -56,7 +56,7 @@ public class GameplayCameraAmbient : MonoBehaviour
 		SaveGraphicsData graphicsData = SaveGameManager.Instance.GetGraphicsData();
 		if (graphicsData != null)
 		{
-			bShadowsOn = graphicsData.shadows != Shadows.Off;
+			bShadowsOn = graphicsData.shadows != ShadowQuality.Disable;
 		}
 	}
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using FMODUnity;
 using UnityEngine;
+using HawkNetworking;
 
 [DisallowMultipleComponent]
 [UnitySingleton(UnitySingletonAttribute.Type.Global, false)]
@@ -76,7 +77,7 @@ public class GameplayCameraManager : UnitySingleton<GameplayCameraManager>
 	public void AssignActive(GameplayCamera gameplayCamera)
 	{
 		activeCameras.Add(gameplayCamera);
-		onCameraAssigned?.Invoke(ref gameplayCamera);
+		onCameraAssigned?.Invoke(gameplayCamera);
 		gameplayCamera.onPreCull += CameraPreCull;
 		gameplayCamera.onPrePostCull += CameraPrePostCull;
 		gameplayCamera.onPreRender += CameraPreRender;
@@ -87,7 +88,7 @@ public class GameplayCameraManager : UnitySingleton<GameplayCameraManager>
 	public void UnassignActive(GameplayCamera gameplayCamera)
 	{
 		activeCameras.Remove(gameplayCamera);
-		onCameraUnassigned?.Invoke(ref gameplayCamera);
+		onCameraUnassigned?.Invoke(gameplayCamera);
 		gameplayCamera.onPreCull -= CameraPreCull;
 		gameplayCamera.onPrePostCull -= CameraPrePostCull;
 		gameplayCamera.onPreRender -= CameraPreRender;
@@ -113,22 +114,22 @@ public class GameplayCameraManager : UnitySingleton<GameplayCameraManager>
 
 	private void CameraPreCull(GameplayCamera camera)
 	{
-		onCameraPreCull?.Invoke(ref camera);
+		onCameraPreCull?.Invoke(camera);
 	}
 
 	private void CameraPrePostCull(GameplayCamera camera)
 	{
-		onCameraPrePostCull?.Invoke(ref camera);
+		onCameraPrePostCull?.Invoke(camera);
 	}
 
 	private void CameraPreRender(GameplayCamera camera)
 	{
-		onCameraPreRender?.Invoke(ref camera);
+		onCameraPreRender?.Invoke(camera);
 	}
 
 	private void CameraPostRender(GameplayCamera camera)
 	{
-		onCameraPostRender?.Invoke(ref camera);
+		onCameraPostRender?.Invoke(camera);
 	}
 
 	private void UpdateCameraFarClipPlane()

@@ -63,7 +63,7 @@ public class GolfStatueBall : HawkNetworkBehaviour
                     
                     // The new object's id is sent so each client hides the statue only once that
                     // object exists there.
-                    networkObject.SendRPC(RPC_CLIENT_REPLACE, RPCRecievers.AllClientsInScene, networkId);
+                    networkObject.SendRPC(RPC_CLIENT_REPLACE, RPCRecievers.All, networkId);
                     OnReplace();
                     
                     networkObject.Destroy(1f);

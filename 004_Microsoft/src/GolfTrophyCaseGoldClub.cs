@@ -133,7 +133,7 @@ public class GolfTrophyCaseGoldClub : HawkNetworkBehaviour
         bOpened = true;
 
         // ClientOpen returns early on the server, which starts its own animation directly below.
-        networkObject.SendRPC(RPC_CLIENT_OPEN, true, RPCRecievers.AllClientsInScene);
+        networkObject.SendRPC(RPC_CLIENT_OPEN, true, RPCRecievers.All);
         
         OpenDoor_Internal();
     }

@@ -53,7 +53,7 @@ public class GrabStatSynced : GrabStat, IHawkNetworkSubBehaviour
     public void RegisterRPCs(HawkNetworkObject networkObject)
     {
         this.networkObject = networkObject;
-        RPC_CLIENT_UPDATE_PACKET = networkObject.RegisterRPC(ClientUpdatePacket, RPCValidateMask.FromServer);
+        RPC_CLIENT_UPDATE_PACKET = networkObject.RegisterRPC(ClientUpdatePacket, RPCValidateMask.Server);
     }
 
     public void NetworkStart(HawkNetworkObject networkObject)

@@ -106,7 +106,7 @@ public class HIFISystem : HawkNetworkBehaviour
         }
         // Sent only to clients, so the server's own currentIndex and sound parameter stay as they
         // are.
-        networkObject.SendRPC(RPC_CLIENT_SET_PLAYLIST_INDEX, true, RPCRecievers.Clients, (byte)index);
+        networkObject.SendRPC(RPC_CLIENT_SET_PLAYLIST_INDEX, true, RPCRecievers.Others, (byte)index);
     }
     private void SetPlaylistIndex_Internal(int index)
     {

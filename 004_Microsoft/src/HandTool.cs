@@ -29,7 +29,7 @@ public class HandTool : HawkNetworkSubBehaviour
     public override void RegisterRPCs(HawkNetworkObject networkObject)
     {
         base.RegisterRPCs(networkObject);
-        RPC_CLIENT_PLAY_HIT_RUMBLE = networkObject.RegisterRPC(ClientPlayHitRumble, RPCValidateMask.FromServer);
+        RPC_CLIENT_PLAY_HIT_RUMBLE = networkObject.RegisterRPC(ClientPlayHitRumble, RPCValidateMask.Server);
     }
 
     public override void NetworkStart(HawkNetworkObject networkObject)

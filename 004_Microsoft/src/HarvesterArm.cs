@@ -104,7 +104,7 @@ public class HarvesterArm : MonoBehaviour
         // Only the server broadcasts; the host has already applied the state here.
         if (networkObject != null && networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_UPDATE_RAISING, true, RPCRecievers.AllMinusHost, bRaised, bMoving);
+            networkObject.SendRPC(RPC_CLIENT_UPDATE_RAISING, true, RPCRecievers.Others, bRaised, bMoving);
         }
 
         if (bMoving)
@@ -314,7 +314,7 @@ public class HarvesterArm : MonoBehaviour
         if(bServerReplicate && networkObject.IsServer())
         {
             // bResetAfter is not sent; clients store the value they receive.
-            networkObject.SendRPC(RPC_CLIENT_SET_HARVEST_PROGRESS, true, RPCRecievers.AllMinusHost, progress, bSmooth);
+            networkObject.SendRPC(RPC_CLIENT_SET_HARVEST_PROGRESS, true, RPCRecievers.Others, progress, bSmooth);
         }
     }
 

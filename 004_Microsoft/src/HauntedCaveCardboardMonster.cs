@@ -49,7 +49,7 @@ public class HauntedCaveCardboardMonster : HawkNetworkBehaviour
         {
             // Set before the RPC so repeated entries in the same moment send no further RPCs.
             bAnimationPlaying = true;
-            networkObject.SendRPC(RPC_CLIENT_TRIGGER);
+            networkObject.SendRPC(RPC_CLIENT_TRIGGER, RPCRecievers.All);
         }
     }
 

@@ -583,10 +583,10 @@ public class HawkMasterTransformSync : MonoBehaviour
 					serverSentBytes = bytesAsync.Count;
 					if (bytesAsync.Count > 0)
 					{
-						networkManager.HawkSendMessageOthers(HawkDeliveryMethod.Unreliable, 101, bytesAsync, bFragment: false);
+						networkManager.HawkSendMessageOthers(HawkDeliveryMethod.Unreliable, 101, bytesAsync, bQueuePacket: false);
 					}
 				}
-			}, bAsync: true);
+			}, bMainThreadAfterSerialize: true);
 			return;
 		}
 		ArraySegment<byte> array = localMessage.SerializeNonAlloc();
@@ -597,7 +597,7 @@ public class HawkMasterTransformSync : MonoBehaviour
 		serverSentBytes = array.Count;
 		if (array.Count > 0)
 		{
-			networkManager.HawkSendMessageOthers(HawkDeliveryMethod.Unreliable, 101, array, bFragment: false);
+			networkManager.HawkSendMessageOthers(HawkDeliveryMethod.Unreliable, 101, array, bQueuePacket: false);
 		}
 	}
 

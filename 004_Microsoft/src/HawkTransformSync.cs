@@ -68,7 +68,7 @@ public class HawkTransformSyncNonUnity
 [RequireComponent(typeof(HawkNetworkBehaviour))]
 public class HawkTransformSync : HawkNetworkSubBehaviour
 {
-    [Header("Settings")] [SerializeField] NetworkCrusherCompression rotationCompression = NetworkCrusherCompression.High;
+    [Header("Settings")] [SerializeField] NetworkCrusherCompression rotationCompression = NetworkCrusherCompression.HighCompression;
     [SerializeField] bool bUseChildTransformPositionCompression = true;
     [SerializeField] NetworkPriory networkPriory = NetworkPriory.Low;
     

@@ -32,7 +32,7 @@ public class HotTub : StaticObject
         if (networkObject is null || !networkObject.IsServer())
             return;
 
-        networkObject.SendRPC(RPC_CLIENT_SET_HOT_TUB_ON, true, RPCRecievers.AllClients, bOn);
+        networkObject.SendRPC(RPC_CLIENT_SET_HOT_TUB_ON, true, RPCRecievers.All, bOn);
 
         SetHotTubOn_Internal(bOn);
     }

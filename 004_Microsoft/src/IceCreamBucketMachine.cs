@@ -52,7 +52,7 @@ public class IceCreamBucketMachine : HawkNetworkBehaviour
         limitSpawner.ServerSpawn(bucketPrefab, x=> {
             if (x)
             {
-                networkObject.SendRPC(RPC_CLIENT_ON_BUCKET_SPAWNED, RPCRecievers.ServerToClients);
+                networkObject.SendRPC(RPC_CLIENT_ON_BUCKET_SPAWNED, RPCRecievers.All);
             }
         }, spawnTransform.position, spawnTransform.rotation);
     }

@@ -86,7 +86,7 @@ public class IceCreamCustomMachine : HawkNetworkBehaviour
         nextIndex = index;
 
         bInUse = true;
-        networkObject.SendRPC(RPC_CLIENT_USE, RPCRecievers.ServerToClients, (byte)index);
+        networkObject.SendRPC(RPC_CLIENT_USE, RPCRecievers.All, (byte)index);
     }
 
     /// <summary>

@@ -187,7 +187,7 @@ public class IceCreamJobMission : JobMission
         {
             PlayerCharacterSpawnPoint spawnPoint = exitPoints[exitCount++];
 
-            gamemode.SpawnPlayerCharacter(playerController, spawnPoint: spawnPoint);
+            gamemode.SpawnPlayerCharacter(playerController, null, spawnPoint: spawnPoint);
 
             Transform exitTransform = spawnPoint.GetSpawnTransform();
             if (exitTransform)
@@ -239,7 +239,7 @@ public class IceCreamJobMission : JobMission
             return;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_UPDATE_ORDERS, true, RPCRecievers.Everyone, orderDisplayData.SerializeNonAlloc());
+        networkObject.SendRPC(RPC_CLIENT_UPDATE_ORDERS, true, RPCRecievers.All, orderDisplayData.SerializeNonAlloc());
     }
 
     protected override void OnClientJobInformation(PlayerController playerController)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using HawkNetworking;
 
 [CreateAssetMenu(fileName = "IceCreamJobOrderData", menuName = "ScriptableObjects/Job/Ice Cream Job/IceCreamJobOrderData", order = 1)]
 public class IceCreamJobOrderScriptableObject : ScriptableObject

@@ -40,7 +40,7 @@ public class IceCreamMachine : HawkNetworkBehaviour
             return;
         bInUse = true;
 
-        networkObject.SendRPC(RPC_CLIENT_ON_USE, RPCRecievers.ServerToClients);
+        networkObject.SendRPC(RPC_CLIENT_ON_USE, RPCRecievers.All);
     }
 
     /// <summary>
@@ -64,7 +64,7 @@ public class IceCreamMachine : HawkNetworkBehaviour
                     }
 
                     // The sound RPC is sent only after a successful spawn.
-                    networkObject.SendRPC(RPC_CLIENT_ON_ICE_CREAM_SPAWNED, RPCRecievers.ServerToClients);
+                    networkObject.SendRPC(RPC_CLIENT_ON_ICE_CREAM_SPAWNED, RPCRecievers.All);
                 }
             }, iceCreamSpawnPoint.position, iceCreamSpawnPoint.rotation);
         }

@@ -113,7 +113,7 @@ public class IceCreamScoop : HawkNetworkSubBehaviour, IGrabInteract, IModGrabbab
 
                         // The old scoop lingers one second so clients can hide it once the
                         // replacement exists.
-                        networkObject.SendRPC(RPC_CLIENT_REPLACE, RPCRecievers.ServerToClients, networkBehaviour.networkObject.GetNetworkID());
+                        networkObject.SendRPC(RPC_CLIENT_REPLACE, RPCRecievers.All, networkBehaviour.networkObject.GetNetworkID());
                         networkObject.Destroy(1f);
                     }
                 }, gameObject.transform.position, gameObject.transform.rotation);

@@ -27,7 +27,7 @@ public abstract class InputBufferMonoBehaviour<T> : HawkNetworkSubBehaviour, IIn
 		base.RegisterRPCs(networkObject);
 
 		RPC_SERVER_RECIEVE_INPUT = networkObject.RegisterRPC(ServerRecieveInput);
-		RPC_CLIENT_ENABLE_DISABLE_INPUT = networkObject.RegisterRPC(ClientEnableDisableInput, RPCValidateMask.fromServer);
+		RPC_CLIENT_ENABLE_DISABLE_INPUT = networkObject.RegisterRPC(ClientEnableDisableInput, RPCValidateMask.Server);
     }
 	
 	public override void NetworkStart(HawkNetworkObject networkObject)
@@ -129,7 +129,7 @@ public abstract class InputBufferMonoBehaviour<T> : HawkNetworkSubBehaviour, IIn
 		
 		ArraySegment<byte> serializeOutput = ((IHawkMessage)input).SerializeNonAlloc();
 
-		networkObject.SendRPCUnreliable(RPC_SERVER_RECIEVE_INPUT, RPCRecievers.clients | RPCRecievers.host, serializeOutput);
+		networkObject.SendRPCUnreliable(RPC_SERVER_RECIEVE_INPUT, RPCRecievers.Server, serializeOutput);
 	}
 
     private void ServerUpdateEnableDisable()
@@ -146,7 +146,7 @@ public abstract class InputBufferMonoBehaviour<T> : HawkNetworkSubBehaviour, IIn
 
 		bServerIsControlsEnabled = bIsControlsEnabled;
 
-		networkObject.SendRPC(RPC_CLIENT_ENABLE_DISABLE_INPUT, RPCRecievers.clients, HawkNetworkManager.DefaultInstance.GetTimestep(), bServerIsControlsEnabled);
+		networkObject.SendRPC(RPC_CLIENT_ENABLE_DISABLE_INPUT, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), bServerIsControlsEnabled);
 	}
 
 	private void ClientEnableDisableInput(HawkNetReader reader, HawkRPCInfo info)

@@ -92,7 +92,7 @@ public class JellyManBasementLabMachine : HawkNetworkBehaviour
 			}
 			foreach (CharacterCustomize item in hashSet)
 			{
-				item.SetCharacterColor(playerDyeColor, bNetworkSynced: true, dyeTimeSeconds);
+				item.SetCharacterColor(playerDyeColor, bSmoothTransition: true, dyeTimeSeconds);
 			}
 		}
 	}
@@ -104,7 +104,7 @@ public class JellyManBasementLabMachine : HawkNetworkBehaviour
 		yield return new WaitForSeconds(dyeTimeSeconds);
 		if ((bool)touchButton)
 		{
-			touchButton.SetOn(bTurnOn: true, bNetworkSynced: true, bSnap: true);
+			touchButton.SetOn(bOn: true, bSyncNetwork: true, bPlaySounds: true);
 		}
 	}
 
@@ -117,7 +117,7 @@ public class JellyManBasementLabMachine : HawkNetworkBehaviour
 		if ((bool)touchButton)
 		{
 			// The button is switched off so it can't be pressed again while the machine runs.
-			touchButton.SetOn(bTurnOn: false, bNetworkSynced: true, bSnap: true);
+			touchButton.SetOn(bOn: false, bSyncNetwork: true, bPlaySounds: true);
 		}
 		base.networkObject.SendRPC(RPC_CLIENT_ACTIVATE, RPCRecievers.All);
 	}
@@ -130,7 +130,7 @@ public class JellyManBasementLabMachine : HawkNetworkBehaviour
 			NPCDialogScriptableObject nPCDialogScriptableObject = dialogs[b];
 			if ((bool)nPCDialogScriptableObject)
 			{
-				npcDialogController.PlayDialog(nPCDialogScriptableObject, NPCDialogType.Interrupt, bForceInteract: true, this);
+				npcDialogController.PlayDialog(nPCDialogScriptableObject, NPCDialogType.Interrupt, bClearPrevious: true, this);
 			}
 		}
 	}

@@ -109,7 +109,7 @@ public class JellyManBasementMissionJellyDeposit : HawkNetworkSubBehaviour
                 {
                     if (controllersRadius)
                     {
-                        List<PlayerController> playerControllers = controllersRadius.GetPlayerControllers();
+                        List<PlayerController> playerControllers = controllersRadius.GetPlayerControllers(false);
                         for (int i = 0; i < playerControllers.Count; ++i)
                         {
                             PlayerController playerController = playerControllers[i];
@@ -126,9 +126,9 @@ public class JellyManBasementMissionJellyDeposit : HawkNetworkSubBehaviour
     IEnumerator LastJellyCutscene(List<PlayerController> controllers)
     {
         yield return WorldMissionManager.Instance.PlaySimpleCutscene(this, controllers,
-                                                                     cameraFocusTransition: null,
+                                                                     cameraFocus: null,
                                                                      lastJellyDialog,
-                                                                     onSwitchedToDialogueIndex: null);
+                                                                     playedDialogIndex: null);
 
         lastJellyCutsceneCoroutine = null;
     }
@@ -151,7 +151,7 @@ public class JellyManBasementMissionJellyDeposit : HawkNetworkSubBehaviour
                         {
                             if (!mission.HasDeliveredJellys() && mission.HasPlacedEngine() && hawkNetworkBehaviour.gameObject.activeInHierarchy)
                             {
-                                List<PlayerController> playerControllers = controllersRadius.GetPlayerControllers(assignedController: true);
+                                List<PlayerController> playerControllers = controllersRadius.GetPlayerControllers(bLocalOnly: true);
 
                                 if (playerControllers.Count > 0)
                                 {
@@ -173,7 +173,7 @@ public class JellyManBasementMissionJellyDeposit : HawkNetworkSubBehaviour
                                         FMODUnity.RuntimeManager.PlayOneShot(deliveredSound);
                                     }
 
-                                    networkObject.SendRPC(RPC_SERVER_CONFIRM_JELLY, RPCRecievers.Server | RPCRecievers.Clients, hawkNetworkBehaviour.networkObject.GetNetworkID());
+                                    networkObject.SendRPC(RPC_SERVER_CONFIRM_JELLY, RPCRecievers.Server, hawkNetworkBehaviour.networkObject.GetNetworkID());
 
                                     // Particle
                                     if (deliveredParticlePrefab && triggerEvent)

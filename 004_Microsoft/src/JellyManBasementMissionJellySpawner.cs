@@ -91,7 +91,7 @@ public class JellyManBasementMissionJellySpawner : HawkNetworkBehaviour
             return;
         }
 
-        networkObject.SendRPC(RPC_SERVER_REQUEST_JELLY, RPCRecievers.Server | RPCRecievers.Clients);
+        networkObject.SendRPC(RPC_SERVER_REQUEST_JELLY, RPCRecievers.Server);
     }
 
     void ClientSpawnedJelly(HawkNetReader reader, HawkRPCInfo info)
@@ -125,7 +125,7 @@ public class JellyManBasementMissionJellySpawner : HawkNetworkBehaviour
             {
                 bSpawning = false;
 
-                networkObject.SendRPC(RPC_CLIENT_SPAWEND_JELLY);
+                networkObject.SendRPC(RPC_CLIENT_SPAWEND_JELLY, RPCRecievers.All);
             }, startTransform.position, startTransform.rotation);
         }
     }

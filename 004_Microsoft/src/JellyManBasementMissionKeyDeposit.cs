@@ -43,7 +43,7 @@ public class JellyManBasementMissionKeyDeposit : HawkNetworkSubBehaviour
                 {
                     if (controllersRadius)
                     {
-                        List<PlayerController> playerControllers = controllersRadius.GetPlayerControllers();
+                        List<PlayerController> playerControllers = controllersRadius.GetPlayerControllers(false);
                         for (int i = 0; i < playerControllers.Count; ++i)
                         {
                             PlayerController playerController = playerControllers[i];
@@ -83,7 +83,7 @@ public class JellyManBasementMissionKeyDeposit : HawkNetworkSubBehaviour
                             }
 
                             hawkNetworkBehaviour.gameObject.SetActive(false);
-                            networkObject.SendRPC(RPC_SERVER_CONFIRM_KEY, RPCRecievers.Server | RPCRecievers.Clients, hawkNetworkBehaviour.networkObject.GetNetworkID());
+                            networkObject.SendRPC(RPC_SERVER_CONFIRM_KEY, RPCRecievers.Server, hawkNetworkBehaviour.networkObject.GetNetworkID());
                         }
                     }
                 }

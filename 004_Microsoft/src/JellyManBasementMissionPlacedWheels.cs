@@ -76,7 +76,7 @@ public class JellyManBasementMissionPlacedWheels : HawkNetworkSubBehaviour
 
     void OnPlacedAllWheels()
     {
-        List<PlayerController> controllers = cutsceneRadius.GetPlayerControllers(assignedController: true);
+        List<PlayerController> controllers = cutsceneRadius.GetPlayerControllers(bLocalOnly: true);
         if (controllers.Count > 0)
         {
             StartCoroutine(Cutscene(controllers));

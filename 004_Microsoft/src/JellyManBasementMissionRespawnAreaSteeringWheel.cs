@@ -70,9 +70,9 @@ public class JellyManBasementMissionRespawnAreaSteeringWheel : HawkNetworkSubBeh
 
         List<PlayerController> playerControllers = new List<PlayerController>() { playerController };
         yield return WorldMissionManager.Instance.PlaySimpleCutscene(this, playerControllers,
-                                                                     cameraFocusTransition: jellyManCamera,
+                                                                     cameraFocus: jellyManCamera,
                                                                      dialog,
-                                                                     onSwitchedToDialogueIndex: null);
+                                                                     playedDialogIndex: null);
     }
 
     void ServerRespawn(HawkNetReader reader, HawkRPCInfo info)
@@ -97,7 +97,7 @@ public class JellyManBasementMissionRespawnAreaSteeringWheel : HawkNetworkSubBeh
                         {
                             networkObject.SendRPC(RPC_CLIENT_ON_RESPAWNED, playerController.networkObject.GetOwner(), playerController.networkObject.GetNetworkID());
                         }
-                    }, spawnPoint, overwritePreviousIfAlive: true, null);
+                    }, spawnPoint, bOwnerFocus: true, null);
                 }
             }
         }

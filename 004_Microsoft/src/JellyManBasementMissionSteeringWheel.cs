@@ -106,7 +106,7 @@ public class JellyManBasementMissionSteeringWheel : HawkNetworkSubBehaviour
                 {
                     if (cutsceneCoroutine == null)
                     {
-                        List<PlayerController> playerList = cutsceneRadius.GetPlayerControllers();
+                        List<PlayerController> playerList = cutsceneRadius.GetPlayerControllers(true);
                         cutsceneCoroutine = StartCoroutine(CutscenePlacedWheelPost(playerList));
                     }
                 }
@@ -261,7 +261,7 @@ public class JellyManBasementMissionSteeringWheel : HawkNetworkSubBehaviour
             return;
         }
 
-        List<PlayerController> playerList = cutsceneRadius.GetPlayerControllers();
+        List<PlayerController> playerList = cutsceneRadius.GetPlayerControllers(true);
         if (playerList.Count > 0)
         {
             if (mission)
@@ -283,7 +283,7 @@ public class JellyManBasementMissionSteeringWheel : HawkNetworkSubBehaviour
                             // server's confirmation replicates.
                             hawkNetworkBehaviour.gameObject.SetActive(false);
                         }
-                        networkObject.SendRPC(RPC_SERVER_CONFIRM_STEERING_WHEEL, RPCRecievers.ServerOnly, networkId);
+                        networkObject.SendRPC(RPC_SERVER_CONFIRM_STEERING_WHEEL, RPCRecievers.Server, networkId);
                     }
                 }
             }

@@ -34,7 +34,7 @@ public class JellyManBasementPipeSpray : HawkNetworkBehaviour, IWobblySetBool
 		}
 		// AllBuffered with bNotifySelf, so the server also applies the change through
 		// ClientSetIsOn.
-		networkObject.SendRPC(RPC_CLIENT_SET_IS_ON, bNotifySelf: true, RPCRecievers.AllBuffered, bValue);
+		networkObject.SendRPC(RPC_CLIENT_SET_IS_ON, bClearBuffered: true, RPCRecievers.AllBuffered, bValue);
 	}
 
 	public void Toggle()

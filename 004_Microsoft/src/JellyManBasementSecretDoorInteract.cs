@@ -51,7 +51,7 @@ public class JellyManBasementSecretDoorInteract : HawkNetworkSubBehaviour
 	{
 		// When a successful scan leaves the interact locked and the door open, the last player
 		// leaving resets both.
-		if (actionEnterExitInteract.IsLocked() && automaticSingle.IsOpen())
+		if (actionEnterExitInteract.IsLocked(null) && automaticSingle.IsOpen())
 		{
 			automaticSingle.CloseDoor();
 			actionEnterExitInteract.SetLocked(bLocked: false);

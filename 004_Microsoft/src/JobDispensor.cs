@@ -407,15 +407,15 @@ public abstract class JobDispensor<T> : JobDispensorBehaviour where T : JobMissi
 
                     if (playerControllerUI)
                     {
-                        playerControllerUI.ShowJobInfo(this, jobUIPrefab, ClientAcceptJob);
+                        playerControllerUI.ShowJobInfo(this, jobUIPrefab, ClientAcceptJob, null);
                     }
 
                 }
                 else
                 {
 
-                    UIJobCanvas jobCanvas = playerBasedUI.GetUIJobCanvas();
-                    jobCanvas?.ShowJobInfoUI(this, ClientAcceptJob);
+                    UIPlayerBasedJobCanvas jobCanvas = playerBasedUI.GetUIJobCanvas();
+                    jobCanvas?.ShowJobInfoUI(this, ClientAcceptJob, null);
                     
                 }
             }

@@ -178,7 +178,7 @@ public abstract class JobDispensorBehaviour : HawkNetworkBehaviour, IJobDispenso
         }
         if (networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_ALLOWED_DISPENSE_JOB, true, RPCRecievers.AllClientsAndServer, bServerAllowedDispenseJob);
+            networkObject.SendRPC(RPC_CLIENT_ALLOWED_DISPENSE_JOB, true, RPCRecievers.All, bServerAllowedDispenseJob);
         }
     }
 

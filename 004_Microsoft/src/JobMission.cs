@@ -171,16 +171,16 @@ public abstract class JobMission : HawkNetworkBehaviour
 
         // OWNER validation is applied to every client-bound RPC; the quit request is registered
         // without it because clients send it to the server.
-        RPC_CLIENT_JOB_STARTED = networkObject.RegisterRPC(ClientJobStarted, RPCValidateMask.OWNER);
-        RPC_CLIENT_JOB_COMPLETED = networkObject.RegisterRPC(ClientJobCompleted, RPCValidateMask.OWNER);
-        RPC_CLIENT_JOB_INFORMATION = networkObject.RegisterRPC(ClientJobInformation, RPCValidateMask.OWNER);
-        RPC_CLIENT_JOB_FAILED = networkObject.RegisterRPC(ClientJobFailed, RPCValidateMask.OWNER);
+        RPC_CLIENT_JOB_STARTED = networkObject.RegisterRPC(ClientJobStarted, RPCValidateMask.Owner);
+        RPC_CLIENT_JOB_COMPLETED = networkObject.RegisterRPC(ClientJobCompleted, RPCValidateMask.Owner);
+        RPC_CLIENT_JOB_INFORMATION = networkObject.RegisterRPC(ClientJobInformation, RPCValidateMask.Owner);
+        RPC_CLIENT_JOB_FAILED = networkObject.RegisterRPC(ClientJobFailed, RPCValidateMask.Owner);
 
         RPC_SERVER_REQUEST_QUIT_JOB = networkObject.RegisterRPC(ServerRequestQuitJob);
-        RPC_CLIENT_SHOW_QUIT_JOB_UI = networkObject.RegisterRPC(ClientShowQuitJobUI, RPCValidateMask.OWNER);
+        RPC_CLIENT_SHOW_QUIT_JOB_UI = networkObject.RegisterRPC(ClientShowQuitJobUI, RPCValidateMask.Owner);
 
-        RPC_CLIENT_SET_PLAYER_MINIMAP_ICON = networkObject.RegisterRPC(ClientSetPlayerMinimapIcon, RPCValidateMask.OWNER);
-        RPC_CLIENT_SET_PLAYER_CLAMPED_TO_MINIMAP = networkObject.RegisterRPC(ClientSetPlayerClampedToMinimap, RPCValidateMask.OWNER);
+        RPC_CLIENT_SET_PLAYER_MINIMAP_ICON = networkObject.RegisterRPC(ClientSetPlayerMinimapIcon, RPCValidateMask.Owner);
+        RPC_CLIENT_SET_PLAYER_CLAMPED_TO_MINIMAP = networkObject.RegisterRPC(ClientSetPlayerClampedToMinimap, RPCValidateMask.Owner);
     }
     protected virtual void Update()
     {
@@ -485,7 +485,7 @@ public abstract class JobMission : HawkNetworkBehaviour
         {
             if (playerController.networkObject.IsOwner())
             {
-                networkObject.SendRPC(RPC_SERVER_REQUEST_QUIT_JOB, RPCRecievers.Server | RPCRecievers.Host, playerController.networkObject.GetNetworkID());
+                networkObject.SendRPC(RPC_SERVER_REQUEST_QUIT_JOB, RPCRecievers.Server, playerController.networkObject.GetNetworkID());
             }
         }
     }

@@ -58,7 +58,7 @@ public class JobMissionTimer : JobMissionComponent
         RPC_CLIENT_SET_RUNNING = networkObject.RegisterRPC(ClientSetRunning);
         // Only this RPC is restricted to the server as sender. The other two accept the default
         // validation mask.
-        RPC_CLIENT_SET_TIMER_SECONDS = networkObject.RegisterRPC(ClientSetTimerSeconds, RPCValidateMask.ServerOnly);
+        RPC_CLIENT_SET_TIMER_SECONDS = networkObject.RegisterRPC(ClientSetTimerSeconds, RPCValidateMask.Server);
     }
 
     protected override void Update()
@@ -347,7 +347,7 @@ public class JobMissionTimer : JobMissionComponent
             SetRunning_Internal(bRunning);
 
             ulong timestep = HawkNetworkManager.DefaultInstance.GetTimestep();
-            networkObject.SendRPC(RPC_CLIENT_SET_RUNNING, RPCRecievers.AllClients, bRunning);
+            networkObject.SendRPC(RPC_CLIENT_SET_RUNNING, RPCRecievers.All, bRunning);
 
             foreach (PlayerController playerController in controllersOnJob)
             {

@@ -289,13 +289,13 @@ public class JukeBox : HawkNetworkBehaviour
         }
         // Songs are not range-checked here. Clamping happens on each client when the relayed value
         // arrives.
-        networkObject.SendRPC(RPC_SERVER_SET_SONG, RPCRecievers.ServerOnly, songNumber);
+        networkObject.SendRPC(RPC_SERVER_SET_SONG, RPCRecievers.Server, songNumber);
     }
 
     private void ServerSetSong(HawkNetReader reader, HawkRPCInfo info)
     {
         int number = reader.ReadInt32();
-        networkObject.SendRPC(RPC_CLIENT_SET_SONG, true, RPCRecievers.AllClients, number);
+        networkObject.SendRPC(RPC_CLIENT_SET_SONG, true, RPCRecievers.All, number);
     }
 
     private void ClientSetSong(HawkNetReader reader, HawkRPCInfo info)

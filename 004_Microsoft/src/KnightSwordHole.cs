@@ -246,7 +246,7 @@ public class KnightSwordHole : HawkNetworkBehaviour {
 				bCorrectSword = true;
 			}
 
-			networkObject.SendRPC(RPC_CLIENT_PLAY_SWORD_SOUND, RPCRecievers.ALL, bCorrectSword);
+			networkObject.SendRPC(RPC_CLIENT_PLAY_SWORD_SOUND, RPCRecievers.All, bCorrectSword);
 
 			Rigidbody rb = knightSword.GetComponent<Rigidbody>();
 			if(rb && swordPlacement) {
@@ -280,7 +280,7 @@ public class KnightSwordHole : HawkNetworkBehaviour {
 		// total.
 		yield return new WaitForSeconds(1f);
 
-		networkObject.SendRPC(RPC_CLIENT_PLAY_DIALOG, RPCRecievers.ALL, bCorrectSword);
+		networkObject.SendRPC(RPC_CLIENT_PLAY_DIALOG, RPCRecievers.All, bCorrectSword);
 
 		yield return new WaitForSeconds(2.5f);
 
@@ -387,10 +387,10 @@ public class KnightSwordHole : HawkNetworkBehaviour {
 			PlayerNPCDialog npcDialog = ghostNPC.GetComponent<PlayerNPCDialog>();
 			if(npcDialog) {
 				if(bCorrectSword) {
-					npcDialog.PlayDialog(correctDialog);
+					npcDialog.PlayDialog(correctDialog, NPCDialogType.Normal);
 				}
 				else {
-					npcDialog.PlayDialog(wrongDialog);
+					npcDialog.PlayDialog(wrongDialog, NPCDialogType.Normal);
 				}
 			}
 		}

@@ -73,7 +73,7 @@ public class LabBabySpider : HawkNetworkSubBehaviour, IGrabInteract, IModGrabbab
 
 					// The index travels as a byte, so dialogs can use at most 256 entries.
 					byte dialogIndex = (byte)UnityEngine.Random.Range(0, dialogs.Length);
-					networkObject.SendRPC(RPC_CLIENT_SET_DIALOG, RPCRecievers.ALL, dialogIndex);
+					networkObject.SendRPC(RPC_CLIENT_SET_DIALOG, RPCRecievers.All, dialogIndex);
 				}
 			}
 			else {

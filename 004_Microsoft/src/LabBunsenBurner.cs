@@ -51,7 +51,7 @@ public class LabBunsenBurner : HawkNetworkBehaviour {
 		yield return new WaitForSeconds(delay);
 
 		while(true) {
-			networkObject.SendRPC(RPC_CLIENT_SET_ON, RPCRecievers.ALL, true);
+			networkObject.SendRPC(RPC_CLIENT_SET_ON, RPCRecievers.All, true);
 
 			float time = Time.time;
 			while(Time.time - time < interval) {
@@ -72,12 +72,12 @@ public class LabBunsenBurner : HawkNetworkBehaviour {
 						player.GetPlayerCharacterMovement().AddForceToBody(transform.up * 200f, ForceMode.VelocityChange);
 					}
 
-					networkObject.SendRPC(RPC_CLIENT_PLAYER_DEATH_SOUND, RPCRecievers.ALL, player.GetCenterFeetPosition());
+					networkObject.SendRPC(RPC_CLIENT_PLAYER_DEATH_SOUND, RPCRecievers.All, player.GetCenterFeetPosition());
 					player.Kill(2f);
 				}
 			}
 
-			networkObject.SendRPC(RPC_CLIENT_SET_ON, RPCRecievers.ALL, false);
+			networkObject.SendRPC(RPC_CLIENT_SET_ON, RPCRecievers.All, false);
 
 			yield return seconds;
 		}

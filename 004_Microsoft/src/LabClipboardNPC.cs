@@ -77,7 +77,7 @@ public class LabClipboardNPC : HawkNetworkSubBehaviour {
 
 		// Others get the RPC and the server plays the animation locally, so every machine plays it
 		// once.
-		networkObject.SendRPC(RPC_CLIENT_BEND_DOWN, RPCRecievers.OTHERS);
+		networkObject.SendRPC(RPC_CLIENT_BEND_DOWN, RPCRecievers.Others);
 
 		Play_BendDown_Internal();
 	}

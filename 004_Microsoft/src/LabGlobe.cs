@@ -81,7 +81,7 @@ public class LabGlobe : HawkNetworkBehaviour {
 			globeTransform.rotation *= Quaternion.AngleAxis(Time.deltaTime * rotationSpeed, rotateAxis);
 
 			if(firesBurning <= 0) {
-				var playerControllers = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(transform.position, playerRadius);
+				var playerControllers = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(transform.position, playerRadius, false);
 				if(rewardDatas != null) {
 					foreach(RewardData rewardData in rewardDatas) {
 						rewardData.Reward(playerControllers);
@@ -110,7 +110,7 @@ public class LabGlobe : HawkNetworkBehaviour {
 		--firesBurning;
 
 		if(networkObject != null && networkObject.IsServer()) {
-			var players = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(transform.position, playerRadius);
+			var players = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(transform.position, playerRadius, false);
 
 			for(int i=0;i< players.Count;i++) {
 				// Sent only to the owners of nearby players; the sound plays without a position.

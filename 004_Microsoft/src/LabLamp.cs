@@ -40,7 +40,7 @@ public class LabLamp : HawkNetworkBehaviour
         SetLightOn_Internal(bOn);
         // The server applies the state itself, then sends a buffered RPC so clients that join
         // later also receive the current state.
-        networkObject.SendRPC(RPC_CLIENT_SET_LIGHT_ON, true, RPCRecievers.ClientsBuffered, bOn);
+        networkObject.SendRPC(RPC_CLIENT_SET_LIGHT_ON, true, RPCRecievers.OthersBuffered, bOn);
     }
 
     private void SetLightOn_Internal(bool bOn)

@@ -120,7 +120,7 @@ public class LabLargeShrinkMachine : HawkNetworkBehaviour
 			yield break;
 
 		// Set Active
-		networkObject.SendRPC(RPC_CLIENT_SET_SHRINKMACHINE_ACTIVE, true, RPCRecievers.Clients, true);
+		networkObject.SendRPC(RPC_CLIENT_SET_SHRINKMACHINE_ACTIVE, true, RPCRecievers.All, true);
 
 		// The shrinker resets to the starting scale so a repeated run begins from the same size.
 		shrinkMachineShrinker.transform.localScale = shrinkMachineShrinkerSmall;
@@ -138,7 +138,7 @@ public class LabLargeShrinkMachine : HawkNetworkBehaviour
 			shrinkMachineShrinker.transform.localScale = Vector3.Lerp(shrinkMachineShrinkerSmall, Vector3.one, percent);
 		}
 
-		networkObject.SendRPC(RPC_CLIENT_SET_SHRINKMACHINE_ACTIVE, true, RPCRecievers.Clients, false);
+		networkObject.SendRPC(RPC_CLIENT_SET_SHRINKMACHINE_ACTIVE, true, RPCRecievers.All, false);
 
 		// Clearing the handle is what makes HasFinishedShrinking report true again.
 		shinkMachineShrinkerCoroutine = null;

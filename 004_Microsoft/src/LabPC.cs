@@ -158,14 +158,14 @@ public class LabPC : HawkNetworkBehaviour
         }
         else
         {
-            networkObject.SendRPC(RPC_CLIENT_SET_SCREEN_TO_WRONG, RPCRecievers.DefaultMaster);
+            networkObject.SendRPC(RPC_CLIENT_SET_SCREEN_TO_WRONG, RPCRecievers.All);
 
             yield return new WaitForSeconds(2f);
 
             // Keys are accepted again from here, just before the screen returns to default.
             bProcessing = false;
 
-            networkObject.SendRPC(RPC_CLIENT_SET_SCREEN_TO_DEFAULT, RPCRecievers.DefaultMaster);
+            networkObject.SendRPC(RPC_CLIENT_SET_SCREEN_TO_DEFAULT, RPCRecievers.All);
         }
     }
 
@@ -220,7 +220,7 @@ public class LabPC : HawkNetworkBehaviour
 
         yield return new WaitForSeconds(1f);
 
-        networkObject.SendRPC(RPC_CLIENT_SET_SCREEN_TO_COMPLETED, true, RPCRecievers.AllExceptProxys);
+        networkObject.SendRPC(RPC_CLIENT_SET_SCREEN_TO_COMPLETED, true, RPCRecievers.All);
 
         yield return new WaitForSeconds(2f);
 

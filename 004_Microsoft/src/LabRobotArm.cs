@@ -166,7 +166,7 @@ public class LabRobotArm : HawkNetworkBehaviour, IWobblySetBool
             return;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_PLAY_UP_SOUND, RPCRecievers.DefaultMaster);
+        networkObject.SendRPC(RPC_CLIENT_PLAY_UP_SOUND, RPCRecievers.All);
     }
 
     private void AnimationEvent_PlayDownSound()
@@ -177,7 +177,7 @@ public class LabRobotArm : HawkNetworkBehaviour, IWobblySetBool
             return;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_PLAY_DOWN_SOUND, RPCRecievers.DefaultMaster);
+        networkObject.SendRPC(RPC_CLIENT_PLAY_DOWN_SOUND, RPCRecievers.All);
     }
 
     /// <summary>

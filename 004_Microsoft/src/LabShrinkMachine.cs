@@ -87,7 +87,7 @@ public class LabShrinkMachine : HawkNetworkBehaviour
             return;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_PLAY_SPARKS_PARTICLE, RPCRecievers.ALL);
+        networkObject.SendRPC(RPC_CLIENT_PLAY_SPARKS_PARTICLE, RPCRecievers.All);
     }
 
     public void ServerSetInsideParticlePlaying(bool bPlay)
@@ -97,7 +97,7 @@ public class LabShrinkMachine : HawkNetworkBehaviour
             return;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_SET_INSIDE_PARTICLE_PLAYING, RPCRecievers.ALL, bPlay);
+        networkObject.SendRPC(RPC_CLIENT_SET_INSIDE_PARTICLE_PLAYING, RPCRecievers.All, bPlay);
     }
 
     /// <summary>
@@ -468,7 +468,7 @@ public class LabShrinkMachine : HawkNetworkBehaviour
             return;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_SET_ANIMATION_PLAYING, RPCRecievers.ALL, bPlaying);
+        networkObject.SendRPC(RPC_CLIENT_SET_ANIMATION_PLAYING, RPCRecievers.All, bPlaying);
     }
 
     private void OnServerPlayerExit(PlayerCharacter playerCharacter)

@@ -111,7 +111,7 @@ public class LabSwing : HawkNetworkBehaviour
             return;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_LOOP_SOUND, RPCRecievers.ALL, true);
+        networkObject.SendRPC(RPC_CLIENT_LOOP_SOUND, RPCRecievers.All, true);
     }
 
     private void AnimationEvent_StopSound()
@@ -121,7 +121,7 @@ public class LabSwing : HawkNetworkBehaviour
             return;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_LOOP_SOUND, RPCRecievers.ALL, false);
+        networkObject.SendRPC(RPC_CLIENT_LOOP_SOUND, RPCRecievers.All, false);
     }
 
     private void ClientLoopSound(HawkNetReader reader, HawkRPCInfo info)

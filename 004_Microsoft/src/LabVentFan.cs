@@ -91,7 +91,7 @@ public class LabVentFan : HawkNetworkBehaviour, IWobblySetBool
 
         // The server updates its own animator through Set_Internal. ClientSetOn ignores the call
         // on the server, so it is not applied twice.
-        networkObject.SendRPC(RPC_CLIENT_SET_ON, true, RPCRecievers.OWNER_AND_SERVER, bValue);
+        networkObject.SendRPC(RPC_CLIENT_SET_ON, true, RPCRecievers.All, bValue);
         enabled = bValue;
 
         Set_Internal(bValue);

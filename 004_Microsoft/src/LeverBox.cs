@@ -209,7 +209,7 @@ public class LeverBox : HawkNetworkSubBehaviour, IGrabInteract, IModGrabbable
             }
         }
 
-        networkObject.SendRPC(RPC_CLIENT_SET_PULLABLE, RPCRecievers.Everyone, bIsPullable);
+        networkObject.SendRPC(RPC_CLIENT_SET_PULLABLE, RPCRecievers.All, bIsPullable);
     }
 
     private void SetPullable_Internal(bool bIsPullable)

@@ -47,7 +47,7 @@ public class LoadingMusicManager : UnitySingleton<LoadingMusicManager>
 
 		if (MusicManager.Instance)
 		{
-			MusicManager.GetRawInstance().PlayMusic(this);
+			MusicManager.GetRawInstance().PlayMusic(this, null);
 		}
 	}
 

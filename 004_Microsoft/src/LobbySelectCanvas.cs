@@ -16,7 +16,7 @@ public class LobbySelectCanvas : UICanvas
     [SerializeField] private GameObject loadingGameObject = null;
 
     private List<LobbySelectLobbyButton> lobbyButtons = new List<LobbySelectLobbyButton>();
-    private WobblyNetworkFilter networkFilter = null;
+    private WobblyNetworkFilter networkFilter = default;
     private UIElement cameFromUI = null;
 
     protected override void Awake()

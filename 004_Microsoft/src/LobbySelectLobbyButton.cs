@@ -4,6 +4,7 @@ using UnityEngine.Localization.Settings;
 using UnityEngine.UI;
 
 using TMPro;
+using HawkNetworking;
 
 [DisallowMultipleComponent]
 [RequireComponent(typeof(Button))]

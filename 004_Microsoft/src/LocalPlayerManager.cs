@@ -204,15 +204,15 @@ public class LocalPlayerManager : UnitySingleton<LocalPlayerManager>
 		// Check connected
 		if (UnitySingleton<ArcadeInstance>.Instance.GetLobbyInstance().GetArcadeMode() == ArcadeMode.Game) { return false; }
 		
-		if(!UnitySingleton<GameInstance>.Instance || !WobblyNetworkManager.DefaultInstance.IsConnected()) { return false; }
+		if(!UnitySingleton<GameInstance>.Instance || !HawkNetworkManager.DefaultInstance.IsConnected()) { return false; }
 
 		int currentPlayers;
-		if (WobblyNetworkManager.DefaultInstance.IsServer())
+		if (HawkNetworkManager.DefaultInstance.IsServer())
 		{
 			// Takes the larger of connection count and controller count, since a connection may
 			// not have its controller spawned yet and one connection may own several local
 			// controllers.
-			currentPlayers = Mathf.Max(WobblyNetworkManager.DefaultInstance.GetCurrentPlayerCount(), UnitySingleton<GameInstance>.Instance.GetPlayerControllers().Count);
+			currentPlayers = Mathf.Max(HawkNetworkManager.DefaultInstance.GetCurrentPlayerCount(), UnitySingleton<GameInstance>.Instance.GetPlayerControllers().Count);
 		}
 		else
 		{
@@ -220,9 +220,9 @@ public class LocalPlayerManager : UnitySingleton<LocalPlayerManager>
 		}
 
 		// Check full
-		HawkServerInformationMessage hawkServerInformationMessage = WobblyNetworkManager.DefaultInstance.GetServerInformation();
+		HawkServerInformationMessage hawkServerInformationMessage = HawkNetworkManager.DefaultInstance.GetServerInformation();
 		// The server cap is ignored offline; only the local player limit applies then.
-		if (!WobblyNetworkManager.DefaultInstance.IsOffline() && currentPlayers >= hawkServerInformationMessage.maxPlayers) { return false; }
+		if (!HawkNetworkManager.DefaultInstance.IsOffline() && currentPlayers >= hawkServerInformationMessage.maxPlayers) { return false; }
 
 		// Check max local player count
 		if (currentPlayers >= GameInstance.GetMaxAllowedLocalPlayers()) { return false; }
@@ -311,7 +311,7 @@ public class LocalPlayerManager : UnitySingleton<LocalPlayerManager>
 
 	public void ClientRequestLocalPlayerDropout(PlayerController playerController)
 	{
-		if (playerController == null || !WobblyNetworkManager.DefaultInstance.IsConnected()) { return; }
+		if (playerController == null || !HawkNetworkManager.DefaultInstance.IsConnected()) { return; }
 
 		LocalPlayerMessage localPlayerMessage = new LocalPlayerMessage();
 		localPlayerMessage.localPlayerid = playerController.GetLocalPlayerid();
@@ -334,37 +334,37 @@ public class LocalPlayerManager : UnitySingleton<LocalPlayerManager>
 		// Found
 		if (bFound)
 		{
-			if (WobblyNetworkManager.DefaultInstance.IsServer())
+			if (HawkNetworkManager.DefaultInstance.IsServer())
 			{
 				// The host calls the server handler directly with its own connection instead of
 				// sending itself a message.
-				ServerRequestLocalPlayerDropout(localPlayerMessage.SerializeNonAlloc(), WobblyNetworkManager.DefaultInstance.GetMe());
+				ServerRequestLocalPlayerDropout(localPlayerMessage.SerializeNonAlloc(), HawkNetworkManager.DefaultInstance.GetMe());
 			}
 			else
 			{
-				WobblyNetworkManager.DefaultInstance.HawkSendMessageServer(HawkDeliveryMethod.ReliableOrdered, LocalPlayerDisconnectMessageId, localPlayerMessage.SerializeNonAlloc());
+				HawkNetworkManager.DefaultInstance.HawkSendMessageServer(HawkDeliveryMethod.Reliable, LocalPlayerDisconnectMessageId, localPlayerMessage.SerializeNonAlloc());
 			}
 		}
 	}
 
 	private void ClientRequestLocalPlayerJoin(Rewired.Player player)
 	{
-		if (player == null || !WobblyNetworkManager.DefaultInstance.IsConnected()) { return; }
-		if (!WobblyNetworkManager.DefaultInstance.IsJoinable()) { return; }
+		if (player == null || !HawkNetworkManager.DefaultInstance.IsConnected()) { return; }
+		if (!HawkNetworkManager.DefaultInstance.IsJoinable()) { return; }
 
 		// Request server to spawn this player
 		LocalPlayerMessage localPlayerMessage = new LocalPlayerMessage();
 		localPlayerMessage.localPlayerid = PlatformInstance.Instance.GetLocalIDFromRewiredPlayer(player);
 		// The Rewired id is appended to the owner's name so each splitscreen player on one machine
 		// gets a different display name.
-		localPlayerMessage.displayName = WobblyNetworkManager.DefaultInstance.GetMyPlayerName() + "_" + player.id.ToString();
-		if (WobblyNetworkManager.DefaultInstance.IsServer())
+		localPlayerMessage.displayName = HawkNetworkManager.DefaultInstance.GetMyPlayerName() + "_" + player.id.ToString();
+		if (HawkNetworkManager.DefaultInstance.IsServer())
 		{
-			ServerRequestLocalPlayerJoin(localPlayerMessage.SerializeNonAlloc(), WobblyNetworkManager.DefaultInstance.GetMe());
+			ServerRequestLocalPlayerJoin(localPlayerMessage.SerializeNonAlloc(), HawkNetworkManager.DefaultInstance.GetMe());
 		}
 		else
 		{
-			WobblyNetworkManager.DefaultInstance.HawkSendMessageServer(HawkDeliveryMethod.ReliableOrdered, LocalPlayerConnectMessageId, localPlayerMessage.SerializeNonAlloc());
+			HawkNetworkManager.DefaultInstance.HawkSendMessageServer(HawkDeliveryMethod.Reliable, LocalPlayerConnectMessageId, localPlayerMessage.SerializeNonAlloc());
 		}
 	}
 
@@ -385,8 +385,8 @@ public class LocalPlayerManager : UnitySingleton<LocalPlayerManager>
 
 	private void ServerLocalPlayerConnected(HawkConnection player, int localPlayerid, PlayerController newPlayerController)
 	{
-		if ((player == null) || !WobblyNetworkManager.DefaultInstance.IsConnected()) { return; }
-		if (!WobblyNetworkManager.DefaultInstance.IsServer()) { return; }
+		if ((player == null) || !HawkNetworkManager.DefaultInstance.IsConnected()) { return; }
+		if (!HawkNetworkManager.DefaultInstance.IsServer()) { return; }
 
 		LocalPlayerMessage joinedLocalPlayerMessage = new LocalPlayerMessage();
 		joinedLocalPlayerMessage.localPlayerid = localPlayerid;
@@ -399,7 +399,7 @@ public class LocalPlayerManager : UnitySingleton<LocalPlayerManager>
 		}
 		else
 		{
-			WobblyNetworkManager.DefaultInstance.HawkSendMessage(HawkDeliveryMethod.ReliableOrdered, LocalPlayerJoinedMessageId, joinedLocalPlayerMessage.SerializeNonAlloc(), player);
+			HawkNetworkManager.DefaultInstance.HawkSendMessage(HawkDeliveryMethod.Reliable, LocalPlayerJoinedMessageId, joinedLocalPlayerMessage.SerializeNonAlloc(), player);
 		}
 	}
 

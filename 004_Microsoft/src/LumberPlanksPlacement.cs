@@ -101,7 +101,7 @@ public class LumberPlanksPlacement : HawkNetworkBehaviour
 				this.visibleMask |= (ulong)(1L << i);
 			}
 			// Buffered so clients joining later receive the current mask.
-			this.networkObject.SendRPC(this.RPC_CLIENT_UPDATE_PLANKS_VISIBLE, bForceBuffer: true, RPCRecievers.RecieveFromServer, this.visibleMask);
+			this.networkObject.SendRPC(this.RPC_CLIENT_UPDATE_PLANKS_VISIBLE, bClearBuffered: true, RPCRecievers.AllBuffered, this.visibleMask);
 			this.OnVisibleMaskUpdated();
 		}
 	}
@@ -126,7 +126,7 @@ public class LumberPlanksPlacement : HawkNetworkBehaviour
 		{
 			this.visibleMask &= (ulong)(~(1L << plankIndex));
 		}
-		this.networkObject.SendRPC(this.RPC_CLIENT_UPDATE_PLANKS_VISIBLE, bForceBuffer: true, RPCRecievers.RecieveFromServer, this.visibleMask);
+		this.networkObject.SendRPC(this.RPC_CLIENT_UPDATE_PLANKS_VISIBLE, bClearBuffered: true, RPCRecievers.AllBuffered, this.visibleMask);
 		this.OnVisibleMaskUpdated();
 	}
 
@@ -135,7 +135,7 @@ public class LumberPlanksPlacement : HawkNetworkBehaviour
 		if (this.networkObject != null && this.networkObject.IsServer())
 		{
 			this.visibleMask = 0uL;
-			this.networkObject.SendRPC(this.RPC_CLIENT_UPDATE_PLANKS_VISIBLE, bForceBuffer: true, RPCRecievers.RecieveFromServer, this.visibleMask);
+			this.networkObject.SendRPC(this.RPC_CLIENT_UPDATE_PLANKS_VISIBLE, bClearBuffered: true, RPCRecievers.AllBuffered, this.visibleMask);
 			this.OnVisibleMaskUpdated();
 		}
 	}

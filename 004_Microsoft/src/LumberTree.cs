@@ -117,7 +117,7 @@ public class LumberTree : HawkNetworkBehaviour
 				}
 				// Buffered so late joiners also hide the static tree; the chop sound is not
 				// buffered because it is a one-off event.
-				this.networkObject.SendRPC(this.RPC_CLIENT_ON_TREE_CUTDOWN, bForceBuffer: true, RPCRecievers.RecieveFromServer, networkBehaviour.networkObject.GetNetworkID());
+				this.networkObject.SendRPC(this.RPC_CLIENT_ON_TREE_CUTDOWN, bClearBuffered: true, RPCRecievers.AllBuffered, networkBehaviour.networkObject.GetNetworkID());
 				this.networkObject.SendRPC(this.RPC_CLIENT_ON_TREE_CHOPPED, RPCRecievers.All);
 				this.OnTreeCutdown();
 				this.onTreeChopped?.Invoke(this, networkBehaviour);

@@ -98,7 +98,7 @@ public class MainMenuPet : MonoBehaviour
 								UnityEngine.Object.Destroy(this.pet.gameObject);
 							}
 							pet.SetPetData(selectedPet.Value);
-							pet.SetPetNameVisible(bVisible: false);
+							pet.SetPetNameVisible(bPetNameVisible: false);
 							this.pet = pet;
 						}
 					}, this.spawnPoint.position, this.spawnPoint.rotation);

@@ -65,7 +65,7 @@ public class MayorHouse_DoorLocked : HawkNetworkBehaviour
 		{
 			VanishComponent.VanishAndDestroy(componentInParent.gameObject);
 			// Buffered broadcast, so the sender and late joiners also run the unlock.
-			this.networkObject.SendRPC(this.RPC_CLIENT_UNLOCKED, bForceBuffer: true, RPCRecievers.Broadcast);
+			this.networkObject.SendRPC(this.RPC_CLIENT_UNLOCKED, bClearBuffered: true, RPCRecievers.AllBuffered);
 		}
 	}
 

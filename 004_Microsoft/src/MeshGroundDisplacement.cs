@@ -437,7 +437,7 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
         bApplyTexture = true;
 
         if (networkObject.IsServer())
-            networkObject.SendRPC(RPC_CLIENT_FILL, RPCRecievers.Broadcast, bFilled);
+            networkObject.SendRPC(RPC_CLIENT_FILL, RPCRecievers.All, bFilled);
 
         bTouchedSinceFill = false;
         bLastFilled = bFilled;
@@ -541,7 +541,7 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
         if (updatePacket.impactPixels.Count > 0)
         {
             // Buffered, so players who join later receive every dent batch since the last fill.
-            networkObject.SendRPC(RPC_CLIENT_GROUND_UPDATE, RPCRecievers.BroadcastBuffered, updatePacket.SerializeNonAlloc());
+            networkObject.SendRPC(RPC_CLIENT_GROUND_UPDATE, RPCRecievers.AllBuffered, updatePacket.SerializeNonAlloc());
             updatePacket.impactPixels.Clear();
         }
     }

@@ -76,7 +76,7 @@ public class MeshGroundDisplacementImpactor : HawkNetworkSubBehaviour
         lastSyncedImpactTime = Time.time;
         bServerLastSyncedImpacting = bImpacting;
 
-        networkObject.SendRPC(RPC_CLIENT_START_FINISH_IMPACT, RPCRecievers.Broadcast, bImpacting);
+        networkObject.SendRPC(RPC_CLIENT_START_FINISH_IMPACT, RPCRecievers.All, bImpacting);
     }
 
     private void OnStartedGroundImpact()

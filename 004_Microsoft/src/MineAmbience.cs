@@ -50,7 +50,7 @@ public class MineAmbience : MonoBehaviour
 		if (this.networkObject != null && this.networkObject.IsServer())
 		{
 			// Buffered so late joiners get the current state; the server also applies it locally.
-			this.networkObject.SendRPC(this.RPC_CLIENT_SET_SECRET, bForceBuffer: true, RPCRecievers.RecieveFromServer, bOn);
+			this.networkObject.SendRPC(this.RPC_CLIENT_SET_SECRET, bClearBuffered: true, RPCRecievers.AllBuffered, bOn);
 		}
 		this.SetSecret_Internal(bOn);
 	}

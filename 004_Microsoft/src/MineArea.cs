@@ -39,7 +39,7 @@ public class MineArea : StaticObject
 		CharacterCustomize playerCharacterCustomize = playerCharacter.GetPlayerCharacterCustomize();
 		if ((bool)playerCharacterCustomize)
 		{
-			playerCharacterCustomize.ServerSetAllowCustoms(this, bAllowed: false);
+			playerCharacterCustomize.ServerSetAllowCustoms(this, bAllowedCustoms: false);
 		}
 	}
 
@@ -49,7 +49,7 @@ public class MineArea : StaticObject
 		CharacterCustomize playerCharacterCustomize = playerCharacter.GetPlayerCharacterCustomize();
 		if ((bool)playerCharacterCustomize)
 		{
-			playerCharacterCustomize.ServerSetAllowCustoms(this, bAllowed: true);
+			playerCharacterCustomize.ServerSetAllowCustoms(this, bAllowedCustoms: true);
 		}
 	}
 
@@ -65,7 +65,7 @@ public class MineArea : StaticObject
 		}
 		if (this.networkObject != null && this.networkObject.IsServer())
 		{
-			this.networkObject.SendRPC(this.RPC_CLIENT_GHOST_ROCK_GRABBED, bForceBuffer: true, RPCRecievers.RecieveFromServer);
+			this.networkObject.SendRPC(this.RPC_CLIENT_GHOST_ROCK_GRABBED, bClearBuffered: true, RPCRecievers.AllBuffered);
 		}
 	}
 

@@ -76,7 +76,7 @@ public class MineBreakableOre : HawkNetworkBehaviour, IExplode, IModExplode
         {
             OnMined(data);
             // OthersBut skips the server, which has already run OnMined itself just above.
-            networkObject.SendRPC(RPC_CLIENT_ON_MINED, RPCRecievers.OthersBut);
+            networkObject.SendRPC(RPC_CLIENT_ON_MINED, RPCRecievers.Others);
             // Destroy is given 1, so the networked object lingers briefly after being hidden.
             networkObject.Destroy(1);
         }

@@ -103,7 +103,7 @@ public class MineCartRandom : HawkNetworkBehaviour
         if (index >= 0)
         {
             // The event is sent as a byte index, so at most 256 events can be synced.
-            networkObject.SendRPC(RPC_CLIENT_SET_CURRENT_EVENT, RPCRecievers.OthersBut, (byte)index);
+            networkObject.SendRPC(RPC_CLIENT_SET_CURRENT_EVENT, RPCRecievers.Others, (byte)index);
             PlayEvent_Internal(randomEvent);
         }
     }

@@ -299,7 +299,7 @@ public class MinerJobMission : JobMission
 		base.OnServerJobFinished();
 		if ((bool)ironDoor)
 		{
-			ironDoor.SetOpen(open: false);
+			ironDoor.SetOpen(bOpen: false);
 		}
 	}
 
@@ -315,7 +315,7 @@ public class MinerJobMission : JobMission
 		{
 			if (minerClothesReward != null)
 			{
-				minerClothesReward.Reward(playerController);
+				minerClothesReward.Reward(new[] { playerController });
 			}
 			Transform playerTransform = playerController.GetPlayerTransform();
 			if ((bool)playerTransform)
@@ -375,7 +375,7 @@ public class MinerJobMission : JobMission
 		}
 		if ((bool)ironDoor)
 		{
-			ironDoor.SetOpen(open: false);
+			ironDoor.SetOpen(bOpen: false);
 		}
 	}
 
@@ -393,7 +393,7 @@ public class MinerJobMission : JobMission
 		ironDoor = guid.GetComponent<IronDoor>();
 		if ((bool)ironDoor)
 		{
-			ironDoor.SetOpen(open: true);
+			ironDoor.SetOpen(bOpen: true);
 		}
 	}
 
@@ -457,11 +457,11 @@ public class MinerJobMission : JobMission
 
 	private IEnumerator PlayGhostMusic()
 	{
-		UnitySingleton<MusicManager>.Instance.SetJobState(this, MusicManager.MusicJobState.Cancelled, verticalTransition: false);
+		UnitySingleton<MusicManager>.Instance.SetJobState(this, MusicManager.MusicJobState.Cancelled, bForce: false);
 		UnitySingleton<MusicManager>.Instance.StopMusic(this, false);
 		RuntimeManager.StudioSystem.update();
 		yield return new WaitForSeconds(0.1f);
-		UnitySingleton<MusicManager>.Instance.SetJobState(this, MusicManager.MusicJobState.Active, verticalTransition: true);
+		UnitySingleton<MusicManager>.Instance.SetJobState(this, MusicManager.MusicJobState.Active, bForce: true);
 		UnitySingleton<MusicManager>.Instance.PlayMusic(this, ghostMusic, true);
 	}
 }

@@ -140,7 +140,7 @@ public class MissionCommonComponentActionEnterExitInteract : HawkNetworking.Hawk
         // Are the requirements met?
         if (cutsceneRequirements.IsRequirementsMet())
         {
-            ActionEnterExitVehicleInfo vehicleInfo = actionEnter.GetVehicleInfo();
+            VehicleInfo vehicleInfo = actionEnter.GetVehicleInfo();
             int localPlayersInVehicle = 0;
             List<PlayerControllerMessage> inVehicleControllers = vehicleInfo.GetControllersInVehicle();
             foreach(PlayerControllerMessage msg in inVehicleControllers)
@@ -158,7 +158,7 @@ public class MissionCommonComponentActionEnterExitInteract : HawkNetworking.Hawk
             if (bRequireAllLocalPlayersNearBy)
             {
                 // lets confirm they are all local
-                List<PlayerController> playersNearBy = controllersRadius.GetPlayerControllers();
+                List<PlayerController> playersNearBy = controllersRadius.GetPlayerControllers(true);
                 // With nobody in the radius the check does nothing. With 3 nearby and 2 local in
                 // the vehicle, it shows prompts instead of starting.
                 if (playersNearBy.Count > 0)
@@ -220,7 +220,7 @@ public class MissionCommonComponentActionEnterExitInteract : HawkNetworking.Hawk
                 // for everyone nearby.
                 if (localPlayersInVehicle > 0)
                 {
-                    List<PlayerController> playersNearBy = controllersRadius.GetPlayerControllers();
+                    List<PlayerController> playersNearBy = controllersRadius.GetPlayerControllers(true);
                     if (playersNearBy.Count > 0)
                     {
                         cutsceneCoroutine = StartCoroutine(Cutscene(playersNearBy));

@@ -72,7 +72,7 @@ public class MissionCommonComponentActionInteractAnimation : ActionInteract, IHa
         {
             return;
         }
-        List<PlayerController> playerControllers = cutsceneRadius.GetPlayerControllers();
+        List<PlayerController> playerControllers = cutsceneRadius.GetPlayerControllers(true);
         if(playerControllers.Count > 0)
         {
             StartCoroutine(Cutscene(playerControllers));

@@ -67,7 +67,7 @@ public class MissionCommonComponentActionInteractSpawnItemMissionDialog : Action
     {
         if (networkObject != null)
         {
-            networkObject.SendRPC(RPC_SERVER_REQUEST_ENTER, RPCRecievers.Host, playerController.networkObject.GetNetworkID());
+            networkObject.SendRPC(RPC_SERVER_REQUEST_ENTER, RPCRecievers.Server, playerController.networkObject.GetNetworkID());
         }
     }
 
@@ -93,7 +93,7 @@ public class MissionCommonComponentActionInteractSpawnItemMissionDialog : Action
             yield return dialog.PlayDialogLocally(controllers, OnMissionDialogPlayedIndex);
         }
 
-        networkObject.SendRPC(RPC_SERVER_PLAY_GLOBAL_PRE_SPAWN_PARTICLES, RPCRecievers.Host);
+        networkObject.SendRPC(RPC_SERVER_PLAY_GLOBAL_PRE_SPAWN_PARTICLES, RPCRecievers.Server);
         
         if (preSpawnItemCameraFocus)
         {
@@ -120,7 +120,7 @@ public class MissionCommonComponentActionInteractSpawnItemMissionDialog : Action
         }
         
         UnitySingleton<WorldMissionManager>.Instance.EndCutscene(this, controllers);
-        networkObject.SendRPC(RPC_SERVER_REQUEST_EXIT, RPCRecievers.Host, controller.networkObject.GetNetworkID());
+        networkObject.SendRPC(RPC_SERVER_REQUEST_EXIT, RPCRecievers.Server, controller.networkObject.GetNetworkID());
     }
 
     private IEnumerator OnMissionDialogPlayedIndex(int dialogIndex, List<PlayerController> controllers)
@@ -180,7 +180,7 @@ public class MissionCommonComponentActionInteractSpawnItemMissionDialog : Action
     {
         if (networkObject != null)
         {
-            networkObject.SendRPC(RPC_SERVER_SPAWN_OBJECT, RPCRecievers.Host,
+            networkObject.SendRPC(RPC_SERVER_SPAWN_OBJECT, RPCRecievers.Server,
                 assetReference.AssetGUID, spawnTransform.position, spawnTransform.rotation);
         }
     }
@@ -373,7 +373,7 @@ public class MissionCommonComponentActionInteractSpawnItemMissionDialog : Action
             return;
         }
         
-        networkObject.SendRPC(RPC_CLIENT_SET_INTERACTABLE, true, RPCRecievers.NotMe, bInteractable);
+        networkObject.SendRPC(RPC_CLIENT_SET_INTERACTABLE, true, RPCRecievers.Others, bInteractable);
         SetInteractable_Internal(bInteractable);
     }
 

@@ -156,7 +156,7 @@ public class MissionCommonComponentDynamicObjectTrigger : HawkNetworkSubBehaviou
         if (bShouldDestroyObjectOnDeliver && !bUseVanishSystem)
             behaviour.gameObject.SetActive(false);
 
-        networkObject.SendRPC(RPC_SERVER_CONFIRM_OBJECT, RPCRecievers.ServerAndOwner, behaviour.networkObject.GetNetworkID());
+        networkObject.SendRPC(RPC_SERVER_CONFIRM_OBJECT, RPCRecievers.Server, behaviour.networkObject.GetNetworkID());
     }
 
     private void ServerConfirmObject(HawkNetReader reader, HawkRPCInfo info)

@@ -37,8 +37,8 @@ public class MissionCommonComponentHandTool : HawkNetworkSubBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_COMPLETE = networkObject.RegisterRPC(ClientComplete, RPCValidateMask.Everyone);
-        RPC_CLIENT_PLAY_FX = networkObject.RegisterRPC(ClientPlayFX, RPCValidateMask.Everyone);
+        RPC_CLIENT_COMPLETE = networkObject.RegisterRPC(ClientComplete, RPCValidateMask.None);
+        RPC_CLIENT_PLAY_FX = networkObject.RegisterRPC(ClientPlayFX, RPCValidateMask.None);
     }
 
     private void OnCollisionEnter(Collision collision)

@@ -30,7 +30,7 @@ public class MissionCommonComponentRespawnArea : HawkNetworkBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_RESPAWNED = networkObject.RegisterRPC(ClientRespawned, RPCValidateMask.CLIENT_ONLY);
+        RPC_CLIENT_RESPAWNED = networkObject.RegisterRPC(ClientRespawned, RPCValidateMask.Server);
         RPC_SERVER_TRIGGER_RESPAWN = networkObject.RegisterRPC(ServerTriggerRespawn);
     }
 
@@ -105,7 +105,7 @@ public class MissionCommonComponentRespawnArea : HawkNetworkBehaviour
                     // A player already in a cutscene is respawned without the default handling,
                     // which the server reads as !bIsCutscene.
                     bool bIsCutscene = UnitySingleton<WorldMissionManager>.Instance.IsPlayingCutscene(playerController);
-                    networkObject.SendRPC(RPC_SERVER_TRIGGER_RESPAWN, RPCRecievers.SERVER_AND_OWNER, playerController.networkObject.GetNetworkID(), bIsCutscene);
+                    networkObject.SendRPC(RPC_SERVER_TRIGGER_RESPAWN, RPCRecievers.Server, playerController.networkObject.GetNetworkID(), bIsCutscene);
                 }
             }
         }

@@ -163,7 +163,7 @@ public class MissionCommonComponentTeleportPlayer : HawkNetworkSubBehaviour
                                                 {
                                                     // The index is sent as a byte, so only the first 256
                                                     // spawn points can be addressed.
-                                                    networkObject.SendRPC(RPC_SERVER_TELEPORT_PLAYER, RPCRecievers.SERVER_AND_OWNER, thisController.networkObject.GetNetworkID(), (byte)spawnPointIndex);
+                                                    networkObject.SendRPC(RPC_SERVER_TELEPORT_PLAYER, RPCRecievers.Server, thisController.networkObject.GetNetworkID(), (byte)spawnPointIndex);
                                                 }
                                                 if (fadeCircleEffect)
                                                 {

@@ -137,7 +137,7 @@ public class MissionCommonComponentTriggerSpawnItems : HawkNetworkSubBehaviour
         }
 
         // Each data entry refuses duplicates, so repeated requests are harmless.
-        networkObject.SendRPC(RPC_SERVER_SPAWN_MISSION_ITEMS, RPCRecievers.SERVER_AND_OWNER);
+        networkObject.SendRPC(RPC_SERVER_SPAWN_MISSION_ITEMS, RPCRecievers.Server);
     }
 
     void ServerSpawnMissionItems(HawkNetReader reader, HawkRPCInfo info)

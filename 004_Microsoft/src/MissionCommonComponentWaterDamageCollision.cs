@@ -85,7 +85,7 @@ public class MissionCommonComponentWaterDamageCollision : HawkNetworkSubBehaviou
 
 		if (cutsceneRadius != null)
 		{
-			List<PlayerController> playerContorllers = cutsceneRadius.GetPlayerControllers();
+			List<PlayerController> playerContorllers = cutsceneRadius.GetPlayerControllers(true);
 			if (playerContorllers.Count > 0)
 			{
 				// completedVarSet is used without a null check. Keep it assigned, even if empty.

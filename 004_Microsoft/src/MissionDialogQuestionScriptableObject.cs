@@ -128,7 +128,7 @@ public class MissionDialogQuestionScriptableObject : MissionDialogBaseScriptable
 
         // Example: answer B against a mask of B|D is correct, while answer A against that mask is
         // wrong.
-        isCorrectAnswer = (answerType.Value & question.answerMask) != MissionDialogAnswerType.None;
+        isCorrectAnswer = (answerType.Value & question.answerMask) != 0;
 
         foreach (var controller in localControllers)
         {

@@ -33,7 +33,7 @@ public class MissionMuseumActiveOnFoundCamera : MissionMuseumActiveOnFound {
 			if (requiredArtifactsGUIDs.Length > 0 && Guid.TryParse(requiredArtifactsGUIDs[0], out Guid artifactGUID)) {
 				collectionData = museumMission.GetCollectionDataFromArtifact(artifactGUID);
 			}
-			controllers = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(transform.position, playerRadius);
+			controllers = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(transform.position, playerRadius, true);
 			// Walking backwards keeps RemoveAt from skipping entries. Players already in another
 			// cutscene are left out.
 			for (int i = controllers.Count - 1 ; i >= 0 ; i--) {
@@ -45,7 +45,7 @@ public class MissionMuseumActiveOnFoundCamera : MissionMuseumActiveOnFound {
 			for (int i = 0 ; i < controllers.Count ; i++) {
 				PlayerController controller = controllers[i];
 				if (controller) {
-					missionManager.StartCutscene(this, controller);
+					missionManager.StartCutscene(this, controller, false);
 
 					PlayerControllerInputManager inputManager = controller.GetPlayerControllerInputManager();
 					if (inputManager) {

@@ -40,7 +40,7 @@ public class MissionMuseumCollectionActionInteract : ActionInteract
 		{
 			yield break;
 		}
-		UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, playerController);
+		UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, playerController, false);
 		MissionMuseumCollectionData collectionData = null;
 
 		// A one-item list lets the player be passed to the list-based dialog call.

@@ -149,7 +149,7 @@ public class MissionMuseumCollectionData : MonoBehaviour, ISerializationCallback
 			{
 				// - Sequence
 				// - Start cutscene if need to
-				List<PlayerController> controllersInRange = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(museumArtifactDeposit.transform.position, 100);
+				List<PlayerController> controllersInRange = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(museumArtifactDeposit.transform.position, 100, true);
 				{
 					for (int i = 0; i < controllersInRange.Count; i++)
 					{
@@ -162,7 +162,7 @@ public class MissionMuseumCollectionData : MonoBehaviour, ISerializationCallback
 
 						if (controllersInRange[i])
 						{
-							UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, controllersInRange[i]);
+							UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, controllersInRange[i], false);
 						}
 					}
 

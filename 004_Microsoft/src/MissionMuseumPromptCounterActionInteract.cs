@@ -31,7 +31,7 @@ public class MissionMuseumPromptCounterActionInteract : ActionInteract
                 yield break;
             }
 
-            UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, playerController);
+            UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, playerController, false);
 
             PlayerControllerInputManager playerControllerInputManager = playerController.GetPlayerControllerInputManager();
             if (playerControllerInputManager)

@@ -15,11 +15,11 @@ public class ModBankManager : UnitySingleton<ModBankManager>
     /// Tracks every bank loaded through this manager so that OnDestroy can unload them. The key is
     /// the bank's own GUID.
     /// </summary>
-    Dictionary<Guid, Bank> loadedBanks = new Dictionary<Guid, Bank>();
+    Dictionary<Guid, FMOD.Studio.Bank> loadedBanks = new Dictionary<Guid, FMOD.Studio.Bank>();
 
     public static Guid LoadBank(TextAsset asset, bool bLoadSamples = false)
     {
-        Bank bank;
+        FMOD.Studio.Bank bank;
         // The bank is loaded from the asset's bytes in memory, so the TextAsset must hold the
         // whole bank file.
         RESULT Result = RuntimeManager.StudioSystem.loadBankMemory(asset.bytes, LOAD_BANK_FLAGS.NORMAL, out bank);
@@ -61,7 +61,7 @@ public class ModBankManager : UnitySingleton<ModBankManager>
     public static bool UnloadBank(Guid bankGUID)
     {
         ModBankManager rawInstance = UnitySingleton<ModBankManager>.GetRawInstance();
-        if(rawInstance != null && rawInstance.loadedBanks.TryGetValue(bankGUID, out Bank bank))
+        if(rawInstance != null && rawInstance.loadedBanks.TryGetValue(bankGUID, out FMOD.Studio.Bank bank))
         {
             bank.unload();
             rawInstance.loadedBanks.Remove(bankGUID);

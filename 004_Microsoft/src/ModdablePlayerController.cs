@@ -43,7 +43,7 @@ public class ModdablePlayerController : PlayerController
         // The server keeps its own copy of the state. IsSandboxEnabled is true if either this copy
         // or the local flag is set.
         bServerSandboxUIEnabled = bEnabled;
-        networkObject.SendRPC(RPC_CLIENT_SET_SANDBOX_UI_ENABLED, RPCRecievers.Broadcast, bEnabled);
+        networkObject.SendRPC(RPC_CLIENT_SET_SANDBOX_UI_ENABLED, RPCRecievers.All, bEnabled);
     }
 
     protected override void OnLoadedSaveData(SavePlayerPersistentData playerPersistentData)

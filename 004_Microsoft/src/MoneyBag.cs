@@ -75,7 +75,7 @@ public class MoneyBag : HawkNetworkSubBehaviour
     public override void RegisterRPCs(HawkNetworkObject networkObject)
     {
         base.RegisterRPCs(networkObject);
-        RPC_CLIENT_MONEY_BAG_VALUE_SET = networkObject.RegisterRPC(ClientMoneyBagValueSet, RPCValidateMask.COMPONENT);
+        RPC_CLIENT_MONEY_BAG_VALUE_SET = networkObject.RegisterRPC(ClientMoneyBagValueSet, RPCValidateMask.None);
     }
 
     IEnumerator UpdateText()
@@ -98,7 +98,7 @@ public class MoneyBag : HawkNetworkSubBehaviour
         if (networkObject == null || !networkObject.IsServer()) return;
         SetMoney_Internal(money);
         // The host already applied the value above, so the RPC skips it.
-        networkObject.SendRPC(RPC_CLIENT_MONEY_BAG_VALUE_SET, true, RPCRecievers.AllAllButHost, money);
+        networkObject.SendRPC(RPC_CLIENT_MONEY_BAG_VALUE_SET, true, RPCRecievers.Others, money);
     }
 
     void SetMoney_Internal(int money)

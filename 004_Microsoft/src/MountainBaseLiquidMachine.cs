@@ -167,7 +167,7 @@ public class MountainBaseLiquidMachine : MountainBaseScienceMachineBit
             return;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_SET_SELECTED, true, RPCRecievers.AllAllButHost, (byte)selectedLiquid);
+        networkObject.SendRPC(RPC_CLIENT_SET_SELECTED, true, RPCRecievers.Others, (byte)selectedLiquid);
         SetSelectedScience_Internal(selectedLiquid);
     }
 

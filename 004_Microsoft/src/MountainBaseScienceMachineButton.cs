@@ -36,7 +36,7 @@ public class MountainBaseScienceMachineButton : HawkNetworkSubBehaviour
 
         StartMoving_Internal();
 
-        networkObject.SendRPC(RPC_CLIENT_START_MOVING, RPCRecievers.OtherClients);
+        networkObject.SendRPC(RPC_CLIENT_START_MOVING, RPCRecievers.Others);
     }
 
     void StartMoving_Internal()

@@ -37,7 +37,7 @@ public class MountainBaseUFOMissionInitial : MonoBehaviour {
 		if (!cutsceneRadius || cutsceneCoroutine != null) {
 			return;
 		}
-		List<PlayerController> nearbyControllers = cutsceneRadius.GetPlayerControllers();
+		List<PlayerController> nearbyControllers = cutsceneRadius.GetPlayerControllers(true);
 		// The entering player is added even when outside the radius, so they always see the
 		// cutscene and the list is never empty.
 		if (!nearbyControllers.Contains(playerController)) {

@@ -2,6 +2,7 @@ using FMODUnity;
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using HawkNetworking;
 
 [Serializable]
 public class MusicControllerParamData {

@@ -27,7 +27,7 @@ public class NPCDetectionManager : UnitySingleton<NPCDetectionManager>
 
 	private void FixedUpdate()
 	{
-		if (!WobblyNetworkManager.DefaultInstance.IsServer())
+		if (!HawkNetworking.HawkNetworkManager.DefaultInstance.IsServer())
 		{
 			return;
 		}

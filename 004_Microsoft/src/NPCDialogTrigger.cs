@@ -117,7 +117,7 @@ public class PlayerNPCDialogTriggerRandom : HawkNetworkSubBehaviour
     {
         base.RegisterRPCs(networkObject);
         // Clients may send this RPC, so the index is range-checked on receipt.
-        RPC_CLIENT_TRIGGER_DIALOG = networkObject.RegisterRPC(ClientTriggerDialog, RPCValidateMask.FromClient); // Allow the client to trigger it
+        RPC_CLIENT_TRIGGER_DIALOG = networkObject.RegisterRPC(ClientTriggerDialog, RPCValidateMask.None); // Allow the client to trigger it
     }
 
     public override void NetworkStart(HawkNetworkObject networkObject)
@@ -197,7 +197,7 @@ public class PlayerNPCDialogTriggerSequential : HawkNetworkSubBehaviour
     public override void RegisterRPCs(HawkNetworkObject networkObject)
     {
         base.RegisterRPCs(networkObject);
-        RPC_CLIENT_TRIGGER_DIALOG = networkObject.RegisterRPC(ClientTriggerDialog, RPCValidateMask.FromClient); //Allow the client to trigger it
+        RPC_CLIENT_TRIGGER_DIALOG = networkObject.RegisterRPC(ClientTriggerDialog, RPCValidateMask.None); //Allow the client to trigger it
     }
 
     public override void NetworkStart(HawkNetworkObject networkObject)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using HawkNetworking;
 
 /// <summary>
 /// All node types inherit from this node, and it defines their behaviour
@@ -56,6 +57,12 @@ public abstract partial class NPCNavigationNodeBase : MonoBehaviour
     public void RemoveReachedNodeCallback(Action<NPCNavigationNodeBase, PlayerNPCNavigation> action)
     {
         reachedNodeEvent.RemoveCallback(action);
+    }
+
+    // Called by the NPC's navigation when it reaches this node; raises the reached-node callbacks
+    public virtual void OnReachedNode(PlayerNPCNavigation navigation)
+    {
+        reachedNodeEvent?.Invoke(this, navigation);
     }
 
 

@@ -73,7 +73,7 @@ public class NPCNavigationObject_PickupPlaced : StaticObject
             // reaches those connected now.
             if (bBuffered)
             {
-                networkObject.SendRPC(RPC_CLIENT_SET_ACTIVE, true, RPCRecievers.OthersOrServer, bActive);
+                networkObject.SendRPC(RPC_CLIENT_SET_ACTIVE, true, RPCRecievers.OthersBuffered, bActive);
             }
             else
             {

@@ -70,7 +70,7 @@ public class NavigationArea : HawkNetworkBehaviour
 
         if (networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_ON_FOOD_ENTERED, RPCRecievers.ClientsIncludingHost, food.GetNetworkObject().GetNetworkID());  
+            networkObject.SendRPC(RPC_CLIENT_ON_FOOD_ENTERED, RPCRecievers.All, food.GetNetworkObject().GetNetworkID());  
         }
     }
 
@@ -84,7 +84,7 @@ public class NavigationArea : HawkNetworkBehaviour
         
         if (networkObject.IsServer())
         { 
-            networkObject.SendRPC(RPC_CLIENT_ON_FOOD_EXITED, RPCRecievers.ClientsIncludingHost, food.GetNetworkObject().GetNetworkID());
+            networkObject.SendRPC(RPC_CLIENT_ON_FOOD_EXITED, RPCRecievers.All, food.GetNetworkObject().GetNetworkID());
         }
     }
     
@@ -98,7 +98,7 @@ public class NavigationArea : HawkNetworkBehaviour
         
         if (networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_ON_PLAYER_ENTERED, RPCRecievers.ClientsIncludingHost, playerCharacter.networkObject.GetNetworkID());
+            networkObject.SendRPC(RPC_CLIENT_ON_PLAYER_ENTERED, RPCRecievers.All, playerCharacter.networkObject.GetNetworkID());
         }
     }
 
@@ -112,7 +112,7 @@ public class NavigationArea : HawkNetworkBehaviour
         
         if (networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_ON_PLAYER_EXITED, RPCRecievers.ClientsIncludingHost, playerCharacter.networkObject.GetNetworkID());
+            networkObject.SendRPC(RPC_CLIENT_ON_PLAYER_EXITED, RPCRecievers.All, playerCharacter.networkObject.GetNetworkID());
         }
     }
 

@@ -56,7 +56,7 @@ public class ObjectHolder : HawkNetworkBehaviour
         // sound and callback fire without any trigger entry.
         if(placedObject && networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_SET_CONNECTED, RPCRecievers.ManagingServer, true);
+            networkObject.SendRPC(RPC_CLIENT_SET_CONNECTED, RPCRecievers.All, true);
         }
     }
 
@@ -68,7 +68,7 @@ public class ObjectHolder : HawkNetworkBehaviour
     {
         placedObject = null;
         timeSinceLastPlaced = Time.time;
-        networkObject.SendRPC(RPC_CLIENT_SET_CONNECTED, RPCRecievers.ManagingServer, false);
+        networkObject.SendRPC(RPC_CLIENT_SET_CONNECTED, RPCRecievers.All, false);
     }
 
     void OnColliderTriggerEnter(ColliderTriggerEvent triggerEvent, Collider collider)
@@ -139,7 +139,7 @@ public class ObjectHolder : HawkNetworkBehaviour
                 }
 
                 timeSinceLastPlaced = Time.time;
-                networkObject.SendRPC(RPC_CLIENT_SET_CONNECTED, RPCRecievers.ManagingServer, true);
+                networkObject.SendRPC(RPC_CLIENT_SET_CONNECTED, RPCRecievers.All, true);
             }
         }
     }

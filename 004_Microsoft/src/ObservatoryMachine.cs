@@ -75,7 +75,7 @@ public class ObservatoryMachine : HawkNetworkBehaviour
         }
 
         // Sent to the other peers, then applied here directly.
-        networkObject.SendRPC(RPC_CLIENT_SET_NUMBER, true, RPCRecievers.AllOthersAndServer, number);
+        networkObject.SendRPC(RPC_CLIENT_SET_NUMBER, true, RPCRecievers.Others, number);
         SetNumber_Internal(number);
     }
 

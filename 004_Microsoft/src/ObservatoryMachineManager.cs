@@ -50,7 +50,7 @@ public class ObservatoryMachineManager : HawkNetworkBehaviour
 
         // Only a trigger is sent. Each client judges the dial values it holds, which the dial RPCs
         // keep in step.
-        networkObject.SendRPC(RPC_CLIENT_CHECK, RPCRecievers.AllClients);
+        networkObject.SendRPC(RPC_CLIENT_CHECK, RPCRecievers.All);
     }
 
     IEnumerator LocalPlayCorrect(List<PlayerController> nearByControllers)
@@ -139,7 +139,7 @@ public class ObservatoryMachineManager : HawkNetworkBehaviour
                     {
                         // Only players within playerDistanceRadius of the dials take part in the
                         // cutscene.
-                        var controllers = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(transform.position, playerDistanceRadius);
+                        var controllers = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(transform.position, playerDistanceRadius, true);
                         localPlayCorrectCoroutine = StartCoroutine(LocalPlayCorrect(controllers));
 
                         if (!string.IsNullOrEmpty(correctCodeSound))

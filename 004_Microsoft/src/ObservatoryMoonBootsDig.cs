@@ -96,7 +96,7 @@ public class ObservatoryMoonBootsDig : ActionInteract, IHawkNetworkSubBehaviour
 
         timeSinceLastDug = HawkNetworkManager.DefaultInstance.GetTimestep();
         // The server's timestamp is broadcast so every peer shares the same cool-down.
-        networkObject.SendRPC(RPC_CLIENT_DIG, true, RPCRecievers.AllOthersAndServer, timeSinceLastDug);
+        networkObject.SendRPC(RPC_CLIENT_DIG, true, RPCRecievers.Others, timeSinceLastDug);
 
         if (!treasureSpawnPoint)
         {

@@ -175,7 +175,7 @@ public class OfficalModeArcadeMachine : HawkNetworking.HawkNetworkBehaviour
                     int modeDataIndex = allArcadeOfficalModesData.GetIndexOfArcadeMode(modeData);
                     int mapDataIndex = modeData.GetIndexOfMap(sceneData);
 
-                    UnitySingleton<ArcadeInstance>.Instance.GetLobbyInstance().ServerSetArcadeMode(ArcadeMode.LocalAddress, null, modeDataIndex, mapDataIndex);
+                    UnitySingleton<ArcadeInstance>.Instance.GetLobbyInstance().ServerSetArcadeMode(ArcadeMode.Lobby, null, modeDataIndex, mapDataIndex);
                 }
             });
         }

@@ -163,7 +163,7 @@ public class OrderedJobSystem : HawkNetworkBehaviour
             prevOrderedDispensor.dispensorInstance.onServerJobCompleted -= OnServerActiveJobDispensorCompleted;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_SET_ACTIVE_DISPENSOR, true, RPCRecievers.AllClientsAndServer, jobDispensorIndex);
+        networkObject.SendRPC(RPC_CLIENT_SET_ACTIVE_DISPENSOR, true, RPCRecievers.All, jobDispensorIndex);
 
         SetActiveDispensorIndex_Internal(jobDispensorIndex);
 

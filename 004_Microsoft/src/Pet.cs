@@ -224,7 +224,7 @@ public class Pet : HawkNetworkBehaviour
 	{
 		if (networkObject != null && networkObject.IsServer())
 		{
-			networkObject.SendRPC(RPC_CLIENT_SET_PET_NAME, reliable: true, RPCRecievers.All, petName);
+			networkObject.SendRPC(RPC_CLIENT_SET_PET_NAME, bClearBuffered: true, RPCRecievers.All, petName);
 		}
 		SetPetName_Internal(petName);
 	}

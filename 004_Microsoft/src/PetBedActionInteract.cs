@@ -115,7 +115,7 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 	{
 		if (networkObject != null)
 		{
-			networkObject.SendRPC(RPC_SERVER_REQUEST_ENTER, RPCRecievers.ServerAndHost, playerController.networkObject.GetNetworkID());
+			networkObject.SendRPC(RPC_SERVER_REQUEST_ENTER, RPCRecievers.Server, playerController.networkObject.GetNetworkID());
 		}
 	}
 
@@ -237,9 +237,9 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 				if ((bool)petMovement)
 				{
 					pet.transform.SetPositionAndRotation(petSeatTransform.position, petSeatTransform.rotation);
-					petMovement.SetPetFollowing(bFollowing: false);
+					petMovement.SetPetFollowing(bPetFollowing: false);
 				}
-				networkObject.SendRPC(RPC_CLIENT_ASSIGN_PET, RPCRecievers.Everyone, pet.networkObject.GetNetworkID());
+				networkObject.SendRPC(RPC_CLIENT_ASSIGN_PET, RPCRecievers.All, pet.networkObject.GetNetworkID());
 			}
 		}
 	}
@@ -255,9 +255,9 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 				PetMovement petMovement = pet.GetPetMovement();
 				if ((bool)petMovement)
 				{
-					petMovement.SetPetFollowing(bFollowing: true);
+					petMovement.SetPetFollowing(bPetFollowing: true);
 				}
-				networkObject.SendRPC(RPC_CLIENT_UNASSIGN_PET, RPCRecievers.Everyone, pet.networkObject.GetNetworkID());
+				networkObject.SendRPC(RPC_CLIENT_UNASSIGN_PET, RPCRecievers.All, pet.networkObject.GetNetworkID());
 			}
 		}
 	}

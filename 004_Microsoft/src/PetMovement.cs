@@ -142,7 +142,7 @@ public class PetMovement : MonoBehaviour
         RPC_CLIENT_SET_IDLE_POSITION = networkObject.RegisterRPC(ClientSetIdlePosition);
         RPC_CLIENT_TRIGGER_FLOURISH = networkObject.RegisterRPC(ClientTriggerFlourish);
         RPC_SERVER_REQUEST_TRIGGER_FLOURISH = networkObject.RegisterRPC(ServerRequestTriggerFlourish);
-        RPC_CLIENT_SET_TARGET = networkObject.RegisterRPC(ClientSetTarget, RPCValidateMask.Host);
+        RPC_CLIENT_SET_TARGET = networkObject.RegisterRPC(ClientSetTarget, RPCValidateMask.Server);
     }
 
     protected virtual void NetworkStart(HawkNetworkObject networkObject)
@@ -459,7 +459,7 @@ public class PetMovement : MonoBehaviour
                     idlePosition.y = yGround;
                 }
 
-                networkObject.SendRPC(RPC_CLIENT_SET_IDLE_POSITION, RPCRecievers.NotHost, idlePosition);
+                networkObject.SendRPC(RPC_CLIENT_SET_IDLE_POSITION, RPCRecievers.Others, idlePosition);
             }
         }
 
@@ -608,7 +608,7 @@ public class PetMovement : MonoBehaviour
         }
 
         // Target changes go only from the host to the owner and other clients.
-        networkObject.SendRPC(RPC_CLIENT_SET_TARGET, true, RPCRecievers.MineAndNotHost, target);
+        networkObject.SendRPC(RPC_CLIENT_SET_TARGET, true, RPCRecievers.Others, target);
     }
 
     private void SetAnimationMovementSpeed(float animationMovementSpeed)
@@ -686,11 +686,11 @@ public class PetMovement : MonoBehaviour
         {
             if(networkObject.IsServer())
             {
-                networkObject.SendRPC(RPC_CLIENT_TRIGGER_FLOURISH, RPCRecievers.NotHost);
+                networkObject.SendRPC(RPC_CLIENT_TRIGGER_FLOURISH, RPCRecievers.Others);
             }
             else
             {
-                networkObject.SendRPC(RPC_SERVER_REQUEST_TRIGGER_FLOURISH, RPCRecievers.MineAndHost);
+                networkObject.SendRPC(RPC_SERVER_REQUEST_TRIGGER_FLOURISH, RPCRecievers.Server);
             }
         }
 

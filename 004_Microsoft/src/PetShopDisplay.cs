@@ -1,5 +1,6 @@
 using UnityEngine;
 using UnityEngine.AddressableAssets;
+using HawkNetworking;
 
 [DisallowMultipleComponent]
 public class PetShopDisplay : MonoBehaviour

@@ -115,7 +115,7 @@ public class PlayerBallMovement : PlayerVehicleLandMovement
                     // World-space velocity clamped to [-1, 1] for the animation blend.
                     currentVelocity.x = Mathf.Clamp(currentVelocity.x, -1, 1);
                     currentVelocity.z = Mathf.Clamp(currentVelocity.z, -1, 1);
-                    playerCharacterAnimController.UpdateDefaultAnimation(currentVelocity.x, currentVelocity.z, false);
+                    playerCharacterAnimController.UpdateDefaultAnimation(currentVelocity.x, currentVelocity.z, false, false);
                 }
             }
         }

@@ -16,7 +16,7 @@ public class PlayerBoat : PlayerVehicleSea
 	/// The host is included in the receivers. TurnEngineOn and TurnEngineOff return early when the
 	/// state is unchanged, so an echoed RPC does nothing.
 	/// </summary>
-	private const RPCRecievers CLIENT_ENGINE_STATE_RECIEVER = RPCRecievers.NonSpawnedOwners | RPCRecievers.SpawnedOwner | RPCRecievers.Host;
+	private const RPCRecievers CLIENT_ENGINE_STATE_RECIEVER = RPCRecievers.All;
 
 	public Action<bool> onEngineStateChanged;
 

@@ -357,7 +357,7 @@ public class PlayerBoatMovement : PlayerVehicleSeaMovement
 
             // Unreliable delivery is acceptable because each message carries the full state and a
             // newer one follows in about 0.1 s.
-            networkObject.SendRPCUnreliable(RPC_CLIENT_BOAT_UPDATE, RPCRecievers.NonSpawnedOwners, (boatUpdateInfo.SerializeNonAlloc()));
+            networkObject.SendRPCUnreliable(RPC_CLIENT_BOAT_UPDATE, RPCRecievers.Others, (boatUpdateInfo.SerializeNonAlloc()));
 		}
 	}
 

@@ -53,7 +53,7 @@ public class PlayerBobSledSound : PlayerVehicleSound
             return;
         }
 
-        soundInstance = CreateAudioEvent(sound);
+        soundInstance = CreateAudioEvent(sound, true, true, true);
         if (soundInstance.isValid())
         {
             soundInstance.start();
@@ -67,7 +67,7 @@ public class PlayerBobSledSound : PlayerVehicleSound
             return;
         }
 
-        DestroyAudioEvent_Stop(soundInstance);
+        DestroyAudioEvent_Stop(soundInstance, FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
         // The handle is cleared so isValid turns false and TurnEngineOn can create a new instance.
         soundInstance.clearHandle();
     }

@@ -38,7 +38,7 @@ public class PlayerBumperBoat : PlayerVehicleSea
 
         // Turning stays disabled because steering comes from the joint target rotation in the
         // movement component.
-        SetVehicleEnabled(bForwardEnabled: true, bStrafeEnabled: true, bTurnEnabled: false);
+        SetVehicleEnabled(bEnabled: true, bServerReplicate: true, bForced: false);
         onEngineOn?.Invoke();
     }
 
@@ -51,7 +51,7 @@ public class PlayerBumperBoat : PlayerVehicleSea
         bEngineOn = false;
 
         // Strafe stays enabled with the engine off; only forward drive is cut.
-        SetVehicleEnabled(bForwardEnabled: false, bStrafeEnabled: true, bTurnEnabled: false);
+        SetVehicleEnabled(bEnabled: false, bServerReplicate: true, bForced: false);
         onEngineOff?.Invoke();
     }
 }

@@ -100,7 +100,7 @@ public class PlayerBumperCarMovement : PlayerVehicleMovement
             if (networkObject.IsServer())
             {
                 // Others get it by RPC; the server has already applied it above.
-                networkObject.SendRPCUnreliable(RPC_CLIENT_CAR_UPDATE, RPCRecievers.OthersInRange, carUpdate.SerializeNonAlloc());
+                networkObject.SendRPCUnreliable(RPC_CLIENT_CAR_UPDATE, RPCRecievers.Others, carUpdate.SerializeNonAlloc());
             }
         }
     }

@@ -28,7 +28,7 @@ public class PlayerBumperCarSound : PlayerVehicleSound
     {
         if (!soundInstance.isValid())
         {
-            soundInstance = CreateAudioEvent(sound);
+            soundInstance = CreateAudioEvent(sound, true, true, true);
             if (soundInstance.isValid())
             {
                 soundInstance.start();
@@ -40,7 +40,7 @@ public class PlayerBumperCarSound : PlayerVehicleSound
     {
         if (soundInstance.isValid())
         {
-            DestroyAudioEvent_Stop(soundInstance);
+            DestroyAudioEvent_Stop(soundInstance, FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
             // The handle is cleared so TurnEngineOn can make a new instance later.
             soundInstance.clearHandle();
         }

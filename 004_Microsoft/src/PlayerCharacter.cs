@@ -159,8 +159,8 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 		RPC_CLIENT_EMOTE = networkObject.RegisterRPC(ClientEmote);
 		RPC_CLIENT_SET_IS_SLEEPING = networkObject.RegisterRPC(ClientSetIsSleeping);
 		RPC_CLIENT_SET_IS_IN_BED = networkObject.RegisterRPC(ClientSetIsInBed);
-		RPC_CLIENT_DEAD = networkObject.RegisterRPC(ClientDead,RPCValidateMask.IsFromServer);
-		RPC_SERVER_SET_PLAYER_IN_CUTSCENE = networkObject.RegisterRPC(ServerSetPlayerInCutscene, RPCValidateMask.IsFromOwner);
+		RPC_CLIENT_DEAD = networkObject.RegisterRPC(ClientDead,RPCValidateMask.Server);
+		RPC_SERVER_SET_PLAYER_IN_CUTSCENE = networkObject.RegisterRPC(ServerSetPlayerInCutscene, RPCValidateMask.Owner);
 	}
 	
 	public void AssignPlayerController(PlayerController playerController) {
@@ -173,7 +173,7 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 		AssignCallbacks(playerController);
 		if (playerController.IsLocal()) {
 			if (characterNameTag) {
-				characterNameTag.SetVisible(visible: false, playerController.GetLocalPlayerid());
+				characterNameTag.SetVisible(bVisible: false, playerController.GetLocalPlayerid());
 			}
 		}
 		onPlayerControllerAssigned?.Invoke(playerController);
@@ -227,7 +227,7 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 		}
 		// Clients learn of the death through this reliable RPC, which RegisterRPCs accepts only
 		// from the server.
-		networkObject.SendRPC(RPC_CLIENT_DEAD, reliable: true, RPCRecievers.Host);
+		networkObject.SendRPC(RPC_CLIENT_DEAD, bClearBuffered: true, RPCRecievers.All);
 		if ((bool)playerController) {
 			// The death is reported when the network object is actually destroyed, not now, and
 			// only if the controller still points at this character. A controller that has already
@@ -419,7 +419,7 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 			return;
 		}
 		SetIsInBed_Internal(bIsInBed, bedMode);
-		networkObject.SendRPC(RPC_CLIENT_SET_IS_IN_BED, reliable: true, RPCRecievers.Others, HawkNetworkManager.DefaultInstance.GetTimestep(),bIsInBed);
+		networkObject.SendRPC(RPC_CLIENT_SET_IS_IN_BED, bClearBuffered: true, RPCRecievers.Others, HawkNetworkManager.DefaultInstance.GetTimestep(),bIsInBed);
 	}
 	
 	private void SetIsInBed_Internal(bool bIsInBed, CharacterBedMode bedMode) {
@@ -456,7 +456,7 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 			return;
 		}
 		SetIsSleeping_Internal(bIsSleeping);
-		networkObject.SendRPC(RPC_CLIENT_SET_IS_SLEEPING, reliable: true, RPCRecievers.Others, bIsSleeping);
+		networkObject.SendRPC(RPC_CLIENT_SET_IS_SLEEPING, bClearBuffered: true, RPCRecievers.Others, bIsSleeping);
 	}
 	
 	private void SetIsSleeping_Internal(bool bIsSleeping) {
@@ -663,10 +663,10 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 						if (!string.IsNullOrEmpty(text)) {
 							List<NPCDialogLineData> list = new List<NPCDialogLineData>();
 							NPCDialogLineData lineData = default(NPCDialogLineData);
-							lineData.lineType = (!emoteData.emoteAngry) ? NPCDialogLineType.Idle : NPCDialogLineType.Angry;
+							lineData.lineType = (!emoteData.emoteAngry) ? NPCDialogLineType.Normal : NPCDialogLineType.Angry;
 							lineData.SetText(text);
 							list.Add(lineData);
-							dialog.PlayDialog(list, NPCDialogType.Interrupt, bIsDialogInWorld: true, this);
+							dialog.PlayDialog(list, NPCDialogType.Interrupt, bClearPrevious: true, this);
 						}
 					}
 					if (!string.IsNullOrEmpty(emoteData.emoteSound)) {

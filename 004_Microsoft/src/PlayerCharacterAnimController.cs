@@ -193,7 +193,7 @@ public class PlayerCharacterAnimController : MonoBehaviour
         if (networkObject == null)
             return;
 
-        if (emote == EmoteType.NONE && overrideController == null)
+        if (emote == EmoteType.None && overrideController == null)
         {
             return;
         }

@@ -78,7 +78,7 @@ public class PlayerCharacterNetworkPositionPatcher : MonoBehaviour
         // replaces any that was lost.
         playerCharacter.networkObject.SendRPCUnreliable(
             RPC_CLIENT_CHARACTER_NETWORK_POSITION_PATCHER,
-            RPCRecievers.RemoteClients,
+            RPCRecievers.Others,
             transformPositions.SerializeNonAlloc()
         );
     }

@@ -288,7 +288,7 @@ public class PlayerCharacterSound : MonoBehaviour
         // them from relaying it again.
         if (networkObject is not null && networkObject.IsServer())
         {
-            networkObject.SendRPCUnreliable(RPC_CLIENT_PLAYERCHARACTER_IMPACT_VELOCITY, RPCRecievers.RemoteClients,
+            networkObject.SendRPCUnreliable(RPC_CLIENT_PLAYERCHARACTER_IMPACT_VELOCITY, RPCRecievers.Others,
                 impact);
         }
     }
@@ -301,7 +301,7 @@ public class PlayerCharacterSound : MonoBehaviour
         if (bNetworked)
         {
             // Remote peers only, so the caller plays it once below and is not echoed back.
-            networkObject.SendRPC(RPC_CLIENT_PLAYERCHARACTER_FART, RPCRecievers.RemoteClients, pitch, bEcho);
+            networkObject.SendRPC(RPC_CLIENT_PLAYERCHARACTER_FART, RPCRecievers.Others, pitch, bEcho);
         }
 
         PlayFartInternal(pitch, bEcho);
@@ -382,7 +382,7 @@ public class PlayerCharacterSound : MonoBehaviour
             }
 
             networkObject.SendRPC(RPC_CLIENT_PLAYERCHARACTER_SOUND_EVENT,
-                RPCRecievers.RemoteClients, (byte)soundEvent);
+                RPCRecievers.Others, (byte)soundEvent);
 
             return;
         }
@@ -396,7 +396,7 @@ public class PlayerCharacterSound : MonoBehaviour
         }
 
         networkObject.SendRPCUnreliable(RPC_CLIENT_PLAYERCHARACTER_SOUND_EVENT,
-            RPCRecievers.RemoteClients, (byte)soundEvent);
+            RPCRecievers.Others, (byte)soundEvent);
     }
 
     /// <summary>

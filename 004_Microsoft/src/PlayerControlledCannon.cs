@@ -217,7 +217,7 @@ public class PlayerControlledCannon : MonoBehaviour
 
                     // The fire sound is sent only after a spawn that produced a rigidbody, so
                     // failed shots stay silent.
-                    networkObject.SendRPC(RPC_CLIENT_FIRE, RPCRecievers.Everyone);
+                    networkObject.SendRPC(RPC_CLIENT_FIRE, RPCRecievers.All);
                 }
             }
         }, prefabFirePoint.transform.position, prefabFirePoint.transform.rotation);

@@ -320,12 +320,12 @@ public class PlayerController : HawkNetworkBehaviour
         RPC_CLIENT_FOCUS_CAMERA = networkObject.RegisterRPC(ClientFocusCamera);
         RPC_CLIENT_NAME_UPDATE = networkObject.RegisterRPC(ClientUpdateName);
         RPC_CLIENT_GAME_STATE_READY = networkObject.RegisterRPC(ClientGameStateReady);
-        RPC_CLIENT_UPDATE_PLAYER_TRANSFORM = networkObject.RegisterRPC(ClientUpdatePlayerTransform, RPCValidateMask.Timestep);
+        RPC_CLIENT_UPDATE_PLAYER_TRANSFORM = networkObject.RegisterRPC(ClientUpdatePlayerTransform, RPCValidateMask.None);
         RPC_SERVER_ON_FREE_CAM_SELECT = networkObject.RegisterRPC(ServerOnFreeCamSelect);
         RPC_SERVER_SEND_PERSISTENT_DATA = networkObject.RegisterRPC(ServerSendPersistentData);
-        RPC_CLIENT_PLAYER_CHARACTER_SPAWNED = networkObject.RegisterRPC(ClientPlayerCharacterSpawned, RPCValidateMask.Timestep);
+        RPC_CLIENT_PLAYER_CHARACTER_SPAWNED = networkObject.RegisterRPC(ClientPlayerCharacterSpawned, RPCValidateMask.None);
         RPC_CLIENT_ON_FREE_CAM_SELECT = networkObject.RegisterRPC(ClientOnFreeCamSelect);
-        RPC_CLIENT_REQUEST_LOAD_SAVE = networkObject.RegisterRPC(ClientRequestLoadSave, RPCValidateMask.Timestep);
+        RPC_CLIENT_REQUEST_LOAD_SAVE = networkObject.RegisterRPC(ClientRequestLoadSave, RPCValidateMask.None);
         RPC_CLIENT_ON_SERVER_PERSISTENT_DATA_LOADED = networkObject.RegisterRPC(ClientOnServerPersistentDataLoaded);
         RPC_SERVER_SET_ALLOWED_PLAYER_CHARACTER = networkObject.RegisterRPC(ServerSetAllowedPlayerCharacter);
         RPC_CLIENT_SET_RESPAWN_SYSTEM = networkObject.RegisterRPC(ClientSetRespawnSystem);
@@ -333,7 +333,7 @@ public class PlayerController : HawkNetworkBehaviour
         RPC_CLIENT_SET_CAMERA_SHAKE = networkObject.RegisterRPC(ClientSetCameraShake);
         RPC_CLIENT_UPDATE_OWNER_CLOTHES = networkObject.RegisterRPC(ClientUpdateOwnerClothes);
         RPC_CLIENT_PLAYER_CHARACER_DESTROYED = networkObject.RegisterRPC(ClientPlayerCharacterDestroyed);
-        RPC_CLIENT_SET_HAS_PLAYER_LOADED = networkObject.RegisterRPC(ClientSetHasPlayerLoaded, RPCValidateMask.Owner | RPCValidateMask.Host);
+        RPC_CLIENT_SET_HAS_PLAYER_LOADED = networkObject.RegisterRPC(ClientSetHasPlayerLoaded, RPCValidateMask.Owner | RPCValidateMask.Server);
         RPC_CLIENT_SET_ALLOWED_TO_RESPAWN = networkObject.RegisterRPC(ClientSetAllowedToRespawn);
     }
 
@@ -371,7 +371,7 @@ public class PlayerController : HawkNetworkBehaviour
         base.NetworkPost(networkObject);
 
         if (networkObject.IsOwner())
-            networkObject.SendRPC(RPC_CLIENT_SET_HAS_PLAYER_LOADED, RPCRecievers.Server | RPCRecievers.Host);
+            networkObject.SendRPC(RPC_CLIENT_SET_HAS_PLAYER_LOADED, RPCRecievers.Server);
 
         UnitySingleton<GameInstance>.Instance.Assign(this);
     }
@@ -543,7 +543,7 @@ public class PlayerController : HawkNetworkBehaviour
 
                 ServerLoadSavedClothesOnActivePlayer();
 
-                networkObject.SendRPC(RPC_CLIENT_PLAYER_CHARACTER_SPAWNED, true, RPCRecievers.Owner | RPCRecievers.Host, HawkNetworkManager.DefaultInstance.GetTimestep(), playerCharacter.networkObject.GetNetworkID());
+                networkObject.SendRPC(RPC_CLIENT_PLAYER_CHARACTER_SPAWNED, true, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), playerCharacter.networkObject.GetNetworkID());
             }
 
             onSpawned?.Invoke(playerCharacter);
@@ -577,7 +577,7 @@ public class PlayerController : HawkNetworkBehaviour
                 playerCharacter.networkObject.Destroy(1f);
             }
 
-            networkObject.SendRPC(RPC_CLIENT_PLAYER_CHARACER_DESTROYED, RPCRecievers.None, playerCharacter.networkObject.GetNetworkID());
+            networkObject.SendRPC(RPC_CLIENT_PLAYER_CHARACER_DESTROYED, RPCRecievers.All, playerCharacter.networkObject.GetNetworkID());
 
             onServerPlayerDestroyed?.Invoke(this, playerCharacter);
         }
@@ -1083,10 +1083,10 @@ public class PlayerController : HawkNetworkBehaviour
             return;
 
         //this is to allow clients to handle their own respawn position so that the server is not authoritive
-        if (respawnSystemOption == -1 && respawnSystem && respawnSystem.HandleRespawning(this))
+        if (respawnSystemOption == -1 && respawnSystem && respawnSystem.HandleRespawning(this, true))
             return;
 
-        networkObject.SendRPC(RPC_SERVER_RESPAWN_PLAYER_CHARACTER, RPCRecievers.Server | RPCRecievers.Host, respawnSystemOption);
+        networkObject.SendRPC(RPC_SERVER_RESPAWN_PLAYER_CHARACTER, RPCRecievers.Server, respawnSystemOption);
     }
 
     public void ServerGameStateReady(BaseGameState baseGameState)
@@ -1111,7 +1111,7 @@ public class PlayerController : HawkNetworkBehaviour
             return;
 
         if (playerPersistentData != null)
-            networkObject.SendRPC(RPC_SERVER_SEND_PERSISTENT_DATA, RPCRecievers.Server | RPCRecievers.Host, playerPersistentData.SerializeNonAlloc());
+            networkObject.SendRPC(RPC_SERVER_SEND_PERSISTENT_DATA, RPCRecievers.Server, playerPersistentData.SerializeNonAlloc());
     }
 
     public void ClientFreeCameraSelectPressed()
@@ -1122,7 +1122,7 @@ public class PlayerController : HawkNetworkBehaviour
         if (disableFreeCameraHandles.Count > 0)
             return;
 
-        networkObject.SendRPC(RPC_SERVER_ON_FREE_CAM_SELECT, RPCRecievers.Server | RPCRecievers.Host, true);
+        networkObject.SendRPC(RPC_SERVER_ON_FREE_CAM_SELECT, RPCRecievers.Server, true);
     }
 
     /// <summary> 
@@ -1133,7 +1133,7 @@ public class PlayerController : HawkNetworkBehaviour
         if (!networkObject.IsOwner() && !networkObject.IsServer())
             return;
 
-        networkObject.SendRPC(RPC_SERVER_ON_FREE_CAM_SELECT, RPCRecievers.Server | RPCRecievers.Host, false);
+        networkObject.SendRPC(RPC_SERVER_ON_FREE_CAM_SELECT, RPCRecievers.Server, false);
     }
 
     //Server only
@@ -1148,7 +1148,7 @@ public class PlayerController : HawkNetworkBehaviour
         HawkNetworkBehaviour networkBehaviour = playerTransform.GetComponentElseParent<HawkNetworkBehaviour>();
         if (networkBehaviour != null)
             networkObject.SendRPC(RPC_CLIENT_UPDATE_PLAYER_TRANSFORM, true,
-                RPCRecievers.NonOwner | RPCRecievers.NonHost | RPCRecievers.Server, 
+                RPCRecievers.All, 
                 HawkNetworkManager.DefaultInstance.GetTimestep(),
                 networkBehaviour.networkObject.GetNetworkID());
     }
@@ -1260,7 +1260,7 @@ public class PlayerController : HawkNetworkBehaviour
             onServerPersistentDataLoaded?.Invoke(this, playerPersistentData);
         }
 
-        networkObject.SendRPC(RPC_CLIENT_ON_SERVER_PERSISTENT_DATA_LOADED, RPCRecievers.NonOwner);
+        networkObject.SendRPC(RPC_CLIENT_ON_SERVER_PERSISTENT_DATA_LOADED, RPCRecievers.Others);
     }
 
     protected virtual void ClientUpdatePlayerTransform(HawkNetReader reader, HawkRPCInfo info)
@@ -1612,7 +1612,7 @@ public class PlayerController : HawkNetworkBehaviour
             return;
 
         this.playerName = playerName;
-        networkObject.SendRPC(RPC_CLIENT_NAME_UPDATE, true, RPCRecievers.Server | RPCRecievers.NonOwner, HawkNetworkManager.DefaultInstance.GetTimestep(), playerName);
+        networkObject.SendRPC(RPC_CLIENT_NAME_UPDATE, true, RPCRecievers.Others, HawkNetworkManager.DefaultInstance.GetTimestep(), playerName);
         OnPlayerNameUpdated(playerName);
     }
 
@@ -1740,7 +1740,7 @@ public class PlayerController : HawkNetworkBehaviour
 
             //Only worry about calling this RPC if we are the client and not the server.
             if (!networkObject.IsServer() && networkObject.IsOwner())
-                networkObject.SendRPC(RPC_SERVER_SET_ALLOWED_PLAYER_CHARACTER, RPCRecievers.Server | RPCRecievers.Host, bAllowedPlayerCharacter);
+                networkObject.SendRPC(RPC_SERVER_SET_ALLOWED_PLAYER_CHARACTER, RPCRecievers.Server, bAllowedPlayerCharacter);
         }
     }
 

@@ -72,14 +72,14 @@ public class PlayerControllerEmployment : HawkNetworkSubBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_UPDATE_MONEY = networkObject.RegisterRPC(ClientUpdateMoney, RPCValidateMask.SERVER);
+        RPC_CLIENT_UPDATE_MONEY = networkObject.RegisterRPC(ClientUpdateMoney, RPCValidateMask.Server);
 
         RPC_CLIENT_SET_PERSONAL_VEHICLE = networkObject.RegisterRPC(ClientSetPersonalVehicle);
 
         // Quit requests come from the owner. A host that owns this player passes as server.
-        RPC_SERVER_REQUEST_QUIT_JOB = networkObject.RegisterRPC(ServerRequestQuitJob, RPCValidateMask.OWNER | RPCValidateMask.SERVER);
+        RPC_SERVER_REQUEST_QUIT_JOB = networkObject.RegisterRPC(ServerRequestQuitJob, RPCValidateMask.Owner | RPCValidateMask.Server);
 
-        RPC_SERVER_ALLOWED_JOB = networkObject.RegisterRPC(ServerAllowedJob, RPCValidateMask.OWNER);
+        RPC_SERVER_ALLOWED_JOB = networkObject.RegisterRPC(ServerAllowedJob, RPCValidateMask.Owner);
     }
 
     public override void NetworkStart(HawkNetworkObject networkObject)
@@ -110,7 +110,7 @@ public class PlayerControllerEmployment : HawkNetworkSubBehaviour
 
         if (bShowPrompt)
         { 
-            networkObject.SendRPC(RPC_SERVER_REQUEST_QUIT_JOB, RPCRecievers.SERVER);
+            networkObject.SendRPC(RPC_SERVER_REQUEST_QUIT_JOB, RPCRecievers.Server);
         }
         else
         { 
@@ -199,7 +199,7 @@ public class PlayerControllerEmployment : HawkNetworkSubBehaviour
 
         if (networkObject.IsServer() && !networkObject.IsOwner())
         {
-            networkObject.SendRPC(RPC_CLIENT_UPDATE_MONEY, RPCRecievers.OWNER, amount);
+            networkObject.SendRPC(RPC_CLIENT_UPDATE_MONEY, RPCRecievers.Owner, amount);
         }
     }
 
@@ -432,7 +432,7 @@ public class PlayerControllerEmployment : HawkNetworkSubBehaviour
         bIsAllowedJobs = bAllowedJob;
         // Sends a timestep with the state so the server can discard messages that arrive out of
         // order.
-        networkObject.SendRPC(RPC_SERVER_ALLOWED_JOB, RPCRecievers.SERVER, HawkNetworkManager.DefaultInstance.GetTimestep(), bAllowedJob);
+        networkObject.SendRPC(RPC_SERVER_ALLOWED_JOB, RPCRecievers.Server, HawkNetworkManager.DefaultInstance.GetTimestep(), bAllowedJob);
     }
 
     public void SetPersonalVehicle(PlayerVehicle _personalVehicle)
@@ -508,11 +508,11 @@ public class PlayerControllerEmployment : HawkNetworkSubBehaviour
             {
                 // The id is written only when a vehicle is assigned, which matches the reader, as
                 // it reads the id only when the boolean is true.
-                networkObject.SendRPC(RPC_CLIENT_SET_PERSONAL_VEHICLE, RPCRecievers.OWNER, _personalVehicle != null, _personalVehicle.networkObject.GetNetworkID());
+                networkObject.SendRPC(RPC_CLIENT_SET_PERSONAL_VEHICLE, RPCRecievers.Owner, _personalVehicle != null, _personalVehicle.networkObject.GetNetworkID());
             }
             else
             {
-                networkObject.SendRPC(RPC_CLIENT_SET_PERSONAL_VEHICLE, RPCRecievers.OWNER, _personalVehicle != null);
+                networkObject.SendRPC(RPC_CLIENT_SET_PERSONAL_VEHICLE, RPCRecievers.Owner, _personalVehicle != null);
             }
         }
     }

@@ -75,7 +75,7 @@ public class PlayerControllerPet : MonoBehaviour
 
     void RegisterRPCs(HawkNetworkObject networkObject)
     {
-        RPC_CLIENT_ON_PET_SPAWNED = networkObject.RegisterRPC(ClientOnPetSpawned, RPCValidateMask.ServerOnly);
+        RPC_CLIENT_ON_PET_SPAWNED = networkObject.RegisterRPC(ClientOnPetSpawned, RPCValidateMask.Server);
         RPC_SERVER_SET_ACTIVE_PET = networkObject.RegisterRPC(ServerSetActivePet, RPCValidateMask.Server | RPCValidateMask.Owner);
     }
 
@@ -409,7 +409,7 @@ public class PlayerControllerPet : MonoBehaviour
                     OnPetSpawned(pet);
                     onPetSpawned?.Invoke(pet);
 
-                    this.networkObject.SendRPC(RPC_CLIENT_ON_PET_SPAWNED, true, RPCRecievers.OwnersOnly | RPCRecievers.Server, pet.networkObject.GetNetworkID());
+                    this.networkObject.SendRPC(RPC_CLIENT_ON_PET_SPAWNED, true, RPCRecievers.All, pet.networkObject.GetNetworkID());
 
                     if (bTryPutInHouseBed)
                     {

@@ -17,9 +17,9 @@ public class PlayerControllerSpectate : HawkNetworkSubBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_SET_SPECTATING = networkObject.RegisterRPC(ClientSetSpectating, RPCValidateMask.ServerOnly);
+        RPC_CLIENT_SET_SPECTATING = networkObject.RegisterRPC(ClientSetSpectating, RPCValidateMask.Server);
         RPC_SERVER_CHANGE_SPECTATOR = networkObject.RegisterRPC(ServerChangeSpectator, RPCValidateMask.Server | RPCValidateMask.Owner);
-        RPC_CLIENT_SET_SPECTATOR = networkObject.RegisterRPC(ClientSetSpectator, RPCValidateMask.ServerOnly);
+        RPC_CLIENT_SET_SPECTATOR = networkObject.RegisterRPC(ClientSetSpectator, RPCValidateMask.Server);
     }
 
     public override void NetworkStart(HawkNetworkObject networkObject)

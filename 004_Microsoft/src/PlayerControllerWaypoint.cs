@@ -49,8 +49,8 @@ public class PlayerControllerWaypoint : HawkNetworkSubBehaviour
 	public override void RegisterRPCs(HawkNetworkObject networkObject)
 	{
 		base.RegisterRPCs(networkObject);
-		RPC_CLIENT_SET_WAYPOINT = networkObject.RegisterRPC(ClientSetWaypoint, RPCValidateMask.OWNER);
-		RPC_SERVER_SET_WAYPOINT = networkObject.RegisterRPC(ServerSetWaypoint, RPCValidateMask.SERVER);
+		RPC_CLIENT_SET_WAYPOINT = networkObject.RegisterRPC(ClientSetWaypoint, RPCValidateMask.Server);
+		RPC_SERVER_SET_WAYPOINT = networkObject.RegisterRPC(ServerSetWaypoint, RPCValidateMask.Owner);
 	}
 
 	public override void NetworkStart(HawkNetworkObject networkObject)
@@ -427,11 +427,11 @@ public class PlayerControllerWaypoint : HawkNetworkSubBehaviour
 		serverTimestepSetWaypoint = timestep;
 		if(state)
 		{
-			networkObject.SendRPC(RPC_CLIENT_SET_WAYPOINT, RPCRecievers.OwnerAndServerExclusion, timestep, state, reader.ReadVector3());
+			networkObject.SendRPC(RPC_CLIENT_SET_WAYPOINT, RPCRecievers.Others, timestep, state, reader.ReadVector3());
 		}
 		else
 		{
-			networkObject.SendRPC(RPC_CLIENT_SET_WAYPOINT, RPCRecievers.OwnerAndServerExclusion, timestep, state);
+			networkObject.SendRPC(RPC_CLIENT_SET_WAYPOINT, RPCRecievers.Others, timestep, state);
 		}
 	}
 

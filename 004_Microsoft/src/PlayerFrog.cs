@@ -21,7 +21,7 @@ public class PlayerFrog : HawkNetworkBehaviour
     protected override void RegisterRPCs(HawkNetworkObject networkObject)
     {
         base.RegisterRPCs(networkObject);
-        RPC_CLIENT_ASSIGN_CONTROLLER = networkObject.RegisterRPC(ClientAssignController, RPCValidateMask.Host);
+        RPC_CLIENT_ASSIGN_CONTROLLER = networkObject.RegisterRPC(ClientAssignController, RPCValidateMask.Server);
         RPC_SERVER_REQUEST_TURN_BACK = networkObject.RegisterRPC(ServerRequestTurnBack);
         RPC_CLIENT_PLAY_REAPPEAR_PLAYER = networkObject.RegisterRPC(ClientPlayReappearPlayer);
     }
@@ -55,7 +55,7 @@ public class PlayerFrog : HawkNetworkBehaviour
 
         // Passes the network ID rather than an object so clients can resolve the controller once
         // it exists locally.
-        networkObject.SendRPC(RPC_CLIENT_ASSIGN_CONTROLLER, true, RPCRecievers.AllClients, playerController.networkObject.GetNetworkID());
+        networkObject.SendRPC(RPC_CLIENT_ASSIGN_CONTROLLER, true, RPCRecievers.All, playerController.networkObject.GetNetworkID());
 
         IEnumerator CorrectionCoroutine()
         {
@@ -231,7 +231,7 @@ public class PlayerFrog : HawkNetworkBehaviour
                     PlayerCharacterSpawnPoint spawnPoint = gameObject.AddComponent<PlayerCharacterSpawnPoint>();
                     gamemode.RespawnPlayerCharacter(playerController, spawnPoint, true);
 
-                    networkObject.SendRPC(RPC_CLIENT_PLAY_REAPPEAR_PLAYER, RPCRecievers.Everyone);
+                    networkObject.SendRPC(RPC_CLIENT_PLAY_REAPPEAR_PLAYER, RPCRecievers.All);
                 }
             }
         }

@@ -51,7 +51,7 @@ public class PlayerHelicopter : PlayerVehicleAir
         if (IsServer())
         {
             // Only the server sends. The bool payload tells clients which sound state to use.
-            networkObject.SendRPC(RPC_CLIENT_ENGINE_STATE, true, RPCRecievers.AllClients, true);
+            networkObject.SendRPC(RPC_CLIENT_ENGINE_STATE, true, RPCRecievers.All, true);
         }
 
         SetVehicleEnabled(true, true, false);
@@ -66,7 +66,7 @@ public class PlayerHelicopter : PlayerVehicleAir
 
         if (IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_ENGINE_STATE, true, RPCRecievers.AllClients, false);
+            networkObject.SendRPC(RPC_CLIENT_ENGINE_STATE, true, RPCRecievers.All, false);
         }
 
         SetVehicleEnabled(false, true, false);

@@ -459,8 +459,8 @@ public class PlayerHelicopterMovement : PlayerVehicleAirMovement
 
 			// Hints are keyed by this component and action name, so StopControlling must remove
 			// the same two action names.
-			hint.AddHint(this, helicopterActions[0], upHint);
-			hint.AddHint(this, helicopterActions[1], downHint);
+			hint.AddHint(this, helicopterActions[0], upHint, null);
+			hint.AddHint(this, helicopterActions[1], downHint, null);
 		}
 	}
 

@@ -170,7 +170,7 @@ public class PlayerHotAirBalloonMovement : PlayerVehicleAirMovement
             if (cameraFocusVehicle)
             {
                 input.cameraYAxis = cameraFocusVehicle.GetRotationEulers().y;
-                networkObject.SendRPCUnreliable(RPC_SERVER_DRIVER_INPUT, RPCRecievers.ServerAndOtherClients, input.SerializeNonAlloc());
+                networkObject.SendRPCUnreliable(RPC_SERVER_DRIVER_INPUT, RPCRecievers.Others, input.SerializeNonAlloc());
             }
         }
     }

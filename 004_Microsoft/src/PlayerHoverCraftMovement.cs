@@ -111,7 +111,7 @@ public class PlayerHoverCraftMovement : PlayerVehicleSeaMovement
 
             // Unreliable and sent to clients only, so a lost packet just leaves the previous speed
             // in place until the next one arrives.
-            networkObject.SendRPCUnreliable(RPC_CLIENT_UPDATE, RPCRecievers.NotServer, currentUpdate.SerializeNonAlloc());
+            networkObject.SendRPCUnreliable(RPC_CLIENT_UPDATE, RPCRecievers.Others, currentUpdate.SerializeNonAlloc());
         }
     }
 

@@ -39,7 +39,7 @@ public class PlayerHoverCraftSound : PlayerVehicleSound
             return;
         }
         
-        engineInstance = CreateAudioEvent(engineSound);
+        engineInstance = CreateAudioEvent(engineSound, true, true, true);
         engineInstance.start();
     }
 

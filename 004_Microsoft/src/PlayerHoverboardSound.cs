@@ -32,7 +32,7 @@ public class PlayerHoverboardSound : PlayerVehicleSound
             return;
         }
         
-        engineInstance = CreateAudioEvent(engineSound);
+        engineInstance = CreateAudioEvent(engineSound, true, true, true);
         engineInstance.start();
     }
 
@@ -78,7 +78,7 @@ public class PlayerHoverboardSound : PlayerVehicleSound
             return;
         }
 
-        PlayOneShot(impactSound, setupCallback: (s) =>
+        PlayOneShot(impactSound, true, true, true, onCreated: (s) =>
         {
             // The surface is passed to FMOD as its byte value.
             s.setParameterByName("ImpactSurface", (byte)surface);

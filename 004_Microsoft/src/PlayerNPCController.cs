@@ -39,14 +39,14 @@ public class PlayerNPCController : HawkNetworkSubBehaviour
         base.RegisterRPCs(networkObject);
         RPC_CLIENT_NPC_ANIMATION = networkObject.RegisterRPC(ClientNPCAnimation);
 
-        registerRPCs?.Invoke(ref networkObject);
+        registerRPCs?.Invoke(networkObject);
     }
 
     public override void NetworkStart(HawkNetworkObject networkObject)
     {
         base.NetworkStart(networkObject);
 
-        networkStart?.Invoke(ref networkObject);
+        networkStart?.Invoke(networkObject);
     }
 
     private void OnEnable()
@@ -100,7 +100,7 @@ public class PlayerNPCController : HawkNetworkSubBehaviour
         // current animation.
         if (networkObject != null && networkObject.IsServer() && bReplicate)
         {
-            networkObject.SendRPC(RPC_CLIENT_NPC_ANIMATION, true, RPCRecievers.OthersOrServer, playerNPCAnimation.SerializeNonAlloc());
+            networkObject.SendRPC(RPC_CLIENT_NPC_ANIMATION, true, RPCRecievers.OthersBuffered, playerNPCAnimation.SerializeNonAlloc());
         }
     }
 

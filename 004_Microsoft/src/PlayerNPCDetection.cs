@@ -311,7 +311,7 @@ public class PlayerNPCDetection : HawkNetworkSubBehaviour
                     detectionIconSpotted.gameObject.SetActive(true);
                 }
                 // Plays the sound only when the visibility renderer exists and is not Hidden.
-                if (visibilityRenderer && visibilityRenderer.GetVisibility() != LevelPoint.LevelPointVisibility.Hidden && !string.IsNullOrEmpty(spottedSound))
+                if (visibilityRenderer && visibilityRenderer.GetVisibility() != PlayerVisibility.None && !string.IsNullOrEmpty(spottedSound))
                 {
                     RuntimeManager.PlayOneShot(spottedSound, transform.position);
                 }
@@ -333,7 +333,7 @@ public class PlayerNPCDetection : HawkNetworkSubBehaviour
                 {
                     detectionIconSpotted.gameObject.SetActive(false);
                 }
-                if (visibilityRenderer && visibilityRenderer.GetVisibility() != LevelPoint.LevelPointVisibility.Hidden && !string.IsNullOrEmpty(suspiciousSound))
+                if (visibilityRenderer && visibilityRenderer.GetVisibility() != PlayerVisibility.None && !string.IsNullOrEmpty(suspiciousSound))
                 {
                     RuntimeManager.PlayOneShot(suspiciousSound, transform.position);
                 }
@@ -355,7 +355,7 @@ public class PlayerNPCDetection : HawkNetworkSubBehaviour
                 {
                     detectionIconSpotted.gameObject.SetActive(false);
                 }
-                if (visibilityRenderer && visibilityRenderer.GetVisibility() != LevelPoint.LevelPointVisibility.Hidden && !string.IsNullOrEmpty(caughtSound))
+                if (visibilityRenderer && visibilityRenderer.GetVisibility() != PlayerVisibility.None && !string.IsNullOrEmpty(caughtSound))
                 {
                     RuntimeManager.PlayOneShot(caughtSound, transform.position);
                 }

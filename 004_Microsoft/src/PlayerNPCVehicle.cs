@@ -23,7 +23,7 @@ public class PlayerNPCVehicle : HawkNetworkSubBehaviour
 
         // Only the server may send the attach RPC; the request RPC has no validate mask so any
         // client can ask.
-        RPC_CLIENT_ATTACH_NPC_VEHICLE = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(ClientAttachNPCVehicle), RPCValidateMask.IsServer);
+        RPC_CLIENT_ATTACH_NPC_VEHICLE = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(ClientAttachNPCVehicle), RPCValidateMask.Server);
         RPC_SERVER_REQUEST_ATTACH_NPC_VEHICLE = networkObject.RegisterRPC(new HawkNetworkObject.RPCCallback(ServerRequestAttachNPCVehicle));
     }
 
@@ -176,9 +176,9 @@ public class PlayerNPCVehicle : HawkNetworkSubBehaviour
                                             }
 
                                             // The spawned ragdoll is removed after 5 seconds.
-                                            s.gameObject.VanishAndDestroy(5);
+                                            VanishComponent.VanishAndDestroy(s.gameObject, 5);
                                         }
-                                    }, exitSeat.position, exitSeat.rotation, null, true, false, hostOnly: true);
+                                    }, exitSeat.position, exitSeat.rotation, null, true, false, bCheckChunk: true);
                                 }
                             }
                         }

@@ -87,7 +87,7 @@ public class PlayerPlane : PlayerVehicleAir
             playerPlaneSound.TurnEngineOn();
 
         if (networkObject.IsServer())
-            networkObject.SendRPC(RPC_CLIENT_ENGINE_STATE, true, RPCRecievers.Clients, true);
+            networkObject.SendRPC(RPC_CLIENT_ENGINE_STATE, true, RPCRecievers.All, true);
 
         SetVehicleEnabled(true, true);
     }
@@ -101,7 +101,7 @@ public class PlayerPlane : PlayerVehicleAir
             playerPlaneSound.TurnEngineOff();
 
         if (networkObject.IsServer())
-            networkObject.SendRPC(RPC_CLIENT_ENGINE_STATE, true, RPCRecievers.Clients, false);
+            networkObject.SendRPC(RPC_CLIENT_ENGINE_STATE, true, RPCRecievers.All, false);
 
         SetVehicleEnabled(false, true);
     }

@@ -255,14 +255,14 @@ public class PlayerPlaneJet : HawkNetworkSubBehaviour
         {
             // The server sends to clients. A client sends only when it is the local driver, to the
             // server and the other clients.
-            networkObject.SendRPC(RPC_CLIENT_SET_GEARS_DOWN, true, RPCRecievers.Clients, bGearsDown);
+            networkObject.SendRPC(RPC_CLIENT_SET_GEARS_DOWN, true, RPCRecievers.All, bGearsDown);
         }
         else if (playerPlane)
         {
             PlayerController playerController = playerPlane.GetDriverPlayerController();
             if (playerController && playerController.IsLocal())
             {
-                networkObject.SendRPC(RPC_CLIENT_SET_GEARS_DOWN, RPCRecievers.ServerAndOtherClients, bGearsDown);
+                networkObject.SendRPC(RPC_CLIENT_SET_GEARS_DOWN, RPCRecievers.Others, bGearsDown);
             }
         }
     }

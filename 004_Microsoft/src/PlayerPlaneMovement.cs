@@ -118,7 +118,7 @@ public class PlayerPlaneMovement : PlayerVehicleAirMovement
         if (networkObject != null && networkObject.IsServer())
         {
             // Sent as reliable, so a missed water transition never leaves clients out of sync.
-            networkObject.SendRPC(RPC_CLIENT_SET_IS_ON_WATER, true, RPCRecievers.AllPlayersInGame, bIsOnWater);
+            networkObject.SendRPC(RPC_CLIENT_SET_IS_ON_WATER, true, RPCRecievers.All, bIsOnWater);
         }
     }
 
@@ -129,7 +129,7 @@ public class PlayerPlaneMovement : PlayerVehicleAirMovement
         bIsOnWater = false;
         if (networkObject != null && networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_SET_IS_ON_WATER, true, RPCRecievers.AllPlayersInGame, bIsOnWater);
+            networkObject.SendRPC(RPC_CLIENT_SET_IS_ON_WATER, true, RPCRecievers.All, bIsOnWater);
         }
     }
 
@@ -459,7 +459,7 @@ public class PlayerPlaneMovement : PlayerVehicleAirMovement
 
         if (bReliable)
         {
-            networkObject.SendRPC(RPC_CLIENT_PLANE_VISUAL_UPDATE, RPCRecievers.AllPlayers, visualsUpdate.SerializeNonAlloc());
+            networkObject.SendRPC(RPC_CLIENT_PLANE_VISUAL_UPDATE, RPCRecievers.All, visualsUpdate.SerializeNonAlloc());
         }
         else
         {
@@ -470,7 +470,7 @@ public class PlayerPlaneMovement : PlayerVehicleAirMovement
                 return;
             }
 
-            networkObject.SendRPCUnreliable(RPC_CLIENT_PLANE_VISUAL_UPDATE, RPCRecievers.AllPlayers, visualsUpdate.SerializeNonAlloc());
+            networkObject.SendRPCUnreliable(RPC_CLIENT_PLANE_VISUAL_UPDATE, RPCRecievers.All, visualsUpdate.SerializeNonAlloc());
             timeSinceVisualsSent = Time.time;
         }
 

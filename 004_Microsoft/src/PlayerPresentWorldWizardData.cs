@@ -9,7 +9,7 @@ using UnityEngine;
 public class PlayerPresentWorldWizardData
 {
     [SerializeField]
-    private LoadScene scene = null;
+    private LoadScene scene = default;
 
     [SerializeField]
     private List<string> presentsToShow = new List<string>();

@@ -29,7 +29,7 @@ public class PlayerRumbleInstanceCurve : PlayerRumbleInstance
 
         time += deltaTime;
         // Only OneShot ends here; Loop mode keeps passing the growing time to Evaluate.
-        if (rumbleMode == PlayerRumbleMode.OneShot && time >= data.GetDuration())
+        if (rumbleMode == PlayerRumbleMode.Oneshot && time >= data.GetDuration())
         {
             Stop();
             return;

@@ -91,7 +91,7 @@ public class PlayerStandButton : HawkNetworkBehaviour
 
         // Everyone includes the host. Its own ClientUpdateInformation then runs again, but
         // OnInformationUpdated finds no change and fires nothing.
-        networkObject.SendRPC(RPC_CLIENT_UPDATE_INFORMATION, true, RPCRecievers.Everyone, HawkNetworkManager.DefaultInstance.GetTimestep(), information.SerializeNonAlloc());
+        networkObject.SendRPC(RPC_CLIENT_UPDATE_INFORMATION, true, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), information.SerializeNonAlloc());
         OnInformationUpdated();
     }
 

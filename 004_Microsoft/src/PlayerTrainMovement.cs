@@ -588,7 +588,7 @@ public class PlayerTrainMovement : PlayerVehicleLandMovement
     private void ThreadSendVehicleInfoUpdate(ArraySegment<byte> x)
     {
         // Unreliable, because a lost speed update is replaced by the next one 0.1 s later.
-        networkObject.SendRPCUnreliable(RPC_CLIENT_VEHICLE_INFO_UPDATE, RPCRecievers.NotOwner, x);
+        networkObject.SendRPCUnreliable(RPC_CLIENT_VEHICLE_INFO_UPDATE, RPCRecievers.Others, x);
     }
 
     private void ClientVehicleInfoUpdate(HawkNetReader reader, HawkRPCInfo info)

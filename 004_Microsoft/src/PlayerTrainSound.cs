@@ -59,7 +59,7 @@ public class PlayerTrainSound : PlayerVehicleSound
             // does not start more instances.
             if (!e_VehicleHorn.isValid())
             {
-                e_VehicleHorn = CreateAudioEvent(vehicleHornEvent);
+                e_VehicleHorn = CreateAudioEvent(vehicleHornEvent, true, true, true);
                 
                 if (e_VehicleHorn.isValid())
                 {
@@ -71,7 +71,7 @@ public class PlayerTrainSound : PlayerVehicleSound
         {
             if (e_VehicleHorn.isValid())
             {
-                DestroyAudioEvent_Stop(e_VehicleHorn);
+                DestroyAudioEvent_Stop(e_VehicleHorn, FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
 
                 // The handle is cleared so the next press builds a new instance and does not reuse
                 // the stopped one.
@@ -91,7 +91,7 @@ public class PlayerTrainSound : PlayerVehicleSound
             return;
         }
 
-        e_VehicleEngine = CreateAudioEvent(vehicleEngineEvent);
+        e_VehicleEngine = CreateAudioEvent(vehicleEngineEvent, true, true, true);
 
         if (e_VehicleEngine.isValid())
         {
@@ -123,7 +123,7 @@ public class PlayerTrainSound : PlayerVehicleSound
             // stopping at full revs.
             SetCurrentSpeed(0.0f);
 
-            DestroyAudioEvent_Stop(e_VehicleEngine);
+            DestroyAudioEvent_Stop(e_VehicleEngine, FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
         }
 
         // Cleared so isValid becomes false and TurnEngineOn can create a new instance.

@@ -238,7 +238,7 @@ public class PlayerUFOBeam : MonoBehaviour
                 this.visualBeam.beamIKLocal = this.beamIKTransform.localPosition;
                 // The owner is excluded, which leaves the owning client with whatever beamIKLocal
                 // it last deserialized.
-                this.networkObject.SendRPCUnreliable(this.RPC_CLIENT_BEAM_VISUAL_UPDATE, RPCRecievers.ClientsExceptOwner, this.visualBeam.SerializeNonAlloc());
+                this.networkObject.SendRPCUnreliable(this.RPC_CLIENT_BEAM_VISUAL_UPDATE, RPCRecievers.Others, this.visualBeam.SerializeNonAlloc());
             }
         }
         else
@@ -511,7 +511,7 @@ public class PlayerUFOBeam : MonoBehaviour
                     this.SetBeamOn_Internal(bBeamOn, bOutOfEnergy);
                     // ClientsExceptOwner skips the owning client, so the owner's local bBeamOn
                     // comes only from SetBeamOn_Internal on its own peer.
-                    this.networkObject.SendRPC(this.RPC_CLIENT_SET_BEAM_ON, true, RPCRecievers.Server | RPCRecievers.ClientsExceptOwner,
+                    this.networkObject.SendRPC(this.RPC_CLIENT_SET_BEAM_ON, true, RPCRecievers.Others,
                         bBeamOn, bOutOfEnergy);
                 }
             }

@@ -250,8 +250,8 @@ public class PlayerUFOMovement : PlayerVehicleAirMovement
         PlayerControllerInputHint inputHint = playerController.GetPlayerControllerInputHint();
         if (inputHint)
         {
-            inputHint.AddHint(this, ActionID_Up, this.upText.GetLocalizedString());
-            inputHint.AddHint(this, ActionID_Down, this.downText.GetLocalizedString());
+            inputHint.AddHint(this, ActionID_Up, this.upText.GetLocalizedString(), null);
+            inputHint.AddHint(this, ActionID_Down, this.downText.GetLocalizedString(), null);
             inputHint.AddHint(this, ActionID_Beam, this.beamText.GetLocalizedString(), this.beamAction);
             inputHint.AddHint(this, ActionID_ToggleGears, this.bGearsUp ? this.gearsDownText.GetLocalizedString() :
                 this.gearsUpText.GetLocalizedString(), this.gearsAction);
@@ -325,7 +325,7 @@ public class PlayerUFOMovement : PlayerVehicleAirMovement
 
         // The gear state goes out to the server and non-owning clients; the owner gets no copy
         // from this RPC.
-        this.networkObject.SendRPC(this.RPC_CLIENT_SET_GEARS, true, RPCRecievers.Server | RPCRecievers.ClientsExceptOwner, bUp);
+        this.networkObject.SendRPC(this.RPC_CLIENT_SET_GEARS, true, RPCRecievers.Others, bUp);
         this.SetGearsUp_Internal(bUp);
     }
 

@@ -263,7 +263,7 @@ public abstract class PlayerVehicle : HawkNetworkBehaviour, IDestoryGameObject, 
         }
 
         // Clients are told first so they disable locally before the network object goes away.
-        networkObject.SendRPC(RPC_CLIENT_VEHICLE_DESTROY);
+        networkObject.SendRPC(RPC_CLIENT_VEHICLE_DESTROY, RPCRecievers.All);
 
         // Destroy the network object, this will stop serialization
         // Doing a Unity Destroy would unallocate our reference here and cause errors
@@ -631,6 +631,11 @@ public abstract class PlayerVehicle : HawkNetworkBehaviour, IDestoryGameObject, 
         }
 
         onPlayerDriverChanged?.Invoke(actionInteract, previousDriver, currentDriver);
+    }
+
+    // Engine message; subclasses (PlayerVehicleRoad) extend it. The base vehicle has nothing to undo.
+    protected virtual void OnDisable()
+    {
     }
 
     protected virtual void OnVehicleDestroyed()

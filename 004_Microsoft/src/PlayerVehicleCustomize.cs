@@ -60,7 +60,7 @@ public class PlayerVehicleCustomize : PlayerVehicleCustomizeBase
         if (!networkObject.IsServer()) return;
 
         VehicleCustomizeDataBase exportedData = ExportVehicleCustomizeData();
-        byte[] customData = reader.ReadBytesAndSize();
+        var customData = reader.ReadBytesAndSize();
         VehicleCustomizeDataBase dataCustomizeData = exportedData.Deserialize<VehicleCustomizeDataBase>(customData);
         if (dataCustomizeData != null)
         {
@@ -91,8 +91,8 @@ public class PlayerVehicleCustomize : PlayerVehicleCustomizeBase
         }
         else
         {
-            byte[] customSerial = customizeData.SerializeNonAlloc();
-            networkObject.SendRPC(RPC_SERVER_VEHICLE_IMPORT_CUSTOMIZE_DATA, RPCRecievers.AllAndServer, customSerial);
+            var customSerial = customizeData.SerializeNonAlloc();
+            networkObject.SendRPC(RPC_SERVER_VEHICLE_IMPORT_CUSTOMIZE_DATA, RPCRecievers.Server, customSerial);
         }
     }
 

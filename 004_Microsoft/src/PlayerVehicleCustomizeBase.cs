@@ -14,7 +14,7 @@ public class VehicleCustomizeDataBase : IHawkMessage
     }
 }
 
-[DisallowMultipleComponentAttribute]
+[DisallowMultipleComponent]
 public abstract class PlayerVehicleCustomizeBase : MonoBehaviour, ISerializationCallbackReceiver
 {
     protected HawkNetworkBehaviour networkBehaviour;

@@ -3,7 +3,7 @@ using UnityEngine;
 /// <summary>
 /// Gives each vehicle spawned on the server a random colour, which is then replicated to clients.
 /// </summary>
-[DisallowMultipleComponentAttribute]
+[DisallowMultipleComponent]
 [RequireComponent(typeof(PlayerVehicleCustomizeColour))]
 public class PlayerVehicleCustomizeColourRnd : MonoBehaviour
 {

@@ -186,7 +186,7 @@ public class PlayerVehicleFlyingCarMovement : PlayerVehicleRoadMovement
 
 		if(networkObject != null)
 		{
-			networkObject.SendRPC( RPC_CLIENT_SET_IN_WATER, true, RPCRecievers.ServerAndOwner, bInWater );
+			networkObject.SendRPC( RPC_CLIENT_SET_IN_WATER, true, RPCRecievers.All, bInWater );
 		}
 	}
 
@@ -213,7 +213,7 @@ public class PlayerVehicleFlyingCarMovement : PlayerVehicleRoadMovement
 				return;
 			}
 
-			networkObject.SendRPC( RPC_CLIENT_SET_FLYING, true, RPCRecievers.ServerAndOwner, false );
+			networkObject.SendRPC( RPC_CLIENT_SET_FLYING, true, RPCRecievers.All, false );
 		}
 	}
 
@@ -475,7 +475,7 @@ public class PlayerVehicleFlyingCarMovement : PlayerVehicleRoadMovement
 		bool bNewState = reader.ReadBoolean();
 		// The server rebroadcasts the state, so the server and owner apply it through the same
 		// ClientSetFlying path.
-		networkObject.SendRPC( RPC_CLIENT_SET_FLYING, true, RPCRecievers.ServerAndOwner, bNewState );
+		networkObject.SendRPC( RPC_CLIENT_SET_FLYING, true, RPCRecievers.All, bNewState );
 	}
 
 	void ClientSetInWater( HawkNetReader reader, HawkRPCInfo info )

@@ -179,7 +179,7 @@ public class PlayerVehicleHarvester : HawkNetworkSubBehaviour
 
 				// Every peer runs the sound pulse, but only the peer where the trigger fires does
 				// the harvesting.
-				networkObject.SendRPC(RPC_CLIENT_ON_HARVESTED, RPCRecievers.EVERYONE);
+				networkObject.SendRPC(RPC_CLIENT_ON_HARVESTED, RPCRecievers.All);
 			}
 		}
 	}
@@ -246,11 +246,11 @@ public class PlayerVehicleHarvester : HawkNetworkSubBehaviour
 			if (networkObject.IsServer())
 			{
 				// Buffered, so clients joining later still receive the current blade state.
-				networkObject.SendRPC(RPC_CLIENT_SET_HAVESTER_MACHINE_ON, true, RPCRecievers.EVERYONE_BUFFERED, bOn);
+				networkObject.SendRPC(RPC_CLIENT_SET_HAVESTER_MACHINE_ON, true, RPCRecievers.AllBuffered, bOn);
 			}
 			else
 			{
-				networkObject.SendRPC(RPC_SERVER_REQUEST_SET_HAVESTER_MACHINE_ON, RPCRecievers.SERVER, bOn);
+				networkObject.SendRPC(RPC_SERVER_REQUEST_SET_HAVESTER_MACHINE_ON, RPCRecievers.Server, bOn);
 			}
 		}
 	}

@@ -119,7 +119,7 @@ public abstract class PlayerVehicleMovement : HawkNetworkSubBehaviour, IVehicleM
     public override void RegisterRPCs(HawkNetworkObject networkObject)
     {
         base.RegisterRPCs(networkObject);
-        RPC_CLIENT_SET_MOVEMENT_LOCKED = networkObject.RegisterRPC(ClientSetMovementLocked, RPCValidateMask.Host);
+        RPC_CLIENT_SET_MOVEMENT_LOCKED = networkObject.RegisterRPC(ClientSetMovementLocked, RPCValidateMask.Server);
     }
 
     protected virtual void Start()
@@ -400,7 +400,7 @@ public abstract class PlayerVehicleMovement : HawkNetworkSubBehaviour, IVehicleM
 
         if (networkObject != null && networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_SET_MOVEMENT_LOCKED, RPCRecievers.Everyone, bLocked);
+            networkObject.SendRPC(RPC_CLIENT_SET_MOVEMENT_LOCKED, RPCRecievers.All, bLocked);
         }
     }
     protected virtual void OnMovementLockedChanged(bool bLocked)

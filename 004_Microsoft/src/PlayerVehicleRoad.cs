@@ -141,7 +141,7 @@ public class PlayerVehicleRoad : PlayerVehicleLand, IPlayerVehicleRoadAI
 
 		// The timestep is sent so clients can reject a buffered or reordered state older than one
 		// already applied.
-		networkObject.SendRPC(RPC_CLIENT_HORN_STATE, true, RPCRecievers.EVERYONE_BUFFERED, HawkNetworkManager.DefaultInstance.GetTimestep(), this.bHornOn);
+		networkObject.SendRPC(RPC_CLIENT_HORN_STATE, true, RPCRecievers.AllBuffered, HawkNetworkManager.DefaultInstance.GetTimestep(), this.bHornOn);
 	}
 
 	public void TurnOnEngine(bool bBypassEngineIgnition = false) 
@@ -161,7 +161,7 @@ public class PlayerVehicleRoad : PlayerVehicleLand, IPlayerVehicleRoadAI
 
 		if (IsServer() && networkObject != null)
 		{
-			networkObject.SendRPC(RPC_CLIENT_ENGINE_STATE, true, RPCRecievers.EVERYONE_BUFFERED, true, bBypassEngineIgnition);
+			networkObject.SendRPC(RPC_CLIENT_ENGINE_STATE, true, RPCRecievers.AllBuffered, true, bBypassEngineIgnition);
 		}
 
 		SetVehicleEnabled(true, true);
@@ -189,7 +189,7 @@ public class PlayerVehicleRoad : PlayerVehicleLand, IPlayerVehicleRoadAI
 
 		if (IsServer() && networkObject != null)
 		{
-			networkObject.SendRPC(RPC_CLIENT_ENGINE_STATE, true, RPCRecievers.EVERYONE_BUFFERED, false, false);
+			networkObject.SendRPC(RPC_CLIENT_ENGINE_STATE, true, RPCRecievers.AllBuffered, false, false);
 		}
 		
 		SetVehicleEnabled(false, true);

@@ -392,7 +392,7 @@ public class PlayerVehicleRoadAI : MonoBehaviour
                         PlayerNPCVehicle playerNPCVehicle = npcs[npcsIndex].GetComponent<PlayerNPCVehicle>();
                         if (playerNPCVehicle)
                         {
-                            playerNPCVehicle.AttachToVehicleSeat(playerVehicle, actionEnter, i);
+                            playerNPCVehicle.AttachToVehicleSeat(playerVehicle, actionEnter, i, true);
                         }
                     }
 
@@ -428,7 +428,7 @@ public class PlayerVehicleRoadAI : MonoBehaviour
             PlayerNPCController playerNPCController = playerNPCVehicle.GetPlayerNPCController();
             if (playerNPCController)
             {
-                playerNPCVehicle.AttachToVehicleSeat(playerVehicle, actionEnter, seatIndex);
+                playerNPCVehicle.AttachToVehicleSeat(playerVehicle, actionEnter, seatIndex, true);
                 if (bRandomClothes)
                 {
                     CharacterCustomize characterCustomize = playerNPCController.gameObject.GetComponent<CharacterCustomize>();
@@ -454,7 +454,7 @@ public class PlayerVehicleRoadAI : MonoBehaviour
                         
                         characterCustomize.RndClothing(ClothingSelectionType.Top, clothingScriptableObject);
                         characterCustomize.RndClothing(ClothingSelectionType.Bottom, clothingScriptableObject);
-                        characterCustomize.RndClothing(ClothingSelectionType.Extra, clothingScriptableObject);
+                        characterCustomize.RndClothing(ClothingSelectionType.Hat, clothingScriptableObject);
                     }    
                 }
         

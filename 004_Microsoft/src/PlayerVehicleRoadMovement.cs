@@ -731,7 +731,7 @@ public class PlayerVehicleRoadMovement : PlayerVehicleLandMovement, IPlayerVehic
 
 		// Reset before sending so the next update can begin even if the send itself throws.
 		bVehicleUpdateThreadReady = true;
-		networkObject.SendRPCUnreliable(RPC_CLIENT_UPDATE_VEHICLE, RPCRecievers.AllClients, data);
+		networkObject.SendRPCUnreliable(RPC_CLIENT_UPDATE_VEHICLE, RPCRecievers.All, data);
 	}
 
 	#endregion
@@ -1366,7 +1366,7 @@ public class PlayerVehicleRoadMovement : PlayerVehicleLandMovement, IPlayerVehic
 
 			// For Clients
 			if (networkObject != null)
-				networkObject.SendRPCUnreliable(RPC_CLIENT_CRASH, RPCRecievers.AllClients, bIsVehicle, bPlayCrashParticle,
+				networkObject.SendRPCUnreliable(RPC_CLIENT_CRASH, RPCRecievers.All, bIsVehicle, bPlayCrashParticle,
 					serializedCrashPoint, speed);
 		}
 	}
@@ -1424,7 +1424,7 @@ public class PlayerVehicleRoadMovement : PlayerVehicleLandMovement, IPlayerVehic
 			if (playerControllerInputHint)
 			{
 				if (bVisible)
-					playerControllerInputHint.AddHint(this, "VehicleBoost", VehicleBoostText, worldIcon: null);
+					playerControllerInputHint.AddHint(this, "VehicleBoost", VehicleBoostText, onAction: null);
 				else
 					playerControllerInputHint.RemoveHint(this, "VehicleBoost");
 			}

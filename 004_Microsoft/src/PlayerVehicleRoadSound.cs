@@ -230,7 +230,7 @@ public class PlayerVehicleRoadSound : PlayerVehicleSound
 		// back out.
 		if (flag && this.networkObject.IsServer())
 		{
-			this.networkObject.SendRPC(this.RPC_CLIENT_UPDATE_THICK_SURFACE, RPCRecievers.ALL, new object[] { bDrivingThrough, (byte)wobblySurface });
+			this.networkObject.SendRPC(this.RPC_CLIENT_UPDATE_THICK_SURFACE, RPCRecievers.All, new object[] { bDrivingThrough, (byte)wobblySurface });
 		}
 	}
 

@@ -2,6 +2,7 @@ using System.Collections;
 using Rewired;
 using UnityEngine;
 using UnityEngine.Localization;
+using HawkNetworking;
 
 public class PlayerVehicleTaxi : HawkNetworkSubBehaviour
 {

@@ -273,11 +273,11 @@ public abstract class PlayerVehicleTrailerControl : MonoBehaviour
             {
                 // Payload order is timestep, layer as sbyte, has-driver flag, then the driver id
                 // only when the flag is true. ClientTrailerStatChanged reads it in this order.
-                networkObject.SendRPC(RPC_CLIENT_TRAILER_STAT_CHANGED, true, RPCRecievers.ServerOnlyInclusive, HawkNetworkManager.DefaultInstance.GetTimestep(), (sbyte)connectedLayer, true, driverController.networkObject.GetNetworkID());
+                networkObject.SendRPC(RPC_CLIENT_TRAILER_STAT_CHANGED, true, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), (sbyte)connectedLayer, true, driverController.networkObject.GetNetworkID());
             }
             else
             {
-                networkObject.SendRPC(RPC_CLIENT_TRAILER_STAT_CHANGED, true, RPCRecievers.ServerOnlyInclusive, HawkNetworkManager.DefaultInstance.GetTimestep(), (sbyte)connectedLayer, false);
+                networkObject.SendRPC(RPC_CLIENT_TRAILER_STAT_CHANGED, true, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), (sbyte)connectedLayer, false);
             }
         }
     }

@@ -1,6 +1,7 @@
 using FMOD.Studio;
 using FMODUnity;
 using UnityEngine;
+using HawkNetworking;
 
 public class PlayerVehicleWreckingBallMovement : PlayerVehicleRoadMovement
 {

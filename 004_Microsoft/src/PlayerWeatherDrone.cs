@@ -73,7 +73,7 @@ public class PlayerWeatherDrone : HawkNetworkSubBehaviour
         RPC_SERVER_TOGGLE_NET = networkObject.RegisterRPC(ServerToggleNet);
         // Clients accept the toggle only when it comes from the server owner, so only the server
         // decides the net state.
-        RPC_CLIENT_TOGGLE_NET = networkObject.RegisterRPC(ClientToggleNet, RPCValidateMask.ValidateFromServerOwner);
+        RPC_CLIENT_TOGGLE_NET = networkObject.RegisterRPC(ClientToggleNet, RPCValidateMask.Server);
     }
 
     public override void NetworkStart(HawkNetworkObject networkObject)
@@ -199,7 +199,7 @@ public class PlayerWeatherDrone : HawkNetworkSubBehaviour
             {
                 // Only the server acts on this, since ServerToggleNet replies with the client RPC.
                 // The permission check is done again there against the RPC sender.
-                networkObject.SendRPC(RPC_SERVER_TOGGLE_NET, RPCRecievers.AllAndServer);
+                networkObject.SendRPC(RPC_SERVER_TOGGLE_NET, RPCRecievers.Server);
             }
         }
     }
@@ -395,7 +395,7 @@ public class PlayerWeatherDrone : HawkNetworkSubBehaviour
                     // Sends the inverted net state. ExcludeSelf with the true flag appears to make
                     // the server run the RPC locally as well; the server applies the speed and
                     // camera changes in ClientToggleNet.
-                    networkObject.SendRPC(RPC_CLIENT_TOGGLE_NET, true, RPCRecievers.ExcludeSelf, !IsNetOut());
+                    networkObject.SendRPC(RPC_CLIENT_TOGGLE_NET, true, RPCRecievers.All, !IsNetOut());
                 }
             }
         }

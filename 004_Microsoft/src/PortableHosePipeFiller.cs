@@ -39,14 +39,14 @@ public class PortableHosePipeFiller : HawkNetworkBehaviour
 	protected override void Awake()
 	{
 		base.Awake();
-		touchButton.SetOn(on: false);
+		touchButton.SetOn(bOn: false);
 	}
 
 	protected override void RegisterRPCs(HawkNetworkObject networkObject)
 	{
 		base.RegisterRPCs(networkObject);
-		RPC_CLIENT_SET_FUELING = networkObject.RegisterRPC(ClientSetFueling, RPCValidateMask.Client);
-		RPC_CLIENT_ON_DOCKED = networkObject.RegisterRPC(ClientOnDocked, RPCValidateMask.Client);
+		RPC_CLIENT_SET_FUELING = networkObject.RegisterRPC(ClientSetFueling, RPCValidateMask.Server);
+		RPC_CLIENT_ON_DOCKED = networkObject.RegisterRPC(ClientOnDocked, RPCValidateMask.Server);
 	}
 
 	protected override void NetworkStart(HawkNetworkObject networkObject)
@@ -54,7 +54,7 @@ public class PortableHosePipeFiller : HawkNetworkBehaviour
 		base.NetworkStart(networkObject);
 		colliderTrigger.onTriggerEnter.AddListener(OnColliderTriggerEnter);
 		touchButton.onButtonPressed.AddListener(OnButtonPressed);
-		touchButton.SetOn(on: false);
+		touchButton.SetOn(bOn: false);
 	}
 
 	private void OnColliderTriggerEnter(ColliderTriggerEvent arg0, Collider collider)
@@ -95,7 +95,7 @@ public class PortableHosePipeFiller : HawkNetworkBehaviour
 			hosePipe.ServerSetDeployed(b: false);
 			hosePipe.ServerSetInteractable(b: false);
 			hosePipe.ServerStopDeploymentProcess();
-			networkObject.SendRPC(RPC_CLIENT_ON_DOCKED, RPCRecievers.Everyone);
+			networkObject.SendRPC(RPC_CLIENT_ON_DOCKED, RPCRecievers.All);
 			DynamicObject component = hosePipe.GetComponent<DynamicObject>();
 			if ((bool)component)
 			{
@@ -112,7 +112,7 @@ public class PortableHosePipeFiller : HawkNetworkBehaviour
 			// A hose that is already full is docked without the refill button being switched on.
 			if (!hosePipe.IsFullyFueled())
 			{
-				touchButton.SetOn(on: true, overrideCanTouch: true, animate: true);
+				touchButton.SetOn(bOn: true, bPlaySounds: true, bSyncNetwork: true);
 			}
 		}
 	}
@@ -128,7 +128,7 @@ public class PortableHosePipeFiller : HawkNetworkBehaviour
 			{
 				Object.Destroy(hosePipeLockJoint);
 			}
-			touchButton.SetOn(on: false, overrideCanTouch: true, animate: true);
+			touchButton.SetOn(bOn: false, bPlaySounds: true, bSyncNetwork: true);
 			ServerStopRefuel();
 			this.hosePipe = null;
 		}
@@ -159,7 +159,7 @@ public class PortableHosePipeFiller : HawkNetworkBehaviour
 			}
 			// Buffered, so clients that join during a refill also start the filling effects;
 			// ServerStopRefuel clears this buffer.
-			networkObject.SendRPC(RPC_CLIENT_SET_FUELING, true, RPCRecievers.PassThrough, true);
+			networkObject.SendRPC(RPC_CLIENT_SET_FUELING, true, RPCRecievers.AllBuffered, true);
 			serverRefuelCoroutine = StartCoroutine(ServerSimulateRefuel());
 		}
 	}
@@ -179,7 +179,7 @@ public class PortableHosePipeFiller : HawkNetworkBehaviour
 			// Drop the buffered "start" call before sending "stop", so late joiners do not see a
 			// refill that has ended.
 			networkObject.ClearBuffered(RPC_CLIENT_SET_FUELING);
-			networkObject.SendRPC(RPC_CLIENT_SET_FUELING, RPCRecievers.Everyone, false);
+			networkObject.SendRPC(RPC_CLIENT_SET_FUELING, RPCRecievers.All, false);
 			pipeRefuelCoroutine = null;
 		}
 	}
@@ -214,7 +214,7 @@ public class PortableHosePipeFiller : HawkNetworkBehaviour
 	private System.Collections.IEnumerator ServerSimulateRefuel()
 	{
 		// Turn the button off while filling so it cannot be pressed again mid-refill.
-		touchButton.SetOn(on: false, overrideCanTouch: true, animate: true);
+		touchButton.SetOn(bOn: false, bPlaySounds: true, bSyncNetwork: true);
 		if ((bool)hosePipe)
 		{
 			pipeRefuelCoroutine = hosePipe.ServerRefuel(timeItTakesForFullRefuel);

@@ -180,7 +180,7 @@ public class PowerPlantJobMission : JobMission
             jobDispensor.onServerJobStarted += OnServerJobStarted;
         }
 
-        this.networkObject.SendRPC(RPC_CLIENT_MONSTER_LEAVE, RPCRecievers.Everyone);
+        this.networkObject.SendRPC(RPC_CLIENT_MONSTER_LEAVE, RPCRecievers.All);
     }
 
     protected override void RegisterRPCs(HawkNetworkObject networkObject)
@@ -473,7 +473,7 @@ public class PowerPlantJobMission : JobMission
                             else if (Time.time - lastPukeTime >= 1.0f)
                             {
                                 lastPukeTime = Time.time;
-                                this.networkObject.SendRPC(RPC_CLIENT_PUKE, RPCRecievers.Everyone);
+                                this.networkObject.SendRPC(RPC_CLIENT_PUKE, RPCRecievers.All);
                             }
 
                             dynamicObject.networkObject.Destroy();
@@ -538,7 +538,7 @@ public class PowerPlantJobMission : JobMission
     {
         if (networkObject != null && networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_PLAY_EAT_ANIMATION, RPCRecievers.Everyone);
+            networkObject.SendRPC(RPC_CLIENT_PLAY_EAT_ANIMATION, RPCRecievers.All);
         }
     }
 

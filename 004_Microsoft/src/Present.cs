@@ -56,9 +56,9 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 	protected override void RegisterRPCs(HawkNetworkObject networkObject)
 	{
 		base.RegisterRPCs(networkObject);
-		RPC_CLIENT_PRESENT_UNLOCKED = networkObject.RegisterRPC(ClientPresentUnlocked, RPCValidateMask.Client);
+		RPC_CLIENT_PRESENT_UNLOCKED = networkObject.RegisterRPC(ClientPresentUnlocked, RPCValidateMask.Server);
 		RPC_SERVER_PRESENT_UNLOCKED = networkObject.RegisterRPC(ServerPresentUnlocked);
-		RPC_CLIENT_PRESENT_LOCKED = networkObject.RegisterRPC(ClientPresentLocked, RPCValidateMask.Client);
+		RPC_CLIENT_PRESENT_LOCKED = networkObject.RegisterRPC(ClientPresentLocked, RPCValidateMask.Server);
 		RPC_SERVER_PRESENT_LOCKED = networkObject.RegisterRPC(ServerPresentLocked);
 	}
 

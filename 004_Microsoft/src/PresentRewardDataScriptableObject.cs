@@ -59,7 +59,7 @@ public class PresentRewardDataScriptableObject : ScriptableObject
         // The achievement fires only at 100 or more and only if one is set.
         if (completePercentage >= 100)
         {
-            if(allPresentsAchievement != WobblyAchievement.Invalid)
+            if(allPresentsAchievement != WobblyAchievement.NONE)
             {
                 AchievementManager.Instance.UnlockAchievement(allPresentsAchievement, controller);
             }

@@ -1,5 +1,6 @@
 using System.Collections;
 using UnityEngine;
+using HawkNetworking;
 
 [DisallowMultipleComponent]
 public class ProcessLodGroupFade : MonoBehaviour

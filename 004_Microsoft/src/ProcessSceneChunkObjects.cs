@@ -1,4 +1,5 @@
 using UnityEngine;
+using HawkNetworking;
 
 /// <summary>
 /// Activates one listed object every 0.01 seconds or more, at most one per frame, to spread the

@@ -115,7 +115,7 @@ public class PropColour : HawkNetworkSubBehaviour, ISerializationCallbackReceive
         // default or a synced index, to avoid a redundant RPC.
         if (networkObject != null && networkObject.IsServer() && bServerReplicate)
         {
-            networkObject.SendRPC(RPC_CLIENT_SET_PRIMARY_COLOUR, true, RPCRecievers.ClientSendersAndServer, color);
+            networkObject.SendRPC(RPC_CLIENT_SET_PRIMARY_COLOUR, true, RPCRecievers.All, color);
         }
     }
 

@@ -53,7 +53,7 @@ public class PropColourSelection : PropColour
             // Not replicated as a colour; clients rebuild it from the index RPC below.
             SetPrimaryColour(colors[randomIndex], false);
             selectedIndex = randomIndex;
-            networkObject.SendRPC(RPC_CLIENT_SET_SELECTED_INDEX, true, RPCRecievers.ClientSendersAndServer, HawkNetworkManager.DefaultInstance.GetTimestep(), randomIndex);
+            networkObject.SendRPC(RPC_CLIENT_SET_SELECTED_INDEX, true, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), randomIndex);
         }
     }
 
@@ -78,7 +78,7 @@ public class PropColourSelection : PropColour
                 // Also notify the other clients of the result
                 if (propColour.networkObject != null && propColour.networkObject.IsServer())
                 {
-                    propColour.networkObject.SendRPC(RPC_CLIENT_SET_SELECTED_INDEX, true, RPCRecievers.ClientSenders, HawkNetworkManager.DefaultInstance.GetTimestep(), this.selectedIndex);
+                    propColour.networkObject.SendRPC(RPC_CLIENT_SET_SELECTED_INDEX, true, RPCRecievers.Others, HawkNetworkManager.DefaultInstance.GetTimestep(), this.selectedIndex);
                 }
             }
         }

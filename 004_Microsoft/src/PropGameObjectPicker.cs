@@ -70,7 +70,7 @@ public class PropGameObjectPicker : HawkNetworkBehaviour
             return;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_SET_GAMEOBJECT_INDEX, true, RPCRecievers.ClientSendersAndServer, gameObjectIndex);
+        networkObject.SendRPC(RPC_CLIENT_SET_GAMEOBJECT_INDEX, true, RPCRecievers.All, gameObjectIndex);
         SetGameObjectIndex_Internal(gameObjectIndex);
     }
 

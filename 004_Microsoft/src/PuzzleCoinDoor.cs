@@ -117,7 +117,7 @@ public class PuzzleCoinDoor : HawkNetworkSubBehaviour
             rb.isKinematic = true;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_ON_PLACE);
+        networkObject.SendRPC(RPC_CLIENT_ON_PLACE, RPCRecievers.All);
 
         yield return new WaitForSeconds(checkTime);
 
@@ -158,7 +158,7 @@ public class PuzzleCoinDoor : HawkNetworkSubBehaviour
                     parentConstraint.constraintActive = true;
                 }
             }
-            networkObject.SendRPC(RPC_CLIENT_ON_CORRECT);
+            networkObject.SendRPC(RPC_CLIENT_ON_CORRECT, RPCRecievers.All);
         }
         else
         {
@@ -172,7 +172,7 @@ public class PuzzleCoinDoor : HawkNetworkSubBehaviour
                     rb.AddTorque(new Vector3(1, 1, 1) * wrongCoinForce, ForceMode.Impulse);
                 }
             }
-            networkObject.SendRPC(RPC_CLIENT_ON_WRONG);
+            networkObject.SendRPC(RPC_CLIENT_ON_WRONG, RPCRecievers.All);
         }
 
         // The coroutine field stays set for these 2 seconds, so no new coin is checked straight

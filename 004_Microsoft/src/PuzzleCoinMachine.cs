@@ -245,7 +245,7 @@ public class PuzzleCoinMachine : HawkNetworkBehaviour
         var wait = new WaitForSeconds(showDisplayEverySeconds);
         while (completeCount < inputs.Length)
         {
-            networkObject.SendRPC(RPC_CLIENT_SHOW_DISPLAY);
+            networkObject.SendRPC(RPC_CLIENT_SHOW_DISPLAY, RPCRecievers.All);
             yield return wait;
         }
     }
@@ -264,7 +264,7 @@ public class PuzzleCoinMachine : HawkNetworkBehaviour
         // inputs.
         if (completeCount >= inputs.Length && networkObject != null && networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_ON_CORRECT, true, RPCRecievers.OnlyOtherClients);
+            networkObject.SendRPC(RPC_CLIENT_ON_CORRECT, true, RPCRecievers.Others);
         }
     }
 
@@ -276,7 +276,7 @@ public class PuzzleCoinMachine : HawkNetworkBehaviour
 
         if (networkObject != null && networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_ON_WRONG);
+            networkObject.SendRPC(RPC_CLIENT_ON_WRONG, RPCRecievers.All);
 
             // pick new codes
             GenerateCode();
@@ -384,7 +384,7 @@ public class PuzzleCoinMachine : HawkNetworkBehaviour
             yield break;
         }
 
-        UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, playerController);
+        UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, playerController, false);
         CameraFocus previousCamera = playerController.GetCurrentCameraFocus();
         if (waterfallCameraFocus)
         {
@@ -498,7 +498,7 @@ public class PuzzleCoinMachine : HawkNetworkBehaviour
         {
             // Only players within playerRadius of the room centre get the cutscene. The sound
             // plays only if at least one such player is found.
-            var playerControllers = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(centerRoomTransform.position, playerRadius);
+            var playerControllers = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(centerRoomTransform.position, playerRadius, true);
             if (playerControllers.Count > 0)
             {
                 if (!string.IsNullOrEmpty(allCorrectSound))

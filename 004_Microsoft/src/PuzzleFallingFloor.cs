@@ -161,7 +161,7 @@ public class PuzzleFallingFloor : StaticObject
 
 		this.bAnimationPlayed = true;
 
-		this.networkObject.SendRPC(this.RPC_CLIENT_ANIMATION_PRE_FALL, RPCRecievers.AllClientsImmediate);
+		this.networkObject.SendRPC(this.RPC_CLIENT_ANIMATION_PRE_FALL, RPCRecievers.All);
 
 		this.AnimationPreFall_Internal();
 	}

@@ -39,8 +39,8 @@ public class PuzzleMirror : HawkNetworkBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_MOVED = networkObject.RegisterRPC(ClientMoved, RPCValidateMask.LocalHost);
-        RPC_CLIENT_SYNC_ROTATION = networkObject.RegisterRPC(ClientSyncRotation, RPCValidateMask.LocalHost);
+        RPC_CLIENT_MOVED = networkObject.RegisterRPC(ClientMoved, RPCValidateMask.Server);
+        RPC_CLIENT_SYNC_ROTATION = networkObject.RegisterRPC(ClientSyncRotation, RPCValidateMask.Server);
     }
 
     protected override void NetworkStart(HawkNetworkObject networkObject)

@@ -81,7 +81,7 @@ public class PuzzleTempleFinalRoomFloorBit : HawkNetworkBehaviour
         //send rpc
         if(networkObject != null && networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_SET_RAISING, RPCRecievers.MinusServerObject, bValue);
+            networkObject.SendRPC(RPC_CLIENT_SET_RAISING, RPCRecievers.Others, bValue);
         }
 
         // A new sound starts only when none is playing; a reverse call mid-move keeps the earlier

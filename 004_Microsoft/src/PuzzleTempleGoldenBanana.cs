@@ -39,8 +39,8 @@ public class PuzzleTempleGoldenBanana : HawkNetworkBehaviour
     {
         base.RegisterRPCs(networkObject);
         // Use and reset may only arrive from the server.
-        RPC_CLIENT_USE = networkObject.RegisterRPC(ClientUse, RPCValidateMask.ClientOnServerObject);
-        RPC_CLIENT_RESET = networkObject.RegisterRPC(ClientReset, RPCValidateMask.ClientOnServerObject);
+        RPC_CLIENT_USE = networkObject.RegisterRPC(ClientUse, RPCValidateMask.Server);
+        RPC_CLIENT_RESET = networkObject.RegisterRPC(ClientReset, RPCValidateMask.Server);
         RPC_SERVER_INTERACT = networkObject.RegisterRPC(ServerInteract);
     }
 
@@ -63,7 +63,7 @@ public class PuzzleTempleGoldenBanana : HawkNetworkBehaviour
         //used to prevent spam
         timeSinceLastInteract = Time.time;
 
-        networkObject.SendRPC(RPC_SERVER_INTERACT, RPCRecievers.ServerPlayerObjects);
+        networkObject.SendRPC(RPC_SERVER_INTERACT, RPCRecievers.Server);
     }
 
     #endregion

@@ -446,7 +446,7 @@ public class PuzzleTempleSimpleSimonSays : HawkNetworkBehaviour
         // A key missing from the map is ignored, as the map may not be built yet on this client.
         if (keyLights.TryGetValue(c, out symbolLight))
         {
-            symbolLight.SetLit(1.0f);
+            symbolLight.SetLit(1.0f, false);
         }
     }
 

@@ -56,14 +56,14 @@ public class PuzzleTempleSymbolButton : HawkNetworkBehaviour
 		base.RegisterRPCs(networkObject);
 		RPC_CLIENT_BUTTON_SET_PRESSED = networkObject.RegisterRPC(ClientButtonSetPressed);
 		// The disabled state is accepted only when the server sent it.
-		RPC_CLIENT_BUTTON_SET_DISABLED = networkObject.RegisterRPC(ClientButtonSetDisabled, RPCValidateMask.ALLOW_REQUEST_FROM_SERVER);
+		RPC_CLIENT_BUTTON_SET_DISABLED = networkObject.RegisterRPC(ClientButtonSetDisabled, RPCValidateMask.Server);
 	}
 
 	private void OnButtonPressed_Server()
 	{
 		if (networkObject != null && networkObject.IsServer())
 		{
-			networkObject.SendRPC(RPC_CLIENT_BUTTON_SET_PRESSED, true, RPCRecievers.ClientsAndServerLocal, true);
+			networkObject.SendRPC(RPC_CLIENT_BUTTON_SET_PRESSED, true, RPCRecievers.All, true);
 		}
 	}
 
@@ -71,7 +71,7 @@ public class PuzzleTempleSymbolButton : HawkNetworkBehaviour
 	{
 		if (networkObject != null && networkObject.IsServer())
 		{
-			networkObject.SendRPC(RPC_CLIENT_BUTTON_SET_PRESSED, true, RPCRecievers.ClientsAndServerLocal, false);
+			networkObject.SendRPC(RPC_CLIENT_BUTTON_SET_PRESSED, true, RPCRecievers.All, false);
 		}
 	}
 
@@ -132,7 +132,7 @@ public class PuzzleTempleSymbolButton : HawkNetworkBehaviour
 		// runs on the server.
 		if (networkObject != null && networkObject.IsServer() && this.bDisabled != bDisabled)
 		{
-			networkObject.SendRPC(RPC_CLIENT_BUTTON_SET_DISABLED, true, RPCRecievers.ClientsAndServerLocal, bDisabled);
+			networkObject.SendRPC(RPC_CLIENT_BUTTON_SET_DISABLED, true, RPCRecievers.All, bDisabled);
 		}
 	}
 

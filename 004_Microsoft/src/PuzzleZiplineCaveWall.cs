@@ -48,7 +48,7 @@ public class PuzzleZiplineCaveWall : HawkNetworkBehaviour
 		// The index is sent after the increment, so the first call shows walls[1]. It travels as a
 		// byte, so indices above 255 wrap.
 		currentIndex++;
-		networkObject.SendRPC(RPC_CLIENT_SET_WALL_INDEX, true, RPCRecievers.ClientsAndServerLocal, (byte)currentIndex);
+		networkObject.SendRPC(RPC_CLIENT_SET_WALL_INDEX, true, RPCRecievers.All, (byte)currentIndex);
 		return true;
 	}
 

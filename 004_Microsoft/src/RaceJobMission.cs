@@ -423,7 +423,7 @@ public class RaceJobMission : JobMission
             }
         }
     }
-    private void ClientDisplayNode(HawkNetworking.HawkNetReader reader, in HawkNetworking.HawkRPCInfo info)
+    private void ClientDisplayNode(HawkNetworking.HawkNetReader reader, HawkNetworking.HawkRPCInfo info)
     {
         short prevNodeIndex = reader.ReadInt16();
         short nextNodeIndex = reader.ReadInt16();

@@ -172,7 +172,7 @@ public class RaceJobMissionStartCountdown : JobMissionComponent
             }
         }
     }
-    private void ClientStartCountdown(HawkNetReader reader, in HawkRPCInfo info)
+    private void ClientStartCountdown(HawkNetReader reader, HawkRPCInfo info)
     {
         if (networkObject.IsServer())
         {

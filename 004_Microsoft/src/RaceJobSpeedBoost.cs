@@ -123,7 +123,7 @@ public class RaceJobSpeedBoost : HawkNetworking.HawkNetworkBehaviour
             }
         }
     }
-    private void ClientSpeedBoost(HawkNetworking.HawkNetReader reader, in HawkNetworking.HawkRPCInfo info)
+    private void ClientSpeedBoost(HawkNetworking.HawkNetReader reader, HawkNetworking.HawkRPCInfo info)
     {
         // The server already played the sound when it sent this.
         if (networkObject.IsServer())

@@ -102,9 +102,9 @@ public class RagdollController : HawkNetworkSubBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_RAGDOLLCONTROLLER_KNOCKOUT_EFFECT_STATE = networkObject.RegisterRPC(ClientKnockoutEffectState, RPCValidateMask.NON_OWNER);
-        RPC_CLIENT_SET_IS_RAGDOLL = networkObject.RegisterRPC(ClientSetIsRagdoll, RPCValidateMask.NON_OWNER);
-        RPC_CLIENT_ON_KNOCKOUT = networkObject.RegisterRPC(ClientOnKnockout, RPCValidateMask.NON_OWNER);
+        RPC_CLIENT_RAGDOLLCONTROLLER_KNOCKOUT_EFFECT_STATE = networkObject.RegisterRPC(ClientKnockoutEffectState, RPCValidateMask.None);
+        RPC_CLIENT_SET_IS_RAGDOLL = networkObject.RegisterRPC(ClientSetIsRagdoll, RPCValidateMask.None);
+        RPC_CLIENT_ON_KNOCKOUT = networkObject.RegisterRPC(ClientOnKnockout, RPCValidateMask.None);
     }
 
     void Update()
@@ -227,7 +227,7 @@ public class RagdollController : HawkNetworkSubBehaviour
 
             knockoutTime = Time.time;
 
-            networkObject.SendRPC(RPC_CLIENT_ON_KNOCKOUT, RPCRecievers.ALL);
+            networkObject.SendRPC(RPC_CLIENT_ON_KNOCKOUT, RPCRecievers.All);
             SetKnockoutEffectActive(true);
             SetIsActiveRagdoll(false);
             onServerKnockout?.Invoke();
@@ -298,7 +298,7 @@ public class RagdollController : HawkNetworkSubBehaviour
 
             // The timestep is sent with the state so receivers can drop older, reordered updates.
             // The server applies the state directly on the next line.
-            networkObject.SendRPC(RPC_CLIENT_SET_IS_RAGDOLL, true, RPCRecievers.SERVER | RPCRecievers.OWNER, HawkNetworkManager.DefaultInstance.GetTimestep(), bIsActiveRagdoll);
+            networkObject.SendRPC(RPC_CLIENT_SET_IS_RAGDOLL, true, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), bIsActiveRagdoll);
             SetIsActiveRagdoll_Internal(bIsActiveRagdoll);
 
             if (bIsActiveRagdoll)
@@ -340,7 +340,7 @@ public class RagdollController : HawkNetworkSubBehaviour
 
         if (networkObject != null && networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_RAGDOLLCONTROLLER_KNOCKOUT_EFFECT_STATE, RPCRecievers.NON_SERVER, HawkNetworkManager.DefaultInstance.GetTimestep(), bActive);
+            networkObject.SendRPC(RPC_CLIENT_RAGDOLLCONTROLLER_KNOCKOUT_EFFECT_STATE, RPCRecievers.Others, HawkNetworkManager.DefaultInstance.GetTimestep(), bActive);
         }
     }
 

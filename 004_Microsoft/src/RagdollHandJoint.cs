@@ -93,7 +93,7 @@ public class RagdollHandJoint : HawkNetworking.HawkNetworkSubBehaviour
         base.RegisterRPCs(networkObject);
 
         // Only the server may send this RPC, so a client cannot set another client's grab state.
-        RPC_CLIENT_SET_IS_GRABBING = networkObject.RegisterRPC(ClientSetIsGrabbing, RPCValidateMask.SenderIsServer);
+        RPC_CLIENT_SET_IS_GRABBING = networkObject.RegisterRPC(ClientSetIsGrabbing, RPCValidateMask.Server);
     }
 
     private void Awake()

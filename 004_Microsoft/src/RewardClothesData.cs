@@ -54,7 +54,7 @@ public class RewardClothesData : RewardData, IRewardLocal
 
     protected override void RewardInternal(IList<PlayerController> playerControllers, params object[] args)
     {
-        RewardManager.Instance?.ServerReward(playerControllers, RewardType.Clothes, new object[] { this });
+        RewardManagerInstance.Instance?.ServerReward(playerControllers, RewardType.Clothes, new object[] { this });
     }
 
     /// <summary>

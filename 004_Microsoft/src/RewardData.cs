@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using HawkNetworking;
 
 [Serializable]
 public abstract class RewardData : ScriptableObject

@@ -40,7 +40,7 @@ public class RewardManager : StaticObject, IProcessSceneChunkObjects
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_REWARD_LOCAL = networkObject.RegisterRPC(ClientRewardLocal, RPCValidateMask.AllowSender);
+        RPC_CLIENT_REWARD_LOCAL = networkObject.RegisterRPC(ClientRewardLocal, RPCValidateMask.None);
         RPC_SERVER_REQUEST_REWARD = networkObject.RegisterRPC(ServerRequestReward);
     }
 

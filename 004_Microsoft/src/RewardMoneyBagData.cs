@@ -40,7 +40,7 @@ public class RewardMoneyBagData : RewardData, IRewardLocal
 
     public void RewardLocal(PlayerController localPlayerController)
     {
-        RewardManager.Instance?.ClientRequestReward(localPlayerController, this);
+        RewardManagerInstance.Instance?.ClientRequestReward(localPlayerController, this);
     }
 
     /// <summary>
@@ -55,7 +55,7 @@ public class RewardMoneyBagData : RewardData, IRewardLocal
         {
             newArgs[i + 1] = args[i];
         }
-        RewardManager.Instance?.ServerReward(playerControllers, RewardType.MoneyBag, newArgs);
+        RewardManagerInstance.Instance?.ServerReward(playerControllers, RewardType.MoneyBag, newArgs);
     }
 
     /// <summary>

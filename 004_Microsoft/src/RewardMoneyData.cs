@@ -15,7 +15,7 @@ public class RewardMoneyData : RewardData, IRewardLocal
 
     protected override void RewardInternal(IList<PlayerController> playerControllers, params object[] args)
     {
-        RewardManager.Instance?.ServerReward(playerControllers, RewardType.Money, new object[] { money });
+        RewardManagerInstance.Instance?.ServerReward(playerControllers, RewardType.Money, new object[] { money });
     }
 
     public int GetMoney()

@@ -48,7 +48,7 @@ public class RewardPetData : RewardData, IRewardLocal
 
     protected override void RewardInternal(System.Collections.Generic.IList<PlayerController> playerControllers, params object[] args)
     {
-        RewardManager.Instance?.ServerReward(playerControllers, RewardType.Pet, new object[] { this });
+        RewardManagerInstance.Instance?.ServerReward(playerControllers, RewardType.Pet, new object[] { this });
     }
 
     /// <summary>

@@ -56,7 +56,7 @@ public class RewardVehicleData : RewardData, IRewardLocal
 
     protected override void RewardInternal(System.Collections.Generic.IList<PlayerController> playerControllers, params object[] args)
     {
-        RewardManager.Instance?.ServerReward(playerControllers, RewardType.Vehicle, new object[] { this });
+        RewardManagerInstance.Instance?.ServerReward(playerControllers, RewardType.Vehicle, new object[] { this });
     }
 
     /// <summary>

@@ -125,7 +125,7 @@ public class RollerCoasterCarts : HawkNetworkBehaviour
         if (coasterUpdate.bMoving != bRideMoving)
         {
             coasterUpdate.bMoving = bRideMoving;
-            networkObject.SendRPC(RPC_CLIENT_ROLLER_COASTER_UPDATE, true, RPCRecievers.AllServer, coasterUpdate.SerializeNonAlloc());
+            networkObject.SendRPC(RPC_CLIENT_ROLLER_COASTER_UPDATE, true, RPCRecievers.All, coasterUpdate.SerializeNonAlloc());
         }
     }
 

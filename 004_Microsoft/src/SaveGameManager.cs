@@ -399,7 +399,7 @@ public abstract class SaveGameManager : MonoBehaviour {
         string laguage = null;
         if(optionData != null)
         {
-            if(GameInstance.InstanceExists && GameInstance.Instance.GetActiveLoadScene() != LoadScene.Menu && GameInstance.Instance.GetActiveLoadScene() != LoadScene.Invaild)
+            if(GameInstance.InstanceExists && GameInstance.Instance.GetActiveLoadScene() != LoadScene.MainMenu && GameInstance.Instance.GetActiveLoadScene() != LoadScene.Invaild)
             {
                 laguage = optionData.language;
             }

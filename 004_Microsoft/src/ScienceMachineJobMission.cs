@@ -310,7 +310,7 @@ public class ScienceMachineJobMission : JobMission
         if (networkObject == null || networkObject.IsServer() == false)
             return;
 
-        networkObject.SendRPC(RPC_CLIENT_ENQUEUE_QUEUE, HawkNetworking.RPCRecievers.Clients, package.SerializeNonAlloc());
+        networkObject.SendRPC(RPC_CLIENT_ENQUEUE_QUEUE, HawkNetworking.RPCRecievers.All, package.SerializeNonAlloc());
     }
 
     void Dequeue(SciencePackage package)
@@ -318,7 +318,7 @@ public class ScienceMachineJobMission : JobMission
         if (networkObject == null || networkObject.IsServer() == false)
             return;
 
-        networkObject.SendRPC(RPC_CLIENT_DEQUEUE_QUEUE, HawkNetworking.RPCRecievers.Clients, package.SerializeNonAlloc());
+        networkObject.SendRPC(RPC_CLIENT_DEQUEUE_QUEUE, HawkNetworking.RPCRecievers.All, package.SerializeNonAlloc());
     }
     
     void Clear()
@@ -326,7 +326,7 @@ public class ScienceMachineJobMission : JobMission
         if (networkObject == null || networkObject.IsServer() == false)
             return;
 
-        networkObject.SendRPC(RPC_CLIENT_CLEAR_QUEUE, HawkNetworking.RPCRecievers.Clients);
+        networkObject.SendRPC(RPC_CLIENT_CLEAR_QUEUE, HawkNetworking.RPCRecievers.All);
     }
     
     protected override void ServerJobFinished()

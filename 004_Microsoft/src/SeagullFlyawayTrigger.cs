@@ -54,7 +54,7 @@ public class SeagullFlyawayTrigger : ColliderTriggerEvent
         if (other.GetComponentInParent<PlayerCharacter>() && networkObject != null && networkObject.IsServer())
         {
             bServerTriggered = true;
-            networkObject.SendRPC(RPC_CLIENT_SEAGULL_TRIGGER, true, RPCRecievers.ClientsAndOwner);
+            networkObject.SendRPC(RPC_CLIENT_SEAGULL_TRIGGER, true, RPCRecievers.All);
         }
     }
 

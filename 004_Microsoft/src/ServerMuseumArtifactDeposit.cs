@@ -67,7 +67,7 @@ public class ServerMuseumArtifactDeposit : HawkNetworking.HawkNetworkBehaviour
                 // removed.
                 if (!checkingArtifacts.ContainsKey(networkid))
                 {
-                    List<PlayerController> localControllers = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(transform.position, playerRadius);
+                    List<PlayerController> localControllers = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(transform.position, playerRadius, false);
                     if (localControllers != null)
                     {
                         checkingArtifacts.Add(networkid, localControllers);

@@ -49,7 +49,7 @@ public class SetAnimatorTriggerParamCharacterTrigger : HawkNetworkSubBehaviour
 
         bServerTriggered = true;
         // Sent to server and clients, so the host plays the animation through the same path.
-        networkObject.SendRPC(RPC_CLIENT_TRIGGER, true, RPCRecievers.ServerAndClients);
+        networkObject.SendRPC(RPC_CLIENT_TRIGGER, true, RPCRecievers.All);
     }
 
     private void ClientTrigger(HawkNetReader reader, HawkRPCInfo info)

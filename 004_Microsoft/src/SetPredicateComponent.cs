@@ -61,7 +61,7 @@ public class SetPredicateComponent : PredicateComponent
         {
             // Without replication, clients keep their old value until another replicated set
             // arrives.
-            networkObject.SendRPC(RPC_CLIENT_SET_TRUE, true, RPCRecievers.AllClients, bIsTrue);
+            networkObject.SendRPC(RPC_CLIENT_SET_TRUE, true, RPCRecievers.All, bIsTrue);
         }
     }
 

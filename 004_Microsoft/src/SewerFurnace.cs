@@ -39,8 +39,8 @@ public class SewerFurnace : HawkNetworkBehaviour
 	protected override void RegisterRPCs(HawkNetworkObject networkObject)
 	{
 		base.RegisterRPCs(networkObject);
-		RPC_CLIENT_COAL_UPDATED = networkObject.RegisterRPC(ClientCoalUpdated, RPCValidateMask.ValidateOnServer);
-		RPC_CLIENT_TURN_ON_FURNACE = networkObject.RegisterRPC(ClientTurnOnFurance, RPCValidateMask.ValidateOnServer);
+		RPC_CLIENT_COAL_UPDATED = networkObject.RegisterRPC(ClientCoalUpdated, RPCValidateMask.Server);
+		RPC_CLIENT_TURN_ON_FURNACE = networkObject.RegisterRPC(ClientTurnOnFurance, RPCValidateMask.Server);
 	}
 
 	protected override void NetworkStart(HawkNetworkObject networkObject)
@@ -81,7 +81,7 @@ public class SewerFurnace : HawkNetworkBehaviour
 		
 		// bFuranceOn is set only when this RPC arrives, so a second call before it arrives sends
 		// the RPC again.
-		networkObject.SendRPC(RPC_CLIENT_TURN_ON_FURNACE, true, RPCRecievers.Connected);
+		networkObject.SendRPC(RPC_CLIENT_TURN_ON_FURNACE, true, RPCRecievers.All);
 		
 		if(valve)
 			valve.ServerUnfreeze();
@@ -99,7 +99,7 @@ public class SewerFurnace : HawkNetworkBehaviour
 		
 		// The server is excluded because it already updated its own count and runs OnCoalUpdated
 		// directly below.
-		networkObject.SendRPC(RPC_CLIENT_COAL_UPDATED, true, RPCRecievers.ConnectedExceptSelf, coalAdded);
+		networkObject.SendRPC(RPC_CLIENT_COAL_UPDATED, true, RPCRecievers.Others, coalAdded);
 		OnCoalUpdated();
 
 		// Arming the button only at full count keeps the code check unreachable until all coal is

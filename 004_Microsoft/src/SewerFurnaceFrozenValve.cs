@@ -24,7 +24,7 @@ public class SewerFurnaceFrozenValve : HawkNetworkSubBehaviour
 	public override void RegisterRPCs(HawkNetworkObject networkObject)
 	{
 		base.RegisterRPCs(networkObject);
-		RPC_CLIENT_UNFREEZE = networkObject.RegisterRPC(ClientUnfreeze, RPCValidateMask.ValidateOnServer);
+		RPC_CLIENT_UNFREEZE = networkObject.RegisterRPC(ClientUnfreeze, RPCValidateMask.Server);
 	}
 
 	/// <summary>
@@ -47,7 +47,7 @@ public class SewerFurnaceFrozenValve : HawkNetworkSubBehaviour
 
 		bFrozen = false;
 		
-		networkObject.SendRPC(RPC_CLIENT_UNFREEZE, true, RPCRecievers.Connected);
+		networkObject.SendRPC(RPC_CLIENT_UNFREEZE, true, RPCRecievers.All);
 	}
 	
 	private void ClientUnfreeze(HawkNetReader reader, HawkRPCInfo info)

@@ -23,7 +23,7 @@ public class SewerFurnaceSwitch : HawkNetworkSubBehaviour
 	public override void RegisterRPCs(HawkNetworkObject networkObject)
 	{
 		base.RegisterRPCs(networkObject);
-		RPC_CLIENT_SET_TO_SETTING = networkObject.RegisterRPC(ClientSetToSetting, RPCValidateMask.ValidateOnServer);
+		RPC_CLIENT_SET_TO_SETTING = networkObject.RegisterRPC(ClientSetToSetting, RPCValidateMask.Server);
 		// Registered without server validation so any client can ask the server to toggle.
 		RPC_SERVER_TOGGLE_SWITCH = networkObject.RegisterRPC(ServerToggleSwitch);
 	}
@@ -80,7 +80,7 @@ public class SewerFurnaceSwitch : HawkNetworkSubBehaviour
 			return;
 		
 		// Resends the current setting so clients stay in step while the switch is locked.
-		networkObject.SendRPC(RPC_CLIENT_SET_TO_SETTING, true, RPCRecievers.Connected, bIsActive, currentSetting);
+		networkObject.SendRPC(RPC_CLIENT_SET_TO_SETTING, true, RPCRecievers.All, bIsActive, currentSetting);
 	}
 	
 	private void ClientSetToSetting(HawkNetReader reader, HawkRPCInfo info)
@@ -113,7 +113,7 @@ public class SewerFurnaceSwitch : HawkNetworkSubBehaviour
 		currentSetting = (byte)Mathf.Clamp(currentSetting, 0, settings.Length);
 		
 		// The server changes its own state only when this RPC comes back to it through Connected.
-		networkObject.SendRPC(RPC_CLIENT_SET_TO_SETTING, true, RPCRecievers.Connected, true, currentSetting);
+		networkObject.SendRPC(RPC_CLIENT_SET_TO_SETTING, true, RPCRecievers.All, true, currentSetting);
 	}
 
 	public byte GetCurrentSetting()

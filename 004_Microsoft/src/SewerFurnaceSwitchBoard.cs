@@ -42,9 +42,9 @@ public class SewerFurnaceSwitchBoard : HawkNetworkBehaviour
 	protected override void RegisterRPCs(HawkNetworkObject networkObject)
 	{
 		base.RegisterRPCs(networkObject);
-		RPC_CLIENT_LEFT_KEY_PLACED = networkObject.RegisterRPC(ClientLeftKeyPlaced, RPCValidateMask.ValidateOnServer);
-		RPC_CLIENT_RIGHT_KEY_PLACED = networkObject.RegisterRPC(ClientRightKeyPlaced, RPCValidateMask.ValidateOnServer);
-		RPC_CLIENT_WRONG = networkObject.RegisterRPC(ClientWrong, RPCValidateMask.ValidateOnServer);
+		RPC_CLIENT_LEFT_KEY_PLACED = networkObject.RegisterRPC(ClientLeftKeyPlaced, RPCValidateMask.Server);
+		RPC_CLIENT_RIGHT_KEY_PLACED = networkObject.RegisterRPC(ClientRightKeyPlaced, RPCValidateMask.Server);
+		RPC_CLIENT_WRONG = networkObject.RegisterRPC(ClientWrong, RPCValidateMask.Server);
 	}
 
 	protected override void NetworkStart(HawkNetworkObject networkObject)
@@ -69,12 +69,12 @@ public class SewerFurnaceSwitchBoard : HawkNetworkBehaviour
 			{
 				// Sends the RPC before destroying the key so the slot shows even though the object
 				// disappears.
-				networkObject.SendRPC(RPC_CLIENT_LEFT_KEY_PLACED, RPCRecievers.Connected);
+				networkObject.SendRPC(RPC_CLIENT_LEFT_KEY_PLACED, RPCRecievers.All);
 				VanishComponent.VanishAndDestroy(keyObject.gameObject);
 			}
 			else if (!rightKeyGameObject.activeInHierarchy && rightKeyPrefab.AssetGUID == keyObject.GetAssetIdRaw())
 			{
-				networkObject.SendRPC(RPC_CLIENT_RIGHT_KEY_PLACED, RPCRecievers.Connected);
+				networkObject.SendRPC(RPC_CLIENT_RIGHT_KEY_PLACED, RPCRecievers.All);
 				VanishComponent.VanishAndDestroy(keyObject.gameObject);
 			}
 		}

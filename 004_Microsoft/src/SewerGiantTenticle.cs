@@ -23,8 +23,8 @@ public class SewerGiantTenticle : HawkNetworkSubBehaviour
     public override void RegisterRPCs(HawkNetworkObject networkObject)
     {
         base.RegisterRPCs(networkObject);
-        RPC_CLIENT_TRIGGER_ATTACK = networkObject.RegisterRPC(ClientTriggerAttack, RPCValidateMask.ALLOW_SERVER_AND_OWNER);
-        RPC_CLIENT_HIDE = networkObject.RegisterRPC(ClientHide, RPCValidateMask.ALLOW_SERVER_AND_OWNER);
+        RPC_CLIENT_TRIGGER_ATTACK = networkObject.RegisterRPC(ClientTriggerAttack, RPCValidateMask.Server | RPCValidateMask.Owner);
+        RPC_CLIENT_HIDE = networkObject.RegisterRPC(ClientHide, RPCValidateMask.Server | RPCValidateMask.Owner);
     }
 
     public void ServerHide()
@@ -42,7 +42,7 @@ public class SewerGiantTenticle : HawkNetworkSubBehaviour
         ServerLetGoOfPlayer();
         // bHidden is set only by ClientHide. If the server never receives this RPC, repeat calls
         // are not blocked on the server.
-        networkObject.SendRPC(RPC_CLIENT_HIDE, true, RPCRecievers.EVERYONE_BUT_SERVER_OR_OWNER);
+        networkObject.SendRPC(RPC_CLIENT_HIDE, true, RPCRecievers.Others);
     }
 
     public void ServerGrabPlayer(PlayerCharacter playerCharacter)
@@ -52,7 +52,7 @@ public class SewerGiantTenticle : HawkNetworkSubBehaviour
             return;
         }
         
-        networkObject.SendRPC(RPC_CLIENT_TRIGGER_ATTACK, RPCRecievers.EVERYONE_BUT_SERVER);
+        networkObject.SendRPC(RPC_CLIENT_TRIGGER_ATTACK, RPCRecievers.Others);
 
         // A player already held is killed and released before the next grab.
         UngrabPlayer();

@@ -33,7 +33,7 @@ public class SewerGrate : HawkNetworkBehaviour
 		RPC_SERVER_REQUEST_ENTER = networkObject.RegisterRPC(ServerRequestEnter);
 		// Only accepted from the server side, so a client cannot end another player's fade by
 		// sending this.
-		RPC_CLIENT_REQUEST_ENTER = networkObject.RegisterRPC(ClientRequestEnter, RPCValidateMask.CLIENT);
+		RPC_CLIENT_REQUEST_ENTER = networkObject.RegisterRPC(ClientRequestEnter, RPCValidateMask.Server);
 		
 		RPC_CLIENT_SET_DOOR_OPEN = networkObject.RegisterRPC(ClientSetDoorOpen);
 	}
@@ -100,7 +100,7 @@ public class SewerGrate : HawkNetworkBehaviour
 
 		// The cutscene is stopped again in ClientRequestEnter once the server reports the player
 		// has spawned.
-		UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, playerController);
+		UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, playerController, false);
 		StartCoroutine(Cutscene());
 		
 		// Local presentation only: waits out the camera focus, then fades to black and plays the
@@ -149,7 +149,7 @@ public class SewerGrate : HawkNetworkBehaviour
 		uint requestID = playerController.networkObject.GetNetworkID();
         
 		
-		networkObject.SendRPC(RPC_SERVER_REQUEST_ENTER, RPCRecievers.SERVER
+		networkObject.SendRPC(RPC_SERVER_REQUEST_ENTER, RPCRecievers.Server
 			, requestID, bReturnToGrate);
 	}
 	
@@ -183,7 +183,7 @@ public class SewerGrate : HawkNetworkBehaviour
 		
 		// The RPC goes to all, and the server applies the change locally as well;
 		// ClientSetDoorOpen skips the server so it is not played twice.
-		networkObject.SendRPC(RPC_CLIENT_SET_DOOR_OPEN, true, RPCRecievers.ALL, bOpen);
+		networkObject.SendRPC(RPC_CLIENT_SET_DOOR_OPEN, true, RPCRecievers.All, bOpen);
 		SetDoorOpen_Internal(bOpen);
 	}
 	

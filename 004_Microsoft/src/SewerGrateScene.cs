@@ -50,8 +50,8 @@ public class SewerGrateScene : HawkNetworkSubBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_SET_SEWER_GRATE = networkObject.RegisterRPC(ClientSetSewerGrate, RPCValidateMask.CLIENT);
-        RPC_CLIENT_PLAYER_KILLED = networkObject.RegisterRPC(ClientPlayerKilled, RPCValidateMask.CLIENT);
+        RPC_CLIENT_SET_SEWER_GRATE = networkObject.RegisterRPC(ClientSetSewerGrate, RPCValidateMask.Server);
+        RPC_CLIENT_PLAYER_KILLED = networkObject.RegisterRPC(ClientPlayerKilled, RPCValidateMask.Server);
     }
 
     public override void NetworkStart(HawkNetworkObject networkObject)
@@ -280,7 +280,7 @@ public class SewerGrateScene : HawkNetworkSubBehaviour
                 // runs.
                 if (this && networkObject != null)
                 {
-                    networkObject.SendRPC(RPC_CLIENT_SET_SEWER_GRATE, true, RPCRecievers.ALL, index,
+                    networkObject.SendRPC(RPC_CLIENT_SET_SEWER_GRATE, true, RPCRecievers.All, index,
                         sewerGrate.networkObject.GetNetworkID());
                 }
             }

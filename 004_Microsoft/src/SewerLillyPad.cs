@@ -40,8 +40,8 @@ public class SewerLillyPad : HawkNetworkBehaviour, IPlayerCharacterNonKnockout
 	protected override void RegisterRPCs(HawkNetworkObject networkObject)
 	{
 		base.RegisterRPCs(networkObject);
-		RPC_CLIENT_GOINGDOWN = networkObject.RegisterRPC(ClientGoingDown, RPCValidateMask.ValidateOnServer);
-		RPC_CLIENT_BACKUP = networkObject.RegisterRPC(ClientBackup, RPCValidateMask.ValidateOnServer);
+		RPC_CLIENT_GOINGDOWN = networkObject.RegisterRPC(ClientGoingDown, RPCValidateMask.Server);
+		RPC_CLIENT_BACKUP = networkObject.RegisterRPC(ClientBackup, RPCValidateMask.Server);
 	}
 	
 	protected override void NetworkStart(HawkNetworkObject networkObject)

@@ -14,7 +14,7 @@ public class SewerMainArea : HawkNetworkSubBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_PLAYER_KILLED = networkObject.RegisterRPC(ClientPlayerKilled, RPCValidateMask.CLIENT);
+        RPC_CLIENT_PLAYER_KILLED = networkObject.RegisterRPC(ClientPlayerKilled, RPCValidateMask.Server);
     }
     
     public override void NetworkStart(HawkNetworkObject networkObject)

@@ -37,8 +37,8 @@ public class SewerRaisingWaterTrap : HawkNetworkSubBehaviour, IProcessSceneChunk
     public override void RegisterRPCs(HawkNetworkObject networkObject)
     {
         base.RegisterRPCs(networkObject);
-        RPC_CLIENT_SET_WATER_MOVING = networkObject.RegisterRPC(ClientSetWaterMoving, RPCValidateMask.ALLOW_SERVER_AND_OWNER);
-        RPC_CLIENT_PLAY_STING = networkObject.RegisterRPC(ClientPlaySting, RPCValidateMask.ALLOW_SERVER_AND_OWNER);
+        RPC_CLIENT_SET_WATER_MOVING = networkObject.RegisterRPC(ClientSetWaterMoving, RPCValidateMask.Server | RPCValidateMask.Owner);
+        RPC_CLIENT_PLAY_STING = networkObject.RegisterRPC(ClientPlaySting, RPCValidateMask.Server | RPCValidateMask.Owner);
     }
 
     public override void NetworkStart(HawkNetworkObject networkObject)
@@ -79,7 +79,7 @@ public class SewerRaisingWaterTrap : HawkNetworkSubBehaviour, IProcessSceneChunk
             return;
         }
         // The same RPC both starts the water and resets it. The trailing bool chooses which.
-        networkObject.SendRPC(RPC_CLIENT_SET_WATER_MOVING, true, RPCRecievers.EVERYONE_BUT_SERVER_OR_OWNER, true);
+        networkObject.SendRPC(RPC_CLIENT_SET_WATER_MOVING, true, RPCRecievers.Others, true);
     }
     
     public void ServerResetSimulateWater()
@@ -93,7 +93,7 @@ public class SewerRaisingWaterTrap : HawkNetworkSubBehaviour, IProcessSceneChunk
         {
             return;
         }
-        networkObject.SendRPC(RPC_CLIENT_SET_WATER_MOVING, true, RPCRecievers.EVERYONE_BUT_SERVER_OR_OWNER, false);
+        networkObject.SendRPC(RPC_CLIENT_SET_WATER_MOVING, true, RPCRecievers.Others, false);
     }
 
     public void ServerTriggerSting(int index)
@@ -104,7 +104,7 @@ public class SewerRaisingWaterTrap : HawkNetworkSubBehaviour, IProcessSceneChunk
         }
         // The index is sent as a byte, so values above 255 wrap. ClientPlaySting ignores any index
         // outside the array.
-        networkObject.SendRPC(RPC_CLIENT_PLAY_STING, RPCRecievers.EVERYONE_BUT_SERVER, (byte)index);
+        networkObject.SendRPC(RPC_CLIENT_PLAY_STING, RPCRecievers.Others, (byte)index);
     }
     
 

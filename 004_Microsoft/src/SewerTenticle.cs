@@ -471,7 +471,7 @@ public class SewerTenticle : HawkNetworkBehaviour
                 return;
 
             // Buffered so players who join later also see the tentacle shown.
-            networkObject.SendRPC(RPC_CLIENT_SET_VISIBLE, true, RPCRecievers.Broadcasters, true);
+            networkObject.SendRPC(RPC_CLIENT_SET_VISIBLE, true, RPCRecievers.AllBuffered, true);
 
             return;
         }

@@ -29,7 +29,7 @@ public class SewerWaterSlideTrap : HawkNetworkBehaviour
         base.RegisterRPCs(networkObject);
         // The RPC carries a timestep then a bool, and ClientSetTrapOn must read them in that
         // order.
-        RPC_CLIENT_SET_TRAP_ON = networkObject.RegisterRPC(ClientSetTrapOn, RPCValidateMask.ALLOW_SERVER_AND_OWNER);
+        RPC_CLIENT_SET_TRAP_ON = networkObject.RegisterRPC(ClientSetTrapOn, RPCValidateMask.Server | RPCValidateMask.Owner);
     }
 
     protected override void NetworkStart(HawkNetworkObject networkObject)
@@ -114,7 +114,7 @@ public class SewerWaterSlideTrap : HawkNetworkBehaviour
         }
         // The server timestep is sent so a client can drop an older on/off message that arrives
         // after a newer one.
-        networkObject.SendRPC(RPC_CLIENT_SET_TRAP_ON, RPCRecievers.EVERYONE_BUT_SERVER, HawkNetworkManager.DefaultInstance.GetTimestep(), false);
+        networkObject.SendRPC(RPC_CLIENT_SET_TRAP_ON, RPCRecievers.Others, HawkNetworkManager.DefaultInstance.GetTimestep(), false);
         bPhysicsActivated = false;
     }
 
@@ -132,7 +132,7 @@ public class SewerWaterSlideTrap : HawkNetworkBehaviour
         WaitForFixedUpdate @fixed = new WaitForFixedUpdate();
        
         //Tell everyone's trap to be on
-        networkObject.SendRPC(RPC_CLIENT_SET_TRAP_ON, RPCRecievers.EVERYONE_BUT_SERVER, HawkNetworkManager.DefaultInstance.GetTimestep(), true);
+        networkObject.SendRPC(RPC_CLIENT_SET_TRAP_ON, RPCRecievers.Others, HawkNetworkManager.DefaultInstance.GetTimestep(), true);
         // Physics stays off during physicsDelay so the particles start before anyone is ragdolled.
         bPhysicsActivated = false;
 

@@ -130,7 +130,7 @@ public class SewerWaterStreamToMain : HawkNetworkSubBehaviour
                 PlayerCharacterAnimController playerCharacterAnimController = character.GetPlayerCharacterAnimController();
                 if (playerCharacterAnimController)
                 {
-                    playerCharacterAnimController.PlayEmote(EmoteType.None, playerOverrideController);
+                    playerCharacterAnimController.PlayEmote(EmoteType.None, playerOverrideController, false);
                 }
 
                 if (ragdollController)
@@ -227,7 +227,7 @@ public class SewerWaterStreamToMain : HawkNetworkSubBehaviour
             // Release the body
             if (playerController)
             {
-                playerController.SetAllowedToRespawn(this);
+                playerController.SetAllowedToRespawn(this, true);
             }
 
             // Exit checks

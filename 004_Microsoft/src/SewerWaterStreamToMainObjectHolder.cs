@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 [DisallowMultipleComponent]
-[UnitySingleton(Type.Dynamic)]
+[UnitySingleton(UnitySingletonAttribute.Type.Dynamic)]
 public class SewerWaterStreamToMainObjectHolder : UnitySingleton<SewerWaterStreamToMainObjectHolder>
 {
     private Queue<Guid> awaitingPrefabs = new Queue<Guid>();

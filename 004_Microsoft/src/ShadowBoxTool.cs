@@ -1,5 +1,6 @@
 using UnityEngine;
 using System;
+using HawkNetworking;
 
 /// <summary>
 /// Edit-time helper that draws meshes inside the box whose shadow casting mode differs from the

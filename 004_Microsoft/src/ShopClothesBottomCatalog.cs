@@ -1,4 +1,5 @@
 using UnityEngine;
+using HawkNetworking;
 
 [CreateAssetMenu(fileName = "ShopClothesBottomCatalog", menuName = "ScriptableObjects/Shop/Clothes/ClothesBottomCatalog", order = 1)]
 public class ShopClothesBottomCatalog : ShopClothesTypeCatalog

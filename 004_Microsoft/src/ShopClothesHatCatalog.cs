@@ -1,4 +1,5 @@
 using UnityEngine;
+using HawkNetworking;
 
 [CreateAssetMenu(fileName = "ShopClothesHatCatalog", menuName = "ScriptableObjects/Shop/Clothes/ClothesHatCatalog", order = 1)]
 public class ShopClothesHatCatalog : ShopClothesTypeCatalog

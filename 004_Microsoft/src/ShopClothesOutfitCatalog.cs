@@ -1,4 +1,5 @@
 using UnityEngine;
+using HawkNetworking;
 
 [CreateAssetMenu(fileName = "ShopClothesOutfitCatalog", menuName = "ScriptableObjects/Shop/Clothes/ClothesOutfitCatalog", order = 1)]
 public class ShopClothesOutfitCatalog : ShopClothesTypeCatalog

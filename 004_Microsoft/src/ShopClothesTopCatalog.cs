@@ -1,4 +1,5 @@
 using UnityEngine;
+using HawkNetworking;
 
 [CreateAssetMenu(fileName = "ShopClothesTopCatalog", menuName = "ScriptableObjects/Shop/Clothes/ClothesTopCatalog", order = 1)]
 public class ShopClothesTopCatalog : ShopClothesTypeCatalog

@@ -174,7 +174,7 @@ public class ShutterDoor : HawkNetworkSubBehaviour
         }
 
         // The new state is sent to all clients, and the host applies it through the same handler.
-        networkObject.SendRPC(RPC_CLIENT_SET_OPEN, true, RPCRecievers.AllClients, bIsOpen);
+        networkObject.SendRPC(RPC_CLIENT_SET_OPEN, true, RPCRecievers.All, bIsOpen);
     }
 
     private void Set(ShutterDoor shutter)

@@ -57,7 +57,7 @@ public class StandButton : HawkNetworkBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_BUTTON_SET_PRESSED = networkObject.RegisterRPC(ClientButtonSetPressed, RPCValidateMask.FromServer);
+        RPC_CLIENT_BUTTON_SET_PRESSED = networkObject.RegisterRPC(ClientButtonSetPressed, RPCValidateMask.Server);
     }
 
     Coroutine stopInteractionCoroutine;

@@ -32,7 +32,7 @@ public class StrengthTest : HawkNetworkBehaviour
         base.RegisterRPCs(networkObject);
 
         // Only the server may send the bell RPC.
-        RPC_CLIENT_ON_BELL_HIT = networkObject.RegisterRPC(ClientOnBellHit, RPCValidateMask.ServerOnly);
+        RPC_CLIENT_ON_BELL_HIT = networkObject.RegisterRPC(ClientOnBellHit, RPCValidateMask.Server);
     }
     
     protected override void NetworkStart(HawkNetworkObject networkObject)

@@ -41,7 +41,7 @@ public class SwingAxe : HawkNetworkBehaviour
     protected override void RegisterRPCs(HawkNetworkObject networkObject)
     {
         base.RegisterRPCs(networkObject);
-	    RPC_CLIENT_PLAY_SWING_SOUND = networkObject.RegisterRPC(ClientPlaySwingSound, RPCValidateMask.ServerOnly);
+	    RPC_CLIENT_PLAY_SWING_SOUND = networkObject.RegisterRPC(ClientPlaySwingSound, RPCValidateMask.Server);
     }
     
     #endregion

@@ -155,7 +155,7 @@ public class SwordStonePlatform : HawkNetworkBehaviour
 	    var playerController = character.GetPlayerController();
 	    if (playerController && rewardData)
 	    {
-		    rewardData.Reward(playerController);
+		    rewardData.Reward(new[] { playerController });
 	    }
 
 	    // The sword is released from the platform: the handler is removed, physics restored, and
@@ -219,7 +219,7 @@ public class SwordStonePlatform : HawkNetworkBehaviour
 	    if (networkObject != null && networkObject.IsServer())
 	    {
 		    // ExcludeSelf means the server never creates these sound instances itself.
-		    networkObject.SendRPC(RPC_CLIENT_EXISTS_SOUND_PLAYING, true, RPCRecievers.ExcludeSelf, bPlaying);
+		    networkObject.SendRPC(RPC_CLIENT_EXISTS_SOUND_PLAYING, true, RPCRecievers.Others, bPlaying);
 	    }
     }
 
@@ -237,7 +237,7 @@ public class SwordStonePlatform : HawkNetworkBehaviour
     {
 	    if (networkObject != null && networkObject.IsServer())
 	    {
-		    networkObject.SendRPC(RPC_CLIENT_SET_MOVING, true, RPCRecievers.ExcludeSelf, bPlaying);
+		    networkObject.SendRPC(RPC_CLIENT_SET_MOVING, true, RPCRecievers.Others, bPlaying);
 	    }
     }
 

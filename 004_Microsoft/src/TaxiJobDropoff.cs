@@ -248,11 +248,11 @@ public class TaxiJobDropoff : HawkNetworkBehaviour
             
             ServerReappearNPCs(npcs);
             // true starts the emitter on clients and false stops it.
-            networkObject.SendRPC(RPC_CLIENT_DROPOFF_EVENT, RPCRecievers.Clients, true);
+            networkObject.SendRPC(RPC_CLIENT_DROPOFF_EVENT, RPCRecievers.All, true);
             yield return showTime;
 
             ServerVanishNPCs(npcs);
-            networkObject.SendRPC(RPC_CLIENT_DROPOFF_EVENT, RPCRecievers.Clients, false);
+            networkObject.SendRPC(RPC_CLIENT_DROPOFF_EVENT, RPCRecievers.All, false);
             yield return delay;
         }
         dropOffUpdateCoroutine = null;

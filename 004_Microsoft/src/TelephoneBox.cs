@@ -135,7 +135,7 @@ public class TelephoneBox : StaticObject
         {
             // The player's network id is written before the vehicle guid, and ServerSpawnVehicle
             // must read them in that same order.
-            networkObject.SendRPC(RPC_SERVER_SPAWN_VEHICLE, RPCRecievers.MasterClientOnly, playerController.networkObject.GetNetworkID(), vehicleAssetReference.vehicleGuid);
+            networkObject.SendRPC(RPC_SERVER_SPAWN_VEHICLE, RPCRecievers.Server, playerController.networkObject.GetNetworkID(), vehicleAssetReference.vehicleGuid);
         }
     }
 

@@ -55,7 +55,7 @@ public class TempleArea : StaticObject
     {
         playerCharacter.onPlayerCharacterKilled += OnServerPlayerKilled;
 
-        PlayerCharacterCustomize customize = playerCharacter.GetPlayerCharacterCustomize();
+        CharacterCustomize customize = playerCharacter.GetPlayerCharacterCustomize();
         // The area passes itself as the source, so its allow or deny can be matched up on exit.
         if (customize != null)
             customize.ServerSetAllowCustoms(this, false);
@@ -67,7 +67,7 @@ public class TempleArea : StaticObject
     {
         playerCharacter.onPlayerCharacterKilled -= OnServerPlayerKilled;
 
-        PlayerCharacterCustomize customize = playerCharacter.GetPlayerCharacterCustomize();
+        CharacterCustomize customize = playerCharacter.GetPlayerCharacterCustomize();
         if (customize != null)
             customize.ServerSetAllowCustoms(this, true);
 

@@ -96,7 +96,7 @@ public class TennisBallMachine : HawkNetworkBehaviour
 
         // Sent buffered, so clients joining mid-run also start the idle sound; the buffer is
         // cleared at the end.
-        networkObject.SendRPC(RPC_CLIENT_SET_ON, true, RPCRecievers.AllClients, true);
+        networkObject.SendRPC(RPC_CLIENT_SET_ON, true, RPCRecievers.AllBuffered, true);
 
         // Runs for turnOffTime seconds: with 10 s and 2 s spacing, about 5 balls are fired.
         while (Time.time - time <= turnOffTime)
@@ -120,12 +120,12 @@ public class TennisBallMachine : HawkNetworkBehaviour
                     }
 
                     // Unreliable because a lost fire sound is harmless.
-                    networkObject.SendRPCUnreliable(RPC_CLIENT_PLAY_FIRE_SOUND, RPCRecievers.AllClients);
+                    networkObject.SendRPCUnreliable(RPC_CLIENT_PLAY_FIRE_SOUND, RPCRecievers.All);
                 }, spawnTransform.position, spawnTransform.rotation);
             }
         }
 
-        networkObject.SendRPC(RPC_CLIENT_SET_ON, true, RPCRecievers.AllClients, false);
+        networkObject.SendRPC(RPC_CLIENT_SET_ON, true, RPCRecievers.AllBuffered, false);
         networkObject.ClearBuffered(RPC_CLIENT_SET_ON);
         runningCoroutine = null;
 

@@ -60,7 +60,7 @@ public class TimeOfDayObject : HawkNetworkSubBehaviour, IProcessSceneChunkObject
         {
             // Sends the current state to everyone once the network object is ready, if it was
             // already set.
-            networkObject.SendRPC(RPC_CLIENT_SET_ACTIVE, true, RPCRecievers.Everyone, bIsActive);
+            networkObject.SendRPC(RPC_CLIENT_SET_ACTIVE, true, RPCRecievers.All, bIsActive);
         }
 
         PreHandle();
@@ -245,7 +245,7 @@ public class TimeOfDayObject : HawkNetworkSubBehaviour, IProcessSceneChunkObject
 
             if (networkObject != null && networkObject.IsServer())
             {
-                networkObject.SendRPC(RPC_CLIENT_SET_ACTIVE, true, RPCRecievers.Everyone, bIsActive);
+                networkObject.SendRPC(RPC_CLIENT_SET_ACTIVE, true, RPCRecievers.All, bIsActive);
             }
         }
     }

@@ -103,7 +103,7 @@ public class ToggleDoor : HawkNetworkBehaviour, IWobblySetBool
 
         // Only non-owners play the sound through the RPC; the server gets no sound call from this
         // path.
-        this.networkObject.SendRPC(RPC_CLIENT_PLAY_DOOR_SOUND, RPCRecievers.NonOwners, bIsOpen);
+        this.networkObject.SendRPC(RPC_CLIENT_PLAY_DOOR_SOUND, RPCRecievers.Others, bIsOpen);
 
         if (rigidbody)
         {

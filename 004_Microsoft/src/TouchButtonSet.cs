@@ -127,7 +127,7 @@ public class TouchButtonSet : TouchInteractButton, IWobblySetBool
         SetOn_Renderer(bOn, bPlaySounds);
 
         if((networkObject != null && networkObject.IsServer()) && bSyncNetwork)
-            networkObject.SendRPC(RPC_CLIENT_SET_BOOL, true, RPCRecievers.Server | RPCRecievers.Everyone, bOn);
+            networkObject.SendRPC(RPC_CLIENT_SET_BOOL, true, RPCRecievers.All, bOn);
 
         if (bToggleWhenPressed)
             onButtonSetChanged?.Invoke(bOn);

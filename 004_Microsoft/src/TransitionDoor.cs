@@ -89,7 +89,7 @@ public class TransitionDoor : HawkNetworkBehaviour
       playerControllerInteractor.ForceRequestExit();
     }
 
-    UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, playerController);
+    UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, playerController, false);
 
     StartCoroutine(Local());
 
@@ -128,7 +128,7 @@ public class TransitionDoor : HawkNetworkBehaviour
 
     // Sent immediately, before the local coroutine's waits, so the server clock starts alongside
     // the client's.
-    networkObject.SendRPC(RPC_SERVER_REQUEST_ENTER, RPCRecievers.SERVER, playerController.networkObject.GetNetworkID());
+    networkObject.SendRPC(RPC_SERVER_REQUEST_ENTER, RPCRecievers.Server, playerController.networkObject.GetNetworkID());
   }
 
   /// <summary>
@@ -329,7 +329,7 @@ public class TransitionDoor : HawkNetworkBehaviour
     }
 
     // Buffered so late joiners receive the current door state.
-    this.networkObject.SendRPC(RPC_CLIENT_SET_DOOR_OPEN, true, RPCRecievers.ALL_BUT_SERVER_BUFFERED, bOpen);
+    this.networkObject.SendRPC(RPC_CLIENT_SET_DOOR_OPEN, true, RPCRecievers.OthersBuffered, bOpen);
     SetDoorOpen_Internal(bOpen);
   }
 

@@ -52,7 +52,7 @@ public class TransitionDoorMissionCommon : HawkNetworkSubBehaviour
       if (!bLocallyAllowed_Sent)
       {
         bLocallyAllowed_Sent = true;
-        networkObject.SendRPC(RPC_SERVER_SET_ALLOWED_THROUGH, RPCRecievers.SERVER, true);
+        networkObject.SendRPC(RPC_SERVER_SET_ALLOWED_THROUGH, RPCRecievers.Server, true);
       }
     }
     else
@@ -60,7 +60,7 @@ public class TransitionDoorMissionCommon : HawkNetworkSubBehaviour
       if (bLocallyAllowed_Sent)
       {
         bLocallyAllowed_Sent = false;
-        networkObject.SendRPC(RPC_SERVER_SET_ALLOWED_THROUGH, RPCRecievers.SERVER, false);
+        networkObject.SendRPC(RPC_SERVER_SET_ALLOWED_THROUGH, RPCRecievers.Server, false);
       }
     }
   }

@@ -139,7 +139,7 @@ public class TreasureChest : MonoBehaviour, IPresentCount
                 var rewardIndex = Array.FindIndex(rewards, (x) => x == chestReward);
                 if (rewardIndex >= 0)
                 {
-                    this.networkObject.SendRPC(RPC_CLIENT_SET_PRESENT_DATA, RPCRecievers.ClientSenders, present.networkObject.GetNetworkID(), System.Convert.ToByte(rewardIndex));
+                    this.networkObject.SendRPC(RPC_CLIENT_SET_PRESENT_DATA, RPCRecievers.All, present.networkObject.GetNetworkID(), System.Convert.ToByte(rewardIndex));
                 }
 
                 spawnedPresents.Add(present);
@@ -278,7 +278,7 @@ public class TreasureChest : MonoBehaviour, IPresentCount
 
         if (networkObject != null && networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_SET_OPEN, true, RPCRecievers.ClientSendersAndServer, bOpen);
+            networkObject.SendRPC(RPC_CLIENT_SET_OPEN, true, RPCRecievers.All, bOpen);
         }
     }
 

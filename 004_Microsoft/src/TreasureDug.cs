@@ -105,7 +105,7 @@ public class TreasureDug : HawkNetworkBehaviour
 								body.velocity = rotation * new Vector3(0f, 1f, 1f) * rewardForce;
 							}
 						}
-					}, rewardSpawnTransform.position, Quaternion.identity, null, informPlayers: true, manualInform: false, inUnityPool: false, addToLevelNetworkPrefabs: true);
+					}, rewardSpawnTransform.position, Quaternion.identity, null, bUseChunkSystem: true, bSendTransform: false, bCheckChunk: false, bMarkAsReplaced: true);
 				}
 				yield return new WaitForSeconds(0.1f);
 			}

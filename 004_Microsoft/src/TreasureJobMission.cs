@@ -436,16 +436,16 @@ public class TreasureJobMission : JobMission
                 MuseumArtifact artifact = artifactPrefabs[index];
                 if (artifact)
                 {
-                    TreasureDugReward[] rewards = new TreasureDugReward[1];
+                    TreasureDugReward[] artifactRewards = new TreasureDugReward[1];
                     TreasureDugReward reward = new TreasureDugReward();
                     reward.dynamicObjectPrefab = artifact.GetComponent<DynamicObject>();
 
                     // An artifact without a DynamicObject falls through to the money rewards.
                     if (reward.dynamicObjectPrefab)
                     {
-                        rewards[0] = reward;
+                        artifactRewards[0] = reward;
 
-                        treasureSpot.SetRewards(rewards);
+                        treasureSpot.SetRewards(artifactRewards);
 
                         return;
                     }

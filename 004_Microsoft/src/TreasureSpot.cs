@@ -142,7 +142,7 @@ public class TreasureSpot : HawkNetworkBehaviour
 		if (networkObject != null && networkObject.IsServer())
 		{
 			// Deferred, so peers who join later still get the map icon.
-			networkObject.SendRPC(RPC_CLIENT_SET_MAP_OFFSET, defered: true, RPCRecievers.Everyone, radius, mapOffset);
+			networkObject.SendRPC(RPC_CLIENT_SET_MAP_OFFSET, bClearBuffered: true, RPCRecievers.AllBuffered, radius, mapOffset);
 		}
 	}
 
@@ -193,7 +193,7 @@ public class TreasureSpot : HawkNetworkBehaviour
 				NetworkPrefab.SpawnNetworkPrefab(treasureDug.gameObject, delegate(HawkNetworkBehaviour x)
 				{
 					OnTreasureSpawned(x, bLocal: false);
-				}, base.transform.position, rotation, null, informPlayers: false, manualInform: true, inUnityPool: false, addToLevelNetworkPrefabs: true);
+				}, base.transform.position, rotation, null, bUseChunkSystem: false, bSendTransform: true, bCheckChunk: false, bMarkAsReplaced: true);
 			}
 		}
 	}

@@ -106,7 +106,7 @@ public class TunnelComponent : HawkNetworkSubBehaviour
         {
             // Servers include themselves in the broadcast, but ClientTunnelState ignores the
             // message on the server to avoid applying it twice.
-            networkObject.SendRPC(RPC_CLIENT_TUNNEL_STATE, true, RPCRecievers.Everyone, bInTunnel, bUseReverb, tunnelid);
+            networkObject.SendRPC(RPC_CLIENT_TUNNEL_STATE, true, RPCRecievers.All, bInTunnel, bUseReverb, tunnelid);
         }
 
         if (bInTunnel)

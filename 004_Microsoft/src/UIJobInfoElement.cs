@@ -126,7 +126,7 @@ public class UIJobInfoElement : UIPlayerBasedElement
                 {
                     // Input is disabled and the cursor shown with this element as owner; OnHide
                     // releases both for the same owner.
-                    playerControllerInputManager.DisableGameplayInput(this, hideMouse: true);
+                    playerControllerInputManager.DisableGameplayInput(this, bResetTransformInput: true);
                     playerControllerInputManager.ShowCursor(this);
                 }
             }

@@ -28,7 +28,7 @@ class UIJobMinerOreDisplay : UIElement
 
     bool bIsHiding = false;
     Animator animator = null;
-    MineJobDataSuccessOre successData = null;
+    MineJobDataSuccessOre successData = default;
 
     protected override void Awake()
     {

@@ -70,7 +70,7 @@ public class UILoadingGame : UIElement
                 }
 
                 // Replace the current mode while it is only a default one.
-                if (currentMode.gameMode == ServerTypeGame.Default || currentMode.holiday == WobblyHoliday.Default)
+                if (currentMode.gameMode == ServerTypeGame.None || currentMode.holiday == WobblyHoliday.None)
                 {
                     currentMode = data;
                 }

@@ -14,12 +14,12 @@ public class UILoadingMode : MonoBehaviour
 
         foreach (var modeData in modeDatas)
         {
-            if (modeData.holiday != holiday && modeData.holiday != WobblyHoliday.Default)
+            if (modeData.holiday != holiday && modeData.holiday != WobblyHoliday.None)
             {
                 continue;
             }
 
-            if (gameMode != modeData.gameMode && modeData.gameMode != ServerTypeGame.Default)
+            if (gameMode != modeData.gameMode && modeData.gameMode != ServerTypeGame.None)
             {
                 continue;
             }

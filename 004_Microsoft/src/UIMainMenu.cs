@@ -97,7 +97,7 @@ public class UIMainMenu : UIMainMenuElement
 
         // Each time the menu is shown, the arcade mode is reset to Default, even if the menu was
         // already showing.
-        UnitySingleton<ArcadeInstance>.Instance.GetLobbyInstance().ServerSetArcadeMode(ArcadeMode.Default, null, -1, -1);
+        UnitySingleton<ArcadeInstance>.Instance.GetLobbyInstance().ServerSetArcadeMode(ArcadeMode.None, null, -1, -1);
 
         GetMainMenuCamera()?.GoToMain();
     }

@@ -62,11 +62,11 @@ public class UIPlayerBasedGameplayTelephoneCanvas : UIPlayerBasedCanvas
     public override void Show()
     {
         base.Show();
-        SetCursorVisible(visible: true);
-        SetGameplayInputEnabled(enabled: false);
+        SetCursorVisible(bVisible: true);
+        SetGameplayInputEnabled(bEnabled: false);
         if ((bool)playerController)
         {
-            playerController.SetMinimapVisible(visible: false);
+            playerController.SetMinimapVisible(bVisible: false);
             PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
             if ((bool)playerControllerInputHint)
             {
@@ -78,11 +78,11 @@ public class UIPlayerBasedGameplayTelephoneCanvas : UIPlayerBasedCanvas
     public override void Hide()
     {
         base.Hide();
-        SetCursorVisible(visible: false);
-        SetGameplayInputEnabled(enabled: true);
+        SetCursorVisible(bVisible: false);
+        SetGameplayInputEnabled(bEnabled: true);
         if ((bool)playerController)
         {
-            playerController.SetMinimapVisible(visible: true);
+            playerController.SetMinimapVisible(bVisible: true);
             PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
             if ((bool)playerControllerInputHint)
             {

@@ -143,8 +143,8 @@ public class UIPlayerBasedGameplayWardrobeCanvas : UIPlayerBasedCanvas
 			return;
 		}
 		Show();
-		SetCursorVisible(visible: true);
-		SetGameplayInputEnabled(enable: false);
+		SetCursorVisible(bVisible: true);
+		SetGameplayInputEnabled(bEnabled: false);
 	}
 
 	public override void Show()
@@ -232,8 +232,8 @@ public class UIPlayerBasedGameplayWardrobeCanvas : UIPlayerBasedCanvas
 			RemoveLBPressedCallback(OnLBPressed);
 			RemoveRBPressedCallback(OnRBPressed);
 			base.Hide();
-			SetCursorVisible(visible: false);
-			SetGameplayInputEnabled(enable: true);
+			SetCursorVisible(bVisible: false);
+			SetGameplayInputEnabled(bEnabled: true);
 		}
 	}
 

@@ -154,7 +154,7 @@ public class UIPlayerBasedHouseBuyHouse : UIPlayerBasedElement {
                     desc, 
                     new []{
                         new PromptButtonAction(LocalizationSettings.StringDatabase.GetLocalizedString("Gameplay", "UI_SellHouse_Sell"), SellHouse),
-                        new PromptButtonAction(LocalizationSettings.StringDatabase.GetLocalizedString("General", "UI_Cancel"))
+                        new PromptButtonAction(LocalizationSettings.StringDatabase.GetLocalizedString("General", "UI_Cancel"), null)
                     }
                 );
             }

@@ -88,10 +88,10 @@ public class UIPlayerBasedJukeBoxCanvas : UIPlayerBasedCanvas
             currentButton.navigation = buttonNavigation;
         }
 
-        UIPlayerBasedJukeBoxSongButton songButton = GetSongButtonAtIndex(0);
-        if (songButton)
+        UIPlayerBasedJukeBoxSongButton firstSongButton = GetSongButtonAtIndex(0);
+        if (firstSongButton)
         {
-            Button button = songButton.GetComponent<Button>();
+            Button button = firstSongButton.GetComponent<Button>();
             if (button)
             {
                 SetFirstSelected(button.gameObject, true);

@@ -230,7 +230,7 @@ public class UIPlayerBasedModMachineSelectModCanvas : UIPlayerBasedCanvas
                 // straight away either way.
                 ModManager.CheckShowModSafetyTip(() =>
                 {
-                    lobbyInfo.ServerSetArcadeMode(ArcadeMode.LocalMod, modid);
+                    lobbyInfo.ServerSetArcadeMode(ArcadeMode.Lobby, modid);
                 }, () => { });
 
                 Exit();

@@ -176,7 +176,7 @@ public class UIPlayerBasedModMachineUploadModCanvas : UIPlayerBasedCanvas
                 prompt_title_moreThen1mod + " " + UnitySingleton<ModManager>.Instance.GetModUploadPath(),
                 new[]
                 {
-                    new PromptButtonAction(prompt_ok)
+                    new PromptButtonAction(prompt_ok, null)
                 });
             return;
         }
@@ -186,7 +186,7 @@ public class UIPlayerBasedModMachineUploadModCanvas : UIPlayerBasedCanvas
         // ahead either way.
         if (instance)
         {
-            instance.ServerSetArcadeMode(ArcadeMode.Arcade_Mod_Uploader);
+            instance.ServerSetArcadeMode(ArcadeMode.None);
         }
 
         UploadMod_Steam();
@@ -342,7 +342,7 @@ public class UIPlayerBasedModMachineUploadModCanvas : UIPlayerBasedCanvas
                 prompt_title_mod_needs_workshop_agreement,
                 new[]
                 {
-                    new PromptButtonAction(prompt_ok)
+                    new PromptButtonAction(prompt_ok, null)
                 });
         }
 
@@ -362,7 +362,7 @@ public class UIPlayerBasedModMachineUploadModCanvas : UIPlayerBasedCanvas
                     publishResult.Result.ToString() ?? "",
                     new[]
                     {
-                        new PromptButtonAction(prompt_ok)
+                        new PromptButtonAction(prompt_ok, null)
                     });
             }
 
@@ -499,7 +499,7 @@ public class UIPlayerBasedModMachineUploadModCanvas : UIPlayerBasedCanvas
             "Arcade_ModMachine_ModUpload_NewMod");
         // The "new mod" entry goes first so it lands at index 0, ahead of the user's published
         // items.
-        List<ModIdOption> modIdOptions = new List<ModIdOption> { new ModIdOption(newMod) };
+        List<ModIdOption> modIdOptions = new List<ModIdOption> { new ModIdOption(newMod, null, null) };
 
         while (hasMoreData)
         {

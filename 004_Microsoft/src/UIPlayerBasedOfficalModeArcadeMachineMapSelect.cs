@@ -135,11 +135,11 @@ public class UIPlayerBasedOfficalModeArcadeMachineMapSelect : UIPlayerBasedEleme
 		UIPlayerBasedOfficalModeArcadeMachineMapSelectOption option = GetOption(0);
 		if ((bool)option && (bool)option.GetButton())
 		{
-			SetFirstSelected(option.GetButton().gameObject, force: true);
+			SetFirstSelected(option.GetButton().gameObject, bForceSelected: true);
 		}
 		else if ((bool)backButton)
 		{
-			SetFirstSelected(backButton.gameObject, force: true);
+			SetFirstSelected(backButton.gameObject, bForceSelected: true);
 		}
 	}
 

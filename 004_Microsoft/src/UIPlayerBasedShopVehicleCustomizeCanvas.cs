@@ -132,8 +132,8 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
         // The display is stored before SetColour. Setting a slider's value raises onValueChanged,
         // which then sends the round-tripped colour back to this display.
         this.customizeDisplay = customizeDisplay;
-        SetCursorVisible(visible: true);
-        SetGameplayInputEnabled(enabled: false);
+        SetCursorVisible(bVisible: true);
+        SetGameplayInputEnabled(bEnabled: false);
         // RGB to HSV is not one-to-one. A grey or black colour comes back with hue 0, so the hue
         // slider jumps to red even though the shown colour stays the same.
         SetColour(customizeDisplay.GetColour());
@@ -160,8 +160,8 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
     public void Hide(VehicleCustomizeShopDisplay customizeDisplay)
     {
         this.customizeDisplay = null;
-        SetCursorVisible(visible: false);
-        SetGameplayInputEnabled(enabled: true);
+        SetCursorVisible(bVisible: false);
+        SetGameplayInputEnabled(bEnabled: true);
         Hide();
     }
 
@@ -182,7 +182,7 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 
         if ((bool)playerController)
         {
-            playerController.SetMinimapVisible(visible: false);
+            playerController.SetMinimapVisible(bVisible: false);
             PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
             if ((bool)playerControllerInputHint)
             {
@@ -206,7 +206,7 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 
         if ((bool)playerController)
         {
-            playerController.SetMinimapVisible(visible: true);
+            playerController.SetMinimapVisible(bVisible: true);
             PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
             if ((bool)playerControllerInputHint)
             {

@@ -164,11 +164,11 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
     public override void Show()
     {
         base.Show();
-        SetCursorVisible(visible: true);
-        SetGameplayInputEnabled(enabled: false);
+        SetCursorVisible(bVisible: true);
+        SetGameplayInputEnabled(bEnabled: false);
         if ((bool)playerController)
         {
-            playerController.SetMinimapVisible(visible: false);
+            playerController.SetMinimapVisible(bVisible: false);
         }
 
         UIPlayerBasedGameplayCanvas gameplayCanvas = playerBasedUI.GetUIGameplayCanvas();
@@ -185,11 +185,11 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
     public override void Hide()
     {
         base.Hide();
-        SetCursorVisible(visible: false);
-        SetGameplayInputEnabled(enabled: true);
+        SetCursorVisible(bVisible: false);
+        SetGameplayInputEnabled(bEnabled: true);
         if ((bool)playerController)
         {
-            playerController.SetMinimapVisible(visible: true);
+            playerController.SetMinimapVisible(bVisible: true);
         }
 
         UIPlayerBasedGameplayCanvas gameplayCanvas = playerBasedUI.GetUIGameplayCanvas();

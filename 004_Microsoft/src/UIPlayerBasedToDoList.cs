@@ -204,12 +204,12 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 	{
 		if ((bool)activeButton)
 		{
-			activeButton.SetToDoSelected(bSelected: false, bDeselectButton);
+			activeButton.SetToDoSelected(bToDoSelected: false, bDeselectButton);
 		}
 		activeButton = button;
 		if ((bool)activeButton)
 		{
-			activeButton.SetToDoSelected(bSelected: true, true);
+			activeButton.SetToDoSelected(bToDoSelected: true, true);
 		}
 	}
 
@@ -606,7 +606,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 	{
 		if ((bool)description && description.IsShowing() && !description.IsAnimating())
 		{
-			return UIMoveDirectionHold.Left;
+			return UIMoveDirectionHold.Horizontal;
 		}
 		return UIMoveDirectionHold.None;
 	}

@@ -91,7 +91,7 @@ public class UnlockClothesActionInteract : ActionInteract
                 {
                     if (reward)
                     {
-                        reward.Reward(client);
+                        reward.Reward(new[] { client });
                     }
                 }
             }

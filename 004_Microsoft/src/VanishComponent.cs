@@ -208,7 +208,7 @@ public class VanishComponent : HawkNetworkSubBehaviour
 		}
 		// Payload is timestep, vanish flag, then whether to play the particle; false here means a
 		// plain toggle.
-		networkObject.SendRPC(RPC_CLIENT_VANISH, reliable: true, RPCRecievers.OthersBuffered, HawkNetworkManager.DefaultInstance.GetTimestep(), !bVisible, false);
+		networkObject.SendRPC(RPC_CLIENT_VANISH, bClearBuffered: true, RPCRecievers.OthersBuffered, HawkNetworkManager.DefaultInstance.GetTimestep(), !bVisible, false);
 		SetVisible_Internal(gameObject, bVisible);
 	}
 
@@ -224,7 +224,7 @@ public class VanishComponent : HawkNetworkSubBehaviour
 		{
 			return;
 		}
-		networkObject.SendRPC(RPC_CLIENT_VANISH, reliable: true, RPCRecievers.OthersBuffered, HawkNetworkManager.DefaultInstance.GetTimestep(), true, true);
+		networkObject.SendRPC(RPC_CLIENT_VANISH, bClearBuffered: true, RPCRecievers.OthersBuffered, HawkNetworkManager.DefaultInstance.GetTimestep(), true, true);
 		Vanish_Internal(gameObject);
 	}
 

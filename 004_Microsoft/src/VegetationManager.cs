@@ -113,7 +113,7 @@ public class VegetationManager : UnitySingleton<VegetationManager>
             messageCache.impactVelocity = impactVelocity;
             messageCache.vegetationType = vegetationType;
             var segment = messageCache.SerializeNonAlloc();
-            HawkNetworkManager.DefaultInstance.HawkSendMessageOthers(HawkDeliveryMethod.Sequenced, VegetationInteractMessageId, segment, null);
+            HawkNetworkManager.DefaultInstance.HawkSendMessageOthers(HawkDeliveryMethod.Unreliable, VegetationInteractMessageId, segment, null);
         }
     }
 }

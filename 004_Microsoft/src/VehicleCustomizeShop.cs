@@ -238,7 +238,7 @@ public class VehicleCustomizeShop : HawkNetworkBehaviour, IVehicleCustomizeShop 
         }
 
         if (this.networkObject != null && playerController && playerController.IsLocal()) {
-            networkObject.SendRPC(RPC_SERVER_REQUEST_CANCEL, RPCRecievers.Server | RPCRecievers.Host, playerController.networkObject.GetNetworkID());
+            networkObject.SendRPC(RPC_SERVER_REQUEST_CANCEL, RPCRecievers.Server, playerController.networkObject.GetNetworkID());
         }
     }
 
@@ -248,7 +248,7 @@ public class VehicleCustomizeShop : HawkNetworkBehaviour, IVehicleCustomizeShop 
         }
 
         if (this.networkObject != null && playerController && playerController.IsLocal()) {
-            networkObject.SendRPC(RPC_SERVER_REQUEST_APPLY, RPCRecievers.Server | RPCRecievers.Host, playerController.networkObject.GetNetworkID(), vehicleCustomizeData.SerializeNonAlloc());
+            networkObject.SendRPC(RPC_SERVER_REQUEST_APPLY, RPCRecievers.Server, playerController.networkObject.GetNetworkID(), vehicleCustomizeData.SerializeNonAlloc());
         }
     }
 

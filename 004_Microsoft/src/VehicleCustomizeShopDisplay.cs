@@ -52,7 +52,7 @@ public class VehicleCustomizeShopDisplay : MonoBehaviour {
         if (orignalVehicle) {
             PlayerVehicleCustomizeBase orignalCustomize = orignalVehicle.GetVehicleCustomize();
             if (orignalCustomize) {
-                long assetId = orignalVehicle.GetAssetId();
+                var assetId = orignalVehicle.GetAssetId();
 
                 HawkNetworkManager.DefaultInstance.InstantiateNonNetworkedPrefab(assetId, (x) => {
                     fakeVehicle = x as PlayerVehicle;

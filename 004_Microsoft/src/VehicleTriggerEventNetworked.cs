@@ -95,7 +95,7 @@ public class VehicleTriggerEventNetworked : VehicleTriggerEvent, IHawkNetworkSub
 	{
 		// Waits one frame before sending the whole list in a reliable RPC to everyone.
 		yield return null;
-		networkObject.SendRPC(RPC_CLIENT_TRIGGER_DATA_UPDATED, true, RPCRecievers.Everyone, networkedData.SerializeNonAlloc());
+		networkObject.SendRPC(RPC_CLIENT_TRIGGER_DATA_UPDATED, true, RPCRecievers.All, networkedData.SerializeNonAlloc());
 	}
 
     private void OnLocalVehicleEntered_NonServer(PlayerVehicle playerVehicle)
@@ -137,7 +137,7 @@ public class VehicleTriggerEventNetworked : VehicleTriggerEvent, IHawkNetworkSub
 			return;
 		}
 
-		byte[] data = reader.ReadBytesAndSize();
+		var data = reader.ReadBytesAndSize();
 		networkedData.Deserialize(data);
 
 		// Compares the new list with the last one, raising exits for IDs that were removed and

@@ -122,7 +122,7 @@ public class Water : HawkNetworkBehaviour, IGrabInteract, IModGrabbable
                 PlaySplash_Internal(pos, impact, particlePrefabs[prefabIndex], bIsBoat);
                 // The server has already played the splash locally before sending the RPC to
                 // everyone.
-                networkObject.SendRPCUnreliable(RPC_CLIENT_PLAY_SPLASH, RPCRecievers.Everyone, pos, impact, prefabIndex, bIsBoat);
+                networkObject.SendRPCUnreliable(RPC_CLIENT_PLAY_SPLASH, RPCRecievers.All, pos, impact, prefabIndex, bIsBoat);
             }
         }
     }

@@ -85,7 +85,7 @@ public class WaterCan : HawkNetworkSubBehaviour
 		Collider[] componentsInChildren = GetComponentsInChildren<Collider>();
 		handJoint.SetIgnoreUpperArmColliders(true, componentsInChildren);
 		// Buffered so players joining later see the water running.
-		networkObject.SendRPC(RPC_CLIENT_SET_ON, reliable: true, RPCRecievers.AllBuffered, true);
+		networkObject.SendRPC(RPC_CLIENT_SET_ON, bClearBuffered: true, RPCRecievers.AllBuffered, true);
 	}
 
 	private void OnLastRelease(PlayerCharacter character, RagdollHandJoint handJoint)

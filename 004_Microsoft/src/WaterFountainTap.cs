@@ -34,7 +34,7 @@ public class WaterFountainTap : StaticObject, IGrabInteract, IModGrabbable
         // Only the first hand turns the spray on, so extra grabs send no RPC.
         if(touchingJoints.Count == 0)
         {
-            networkObject.SendRPC(RPC_CLIENT_SET_PARTICLE_ON, true, RPCRecievers.ServerAndClients, new object[] { true });
+            networkObject.SendRPC(RPC_CLIENT_SET_PARTICLE_ON, true, RPCRecievers.All, new object[] { true });
         }
 
         touchingJoints.Add(handJoint);
@@ -52,7 +52,7 @@ public class WaterFountainTap : StaticObject, IGrabInteract, IModGrabbable
         // The spray stops only once the last hand lets go.
         if(touchingJoints.Count == 0)
         {
-            networkObject.SendRPC(RPC_CLIENT_SET_PARTICLE_ON, true, RPCRecievers.ServerAndClients, new object[] { false });
+            networkObject.SendRPC(RPC_CLIENT_SET_PARTICLE_ON, true, RPCRecievers.All, new object[] { false });
         }
     }
 

@@ -194,7 +194,7 @@ public class WaterSlide : StaticObject
             {
                 // Clients rebuild their own sound entries from this, since triggers only drive
                 // them on the server side.
-                networkObject.SendRPC(RPC_CLIENT_PLAY_SLIDING_SOUND, HawkNetworking.RPCRecievers.ServerAndOtherClients, new object[] { networkBehaviour.networkObject.GetNetworkID() });
+                networkObject.SendRPC(RPC_CLIENT_PLAY_SLIDING_SOUND, HawkNetworking.RPCRecievers.Others, new object[] { networkBehaviour.networkObject.GetNetworkID() });
             }
         }
     }
@@ -220,7 +220,7 @@ public class WaterSlide : StaticObject
         {
             if(networkObject.IsServer())
             {
-                networkObject.SendRPC(RPC_CLIENT_STOP_SLIDING_SOUND, HawkNetworking.RPCRecievers.ServerAndOtherClients, new object[] { networkBehaviour.networkObject.GetNetworkID() });
+                networkObject.SendRPC(RPC_CLIENT_STOP_SLIDING_SOUND, HawkNetworking.RPCRecievers.Others, new object[] { networkBehaviour.networkObject.GetNetworkID() });
             }
         }
     }

@@ -71,7 +71,7 @@ public class WeatherMachine : HawkNetworkBehaviour
                     playerControllerEmployment.UpdateMoney(-systemData.cost);
                 }
 
-                networkObject.SendRPC(RPC_SERVER_PURCHASE_WEATHER, RPCRecievers.Server | RPCRecievers.SendToSender, playerController.networkObject.GetNetworkID(), systemData.weatherIndex);
+                networkObject.SendRPC(RPC_SERVER_PURCHASE_WEATHER, RPCRecievers.Server, playerController.networkObject.GetNetworkID(), systemData.weatherIndex);
             }
         }
     }
@@ -149,7 +149,7 @@ public class WeatherMachine : HawkNetworkBehaviour
             if (weatherData != null)
             {
                 changeTime = weatherData.data.transitionTime;
-                isRain = weatherData.data.rainState != WeatherState.NoRain;
+                isRain = weatherData.data.rainState != WeatherIntensity.None;
             }
         }
 

@@ -26,7 +26,7 @@ public class WeatherMachine_WeatherSystem : HawkNetworkSubBehaviour
 
     public void ServerPickWeather(byte weatherIndex)
     {
-        if(!IsServerSafe())
+        if(!IsServer())
         {
             return;
         }

@@ -50,7 +50,7 @@ public class WeatherResearchAirThermal : HawkNetworkBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_SET_ON = networkObject.RegisterRPC(ClientSetOn, RPCValidateMask.ServerSender);
+        RPC_CLIENT_SET_ON = networkObject.RegisterRPC(ClientSetOn, RPCValidateMask.Server);
     }
 
     protected override void NetworkPost(HawkNetworkObject networkObject)
@@ -75,7 +75,7 @@ public class WeatherResearchAirThermal : HawkNetworkBehaviour
             return;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_SET_ON, true, RPCRecievers.ServerAndClients, new object[] {bOn});
+        networkObject.SendRPC(RPC_CLIENT_SET_ON, true, RPCRecievers.All, new object[] {bOn});
 
         SetOn_Internal(bOn);
     }

@@ -33,7 +33,7 @@ public class WeatherResearchBalloon : HawkNetworkBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_POP = networkObject.RegisterRPC(ClientPop, RPCValidateMask.ServerSender);
+        RPC_CLIENT_POP = networkObject.RegisterRPC(ClientPop, RPCValidateMask.Server);
     }
 
     protected override void NetworkStart(HawkNetworkObject networkObject)

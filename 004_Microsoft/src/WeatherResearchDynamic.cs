@@ -26,7 +26,7 @@ public class WeatherResearchDynamic : HawkNetworkSubBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_DESTROYED = networkObject.RegisterRPC(ClientDestroyed, RPCValidateMask.ServerSender);
+        RPC_CLIENT_DESTROYED = networkObject.RegisterRPC(ClientDestroyed, RPCValidateMask.Server);
     }
 
     public override void NetworkStart(HawkNetworkObject networkObject)

@@ -53,7 +53,7 @@ public class WeatherResearchJobMission : JobMission
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_DEVICE_COLLECTED = networkObject.RegisterRPC(ClientDeviceCollected, RPCValidateMask.ALL);
+        RPC_CLIENT_DEVICE_COLLECTED = networkObject.RegisterRPC(ClientDeviceCollected, RPCValidateMask.None);
     }
 
     protected override void NetworkStart(HawkNetworkObject networkObject)
@@ -143,7 +143,7 @@ public class WeatherResearchJobMission : JobMission
         if (originalPlayerCount > 0)
         {
             int money = (jobInformation.successfulResearchCount * moneyPerBalloon) / originalPlayerCount;
-            RewardManager.Instance.ServerReward(playerController, RewardType.Money, money);
+            RewardManagerInstance.Instance.ServerReward(playerController, RewardType.Money, money);
         }
     }
 

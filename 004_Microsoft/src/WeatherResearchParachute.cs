@@ -23,7 +23,7 @@ public class WeatherResearchParachute : HawkNetworkSubBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_SET_CHUTE_OPEN = networkObject.RegisterRPC(ClientSetChuteOpen, RPCValidateMask.ServerSender);
+        RPC_CLIENT_SET_CHUTE_OPEN = networkObject.RegisterRPC(ClientSetChuteOpen, RPCValidateMask.Server);
     }
 
     public override void NetworkStart(HawkNetworkObject networkObject)
@@ -66,7 +66,7 @@ public class WeatherResearchParachute : HawkNetworkSubBehaviour
             return;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_SET_CHUTE_OPEN, true, RPCRecievers.ServerAndClients, bOpen);
+        networkObject.SendRPC(RPC_CLIENT_SET_CHUTE_OPEN, true, RPCRecievers.All, bOpen);
     }
 
     private IEnumerator SimulatePhysics()

@@ -19,7 +19,7 @@ public class WeatherResearchParachuteShootUp : WeatherResearchParachute
 	public override void RegisterRPCs(HawkNetworkObject networkObject)
 	{
 		base.RegisterRPCs(networkObject);
-		RPC_CLIENT_SET_ROCKET_ON = networkObject.RegisterRPC(ClientSetRocketOn, RPCValidateMask.IS_FROM_OWNER);
+		RPC_CLIENT_SET_ROCKET_ON = networkObject.RegisterRPC(ClientSetRocketOn, RPCValidateMask.Owner);
 	}
 
 	public override void NetworkStart(HawkNetworkObject networkObject)
@@ -88,7 +88,7 @@ public class WeatherResearchParachuteShootUp : WeatherResearchParachute
 
 		// Sent to server and clients so the host also runs ClientSetRocketOn and keeps bRocketOn
 		// in step.
-		networkObject.SendRPC(RPC_CLIENT_SET_ROCKET_ON, true, RPCRecievers.SERVER_AND_CLIENTS, bRocketOn);
+		networkObject.SendRPC(RPC_CLIENT_SET_ROCKET_ON, true, RPCRecievers.All, bRocketOn);
 	}
 
 	private void ClientSetRocketOn(HawkNetReader reader, HawkRPCInfo info)

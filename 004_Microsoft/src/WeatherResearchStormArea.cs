@@ -50,8 +50,8 @@ public class WeatherResearchStormArea : HawkNetworkBehaviour
 	protected override void RegisterRPCs(HawkNetworkObject networkObject)
 	{
 		base.RegisterRPCs(networkObject);
-		RPC_CLIENT_FADE = networkObject.RegisterRPC(ClientReturnBackToAirport, RPCValidateMask.IS_FROM_OWNER);
-		RPC_CLIENT_DISABLE_MISSION_DIALOG_WHEN_EXITING = networkObject.RegisterRPC(ClientDisableMissionDialogWhenExiting, RPCValidateMask.IS_FROM_OWNER);
+		RPC_CLIENT_FADE = networkObject.RegisterRPC(ClientReturnBackToAirport, RPCValidateMask.Owner);
+		RPC_CLIENT_DISABLE_MISSION_DIALOG_WHEN_EXITING = networkObject.RegisterRPC(ClientDisableMissionDialogWhenExiting, RPCValidateMask.Owner);
 	}
 
 	protected override void NetworkStart(HawkNetworkObject networkObject)
@@ -166,7 +166,7 @@ public class WeatherResearchStormArea : HawkNetworkBehaviour
 			return;
 		}
 
-		networkObject.SendRPC(RPC_CLIENT_DISABLE_MISSION_DIALOG_WHEN_EXITING, RPCRecievers.ALL);
+		networkObject.SendRPC(RPC_CLIENT_DISABLE_MISSION_DIALOG_WHEN_EXITING, RPCRecievers.All);
 	}
 
 	public void ServerReturnToAirport()

@@ -12,7 +12,7 @@ public class WeatherResearchStormInterpolation : HawkNetworkBehaviour
 	protected override void RegisterRPCs(HawkNetworkObject networkObject)
 	{
 		base.RegisterRPCs(networkObject);
-		RPC_CLIENT_CREATE_STORM = networkObject.RegisterRPC(ClientCreateStorm, RPCValidateMask.IS_FROM_OWNER);
+		RPC_CLIENT_CREATE_STORM = networkObject.RegisterRPC(ClientCreateStorm, RPCValidateMask.Owner);
 	}
 
 	protected override void NetworkStart(HawkNetworkObject networkObject)
@@ -29,7 +29,7 @@ public class WeatherResearchStormInterpolation : HawkNetworkBehaviour
 		}
 
 		// Sent to server and clients so the host also plays the storm animation.
-		networkObject.SendRPC(RPC_CLIENT_CREATE_STORM, true, RPCRecievers.SERVER_AND_CLIENTS);
+		networkObject.SendRPC(RPC_CLIENT_CREATE_STORM, true, RPCRecievers.All);
 	}
 
 	private void ClientCreateStorm( HawkNetReader reader, HawkRPCInfo info)

@@ -43,7 +43,7 @@ public class WeatherResearchStormSignalsAnimation : HawkNetworkBehaviour
             return;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_ENABLE_WIND, true,RPCRecievers.Server | RPCRecievers.Others);
+        networkObject.SendRPC(RPC_CLIENT_ENABLE_WIND, true,RPCRecievers.All);
     }
 
     public void ServerEvacuateAllPlayersFromSeats()
@@ -75,7 +75,7 @@ public class WeatherResearchStormSignalsAnimation : HawkNetworkBehaviour
             return;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_PLAY_EXIT_SIGN, true,RPCRecievers.Server | RPCRecievers.Others);
+        networkObject.SendRPC(RPC_CLIENT_PLAY_EXIT_SIGN, true,RPCRecievers.All);
     }
     public void ServerTriggerPlaneLightsDim()
     {
@@ -102,7 +102,7 @@ public class WeatherResearchStormSignalsAnimation : HawkNetworkBehaviour
             return;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_TRIGGER_PLANE_CARGO_PALLET, true, RPCRecievers.Server | RPCRecievers.Others);
+        networkObject.SendRPC(RPC_CLIENT_TRIGGER_PLANE_CARGO_PALLET, true, RPCRecievers.All);
     }
     public void ServerTriggerPlaneCargoRoofnet()
     {
@@ -111,7 +111,7 @@ public class WeatherResearchStormSignalsAnimation : HawkNetworkBehaviour
             return;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_TRIGGER_PLANE_ROOFNET, true, RPCRecievers.Server | RPCRecievers.Others);
+        networkObject.SendRPC(RPC_CLIENT_TRIGGER_PLANE_ROOFNET, true, RPCRecievers.All);
     }
 
     private void ClientPlayExitSign(HawkNetReader reader, HawkRPCInfo info)

@@ -38,7 +38,7 @@ public class WeatherResearchWeatherDome : HawkNetworkBehaviour
     {
         base.RegisterRPCs(networkObject);
 
-        RPC_CLIENT_SET_DOME_MODE = networkObject.RegisterRPC(ClientSetDomeMode, RPCValidateMask.CLIENT_ONLY);
+        RPC_CLIENT_SET_DOME_MODE = networkObject.RegisterRPC(ClientSetDomeMode, RPCValidateMask.Server);
     }
 
     protected override void NetworkStart(HawkNetworkObject networkObject)
@@ -93,13 +93,13 @@ public class WeatherResearchWeatherDome : HawkNetworkBehaviour
             return;
         }
 
-        if(!IsServerSafe())
+        if(!IsServer())
         {
             return;
         }
 
         // Sent to all receivers, then applied locally on the server too.
-        networkObject.SendRPC(RPC_CLIENT_SET_DOME_MODE, true, RPCRecievers.ALL, (byte)domeMode);
+        networkObject.SendRPC(RPC_CLIENT_SET_DOME_MODE, true, RPCRecievers.All, (byte)domeMode);
         
         SetDomeMode_Internal(domeMode);
     }

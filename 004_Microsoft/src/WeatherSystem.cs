@@ -343,7 +343,7 @@ public class WeatherSystem : UnitySingleton<WeatherSystem>, IHawkNetworkSubBehav
             {
                 if( networkObject != null )
                 {
-                    networkObject.SendRPC( RPC_CLIENT_ON_LIGHTING, RPCRecievers.AllClients, (byte)ThunderLightingType.Strike, position );
+                    networkObject.SendRPC( RPC_CLIENT_ON_LIGHTING, RPCRecievers.All, (byte)ThunderLightingType.Strike, position );
                 }
 
                 OnLighting( ThunderLightingType.Strike, position );
@@ -359,7 +359,7 @@ public class WeatherSystem : UnitySingleton<WeatherSystem>, IHawkNetworkSubBehav
     {
         if( networkObject == null || networkObject.IsServer() == false ) return;
 
-        networkObject.SendRPC( RPC_CLIENT_ON_LIGHTING, RPCRecievers.AllClients, (byte)ThunderLightingType.Strike, position );
+        networkObject.SendRPC( RPC_CLIENT_ON_LIGHTING, RPCRecievers.All, (byte)ThunderLightingType.Strike, position );
 
         OnLighting( ThunderLightingType.Strike, position );
     }
@@ -613,7 +613,7 @@ public class WeatherSystem : UnitySingleton<WeatherSystem>, IHawkNetworkSubBehav
             int currIndex = Array.IndexOf( weatherDatas, currentWeatherData );
             // Sends the send time for ordering, plus changedTime so clients compute the same
             // progress.
-            networkObject.SendRPC( RPC_CLIENT_SET_WEATHER, true, RPCRecievers.Server | RPCRecievers.NotOwner, HawkNetworkManager.DefaultInstance.GetTimestep(), changedTime, prevIndex, currIndex );
+            networkObject.SendRPC( RPC_CLIENT_SET_WEATHER, true, RPCRecievers.Others, HawkNetworkManager.DefaultInstance.GetTimestep(), changedTime, prevIndex, currIndex );
         }
     }
 

@@ -104,7 +104,7 @@ public class WhoopieCushion : HawkNetworkSubBehaviour
 
     private void SetDeflat(bool bDeflat)
     {
-        if (!IsServerSafe())
+        if (!IsServer())
         {
             return;
         }
@@ -114,7 +114,7 @@ public class WhoopieCushion : HawkNetworkSubBehaviour
             return;
         }
 
-        networkObject.SendRPC(RPC_CLIENT_SET_DEFLATE, true, HawkNetworking.RPCRecievers.ALL, HawkNetworkManager.DefaultInstance.GetTimestep(), bDeflat);
+        networkObject.SendRPC(RPC_CLIENT_SET_DEFLATE, true, HawkNetworking.RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), bDeflat);
         SetDeflat_Internal(bDeflat);
     }
 

@@ -31,7 +31,7 @@ public class WizardMagicArtifactSpawner : HawkNetworkBehaviour, IWizardPropSmash
 	protected override void RegisterRPCs(HawkNetworkObject networkObject)
 	{
 		base.RegisterRPCs(networkObject);
-		RPC_CLIENT_TRIGGER = networkObject.RegisterRPC(ClientTrigger, RPCValidateMask.ClientsCanInvoke);
+		RPC_CLIENT_TRIGGER = networkObject.RegisterRPC(ClientTrigger, RPCValidateMask.None);
 	}
 
 	public void OnSmashedWizardPotion(WizardPropSmashable potion)

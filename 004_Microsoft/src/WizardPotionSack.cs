@@ -85,7 +85,7 @@ public class WizardPotionSack : HawkNetworkSubBehaviour
 	public override void RegisterRPCs(HawkNetworkObject networkObject)
 	{
 		base.RegisterRPCs(networkObject);
-		RPC_CLIENT_SET_POTION = networkObject.RegisterRPC(ClientSetPotion, RPCValidateMask.SERVER);
+		RPC_CLIENT_SET_POTION = networkObject.RegisterRPC(ClientSetPotion, RPCValidateMask.Server);
 		RPC_SERVER_INTERACT = networkObject.RegisterRPC(ServerInteract);
 	}
 
@@ -159,12 +159,12 @@ public class WizardPotionSack : HawkNetworkSubBehaviour
 		if (potionGuid.HasValue)
 		{
 			// A filled state is buffered so late joiners see the potion.
-			networkObject.SendRPC(RPC_CLIENT_SET_POTION, true, RPCRecievers.ServerAndOwner, HawkNetworkManager.DefaultInstance.GetTimestep(), true, potionGuid.Value);
+			networkObject.SendRPC(RPC_CLIENT_SET_POTION, true, RPCRecievers.AllBuffered, HawkNetworkManager.DefaultInstance.GetTimestep(), true, potionGuid.Value);
 			return;
 		}
 		// Emptying drops the buffered fill so newcomers do not receive a stale potion.
 		networkObject.ClearBuffered(RPC_CLIENT_SET_POTION);
-		networkObject.SendRPC(RPC_CLIENT_SET_POTION, RPCRecievers.AllClients, HawkNetworkManager.DefaultInstance.GetTimestep(), false);
+		networkObject.SendRPC(RPC_CLIENT_SET_POTION, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), false);
 	}
 
 	private void ClientSetPotion(HawkNetReader reader, HawkRPCInfo info)

@@ -21,7 +21,7 @@ public class WizardPropGravityDevice : HawkNetworkSubBehaviour, IGrabInteract, I
         base.RegisterRPCs(networkObject);
 
         // ClientIsOwner limits who may send this RPC through the validation mask.
-        RPC_CLIENT_SET_ACTIVATED = networkObject.RegisterRPC(ClientSetActivated, RPCValidateMask.ClientIsOwner);
+        RPC_CLIENT_SET_ACTIVATED = networkObject.RegisterRPC(ClientSetActivated, RPCValidateMask.Owner);
     }
 
     public override void NetworkStart(HawkNetworkObject networkObject)
@@ -41,13 +41,13 @@ public class WizardPropGravityDevice : HawkNetworkSubBehaviour, IGrabInteract, I
     public void OnPlayerArmGrab(PlayerCharacter character, RagdollHandJoint handJoint)
     {
         // activate     
-        networkObject.SendRPC(RPC_CLIENT_SET_ACTIVATED, true, RPCRecievers.ClientReceivers, true);
+        networkObject.SendRPC(RPC_CLIENT_SET_ACTIVATED, true, RPCRecievers.All, true);
     }
 
     public void OnPlayerArmRelease(PlayerCharacter character, RagdollHandJoint handJoint)
     {
         // deactivate
-        networkObject.SendRPC(RPC_CLIENT_SET_ACTIVATED, true, RPCRecievers.ClientReceivers, false);
+        networkObject.SendRPC(RPC_CLIENT_SET_ACTIVATED, true, RPCRecievers.All, false);
     }
 
     /// <summary>

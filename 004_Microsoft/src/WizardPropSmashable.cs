@@ -2,6 +2,7 @@ using System.Collections;
 using System.Collections.Generic;
 using FMODUnity;
 using HawkNetworking;
+using ModWobblyLife;
 using UnityEngine;
 
 /// <summary>
@@ -50,7 +51,7 @@ public abstract class WizardPropSmashable : HawkNetworkSubBehaviour, IExplode, I
     if (networkObject != null && networkObject.IsServer() && !bSmashed)
     {
       bSmashed = true;
-      networkObject.SendRPC(RPC_CLIENT_SMASH, RPCRecievers.Broadcast);
+      networkObject.SendRPC(RPC_CLIENT_SMASH, RPCRecievers.All);
       // The 3 second delay leaves time for the broadcast to reach peers before the object goes.
       networkObject.Destroy(3f);
     }

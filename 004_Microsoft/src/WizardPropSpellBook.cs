@@ -46,7 +46,7 @@ public class WizardPropSpellBook : HawkNetworkSubBehaviour
     {
         base.RegisterRPCs(networkObject);
         RPC_CLIENT_SET_BOOK_OPEN =
-            networkObject.RegisterRPC(ClientSetBookOpen, RPCValidateMask.CheckFromServer);
+            networkObject.RegisterRPC(ClientSetBookOpen, RPCValidateMask.Server);
         RPC_SERVER_INTERACT = networkObject.RegisterRPC(ServerInteract);
     }
 

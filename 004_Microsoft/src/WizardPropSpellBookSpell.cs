@@ -18,7 +18,7 @@ public class WizardPropSpellBookSpell : HawkNetworkSubBehaviour
     {
         base.RegisterRPCs(networkObject);
         RPC_CLIENT_SET_SPELLBOOK = networkObject.RegisterRPC(ClientSetSpellbook,
-            RPCValidateMask.CheckFromServer);
+            RPCValidateMask.Server);
     }
 
     public override void NetworkPost(HawkNetworkObject networkObject)

@@ -20,7 +20,7 @@ public class WizardPropSpellBookSpell_Bananas : WizardPropSpellBookSpell
     {
         base.RegisterRPCs(networkObject);
         RPC_CLIENT_BANANA_SOUND = networkObject.RegisterRPC(ClientBananaSound,
-            RPCValidateMask.CheckFromServer);
+            RPCValidateMask.Server);
     }
 
     public override void NetworkStart(HawkNetworkObject networkObject)

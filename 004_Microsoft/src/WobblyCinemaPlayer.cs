@@ -277,16 +277,16 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 		{
 			// Payload order is bool playing, byte index, ulong timestamp. ClientSetClip reads
 			// these fields in exactly this order.
-			networkObject.SendRPC(RPC_CLIENT_SET_CLIP, true, RPCRecievers.FarReliableSequenced, true, clipIndex, HawkNetworkManager.DefaultInstance.GetTimestep());
+			networkObject.SendRPC(RPC_CLIENT_SET_CLIP, true, RPCRecievers.All, true, clipIndex, HawkNetworkManager.DefaultInstance.GetTimestep());
 			yield return new WaitForSeconds(cinemaClips[clipIndex].GetDuration() + 1f);
-			networkObject.SendRPC(RPC_CLIENT_MOVIE_FINISHED, RPCRecievers.ServerReliableOrdered);
+			networkObject.SendRPC(RPC_CLIENT_MOVIE_FINISHED, RPCRecievers.All);
 			byte b = clipIndex;
 			clipIndex = (byte)(b + 1);
 			clipIndex = (byte)(clipIndex % cinemaClips.Length);
 			yield return second;
 			// The "stopped" message carries only the false flag, so the client must not read an
 			// index or timestamp after it.
-			networkObject.SendRPC(RPC_CLIENT_SET_CLIP, true, RPCRecievers.FarReliableSequenced, false);
+			networkObject.SendRPC(RPC_CLIENT_SET_CLIP, true, RPCRecievers.All, false);
 			yield return notPlayingTime;
 		}
 	}

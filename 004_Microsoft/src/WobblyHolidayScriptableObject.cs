@@ -30,7 +30,7 @@ public class WobblyHolidayScriptableObject : ScriptableObject
             holiday = WobblyHoliday.Normal;
         }
 
-        if(holiday == WobblyHoliday.Invalid)
+        if(holiday == WobblyHoliday.None)
         {
             holiday = WobblyHoliday.Normal;
         }

@@ -80,7 +80,7 @@ public class WobblyIslandMuseumComplete : HawkNetworkSubBehaviour
         }
 
         // get players in radius
-        List<PlayerController> localControllers = cutsceneRadius.GetPlayerControllers();
+        List<PlayerController> localControllers = cutsceneRadius.GetPlayerControllers(true);
         if (localControllers.Count > 0)
         {
             // if museum is completed then we all good to play the cutscene

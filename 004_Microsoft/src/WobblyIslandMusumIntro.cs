@@ -89,7 +89,7 @@ public class WobblyIslandMusumIntro : HawkNetworkBehaviour
                 }
             }
 
-            UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, controllers[i]);
+            UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, controllers[i], false);
         }
 
         // Cameras are saved in player order, null for destroyed players, so restoring can index

@@ -2,6 +2,7 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using System.Diagnostics;
+using Debug = UnityEngine.Debug;
 using HawkNetworking;
 using Steamworks;
 using Steamworks.Data;
@@ -515,7 +516,7 @@ public class WobblyNetworkManager : MonoBehaviour
 			var conf = SaveGameManager.Instance.GetOptionsData();
 			// When no options have been saved, the lobby keeps whatever public type it already
 			// had.
-			if (conf != null) networkManager.SetPublicType(conf.bOnlyFriends ? HawkPublicType.Friends : HawkPublicType.Public);
+			if (conf != null) networkManager.SetPublicType(conf.bOnlyFriends ? HawkPublicType.FriendsOnly : HawkPublicType.Public);
 		}
 
 		// An EditorFakeServer never loads the target scene by itself.
@@ -560,7 +561,7 @@ public class WobblyNetworkManager : MonoBehaviour
 				OnErrorOccured_ErrorPrompt(platformEnum, args, errorCode);
 				UnitySingleton<GameInstance>.Instance.Load(LoadScene.MainMenu);
 				break;
-			case HawkSocketError.VersionMistach:
+			case HawkSocketError.Refused:
 				// On a version mismatch only clients leave; the host keeps running.
 				if (!IsServer())
 					Disconnect();

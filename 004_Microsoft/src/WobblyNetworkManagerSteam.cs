@@ -2,6 +2,7 @@ using System;
 using UnityEngine;
 using UnityEngine.UI;
 using System.Diagnostics;
+using Debug = UnityEngine.Debug;
 using HawkNetworking;
 using Steamworks;
 using Steamworks.Data;
@@ -108,17 +109,17 @@ public class WobblyNetworkManagerSteam : WobblyNetworkManager
 				SteamP2PError p2pError = (SteamP2PError)platformEnum;
 				switch (p2pError)
 				{
-					case SteamP2PError.ServerOffline:
+					case SteamP2PError.Offline:
 						prompt = errorData.steam_Offline;
 						break;
-					case SteamP2PError.Timeout_Self_Connect:
+					case SteamP2PError.P2PTimedout:
 						prompt = errorData.steam_P2PTimedout;
 						break;
-					case SteamP2PError.Timeout:
+					case SteamP2PError.P2PTimedout_WithPlayer:
 						prompt = errorData.steam_P2PTimedout_WithPlayer;
 						promptArgs = new object[] { args };
 						break;
-					case SteamP2PError.Failed:
+					case SteamP2PError.P2PFailed:
 						prompt = errorData.steam_P2PFailed;
 						promptArgs = new object[] { errorCode };
 						break;

@@ -70,7 +70,7 @@ public class WobblyPlayerCharacterTriggerBase : HawkNetworkSubBehaviour, IPhysic
     public override void RegisterRPCs(HawkNetworkObject networkObject)
     {
         base.RegisterRPCs(networkObject);
-        RPC_CLIENT_PLAYERS_UPDATE = networkObject.RegisterRPC(ClientPlayersUpdate, RPCValidateMask.AcceptServerOnly);
+        RPC_CLIENT_PLAYERS_UPDATE = networkObject.RegisterRPC(ClientPlayersUpdate, RPCValidateMask.Server);
     }
 
     public override void NetworkStart(HawkNetworkObject networkObject)

@@ -19,7 +19,7 @@ public class WobblySoundDeathArea : HawkNetworkSubBehaviour
     {
         base.RegisterRPCs(networkObject);
         RPC_CLIENT_PLAY_DEATH_SOUND =
-            networkObject.RegisterRPC(ClientPlayDeathSound, RPCValidateMask.VALIDATE_BY_SENDER);
+            networkObject.RegisterRPC(ClientPlayDeathSound, RPCValidateMask.None);
     }
 
     public override void NetworkStart(HawkNetworkObject networkObject)

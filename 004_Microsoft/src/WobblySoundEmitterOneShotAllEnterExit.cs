@@ -45,7 +45,7 @@ public class WobblySoundEmitterOneShotAllEnterExit : WobblyPlayerCharacterTrigge
         if (Time.time - lastPlayTime >= maxPlayIntervalSeconds && !string.IsNullOrEmpty(soundEventEnter))
         {
             lastPlayTime = Time.time;
-            networkObject.SendRPC(RPC_CLIENT_PLAY_ENTER, RPCRecievers.ALL);
+            networkObject.SendRPC(RPC_CLIENT_PLAY_ENTER, RPCRecievers.All);
         }
     }
 
@@ -56,7 +56,7 @@ public class WobblySoundEmitterOneShotAllEnterExit : WobblyPlayerCharacterTrigge
         if (Time.time - lastPlayTime >= maxPlayIntervalSeconds && !string.IsNullOrEmpty(soundEventExit))
         {
             lastPlayTime = Time.time;
-            networkObject.SendRPC(RPC_CLIENT_PLAY_EXIT, RPCRecievers.ALL);
+            networkObject.SendRPC(RPC_CLIENT_PLAY_EXIT, RPCRecievers.All);
         }
     }
 

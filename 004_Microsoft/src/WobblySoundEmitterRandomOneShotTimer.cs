@@ -79,7 +79,7 @@ public class WobblySoundEmitterRandomOneShotTimer : WobblyPlayerCharacterTrigger
                             // The index goes over the wire as a byte, so only the first 256 sounds
                             // can be picked.
                             byte soundIndex = (byte)Random.Range(0, sounds.Length);
-                            networkObject.SendRPC(RPC_CLIENT_PLAY, RPCRecievers.ALL, soundIndex);
+                            networkObject.SendRPC(RPC_CLIENT_PLAY, RPCRecievers.All, soundIndex);
                         }
                     }
                 }

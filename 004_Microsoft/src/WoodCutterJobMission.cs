@@ -454,7 +454,7 @@ public class WoodCutterJobMission : JobMission
 
                     // The icon is shared by all players, so it is removed only when no player can
                     // see it any more.
-                    if (minimapIcon.GetPlayerVisibility() == MinimapVisibility.None)
+                    if (minimapIcon.GetPlayerVisibility() == PlayerVisibility.None)
                     {
                         Destroy(minimapIcon);
                     }

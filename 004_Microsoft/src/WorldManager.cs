@@ -952,7 +952,7 @@ public class WorldManager : UnitySingleton<WorldManager>
 		    {
 			    LoadChunksAroundTransform(playerCharacter.GetPlayerTransform());
 		    }
-	    }, UpdateMode.EndOfFrame, singleActionInvocation:true);
+	    }, UpdateMode.LateUpdate, bPostponeToNextFrameIfNecessary:true);
 
 	    WorldDynamicObject playerWDO = playerCharacter.GetWorldDynamicObject();
 	    if (playerWDO)

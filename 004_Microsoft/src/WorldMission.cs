@@ -129,7 +129,7 @@ public abstract class WorldMission : MonoBehaviour
 				// player was prompted; main missions never start here.
 				if (bPromptPlayer && IsToDoSupport())
 				{
-					if (missionCategory != WorldMissionCategory.Main)
+					if (missionCategory != WorldMissionCategory.BigTask)
 					{
 						foreach (PlayerController playerController in UnitySingleton<GameInstance>.Instance.GetPlayerControllers())
 						{

@@ -1,5 +1,6 @@
 using System;
 using UnityEngine;
+using HawkNetworking;
 
 [Serializable]
 public class WorldMissionCommonVariable : ISerializationCallbackReceiver

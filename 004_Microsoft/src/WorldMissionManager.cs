@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using Rewired;
 using Object = System.Object;
+using HawkNetworking;
 
 // Only handles spawning and completing missions
 [DisallowMultipleComponent]
@@ -526,16 +527,16 @@ public class WorldMissionManager : UnitySingleton<WorldMissionManager>
                     }
 
                     // Mission is filled out as local callback
-                    onStartCallback.Invoke(ref newMission);
+                    onStartCallback.Invoke(newMission);
 
                     // Mission is filled out by guid
                     if (startCallbacks.TryGetValue(newMission.GetGuid(), out HawkAction<WorldMission> newMissionAction))
-                        newMissionAction?.Invoke(ref newMission);
+                        newMissionAction?.Invoke(newMission);
                     
                     // Matches on the exact runtime type, so a subscription for a base type does
                     // not receive derived missions.
                     if (startCallbacksByType.TryGetValue(newMission.GetType(), out newMissionAction))
-                        newMissionAction?.Invoke(ref newMission);
+                        newMissionAction?.Invoke(newMission);
                 }
             }
         }
@@ -568,11 +569,11 @@ public class WorldMissionManager : UnitySingleton<WorldMissionManager>
             worldMission.onMissionCompleted -= OnMissionCompleted;
 
             // Mission is filled out as local callback
-            onCompletedCallback.Invoke(ref worldMission);
+            onCompletedCallback.Invoke(worldMission);
 
             // Mission is filled out by guid
             if (completeCallbacks.TryGetValue(worldMission.GetGuid(), out HawkAction<WorldMission> missionAction))
-                missionAction.Invoke(ref worldMission);
+                missionAction.Invoke(worldMission);
             
             worldMission.gameObject.SetActive(false);
             localCompletedMissions.Add(worldMission);

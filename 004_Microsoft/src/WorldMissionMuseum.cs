@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Localization;
+using HawkNetworking;
 
 // Keeps track of finding items from the museum artifacts
 public class WorldMissionMuseum : WorldMission
@@ -202,7 +203,8 @@ public class WorldMissionMuseum : WorldMission
 		if (foundChangedCallback.TryGetValue(guid, out hawkAction))
 		{
 			// The guid entry is removed only when this callback was found and no others are left.
-			if (hawkAction.RemoveCallback(callback) && !hawkAction.HasCallbacks())
+			hawkAction.RemoveCallback(callback);
+			if (!hawkAction.HasCallbacks())
 			{
 				foundChangedCallback.Remove(guid);
 			}
@@ -227,7 +229,7 @@ public class WorldMissionMuseum : WorldMission
 			for (int i = playerControllers.Count - 1; i >= 0; i--)
 			{
 				if (!UnitySingleton<WorldMissionManager>.Instance.IsPlayingCutscene(playerControllers[i]))
-					UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, playerControllers[i]);
+					UnitySingleton<WorldMissionManager>.Instance.StartCutscene(this, playerControllers[i], false);
 				else
 					playerControllers.RemoveAt(i);
 			}
@@ -254,7 +256,7 @@ public class WorldMissionMuseum : WorldMission
 		HawkAction<Guid, bool, bool> hawkAction;
 		if (foundChangedCallback.TryGetValue(guid, out hawkAction))
 		{
-			hawkAction.Invoke(ref guid, ref bFound, ref bPreviouslyCompleted);
+			hawkAction.Invoke(guid, bFound, bPreviouslyCompleted);
 		}
 	}
 

@@ -496,7 +496,7 @@ public class WorldMissionWobblyIslandTutorial : WorldMission
         UIPlayerBasedJobCanvas playerBasedJobCanvas = playerBasedUI.GetUIJobCanvas();
         if (playerBasedJobCanvas)
         {
-            UIPlayerBasedJobInfo playerBasedJobInfo = playerBasedJobCanvas.GetUIJobInfo();
+            UIJobInfo playerBasedJobInfo = playerBasedJobCanvas.GetUIJobInfo();
         }
 
         // The wait ends once the job info panel is open, which happens after the player has talked
@@ -779,7 +779,7 @@ public class WorldMissionWobblyIslandTutorial : WorldMission
 
             // The vehicle stays locked, cannot be entered and cannot be destroyed until its
             // controls have been explained. Movement and entry are unlocked together further down.
-            playerVehicle.SetLockMovement(true);
+            playerVehicle.SetLockMovement(this, true);
             playerVehicle.SetInteractable(false);
             playerVehicle.SetIndestructable(this, true);
         }
@@ -910,7 +910,7 @@ public class WorldMissionWobblyIslandTutorial : WorldMission
         if (playerVehicle)
         {
             playerVehicle.SetInteractable(true);
-            playerVehicle.SetLockMovement(false);
+            playerVehicle.SetLockMovement(this, false);
         }
 
         yield return new WaitUntil(() =>

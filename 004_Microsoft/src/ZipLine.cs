@@ -327,7 +327,7 @@ public class ZipLine : HawkNetworkSubBehaviour, IHandJointOverride
 		}
 		if (networkObject != null && networkObject.IsServer())
 		{
-			networkObject.SendRPC(RPC_CLIENT_ZIPLINE_STATE, reliable: true, RPCRecievers.Server | RPCRecievers.AllExceptHost, zipLineMoving);
+			networkObject.SendRPC(RPC_CLIENT_ZIPLINE_STATE, bClearBuffered: true, RPCRecievers.All, zipLineMoving);
 		}
 	}
 

@@ -175,7 +175,7 @@ public class WorldMissionWobblyIslandWizardCollectAllPresents : WorldMission
 	IEnumerator Cutscene(PlayerController playerController)
 	{
 		// Waits until the manager lets this cutscene begin before anything is shown.
-		yield return UnitySingleton<WorldMissionManager>.Instance.StartCutsceneCheck(this, playerController);
+		yield return UnitySingleton<WorldMissionManager>.Instance.StartCutsceneCheck(this, playerController, false, false);
 
 		if (playerController)
 		{

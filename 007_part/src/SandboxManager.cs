@@ -279,7 +279,7 @@ public class SandboxManager : HawkNetworkBehaviour
                     // forward and 2 up, then is moved in onReady once its colliders are known.
                     NetworkPrefab.SpawnNetworkPrefab(
                         assetReference : new UnityEngine.AddressableAssets.AssetReference(netId),
-                        onReady: (x) =>
+                        onComplete: (x) =>
                         {
                             // The player may have left before the prefab finished loading; in that
                             // case the object is left untracked and is not repositioned.

@@ -77,11 +77,11 @@ public class UIPlayerBasedSandBoxTextMenu : UIPlayerBasedElement
         // An empty menu focuses the back button, which must then be assigned.
         if (!firsButton)
         {
-            SetFirstSelected(backButton.gameObject);
+            SetFirstSelected(backButton.gameObject, false);
         }
         else
         {
-            SetFirstSelected(firsButton.gameObject);
+            SetFirstSelected(firsButton.gameObject, false);
         }
 
         Show();

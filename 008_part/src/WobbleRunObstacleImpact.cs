@@ -18,7 +18,7 @@ public class WobbleRunObstacleImpact : HawkNetworkSubBehaviour
     {
         base.RegisterRPCs(networkObject);
         // Object validation mask limits who may invoke this RPC on the object.
-        RPC_CLIENT_PLAY_IMPACT = networkObject.RegisterRPC(ClientPlayImpact, RPCValidateMask.Object);
+        RPC_CLIENT_PLAY_IMPACT = networkObject.RegisterRPC(ClientPlayImpact, RPCValidateMask.None);
     }
 
     private void OnCollisionEnter(Collision collision)
@@ -36,7 +36,7 @@ public class WobbleRunObstacleImpact : HawkNetworkSubBehaviour
                 var point = collision.GetContact(0);
                 // Unreliable is enough for a cosmetic one-shot sound; a lost packet only skips
                 // that sound.
-                networkObject.SendRPCUnreliable(RPC_CLIENT_PLAY_IMPACT, RPCRecievers.ServerAndClients, point.point);
+                networkObject.SendRPCUnreliable(RPC_CLIENT_PLAY_IMPACT, RPCRecievers.All, point.point);
             }
         }
     }

@@ -169,6 +169,7 @@ namespace Steamworks.Ugc
         public Editor WithTitle(string t) { title = t; return this; }
         public Editor WithDescription(string t) { description = t; return this; }
         public Editor WithContent(string folderName) { content = folderName; return this; }
+        public Editor WithContent(System.IO.DirectoryInfo folder) { content = folder?.FullName; return this; }
         public Editor WithPreviewFile(string path) { preview = path; return this; }
         public Editor WithChangeLog(string t) { changeLog = t; return this; }
         public Editor WithPublicVisibility() { visibility = 0; return this; }

@@ -154,6 +154,7 @@ namespace UnityEngine
                 return null;
             }
             var c = (Component)Activator.CreateInstance(type, true);
+            ObjectCloner.FillSerializedDefaults(c);
             Attach(go, c);
             if (lifecycle && c is MonoBehaviour mb && go.activeInHierarchy) Activate(mb);
             return c;

@@ -21,6 +21,7 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            ObjectCloner.FillSerializedDefaults(so);
             s_Live.Add(so);
             EngineLoop.CallIfPresent(so, "Awake");
             EngineLoop.CallIfPresent(so, "OnEnable");

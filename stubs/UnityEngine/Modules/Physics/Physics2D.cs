@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (Physics2DModule: Rigidbody2D, Collider2D, ForceMode2D): plain, no physics simulation; holds its state.
+// Stand-in for the Unity engine (Physics2DModule: Rigidbody2D, Collider2D, BoxCollider2D, ForceMode2D): plain, no physics simulation; holds its state, bounds from the shape and transform.
 namespace UnityEngine
 {
     public enum ForceMode2D
@@ -24,6 +24,26 @@ namespace UnityEngine
     {
         public bool isTrigger { get; set; }
 
-        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        public Vector2 offset { get; set; }
+
+        // The shape's local size; each shape gives its own.
+        internal virtual Vector2 LocalSize => Vector2.zero;
+
+        public Bounds bounds
+        {
+            get
+            {
+                Vector3 scale = transform.lossyScale;
+                Vector2 size = LocalSize;
+                return new Bounds(transform.TransformPoint(offset), new Vector3(Mathf.Abs(size.x * scale.x), Mathf.Abs(size.y * scale.y), 0f));
+            }
+        }
+    }
+
+    public partial class BoxCollider2D : Collider2D
+    {
+        public Vector2 size { get; set; } = Vector2.one;
+
+        internal override Vector2 LocalSize => size;
     }
 }

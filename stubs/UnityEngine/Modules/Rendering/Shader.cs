@@ -35,7 +35,7 @@ namespace UnityEngine
 
     // Property values held by id, for Material and MaterialPropertyBlock.
     [System.Serializable]
-    internal sealed class PropertySheet
+    internal sealed partial class PropertySheet
     {
         private readonly Dictionary<int, object> m_Values = new Dictionary<int, object>();
 

@@ -1,0 +1,6 @@
+/// <summary>
+/// Marker: colliding with this never knocks a player character out.
+/// </summary>
+public interface IPlayerCharacterNonKnockout
+{
+}

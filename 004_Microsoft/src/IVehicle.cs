@@ -1,0 +1,6 @@
+/// <summary>
+/// Marker for anything that counts as a vehicle; its presence alone carries meaning.
+/// </summary>
+public interface IVehicle
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Marker for air vehicles.
+/// </summary>
+public interface IVehicleAir : IVehicle
+{
+}

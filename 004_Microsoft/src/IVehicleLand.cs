@@ -1,0 +1,6 @@
+/// <summary>
+/// Marker for land vehicles.
+/// </summary>
+public interface IVehicleLand : IVehicle
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Marker for sea vehicles.
+/// </summary>
+public interface IVehicleSea : IVehicle
+{
+}

@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using TMPro;
+using UnityEngine;
+
+/// <summary>
+/// Lists the save worlds (slots 1 to Max_Save_Slots) as buttons, optionally with the empty ones;
+/// picking one loads (or, for an empty one, creates) the slot and hands it to the caller.
+/// </summary>
+public class UISaveSlotSelector : UIElement
+{
+    [SerializeField] private UISaveSlotButton saveSlotButtonPrefab;
+    [SerializeField] private Transform buttonsParent;
+    [SerializeField] private TextMeshProUGUI titleText;
+    [SerializeField] private TextMeshProUGUI emptyText;
+
+    private readonly List<UISaveSlotButton> buttons = new List<UISaveSlotButton>();
+
+    private Action<SaveSlotInfoData> onLoaded;
+    private bool bShowEmptySlots;
+    private string emptyTitle;
+
+    public void Show(Action<SaveSlotInfoData> onLoaded, string title, bool bShowEmptySlots, string emptyTitle = null)
+    {
+        this.onLoaded = onLoaded;
+        this.bShowEmptySlots = bShowEmptySlots;
+        this.emptyTitle = emptyTitle;
+
+        if (titleText)
+        {
+            titleText.text = title;
+        }
+
+        Refresh();
+        Show();
+    }
+
+    public override void Hide()
+    {
+        base.Hide();
+        onLoaded = null;
+        Clear();
+    }
+
+    /// <summary>
+    /// Rebuilds the buttons from the slots as they are saved now.
+    /// </summary>
+    public void Refresh()
+    {
+        Clear();
+        SetEmptyTextVisible(true);
+
+        SaveGameManager saveGameManager = SaveGameManager.Instance;
+        if (!saveGameManager || !saveSlotButtonPrefab)
+        {
+            return;
+        }
+
+        for (int slot = 1; slot <= SaveGameManager.Max_Save_Slots; slot++)
+        {
+            int saveSlot = slot;
+            saveGameManager.LoadSlot(slotInfo =>
+            {
+                if (slotInfo != null || bShowEmptySlots)
+                {
+                    AddButton(saveSlot, slotInfo);
+                }
+            }, saveSlot);
+        }
+    }
+
+    private void AddButton(int saveSlot, SaveSlotInfoData slotInfo)
+    {
+        UISaveSlotButton button = Instantiate(saveSlotButtonPrefab, buttonsParent ? buttonsParent : transform);
+        button.SetSaveSlot(this, saveSlot, slotInfo);
+        button.onPressed += OnSlotPressed;
+        buttons.Add(button);
+        SetEmptyTextVisible(false);
+
+        if (buttons.Count == 1)
+        {
+            SetSelected(button.gameObject);
+        }
+    }
+
+    private void OnSlotPressed(int saveSlot, SaveSlotInfoData slotInfo)
+    {
+        Action<SaveSlotInfoData> callback = onLoaded;
+        if (callback == null)
+        {
+            return;
+        }
+
+        if (slotInfo != null)
+        {
+            callback(slotInfo);
+        }
+        else
+        {
+            SaveGameManager.Instance.LoadOrCreateSlot(callback, saveSlot);
+        }
+    }
+
+    private void SetEmptyTextVisible(bool bVisible)
+    {
+        if (emptyText)
+        {
+            emptyText.text = emptyTitle;
+            emptyText.gameObject.SetActive(bVisible && !string.IsNullOrEmpty(emptyTitle));
+        }
+    }
+
+    private void Clear()
+    {
+        for (int i = 0; i < buttons.Count; i++)
+        {
+            if (buttons[i])
+            {
+                buttons[i].onPressed -= OnSlotPressed;
+                Destroy(buttons[i].gameObject);
+            }
+        }
+        buttons.Clear();
+    }
+}
