@@ -75,16 +75,6 @@ public abstract class ArcadeMachineGame : MonoBehaviour
         return player;
     }
 
-    public PlayerController GetPlayerController()
-    {
-        return playerController;
-    }
-
-    public bool IsPlaying()
-    {
-        return bPlaying;
-    }
-
     private void OnDriverChanged(ActionEnterExitInteract actionInteract, PlayerController previousDriver, PlayerController currentDriver)
     {
         if (previousDriver && previousDriver == playerController)
@@ -119,7 +109,7 @@ public abstract class ArcadeMachineGame : MonoBehaviour
     /// <summary>
     /// Ends the game of the seated player (if any).
     /// </summary>
-    public void StopGame()
+    private void StopGame()
     {
         if (!bPlaying)
         {

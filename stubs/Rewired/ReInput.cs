@@ -443,6 +443,7 @@ namespace Rewired
                 return;
             }
             current = this;
+            DontDestroyOnLoad(gameObject);
             Rewired.Data.UserDataStore store = GetComponent<Rewired.Data.UserDataStore>();
             if (store != null)
             {

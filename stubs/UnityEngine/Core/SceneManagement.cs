@@ -221,7 +221,8 @@ namespace UnityEngine.SceneManagement
 
         private static Registered Find(string nameOrPath)
         {
-            Registered r = s_Registry.FirstOrDefault(e => e.path == nameOrPath) ?? s_Registry.FirstOrDefault(e => e.name == nameOrPath);
+            Registered r = s_Registry.FirstOrDefault(e => e.path == nameOrPath) ?? s_Registry.FirstOrDefault(e => e.name == nameOrPath)
+                ?? s_Registry.FirstOrDefault(e => e.path.EndsWith("/" + nameOrPath) || nameOrPath.EndsWith("/" + e.path));
             if (r == null) Debug.LogError($"Scene '{nameOrPath}' couldn't be loaded because it has not been added to the build settings or the AssetBundle has not been loaded.");
             return r;
         }
