@@ -90,7 +90,7 @@ public abstract class ArcadeMachineGame : MonoBehaviour
     /// <summary>
     /// Starts the game for a local player.
     /// </summary>
-    public void StartGame(PlayerController playerController)
+    private void StartGame(PlayerController playerController)
     {
         if (!playerController || bPlaying)
         {

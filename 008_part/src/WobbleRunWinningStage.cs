@@ -194,14 +194,13 @@ public class WobbleRunWinningStage : ModNetworkBehaviour
                 }
                 else
                 {
+                    // A copy for the spawn callback, which may run after the loop has moved on.
+                    ModPlayerCharacterSpawnPoint spawnPoint = spawnPoints[i];
                     gamemode.SpawnPlayerCharacter(playerController, delegate (ModPlayerCharacter x)
                     {
-                        // i is the loop variable, so the lambda captures the same variable the
-                        // loop keeps changing. Its value is whatever it is when the spawn callback
-                        // runs.
-                        StartCoroutine(WakeupPlayerAfterTime(x, spawnPoints[i]));
+                        StartCoroutine(WakeupPlayerAfterTime(x, spawnPoint));
                     },
-                    spawnPoints[i]);
+                    spawnPoint);
                 }
             }
         }

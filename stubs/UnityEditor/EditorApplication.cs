@@ -3,16 +3,11 @@ namespace UnityEditor
 {
     public static partial class EditorApplication
     {
-        internal static bool s_IsPlaying = true;
-
-        /// <summary>
-        /// Setting it is how a test leaves play mode; UnityEngine.Application.isPlaying answers the same
-        /// once the engine stand-in reads this flag.
-        /// </summary>
+        /// <summary>Setting it is how a test leaves play mode; UnityEngine.Application.isPlaying answers the same.</summary>
         public static bool isPlaying
         {
-            get => s_IsPlaying;
-            set => s_IsPlaying = value;
+            get => UnityEngine.Application.s_IsPlaying;
+            set => UnityEngine.Application.s_IsPlaying = value;
         }
     }
 }

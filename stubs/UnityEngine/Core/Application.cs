@@ -18,7 +18,9 @@ namespace UnityEngine
         public static event Func<bool> wantsToQuit;
         public static event Action<bool> focusChanged;
 
-        public static bool isPlaying => true;
+        internal static bool s_IsPlaying = true;
+
+        public static bool isPlaying => s_IsPlaying;
         public static bool isEditor => false;
         public static bool isBatchMode => true;
         public static bool isFocused => true;
@@ -84,6 +86,7 @@ namespace UnityEngine
 
         internal static void Reset()
         {
+            s_IsPlaying = true;
             s_QuitRequested = false;
             s_QuitSent = false;
         }

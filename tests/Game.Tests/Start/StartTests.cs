@@ -7,7 +7,10 @@ using Xunit;
 public class StartTests
 {
     [Fact]
-    public void StartBootsToTheMainMenuWithServicesUpAndSettingsRead()
+    public void StartBootsToTheMainMenuWithServicesUpAndSettingsRead() => Game.Tests.Isolated.Run(typeof(StartTests), nameof(BootsToTheMainMenu));
+
+    // Runs in a load context of its own: the boot leaves game statics behind, as a real start of the game would.
+    private static void BootsToTheMainMenu()
     {
         string data = Path.Combine(Path.GetTempPath(), "start-test-" + Guid.NewGuid().ToString("N"));
         // A settings file from an earlier run, where the save manager keeps the signed-in user's settings.

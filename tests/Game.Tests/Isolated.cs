@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Runtime.Loader;
+
+namespace Game.Tests
+{
+    /// <summary>
+    /// Runs a test body in a load context of its own, with its own engine, game and networking
+    /// statics, as a fresh start of the game would have them. A game session leaves statics
+    /// behind (static events joined, main-thread queues of destroyed managers) that a later
+    /// session or test in the same context would run into.
+    /// </summary>
+    public static class Isolated
+    {
+        private sealed class Context : AssemblyLoadContext
+        {
+            private readonly string directory;
+
+            public Context(string directory) : base("Isolated", true)
+            {
+                this.directory = directory;
+            }
+
+            protected override Assembly Load(AssemblyName name)
+            {
+                string file = Path.Combine(directory, name.Name + ".dll");
+                bool shared = name.Name.StartsWith("System") || name.Name.StartsWith("Microsoft") || name.Name.StartsWith("xunit") || name.Name.StartsWith("netstandard");
+                return !shared && File.Exists(file) ? LoadFromAssemblyPath(file) : null;
+            }
+        }
+
+        /// <summary>Runs the static method <paramref name="method"/> of <paramref name="type"/> in a fresh context.</summary>
+        public static void Run(Type type, string method)
+        {
+            string testAssembly = type.Assembly.Location;
+            var context = new Context(Path.GetDirectoryName(testAssembly));
+            try
+            {
+                MethodInfo body = context.LoadFromAssemblyPath(testAssembly).GetType(type.FullName).GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
+                try
+                {
+                    body.Invoke(null, null);
+                }
+                catch (TargetInvocationException e)
+                {
+                    ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+                }
+            }
+            finally
+            {
+                context.Unload();
+            }
+        }
+    }
+}
