@@ -184,6 +184,11 @@ public class PlayerBody : MonoBehaviour
 
     public Rigidbody GetRigidbody()
     {
+        // Asked from the character's Awake, which may run before this one.
+        if (!rigidbody)
+        {
+            rigidbody = GetComponent<Rigidbody>();
+        }
         return rigidbody;
     }
 

@@ -137,7 +137,7 @@ public class WobbleRunPlayerController : ModPlayerController
 
         // The server is included as a receiver so its own bCompletedRace is set through the same
         // handler as the clients'.
-        modNetworkObject.SendRPC(RPC_CLIENT_ON_COMPLETED_RACE, true, ModRPCRecievers.Observers | ModRPCRecievers.Server);
+        modNetworkObject.SendRPC(RPC_CLIENT_ON_COMPLETED_RACE, true, ModRPCRecievers.Observers | ModRPCRecievers.Server, true);
     }
 
     public void ServerPlayFinishSound()

@@ -247,6 +247,7 @@ namespace HawkNetworking
     /// <summary>
     /// A list of messages: count (ushort), then each message inline.
     /// </summary>
+    [Serializable]
     public class HawkMessageList<T> : List<T>, IHawkMessage where T : IHawkMessage, new()
     {
         public HawkMessageList()

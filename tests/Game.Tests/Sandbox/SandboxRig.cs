@@ -1,0 +1,639 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using Game.Tests.Cabinets;
+using Game.Tests.Networking;
+using HawkNetworking;
+using ModWobblyLife;
+using ModWobblyLife.Network;
+using TMPro;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.Localization;
+using UnityEngine.Localization.Settings;
+using UnityEngine.Localization.Tables;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+namespace Game.Tests.Sandbox
+{
+    /// <summary>
+    /// A sandbox session as the game brings it up: the start's registries, the game instance, a
+    /// host (and a client), the mod's network prefabs, and the sandbox scene (the mod's gamemode,
+    /// the day-night cycle with weather and their sandbox menus). The gamemode then spawns each
+    /// player's controllers (the mod's SandboxPlayerController, then the moddable controller with
+    /// the sandbox canvas as its sandbox UI) and the managers, the SandboxManager among them.
+    /// </summary>
+    public sealed class SandboxRig : IDisposable
+    {
+        public const string SandboxManagerAddress = "Arcade/Sandbox/Prefabs/Manager/SandboxManager.prefab";
+        public const float TimeOfDayNoon = 180f;
+        public const int StormIndex = 1;
+
+        public LiteNetworkManager host;
+        public LiteNetworkManager client;
+        public DayNightCycle dayNightCycle;
+        public WeatherSystem weatherSystem;
+        public WeatherData[] weatherDatas;
+
+        public SandboxMenuPropScriptableObject listedProp;
+        public SandboxMenuPropScriptableObject unlistedProp;
+        public SandboxMenuPropScriptableObject bigProp;
+
+        private readonly List<AssetReference> networkReferences = new List<AssetReference>();
+        private Type previousManagerType;
+        private GameObject playerUIPrefab;
+        private GameObject worldPrefab;
+
+        public static SandboxRig Build(bool withClient = false, bool withWorldMenus = true)
+        {
+            var rig = new SandboxRig();
+            try
+            {
+                rig.Build_Internal(withClient, withWorldMenus);
+            }
+            catch
+            {
+                rig.Dispose();
+                throw;
+            }
+            return rig;
+        }
+
+        private void Build_Internal(bool withClient, bool withWorldMenus)
+        {
+            EngineLoop.Reset();
+            Addressables.ResetRegistry();
+            NetTest.ResetSceneQueue();
+            NetTest.CaptureErrors();
+            ResetManagerStatics();
+            ClearStaticEvents();
+
+            // The transport the session runs on.
+            previousManagerType = HawkNetworkManager.HawkNetworkManagerType;
+            HawkNetworkManager.HawkNetworkManagerType = typeof(LiteNetworkManager);
+
+            // What the start registers, then the sandbox's own content over it.
+            Invoke(typeof(Program), "RegisterResources");
+            Invoke(typeof(Program), "RegisterAddressables");
+            RegisterStrings();
+            RegisterContent(withWorldMenus);
+
+            ushort port = NetTest.FreePort();
+            host = NetTest.NewManager("Host", "HostPlayer");
+            if (withClient)
+            {
+                // The client's manager stands for the other player's game; made before the host's
+                // game looks up its manager, so that the host's is the one found.
+                client = NetTest.NewManager("Client", "ClientPlayer");
+            }
+            host.HostServer(4, port);
+
+            // The first scene's objects, as the start wakes them.
+            var gameInstance = new GameObject("GameInstance");
+            gameInstance.SetActive(false);
+            gameInstance.AddComponent<GameInstance>();
+            SceneManager.WakeSceneObjects(gameInstance);
+            if (!NetTest.Pump(() => UnitySingleton<PersistentContentManager>.Instance.IsLoaded()))
+            {
+                throw new InvalidOperationException("Persistent content did not load");
+            }
+
+            if (withClient)
+            {
+                // The client's own game answers the host's challenge as WobblyNetworkManager sets it up.
+                client.SetAuthenticator(new ConnectAuthentication());
+                RegisterOn(client);
+                client.JoinServer("127.0.0.1", port);
+                if (!NetTest.Pump(() => host.GetPlayers().Count == 2 && client.HasFlushed()))
+                {
+                    throw new InvalidOperationException("The client was not accepted by the host: " + string.Join(" | ", NetTest.Errors));
+                }
+            }
+
+            BuildScene();
+            int players = withClient ? 2 : 1;
+            if (!NetTest.Pump(() => HostControllers().Count == players && Manager != null, 8000))
+            {
+                throw new InvalidOperationException("The gamemode did not spawn the controllers and the manager: " + string.Join(" | ", NetTest.Errors));
+            }
+            if (withClient && !NetTest.Pump(() => FindAllOn<ModdablePlayerController>(client).Count == players && FindOn<SandboxManager>(client) != null, 8000))
+            {
+                throw new InvalidOperationException("The client did not get the controllers and the manager: " + string.Join(" | ", NetTest.Errors));
+            }
+            DeliverPlayerUI();
+
+            // The world's networked day-night cycle: a scene object in the game, here spawned by
+            // the host, since one process cannot give a scene object to two managers (and the
+            // client's copy would meet the host's WeatherSystem, a process-wide singleton).
+            host.InstantiateNetworkPrefab(worldPrefab, onComplete: null);
+            dayNightCycle = FindOn<DayNightCycle>(host);
+            weatherSystem = dayNightCycle.GetComponent<WeatherSystem>();
+        }
+
+        /// <summary>
+        /// The player's UI is an asynchronous load that the engine completes frames after the
+        /// request, once the player's camera (loaded content, made at once) exists. The registry
+        /// stand-in completes a load on the call, before the camera; so the load is completed
+        /// here, after the camera, through the game's own request and callback.
+        /// </summary>
+        private void DeliverPlayerUI()
+        {
+            Addressables.Register("Game/Prefabs/UI/Player-Based-UI.prefab", playerUIPrefab);
+            MethodInfo assigned = typeof(PlayerController).GetMethod("OnPlayerBasedUIAssigned", BindingFlags.Instance | BindingFlags.NonPublic);
+            foreach (PlayerController controller in UnityEngine.Object.FindObjectsOfType<PlayerController>())
+            {
+                if (controller.IsLocal() && !controller.GetPlayerBasedUI())
+                {
+                    PlayerBasedUI.CreateInstanceAsync(controller, ui => assigned.Invoke(controller, new object[] { ui }));
+                }
+            }
+        }
+
+        /// <summary>
+        /// A destroyed manager marks the process as shutting down, which in the game happens once,
+        /// at quit; each session here starts and ends with the manager's statics fresh.
+        /// </summary>
+        private static void ResetManagerStatics()
+        {
+            const BindingFlags Static = BindingFlags.Static | BindingFlags.NonPublic;
+            typeof(HawkNetworkManager).GetField("m_ShuttingDown", Static).SetValue(null, false);
+            typeof(HawkNetworkManager).GetField("m_Instance", Static).SetValue(null, null);
+        }
+
+        /// <summary>
+        /// Objects of the session that the engine stand-in dropped without disabling them stay
+        /// subscribed to static events (the engine's scene events, the game's network events); the
+        /// session's end drops those handlers, as the end of the process would.
+        /// </summary>
+        private static void DropDeadStaticHandlers()
+        {
+            const BindingFlags Static = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+            foreach (Assembly assembly in new[] { typeof(SceneManager).Assembly, typeof(GameInstance).Assembly })
+            {
+                foreach (Type type in assembly.GetTypes())
+                {
+                    if (type.ContainsGenericParameters)
+                    {
+                        continue;
+                    }
+                    foreach (FieldInfo field in type.GetFields(Static))
+                    {
+                        if (!typeof(Delegate).IsAssignableFrom(field.FieldType) || field.IsLiteral || field.IsInitOnly)
+                        {
+                            continue;
+                        }
+                        Delegate handlers = field.GetValue(null) as Delegate;
+                        if (handlers == null)
+                        {
+                            continue;
+                        }
+                        Delegate kept = null;
+                        foreach (Delegate handler in handlers.GetInvocationList())
+                        {
+                            if (!(handler.Target is UnityEngine.Object target) || target != null)
+                            {
+                                kept = Delegate.Combine(kept, handler);
+                            }
+                        }
+                        field.SetValue(null, kept);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// The mod API's static hooks that the game's mod handler joins on enable; a handler from an
+        /// earlier session in this process no longer exists, so its hooks are dropped.
+        /// </summary>
+        private static void ClearStaticEvents()
+        {
+            foreach (Type type in new[] { typeof(ModNetworkBehaviour), typeof(ModNetworkObject), typeof(ModTransformSync), typeof(ModSurfaceMaterial), typeof(ModCameraFocus), typeof(ModPlatform), typeof(ModBaseGamemode), typeof(ModNetworkManager), typeof(ModWobblyLife.UI.ModUIElement) })
+            {
+                foreach (FieldInfo field in type.GetFields(BindingFlags.Static | BindingFlags.NonPublic))
+                {
+                    if (typeof(Delegate).IsAssignableFrom(field.FieldType))
+                    {
+                        field.SetValue(null, null);
+                    }
+                }
+            }
+        }
+
+        private static void Invoke(Type type, string method)
+        {
+            type.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(null, null);
+        }
+
+        /// <summary>The sandbox's string tables: the canvas's titles and the me menu's entries.</summary>
+        private static void RegisterStrings()
+        {
+            var table = new Dictionary<string, string>
+            {
+                { "UI_Sandbox_Menu_Name_Me_EnableNoClip", "Enable no-clip" },
+                { "UI_Sandbox_Menu_Name_Me_DisableNoClip", "Disable no-clip" },
+                { "UI_Sandbox_Menu_Name_Me_IncreasePlayerSpeed", "Speed +" },
+                { "UI_Sandbox_Menu_Name_Me_DecreasePlayerSpeed", "Speed -" },
+                { "UI_Sandbox_Menu_Name_Me_IncreasePlayerJump", "Jump +" },
+                { "UI_Sandbox_Menu_Name_Me_DecreasePlayerJump", "Jump -" },
+                { "Open", "Open sandbox" },
+                { "Sandbox", "Sandbox" },
+                { "Props", "Props" },
+                { "Vehicles", "Vehicles" },
+                { "TimeOfDay", "Time of day" },
+                { "Weather", "Weather" },
+                { "Me", "Me" },
+                { "ClearAll", "Clear all" },
+                { "Noon", "Noon" },
+                { "Storm", "Storm" },
+            };
+            Locale locale = LocalizationSettings.AvailableLocales.GetLocale(new LocaleIdentifier("en"));
+            if (locale == null)
+            {
+                locale = Locale.CreateLocale("en");
+                LocalizationSettings.AvailableLocales.AddLocale(locale);
+            }
+            LocalizationSettings.SelectedLocale = locale;
+            var stringTable = ScriptableObject.CreateInstance<StringTable>();
+            stringTable.TableCollectionName = "Sandbox";
+            stringTable.LocaleIdentifier = locale.Identifier;
+            foreach (KeyValuePair<string, string> entry in table)
+            {
+                stringTable.AddEntry(entry.Key, entry.Value);
+            }
+            LocalizationSettings.StringDatabase.RegisterTable(stringTable);
+        }
+
+        public static LocalizedString Text(string key)
+        {
+            return new LocalizedString("Sandbox", key);
+        }
+
+        // ---- content -------------------------------------------------------------------------
+
+        private GameObject NetworkPrefab(string address, params Type[] components)
+        {
+            GameObject prefab = EngineLoop.NewPrefab(System.IO.Path.GetFileNameWithoutExtension(address), components);
+            string guid = Guid.NewGuid().ToString();
+            typeof(HawkNetworkBehaviour).GetField("assetID", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(prefab.GetComponent<HawkNetworkBehaviour>(), guid);
+            Addressables.Register(address, prefab);
+            Addressables.Register(guid, prefab);
+            networkReferences.Add(new AssetReference(guid));
+            return prefab;
+        }
+
+        private void RegisterContent(bool worldMenus)
+        {
+            // A prop: a networked object with a solid box 3 deep and 1 tall.
+            GameObject prop = NetworkPrefab("Arcade/Sandbox/Prefabs/Props/Crate.prefab", typeof(StaticObject));
+            GameObject box = CabinetKit.Child(prop, "Box", Vector3.zero);
+            box.AddComponent<BoxCollider>().size = new Vector3(1f, 1f, 3f);
+            // A trigger volume larger than the crate, which placement leaves out.
+            GameObject volume = CabinetKit.Child(prop, "Volume", Vector3.zero);
+            BoxCollider trigger = volume.AddComponent<BoxCollider>();
+            trigger.size = new Vector3(20f, 20f, 20f);
+            trigger.isTrigger = true;
+            // A big prop: 10 deep and 3 tall.
+            GameObject big = NetworkPrefab("Arcade/Sandbox/Prefabs/Props/BigCrate.prefab", typeof(StaticObject));
+            CabinetKit.Child(big, "Box", Vector3.zero).AddComponent<BoxCollider>().size = new Vector3(2f, 3f, 10f);
+            GameObject unlisted = NetworkPrefab("Arcade/Sandbox/Prefabs/Props/Unlisted.prefab", typeof(StaticObject));
+
+            listedProp = ScriptableObject.CreateInstance<SandboxMenuPropScriptableObject>();
+            CabinetKit.Set(listedProp, "propPrefab", new AssetReference(prop.GetComponent<HawkNetworkBehaviour>().GetAssetIdRaw()));
+            CabinetKit.Set(listedProp, "propTexture", new AssetReference(""));
+            bigProp = ScriptableObject.CreateInstance<SandboxMenuPropScriptableObject>();
+            CabinetKit.Set(bigProp, "propPrefab", new AssetReference(big.GetComponent<HawkNetworkBehaviour>().GetAssetIdRaw()));
+            CabinetKit.Set(bigProp, "propTexture", new AssetReference(""));
+            // A catalogue entry whose prefab reference has no key.
+            var keylessProp = ScriptableObject.CreateInstance<SandboxMenuPropScriptableObject>();
+            CabinetKit.Set(keylessProp, "propPrefab", new AssetReference(""));
+            CabinetKit.Set(keylessProp, "propTexture", new AssetReference(""));
+            unlistedProp = ScriptableObject.CreateInstance<SandboxMenuPropScriptableObject>();
+            CabinetKit.Set(unlistedProp, "propPrefab", new AssetReference(unlisted.GetComponent<HawkNetworkBehaviour>().GetAssetIdRaw()));
+            CabinetKit.Set(unlistedProp, "propTexture", new AssetReference(""));
+
+            var category = ScriptableObject.CreateInstance<SandboxMenuCategoryScriptableObject>();
+            CabinetKit.Set(category, "categoryTexture", new AssetReference(""));
+            CabinetKit.Set(category, "categoryTitle", Text("Props"));
+            CabinetKit.Set(category, "propScriptableObjects", new[] { listedProp, bigProp, keylessProp });
+
+            // The manager the gamemode spawns, with the catalogue it allows.
+            GameObject manager = NetworkPrefab(SandboxManagerAddress, typeof(SandboxManager));
+            CabinetKit.Set(manager.GetComponent<SandboxManager>(), "categories", new[] { category });
+
+            // The player: the moddable controller carries the sandbox canvas as its sandbox UI.
+            GameObject controller = NetworkPrefab("Arcade/Generic/Prefabs/Player/Controller/ModdablePlayerController.prefab", typeof(ModdablePlayerController));
+            CabinetKit.Set(controller.GetComponent<ModdablePlayerController>(), "sandboxUIPrefab", NewCanvasPrefab(category));
+            GameObject character = NetworkPrefab("Game/Prefabs/Player/Characters/PlayerCharacter.prefab", typeof(PlayerCharacter));
+            GameObject body = CabinetKit.Child(character, "Body", Vector3.zero);
+            body.AddComponent<Rigidbody>();
+            body.AddComponent<PlayerBody>();
+            NetworkPrefab("Game/Prefabs/GameState/BaseGameState.prefab", typeof(BaseGameState));
+
+            // The player's UI and camera.
+            GameObject playerUI = EngineLoop.NewPrefab("Player-Based-UI", typeof(PlayerBasedUI));
+            GameObject gameplay = CabinetKit.Child(playerUI, "Gameplay-Canvas", Vector3.zero);
+            UIPlayerBasedGameplayCanvas gameplayCanvas = gameplay.AddComponent<UIPlayerBasedGameplayCanvas>();
+            UIPlayerBasedCanvas external = CabinetKit.Child(gameplay, "External", Vector3.zero).AddComponent<UIPlayerBasedCanvas>();
+            CabinetKit.Set(gameplayCanvas, "externalCanvas", external);
+            CabinetKit.Set(playerUI.GetComponent<PlayerBasedUI>(), "gameplayCanvas", gameplayCanvas);
+            playerUIPrefab = playerUI;
+
+            GameObject camera = EngineLoop.NewPrefab("GameplayCamera", typeof(GameplayCamera));
+            GameObject uiCamera = EngineLoop.NewPrefab("UICamera", typeof(Camera), typeof(UICamera));
+            CabinetKit.Set(camera.GetComponent<GameplayCamera>(), "uiCameraPrefab", uiCamera.GetComponent<UICamera>());
+            Addressables.Register("Game/Prefabs/Camera/GameplayCamera.prefab", camera);
+
+            // The world's day-night cycle with its weather, each with its sandbox menu beside it.
+            GameObject world = worldMenus
+                ? NetworkPrefab("Game/Prefabs/World/DayNightCycle.prefab", typeof(DayNightCycle), typeof(WeatherSystem), typeof(DayNightCycleSandboxMenu), typeof(WeatherSystemSandboxMenu))
+                : NetworkPrefab("Game/Prefabs/World/DayNightCycle.prefab", typeof(DayNightCycle), typeof(WeatherSystem));
+            weatherDatas = new WeatherData[2];
+            for (int i = 0; i < weatherDatas.Length; i++)
+            {
+                weatherDatas[i] = new WeatherData { data = ScriptableObject.CreateInstance<WeatherDataScriptableObject>() };
+            }
+            CabinetKit.Set(world.GetComponent<WeatherSystem>(), "weatherDatas", weatherDatas);
+            CabinetKit.Set(world.GetComponent<WeatherSystem>(), "bAuto", false);
+            DayNightCycle cycle = world.GetComponent<DayNightCycle>();
+            CabinetKit.Set(cycle, "skyBoxMaterialShared", new Material(Shader.Find("Skybox/Procedural")));
+            CabinetKit.Set(cycle, "lightTransform", CabinetKit.Child(world, "Light", Vector3.zero).transform);
+            foreach (string setting in new[] { "morningSettings", "middaySettings", "eveningSettings", "midnightSettings" })
+            {
+                CabinetKit.Set(cycle, setting, new DayNightSetting());
+            }
+            if (worldMenus)
+            {
+                CabinetKit.Set(world.GetComponent<DayNightCycleSandboxMenu>(), "menuDatas", new[] { new DayNightCycleSandboxMenuData { title = Text("Noon"), timeOfDay = TimeOfDayNoon } });
+                CabinetKit.Set(world.GetComponent<WeatherSystemSandboxMenu>(), "menuDatas", new[] { new WeatherSystemSandboxMenuData { title = Text("Storm"), weatherIndex = StormIndex } });
+            }
+            worldPrefab = world;
+
+            // The game's registered network behaviours.
+            var behaviours = ScriptableObject.CreateInstance<WobblyNetworkBehavioursData>();
+            CabinetKit.Set(behaviours, "networkBehaviourReferences", networkReferences.ToArray());
+            Addressables.Register("Game/RegisteredBehaviours.asset", behaviours);
+        }
+
+        /// <summary>
+        /// The sandbox canvas: the panel, its title, the text and icon menus with their button
+        /// prefabs, and the back button.
+        /// </summary>
+        private UIPlayerBasedSandBoxMenuCanvas NewCanvasPrefab(SandboxMenuCategoryScriptableObject category)
+        {
+            GameObject root = EngineLoop.NewPrefab("Sandbox-Canvas", typeof(RectTransform), typeof(UIPlayerBasedSandBoxMenuCanvas));
+            UIPlayerBasedSandBoxMenuCanvas canvas = root.GetComponent<UIPlayerBasedSandBoxMenuCanvas>();
+            GameObject panel = CabinetKit.Child(root, "Panel", Vector3.zero);
+            CabinetKit.Set(canvas, "menuRectTransform", panel.AddComponent<RectTransform>());
+            GameObject titleParent = CabinetKit.Child(panel, "TitleParent", Vector3.zero);
+            CabinetKit.Set(canvas, "titleParentLayout", titleParent.AddComponent<RectTransform>());
+            CabinetKit.Set(canvas, "menuTitleText", CabinetKit.Child(titleParent, "Title", Vector3.zero).AddComponent<TextMeshProUGUI>());
+            CabinetKit.Set(canvas, "openMenuImage", CabinetKit.Child(titleParent, "OpenIcon", Vector3.zero).AddComponent<Image>());
+            CabinetKit.Set(canvas, "backButton", CabinetKit.Child(panel, "Back", Vector3.zero).AddComponent<Button>());
+
+            GameObject textButton = EngineLoop.NewPrefab("TextButton", typeof(Button), typeof(UIPlayerBasedSandBoxTextMenuButton));
+            CabinetKit.Set(textButton.GetComponent<UIPlayerBasedSandBoxTextMenuButton>(), "titleText", CabinetKit.Child(textButton, "Text", Vector3.zero).AddComponent<TextMeshProUGUI>());
+            GameObject textMenu = CabinetKit.Child(panel, "TextMenu", Vector3.zero);
+            UIPlayerBasedSandBoxTextMenu text = textMenu.AddComponent<UIPlayerBasedSandBoxTextMenu>();
+            CabinetKit.Set(text, "textButtonPrefab", textButton.GetComponent<UIPlayerBasedSandBoxTextMenuButton>());
+            CabinetKit.Set(text, "content", CabinetKit.Child(textMenu, "Content", Vector3.zero).AddComponent<RectTransform>());
+            CabinetKit.Set(canvas, "textMenu", text);
+
+            GameObject iconButton = EngineLoop.NewPrefab("IconButton", typeof(Button), typeof(UIPlayerBasedSandBoxIconMenuButton));
+            GameObject iconMenu = CabinetKit.Child(panel, "IconMenu", Vector3.zero);
+            UIPlayerBasedSandBoxIconMenu icons = iconMenu.AddComponent<UIPlayerBasedSandBoxIconMenu>();
+            CabinetKit.Set(icons, "iconButtonPrefab", iconButton.GetComponent<UIPlayerBasedSandBoxIconMenuButton>());
+            CabinetKit.Set(icons, "content", CabinetKit.Child(iconMenu, "Content", Vector3.zero).AddComponent<RectTransform>());
+            CabinetKit.Set(canvas, "iconMenu", icons);
+
+            CabinetKit.Set(canvas, "openSandboxMenuTitle", Text("Open"));
+            CabinetKit.Set(canvas, "sandboxMenuTitle", Text("Sandbox"));
+            CabinetKit.Set(canvas, "dayNightCycleTitle", Text("TimeOfDay"));
+            CabinetKit.Set(canvas, "weatherTitle", Text("Weather"));
+            CabinetKit.Set(canvas, "meTitle", Text("Me"));
+            CabinetKit.Set(canvas, "clearAllSpawnedObjectsTitle", Text("ClearAll"));
+            var spawner = new SandBoxMenuPropSpawnerCategory { titleText = Text("Props"), sandboxMenuCategories = new[] { category } };
+            var emptySpawner = new SandBoxMenuPropSpawnerCategory { titleText = Text("Vehicles"), sandboxMenuCategories = new SandboxMenuCategoryScriptableObject[0] };
+            CabinetKit.Set(canvas, "propSpawners", new[] { spawner, emptySpawner });
+            CabinetKit.Set(canvas, "openOneshot", "");
+            CabinetKit.Set(canvas, "closeOneshot", "");
+            return canvas;
+        }
+
+        /// <summary>
+        /// The mod's content (its network prefabs through its network manager, its gamemode with
+        /// the SandboxPlayerController as the mod's player controller) and the world's
+        /// day-night cycle with its weather, each carrying its sandbox menu.
+        /// </summary>
+        private void BuildScene()
+        {
+            GameObject modController = EngineLoop.NewPrefab("SandboxPlayerController", typeof(SandboxPlayerController));
+            modController.GetComponent<SandboxPlayerController>().SetAssetId_Internal(Guid.NewGuid().ToString());
+            GameObject modCharacter = EngineLoop.NewPrefab("ModPlayerCharacter", typeof(ModPlayerCharacter));
+            modCharacter.GetComponent<ModPlayerCharacter>().SetAssetId_Internal(Guid.NewGuid().ToString());
+
+            var roots = new List<GameObject>();
+            var modNetwork = new GameObject("ModNetworkManager");
+            modNetwork.SetActive(false);
+            CabinetKit.Set(modNetwork.AddComponent<ModNetworkManager>(), "networkPrefabs", new ModNetworkBehaviour[] { modController.GetComponent<SandboxPlayerController>(), modCharacter.GetComponent<ModPlayerCharacter>() });
+            roots.Add(modNetwork);
+
+            var gamemodeObject = new GameObject("SandboxGamemode");
+            gamemodeObject.SetActive(false);
+            SandboxGamemode gamemode = gamemodeObject.AddComponent<SandboxGamemode>();
+            CabinetKit.Set(gamemode, "modPlayerControllerPrefab", modController.GetComponent<SandboxPlayerController>());
+            CabinetKit.Set(gamemode, "modPlayerCharacterPrefab", modCharacter.GetComponent<ModPlayerCharacter>());
+            var spawn = CabinetKit.Child(gamemodeObject, "Spawn", new Vector3(10f, 0f, 0f));
+            CabinetKit.Set(gamemode, "spawnPoint", spawn.AddComponent<ModPlayerCharacterSpawnPoint>());
+            roots.Add(gamemodeObject);
+
+            SceneManager.WakeSceneObjects(roots.ToArray());
+
+            if (client)
+            {
+                // The client's own copy of the game registers the mod's prefab with its manager.
+                client.RegisterPrefab(modController.GetComponent<HawkNetworkBehaviour>());
+                client.RegisterPrefab(modCharacter.GetComponent<HawkNetworkBehaviour>());
+            }
+        }
+
+        private void RegisterOn(HawkNetworkManager manager)
+        {
+            manager.RegisterPrefabs(networkReferences);
+        }
+
+        // ---- the session -----------------------------------------------------------------------
+
+        public SandboxManager Manager => FindOn<SandboxManager>(host);
+
+        public T FindOn<T>(HawkNetworkManager manager) where T : HawkNetworkBehaviour
+        {
+            foreach (T behaviour in UnityEngine.Object.FindObjectsOfType<T>())
+            {
+                if (behaviour.networkObject != null && ReferenceEquals(behaviour.networkObject.GetNetworkManager(), manager))
+                {
+                    return behaviour;
+                }
+            }
+            return null;
+        }
+
+        public List<ModdablePlayerController> HostControllers()
+        {
+            return FindAllOn<ModdablePlayerController>(host);
+        }
+
+        public List<T> FindAllOn<T>(HawkNetworkManager manager) where T : HawkNetworkBehaviour
+        {
+            var list = new List<T>();
+            foreach (T behaviour in UnityEngine.Object.FindObjectsOfType<T>())
+            {
+                if (behaviour.networkObject != null && ReferenceEquals(behaviour.networkObject.GetNetworkManager(), manager))
+                {
+                    list.Add(behaviour);
+                }
+            }
+            return list;
+        }
+
+        /// <summary>The spawned props on the host, oldest first.</summary>
+        public List<StaticObject> Props(HawkNetworkManager manager = null)
+        {
+            var props = new List<StaticObject>();
+            foreach (StaticObject prop in UnityEngine.Object.FindObjectsOfType<StaticObject>())
+            {
+                if (prop.name.StartsWith("Crate") && prop.networkObject != null && ReferenceEquals(prop.networkObject.GetNetworkManager(), manager ?? host))
+                {
+                    props.Add(prop);
+                }
+            }
+            props.Sort((a, b) => a.networkObject.GetNetworkID().CompareTo(b.networkObject.GetNetworkID()));
+            return props;
+        }
+
+        /// <summary>A copy on the client of the host's object.</summary>
+        public T OnClient<T>(T hostObject) where T : HawkNetworkBehaviour
+        {
+            T copy = null;
+            if (!NetTest.Pump(() => (copy = client.FindNetworkBehaviour<T>(hostObject.networkObject.GetNetworkID())) != null))
+            {
+                throw new InvalidOperationException("No copy of " + hostObject.name + " on the client: " + string.Join(" | ", NetTest.Errors));
+            }
+            return copy;
+        }
+
+        public ModdablePlayerController HostPlayer => HostControllers().Find(x => x.networkObject.GetOwner().IsHost);
+
+        public ModdablePlayerController ClientPlayerOnHost => HostControllers().Find(x => !x.networkObject.GetOwner().IsHost);
+
+        /// <summary>The sandbox canvas the player's UI holds.</summary>
+        public UIPlayerBasedSandBoxMenuCanvas CanvasOf(PlayerController controller)
+        {
+            foreach (UIPlayerBasedSandBoxMenuCanvas canvas in UnityEngine.Object.FindObjectsOfType<UIPlayerBasedSandBoxMenuCanvas>())
+            {
+                if (canvas.GetPlayerController() == controller)
+                {
+                    return canvas;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// Spawns the player's character at the gamemode's spawn point, as the mod's gamemode
+        /// does through the mod API.
+        /// </summary>
+        public PlayerCharacter SpawnCharacter(PlayerController controller)
+        {
+            PlayerCharacter spawned = null;
+            bool done = false;
+            UnitySingleton<GameInstance>.Instance.GetGamemode().SpawnPlayerCharacter(controller, x => { spawned = x; done = true; });
+            NetTest.Pump(() => done);
+            return spawned;
+        }
+
+        public void Dispose()
+        {
+            if (client)
+            {
+                client.Disconnect();
+            }
+            if (host)
+            {
+                host.Disconnect();
+            }
+            NetTest.Shutdown(host);
+            NetTest.ResetSceneQueue();
+            ResetManagerStatics();
+            DropDeadStaticHandlers();
+            HawkNetworkManager.HawkNetworkManagerType = previousManagerType ?? HawkNetworkManager.HawkNetworkManagerType;
+        }
+    }
+}
+
+namespace Game.Tests.Sandbox
+{
+    /// <summary>What a player sees and does on the sandbox canvas.</summary>
+    public static class SandboxUI
+    {
+        public static void Press(UIPlayerBasedSandBoxMenuCanvas canvas, string action)
+        {
+            Rewired.Player player = canvas.GetRewiredPlayer();
+            player.SetButtonStandIn(action, true);
+            NetTest.PumpFrames(2);
+            player.SetButtonStandIn(action, false);
+            // The panel's open or close animation takes 0.2 s.
+            NetTest.PumpFrames(20);
+        }
+
+        public static string Title(UIPlayerBasedSandBoxMenuCanvas canvas)
+        {
+            return CabinetKit.Get<TextMeshProUGUI>(canvas, "menuTitleText").text;
+        }
+
+        public static List<UIPlayerBasedSandBoxTextMenuButton> TextButtons(UIPlayerBasedSandBoxMenuCanvas canvas)
+        {
+            UIPlayerBasedSandBoxTextMenu menu = CabinetKit.Get<UIPlayerBasedSandBoxTextMenu>(canvas, "textMenu");
+            return CabinetKit.Get<List<UIPlayerBasedSandBoxTextMenuButton>>(menu, "menuButtons").FindAll(x => x && menu.IsShowing());
+        }
+
+        public static List<UIPlayerBasedSandBoxIconMenuButton> IconButtons(UIPlayerBasedSandBoxMenuCanvas canvas)
+        {
+            UIPlayerBasedSandBoxIconMenu menu = CabinetKit.Get<UIPlayerBasedSandBoxIconMenu>(canvas, "iconMenu");
+            return CabinetKit.Get<List<UIPlayerBasedSandBoxIconMenuButton>>(menu, "menuButtons").FindAll(x => x && menu.IsShowing());
+        }
+
+        public static List<string> Entries(UIPlayerBasedSandBoxMenuCanvas canvas)
+        {
+            return TextButtons(canvas).ConvertAll(x => CabinetKit.Get<TextMeshProUGUI>(x, "titleText").text);
+        }
+
+        public static void Choose(UIPlayerBasedSandBoxMenuCanvas canvas, string entry)
+        {
+            UIPlayerBasedSandBoxTextMenuButton button = TextButtons(canvas).Find(x => CabinetKit.Get<TextMeshProUGUI>(x, "titleText").text == entry);
+            if (!button)
+            {
+                throw new InvalidOperationException("No entry '" + entry + "' in " + string.Join(", ", Entries(canvas)));
+            }
+            button.GetComponent<Button>().onClick.Invoke();
+            NetTest.PumpFrames(2);
+        }
+
+        public static void ChooseIcon(UIPlayerBasedSandBoxMenuCanvas canvas, int index)
+        {
+            IconButtons(canvas)[index].GetComponent<Button>().onClick.Invoke();
+            NetTest.PumpFrames(2);
+        }
+
+        public static void Back(UIPlayerBasedSandBoxMenuCanvas canvas)
+        {
+            CabinetKit.Get<Button>(canvas, "backButton").onClick.Invoke();
+            NetTest.PumpFrames(20);
+        }
+
+        public static bool IsOpen(UIPlayerBasedSandBoxMenuCanvas canvas)
+        {
+            return CabinetKit.Get<bool>(canvas, "bOpen");
+        }
+    }
+}
