@@ -227,7 +227,7 @@ namespace UnityEngine
             foreach (GameObject g in Hierarchy(go))
             {
                 if (now && !g.activeInHierarchy) continue;
-                if (!now && !g.m_ActiveSelf) continue;
+                if (!now && g != go && !g.m_ActiveSelf) continue;
                 foreach (MonoBehaviour mb in g.m_Components.OfType<MonoBehaviour>().ToArray())
                 {
                     if (mb.m_Destroyed) continue;

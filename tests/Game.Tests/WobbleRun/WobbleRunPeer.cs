@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Loader;
+using System.Threading;
+using System.Threading.Tasks;
+using Game.Tests.Networking;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Game.Tests.WobbleRun
+{
+    /// <summary>
+    /// A remote player: a second copy of the game in its own load context (its own engine and
+    /// networking statics, as a second process would have), which joins the host and runs its
+    /// frames until told to stop. It follows the host into the race scene; everything the race
+    /// does is decided on the host.
+    /// </summary>
+    public static class WobbleRunPeer
+    {
+        public static string RunClient(int port, string scenePath, Func<bool> stop)
+        {
+            EngineLoop.Reset();
+            NetTest.ResetSceneQueue();
+            SceneManager.RegisterScene(scenePath);
+            var client = NetTest.NewManager("Client", "RemotePlayer");
+            // The game's copy answers the host's version check, as its network manager sets up.
+            client.SetAuthenticator(new ConnectAuthentication());
+            try
+            {
+                client.JoinServer("127.0.0.1", (ushort)port);
+                while (!stop())
+                {
+                    EngineLoop.Step();
+                    Thread.Sleep(1);
+                }
+                return client.IsConnected() ? "connected" : "disconnected";
+            }
+            finally
+            {
+                client.Disconnect();
+            }
+        }
+
+        private sealed class PeerContext : AssemblyLoadContext
+        {
+            private readonly string directory;
+
+            public PeerContext(string directory) : base("WobbleRunPeer")
+            {
+                this.directory = directory;
+            }
+
+            protected override Assembly Load(AssemblyName name)
+            {
+                string file = Path.Combine(directory, name.Name + ".dll");
+                bool shared = name.Name.StartsWith("System") || name.Name.StartsWith("Microsoft") || name.Name.StartsWith("xunit") || name.Name.StartsWith("netstandard");
+                return !shared && File.Exists(file) ? LoadFromAssemblyPath(file) : null;
+            }
+        }
+
+        /// <summary>
+        /// Starts a peer on its own thread; it runs until stop answers true.
+        /// </summary>
+        public static Task<string> Start(ushort port, string scenePath, Func<bool> stop)
+        {
+            string testAssembly = typeof(WobbleRunPeer).Assembly.Location;
+            var context = new PeerContext(Path.GetDirectoryName(testAssembly));
+            MethodInfo run = context.LoadFromAssemblyPath(testAssembly).GetType(typeof(WobbleRunPeer).FullName).GetMethod(nameof(RunClient));
+            return Task.Factory.StartNew(() => (string)run.Invoke(null, new object[] { (int)port, scenePath, stop }), TaskCreationOptions.LongRunning);
+        }
+    }
+}

@@ -1,0 +1,486 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Threading.Tasks;
+using Game.Tests.Cabinets;
+using Game.Tests.Networking;
+using HawkNetworking;
+using ModWobblyLife;
+using ModWobblyLife.Network;
+using TMPro;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+namespace Game.Tests.WobbleRun
+{
+    /// <summary>
+    /// A Wobble Run session as the game brings it up: the start's registries, the game instance,
+    /// a host with remote players (each a peer in its own load context), and the race scene loaded
+    /// through the network's scene manager: the mod's network manager with the race's prefabs,
+    /// the WobbleRunGamemode (its intro camera, spawn points and podium), the position line,
+    /// checkpoints, the finish, a death area and an obstacle. The mod's gamemode then spawns each
+    /// player's WobbleRunPlayerController and, in the intro, their characters.
+    /// </summary>
+    public sealed class WobbleRunRig : IDisposable
+    {
+        public const string SceneAddress = "Arcade/WobbleRun/Scenes/WobbleRun";
+        public const string ScenePath = "Assets/Arcade/WobbleRun/Scenes/WobbleRun.unity";
+
+        public LiteNetworkManager host;
+        public WobbleRunGamemode gamemode;
+        public WobbleRunCheckpoint checkpointNear;
+        public WobbleRunCheckpoint checkpointFar;
+        public WobbleRunWinCheckpoint finish;
+        public WobbleRunDeathArea deathArea;
+        public WobbleRunObstaclePointToPoint obstacle;
+        public WobblyPlayerCharacterTrigger obstacleArea;
+        public Rigidbody obstacleBody;
+        public ushort port;
+
+        private readonly List<Task<string>> peers = new List<Task<string>>();
+        private readonly List<AssetReference> networkReferences = new List<AssetReference>();
+        private Type previousManagerType;
+        private GameObject playerUIPrefab;
+        private volatile bool stopPeers;
+
+        /// <summary>The host's player and one remote player, the mode's settings as given.</summary>
+        public static WobbleRunRig Build(Dictionary<string, object> settings = null)
+        {
+            var rig = new WobbleRunRig();
+            EngineLoop.Reset();
+            Addressables.ResetRegistry();
+            NetTest.ResetSceneQueue();
+            NetTest.CaptureErrors();
+            DropStaleModHandlers();
+
+            rig.previousManagerType = HawkNetworkManager.HawkNetworkManagerType;
+            HawkNetworkManager.HawkNetworkManagerType = typeof(LiteNetworkManager);
+
+            Invoke(typeof(Program), "RegisterResources");
+            Invoke(typeof(Program), "RegisterAddressables");
+            rig.RegisterContent();
+            SceneManager.RegisterScene(ScenePath, rig.BuildScene);
+
+            rig.port = NetTest.FreePort();
+            rig.host = NetTest.NewManager("Host", "HostPlayer");
+            rig.host.HostServer(8, rig.port);
+
+            var gameInstance = new GameObject("GameInstance");
+            gameInstance.SetActive(false);
+            gameInstance.AddComponent<GameInstance>();
+            SceneManager.WakeSceneObjects(gameInstance);
+            if (!NetTest.Pump(() => UnitySingleton<PersistentContentManager>.Instance.IsLoaded()))
+            {
+                throw new InvalidOperationException("Persistent content did not load");
+            }
+            if (settings != null)
+            {
+                // What the lobby hands on from the mode's settings screen.
+                UnitySingleton<ArcadeGamemodeSettingsManager>.Instance.ApplyModifiedSettings(settings);
+            }
+
+            rig.AddRemotePlayer();
+
+            HawkSceneManager.LoadSceneAsync(new LoadUnloadSceneData(SceneAddress, true, LoadSceneMode.Single));
+            if (!NetTest.Pump(() => rig.Controllers().Count == 2, 10000))
+            {
+                throw new InvalidOperationException("The gamemode did not spawn the race's controllers: " + string.Join(" | ", NetTest.Errors));
+            }
+            rig.DeliverPlayerUI();
+            return rig;
+        }
+
+        /// <summary>
+        /// The player's UI is an asynchronous load that the engine completes frames after the
+        /// request, once the player's camera exists; the registry stand-in completes a load on the
+        /// call. So the load is completed here, after the camera, through the game's own request
+        /// and callback.
+        /// </summary>
+        private void DeliverPlayerUI()
+        {
+            Addressables.Register("Game/Prefabs/UI/Player-Based-UI.prefab", playerUIPrefab);
+            MethodInfo assigned = typeof(PlayerController).GetMethod("OnPlayerBasedUIAssigned", BindingFlags.Instance | BindingFlags.NonPublic);
+            foreach (PlayerController controller in UnityEngine.Object.FindObjectsOfType<PlayerController>())
+            {
+                if (controller.IsLocal() && !controller.GetPlayerBasedUI())
+                {
+                    PlayerBasedUI.CreateInstanceAsync(controller, ui => assigned.Invoke(controller, new object[] { ui }));
+                }
+            }
+        }
+
+        /// <summary>A remote player joins the host (during the race, a late joiner).</summary>
+        public void AddRemotePlayer()
+        {
+            int before = host.GetPlayers().Count;
+            Task<string> peer = WobbleRunPeer.Start(port, ScenePath, () => stopPeers);
+            peers.Add(peer);
+            if (!NetTest.Pump(() => host.GetPlayers().Count == before + 1, 10000))
+            {
+                throw new InvalidOperationException("The remote player was not accepted by the host: " + (peer.IsCompleted ? peer.Exception?.ToString() ?? peer.Result : "peer running"));
+            }
+        }
+
+        /// <summary>
+        /// The mod API's static prepare events outlive EngineLoop.Reset; the handler of an earlier
+        /// test's world would still answer them. A new process starts without them.
+        /// </summary>
+        private static void DropStaleModHandlers()
+        {
+            foreach (Type type in new[] { typeof(ModBaseGamemode), typeof(ModNetworkBehaviour), typeof(ModNetworkObject), typeof(ModTransformSync), typeof(ModSurfaceMaterial), typeof(ModCameraFocus), typeof(ModPlatform), typeof(ModNetworkManager), typeof(ModWobblyLife.UI.ModUIElement) })
+            {
+                foreach (EventInfo e in type.GetEvents(BindingFlags.Static | BindingFlags.Public))
+                {
+                    type.GetField(e.Name, BindingFlags.Static | BindingFlags.NonPublic)?.SetValue(null, null);
+                }
+            }
+        }
+
+        private static void Invoke(Type type, string method)
+        {
+            type.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(null, null);
+        }
+
+        // ---- content -------------------------------------------------------------------------
+
+        private GameObject NetworkPrefab(string address, params Type[] components)
+        {
+            GameObject prefab = EngineLoop.NewPrefab(System.IO.Path.GetFileNameWithoutExtension(address), components);
+            string guid = Guid.NewGuid().ToString();
+            typeof(HawkNetworkBehaviour).GetField("assetID", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(prefab.GetComponent<HawkNetworkBehaviour>(), guid);
+            Addressables.Register(address, prefab);
+            Addressables.Register(guid, prefab);
+            networkReferences.Add(new AssetReference(guid));
+            return prefab;
+        }
+
+        /// <summary>
+        /// The game's player prefabs as network prefabs (the character with its body and a
+        /// collider the triggers see), and the prompt canvas the end of a mode asks through.
+        /// </summary>
+        private void RegisterContent()
+        {
+            NetworkPrefab("Arcade/Generic/Prefabs/Player/Controller/ModdablePlayerController.prefab", typeof(ModdablePlayerController));
+            // The character with its body: the hip rigidbody and the collider triggers see.
+            GameObject character = NetworkPrefab("Game/Prefabs/Player/Characters/PlayerCharacter.prefab", typeof(PlayerCharacter));
+            GameObject body = CabinetKit.Child(character, "Body", Vector3.zero);
+            body.AddComponent<Rigidbody>();
+            body.AddComponent<CapsuleCollider>();
+            body.AddComponent<PlayerBody>();
+            NetworkPrefab("Game/Prefabs/GameState/BaseGameState.prefab", typeof(BaseGameState));
+
+            var behaviours = ScriptableObject.CreateInstance<WobblyNetworkBehavioursData>();
+            CabinetKit.Set(behaviours, "networkBehaviourReferences", networkReferences.ToArray());
+            Addressables.Register("Game/RegisteredBehaviours.asset", behaviours);
+
+            // The player's UI and camera.
+            GameObject playerUI = EngineLoop.NewPrefab("Player-Based-UI", typeof(PlayerBasedUI));
+            GameObject gameplay = CabinetKit.Child(playerUI, "Gameplay-Canvas", Vector3.zero);
+            UIPlayerBasedGameplayCanvas gameplayCanvas = gameplay.AddComponent<UIPlayerBasedGameplayCanvas>();
+            CabinetKit.Set(gameplayCanvas, "externalCanvas", CabinetKit.Child(gameplay, "External", Vector3.zero).AddComponent<UIPlayerBasedCanvas>());
+            CabinetKit.Set(playerUI.GetComponent<PlayerBasedUI>(), "gameplayCanvas", gameplayCanvas);
+            playerUIPrefab = playerUI;
+            GameObject camera = EngineLoop.NewPrefab("GameplayCamera", typeof(GameplayCamera));
+            CabinetKit.Set(camera.GetComponent<GameplayCamera>(), "uiCameraPrefab", EngineLoop.NewPrefab("UICamera", typeof(Camera), typeof(UICamera)).GetComponent<UICamera>());
+            Addressables.Register("Game/Prefabs/Camera/GameplayCamera.prefab", camera);
+
+            // The arcade's persistent instance carries the mode settings from the lobby into the
+            // race.
+            Resources.Register("Prefabs/Manager/ArcadeInstance", EngineLoop.NewPrefab("ArcadeInstance", typeof(ArcadeInstance), typeof(ArcadeGamemodeSettingsManager)));
+
+            GameObject prompts = EngineLoop.NewPrefab("Prompts-Canvas", typeof(UIPromptsCanvas));
+            GameObject generic = CabinetKit.Child(prompts, "GenericPrompt", Vector3.zero);
+            UIGenericPrompt genericPrompt = generic.AddComponent<UIGenericPrompt>();
+            GameObject button = EngineLoop.NewPrefab("PromptButton", typeof(Button));
+            CabinetKit.Child(button, "Text", Vector3.zero).AddComponent<TextMeshProUGUI>();
+            CabinetKit.Set(genericPrompt, "promptButton", button);
+            CabinetKit.Set(genericPrompt, "buttonLayout", CabinetKit.Child(generic, "Buttons", Vector3.zero).AddComponent<HorizontalLayoutGroup>());
+            CabinetKit.Set(prompts.GetComponent<UIPromptsCanvas>(), "genericPrompt", genericPrompt);
+            Resources.Register("Prefabs/UI/Prompts-Canvas", prompts);
+        }
+
+        private static T ModPrefab<T>(string name, params Type[] more) where T : ModNetworkBehaviour
+        {
+            var types = new List<Type> { typeof(T) };
+            types.AddRange(more);
+            GameObject prefab = EngineLoop.NewPrefab(name, types.ToArray());
+            T behaviour = prefab.GetComponent<T>();
+            behaviour.SetAssetId_Internal(Guid.NewGuid().ToString());
+            return behaviour;
+        }
+
+        /// <summary>The race's HUD: the stopwatch and the finish countdown.</summary>
+        private static UIPlayerBasedWobbleRunGameplayUICanvas NewGameplayCanvasPrefab()
+        {
+            GameObject root = EngineLoop.NewPrefab("WobbleRun-Gameplay-Canvas", typeof(RectTransform), typeof(UIPlayerBasedWobbleRunGameplayUICanvas));
+            UIPlayerBasedWobbleRunGameplayUICanvas canvas = root.GetComponent<UIPlayerBasedWobbleRunGameplayUICanvas>();
+            GameObject stopwatch = CabinetKit.Child(root, "Stopwatch", Vector3.zero);
+            CabinetKit.Set(canvas, "stopwatchGameObject", stopwatch);
+            CabinetKit.Set(canvas, "stopWatchText", CabinetKit.Child(stopwatch, "Text", Vector3.zero).AddComponent<TextMeshProUGUI>());
+            GameObject timer = CabinetKit.Child(root, "FinishCountdown", Vector3.zero);
+            UIPlayerBasedWobbleRunGameplayCountdownTimer countdown = timer.AddComponent<UIPlayerBasedWobbleRunGameplayCountdownTimer>();
+            CabinetKit.Set(countdown, "timerText", CabinetKit.Child(timer, "Text", Vector3.zero).AddComponent<TextMeshProUGUI>());
+            CabinetKit.Set(canvas, "countdownTimer", countdown);
+            return canvas;
+        }
+
+        private static ModPlayerCharacterSpawnPoint SpawnPoint(GameObject parent, string name, Vector3 position)
+        {
+            return CabinetKit.Child(parent, name, position).AddComponent<ModPlayerCharacterSpawnPoint>();
+        }
+
+        /// <summary>A networked trigger of the course: its own network object, a trigger collider.</summary>
+        private static T Trigger<T>(string name, Vector3 position, List<GameObject> roots) where T : Component
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            go.transform.position = position;
+            go.AddComponent<StaticObject>();
+            go.AddComponent<BoxCollider>().isTrigger = true;
+            roots.Add(go);
+            return go.AddComponent<T>();
+        }
+
+        /// <summary>
+        /// The race scene. The course runs along a line from (0,0,0) to (0,0,10) to (10,0,10),
+        /// 20 long; the finish is at its end.
+        /// </summary>
+        private void BuildScene(Scene scene)
+        {
+            var roots = new List<GameObject>();
+
+            // The mod's prefabs: its player controller and character, and the podium.
+            WobbleRunPlayerController controllerPrefab = ModPrefab<WobbleRunPlayerController>("WobbleRunPlayerController");
+            CabinetKit.Set(controllerPrefab, "uiGameplayPrefab", NewGameplayCanvasPrefab());
+            WobbleRunPlayerCharacter characterPrefab = ModPrefab<WobbleRunPlayerCharacter>("WobbleRunPlayerCharacter");
+            WobbleRunWinningStage stagePrefab = ModPrefab<WobbleRunWinningStage>("WobbleRunWinningStage");
+            GameObject stage = stagePrefab.gameObject;
+            CabinetKit.Set(stagePrefab, "spawnPoints", new[] { SpawnPoint(stage, "First", new Vector3(0f, 2f, 0f)), SpawnPoint(stage, "Second", new Vector3(2f, 1f, 0f)) });
+            CabinetKit.Set(stagePrefab, "timersText", new[] { CabinetKit.Child(stage, "FirstTime", Vector3.zero).AddComponent<TextMeshPro>(), CabinetKit.Child(stage, "SecondTime", Vector3.zero).AddComponent<TextMeshPro>() });
+            CabinetKit.Set(stagePrefab, "stairsSpawnPoint", SpawnPoint(stage, "Stairs", new Vector3(5f, 0f, 0f)));
+            CabinetKit.Set(stagePrefab, "cameraFocus", CabinetKit.Child(stage, "Camera", new Vector3(0f, 2f, -6f)).AddComponent<ModCameraFocus>());
+
+            var modNetwork = new GameObject("ModNetworkManager");
+            modNetwork.SetActive(false);
+            CabinetKit.Set(modNetwork.AddComponent<ModNetworkManager>(), "networkPrefabs", new ModNetworkBehaviour[] { controllerPrefab, characterPrefab, stagePrefab });
+            roots.Add(modNetwork);
+
+            // The intro camera: a networked object with the camera focus and its animation.
+            var intro = new GameObject("IntroCamera");
+            intro.SetActive(false);
+            intro.AddComponent<ModNetworkBehaviour>();
+            Animator introAnimator = intro.AddComponent<Animator>();
+            introAnimator.enabled = false;
+            ModCameraFocus introFocus = CabinetKit.Child(intro, "Focus", new Vector3(0f, 5f, -10f)).AddComponent<ModCameraFocus>();
+            roots.Add(intro);
+
+            var gamemodeObject = new GameObject("WobbleRunGamemode");
+            gamemodeObject.SetActive(false);
+            gamemode = gamemodeObject.AddComponent<WobbleRunGamemode>();
+            CabinetKit.Set(gamemode, "modPlayerControllerPrefab", controllerPrefab);
+            CabinetKit.Set(gamemode, "modPlayerCharacterPrefab", characterPrefab);
+            object introCamera = Activator.CreateInstance(typeof(WobbleRunGamemode).Assembly.GetType("WobbleRunCamera"));
+            CabinetKit.Set(introCamera, "animator", introAnimator);
+            CabinetKit.Set(introCamera, "cameraFocus", introFocus);
+            CabinetKit.Set(gamemode, "introCamera", introCamera);
+            CabinetKit.Set(gamemode, "defaultSpawnPoints", new[] { SpawnPoint(gamemodeObject, "Start1", new Vector3(-1f, 0f, -1f)), SpawnPoint(gamemodeObject, "Start2", new Vector3(1f, 0f, -1f)) });
+            CabinetKit.Set(gamemode, "winningStagePrefab", stagePrefab);
+            CabinetKit.Set(gamemode, "winningStageSpawn", CabinetKit.Child(gamemodeObject, "PodiumSpawn", new Vector3(0f, 0f, 50f)).transform);
+            roots.Add(gamemodeObject);
+
+            var line = new GameObject("PositionLine");
+            line.SetActive(false);
+            GameObject points = CabinetKit.Child(line, "Points", Vector3.zero);
+            CabinetKit.Child(points, "P0", new Vector3(0f, 0f, 0f));
+            CabinetKit.Child(points, "P1", new Vector3(0f, 0f, 10f));
+            CabinetKit.Child(points, "P2", new Vector3(10f, 0f, 10f));
+            CabinetKit.Set(line.AddComponent<WobbleRunPositionLineSystem>(), "pointParent", points.transform);
+            roots.Add(line);
+
+            var checkpoints = new GameObject("CheckpointSystem");
+            checkpoints.SetActive(false);
+            checkpoints.AddComponent<WobbleRunCheckpointSystem>();
+            roots.Add(checkpoints);
+
+            checkpointNear = Trigger<WobbleRunCheckpoint>("CheckpointNear", new Vector3(0f, 0f, 4f), roots);
+            CabinetKit.Set(checkpointNear, "spawnPoints", new[] { SpawnPoint(checkpointNear.gameObject, "Respawn", new Vector3(0f, 0f, 1f)) });
+            checkpointFar = Trigger<WobbleRunCheckpoint>("CheckpointFar", new Vector3(5f, 0f, 10f), roots);
+            CabinetKit.Set(checkpointFar, "spawnPoints", new[] { SpawnPoint(checkpointFar.gameObject, "Respawn", new Vector3(1f, 0f, 0f)) });
+            finish = Trigger<WobbleRunWinCheckpoint>("Finish", new Vector3(10f, 0f, 10f), roots);
+
+            var death = new GameObject("DeathArea");
+            death.SetActive(false);
+            death.AddComponent<BoxCollider>().isTrigger = true;
+            deathArea = death.AddComponent<WobbleRunDeathArea>();
+            roots.Add(death);
+
+            // An obstacle: a pusher moving between two points while a player is in its area,
+            // knocking out whoever it hits hard enough.
+            var obstacleObject = new GameObject("Pusher");
+            obstacleObject.SetActive(false);
+            obstacleObject.transform.position = new Vector3(0f, 0f, 6f);
+            obstacle = obstacleObject.AddComponent<WobbleRunObstaclePointToPoint>();
+            GameObject area = CabinetKit.Child(obstacleObject, "Area", Vector3.zero);
+            area.AddComponent<BoxCollider>().isTrigger = true;
+            obstacleArea = area.AddComponent<WobblyPlayerCharacterTrigger>();
+            GameObject pusher = CabinetKit.Child(obstacleObject, "Arm", new Vector3(-3f, 0f, 0f));
+            obstacleBody = pusher.AddComponent<Rigidbody>();
+            obstacleBody.isKinematic = true;
+            pusher.AddComponent<BoxCollider>();
+            pusher.AddComponent<WobblyRunKnockoutOnImpact>();
+            var pointsData = new WobbleRunObstaclePointToPointData
+            {
+                rigidbody = obstacleBody,
+                points = new[] { CabinetKit.Child(obstacleObject, "Left", new Vector3(-3f, 0f, 0f)).transform, CabinetKit.Child(obstacleObject, "Right", new Vector3(3f, 0f, 0f)).transform },
+                speed = 0.5f,
+            };
+            CabinetKit.Set(obstacle, "areaTrigger", obstacleArea);
+            CabinetKit.Set(obstacle, "pointsData", new[] { pointsData });
+            roots.Add(obstacleObject);
+
+            var music = new GameObject("Music");
+            music.SetActive(false);
+            music.AddComponent<WobbleRunMusicController>();
+            roots.Add(music);
+
+            SceneManager.WakeSceneObjects(roots.ToArray());
+        }
+
+        // ---- the session -----------------------------------------------------------------------
+
+        /// <summary>The race's controllers as the mod sees them, in the order they arrived.</summary>
+        public List<WobbleRunPlayerController> Controllers()
+        {
+            var list = new List<ModPlayerController>();
+            ModInstance.Instance.GetModPlayerControllers(list);
+            return list.ConvertAll(x => x as WobbleRunPlayerController);
+        }
+
+        public WobbleRunPlayerController HostPlayer => Controllers().Find(x => x.GetPlayerControllerRaw().networkObject.GetOwner().IsHost);
+
+        public WobbleRunPlayerController RemotePlayer => Controllers().Find(x => !x.GetPlayerControllerRaw().networkObject.GetOwner().IsHost);
+
+        public ulong Timestep => host.GetTimestep();
+
+        /// <summary>A time as the podium and the stopwatch show it: m:ss. then the milliseconds smaller.</summary>
+        public static string Shown(ulong milliseconds)
+        {
+            TimeSpan ts = TimeSpan.FromMilliseconds(milliseconds);
+            return ts.Minutes + ":" + ts.Seconds.ToString("D2") + ".<size=60%>" + ts.Milliseconds.ToString("D3") + "</size>";
+        }
+
+        /// <summary>The buttons of the prompt the host is shown.</summary>
+        public List<GameObject> PromptButtons()
+        {
+            UIGenericPrompt generic = CabinetKit.Get<UIGenericPrompt>(UnitySingleton<UIPromptsCanvas>.Instance, "genericPrompt");
+            return generic && generic.IsShowing() ? CabinetKit.Get<List<GameObject>>(generic, "buttons") : new List<GameObject>();
+        }
+
+        /// <summary>
+        /// The moment the host player's finish countdown runs out, as its HUD counts to it; 0
+        /// while none is shown.
+        /// </summary>
+        public ulong FinishCountdownEnd()
+        {
+            foreach (UIPlayerBasedWobbleRunGameplayCountdownTimer timer in UnityEngine.Object.FindObjectsOfType<UIPlayerBasedWobbleRunGameplayCountdownTimer>())
+            {
+                if (timer.gameObject.scene.IsValid() && timer.IsShowing())
+                {
+                    return CabinetKit.Get<ulong>(timer, "endTimestep");
+                }
+            }
+            return 0;
+        }
+
+        public static PlayerCharacter CharacterOf(ModPlayerController controller)
+        {
+            return controller.GetPlayerControllerRaw().GetPlayerCharacter();
+        }
+
+        /// <summary>The collider of a player's body, as physics would report it to a trigger.</summary>
+        public static Collider BodyOf(ModPlayerController controller)
+        {
+            return CharacterOf(controller).GetPlayerBody().GetComponent<Collider>();
+        }
+
+        /// <summary>Where a player's character is: its body, which the spawn places.</summary>
+        public static Vector3 PositionOf(ModPlayerController controller)
+        {
+            return CharacterOf(controller).GetPlayerTransform().position;
+        }
+
+        /// <summary>Physics reports the player's body entering the trigger.</summary>
+        public static void Enter(Component trigger, ModPlayerController controller)
+        {
+            trigger.gameObject.SendMessage("OnTriggerEnter", BodyOf(controller));
+        }
+
+        public static void Exit(Component trigger, ModPlayerController controller)
+        {
+            trigger.gameObject.SendMessage("OnTriggerExit", BodyOf(controller));
+        }
+
+        /// <summary>Whether the gamemode holds the player's transform input off.</summary>
+        public bool IsInputHeld(ModPlayerController controller)
+        {
+            PlayerControllerInputManager input = controller.GetPlayerControllerRaw().GetPlayerControllerInputManager();
+            return System.Linq.Enumerable.Contains(System.Linq.Enumerable.Cast<object>(CabinetKit.Get<System.Collections.IEnumerable>(input, "inputDisableHandles")), gamemode);
+        }
+
+        /// <summary>
+        /// The errors logged from the race's own code (the player characters' movement, a game
+        /// part, complains of the bare test character and is left out).
+        /// </summary>
+        public static List<string> RaceErrors()
+        {
+            lock (NetTest.Errors)
+            {
+                return NetTest.Errors.FindAll(e => e.Contains("WobbleRun") || e.Contains("ModWobblyLife"));
+            }
+        }
+
+        /// <summary>Runs the race from the scene's start until the players race.</summary>
+        public void RunToGame()
+        {
+            if (!NetTest.Pump(() => Controllers().TrueForAll(x => x.GetControllerStopWatch().GetDuration() > 0), 15000))
+            {
+                throw new InvalidOperationException("The race did not start: " + string.Join(" | ", NetTest.Errors));
+            }
+        }
+
+        public void Dispose()
+        {
+            stopPeers = true;
+            foreach (Task<string> peer in peers)
+            {
+                NetTest.Pump(() => peer.IsCompleted, 3000);
+            }
+            // The session's scripts are switched off as at the end of the game, so their
+            // OnDisable drops what they hooked into static events; one switched off may touch a
+            // singleton that comes anew, so this repeats until nothing is left on.
+            host.Disconnect();
+            for (int pass = 0; pass < 5; pass++)
+            {
+                MonoBehaviour[] enabled = Array.FindAll(UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(), x => x && x.enabled);
+                if (enabled.Length == 0)
+                {
+                    break;
+                }
+                foreach (MonoBehaviour behaviour in enabled)
+                {
+                    try
+                    {
+                        behaviour.enabled = false;
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }
+            NetTest.Shutdown(host);
+            HawkNetworkManager.HawkNetworkManagerType = previousManagerType;
+        }
+    }
+}
