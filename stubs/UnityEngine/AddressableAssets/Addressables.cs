@@ -108,10 +108,13 @@ namespace UnityEngine.AddressableAssets
         public static AsyncOperationHandle<TObject> LoadAssetAsync<TObject>(object key)
         {
             var op = NewOperation(key);
-            if (TryGet(key, typeof(TObject), out object asset))
-                op.Succeed(asset);
-            else
-                op.Fail(new InvalidKeyException(KeyString(key), typeof(TObject)));
+            op.Defer(() =>
+            {
+                if (TryGet(key, typeof(TObject), out object asset))
+                    op.Succeed(asset);
+                else
+                    op.Fail(new InvalidKeyException(KeyString(key), typeof(TObject)));
+            });
             return new AsyncOperationHandle<TObject>(op);
         }
 
@@ -140,19 +143,22 @@ namespace UnityEngine.AddressableAssets
         private static AsyncOperationHandle<GameObject> Instantiate(object key, InstantiationParameters parameters)
         {
             var op = NewOperation(key);
-            if (TryGet(key, typeof(GameObject), out object asset))
+            op.Defer(() =>
             {
-                GameObject prefab = (GameObject)asset;
-                GameObject instance = parameters.SetPositionRotation
-                    ? Object.Instantiate(prefab, parameters.Position, parameters.Rotation, parameters.Parent)
-                    : Object.Instantiate(prefab, parameters.Parent, parameters.InstantiateInWorldPosition);
-                s_Instances.Add(instance);
-                op.Succeed(instance);
-            }
-            else
-            {
-                op.Fail(new InvalidKeyException(KeyString(key), typeof(GameObject)));
-            }
+                if (TryGet(key, typeof(GameObject), out object asset))
+                {
+                    GameObject prefab = (GameObject)asset;
+                    GameObject instance = parameters.SetPositionRotation
+                        ? Object.Instantiate(prefab, parameters.Position, parameters.Rotation, parameters.Parent)
+                        : Object.Instantiate(prefab, parameters.Parent, parameters.InstantiateInWorldPosition);
+                    s_Instances.Add(instance);
+                    op.Succeed(instance);
+                }
+                else
+                {
+                    op.Fail(new InvalidKeyException(KeyString(key), typeof(GameObject)));
+                }
+            });
             return new AsyncOperationHandle<GameObject>(op);
         }
 

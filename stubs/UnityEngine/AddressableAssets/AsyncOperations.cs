@@ -53,6 +53,22 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
             }
         }
 
+        private Action pending;
+
+        /// <summary>Does the work on the next frame, as the real system completes loads; WaitForCompletion does it at once.</summary>
+        public void Defer(Action work)
+        {
+            pending = work;
+            EngineLoop.NextFrame(RunPending);
+        }
+
+        public void RunPending()
+        {
+            Action work = pending;
+            pending = null;
+            work?.Invoke();
+        }
+
         public void Succeed(object result)
         {
             Result = result;
@@ -99,7 +115,11 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public bool IsValid() => m_Operation != null && !m_Operation.Released;
 
-        public TObject WaitForCompletion() => Result;
+        public TObject WaitForCompletion()
+        {
+            m_Operation?.RunPending();
+            return Result;
+        }
 
         public event Action<AsyncOperationHandle<TObject>> Completed
         {
@@ -154,7 +174,11 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
 
         public bool IsValid() => m_Operation != null && !m_Operation.Released;
 
-        public object WaitForCompletion() => Result;
+        public object WaitForCompletion()
+        {
+            m_Operation?.RunPending();
+            return Result;
+        }
 
         public event Action<AsyncOperationHandle> Completed
         {

@@ -24,6 +24,7 @@ namespace UnityEngine
         private static readonly List<GameObject> s_GameObjects = new List<GameObject>();
         private static readonly List<MonoBehaviour> s_Behaviours = new List<MonoBehaviour>();
         private static readonly List<InvokeEntry> s_Invokes = new List<InvokeEntry>();
+        private static readonly List<Action> s_NextFrame = new List<Action>();
         private static readonly List<KeyValuePair<Object, float>> s_DestroyQueue = new List<KeyValuePair<Object, float>>();
         private static readonly Dictionary<(Type, string, Type), MethodInfo> s_Methods = new Dictionary<(Type, string, Type), MethodInfo>();
         private static long s_Sequence;
@@ -58,6 +59,7 @@ namespace UnityEngine
         {
             Time.BeginFrame(deltaTime);
             SceneManager.ProcessPending();
+            RunNextFrameWork();
             RunStarts();
 
             s_FixedAccumulator += Time.deltaTime;
@@ -87,6 +89,7 @@ namespace UnityEngine
             s_GameObjects.Clear();
             s_Behaviours.Clear();
             s_Invokes.Clear();
+            s_NextFrame.Clear();
             s_DestroyQueue.Clear();
             s_FixedAccumulator = 0f;
             foreach (ScriptableObject so in ScriptableObject.s_Live) so.m_Destroyed = true;
@@ -334,6 +337,16 @@ namespace UnityEngine
         }
 
         // ---- per-frame calls ----
+
+        /// <summary>Work done at the start of the next frame, as the engine completes asynchronous loads.</summary>
+        internal static void NextFrame(Action work) => s_NextFrame.Add(work);
+
+        private static void RunNextFrameWork()
+        {
+            Action[] work = s_NextFrame.ToArray();
+            s_NextFrame.Clear();
+            foreach (Action a in work) a();
+        }
 
         private static void RunStarts()
         {

@@ -133,20 +133,25 @@ namespace Game.Tests.Sandbox
 
         /// <summary>
         /// The player's UI is an asynchronous load that the engine completes frames after the
-        /// request, once the player's camera (loaded content, made at once) exists. The registry
-        /// stand-in completes a load on the call, before the camera; so the load is completed
-        /// here, after the camera, through the game's own request and callback.
+        /// request, once the player's camera exists: the session waits for each local player's UI.
         /// </summary>
         private void DeliverPlayerUI()
         {
-            Addressables.Register("Game/Prefabs/UI/Player-Based-UI.prefab", playerUIPrefab);
-            MethodInfo assigned = typeof(PlayerController).GetMethod("OnPlayerBasedUIAssigned", BindingFlags.Instance | BindingFlags.NonPublic);
-            foreach (PlayerController controller in UnityEngine.Object.FindObjectsOfType<PlayerController>())
+            bool Delivered()
             {
-                if (controller.IsLocal() && !controller.GetPlayerBasedUI())
+                foreach (PlayerController controller in UnityEngine.Object.FindObjectsOfType<PlayerController>())
                 {
-                    PlayerBasedUI.CreateInstanceAsync(controller, ui => assigned.Invoke(controller, new object[] { ui }));
+                    if (controller.IsLocal() && !controller.GetPlayerBasedUI())
+                    {
+                        return false;
+                    }
                 }
+                return true;
+            }
+
+            if (!NetTest.Pump(Delivered))
+            {
+                throw new InvalidOperationException("The players' UI did not arrive: " + string.Join(" | ", NetTest.Errors));
             }
         }
 
@@ -338,6 +343,7 @@ namespace Game.Tests.Sandbox
             CabinetKit.Set(gameplayCanvas, "externalCanvas", external);
             CabinetKit.Set(playerUI.GetComponent<PlayerBasedUI>(), "gameplayCanvas", gameplayCanvas);
             playerUIPrefab = playerUI;
+            Addressables.Register("Game/Prefabs/UI/Player-Based-UI.prefab", playerUI);
 
             GameObject camera = EngineLoop.NewPrefab("GameplayCamera", typeof(GameplayCamera));
             GameObject uiCamera = EngineLoop.NewPrefab("UICamera", typeof(Camera), typeof(UICamera));

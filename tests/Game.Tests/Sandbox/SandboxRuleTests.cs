@@ -82,6 +82,7 @@ namespace Game.Tests.Sandbox
                 ModdablePlayerController player = rig.HostPlayer;
                 rig.SpawnCharacter(player);
                 rig.Manager.ClientSpawnProp(player, rig.bigProp);
+                Game.Tests.Networking.NetTest.Pump(() => System.Array.Exists(Object.FindObjectsOfType<StaticObject>(), x => x.name.StartsWith("BigCrate")));
 
                 HawkNetworking.HawkNetworkBehaviour big = System.Array.Find(Object.FindObjectsOfType<StaticObject>(), x => x.name.StartsWith("BigCrate"));
                 Transform playerTransform = player.GetPlayerTransform();
