@@ -42,7 +42,6 @@ namespace Game.Tests.Sandbox
 
         private readonly List<AssetReference> networkReferences = new List<AssetReference>();
         private Type previousManagerType;
-        private GameObject playerUIPrefab;
         private GameObject worldPrefab;
 
         public static SandboxRig Build(bool withClient = false, bool withWorldMenus = true)
@@ -121,7 +120,7 @@ namespace Game.Tests.Sandbox
             {
                 throw new InvalidOperationException("The client did not get the controllers and the manager: " + string.Join(" | ", NetTest.Errors));
             }
-            DeliverPlayerUI();
+            SessionKit.AwaitLocalPlayersUI();
 
             // The world's networked day-night cycle: a scene object in the game, here spawned by
             // the host, since one process cannot give a scene object to two managers (and the
@@ -129,30 +128,6 @@ namespace Game.Tests.Sandbox
             host.InstantiateNetworkPrefab(worldPrefab, onComplete: null);
             dayNightCycle = FindOn<DayNightCycle>(host);
             weatherSystem = dayNightCycle.GetComponent<WeatherSystem>();
-        }
-
-        /// <summary>
-        /// The player's UI is an asynchronous load that the engine completes frames after the
-        /// request, once the player's camera exists: the session waits for each local player's UI.
-        /// </summary>
-        private void DeliverPlayerUI()
-        {
-            bool Delivered()
-            {
-                foreach (PlayerController controller in UnityEngine.Object.FindObjectsOfType<PlayerController>())
-                {
-                    if (controller.IsLocal() && !controller.GetPlayerBasedUI())
-                    {
-                        return false;
-                    }
-                }
-                return true;
-            }
-
-            if (!NetTest.Pump(Delivered))
-            {
-                throw new InvalidOperationException("The players' UI did not arrive: " + string.Join(" | ", NetTest.Errors));
-            }
         }
 
         /// <summary>
@@ -278,13 +253,7 @@ namespace Game.Tests.Sandbox
 
         private GameObject NetworkPrefab(string address, params Type[] components)
         {
-            GameObject prefab = EngineLoop.NewPrefab(System.IO.Path.GetFileNameWithoutExtension(address), components);
-            string guid = Guid.NewGuid().ToString();
-            typeof(HawkNetworkBehaviour).GetField("assetID", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(prefab.GetComponent<HawkNetworkBehaviour>(), guid);
-            Addressables.Register(address, prefab);
-            Addressables.Register(guid, prefab);
-            networkReferences.Add(new AssetReference(guid));
-            return prefab;
+            return SessionKit.NetworkPrefab(networkReferences, address, components);
         }
 
         private void RegisterContent(bool worldMenus)
@@ -342,7 +311,6 @@ namespace Game.Tests.Sandbox
             UIPlayerBasedCanvas external = CabinetKit.Child(gameplay, "External", Vector3.zero).AddComponent<UIPlayerBasedCanvas>();
             CabinetKit.Set(gameplayCanvas, "externalCanvas", external);
             CabinetKit.Set(playerUI.GetComponent<PlayerBasedUI>(), "gameplayCanvas", gameplayCanvas);
-            playerUIPrefab = playerUI;
             Addressables.Register("Game/Prefabs/UI/Player-Based-UI.prefab", playerUI);
 
             GameObject camera = EngineLoop.NewPrefab("GameplayCamera", typeof(GameplayCamera));

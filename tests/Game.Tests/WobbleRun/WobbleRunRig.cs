@@ -42,7 +42,6 @@ namespace Game.Tests.WobbleRun
         private readonly List<Task<string>> peers = new List<Task<string>>();
         private readonly List<AssetReference> networkReferences = new List<AssetReference>();
         private Type previousManagerType;
-        private GameObject playerUIPrefab;
         private volatile bool stopPeers;
 
         /// <summary>The host's player and one remote player, the mode's settings as given.</summary>
@@ -88,27 +87,8 @@ namespace Game.Tests.WobbleRun
             {
                 throw new InvalidOperationException("The gamemode did not spawn the race's controllers: " + string.Join(" | ", NetTest.Errors));
             }
-            rig.DeliverPlayerUI();
+            SessionKit.AwaitLocalPlayersUI();
             return rig;
-        }
-
-        /// <summary>
-        /// The player's UI is an asynchronous load that the engine completes frames after the
-        /// request, once the player's camera exists; the registry stand-in completes a load on the
-        /// call. So the load is completed here, after the camera, through the game's own request
-        /// and callback.
-        /// </summary>
-        private void DeliverPlayerUI()
-        {
-            Addressables.Register("Game/Prefabs/UI/Player-Based-UI.prefab", playerUIPrefab);
-            MethodInfo assigned = typeof(PlayerController).GetMethod("OnPlayerBasedUIAssigned", BindingFlags.Instance | BindingFlags.NonPublic);
-            foreach (PlayerController controller in UnityEngine.Object.FindObjectsOfType<PlayerController>())
-            {
-                if (controller.IsLocal() && !controller.GetPlayerBasedUI())
-                {
-                    PlayerBasedUI.CreateInstanceAsync(controller, ui => assigned.Invoke(controller, new object[] { ui }));
-                }
-            }
         }
 
         /// <summary>A remote player joins the host (during the race, a late joiner).</summary>
@@ -147,13 +127,7 @@ namespace Game.Tests.WobbleRun
 
         private GameObject NetworkPrefab(string address, params Type[] components)
         {
-            GameObject prefab = EngineLoop.NewPrefab(System.IO.Path.GetFileNameWithoutExtension(address), components);
-            string guid = Guid.NewGuid().ToString();
-            typeof(HawkNetworkBehaviour).GetField("assetID", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(prefab.GetComponent<HawkNetworkBehaviour>(), guid);
-            Addressables.Register(address, prefab);
-            Addressables.Register(guid, prefab);
-            networkReferences.Add(new AssetReference(guid));
-            return prefab;
+            return SessionKit.NetworkPrefab(networkReferences, address, components);
         }
 
         /// <summary>
@@ -181,7 +155,7 @@ namespace Game.Tests.WobbleRun
             UIPlayerBasedGameplayCanvas gameplayCanvas = gameplay.AddComponent<UIPlayerBasedGameplayCanvas>();
             CabinetKit.Set(gameplayCanvas, "externalCanvas", CabinetKit.Child(gameplay, "External", Vector3.zero).AddComponent<UIPlayerBasedCanvas>());
             CabinetKit.Set(playerUI.GetComponent<PlayerBasedUI>(), "gameplayCanvas", gameplayCanvas);
-            playerUIPrefab = playerUI;
+            Addressables.Register("Game/Prefabs/UI/Player-Based-UI.prefab", playerUI);
             GameObject camera = EngineLoop.NewPrefab("GameplayCamera", typeof(GameplayCamera));
             CabinetKit.Set(camera.GetComponent<GameplayCamera>(), "uiCameraPrefab", EngineLoop.NewPrefab("UICamera", typeof(Camera), typeof(UICamera)).GetComponent<UICamera>());
             Addressables.Register("Game/Prefabs/Camera/GameplayCamera.prefab", camera);
