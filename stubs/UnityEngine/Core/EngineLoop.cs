@@ -345,7 +345,20 @@ namespace UnityEngine
         {
             Action[] work = s_NextFrame.ToArray();
             s_NextFrame.Clear();
-            foreach (Action a in work) a();
+            foreach (Action a in work) Logged(a);
+        }
+
+        /// <summary>Runs engine work that calls into scripts (load completions, scene callbacks); an exception is logged and the frame goes on.</summary>
+        internal static void Logged(Action work)
+        {
+            try
+            {
+                work();
+            }
+            catch (Exception e)
+            {
+                Debug.LogException(e);
+            }
         }
 
         private static void RunStarts()

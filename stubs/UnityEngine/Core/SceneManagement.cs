@@ -250,9 +250,9 @@ namespace UnityEngine.SceneManagement
                 Pending p = s_Pending[0];
                 if (!p.op.allowSceneActivation) return;
                 s_Pending.RemoveAt(0);
-                if (p.unload != null) Unload(p.unload);
-                else Load(p);
-                p.op.Complete();
+                if (p.unload != null) EngineLoop.Logged(() => Unload(p.unload));
+                else EngineLoop.Logged(() => Load(p));
+                EngineLoop.Logged(p.op.Complete);
             }
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (JSONSerializeModule: UnityEngine.JsonUtility): real; fields are written and read by Unity's rules (public or [SerializeField], not [NonSerialized]; nested types [Serializable]).
+// Stand-in for the Unity engine (JSONSerializeModule: UnityEngine.JsonUtility): real; fields are written and read by Unity's rules (public or [SerializeField], not [NonSerialized]; nested types [Serializable]), with ISerializationCallbackReceiver called around them.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -68,6 +68,11 @@ namespace UnityEngine
                 ConstructorInfo ctor = type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null);
                 info.CreateObject = ctor != null ? () => ctor.Invoke(null) : () => RuntimeHelpers.GetUninitializedObject(type);
             }
+            if (typeof(ISerializationCallbackReceiver).IsAssignableFrom(type))
+            {
+                info.OnSerializing = o => ((ISerializationCallbackReceiver)o).OnBeforeSerialize();
+                info.OnDeserialized = o => ((ISerializationCallbackReceiver)o).OnAfterDeserialize();
+            }
             foreach (FieldInfo field in SerializedFields(type))
             {
                 FieldInfo f = field;
@@ -111,6 +116,7 @@ namespace UnityEngine
                     }
                 }
             }
+            (objectToOverwrite as ISerializationCallbackReceiver)?.OnAfterDeserialize();
         }
     }
 }
