@@ -1,32 +1,41 @@
-using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// Registry of the achievements unlocked by the local players. Unlocking is only done for a
-/// local player; each achievement is unlocked once and reported through onAchievementUnlocked.
+/// The achievements of the local players: each unlock is a token for one local player, and each
+/// local player (by local id, so across their controllers) keeps their own set of unlocked
+/// achievements.
 /// </summary>
 [UnitySingleton(UnitySingletonAttribute.Type.CreateOnNewGameObject, false, "", false, true)]
 public class AchievementManager : UnitySingleton<AchievementManager>
 {
-    public Action<WobblyAchievement, PlayerController> onAchievementUnlocked;
-
-    private readonly HashSet<WobblyAchievement> unlockedAchievements = new HashSet<WobblyAchievement>();
+    private readonly Dictionary<int, HashSet<WobblyAchievement>> unlockedAchievements = new Dictionary<int, HashSet<WobblyAchievement>>();
 
     public void UnlockAchievement(WobblyAchievement achievement, PlayerController playerController)
     {
-        if (achievement == WobblyAchievement.NONE || !playerController || !playerController.IsLocal())
+        ApplyToken(new WobblyAchievementToken { playerController = playerController, bUnlock = true, achievement = achievement });
+    }
+
+    private void ApplyToken(WobblyAchievementToken token)
+    {
+        if (token.achievement == WobblyAchievement.NONE || !token.playerController || !token.playerController.IsLocal())
         {
             return;
         }
 
-        if (unlockedAchievements.Add(achievement))
+        int localPlayerid = token.playerController.GetLocalPlayerid();
+        if (!unlockedAchievements.TryGetValue(localPlayerid, out HashSet<WobblyAchievement> unlocked))
         {
-            onAchievementUnlocked?.Invoke(achievement, playerController);
+            unlocked = new HashSet<WobblyAchievement>();
+            unlockedAchievements.Add(localPlayerid, unlocked);
         }
-    }
 
-    public bool IsAchievementUnlocked(WobblyAchievement achievement)
-    {
-        return unlockedAchievements.Contains(achievement);
+        if (token.bUnlock)
+        {
+            unlocked.Add(token.achievement);
+        }
+        else
+        {
+            unlocked.Remove(token.achievement);
+        }
     }
 }

@@ -24,7 +24,7 @@ public class ModLoaded
 }
 
 [RequireComponent(typeof(ModManagerHandler))]
-[UnitySingleton(UnitySingletonAttribute.Type.Default, false)]
+[UnitySingleton(UnitySingletonAttribute.Type.Default, false, needGameObject = true)]
 public class ModManager : UnitySingleton<ModManager>
 {
     public const string MODFILETYPE = ".wobblymod";

@@ -76,10 +76,13 @@ public abstract class RoadNodeBase : MonoBehaviour
         return bCanSpawnOnNode && bCanMoveToNode && GetNextNode();
     }
 
+    /// <summary>
+    /// With no world manager every chunk counts as loaded, as the traffic manager takes it.
+    /// </summary>
     public bool IsInsideLoadedWorld()
     {
         WorldManager worldManager = UnitySingleton<WorldManager>.GetRawInstance();
-        return worldManager && worldManager.IsChunkLoaded(WorldManager.WorldToChunkSpace(position));
+        return !worldManager || worldManager.IsChunkLoaded(WorldManager.WorldToChunkSpace(position));
     }
 
     public AssetReference GetSpawnableVehiclePrefab(VehiclesScriptableObject genericVehiclesData)

@@ -3,19 +3,17 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// The weather machine's screen for the seated player: one button per weather (with its cost and
-/// description); a button can be used when the go is free or the player has the money, and buys
-/// that weather from the machine.
+/// The weather machine's screen for the seated player: one button per weather the world's weather
+/// system offers the machine (with its cost and description); a button can be used when the go is
+/// free or the player has the money, and buys that weather from the machine.
 /// </summary>
 public class UIWeatherMachine : UIPlayerBasedCanvas
 {
-    [SerializeField] private WeatherMachine_WeatherSystemData[] weathers = new WeatherMachine_WeatherSystemData[0];
     [SerializeField] private Button[] weatherButtons = new Button[0];
     [SerializeField] private TextMeshProUGUI descriptionText;
     [SerializeField] private TextMeshProUGUI costText;
 
     private WeatherMachine weatherMachine;
-    private ActionEnterExitInteract actionInteract;
 
     protected override void Awake()
     {
@@ -34,11 +32,6 @@ public class UIWeatherMachine : UIPlayerBasedCanvas
     public void Set(WeatherMachine weatherMachine, ActionEnterExitInteract actionInteract)
     {
         this.weatherMachine = weatherMachine;
-        this.actionInteract = actionInteract;
-        if (actionInteract)
-        {
-            AssignPlayerController(actionInteract.GetDriverController());
-        }
         Refresh();
     }
 
@@ -48,8 +41,18 @@ public class UIWeatherMachine : UIPlayerBasedCanvas
         Refresh();
     }
 
+    /// <summary>The weathers of the machine's part of the world's weather system.</summary>
+    private WeatherMachine_WeatherSystemData[] GetWeathers()
+    {
+        WeatherSystem weatherSystem = UnitySingleton<WeatherSystem>.Instance;
+        WeatherMachine_WeatherSystem weatherMachineSystem = weatherSystem ? weatherSystem.GetComponent<WeatherMachine_WeatherSystem>() : null;
+        WeatherMachine_WeatherSystemData[] weathers = weatherMachineSystem ? weatherMachineSystem.GetSystemDatas() : null;
+        return weathers ?? new WeatherMachine_WeatherSystemData[0];
+    }
+
     private void Refresh()
     {
+        WeatherMachine_WeatherSystemData[] weathers = GetWeathers();
         bool bFree = weatherMachine && weatherMachine.IsAllowedFreeGo();
         PlayerControllerEmployment employment = playerController ? playerController.GetPlayerControllerEmployment() : null;
         int money = employment ? employment.GetLocalMoney() : 0;
@@ -82,6 +85,7 @@ public class UIWeatherMachine : UIPlayerBasedCanvas
 
     private void OnWeatherClicked(int index)
     {
+        WeatherMachine_WeatherSystemData[] weathers = GetWeathers();
         if (!weatherMachine || index >= weathers.Length || weathers[index] == null || !playerController)
         {
             return;

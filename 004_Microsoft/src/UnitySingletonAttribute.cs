@@ -19,8 +19,9 @@ public class UnitySingletonAttribute : Attribute
         // Added to a new GameObject named after the class.
         CreateOnNewGameObject,
 
-        // Found, else loaded from prefabPath when one is given, else created.
+        // The plain [UnitySingleton]: found in the loaded scenes only, as ExistsInScene.
         Default,
+        // Found, else loaded from prefabPath when one is given, else created.
         Global,
         Scene,
         Dynamic,
@@ -34,8 +35,9 @@ public class UnitySingletonAttribute : Attribute
         PrefabInstance,
         RootCanvasComponent,
 
-        // Found, loaded or created as Default, and kept across scene loads.
+        // Found in the loaded scenes only, and kept across scene loads.
         Persistent,
+        // Found, loaded or created as Global, and kept across scene loads.
         PersistentBetweenScenes,
         PersistsBetweenScenes,
         DoNotDestroyOnLoad,
@@ -114,6 +116,8 @@ public class UnitySingletonAttribute : Attribute
             {
                 case Type.ExistsInScene:
                 case Type.CreateOnNewGameObject:
+                case Type.Default:
+                case Type.Persistent:
                 case Type.StayAlwaysActive:
                 case Type.RuntimeScene:
                 case Type.Game:
@@ -139,10 +143,12 @@ public class UnitySingletonAttribute : Attribute
             switch (type)
             {
                 case Type.ExistsInScene:
+                case Type.Default:
                 case Type.LoadedFromResources:
                 case Type.Prefab:
                 case Type.PrefabInstance:
                 case Type.RootCanvasComponent:
+                case Type.Persistent:
                 case Type.StayAlwaysActive:
                 case Type.RuntimeScene:
                 case Type.Game:

@@ -35,7 +35,8 @@ public class WorldManagerSleep : MonoBehaviour
         {
             allAsleepTime = -1.0f;
             DayNightCycle dayNightCycle = DayNightCycle.Instance;
-            if (!dayNightCycle.IsMorning())
+            // Only the night is skipped: a player still in bed in the day changes nothing.
+            if (!dayNightCycle.IsDayFast())
             {
                 dayNightCycle.SetMorning();
             }

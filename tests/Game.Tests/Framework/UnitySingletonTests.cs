@@ -65,6 +65,20 @@ namespace Game.Tests.Framework
         }
 
         [Fact]
+        public void FoundOnlyInstanceMissingFromTheScene_IsNotCreated()
+        {
+            // The world manager and the minimap's icon renderer are the island's: where none is
+            // placed (the arcade lobby), a read finds none, nothing asks for the island's chunk
+            // scenes and no icons are baked without the island's map.
+            EngineLoop.Reset();
+
+            Assert.Null(UnitySingleton<WorldManager>.Instance);
+            Assert.Null(UnitySingleton<MinimapIconRenderer>.Instance);
+            Assert.Empty(Object.FindObjectsOfType<WorldManager>());
+            Assert.Empty(Object.FindObjectsOfType<MinimapIconRenderer>());
+        }
+
+        [Fact]
         public void InstanceNotDestroyedOnLoad_SurvivesASceneLoad()
         {
             EngineLoop.Reset();
