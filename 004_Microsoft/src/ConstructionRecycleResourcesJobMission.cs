@@ -6,7 +6,9 @@ using UnityEngine.Localization;
 /// <summary>
 /// Recycling job: raw resources are spawned for the players, who feed them to the recycle
 /// machines; every resource a machine puts out and that is brought into the delivery trigger pays
-/// moneyPerResource. The job completes once every raw resource is used and every output delivered.
+/// moneyPerResource. The job completes once every raw resource is used and every output delivered:
+/// a raw resource deposited in a machine is gone before its outputs come out, so each deposit
+/// counts as a run whose outputs are still to come until the machine puts them out.
 /// </summary>
 public class ConstructionRecycleResourcesJobMission : JobMission
 {
@@ -28,6 +30,7 @@ public class ConstructionRecycleResourcesJobMission : JobMission
     private readonly ConstructionRecycleResourcesJobInformation jobInformation = new ConstructionRecycleResourcesJobInformation();
     private ConstructionRecycleMachine[] machines = new ConstructionRecycleMachine[0];
     private int delivered;
+    private int runsInMachines;
 
     protected override void NetworkStart(HawkNetworkObject networkObject)
     {
@@ -78,6 +81,11 @@ public class ConstructionRecycleResourcesJobMission : JobMission
             {
                 if (rawResource)
                 {
+                    ConstructionRecycleDynamicObject recycleObject = rawResource.GetComponent<ConstructionRecycleDynamicObject>();
+                    if (recycleObject)
+                    {
+                        recycleObject.onDeposited += OnRawResourceDeposited;
+                    }
                     jobInformation.rawResources.Add(rawResource);
                     ServerSendJobInformation();
                 }
@@ -107,6 +115,14 @@ public class ConstructionRecycleResourcesJobMission : JobMission
         }
     }
 
+    private void OnRawResourceDeposited(ConstructionRecycleDynamicObject rawResource, ConstructionRecycleMachine machine)
+    {
+        if (networkObject != null && networkObject.IsServer())
+        {
+            runsInMachines++;
+        }
+    }
+
     private void OnResourceSpawned(ConstructionRecycleMachine machine, DynamicObject[] resources)
     {
         if (networkObject == null || !networkObject.IsServer() || !IsJobStarted() || resources == null)
@@ -114,6 +130,10 @@ public class ConstructionRecycleResourcesJobMission : JobMission
             return;
         }
 
+        if (runsInMachines > 0)
+        {
+            runsInMachines--;
+        }
         for (int i = 0; i < resources.Length; i++)
         {
             if (resources[i])
@@ -143,7 +163,7 @@ public class ConstructionRecycleResourcesJobMission : JobMission
 
     private void ServerCheckCompleted()
     {
-        if (IsJobStarted() && delivered > 0 && jobInformation.rawResources.Count == 0 && jobInformation.resources.Count == 0)
+        if (IsJobStarted() && delivered > 0 && runsInMachines == 0 && jobInformation.rawResources.Count == 0 && jobInformation.resources.Count == 0)
         {
             ServerJobCompleted();
         }

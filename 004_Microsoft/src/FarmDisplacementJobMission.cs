@@ -4,9 +4,9 @@ using UnityEngine.Localization;
 
 /// <summary>
 /// Base of the farm jobs that work the ground (plowing, seeding, harvesting): it sets up the
-/// job's displaced grounds through OnFarmSetup (locked outside the job, workable on it), passes
-/// the grounds' percentages to OnGroundPercentageUpdated and, when completeAtFlattenedPercent is
-/// above zero, completes the job once the grounds are worked that far.
+/// job's displaced grounds through OnFarmSetup (locked outside the job, workable on it) and passes
+/// the grounds' percentages to OnGroundPercentageUpdated. A job that shows its progress as the
+/// worked percentage (UpdatePercentage: plowing, seeding) completes when it shows 100.
 /// </summary>
 public abstract class FarmDisplacementJobMission : JobMission
 {
@@ -16,9 +16,7 @@ public abstract class FarmDisplacementJobMission : JobMission
     [SerializeField]
     private Sprite groundMinimapSprite;
 
-    [Tooltip("Flattened percentage of the ground that completes the job; 0 never completes by ground")]
-    [SerializeField]
-    private float completeAtFlattenedPercent = 0.0f;
+    private const int CompletePercentage = 100;
 
     private readonly FarmDisplacementJobInformation jobInformation = new FarmDisplacementJobInformation();
     private MeshGroundDisplacement[] groundDisplacements = new MeshGroundDisplacement[0];
@@ -145,21 +143,25 @@ public abstract class FarmDisplacementJobMission : JobMission
     }
 
     /// <summary>
-    /// Shows the percentage through the text to every local player on the job.
+    /// Shows the percentage through the text to every local player on the job; on the server the
+    /// job completes once the ground is worked to 100 percent.
     /// </summary>
     protected void UpdatePercentage(LocalizedString percentageText, int percentage)
     {
-        if (!objective || percentageText == null)
+        if (objective && percentageText != null)
         {
-            return;
+            for (int i = 0; i < localControllersOnJob.Count; i++)
+            {
+                if (localControllersOnJob[i])
+                {
+                    objective.SetJobObjective(percentageText.GetLocalizedString(percentage), localControllersOnJob[i]);
+                }
+            }
         }
 
-        for (int i = 0; i < localControllersOnJob.Count; i++)
+        if (percentage >= CompletePercentage && networkObject != null && networkObject.IsServer() && IsJobStarted())
         {
-            if (localControllersOnJob[i])
-            {
-                objective.SetJobObjective(percentageText.GetLocalizedString(percentage), localControllersOnJob[i]);
-            }
+            ServerJobCompleted();
         }
     }
 
@@ -168,11 +170,6 @@ public abstract class FarmDisplacementJobMission : JobMission
         OnGroundPercentageUpdated(raisedPercent, flatternedPercent);
 
         jobInformation.flattenedPercent = flatternedPercent;
-        if (networkObject != null && networkObject.IsServer() && IsJobStarted() && !IsJobCompleted()
-            && completeAtFlattenedPercent > 0.0f && flatternedPercent >= completeAtFlattenedPercent)
-        {
-            ServerJobCompleted();
-        }
     }
 
     public override IHawkMessage GetJobInformationMessage()

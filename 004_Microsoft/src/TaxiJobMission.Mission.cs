@@ -4,20 +4,22 @@ using UnityEngine;
 using UnityEngine.Localization;
 
 /// <summary>
-/// Taxi job: each player on the job gets a pickup; driving a vehicle into it takes the waiting
-/// passengers, who then want a dropoff. Every delivery pays moneyPerDelivery, paid out when the
-/// job finishes.
+/// Taxi job: each player on the job gets a pickup, switched on with its passengers waiting;
+/// driving a vehicle into it takes the passengers on board and switches it off, and the passengers
+/// get off at a dropoff. Every passenger dropped off earns moneyPerPassenger, paid out when the job
+/// finishes; at its end the passengers still waiting leave and the pickup is switched off.
 /// </summary>
 public class TaxiJobMission : JobMission
 {
     [SerializeField]
-    private int moneyPerDelivery = 10;
+    private int moneyPerPassenger = 10;
 
     [SerializeField]
     private LocalizedString objectiveString;
 
     private readonly TaxiJobInformation jobInformation = new TaxiJobInformation();
     private readonly Dictionary<PlayerController, TaxiJobPlayerVehicle> playerVehicles = new Dictionary<PlayerController, TaxiJobPlayerVehicle>();
+    private readonly Dictionary<TaxiJobPlayerVehicle, List<PlayerNPCController>> passengers = new Dictionary<TaxiJobPlayerVehicle, List<PlayerNPCController>>();
 
     private TaxiJobPickup[] pickups = new TaxiJobPickup[0];
     private TaxiJobDropoff[] dropoffs = new TaxiJobDropoff[0];
@@ -26,7 +28,8 @@ public class TaxiJobMission : JobMission
     {
         base.NetworkStart(networkObject);
 
-        pickups = FindObjectsOfType<TaxiJobPickup>();
+        // Pickups wait switched off until a player is sent to one.
+        pickups = FindObjectsOfType<TaxiJobPickup>(true);
         dropoffs = FindObjectsOfType<TaxiJobDropoff>();
         for (int i = 0; i < pickups.Length; i++)
         {
@@ -77,15 +80,18 @@ public class TaxiJobMission : JobMission
 
         if (playerController && playerVehicles.TryGetValue(playerController, out TaxiJobPlayerVehicle playerVehicle))
         {
-            if (playerVehicle.activePickup)
-            {
-                playerVehicle.activePickup.SetObjectiveZoneVisible(playerController, false);
-            }
+            TaxiJobPickup pickup = playerVehicle.activePickup;
             if (playerVehicle.activeDropoff)
             {
                 playerVehicle.activeDropoff.SetObjectiveZoneVisible(playerController, false);
             }
+            passengers.Remove(playerVehicle);
             playerVehicles.Remove(playerController);
+            if (pickup)
+            {
+                pickup.SetObjectiveZoneVisible(playerController, false);
+                ServerSwitchOffPickup(pickup);
+            }
         }
 
         if (playerController && jobInformation.earnt > 0)
@@ -126,6 +132,23 @@ public class TaxiJobMission : JobMission
         dropoff.SetObjectiveZoneVisible(playerVehicle.playerController, true);
     }
 
+    /// <summary>
+    /// Sends the people still waiting away and switches the pickup off, unless another player on
+    /// the job is on the way to it.
+    /// </summary>
+    private void ServerSwitchOffPickup(TaxiJobPickup pickup)
+    {
+        foreach (TaxiJobPlayerVehicle other in playerVehicles.Values)
+        {
+            if (other.activePickup == pickup)
+            {
+                return;
+            }
+        }
+        pickup.ServerVanishNPCS();
+        pickup.SetGameObjectActive(false);
+    }
+
     private TaxiJobPlayerVehicle GetDriversTaxi(PlayerVehicle vehicle)
     {
         PlayerController driver = vehicle ? vehicle.GetDriverPlayerController() : null;
@@ -149,9 +172,22 @@ public class TaxiJobMission : JobMission
             return;
         }
 
-        pickup.SetObjectiveZoneVisible(playerVehicle.playerController, false);
+        // The passengers are the pickup's people standing there; they board and leave the pickup.
+        List<PlayerNPCController> boarded = new List<PlayerNPCController>();
+        PlayerNPCController[] npcs = pickup.GetNPCs();
+        for (int i = 0; i < npcs.Length; i++)
+        {
+            if (npcs[i] && npcs[i].gameObject.activeSelf)
+            {
+                boarded.Add(npcs[i]);
+            }
+        }
+        passengers[playerVehicle] = boarded;
         pickup.ServerVanishNPCS();
+
+        pickup.SetObjectiveZoneVisible(playerVehicle.playerController, false);
         playerVehicle.activePickup = null;
+        ServerSwitchOffPickup(pickup);
         ServerAssignDropoff(playerVehicle);
     }
 
@@ -172,9 +208,16 @@ public class TaxiJobMission : JobMission
         playerVehicle.previousDropoff = dropoff;
         playerVehicle.activeDropoff = null;
 
-        jobInformation.deliveredCount++;
-        jobInformation.earnt += moneyPerDelivery;
-        ServerSendJobInformation();
+        List<PlayerNPCController> delivered;
+        if (passengers.TryGetValue(playerVehicle, out delivered))
+        {
+            passengers.Remove(playerVehicle);
+            dropoff.ServerEnqueuDropoff(delivered);
+
+            jobInformation.deliveredCount++;
+            jobInformation.earnt += delivered.Count * moneyPerPassenger;
+            ServerSendJobInformation();
+        }
 
         ServerAssignPickup(playerVehicle);
     }

@@ -44,12 +44,14 @@ namespace Game.Tests.Sandbox
         private Type previousManagerType;
         private GameObject worldPrefab;
 
-        public static SandboxRig Build(bool withClient = false, bool withWorldMenus = true)
+        /// <param name="playerComponents">More components of the player's controller (an island
+        /// job's player has its employment).</param>
+        public static SandboxRig Build(bool withClient = false, bool withWorldMenus = true, params Type[] playerComponents)
         {
             var rig = new SandboxRig();
             try
             {
-                rig.Build_Internal(withClient, withWorldMenus);
+                rig.Build_Internal(withClient, withWorldMenus, playerComponents);
             }
             catch
             {
@@ -59,7 +61,7 @@ namespace Game.Tests.Sandbox
             return rig;
         }
 
-        private void Build_Internal(bool withClient, bool withWorldMenus)
+        private void Build_Internal(bool withClient, bool withWorldMenus, Type[] playerComponents)
         {
             EngineLoop.Reset();
             Addressables.ResetRegistry();
@@ -76,7 +78,7 @@ namespace Game.Tests.Sandbox
             Invoke(typeof(Program), "RegisterResources");
             Invoke(typeof(Program), "RegisterAddressables");
             RegisterStrings();
-            RegisterContent(withWorldMenus);
+            RegisterContent(withWorldMenus, playerComponents);
 
             ushort port = NetTest.FreePort();
             host = NetTest.NewManager("Host", "HostPlayer");
@@ -256,7 +258,7 @@ namespace Game.Tests.Sandbox
             return SessionKit.NetworkPrefab(networkReferences, address, components);
         }
 
-        private void RegisterContent(bool worldMenus)
+        private void RegisterContent(bool worldMenus, Type[] playerComponents)
         {
             // A prop: a networked object with a solid box 3 deep and 1 tall.
             GameObject prop = NetworkPrefab("Arcade/Sandbox/Prefabs/Props/Crate.prefab", typeof(StaticObject));
@@ -296,7 +298,9 @@ namespace Game.Tests.Sandbox
             CabinetKit.Set(manager.GetComponent<SandboxManager>(), "categories", new[] { category });
 
             // The player: the moddable controller carries the sandbox canvas as its sandbox UI.
-            GameObject controller = NetworkPrefab("Arcade/Generic/Prefabs/Player/Controller/ModdablePlayerController.prefab", typeof(ModdablePlayerController));
+            var controllerComponents = new List<Type> { typeof(ModdablePlayerController) };
+            controllerComponents.AddRange(playerComponents);
+            GameObject controller = NetworkPrefab("Arcade/Generic/Prefabs/Player/Controller/ModdablePlayerController.prefab", controllerComponents.ToArray());
             CabinetKit.Set(controller.GetComponent<ModdablePlayerController>(), "sandboxUIPrefab", NewCanvasPrefab(category));
             GameObject character = NetworkPrefab("Game/Prefabs/Player/Characters/PlayerCharacter.prefab", typeof(PlayerCharacter));
             GameObject body = CabinetKit.Child(character, "Body", Vector3.zero);
@@ -310,6 +314,18 @@ namespace Game.Tests.Sandbox
             UIPlayerBasedGameplayCanvas gameplayCanvas = gameplay.AddComponent<UIPlayerBasedGameplayCanvas>();
             UIPlayerBasedCanvas external = CabinetKit.Child(gameplay, "External", Vector3.zero).AddComponent<UIPlayerBasedCanvas>();
             CabinetKit.Set(gameplayCanvas, "externalCanvas", external);
+            // The game canvas with the input hints: two hint slots, each a glyph and a text.
+            GameObject game = CabinetKit.Child(gameplay, "Game", Vector3.zero);
+            UIPlayerBasedGameplayGameCanvas gameCanvas = game.AddComponent<UIPlayerBasedGameplayGameCanvas>();
+            GameObject hints = CabinetKit.Child(game, "InputHints", Vector3.zero);
+            CabinetKit.Set(gameCanvas, "inputHintCanvas", hints.AddComponent<UIPlayerBasedGameplayInputHintCanvas>());
+            for (int i = 0; i < 2; i++)
+            {
+                UIPlayerBasedGameplayInputHint slot = CabinetKit.Child(hints, "Hint" + i, Vector3.zero).AddComponent<UIPlayerBasedGameplayInputHint>();
+                CabinetKit.Set(slot, "glyphImage", CabinetKit.Child(slot.gameObject, "Glyph", Vector3.zero).AddComponent<Image>());
+                CabinetKit.Set(slot, "hintText", CabinetKit.Child(slot.gameObject, "Text", Vector3.zero).AddComponent<TextMeshProUGUI>());
+            }
+            CabinetKit.Set(gameplayCanvas, "gameCanvas", gameCanvas);
             CabinetKit.Set(playerUI.GetComponent<PlayerBasedUI>(), "gameplayCanvas", gameplayCanvas);
             Addressables.Register("Game/Prefabs/UI/Player-Based-UI.prefab", playerUI);
 

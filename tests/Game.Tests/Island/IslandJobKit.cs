@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using Game.Tests.Cabinets;
+using Game.Tests.Networking;
+using Game.Tests.Sandbox;
+using HawkNetworking;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+
+namespace Game.Tests.Island
+{
+    /// <summary>
+    /// What the island's jobs need beside a session whose players can work (their controllers
+    /// carry their employment): the managers a job's start and pay reach, as the island's scene
+    /// holds them, the money bags pay comes in, and a job's dispensor.
+    /// </summary>
+    public static class IslandJobKit
+    {
+        public const string MoneyBagAddress = "Game/Prefabs/Props/MoneyBag.prefab";
+
+        public static SandboxRig Session(bool withClient = false)
+        {
+            SandboxRig rig = SandboxRig.Build(withClient, false, typeof(PlayerControllerEmployment));
+            new GameObject("JobDispensorManager").AddComponent<JobDispensorManager>();
+            new GameObject("WorldMissionManager").AddComponent<WorldMissionManager>();
+            new GameObject("MusicManager").AddComponent<MusicManager>();
+            NetworkPrefab(rig, MoneyBagAddress, typeof(DynamicObject), typeof(MoneyBag));
+            Place<RewardManager>(rig, NetworkPrefab(rig, "Game/Prefabs/Manager/RewardManager.prefab", typeof(RewardManager)), Vector3.zero);
+            return rig;
+        }
+
+        /// <summary>The player's character, its body solid (a money bag is paid out above it).</summary>
+        public static PlayerCharacter SpawnCharacter(SandboxRig rig, PlayerController player)
+        {
+            PlayerCharacter character = rig.SpawnCharacter(player);
+            player.GetPlayerTransform().gameObject.AddComponent<CapsuleCollider>();
+            return character;
+        }
+
+        /// <summary>A network prefab of the job's, registered with the host (and the client).</summary>
+        public static GameObject NetworkPrefab(SandboxRig rig, string address, params Type[] components)
+        {
+            var references = new List<AssetReference>();
+            GameObject prefab = SessionKit.NetworkPrefab(references, address, components);
+            rig.host.RegisterPrefabs(references);
+            if (rig.client)
+            {
+                rig.client.RegisterPrefabs(references);
+            }
+            return prefab;
+        }
+
+        /// <summary>The host places a networked object of the world, as the game spawns one.</summary>
+        public static T Place<T>(SandboxRig rig, GameObject prefab, Vector3 position) where T : Component
+        {
+            HawkNetworkBehaviour placed = null;
+            global::NetworkPrefab.SpawnNetworkPrefab(prefab, x => placed = x, position);
+            if (!NetTest.Pump(() => placed))
+            {
+                throw new InvalidOperationException(prefab.name + " was not placed: " + string.Join(" | ", NetTest.Errors));
+            }
+            return placed.GetComponent<T>();
+        }
+
+        /// <summary>The job's dispensor in the world, dispensing the mission prefab.</summary>
+        public static TDispensor Dispensor<TDispensor, TMission>(SandboxRig rig, GameObject missionPrefab)
+            where TDispensor : JobDispensor<TMission> where TMission : JobMission
+        {
+            GameObject prefab = NetworkPrefab(rig, "Game/Prefabs/Job/" + typeof(TDispensor).Name + ".prefab", typeof(TDispensor));
+            CabinetKit.Set(prefab.GetComponent<TDispensor>(), "jobMissionPrefabs", new[] { missionPrefab.GetComponent<TMission>() });
+            return Place<TDispensor>(rig, prefab, Vector3.zero);
+        }
+
+        /// <summary>The money in the bags the host paid out so far, in the order they came.</summary>
+        public static List<int> MoneyBags(SandboxRig rig)
+        {
+            var bags = new List<MoneyBag>(UnityEngine.Object.FindObjectsOfType<MoneyBag>());
+            bags.RemoveAll(x => !ReferenceEquals(x.networkObject.GetNetworkManager(), rig.host));
+            bags.Sort((a, b) => a.networkObject.GetNetworkID().CompareTo(b.networkObject.GetNetworkID()));
+            return bags.ConvertAll(x => CabinetKit.Get<int>(x, "money"));
+        }
+    }
+}
