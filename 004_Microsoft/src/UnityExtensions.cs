@@ -41,8 +41,8 @@ public static class UnityExtensions
     }
 
     /// <summary>
-    /// Adds a component of original's own type to destination and copies original's field values
-    /// into it.
+    /// Adds a component of original's own type to destination and copies original's serialised
+    /// field values into it.
     /// </summary>
     public static T CopyComponent<T>(this T original, GameObject destination) where T : Component
     {
@@ -51,7 +51,7 @@ public static class UnityExtensions
         return copy as T;
     }
 
-    /// <summary>Copies original's field values into destination, a component of the same type.</summary>
+    /// <summary>Copies original's serialised field values into destination, a component of the same type.</summary>
     public static void CopyComponentValues<T>(this T original, T destination) where T : Component
     {
         CopyFields(original, destination);
@@ -254,7 +254,11 @@ public static class UnityExtensions
             }
             foreach (FieldInfo field in type.GetFields(flags))
             {
-                field.SetValue(destination, field.GetValue(source));
+                // The serialised values, as the engine copies a component's values.
+                if ((field.IsPublic || field.IsDefined(typeof(SerializeField), true)) && !field.IsNotSerialized)
+                {
+                    field.SetValue(destination, field.GetValue(source));
+                }
             }
         }
     }
