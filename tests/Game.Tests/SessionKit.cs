@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
+using Game.Tests.Cabinets;
 using Game.Tests.Networking;
 using HawkNetworking;
 using UnityEngine;
@@ -11,19 +11,36 @@ namespace Game.Tests
     /// <summary>What the game sessions of the sandbox and race tests build alike.</summary>
     public static class SessionKit
     {
+        public const string GameNetworkBehaviours = "Game/RegisteredBehaviours.asset";
+        public const string ArcadeNetworkBehaviours = "Arcade/RegisteredBehaviours.asset";
+
         /// <summary>
-        /// A network prefab as the game registers one: found by its address and by its asset id,
-        /// and listed in the session's network references.
+        /// A network prefab of the session's own content, registered as the game registers one:
+        /// found by its address and by its asset id, and listed in the game's registered
+        /// behaviours that the start registers.
         /// </summary>
-        public static GameObject NetworkPrefab(List<AssetReference> networkReferences, string address, params Type[] components)
+        public static GameObject NetworkPrefab(string address, params Type[] components)
         {
             GameObject prefab = EngineLoop.NewPrefab(System.IO.Path.GetFileNameWithoutExtension(address), components);
             string guid = Guid.NewGuid().ToString();
-            typeof(HawkNetworkBehaviour).GetField("assetID", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(prefab.GetComponent<HawkNetworkBehaviour>(), guid);
+            prefab.GetComponent<HawkNetworkBehaviour>().SetAssetId_Internal(guid);
             Addressables.Register(address, prefab);
             Addressables.Register(guid, prefab);
-            networkReferences.Add(new AssetReference(guid));
+            var references = new List<AssetReference>(NetworkReferences(GameNetworkBehaviours)) { new AssetReference(guid) };
+            CabinetKit.Set(Registered<WobblyNetworkBehavioursData>(GameNetworkBehaviours), "networkBehaviourReferences", references.ToArray());
             return prefab;
+        }
+
+        /// <summary>The network prefabs that registered-behaviours data lists.</summary>
+        public static AssetReference[] NetworkReferences(string address)
+        {
+            return CabinetKit.Get<AssetReference[]>(Registered<WobblyNetworkBehavioursData>(address), "networkBehaviourReferences");
+        }
+
+        /// <summary>What the start registered under an address.</summary>
+        public static T Registered<T>(string address) where T : UnityEngine.Object
+        {
+            return Addressables.LoadAssetAsync<T>(address).WaitForCompletion();
         }
 
         /// <summary>

@@ -18,9 +18,9 @@ using UnityEngine.UI;
 namespace Game.Tests.Sandbox
 {
     /// <summary>
-    /// A sandbox session as the game brings it up: the start's registries, the game instance, a
-    /// host (and a client), the mod's network prefabs, and the sandbox scene (the mod's gamemode,
-    /// the day-night cycle with weather and their sandbox menus). The gamemode then spawns each
+    /// A sandbox session as the game brings it up: the start's registrations with the sandbox's
+    /// props and menus, the game instance, a host (and a client), and the sandbox scene (the mod's
+    /// gamemode, the day-night cycle with weather and their sandbox menus). The gamemode then spawns each
     /// player's controllers (the mod's SandboxPlayerController, then the moddable controller with
     /// the sandbox canvas as its sandbox UI) and the managers, the SandboxManager among them.
     /// </summary>
@@ -40,7 +40,6 @@ namespace Game.Tests.Sandbox
         public SandboxMenuPropScriptableObject unlistedProp;
         public SandboxMenuPropScriptableObject bigProp;
 
-        private readonly List<AssetReference> networkReferences = new List<AssetReference>();
         private Type previousManagerType;
         private GameObject worldPrefab;
 
@@ -72,9 +71,9 @@ namespace Game.Tests.Sandbox
             previousManagerType = HawkNetworkManager.HawkNetworkManagerType;
             HawkNetworkManager.HawkNetworkManagerType = typeof(LiteNetworkManager);
 
-            // What the start registers, then the sandbox's own content over it.
-            Invoke(typeof(Program), "RegisterResources");
-            Invoke(typeof(Program), "RegisterAddressables");
+            // What the start registers, then the sandbox's own content.
+            Program.RegisterResources();
+            Program.RegisterAddressables();
             RegisterStrings();
             RegisterContent(withWorldMenus);
 
@@ -89,10 +88,7 @@ namespace Game.Tests.Sandbox
             host.HostServer(4, port);
 
             // The first scene's objects, as the start wakes them.
-            var gameInstance = new GameObject("GameInstance");
-            gameInstance.SetActive(false);
-            gameInstance.AddComponent<GameInstance>();
-            SceneManager.WakeSceneObjects(gameInstance);
+            SceneManager.WakeSceneObjects(Program.GameInstanceObject());
             if (!NetTest.Pump(() => UnitySingleton<PersistentContentManager>.Instance.IsLoaded()))
             {
                 throw new InvalidOperationException("Persistent content did not load");
@@ -200,11 +196,6 @@ namespace Game.Tests.Sandbox
             }
         }
 
-        private static void Invoke(Type type, string method)
-        {
-            type.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(null, null);
-        }
-
         /// <summary>The sandbox's string tables: the canvas's titles and the me menu's entries.</summary>
         private static void RegisterStrings()
         {
@@ -251,9 +242,9 @@ namespace Game.Tests.Sandbox
 
         // ---- content -------------------------------------------------------------------------
 
-        private GameObject NetworkPrefab(string address, params Type[] components)
+        private static GameObject NetworkPrefab(string address, params Type[] components)
         {
-            return SessionKit.NetworkPrefab(networkReferences, address, components);
+            return SessionKit.NetworkPrefab(address, components);
         }
 
         private void RegisterContent(bool worldMenus)
@@ -291,32 +282,11 @@ namespace Game.Tests.Sandbox
             CabinetKit.Set(category, "categoryTitle", Text("Props"));
             CabinetKit.Set(category, "propScriptableObjects", new[] { listedProp, bigProp, keylessProp });
 
-            // The manager the gamemode spawns, with the catalogue it allows.
-            GameObject manager = NetworkPrefab(SandboxManagerAddress, typeof(SandboxManager));
-            CabinetKit.Set(manager.GetComponent<SandboxManager>(), "categories", new[] { category });
-
-            // The player: the moddable controller carries the sandbox canvas as its sandbox UI.
-            GameObject controller = NetworkPrefab("Arcade/Generic/Prefabs/Player/Controller/ModdablePlayerController.prefab", typeof(ModdablePlayerController));
+            // The start's sandbox manager allows the catalogue; the start's moddable controller
+            // carries the sandbox canvas with it as its sandbox UI.
+            CabinetKit.Set(SessionKit.Registered<GameObject>(SandboxManagerAddress).GetComponent<SandboxManager>(), "categories", new[] { category });
+            GameObject controller = SessionKit.Registered<GameObject>("Arcade/Generic/Prefabs/Player/Controller/ModdablePlayerController.prefab");
             CabinetKit.Set(controller.GetComponent<ModdablePlayerController>(), "sandboxUIPrefab", NewCanvasPrefab(category));
-            GameObject character = NetworkPrefab("Game/Prefabs/Player/Characters/PlayerCharacter.prefab", typeof(PlayerCharacter));
-            GameObject body = CabinetKit.Child(character, "Body", Vector3.zero);
-            body.AddComponent<Rigidbody>();
-            body.AddComponent<PlayerBody>();
-            NetworkPrefab("Game/Prefabs/GameState/BaseGameState.prefab", typeof(BaseGameState));
-
-            // The player's UI and camera.
-            GameObject playerUI = EngineLoop.NewPrefab("Player-Based-UI", typeof(PlayerBasedUI));
-            GameObject gameplay = CabinetKit.Child(playerUI, "Gameplay-Canvas", Vector3.zero);
-            UIPlayerBasedGameplayCanvas gameplayCanvas = gameplay.AddComponent<UIPlayerBasedGameplayCanvas>();
-            UIPlayerBasedCanvas external = CabinetKit.Child(gameplay, "External", Vector3.zero).AddComponent<UIPlayerBasedCanvas>();
-            CabinetKit.Set(gameplayCanvas, "externalCanvas", external);
-            CabinetKit.Set(playerUI.GetComponent<PlayerBasedUI>(), "gameplayCanvas", gameplayCanvas);
-            Addressables.Register("Game/Prefabs/UI/Player-Based-UI.prefab", playerUI);
-
-            GameObject camera = EngineLoop.NewPrefab("GameplayCamera", typeof(GameplayCamera));
-            GameObject uiCamera = EngineLoop.NewPrefab("UICamera", typeof(Camera), typeof(UICamera));
-            CabinetKit.Set(camera.GetComponent<GameplayCamera>(), "uiCameraPrefab", uiCamera.GetComponent<UICamera>());
-            Addressables.Register("Game/Prefabs/Camera/GameplayCamera.prefab", camera);
 
             // The world's day-night cycle with its weather, each with its sandbox menu beside it.
             GameObject world = worldMenus
@@ -342,11 +312,6 @@ namespace Game.Tests.Sandbox
                 CabinetKit.Set(world.GetComponent<WeatherSystemSandboxMenu>(), "menuDatas", new[] { new WeatherSystemSandboxMenuData { title = Text("Storm"), weatherIndex = StormIndex } });
             }
             worldPrefab = world;
-
-            // The game's registered network behaviours.
-            var behaviours = ScriptableObject.CreateInstance<WobblyNetworkBehavioursData>();
-            CabinetKit.Set(behaviours, "networkBehaviourReferences", networkReferences.ToArray());
-            Addressables.Register("Game/RegisteredBehaviours.asset", behaviours);
         }
 
         /// <summary>
@@ -431,9 +396,11 @@ namespace Game.Tests.Sandbox
             }
         }
 
-        private void RegisterOn(HawkNetworkManager manager)
+        /// <summary>The client's own game registers the network prefabs its data lists.</summary>
+        private static void RegisterOn(HawkNetworkManager manager)
         {
-            manager.RegisterPrefabs(networkReferences);
+            manager.RegisterPrefabs(SessionKit.NetworkReferences(SessionKit.GameNetworkBehaviours));
+            manager.RegisterPrefabs(SessionKit.NetworkReferences(SessionKit.ArcadeNetworkBehaviours));
         }
 
         // ---- the session -----------------------------------------------------------------------

@@ -16,7 +16,7 @@ using UnityEngine.UI;
 namespace Game.Tests.WobbleRun
 {
     /// <summary>
-    /// A Wobble Run session as the game brings it up: the start's registries, the game instance,
+    /// A Wobble Run session as the game brings it up: the start's registrations, the game instance,
     /// a host with remote players (each a peer in its own load context), and the race scene loaded
     /// through the network's scene manager: the mod's network manager with the race's prefabs,
     /// the WobbleRunGamemode (its intro camera, spawn points and podium), the position line,
@@ -40,7 +40,6 @@ namespace Game.Tests.WobbleRun
         public ushort port;
 
         private readonly List<Task<string>> peers = new List<Task<string>>();
-        private readonly List<AssetReference> networkReferences = new List<AssetReference>();
         private Type previousManagerType;
         private volatile bool stopPeers;
 
@@ -57,19 +56,15 @@ namespace Game.Tests.WobbleRun
             rig.previousManagerType = HawkNetworkManager.HawkNetworkManagerType;
             HawkNetworkManager.HawkNetworkManagerType = typeof(LiteNetworkManager);
 
-            Invoke(typeof(Program), "RegisterResources");
-            Invoke(typeof(Program), "RegisterAddressables");
-            rig.RegisterContent();
+            Program.RegisterResources();
+            Program.RegisterAddressables();
             SceneManager.RegisterScene(ScenePath, rig.BuildScene);
 
             rig.port = NetTest.FreePort();
             rig.host = NetTest.NewManager("Host", "HostPlayer");
             rig.host.HostServer(8, rig.port);
 
-            var gameInstance = new GameObject("GameInstance");
-            gameInstance.SetActive(false);
-            gameInstance.AddComponent<GameInstance>();
-            SceneManager.WakeSceneObjects(gameInstance);
+            SceneManager.WakeSceneObjects(Program.GameInstanceObject());
             if (!NetTest.Pump(() => UnitySingleton<PersistentContentManager>.Instance.IsLoaded()))
             {
                 throw new InvalidOperationException("Persistent content did not load");
@@ -118,62 +113,7 @@ namespace Game.Tests.WobbleRun
             }
         }
 
-        private static void Invoke(Type type, string method)
-        {
-            type.GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(null, null);
-        }
-
         // ---- content -------------------------------------------------------------------------
-
-        private GameObject NetworkPrefab(string address, params Type[] components)
-        {
-            return SessionKit.NetworkPrefab(networkReferences, address, components);
-        }
-
-        /// <summary>
-        /// The game's player prefabs as network prefabs (the character with its body and a
-        /// collider the triggers see), and the prompt canvas the end of a mode asks through.
-        /// </summary>
-        private void RegisterContent()
-        {
-            NetworkPrefab("Arcade/Generic/Prefabs/Player/Controller/ModdablePlayerController.prefab", typeof(ModdablePlayerController));
-            // The character with its body: the hip rigidbody and the collider triggers see.
-            GameObject character = NetworkPrefab("Game/Prefabs/Player/Characters/PlayerCharacter.prefab", typeof(PlayerCharacter));
-            GameObject body = CabinetKit.Child(character, "Body", Vector3.zero);
-            body.AddComponent<Rigidbody>();
-            body.AddComponent<CapsuleCollider>();
-            body.AddComponent<PlayerBody>();
-            NetworkPrefab("Game/Prefabs/GameState/BaseGameState.prefab", typeof(BaseGameState));
-
-            var behaviours = ScriptableObject.CreateInstance<WobblyNetworkBehavioursData>();
-            CabinetKit.Set(behaviours, "networkBehaviourReferences", networkReferences.ToArray());
-            Addressables.Register("Game/RegisteredBehaviours.asset", behaviours);
-
-            // The player's UI and camera.
-            GameObject playerUI = EngineLoop.NewPrefab("Player-Based-UI", typeof(PlayerBasedUI));
-            GameObject gameplay = CabinetKit.Child(playerUI, "Gameplay-Canvas", Vector3.zero);
-            UIPlayerBasedGameplayCanvas gameplayCanvas = gameplay.AddComponent<UIPlayerBasedGameplayCanvas>();
-            CabinetKit.Set(gameplayCanvas, "externalCanvas", CabinetKit.Child(gameplay, "External", Vector3.zero).AddComponent<UIPlayerBasedCanvas>());
-            CabinetKit.Set(playerUI.GetComponent<PlayerBasedUI>(), "gameplayCanvas", gameplayCanvas);
-            Addressables.Register("Game/Prefabs/UI/Player-Based-UI.prefab", playerUI);
-            GameObject camera = EngineLoop.NewPrefab("GameplayCamera", typeof(GameplayCamera));
-            CabinetKit.Set(camera.GetComponent<GameplayCamera>(), "uiCameraPrefab", EngineLoop.NewPrefab("UICamera", typeof(Camera), typeof(UICamera)).GetComponent<UICamera>());
-            Addressables.Register("Game/Prefabs/Camera/GameplayCamera.prefab", camera);
-
-            // The arcade's persistent instance carries the mode settings from the lobby into the
-            // race.
-            Resources.Register("Prefabs/Manager/ArcadeInstance", EngineLoop.NewPrefab("ArcadeInstance", typeof(ArcadeInstance), typeof(ArcadeGamemodeSettingsManager)));
-
-            GameObject prompts = EngineLoop.NewPrefab("Prompts-Canvas", typeof(UIPromptsCanvas));
-            GameObject generic = CabinetKit.Child(prompts, "GenericPrompt", Vector3.zero);
-            UIGenericPrompt genericPrompt = generic.AddComponent<UIGenericPrompt>();
-            GameObject button = EngineLoop.NewPrefab("PromptButton", typeof(Button));
-            CabinetKit.Child(button, "Text", Vector3.zero).AddComponent<TextMeshProUGUI>();
-            CabinetKit.Set(genericPrompt, "promptButton", button);
-            CabinetKit.Set(genericPrompt, "buttonLayout", CabinetKit.Child(generic, "Buttons", Vector3.zero).AddComponent<HorizontalLayoutGroup>());
-            CabinetKit.Set(prompts.GetComponent<UIPromptsCanvas>(), "genericPrompt", genericPrompt);
-            Resources.Register("Prefabs/UI/Prompts-Canvas", prompts);
-        }
 
         private static T ModPrefab<T>(string name, params Type[] more) where T : ModNetworkBehaviour
         {
@@ -379,10 +319,10 @@ namespace Game.Tests.WobbleRun
             return CharacterOf(controller).GetPlayerBody().GetComponent<Collider>();
         }
 
-        /// <summary>Where a player's character is: its body, which the spawn places.</summary>
+        /// <summary>Where a player's character is: its feet, which the spawn places.</summary>
         public static Vector3 PositionOf(ModPlayerController controller)
         {
-            return CharacterOf(controller).GetPlayerTransform().position;
+            return CharacterOf(controller).GetCenterFeetPosition();
         }
 
         /// <summary>Physics reports the player's body entering the trigger.</summary>
@@ -403,10 +343,7 @@ namespace Game.Tests.WobbleRun
             return System.Linq.Enumerable.Contains(System.Linq.Enumerable.Cast<object>(CabinetKit.Get<System.Collections.IEnumerable>(input, "inputDisableHandles")), gamemode);
         }
 
-        /// <summary>
-        /// The errors logged from the race's own code (the player characters' movement, a game
-        /// part, complains of the bare test character and is left out).
-        /// </summary>
+        /// <summary>The errors logged from the race's own code.</summary>
         public static List<string> RaceErrors()
         {
             lock (NetTest.Errors)
