@@ -24,8 +24,7 @@ namespace Game.Tests.Island
             new GameObject("JobDispensorManager").AddComponent<JobDispensorManager>();
             new GameObject("WorldMissionManager").AddComponent<WorldMissionManager>();
             new GameObject("MusicManager").AddComponent<MusicManager>();
-            NetworkPrefab(rig, MoneyBagAddress, typeof(DynamicObject), typeof(MoneyBag));
-            Place<RewardManager>(rig, NetworkPrefab(rig, "Game/Prefabs/Manager/RewardManager.prefab", typeof(RewardManager)), Vector3.zero);
+            Place<RewardManager>(rig, SessionKit.Registered<GameObject>("Game/Prefabs/Manager/RewardManager.prefab"), Vector3.zero);
             return rig;
         }
 
@@ -40,12 +39,11 @@ namespace Game.Tests.Island
         /// <summary>A network prefab of the job's, registered with the host (and the client).</summary>
         public static GameObject NetworkPrefab(SandboxRig rig, string address, params Type[] components)
         {
-            var references = new List<AssetReference>();
-            GameObject prefab = SessionKit.NetworkPrefab(references, address, components);
-            rig.host.RegisterPrefabs(references);
+            GameObject prefab = SessionKit.NetworkPrefab(address, components);
+            rig.host.RegisterPrefab(prefab.GetComponent<HawkNetworkBehaviour>());
             if (rig.client)
             {
-                rig.client.RegisterPrefabs(references);
+                rig.client.RegisterPrefab(prefab.GetComponent<HawkNetworkBehaviour>());
             }
             return prefab;
         }
