@@ -112,7 +112,7 @@ public class ArcadeInstance : UnitySingleton<ArcadeInstance>
         {
             // The official mode is set only after all players loaded, so clients receive it once
             // in the lobby.
-            arcadeInstance.lobbyInstance.ServerSetArcadeMode(ArcadeMode.Lobby);
+            arcadeInstance.lobbyInstance.ServerSetArcadeMode(ArcadeMode.Game);
         }
         
         yield return new WaitForSeconds(0.1f);

@@ -120,7 +120,7 @@ public class ButtonBlockPuzzlePiece : HawkNetworkBehaviour
 
         if (networkObject != null && networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_BUTTON_PRESSED, true, RPCRecievers.All);
+            networkObject.SendRPC(RPC_CLIENT_BUTTON_PRESSED, true, RPCRecievers.Others);
         }
 
         RuntimeManager.PlayOneShot(floorButtonSound, transform.position);

@@ -101,8 +101,9 @@ public class DreamBedRoomStoryHolder : HawkNetworkBehaviour
           }
         }
 
-        // Clients other than the server play the completion animation trigger.
-        networkObject.SendRPC(RPC_CLIENT_COMPLETE, true, RPCRecievers.Others);
+        // Every peer plays the completion animation trigger; on the server its event spawns the
+        // key.
+        networkObject.SendRPC(RPC_CLIENT_COMPLETE, true, RPCRecievers.All);
     }
   }
 

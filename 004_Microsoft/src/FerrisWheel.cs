@@ -157,7 +157,7 @@ public class FerrisWheel : MonoBehaviour
 		this.bRunning = bRunning;
 		if (networkObject != null && networkObject.IsServer())
 		{
-			networkObject.SendRPC(RPC_CLIENT_STATE_RUNNING, bClearBuffered: true, RPCRecievers.AllBuffered, bRunning);
+			networkObject.SendRPC(RPC_CLIENT_STATE_RUNNING, bClearBuffered: true, RPCRecievers.OthersBuffered, bRunning);
 		}
 		if ((bool)wheelRigidbody)
 		{

@@ -69,7 +69,7 @@ public class FlashLightInterval : HawkNetworkBehaviour
 
         if (networkObject != null && networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_SET_RUNNING, true, RPCRecievers.All, bRunning);
+            networkObject.SendRPC(RPC_CLIENT_SET_RUNNING, true, RPCRecievers.Others, bRunning);
         }
 
         // Stopping restores the default material. Starting changes nothing until the first

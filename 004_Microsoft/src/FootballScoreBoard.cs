@@ -51,7 +51,7 @@ public class FootBallScoreBoard : HawkNetworkBehaviour
     {
       // Runs on every server-side change, resets included, so clients stay in step with the
       // server.
-      networkObject.SendRPC(RPC_CLIENT_UPDATE_SCORES, true, RPCRecievers.All, leftScore, rightScore);
+      networkObject.SendRPC(RPC_CLIENT_UPDATE_SCORES, true, RPCRecievers.Others, leftScore, rightScore);
     }
   }
 

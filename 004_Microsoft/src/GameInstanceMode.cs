@@ -24,7 +24,7 @@ public class GameInstanceMode : MonoBehaviour
 {
     /// <summary>
     /// Static so the chosen type survives this component being disabled or replaced; defaults to
-    /// Normal.
+    /// None.
     /// </summary>
     static ServerTypeGame ServerTypeGame = ServerTypeGame.None;
     public static event Action<ServerTypeGame> onServerTypeGameChanged;

@@ -110,7 +110,7 @@ public class PlayerNPCVehicle : HawkNetworkSubBehaviour
 
             // The interact is sent by name and found on the client under the vehicle, so names
             // must be unique among its children.
-            networkObject.SendRPC(RPC_CLIENT_ATTACH_NPC_VEHICLE, RPCRecievers.All, vehicleNetworkID, vehicleEnterExitName, (byte)seatIndex);
+            networkObject.SendRPC(RPC_CLIENT_ATTACH_NPC_VEHICLE, RPCRecievers.Others, vehicleNetworkID, vehicleEnterExitName, (byte)seatIndex);
         }
 
         AttachSeatAnimation(bPlayAnimation);

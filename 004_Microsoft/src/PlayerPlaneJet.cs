@@ -255,7 +255,7 @@ public class PlayerPlaneJet : HawkNetworkSubBehaviour
         {
             // The server sends to clients. A client sends only when it is the local driver, to the
             // server and the other clients.
-            networkObject.SendRPC(RPC_CLIENT_SET_GEARS_DOWN, true, RPCRecievers.All, bGearsDown);
+            networkObject.SendRPC(RPC_CLIENT_SET_GEARS_DOWN, true, RPCRecievers.Others, bGearsDown);
         }
         else if (playerPlane)
         {

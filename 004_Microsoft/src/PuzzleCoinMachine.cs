@@ -264,7 +264,7 @@ public class PuzzleCoinMachine : HawkNetworkBehaviour
         // inputs.
         if (completeCount >= inputs.Length && networkObject != null && networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_ON_CORRECT, true, RPCRecievers.Others);
+            networkObject.SendRPC(RPC_CLIENT_ON_CORRECT, true, RPCRecievers.All);
         }
     }
 

@@ -40,9 +40,9 @@ public class SewerGiantTenticle : HawkNetworkSubBehaviour
         }
         
         ServerLetGoOfPlayer();
-        // bHidden is set only by ClientHide. If the server never receives this RPC, repeat calls
-        // are not blocked on the server.
-        networkObject.SendRPC(RPC_CLIENT_HIDE, true, RPCRecievers.Others);
+        // bHidden is set only by ClientHide, which the server runs too, so repeat calls are
+        // blocked.
+        networkObject.SendRPC(RPC_CLIENT_HIDE, true, RPCRecievers.All);
     }
 
     public void ServerGrabPlayer(PlayerCharacter playerCharacter)
@@ -52,7 +52,7 @@ public class SewerGiantTenticle : HawkNetworkSubBehaviour
             return;
         }
         
-        networkObject.SendRPC(RPC_CLIENT_TRIGGER_ATTACK, RPCRecievers.Others);
+        networkObject.SendRPC(RPC_CLIENT_TRIGGER_ATTACK, RPCRecievers.All);
 
         // A player already held is killed and released before the next grab.
         UngrabPlayer();

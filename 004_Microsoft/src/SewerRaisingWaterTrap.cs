@@ -79,7 +79,7 @@ public class SewerRaisingWaterTrap : HawkNetworkSubBehaviour, IProcessSceneChunk
             return;
         }
         // The same RPC both starts the water and resets it. The trailing bool chooses which.
-        networkObject.SendRPC(RPC_CLIENT_SET_WATER_MOVING, true, RPCRecievers.Others, true);
+        networkObject.SendRPC(RPC_CLIENT_SET_WATER_MOVING, true, RPCRecievers.All, true);
     }
     
     public void ServerResetSimulateWater()
@@ -93,7 +93,7 @@ public class SewerRaisingWaterTrap : HawkNetworkSubBehaviour, IProcessSceneChunk
         {
             return;
         }
-        networkObject.SendRPC(RPC_CLIENT_SET_WATER_MOVING, true, RPCRecievers.Others, false);
+        networkObject.SendRPC(RPC_CLIENT_SET_WATER_MOVING, true, RPCRecievers.All, false);
     }
 
     public void ServerTriggerSting(int index)
@@ -104,7 +104,7 @@ public class SewerRaisingWaterTrap : HawkNetworkSubBehaviour, IProcessSceneChunk
         }
         // The index is sent as a byte, so values above 255 wrap. ClientPlaySting ignores any index
         // outside the array.
-        networkObject.SendRPC(RPC_CLIENT_PLAY_STING, RPCRecievers.Others, (byte)index);
+        networkObject.SendRPC(RPC_CLIENT_PLAY_STING, RPCRecievers.All, (byte)index);
     }
     
 

@@ -126,7 +126,7 @@ public class TouchInteractButton : HawkNetworkSubBehaviour
 
         // Clients never call this, so a client-side press reaches other machines only through the
         // server.
-        networkObject.SendRPC(RPC_CLIENT_BUTTON_PRESSED, RPCRecievers.All);
+        networkObject.SendRPC(RPC_CLIENT_BUTTON_PRESSED, RPCRecievers.Others);
     }
     void ClientButtonPressed(HawkNetReader reader, HawkRPCInfo info)
     {

@@ -165,7 +165,7 @@ public class TrafficLight : HawkNetworkSubBehaviour, IVehicleDamageOverride, IDe
         {
             // Sent unreliably, so a lost packet can leave a client showing the old colour until
             // the next change.
-            networkObject.SendRPCUnreliable(RPC_CLIENT_SHOW_RED_LIGHT, RPCRecievers.All);
+            networkObject.SendRPCUnreliable(RPC_CLIENT_SHOW_RED_LIGHT, RPCRecievers.Others);
         }
     }
 
@@ -181,7 +181,7 @@ public class TrafficLight : HawkNetworkSubBehaviour, IVehicleDamageOverride, IDe
 
         if (networkObject.IsServer())
         {
-            networkObject.SendRPCUnreliable(RPC_CLIENT_SHOW_YELLOW_LIGHT, RPCRecievers.All);
+            networkObject.SendRPCUnreliable(RPC_CLIENT_SHOW_YELLOW_LIGHT, RPCRecievers.Others);
         }
     }
 
@@ -197,7 +197,7 @@ public class TrafficLight : HawkNetworkSubBehaviour, IVehicleDamageOverride, IDe
 
         if (networkObject.IsServer())
         {
-            networkObject.SendRPCUnreliable(RPC_CLIENT_SHOW_GREEN_LIGHT, RPCRecievers.All);
+            networkObject.SendRPCUnreliable(RPC_CLIENT_SHOW_GREEN_LIGHT, RPCRecievers.Others);
         }
     }
 

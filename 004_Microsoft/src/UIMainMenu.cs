@@ -95,7 +95,7 @@ public class UIMainMenu : UIMainMenuElement
             onShow?.Invoke();
         }
 
-        // Each time the menu is shown, the arcade mode is reset to Default, even if the menu was
+        // Each time the menu is shown, the arcade mode is reset to None, even if the menu was
         // already showing.
         UnitySingleton<ArcadeInstance>.Instance.GetLobbyInstance().ServerSetArcadeMode(ArcadeMode.None, null, -1, -1);
 

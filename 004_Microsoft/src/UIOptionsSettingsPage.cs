@@ -38,7 +38,7 @@ public class UIOptionsSettingsPage:UIOptionsPage
 				                                           .Identifier.Code;
 		})
 		.interactable = (UnitySingleton<GameInstance>.Instance.GetActiveLoadScene()
-		                 == LoadScene.Invaild
+		                 == LoadScene.MainMenu
 		                 || UnitySingleton<GameInstance>.Instance.GetActiveLoadScene()
 		                 == LoadScene.Invaild);
 	}

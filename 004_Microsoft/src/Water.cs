@@ -121,8 +121,8 @@ public class Water : HawkNetworkBehaviour, IGrabInteract, IModGrabbable
                 byte prefabIndex = (byte)Random.Range(0, particlePrefabs.Length);
                 PlaySplash_Internal(pos, impact, particlePrefabs[prefabIndex], bIsBoat);
                 // The server has already played the splash locally before sending the RPC to
-                // everyone.
-                networkObject.SendRPCUnreliable(RPC_CLIENT_PLAY_SPLASH, RPCRecievers.All, pos, impact, prefabIndex, bIsBoat);
+                // the others.
+                networkObject.SendRPCUnreliable(RPC_CLIENT_PLAY_SPLASH, RPCRecievers.Others, pos, impact, prefabIndex, bIsBoat);
             }
         }
     }

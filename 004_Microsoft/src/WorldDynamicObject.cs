@@ -418,7 +418,7 @@ public class WorldDynamicObject : HawkNetworkSubBehaviour, IGrabInteract, IModGr
         // Only the server sends the RPC. Clients reach this method through ClientReplaceObject.
         if (replacementNetworkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_REPLACE_OBJECT, RPCRecievers.All, replacementNetworkObject.GetNetworkID());
+            networkObject.SendRPC(RPC_CLIENT_REPLACE_OBJECT, RPCRecievers.Others, replacementNetworkObject.GetNetworkID());
         }
 
         HawkNetworkBehaviour replacementNetworkBehaviour = replacementNetworkObject.GetNetworkBehaviour();

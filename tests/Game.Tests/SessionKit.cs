@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using Game.Tests.Cabinets;
 using Game.Tests.Networking;
 using HawkNetworking;
+using TMPro;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
+using UnityEngine.UI;
 
 namespace Game.Tests
 {
@@ -24,6 +27,27 @@ namespace Game.Tests
             Addressables.Register(guid, prefab);
             networkReferences.Add(new AssetReference(guid));
             return prefab;
+        }
+
+        /// <summary>The prompt canvas the end of a mode asks the host through.</summary>
+        public static void RegisterPromptsCanvas()
+        {
+            GameObject prompts = EngineLoop.NewPrefab("Prompts-Canvas", typeof(UIPromptsCanvas));
+            GameObject generic = CabinetKit.Child(prompts, "GenericPrompt", Vector3.zero);
+            UIGenericPrompt genericPrompt = generic.AddComponent<UIGenericPrompt>();
+            GameObject button = EngineLoop.NewPrefab("PromptButton", typeof(Button));
+            CabinetKit.Child(button, "Text", Vector3.zero).AddComponent<TextMeshProUGUI>();
+            CabinetKit.Set(genericPrompt, "promptButton", button);
+            CabinetKit.Set(genericPrompt, "buttonLayout", CabinetKit.Child(generic, "Buttons", Vector3.zero).AddComponent<HorizontalLayoutGroup>());
+            CabinetKit.Set(prompts.GetComponent<UIPromptsCanvas>(), "genericPrompt", genericPrompt);
+            Resources.Register("Prefabs/UI/Prompts-Canvas", prompts);
+        }
+
+        /// <summary>The buttons of the prompt the host is shown.</summary>
+        public static List<GameObject> PromptButtons()
+        {
+            UIGenericPrompt generic = CabinetKit.Get<UIGenericPrompt>(UnitySingleton<UIPromptsCanvas>.Instance, "genericPrompt");
+            return generic && generic.IsShowing() ? CabinetKit.Get<List<GameObject>>(generic, "buttons") : new List<GameObject>();
         }
 
         /// <summary>

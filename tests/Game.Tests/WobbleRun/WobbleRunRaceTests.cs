@@ -86,7 +86,7 @@ namespace Game.Tests.WobbleRun
                 Assert.Equal(new Vector3(2f, 1f, 50f), WobbleRunRig.PositionOf(second));
 
                 // Then the host is asked: play again, or return to the lobby.
-                Assert.True(NetTest.Pump(() => rig.PromptButtons().Count == 2, 8000));
+                Assert.True(NetTest.Pump(() => SessionKit.PromptButtons().Count == 2, 8000));
                 Assert.Empty(WobbleRunRig.RaceErrors());
             }
         }

@@ -164,15 +164,7 @@ namespace Game.Tests.WobbleRun
             // race.
             Resources.Register("Prefabs/Manager/ArcadeInstance", EngineLoop.NewPrefab("ArcadeInstance", typeof(ArcadeInstance), typeof(ArcadeGamemodeSettingsManager)));
 
-            GameObject prompts = EngineLoop.NewPrefab("Prompts-Canvas", typeof(UIPromptsCanvas));
-            GameObject generic = CabinetKit.Child(prompts, "GenericPrompt", Vector3.zero);
-            UIGenericPrompt genericPrompt = generic.AddComponent<UIGenericPrompt>();
-            GameObject button = EngineLoop.NewPrefab("PromptButton", typeof(Button));
-            CabinetKit.Child(button, "Text", Vector3.zero).AddComponent<TextMeshProUGUI>();
-            CabinetKit.Set(genericPrompt, "promptButton", button);
-            CabinetKit.Set(genericPrompt, "buttonLayout", CabinetKit.Child(generic, "Buttons", Vector3.zero).AddComponent<HorizontalLayoutGroup>());
-            CabinetKit.Set(prompts.GetComponent<UIPromptsCanvas>(), "genericPrompt", genericPrompt);
-            Resources.Register("Prefabs/UI/Prompts-Canvas", prompts);
+            SessionKit.RegisterPromptsCanvas();
         }
 
         private static T ModPrefab<T>(string name, params Type[] more) where T : ModNetworkBehaviour
@@ -343,13 +335,6 @@ namespace Game.Tests.WobbleRun
         {
             TimeSpan ts = TimeSpan.FromMilliseconds(milliseconds);
             return ts.Minutes + ":" + ts.Seconds.ToString("D2") + ".<size=60%>" + ts.Milliseconds.ToString("D3") + "</size>";
-        }
-
-        /// <summary>The buttons of the prompt the host is shown.</summary>
-        public List<GameObject> PromptButtons()
-        {
-            UIGenericPrompt generic = CabinetKit.Get<UIGenericPrompt>(UnitySingleton<UIPromptsCanvas>.Instance, "genericPrompt");
-            return generic && generic.IsShowing() ? CabinetKit.Get<List<GameObject>>(generic, "buttons") : new List<GameObject>();
         }
 
         /// <summary>

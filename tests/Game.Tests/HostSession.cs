@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using Game.Tests.Cabinets;
+using Game.Tests.Networking;
+using HawkNetworking;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.SceneManagement;
+
+namespace Game.Tests
+{
+    /// <summary>
+    /// A player hosting a game on loopback: the start's registries, the network prefabs of the
+    /// place under test listed in the game's registered behaviours, the game instance and this
+    /// machine hosting; then the place, loaded as a scene of the world holding an instance of each
+    /// of its prefabs. Run inside Isolated.
+    /// </summary>
+    public sealed class HostSession
+    {
+        private const string PlaceAddress = "Game/Scenes/Island/Place";
+
+        private readonly List<AssetReference> networkReferences = new List<AssetReference>();
+
+        public readonly List<string> errors;
+
+        public HostSession()
+        {
+            EngineLoop.Reset();
+            errors = CabinetKit.CaptureErrors();
+            HawkNetworkManager.HawkNetworkManagerType = typeof(LiteNetworkManager);
+            Application.SetPersistentDataPath(Path.Combine(Path.GetTempPath(), "island-tests", Guid.NewGuid().ToString("N")));
+            foreach (string method in new[] { "RegisterResources", "RegisterAddressables" })
+            {
+                typeof(Program).GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+            }
+        }
+
+        /// <summary>A network prefab of the place, found by its address and its asset id.</summary>
+        public GameObject NetworkPrefab(string address, params Type[] components)
+        {
+            return SessionKit.NetworkPrefab(networkReferences, address, components);
+        }
+
+        /// <summary>The game instance wakes and loads its content, and this machine hosts.</summary>
+        public void Start()
+        {
+            var behaviours = ScriptableObject.CreateInstance<WobblyNetworkBehavioursData>();
+            CabinetKit.Set(behaviours, "networkBehaviourReferences", networkReferences.ToArray());
+            Addressables.Register("Game/RegisteredBehaviours.asset", behaviours);
+            // Each local player's UI, which the player's local id assignment loads.
+            GameObject playerUI = EngineLoop.NewPrefab("Player-Based-UI", typeof(PlayerBasedUI));
+            UIPlayerBasedGameplayCanvas gameplayCanvas = CabinetKit.Child(playerUI, "Gameplay-Canvas", Vector3.zero).AddComponent<UIPlayerBasedGameplayCanvas>();
+            CabinetKit.Set(gameplayCanvas, "externalCanvas", CabinetKit.Child(gameplayCanvas.gameObject, "External", Vector3.zero).AddComponent<UIPlayerBasedCanvas>());
+            CabinetKit.Set(playerUI.GetComponent<PlayerBasedUI>(), "gameplayCanvas", gameplayCanvas);
+            Addressables.Register("Game/Prefabs/UI/Player-Based-UI.prefab", playerUI);
+
+            NetTest.NewManager("Host", "HostPlayer").HostServer(4, NetTest.FreePort());
+            var gameInstance = new GameObject("GameInstance");
+            gameInstance.SetActive(false);
+            gameInstance.AddComponent<GameInstance>();
+            SceneManager.WakeSceneObjects(gameInstance);
+            if (!NetTest.Pump(() => UnitySingleton<PersistentContentManager>.Instance.IsLoaded()))
+            {
+                throw new InvalidOperationException("Persistent content did not load: " + string.Join(" | ", errors));
+            }
+        }
+
+        /// <summary>The place loads with the given prefabs in it; returns their instances there.</summary>
+        public GameObject[] Load(params GameObject[] place)
+        {
+            var instances = new GameObject[place.Length];
+            SceneManager.RegisterScene("Assets/" + PlaceAddress + ".unity", scene =>
+            {
+                for (int i = 0; i < place.Length; i++)
+                {
+                    instances[i] = UnityEngine.Object.Instantiate(place[i]);
+                    instances[i].name = place[i].name;
+                }
+            });
+            HawkSceneManager.LoadSceneAsync(new LoadUnloadSceneData(PlaceAddress, true, LoadSceneMode.Single));
+            if (!NetTest.Pump(() => Array.TrueForAll(instances, x => x && x.GetComponent<HawkNetworkBehaviour>().networkObject != null)))
+            {
+                throw new InvalidOperationException("The place did not load: " + string.Join(" | ", errors));
+            }
+            return instances;
+        }
+    }
+}
