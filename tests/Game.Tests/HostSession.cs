@@ -5,6 +5,7 @@ using System.Reflection;
 using Game.Tests.Cabinets;
 using Game.Tests.Networking;
 using HawkNetworking;
+using Rewired;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.SceneManagement;
@@ -13,9 +14,10 @@ namespace Game.Tests
 {
     /// <summary>
     /// A player hosting a game on loopback: the start's registries, the network prefabs of the
-    /// place under test listed in the game's registered behaviours, the game instance and this
-    /// machine hosting; then the place, loaded as a scene of the world holding an instance of each
-    /// of its prefabs. Run inside Isolated.
+    /// place under test listed in the game's registered behaviours (see SessionKit.NetworkPrefab),
+    /// the start's game instance with its content and save slot, and this machine hosting; then the
+    /// place, loaded as a scene of the world holding an instance of each of its prefabs, or objects
+    /// placed by the host (see CabinetSeat). Run inside Isolated.
     /// </summary>
     public sealed class HostSession
     {
@@ -26,6 +28,7 @@ namespace Game.Tests
         public HostSession()
         {
             EngineLoop.Reset();
+            ReInput.ResetStandIn();
             errors = CabinetKit.CaptureErrors();
             HawkNetworkManager.HawkNetworkManagerType = typeof(LiteNetworkManager);
             Application.SetPersistentDataPath(Path.Combine(Path.GetTempPath(), "island-tests", Guid.NewGuid().ToString("N")));
@@ -33,23 +36,28 @@ namespace Game.Tests
             Program.RegisterAddressables();
         }
 
-        /// <summary>A network prefab of the place, found by its address and its asset id.</summary>
-        public GameObject NetworkPrefab(string address, params Type[] components)
-        {
-            return SessionKit.NetworkPrefab(address, components);
-        }
-
-        /// <summary>The game instance wakes and loads its content, and this machine hosts.</summary>
+        /// <summary>The game instance wakes and loads its content and the save slot, and this machine hosts.</summary>
         public void Start()
         {
             NetTest.NewManager("Host", "HostPlayer").HostServer(4, NetTest.FreePort());
-            var gameInstance = new GameObject("GameInstance");
-            gameInstance.SetActive(false);
-            gameInstance.AddComponent<GameInstance>();
-            SceneManager.WakeSceneObjects(gameInstance);
-            if (!NetTest.Pump(() => UnitySingleton<PersistentContentManager>.Instance.IsLoaded()))
+            SceneManager.WakeSceneObjects(Program.GameInstanceObject());
+            if (!NetTest.Pump(() => UnitySingleton<PersistentContentManager>.Instance.IsLoaded() && SaveGameManager.Instance.GetActiveSlotData() != null))
             {
-                throw new InvalidOperationException("Persistent content did not load: " + string.Join(" | ", errors));
+                throw new InvalidOperationException("Persistent content or the save slot did not load: " + string.Join(" | ", errors));
+            }
+        }
+
+        /// <summary>The session ends: the engine's objects go, and the save's folder.</summary>
+        public static void Stop()
+        {
+            EngineLoop.Reset();
+            try
+            {
+                Directory.Delete(Application.persistentDataPath, true);
+            }
+            catch (IOException)
+            {
+                // The save may still be writing; the temporary folder is left behind.
             }
         }
 

@@ -18,7 +18,7 @@ namespace Game.Tests
         {
             private readonly string directory;
 
-            public Context(string directory) : base("Isolated", true)
+            public Context(string directory, bool collectible) : base("Isolated", collectible)
             {
                 this.directory = directory;
             }
@@ -35,7 +35,7 @@ namespace Game.Tests
         public static void Run(Type type, string method)
         {
             string testAssembly = type.Assembly.Location;
-            var context = new Context(Path.GetDirectoryName(testAssembly));
+            var context = new Context(Path.GetDirectoryName(testAssembly), true);
             try
             {
                 MethodInfo body = context.LoadFromAssemblyPath(testAssembly).GetType(type.FullName).GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
@@ -52,6 +52,17 @@ namespace Game.Tests
             {
                 context.Unload();
             }
+        }
+
+        /// <summary>
+        /// The static method <paramref name="method"/> of <paramref name="type"/> in a second copy
+        /// of the game, in a context of its own (as a second process would hold it) that stays.
+        /// </summary>
+        public static MethodInfo Load(Type type, string method)
+        {
+            string testAssembly = type.Assembly.Location;
+            var context = new Context(Path.GetDirectoryName(testAssembly), false);
+            return context.LoadFromAssemblyPath(testAssembly).GetType(type.FullName).GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
         }
     }
 }

@@ -19,7 +19,8 @@ namespace Game.Tests
         /// <summary>
         /// A network prefab of the session's own content, registered as the game registers one:
         /// found by its address and by its asset id, and listed in the game's registered
-        /// behaviours that the start registers.
+        /// behaviours that the start registers; the managers already up, which registered that
+        /// list when they loaded it, register it too.
         /// </summary>
         public static GameObject NetworkPrefab(string address, params Type[] components)
         {
@@ -30,6 +31,10 @@ namespace Game.Tests
             Addressables.Register(guid, prefab);
             var references = new List<AssetReference>(NetworkReferences(GameNetworkBehaviours)) { new AssetReference(guid) };
             CabinetKit.Set(Registered<WobblyNetworkBehavioursData>(GameNetworkBehaviours), "networkBehaviourReferences", references.ToArray());
+            foreach (HawkNetworkManager manager in UnityEngine.Object.FindObjectsOfType<HawkNetworkManager>())
+            {
+                manager.RegisterPrefab(prefab.GetComponent<HawkNetworkBehaviour>());
+            }
             return prefab;
         }
 

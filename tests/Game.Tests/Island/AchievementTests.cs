@@ -16,12 +16,12 @@ namespace Game.Tests.Island
 
         private static void AchievementUnlockedForItsPlayerBody()
         {
-            List<string> errors = IslandPlayers.BeginSession();
+            List<string> errors = CabinetSeat.BeginSession();
             // A quiz of one question, whose completion carries an achievement.
             QuizStudio studio = QuizStudio.Build(1, QuizStudio.Question("Which is red?", JobAnswerButtonType.A, "Cherry", "Grass"));
             CabinetKit.Set(studio.quizPrefab.gameObject.AddComponent<JobMissionAchievement>(), "completeAchievement", WobblyAchievement.COMPLETE_JOB_NEWROUND);
-            PlayerController first = QuizStudio.SpawnLocalPlayer(0);
-            PlayerController second = QuizStudio.SpawnLocalPlayer(1);
+            PlayerController first = CabinetSeat.SpawnLocalPlayer(0);
+            PlayerController second = CabinetSeat.SpawnLocalPlayer(1);
 
             QuizMasterJobMission quiz = studio.Start(first);
             QuizStudio.Answer(first, JobAnswerButtonType.A);

@@ -17,9 +17,9 @@ namespace Game.Tests.Island
             {
                 PlayerController player = rig.HostPlayer;
                 IslandJobKit.SpawnCharacter(rig, player);
-                ConstructionRecycleMachine machine = IslandJobKit.Place<ConstructionRecycleMachine>(rig, Machine(rig), new Vector3(30f, 0f, 0f));
-                GameObject mission = Mission(rig);
-                IslandJobKit.Dispensor<GenericJobDispensor, JobMission>(rig, mission).StartJob(player, null);
+                ConstructionRecycleMachine machine = IslandJobKit.Place<ConstructionRecycleMachine>(Machine(), new Vector3(30f, 0f, 0f));
+                GameObject mission = Mission();
+                IslandJobKit.Dispensor<GenericJobDispensor, JobMission>(mission).StartJob(player, null);
                 List<DynamicObject> rubble = null;
                 Assert.True(NetTest.Pump(() => (rubble = Named<DynamicObject>("Rubble")).Count == 2), "no rubble: " + string.Join(" | ", NetTest.Errors));
                 ColliderTriggerEvent delivery = UnityEngine.Object.FindObjectOfType<ConstructionRecycleResourcesJobMission>().GetComponentInChildren<ColliderTriggerEvent>();
@@ -79,12 +79,12 @@ namespace Game.Tests.Island
             return found;
         }
 
-        private static GameObject Mission(SandboxRig rig)
+        private static GameObject Mission()
         {
-            GameObject rubble = IslandJobKit.NetworkPrefab(rig, "Game/Prefabs/Construction/Rubble.prefab", typeof(DynamicObject), typeof(ConstructionRecycleDynamicObject));
+            GameObject rubble = SessionKit.NetworkPrefab("Game/Prefabs/Construction/Rubble.prefab", typeof(DynamicObject), typeof(ConstructionRecycleDynamicObject));
             CabinetKit.Child(rubble, "Body", Vector3.zero).AddComponent<BoxCollider>();
 
-            GameObject mission = IslandJobKit.NetworkPrefab(rig, "Game/Prefabs/Job/ConstructionRecycleResourcesJobMission.prefab", typeof(ConstructionRecycleResourcesJobMission));
+            GameObject mission = SessionKit.NetworkPrefab("Game/Prefabs/Job/ConstructionRecycleResourcesJobMission.prefab", typeof(ConstructionRecycleResourcesJobMission));
             ConstructionRecycleResourcesJobMission job = mission.GetComponent<ConstructionRecycleResourcesJobMission>();
             CabinetKit.Set(job, "rawResourcePrefabs", new[] { rubble });
             CabinetKit.Set(job, "rawResourceSpawnPoints", new[] { CabinetKit.Child(mission, "Spawn0", new Vector3(0f, 0f, 5f)).transform, CabinetKit.Child(mission, "Spawn1", new Vector3(0f, 0f, 6f)).transform });
@@ -94,12 +94,12 @@ namespace Game.Tests.Island
         }
 
         /// <summary>The recycling station with one machine, a crusher, whose rubble breaks in one crush.</summary>
-        private static GameObject Machine(SandboxRig rig)
+        private static GameObject Machine()
         {
-            GameObject brick = IslandJobKit.NetworkPrefab(rig, "Game/Prefabs/Construction/Brick.prefab", typeof(DynamicObject));
+            GameObject brick = SessionKit.NetworkPrefab("Game/Prefabs/Construction/Brick.prefab", typeof(DynamicObject));
             CabinetKit.Child(brick, "Body", Vector3.zero).AddComponent<BoxCollider>();
 
-            GameObject root = IslandJobKit.NetworkPrefab(rig, "Game/Prefabs/Construction/RecycleMachine.prefab", typeof(ConstructionRecycleMachine));
+            GameObject root = SessionKit.NetworkPrefab("Game/Prefabs/Construction/RecycleMachine.prefab", typeof(ConstructionRecycleMachine));
             ConstructionRecycleMachine machine = root.GetComponent<ConstructionRecycleMachine>();
             GameObject seatObject = CabinetKit.Child(root, "Seat", Vector3.zero);
             ActionEnterExitInteract seat = seatObject.AddComponent<ActionEnterExitInteract>();

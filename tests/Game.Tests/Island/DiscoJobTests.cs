@@ -27,8 +27,8 @@ namespace Game.Tests.Island
                 IslandJobKit.SpawnCharacter(rig, clientPlayer);
                 Player dance = hostPlayer.GetPlayerControllerInputManager().GetRewiredPlayer();
 
-                GameObject mission = Mission(rig);
-                IslandJobKit.Dispensor<GenericJobDispensor, JobMission>(rig, mission).StartJob(hostPlayer, null);
+                GameObject mission = Mission();
+                IslandJobKit.Dispensor<GenericJobDispensor, JobMission>(mission).StartJob(hostPlayer, null);
                 DiscoJobMission job = null;
                 Assert.True(NetTest.Pump(() => (job = rig.FindOn<DiscoJobMission>(rig.host)) && job.GetControllersOnJob().Count == 2 && Floor(job, clientPlayer) != null && Floor(job, clientPlayer).grid.GetLitTile() >= 0), "the dance did not start: " + string.Join(" | ", NetTest.Errors));
                 float beatStart = Time.time;
@@ -83,9 +83,9 @@ namespace Game.Tests.Island
         }
 
         /// <summary>The disco: two floors of two tiles each, a dance of two beats, and its meter.</summary>
-        private static GameObject Mission(SandboxRig rig)
+        private static GameObject Mission()
         {
-            GameObject mission = IslandJobKit.NetworkPrefab(rig, "Game/Prefabs/Job/DiscoJobMission.prefab", typeof(DiscoJobMission));
+            GameObject mission = SessionKit.NetworkPrefab("Game/Prefabs/Job/DiscoJobMission.prefab", typeof(DiscoJobMission));
             var floors = new DiscoDanceFloorPlayer[2];
             for (int i = 0; i < floors.Length; i++)
             {

@@ -18,7 +18,7 @@ namespace Game.Tests.Island
                 IslandJobKit.SpawnCharacter(rig, player);
 
                 // The plowing job with its field.
-                GameObject mission = IslandJobKit.NetworkPrefab(rig, "Game/Prefabs/Job/FarmPlowingJobMission.prefab", typeof(FarmPlowingJobMission));
+                GameObject mission = SessionKit.NetworkPrefab("Game/Prefabs/Job/FarmPlowingJobMission.prefab", typeof(FarmPlowingJobMission));
                 CabinetKit.Set(mission.GetComponent<FarmPlowingJobMission>(), "money", 20);
                 GameObject field = CabinetKit.Child(mission, "Field", Vector3.zero);
                 var mesh = new Mesh();
@@ -26,7 +26,7 @@ namespace Game.Tests.Island
                 field.AddComponent<MeshFilter>().sharedMesh = mesh;
                 field.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
                 CabinetKit.Set(field.AddComponent<MeshGroundDisplacement>(), "bCalculatePercentages", true);
-                IslandJobKit.Dispensor<FarmPlowingJobDispensor, FarmPlowingJobMission>(rig, mission).StartJob(player, null);
+                IslandJobKit.Dispensor<FarmPlowingJobDispensor, FarmPlowingJobMission>(mission).StartJob(player, null);
                 MeshGroundDisplacement ground = null;
                 Assert.True(NetTest.Pump(() => (ground = UnityEngine.Object.FindObjectOfType<MeshGroundDisplacement>()) && ground.GetRaisedPercent() == 100f), "the field was not raised: " + string.Join(" | ", NetTest.Errors));
 

@@ -24,7 +24,7 @@ namespace Game.Tests.Island
             new GameObject("JobDispensorManager").AddComponent<JobDispensorManager>();
             new GameObject("WorldMissionManager").AddComponent<WorldMissionManager>();
             new GameObject("MusicManager").AddComponent<MusicManager>();
-            Place<RewardManager>(rig, SessionKit.Registered<GameObject>("Game/Prefabs/Manager/RewardManager.prefab"), Vector3.zero);
+            Place<RewardManager>(SessionKit.Registered<GameObject>("Game/Prefabs/Manager/RewardManager.prefab"), Vector3.zero);
             return rig;
         }
 
@@ -36,20 +36,8 @@ namespace Game.Tests.Island
             return character;
         }
 
-        /// <summary>A network prefab of the job's, registered with the host (and the client).</summary>
-        public static GameObject NetworkPrefab(SandboxRig rig, string address, params Type[] components)
-        {
-            GameObject prefab = SessionKit.NetworkPrefab(address, components);
-            rig.host.RegisterPrefab(prefab.GetComponent<HawkNetworkBehaviour>());
-            if (rig.client)
-            {
-                rig.client.RegisterPrefab(prefab.GetComponent<HawkNetworkBehaviour>());
-            }
-            return prefab;
-        }
-
         /// <summary>The host places a networked object of the world, as the game spawns one.</summary>
-        public static T Place<T>(SandboxRig rig, GameObject prefab, Vector3 position) where T : Component
+        public static T Place<T>(GameObject prefab, Vector3 position) where T : Component
         {
             HawkNetworkBehaviour placed = null;
             global::NetworkPrefab.SpawnNetworkPrefab(prefab, x => placed = x, position);
@@ -61,12 +49,12 @@ namespace Game.Tests.Island
         }
 
         /// <summary>The job's dispensor in the world, dispensing the mission prefab.</summary>
-        public static TDispensor Dispensor<TDispensor, TMission>(SandboxRig rig, GameObject missionPrefab)
+        public static TDispensor Dispensor<TDispensor, TMission>(GameObject missionPrefab)
             where TDispensor : JobDispensor<TMission> where TMission : JobMission
         {
-            GameObject prefab = NetworkPrefab(rig, "Game/Prefabs/Job/" + typeof(TDispensor).Name + ".prefab", typeof(TDispensor));
+            GameObject prefab = SessionKit.NetworkPrefab("Game/Prefabs/Job/" + typeof(TDispensor).Name + ".prefab", typeof(TDispensor));
             CabinetKit.Set(prefab.GetComponent<TDispensor>(), "jobMissionPrefabs", new[] { missionPrefab.GetComponent<TMission>() });
-            return Place<TDispensor>(rig, prefab, Vector3.zero);
+            return Place<TDispensor>(prefab, Vector3.zero);
         }
 
         /// <summary>The money in the bags the host paid out so far, in the order they came.</summary>

@@ -16,12 +16,12 @@ namespace Game.Tests.Island
 
         private static void AnswersShownAndScoresKeptBody()
         {
-            List<string> errors = IslandPlayers.BeginSession();
+            List<string> errors = CabinetSeat.BeginSession();
             QuizStudio studio = QuizStudio.Build(2,
                 QuizStudio.Question("Which is red?", JobAnswerButtonType.A, "Cherry", "Grass", "Sky", "Snow"),
                 QuizStudio.Question("Which is red?", JobAnswerButtonType.A, "Cherry", "Grass", "Sky", "Snow"));
-            PlayerController first = QuizStudio.SpawnLocalPlayer(0);
-            PlayerController second = QuizStudio.SpawnLocalPlayer(1);
+            PlayerController first = CabinetSeat.SpawnLocalPlayer(0);
+            PlayerController second = CabinetSeat.SpawnLocalPlayer(1);
             QuizMasterJobMission quiz = studio.Start(first, second);
 
             // The first question, shown with its answers: only the second player is right.

@@ -1,15 +1,14 @@
 using System;
 using Game.Tests.Cabinets;
-using HawkNetworking;
 using TMPro;
 using UnityEngine;
 
 namespace Game.Tests.Island
 {
     /// <summary>
-    /// The quiz show's studio on the island, in a game session hosted offline (see CabinetSeat):
-    /// the quiz's job dispensor placed in the world with its quiz (the mission with its answer
-    /// buttons, objective and one desk per contestant), and local players who can work.
+    /// The quiz show's studio on the island, in the game's session (see CabinetSeat): the quiz's
+    /// job dispensor placed in the world with its quiz (the mission with its answer buttons,
+    /// objective and one desk per contestant).
     /// </summary>
     public sealed class QuizStudio
     {
@@ -19,7 +18,7 @@ namespace Game.Tests.Island
         public static QuizStudio Build(int desks, params QuizMasterQuestion[] questions)
         {
             var studio = new QuizStudio();
-            GameObject quiz = EngineLoop.NewPrefab("QuizMasterJob", typeof(QuizMasterJobMission), typeof(JobMissionObjective));
+            GameObject quiz = SessionKit.NetworkPrefab("Game/Prefabs/Job/QuizMasterJob.prefab", typeof(QuizMasterJobMission), typeof(JobMissionObjective));
             studio.quizPrefab = quiz.GetComponent<QuizMasterJobMission>();
             var data = ScriptableObject.CreateInstance<QuizMasterQuestionsData>();
             CabinetKit.Set(data, "questions", questions);
@@ -33,23 +32,16 @@ namespace Game.Tests.Island
                 CabinetKit.Set(deskList[i], "scoreText", CabinetKit.Child(desk, "Score", Vector3.zero).AddComponent<TextMeshPro>());
             }
             CabinetKit.Set(studio.quizPrefab, "desks", deskList);
-            IslandPlayers.Register(studio.quizPrefab);
 
-            GameObject dispensor = EngineLoop.NewPrefab("QuizMasterJobDispensor", typeof(QuizMasterJobDispensor));
+            GameObject dispensor = SessionKit.NetworkPrefab("Game/Prefabs/Job/QuizMasterJobDispensor.prefab", typeof(QuizMasterJobDispensor));
             CabinetKit.Set(dispensor.GetComponent<QuizMasterJobDispensor>(), "jobMissionPrefabs", new[] { studio.quizPrefab });
-            studio.dispensor = (QuizMasterJobDispensor)HawkNetworkManager.DefaultInstance.InstantiateNetworkPrefab(IslandPlayers.Register(dispensor.GetComponent<QuizMasterJobDispensor>()).gameObject, (Vector3?)null);
+            studio.dispensor = CabinetSeat.Place(dispensor).GetComponent<QuizMasterJobDispensor>();
             return studio;
         }
 
         public static QuizMasterQuestion Question(string text, JobAnswerButtonType correctAnswer, params string[] answers)
         {
             return new QuizMasterQuestion { question = text, correctAnswer = correctAnswer, answerSelections = answers };
-        }
-
-        /// <summary>A local player who can take jobs.</summary>
-        public static PlayerController SpawnLocalPlayer(int localPlayerid)
-        {
-            return IslandPlayers.SpawnLocalPlayer<PlayerController>(localPlayerid, typeof(PlayerControllerEmployment));
         }
 
         /// <summary>The players take the dispensor's quiz; returns the quiz once it has started.</summary>

@@ -21,7 +21,7 @@ namespace Game.Tests.Island
         private static void EnteringACarOnTheHostSeatsTheDriverInItsReplacementBody()
         {
             var session = new HostSession();
-            GameObject car = session.NetworkPrefab("Game/Prefabs/Vehicles/BumperCar.prefab", typeof(PlayerBumperCar), typeof(ActionEnterExitInteract));
+            GameObject car = SessionKit.NetworkPrefab("Game/Prefabs/Vehicles/BumperCar.prefab", typeof(PlayerBumperCar), typeof(ActionEnterExitInteract));
             PlayerSeat seat = CabinetKit.Child(car, "DriverSeat", Vector3.zero).AddComponent<PlayerSeat>();
             CabinetKit.Set(CabinetKit.Get<object>(car.GetComponent<ActionEnterExitInteract>(), "seatAllocation"), "playerSeats", new[] { seat });
             session.Start();
@@ -46,8 +46,8 @@ namespace Game.Tests.Island
         private static void PressingTheFootballButtonOnTheHostResetsTheMatchAndAGoalIsShownBody()
         {
             var session = new HostSession();
-            GameObject ball = session.NetworkPrefab("Game/Prefabs/Football.prefab", typeof(Rigidbody), typeof(SphereCollider), typeof(DynamicObject));
-            GameObject pitch = session.NetworkPrefab("Game/Prefabs/FootballPitch.prefab", typeof(FootballMinigame), typeof(GUIDComponent));
+            GameObject ball = SessionKit.NetworkPrefab("Game/Prefabs/Football.prefab", typeof(Rigidbody), typeof(SphereCollider), typeof(DynamicObject));
+            GameObject pitch = SessionKit.NetworkPrefab("Game/Prefabs/FootballPitch.prefab", typeof(FootballMinigame), typeof(GUIDComponent));
             string pitchGuid = System.Guid.NewGuid().ToString();
             CabinetKit.Set(pitch.GetComponent<GUIDComponent>(), "guidString", pitchGuid);
             FootballMinigame minigame = pitch.GetComponent<FootballMinigame>();
@@ -64,7 +64,7 @@ namespace Game.Tests.Island
             CabinetKit.Set(board, "rightScoreText", CabinetKit.Child(board.gameObject, "Right", Vector3.zero).AddComponent<TMPro.TextMeshPro>());
             CabinetKit.Set(minigame, "scoreBoard", board);
             // The button beside the pitch, wired to it by its GUID.
-            GameObject button = session.NetworkPrefab("Game/Prefabs/TouchButtonSet.prefab", typeof(StaticObject), typeof(TouchButtonSet));
+            GameObject button = SessionKit.NetworkPrefab("Game/Prefabs/TouchButtonSet.prefab", typeof(StaticObject), typeof(TouchButtonSet));
             CabinetKit.Set(button.GetComponent<TouchButtonSet>(), "wobblySetBoolGUID", pitchGuid);
             CabinetKit.Child(button, "Grab", Vector3.zero).AddComponent<GrabInteract>();
             button.transform.position = new Vector3(3f, 0f, 0f);
@@ -98,7 +98,7 @@ namespace Game.Tests.Island
         private static void PullingTheSewerLeverOnTheHostFloodsTheRoomThereBody()
         {
             var session = new HostSession();
-            GameObject room = session.NetworkPrefab("Game/Prefabs/Sewer/RaisingWaterRoom.prefab", typeof(SewerRaisingWaterTrapRoom));
+            GameObject room = SessionKit.NetworkPrefab("Game/Prefabs/Sewer/RaisingWaterRoom.prefab", typeof(SewerRaisingWaterTrapRoom));
             SewerRaisingWaterTrapRoom trapRoom = room.GetComponent<SewerRaisingWaterTrapRoom>();
             CabinetKit.Set(trapRoom, "roomTrigger", CabinetKit.Child(room, "RoomTrigger", Vector3.zero).AddComponent<WobblyPlayerCharacterTriggerNonNetworked>());
             // The lever: its handle, the interaction and the pull animation.
@@ -157,12 +157,12 @@ namespace Game.Tests.Island
             var coins = new List<GameObject>();
             foreach (string coin in new[] { "Star", "Moon" })
             {
-                GameObject prefab = session.NetworkPrefab("Game/Prefabs/Puzzle/" + coin + "Coin.prefab", typeof(Rigidbody), typeof(SphereCollider), typeof(DynamicObject), typeof(PuzzleCoin));
+                GameObject prefab = SessionKit.NetworkPrefab("Game/Prefabs/Puzzle/" + coin + "Coin.prefab", typeof(Rigidbody), typeof(SphereCollider), typeof(DynamicObject), typeof(PuzzleCoin));
                 prefab.transform.position = new Vector3(coins.Count, 0f, 3f);
                 codes.Add(new PuzzleCoinMachineData { displayMesh = new Mesh { name = coin }, puzzlePrefab = prefab.GetComponent<DynamicObject>() });
                 coins.Add(prefab);
             }
-            GameObject machinePrefab = session.NetworkPrefab("Game/Prefabs/Puzzle/CoinMachine.prefab", typeof(PuzzleCoinMachine));
+            GameObject machinePrefab = SessionKit.NetworkPrefab("Game/Prefabs/Puzzle/CoinMachine.prefab", typeof(PuzzleCoinMachine));
             var doors = new List<PuzzleCoinDoor>();
             var displays = new List<PuzzleCoinMachineDisplay>();
             for (int i = 0; i < 2; i++)

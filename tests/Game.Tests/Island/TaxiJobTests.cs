@@ -22,13 +22,13 @@ namespace Game.Tests.Island
 
                 // The street: a taxi, a pickup with its people waiting (switched off until a
                 // driver is sent there) and a dropoff.
-                PlayerVehicle taxi = IslandJobKit.Place<PlayerVehicle>(rig, Taxi(rig), new Vector3(0f, 0f, 20f));
-                TaxiJobPickup pickup = IslandJobKit.Place<TaxiJobPickup>(rig, Stop(rig, typeof(TaxiJobPickup)), new Vector3(50f, 0f, 0f));
+                PlayerVehicle taxi = IslandJobKit.Place<PlayerVehicle>(Taxi(), new Vector3(0f, 0f, 20f));
+                TaxiJobPickup pickup = IslandJobKit.Place<TaxiJobPickup>(Stop(typeof(TaxiJobPickup)), new Vector3(50f, 0f, 0f));
                 pickup.gameObject.SetActive(false);
-                TaxiJobDropoff dropoff = IslandJobKit.Place<TaxiJobDropoff>(rig, Stop(rig, typeof(TaxiJobDropoff)), new Vector3(-50f, 0f, 0f));
-                GameObject mission = IslandJobKit.NetworkPrefab(rig, "Game/Prefabs/Job/TaxiJobMission.prefab", typeof(TaxiJobMission));
+                TaxiJobDropoff dropoff = IslandJobKit.Place<TaxiJobDropoff>(Stop(typeof(TaxiJobDropoff)), new Vector3(-50f, 0f, 0f));
+                GameObject mission = SessionKit.NetworkPrefab("Game/Prefabs/Job/TaxiJobMission.prefab", typeof(TaxiJobMission));
                 CabinetKit.Set(mission.GetComponent<TaxiJobMission>(), "moneyPerPassenger", MoneyPerPassenger);
-                TaxiJobDispensor dispensor = IslandJobKit.Dispensor<TaxiJobDispensor, TaxiJobMission>(rig, mission);
+                TaxiJobDispensor dispensor = IslandJobKit.Dispensor<TaxiJobDispensor, TaxiJobMission>(mission);
 
                 // The player gets in the taxi and takes the job.
                 ActionEnterExitInteract seat = taxi.GetComponent<ActionEnterExitInteract>();
@@ -60,9 +60,9 @@ namespace Game.Tests.Island
             NetTest.PumpFrames(2);
         }
 
-        private static GameObject Taxi(SandboxRig rig)
+        private static GameObject Taxi()
         {
-            GameObject taxi = IslandJobKit.NetworkPrefab(rig, "Game/Prefabs/Vehicles/Taxi.prefab", typeof(PlayerBumperCar), typeof(ActionEnterExitInteract));
+            GameObject taxi = SessionKit.NetworkPrefab("Game/Prefabs/Vehicles/Taxi.prefab", typeof(PlayerBumperCar), typeof(ActionEnterExitInteract));
             CabinetKit.Child(taxi, "Body", Vector3.zero).AddComponent<BoxCollider>();
             PlayerSeat seat = CabinetKit.Child(taxi, "Seat", Vector3.zero).AddComponent<PlayerSeat>();
             CabinetKit.Set(CabinetKit.Get<object>(taxi.GetComponent<ActionEnterExitInteract>(), "seatAllocation"), "playerSeats", new[] { seat });
@@ -70,9 +70,9 @@ namespace Game.Tests.Island
         }
 
         /// <summary>A pickup or dropoff: its zone and its three places for people.</summary>
-        private static GameObject Stop(SandboxRig rig, System.Type type)
+        private static GameObject Stop(System.Type type)
         {
-            GameObject stop = IslandJobKit.NetworkPrefab(rig, "Game/Prefabs/Job/Taxi/" + type.Name + ".prefab", type);
+            GameObject stop = SessionKit.NetworkPrefab("Game/Prefabs/Job/Taxi/" + type.Name + ".prefab", type);
             GameObject zone = CabinetKit.Child(stop, "Zone", Vector3.zero);
             zone.AddComponent<BoxCollider>().isTrigger = true;
             CabinetKit.Set(stop.GetComponent(type), "triggerEvent", zone.AddComponent<ColliderTriggerEvent>());

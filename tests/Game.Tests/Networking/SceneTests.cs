@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Reflection;
-using System.Runtime.Loader;
 using System.Threading;
 using System.Threading.Tasks;
 using HawkNetworking;
@@ -73,23 +71,6 @@ namespace Game.Tests.Networking
     [Collection("Networking")]
     public class SceneTests
     {
-        private sealed class PeerContext : AssemblyLoadContext
-        {
-            private readonly string directory;
-
-            public PeerContext(string directory) : base("NetPeer")
-            {
-                this.directory = directory;
-            }
-
-            protected override Assembly Load(AssemblyName name)
-            {
-                string file = Path.Combine(directory, name.Name + ".dll");
-                bool shared = name.Name.StartsWith("System") || name.Name.StartsWith("Microsoft") || name.Name.StartsWith("xunit") || name.Name.StartsWith("netstandard");
-                return !shared && File.Exists(file) ? LoadFromAssemblyPath(file) : null;
-            }
-        }
-
         [Fact]
         public void HostSceneLoadIsFollowedByTheClient()
         {
@@ -103,11 +84,7 @@ namespace Game.Tests.Networking
             {
                 host.HostServer(4, port);
 
-                string testAssembly = typeof(ScenePeer).Assembly.Location;
-                var context = new PeerContext(Path.GetDirectoryName(testAssembly));
-                MethodInfo runClient = context.LoadFromAssemblyPath(testAssembly)
-                    .GetType(typeof(ScenePeer).FullName)
-                    .GetMethod(nameof(ScenePeer.RunClient));
+                MethodInfo runClient = Isolated.Load(typeof(ScenePeer), nameof(ScenePeer.RunClient));
                 Task<string> peer = Task.Factory.StartNew(() => (string)runClient.Invoke(null, new object[] { (int)port, 15000 }), TaskCreationOptions.LongRunning);
 
                 Assert.True(NetTest.Pump(() => host.GetPlayers().Count == 2, 8000));

@@ -1,7 +1,5 @@
 using System;
-using System.IO;
 using System.Reflection;
-using System.Runtime.Loader;
 using System.Threading;
 using System.Threading.Tasks;
 using Game.Tests.Networking;
@@ -42,31 +40,12 @@ namespace Game.Tests.WobbleRun
             }
         }
 
-        private sealed class PeerContext : AssemblyLoadContext
-        {
-            private readonly string directory;
-
-            public PeerContext(string directory) : base("WobbleRunPeer")
-            {
-                this.directory = directory;
-            }
-
-            protected override Assembly Load(AssemblyName name)
-            {
-                string file = Path.Combine(directory, name.Name + ".dll");
-                bool shared = name.Name.StartsWith("System") || name.Name.StartsWith("Microsoft") || name.Name.StartsWith("xunit") || name.Name.StartsWith("netstandard");
-                return !shared && File.Exists(file) ? LoadFromAssemblyPath(file) : null;
-            }
-        }
-
         /// <summary>
         /// Starts a peer on its own thread; it runs until stop answers true.
         /// </summary>
         public static Task<string> Start(ushort port, string scenePath, Func<bool> stop)
         {
-            string testAssembly = typeof(WobbleRunPeer).Assembly.Location;
-            var context = new PeerContext(Path.GetDirectoryName(testAssembly));
-            MethodInfo run = context.LoadFromAssemblyPath(testAssembly).GetType(typeof(WobbleRunPeer).FullName).GetMethod(nameof(RunClient));
+            MethodInfo run = Isolated.Load(typeof(WobbleRunPeer), nameof(RunClient));
             return Task.Factory.StartNew(() => (string)run.Invoke(null, new object[] { (int)port, scenePath, stop }), TaskCreationOptions.LongRunning);
         }
     }
