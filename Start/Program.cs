@@ -27,6 +27,12 @@ public static class Program
         {
             if (args[i] == "--frames") frames = int.Parse(args[++i]);
             else if (args[i] == "--data") dataPath = Path.GetFullPath(args[++i]);
+            else if (args[i] == "--network" && args[++i] == "lite")
+            {
+                // As a development build's bootstrap: the LiteNetLib transport, hosting and joining by IP.
+                HawkNetworking.HawkNetworkManager.HawkNetworkManagerType = typeof(HawkNetworking.LiteNetworkManager);
+                WobblyNetworkManager.HawkNetworkManagerType = typeof(WobblyNetworkManager);
+            }
         }
 
         EngineLoop.Reset();

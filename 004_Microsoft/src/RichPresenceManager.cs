@@ -246,7 +246,7 @@ public class RichPresenceManager : UnitySingleton<RichPresenceManager>
 
     private void OnConnectToServer()
     {
-        SteamP2PNetworkManager steamP2PNetworkManager = (SteamP2PNetworkManager)HawkNetworkManager.DefaultInstance;
+        SteamP2PNetworkManager steamP2PNetworkManager = HawkNetworkManager.DefaultInstance as SteamP2PNetworkManager;
         if (steamP2PNetworkManager)
         {
             Lobby? nullableLobby = steamP2PNetworkManager.GetLobby();

@@ -127,7 +127,7 @@ public class UIMainMenu : UIMainMenuElement
 
     public void OnLocalJoinButtonClicked()
     {
-
+        WobblyNetworkManager.Instance?.JoinServer();
     }
 
     public void OnIpChanged(string ipAddress)

@@ -33,11 +33,12 @@ namespace HawkNetworking
     }
 
     /// <summary>
-    /// Ids of the game's own messages; ids above 100 reach onMessageRecieved.
+    /// Ids of the game's own messages, as WobblyNetworkMessages numbers them; ids above 100 reach
+    /// onMessageRecieved.
     /// </summary>
     public enum MessageType : byte
     {
-        PhysicsPrecision = HawkNetworkMessages.Messageid_Start + 1,
+        PhysicsPrecision = WobblyNetworkMessages.PHYSICS_PRECISION_MODE_CHANGED,
     }
 
     /// <summary>

@@ -808,7 +808,7 @@ namespace HawkNetworking
                 return true;
             }
 
-            var sceneHashCode = scene.path.GetHashCode();
+            var sceneHashCode = scene.path.GetStableHashCode();
 
             if(timeSinceRegistered.TryGetValue(sceneHashCode, out var time))
             {
@@ -902,7 +902,7 @@ namespace HawkNetworking
                 }
             }
 
-            var hashCode = scenePath.GetHashCode();
+            var hashCode = scenePath.GetStableHashCode();
 
             if(sceneNetworkBehaviours.TryGetValue(hashCode, out var networkBehaviours))
             {
@@ -931,8 +931,8 @@ namespace HawkNetworking
                 {
                     bFoundProcess = true;
                     var instanceid = registerInstanceid++;
-                    registeringSceneBehavioursInstances.Add(new KeyValuePair<int, int>(scene.path.GetHashCode(), instanceid));
-                    StartCoroutine(RegisterSceneNetworkBehavioursBatch(process.GetBehaviours(), scene.path.GetHashCode(), instanceid, process));
+                    registeringSceneBehavioursInstances.Add(new KeyValuePair<int, int>(scene.path.GetStableHashCode(), instanceid));
+                    StartCoroutine(RegisterSceneNetworkBehavioursBatch(process.GetBehaviours(), scene.path.GetStableHashCode(), instanceid, process));
                     break;
                 }
             }
@@ -963,7 +963,7 @@ namespace HawkNetworking
         {
             if(loadMode == LoadSceneMode.Single)
             {
-                currentSceneHash = scene.path.GetHashCode();
+                currentSceneHash = scene.path.GetStableHashCode();
 
                 networkObjectsMap.Clear();
                 networkObjects.Clear();
@@ -995,7 +995,7 @@ namespace HawkNetworking
         /// </summary>
         void OnSceneUnloaded(Scene scene)
         {
-            var sceneHashCode = scene.path.GetHashCode();
+            var sceneHashCode = scene.path.GetStableHashCode();
             timeSinceRegistered.Remove(sceneHashCode);
             registeringSceneBehavioursInstances.RemoveAll(x => x.Key == sceneHashCode);
             int findIndex = notRegisteredSceneNetworkBehaviours.FindIndex(x => x.Key == sceneHashCode);
@@ -1627,7 +1627,7 @@ namespace HawkNetworking
             var scene = sceneData.GetLoadedScene();
             if(string.IsNullOrEmpty(scene.path) == false)
             {
-                var hashCode = scene.path.GetHashCode();
+                var hashCode = scene.path.GetStableHashCode();
                 pendNetworkObjects.RemoveAll(x => x.GetOriginalSceneHashCode() == hashCode);
             }
 
@@ -2910,7 +2910,7 @@ namespace HawkNetworking
         void RegisterNetworkBehaviour(HawkNetworkBehaviour networkBehaviour)
         {
             Scene networkBehavioursScene = networkBehaviour.gameObject.scene;
-            int hashCode = networkBehavioursScene.path.GetHashCode();
+            int hashCode = networkBehavioursScene.path.GetStableHashCode();
 
             if (!IsAlreadyingRegisteringSceneBehaviours(hashCode))
             {
@@ -2944,7 +2944,7 @@ namespace HawkNetworking
         /// </summary>
         private void RegisterNetworkBehaviours(Scene scene, List<HawkNetworkBehaviour> networkBehaviours)
         {
-            int hashCode = scene.path.GetHashCode();
+            int hashCode = scene.path.GetStableHashCode();
             
             if (!IsAlreadyingRegisteringSceneBehaviours(hashCode))
             {

@@ -45,4 +45,26 @@ namespace HawkNetworking
             list.RemoveAt(last);
         }
     }
+
+    public static class HawkStringExtensions
+    {
+        /// <summary>
+        /// A scene path's hash as host and clients agree on it: spawn, scene object and destroy
+        /// messages carry it. string.GetHashCode is seeded per process on .NET, so two copies of
+        /// the game would each hash a path differently; this one (FNV-1a over the characters) is
+        /// the same in every process.
+        /// </summary>
+        public static int GetStableHashCode(this string value)
+        {
+            unchecked
+            {
+                uint hash = 2166136261;
+                foreach (char c in value)
+                {
+                    hash = (hash ^ c) * 16777619;
+                }
+                return (int)hash;
+            }
+        }
+    }
 }

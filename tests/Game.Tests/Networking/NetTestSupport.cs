@@ -3,8 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.IO;
 using System.Reflection;
+using System.Runtime.Loader;
 using System.Threading;
+using System.Threading.Tasks;
 using HawkNetworking;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
@@ -211,6 +214,46 @@ namespace Game.Tests.Networking
             }
             type.GetField("processingCount", Static)?.SetValue(null, 0);
             type.GetField("activeSceneData", Static)?.SetValue(null, null);
+        }
+
+        private sealed class PeerContext : AssemblyLoadContext
+        {
+            private readonly string directory;
+
+            public PeerContext(string directory) : base("NetTestPeer")
+            {
+                this.directory = directory;
+            }
+
+            protected override Assembly Load(AssemblyName name)
+            {
+                string file = Path.Combine(directory, name.Name + ".dll");
+                bool shared = name.Name.StartsWith("System") || name.Name.StartsWith("Microsoft") || name.Name.StartsWith("xunit") || name.Name.StartsWith("netstandard");
+                return !shared && File.Exists(file) ? LoadFromAssemblyPath(file) : null;
+            }
+        }
+
+        /// <summary>
+        /// Runs the public static method <paramref name="method"/> of <paramref name="type"/> on a
+        /// thread of its own in a load context of its own (its own engine, game and networking
+        /// statics, as a second copy of the game would have); only system types cross over.
+        /// </summary>
+        public static Task<string> StartPeer(Type type, string method, params object[] args)
+        {
+            string testAssembly = type.Assembly.Location;
+            var context = new PeerContext(Path.GetDirectoryName(testAssembly));
+            MethodInfo run = context.LoadFromAssemblyPath(testAssembly).GetType(type.FullName).GetMethod(method);
+            return Task.Factory.StartNew(() =>
+            {
+                try
+                {
+                    return (string)run.Invoke(null, args);
+                }
+                catch (TargetInvocationException e)
+                {
+                    return e.InnerException.ToString();
+                }
+            }, TaskCreationOptions.LongRunning);
         }
 
         public static void Shutdown(params HawkNetworkManager[] managers)
