@@ -21,8 +21,8 @@ namespace Game.Tests.Networking
     /// </summary>
     public static class IpJoinSession
     {
-        /// <summary>Starts the program on the LiteNetLib setting and runs it to the main menu.</summary>
-        public static void Boot()
+        /// <summary>Starts the program on the LiteNetLib setting and runs it to the main menu; returns its data folder.</summary>
+        public static string Boot()
         {
             NetTest.CaptureErrors();
             string data = Path.Combine(Path.GetTempPath(), "ipjoin-" + Guid.NewGuid().ToString("N"));
@@ -38,6 +38,7 @@ namespace Game.Tests.Networking
                 gamemode.AddComponent<ArcadeLobbyGamemode>();
                 SceneManager.WakeSceneObjects(lobby, gamemode);
             });
+            return data;
         }
 
         /// <summary>The main menu's development IP field and local join button.</summary>
@@ -60,7 +61,7 @@ namespace Game.Tests.Networking
         /// </summary>
         public static string RunClient(int port, Func<bool> leave, Action<string> seen)
         {
-            Boot();
+            string data = Boot();
             var (ip, join) = MainMenu();
             ip.text = "127.0.0.1:" + port;
             join.onClick.Invoke();
@@ -88,6 +89,7 @@ namespace Game.Tests.Networking
             }
             WobblyNetworkManager.Instance.Disconnect();
             NetTest.PumpFrames(10);
+            Directory.Delete(data, true);
             return "left";
         }
     }
@@ -100,10 +102,10 @@ namespace Game.Tests.Networking
 
         private static void HostAndJoin()
         {
-            IpJoinSession.Boot();
+            string data = IpJoinSession.Boot();
             ushort port = NetTest.FreePort();
             IpJoinSession.MainMenu().ip.text = "127.0.0.1:" + port;
-            // The arcade's host button; the game asks whether to play the tutorial, the player answers No.
+            // What the arcade menu's host button starts; the game asks whether to play the tutorial, the player answers No.
             UnitySingleton<GameInstance>.Instance.Play(true, LoadScene.Arcade_Lobby, WobblyNetworkFilter.Arcade);
             UIGenericPrompt prompt = CabinetKit.Get<UIGenericPrompt>(UIPromptsCanvas.Instance, "genericPrompt");
             EngineLoop.Run(30);
@@ -124,6 +126,7 @@ namespace Game.Tests.Networking
             Assert.True(NetTest.Pump(() => client.IsCompleted && host.GetPlayers().Count == 1 && !Remote(), 10000));
             Assert.Equal("left", client.Result);
             Assert.Empty(NetTest.Errors);
+            Directory.Delete(data, true);
         }
 
         [Fact]
