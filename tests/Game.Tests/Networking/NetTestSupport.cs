@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
-using System.IO;
 using System.Reflection;
-using System.Runtime.Loader;
 using System.Threading;
 using System.Threading.Tasks;
 using HawkNetworking;
@@ -216,23 +214,6 @@ namespace Game.Tests.Networking
             type.GetField("activeSceneData", Static)?.SetValue(null, null);
         }
 
-        private sealed class PeerContext : AssemblyLoadContext
-        {
-            private readonly string directory;
-
-            public PeerContext(string directory) : base("NetTestPeer")
-            {
-                this.directory = directory;
-            }
-
-            protected override Assembly Load(AssemblyName name)
-            {
-                string file = Path.Combine(directory, name.Name + ".dll");
-                bool shared = name.Name.StartsWith("System") || name.Name.StartsWith("Microsoft") || name.Name.StartsWith("xunit") || name.Name.StartsWith("netstandard");
-                return !shared && File.Exists(file) ? LoadFromAssemblyPath(file) : null;
-            }
-        }
-
         /// <summary>
         /// Runs the public static method <paramref name="method"/> of <paramref name="type"/> on a
         /// thread of its own in a load context of its own (its own engine, game and networking
@@ -240,9 +221,7 @@ namespace Game.Tests.Networking
         /// </summary>
         public static Task<string> StartPeer(Type type, string method, params object[] args)
         {
-            string testAssembly = type.Assembly.Location;
-            var context = new PeerContext(Path.GetDirectoryName(testAssembly));
-            MethodInfo run = context.LoadFromAssemblyPath(testAssembly).GetType(type.FullName).GetMethod(method);
+            MethodInfo run = Isolated.Load(type, method);
             return Task.Factory.StartNew(() =>
             {
                 try

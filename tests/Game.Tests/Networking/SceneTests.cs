@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using HawkNetworking;
@@ -84,8 +83,7 @@ namespace Game.Tests.Networking
             {
                 host.HostServer(4, port);
 
-                MethodInfo runClient = Isolated.Load(typeof(ScenePeer), nameof(ScenePeer.RunClient));
-                Task<string> peer = Task.Factory.StartNew(() => (string)runClient.Invoke(null, new object[] { (int)port, 15000 }), TaskCreationOptions.LongRunning);
+                Task<string> peer = NetTest.StartPeer(typeof(ScenePeer), nameof(ScenePeer.RunClient), (int)port, 15000);
 
                 Assert.True(NetTest.Pump(() => host.GetPlayers().Count == 2, 8000));
 

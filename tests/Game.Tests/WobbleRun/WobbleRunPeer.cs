@@ -1,7 +1,5 @@
 using System;
-using System.Reflection;
 using System.Threading;
-using System.Threading.Tasks;
 using Game.Tests.Networking;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -9,10 +7,10 @@ using UnityEngine.SceneManagement;
 namespace Game.Tests.WobbleRun
 {
     /// <summary>
-    /// A remote player: a second copy of the game in its own load context (its own engine and
-    /// networking statics, as a second process would have), which joins the host and runs its
-    /// frames until told to stop. It follows the host into the race scene; everything the race
-    /// does is decided on the host.
+    /// A remote player: a second copy of the game in its own load context (see NetTest.StartPeer:
+    /// its own engine and networking statics, as a second process would have), which joins the
+    /// host and runs its frames until told to stop. It follows the host into the race scene;
+    /// everything the race does is decided on the host.
     /// </summary>
     public static class WobbleRunPeer
     {
@@ -38,15 +36,6 @@ namespace Game.Tests.WobbleRun
             {
                 client.Disconnect();
             }
-        }
-
-        /// <summary>
-        /// Starts a peer on its own thread; it runs until stop answers true.
-        /// </summary>
-        public static Task<string> Start(ushort port, string scenePath, Func<bool> stop)
-        {
-            MethodInfo run = Isolated.Load(typeof(WobbleRunPeer), nameof(RunClient));
-            return Task.Factory.StartNew(() => (string)run.Invoke(null, new object[] { (int)port, scenePath, stop }), TaskCreationOptions.LongRunning);
         }
     }
 }

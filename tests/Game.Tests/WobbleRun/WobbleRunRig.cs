@@ -90,7 +90,7 @@ namespace Game.Tests.WobbleRun
         public void AddRemotePlayer()
         {
             int before = host.GetPlayers().Count;
-            Task<string> peer = WobbleRunPeer.Start(port, ScenePath, () => stopPeers);
+            Task<string> peer = NetTest.StartPeer(typeof(WobbleRunPeer), nameof(WobbleRunPeer.RunClient), (int)port, ScenePath, (Func<bool>)(() => stopPeers));
             peers.Add(peer);
             if (!NetTest.Pump(() => host.GetPlayers().Count == before + 1, 10000))
             {
