@@ -10,7 +10,7 @@ using UnityEngine.SceneManagement;
 /// objects the first scene holds, then the frame loop until a frame count or until the game quits.
 /// Usage: Start [--frames N] [--data FOLDER]
 /// </summary>
-public static class Program
+public static partial class Program
 {
     public static int Main(string[] args)
     {
@@ -35,7 +35,7 @@ public static class Program
 
         RegisterResources();
         RegisterAddressables();
-        SceneManager.RegisterScene("Game/Scenes/MainMenu.unity");
+        RegisterScenes();
 
         // The first scene: the game instance (its required components come with it), the event
         // system the UI singletons look for in the scene, and the loading sequence; woken together.

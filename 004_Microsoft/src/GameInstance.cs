@@ -269,8 +269,11 @@ public class GameInstance : UnitySingleton<GameInstance>
         UpdateServerType(loadScene);
         
         // GetSceneData builds a fresh object here, so the unload request is separate from the one
-        // carrying the callback. For Invaild both calls pass null.
-        HawkSceneManager.UnloadSceneAsync(GetSceneData(loadScene));
+        // carrying the callback. Only the scene the game is in is unloaded first (a reload): a
+        // second request for a scene still loading (the exit button and the disconnect both load
+        // the main menu) must not unload it once it has loaded as the only scene.
+        if (GetActiveLoadScene() == loadScene)
+            HawkSceneManager.UnloadSceneAsync(GetSceneData(loadScene));
         HawkSceneManager.LoadSceneAsync(scenedata);
     }
     #endregion

@@ -93,11 +93,11 @@ public class UISaveSlotSelector : UIElement
 
         if (slotInfo != null)
         {
-            callback(slotInfo);
+            slotInfo.Load_Internal(callback);
         }
         else
         {
-            SaveGameManager.Instance.LoadOrCreateSlot(callback, saveSlot);
+            SaveGameManager.Instance.LoadOrCreateSlot(x => x.Load_Internal(callback), saveSlot);
         }
     }
 

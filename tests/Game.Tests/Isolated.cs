@@ -41,7 +41,11 @@ namespace Game.Tests
                 MethodInfo body = context.LoadFromAssemblyPath(testAssembly).GetType(type.FullName).GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
                 try
                 {
-                    body.Invoke(null, null);
+                    // Types named at run time (the save files' BinaryFormatter) resolve in this context too.
+                    using (context.EnterContextualReflection())
+                    {
+                        body.Invoke(null, null);
+                    }
                 }
                 catch (TargetInvocationException e)
                 {

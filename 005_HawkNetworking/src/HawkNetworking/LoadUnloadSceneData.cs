@@ -6,7 +6,7 @@ namespace HawkNetworking
     /// <summary>
     /// A scene load or unload request, sent between host and clients. The raw path is the
     /// project-relative path without extension (e.g. "Game/Scenes/MainMenu"); GetPath gives the
-    /// asset path ("Assets/Game/Scenes/MainMenu.unity") that the scene is loaded and found by.
+    /// address ("Game/Scenes/MainMenu.unity") that the scene is loaded and found by.
     /// </summary>
     public class LoadUnloadSceneData : IHawkMessage
     {
@@ -51,8 +51,7 @@ namespace HawkNetworking
                 return path;
             }
 
-            string assetPath = path.StartsWith("Assets/") ? path : "Assets/" + path;
-            return assetPath.EndsWith(".unity") ? assetPath : assetPath + ".unity";
+            return path.EndsWith(".unity") ? path : path + ".unity";
         }
 
         public string GetName()

@@ -18,7 +18,7 @@ namespace Game.Tests.Networking
     public static class ScenePeer
     {
         public const string ScenePathRaw = "Game/Scenes/NetTestScene";
-        public const string SceneAssetPath = "Assets/Game/Scenes/NetTestScene.unity";
+        public const string SceneAssetPath = "Game/Scenes/NetTestScene.unity";
 
         public static void RegisterTestScene()
         {

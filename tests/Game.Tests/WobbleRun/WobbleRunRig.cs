@@ -26,7 +26,7 @@ namespace Game.Tests.WobbleRun
     public sealed class WobbleRunRig : IDisposable
     {
         public const string SceneAddress = "Arcade/WobbleRun/Scenes/WobbleRun";
-        public const string ScenePath = "Assets/Arcade/WobbleRun/Scenes/WobbleRun.unity";
+        public const string ScenePath = "Arcade/WobbleRun/Scenes/WobbleRun.unity";
 
         public LiteNetworkManager host;
         public WobbleRunGamemode gamemode;

@@ -1,0 +1,218 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using ModWobblyLife;
+using ModWobblyLife.Network;
+using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+
+/// <summary>
+/// The scenes the game loads, as in-memory scenes (no scene files are written): each holds the
+/// objects that the game's code finds in it, in their plainest working form, built inactive and
+/// woken together as the engine wakes a loaded scene. Keys are the addresses the game loads them
+/// by: a scene's raw path with ".unity" (LoadUnloadSceneData.GetPath).
+/// </summary>
+public static partial class Program
+{
+    public const string MainMenuScene = "Game/Scenes/MainMenu.unity";
+    public const string WobblyIslandScene = "Game/Scenes/WobblyIsland.unity";
+    public const string ArcadeLobbyScene = "Arcade/ArcadeLobby/Scenes/ArcadeLobby.unity";
+    public const string SandboxScene = "Arcade/Sandbox/Scenes/Sandbox.unity";
+    public const string WobbleRunScene = "Arcade/WobbleRun/Scenes/WobbleRun.unity";
+
+    /// <summary>Registers every scene the game loads by address.</summary>
+    public static void RegisterScenes()
+    {
+        SceneManager.RegisterScene(MainMenuScene, scene => SceneManager.WakeSceneObjects(MainMenu().ToArray()));
+        SceneManager.RegisterScene(WobblyIslandScene, scene => SceneManager.WakeSceneObjects(WobblyIsland().ToArray()));
+        SceneManager.RegisterScene(ArcadeLobbyScene, scene => SceneManager.WakeSceneObjects(ArcadeLobby().ToArray()));
+        SceneManager.RegisterScene(SandboxScene, scene => SceneManager.WakeSceneObjects(Sandbox().ToArray()));
+        SceneManager.RegisterScene(WobbleRunScene, scene => SceneManager.WakeSceneObjects(WobbleRun().ToArray()));
+
+        // The island's chunk scenes that WorldManager loads around the players: empty here, as
+        // the art they hold is nothing the game's code looks up.
+        const int extent = 10;
+        for (int x = -extent; x < extent; x++)
+        {
+            for (int y = -extent; y < extent; y++)
+            {
+                SceneManager.RegisterScene("Game/Addressables/Scenes/WobblyIsland/Master_" + x + "," + y + ".unity");
+            }
+        }
+    }
+
+    /// <summary>
+    /// The main menu: its canvas with the menu and its buttons, the world canvas (solo, host,
+    /// tutorial, search), the arcade canvas (solo, host, search) and the menu camera with its
+    /// animator. The engine stand-in's animator runs no state machine, so the camera's states
+    /// show no canvas: all three canvases are shown from the start.
+    /// </summary>
+    public static List<GameObject> MainMenu()
+    {
+        var roots = new List<GameObject>();
+
+        GameObject cameraObject = SceneRoot("MainMenuCamera", roots);
+        MainMenuCamera camera = cameraObject.AddComponent<MainMenuCamera>();
+
+        GameObject menuCanvas = SceneRoot("MainMenu-Canvas", roots);
+        UIMainMenuCanvas canvas = menuCanvas.AddComponent<UIMainMenuCanvas>();
+        GameObject menuObject = SceneChild(menuCanvas, "MainMenu");
+        UIMainMenu menu = menuObject.AddComponent<UIMainMenu>();
+        GameObject content = SceneChild(menuObject, "Content");
+        Button play = MenuButton(content, "Play", menu.OnPlayButtonClicked);
+        MenuButton(content, "Arcade", menu.OnArcadeButtonClicked);
+        MenuButton(content, "Options", menu.OnOptionsButtonClicked);
+        Button quit = MenuButton(content, "Quit", menu.OnQuitButtonClicked);
+        SceneField(menu, "content", content);
+        SceneField(menu, "quitButton", quit.gameObject);
+        SceneField(menu, "firstSelected", play.gameObject);
+        SceneField(canvas, "uIMainMenu", menu);
+        SceneField(canvas, "mainMenuCamera", camera);
+
+        GameObject worldObject = SceneRoot("World-Canvas", roots);
+        UIMainMenuWorldCanvas world = worldObject.AddComponent<UIMainMenuWorldCanvas>();
+        Button solo = MenuButton(worldObject, "Solo", world.OnSoloButtonClicked);
+        MenuButton(worldObject, "Host", world.OnHostButtonClicked);
+        MenuButton(worldObject, "Tutorial", world.OnTutorialButtonClicked);
+        MenuButton(worldObject, "SearchGames", world.OnSearchGamesClicked);
+        MenuButton(worldObject, "Back", world.OnBackButtonClicked);
+        SceneField(world, "firstSelected", solo.gameObject);
+
+        GameObject arcadeObject = SceneRoot("Arcade-Canvas", roots);
+        UIMainMenuArcadeCanvas arcade = arcadeObject.AddComponent<UIMainMenuArcadeCanvas>();
+        Button arcadeSolo = MenuButton(arcadeObject, "Solo", arcade.OnSoloButtonClicked);
+        MenuButton(arcadeObject, "Host", arcade.OnHostButtonClicked);
+        MenuButton(arcadeObject, "SearchGames", arcade.OnSearchGamesClicked);
+        MenuButton(arcadeObject, "Back", arcade.OnBackButtonClicked);
+        SceneField(arcade, "firstSelected", arcadeSolo.gameObject);
+
+        return roots;
+    }
+
+    /// <summary>
+    /// The island: the free-roam gamemode with the players' start, the world manager that loads
+    /// the chunk scenes around the players, and the mission manager.
+    /// </summary>
+    public static List<GameObject> WobblyIsland()
+    {
+        var roots = new List<GameObject>();
+        FreemodeGamemode gamemode = SceneRoot("FreemodeGamemode", roots).AddComponent<FreemodeGamemode>();
+        SceneField(gamemode, "playerStartSpawnPoint", SceneChild(gamemode.gameObject, "PlayerStart").AddComponent<PlayerCharacterSpawnPoint>());
+        SceneRoot("WorldManager", roots).AddComponent<WorldManager>();
+        SceneRoot("WorldMissionManager", roots).AddComponent<WorldMissionManager>();
+        return roots;
+    }
+
+    /// <summary>The arcade lobby: its gamemode and spawn point.</summary>
+    public static List<GameObject> ArcadeLobby()
+    {
+        var roots = new List<GameObject>();
+        ArcadeLobbyGamemode gamemode = SceneRoot("ArcadeLobbyGamemode", roots).AddComponent<ArcadeLobbyGamemode>();
+        SceneField(gamemode, "spawnPoints", new[] { SceneChild(gamemode.gameObject, "Spawn").AddComponent<PlayerCharacterSpawnPoint>() });
+        return roots;
+    }
+
+    /// <summary>
+    /// The sandbox map: the mod's network manager with the sandbox's player controller and the
+    /// mod character, and the sandbox gamemode with its spawn point.
+    /// </summary>
+    public static List<GameObject> Sandbox()
+    {
+        var roots = new List<GameObject>();
+        SandboxPlayerController controller = ModPrefab<SandboxPlayerController>("SandboxPlayerController");
+        ModPlayerCharacter character = ModPrefab<ModPlayerCharacter>("ModPlayerCharacter");
+        SceneField(SceneRoot("ModNetworkManager", roots).AddComponent<ModNetworkManager>(), "networkPrefabs", new ModNetworkBehaviour[] { controller, character });
+
+        SandboxGamemode gamemode = SceneRoot("SandboxGamemode", roots).AddComponent<SandboxGamemode>();
+        SceneField(gamemode, "modPlayerControllerPrefab", controller);
+        SceneField(gamemode, "modPlayerCharacterPrefab", character);
+        SceneField(gamemode, "spawnPoint", SceneChild(gamemode.gameObject, "Spawn").AddComponent<ModPlayerCharacterSpawnPoint>());
+        return roots;
+    }
+
+    /// <summary>
+    /// The Wobble Run map: the mod's network manager with the race's player controller and
+    /// character and the podium, and the race gamemode with its intro camera, start spawn points
+    /// and the podium's place. The course is what a race's test builds.
+    /// </summary>
+    public static List<GameObject> WobbleRun()
+    {
+        var roots = new List<GameObject>();
+        WobbleRunPlayerController controller = ModPrefab<WobbleRunPlayerController>("WobbleRunPlayerController");
+        WobbleRunPlayerCharacter character = ModPrefab<WobbleRunPlayerCharacter>("WobbleRunPlayerCharacter");
+        WobbleRunWinningStage stage = ModPrefab<WobbleRunWinningStage>("WobbleRunWinningStage");
+        SceneField(SceneRoot("ModNetworkManager", roots).AddComponent<ModNetworkManager>(), "networkPrefabs", new ModNetworkBehaviour[] { controller, character, stage });
+
+        GameObject intro = SceneRoot("IntroCamera", roots);
+        intro.AddComponent<ModNetworkBehaviour>();
+        Animator introAnimator = intro.AddComponent<Animator>();
+        object introCamera = Activator.CreateInstance(typeof(WobbleRunGamemode).Assembly.GetType("WobbleRunCamera"));
+        SceneField(introCamera, "animator", introAnimator);
+        SceneField(introCamera, "cameraFocus", SceneChild(intro, "Focus").AddComponent<ModCameraFocus>());
+
+        WobbleRunGamemode gamemode = SceneRoot("WobbleRunGamemode", roots).AddComponent<WobbleRunGamemode>();
+        SceneField(gamemode, "modPlayerControllerPrefab", controller);
+        SceneField(gamemode, "modPlayerCharacterPrefab", character);
+        SceneField(gamemode, "introCamera", introCamera);
+        SceneField(gamemode, "defaultSpawnPoints", new[] { SceneChild(gamemode.gameObject, "Start").AddComponent<ModPlayerCharacterSpawnPoint>() });
+        SceneField(gamemode, "winningStagePrefab", stage);
+        SceneField(gamemode, "winningStageSpawn", SceneChild(gamemode.gameObject, "PodiumSpawn").transform);
+        return roots;
+    }
+
+    // ---- building scene objects ------------------------------------------------------------
+
+    /// <summary>A root object of a scene being built, inactive until the scene is woken.</summary>
+    private static GameObject SceneRoot(string name, List<GameObject> roots)
+    {
+        var go = new GameObject(name);
+        go.SetActive(false);
+        roots.Add(go);
+        return go;
+    }
+
+    private static GameObject SceneChild(GameObject parent, string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        return go;
+    }
+
+    /// <summary>A button whose click calls the given handler, as the scene's button event would.</summary>
+    private static Button MenuButton(GameObject parent, string name, UnityAction onClick)
+    {
+        Button button = SceneChild(parent, name).AddComponent<Button>();
+        button.onClick.AddListener(onClick);
+        return button;
+    }
+
+    /// <summary>
+    /// A mod's network prefab, with the asset id the mod's editor stamps on it: the same on every
+    /// copy of the game, so that host and clients find it by that id.
+    /// </summary>
+    private static T ModPrefab<T>(string name) where T : ModNetworkBehaviour
+    {
+        T behaviour = EngineLoop.NewPrefab(name, typeof(T)).GetComponent<T>();
+        behaviour.SetAssetId_Internal(new Guid(MD5.HashData(Encoding.UTF8.GetBytes(name))).ToString());
+        return behaviour;
+    }
+
+    /// <summary>Sets a serialised field, as the scene file would hold its value.</summary>
+    private static void SceneField(object target, string field, object value)
+    {
+        for (Type type = target.GetType(); type != null; type = type.BaseType)
+        {
+            FieldInfo info = type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+            if (info != null)
+            {
+                info.SetValue(target, value);
+                return;
+            }
+        }
+        throw new MissingFieldException(target.GetType().Name, field);
+    }
+}
