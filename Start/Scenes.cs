@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
-using System.Security.Cryptography;
-using System.Text;
 using ModWobblyLife;
 using ModWobblyLife.Network;
+using UnityEditor.Events;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.SceneManagement;
@@ -21,8 +19,10 @@ public static partial class Program
     public const string MainMenuScene = "Game/Scenes/MainMenu.unity";
     public const string WobblyIslandScene = "Game/Scenes/WobblyIsland.unity";
     public const string ArcadeLobbyScene = "Arcade/ArcadeLobby/Scenes/ArcadeLobby.unity";
-    public const string SandboxScene = "Arcade/Sandbox/Scenes/Sandbox.unity";
-    public const string WobbleRunScene = "Arcade/WobbleRun/Scenes/WobbleRun.unity";
+    public const string ArcadeLobbyPlayerControllerAddress = "Arcade/ArcadeLobby/Prefabs/Player/ArcadeLobbyPlayerController.prefab";
+
+    /// <summary>The lobby's player controller, a network prefab of the arcade (Start/Prefabs.cs).</summary>
+    private static GameObject arcadeLobbyPlayerController;
 
     /// <summary>Registers every scene the game loads by address.</summary>
     public static void RegisterScenes()
@@ -30,8 +30,8 @@ public static partial class Program
         SceneManager.RegisterScene(MainMenuScene, scene => SceneManager.WakeSceneObjects(MainMenu().ToArray()));
         SceneManager.RegisterScene(WobblyIslandScene, scene => SceneManager.WakeSceneObjects(WobblyIsland().ToArray()));
         SceneManager.RegisterScene(ArcadeLobbyScene, scene => SceneManager.WakeSceneObjects(ArcadeLobby().ToArray()));
-        SceneManager.RegisterScene(SandboxScene, scene => SceneManager.WakeSceneObjects(Sandbox().ToArray()));
-        SceneManager.RegisterScene(WobbleRunScene, scene => SceneManager.WakeSceneObjects(WobbleRun().ToArray()));
+        SceneManager.RegisterScene(SandboxSceneAddress + ".unity", scene => SceneManager.WakeSceneObjects(Sandbox().ToArray()));
+        SceneManager.RegisterScene(WobbleRunSceneAddress + ".unity", scene => SceneManager.WakeSceneObjects(WobbleRun().ToArray()));
 
         // The island's chunk scenes that WorldManager loads around the players: empty here, as
         // the art they hold is nothing the game's code looks up.
@@ -60,18 +60,18 @@ public static partial class Program
 
         GameObject menuCanvas = SceneRoot("MainMenu-Canvas", roots);
         UIMainMenuCanvas canvas = menuCanvas.AddComponent<UIMainMenuCanvas>();
-        GameObject menuObject = SceneChild(menuCanvas, "MainMenu");
+        GameObject menuObject = Part(menuCanvas, "MainMenu");
         UIMainMenu menu = menuObject.AddComponent<UIMainMenu>();
-        GameObject content = SceneChild(menuObject, "Content");
+        GameObject content = Part(menuObject, "Content");
         Button play = MenuButton(content, "Play", menu.OnPlayButtonClicked);
         MenuButton(content, "Arcade", menu.OnArcadeButtonClicked);
         MenuButton(content, "Options", menu.OnOptionsButtonClicked);
         Button quit = MenuButton(content, "Quit", menu.OnQuitButtonClicked);
-        SceneField(menu, "content", content);
-        SceneField(menu, "quitButton", quit.gameObject);
-        SceneField(menu, "firstSelected", play.gameObject);
-        SceneField(canvas, "uIMainMenu", menu);
-        SceneField(canvas, "mainMenuCamera", camera);
+        SetField(menu, "content", content);
+        SetField(menu, "quitButton", quit.gameObject);
+        SetField(menu, "firstSelected", play.gameObject);
+        SetField(canvas, "uIMainMenu", menu);
+        SetField(canvas, "mainMenuCamera", camera);
 
         GameObject worldObject = SceneRoot("World-Canvas", roots);
         UIMainMenuWorldCanvas world = worldObject.AddComponent<UIMainMenuWorldCanvas>();
@@ -80,7 +80,7 @@ public static partial class Program
         MenuButton(worldObject, "Tutorial", world.OnTutorialButtonClicked);
         MenuButton(worldObject, "SearchGames", world.OnSearchGamesClicked);
         MenuButton(worldObject, "Back", world.OnBackButtonClicked);
-        SceneField(world, "firstSelected", solo.gameObject);
+        SetField(world, "firstSelected", solo.gameObject);
 
         GameObject arcadeObject = SceneRoot("Arcade-Canvas", roots);
         UIMainMenuArcadeCanvas arcade = arcadeObject.AddComponent<UIMainMenuArcadeCanvas>();
@@ -88,7 +88,7 @@ public static partial class Program
         MenuButton(arcadeObject, "Host", arcade.OnHostButtonClicked);
         MenuButton(arcadeObject, "SearchGames", arcade.OnSearchGamesClicked);
         MenuButton(arcadeObject, "Back", arcade.OnBackButtonClicked);
-        SceneField(arcade, "firstSelected", arcadeSolo.gameObject);
+        SetField(arcade, "firstSelected", arcadeSolo.gameObject);
 
         return roots;
     }
@@ -101,18 +101,21 @@ public static partial class Program
     {
         var roots = new List<GameObject>();
         FreemodeGamemode gamemode = SceneRoot("FreemodeGamemode", roots).AddComponent<FreemodeGamemode>();
-        SceneField(gamemode, "playerStartSpawnPoint", SceneChild(gamemode.gameObject, "PlayerStart").AddComponent<PlayerCharacterSpawnPoint>());
+        GameObject playerStart = Part(gamemode.gameObject, "PlayerStart", typeof(PlayerCharacterSpawnPoint));
+        playerStart.transform.position = new Vector3(5f, 1f, 3f);
+        SetField(gamemode, "playerStartSpawnPoint", playerStart.GetComponent<PlayerCharacterSpawnPoint>());
         SceneRoot("WorldManager", roots).AddComponent<WorldManager>();
         SceneRoot("WorldMissionManager", roots).AddComponent<WorldMissionManager>();
         return roots;
     }
 
-    /// <summary>The arcade lobby: its gamemode and spawn point.</summary>
+    /// <summary>The arcade lobby: its gamemode, which spawns the lobby's player controller, and spawn point.</summary>
     public static List<GameObject> ArcadeLobby()
     {
         var roots = new List<GameObject>();
         ArcadeLobbyGamemode gamemode = SceneRoot("ArcadeLobbyGamemode", roots).AddComponent<ArcadeLobbyGamemode>();
-        SceneField(gamemode, "spawnPoints", new[] { SceneChild(gamemode.gameObject, "Spawn").AddComponent<PlayerCharacterSpawnPoint>() });
+        SetField(gamemode, "playerControllerPrefab", arcadeLobbyPlayerController.GetComponent<PlayerController>());
+        SetField(gamemode, "spawnPoints", new[] { Part(gamemode.gameObject, "Spawn").AddComponent<PlayerCharacterSpawnPoint>() });
         return roots;
     }
 
@@ -125,12 +128,12 @@ public static partial class Program
         var roots = new List<GameObject>();
         SandboxPlayerController controller = ModPrefab<SandboxPlayerController>("SandboxPlayerController");
         ModPlayerCharacter character = ModPrefab<ModPlayerCharacter>("ModPlayerCharacter");
-        SceneField(SceneRoot("ModNetworkManager", roots).AddComponent<ModNetworkManager>(), "networkPrefabs", new ModNetworkBehaviour[] { controller, character });
+        SetField(SceneRoot("ModNetworkManager", roots).AddComponent<ModNetworkManager>(), "networkPrefabs", new ModNetworkBehaviour[] { controller, character });
 
         SandboxGamemode gamemode = SceneRoot("SandboxGamemode", roots).AddComponent<SandboxGamemode>();
-        SceneField(gamemode, "modPlayerControllerPrefab", controller);
-        SceneField(gamemode, "modPlayerCharacterPrefab", character);
-        SceneField(gamemode, "spawnPoint", SceneChild(gamemode.gameObject, "Spawn").AddComponent<ModPlayerCharacterSpawnPoint>());
+        SetField(gamemode, "modPlayerControllerPrefab", controller);
+        SetField(gamemode, "modPlayerCharacterPrefab", character);
+        SetField(gamemode, "spawnPoint", Part(gamemode.gameObject, "Spawn").AddComponent<ModPlayerCharacterSpawnPoint>());
         return roots;
     }
 
@@ -145,22 +148,22 @@ public static partial class Program
         WobbleRunPlayerController controller = ModPrefab<WobbleRunPlayerController>("WobbleRunPlayerController");
         WobbleRunPlayerCharacter character = ModPrefab<WobbleRunPlayerCharacter>("WobbleRunPlayerCharacter");
         WobbleRunWinningStage stage = ModPrefab<WobbleRunWinningStage>("WobbleRunWinningStage");
-        SceneField(SceneRoot("ModNetworkManager", roots).AddComponent<ModNetworkManager>(), "networkPrefabs", new ModNetworkBehaviour[] { controller, character, stage });
+        SetField(SceneRoot("ModNetworkManager", roots).AddComponent<ModNetworkManager>(), "networkPrefabs", new ModNetworkBehaviour[] { controller, character, stage });
 
         GameObject intro = SceneRoot("IntroCamera", roots);
         intro.AddComponent<ModNetworkBehaviour>();
         Animator introAnimator = intro.AddComponent<Animator>();
         object introCamera = Activator.CreateInstance(typeof(WobbleRunGamemode).Assembly.GetType("WobbleRunCamera"));
-        SceneField(introCamera, "animator", introAnimator);
-        SceneField(introCamera, "cameraFocus", SceneChild(intro, "Focus").AddComponent<ModCameraFocus>());
+        SetField(introCamera, "animator", introAnimator);
+        SetField(introCamera, "cameraFocus", Part(intro, "Focus").AddComponent<ModCameraFocus>());
 
         WobbleRunGamemode gamemode = SceneRoot("WobbleRunGamemode", roots).AddComponent<WobbleRunGamemode>();
-        SceneField(gamemode, "modPlayerControllerPrefab", controller);
-        SceneField(gamemode, "modPlayerCharacterPrefab", character);
-        SceneField(gamemode, "introCamera", introCamera);
-        SceneField(gamemode, "defaultSpawnPoints", new[] { SceneChild(gamemode.gameObject, "Start").AddComponent<ModPlayerCharacterSpawnPoint>() });
-        SceneField(gamemode, "winningStagePrefab", stage);
-        SceneField(gamemode, "winningStageSpawn", SceneChild(gamemode.gameObject, "PodiumSpawn").transform);
+        SetField(gamemode, "modPlayerControllerPrefab", controller);
+        SetField(gamemode, "modPlayerCharacterPrefab", character);
+        SetField(gamemode, "introCamera", introCamera);
+        SetField(gamemode, "defaultSpawnPoints", new[] { Part(gamemode.gameObject, "Start").AddComponent<ModPlayerCharacterSpawnPoint>() });
+        SetField(gamemode, "winningStagePrefab", stage);
+        SetField(gamemode, "winningStageSpawn", Part(gamemode.gameObject, "PodiumSpawn").transform);
         return roots;
     }
 
@@ -175,18 +178,11 @@ public static partial class Program
         return go;
     }
 
-    private static GameObject SceneChild(GameObject parent, string name)
-    {
-        var go = new GameObject(name);
-        go.transform.SetParent(parent.transform, false);
-        return go;
-    }
-
-    /// <summary>A button whose click calls the given handler, as the scene's button event would.</summary>
+    /// <summary>A button whose click event calls the given handler, as a scene or prefab wires it.</summary>
     private static Button MenuButton(GameObject parent, string name, UnityAction onClick)
     {
-        Button button = SceneChild(parent, name).AddComponent<Button>();
-        button.onClick.AddListener(onClick);
+        Button button = Part(parent, name, typeof(Button)).GetComponent<Button>();
+        UnityEventTools.AddPersistentListener(button.onClick, onClick);
         return button;
     }
 
@@ -197,22 +193,7 @@ public static partial class Program
     private static T ModPrefab<T>(string name) where T : ModNetworkBehaviour
     {
         T behaviour = EngineLoop.NewPrefab(name, typeof(T)).GetComponent<T>();
-        behaviour.SetAssetId_Internal(new Guid(MD5.HashData(Encoding.UTF8.GetBytes(name))).ToString());
+        behaviour.SetAssetId_Internal(IdOf(name).ToString());
         return behaviour;
-    }
-
-    /// <summary>Sets a serialised field, as the scene file would hold its value.</summary>
-    private static void SceneField(object target, string field, object value)
-    {
-        for (Type type = target.GetType(); type != null; type = type.BaseType)
-        {
-            FieldInfo info = type.GetField(field, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
-            if (info != null)
-            {
-                info.SetValue(target, value);
-                return;
-            }
-        }
-        throw new MissingFieldException(target.GetType().Name, field);
     }
 }

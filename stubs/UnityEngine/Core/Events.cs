@@ -1,6 +1,8 @@
-// Stand-in for the Unity engine (UnityEngine.Events): UnityEvent and UnityAction, with listeners added at run time.
+// Stand-in for the Unity engine (UnityEngine.Events): UnityEvent and UnityAction, with listeners added at run time and
+// persistent calls (an object and a method name, as a scene or prefab stores a button's event) that copies carry along.
 using System;
 using System.Collections.Generic;
+using System.Reflection;
 
 namespace UnityEngine.Events
 {
@@ -28,7 +30,29 @@ namespace UnityEngine.Events
 
         public void RemoveAllListeners() => Calls.Clear();
 
-        public int GetPersistentEventCount() => 0;
+        [Serializable]
+        private sealed class PersistentCall
+        {
+            public Object m_Target;
+            public string m_MethodName;
+        }
+
+        // Serialised: an instantiated copy calls the copy's objects, as the engine remaps them.
+        [SerializeField] private List<PersistentCall> m_PersistentCalls = new List<PersistentCall>();
+
+        internal void AddPersistentCall(Object target, string methodName) => m_PersistentCalls.Add(new PersistentCall { m_Target = target, m_MethodName = methodName });
+
+        // Persistent calls run first, then those added at run time, as in the engine; a destroyed target is skipped.
+        protected void InvokePersistentCalls()
+        {
+            foreach (PersistentCall call in m_PersistentCalls.ToArray())
+            {
+                if (call.m_Target)
+                    call.m_Target.GetType().GetMethod(call.m_MethodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null)?.Invoke(call.m_Target, null);
+            }
+        }
+
+        public int GetPersistentEventCount() => m_PersistentCalls.Count;
     }
 
     [Serializable]
@@ -39,6 +63,7 @@ namespace UnityEngine.Events
 
         public void Invoke()
         {
+            InvokePersistentCalls();
             foreach (Delegate d in Snapshot()) ((UnityAction)d)();
         }
     }

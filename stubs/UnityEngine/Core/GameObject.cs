@@ -139,8 +139,9 @@ namespace UnityEngine
 
         private IEnumerable<Component> ComponentsInChildren(Type type, bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy && !IsAssetHierarchy) yield break;
+            // The object itself is always searched, as the engine does; includeInactive decides which children are.
             foreach (Component c in GetComponents(type)) yield return c;
+            if (!includeInactive && !activeInHierarchy && !IsAssetHierarchy) yield break;
             foreach (Transform child in m_Transform.m_Children.ToArray())
             {
                 if (!includeInactive && !child.gameObject.m_ActiveSelf) continue;

@@ -12,15 +12,12 @@ public class IslandStartTests
     [Fact]
     public void PlayingOfflineWithoutTheTutorialSpawnsThePlayerOnTheIsland() => Game.Tests.Isolated.Run(typeof(IslandStartTests), nameof(PlaysOffline));
 
-    private static readonly Vector3 SpawnPosition = new Vector3(5f, 1f, 3f);
-
     // Runs in a load context of its own: the boot leaves game statics behind, as a real start of the game would.
     private static void PlaysOffline()
     {
         string data = Path.Combine(Path.GetTempPath(), "island-test-" + Guid.NewGuid().ToString("N"));
         List<string> errors = CabinetKit.CaptureErrors();
         Program.Run(new[] { "--frames", "300", "--data", data });
-        RegisterIsland();
 
         // Play offline from the main menu; the game asks whether to play the tutorial.
         GameInstance.Instance.Play(false, LoadScene.WobblyIsland, WobblyNetworkFilter.Game);
@@ -40,31 +37,15 @@ public class IslandStartTests
         Assert.True(controller.GetPlayerControllerEmployment().CanWork());
         Assert.NotNull(controller.GetPlayerControllerInteractor());
         Assert.NotNull(controller.GetPlayerControllerPet());
-        Assert.True(Vector3.Distance(SpawnPosition, character.GetCenterFeetPosition()) < 0.001f);
+        Assert.True(Vector3.Distance(UnityEngine.Object.FindObjectOfType<PlayerCharacterSpawnPoint>().transform.position, character.GetCenterFeetPosition()) < 0.001f);
         PlayerBody body = character.GetPlayerBody();
         Assert.NotNull(body.GetLeftHand());
         Assert.NotNull(body.GetRightHand());
         Assert.NotNull(body.GetHead());
         Assert.NotNull(character.GetPlayerCharacterAnimController());
-        Assert.Equal("Assets/Game/Scenes/WobblyIsland.unity", SceneManager.GetActiveScene().path);
+        Assert.Equal(Program.WobblyIslandScene, SceneManager.GetActiveScene().path);
         Assert.Empty(errors);
 
         Directory.Delete(data, true);
-    }
-
-    /// <summary>The island's gamemode with the players' start spawn point, as the island scene holds them.</summary>
-    private static void RegisterIsland()
-    {
-        SceneManager.RegisterScene("Assets/Game/Scenes/WobblyIsland.unity", scene =>
-        {
-            var gamemode = new GameObject("FreemodeGamemode");
-            gamemode.SetActive(false);
-            GameObject spawn = CabinetKit.Child(gamemode, "PlayerStart", SpawnPosition);
-            CabinetKit.Set(gamemode.AddComponent<FreemodeGamemode>(), "playerStartSpawnPoint", spawn.AddComponent<PlayerCharacterSpawnPoint>());
-            var world = new GameObject("WorldManager");
-            world.SetActive(false);
-            CabinetKit.Set(world.AddComponent<WorldManager>(), "worldSizeExtent", 0u);
-            SceneManager.WakeSceneObjects(gamemode, world);
-        });
     }
 }

@@ -1,62 +1,105 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
-using Game.Tests.Networking;
+using Game.Tests.Cabinets;
+using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 using Xunit;
-using Xunit.Abstractions;
 
-public class StartFlowTests
+namespace Game.Tests.Start
 {
-    [Fact]
-    public void Explore() => Game.Tests.Isolated.Run(typeof(StartFlowTests), nameof(ExploreBody));
-
-    private static void ExploreBody()
+    /// <summary>
+    /// A player at the main menu, from the start: the boot through Program.Run, then the menus'
+    /// buttons clicked through the event system as a pointer clicks them.
+    /// </summary>
+    public static class MenuPlayer
     {
-        string data = Path.Combine(Path.GetTempPath(), "flow-test-" + Guid.NewGuid().ToString("N"));
-        NetTest.CaptureErrors();
-        Program.Run(new[] { "--frames", "600", "--data", data });
-        Console.WriteLine("SCENE " + SceneManager.GetActiveScene().path + " errors: " + string.Join(" | ", NetTest.Errors));
-        Press("MainMenu-Canvas/MainMenu/Content/Play");
-        Press("World-Canvas/Solo");
-        NetTest.PumpFrames(30);
-        Console.WriteLine("after solo errors: " + string.Join(" | ", NetTest.Errors));
-        typeof(GameInstance).GetField("tutorialMissionid", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).SetValue(GameInstance.Instance, Guid.NewGuid().ToString());
-        SaveGameManager.Instance.SetActiveSlot(x => { }, 1);
-        NetTest.PumpFrames(10);
-        GameInstance.Instance.Play(false, LoadScene.WobblyIsland, WobblyNetworkFilter.Game, true);
-        NetTest.PumpFrames(300);
-        Console.WriteLine("SCENE " + SceneManager.GetActiveScene().path + " scenes " + SceneManager.sceneCount + " errors: " + string.Join(" | ", NetTest.Errors));
-        foreach (var b in UnityEngine.Object.FindObjectsOfType<PlayerController>()) Console.WriteLine("PC " + PathOf(b.transform));
-        foreach (var b in UnityEngine.Object.FindObjectsOfType<PlayerCharacter>()) Console.WriteLine("CH " + PathOf(b.transform) + b.transform.position);
-        NetTest.CaptureErrors();
-        Application.logMessageReceived += (c, st, t) => Console.WriteLine("LOG " + t + " " + c + (t == LogType.Error ? st : ""));
-        WobblyNetworkManager.Instance?.Disconnect();
-        GameInstance.Instance.Load(LoadScene.MainMenu);
-        NetTest.PumpFrames(300);
-        Console.WriteLine("SCENE " + SceneManager.GetActiveScene().path + " scenes " + SceneManager.sceneCount + " errors: " + string.Join(" | ", NetTest.Errors));
-        foreach (var b in UnityEngine.Object.FindObjectsOfType<Button>()) Console.WriteLine("BUTTON " + PathOf(b.transform));
-        NetTest.CaptureErrors();
-        Press("MainMenu-Canvas/MainMenu/Content/Arcade");
-        Press("Arcade-Canvas/Host");
-        NetTest.PumpFrames(30);
-        SaveGameManager.Instance.SetActiveSlot(x => { }, 1);
-        NetTest.PumpFrames(10);
-        GameInstance.Instance.Play(true, LoadScene.Arcade_Lobby, WobblyNetworkFilter.Arcade);
-        NetTest.PumpFrames(300);
-        Console.WriteLine("SCENE " + SceneManager.GetActiveScene().path + " scenes " + SceneManager.sceneCount + " errors: " + string.Join(" | ", NetTest.Errors));
-        
+        /// <summary>Boots the game to the main menu; returns the errors logged from the boot on.</summary>
+        public static List<string> Boot(string data)
+        {
+            List<string> errors = CabinetKit.CaptureErrors();
+            Program.Run(new[] { "--frames", "300", "--data", data });
+            return errors;
+        }
+
+        /// <summary>Waits until the button can be clicked (shown and interactable), then clicks it.</summary>
+        public static void Press(Button button)
+        {
+            Assert.True(EngineLoop.RunUntil(() => button && button.IsActive() && button.IsInteractable(), 300), "the button " + (button ? button.name : "") + " cannot be clicked");
+            ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+            EngineLoop.Run(2);
+        }
+
+        public static void Press(string path)
+        {
+            GameObject button = GameObject.Find(path);
+            Assert.True(button, "no button " + path);
+            Press(button.GetComponent<Button>());
+        }
+
+        /// <summary>Picks the first world in the world list (a new one when empty) and its first player.</summary>
+        public static void PickWorldAndPlayer()
+        {
+            UISaveSlotButton world = null;
+            Assert.True(EngineLoop.RunUntil(() => (world = UnityEngine.Object.FindObjectOfType<UISaveSlotButton>()) != null, 60), "no world to pick");
+            Press(CabinetKit.Get<Button>(world, "button"));
+            UISavePlayerSlot player = null;
+            Assert.True(EngineLoop.RunUntil(() => (player = UnityEngine.Object.FindObjectOfType<UISavePlayerSlot>()) != null, 60), "no player to pick");
+            Press(player.GetComponent<Button>());
+        }
+
+        /// <summary>Answers No to the prompt that asks whether to play the tutorial.</summary>
+        public static void DeclineTutorial()
+        {
+            string no = UnitySingleton<PersistentContentManager>.Instance.GetErrorData().ui_no.GetLocalizedString();
+            UIGenericPrompt prompt = CabinetKit.Get<UIGenericPrompt>(UIPromptsCanvas.Instance, "genericPrompt");
+            Assert.True(EngineLoop.RunUntil(() => prompt.IsShowing(), 60), "no tutorial prompt");
+            GameObject button = CabinetKit.Get<List<GameObject>>(prompt, "buttons").Find(x => x.GetComponentInChildren<TextMeshProUGUI>().text == no);
+            Press(button.GetComponent<Button>());
+        }
     }
 
-    static string PathOf(Transform t) => t.parent == null ? t.name : PathOf(t.parent) + "/" + t.name;
-
-    private static void Press(string path)
+    public class StartFlowTests
     {
-        GameObject go = GameObject.Find(path);
-        Assert.True(go != null, "no " + path);
-        ExecuteEvents.Execute(go, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
-        NetTest.PumpFrames(2);
+        [Fact]
+        public void PlayingSoloFromTheMainMenuReachesTheIslandAndExitingReturnsToTheMenu() => Isolated.Run(typeof(StartFlowTests), nameof(SoloOnTheIslandAndBack));
+
+        private static void SoloOnTheIslandAndBack()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "start-flow-" + Guid.NewGuid().ToString("N"));
+            List<string> errors = MenuPlayer.Boot(data);
+            Assert.True(UnityEngine.Object.FindObjectOfType<UIMainMenu>().IsShowing());
+
+            MenuPlayer.Press("MainMenu-Canvas/MainMenu/Content/Play");
+            MenuPlayer.Press("World-Canvas/Solo");
+            MenuPlayer.PickWorldAndPlayer();
+            MenuPlayer.DeclineTutorial();
+
+            PlayerCharacter character = null;
+            Assert.True(EngineLoop.RunUntil(() => (character = UnityEngine.Object.FindObjectOfType<PlayerCharacter>()) && character.GetPlayerController() && character.GetPlayerController().GetPlayerBasedUI(), 1200), "no player on the island: " + string.Join(" | ", errors));
+            Assert.Equal(Program.WobblyIslandScene, SceneManager.GetActiveScene().path);
+            Assert.Equal(1, SaveGameManager.Instance.GetActiveSlotData().GetSaveSlot());
+            Assert.True(Vector3.Distance(UnityEngine.Object.FindObjectOfType<PlayerCharacterSpawnPoint>().transform.position, character.GetCenterFeetPosition()) < 0.001f);
+            // The chunk scenes around the player are loaded with it.
+            Assert.True(EngineLoop.RunUntil(() => SceneManager.GetSceneByName("Master_0,0").isLoaded, 600));
+
+            // Pause, and exit to the main menu.
+            Rewired.Player player = character.GetPlayerController().GetPlayerControllerInputManager().GetRewiredPlayer();
+            player.SetButtonStandIn("UIPause", true);
+            EngineLoop.Run(2);
+            player.SetButtonStandIn("UIPause", false);
+            Assert.True(UnitySingleton<UIPauseMenuCanvas>.Instance.IsShowing());
+            MenuPlayer.Press(UnitySingleton<UIPauseMenuCanvas>.Instance.transform.Find("Exit").GetComponent<Button>());
+
+            Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().path == Program.MainMenuScene && UnityEngine.Object.FindObjectOfType<UIMainMenu>() && UnityEngine.Object.FindObjectOfType<UIMainMenu>().IsShowing(), 600));
+            EngineLoop.Run(60);
+            Assert.Null(UnityEngine.Object.FindObjectOfType<PlayerCharacter>());
+            Assert.Empty(errors);
+
+            Directory.Delete(data, true);
+        }
     }
 }
