@@ -128,9 +128,9 @@ public class UISaveSlotButton : UIElement
         {
 	        try
 	        {
-		        // Raw data must match exactly 256x256 in ARGB32, which is 262144 bytes. A load
-		        // error is logged and leaves the image as it was.
-		        smallTexture = new Texture2D(256,256, TextureFormat.ARGB32, false);
+		        // The data is the save's screenshot as the gameplay camera takes it: raw 256x256
+		        // RGB24 pixels, 196608 bytes. A load error is logged and leaves the image as it was.
+		        smallTexture = new Texture2D(256,256, TextureFormat.RGB24, false);
                 smallTexture.LoadRawTextureData(slotInfo.smallImageData);
 		        smallTexture.Apply();
 		        if (loadImage)

@@ -34,6 +34,10 @@ namespace Game.Tests
         /// <summary>Runs the static method <paramref name="method"/> of <paramref name="type"/> in a fresh context.</summary>
         public static void Run(Type type, string method)
         {
+            // The save files' BinaryFormatter caches the types it resolves by name for the whole
+            // process; a fresh start resolves them in its own context.
+            (typeof(System.Runtime.Serialization.Formatters.Binary.BinaryFormatter).Assembly.GetType("System.Runtime.Serialization.Formatters.Binary.NameCache")
+                ?.GetField("s_ht", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null) as System.Collections.IDictionary)?.Clear();
             string testAssembly = type.Assembly.Location;
             var context = new Context(Path.GetDirectoryName(testAssembly));
             try

@@ -29,7 +29,7 @@ namespace Game.Tests.Engine
     /// </summary>
     public class EngineStandInTests
     {
-        private const BindingFlags Static = BindingFlags.Static | BindingFlags.NonPublic;
+        private const BindingFlags Static = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
         [Fact]
         public void BlankErrorDataShowsTheDeleteSavePromptsAndTheirButtonsAnswer() => Isolated.Run(typeof(EngineStandInTests), nameof(DeleteSavePrompts));

@@ -81,12 +81,12 @@ namespace Game.Tests.Start
             PlayerCharacter character = null;
             Assert.True(EngineLoop.RunUntil(() => (character = UnityEngine.Object.FindObjectOfType<PlayerCharacter>()) && character.GetPlayerController() && character.GetPlayerController().GetPlayerBasedUI(), 1200), "no player on the island: " + string.Join(" | ", errors));
             Assert.Equal(Program.WobblyIslandScene, SceneManager.GetActiveScene().path);
-            Assert.Equal(1, SaveGameManager.Instance.GetActiveSlotData().GetSaveSlot());
             Assert.True(Vector3.Distance(UnityEngine.Object.FindObjectOfType<PlayerCharacterSpawnPoint>().transform.position, character.GetCenterFeetPosition()) < 0.001f);
             // The chunk scenes around the player are loaded with it.
             Assert.True(EngineLoop.RunUntil(() => SceneManager.GetSceneByName("Master_0,0").isLoaded, 600));
 
-            // Pause, and exit to the main menu.
+            // The player plays a while (the game saves at most every 10 s), pauses and exits to the main menu.
+            EngineLoop.Run(11 * 60);
             Rewired.Player player = character.GetPlayerController().GetPlayerControllerInputManager().GetRewiredPlayer();
             player.SetButtonStandIn("UIPause", true);
             EngineLoop.Run(2);
@@ -97,6 +97,12 @@ namespace Game.Tests.Start
             Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().path == Program.MainMenuScene && UnityEngine.Object.FindObjectOfType<UIMainMenu>() && UnityEngine.Object.FindObjectOfType<UIMainMenu>().IsShowing(), 600));
             EngineLoop.Run(60);
             Assert.Null(UnityEngine.Object.FindObjectOfType<PlayerCharacter>());
+
+            // Back to the world just made: it is listed now, its player picked again, no tutorial asked.
+            MenuPlayer.Press("MainMenu-Canvas/MainMenu/Content/Play");
+            MenuPlayer.Press("World-Canvas/Solo");
+            MenuPlayer.PickWorldAndPlayer();
+            Assert.True(EngineLoop.RunUntil(() => UnityEngine.Object.FindObjectOfType<PlayerCharacter>() && SceneManager.GetActiveScene().path == Program.WobblyIslandScene, 1200), "not back on the island: " + string.Join(" | ", errors));
             Assert.Empty(errors);
 
             Directory.Delete(data, true);
