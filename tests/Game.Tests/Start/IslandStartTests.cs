@@ -37,7 +37,8 @@ public class IslandStartTests
         Assert.True(controller.GetPlayerControllerEmployment().CanWork());
         Assert.NotNull(controller.GetPlayerControllerInteractor());
         Assert.NotNull(controller.GetPlayerControllerPet());
-        Assert.True(Vector3.Distance(UnityEngine.Object.FindObjectOfType<PlayerCharacterSpawnPoint>().transform.position, character.GetCenterFeetPosition()) < 0.001f);
+        PlayerCharacterSpawnPoint start = CabinetKit.Get<PlayerCharacterSpawnPoint>(UnityEngine.Object.FindObjectOfType<FreemodeGamemode>(), "playerStartSpawnPoint");
+        Assert.True(Vector3.Distance(start.GetSpawnTransform().position, character.GetCenterFeetPosition()) < 0.001f);
         PlayerBody body = character.GetPlayerBody();
         Assert.NotNull(body.GetLeftHand());
         Assert.NotNull(body.GetRightHand());

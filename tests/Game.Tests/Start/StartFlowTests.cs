@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using Game.Tests.Cabinets;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
@@ -51,14 +50,12 @@ namespace Game.Tests.Start
             Press(player.GetComponent<Button>());
         }
 
-        /// <summary>Answers No to the prompt that asks whether to play the tutorial.</summary>
+        /// <summary>Answers No (the second of Yes and No) to the prompt that asks whether to play the tutorial.</summary>
         public static void DeclineTutorial()
         {
-            string no = UnitySingleton<PersistentContentManager>.Instance.GetErrorData().ui_no.GetLocalizedString();
             UIGenericPrompt prompt = CabinetKit.Get<UIGenericPrompt>(UIPromptsCanvas.Instance, "genericPrompt");
             Assert.True(EngineLoop.RunUntil(() => prompt.IsShowing(), 60), "no tutorial prompt");
-            GameObject button = CabinetKit.Get<List<GameObject>>(prompt, "buttons").Find(x => x.GetComponentInChildren<TextMeshProUGUI>().text == no);
-            Press(button.GetComponent<Button>());
+            Press(CabinetKit.Get<List<GameObject>>(prompt, "buttons")[1].GetComponent<Button>());
         }
     }
 
