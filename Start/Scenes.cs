@@ -46,7 +46,7 @@ public static partial class Program
     }
 
     /// <summary>
-    /// The main menu: its canvas with the menu and its buttons, the world canvas (solo, host,
+    /// The main menu: its canvas with the menu, its buttons and IP field, the world canvas (solo, host,
     /// tutorial, search), the arcade canvas (solo, host, search) and the menu camera with its
     /// animator. The engine stand-in's animator runs no state machine, so the camera's states
     /// show no canvas: all three canvases are shown from the start.
@@ -67,6 +67,9 @@ public static partial class Program
         MenuButton(content, "Arcade", menu.OnArcadeButtonClicked);
         MenuButton(content, "Options", menu.OnOptionsButtonClicked);
         Button quit = MenuButton(content, "Quit", menu.OnQuitButtonClicked);
+        // A development build's IP field and the local join button beside it.
+        SetField(menu, "ipInputDev", Part(content, "IpInputDev", typeof(InputField)).GetComponent<InputField>());
+        MenuButton(content, "LocalJoin", menu.OnLocalJoinButtonClicked);
         SetField(menu, "content", content);
         SetField(menu, "quitButton", quit.gameObject);
         SetField(menu, "firstSelected", play.gameObject);

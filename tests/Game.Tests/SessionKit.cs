@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using Game.Tests.Cabinets;
 using Game.Tests.Networking;
 using HawkNetworking;
+using TMPro;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
+using UnityEngine.UI;
 
 namespace Game.Tests
 {
@@ -41,6 +43,13 @@ namespace Game.Tests
         public static T Registered<T>(string address) where T : UnityEngine.Object
         {
             return Addressables.LoadAssetAsync<T>(address).WaitForCompletion();
+        }
+
+        /// <summary>The buttons of the prompt the host is shown.</summary>
+        public static List<GameObject> PromptButtons()
+        {
+            UIGenericPrompt generic = CabinetKit.Get<UIGenericPrompt>(UnitySingleton<UIPromptsCanvas>.Instance, "genericPrompt");
+            return generic && generic.IsShowing() ? CabinetKit.Get<List<GameObject>>(generic, "buttons") : new List<GameObject>();
         }
 
         /// <summary>

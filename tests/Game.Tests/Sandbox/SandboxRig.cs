@@ -43,12 +43,14 @@ namespace Game.Tests.Sandbox
         private Type previousManagerType;
         private GameObject worldPrefab;
 
-        public static SandboxRig Build(bool withClient = false, bool withWorldMenus = true)
+        /// <param name="playerComponents">More components of the player's controller (an island
+        /// job's player has its employment).</param>
+        public static SandboxRig Build(bool withClient = false, bool withWorldMenus = true, params Type[] playerComponents)
         {
             var rig = new SandboxRig();
             try
             {
-                rig.Build_Internal(withClient, withWorldMenus);
+                rig.Build_Internal(withClient, withWorldMenus, playerComponents);
             }
             catch
             {
@@ -58,7 +60,7 @@ namespace Game.Tests.Sandbox
             return rig;
         }
 
-        private void Build_Internal(bool withClient, bool withWorldMenus)
+        private void Build_Internal(bool withClient, bool withWorldMenus, Type[] playerComponents)
         {
             EngineLoop.Reset();
             Addressables.ResetRegistry();
@@ -75,7 +77,7 @@ namespace Game.Tests.Sandbox
             Program.RegisterResources();
             Program.RegisterAddressables();
             RegisterStrings();
-            RegisterContent(withWorldMenus);
+            RegisterContent(withWorldMenus, playerComponents);
 
             ushort port = NetTest.FreePort();
             host = NetTest.NewManager("Host", "HostPlayer");
@@ -247,7 +249,7 @@ namespace Game.Tests.Sandbox
             return SessionKit.NetworkPrefab(address, components);
         }
 
-        private void RegisterContent(bool worldMenus)
+        private void RegisterContent(bool worldMenus, Type[] playerComponents)
         {
             // A prop: a networked object with a solid box 3 deep and 1 tall.
             GameObject prop = NetworkPrefab("Arcade/Sandbox/Prefabs/Props/Crate.prefab", typeof(StaticObject));
@@ -286,6 +288,10 @@ namespace Game.Tests.Sandbox
             // carries the sandbox canvas with it as its sandbox UI.
             CabinetKit.Set(SessionKit.Registered<GameObject>(SandboxManagerAddress).GetComponent<SandboxManager>(), "categories", new[] { category });
             GameObject controller = SessionKit.Registered<GameObject>("Arcade/Generic/Prefabs/Player/Controller/ModdablePlayerController.prefab");
+            foreach (Type type in playerComponents)
+            {
+                controller.AddComponent(type);
+            }
             CabinetKit.Set(controller.GetComponent<ModdablePlayerController>(), "sandboxUIPrefab", NewCanvasPrefab(category));
 
             // The world's day-night cycle with its weather, each with its sandbox menu beside it.

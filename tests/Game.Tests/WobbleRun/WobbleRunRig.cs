@@ -285,13 +285,6 @@ namespace Game.Tests.WobbleRun
             return ts.Minutes + ":" + ts.Seconds.ToString("D2") + ".<size=60%>" + ts.Milliseconds.ToString("D3") + "</size>";
         }
 
-        /// <summary>The buttons of the prompt the host is shown.</summary>
-        public List<GameObject> PromptButtons()
-        {
-            UIGenericPrompt generic = CabinetKit.Get<UIGenericPrompt>(UnitySingleton<UIPromptsCanvas>.Instance, "genericPrompt");
-            return generic && generic.IsShowing() ? CabinetKit.Get<List<GameObject>>(generic, "buttons") : new List<GameObject>();
-        }
-
         /// <summary>
         /// The moment the host player's finish countdown runs out, as its HUD counts to it; 0
         /// while none is shown.
