@@ -57,7 +57,7 @@ namespace Game.Tests
         public GameObject[] Load(params GameObject[] place)
         {
             var instances = new GameObject[place.Length];
-            SceneManager.RegisterScene("Assets/" + PlaceAddress + ".unity", scene =>
+            SceneManager.RegisterScene(PlaceAddress + ".unity", scene =>
             {
                 for (int i = 0; i < place.Length; i++)
                 {

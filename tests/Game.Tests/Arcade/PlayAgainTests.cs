@@ -38,7 +38,7 @@ namespace Game.Tests.Arcade
             CabinetKit.Set(modes, "modeDatas", new[] { mode });
             Addressables.Register("Arcade/ArcadeLobby/ScriptableObject/AllArcadeOfficalModeData.asset", modes);
             // The lobby, with its lobby screen; the mode's map.
-            SceneManager.RegisterScene("Assets/Arcade/ArcadeLobby/Scenes/ArcadeLobby.unity", scene =>
+            SceneManager.RegisterScene("Arcade/ArcadeLobby/Scenes/ArcadeLobby.unity", scene =>
             {
                 var lobbyScreen = new GameObject("ArcadeLobby");
                 lobbyScreen.SetActive(false);
@@ -46,7 +46,7 @@ namespace Game.Tests.Arcade
                 SceneManager.WakeSceneObjects(lobbyScreen);
             });
             int launches = 0;
-            SceneManager.RegisterScene("Assets/" + ModeAddress + ".unity", scene => launches++);
+            SceneManager.RegisterScene(ModeAddress + ".unity", scene => launches++);
             session.Start();
             UnitySingleton<GameInstance>.Instance.Load(LoadScene.Arcade_Lobby);
             Assert.True(NetTest.Pump(() => Object.FindObjectOfType<ArcadeLobby>()), string.Join("\n", session.errors));
