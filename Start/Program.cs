@@ -41,7 +41,7 @@ public static partial class Program
 
         RegisterResources();
         RegisterAddressables();
-        SceneManager.RegisterScene("Game/Scenes/MainMenu.unity");
+        RegisterScenes();
 
         // The first scene: the game instance (its required components come with it), the event
         // system the UI singletons look for in the scene, and the loading sequence; woken together.

@@ -18,12 +18,6 @@ public class IslandStartTests
         string data = Path.Combine(Path.GetTempPath(), "island-test-" + Guid.NewGuid().ToString("N"));
         List<string> errors = CabinetKit.CaptureErrors();
         Program.Run(new[] { "--frames", "300", "--data", data });
-        string island = GameInstance.Instance.GetSceneData(LoadScene.WobblyIsland).GetPath();
-        if (SceneUtility.GetBuildIndexByScenePath(island) < 0)
-        {
-            // Until the start's scenes hold the island.
-            RegisterIsland(island);
-        }
 
         // Play offline from the main menu; the game asks whether to play the tutorial.
         GameInstance.Instance.Play(false, LoadScene.WobblyIsland, WobblyNetworkFilter.Game);
@@ -50,25 +44,9 @@ public class IslandStartTests
         Assert.NotNull(body.GetRightHand());
         Assert.NotNull(body.GetHead());
         Assert.NotNull(character.GetPlayerCharacterAnimController());
-        Assert.Equal(island, SceneManager.GetActiveScene().path);
+        Assert.Equal(Program.WobblyIslandScene, SceneManager.GetActiveScene().path);
         Assert.Empty(errors);
 
         Directory.Delete(data, true);
-    }
-
-    /// <summary>The island's gamemode with the players' start spawn point, as the island scene holds them.</summary>
-    private static void RegisterIsland(string island)
-    {
-        SceneManager.RegisterScene(island, scene =>
-        {
-            var gamemode = new GameObject("FreemodeGamemode");
-            gamemode.SetActive(false);
-            GameObject spawn = CabinetKit.Child(gamemode, "PlayerStart", new Vector3(5f, 1f, 3f));
-            CabinetKit.Set(gamemode.AddComponent<FreemodeGamemode>(), "playerStartSpawnPoint", spawn.AddComponent<PlayerCharacterSpawnPoint>());
-            var world = new GameObject("WorldManager");
-            world.SetActive(false);
-            CabinetKit.Set(world.AddComponent<WorldManager>(), "worldSizeExtent", 0u);
-            SceneManager.WakeSceneObjects(gamemode, world);
-        });
     }
 }

@@ -1,0 +1,108 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Game.Tests.Cabinets;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests.Start
+{
+    /// <summary>
+    /// A player at the main menu, from the start: the boot through Program.Run, then the menus'
+    /// buttons clicked through the event system as a pointer clicks them.
+    /// </summary>
+    public static class MenuPlayer
+    {
+        /// <summary>Boots the game to the main menu; returns the errors logged from the boot on.</summary>
+        public static List<string> Boot(string data)
+        {
+            List<string> errors = CabinetKit.CaptureErrors();
+            Program.Run(new[] { "--frames", "300", "--data", data });
+            return errors;
+        }
+
+        /// <summary>Waits until the button can be clicked (shown and interactable), then clicks it.</summary>
+        public static void Press(Button button)
+        {
+            Assert.True(EngineLoop.RunUntil(() => button && button.IsActive() && button.IsInteractable(), 300), "the button " + (button ? button.name : "") + " cannot be clicked");
+            ExecuteEvents.Execute(button.gameObject, new PointerEventData(EventSystem.current), ExecuteEvents.pointerClickHandler);
+            EngineLoop.Run(2);
+        }
+
+        public static void Press(string path)
+        {
+            GameObject button = GameObject.Find(path);
+            Assert.True(button, "no button " + path);
+            Press(button.GetComponent<Button>());
+        }
+
+        /// <summary>Picks the first world in the world list (a new one when empty) and its first player.</summary>
+        public static void PickWorldAndPlayer()
+        {
+            UISaveSlotButton world = null;
+            Assert.True(EngineLoop.RunUntil(() => (world = UnityEngine.Object.FindObjectOfType<UISaveSlotButton>()) != null, 60), "no world to pick");
+            Press(CabinetKit.Get<Button>(world, "button"));
+            UISavePlayerSlot player = null;
+            Assert.True(EngineLoop.RunUntil(() => (player = UnityEngine.Object.FindObjectOfType<UISavePlayerSlot>()) != null, 60), "no player to pick");
+            Press(player.GetComponent<Button>());
+        }
+
+        /// <summary>Answers No (the second of Yes and No) to the prompt that asks whether to play the tutorial.</summary>
+        public static void DeclineTutorial()
+        {
+            UIGenericPrompt prompt = CabinetKit.Get<UIGenericPrompt>(UIPromptsCanvas.Instance, "genericPrompt");
+            Assert.True(EngineLoop.RunUntil(() => prompt.IsShowing(), 60), "no tutorial prompt");
+            Press(CabinetKit.Get<List<GameObject>>(prompt, "buttons")[1].GetComponent<Button>());
+        }
+    }
+
+    public class StartFlowTests
+    {
+        [Fact]
+        public void PlayingSoloFromTheMainMenuReachesTheIslandAndExitingReturnsToTheMenu() => Isolated.Run(typeof(StartFlowTests), nameof(SoloOnTheIslandAndBack));
+
+        private static void SoloOnTheIslandAndBack()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "start-flow-" + Guid.NewGuid().ToString("N"));
+            List<string> errors = MenuPlayer.Boot(data);
+            Assert.True(UnityEngine.Object.FindObjectOfType<UIMainMenu>().IsShowing());
+
+            MenuPlayer.Press("MainMenu-Canvas/MainMenu/Content/Play");
+            MenuPlayer.Press("World-Canvas/Solo");
+            MenuPlayer.PickWorldAndPlayer();
+            MenuPlayer.DeclineTutorial();
+
+            PlayerCharacter character = null;
+            Assert.True(EngineLoop.RunUntil(() => (character = UnityEngine.Object.FindObjectOfType<PlayerCharacter>()) && character.GetPlayerController() && character.GetPlayerController().GetPlayerBasedUI(), 1200), "no player on the island: " + string.Join(" | ", errors));
+            Assert.Equal(Program.WobblyIslandScene, SceneManager.GetActiveScene().path);
+            Assert.True(Vector3.Distance(UnityEngine.Object.FindObjectOfType<PlayerCharacterSpawnPoint>().transform.position, character.GetCenterFeetPosition()) < 0.001f);
+            // The chunk scenes around the player are loaded with it.
+            Assert.True(EngineLoop.RunUntil(() => SceneManager.GetSceneByName("Master_0,0").isLoaded, 600));
+
+            // The player plays a while (the game saves at most every 10 s), pauses and exits to the main menu.
+            EngineLoop.Run(11 * 60);
+            Rewired.Player player = character.GetPlayerController().GetPlayerControllerInputManager().GetRewiredPlayer();
+            player.SetButtonStandIn("UIPause", true);
+            EngineLoop.Run(2);
+            player.SetButtonStandIn("UIPause", false);
+            Assert.True(UnitySingleton<UIPauseMenuCanvas>.Instance.IsShowing());
+            MenuPlayer.Press(UnitySingleton<UIPauseMenuCanvas>.Instance.transform.Find("Exit").GetComponent<Button>());
+
+            Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().path == Program.MainMenuScene && UnityEngine.Object.FindObjectOfType<UIMainMenu>() && UnityEngine.Object.FindObjectOfType<UIMainMenu>().IsShowing(), 600));
+            EngineLoop.Run(60);
+            Assert.Null(UnityEngine.Object.FindObjectOfType<PlayerCharacter>());
+
+            // Back to the world just made: it is listed now, its player picked again, no tutorial asked.
+            MenuPlayer.Press("MainMenu-Canvas/MainMenu/Content/Play");
+            MenuPlayer.Press("World-Canvas/Solo");
+            MenuPlayer.PickWorldAndPlayer();
+            Assert.True(EngineLoop.RunUntil(() => UnityEngine.Object.FindObjectOfType<PlayerCharacter>() && SceneManager.GetActiveScene().path == Program.WobblyIslandScene, 1200), "not back on the island: " + string.Join(" | ", errors));
+            Assert.Empty(errors);
+
+            Directory.Delete(data, true);
+        }
+    }
+}
