@@ -13,7 +13,7 @@ using UnityEngine.SceneManagement;
 namespace Game.Tests
 {
     /// <summary>
-    /// A player hosting a game on loopback: the start's registries, the network prefabs of the
+    /// A player hosting a game on loopback: the start's registries and scenes, the network prefabs of the
     /// place under test listed in the game's registered behaviours (see SessionKit.NetworkPrefab),
     /// the start's game instance with its content and save slot, and this machine hosting; then the
     /// place, loaded as a scene of the world holding an instance of each of its prefabs, or objects
@@ -34,6 +34,7 @@ namespace Game.Tests
             Application.SetPersistentDataPath(Path.Combine(Path.GetTempPath(), "island-tests", Guid.NewGuid().ToString("N")));
             Program.RegisterResources();
             Program.RegisterAddressables();
+            Program.RegisterScenes();
         }
 
         /// <summary>The game instance wakes and loads its content and the save slot, and this machine hosts.</summary>

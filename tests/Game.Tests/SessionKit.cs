@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Game.Tests.Cabinets;
 using Game.Tests.Networking;
 using HawkNetworking;
 using TMPro;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
+using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 namespace Game.Tests
@@ -48,6 +50,21 @@ namespace Game.Tests
         public static T Registered<T>(string address) where T : UnityEngine.Object
         {
             return Addressables.LoadAssetAsync<T>(address).WaitForCompletion();
+        }
+
+        /// <summary>
+        /// The start's arcade lobby, with the lobby's network object that the lobby's jobs use
+        /// (it puts the lobby in its lobby mode).
+        /// </summary>
+        public static void RegisterArcadeLobby()
+        {
+            SceneManager.RegisterScene(Program.ArcadeLobbyScene, scene =>
+            {
+                var lobby = new GameObject("ArcadeLobby");
+                lobby.SetActive(false);
+                lobby.AddComponent<ArcadeLobby>();
+                SceneManager.WakeSceneObjects(Program.ArcadeLobby().Append(lobby).ToArray());
+            });
         }
 
         /// <summary>The buttons of the prompt the host is shown.</summary>

@@ -27,17 +27,7 @@ namespace Game.Tests.Networking
             NetTest.CaptureErrors();
             string data = Path.Combine(Path.GetTempPath(), "ipjoin-" + Guid.NewGuid().ToString("N"));
             Program.Run(new[] { "--frames", "300", "--data", data, "--network", "lite" });
-            SceneManager.RegisterScene(UnitySingleton<GameInstance>.Instance.GetSceneData(LoadScene.Arcade_Lobby).GetPath(), scene =>
-            {
-                // What the lobby holds for this job: its network object and its gamemode.
-                var lobby = new GameObject("ArcadeLobby");
-                lobby.SetActive(false);
-                lobby.AddComponent<ArcadeLobby>();
-                var gamemode = new GameObject("ArcadeLobbyGamemode");
-                gamemode.SetActive(false);
-                gamemode.AddComponent<ArcadeLobbyGamemode>();
-                SceneManager.WakeSceneObjects(lobby, gamemode);
-            });
+            SessionKit.RegisterArcadeLobby();
             return data;
         }
 
