@@ -112,13 +112,15 @@ public static partial class Program
         return roots;
     }
 
-    /// <summary>The arcade lobby: its gamemode, which spawns the lobby's player controller, and spawn point.</summary>
+    /// <summary>The arcade lobby: its gamemode, which spawns the lobby's player controller, its spawn point, and the lobby with its large screen.</summary>
     public static List<GameObject> ArcadeLobby()
     {
         var roots = new List<GameObject>();
         ArcadeLobbyGamemode gamemode = SceneRoot("ArcadeLobbyGamemode", roots).AddComponent<ArcadeLobbyGamemode>();
         SetField(gamemode, "playerControllerPrefab", arcadeLobbyPlayerController.GetComponent<PlayerController>());
         SetField(gamemode, "spawnPoints", new[] { Part(gamemode.gameObject, "Spawn").AddComponent<PlayerCharacterSpawnPoint>() });
+        ArcadeLobby lobby = SceneRoot("ArcadeLobby", roots).AddComponent<ArcadeLobby>();
+        SetField(lobby, "largeScreen", Part(lobby.gameObject, "LargeScreen").AddComponent<UIArcadeLobbyLargeScreen>());
         return roots;
     }
 

@@ -52,21 +52,6 @@ namespace Game.Tests
             return Addressables.LoadAssetAsync<T>(address).WaitForCompletion();
         }
 
-        /// <summary>
-        /// The start's arcade lobby, with the lobby's network object that the lobby's jobs use
-        /// (it puts the lobby in its lobby mode).
-        /// </summary>
-        public static void RegisterArcadeLobby()
-        {
-            SceneManager.RegisterScene(Program.ArcadeLobbyScene, scene =>
-            {
-                var lobby = new GameObject("ArcadeLobby");
-                lobby.SetActive(false);
-                lobby.AddComponent<ArcadeLobby>();
-                SceneManager.WakeSceneObjects(Program.ArcadeLobby().Append(lobby).ToArray());
-            });
-        }
-
         /// <summary>The buttons of the prompt the host is shown.</summary>
         public static List<GameObject> PromptButtons()
         {

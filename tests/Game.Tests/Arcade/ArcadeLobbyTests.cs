@@ -96,9 +96,6 @@ namespace Game.Tests.Arcade
             CabinetKit.Set(plate.GetComponent<PlayerStandButton>(), "characterTrigger", area.AddComponent<WobblyPlayerCharacterTrigger>());
             CabinetKit.Set(Root("ReadySystem", typeof(LobbyReadySystem)).GetComponent<LobbyReadySystem>(), "standButtons", new[] { plate.GetComponent<PlayerStandButton>() });
 
-            GameObject lobby = Root("ArcadeLobby", typeof(ArcadeLobby));
-            UIArcadeLobbyLargeScreen screen = CabinetKit.Child(lobby, "LargeScreen", Vector3.zero).AddComponent<UIArcadeLobbyLargeScreen>();
-            CabinetKit.Set(lobby.GetComponent<ArcadeLobby>(), "largeScreen", screen);
             return roots;
         }
     }

@@ -24,7 +24,6 @@ namespace Game.Tests.Arcade
         private static void PlayAgainGoesThroughTheLobbyAndRelaunchesTheModeBody()
         {
             var session = new HostSession();
-            SessionKit.RegisterArcadeLobby();
             int launches = 0;
             SceneManager.sceneLoaded += (scene, mode) => launches += scene.path == SandboxScene ? 1 : 0;
             session.Start();

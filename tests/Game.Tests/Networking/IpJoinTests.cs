@@ -27,7 +27,6 @@ namespace Game.Tests.Networking
             NetTest.CaptureErrors();
             string data = Path.Combine(Path.GetTempPath(), "ipjoin-" + Guid.NewGuid().ToString("N"));
             Program.Run(new[] { "--frames", "300", "--data", data, "--network", "lite" });
-            SessionKit.RegisterArcadeLobby();
             return data;
         }
 
