@@ -33,15 +33,8 @@ namespace Game.Tests.Networking
         /// <summary>The main menu's development IP field and local join button.</summary>
         public static (InputField ip, Button join) MainMenu()
         {
-            var root = new GameObject("MainMenu");
-            root.SetActive(false);
-            UIMainMenu menu = root.AddComponent<UIMainMenu>();
-            InputField ip = CabinetKit.Child(root, "IpInputDev", Vector3.zero).AddComponent<InputField>();
-            CabinetKit.Set(menu, "ipInputDev", ip);
-            Button join = CabinetKit.Child(root, "LocalJoinButton", Vector3.zero).AddComponent<Button>();
-            join.onClick.AddListener(menu.OnLocalJoinButtonClicked);
-            SceneManager.WakeSceneObjects(root);
-            return (ip, join);
+            UIMainMenu menu = UnityEngine.Object.FindObjectOfType<UIMainMenu>();
+            return (CabinetKit.Get<InputField>(menu, "ipInputDev"), menu.GetComponentsInChildren<Button>(true).First(x => x.name == "LocalJoin"));
         }
 
         /// <summary>
