@@ -24,7 +24,7 @@ public class ModLoaded
 }
 
 [RequireComponent(typeof(ModManagerHandler))]
-[UnitySingleton(UnitySingletonAttribute.Type.Default, false, needGameObject = true)]
+[UnitySingleton(UnitySingletonAttribute.Type.Default, false)]
 public class ModManager : UnitySingleton<ModManager>
 {
     public const string MODFILETYPE = ".wobblymod";
