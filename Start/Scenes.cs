@@ -143,16 +143,22 @@ public static partial class Program
     }
 
     /// <summary>
-    /// The Wobble Run map: the mod's network manager with the race's player controller and
-    /// character and the podium, and the race gamemode with its intro camera, start spawn points
-    /// and the podium's place. The course is what a race's test builds.
+    /// The Wobble Run map: the mod's network manager with the race's player controller (with its
+    /// HUD) and character and the podium (its spots, times, stairs and camera), the race gamemode
+    /// with its intro camera, start spawn points and the podium's place, and the music. The
+    /// course is what a race's test builds.
     /// </summary>
     public static List<GameObject> WobbleRun()
     {
         var roots = new List<GameObject>();
         WobbleRunPlayerController controller = ModPrefab<WobbleRunPlayerController>("WobbleRunPlayerController");
+        SetField(controller, "uiGameplayPrefab", WobbleRunGameplayCanvas());
         WobbleRunPlayerCharacter character = ModPrefab<WobbleRunPlayerCharacter>("WobbleRunPlayerCharacter");
         WobbleRunWinningStage stage = ModPrefab<WobbleRunWinningStage>("WobbleRunWinningStage");
+        SetField(stage, "spawnPoints", new[] { SpawnPoint(stage.gameObject, "First", new Vector3(0f, 2f, 0f)), SpawnPoint(stage.gameObject, "Second", new Vector3(2f, 1f, 0f)) });
+        SetField(stage, "timersText", new[] { Part(stage.gameObject, "FirstTime", typeof(TMPro.TextMeshPro)).GetComponent<TMPro.TextMeshPro>(), Part(stage.gameObject, "SecondTime", typeof(TMPro.TextMeshPro)).GetComponent<TMPro.TextMeshPro>() });
+        SetField(stage, "stairsSpawnPoint", SpawnPoint(stage.gameObject, "Stairs", new Vector3(5f, 0f, 0f)));
+        Slot<ModCameraFocus>(stage, "cameraFocus");
         SetField(SceneRoot("ModNetworkManager", roots).AddComponent<ModNetworkManager>(), "networkPrefabs", new ModNetworkBehaviour[] { controller, character, stage });
 
         GameObject intro = SceneRoot("IntroCamera", roots);
@@ -166,10 +172,35 @@ public static partial class Program
         SetField(gamemode, "modPlayerControllerPrefab", controller);
         SetField(gamemode, "modPlayerCharacterPrefab", character);
         SetField(gamemode, "introCamera", introCamera);
-        SetField(gamemode, "defaultSpawnPoints", new[] { Part(gamemode.gameObject, "Start").AddComponent<ModPlayerCharacterSpawnPoint>() });
+        SetField(gamemode, "defaultSpawnPoints", new[] { SpawnPoint(gamemode.gameObject, "Start1", new Vector3(-1f, 0f, -1f)), SpawnPoint(gamemode.gameObject, "Start2", new Vector3(1f, 0f, -1f)) });
         SetField(gamemode, "winningStagePrefab", stage);
-        SetField(gamemode, "winningStageSpawn", Part(gamemode.gameObject, "PodiumSpawn").transform);
+        GameObject podiumSpawn = Part(gamemode.gameObject, "PodiumSpawn");
+        podiumSpawn.transform.position = new Vector3(0f, 0f, 50f);
+        SetField(gamemode, "winningStageSpawn", podiumSpawn.transform);
+
+        SceneRoot("Music", roots).AddComponent<WobbleRunMusicController>();
         return roots;
+    }
+
+    /// <summary>The race's HUD, which each player's controller puts on their canvas: the stopwatch and the finish countdown.</summary>
+    private static UIPlayerBasedWobbleRunGameplayUICanvas WobbleRunGameplayCanvas()
+    {
+        GameObject root = EngineLoop.NewPrefab("WobbleRun-Gameplay-Canvas", typeof(RectTransform), typeof(UIPlayerBasedWobbleRunGameplayUICanvas));
+        UIPlayerBasedWobbleRunGameplayUICanvas canvas = root.GetComponent<UIPlayerBasedWobbleRunGameplayUICanvas>();
+        GameObject stopwatch = Part(root, "Stopwatch");
+        SetField(canvas, "stopwatchGameObject", stopwatch);
+        SetField(canvas, "stopWatchText", Part(stopwatch, "Text", typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>());
+        UIPlayerBasedWobbleRunGameplayCountdownTimer countdown = Slot<UIPlayerBasedWobbleRunGameplayCountdownTimer>(canvas, "countdownTimer");
+        Text(countdown, "timerText");
+        return canvas;
+    }
+
+    /// <summary>A spawn point at a place on a scene object or prefab.</summary>
+    private static ModPlayerCharacterSpawnPoint SpawnPoint(GameObject parent, string name, Vector3 position)
+    {
+        GameObject point = Part(parent, name, typeof(ModPlayerCharacterSpawnPoint));
+        point.transform.localPosition = position;
+        return point.GetComponent<ModPlayerCharacterSpawnPoint>();
     }
 
     // ---- building scene objects ------------------------------------------------------------

@@ -366,39 +366,20 @@ namespace Game.Tests.Sandbox
         }
 
         /// <summary>
-        /// The mod's content (its network prefabs through its network manager, its gamemode with
-        /// the SandboxPlayerController as the mod's player controller) and the world's
-        /// day-night cycle with its weather, each carrying its sandbox menu.
+        /// The start's sandbox map: the mod's network manager with its network prefabs and the
+        /// gamemode with the SandboxPlayerController as the mod's player controller.
         /// </summary>
         private void BuildScene()
         {
-            GameObject modController = EngineLoop.NewPrefab("SandboxPlayerController", typeof(SandboxPlayerController));
-            modController.GetComponent<SandboxPlayerController>().SetAssetId_Internal(Guid.NewGuid().ToString());
-            GameObject modCharacter = EngineLoop.NewPrefab("ModPlayerCharacter", typeof(ModPlayerCharacter));
-            modCharacter.GetComponent<ModPlayerCharacter>().SetAssetId_Internal(Guid.NewGuid().ToString());
-
-            var roots = new List<GameObject>();
-            var modNetwork = new GameObject("ModNetworkManager");
-            modNetwork.SetActive(false);
-            CabinetKit.Set(modNetwork.AddComponent<ModNetworkManager>(), "networkPrefabs", new ModNetworkBehaviour[] { modController.GetComponent<SandboxPlayerController>(), modCharacter.GetComponent<ModPlayerCharacter>() });
-            roots.Add(modNetwork);
-
-            var gamemodeObject = new GameObject("SandboxGamemode");
-            gamemodeObject.SetActive(false);
-            SandboxGamemode gamemode = gamemodeObject.AddComponent<SandboxGamemode>();
-            CabinetKit.Set(gamemode, "modPlayerControllerPrefab", modController.GetComponent<SandboxPlayerController>());
-            CabinetKit.Set(gamemode, "modPlayerCharacterPrefab", modCharacter.GetComponent<ModPlayerCharacter>());
-            var spawn = CabinetKit.Child(gamemodeObject, "Spawn", new Vector3(10f, 0f, 0f));
-            CabinetKit.Set(gamemode, "spawnPoint", spawn.AddComponent<ModPlayerCharacterSpawnPoint>());
-            roots.Add(gamemodeObject);
-
-            SceneManager.WakeSceneObjects(roots.ToArray());
+            SceneManager.WakeSceneObjects(Program.Sandbox().ToArray());
 
             if (client)
             {
-                // The client's own copy of the game registers the mod's prefab with its manager.
-                client.RegisterPrefab(modController.GetComponent<HawkNetworkBehaviour>());
-                client.RegisterPrefab(modCharacter.GetComponent<HawkNetworkBehaviour>());
+                // The client's own copy of the game registers the mod's prefabs with its manager.
+                foreach (ModNetworkBehaviour prefab in CabinetKit.Get<ModNetworkBehaviour[]>(UnityEngine.Object.FindObjectOfType<ModNetworkManager>(), "networkPrefabs"))
+                {
+                    client.RegisterPrefab(prefab.GetComponent<HawkNetworkBehaviour>());
+                }
             }
         }
 

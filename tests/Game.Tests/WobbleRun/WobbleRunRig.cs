@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Game.Tests.Cabinets;
@@ -7,20 +8,18 @@ using Game.Tests.Networking;
 using HawkNetworking;
 using ModWobblyLife;
 using ModWobblyLife.Network;
-using TMPro;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
 using UnityEngine.SceneManagement;
-using UnityEngine.UI;
 
 namespace Game.Tests.WobbleRun
 {
     /// <summary>
     /// A Wobble Run session as the game brings it up: the start's registrations, the game instance,
     /// a host with remote players (each a peer in its own load context), and the race scene loaded
-    /// through the network's scene manager: the mod's network manager with the race's prefabs,
-    /// the WobbleRunGamemode (its intro camera, spawn points and podium), the position line,
-    /// checkpoints, the finish, a death area and an obstacle. The mod's gamemode then spawns each
+    /// through the network's scene manager: the start's map (the mod's network manager with the
+    /// race's prefabs, the WobbleRunGamemode with its intro camera, spawn points and podium) and
+    /// the course (the position line, checkpoints, the finish, a death area and an obstacle). The mod's gamemode then spawns each
     /// player's WobbleRunPlayerController and, in the intro, their characters.
     /// </summary>
     public sealed class WobbleRunRig : IDisposable
@@ -58,7 +57,7 @@ namespace Game.Tests.WobbleRun
 
             Program.RegisterResources();
             Program.RegisterAddressables();
-            SceneManager.RegisterScene(ScenePath, rig.BuildScene);
+            SceneManager.RegisterScene(ScenePath, scene => SceneManager.WakeSceneObjects(Program.WobbleRun().Concat(rig.Course()).ToArray()));
 
             rig.port = NetTest.FreePort();
             rig.host = NetTest.NewManager("Host", "HostPlayer");
@@ -82,6 +81,7 @@ namespace Game.Tests.WobbleRun
             {
                 throw new InvalidOperationException("The gamemode did not spawn the race's controllers: " + string.Join(" | ", NetTest.Errors));
             }
+            rig.gamemode = UnityEngine.Object.FindObjectOfType<WobbleRunGamemode>();
             SessionKit.AwaitLocalPlayersUI();
             return rig;
         }
@@ -115,31 +115,6 @@ namespace Game.Tests.WobbleRun
 
         // ---- content -------------------------------------------------------------------------
 
-        private static T ModPrefab<T>(string name, params Type[] more) where T : ModNetworkBehaviour
-        {
-            var types = new List<Type> { typeof(T) };
-            types.AddRange(more);
-            GameObject prefab = EngineLoop.NewPrefab(name, types.ToArray());
-            T behaviour = prefab.GetComponent<T>();
-            behaviour.SetAssetId_Internal(Guid.NewGuid().ToString());
-            return behaviour;
-        }
-
-        /// <summary>The race's HUD: the stopwatch and the finish countdown.</summary>
-        private static UIPlayerBasedWobbleRunGameplayUICanvas NewGameplayCanvasPrefab()
-        {
-            GameObject root = EngineLoop.NewPrefab("WobbleRun-Gameplay-Canvas", typeof(RectTransform), typeof(UIPlayerBasedWobbleRunGameplayUICanvas));
-            UIPlayerBasedWobbleRunGameplayUICanvas canvas = root.GetComponent<UIPlayerBasedWobbleRunGameplayUICanvas>();
-            GameObject stopwatch = CabinetKit.Child(root, "Stopwatch", Vector3.zero);
-            CabinetKit.Set(canvas, "stopwatchGameObject", stopwatch);
-            CabinetKit.Set(canvas, "stopWatchText", CabinetKit.Child(stopwatch, "Text", Vector3.zero).AddComponent<TextMeshProUGUI>());
-            GameObject timer = CabinetKit.Child(root, "FinishCountdown", Vector3.zero);
-            UIPlayerBasedWobbleRunGameplayCountdownTimer countdown = timer.AddComponent<UIPlayerBasedWobbleRunGameplayCountdownTimer>();
-            CabinetKit.Set(countdown, "timerText", CabinetKit.Child(timer, "Text", Vector3.zero).AddComponent<TextMeshProUGUI>());
-            CabinetKit.Set(canvas, "countdownTimer", countdown);
-            return canvas;
-        }
-
         private static ModPlayerCharacterSpawnPoint SpawnPoint(GameObject parent, string name, Vector3 position)
         {
             return CabinetKit.Child(parent, name, position).AddComponent<ModPlayerCharacterSpawnPoint>();
@@ -158,51 +133,12 @@ namespace Game.Tests.WobbleRun
         }
 
         /// <summary>
-        /// The race scene. The course runs along a line from (0,0,0) to (0,0,10) to (10,0,10),
-        /// 20 long; the finish is at its end.
+        /// The race course. It runs along a line from (0,0,0) to (0,0,10) to (10,0,10), 20 long;
+        /// the finish is at its end.
         /// </summary>
-        private void BuildScene(Scene scene)
+        private List<GameObject> Course()
         {
             var roots = new List<GameObject>();
-
-            // The mod's prefabs: its player controller and character, and the podium.
-            WobbleRunPlayerController controllerPrefab = ModPrefab<WobbleRunPlayerController>("WobbleRunPlayerController");
-            CabinetKit.Set(controllerPrefab, "uiGameplayPrefab", NewGameplayCanvasPrefab());
-            WobbleRunPlayerCharacter characterPrefab = ModPrefab<WobbleRunPlayerCharacter>("WobbleRunPlayerCharacter");
-            WobbleRunWinningStage stagePrefab = ModPrefab<WobbleRunWinningStage>("WobbleRunWinningStage");
-            GameObject stage = stagePrefab.gameObject;
-            CabinetKit.Set(stagePrefab, "spawnPoints", new[] { SpawnPoint(stage, "First", new Vector3(0f, 2f, 0f)), SpawnPoint(stage, "Second", new Vector3(2f, 1f, 0f)) });
-            CabinetKit.Set(stagePrefab, "timersText", new[] { CabinetKit.Child(stage, "FirstTime", Vector3.zero).AddComponent<TextMeshPro>(), CabinetKit.Child(stage, "SecondTime", Vector3.zero).AddComponent<TextMeshPro>() });
-            CabinetKit.Set(stagePrefab, "stairsSpawnPoint", SpawnPoint(stage, "Stairs", new Vector3(5f, 0f, 0f)));
-            CabinetKit.Set(stagePrefab, "cameraFocus", CabinetKit.Child(stage, "Camera", new Vector3(0f, 2f, -6f)).AddComponent<ModCameraFocus>());
-
-            var modNetwork = new GameObject("ModNetworkManager");
-            modNetwork.SetActive(false);
-            CabinetKit.Set(modNetwork.AddComponent<ModNetworkManager>(), "networkPrefabs", new ModNetworkBehaviour[] { controllerPrefab, characterPrefab, stagePrefab });
-            roots.Add(modNetwork);
-
-            // The intro camera: a networked object with the camera focus and its animation.
-            var intro = new GameObject("IntroCamera");
-            intro.SetActive(false);
-            intro.AddComponent<ModNetworkBehaviour>();
-            Animator introAnimator = intro.AddComponent<Animator>();
-            introAnimator.enabled = false;
-            ModCameraFocus introFocus = CabinetKit.Child(intro, "Focus", new Vector3(0f, 5f, -10f)).AddComponent<ModCameraFocus>();
-            roots.Add(intro);
-
-            var gamemodeObject = new GameObject("WobbleRunGamemode");
-            gamemodeObject.SetActive(false);
-            gamemode = gamemodeObject.AddComponent<WobbleRunGamemode>();
-            CabinetKit.Set(gamemode, "modPlayerControllerPrefab", controllerPrefab);
-            CabinetKit.Set(gamemode, "modPlayerCharacterPrefab", characterPrefab);
-            object introCamera = Activator.CreateInstance(typeof(WobbleRunGamemode).Assembly.GetType("WobbleRunCamera"));
-            CabinetKit.Set(introCamera, "animator", introAnimator);
-            CabinetKit.Set(introCamera, "cameraFocus", introFocus);
-            CabinetKit.Set(gamemode, "introCamera", introCamera);
-            CabinetKit.Set(gamemode, "defaultSpawnPoints", new[] { SpawnPoint(gamemodeObject, "Start1", new Vector3(-1f, 0f, -1f)), SpawnPoint(gamemodeObject, "Start2", new Vector3(1f, 0f, -1f)) });
-            CabinetKit.Set(gamemode, "winningStagePrefab", stagePrefab);
-            CabinetKit.Set(gamemode, "winningStageSpawn", CabinetKit.Child(gamemodeObject, "PodiumSpawn", new Vector3(0f, 0f, 50f)).transform);
-            roots.Add(gamemodeObject);
 
             var line = new GameObject("PositionLine");
             line.SetActive(false);
@@ -254,12 +190,7 @@ namespace Game.Tests.WobbleRun
             CabinetKit.Set(obstacle, "pointsData", new[] { pointsData });
             roots.Add(obstacleObject);
 
-            var music = new GameObject("Music");
-            music.SetActive(false);
-            music.AddComponent<WobbleRunMusicController>();
-            roots.Add(music);
-
-            SceneManager.WakeSceneObjects(roots.ToArray());
+            return roots;
         }
 
         // ---- the session -----------------------------------------------------------------------
