@@ -1,0 +1,75 @@
+using System.Linq;
+using Game.Tests.Cabinets;
+using Game.Tests.Networking;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests.Start
+{
+    /// <summary>The start's vehicles and pets in the island's shops, bought as a player buys them.</summary>
+    public class ShopTests
+    {
+        [Fact]
+        public void AVehicleBoughtComesToThePhoneBoxAndAPetBoughtFollowsThePlayer()
+        {
+            Isolated.Run(typeof(ShopTests), nameof(Body));
+        }
+
+        private static void Body()
+        {
+            var session = new HostSession();
+            VehicleAssetReference boat = SessionKit.Registered<AllVehiclesAssetReferences>("Game/ScriptableObject/Data/AllVehiclesAssetReferences.asset").GetAllVehicleReferences()[0];
+            PetAssetReference dog = CabinetKit.Get<PetAssetReference[]>(SessionKit.Registered<AllPetsScriptableObject>("Game/ScriptableObject/Data/AllPets.asset"), "petReferences")[0];
+
+            // The shops: the vehicle shop selling the boat, the phone box bringing any of the start's vehicles, the pet shop selling the dog.
+            GameObject vehicleShop = Shop(typeof(VehicleShop), typeof(VehicleShopDisplay));
+            var vehicles = ScriptableObject.CreateInstance<ShopVehiclesCatalog>();
+            CabinetKit.Set(vehicles, "vehicles", new[] { new ShopVehicleItem { vehiclePrefab = boat.prefab } });
+            CabinetKit.Set(vehicleShop.GetComponent<VehicleShop>(), "catalog", vehicles);
+            GameObject phoneBox = Shop(typeof(TelephoneBox), typeof(TelephoneBoxVehicleDisplay));
+            var available = ScriptableObject.CreateInstance<VehiclesScriptableObject>();
+            CabinetKit.Set(available, "vehiclePrefabReferences", new[] { boat.prefab });
+            CabinetKit.Set(phoneBox.GetComponent<TelephoneBox>(), "avaliableVehiclesData", available);
+            CabinetKit.Set(phoneBox.GetComponent<TelephoneBox>(), "vehicleSpawnTransform", CabinetKit.Child(phoneBox, "Spawn", new Vector3(0f, 0f, 10f)).transform);
+            GameObject petShop = Shop(typeof(PetShop), typeof(PetShopDisplay));
+            var pet = ScriptableObject.CreateInstance<ShopPetData>();
+            CabinetKit.Set(pet, "petReferencePrefab", dog.prefab);
+            CabinetKit.Set(pet, "cost", 0);
+            CabinetKit.Set(petShop.GetComponent<PetShop>(), "petShopData", pet);
+            session.Start();
+            GameObject[] placed = session.Load(vehicleShop, phoneBox, petShop);
+            PlayerController player = CabinetSeat.SpawnLocalPlayer(0);
+            Assert.True(NetTest.Pump(() => player.HasRecievedSave()));
+
+            // The player buys the boat, then calls it at the phone box and is seated in it.
+            CabinetSeat.Enter(placed[0], player);
+            VehicleShopDisplay shopDisplay = Object.FindObjectOfType<VehicleShopDisplay>();
+            NetTest.Pump(() => CabinetKit.Get<ShopVehicleItem>(shopDisplay, "currentItem") != null);
+            shopDisplay.Buy();
+            Assert.True(NetTest.Pump(() => player.GetPlayerControllerUnlocker().IsVehicleUnlocked(boat.vehicleGuid)), string.Join("\n", session.errors));
+            CabinetSeat.Enter(placed[1], player);
+            TelephoneBoxVehicleDisplay phoneDisplay = Object.FindObjectOfType<TelephoneBoxVehicleDisplay>();
+            Assert.True(phoneDisplay.HasVehicles());
+            phoneDisplay.Apply();
+            Assert.True(NetTest.Pump(() => Object.FindObjectsOfType<PlayerVehicleSea>().Any(x => x.networkObject != null && x.GetDriverPlayerController() == player)), string.Join("\n", session.errors));
+
+            // The player adopts the dog, which comes out as the player's pet.
+            NetTest.PumpFrames(10);
+            CabinetSeat.Enter(placed[2], player);
+            Object.FindObjectOfType<PetShopDisplay>().PurchasePet(player, new PetData { petName = "Rex" }, 0);
+            Assert.True(NetTest.Pump(() => Object.FindObjectsOfType<Pet>().Any(x => x.networkObject != null && x.GetGuid() == dog.GetGuid())), string.Join("\n", session.errors));
+            Assert.True(session.errors.Count == 0, string.Join("\n", session.errors));
+            HostSession.Stop();
+        }
+
+        /// <summary>A shop with its one seat and the display its customer sees.</summary>
+        private static GameObject Shop(System.Type shop, System.Type display)
+        {
+            GameObject prefab = SessionKit.NetworkPrefab("Game/Prefabs/Shops/" + shop.Name + ".prefab", shop);
+            PlayerSeat seat = CabinetKit.Child(prefab, "Seat", Vector3.zero).AddComponent<PlayerSeat>();
+            CabinetKit.Set(CabinetKit.Get<object>(prefab.GetComponent<ActionEnterExitInteract>(), "seatAllocation"), "playerSeats", new[] { seat });
+            CabinetKit.Set(prefab.GetComponent(shop), display == typeof(TelephoneBoxVehicleDisplay) ? "vehicleDisplayPrefab" : "displayPrefab", EngineLoop.NewPrefab(display.Name, display).GetComponent(display));
+            return prefab;
+        }
+    }
+}
