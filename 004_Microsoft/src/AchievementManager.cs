@@ -1,15 +1,13 @@
-using System.Collections.Generic;
+using Steamworks;
+using Steamworks.Data;
 
 /// <summary>
-/// The achievements of the local players: each unlock is a token for one local player, and each
-/// local player (by local id, so across their controllers) keeps their own set of unlocked
-/// achievements.
+/// The achievements of the local players: each unlock is a token for one local player, handed on
+/// to the platform (Steam's signed-in user) by the achievement's name.
 /// </summary>
 [UnitySingleton(UnitySingletonAttribute.Type.CreateOnNewGameObject, false, "", false, true)]
 public class AchievementManager : UnitySingleton<AchievementManager>
 {
-    private readonly Dictionary<int, HashSet<WobblyAchievement>> unlockedAchievements = new Dictionary<int, HashSet<WobblyAchievement>>();
-
     public void UnlockAchievement(WobblyAchievement achievement, PlayerController playerController)
     {
         ApplyToken(new WobblyAchievementToken { playerController = playerController, bUnlock = true, achievement = achievement });
@@ -17,25 +15,19 @@ public class AchievementManager : UnitySingleton<AchievementManager>
 
     private void ApplyToken(WobblyAchievementToken token)
     {
-        if (token.achievement == WobblyAchievement.NONE || !token.playerController || !token.playerController.IsLocal())
+        if (token.achievement == WobblyAchievement.NONE || !token.playerController || !token.playerController.IsLocal() || !SteamClient.IsValid)
         {
             return;
         }
 
-        int localPlayerid = token.playerController.GetLocalPlayerid();
-        if (!unlockedAchievements.TryGetValue(localPlayerid, out HashSet<WobblyAchievement> unlocked))
-        {
-            unlocked = new HashSet<WobblyAchievement>();
-            unlockedAchievements.Add(localPlayerid, unlocked);
-        }
-
+        var achievement = new Achievement(token.achievement.ToString());
         if (token.bUnlock)
         {
-            unlocked.Add(token.achievement);
+            achievement.Trigger();
         }
         else
         {
-            unlocked.Remove(token.achievement);
+            achievement.Clear();
         }
     }
 }

@@ -5,31 +5,29 @@ using Xunit;
 
 namespace Game.Tests.Island
 {
-    /// <summary>The achievements the local players unlock, each into their own set.</summary>
+    /// <summary>The achievements the local players unlock, handed on to the platform.</summary>
     public class AchievementTests
     {
         [Fact]
-        public void AJobsAchievementIsUnlockedForThePlayerWhoCompletedIt()
+        public void AJobsAchievementIsUnlockedOnThePlatform()
         {
-            Isolated.Run(typeof(AchievementTests), nameof(AchievementUnlockedForItsPlayerBody));
+            Isolated.Run(typeof(AchievementTests), nameof(AchievementUnlockedOnThePlatformBody));
         }
 
-        private static void AchievementUnlockedForItsPlayerBody()
+        private static void AchievementUnlockedOnThePlatformBody()
         {
             List<string> errors = CabinetSeat.BeginSession();
             // A quiz of one question, whose completion carries an achievement.
             QuizStudio studio = QuizStudio.Build(1, QuizStudio.Question("Which is red?", JobAnswerButtonType.A, "Cherry", "Grass"));
             CabinetKit.Set(studio.quizPrefab.gameObject.AddComponent<JobMissionAchievement>(), "completeAchievement", WobblyAchievement.COMPLETE_JOB_NEWROUND);
             PlayerController first = CabinetSeat.SpawnLocalPlayer(0);
-            PlayerController second = CabinetSeat.SpawnLocalPlayer(1);
 
             QuizMasterJobMission quiz = studio.Start(first);
             QuizStudio.Answer(first, JobAnswerButtonType.A);
             Assert.True(EngineLoop.RunUntil(quiz.HasJobFinished, 600));
 
-            var unlocked = CabinetKit.Get<Dictionary<int, HashSet<WobblyAchievement>>>(AchievementManager.Instance, "unlockedAchievements");
-            Assert.Contains(WobblyAchievement.COMPLETE_JOB_NEWROUND, unlocked[first.GetLocalPlayerid()]);
-            Assert.False(unlocked.ContainsKey(second.GetLocalPlayerid()));
+            // The platform's signed-in user holds the achievement.
+            Assert.True(new Steamworks.Data.Achievement(nameof(WobblyAchievement.COMPLETE_JOB_NEWROUND)).State);
             Assert.True(errors.Count == 0, string.Join("\n", errors));
             CabinetSeat.StopSession();
         }
