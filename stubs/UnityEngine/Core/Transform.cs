@@ -44,7 +44,8 @@ namespace UnityEngine
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            if (p == m_Parent) return;
+            // As the engine, a parent that is this transform or one of its children is refused.
+            if (p == m_Parent || (p != null && p.IsChildOf(this))) return;
             Vector3 pos = position;
             Quaternion rot = rotation;
             Vector3 scale = lossyScale;
