@@ -35,9 +35,10 @@ namespace Game.Tests
         public static void Run(Type type, string method)
         {
             // The save files' BinaryFormatter caches the types it resolves by name for the whole
-            // process; a fresh start resolves them in its own context.
-            (typeof(System.Runtime.Serialization.Formatters.Binary.BinaryFormatter).Assembly.GetType("System.Runtime.Serialization.Formatters.Binary.NameCache")
+            // process; a fresh start resolves them in its own context, and the tests after it in theirs.
+            void ClearNameCache() => (typeof(System.Runtime.Serialization.Formatters.Binary.BinaryFormatter).Assembly.GetType("System.Runtime.Serialization.Formatters.Binary.NameCache")
                 ?.GetField("s_ht", BindingFlags.Static | BindingFlags.NonPublic)?.GetValue(null) as System.Collections.IDictionary)?.Clear();
+            ClearNameCache();
             string testAssembly = type.Assembly.Location;
             var context = new Context(Path.GetDirectoryName(testAssembly), true);
             try
@@ -58,6 +59,7 @@ namespace Game.Tests
             }
             finally
             {
+                ClearNameCache();
                 context.Unload();
             }
         }

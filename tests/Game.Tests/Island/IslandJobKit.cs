@@ -11,7 +11,7 @@ namespace Game.Tests.Island
 {
     /// <summary>
     /// What the island's jobs need beside a session whose players can work (their controllers
-    /// carry their employment): the managers a job's start and pay reach, as the island's scene
+    /// carry their employment and the hand that interacts, as the island's do): the managers a job's start and pay reach, as the island's scene
     /// holds them, the money bags pay comes in, and a job's dispensor.
     /// </summary>
     public static class IslandJobKit
@@ -20,7 +20,7 @@ namespace Game.Tests.Island
 
         public static SandboxRig Session(bool withClient = false)
         {
-            SandboxRig rig = SandboxRig.Build(withClient, false, typeof(PlayerControllerEmployment));
+            SandboxRig rig = SandboxRig.Build(withClient, false, typeof(PlayerControllerEmployment), typeof(PlayerControllerInteractor));
             new GameObject("JobDispensorManager").AddComponent<JobDispensorManager>();
             new GameObject("WorldMissionManager").AddComponent<WorldMissionManager>();
             new GameObject("MusicManager").AddComponent<MusicManager>();
