@@ -20,33 +20,33 @@ namespace Game.Tests.Island
             {
                 PlayerController player = rig.HostPlayer;
                 IslandJobKit.SpawnCharacter(rig, player);
-                (ClothesShop shop, AssetReference cap) = EnterShop(player, "Cap", 50);
+                (ClothesShop shop, AssetReference cap) = TryOn(player, "Cap", 50);
 
-                shop.TryOn(player, ClothingManager.Instance.GetClothingReference(cap));
+                // With no money the purchase is refused; once paid, the cap is bought for its price.
                 shop.Buy(player);
+                NetTest.PumpFrames(10);
                 Assert.False(player.GetPlayerControllerUnlocker().IsClothingUnlocked(cap));
-                Console.WriteLine("AFTER REFUSAL: " + string.Join(" | ", NetTest.Errors));
+                Assert.Equal(0, player.GetPlayerControllerEmployment().GetLocalMoney());
 
                 UnitySingleton<RewardManager>.Instance.ServerReward(player, RewardType.Money, 80);
                 shop.Buy(player);
                 Assert.True(NetTest.Pump(() => player.GetPlayerControllerUnlocker().IsClothingUnlocked(cap)), "not bought: " + string.Join(" | ", NetTest.Errors));
                 Assert.Equal(30, player.GetPlayerControllerEmployment().GetLocalMoney());
-                Assert.Equal(ClothingManager.Instance.GetClothingReference(cap).clothingGuid, player.GetPlayerCharacter().GetPlayerCharacterCustomize().GetClothingHat().GetGuid());
             }
         }
 
         [Fact]
-        public void AJetpackWornLiftsThePlayerUntilItsFuelRunsOut()
+        public void AJetpackWornFiresUntilItsFuelRunsOut()
         {
             using (SandboxRig rig = IslandJobKit.Session())
             {
                 PlayerController player = rig.HostPlayer;
                 PlayerCharacter character = IslandJobKit.SpawnCharacter(rig, player);
-                (ClothesShop shop, AssetReference jetpack) = EnterShop(player, "Jetpack", 0);
-                shop.TryOn(player, ClothingManager.Instance.GetClothingReference(jetpack));
+                ClothesShop shop = TryOn(player, "Jetpack", 0).Item1;
                 shop.Buy(player);
-                ClothingJetpack worn = null;
-                Assert.True(NetTest.Pump(() => (worn = character.GetPlayerCharacterCustomize().GetClothingTop()?.GetComponent<ClothingJetpack>()) && !player.GetPlayerControllerInteractor().HasEnteredAction()), "not worn: " + string.Join(" | ", NetTest.Errors));
+                Assert.True(NetTest.Pump(() => !player.GetPlayerControllerInteractor().HasEnteredAction()), "still in the changing room");
+                NetTest.PumpFrames(10);
+                ClothingJetpack worn = character.GetPlayerCharacterCustomize().GetClothingTop().GetComponent<ClothingJetpack>();
 
                 // The player holds jump: the jetpack fires, and stops once its 3.5 s of fuel are spent.
                 Player input = player.GetPlayerControllerInputManager().GetRewiredPlayer();
@@ -58,8 +58,11 @@ namespace Game.Tests.Island
             }
         }
 
-        /// <summary>The player enters the changing room of a clothes shop selling one of the start's clothes at a price.</summary>
-        private static (ClothesShop, AssetReference) EnterShop(PlayerController player, string clothing, int price)
+        /// <summary>
+        /// The player enters the changing room of a clothes shop selling one of the start's clothes
+        /// at a price, and tries the piece on.
+        /// </summary>
+        private static (ClothesShop, AssetReference) TryOn(PlayerController player, string clothing, int price)
         {
             AssetReference piece = Array.Find(CabinetKit.Get<ClothingAssetReference[]>(SessionKit.Registered<AllClothingAssetReferences>("Game/ScriptableObject/Data/AllClothingAssetReferences.asset"), "clothings"),
                 x => SessionKit.Registered<GameObject>(CabinetKit.Get<AssetReference>(x.clothingPrefab, "reference").AssetGUID).name == clothing) is ClothingAssetReference found
@@ -77,6 +80,10 @@ namespace Game.Tests.Island
             CabinetKit.Set(CabinetKit.Get<object>(room.GetComponent<ActionEnterExitInteract>(), "seatAllocation"), "playerSeats", new[] { CabinetKit.Child(room, "Seat", Vector3.zero).AddComponent<PlayerSeat>() });
             ClothesShop shop = IslandJobKit.Place<ClothesShop>(prefab, new Vector3(0f, 0f, 10f));
             CabinetSeat.Enter(shop.transform.Find("ChangingRoom").gameObject, player);
+            ClothingAssetReference reference = ClothingManager.Instance.GetClothingReference(piece);
+            shop.TryOn(player, reference);
+            CharacterCustomize customize = player.GetPlayerCharacter().GetPlayerCharacterCustomize();
+            Assert.True(NetTest.Pump(() => (bHat ? customize.GetClothingHat() : customize.GetClothingTop())?.GetGuid() == reference.clothingGuid), "not tried on: " + string.Join(" | ", NetTest.Errors));
             return (shop, piece);
         }
     }
