@@ -18,17 +18,17 @@ namespace Game.Tests.Start
         private static void Body()
         {
             var session = new HostSession();
-            VehicleAssetReference boat = SessionKit.Registered<AllVehiclesAssetReferences>("Game/ScriptableObject/Data/AllVehiclesAssetReferences.asset").GetAllVehicleReferences()[0];
+            VehicleAssetReference car = SessionKit.Registered<AllVehiclesAssetReferences>("Game/ScriptableObject/Data/AllVehiclesAssetReferences.asset").GetAllVehicleReferences()[0];
             PetAssetReference dog = CabinetKit.Get<PetAssetReference[]>(SessionKit.Registered<AllPetsScriptableObject>("Game/ScriptableObject/Data/AllPets.asset"), "petReferences")[0];
 
-            // The shops: the vehicle shop selling the boat, the phone box bringing any of the start's vehicles, the pet shop selling the dog.
+            // The shops: the vehicle shop selling the car, the phone box bringing any of the start's vehicles, the pet shop selling the dog.
             GameObject vehicleShop = Shop(typeof(VehicleShop), typeof(VehicleShopDisplay));
             var vehicles = ScriptableObject.CreateInstance<ShopVehiclesCatalog>();
-            CabinetKit.Set(vehicles, "vehicles", new[] { new ShopVehicleItem { vehiclePrefab = boat.prefab } });
+            CabinetKit.Set(vehicles, "vehicles", new[] { new ShopVehicleItem { vehiclePrefab = car.prefab } });
             CabinetKit.Set(vehicleShop.GetComponent<VehicleShop>(), "catalog", vehicles);
             GameObject phoneBox = Shop(typeof(TelephoneBox), typeof(TelephoneBoxVehicleDisplay));
             var available = ScriptableObject.CreateInstance<VehiclesScriptableObject>();
-            CabinetKit.Set(available, "vehiclePrefabReferences", new[] { boat.prefab });
+            CabinetKit.Set(available, "vehiclePrefabReferences", new[] { car.prefab });
             CabinetKit.Set(phoneBox.GetComponent<TelephoneBox>(), "avaliableVehiclesData", available);
             CabinetKit.Set(phoneBox.GetComponent<TelephoneBox>(), "vehicleSpawnTransform", CabinetKit.Child(phoneBox, "Spawn", new Vector3(0f, 0f, 10f)).transform);
             GameObject petShop = Shop(typeof(PetShop), typeof(PetShopDisplay));
@@ -41,17 +41,29 @@ namespace Game.Tests.Start
             PlayerController player = CabinetSeat.SpawnLocalPlayer(0);
             Assert.True(NetTest.Pump(() => player.HasRecievedSave()));
 
-            // The player buys the boat, then calls it at the phone box and is seated in it.
+            // The player buys the car, then calls it at the phone box and is seated in it.
             CabinetSeat.Enter(placed[0], player);
             VehicleShopDisplay shopDisplay = Object.FindObjectOfType<VehicleShopDisplay>();
             NetTest.Pump(() => CabinetKit.Get<ShopVehicleItem>(shopDisplay, "currentItem") != null);
             shopDisplay.Buy();
-            Assert.True(NetTest.Pump(() => player.GetPlayerControllerUnlocker().IsVehicleUnlocked(boat.vehicleGuid)), string.Join("\n", session.errors));
+            Assert.True(NetTest.Pump(() => player.GetPlayerControllerUnlocker().IsVehicleUnlocked(car.vehicleGuid)), string.Join("\n", session.errors));
             CabinetSeat.Enter(placed[1], player);
             TelephoneBoxVehicleDisplay phoneDisplay = Object.FindObjectOfType<TelephoneBoxVehicleDisplay>();
             Assert.True(phoneDisplay.HasVehicles());
             phoneDisplay.Apply();
-            Assert.True(NetTest.Pump(() => Object.FindObjectsOfType<PlayerVehicleSea>().Any(x => x.networkObject != null && x.GetDriverPlayerController() == player)), string.Join("\n", session.errors));
+            PlayerVehicleRoad driven = null;
+            Assert.True(NetTest.Pump(() => (driven = Object.FindObjectsOfType<PlayerVehicleRoad>().FirstOrDefault(x => x.networkObject != null && x.GetDriverPlayerController() == player))), string.Join("\n", session.errors));
+
+            // The driver accelerates and steers: the rear wheels drive, the front wheels turn.
+            Rewired.Player input = player.GetPlayerControllerInputManager().GetRewiredPlayer();
+            input.SetAxisStandIn("Acceleration", 1f);
+            input.SetAxisStandIn("SteerAxis", -0.5f);
+            NetTest.PumpFrames(10);
+            AxleInfo[] axles = CabinetKit.Get<System.Collections.Generic.List<AxleInfo>>(driven.GetComponent<PlayerVehicleRoadMovement>(), "axleInfos").ToArray();
+            Assert.NotEqual(0f, axles[1].leftWheel.motorTorque);
+            Assert.True(axles[0].leftWheel.steerAngle < 0f && axles[0].leftWheel.motorTorque == 0f);
+            input.SetAxisStandIn("Acceleration", 0f);
+            input.SetAxisStandIn("SteerAxis", 0f);
 
             // The player adopts the dog, which comes out as the player's pet.
             NetTest.PumpFrames(10);
