@@ -33,6 +33,7 @@ namespace Game.Tests.Island
                 bank.GetComponentInChildren<ColliderTriggerEvent>().gameObject.SendMessage("OnTriggerEnter", bag.GetComponent<Collider>());
                 Assert.True(NetTest.Pump(() => player.GetPlayerControllerEmployment().GetLocalMoney() == 125), "not deposited: " + string.Join(" | ", NetTest.Errors));
                 Assert.False(bag.gameObject.activeSelf);
+                Assert.True(NetTest.Errors.Count == 0, string.Join(" | ", NetTest.Errors));
             }
         }
     }

@@ -32,6 +32,7 @@ namespace Game.Tests.Island
                 Assert.True(NetTest.Pump(() => mover.targetPosition.magnitude > length - 0.5f, 20000), "not ridden: " + string.Join(" | ", NetTest.Errors));
                 Assert.True(NetTest.Pump(() => !zipLine.enabled, 20000), "the handle did not come back");
                 Assert.True(mover.targetPosition.magnitude <= 0.5f);
+                Assert.True(NetTest.Errors.Count == 0, string.Join(" | ", NetTest.Errors));
             }
         }
     }
