@@ -65,7 +65,7 @@ namespace Game.Tests.Island
             return CabinetKit.Get<GameObject>(objective, "objectiveParent").activeSelf ? CabinetKit.Get<TextMeshProUGUI>(objective, "objectiveText").text : null;
         }
 
-        /// <summary>Runs the frames until the player's answer panel opens, then presses the answer's button.</summary>
+        /// <summary>Runs the frames until the player's answer panel opens, then clicks the answer's button.</summary>
         public static void Answer(PlayerController player, JobAnswerButtonType answer)
         {
             UIJobComponentJobAnswerButtons buttons = CabinetKit.Get<UIJobComponentJobAnswerButtons>(JobUI(player), "jobAnswerButtons");
@@ -73,8 +73,7 @@ namespace Game.Tests.Island
             {
                 throw new InvalidOperationException("The answer panel did not open for " + player.name);
             }
-            buttons.gameObject.SendMessage("On" + answer + "ButtonClicked");
-            EngineLoop.Run(2);
+            Game.Tests.Start.MenuPlayer.Press(buttons.transform.Find(answer.ToString()).GetComponent<UnityEngine.UI.Button>());
         }
 
         public static string DeskScore(QuizMasterJobMission quiz, int desk)

@@ -50,6 +50,19 @@ namespace Game.Tests.Start
             Press(player.GetComponent<Button>());
         }
 
+        /// <summary>Plays solo on the island from the main menu (the first world, its first player, no tutorial); returns the player.</summary>
+        public static PlayerController PlaySolo(List<string> errors)
+        {
+            Press("MainMenu-Canvas/MainMenu/Content/Play");
+            Press("World-Canvas/Solo");
+            PickWorldAndPlayer();
+            DeclineTutorial();
+            PlayerCharacter character = null;
+            Assert.True(EngineLoop.RunUntil(() => (character = UnityEngine.Object.FindObjectOfType<PlayerCharacter>()) && character.GetPlayerController() && character.GetPlayerController().GetPlayerBasedUI(), 1200), "no player on the island: " + string.Join(" | ", errors));
+            EngineLoop.Run(60);
+            return character.GetPlayerController();
+        }
+
         /// <summary>Answers No (the second of Yes and No) to the prompt that asks whether to play the tutorial.</summary>
         public static void DeclineTutorial()
         {
