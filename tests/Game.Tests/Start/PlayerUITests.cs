@@ -49,8 +49,61 @@ namespace Game.Tests.Start
             Assert.False(offer.GetActiveJobInfo().IsShowing());
         });
 
-        private static void WardrobeList(){}
-        private static void MoneyHud(){}
-        private static void ToDoGlyphs(){}
+        private static void WardrobeList() => OnTheIsland((player, errors) =>
+        {
+            // The wardrobe: its one seat and the camera that looks at the player in it.
+            GameObject prefab = SessionKit.NetworkPrefab("Game/Prefabs/Props/Wardrobe.prefab", typeof(Wardrobe), typeof(ActionEnterExitInteract));
+            ActionEnterExitInteract action = prefab.GetComponent<ActionEnterExitInteract>();
+            CabinetKit.Set(CabinetKit.Get<object>(action, "seatAllocation"), "playerSeats", new[] { CabinetKit.Child(prefab, "Seat", Vector3.zero).AddComponent<PlayerSeat>() });
+            CabinetKit.Set(action, "cameraFocus", CabinetKit.Child(prefab, "CameraFocus", new Vector3(0f, 1f, 2f)).AddComponent<CameraFocusLookAt>());
+            GameObject wardrobe = CabinetSeat.Place(prefab);
+            Assert.True(EngineLoop.RunUntil(() => wardrobe.GetComponent<Wardrobe>().networkObject != null, 30));
+
+            CabinetSeat.Enter(wardrobe, player);
+            CharacterCustomize customize = player.GetPlayerCharacter().GetPlayerCharacterCustomize();
+            UIPlayerBasedGameplayWardrobeCanvas canvas = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedGameplayWardrobeCanvas>(true);
+            UIClothingIcon icon = null;
+            Assert.True(EngineLoop.RunUntil(() => canvas.IsShowing() && (icon = canvas.GetComponentInChildren<UIClothingIcon>()), 60));
+            // The icons' buttons take clicks from their first frame on.
+            EngineLoop.Run(2);
+            // The list opens on the hats: the start's hat, which the player puts on and keeps.
+            Assert.Null(customize.GetClothingHat());
+            MenuPlayer.Press(CabinetKit.Get<Button>(icon, "button"));
+            Assert.True(EngineLoop.RunUntil(() => customize.GetClothingHat(), 60), string.Join("\n", errors));
+            ClothingAssetReference[] clothes = CabinetKit.Get<ClothingAssetReference[]>(SessionKit.Registered<AllClothingAssetReferences>("Game/ScriptableObject/Data/AllClothingAssetReferences.asset"), "clothings");
+            Assert.Equal(Array.Find(clothes, x => x.selectionType == ClothingSelectionType.Hat).clothingGuidStr, customize.GetClothingHat().GetGUIDString());
+            MenuPlayer.Press(canvas.transform.Find("applyButton").GetComponent<Button>());
+            Assert.False(canvas.IsShowing());
+            Assert.True(customize.GetClothingHat());
+        });
+
+        private static void MoneyHud() => OnTheIsland((player, errors) =>
+        {
+            UIPlayerBasedGameplayMoney money = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedGameplayMoney>(true);
+            UIPlayerBasedGameplayMoneyAdd popup = CabinetKit.Get<UIPlayerBasedGameplayMoneyAdd>(money, "moneyAdd");
+            TMPro.TextMeshProUGUI total = CabinetKit.Get<TMPro.TextMeshProUGUI>(money, "moneyText");
+
+            // The player is paid, as a job's pay comes in: the change pops up, then the total follows when the popup's animation ends.
+            player.GetPlayerControllerEmployment().UpdateMoney(1234);
+            Assert.True(EngineLoop.RunUntil(() => popup.IsShowing(), 300));
+            Assert.Equal("+1234", CabinetKit.Get<TMPro.TextMeshProUGUI>(popup, "moneyAddText").text);
+            Assert.Equal("0", total.text);
+            popup.gameObject.SendMessage("OnFinishedAnimation");
+            Assert.Equal("1234", total.text);
+            Assert.False(popup.IsShowing());
+        });
+
+        private static void ToDoGlyphs() => OnTheIsland((player, errors) =>
+        {
+            // The player touches a pad: the to-do list shows the pad's glyphs for its toggle and the mission's.
+            Rewired.Player input = player.GetPlayerControllerInputManager().GetRewiredPlayer();
+            var pad = new Rewired.Joystick("Pad", Guid.NewGuid());
+            input.controllers.AddController(pad, false);
+            input.controllers.SetLastActiveControllerStandIn(pad);
+            EngineLoop.Run(2);
+            UIPlayerBasedToDoList toDoList = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedToDoList>(true);
+            Assert.Same(InputGlyphs.GetGlyph(input, "UITodoList"), CabinetKit.Get<Image>(toDoList, "toggleInputImage").sprite);
+            Assert.Same(InputGlyphs.GetGlyph(input, UIPlayerBasedToDoListMissionButton.Rewired_ToggleActiveAction), CabinetKit.Get<Image>(toDoList, "toggleMissionActiveGlythImage").sprite);
+        });
     }
 }

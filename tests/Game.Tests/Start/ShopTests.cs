@@ -1,7 +1,9 @@
+using System.Collections.Generic;
 using System.Linq;
 using Game.Tests.Cabinets;
 using Game.Tests.Networking;
 using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests.Start
@@ -41,11 +43,11 @@ namespace Game.Tests.Start
             PlayerController player = CabinetSeat.SpawnLocalPlayer(0);
             Assert.True(NetTest.Pump(() => player.HasRecievedSave()));
 
-            // The player buys the boat, then calls it at the phone box and is seated in it.
+            // The player buys the boat on the shop's screen, then calls it at the phone box and is seated in it.
             CabinetSeat.Enter(placed[0], player);
-            VehicleShopDisplay shopDisplay = Object.FindObjectOfType<VehicleShopDisplay>();
-            NetTest.Pump(() => CabinetKit.Get<ShopVehicleItem>(shopDisplay, "currentItem") != null);
-            shopDisplay.Buy();
+            UIPlayerBasedShopVehiclesCanvas screen = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedShopVehiclesCanvas>(true);
+            Assert.True(NetTest.Pump(() => screen.IsShowing()));
+            MenuPlayer.Press(CabinetKit.Get<Button>(screen, "buyButton"));
             Assert.True(NetTest.Pump(() => player.GetPlayerControllerUnlocker().IsVehicleUnlocked(boat.vehicleGuid)), string.Join("\n", session.errors));
             CabinetSeat.Enter(placed[1], player);
             TelephoneBoxVehicleDisplay phoneDisplay = Object.FindObjectOfType<TelephoneBoxVehicleDisplay>();
@@ -58,6 +60,44 @@ namespace Game.Tests.Start
             CabinetSeat.Enter(placed[2], player);
             Object.FindObjectOfType<PetShopDisplay>().PurchasePet(player, new PetData { petName = "Rex" }, 0);
             Assert.True(NetTest.Pump(() => Object.FindObjectsOfType<Pet>().Any(x => x.networkObject != null && x.GetGuid() == dog.GetGuid())), string.Join("\n", session.errors));
+            Assert.True(session.errors.Count == 0, string.Join("\n", session.errors));
+            HostSession.Stop();
+        }
+
+        [Fact]
+        public void AnItemThePlayerCannotAffordIsRefusedWithAPrompt()
+        {
+            Isolated.Run(typeof(ShopTests), nameof(TooDearBody));
+        }
+
+        private static void TooDearBody()
+        {
+            var session = new HostSession();
+            PetAssetReference dog = CabinetKit.Get<PetAssetReference[]>(SessionKit.Registered<AllPetsScriptableObject>("Game/ScriptableObject/Data/AllPets.asset"), "petReferences")[0];
+            GameObject petShop = Shop(typeof(PetShop), typeof(PetShopDisplay));
+            var pet = ScriptableObject.CreateInstance<ShopPetData>();
+            CabinetKit.Set(pet, "petReferencePrefab", dog.prefab);
+            CabinetKit.Set(pet, "cost", 500);
+            CabinetKit.Set(petShop.GetComponent<PetShop>(), "petShopData", pet);
+            session.Start();
+            GameObject[] placed = session.Load(petShop);
+            PlayerController player = CabinetSeat.SpawnLocalPlayer(0);
+            Assert.True(NetTest.Pump(() => player.HasRecievedSave()));
+
+            // The player, with no money, asks to adopt the dog on the adoption screen: the not-enough-money prompt answers, and OK closes it.
+            CabinetSeat.Enter(placed[0], player);
+            UIPlayerBasedShopPetAdoption screen = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedShopPetAdoption>(true);
+            Assert.True(NetTest.Pump(() => screen.IsShowing()), string.Join("\n", session.errors));
+            MenuPlayer.Press(CabinetKit.Get<Button>(screen, "buyButton"));
+            UIPlayerBasedPromptBasicPrompt prompt = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedPromptBasicPrompt>(true);
+            Assert.True(prompt.IsShowing());
+            Assert.Equal("Not enough money", CabinetKit.Get<TMPro.TextMeshProUGUI>(prompt, "titleText").text);
+            List<GameObject> buttons = CabinetKit.Get<List<GameObject>>(prompt, "buttons");
+            Assert.Equal("OK", Assert.Single(buttons).GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+            MenuPlayer.Press(buttons[0].GetComponent<Button>());
+            Assert.False(prompt.IsShowing());
+            NetTest.PumpFrames(10);
+            Assert.DoesNotContain(Object.FindObjectsOfType<Pet>(), x => x.networkObject != null);
             Assert.True(session.errors.Count == 0, string.Join("\n", session.errors));
             HostSession.Stop();
         }
