@@ -32,7 +32,7 @@ namespace Game.Tests.Engine
         private const BindingFlags Static = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
 
         [Fact]
-        public void BlankErrorDataShowsTheDeleteSavePromptsAndTheirButtonsAnswer() => Isolated.Run(typeof(EngineStandInTests), nameof(DeleteSavePrompts));
+        public void TheDeleteSavePromptsReadTheirTextsAndTheirButtonsAnswer() => Isolated.Run(typeof(EngineStandInTests), nameof(DeleteSavePrompts));
 
         [Fact]
         public void CommonMissionVariableIsSavedAndLoadedBack() => Isolated.Run(typeof(EngineStandInTests), nameof(MissionVariableRoundTrip));
@@ -54,7 +54,7 @@ namespace Game.Tests.Engine
             EngineLoop.Reset();
         }
 
-        // The player deletes a save slot: the blank error data's prompt shows, "yes" leads on to the
+        // The player deletes a save slot: the error data's prompt shows, "yes" leads on to the
         // second check, and "no" there closes it.
         private static void DeleteSavePrompts()
         {
@@ -63,7 +63,6 @@ namespace Game.Tests.Engine
             List<string> errors = CabinetKit.CaptureErrors();
             typeof(Program).GetMethod("RegisterResources", Static).Invoke(null, null);
             typeof(Program).GetMethod("RegisterAddressables", Static).Invoke(null, null);
-            Resources.Register("Prefabs/UI/Prompts-Canvas", PromptsCanvasPrefab());
             var gameInstance = new GameObject("GameInstance");
             gameInstance.SetActive(false);
             gameInstance.AddComponent<GameInstance>();
@@ -81,14 +80,15 @@ namespace Game.Tests.Engine
             Click(delete.gameObject);
             UIGenericPrompt prompt = CabinetKit.Get<UIGenericPrompt>(UIPromptsCanvas.Instance, "genericPrompt");
             Assert.True(UIPromptsCanvas.Instance.IsShowingGeneric());
-            Assert.StartsWith("No translation found", CabinetKit.Get<TextMeshProUGUI>(prompt, "titleText").text);
-            Assert.StartsWith("No translation found", CabinetKit.Get<TextMeshProUGUI>(prompt, "descriptionText").text);
+            Assert.Equal("Delete save", CabinetKit.Get<TextMeshProUGUI>(prompt, "titleText").text);
+            Assert.Equal("Do you want to delete this save?", CabinetKit.Get<TextMeshProUGUI>(prompt, "descriptionText").text);
+            Assert.Equal(new[] { "Yes", "No" }, PromptButtons(prompt).ConvertAll(x => x.GetComponentInChildren<TextMeshProUGUI>().text));
 
             EngineLoop.Run(30);
             Click(PromptButtons(prompt)[0]);
             EngineLoop.Run(30);
             Assert.True(UIPromptsCanvas.Instance.IsShowingGeneric());
-            Assert.Equal(2, PromptButtons(prompt).Count);
+            Assert.Equal(new[] { "No", "Yes" }, PromptButtons(prompt).ConvertAll(x => x.GetComponentInChildren<TextMeshProUGUI>().text));
 
             Click(PromptButtons(prompt)[0]);
             EngineLoop.Step();
@@ -96,22 +96,6 @@ namespace Game.Tests.Engine
             Assert.Empty(errors);
             EngineLoop.Reset();
             Directory.Delete(data, true);
-        }
-
-        // The prompts canvas with its generic prompt: title, description and a row of buttons.
-        private static GameObject PromptsCanvasPrefab()
-        {
-            GameObject canvas = EngineLoop.NewPrefab("Prompts-Canvas", typeof(UIPromptsCanvas));
-            GameObject promptObject = CabinetKit.Child(canvas, "GenericPrompt", Vector3.zero);
-            UIGenericPrompt prompt = promptObject.AddComponent<UIGenericPrompt>();
-            CabinetKit.Set(prompt, "titleText", CabinetKit.Child(promptObject, "Title", Vector3.zero).AddComponent<TextMeshProUGUI>());
-            CabinetKit.Set(prompt, "descriptionText", CabinetKit.Child(promptObject, "Description", Vector3.zero).AddComponent<TextMeshProUGUI>());
-            CabinetKit.Set(prompt, "buttonLayout", CabinetKit.Child(promptObject, "Buttons", Vector3.zero).AddComponent<HorizontalLayoutGroup>());
-            GameObject button = EngineLoop.NewPrefab("PromptButton", typeof(Button));
-            CabinetKit.Child(button, "Label", Vector3.zero).AddComponent<TextMeshProUGUI>();
-            CabinetKit.Set(prompt, "promptButton", button);
-            CabinetKit.Set(canvas.GetComponent<UIPromptsCanvas>(), "genericPrompt", prompt);
-            return canvas;
         }
 
         private static List<GameObject> PromptButtons(UIGenericPrompt prompt)

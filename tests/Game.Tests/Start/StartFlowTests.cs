@@ -68,7 +68,9 @@ namespace Game.Tests.Start
         {
             UIGenericPrompt prompt = CabinetKit.Get<UIGenericPrompt>(UIPromptsCanvas.Instance, "genericPrompt");
             Assert.True(EngineLoop.RunUntil(() => prompt.IsShowing(), 60), "no tutorial prompt");
-            Press(CabinetKit.Get<List<GameObject>>(prompt, "buttons")[1].GetComponent<Button>());
+            GameObject no = CabinetKit.Get<List<GameObject>>(prompt, "buttons")[1];
+            Assert.Equal("No", no.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+            Press(no.GetComponent<Button>());
         }
     }
 
