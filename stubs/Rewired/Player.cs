@@ -435,7 +435,7 @@ namespace Rewired
                 {
                     if (GetMap(controller.type, controller.id, category.id, 0) == null)
                     {
-                        AddMap(controller, ReInput.mapping.GetDefaultMapStandIn(controller.type, category.id, 0));
+                        AddMap(controller, ReInput.mapping.GetDefaultMap(controller.type, category.id, 0));
                     }
                 }
             }

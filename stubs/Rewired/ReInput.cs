@@ -1,7 +1,7 @@
 // Stand-in for the Rewired input library (Rewired.ReInput, Rewired.InputManager): plain, no devices are read.
 // ReInput is ready from the start with four players and the system player; player 0 holds the keyboard and mouse.
-// Actions are made on first use of their name (GetActionId); a test or the start can add actions, map categories and
-// joysticks through the hooks named ...StandIn.
+// The mapping (actions, categories, default maps) is the input manager's data (Rewired.Data.UserData) once it wakes;
+// an action the data lacks is made on first use of its name (GetActionId). Joysticks come through ...StandIn hooks.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -66,7 +66,7 @@ namespace Rewired
         public static void ResetStandIn(int playerCount = DefaultPlayerCountStandIn)
         {
             Controller.ResetIdsStandIn();
-            mappingHelper = new MappingHelper();
+            mappingHelper = new MappingHelper(new Rewired.Data.UserData());
             controllerHelper = new ControllerHelper();
             playerHelper = new PlayerHelper(playerCount);
             if (playerCount > 0)
@@ -75,6 +75,18 @@ namespace Rewired
                 first.controllers.AddController(controllerHelper.Keyboard, false);
                 first.controllers.AddController(controllerHelper.Mouse, false);
                 first.controllers.SetLastActiveControllerStandIn(controllerHelper.Keyboard);
+            }
+        }
+
+        /// <summary>The input manager's data becomes the mapping; each player's controllers get its default maps.</summary>
+        internal static void InitializeStandIn(Rewired.Data.UserData data)
+        {
+            mappingHelper = new MappingHelper(data);
+            foreach (Player player in playerHelper.AllPlayers)
+            {
+                player.controllers.maps.LoadDefaultMaps(ControllerType.Keyboard);
+                player.controllers.maps.LoadDefaultMaps(ControllerType.Mouse);
+                player.controllers.maps.LoadDefaultMaps(ControllerType.Joystick);
             }
         }
 
@@ -261,30 +273,25 @@ namespace Rewired
         }
 
         /// <summary>
-        /// The actions, categories and layouts, and the default controller maps.
+        /// The actions, categories and layouts, and the default controller maps: those of the input
+        /// manager's data once it has woken, before that an empty set of the stand-in's own.
         /// </summary>
         public partial class MappingHelper
         {
-            private readonly List<InputAction> actions = new List<InputAction>();
-            private readonly List<InputCategory> actionCategories = new List<InputCategory>();
-            private readonly List<InputMapCategory> mapCategories = new List<InputMapCategory>();
-            private readonly List<InputLayout> layouts = new List<InputLayout>();
-            private readonly List<ControllerMap> defaultMaps = new List<ControllerMap>();
+            private readonly Rewired.Data.UserData data;
 
-            internal MappingHelper()
+            internal MappingHelper(Rewired.Data.UserData data)
             {
-                actionCategories.Add(new InputCategory { id = 0, name = "Default", descriptiveName = "Default" });
-                mapCategories.Add(new InputMapCategory { id = 0, name = "Default", descriptiveName = "Default" });
-                layouts.Add(new InputLayout { id = 0, name = "Default", descriptiveName = "Default" });
+                this.data = data;
             }
 
             public IList<InputMapCategory> MapCategories
             {
-                get { return mapCategories.AsReadOnly(); }
+                get { return data.mapCategories.AsReadOnly(); }
             }
 
             /// <summary>
-            /// The id of the named action; an action not yet known is added (as a button of category "Default").
+            /// The id of the named action; an action the data does not hold is added (as a button of category "Default").
             /// </summary>
             public int GetActionId(string actionName)
             {
@@ -295,39 +302,39 @@ namespace Rewired
                 InputAction action = GetAction(actionName);
                 if (action == null)
                 {
-                    action = AddActionStandIn(actionName, InputActionType.Button, "Default");
+                    action = data.AddActionStandIn(actionName, InputActionType.Button, "Default");
                 }
                 return action.id;
             }
 
             public InputAction GetAction(int actionId)
             {
-                return actions.FirstOrDefault(a => a.id == actionId);
+                return data.actions.FirstOrDefault(a => a.id == actionId);
             }
 
             public InputAction GetAction(string actionName)
             {
-                return actions.FirstOrDefault(a => a.name == actionName);
+                return data.actions.FirstOrDefault(a => a.name == actionName);
             }
 
             public InputCategory GetActionCategory(int categoryId)
             {
-                return actionCategories.FirstOrDefault(c => c.id == categoryId);
+                return data.actionCategories.FirstOrDefault(c => c.id == categoryId);
             }
 
             public InputCategory GetActionCategory(string categoryName)
             {
-                return actionCategories.FirstOrDefault(c => c.name == categoryName);
+                return data.actionCategories.FirstOrDefault(c => c.name == categoryName);
             }
 
             public InputMapCategory GetMapCategory(int categoryId)
             {
-                return mapCategories.FirstOrDefault(c => c.id == categoryId);
+                return data.mapCategories.FirstOrDefault(c => c.id == categoryId);
             }
 
             public InputMapCategory GetMapCategory(string categoryName)
             {
-                return mapCategories.FirstOrDefault(c => c.name == categoryName);
+                return data.mapCategories.FirstOrDefault(c => c.name == categoryName);
             }
 
             /// <summary>
@@ -340,100 +347,38 @@ namespace Rewired
                 {
                     return new InputAction[0];
                 }
-                return actions.Where(a => a.categoryId == category.id).ToArray();
+                return data.actions.Where(a => a.categoryId == category.id).ToArray();
             }
 
             public int GetLayoutId(ControllerType controllerType, string layoutName)
             {
-                InputLayout layout = layouts.FirstOrDefault(l => l.name == layoutName);
+                InputLayout layout = data.layouts.FirstOrDefault(l => l.name == layoutName);
                 return layout != null ? layout.id : -1;
             }
 
-            /// <summary>Stand-in hook: adds an action (and its action category if new); returns the existing one if the name is taken.</summary>
-            public InputAction AddActionStandIn(string actionName, InputActionType type, string categoryName, string descriptiveName = null)
+            /// <summary>A copy of the data's default map of a controller type, category and layout, for a player's controller.</summary>
+            internal ControllerMap GetDefaultMap(ControllerType controllerType, int categoryId, int layoutId)
             {
-                InputAction action = GetAction(actionName);
-                if (action != null)
-                {
-                    return action;
-                }
-                InputCategory category = GetActionCategory(categoryName);
-                if (category == null)
-                {
-                    category = new InputCategory { id = actionCategories.Count, name = categoryName, descriptiveName = categoryName };
-                    actionCategories.Add(category);
-                }
-                action = new InputAction
-                {
-                    id = actions.Count,
-                    name = actionName,
-                    descriptiveName = descriptiveName ?? actionName,
-                    type = type,
-                    categoryId = category.id,
-                };
-                actions.Add(action);
-                return action;
-            }
-
-            /// <summary>Stand-in hook: adds a map category (with an action category of the same name).</summary>
-            public InputMapCategory AddMapCategoryStandIn(string categoryName, bool userAssignable = true)
-            {
-                InputMapCategory category = GetMapCategory(categoryName);
-                if (category != null)
-                {
-                    return category;
-                }
-                category = new InputMapCategory { id = mapCategories.Count, name = categoryName, descriptiveName = categoryName, userAssignable = userAssignable };
-                mapCategories.Add(category);
-                if (GetActionCategory(categoryName) == null)
-                {
-                    actionCategories.Add(new InputCategory { id = actionCategories.Count, name = categoryName, descriptiveName = categoryName, userAssignable = userAssignable });
-                }
-                foreach (Player player in ReInput.players != null ? ReInput.players.AllPlayers : new Player[0])
-                {
-                    foreach (Controller controller in player.controllers.AllControllers().ToArray())
-                    {
-                        player.controllers.maps.EnsureDefaultMaps(controller);
-                    }
-                }
-                return category;
-            }
-
-            /// <summary>Stand-in hook: the default map of a controller type, category and layout, which a test may fill
-            /// with CreateElementMap; players get a copy of it for each controller.</summary>
-            public ControllerMap GetDefaultMapStandIn(ControllerType controllerType, int categoryId, int layoutId)
-            {
-                ControllerMap map = defaultMaps.FirstOrDefault(m => m.controllerType == controllerType && m.categoryId == categoryId && m.layoutId == layoutId);
-                if (map == null)
-                {
-                    switch (controllerType)
-                    {
-                        case ControllerType.Keyboard:
-                            map = new KeyboardMap(categoryId, layoutId);
-                            break;
-                        case ControllerType.Mouse:
-                            map = new MouseMap(categoryId, layoutId);
-                            break;
-                        case ControllerType.Joystick:
-                            map = new JoystickMap(categoryId, layoutId);
-                            break;
-                        default:
-                            map = new ControllerMap(controllerType, categoryId, layoutId);
-                            break;
-                    }
-                    defaultMaps.Add(map);
-                }
-                return map.CloneStandIn();
+                return data.GetDefaultMapStandIn(controllerType, categoryId, layoutId).CloneStandIn();
             }
         }
     }
 
     /// <summary>
-    /// The library's manager object: while one exists, ReInput finds the user data store on its object.
+    /// The library's manager object: it holds the input data (the library's editor data) that ReInput takes
+    /// when it wakes, and while it exists ReInput finds the user data store on its object.
     /// </summary>
     public partial class InputManager : MonoBehaviour
     {
         internal static InputManager current;
+
+        [SerializeField]
+        private Rewired.Data.UserData _userData = new Rewired.Data.UserData();
+
+        public Rewired.Data.UserData userData
+        {
+            get { return _userData; }
+        }
 
         private void Awake()
         {
@@ -444,6 +389,7 @@ namespace Rewired
             }
             current = this;
             DontDestroyOnLoad(gameObject);
+            ReInput.InitializeStandIn(_userData);
             Rewired.Data.UserDataStore store = GetComponent<Rewired.Data.UserDataStore>();
             if (store != null)
             {

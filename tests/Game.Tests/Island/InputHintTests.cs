@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Game.Tests.Cabinets;
 using Game.Tests.Networking;
 using Game.Tests.Sandbox;
-using Rewired;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -18,12 +17,8 @@ namespace Game.Tests.Island
         {
             using (SandboxRig rig = SandboxRig.Build())
             {
+                // The player's keyboard and mouse, as the start's input data binds them.
                 PlayerController player = rig.HostPlayer;
-                Player input = player.GetPlayerControllerInputManager().GetRewiredPlayer();
-                // The player's keyboard: E enters, F picks up, Space jumps.
-                Bind(input, "ActionEnterExitInteract", KeyCode.E);
-                Bind(input, "RightArmGrab", KeyCode.F);
-                Bind(input, "Jump", KeyCode.Space);
 
                 // A car and a box next to the player each offer their action.
                 PlayerControllerInputHint hints = player.GetPlayerControllerInputHint();
@@ -47,12 +42,6 @@ namespace Game.Tests.Island
                 Assert.True(hints.ContainsAction("RightArmGrab"));
                 Assert.False(hints.ContainsAction("Jump"));
             }
-        }
-
-        private static void Bind(Player input, string action, KeyCode key)
-        {
-            int actionId = ReInput.mapping.AddActionStandIn(action, InputActionType.Button, "Default").id;
-            input.controllers.maps.GetMap(ControllerType.Keyboard, 0, 0, 0).CreateElementMap(actionId, Pole.Positive, key, ModifierKeyFlags.None);
         }
     }
 }
