@@ -1,5 +1,5 @@
 // Stand-in for the Rewired input library (Rewired.InputMapper): listens for the next input to bind to an action. No
-// device is polled: a test or the start supplies the input with the stand-in hook PollStandIn. Conflicts with the
+// device is polled: a test or the start supplies the input with the stand-in hooks PollStandIn and PressKeyStandIn. Conflicts with the
 // player's own maps are reported through ConflictFoundEvent and answered by its response callback.
 using System;
 using System.Collections.Generic;
@@ -64,6 +64,7 @@ namespace Rewired
             public Context context { get; internal set; }
         }
 
+        private static readonly List<InputMapper> listening = new List<InputMapper>();
         private Context context;
 
         public Options options { get; set; } = new Options();
@@ -81,6 +82,7 @@ namespace Rewired
             }
             context = mappingContext;
             status = Status.Listening;
+            listening.Add(this);
             return true;
         }
 
@@ -91,6 +93,7 @@ namespace Rewired
                 return;
             }
             status = Status.Idle;
+            listening.Remove(this);
             Context stoppedContext = context;
             context = null;
             StoppedEvent?.Invoke(new StoppedEventData { inputMapper = this, context = stoppedContext });
@@ -102,6 +105,7 @@ namespace Rewired
         public void Clear()
         {
             status = Status.Idle;
+            listening.Remove(this);
             context = null;
         }
 
@@ -178,6 +182,18 @@ namespace Rewired
                 },
             });
             return true;
+        }
+
+        /// <summary>Stand-in hook: a key pressed on the keyboard, heard by each mapper listening on a keyboard map.</summary>
+        public static void PressKeyStandIn(KeyCode key)
+        {
+            foreach (InputMapper mapper in listening.ToArray())
+            {
+                if (mapper.status == Status.Listening && mapper.context.controllerMap.controllerType == ControllerType.Keyboard)
+                {
+                    mapper.PollStandIn(ControllerElementType.Button, (int)key, key.ToString(), Pole.Positive, key);
+                }
+            }
         }
 
         private List<ElementAssignmentConflictInfo> FindConflicts(ControllerMap map, int elementIdentifierId, KeyCode keyboardKey)

@@ -89,13 +89,15 @@ namespace Rewired
 
         /// <summary>
         /// Whether this binding belongs in a remap field of the given range: a full-axis field shows full-axis
-        /// bindings, a positive or negative field the buttons and half axes that push that way.
+        /// bindings (and a button action's bindings), a positive or negative field the buttons and half axes that
+        /// push that way.
         /// </summary>
         public bool ShowInField(AxisRange fieldAxisRange)
         {
             if (fieldAxisRange == AxisRange.Full)
             {
-                return elementType == ControllerElementType.Axis && axisRange == AxisRange.Full;
+                InputAction action = ReInput.mapping.GetAction(actionId);
+                return elementType == ControllerElementType.Axis && axisRange == AxisRange.Full || action != null && action.type == InputActionType.Button && axisContribution == Pole.Positive;
             }
             if (elementType == ControllerElementType.Axis && axisRange == AxisRange.Full)
             {
