@@ -17,7 +17,7 @@ namespace Game.Tests.Island
         {
             using (SandboxRig rig = SandboxRig.Build())
             {
-                // The player's keyboard and mouse, as the start's input data binds them.
+                // The player's keyboard and mouse as the start's input data binds them: E enters, the right button grabs.
                 PlayerController player = rig.HostPlayer;
 
                 // A car and a box next to the player each offer their action.
