@@ -50,12 +50,27 @@ namespace Game.Tests.Start
             Press(player.GetComponent<Button>());
         }
 
+        /// <summary>Plays solo on the island from the main menu (the first world, its first player, no tutorial); returns the player.</summary>
+        public static PlayerController PlaySolo(List<string> errors)
+        {
+            Press("MainMenu-Canvas/MainMenu/Content/Play");
+            Press("World-Canvas/Solo");
+            PickWorldAndPlayer();
+            DeclineTutorial();
+            PlayerCharacter character = null;
+            Assert.True(EngineLoop.RunUntil(() => (character = UnityEngine.Object.FindObjectOfType<PlayerCharacter>()) && character.GetPlayerController() && character.GetPlayerController().GetPlayerBasedUI(), 1200), "no player on the island: " + string.Join(" | ", errors));
+            EngineLoop.Run(60);
+            return character.GetPlayerController();
+        }
+
         /// <summary>Answers No (the second of Yes and No) to the prompt that asks whether to play the tutorial.</summary>
         public static void DeclineTutorial()
         {
             UIGenericPrompt prompt = CabinetKit.Get<UIGenericPrompt>(UIPromptsCanvas.Instance, "genericPrompt");
             Assert.True(EngineLoop.RunUntil(() => prompt.IsShowing(), 60), "no tutorial prompt");
-            Press(CabinetKit.Get<List<GameObject>>(prompt, "buttons")[1].GetComponent<Button>());
+            GameObject no = CabinetKit.Get<List<GameObject>>(prompt, "buttons")[1];
+            Assert.Equal("No", no.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+            Press(no.GetComponent<Button>());
         }
     }
 
