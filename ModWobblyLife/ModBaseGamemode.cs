@@ -123,7 +123,13 @@ namespace ModWobblyLife
         }
     }
 
+    /// <summary>A mod's gamemode that spawns each player's character at its spawn point when their controller spawns.</summary>
     public class ModGamemode : ModBaseGamemode
     {
+        protected override void OnSpawnedPlayerController(ModPlayerController playerController)
+        {
+            base.OnSpawnedPlayerController(playerController);
+            SpawnPlayerCharacter(playerController, null, GetPlayerSpawnPoint(playerController));
+        }
     }
 }
