@@ -35,7 +35,7 @@ namespace Game.Tests.Sandbox
                 SandboxUI.Back(canvas);
                 Assert.Equal("Sandbox", SandboxUI.Title(canvas));
                 SandboxUI.Choose(canvas, "Props");
-                Assert.Single(SandboxUI.IconButtons(canvas));
+                Assert.Equal(2, SandboxUI.IconButtons(canvas).Count);
                 SandboxUI.Back(canvas);
                 SandboxUI.Choose(canvas, "Time of day");
                 Assert.Equal(new[] { "Noon" }, SandboxUI.Entries(canvas));

@@ -19,7 +19,7 @@ namespace Game.Tests.Sandbox
                 SandboxUI.Press(canvas, "SandboxMenu");
                 SandboxUI.Choose(canvas, "Props");
                 SandboxUI.ChooseIcon(canvas, 0);
-                Assert.Equal("Props", SandboxUI.Title(canvas));
+                Assert.Equal("Boxes", SandboxUI.Title(canvas));
                 SandboxUI.ChooseIcon(canvas, 0);
 
                 StaticObject prop = Assert.Single(rig.Props());

@@ -212,7 +212,7 @@ namespace Game.Tests.Sandbox
                 { "Open", "Open sandbox" },
                 { "Sandbox", "Sandbox" },
                 { "Props", "Props" },
-                { "Vehicles", "Vehicles" },
+                { "Boxes", "Boxes" },
                 { "TimeOfDay", "Time of day" },
                 { "Weather", "Weather" },
                 { "Me", "Me" },
@@ -279,20 +279,14 @@ namespace Game.Tests.Sandbox
             CabinetKit.Set(unlistedProp, "propPrefab", new AssetReference(unlisted.GetComponent<HawkNetworkBehaviour>().GetAssetIdRaw()));
             CabinetKit.Set(unlistedProp, "propTexture", new AssetReference(""));
 
-            var category = ScriptableObject.CreateInstance<SandboxMenuCategoryScriptableObject>();
-            CabinetKit.Set(category, "categoryTexture", new AssetReference(""));
-            CabinetKit.Set(category, "categoryTitle", Text("Props"));
-            CabinetKit.Set(category, "propScriptableObjects", new[] { listedProp, bigProp, keylessProp });
-
-            // The start's sandbox manager allows the catalogue; the start's moddable controller
-            // carries the sandbox canvas with it as its sandbox UI.
-            CabinetKit.Set(SessionKit.Registered<GameObject>(SandboxManagerAddress).GetComponent<SandboxManager>(), "categories", new[] { category });
+            // The start's first category of the catalogue, which its sandbox manager allows and
+            // its moddable player's sandbox menu lists, holds these props.
+            CabinetKit.Set(SessionKit.Registered<GameObject>(SandboxManagerAddress).GetComponent<SandboxManager>().GetCategories()[0], "propScriptableObjects", new[] { listedProp, bigProp, keylessProp });
             GameObject controller = SessionKit.Registered<GameObject>("Arcade/Generic/Prefabs/Player/Controller/ModdablePlayerController.prefab");
             foreach (Type type in playerComponents)
             {
                 controller.AddComponent(type);
             }
-            CabinetKit.Set(controller.GetComponent<ModdablePlayerController>(), "sandboxUIPrefab", NewCanvasPrefab(category));
 
             // The world's day-night cycle with its weather, each with its sandbox menu beside it.
             GameObject world = worldMenus
@@ -318,51 +312,6 @@ namespace Game.Tests.Sandbox
                 CabinetKit.Set(world.GetComponent<WeatherSystemSandboxMenu>(), "menuDatas", new[] { new WeatherSystemSandboxMenuData { title = Text("Storm"), weatherIndex = StormIndex } });
             }
             worldPrefab = world;
-        }
-
-        /// <summary>
-        /// The sandbox canvas: the panel, its title, the text and icon menus with their button
-        /// prefabs, and the back button.
-        /// </summary>
-        private UIPlayerBasedSandBoxMenuCanvas NewCanvasPrefab(SandboxMenuCategoryScriptableObject category)
-        {
-            GameObject root = EngineLoop.NewPrefab("Sandbox-Canvas", typeof(RectTransform), typeof(UIPlayerBasedSandBoxMenuCanvas));
-            UIPlayerBasedSandBoxMenuCanvas canvas = root.GetComponent<UIPlayerBasedSandBoxMenuCanvas>();
-            GameObject panel = CabinetKit.Child(root, "Panel", Vector3.zero);
-            CabinetKit.Set(canvas, "menuRectTransform", panel.AddComponent<RectTransform>());
-            GameObject titleParent = CabinetKit.Child(panel, "TitleParent", Vector3.zero);
-            CabinetKit.Set(canvas, "titleParentLayout", titleParent.AddComponent<RectTransform>());
-            CabinetKit.Set(canvas, "menuTitleText", CabinetKit.Child(titleParent, "Title", Vector3.zero).AddComponent<TextMeshProUGUI>());
-            CabinetKit.Set(canvas, "openMenuImage", CabinetKit.Child(titleParent, "OpenIcon", Vector3.zero).AddComponent<Image>());
-            CabinetKit.Set(canvas, "backButton", CabinetKit.Child(panel, "Back", Vector3.zero).AddComponent<Button>());
-
-            GameObject textButton = EngineLoop.NewPrefab("TextButton", typeof(Button), typeof(UIPlayerBasedSandBoxTextMenuButton));
-            CabinetKit.Set(textButton.GetComponent<UIPlayerBasedSandBoxTextMenuButton>(), "titleText", CabinetKit.Child(textButton, "Text", Vector3.zero).AddComponent<TextMeshProUGUI>());
-            GameObject textMenu = CabinetKit.Child(panel, "TextMenu", Vector3.zero);
-            UIPlayerBasedSandBoxTextMenu text = textMenu.AddComponent<UIPlayerBasedSandBoxTextMenu>();
-            CabinetKit.Set(text, "textButtonPrefab", textButton.GetComponent<UIPlayerBasedSandBoxTextMenuButton>());
-            CabinetKit.Set(text, "content", CabinetKit.Child(textMenu, "Content", Vector3.zero).AddComponent<RectTransform>());
-            CabinetKit.Set(canvas, "textMenu", text);
-
-            GameObject iconButton = EngineLoop.NewPrefab("IconButton", typeof(Button), typeof(UIPlayerBasedSandBoxIconMenuButton));
-            GameObject iconMenu = CabinetKit.Child(panel, "IconMenu", Vector3.zero);
-            UIPlayerBasedSandBoxIconMenu icons = iconMenu.AddComponent<UIPlayerBasedSandBoxIconMenu>();
-            CabinetKit.Set(icons, "iconButtonPrefab", iconButton.GetComponent<UIPlayerBasedSandBoxIconMenuButton>());
-            CabinetKit.Set(icons, "content", CabinetKit.Child(iconMenu, "Content", Vector3.zero).AddComponent<RectTransform>());
-            CabinetKit.Set(canvas, "iconMenu", icons);
-
-            CabinetKit.Set(canvas, "openSandboxMenuTitle", Text("Open"));
-            CabinetKit.Set(canvas, "sandboxMenuTitle", Text("Sandbox"));
-            CabinetKit.Set(canvas, "dayNightCycleTitle", Text("TimeOfDay"));
-            CabinetKit.Set(canvas, "weatherTitle", Text("Weather"));
-            CabinetKit.Set(canvas, "meTitle", Text("Me"));
-            CabinetKit.Set(canvas, "clearAllSpawnedObjectsTitle", Text("ClearAll"));
-            var spawner = new SandBoxMenuPropSpawnerCategory { titleText = Text("Props"), sandboxMenuCategories = new[] { category } };
-            var emptySpawner = new SandBoxMenuPropSpawnerCategory { titleText = Text("Vehicles"), sandboxMenuCategories = new SandboxMenuCategoryScriptableObject[0] };
-            CabinetKit.Set(canvas, "propSpawners", new[] { spawner, emptySpawner });
-            CabinetKit.Set(canvas, "openOneshot", "");
-            CabinetKit.Set(canvas, "closeOneshot", "");
-            return canvas;
         }
 
         /// <summary>
@@ -468,16 +417,19 @@ namespace Game.Tests.Sandbox
         }
 
         /// <summary>
-        /// Spawns the player's character at the gamemode's spawn point, as the mod's gamemode
-        /// does through the mod API.
+        /// The player's character, which the mod's gamemode spawns at its spawn point when the
+        /// controller spawns; with a client, once the client has its copy. The host's game
+        /// instance lists only the host's characters, as the host's own game would: one process
+        /// holds the client's copies too.
         /// </summary>
         public PlayerCharacter SpawnCharacter(PlayerController controller)
         {
-            PlayerCharacter spawned = null;
-            bool done = false;
-            UnitySingleton<GameInstance>.Instance.GetGamemode().SpawnPlayerCharacter(controller, x => { spawned = x; done = true; });
-            NetTest.Pump(() => done);
-            return spawned;
+            NetTest.Pump(() => controller.GetPlayerCharacter() && (!client || client.FindNetworkBehaviour<PlayerCharacter>(controller.GetPlayerCharacter().networkObject.GetNetworkID())));
+            if (client)
+            {
+                FindAllOn<PlayerCharacter>(client).ForEach(UnitySingleton<GameInstance>.Instance.Unassign);
+            }
+            return controller.GetPlayerCharacter();
         }
 
         public void Dispose()

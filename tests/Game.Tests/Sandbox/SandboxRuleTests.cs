@@ -52,6 +52,7 @@ namespace Game.Tests.Sandbox
         {
             using (SandboxRig rig = SandboxRig.Build())
             {
+                UnitySingleton<GameInstance>.Instance.GetGamemode().DestroyPlayerCharacter(rig.HostPlayer);
                 UIPlayerBasedSandBoxMenuCanvas canvas = rig.CanvasOf(rig.HostPlayer);
                 SandboxUI.Press(canvas, "SandboxMenu");
                 SandboxUI.Choose(canvas, "Me");

@@ -30,7 +30,7 @@ namespace Game.Tests.WobbleRun
                 };
 
                 // The intro: every player's character comes, at the default starts, inputs held.
-                Assert.True(NetTest.Pump(() => rig.Controllers().TrueForAll(x => WobbleRunRig.CharacterOf(x)), 8000));
+                Assert.True(NetTest.Pump(() => rig.Controllers().TrueForAll(x => WobbleRunRig.CharacterOf(x) && rig.IsInputHeld(x)), 8000));
                 Assert.Equal(0UL, countdownSeen);
                 Assert.All(rig.Controllers(), x => Assert.True(rig.IsInputHeld(x)));
                 Assert.All(rig.Controllers(), x => Assert.Equal(0UL, x.GetControllerStopWatch().GetDuration()));
