@@ -4,7 +4,9 @@ using ModWobblyLife;
 using ModWobblyLife.Network;
 using UnityEditor.Events;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using UnityEngine.Events;
+using UnityEngine.Localization;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
@@ -108,8 +110,79 @@ public static partial class Program
         playerStart.transform.position = new Vector3(5f, 1f, 3f);
         SetField(gamemode, "playerStartSpawnPoint", playerStart.GetComponent<PlayerCharacterSpawnPoint>());
         SceneRoot("WorldManager", roots).AddComponent<WorldManager>();
-        SceneRoot("WorldMissionManager", roots).AddComponent<WorldMissionManager>();
+        SetField(SceneRoot("WorldMissionManager", roots).AddComponent<WorldMissionManager>(), "missions", new List<WorldMission> { IntroMission() });
+
+        // The minimap's icons and the map, with the camera the map's canvas shows.
+        SceneRoot("MinimapIconRenderer", roots).AddComponent<MinimapIconRenderer>();
+        WobblyMap map = SceneRoot("WobblyMap", roots).AddComponent<WobblyMap>();
+        SetField(map, "mapCameraPrefab", EngineLoop.NewPrefab("MapCamera", typeof(Camera), typeof(MapCamera)).GetComponent<MapCamera>());
+        SetField(map, "cameraStartTransform", Part(map.gameObject, "CameraStart").transform);
+        SetField(map, "anchorTransform", Part(map.gameObject, "Anchor").transform);
+        SetField(map, "defaultMapGameObject", Part(map.gameObject, "DefaultMap"));
+
+        // The day-night cycle with the weather and the weather machine's weathers: clear and rain.
+        GameObject world = DayNightCycleObject(roots);
+        WeatherData[] weathers = Weathers(world);
+        var machineWeathers = new WeatherMachine_WeatherSystemData[weathers.Length];
+        for (int i = 0; i < weathers.Length; i++)
+        {
+            machineWeathers[i] = new WeatherMachine_WeatherSystemData { weatherIndex = (byte)i, iconSprite = new AssetReferenceSprite(""), descriptionText = new LocalizedString("Game", "UI_WeatherMachine_" + weathers[i].data.name) };
+        }
+        SetField(world.AddComponent<WeatherMachine_WeatherSystem>(), "datas", machineWeathers);
+
+        // The island's music, which the music manager plays after the load.
+        MusicControllerParametersData music = ScriptableObject.CreateInstance<MusicControllerParametersData>();
+        SetField(music, "musicEvent", "event:/Music/Music_WobblyIsland");
+        SetField(music, "paramDatas", new List<MusicControllerParamData> { new MusicControllerParamData { title = "Island", guid = IdOf("Music/Island").ToString() } });
+        var controller = new MusicController();
+        SetField(controller, "parametersData", music);
+        SetField(controller, "musicGUIDStr", IdOf("Music/Island").ToString());
+        SetField(SceneRoot("MusicOverride", roots).AddComponent<MusicOverride>(), "music", controller);
         return roots;
+    }
+
+    /// <summary>The island's intro, the tutorial: under the game instance's tutorial id, with its cutscene and the point the players start at.</summary>
+    private static WorldMission IntroMission()
+    {
+        GameObject prefab = EngineLoop.NewPrefab("WorldMissionWobblyIslandIntro", typeof(WorldMissionWobblyIslandIntro));
+        prefab.GetComponent<GUIDComponent>().SetGUID(TutorialMissionId);
+        WorldMissionWobblyIslandIntro intro = prefab.GetComponent<WorldMissionWobblyIslandIntro>();
+        SetField(intro, "cutsceneReference", new AssetReference(IntroCutsceneId));
+        GameObject point = Part(prefab, "PlayerPoint");
+        point.transform.position = new Vector3(5f, 1f, 3f);
+        SetField(intro, "playerTransform", point.transform);
+        return intro;
+    }
+
+    /// <summary>The world's day-night cycle with its weather system, a network object of the scene.</summary>
+    private static GameObject DayNightCycleObject(List<GameObject> roots, params Type[] more)
+    {
+        GameObject world = SceneRoot("DayNightCycle", roots);
+        DayNightCycle cycle = world.AddComponent<DayNightCycle>();
+        world.AddComponent<WeatherSystem>();
+        foreach (Type type in more)
+        {
+            world.AddComponent(type);
+        }
+        SetField(cycle, "skyBoxMaterialShared", new Material(Shader.Find("Skybox/Procedural")));
+        SetField(cycle, "lightTransform", Part(world, "Light").transform);
+        return world;
+    }
+
+    /// <summary>The weather system's weathers: clear, then rain.</summary>
+    private static WeatherData[] Weathers(GameObject world)
+    {
+        var weathers = new WeatherData[2];
+        string[] names = { "Clear", "Rain" };
+        for (int i = 0; i < weathers.Length; i++)
+        {
+            WeatherDataScriptableObject data = ScriptableObject.CreateInstance<WeatherDataScriptableObject>();
+            data.name = data.title = names[i];
+            data.rainState = i == 0 ? WeatherIntensity.None : WeatherIntensity.Light;
+            weathers[i] = new WeatherData { data = data };
+        }
+        SetField(world.GetComponent<WeatherSystem>(), "weatherDatas", weathers);
+        return weathers;
     }
 
     /// <summary>The arcade lobby: its gamemode, which spawns the lobby's player controller, its spawn point, and the lobby with its large screen.</summary>
