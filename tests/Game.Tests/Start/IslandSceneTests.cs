@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Game.Tests.Start
 {
-    /// <summary>What the start's island holds: the tutorial, the minimap and the map.</summary>
+    /// <summary>What the start's island holds: the tutorial, the minimap and the map, the day and the weather.</summary>
     public class IslandSceneTests
     {
         [Fact]
@@ -44,6 +44,78 @@ namespace Game.Tests.Start
             Assert.True(UnitySingleton<GameInstance>.Instance.IsTutorialCompleted());
             Assert.True(errors.Count == 0, string.Join("\n", errors));
             Directory.Delete(data, true);
+        }
+
+        [Fact]
+        public void TheIslandMakesThePlayersMinimapCameraAndThePauseMenuOpensTheMap() => Isolated.Run(typeof(IslandSceneTests), nameof(MinimapAndMap));
+
+        private static void MinimapAndMap()
+        {
+            List<string> errors = OnTheIsland("Solo", out PlayerController controller, out string data);
+            Assert.True(EngineLoop.RunUntil(() => controller.GetMinimapCamera(), 60), "no minimap camera");
+
+            Rewired.Player player = controller.GetPlayerControllerInputManager().GetRewiredPlayer();
+            player.SetButtonStandIn("UIPause", true);
+            EngineLoop.Run(2);
+            player.SetButtonStandIn("UIPause", false);
+            MenuPlayer.Press(UnitySingleton<UIPauseMenuCanvas>.Instance.transform.Find("Map").GetComponent<Button>());
+
+            Assert.True(controller.GetPlayerBasedUI().GetMapCanvas().IsShowing());
+            Assert.NotNull(UnityEngine.Object.FindObjectOfType<MapCamera>());
+            Assert.False(controller.GetMinimapCamera().gameObject.activeSelf);
+            Assert.True(errors.Count == 0, string.Join("\n", errors));
+            Directory.Delete(data, true);
+        }
+
+        [Fact]
+        public void AnHourPassesOnTheIslandAndItsWeatherMachineSetsTheRain() => Isolated.Run(typeof(IslandSceneTests), nameof(HourAndWeather));
+
+        private static void HourAndWeather()
+        {
+            List<string> errors = OnTheIsland("Host", out PlayerController controller, out string data);
+
+            // A game hour is 15 degrees of the day, 100 s at the cycle's speed.
+            float time = DayNightCycle.Instance.GetTimeOfDay();
+            EngineLoop.Run(100 * 60 + 2);
+            Assert.InRange(DayNightCycle.Instance.GetTimeOfDay() - time, 14.9f, 15.1f);
+
+            // The weather machine: its seat and its screen with a button for each of the island's weathers.
+            GameObject machine = SessionKit.NetworkPrefab("Game/Prefabs/World/WeatherMachine.prefab", typeof(WeatherMachine), typeof(ActionEnterExitInteract), typeof(MissionCommonComponentRequirement));
+            PlayerSeat seat = CabinetKit.Child(machine, "Seat", Vector3.zero).AddComponent<PlayerSeat>();
+            CabinetKit.Set(CabinetKit.Get<object>(machine.GetComponent<ActionEnterExitInteract>(), "seatAllocation"), "playerSeats", new[] { seat });
+            CabinetKit.Set(machine.GetComponent<WeatherMachine>(), "actionInteract", machine.GetComponent<ActionEnterExitInteract>());
+            // Free to use: its requirement holds no check.
+            CabinetKit.Set(machine.GetComponent<WeatherMachine>(), "freeGoRequirment", machine.GetComponent<MissionCommonComponentRequirement>());
+            GameObject screen = EngineLoop.NewPrefab("WeatherMachine-Canvas", typeof(RectTransform), typeof(UIWeatherMachine));
+            CabinetKit.Set(screen.GetComponent<UIWeatherMachine>(), "weatherButtons", new[] { CabinetKit.Child(screen, "Clear", Vector3.zero).AddComponent<Button>(), CabinetKit.Child(screen, "Rain", Vector3.zero).AddComponent<Button>() });
+            UnityEngine.AddressableAssets.Addressables.Register("6a1f0c2e-5b7d-4e3a-9c8b-1d2e3f4a5b6c", screen);
+            CabinetKit.Set(machine.GetComponent<WeatherMachine>(), "weatherUIPrefab", new UnityEngine.AddressableAssets.AssetReference("6a1f0c2e-5b7d-4e3a-9c8b-1d2e3f4a5b6c"));
+            GameObject placed = CabinetSeat.Place(machine);
+
+            CabinetSeat.Enter(placed, controller);
+            UIWeatherMachine ui = null;
+            Assert.True(EngineLoop.RunUntil(() => (ui = UnityEngine.Object.FindObjectOfType<UIWeatherMachine>()) && ui.IsShowing(), 60), "the machine showed no screen: " + string.Join(" | ", errors));
+            MenuPlayer.Press(ui.transform.Find("Rain").GetComponent<Button>());
+
+            WeatherSystem weather = UnitySingleton<WeatherSystem>.Instance;
+            Assert.True(EngineLoop.RunUntil(() => weather.GetCurrentWeatherData() == weather.GetWeatherDataByIndex(1), 600), "the weather is " + weather.GetCurrentWeatherData()?.data.name);
+            Assert.True(errors.Count == 0, string.Join("\n", errors));
+            Directory.Delete(data, true);
+        }
+
+        /// <summary>Plays from the main menu (solo or hosting) without the tutorial; returns the errors logged from the boot on.</summary>
+        private static List<string> OnTheIsland(string play, out PlayerController controller, out string data)
+        {
+            data = Path.Combine(Path.GetTempPath(), "island-scene-" + Guid.NewGuid().ToString("N"));
+            List<string> errors = MenuPlayer.Boot(data);
+            MenuPlayer.Press("MainMenu-Canvas/MainMenu/Content/Play");
+            MenuPlayer.Press("World-Canvas/" + play);
+            MenuPlayer.PickWorldAndPlayer();
+            MenuPlayer.DeclineTutorial();
+            PlayerCharacter character = null;
+            Assert.True(EngineLoop.RunUntil(() => (character = UnityEngine.Object.FindObjectOfType<PlayerCharacter>()) && character.GetPlayerController() && character.GetPlayerController().GetPlayerBasedUI(), 1200), "no player on the island: " + string.Join(" | ", errors));
+            controller = character.GetPlayerController();
+            return errors;
         }
     }
 }
