@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Game.Tests.Cabinets;
+using Game.Tests.Networking;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Game.Tests.Island
@@ -20,17 +20,18 @@ namespace Game.Tests.Island
 
         private static void StillInBedAtMiddayBody()
         {
-            List<string> errors = CabinetSeat.BeginSession();
-            DayNightCycle cycle = PlaceDayNightCycle();
-            // The island's world manager keeps the players' sleep (its chunks play no part here).
-            var world = new GameObject("WorldManager");
-            world.SetActive(false);
-            world.AddComponent<WorldManagerSleep>();
-            SceneManager.WakeSceneObjects(world);
+            var session = new HostSession();
+            List<string> errors = session.errors;
+            session.Start();
+            // The player said No to the tutorial; the start's island, whose world manager keeps the
+            // players' sleep and whose day-night cycle keeps the time, loads with the player on it.
+            SaveGameManager.Instance.GetSaveMissionData().Complete(System.Guid.Parse(Program.TutorialMissionId));
+            UnitySingleton<GameInstance>.Instance.Load(LoadScene.WobblyIsland);
+            PlayerCharacter character = null;
+            Assert.True(NetTest.Pump(() => (character = Object.FindObjectOfType<PlayerCharacter>()) && character.GetPlayerController() && DayNightCycle.Instance && DayNightCycle.Instance.networkObject != null, 10000), string.Join("\n", errors));
+            DayNightCycle cycle = DayNightCycle.Instance;
+            PlayerController player = character.GetPlayerController();
             GameObject bed = PlaceBed();
-            PlayerController player = CabinetSeat.SpawnLocalPlayer(0);
-            player.ServerSpawnPlayerCharacter(null);
-            EngineLoop.RunUntil(() => player.GetPlayerCharacter() != null, 30);
 
             // The player goes to bed at midnight and is still in bed at midday.
             cycle.SetMidnight();
@@ -44,20 +45,6 @@ namespace Game.Tests.Island
             Assert.Equal(day, cycle.GetDayNum());
             Assert.True(errors.Count == 0, string.Join("\n", errors));
             CabinetSeat.StopSession();
-        }
-
-        /// <summary>The world's networked day-night cycle, placed by the host.</summary>
-        private static DayNightCycle PlaceDayNightCycle()
-        {
-            GameObject prefab = SessionKit.NetworkPrefab("Game/Prefabs/World/DayNightCycle.prefab", typeof(DayNightCycle));
-            DayNightCycle cycle = prefab.GetComponent<DayNightCycle>();
-            CabinetKit.Set(cycle, "skyBoxMaterialShared", new Material(Shader.Find("Skybox/Procedural")));
-            CabinetKit.Set(cycle, "lightTransform", CabinetKit.Child(prefab, "Light", Vector3.zero).transform);
-            foreach (string setting in new[] { "morningSettings", "middaySettings", "eveningSettings", "midnightSettings" })
-            {
-                CabinetKit.Set(cycle, setting, new DayNightSetting());
-            }
-            return CabinetSeat.Place(prefab).GetComponent<DayNightCycle>();
         }
 
         /// <summary>A bed in a house: a networked object with a one-place bed to enter.</summary>
