@@ -199,7 +199,8 @@ public static partial class Program
 
     /// <summary>
     /// The sandbox map: the mod's network manager with the sandbox's player controller and the
-    /// mod character, and the sandbox gamemode with its spawn point.
+    /// mod character, the sandbox gamemode with its spawn point, and the day-night cycle and
+    /// weather with their sandbox menus.
     /// </summary>
     public static List<GameObject> Sandbox()
     {
@@ -212,6 +213,13 @@ public static partial class Program
         SetField(gamemode, "modPlayerControllerPrefab", controller);
         SetField(gamemode, "modPlayerCharacterPrefab", character);
         SetField(gamemode, "spawnPoint", Part(gamemode.gameObject, "Spawn").AddComponent<ModPlayerCharacterSpawnPoint>());
+
+        // The day-night cycle and weather, with their sandbox menus: noon, and the rain.
+        GameObject world = DayNightCycleObject(roots, typeof(DayNightCycleSandboxMenu), typeof(WeatherSystemSandboxMenu));
+        Weathers(world);
+        SetField(world.GetComponent<WeatherSystem>(), "bAuto", false);
+        SetField(world.GetComponent<DayNightCycleSandboxMenu>(), "menuDatas", new[] { new DayNightCycleSandboxMenuData { title = new LocalizedString("Sandbox", "Noon"), timeOfDay = 180f } });
+        SetField(world.GetComponent<WeatherSystemSandboxMenu>(), "menuDatas", new[] { new WeatherSystemSandboxMenuData { title = new LocalizedString("Sandbox", "Rain"), weatherIndex = 1 } });
         return roots;
     }
 

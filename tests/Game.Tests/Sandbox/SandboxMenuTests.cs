@@ -41,7 +41,7 @@ namespace Game.Tests.Sandbox
                 Assert.Equal(new[] { "Noon" }, SandboxUI.Entries(canvas));
                 SandboxUI.Back(canvas);
                 SandboxUI.Choose(canvas, "Weather");
-                Assert.Equal(new[] { "Storm" }, SandboxUI.Entries(canvas));
+                Assert.Equal(new[] { "Rain" }, SandboxUI.Entries(canvas));
                 SandboxUI.Back(canvas);
 
                 // Back from the main page closes the menu and gives gameplay input back.

@@ -59,8 +59,8 @@ namespace Game.Tests.Sandbox
 
                 SandboxUI.Back(canvas);
                 SandboxUI.Choose(canvas, "Weather");
-                SandboxUI.Choose(canvas, "Storm");
-                Assert.Same(rig.weatherDatas[SandboxRig.StormIndex].data, rig.weatherSystem.GetCurrentWeatherData().data);
+                SandboxUI.Choose(canvas, "Rain");
+                Assert.Same(rig.weatherSystem.GetWeatherDataByIndex(SandboxRig.RainIndex), rig.weatherSystem.GetCurrentWeatherData());
             }
         }
 
@@ -87,7 +87,7 @@ namespace Game.Tests.Sandbox
                 // The host's world menus, asked with the client's controller.
                 ModdablePlayerController clientPlayerOnHost = rig.ClientPlayerOnHost;
                 rig.dayNightCycle.GetComponent<DayNightCycleSandboxMenu>().ClientSetTimeOfDay(clientPlayerOnHost, SandboxRig.TimeOfDayNoon);
-                rig.dayNightCycle.GetComponent<WeatherSystemSandboxMenu>().ClientSetWeatherIndex(clientPlayerOnHost, SandboxRig.StormIndex);
+                rig.dayNightCycle.GetComponent<WeatherSystemSandboxMenu>().ClientSetWeatherIndex(clientPlayerOnHost, SandboxRig.RainIndex);
                 NetTest.PumpFrames(30);
 
                 Assert.False(movement.IsNoClipEnabled());

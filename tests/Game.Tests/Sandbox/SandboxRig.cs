@@ -28,20 +28,18 @@ namespace Game.Tests.Sandbox
     {
         public const string SandboxManagerAddress = "Arcade/Sandbox/Prefabs/Manager/SandboxManager.prefab";
         public const float TimeOfDayNoon = 180f;
-        public const int StormIndex = 1;
+        public const int RainIndex = 1;
 
         public LiteNetworkManager host;
         public LiteNetworkManager client;
         public DayNightCycle dayNightCycle;
         public WeatherSystem weatherSystem;
-        public WeatherData[] weatherDatas;
 
         public SandboxMenuPropScriptableObject listedProp;
         public SandboxMenuPropScriptableObject unlistedProp;
         public SandboxMenuPropScriptableObject bigProp;
 
         private Type previousManagerType;
-        private GameObject worldPrefab;
 
         /// <param name="playerComponents">More components of the player's controller (an island
         /// job's player has its employment).</param>
@@ -77,7 +75,7 @@ namespace Game.Tests.Sandbox
             Program.RegisterResources();
             Program.RegisterAddressables();
             RegisterStrings();
-            RegisterContent(withWorldMenus, playerComponents);
+            RegisterContent(playerComponents);
 
             ushort port = NetTest.FreePort();
             host = NetTest.NewManager("Host", "HostPlayer");
@@ -108,7 +106,7 @@ namespace Game.Tests.Sandbox
                 }
             }
 
-            BuildScene();
+            BuildScene(withWorldMenus);
             int players = withClient ? 2 : 1;
             if (!NetTest.Pump(() => HostControllers().Count == players && Manager != null, 8000))
             {
@@ -119,12 +117,7 @@ namespace Game.Tests.Sandbox
                 throw new InvalidOperationException("The client did not get the controllers and the manager: " + string.Join(" | ", NetTest.Errors));
             }
             SessionKit.AwaitLocalPlayersUI();
-
-            // The world's networked day-night cycle: a scene object in the game, here spawned by
-            // the host, since one process cannot give a scene object to two managers (and the
-            // client's copy would meet the host's WeatherSystem, a process-wide singleton).
-            host.InstantiateNetworkPrefab(worldPrefab, onComplete: null);
-            dayNightCycle = FindOn<DayNightCycle>(host);
+            NetTest.Pump(() => dayNightCycle = FindOn<DayNightCycle>(host));
             weatherSystem = dayNightCycle.GetComponent<WeatherSystem>();
         }
 
@@ -218,7 +211,7 @@ namespace Game.Tests.Sandbox
                 { "Me", "Me" },
                 { "ClearAll", "Clear all" },
                 { "Noon", "Noon" },
-                { "Storm", "Storm" },
+                { "Rain", "Rain" },
             };
             Locale locale = LocalizationSettings.AvailableLocales.GetLocale(new LocaleIdentifier("en"));
             if (locale == null)
@@ -249,7 +242,7 @@ namespace Game.Tests.Sandbox
             return SessionKit.NetworkPrefab(address, components);
         }
 
-        private void RegisterContent(bool worldMenus, Type[] playerComponents)
+        private void RegisterContent(Type[] playerComponents)
         {
             // A prop: a networked object with a solid box 3 deep and 1 tall.
             GameObject prop = NetworkPrefab("Arcade/Sandbox/Prefabs/Props/Crate.prefab", typeof(StaticObject));
@@ -293,31 +286,6 @@ namespace Game.Tests.Sandbox
                 controller.AddComponent(type);
             }
             CabinetKit.Set(controller.GetComponent<ModdablePlayerController>(), "sandboxUIPrefab", NewCanvasPrefab(category));
-
-            // The world's day-night cycle with its weather, each with its sandbox menu beside it.
-            GameObject world = worldMenus
-                ? NetworkPrefab("Game/Prefabs/World/DayNightCycle.prefab", typeof(DayNightCycle), typeof(WeatherSystem), typeof(DayNightCycleSandboxMenu), typeof(WeatherSystemSandboxMenu))
-                : NetworkPrefab("Game/Prefabs/World/DayNightCycle.prefab", typeof(DayNightCycle), typeof(WeatherSystem));
-            weatherDatas = new WeatherData[2];
-            for (int i = 0; i < weatherDatas.Length; i++)
-            {
-                weatherDatas[i] = new WeatherData { data = ScriptableObject.CreateInstance<WeatherDataScriptableObject>() };
-            }
-            CabinetKit.Set(world.GetComponent<WeatherSystem>(), "weatherDatas", weatherDatas);
-            CabinetKit.Set(world.GetComponent<WeatherSystem>(), "bAuto", false);
-            DayNightCycle cycle = world.GetComponent<DayNightCycle>();
-            CabinetKit.Set(cycle, "skyBoxMaterialShared", new Material(Shader.Find("Skybox/Procedural")));
-            CabinetKit.Set(cycle, "lightTransform", CabinetKit.Child(world, "Light", Vector3.zero).transform);
-            foreach (string setting in new[] { "morningSettings", "middaySettings", "eveningSettings", "midnightSettings" })
-            {
-                CabinetKit.Set(cycle, setting, new DayNightSetting());
-            }
-            if (worldMenus)
-            {
-                CabinetKit.Set(world.GetComponent<DayNightCycleSandboxMenu>(), "menuDatas", new[] { new DayNightCycleSandboxMenuData { title = Text("Noon"), timeOfDay = TimeOfDayNoon } });
-                CabinetKit.Set(world.GetComponent<WeatherSystemSandboxMenu>(), "menuDatas", new[] { new WeatherSystemSandboxMenuData { title = Text("Storm"), weatherIndex = StormIndex } });
-            }
-            worldPrefab = world;
         }
 
         /// <summary>
@@ -369,9 +337,20 @@ namespace Game.Tests.Sandbox
         /// The start's sandbox map: the mod's network manager with its network prefabs and the
         /// gamemode with the SandboxPlayerController as the mod's player controller.
         /// </summary>
-        private void BuildScene()
+        private void BuildScene(bool withWorldMenus)
         {
-            SceneManager.WakeSceneObjects(Program.Sandbox().ToArray());
+            List<GameObject> roots = Program.Sandbox();
+            if (!withWorldMenus)
+            {
+                // A map whose day-night cycle has no sandbox menus.
+                GameObject world = roots.Find(x => x.GetComponent<DayNightCycle>());
+                UnityEngine.Object.DestroyImmediate(world.GetComponent<DayNightCycleSandboxMenu>());
+                UnityEngine.Object.DestroyImmediate(world.GetComponent<WeatherSystemSandboxMenu>());
+            }
+            SceneManager.WakeSceneObjects(roots.ToArray());
+            // The host alone takes the map's network objects: one process cannot give a scene
+            // object to two managers.
+            host.InitalizeScene(SceneManager.GetActiveScene(), LoadSceneMode.Additive);
 
             if (client)
             {
