@@ -185,7 +185,11 @@ public static partial class Program
         return weathers;
     }
 
-    /// <summary>The arcade lobby: its gamemode, which spawns the lobby's player controller, its spawn point, and the lobby with its large screen.</summary>
+    /// <summary>
+    /// The arcade lobby: its gamemode, which spawns the lobby's player controller, its spawn point,
+    /// the lobby with its large screen, a machine for each official mode (each with its seat and the
+    /// canvas it shows), the mod machine, and the ready system with a plate for each player.
+    /// </summary>
     public static List<GameObject> ArcadeLobby()
     {
         var roots = new List<GameObject>();
@@ -193,8 +197,84 @@ public static partial class Program
         SetField(gamemode, "playerControllerPrefab", arcadeLobbyPlayerController.GetComponent<PlayerController>());
         SetField(gamemode, "spawnPoints", new[] { Part(gamemode.gameObject, "Spawn").AddComponent<PlayerCharacterSpawnPoint>() });
         ArcadeLobby lobby = SceneRoot("ArcadeLobby", roots).AddComponent<ArcadeLobby>();
-        SetField(lobby, "largeScreen", Part(lobby.gameObject, "LargeScreen").AddComponent<UIArcadeLobbyLargeScreen>());
+        SetField(lobby, "largeScreen", LargeScreen(lobby.gameObject));
+
+        AllArcadeOfficalModesData modes = Addressables.LoadAssetAsync<AllArcadeOfficalModesData>(ArcadeModesAddress).WaitForCompletion();
+        for (int i = 0; modes.GetArcadeModeAtIndex(i); i++)
+        {
+            GameObject machine = SceneRoot(modes.GetArcadeModeAtIndex(i).name + "Machine", roots);
+            machine.transform.position = new Vector3(3f * i, 0f, 6f);
+            Seat(machine.AddComponent<OfficalModeArcadeMachine>().GetComponent<ActionEnterExitInteract>());
+            SetField(machine.GetComponent<OfficalModeArcadeMachine>(), "modeData", modes.GetArcadeModeAtIndex(i));
+            SetField(machine.GetComponent<OfficalModeArcadeMachine>(), "officalModeCanvasPrefab", new AssetReference(OfficalModeCanvasId));
+        }
+
+        // The mod machine: its seat for the host, and the trigger that tells the others it is the host's.
+        GameObject modMachineObject = SceneRoot("ModMachine", roots);
+        modMachineObject.transform.position = new Vector3(-3f, 0f, 6f);
+        ModMachine modMachine = modMachineObject.AddComponent<ModMachine>();
+        SetField(modMachine, "actionInteract", Seat(modMachineObject.AddComponent<ActionEnterExitInteract>()));
+        SetField(modMachine, "nonServerInteractTrigger", PlayerTrigger(modMachineObject));
+
+        // A plate for each of the most players an arcade lobby takes (GameInstance's arcade limit, 4).
+        LobbyReadySystem ready = SceneRoot("LobbyReadySystem", roots).AddComponent<LobbyReadySystem>();
+        var plates = new PlayerStandButton[4];
+        for (int i = 0; i < plates.Length; i++)
+        {
+            plates[i] = Part(ready.gameObject, "Plate" + i).AddComponent<PlayerStandButton>();
+            plates[i].transform.position = new Vector3(2f * i, 0f, -6f);
+            SetField(plates[i], "characterTrigger", PlayerTrigger(plates[i].gameObject));
+            SetField(plates[i], "standingOnGameObject", Part(plates[i].gameObject, "StandingOn"));
+            SetField(plates[i], "standingOffGameObject", Part(plates[i].gameObject, "StandingOff"));
+        }
+        SetField(ready, "standButtons", plates);
+        SetField(ready, "pickedModeContent", Part(ready.gameObject, "PickedMode"));
+        SetField(ready, "notPickedModeContent", Part(ready.gameObject, "NotPickedMode"));
         return roots;
+    }
+
+    /// <summary>The lobby's large screen: the mode's title, description, picture and map, the countdown, and a slot for each player.</summary>
+    private static UIArcadeLobbyLargeScreen LargeScreen(GameObject lobby)
+    {
+        UIArcadeLobbyLargeScreen screen = Part(lobby, "LargeScreen").AddComponent<UIArcadeLobbyLargeScreen>();
+        Text(screen, "titleText", "descriptionText", "countdownText", "mapNameText");
+        Slot<UnityEngine.UI.RawImage>(screen, "iconImage");
+        SetField(screen, "content", Part(screen.gameObject, "Content", typeof(RectTransform)).GetComponent<RectTransform>());
+        SetField(screen, "defaultScreenGameObject", Part(screen.gameObject, "DefaultScreen"));
+        SetField(screen, "downloadingModScreenGameObject", Part(screen.gameObject, "DownloadingModScreen"));
+        // Blank pictures where a failed or loading download would show.
+        SetField(screen, "downloadImageFailedTexture", new Texture2D(2, 2));
+        SetField(screen, "imageLoadingTexture", new Texture2D(2, 2));
+
+        UIArcadeLobbyLargeScreenPlayerSlot slot = EngineLoop.NewPrefab("PlayerSlot", typeof(RectTransform), typeof(UIArcadeLobbyLargeScreenPlayerSlot)).GetComponent<UIArcadeLobbyLargeScreenPlayerSlot>();
+        Text(slot, "playerNameText", "errorOccuredText", "playerRefusedDownloadText");
+        Text(Slot<UIArcadeLobbyLargeScreenPlayerSlotDownload>(slot, "slotDownload"), "downloadPercentageText");
+        UIArcadeLobbyLargeScreenPlayerSlotReady tickCross = Slot<UIArcadeLobbyLargeScreenPlayerSlotReady>(slot, "tickCross");
+        SetField(tickCross, "tickGameObject", Part(tickCross.gameObject, "Tick"));
+        SetField(tickCross, "crossGameObject", Part(tickCross.gameObject, "Cross"));
+        foreach (string field in new[] { "errorOccuredGameObject", "playerRefusedDownloadGameObject", "waitingForUserGameObject" })
+        {
+            SetField(slot, field, Part(slot.gameObject, field));
+        }
+        SetField(screen, "playerSlotPrefab", slot);
+        return screen;
+    }
+
+    /// <summary>An enter/exit action with its one seat.</summary>
+    private static ActionEnterExitInteract Seat(ActionEnterExitInteract action)
+    {
+        var seats = new VehicleSeatAllocation();
+        seats.SetSeats(new[] { Part(action.gameObject, "Seat", typeof(PlayerSeat)).GetComponent<PlayerSeat>() });
+        SetField(action, "seatAllocation", seats);
+        return action;
+    }
+
+    /// <summary>A trigger volume that finds the player characters in it.</summary>
+    private static WobblyPlayerCharacterTrigger PlayerTrigger(GameObject owner)
+    {
+        GameObject area = Part(owner, "Area");
+        area.AddComponent<BoxCollider>().isTrigger = true;
+        return area.AddComponent<WobblyPlayerCharacterTrigger>();
     }
 
     /// <summary>
