@@ -4,7 +4,9 @@ using ModWobblyLife;
 using ModWobblyLife.Network;
 using UnityEditor.Events;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using UnityEngine.Events;
+using UnityEngine.Localization;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
@@ -108,11 +110,86 @@ public static partial class Program
         playerStart.transform.position = new Vector3(5f, 1f, 3f);
         SetField(gamemode, "playerStartSpawnPoint", playerStart.GetComponent<PlayerCharacterSpawnPoint>());
         SceneRoot("WorldManager", roots).AddComponent<WorldManager>();
-        SceneRoot("WorldMissionManager", roots).AddComponent<WorldMissionManager>();
+        SetField(SceneRoot("WorldMissionManager", roots).AddComponent<WorldMissionManager>(), "missions", new List<WorldMission> { IntroMission() });
+
+        // The minimap's icons and the map, with the camera the map's canvas shows.
+        SceneRoot("MinimapIconRenderer", roots).AddComponent<MinimapIconRenderer>();
+        WobblyMap map = SceneRoot("WobblyMap", roots).AddComponent<WobblyMap>();
+        SetField(map, "mapCameraPrefab", EngineLoop.NewPrefab("MapCamera", typeof(Camera), typeof(MapCamera)).GetComponent<MapCamera>());
+        SetField(map, "cameraStartTransform", Part(map.gameObject, "CameraStart").transform);
+        SetField(map, "anchorTransform", Part(map.gameObject, "Anchor").transform);
+        SetField(map, "defaultMapGameObject", Part(map.gameObject, "DefaultMap"));
+
+        // The day-night cycle with the weather and the weather machine's weathers: clear and rain.
+        GameObject world = DayNightCycleObject(roots);
+        WeatherData[] weathers = Weathers(world);
+        var machineWeathers = new WeatherMachine_WeatherSystemData[weathers.Length];
+        for (int i = 0; i < weathers.Length; i++)
+        {
+            machineWeathers[i] = new WeatherMachine_WeatherSystemData { weatherIndex = (byte)i, iconSprite = new AssetReferenceSprite(""), descriptionText = new LocalizedString("Game", "UI_WeatherMachine_" + weathers[i].data.name) };
+        }
+        SetField(world.AddComponent<WeatherMachine_WeatherSystem>(), "datas", machineWeathers);
+
+        // The island's music, which the music manager plays after the load.
+        MusicControllerParametersData music = ScriptableObject.CreateInstance<MusicControllerParametersData>();
+        SetField(music, "musicEvent", "event:/Music/Music_WobblyIsland");
+        SetField(music, "paramDatas", new List<MusicControllerParamData> { new MusicControllerParamData { title = "Island", guid = IdOf("Music/Island").ToString() } });
+        var controller = new MusicController();
+        SetField(controller, "parametersData", music);
+        SetField(controller, "musicGUIDStr", IdOf("Music/Island").ToString());
+        SetField(SceneRoot("MusicOverride", roots).AddComponent<MusicOverride>(), "music", controller);
         return roots;
     }
 
-    /// <summary>The arcade lobby: its gamemode, which spawns the lobby's player controller, its spawn point, and the lobby with its large screen.</summary>
+    /// <summary>The island's intro, the tutorial: under the game instance's tutorial id, with its cutscene and the point the players start at.</summary>
+    private static WorldMission IntroMission()
+    {
+        GameObject prefab = EngineLoop.NewPrefab("WorldMissionWobblyIslandIntro", typeof(WorldMissionWobblyIslandIntro));
+        prefab.GetComponent<GUIDComponent>().SetGUID(TutorialMissionId);
+        WorldMissionWobblyIslandIntro intro = prefab.GetComponent<WorldMissionWobblyIslandIntro>();
+        SetField(intro, "cutsceneReference", new AssetReference(IntroCutsceneId));
+        GameObject point = Part(prefab, "PlayerPoint");
+        point.transform.position = new Vector3(5f, 1f, 3f);
+        SetField(intro, "playerTransform", point.transform);
+        return intro;
+    }
+
+    /// <summary>The world's day-night cycle with its weather system, a network object of the scene.</summary>
+    private static GameObject DayNightCycleObject(List<GameObject> roots, params Type[] more)
+    {
+        GameObject world = SceneRoot("DayNightCycle", roots);
+        DayNightCycle cycle = world.AddComponent<DayNightCycle>();
+        world.AddComponent<WeatherSystem>();
+        foreach (Type type in more)
+        {
+            world.AddComponent(type);
+        }
+        SetField(cycle, "skyBoxMaterialShared", new Material(Shader.Find("Skybox/Procedural")));
+        SetField(cycle, "lightTransform", Part(world, "Light").transform);
+        return world;
+    }
+
+    /// <summary>The weather system's weathers: clear, then rain.</summary>
+    private static WeatherData[] Weathers(GameObject world)
+    {
+        var weathers = new WeatherData[2];
+        string[] names = { "Clear", "Rain" };
+        for (int i = 0; i < weathers.Length; i++)
+        {
+            WeatherDataScriptableObject data = ScriptableObject.CreateInstance<WeatherDataScriptableObject>();
+            data.name = data.title = names[i];
+            data.rainState = i == 0 ? WeatherIntensity.None : WeatherIntensity.Light;
+            weathers[i] = new WeatherData { data = data };
+        }
+        SetField(world.GetComponent<WeatherSystem>(), "weatherDatas", weathers);
+        return weathers;
+    }
+
+    /// <summary>
+    /// The arcade lobby: its gamemode, which spawns the lobby's player controller, its spawn point,
+    /// the lobby with its large screen, a machine for each official mode (each with its seat and the
+    /// canvas it shows), the mod machine, and the ready system with a plate for each player.
+    /// </summary>
     public static List<GameObject> ArcadeLobby()
     {
         var roots = new List<GameObject>();
@@ -120,13 +197,90 @@ public static partial class Program
         SetField(gamemode, "playerControllerPrefab", arcadeLobbyPlayerController.GetComponent<PlayerController>());
         SetField(gamemode, "spawnPoints", new[] { Part(gamemode.gameObject, "Spawn").AddComponent<PlayerCharacterSpawnPoint>() });
         ArcadeLobby lobby = SceneRoot("ArcadeLobby", roots).AddComponent<ArcadeLobby>();
-        SetField(lobby, "largeScreen", Part(lobby.gameObject, "LargeScreen").AddComponent<UIArcadeLobbyLargeScreen>());
+        SetField(lobby, "largeScreen", LargeScreen(lobby.gameObject));
+
+        AllArcadeOfficalModesData modes = Addressables.LoadAssetAsync<AllArcadeOfficalModesData>(ArcadeModesAddress).WaitForCompletion();
+        for (int i = 0; modes.GetArcadeModeAtIndex(i); i++)
+        {
+            GameObject machine = SceneRoot(modes.GetArcadeModeAtIndex(i).name + "Machine", roots);
+            machine.transform.position = new Vector3(3f * i, 0f, 6f);
+            Seat(machine.AddComponent<OfficalModeArcadeMachine>().GetComponent<ActionEnterExitInteract>());
+            SetField(machine.GetComponent<OfficalModeArcadeMachine>(), "modeData", modes.GetArcadeModeAtIndex(i));
+            SetField(machine.GetComponent<OfficalModeArcadeMachine>(), "officalModeCanvasPrefab", new AssetReference(OfficalModeCanvasId));
+        }
+
+        // The mod machine: its seat for the host, and the trigger that tells the others it is the host's.
+        GameObject modMachineObject = SceneRoot("ModMachine", roots);
+        modMachineObject.transform.position = new Vector3(-3f, 0f, 6f);
+        ModMachine modMachine = modMachineObject.AddComponent<ModMachine>();
+        SetField(modMachine, "actionInteract", Seat(modMachineObject.AddComponent<ActionEnterExitInteract>()));
+        SetField(modMachine, "nonServerInteractTrigger", PlayerTrigger(modMachineObject));
+
+        // A plate for each of the most players an arcade lobby takes (GameInstance's arcade limit, 4).
+        LobbyReadySystem ready = SceneRoot("LobbyReadySystem", roots).AddComponent<LobbyReadySystem>();
+        var plates = new PlayerStandButton[4];
+        for (int i = 0; i < plates.Length; i++)
+        {
+            plates[i] = Part(ready.gameObject, "Plate" + i).AddComponent<PlayerStandButton>();
+            plates[i].transform.position = new Vector3(2f * i, 0f, -6f);
+            SetField(plates[i], "characterTrigger", PlayerTrigger(plates[i].gameObject));
+            SetField(plates[i], "standingOnGameObject", Part(plates[i].gameObject, "StandingOn"));
+            SetField(plates[i], "standingOffGameObject", Part(plates[i].gameObject, "StandingOff"));
+        }
+        SetField(ready, "standButtons", plates);
+        SetField(ready, "pickedModeContent", Part(ready.gameObject, "PickedMode"));
+        SetField(ready, "notPickedModeContent", Part(ready.gameObject, "NotPickedMode"));
         return roots;
+    }
+
+    /// <summary>The lobby's large screen: the mode's title, description, picture and map, the countdown, and a slot for each player.</summary>
+    private static UIArcadeLobbyLargeScreen LargeScreen(GameObject lobby)
+    {
+        UIArcadeLobbyLargeScreen screen = Part(lobby, "LargeScreen").AddComponent<UIArcadeLobbyLargeScreen>();
+        Text(screen, "titleText", "descriptionText", "countdownText", "mapNameText");
+        Slot<UnityEngine.UI.RawImage>(screen, "iconImage");
+        SetField(screen, "content", Part(screen.gameObject, "Content", typeof(RectTransform)).GetComponent<RectTransform>());
+        SetField(screen, "defaultScreenGameObject", Part(screen.gameObject, "DefaultScreen"));
+        SetField(screen, "downloadingModScreenGameObject", Part(screen.gameObject, "DownloadingModScreen"));
+        // Blank pictures where a failed or loading download would show.
+        SetField(screen, "downloadImageFailedTexture", new Texture2D(2, 2));
+        SetField(screen, "imageLoadingTexture", new Texture2D(2, 2));
+
+        UIArcadeLobbyLargeScreenPlayerSlot slot = EngineLoop.NewPrefab("PlayerSlot", typeof(RectTransform), typeof(UIArcadeLobbyLargeScreenPlayerSlot)).GetComponent<UIArcadeLobbyLargeScreenPlayerSlot>();
+        Text(slot, "playerNameText", "errorOccuredText", "playerRefusedDownloadText");
+        Text(Slot<UIArcadeLobbyLargeScreenPlayerSlotDownload>(slot, "slotDownload"), "downloadPercentageText");
+        UIArcadeLobbyLargeScreenPlayerSlotReady tickCross = Slot<UIArcadeLobbyLargeScreenPlayerSlotReady>(slot, "tickCross");
+        SetField(tickCross, "tickGameObject", Part(tickCross.gameObject, "Tick"));
+        SetField(tickCross, "crossGameObject", Part(tickCross.gameObject, "Cross"));
+        foreach (string field in new[] { "errorOccuredGameObject", "playerRefusedDownloadGameObject", "waitingForUserGameObject" })
+        {
+            SetField(slot, field, Part(slot.gameObject, field));
+        }
+        SetField(screen, "playerSlotPrefab", slot);
+        return screen;
+    }
+
+    /// <summary>An enter/exit action with its one seat.</summary>
+    private static ActionEnterExitInteract Seat(ActionEnterExitInteract action)
+    {
+        var seats = new VehicleSeatAllocation();
+        seats.SetSeats(new[] { Part(action.gameObject, "Seat", typeof(PlayerSeat)).GetComponent<PlayerSeat>() });
+        SetField(action, "seatAllocation", seats);
+        return action;
+    }
+
+    /// <summary>A trigger volume that finds the player characters in it.</summary>
+    private static WobblyPlayerCharacterTrigger PlayerTrigger(GameObject owner)
+    {
+        GameObject area = Part(owner, "Area");
+        area.AddComponent<BoxCollider>().isTrigger = true;
+        return area.AddComponent<WobblyPlayerCharacterTrigger>();
     }
 
     /// <summary>
     /// The sandbox map: the mod's network manager with the sandbox's player controller and the
-    /// mod character, and the sandbox gamemode with its spawn point.
+    /// mod character, the sandbox gamemode with its spawn point, and the day-night cycle and
+    /// weather with their sandbox menus.
     /// </summary>
     public static List<GameObject> Sandbox()
     {
@@ -139,6 +293,13 @@ public static partial class Program
         SetField(gamemode, "modPlayerControllerPrefab", controller);
         SetField(gamemode, "modPlayerCharacterPrefab", character);
         SetField(gamemode, "spawnPoint", Part(gamemode.gameObject, "Spawn").AddComponent<ModPlayerCharacterSpawnPoint>());
+
+        // The day-night cycle and weather, with their sandbox menus: noon, and the rain.
+        GameObject world = DayNightCycleObject(roots, typeof(DayNightCycleSandboxMenu), typeof(WeatherSystemSandboxMenu));
+        Weathers(world);
+        SetField(world.GetComponent<WeatherSystem>(), "bAuto", false);
+        SetField(world.GetComponent<DayNightCycleSandboxMenu>(), "menuDatas", new[] { new DayNightCycleSandboxMenuData { title = new LocalizedString("Sandbox", "Noon"), timeOfDay = 180f } });
+        SetField(world.GetComponent<WeatherSystemSandboxMenu>(), "menuDatas", new[] { new WeatherSystemSandboxMenuData { title = new LocalizedString("Sandbox", "Rain"), weatherIndex = 1 } });
         return roots;
     }
 
