@@ -1,6 +1,5 @@
 // Stand-in for Facepunch.Steamworks' user stats (Steamworks.SteamUserStats, Steamworks.Data.Achievement): the local user's achievements, held in memory.
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Steamworks
 {
@@ -8,13 +7,6 @@ namespace Steamworks
     public static class SteamUserStats
     {
         internal static readonly HashSet<string> s_Achieved = new HashSet<string>();
-
-        public static IEnumerable<Data.Achievement> Achievements => s_Achieved.Select(x => new Data.Achievement(x)).ToList();
-
-        public static bool StoreStats()
-        {
-            return SteamClient.IsValid;
-        }
     }
 }
 
