@@ -209,12 +209,13 @@ public static partial class Program
             SetField(machine.GetComponent<OfficalModeArcadeMachine>(), "officalModeCanvasPrefab", new AssetReference(OfficalModeCanvasId));
         }
 
-        // The mod machine: its seat for the host, and the trigger that tells the others it is the host's.
+        // The mod machine: its seat for the host, the trigger that tells the others it is the host's, and its canvas.
         GameObject modMachineObject = SceneRoot("ModMachine", roots);
         modMachineObject.transform.position = new Vector3(-3f, 0f, 6f);
         ModMachine modMachine = modMachineObject.AddComponent<ModMachine>();
         SetField(modMachine, "actionInteract", Seat(modMachineObject.AddComponent<ActionEnterExitInteract>()));
         SetField(modMachine, "nonServerInteractTrigger", PlayerTrigger(modMachineObject));
+        SetField(modMachine, "modMachineCanvasPrefab", new AssetReference(ModMachineCanvasId));
 
         // A plate for each of the most players an arcade lobby takes (GameInstance's arcade limit, 4).
         LobbyReadySystem ready = SceneRoot("LobbyReadySystem", roots).AddComponent<LobbyReadySystem>();

@@ -103,12 +103,12 @@ namespace Game.Tests.Arcade
             HostSession.Stop();
         }
 
-        private static void PlainModPlayers()
+        /// <summary>A mod file, in a folder of its own, whose scene holds the mod's network manager and a gamemode with no player prefabs; returns its path.</summary>
+        internal static string PlainMod()
         {
-            HostSession session = Lobby();
-            // A mod file whose scene holds the mod's network manager and a gamemode with no player prefabs.
             const string Scene = "Mods/Plain/Scenes/Plain.unity";
-            string mod = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "plain-" + System.Guid.NewGuid().ToString("N") + ".wobblymod");
+            string mod = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "plain-" + System.Guid.NewGuid().ToString("N"), "Plain.wobblymod");
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(mod));
             System.IO.File.WriteAllText(mod, "");
             UMod.Mod.RegisterMod(mod, Scene);
             SceneManager.RegisterScene(Scene, scene =>
@@ -121,7 +121,13 @@ namespace Game.Tests.Arcade
                 gamemode.AddComponent<ModWobblyLife.ModGamemode>();
                 SceneManager.WakeSceneObjects(manager, gamemode);
             });
+            return mod;
+        }
 
+        private static void PlainModPlayers()
+        {
+            HostSession session = Lobby();
+            string mod = PlainMod();
             UnitySingleton<ArcadeInstance>.Instance.GetLobbyInstance().ServerTestAMod(mod);
             var players = new List<ModWobblyLife.ModPlayerController>();
             Assert.True(NetTest.Pump(() =>
@@ -133,7 +139,7 @@ namespace Game.Tests.Arcade
             Assert.True(players[0].GetPlayerControllerRaw().IsLocal());
             Assert.True(session.errors.Count == 0, string.Join("\n", session.errors));
             HostSession.Stop();
-            System.IO.File.Delete(mod);
+            System.IO.Directory.Delete(System.IO.Path.GetDirectoryName(mod), true);
         }
     }
 }
