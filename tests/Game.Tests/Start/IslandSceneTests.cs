@@ -51,7 +51,9 @@ namespace Game.Tests.Start
 
         private static void MinimapAndMap()
         {
-            List<string> errors = OnTheIsland("Solo", out PlayerController controller, out string data);
+            string data = Path.Combine(Path.GetTempPath(), "island-scene-" + Guid.NewGuid().ToString("N"));
+            List<string> errors = MenuPlayer.Boot(data);
+            PlayerController controller = MenuPlayer.PlaySolo(errors);
             Assert.True(EngineLoop.RunUntil(() => controller.GetMinimapCamera(), 60), "no minimap camera");
 
             Rewired.Player player = controller.GetPlayerControllerInputManager().GetRewiredPlayer();
@@ -72,7 +74,7 @@ namespace Game.Tests.Start
 
         private static void HourAndWeather()
         {
-            List<string> errors = OnTheIsland("Host", out PlayerController controller, out string data);
+            List<string> errors = OnTheIsland(out PlayerController controller, out string data);
 
             // A game hour is 15 degrees of the day, 100 s at the cycle's speed.
             float time = DayNightCycle.Instance.GetTimeOfDay();
@@ -103,13 +105,13 @@ namespace Game.Tests.Start
             Directory.Delete(data, true);
         }
 
-        /// <summary>Plays from the main menu (solo or hosting) without the tutorial; returns the errors logged from the boot on.</summary>
-        private static List<string> OnTheIsland(string play, out PlayerController controller, out string data)
+        /// <summary>Hosts from the main menu without the tutorial; returns the errors logged from the boot on.</summary>
+        private static List<string> OnTheIsland(out PlayerController controller, out string data)
         {
             data = Path.Combine(Path.GetTempPath(), "island-scene-" + Guid.NewGuid().ToString("N"));
             List<string> errors = MenuPlayer.Boot(data);
             MenuPlayer.Press("MainMenu-Canvas/MainMenu/Content/Play");
-            MenuPlayer.Press("World-Canvas/" + play);
+            MenuPlayer.Press("World-Canvas/Host");
             MenuPlayer.PickWorldAndPlayer();
             MenuPlayer.DeclineTutorial();
             PlayerCharacter character = null;

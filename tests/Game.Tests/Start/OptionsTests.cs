@@ -31,6 +31,7 @@ namespace Game.Tests.Start
             EngineLoop.Run(10 * 60);
             UIOptionsMenuSettingSelection drone = DroneCameraRow();
             Assert.Equal(1, drone.GetCurrentOption());
+            Assert.Equal("Drone camera", CabinetKit.Get<TMPro.TMP_Text>(drone, "titleText").text);
             MenuPlayer.Press(CabinetKit.Get<Button>(drone, "rightArrowButton"));
             MenuPlayer.Press(UnitySingleton<UIOptionsCanvas>.Instance.transform.Find("Apply").GetComponent<Button>());
             Assert.False(UnitySingleton<UIOptionsCanvas>.Instance.IsShowing());
@@ -63,14 +64,9 @@ namespace Game.Tests.Start
         private static void RemapJumpToJ()
         {
             List<string> errors = MenuPlayer.Boot(Data);
-            MenuPlayer.Press("MainMenu-Canvas/MainMenu/Content/Play");
-            MenuPlayer.Press("World-Canvas/Solo");
-            MenuPlayer.PickWorldAndPlayer();
-            MenuPlayer.DeclineTutorial();
-            PlayerCharacter character = null;
-            Assert.True(EngineLoop.RunUntil(() => (character = UnityEngine.Object.FindObjectOfType<PlayerCharacter>()) && character.GetPlayerController() && character.GetPlayerController().GetPlayerBasedUI(), 1200), "no player on the island: " + string.Join(" | ", errors));
+            PlayerController controller = MenuPlayer.PlaySolo(errors);
             EngineLoop.Run(10 * 60);
-            Player player = character.GetPlayerController().GetPlayerControllerInputManager().GetRewiredPlayer();
+            Player player = controller.GetPlayerControllerInputManager().GetRewiredPlayer();
             Assert.Equal(KeyCode.Space, JumpKey(player));
 
             // Pause, the controls menu, Jump's button, then J on the keyboard, and apply.

@@ -17,13 +17,8 @@ namespace Game.Tests.Start
         {
             string data = Path.Combine(Path.GetTempPath(), "character-test-" + Guid.NewGuid().ToString("N"));
             List<string> errors = MenuPlayer.Boot(data);
-            MenuPlayer.Press("MainMenu-Canvas/MainMenu/Content/Play");
-            MenuPlayer.Press("World-Canvas/Solo");
-            MenuPlayer.PickWorldAndPlayer();
-            MenuPlayer.DeclineTutorial();
-            PlayerCharacter character = null;
-            Assert.True(EngineLoop.RunUntil(() => (character = UnityEngine.Object.FindObjectOfType<PlayerCharacter>()) && character.GetPlayerController() && character.GetPlayerController().GetPlayerBasedUI(), 1200), "no player on the island: " + string.Join(" | ", errors));
-            PlayerController controller = character.GetPlayerController();
+            PlayerController controller = MenuPlayer.PlaySolo(errors);
+            PlayerCharacter character = controller.GetPlayerCharacter();
 
             // The camera focuses the character and comes to it.
             GameplayCamera camera = controller.GetGameplayCamera();

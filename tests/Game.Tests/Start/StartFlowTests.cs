@@ -85,13 +85,7 @@ namespace Game.Tests.Start
             List<string> errors = MenuPlayer.Boot(data);
             Assert.True(UnityEngine.Object.FindObjectOfType<UIMainMenu>().IsShowing());
 
-            MenuPlayer.Press("MainMenu-Canvas/MainMenu/Content/Play");
-            MenuPlayer.Press("World-Canvas/Solo");
-            MenuPlayer.PickWorldAndPlayer();
-            MenuPlayer.DeclineTutorial();
-
-            PlayerCharacter character = null;
-            Assert.True(EngineLoop.RunUntil(() => (character = UnityEngine.Object.FindObjectOfType<PlayerCharacter>()) && character.GetPlayerController() && character.GetPlayerController().GetPlayerBasedUI(), 1200), "no player on the island: " + string.Join(" | ", errors));
+            PlayerCharacter character = MenuPlayer.PlaySolo(errors).GetPlayerCharacter();
             Assert.Equal(Program.WobblyIslandScene, SceneManager.GetActiveScene().path);
             Assert.True(Vector3.Distance(UnityEngine.Object.FindObjectOfType<PlayerCharacterSpawnPoint>().transform.position, character.GetCenterFeetPosition()) < 0.001f);
             // The chunk scenes around the player are loaded with it.
