@@ -19,7 +19,7 @@ namespace Game.Tests.Island
                 IslandJobKit.SpawnCharacter(rig, player);
                 ConstructionRecycleMachine machine = IslandJobKit.Place<ConstructionRecycleMachine>(Machine(), new Vector3(30f, 0f, 0f));
                 GameObject mission = Mission();
-                IslandJobKit.Dispensor<GenericJobDispensor, JobMission>(mission).StartJob(player, null);
+                IslandJobKit.TakeJob(IslandJobKit.Dispensor<GenericJobDispensor, JobMission>(mission), player);
                 List<DynamicObject> rubble = null;
                 Assert.True(NetTest.Pump(() => (rubble = Named<DynamicObject>("Rubble")).Count == 2), "no rubble: " + string.Join(" | ", NetTest.Errors));
                 ColliderTriggerEvent delivery = UnityEngine.Object.FindObjectOfType<ConstructionRecycleResourcesJobMission>().GetComponentInChildren<ColliderTriggerEvent>();

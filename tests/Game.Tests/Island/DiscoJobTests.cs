@@ -28,7 +28,7 @@ namespace Game.Tests.Island
                 Player dance = hostPlayer.GetPlayerControllerInputManager().GetRewiredPlayer();
 
                 GameObject mission = Mission();
-                IslandJobKit.Dispensor<GenericJobDispensor, JobMission>(mission).StartJob(hostPlayer, null);
+                IslandJobKit.TakeJob(IslandJobKit.Dispensor<GenericJobDispensor, JobMission>(mission), hostPlayer);
                 DiscoJobMission job = null;
                 Assert.True(NetTest.Pump(() => (job = rig.FindOn<DiscoJobMission>(rig.host)) && job.GetControllersOnJob().Count == 2 && Floor(job, clientPlayer) != null && Floor(job, clientPlayer).grid.GetLitTile() >= 0), "the dance did not start: " + string.Join(" | ", NetTest.Errors));
                 float beatStart = Time.time;

@@ -26,7 +26,7 @@ namespace Game.Tests.Island
                 field.AddComponent<MeshFilter>().sharedMesh = mesh;
                 field.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard"));
                 CabinetKit.Set(field.AddComponent<MeshGroundDisplacement>(), "bCalculatePercentages", true);
-                IslandJobKit.Dispensor<FarmPlowingJobDispensor, FarmPlowingJobMission>(mission).StartJob(player, null);
+                IslandJobKit.TakeJob(IslandJobKit.Dispensor<FarmPlowingJobDispensor, FarmPlowingJobMission>(mission), player);
                 MeshGroundDisplacement ground = null;
                 Assert.True(NetTest.Pump(() => (ground = UnityEngine.Object.FindObjectOfType<MeshGroundDisplacement>()) && ground.GetRaisedPercent() == 100f), "the field was not raised: " + string.Join(" | ", NetTest.Errors));
 

@@ -3,16 +3,18 @@ using System.Collections.Generic;
 using Game.Tests.Cabinets;
 using Game.Tests.Networking;
 using Game.Tests.Sandbox;
+using Game.Tests.Start;
 using HawkNetworking;
 using UnityEngine;
 using UnityEngine.AddressableAssets;
+using UnityEngine.UI;
 
 namespace Game.Tests.Island
 {
     /// <summary>
     /// What the island's jobs need beside a session whose players can work (their controllers
     /// carry their employment): the managers a job's start and pay reach, as the island's scene
-    /// holds them, the money bags pay comes in, and a job's dispensor.
+    /// holds them, the money bags pay comes in, and a job's dispensor, whose job a player takes through its offer.
     /// </summary>
     public static class IslandJobKit
     {
@@ -55,6 +57,21 @@ namespace Game.Tests.Island
             GameObject prefab = SessionKit.NetworkPrefab("Game/Prefabs/Job/" + typeof(TDispensor).Name + ".prefab", typeof(TDispensor));
             CabinetKit.Set(prefab.GetComponent<TDispensor>(), "jobMissionPrefabs", new[] { missionPrefab.GetComponent<TMission>() });
             return Place<TDispensor>(prefab, Vector3.zero);
+        }
+
+        /// <summary>
+        /// The player asks the dispensor for its job, as interacting with it does, and clicks the
+        /// offer's accept button; the players near the one who accepts join the job.
+        /// </summary>
+        public static void TakeJob(JobDispensorBehaviour dispensor, PlayerController player)
+        {
+            dispensor.RequestJob(player);
+            UIJobInfo offer = player.GetPlayerBasedUI().GetUIJobCanvas().GetUIJobInfo();
+            if (!NetTest.Pump(() => offer.GetActiveJobInfo() && offer.GetActiveJobInfo().IsShowing()))
+            {
+                throw new InvalidOperationException("No job offer: " + string.Join(" | ", NetTest.Errors));
+            }
+            MenuPlayer.Press(CabinetKit.Get<Button>(offer.GetActiveJobInfo(), "acceptJobButton"));
         }
 
         /// <summary>The money in the bags the host paid out so far, in the order they came.</summary>

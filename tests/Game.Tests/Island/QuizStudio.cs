@@ -44,13 +44,18 @@ namespace Game.Tests.Island
             return new QuizMasterQuestion { question = text, correctAnswer = correctAnswer, answerSelections = answers };
         }
 
-        /// <summary>The players take the dispensor's quiz; returns the quiz once it has started.</summary>
+        /// <summary>
+        /// The players, each with the character the gamemode spawns for them, take the dispensor's
+        /// quiz: the first accepts the offer, the others near it join; returns the quiz once it has started.
+        /// </summary>
         public QuizMasterJobMission Start(params PlayerController[] players)
         {
-            JobMission started = null;
-            dispensor.StartJob(quizPrefab, x => started = x, players);
-            EngineLoop.RunUntil(() => started && started.IsJobStarted(), 30);
-            return (QuizMasterJobMission)started;
+            Array.ForEach(players, x => x.ServerSpawnPlayerCharacter(null));
+            EngineLoop.RunUntil(() => Array.TrueForAll(players, x => x.GetPlayerTransform()), 30);
+            IslandJobKit.TakeJob(dispensor, players[0]);
+            QuizMasterJobMission quiz = null;
+            EngineLoop.RunUntil(() => (quiz = players[0].GetPlayerControllerEmployment().GetActiveJob() as QuizMasterJobMission) && quiz.IsJobStarted(), 30);
+            return quiz;
         }
 
         public static UIJobComponentCanvas JobUI(PlayerController player)

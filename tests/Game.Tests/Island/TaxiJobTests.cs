@@ -34,7 +34,7 @@ namespace Game.Tests.Island
                 ActionEnterExitInteract seat = taxi.GetComponent<ActionEnterExitInteract>();
                 seat.RequestEnter(player);
                 Assert.True(NetTest.Pump(() => taxi.GetDriverPlayerController() == player), "not seated: " + string.Join(" | ", NetTest.Errors));
-                dispensor.StartJob(player, null);
+                IslandJobKit.TakeJob(dispensor, player);
                 Assert.True(NetTest.Pump(() => pickup.gameObject.activeSelf && player.GetPlayerControllerEmployment().GetActiveJob()), "no pickup: " + string.Join(" | ", NetTest.Errors));
                 // The people waiting get their clothes before they can board.
                 NetTest.Pump(() => pickup.GetNPCs().All(x => !x.GetComponent<CharacterNPCRandomClothes>()));
