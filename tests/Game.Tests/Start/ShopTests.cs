@@ -33,11 +33,7 @@ namespace Game.Tests.Start
             CabinetKit.Set(available, "vehiclePrefabReferences", new[] { car.prefab });
             CabinetKit.Set(phoneBox.GetComponent<TelephoneBox>(), "avaliableVehiclesData", available);
             CabinetKit.Set(phoneBox.GetComponent<TelephoneBox>(), "vehicleSpawnTransform", CabinetKit.Child(phoneBox, "Spawn", new Vector3(0f, 0f, 10f)).transform);
-            GameObject petShop = Shop(typeof(PetShop), typeof(PetShopDisplay));
-            var pet = ScriptableObject.CreateInstance<ShopPetData>();
-            CabinetKit.Set(pet, "petReferencePrefab", dog.prefab);
-            CabinetKit.Set(pet, "cost", 0);
-            CabinetKit.Set(petShop.GetComponent<PetShop>(), "petShopData", pet);
+            GameObject petShop = PetShop(dog, 0);
             session.Start();
             GameObject[] placed = session.Load(vehicleShop, phoneBox, petShop);
             PlayerController player = CabinetSeat.SpawnLocalPlayer(0);
@@ -86,11 +82,7 @@ namespace Game.Tests.Start
         {
             var session = new HostSession();
             PetAssetReference dog = CabinetKit.Get<PetAssetReference[]>(SessionKit.Registered<AllPetsScriptableObject>("Game/ScriptableObject/Data/AllPets.asset"), "petReferences")[0];
-            GameObject petShop = Shop(typeof(PetShop), typeof(PetShopDisplay));
-            var pet = ScriptableObject.CreateInstance<ShopPetData>();
-            CabinetKit.Set(pet, "petReferencePrefab", dog.prefab);
-            CabinetKit.Set(pet, "cost", 500);
-            CabinetKit.Set(petShop.GetComponent<PetShop>(), "petShopData", pet);
+            GameObject petShop = PetShop(dog, 500);
             session.Start();
             GameObject[] placed = session.Load(petShop);
             PlayerController player = CabinetSeat.SpawnLocalPlayer(0);
@@ -112,6 +104,17 @@ namespace Game.Tests.Start
             Assert.DoesNotContain(Object.FindObjectsOfType<Pet>(), x => x.networkObject != null);
             Assert.True(session.errors.Count == 0, string.Join("\n", session.errors));
             HostSession.Stop();
+        }
+
+        /// <summary>The pet shop selling the pet at the cost.</summary>
+        private static GameObject PetShop(PetAssetReference pet, int cost)
+        {
+            GameObject petShop = Shop(typeof(PetShop), typeof(PetShopDisplay));
+            var data = ScriptableObject.CreateInstance<ShopPetData>();
+            CabinetKit.Set(data, "petReferencePrefab", pet.prefab);
+            CabinetKit.Set(data, "cost", cost);
+            CabinetKit.Set(petShop.GetComponent<PetShop>(), "petShopData", data);
+            return petShop;
         }
 
         /// <summary>A shop with its one seat and the display its customer sees.</summary>
