@@ -114,9 +114,7 @@ namespace Game.Tests.Start
             MenuPlayer.Press("World-Canvas/Host");
             MenuPlayer.PickWorldAndPlayer();
             MenuPlayer.DeclineTutorial();
-            PlayerCharacter character = null;
-            Assert.True(EngineLoop.RunUntil(() => (character = UnityEngine.Object.FindObjectOfType<PlayerCharacter>()) && character.GetPlayerController() && character.GetPlayerController().GetPlayerBasedUI(), 1200), "no player on the island: " + string.Join(" | ", errors));
-            controller = character.GetPlayerController();
+            controller = MenuPlayer.IslandPlayer(errors);
             return errors;
         }
     }

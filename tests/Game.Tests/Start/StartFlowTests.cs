@@ -57,9 +57,16 @@ namespace Game.Tests.Start
             Press("World-Canvas/Solo");
             PickWorldAndPlayer();
             DeclineTutorial();
+            PlayerController player = IslandPlayer(errors);
+            EngineLoop.Run(60);
+            return player;
+        }
+
+        /// <summary>Waits for the player's character and UI on the island; returns the player.</summary>
+        public static PlayerController IslandPlayer(List<string> errors)
+        {
             PlayerCharacter character = null;
             Assert.True(EngineLoop.RunUntil(() => (character = UnityEngine.Object.FindObjectOfType<PlayerCharacter>()) && character.GetPlayerController() && character.GetPlayerController().GetPlayerBasedUI(), 1200), "no player on the island: " + string.Join(" | ", errors));
-            EngineLoop.Run(60);
             return character.GetPlayerController();
         }
 
