@@ -42,7 +42,7 @@ public static class UnityExtensions
 
     /// <summary>
     /// Adds a component of original's own type to destination and copies original's serialised
-    /// field values into it.
+    /// field values, and the fields its own class declares, into it.
     /// </summary>
     public static T CopyComponent<T>(this T original, GameObject destination) where T : Component
     {
@@ -51,7 +51,7 @@ public static class UnityExtensions
         return copy as T;
     }
 
-    /// <summary>Copies original's serialised field values into destination, a component of the same type.</summary>
+    /// <summary>Copies original's field values, as CopyComponent does, into destination, a component of the same type.</summary>
     public static void CopyComponentValues<T>(this T original, T destination) where T : Component
     {
         CopyFields(original, destination);
@@ -254,8 +254,9 @@ public static class UnityExtensions
             }
             foreach (FieldInfo field in type.GetFields(flags))
             {
-                // The serialised values, as the engine copies a component's values.
-                if ((field.IsPublic || field.IsDefined(typeof(SerializeField), true)) && !field.IsNotSerialized)
+                // The serialised values, as the engine copies a component's values, and the state its own
+                // class keeps, which a copy carries on with (a base class's bookkeeping stays the copy's own).
+                if ((type == source.GetType() || field.IsPublic || field.IsDefined(typeof(SerializeField), true)) && !field.IsNotSerialized)
                 {
                     field.SetValue(destination, field.GetValue(source));
                 }

@@ -1,8 +1,10 @@
 using System.Collections.Generic;
+using System.Linq;
 using Game.Tests.Cabinets;
 using Game.Tests.Networking;
 using Game.Tests.Sandbox;
 using Game.Tests.Start;
+using Game.Tests.WobbleRun;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -89,6 +91,9 @@ namespace Game.Tests.Arcade
             Assert.True(NetTest.Pump(() => selector.IsShowing()), "no player to pick");
             MenuPlayer.Press(CabinetKit.Get<UISavePlayerSlot[]>(selector, "playerSlots")[1].GetComponent<Button>());
             Assert.True(NetTest.Pump(() => Object.FindObjectsOfType<ArcadeLobbyPlayerController>().Length == 2), string.Join("\n", session.errors));
+            // The course beyond the start's map, as the race's scene holds it.
+            var course = new WobbleRunRig();
+            SceneManager.RegisterScene(Program.WobbleRunSceneAddress + ".unity", scene => SceneManager.WakeSceneObjects(Program.WobbleRun().Concat(course.Course()).ToArray()));
             Launch(session, 1, Program.WobbleRunSceneAddress + ".unity");
 
             var racers = new List<ModWobblyLife.ModPlayerController>();
@@ -99,6 +104,11 @@ namespace Game.Tests.Arcade
                 return racers.Count == 2 && racers.TrueForAll(x => x is WobbleRunPlayerController && x.GetPlayerControllerRaw().GetPlayerCharacter());
             }, 10000), string.Join("\n", session.errors));
             Assert.Contains(racers, x => x.GetPlayerControllerRaw().GetLocalPlayerid() == 1 && x.GetPlayerControllerRaw().IsLocal());
+
+            // Both race from the intro to the finish, then the podium and the host's question of playing again.
+            Assert.True(NetTest.Pump(() => racers.TrueForAll(x => ((WobbleRunPlayerController)x).GetControllerStopWatch().GetDuration() > 0), 15000), string.Join("\n", session.errors));
+            racers.ForEach(x => WobbleRunRig.Enter(course.finish, x));
+            Assert.True(NetTest.Pump(() => Object.FindObjectOfType<WobbleRunWinningStage>() && SessionKit.PromptButtons().Count == 2, 15000), string.Join("\n", session.errors));
             Assert.True(session.errors.Count == 0, string.Join("\n", session.errors));
             HostSession.Stop();
         }

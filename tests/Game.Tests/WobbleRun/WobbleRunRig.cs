@@ -136,7 +136,7 @@ namespace Game.Tests.WobbleRun
         /// The race course. It runs along a line from (0,0,0) to (0,0,10) to (10,0,10), 20 long;
         /// the finish is at its end.
         /// </summary>
-        private List<GameObject> Course()
+        internal List<GameObject> Course()
         {
             var roots = new List<GameObject>();
 
