@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Game.Tests.Start
 {
-    /// <summary>The start's player UI on the island, reached from Program.Run: the job offer, the wardrobe's list, the money HUD and the to-do list.</summary>
+    /// <summary>The start's player UI on the island, reached from Program.Run: the job offer, the wardrobe's list, the money HUD, the to-do list and the map.</summary>
     public class PlayerUITests
     {
         [Fact]
@@ -23,6 +23,9 @@ namespace Game.Tests.Start
 
         [Fact]
         public void TheToDoListShowsTheGlyphsOfAPadTouched() => Isolated.Run(typeof(PlayerUITests), nameof(ToDoGlyphs));
+
+        [Fact]
+        public void TheMapOpensWithItsButtonPlacesAWaypointAtItsCursorAndClosesWithItsButton() => Isolated.Run(typeof(PlayerUITests), nameof(Map));
 
         private static void OnTheIsland(Action<PlayerController, List<string>> play)
         {
@@ -104,6 +107,42 @@ namespace Game.Tests.Start
             UIPlayerBasedToDoList toDoList = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedToDoList>(true);
             Assert.Same(InputGlyphs.GetGlyph(input, "UITodoList"), CabinetKit.Get<Image>(toDoList, "toggleInputImage").sprite);
             Assert.Same(InputGlyphs.GetGlyph(input, UIPlayerBasedToDoListMissionButton.Rewired_ToggleActiveAction), CabinetKit.Get<Image>(toDoList, "toggleMissionActiveGlythImage").sprite);
+        });
+
+        private static void Map() => OnTheIsland((player, errors) =>
+        {
+            Rewired.Player input = player.GetPlayerControllerInputManager().GetRewiredPlayer();
+            var pad = new Rewired.Joystick("Pad", Guid.NewGuid());
+            input.controllers.AddController(pad, false);
+            input.controllers.SetLastActiveControllerStandIn(pad);
+            void Push(string action)
+            {
+                input.SetButtonStandIn(action, true);
+                EngineLoop.Run(2);
+                input.SetButtonStandIn(action, false);
+                EngineLoop.Run(2);
+            }
+
+            // The map opens on the player; the stick pans it under the cursor, which stays at its centre.
+            UIPlayerBasedMapCanvas map = player.GetPlayerBasedUI().GetMapCanvas();
+            Push("Map");
+            Assert.True(map.IsShowing(), string.Join("\n", errors));
+            Transform view = UnityEngine.Object.FindObjectOfType<MapCamera>().transform;
+            float x = view.position.x;
+            input.SetAxisStandIn("Horizontal", 1f);
+            EngineLoop.Run(10);
+            input.SetAxisStandIn("Horizontal", 0f);
+            Assert.True(view.position.x > x + 1f);
+
+            // The waypoint button places the waypoint at the cursor: the point of the island at the map's centre.
+            Push("UIWaypoint");
+            Assert.True(player.GetPlayerControllerWaypoint().IsWaypointCreated());
+            Vector3 waypoint = CabinetKit.Get<MinimapIcon>(player.GetPlayerControllerWaypoint(), "waypointIconLocal").transform.position;
+            Assert.Equal(new Vector2(view.position.x, view.position.z), new Vector2(waypoint.x, waypoint.z));
+
+            Push("Map");
+            Assert.False(map.IsShowing());
+            Assert.True(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
         });
     }
 }

@@ -12,7 +12,7 @@ namespace Game.Tests.Start
     public class ShopTests
     {
         [Fact]
-        public void AVehicleBoughtComesToThePhoneBoxAndAPetBoughtFollowsThePlayer()
+        public void AVehicleBoughtComesToThePhoneBoxAndIsDriven()
         {
             Isolated.Run(typeof(ShopTests), nameof(Body));
         }
@@ -21,9 +21,8 @@ namespace Game.Tests.Start
         {
             var session = new HostSession();
             VehicleAssetReference car = SessionKit.Registered<AllVehiclesAssetReferences>("Game/ScriptableObject/Data/AllVehiclesAssetReferences.asset").GetAllVehicleReferences()[0];
-            PetAssetReference dog = CabinetKit.Get<PetAssetReference[]>(SessionKit.Registered<AllPetsScriptableObject>("Game/ScriptableObject/Data/AllPets.asset"), "petReferences")[0];
 
-            // The shops: the vehicle shop selling the car, the phone box bringing any of the start's vehicles, the pet shop selling the dog.
+            // The shops: the vehicle shop selling the car, the phone box bringing any of the start's vehicles.
             GameObject vehicleShop = Shop(typeof(VehicleShop), typeof(VehicleShopDisplay));
             var vehicles = ScriptableObject.CreateInstance<ShopVehiclesCatalog>();
             CabinetKit.Set(vehicles, "vehicles", new[] { new ShopVehicleItem { vehiclePrefab = car.prefab } });
@@ -33,9 +32,8 @@ namespace Game.Tests.Start
             CabinetKit.Set(available, "vehiclePrefabReferences", new[] { car.prefab });
             CabinetKit.Set(phoneBox.GetComponent<TelephoneBox>(), "avaliableVehiclesData", available);
             CabinetKit.Set(phoneBox.GetComponent<TelephoneBox>(), "vehicleSpawnTransform", CabinetKit.Child(phoneBox, "Spawn", new Vector3(0f, 0f, 10f)).transform);
-            GameObject petShop = PetShop(dog, 0);
             session.Start();
-            GameObject[] placed = session.Load(vehicleShop, phoneBox, petShop);
+            GameObject[] placed = session.Load(vehicleShop, phoneBox);
             PlayerController player = CabinetSeat.SpawnLocalPlayer(0);
             Assert.True(NetTest.Pump(() => player.HasRecievedSave()));
 
@@ -62,11 +60,26 @@ namespace Game.Tests.Start
             Assert.True(axles[0].leftWheel.steerAngle < 0f && axles[0].leftWheel.motorTorque == 0f);
             input.SetAxisStandIn("Acceleration", 0f);
             input.SetAxisStandIn("SteerAxis", 0f);
+            Assert.True(session.errors.Count == 0, string.Join("\n", session.errors));
+            HostSession.Stop();
+        }
 
-            // The player adopts the dog, which comes out as the player's pet.
-            NetTest.PumpFrames(10);
-            CabinetSeat.Enter(placed[2], player);
-            Object.FindObjectOfType<PetShopDisplay>().PurchasePet(player, new PetData { petName = "Rex" }, 0);
+        [Fact]
+        public void APetAdoptedOnItsScreenIntoAPickedSlotFollowsThePlayer()
+        {
+            Isolated.Run(typeof(ShopTests), nameof(AdoptBody));
+        }
+
+        private static void AdoptBody()
+        {
+            var session = new HostSession();
+            PlayerController player = BuyAtThePetShop(session, 0, out PetAssetReference dog);
+
+            // The slot picker asks where to keep the new pet; the player picks the first slot, and the dog comes out as the player's pet.
+            UIPlayerBasedPromptPetSlotPicker picker = player.GetPlayerBasedUI().GetUIPromptCanvas().GetPetSlotPicker();
+            Assert.True(picker.IsShowing(), string.Join("\n", session.errors));
+            MenuPlayer.Press(picker.GetComponentInChildren<UIPetSlot>().GetComponentInChildren<Button>());
+            Assert.False(picker.IsShowing());
             Assert.True(NetTest.Pump(() => Object.FindObjectsOfType<Pet>().Any(x => x.networkObject != null && x.GetGuid() == dog.GetGuid())), string.Join("\n", session.errors));
             Assert.True(session.errors.Count == 0, string.Join("\n", session.errors));
             HostSession.Stop();
@@ -81,18 +94,9 @@ namespace Game.Tests.Start
         private static void TooDearBody()
         {
             var session = new HostSession();
-            PetAssetReference dog = CabinetKit.Get<PetAssetReference[]>(SessionKit.Registered<AllPetsScriptableObject>("Game/ScriptableObject/Data/AllPets.asset"), "petReferences")[0];
-            GameObject petShop = PetShop(dog, 500);
-            session.Start();
-            GameObject[] placed = session.Load(petShop);
-            PlayerController player = CabinetSeat.SpawnLocalPlayer(0);
-            Assert.True(NetTest.Pump(() => player.HasRecievedSave()));
 
             // The player, with no money, asks to adopt the dog on the adoption screen: the not-enough-money prompt answers, and OK closes it.
-            CabinetSeat.Enter(placed[0], player);
-            UIPlayerBasedShopPetAdoption screen = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedShopPetAdoption>(true);
-            Assert.True(NetTest.Pump(() => screen.IsShowing()), string.Join("\n", session.errors));
-            MenuPlayer.Press(CabinetKit.Get<Button>(screen, "buyButton"));
+            PlayerController player = BuyAtThePetShop(session, 500, out _);
             UIPlayerBasedPromptBasicPrompt prompt = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedPromptBasicPrompt>(true);
             Assert.True(prompt.IsShowing());
             Assert.Equal("Not enough money", CabinetKit.Get<TMPro.TextMeshProUGUI>(prompt, "titleText").text);
@@ -106,15 +110,27 @@ namespace Game.Tests.Start
             HostSession.Stop();
         }
 
-        /// <summary>The pet shop selling the pet at the cost.</summary>
-        private static GameObject PetShop(PetAssetReference pet, int cost)
+        /// <summary>
+        /// The pet shop selling the start's dog at the cost, and a player with no money at it who presses the adoption
+        /// screen's buy button; returns the player.
+        /// </summary>
+        private static PlayerController BuyAtThePetShop(HostSession session, int cost, out PetAssetReference dog)
         {
+            dog = CabinetKit.Get<PetAssetReference[]>(SessionKit.Registered<AllPetsScriptableObject>("Game/ScriptableObject/Data/AllPets.asset"), "petReferences")[0];
             GameObject petShop = Shop(typeof(PetShop), typeof(PetShopDisplay));
             var data = ScriptableObject.CreateInstance<ShopPetData>();
-            CabinetKit.Set(data, "petReferencePrefab", pet.prefab);
+            CabinetKit.Set(data, "petReferencePrefab", dog.prefab);
             CabinetKit.Set(data, "cost", cost);
             CabinetKit.Set(petShop.GetComponent<PetShop>(), "petShopData", data);
-            return petShop;
+            session.Start();
+            GameObject[] placed = session.Load(petShop);
+            PlayerController player = CabinetSeat.SpawnLocalPlayer(0);
+            Assert.True(NetTest.Pump(() => player.HasRecievedSave()));
+            CabinetSeat.Enter(placed[0], player);
+            UIPlayerBasedShopPetAdoption screen = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedShopPetAdoption>(true);
+            Assert.True(NetTest.Pump(() => screen.IsShowing()), string.Join("\n", session.errors));
+            MenuPlayer.Press(CabinetKit.Get<Button>(screen, "buyButton"));
+            return player;
         }
 
         /// <summary>A shop with its one seat and the display its customer sees.</summary>
