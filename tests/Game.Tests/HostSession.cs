@@ -75,7 +75,7 @@ namespace Game.Tests
                 }
             });
             HawkSceneManager.LoadSceneAsync(new LoadUnloadSceneData(PlaceAddress, true, LoadSceneMode.Single));
-            if (!NetTest.Pump(() => Array.TrueForAll(instances, x => x && x.GetComponent<HawkNetworkBehaviour>().networkObject != null)))
+            if (!NetTest.Pump(() => Array.TrueForAll(instances, x => x && (!x.GetComponent<HawkNetworkBehaviour>() || x.GetComponent<HawkNetworkBehaviour>().networkObject != null))))
             {
                 throw new InvalidOperationException("The place did not load: " + string.Join(" | ", errors));
             }

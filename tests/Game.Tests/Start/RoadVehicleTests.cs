@@ -1,0 +1,113 @@
+using System.Linq;
+using Game.Tests.Cabinets;
+using Game.Tests.Networking;
+using UnityEngine;
+using Xunit;
+
+namespace Game.Tests.Start
+{
+    /// <summary>The start's road vehicles on the island: a placed car driven, crashed and repaired, and a traffic car taken from its driver.</summary>
+    public class RoadVehicleTests
+    {
+        [Fact]
+        public void APlacedCarIsEnteredDrivenCrashedAndRepairedAtTheRepairShop()
+        {
+            Isolated.Run(typeof(RoadVehicleTests), nameof(RepairBody));
+        }
+
+        private static void RepairBody()
+        {
+            var session = new HostSession();
+            GameObject car = SessionKit.Registered<GameObject>("Game/Prefabs/Vehicles/Car.prefab");
+
+            // The repair shop: its shutter, the triggers before and behind the shutter, and the bay.
+            GameObject shop = SessionKit.NetworkPrefab("Game/Prefabs/Shops/VehicleRepairShop.prefab", typeof(VehicleRepairShop));
+            void Trigger(string name, string field)
+            {
+                GameObject trigger = CabinetKit.Child(shop, name, Vector3.zero);
+                trigger.AddComponent<BoxCollider>().isTrigger = true;
+                CabinetKit.Set(shop.GetComponent<VehicleRepairShop>(), field, trigger.AddComponent<VehicleTriggerEvent>());
+            }
+            CabinetKit.Set(shop.GetComponent<VehicleRepairShop>(), "shutterDoor", CabinetKit.Child(shop, "Shutter", Vector3.zero).AddComponent<ShutterDoor>());
+            Trigger("ShutterTrigger", "shutterDoorTrigger");
+            Trigger("ShutterSensor", "shutterDoorSensorTrigger");
+            Trigger("Bay", "repairTrigger");
+            session.Start();
+            GameObject[] placed = session.Load(car, shop);
+            PlayerController player = CabinetSeat.SpawnLocalPlayer(0);
+            Assert.True(NetTest.Pump(() => player.HasRecievedSave()));
+
+            // The player gets into the car standing on the island (it is swapped for its replacement) and drives off.
+            placed[0].GetComponent<ActionEnterExitInteract>().RequestEnter(player);
+            PlayerVehicleRoad driven = null;
+            Assert.True(NetTest.Pump(() => (driven = Object.FindObjectsOfType<PlayerVehicleRoad>().FirstOrDefault(x => x.gameObject != placed[0] && x.networkObject != null && x.GetDriverPlayerController() == player))), string.Join("\n", session.errors));
+            Rewired.Player input = player.GetPlayerControllerInputManager().GetRewiredPlayer();
+            input.SetAxisStandIn("Acceleration", 1f);
+            NetTest.PumpFrames(10);
+            Assert.NotEqual(0f, CabinetKit.Get<System.Collections.Generic.List<AxleInfo>>(driven.GetComponent<PlayerVehicleRoadMovement>(), "axleInfos")[1].leftWheel.motorTorque);
+            input.SetAxisStandIn("Acceleration", 0f);
+
+            // It runs head-on into a wall three times, a crash every 2/3 s: its health falls and the body shows its damage.
+            PlayerVehicleRoadDestructable destructable = driven.GetComponent<PlayerVehicleRoadDestructable>();
+            MeshFilter body = CabinetKit.Get<MeshFilter>(destructable, "bodyFilter");
+            Collider wall = new GameObject("Wall").AddComponent<BoxCollider>();
+            for (int i = 0; i < 3; i++)
+            {
+                NetTest.PumpFrames(40);
+                driven.gameObject.SendMessage("OnCollisionEnter", new Collision(wall, new Vector3(0f, 0f, -15f), default, new ContactPoint(driven.transform.position, Vector3.back, driven.GetComponent<Collider>(), wall)));
+            }
+            Assert.Equal(70, destructable.GetHealth());
+            Assert.Same(CabinetKit.Get<Mesh>(destructable, "damagedBodyMesh"), body.sharedMesh);
+
+            // It drives through the shutter, which opens and closes behind it, into the bay, where it is repaired.
+            Collider carCollider = driven.GetComponent<Collider>();
+            VehicleRepairShop repairShop = placed[1].GetComponent<VehicleRepairShop>();
+            CabinetKit.Get<VehicleTriggerEvent>(repairShop, "shutterDoorTrigger").gameObject.SendMessage("OnTriggerEnter", carCollider);
+            Assert.True(NetTest.Pump(() => CabinetKit.Get<ShutterDoor>(repairShop, "shutterDoor").IsOpen()));
+            CabinetKit.Get<VehicleTriggerEvent>(repairShop, "repairTrigger").gameObject.SendMessage("OnTriggerEnter", carCollider);
+            CabinetKit.Get<VehicleTriggerEvent>(repairShop, "shutterDoorTrigger").gameObject.SendMessage("OnTriggerExit", carCollider);
+            Assert.True(NetTest.Pump(() => destructable.GetHealth() == 100), string.Join("\n", session.errors));
+            Assert.Same(CabinetKit.Get<Mesh>(destructable, "fineBodyMesh"), body.sharedMesh);
+            Assert.True(session.errors.Count == 0, string.Join("\n", session.errors));
+            HostSession.Stop();
+        }
+
+        [Fact]
+        public void ATrafficCarTakenFromItsDriverThrowsTheDriverOutAsARagdoll()
+        {
+            Isolated.Run(typeof(RoadVehicleTests), nameof(TrafficBody));
+        }
+
+        private static void TrafficBody()
+        {
+            var session = new HostSession();
+            VehicleAssetReference car = SessionKit.Registered<AllVehiclesAssetReferences>("Game/ScriptableObject/Data/AllVehiclesAssetReferences.asset").GetAllVehicleReferences()[0];
+
+            // A road, where the traffic brings the start's car with its driver.
+            GameObject traffic = EngineLoop.NewPrefab("TrafficManager", typeof(TrafficManager));
+            var vehicles = ScriptableObject.CreateInstance<VehiclesScriptableObject>();
+            CabinetKit.Set(vehicles, "vehiclePrefabReferences", new[] { car.prefab });
+            CabinetKit.Set(traffic.GetComponent<TrafficManager>(), "genericVehiclesData", vehicles);
+            CabinetKit.Set(traffic.GetComponent<TrafficManager>(), "maxVehicles", 1u);
+            GameObject road = CabinetKit.Child(traffic, "Road", new Vector3(0f, 0f, -40f));
+            road.AddComponent<Road>();
+            CabinetKit.Child(road, "From", Vector3.zero).AddComponent<RoadNode>();
+            CabinetKit.Child(road, "To", new Vector3(0f, 0f, -30f)).AddComponent<RoadNode>();
+            session.Start();
+            session.Load(traffic);
+            PlayerController player = CabinetSeat.SpawnLocalPlayer(0);
+            Assert.True(NetTest.Pump(() => player.HasRecievedSave()));
+            PlayerVehicleRoad trafficCar = null;
+            PlayerNPCVehicle driver = null;
+            Assert.True(NetTest.Pump(() => (trafficCar = Object.FindObjectOfType<PlayerVehicleRoad>()) && (driver = Object.FindObjectOfType<PlayerNPCVehicle>()) && driver.GetActiveSeat(), 10000), string.Join("\n", session.errors));
+
+            // The player takes the car: the driver is thrown out as a ragdoll.
+            CabinetSeat.Enter(trafficCar.gameObject, player);
+            Assert.Equal(player, trafficCar.GetDriverPlayerController());
+            Assert.True(NetTest.Pump(() => !driver && Object.FindObjectsOfType<CharacterCustomize>().Any(x => x.GetComponent<DynamicObject>())), string.Join("\n", session.errors));
+            NetTest.PumpFrames(10);
+            Assert.True(session.errors.Count == 0, string.Join("\n", session.errors));
+            HostSession.Stop();
+        }
+    }
+}
