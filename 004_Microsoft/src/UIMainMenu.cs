@@ -125,9 +125,16 @@ public class UIMainMenu : UIMainMenuElement
         UnitySingleton<UIOptionsCanvas>.Instance?.Show(this);
     }
 
+    /// <summary>
+    /// As a join from a friend's invite: a world and player are picked (or the tutorial hosted)
+    /// before joining.
+    /// </summary>
     public void OnLocalJoinButtonClicked()
     {
-        WobblyNetworkManager.Instance?.JoinServer();
+        UnitySingleton<UISaveSystemCanvas>.Instance.PlaySlotSelectionSystem_HostOwnIfTutorial(() =>
+        {
+            WobblyNetworkManager.Instance?.JoinServer();
+        });
     }
 
     public void OnIpChanged(string ipAddress)

@@ -150,7 +150,8 @@ namespace HawkNetworking
 
         private void OnPeerDisconnected(NetPeer peer, DisconnectInfo disconnectInfo)
         {
-            if (peerConnections.TryGetValue(peer, out var connection))
+            // A connect to an address that does not resolve reports its disconnect with no peer.
+            if (peer != null && peerConnections.TryGetValue(peer, out var connection))
             {
                 RemovePeer(connection);
                 OnPlayerDisconnected(connection);
@@ -159,9 +160,9 @@ namespace HawkNetworking
 
             if (!bServer && !bConnected && netManager != null)
             {
-                // Never got connected.
+                // Never got connected: the client is reset and told, as a failed lobby join is.
                 Disconnect();
-                ErrorOccured(HawkSocketError.TimedOut, disconnectInfo.Reason, "Could not connect to " + address + ":" + port + " (" + disconnectInfo.Reason + ")", (int)disconnectInfo.SocketErrorCode);
+                OnFailedToConnect("Could not connect to " + address + ":" + port + " (" + disconnectInfo.Reason + ")", disconnectInfo.Reason, (int)disconnectInfo.SocketErrorCode);
             }
         }
 

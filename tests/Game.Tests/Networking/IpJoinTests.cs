@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Game.Tests.Cabinets;
+using Game.Tests.Start;
 using HawkNetworking;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -16,8 +17,8 @@ namespace Game.Tests.Networking
     /// Hosting and joining over IP as a development build does it: each side is a start of the
     /// program on the LiteNetLib setting (the client in a load context of its own, as a second
     /// copy of the game), booted to the main menu. The host types its address into the menu's IP
-    /// field and hosts the arcade lobby; the client types the host's address and presses the
-    /// local join button.
+    /// field and hosts the arcade lobby or the island; the client types the host's address and
+    /// presses the local join button.
     /// </summary>
     public static class IpJoinSession
     {
@@ -38,15 +39,46 @@ namespace Game.Tests.Networking
         }
 
         /// <summary>
-        /// The client: joins through the main menu, reports what it sees (and the errors it
-        /// logged) once the lobby's objects have arrived, then leaves when told to.
+        /// Types the address into the IP field and presses the local join button; as a join from an
+        /// invite, the first world (a new one, not saved yet) and its first player are picked first,
+        /// and the player answers No to the tutorial.
         /// </summary>
-        public static string RunClient(int port, Func<bool> leave, Action<string> seen)
+        public static void Join(string address)
+        {
+            var (ip, join) = MainMenu();
+            ip.text = address;
+            MenuPlayer.Press(join);
+            MenuPlayer.PickWorldAndPlayer();
+            MenuPlayer.DeclineTutorial();
+        }
+
+        /// <summary>Waits for the prompt that tells of a failed join, clicks its one button and returns its title.</summary>
+        public static string FailedToConnect()
+        {
+            UIGenericPrompt prompt = CabinetKit.Get<UIGenericPrompt>(UIPromptsCanvas.Instance, "genericPrompt");
+            Assert.True(NetTest.Pump(() => prompt.IsShowing(), 10000), "no prompt: " + string.Join(" | ", NetTest.Errors));
+            List<GameObject> buttons = CabinetKit.Get<List<GameObject>>(prompt, "buttons");
+            Assert.Single(buttons);
+            string title = CabinetKit.Get<TMPro.TextMeshProUGUI>(prompt, "titleText").text;
+            MenuPlayer.Press(buttons[0].GetComponent<Button>());
+            return title;
+        }
+
+        /// <summary>
+        /// The client: joins through the main menu (first with the IP field left empty, when
+        /// asked), reports what it sees (and the errors it logged) once the host's place has
+        /// arrived with it (the arcade lobby's objects, or its own character on the island), then
+        /// leaves when told to.
+        /// </summary>
+        public static string RunClient(int port, bool emptyFirst, Func<bool> leave, Action<string> seen)
         {
             string data = Boot();
-            var (ip, join) = MainMenu();
-            ip.text = "127.0.0.1:" + port;
-            join.onClick.Invoke();
+            if (emptyFirst)
+            {
+                Join("");
+                Assert.Equal("Failed to connect", FailedToConnect());
+            }
+            Join("127.0.0.1:" + port);
 
             string saw = "nothing";
             NetTest.Pump(() =>
@@ -56,11 +88,12 @@ namespace Game.Tests.Networking
                 PlayerController own = controllers.FirstOrDefault(x => x.IsLocal());
                 // The host's RPC to the owner of a new controller: the game state is ready.
                 bool gameState = own && CabinetKit.Get<BaseGameState>(own, "gameState");
+                bool arrived = lobby ? lobby.networkObject != null : own && own.GetPlayerCharacter();
                 saw = "scene " + SceneManager.GetActiveScene().path
-                    + ", lobby " + (lobby && lobby.networkObject != null)
+                    + (lobby ? ", lobby " : ", character ") + arrived
                     + ", controllers " + controllers.Length + " (own " + controllers.Count(x => x.IsLocal()) + ")"
                     + ", game state " + gameState;
-                return lobby && lobby.networkObject != null && controllers.Length == 2 && gameState;
+                return arrived && controllers.Length == 2 && gameState;
             }, 20000);
             seen(saw + "; errors: " + string.Join(" | ", NetTest.Errors));
 
@@ -74,6 +107,31 @@ namespace Game.Tests.Networking
             Directory.Delete(data, true);
             return "left";
         }
+
+        /// <summary>
+        /// The host's side of a client's visit: starts the client, waits until the client has seen
+        /// the host's place and the host holds the client's loaded player, checks both, then lets
+        /// the client leave and waits until it has gone.
+        /// </summary>
+        public static void Visit(ushort port, bool emptyFirst, string expected)
+        {
+            bool leave = false;
+            string seen = null;
+            var client = NetTest.StartPeer(typeof(IpJoinSession), nameof(RunClient), (int)port, emptyFirst, (Func<bool>)(() => leave), (Action<string>)(x => seen = x));
+            HawkNetworkManager host = HawkNetworkManager.DefaultInstance;
+            PlayerController Remote() => UnityEngine.Object.FindObjectsOfType<PlayerController>().FirstOrDefault(x => !x.IsLocal());
+            // The client's controller reports to the host that its player has loaded.
+            Assert.True(NetTest.Pump(() => seen != null && Remote() && Remote().HasPlayerLoaded(), 60000), "host: players " + host.GetPlayers().Count + ", client: " + (client.IsCompleted ? client.Result : seen ?? "running"));
+            Assert.Equal(expected, seen);
+            // The client's character stays with it on the host.
+            NetTest.PumpFrames(120);
+            Assert.True(Remote().GetPlayerCharacter(), "host: no character for the client");
+
+            leave = true;
+            Assert.True(NetTest.Pump(() => client.IsCompleted && host.GetPlayers().Count == 1 && !Remote(), 10000));
+            Assert.Equal("left", client.Result);
+            Assert.Empty(NetTest.Errors);
+        }
     }
 
     [Collection("Networking")]
@@ -82,31 +140,56 @@ namespace Game.Tests.Networking
         [Fact]
         public void AClientJoinsByIpFromTheMainMenuAndGetsTheHostsLobby() => Isolated.Run(typeof(IpJoinTests), nameof(HostAndJoin));
 
-        private static void HostAndJoin()
+        private static void HostAndJoin() => HostLobbyAndJoin(false);
+
+        [Fact]
+        public void AClientThatJoinsWithTheIpFieldEmptyIsToldAndThenJoinsAtTheRightAddress() => Isolated.Run(typeof(IpJoinTests), nameof(EmptyFieldThenJoin));
+
+        private static void EmptyFieldThenJoin() => HostLobbyAndJoin(true);
+
+        // The host: what the arcade menu's host button starts, at the address typed into the IP field; the game asks whether to play the tutorial, the player answers No.
+        private static void HostLobbyAndJoin(bool emptyFirst)
         {
             string data = IpJoinSession.Boot();
             ushort port = NetTest.FreePort();
             IpJoinSession.MainMenu().ip.text = "127.0.0.1:" + port;
-            // What the arcade menu's host button starts; the game asks whether to play the tutorial, the player answers No.
             UnitySingleton<GameInstance>.Instance.Play(true, LoadScene.Arcade_Lobby, WobblyNetworkFilter.Arcade);
             UIGenericPrompt prompt = CabinetKit.Get<UIGenericPrompt>(UIPromptsCanvas.Instance, "genericPrompt");
             EngineLoop.Run(30);
             CabinetKit.Get<List<GameObject>>(prompt, "buttons")[1].GetComponent<Button>().onClick.Invoke();
             string lobbyScene = UnitySingleton<GameInstance>.Instance.GetSceneData(LoadScene.Arcade_Lobby).GetPath();
             Assert.True(NetTest.Pump(() => SceneManager.GetActiveScene().path == lobbyScene && UnityEngine.Object.FindObjectOfType<PlayerController>()));
+            IpJoinSession.Visit(port, emptyFirst, "scene " + lobbyScene + ", lobby True, controllers 2 (own 1), game state True; errors: ");
+            Directory.Delete(data, true);
+        }
 
-            bool leave = false;
-            string seen = null;
-            var client = NetTest.StartPeer(typeof(IpJoinSession), nameof(IpJoinSession.RunClient), (int)port, (Func<bool>)(() => leave), (Action<string>)(x => seen = x));
-            HawkNetworkManager host = HawkNetworkManager.DefaultInstance;
-            PlayerController Remote() => UnityEngine.Object.FindObjectsOfType<PlayerController>().FirstOrDefault(x => !x.IsLocal());
-            // The client's controller reports to the host that its player has loaded.
-            Assert.True(NetTest.Pump(() => seen != null && Remote() && Remote().HasPlayerLoaded(), 30000), "host: players " + host.GetPlayers().Count + ", client: " + (client.IsCompleted ? client.Result : seen ?? "running"));
-            Assert.Equal("scene " + lobbyScene + ", lobby True, controllers 2 (own 1), game state True; errors: ", seen);
+        [Fact]
+        public void AClientJoinsTheHostedIslandByIpAndGetsItsCharacter() => Isolated.Run(typeof(IpJoinTests), nameof(HostIslandAndJoin));
 
-            leave = true;
-            Assert.True(NetTest.Pump(() => client.IsCompleted && host.GetPlayers().Count == 1 && !Remote(), 10000));
-            Assert.Equal("left", client.Result);
+        // The host: Play, Host, a world and its player, no tutorial.
+        private static void HostIslandAndJoin()
+        {
+            string data = IpJoinSession.Boot();
+            ushort port = NetTest.FreePort();
+            IpJoinSession.MainMenu().ip.text = "127.0.0.1:" + port;
+            MenuPlayer.Press("MainMenu-Canvas/MainMenu/Content/Play");
+            MenuPlayer.Press("World-Canvas/Host");
+            MenuPlayer.PickWorldAndPlayer();
+            MenuPlayer.DeclineTutorial();
+            MenuPlayer.IslandPlayer(NetTest.Errors);
+            IpJoinSession.Visit(port, false, "scene " + Program.WobblyIslandScene + ", character True, controllers 2 (own 1), game state True; errors: ");
+            Directory.Delete(data, true);
+        }
+
+        [Fact]
+        public void AJoinAtAPortNobodyListensOnShowsTheFailedToConnectPrompt() => Isolated.Run(typeof(IpJoinTests), nameof(WrongPort));
+
+        private static void WrongPort()
+        {
+            string data = IpJoinSession.Boot();
+            IpJoinSession.Join("127.0.0.1:" + NetTest.FreePort());
+            Assert.Equal("Failed to connect", IpJoinSession.FailedToConnect());
+            Assert.Equal(WobblyNetworkManager.ServerType.None, WobblyNetworkManager.Instance.GetServerType());
             Assert.Empty(NetTest.Errors);
             Directory.Delete(data, true);
         }
