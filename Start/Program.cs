@@ -15,6 +15,9 @@ public static partial class Program
     public static int Main(string[] args)
     {
         Run(args);
+        // As the engine does when the game ends: the process ends, whatever threads the game's code
+        // still runs (ThreadManager's worker waits for work forever).
+        Environment.Exit(0);
         return 0;
     }
 

@@ -110,7 +110,8 @@ public static partial class Program
         playerStart.transform.position = new Vector3(5f, 1f, 3f);
         SetField(gamemode, "playerStartSpawnPoint", playerStart.GetComponent<PlayerCharacterSpawnPoint>());
         SceneRoot("WorldManager", roots).AddComponent<WorldManager>();
-        SetField(SceneRoot("WorldMissionManager", roots).AddComponent<WorldMissionManager>(), "missions", new List<WorldMission> { IntroMission() });
+        SetField(SceneRoot("WorldMissionManager", roots).AddComponent<WorldMissionManager>(), "missions", new List<WorldMission> { IntroMission(), TutorialMission() });
+        JobGiver(roots);
 
         // The minimap's icons and the map, with the camera the map's canvas shows.
         SceneRoot("MinimapIconRenderer", roots).AddComponent<MinimapIconRenderer>();
@@ -141,11 +142,11 @@ public static partial class Program
         return roots;
     }
 
-    /// <summary>The island's intro, the tutorial: under the game instance's tutorial id, with its cutscene and the point the players start at.</summary>
+    /// <summary>The island's intro: under an id of its own, with its cutscene and the point the players start at.</summary>
     private static WorldMission IntroMission()
     {
         GameObject prefab = EngineLoop.NewPrefab("WorldMissionWobblyIslandIntro", typeof(WorldMissionWobblyIslandIntro));
-        prefab.GetComponent<GUIDComponent>().SetGUID(TutorialMissionId);
+        prefab.GetComponent<GUIDComponent>().SetGUID(IntroMissionId);
         WorldMissionWobblyIslandIntro intro = prefab.GetComponent<WorldMissionWobblyIslandIntro>();
         SetField(intro, "cutsceneReference", new AssetReference(IntroCutsceneId));
         GameObject point = Part(prefab, "PlayerPoint");

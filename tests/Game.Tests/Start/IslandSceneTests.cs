@@ -13,7 +13,7 @@ namespace Game.Tests.Start
     public class IslandSceneTests
     {
         [Fact]
-        public void TheTutorialAcceptedFromTheMainMenuPlaysItsCutsceneAndCompletes() => Isolated.Run(typeof(IslandSceneTests), nameof(Tutorial));
+        public void TheTutorialAcceptedForANewWorldIsPlayedThroughAndFoundDoneAfterAReload() => Isolated.Run(typeof(IslandSceneTests), nameof(Tutorial));
 
         private static void Tutorial()
         {
@@ -26,24 +26,153 @@ namespace Game.Tests.Start
             Assert.True(EngineLoop.RunUntil(() => prompt.IsShowing(), 60), "no tutorial prompt");
             MenuPlayer.Press(CabinetKit.Get<List<GameObject>>(prompt, "buttons")[0].GetComponent<Button>());
 
-            // The intro plays its cutscene, with no character until it ends.
-            UIMissionCutscenePages cutscene = null;
-            Assert.True(EngineLoop.RunUntil(() => (cutscene = UnityEngine.Object.FindObjectOfType<UIMissionCutscenePages>()) && cutscene.IsShowing(), 1200), "no cutscene: " + string.Join(" | ", errors));
+            PlayerController player = MenuPlayer.IslandPlayer(errors);
             Assert.Equal(Program.WobblyIslandScene, SceneManager.GetActiveScene().path);
-            Assert.Null(UnityEngine.Object.FindObjectOfType<PlayerCharacter>());
+            PlayerCharacter character = player.GetPlayerCharacter();
+            Rewired.Player input = player.GetPlayerControllerInputManager().GetRewiredPlayer();
+            var tutorial = new TutorialPlayer(player, errors);
 
-            // The player reads the page and goes on.
-            EngineLoop.Run(60);
-            Rewired.Player player = UnitySingleton<GameInstance>.Instance.GetFirstLocalPlayerController().GetPlayerControllerInputManager().GetRewiredPlayer();
-            player.SetButtonStandIn("UISubmit", true);
-            EngineLoop.Run(2);
-            player.SetButtonStandIn("UISubmit", false);
+            // Knocked over, the player reads on, gets up, looks around and walks.
+            tutorial.ReadTo(2);
+            Hold(input, "Jump", () => character.GetRagdollController().IsActiveRagdoll());
+            tutorial.ReadTo(3);
+            Hold(input, "LookDeltaX", () => tutorial.ShowsLine(4), 1f);
+            tutorial.ReadTo(4);
+            Hold(input, "Horizontal", () => tutorial.ShowsLine(5), 1f);
 
-            Assert.True(EngineLoop.RunUntil(() => UnityEngine.Object.FindObjectOfType<PlayerCharacter>(), 600), "no player after the cutscene: " + string.Join(" | ", errors));
-            Assert.True(SaveGameManager.Instance.GetSaveMissionData().IsCompleted(Guid.Parse(Program.TutorialMissionId)));
+            // The jelly man offers his job; the player accepts it once it is explained.
+            tutorial.ReadTo(8);
+            JobDispensorBehaviour giver = UnitySingleton<JobDispensorManager>.Instance.FindJobDispensorByGUID(Guid.Parse(Program.JobGiverDispensorId));
+            giver.RequestJob(player);
+            tutorial.ReadTo(12);
+            MenuPlayer.Press(CabinetKit.Get<Button>(player.GetPlayerControllerUI().GetActiveJobInfo(), "acceptJobButton"));
+            tutorial.ReadTo(14);
+            var job = (DeliveryJobMission)player.GetPlayerControllerEmployment().GetActiveJob();
+
+            // Into the mall, to the jelly, which the player picks up and puts in the van's boot.
+            tutorial.Enter("insideMallTrigger", character.GetPlayerBody().GetComponent<Collider>());
+            tutorial.ReadTo(15);
+            HawkNetworking.HawkNetworkBehaviour jelly = job.GetFirstDeliveryObjectInstance();
+            character.SetPlayerPositionAndRotation(jelly.transform.position + Vector3.back, Quaternion.identity);
+            tutorial.ReadTo(18);
+            character.GetPlayerBody().GetLeftHand().ForceGrab(jelly.gameObject, null, true);
+            tutorial.ReadTo(21);
+            PlayerVehicle van = UnityEngine.Object.FindObjectOfType<PlayerVehicleRoad>();
+            GameObject bootButton = van.GetComponentInChildren<TouchInteractButton>().gameObject;
+            character.GetPlayerBody().GetRightHand().ForceGrab(bootButton, null, true);
+            tutorial.ReadTo(22);
+            tutorial.Enter("vehicleBootTrigger", jelly.GetComponent<Collider>());
+            tutorial.ReadTo(23);
+            EngineLoop.Run(120);
+            character.GetPlayerBody().GetRightHand().ForceGrab(bootButton, null, true);
+
+            // The player drives to the delivery point, gets out and delivers the jelly: paid, and rewarded the jelly hat.
+            tutorial.ReadTo(25);
+            CabinetSeat.Enter(van.gameObject, player);
+            tutorial.ReadTo(27);
+            CabinetSeat.Exit(van.gameObject, player);
+            character.GetPlayerBody().GetLeftHand().ForceGrab(jelly.gameObject, null, true);
+            job.GetDeliveryEndpointTrigger().gameObject.SendMessage("OnTriggerEnter", jelly.GetComponent<Collider>());
+            tutorial.ReadTo(33);
+
+            // The money bag paid goes into the ATM; the jelly hat is put on at the wardrobe, then the player goes outside.
+            MoneyBag bag = UnityEngine.Object.FindObjectOfType<MoneyBag>();
+            character.GetPlayerBody().GetRightHand().ForceGrab(bag.gameObject, null, true);
+            UnityEngine.Object.FindObjectOfType<Bank>().GetComponentInChildren<ColliderTriggerEvent>().gameObject.SendMessage("OnTriggerEnter", bag.GetComponent<Collider>());
+            tutorial.ReadTo(36);
+            UIPlayerBasedGameplayWardrobeCanvas wardrobe = PlayerUITests.EnterWardrobe(player);
+            UIClothingIcon jellyHat = Array.Find(wardrobe.GetComponentsInChildren<UIClothingIcon>(), x => CabinetKit.Get<ClothingAssetReference>(x, "clothingPiecePrefab").clothingGuidStr == CabinetKit.Get<ClothingPiece>(tutorial.mission, "jellyHat").GetGUIDString());
+            MenuPlayer.Press(CabinetKit.Get<Button>(jellyHat, "button"));
+            MenuPlayer.Press(wardrobe.transform.Find("applyButton").GetComponent<Button>());
+            tutorial.Enter("outSideTrigger", character.GetPlayerBody().GetComponent<Collider>());
+
+            // The tour of the map, to the prompt that the tutorial is complete.
+            tutorial.ReadTo(48);
+            Assert.True(EngineLoop.RunUntil(() => prompt.IsShowing(), 600), "no tutorial-complete prompt: " + string.Join(" | ", errors));
+            Assert.Equal("Tutorial complete", CabinetKit.Get<TMPro.TextMeshProUGUI>(prompt, "titleText").text);
+            MenuPlayer.Press(CabinetKit.Get<List<GameObject>>(prompt, "buttons")[0].GetComponent<Button>());
             Assert.True(UnitySingleton<GameInstance>.Instance.IsTutorialCompleted());
             Assert.True(errors.Count == 0, string.Join("\n", errors));
+
+            // After a while (the game saves at most every 10 s), the player exits and plays the world again: the tutorial is done.
+            EngineLoop.Run(11 * 60);
+            Tap(input, "UIPause");
+            MenuPlayer.Press(UnitySingleton<UIPauseMenuCanvas>.Instance.transform.Find("Exit").GetComponent<Button>());
+            Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().path == Program.MainMenuScene && UnityEngine.Object.FindObjectOfType<UIMainMenu>() && UnityEngine.Object.FindObjectOfType<UIMainMenu>().IsShowing(), 600));
+            MenuPlayer.Press("MainMenu-Canvas/MainMenu/Content/Play");
+            MenuPlayer.Press("World-Canvas/Solo");
+            MenuPlayer.PickWorldAndPlayer();
+            MenuPlayer.IslandPlayer(errors);
+            Assert.False(prompt.IsShowing());
+            Assert.True(UnitySingleton<GameInstance>.Instance.IsTutorialCompleted());
+            Assert.Null(UnitySingleton<WorldMissionManager>.Instance.GetActiveMission(Guid.Parse(Program.TutorialMissionId)));
+            Assert.True(errors.Count == 0, string.Join("\n", errors));
             Directory.Delete(data, true);
+        }
+
+        /// <summary>The player presses a button and lets go.</summary>
+        private static void Tap(Rewired.Player input, string action)
+        {
+            input.SetButtonStandIn(action, true);
+            EngineLoop.Run(2);
+            input.SetButtonStandIn(action, false);
+            EngineLoop.Run(1);
+        }
+
+        /// <summary>The player holds a button (or an axis at the value) until the condition holds, and lets go.</summary>
+        private static void Hold(Rewired.Player input, string action, Func<bool> until, float axis = 0f)
+        {
+            if (axis == 0f)
+                input.SetButtonStandIn(action, true);
+            else
+                input.SetAxisStandIn(action, axis);
+            bool held = EngineLoop.RunUntil(until, 1200);
+            input.SetButtonStandIn(action, false);
+            input.SetAxisStandIn(action, 0f);
+            Assert.True(held, action + " did not do it");
+        }
+
+        /// <summary>The tutorial a player plays: its dialog, read on with the submit button, and its places.</summary>
+        private sealed class TutorialPlayer
+        {
+            public readonly WorldMissionWobblyIslandTutorial mission;
+            private readonly UIPlayerBasedMissionCanvas canvas;
+            private readonly TMPro.TextMeshProUGUI text;
+            private readonly Rewired.Player input;
+            private readonly List<string> errors;
+
+            public TutorialPlayer(PlayerController player, List<string> errors)
+            {
+                mission = (WorldMissionWobblyIslandTutorial)UnitySingleton<WorldMissionManager>.Instance.GetActiveMission(Guid.Parse(Program.TutorialMissionId));
+                canvas = player.GetPlayerBasedUI().GetUIMissionCanvas();
+                text = CabinetKit.Get<TMPro.TextMeshProUGUI>(CabinetKit.Get<UIPlayerBasedMissionDialog>(canvas, "missionDialog"), "dialogText");
+                input = player.GetPlayerControllerInputManager().GetRewiredPlayer();
+                this.errors = errors;
+            }
+
+            public bool ShowsLine(int line) => canvas.IsShowingDialog() && text.text == "Tutorial, " + line + " of " + Program.TutorialDialogLines + ".";
+
+            /// <summary>The player reads the dialog on, pressing submit while it shows, until its line has been read and the dialog closes.</summary>
+            public void ReadTo(int line)
+            {
+                bool read = false;
+                for (int i = 0; i < 3000 && !(read && !canvas.IsShowingDialog()); i++)
+                {
+                    read |= ShowsLine(line);
+                    if (canvas.IsShowingDialog())
+                        Tap(input, "UISubmit");
+                    else
+                        EngineLoop.Step();
+                }
+                Assert.True(read && !canvas.IsShowingDialog(), "the tutorial's dialog did not reach line " + line + ", at '" + (canvas.IsShowingDialog() ? text.text : "") + "' after '" + text.text + "': " + string.Join(" | ", errors));
+            }
+
+            /// <summary>The collider enters one of the tutorial's triggers, a while after the dialog closed.</summary>
+            public void Enter(string trigger, Collider collider)
+            {
+                EngineLoop.Run(60);
+                CabinetKit.Get<ColliderTriggerEvent>(mission, trigger).gameObject.SendMessage("OnTriggerEnter", collider);
+            }
         }
 
         [Fact]

@@ -51,21 +51,9 @@ namespace Game.Tests.Start
 
         private static void WardrobeList() => OnTheIsland((player, errors) =>
         {
-            // The wardrobe: its one seat and the camera that looks at the player in it.
-            GameObject prefab = SessionKit.NetworkPrefab("Game/Prefabs/Props/Wardrobe.prefab", typeof(Wardrobe), typeof(ActionEnterExitInteract));
-            ActionEnterExitInteract action = prefab.GetComponent<ActionEnterExitInteract>();
-            CabinetKit.Set(CabinetKit.Get<object>(action, "seatAllocation"), "playerSeats", new[] { CabinetKit.Child(prefab, "Seat", Vector3.zero).AddComponent<PlayerSeat>() });
-            CabinetKit.Set(action, "cameraFocus", CabinetKit.Child(prefab, "CameraFocus", new Vector3(0f, 1f, 2f)).AddComponent<CameraFocusLookAt>());
-            GameObject wardrobe = CabinetSeat.Place(prefab);
-            Assert.True(EngineLoop.RunUntil(() => wardrobe.GetComponent<Wardrobe>().networkObject != null, 30));
-
-            CabinetSeat.Enter(wardrobe, player);
             CharacterCustomize customize = player.GetPlayerCharacter().GetPlayerCharacterCustomize();
-            UIPlayerBasedGameplayWardrobeCanvas canvas = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedGameplayWardrobeCanvas>(true);
-            UIClothingIcon icon = null;
-            Assert.True(EngineLoop.RunUntil(() => canvas.IsShowing() && (icon = canvas.GetComponentInChildren<UIClothingIcon>()), 60));
-            // The icons' buttons take clicks from their first frame on.
-            EngineLoop.Run(2);
+            UIPlayerBasedGameplayWardrobeCanvas canvas = EnterWardrobe(player);
+            UIClothingIcon icon = canvas.GetComponentInChildren<UIClothingIcon>();
             // The list opens on the hats: the start's hat, which the player puts on and keeps.
             Assert.Null(customize.GetClothingHat());
             MenuPlayer.Press(CabinetKit.Get<Button>(icon, "button"));
@@ -76,6 +64,27 @@ namespace Game.Tests.Start
             Assert.False(canvas.IsShowing());
             Assert.True(customize.GetClothingHat());
         });
+
+        /// <summary>
+        /// A wardrobe (its one seat and the camera that looks at the player in it) is placed, and the
+        /// player enters it; returns its list once shown, its icons taking clicks.
+        /// </summary>
+        public static UIPlayerBasedGameplayWardrobeCanvas EnterWardrobe(PlayerController player)
+        {
+            GameObject prefab = SessionKit.NetworkPrefab("Game/Prefabs/Props/Wardrobe.prefab", typeof(Wardrobe), typeof(ActionEnterExitInteract));
+            ActionEnterExitInteract action = prefab.GetComponent<ActionEnterExitInteract>();
+            CabinetKit.Set(CabinetKit.Get<object>(action, "seatAllocation"), "playerSeats", new[] { CabinetKit.Child(prefab, "Seat", Vector3.zero).AddComponent<PlayerSeat>() });
+            CabinetKit.Set(action, "cameraFocus", CabinetKit.Child(prefab, "CameraFocus", new Vector3(0f, 1f, 2f)).AddComponent<CameraFocusLookAt>());
+            GameObject wardrobe = CabinetSeat.Place(prefab);
+            Assert.True(EngineLoop.RunUntil(() => wardrobe.GetComponent<Wardrobe>().networkObject != null, 30));
+
+            CabinetSeat.Enter(wardrobe, player);
+            UIPlayerBasedGameplayWardrobeCanvas canvas = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedGameplayWardrobeCanvas>(true);
+            Assert.True(EngineLoop.RunUntil(() => canvas.IsShowing() && canvas.GetComponentInChildren<UIClothingIcon>(), 60));
+            // The icons' buttons take clicks from their first frame on.
+            EngineLoop.Run(2);
+            return canvas;
+        }
 
         private static void MoneyHud() => OnTheIsland((player, errors) =>
         {

@@ -62,9 +62,27 @@ namespace Game.Tests.Start
             return player;
         }
 
-        /// <summary>Waits for the player's character and UI on the island; returns the player.</summary>
+        /// <summary>
+        /// Waits for the player's character and UI on the island, reading on past the intro's
+        /// cutscene, which a new world plays first (no character until it ends); returns the player.
+        /// </summary>
         public static PlayerController IslandPlayer(List<string> errors)
         {
+            WorldMissionManager missions = null;
+            Guid intro = Guid.Parse(Program.IntroMissionId);
+            Assert.True(EngineLoop.RunUntil(() => (missions = UnityEngine.Object.FindObjectOfType<WorldMissionManager>()) && missions.GetMission(intro), 1200), "the island's missions did not start: " + string.Join(" | ", errors));
+            if (missions.IsMissionActive(intro))
+            {
+                UIMissionCutscenePages cutscene = null;
+                Assert.True(EngineLoop.RunUntil(() => (cutscene = UnityEngine.Object.FindObjectOfType<UIMissionCutscenePages>()) && cutscene.IsShowing(), 600), "no cutscene: " + string.Join(" | ", errors));
+                Assert.Null(UnityEngine.Object.FindObjectOfType<PlayerCharacter>());
+                // The player reads the page and goes on.
+                EngineLoop.Run(60);
+                Rewired.Player input = UnitySingleton<GameInstance>.Instance.GetFirstLocalPlayerController().GetPlayerControllerInputManager().GetRewiredPlayer();
+                input.SetButtonStandIn("UISubmit", true);
+                EngineLoop.Run(2);
+                input.SetButtonStandIn("UISubmit", false);
+            }
             PlayerCharacter character = null;
             Assert.True(EngineLoop.RunUntil(() => (character = UnityEngine.Object.FindObjectOfType<PlayerCharacter>()) && character.GetPlayerController() && character.GetPlayerController().GetPlayerBasedUI(), 1200), "no player on the island: " + string.Join(" | ", errors));
             return character.GetPlayerController();

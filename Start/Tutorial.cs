@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Generic;
+using HawkNetworking;
+using UnityEngine;
+using UnityEngine.AddressableAssets;
+using UnityEngine.Localization;
+using UnityEngine.Localization.Settings;
+using UnityEngine.Localization.Tables;
+
+/// <summary>
+/// The island's tutorial (WorldMissionWobblyIslandTutorial) and what it brings, in their plainest
+/// working form: the job giver's dispensor with its jelly delivery job, the vehicle with its boot's
+/// button and the ATM it spawns, the jelly hat and its reward, and its dialog's and objectives' texts.
+/// </summary>
+public static partial class Program
+{
+    /// <summary>The id of the island's intro, which plays its cutscene on a new world, before the tutorial's characters spawn.</summary>
+    public static readonly string IntroMissionId = IdOf("WobblyIsland/Missions/Intro").ToString();
+
+    /// <summary>The id of the job giver's dispensor on the island, whose job the tutorial gives first.</summary>
+    public static readonly string JobGiverDispensorId = IdOf("WobblyIsland/JobGiver").ToString();
+
+    /// <summary>The lines of the tutorial's dialog: one for each step of its pipeline, in order.</summary>
+    public const int TutorialDialogLines = 48;
+
+    private static JellyDeliveryJobMission jellyJob;
+    private static PlayerVehicle tutorialVehicle;
+    private static GameObject tutorialATM;
+    private static ClothingPiece jellyHat;
+    private static RewardClothesData jellyReward;
+
+    /// <summary>
+    /// The tutorial's prefabs and data: the jelly (a delivery item) and its delivery job (its item's
+    /// spawn point and the endpoint it is delivered at), the vehicle (a road vehicle with the
+    /// button that opens its boot), the ATM (a bank taking money bags), the jelly hat's reward
+    /// (listed in the rewards), and the texts of its dialog, objectives and controls.
+    /// </summary>
+    private static void TutorialPrefabs()
+    {
+        GameObject jelly = NetworkPrefab(gameNetworkPrefabs, "Game/Prefabs/Job/Jelly/Jelly.prefab", typeof(DynamicObject), typeof(Rigidbody), typeof(BoxCollider));
+        JobDeliveryItemData item = ScriptableObject.CreateInstance<JobDeliveryItemData>();
+        SetField(item, "deliveryItemAssetReferencePrefab", new AssetReference(jelly.GetComponent<HawkNetworkBehaviour>().GetAssetIdRaw()));
+        SetField(item, "deliveryItemSpriteReference", new AssetReferenceT<Sprite>(BlankSprite("Game/Sprites/Jelly")));
+        GameObject job = NetworkPrefab(gameNetworkPrefabs, "Game/Prefabs/Job/JellyDeliveryJobMission.prefab", typeof(JellyDeliveryJobMission));
+        jellyJob = job.GetComponent<JellyDeliveryJobMission>();
+        SetField(jellyJob, "deliveryItemsData", new[] { item });
+        GameObject itemPoint = Part(job, "JellySpawn");
+        itemPoint.transform.position = new Vector3(20f, 0f, 3f);
+        SetField(jellyJob, "deliveryItemSpawnPoints", new[] { itemPoint.transform });
+        GameObject endpoint = Part(job, "Endpoint", typeof(BoxCollider), typeof(DeliveryEndpointTrigger));
+        endpoint.GetComponent<BoxCollider>().isTrigger = true;
+        endpoint.transform.position = new Vector3(120f, 0f, 40f);
+        SetField(jellyJob, "deliveryEndpointTrigger", endpoint.GetComponent<DeliveryEndpointTrigger>());
+
+        GameObject vehicle = RoadVehicle(NetworkPrefab(gameNetworkPrefabs, "Game/Prefabs/Vehicles/TutorialVan.prefab", typeof(PlayerVehicleRoad), typeof(PlayerVehicleRoadMovement), typeof(PlayerVehicleRoadInput), typeof(HawkTransformSync), typeof(ActionEnterExitInteract), typeof(BoxCollider)));
+        // The boot's button, pressed by a hand grabbing it.
+        GameObject button = Part(vehicle, "BootButton", typeof(BoxCollider), typeof(GrabInteract), typeof(TouchInteractButton));
+        button.transform.localPosition = new Vector3(0f, 1f, -2f);
+        tutorialVehicle = vehicle.GetComponent<PlayerVehicle>();
+
+        tutorialATM = NetworkPrefab(gameNetworkPrefabs, "Game/Prefabs/Bank/ATM.prefab", typeof(Bank));
+        GameObject deposit = Part(tutorialATM, "Deposit", typeof(BoxCollider), typeof(ColliderTriggerEvent));
+        deposit.GetComponent<BoxCollider>().isTrigger = true;
+        SetField(tutorialATM.GetComponent<Bank>(), "moneyDepositEvent", deposit.GetComponent<ColliderTriggerEvent>());
+        SetField(tutorialATM.GetComponent<Bank>(), "acceptedMoneyTypes", MoneyType.MoneyBag);
+
+        // The jelly hat's reward, which the rewards' list registers (by its id) when the content loads.
+        jellyReward = ScriptableObject.CreateInstance<RewardClothesData>();
+        jellyReward.name = "RewardJellyHat";
+        // Its id is new at each registration: the rewards' database keeps each id it registered for
+        // as long as the process runs, and a process may register the start's content more than once.
+        SetField(jellyReward, "assetid", Guid.NewGuid().ToString());
+        SetField(jellyReward, "clothingPieces", new[] { jellyHat });
+        SetField(jellyReward, "textLoc", new LocalizedString("Gameplay", "UI_Tutorial_JellyHat"));
+        SetField(Addressables.LoadAssetAsync<RewardScriptableObject>("Game/ScriptableObject/Data/AllRewards.asset").WaitForCompletion(), "rewardDatas", new RewardData[] { jellyReward });
+
+        // The texts: a plain line for each step of the dialog, the objectives, and the controls the tutorial shows.
+        StringTable table = LocalizationSettings.StringDatabase.GetTable("Gameplay", LocalizationSettings.AvailableLocales.Locales[0]);
+        for (int i = 0; i < TutorialDialogLines; i++)
+        {
+            table.AddEntry("UI_Tutorial_Dialog_" + i, "Tutorial, " + (i + 1) + " of " + TutorialDialogLines + ".");
+        }
+        foreach ((string key, string text) in new[] { ("UI_Tutorial_GoOutside", "Go outside"), ("UI_Tutorial_GoToWardrobeChangeHatToJelly", "Put on the jelly hat at the wardrobe"),
+            ("UI_Tutorial_PutMoneyInATM", "Put the money in the ATM"), ("UI_Tutorial_TalkToTheJellyMan", "Talk to the jelly man"), ("UI_Tutorial_WalkAround", "Walk around"),
+            ("UI_Tutorial_LookAround", "Look around"), ("UI_Tutorial_Jump", "Jump"), ("UI_Tutorial_JellyHat", "Jelly hat unlocked"),
+            ("UI_Mission_Controls_Player_GetUp", "Get up"), ("UI_Mission_Controls_Player_Look", "Look"), ("UI_Mission_Controls_Player_MoveForward", "Forward"),
+            ("UI_Mission_Controls_Player_MoveBackward", "Backward"), ("UI_Mission_Controls_Player_MoveLeft", "Left"), ("UI_Mission_Controls_Player_MoveRight", "Right"),
+            ("UI_Mission_Controls_Player_Jump", "Jump"), ("UI_Mission_Controls_Player_Ragdoll", "Ragdoll"), ("UI_Mission_Controls_Player_LeftHandGrab", "Grab with the left hand"),
+            ("UI_Mission_Controls_Player_RightHandGrab", "Grab with the right hand"), ("UI_Mission_Controls_Vehicle_Forward", "Forward"), ("UI_Mission_Controls_Vehicle_Backward", "Backward"),
+            ("UI_Mission_Controls_Vehicle_SteerLeft", "Steer left"), ("UI_Mission_Controls_Vehicle_SteerRight", "Steer right"), ("UI_Mission_Controls_Vehicle_HandBrake", "Handbrake"),
+            ("UI_Mission_Controls_Vehicle_Horn", "Horn"), ("UI_Mission_Controls_Vehicle_ExitVehicle", "Get out") })
+        {
+            table.AddEntry(key, text);
+        }
+    }
+
+    /// <summary>A blank sprite, where a picture would be, found by the address it is registered under.</summary>
+    private static string BlankSprite(string address)
+    {
+        string id = IdOf(address).ToString();
+        Addressables.Register(id, Sprite.Create(new Texture2D(2, 2), new Rect(0f, 0f, 2f, 2f), Vector2.zero));
+        return id;
+    }
+
+    /// <summary>The job giver by the players' start: the dispensor the tutorial's first job comes from, dispensing the jelly delivery.</summary>
+    private static void JobGiver(List<GameObject> roots)
+    {
+        GameObject giver = SceneRoot("JobGiver", roots);
+        giver.transform.position = new Vector3(10f, 0f, 3f);
+        giver.AddComponent<GenericJobDispensor>().GetComponent<GUIDComponent>().SetGUID(JobGiverDispensorId);
+        SetField(giver.GetComponent<GenericJobDispensor>(), "jobMissionPrefabs", new JobMission[] { jellyJob });
+    }
+
+    /// <summary>
+    /// The island's tutorial, under the game instance's tutorial id: its dialog (a line for each
+    /// step of its pipeline), its objectives, the job giver's dispensor and its delivery job, the
+    /// cameras it looks through, the triggers and points it waits at, its force fields, the
+    /// minimap icons it points out, the vehicle and ATM it spawns, the jelly hat and its reward.
+    /// </summary>
+    private static WorldMission TutorialMission()
+    {
+        GameObject prefab = EngineLoop.NewPrefab("WorldMissionWobblyIslandTutorial", typeof(WorldMissionWobblyIslandTutorial));
+        prefab.GetComponent<GUIDComponent>().SetGUID(TutorialMissionId);
+        WorldMissionWobblyIslandTutorial tutorial = prefab.GetComponent<WorldMissionWobblyIslandTutorial>();
+        SetField(tutorial, "tutorialJobDispensorGuid", JobGiverDispensorId);
+        SetField(tutorial, "jobMissionPrefab", jellyJob);
+        SetField(tutorial, "vehiclePrefab", tutorialVehicle);
+        SetField(tutorial, "atmPrefab", tutorialATM);
+        SetField(tutorial, "jellyHat", jellyHat);
+        SetField(tutorial, "jellyReward", jellyReward);
+        SetField(tutorial, "jellyObjectiveSprite", Addressables.LoadAssetAsync<Sprite>(BlankSprite("Game/Sprites/JellyObjective")).WaitForCompletion());
+
+        foreach (string camera in new[] { "jellyManCamera", "arrowCamera", "vehicleCamera", "vehicleButtonCamera", "deliverPointCamera", "wardrobeCamera", "atmCamera", "forSaleHouseCamera", "jellyCamera" })
+        {
+            Slot<CameraFocusLookAt>(tutorial, camera);
+        }
+        foreach ((string field, Vector3 position) in new[] { ("vehicleSpawnPoint", new Vector3(15f, 0f, 8f)), ("atmSpawnPoint", new Vector3(5f, 0f, 12f)) })
+        {
+            SetField(tutorial, field, Part(prefab, field).transform);
+            prefab.transform.Find(field).position = position;
+        }
+        // The vehicle's boot where it spawns, the house's door and the mall's entrance.
+        foreach ((string field, Vector3 position) in new[] { ("vehicleBootTrigger", new Vector3(15f, 1f, 6f)), ("outSideTrigger", new Vector3(0f, 0f, 20f)), ("insideMallTrigger", new Vector3(30f, 0f, 3f)) })
+        {
+            GameObject trigger = Part(prefab, field, typeof(BoxCollider), typeof(ColliderTriggerEvent));
+            trigger.GetComponent<BoxCollider>().isTrigger = true;
+            trigger.transform.position = position;
+            SetField(tutorial, field, trigger.GetComponent<ColliderTriggerEvent>());
+        }
+        SetField(tutorial, "forceField_Start", Part(prefab, "ForceField_Start", typeof(BoxCollider)));
+        SetField(tutorial, "forceField_Job", Part(prefab, "ForceField_Job", typeof(BoxCollider)));
+        Slot<WorldKeepChunkLoadedLock>(tutorial, "jellyManChunk");
+        foreach (string icon in new[] { "bankMinimapIcon", "houseForSaleMinimapIcon", "wardrobeMinimapIcon" })
+        {
+            Slot<MinimapIcon>(tutorial, icon);
+        }
+        SetField(tutorial, "shopMinimapIcons", new[] { Part(prefab, "ShopMinimapIcon", typeof(MinimapIcon)).GetComponent<MinimapIcon>() });
+
+        var dialog = new MissionDialogData[TutorialDialogLines];
+        for (int i = 0; i < dialog.Length; i++)
+        {
+            dialog[i].textLocalized = new LocalizedString("Gameplay", "UI_Tutorial_Dialog_" + i);
+        }
+        SetField(tutorial, "tutorialDialogData", dialog);
+        foreach ((string field, string key) in new[] { ("goOutsideText", "GoOutside"), ("goToWardrobeChangeHatToJellyText", "GoToWardrobeChangeHatToJelly"), ("putMoneyInATMText", "PutMoneyInATM"),
+            ("talktotheJellyManText", "TalkToTheJellyMan"), ("walkAroundText", "WalkAround"), ("lookAroundText", "LookAround"), ("jumpText", "Jump") })
+        {
+            SetField(tutorial, field, new LocalizedString("Gameplay", "UI_Tutorial_" + key));
+        }
+        return tutorial;
+    }
+}
