@@ -100,7 +100,8 @@ public static partial class Program
 
     /// <summary>
     /// The island: the free-roam gamemode with the players' start, the world manager that loads
-    /// the chunk scenes around the players, and the mission manager.
+    /// the chunk scenes around the players, the mission manager (the intro and the tutorial) and
+    /// the job giver.
     /// </summary>
     public static List<GameObject> WobblyIsland()
     {

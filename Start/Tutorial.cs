@@ -149,7 +149,8 @@ public static partial class Program
         }
         SetField(tutorial, "forceField_Start", Part(prefab, "ForceField_Start", typeof(BoxCollider)));
         SetField(tutorial, "forceField_Job", Part(prefab, "ForceField_Job", typeof(BoxCollider)));
-        Slot<WorldKeepChunkLoadedLock>(tutorial, "jellyManChunk");
+        // The chunk of the job giver, kept loaded while the camera looks at the delivery point.
+        Slot<WorldKeepChunkLoadedLock>(tutorial, "jellyManChunk").transform.position = new Vector3(10f, 0f, 3f);
         foreach (string icon in new[] { "bankMinimapIcon", "houseForSaleMinimapIcon", "wardrobeMinimapIcon" })
         {
             Slot<MinimapIcon>(tutorial, icon);

@@ -23,9 +23,10 @@ namespace Game.Tests.Island
             var session = new HostSession();
             List<string> errors = session.errors;
             session.Start();
-            // The player said No to the tutorial; the start's island, whose world manager keeps the
+            // A world played before (its intro and tutorial done): the start's island, whose world manager keeps the
             // players' sleep and whose day-night cycle keeps the time, loads with the player on it.
             SaveGameManager.Instance.GetSaveMissionData().Complete(System.Guid.Parse(Program.TutorialMissionId));
+            SaveGameManager.Instance.GetSaveMissionData().Complete(System.Guid.Parse(Program.IntroMissionId));
             UnitySingleton<GameInstance>.Instance.Load(LoadScene.WobblyIsland);
             PlayerCharacter character = null;
             Assert.True(NetTest.Pump(() => (character = Object.FindObjectOfType<PlayerCharacter>()) && character.GetPlayerController() && DayNightCycle.Instance && DayNightCycle.Instance.networkObject != null, 10000), string.Join("\n", errors));

@@ -63,10 +63,11 @@ namespace Game.Tests.Start
             tutorial.ReadTo(22);
             tutorial.Enter("vehicleBootTrigger", jelly.GetComponent<Collider>());
             tutorial.ReadTo(23);
+            // The button takes a press again two seconds after the last.
             EngineLoop.Run(120);
             character.GetPlayerBody().GetRightHand().ForceGrab(bootButton, null, true);
 
-            // The player drives to the delivery point, gets out and delivers the jelly: paid, and rewarded the jelly hat.
+            // The player gets in the van and drives to the delivery point, gets out and delivers the jelly: paid, and rewarded the jelly hat.
             tutorial.ReadTo(25);
             CabinetSeat.Enter(van.gameObject, player);
             tutorial.ReadTo(27);
