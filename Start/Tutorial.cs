@@ -67,9 +67,7 @@ public static partial class Program
         // The jelly hat's reward, which the rewards' list registers (by its id) when the content loads.
         jellyReward = ScriptableObject.CreateInstance<RewardClothesData>();
         jellyReward.name = "RewardJellyHat";
-        // Its id is new at each registration: the rewards' database keeps each id it registered for
-        // as long as the process runs, and a process may register the start's content more than once.
-        SetField(jellyReward, "assetid", Guid.NewGuid().ToString());
+        SetField(jellyReward, "assetid", IdOf("Reward/JellyHat").ToString());
         SetField(jellyReward, "clothingPieces", new[] { jellyHat });
         SetField(jellyReward, "textLoc", new LocalizedString("Gameplay", "UI_Tutorial_JellyHat"));
         SetField(Addressables.LoadAssetAsync<RewardScriptableObject>("Game/ScriptableObject/Data/AllRewards.asset").WaitForCompletion(), "rewardDatas", new RewardData[] { jellyReward });

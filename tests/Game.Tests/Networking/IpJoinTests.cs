@@ -81,6 +81,7 @@ namespace Game.Tests.Networking
             Join("127.0.0.1:" + port);
 
             string saw = "nothing";
+            Guid intro = Guid.Parse(Program.IntroMissionId);
             NetTest.Pump(() =>
             {
                 ArcadeLobby lobby = UnityEngine.Object.FindObjectOfType<ArcadeLobby>();
@@ -88,7 +89,15 @@ namespace Game.Tests.Networking
                 PlayerController own = controllers.FirstOrDefault(x => x.IsLocal());
                 // The host's RPC to the owner of a new controller: the game state is ready.
                 bool gameState = own && CabinetKit.Get<BaseGameState>(own, "gameState");
-                bool arrived = lobby ? lobby.networkObject != null : own && own.GetPlayerCharacter();
+                // A new world plays the island's intro first (no character until it ends): the player reads its page and goes on.
+                WorldMissionManager missions = UnityEngine.Object.FindObjectOfType<WorldMissionManager>();
+                UIMissionCutscenePages cutscene = UnityEngine.Object.FindObjectOfType<UIMissionCutscenePages>();
+                if (own && cutscene && cutscene.IsShowing())
+                {
+                    own.GetPlayerControllerInputManager().GetRewiredPlayer().SetButtonStandIn("UISubmit", Time.frameCount % 2 == 0);
+                }
+                bool introDone = missions && missions.GetMission(intro) && !missions.IsMissionActive(intro);
+                bool arrived = lobby ? lobby.networkObject != null : own && own.GetPlayerCharacter() && introDone;
                 saw = "scene " + SceneManager.GetActiveScene().path
                     + (lobby ? ", lobby " : ", character ") + arrived
                     + ", controllers " + controllers.Length + " (own " + controllers.Count(x => x.IsLocal()) + ")"

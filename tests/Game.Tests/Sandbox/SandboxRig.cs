@@ -123,13 +123,15 @@ namespace Game.Tests.Sandbox
 
         /// <summary>
         /// A destroyed manager marks the process as shutting down, which in the game happens once,
-        /// at quit; each session here starts and ends with the manager's statics fresh.
+        /// at quit; each session here starts and ends with the manager's statics fresh, and with the
+        /// rewards' database empty, as a process is before its content registers the rewards.
         /// </summary>
         private static void ResetManagerStatics()
         {
             const BindingFlags Static = BindingFlags.Static | BindingFlags.NonPublic;
             typeof(HawkNetworkManager).GetField("m_ShuttingDown", Static).SetValue(null, false);
             typeof(HawkNetworkManager).GetField("m_Instance", Static).SetValue(null, null);
+            typeof(RewardManagerDatabase).GetField("_instance", Static).SetValue(null, null);
         }
 
         /// <summary>
