@@ -95,11 +95,8 @@ namespace Game.Tests.Start
             Assert.True(UnitySingleton<GameInstance>.Instance.IsTutorialCompleted());
             Assert.True(errors.Count == 0, string.Join("\n", errors));
 
-            // After a while (the game saves at most every 10 s), the player exits and plays the world again: the tutorial is done.
-            EngineLoop.Run(11 * 60);
-            Tap(input, "UIPause");
-            MenuPlayer.Press(UnitySingleton<UIPauseMenuCanvas>.Instance.transform.Find("Exit").GetComponent<Button>());
-            Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().path == Program.MainMenuScene && UnityEngine.Object.FindObjectOfType<UIMainMenu>() && UnityEngine.Object.FindObjectOfType<UIMainMenu>().IsShowing(), 600));
+            // After a while, the player exits and plays the world again: the tutorial is done.
+            MenuPlayer.ExitToMenu(player);
             MenuPlayer.Press("MainMenu-Canvas/MainMenu/Content/Play");
             MenuPlayer.Press("World-Canvas/Solo");
             MenuPlayer.PickWorldAndPlayer();
@@ -109,15 +106,6 @@ namespace Game.Tests.Start
             Assert.Null(UnitySingleton<WorldMissionManager>.Instance.GetActiveMission(Guid.Parse(Program.TutorialMissionId)));
             Assert.True(errors.Count == 0, string.Join("\n", errors));
             Directory.Delete(data, true);
-        }
-
-        /// <summary>The player presses a button and lets go.</summary>
-        private static void Tap(Rewired.Player input, string action)
-        {
-            input.SetButtonStandIn(action, true);
-            EngineLoop.Run(2);
-            input.SetButtonStandIn(action, false);
-            EngineLoop.Run(1);
         }
 
         /// <summary>The player holds a button (or an axis at the value) until the condition holds, and lets go.</summary>
@@ -161,7 +149,7 @@ namespace Game.Tests.Start
                 {
                     read |= ShowsLine(line);
                     if (canvas.IsShowingDialog())
-                        Tap(input, "UISubmit");
+                        MenuPlayer.Tap(input, "UISubmit");
                     else
                         EngineLoop.Step();
                 }
@@ -186,10 +174,7 @@ namespace Game.Tests.Start
             PlayerController controller = MenuPlayer.PlaySolo(errors);
             Assert.True(EngineLoop.RunUntil(() => controller.GetMinimapCamera(), 60), "no minimap camera");
 
-            Rewired.Player player = controller.GetPlayerControllerInputManager().GetRewiredPlayer();
-            player.SetButtonStandIn("UIPause", true);
-            EngineLoop.Run(2);
-            player.SetButtonStandIn("UIPause", false);
+            MenuPlayer.Tap(controller.GetPlayerControllerInputManager().GetRewiredPlayer(), "UIPause");
             MenuPlayer.Press(UnitySingleton<UIPauseMenuCanvas>.Instance.transform.Find("Map").GetComponent<Button>());
 
             Assert.True(controller.GetPlayerBasedUI().GetMapCanvas().IsShowing());

@@ -70,9 +70,7 @@ namespace Game.Tests.Start
             Assert.Equal(KeyCode.Space, JumpKey(player));
 
             // Pause, the controls menu, Jump's button, then J on the keyboard, and apply.
-            player.SetButtonStandIn("UIPause", true);
-            EngineLoop.Run(2);
-            player.SetButtonStandIn("UIPause", false);
+            MenuPlayer.Tap(player, "UIPause");
             MenuPlayer.Press(UnitySingleton<UIPauseMenuCanvas>.Instance.transform.Find("Controls").GetComponent<Button>());
             UIRemapElement remap = UnitySingleton<UIControlsCanvas>.Instance.GetComponentInChildren<UIRemapElement>();
             UIRemapButton jump = Array.Find(remap.GetComponentsInChildren<UIRemapButton>(), b => CabinetKit.Get<InputAction>(b, "action").name == "Jump");

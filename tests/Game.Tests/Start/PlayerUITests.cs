@@ -124,17 +124,9 @@ namespace Game.Tests.Start
             var pad = new Rewired.Joystick("Pad", Guid.NewGuid());
             input.controllers.AddController(pad, false);
             input.controllers.SetLastActiveControllerStandIn(pad);
-            void Push(string action)
-            {
-                input.SetButtonStandIn(action, true);
-                EngineLoop.Run(2);
-                input.SetButtonStandIn(action, false);
-                EngineLoop.Run(2);
-            }
-
             // The map opens on the player; the stick pans it under the cursor, which stays at its centre.
             UIPlayerBasedMapCanvas map = player.GetPlayerBasedUI().GetMapCanvas();
-            Push("Map");
+            MenuPlayer.Tap(input, "Map");
             Assert.True(map.IsShowing(), string.Join("\n", errors));
             Transform view = UnityEngine.Object.FindObjectOfType<MapCamera>().transform;
             float x = view.position.x;
@@ -144,12 +136,12 @@ namespace Game.Tests.Start
             Assert.True(view.position.x > x + 1f);
 
             // The waypoint button places the waypoint at the cursor: the point of the island at the map's centre.
-            Push("UIWaypoint");
+            MenuPlayer.Tap(input, "UIWaypoint");
             Assert.True(player.GetPlayerControllerWaypoint().IsWaypointCreated());
             Vector3 waypoint = CabinetKit.Get<MinimapIcon>(player.GetPlayerControllerWaypoint(), "waypointIconLocal").transform.position;
             Assert.Equal(new Vector2(view.position.x, view.position.z), new Vector2(waypoint.x, waypoint.z));
 
-            Push("Map");
+            MenuPlayer.Tap(input, "Map");
             Assert.False(map.IsShowing());
             Assert.True(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
         });

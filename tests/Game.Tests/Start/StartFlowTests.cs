@@ -39,6 +39,25 @@ namespace Game.Tests.Start
             Press(button.GetComponent<Button>());
         }
 
+        /// <summary>The player presses a button and lets go.</summary>
+        public static void Tap(Rewired.Player input, string action)
+        {
+            input.SetButtonStandIn(action, true);
+            EngineLoop.Run(2);
+            input.SetButtonStandIn(action, false);
+            EngineLoop.Run(1);
+        }
+
+        /// <summary>The player plays a while (the game saves at most every 10 s), pauses and exits to the main menu.</summary>
+        public static void ExitToMenu(PlayerController player)
+        {
+            EngineLoop.Run(11 * 60);
+            Tap(player.GetPlayerControllerInputManager().GetRewiredPlayer(), "UIPause");
+            Assert.True(UnitySingleton<UIPauseMenuCanvas>.Instance.IsShowing());
+            Press(UnitySingleton<UIPauseMenuCanvas>.Instance.transform.Find("Exit").GetComponent<Button>());
+            Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().path == Program.MainMenuScene && UnityEngine.Object.FindObjectOfType<UIMainMenu>() && UnityEngine.Object.FindObjectOfType<UIMainMenu>().IsShowing(), 600));
+        }
+
         /// <summary>Picks the first world in the world list (a new one when empty) and its first player.</summary>
         public static void PickWorldAndPlayer()
         {
@@ -78,10 +97,7 @@ namespace Game.Tests.Start
                 Assert.Null(UnityEngine.Object.FindObjectOfType<PlayerCharacter>());
                 // The player reads the page and goes on.
                 EngineLoop.Run(60);
-                Rewired.Player input = UnitySingleton<GameInstance>.Instance.GetFirstLocalPlayerController().GetPlayerControllerInputManager().GetRewiredPlayer();
-                input.SetButtonStandIn("UISubmit", true);
-                EngineLoop.Run(2);
-                input.SetButtonStandIn("UISubmit", false);
+                Tap(UnitySingleton<GameInstance>.Instance.GetFirstLocalPlayerController().GetPlayerControllerInputManager().GetRewiredPlayer(), "UISubmit");
             }
             PlayerCharacter character = null;
             Assert.True(EngineLoop.RunUntil(() => (character = UnityEngine.Object.FindObjectOfType<PlayerCharacter>()) && character.GetPlayerController() && character.GetPlayerController().GetPlayerBasedUI(), 1200), "no player on the island: " + string.Join(" | ", errors));
@@ -116,16 +132,8 @@ namespace Game.Tests.Start
             // The chunk scenes around the player are loaded with it.
             Assert.True(EngineLoop.RunUntil(() => SceneManager.GetSceneByName("Master_0,0").isLoaded, 600));
 
-            // The player plays a while (the game saves at most every 10 s), pauses and exits to the main menu.
-            EngineLoop.Run(11 * 60);
-            Rewired.Player player = character.GetPlayerController().GetPlayerControllerInputManager().GetRewiredPlayer();
-            player.SetButtonStandIn("UIPause", true);
-            EngineLoop.Run(2);
-            player.SetButtonStandIn("UIPause", false);
-            Assert.True(UnitySingleton<UIPauseMenuCanvas>.Instance.IsShowing());
-            MenuPlayer.Press(UnitySingleton<UIPauseMenuCanvas>.Instance.transform.Find("Exit").GetComponent<Button>());
-
-            Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().path == Program.MainMenuScene && UnityEngine.Object.FindObjectOfType<UIMainMenu>() && UnityEngine.Object.FindObjectOfType<UIMainMenu>().IsShowing(), 600));
+            // The player plays a while, pauses and exits to the main menu.
+            MenuPlayer.ExitToMenu(character.GetPlayerController());
             EngineLoop.Run(60);
             Assert.Null(UnityEngine.Object.FindObjectOfType<PlayerCharacter>());
 
