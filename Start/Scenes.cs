@@ -114,11 +114,21 @@ public static partial class Program
         SetField(SceneRoot("WorldMissionManager", roots).AddComponent<WorldMissionManager>(), "missions", new List<WorldMission> { IntroMission(), TutorialMission() });
         JobGiver(roots);
 
-        // The minimap's icons and the map, with the camera the map's canvas shows.
-        SceneRoot("MinimapIconRenderer", roots).AddComponent<MinimapIconRenderer>();
+        // The minimap's icons (every category shown but the active job's, which a job shows) and
+        // the waypoint's route, and the map, with the camera the map's canvas shows: orthographic,
+        // looking straight down from above the island.
+        MinimapIconRenderer icons = SceneRoot("MinimapIconRenderer", roots).AddComponent<MinimapIconRenderer>();
+        SetField(icons, "defaultCategory", MinimapCategory.Player | MinimapCategory.Jobs | MinimapCategory.Shop | MinimapCategory.Gameplay | MinimapCategory.Waypoint | MinimapCategory.Mission);
+        SetField(icons, "defaultMaterial", new Material(Shader.Find("Unlit/Transparent")));
+        SetField(SceneRoot("MinimapNavigationRenderer", roots).AddComponent<MinimapNavigationRenderer>(), "waypointLineMaterial", new Material(Shader.Find("Unlit/Transparent")));
         WobblyMap map = SceneRoot("WobblyMap", roots).AddComponent<WobblyMap>();
-        SetField(map, "mapCameraPrefab", EngineLoop.NewPrefab("MapCamera", typeof(Camera), typeof(MapCamera)).GetComponent<MapCamera>());
-        SetField(map, "cameraStartTransform", Part(map.gameObject, "CameraStart").transform);
+        Camera mapCamera = EngineLoop.NewPrefab("MapCamera", typeof(Camera), typeof(MapCamera)).GetComponent<Camera>();
+        mapCamera.orthographic = true;
+        mapCamera.orthographicSize = 100f;
+        SetField(map, "mapCameraPrefab", mapCamera.GetComponent<MapCamera>());
+        GameObject cameraStart = Part(map.gameObject, "CameraStart");
+        cameraStart.transform.SetPositionAndRotation(new Vector3(0f, 500f, 0f), Quaternion.Euler(90f, 0f, 0f));
+        SetField(map, "cameraStartTransform", cameraStart.transform);
         SetField(map, "anchorTransform", Part(map.gameObject, "Anchor").transform);
         SetField(map, "defaultMapGameObject", Part(map.gameObject, "DefaultMap"));
 

@@ -371,12 +371,13 @@ namespace UnityEngine
             }
         }
 
+        // A pass calls the behaviours running when it begins: one enabled during the pass waits for the next frame,
+        // one disabled or destroyed during it is skipped.
         private static void ForEachRunning(string method)
         {
-            foreach (MonoBehaviour mb in Behaviours())
+            foreach (MonoBehaviour mb in Behaviours().Where(mb => mb.m_Started && mb.isActiveAndEnabled).ToArray())
             {
-                if (!mb.m_Started || !mb.isActiveAndEnabled) continue;
-                Call(mb, method);
+                if (mb.isActiveAndEnabled) Call(mb, method);
             }
         }
 

@@ -25,7 +25,7 @@ namespace Game.Tests.Start
         public void TheToDoListShowsTheGlyphsOfAPadTouched() => Isolated.Run(typeof(PlayerUITests), nameof(ToDoGlyphs));
 
         [Fact]
-        public void TheMapOpensWithItsButtonPlacesAWaypointAtItsCursorAndClosesWithItsButton() => Isolated.Run(typeof(PlayerUITests), nameof(Map));
+        public void TheMapOpensAndClosesWithItsButtonEachTimeAndDrawsAWaypointPlacedAtItsCursorOrPointer() => Isolated.Run(typeof(PlayerUITests), nameof(Map));
 
         private static void OnTheIsland(Action<PlayerController, List<string>> play)
         {
@@ -139,11 +139,44 @@ namespace Game.Tests.Start
             MenuPlayer.Tap(input, "UIWaypoint");
             Assert.True(player.GetPlayerControllerWaypoint().IsWaypointCreated());
             Vector3 waypoint = CabinetKit.Get<MinimapIcon>(player.GetPlayerControllerWaypoint(), "waypointIconLocal").transform.position;
-            Assert.Equal(new Vector2(view.position.x, view.position.z), new Vector2(waypoint.x, waypoint.z));
+            Assert.True(OnTheMap(view.position, waypoint), waypoint + " is not at the map's centre " + view.position);
 
             MenuPlayer.Tap(input, "Map");
             Assert.False(map.IsShowing());
             Assert.True(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
+
+            // With the mouse the map opens again; the waypoint button takes the old waypoint away, then places one
+            // under the pointer, at 90% across and 80% up the map's view, which the map camera draws.
+            input.controllers.SetLastActiveControllerStandIn(input.controllers.Mouse);
+            Input.SetMousePosition(new Vector3(1728f, 864f, 0f));
+            MenuPlayer.Tap(input, "Map");
+            Assert.True(map.IsShowing());
+            Camera camera = UnityEngine.Object.FindObjectOfType<MapCamera>().GetCamera();
+            MenuPlayer.Tap(input, "UIWaypoint");
+            Assert.False(player.GetPlayerControllerWaypoint().IsWaypointCreated());
+            MenuPlayer.Tap(input, "UIWaypoint");
+            MinimapIcon icon = CabinetKit.Get<MinimapIcon>(player.GetPlayerControllerWaypoint(), "waypointIconLocal");
+            Vector3 expected = camera.transform.position + new Vector3(0.8f * camera.orthographicSize * camera.aspect, 0f, 0.6f * camera.orthographicSize);
+            Assert.True(OnTheMap(expected, icon.transform.position), icon.transform.position + " is not under the pointer at " + expected);
+            // What the minimap's renderer draws for the player, each time the map camera is about to draw.
+            object meshes = CabinetKit.Get<Array>(UnitySingleton<MinimapIconRenderer>.Instance, "batchedIconsMesh").GetValue(player.GetLocalPlayerid());
+            Assert.True(EngineLoop.RunUntil(() =>
+            {
+                camera.gameObject.SendMessage("OnPreCull");
+                List<Mesh> drawn = CabinetKit.Get<List<Mesh>>(meshes, "meshes").GetRange(0, CabinetKit.Get<int>(meshes, "activeMeshCount"));
+                // Each icon is a quad of four corners; the waypoint's is centred on it.
+                return drawn.Exists(mesh =>
+                {
+                    for (int i = 0; i + 3 < mesh.vertices.Length; i += 4)
+                    {
+                        if (OnTheMap((mesh.vertices[i] + mesh.vertices[i + 2]) / 2f, icon.transform.position)) return true;
+                    }
+                    return false;
+                });
+            }, 30), "the waypoint's icon is not drawn");
         });
+
+        /// <summary>The two points are one on the map (seen from above: x and z).</summary>
+        private static bool OnTheMap(Vector3 a, Vector3 b) => Vector2.Distance(new Vector2(a.x, a.z), new Vector2(b.x, b.z)) < 0.01f;
     }
 }
