@@ -100,8 +100,8 @@ public static partial class Program
 
     /// <summary>
     /// The island: the free-roam gamemode with the players' start, the world manager that loads
-    /// the chunk scenes around the players, the mission manager (the intro and the tutorial) and
-    /// the job giver.
+    /// the chunk scenes around the players, the mission manager (the intro and the tutorial), the
+    /// job giver and the house's wardrobe.
     /// </summary>
     public static List<GameObject> WobblyIsland()
     {
@@ -113,6 +113,7 @@ public static partial class Program
         SceneRoot("WorldManager", roots).AddComponent<WorldManager>();
         SetField(SceneRoot("WorldMissionManager", roots).AddComponent<WorldMissionManager>(), "missions", new List<WorldMission> { IntroMission(), TutorialMission() });
         JobGiver(roots);
+        HouseWardrobe(roots);
 
         // The minimap's icons and the map, with the camera the map's canvas shows.
         SceneRoot("MinimapIconRenderer", roots).AddComponent<MinimapIconRenderer>();

@@ -23,6 +23,9 @@ public static partial class Program
     /// <summary>The lines of the tutorial's dialog: one for each step of its pipeline, in order.</summary>
     public const int TutorialDialogLines = 48;
 
+    /// <summary>Where the job giver (the jelly man) stands, by the players' start, and where the house's wardrobe stands.</summary>
+    private static readonly Vector3 JobGiverPosition = new Vector3(10f, 0f, 3f), HouseWardrobePosition = new Vector3(-3f, 0f, 6f);
+
     private static JellyDeliveryJobMission jellyJob;
     private static PlayerVehicle tutorialVehicle;
     private static GameObject tutorialATM;
@@ -100,13 +103,30 @@ public static partial class Program
         return id;
     }
 
-    /// <summary>The job giver by the players' start: the dispensor the tutorial's first job comes from, dispensing the jelly delivery.</summary>
+    /// <summary>
+    /// The job giver by the players' start: the dispensor the tutorial's first job comes from,
+    /// dispensing the jelly delivery, and the jelly man, whom a player talks to for its job.
+    /// </summary>
     private static void JobGiver(List<GameObject> roots)
     {
         GameObject giver = SceneRoot("JobGiver", roots);
-        giver.transform.position = new Vector3(10f, 0f, 3f);
+        giver.transform.position = JobGiverPosition;
         giver.AddComponent<GenericJobDispensor>().GetComponent<GUIDComponent>().SetGUID(JobGiverDispensorId);
         SetField(giver.GetComponent<GenericJobDispensor>(), "jobMissionPrefabs", new JobMission[] { jellyJob });
+        GameObject jellyMan = Part(giver, "JellyMan", typeof(CapsuleCollider), typeof(JobDispensorActionInteract));
+        SetField(jellyMan.GetComponent<JobDispensorActionInteract>(), "jobDispensorGUID", JobGiverDispensorId);
+    }
+
+    /// <summary>The wardrobe in the players' house, a network object of the scene: its seat and the camera that looks at the player in it.</summary>
+    private static void HouseWardrobe(List<GameObject> roots)
+    {
+        GameObject wardrobe = SceneRoot("HouseWardrobe", roots);
+        wardrobe.transform.position = HouseWardrobePosition;
+        wardrobe.AddComponent<BoxCollider>();
+        wardrobe.AddComponent<Wardrobe>();
+        CameraFocusLookAt focus = Part(wardrobe, "CameraFocus", typeof(CameraFocusLookAt)).GetComponent<CameraFocusLookAt>();
+        focus.transform.localPosition = new Vector3(0f, 1f, 2f);
+        SetField(Seat(wardrobe.AddComponent<ActionEnterExitInteract>()), "cameraFocus", focus);
     }
 
     /// <summary>
@@ -132,6 +152,12 @@ public static partial class Program
         {
             Slot<CameraFocusLookAt>(tutorial, camera);
         }
+        // The cameras on the jelly man and on the house's wardrobe, each looking at its front from a few steps away.
+        foreach ((string camera, Vector3 target) in new[] { ("jellyManCamera", JobGiverPosition), ("wardrobeCamera", HouseWardrobePosition) })
+        {
+            prefab.transform.Find(camera).position = target + new Vector3(0f, 2f, 4f);
+            prefab.transform.Find(camera).LookAt(target);
+        }
         foreach ((string field, Vector3 position) in new[] { ("vehicleSpawnPoint", new Vector3(15f, 0f, 8f)), ("atmSpawnPoint", new Vector3(5f, 0f, 12f)) })
         {
             SetField(tutorial, field, Part(prefab, field).transform);
@@ -148,11 +174,12 @@ public static partial class Program
         SetField(tutorial, "forceField_Start", Part(prefab, "ForceField_Start", typeof(BoxCollider)));
         SetField(tutorial, "forceField_Job", Part(prefab, "ForceField_Job", typeof(BoxCollider)));
         // The chunk of the job giver, kept loaded while the camera looks at the delivery point.
-        Slot<WorldKeepChunkLoadedLock>(tutorial, "jellyManChunk").transform.position = new Vector3(10f, 0f, 3f);
+        Slot<WorldKeepChunkLoadedLock>(tutorial, "jellyManChunk").transform.position = JobGiverPosition;
         foreach (string icon in new[] { "bankMinimapIcon", "houseForSaleMinimapIcon", "wardrobeMinimapIcon" })
         {
             Slot<MinimapIcon>(tutorial, icon);
         }
+        prefab.transform.Find("wardrobeMinimapIcon").position = HouseWardrobePosition;
         SetField(tutorial, "shopMinimapIcons", new[] { Part(prefab, "ShopMinimapIcon", typeof(MinimapIcon)).GetComponent<MinimapIcon>() });
 
         var dialog = new MissionDialogData[TutorialDialogLines];

@@ -40,10 +40,9 @@ namespace Game.Tests.Start
             tutorial.ReadTo(4);
             Hold(input, "Horizontal", () => tutorial.ShowsLine(5), 1f);
 
-            // The jelly man offers his job; the player accepts it once it is explained.
+            // The player talks to the jelly man, who offers his job; the player accepts it once it is explained.
             tutorial.ReadTo(8);
-            JobDispensorBehaviour giver = UnitySingleton<JobDispensorManager>.Instance.FindJobDispensorByGUID(Guid.Parse(Program.JobGiverDispensorId));
-            giver.RequestJob(player);
+            MenuPlayer.Interact(player, UnityEngine.Object.FindObjectOfType<JobDispensorActionInteract>());
             tutorial.ReadTo(12);
             MenuPlayer.Press(CabinetKit.Get<Button>(player.GetPlayerControllerUI().GetActiveJobInfo(), "acceptJobButton"));
             tutorial.ReadTo(14);
@@ -71,6 +70,11 @@ namespace Game.Tests.Start
             tutorial.ReadTo(25);
             CabinetSeat.Enter(van.gameObject, player);
             tutorial.ReadTo(27);
+            // At the wheel, the van's controls: a row for each, its text and its input's glyph.
+            UIMissionControlsText[] rows = player.GetPlayerBasedUI().GetUIMissionCanvas().GetComponentsInChildren<UIMissionControlsText>();
+            Assert.Equal(new[] { "Forward", "Backward", "Steer left", "Steer right", "Handbrake", "Horn", "Get out" }, Array.ConvertAll(rows, x => CabinetKit.Get<TMPro.TextMeshProUGUI>(x, "inputText").text));
+            Sprite exitGlyph = CabinetKit.Get<Image>(rows[6], "inputImage").sprite;
+            Assert.True(exitGlyph && exitGlyph == InputGlyphs.GetGlyph(input, "ActionEnterExitInteract"));
             CabinetSeat.Exit(van.gameObject, player);
             character.GetPlayerBody().GetLeftHand().ForceGrab(jelly.gameObject, null, true);
             job.GetDeliveryEndpointTrigger().gameObject.SendMessage("OnTriggerEnter", jelly.GetComponent<Collider>());

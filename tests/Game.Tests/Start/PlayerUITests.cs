@@ -68,20 +68,10 @@ namespace Game.Tests.Start
             Assert.True(customize.GetClothingHat());
         });
 
-        /// <summary>
-        /// A wardrobe (its one seat and the camera that looks at the player in it) is placed, and the
-        /// player enters it; returns its list once shown, its icons taking clicks.
-        /// </summary>
+        /// <summary>The player enters the island's wardrobe; returns its list once shown, its icons taking clicks.</summary>
         public static UIPlayerBasedGameplayWardrobeCanvas EnterWardrobe(PlayerController player)
         {
-            GameObject prefab = SessionKit.NetworkPrefab("Game/Prefabs/Props/Wardrobe.prefab", typeof(Wardrobe), typeof(ActionEnterExitInteract));
-            ActionEnterExitInteract action = prefab.GetComponent<ActionEnterExitInteract>();
-            CabinetKit.Set(CabinetKit.Get<object>(action, "seatAllocation"), "playerSeats", new[] { CabinetKit.Child(prefab, "Seat", Vector3.zero).AddComponent<PlayerSeat>() });
-            CabinetKit.Set(action, "cameraFocus", CabinetKit.Child(prefab, "CameraFocus", new Vector3(0f, 1f, 2f)).AddComponent<CameraFocusLookAt>());
-            GameObject wardrobe = CabinetSeat.Place(prefab);
-            Assert.True(EngineLoop.RunUntil(() => wardrobe.GetComponent<Wardrobe>().networkObject != null, 30));
-
-            CabinetSeat.Enter(wardrobe, player);
+            MenuPlayer.Interact(player, UnityEngine.Object.FindObjectOfType<Wardrobe>().GetComponent<ActionEnterExitInteract>());
             UIPlayerBasedGameplayWardrobeCanvas canvas = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedGameplayWardrobeCanvas>(true);
             Assert.True(EngineLoop.RunUntil(() => canvas.IsShowing() && canvas.GetComponentInChildren<UIClothingIcon>(), 60));
             // The icons' buttons take clicks from their first frame on.

@@ -48,6 +48,20 @@ namespace Game.Tests.Start
             EngineLoop.Run(1);
         }
 
+        /// <summary>
+        /// The player, by an action, presses interact once its interactor takes input: the stand-in's
+        /// physics finds no overlap, so the interactor is given the action as its scan around the player finds it.
+        /// </summary>
+        public static void Interact(PlayerController player, IActionEnterExitInteract action)
+        {
+            PlayerControllerInteractor interactor = player.GetPlayerControllerInteractor();
+            Assert.True(EngineLoop.RunUntil(() => interactor.IsInteractorEnabled(), 300), "the interactor takes no input");
+            Assert.True(action.IsAvaliableToEnter(player), action.GetGameObject().name + " cannot be entered");
+            CabinetKit.Set(interactor, "nearbyAction", action);
+            CabinetKit.Set(interactor, "updateActionsTime", Time.time);
+            Tap(player.GetPlayerControllerInputManager().GetRewiredPlayer(), "ActionEnterExitInteract");
+        }
+
         /// <summary>The player plays a while (the game saves at most every 10 s), pauses and exits to the main menu.</summary>
         public static void ExitToMenu(PlayerController player)
         {
