@@ -100,8 +100,8 @@ public static partial class Program
 
     /// <summary>
     /// The island: the free-roam gamemode with the players' start, the world manager that loads
-    /// the chunk scenes around the players, the mission manager (the intro and the tutorial) and
-    /// the job giver.
+    /// the chunk scenes around the players, the mission manager (the intro and the tutorial),
+    /// the job giver and the traffic.
     /// </summary>
     public static List<GameObject> WobblyIsland()
     {
@@ -113,6 +113,7 @@ public static partial class Program
         SceneRoot("WorldManager", roots).AddComponent<WorldManager>();
         SetField(SceneRoot("WorldMissionManager", roots).AddComponent<WorldMissionManager>(), "missions", new List<WorldMission> { IntroMission(), TutorialMission() });
         JobGiver(roots);
+        Traffic(roots);
 
         // The minimap's icons and the map, with the camera the map's canvas shows.
         SceneRoot("MinimapIconRenderer", roots).AddComponent<MinimapIconRenderer>();
@@ -141,6 +142,22 @@ public static partial class Program
         SetField(controller, "musicGUIDStr", IdOf("Music/Island").ToString());
         SetField(SceneRoot("MusicOverride", roots).AddComponent<MusicOverride>(), "music", controller);
         return roots;
+    }
+
+    /// <summary>
+    /// The island's traffic: the traffic manager with its vehicles and its road, a straight one
+    /// behind the players' start whose nodes face along it (traffic spawns on each node but the last).
+    /// </summary>
+    private static void Traffic(List<GameObject> roots)
+    {
+        TrafficManager traffic = SceneRoot("TrafficManager", roots).AddComponent<TrafficManager>();
+        SetField(traffic, "genericVehiclesData", trafficVehicles);
+        GameObject road = Part(traffic.gameObject, "Road", typeof(Road));
+        for (int i = 0; i < 3; i++)
+        {
+            GameObject node = Part(road, "Node" + i, typeof(RoadNode));
+            node.transform.SetPositionAndRotation(new Vector3(-25f + 30f * i, 0f, -30f), Quaternion.Euler(0f, 90f, 0f));
+        }
     }
 
     /// <summary>The island's intro: under an id of its own, with its cutscene and the point the players start at.</summary>

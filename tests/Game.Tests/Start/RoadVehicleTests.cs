@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Game.Tests.Cabinets;
 using Game.Tests.Networking;
@@ -6,7 +8,7 @@ using Xunit;
 
 namespace Game.Tests.Start
 {
-    /// <summary>The start's road vehicles on the island: a placed car driven, crashed and repaired, and a traffic car taken from its driver.</summary>
+    /// <summary>The start's road vehicles on the island: a placed car driven, crashed and repaired, and the island's traffic car taken from its driver.</summary>
     public class RoadVehicleTests
     {
         [Fact]
@@ -44,20 +46,22 @@ namespace Game.Tests.Start
             Rewired.Player input = player.GetPlayerControllerInputManager().GetRewiredPlayer();
             input.SetAxisStandIn("Acceleration", 1f);
             NetTest.PumpFrames(10);
-            Assert.NotEqual(0f, CabinetKit.Get<System.Collections.Generic.List<AxleInfo>>(driven.GetComponent<PlayerVehicleRoadMovement>(), "axleInfos")[1].leftWheel.motorTorque);
+            Assert.NotEqual(0f, CabinetKit.Get<List<AxleInfo>>(driven.GetComponent<PlayerVehicleRoadMovement>(), "axleInfos")[1].leftWheel.motorTorque);
             input.SetAxisStandIn("Acceleration", 0f);
 
-            // It runs head-on into a wall three times, a crash every 2/3 s: its health falls and the body shows its damage.
+            // It runs head-on into a wall six times, a crash every 2/3 s: its health falls, the body shows its damage and smokes.
             PlayerVehicleRoadDestructable destructable = driven.GetComponent<PlayerVehicleRoadDestructable>();
             MeshFilter body = CabinetKit.Get<MeshFilter>(destructable, "bodyFilter");
             Collider wall = new GameObject("Wall").AddComponent<BoxCollider>();
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < 6; i++)
             {
                 NetTest.PumpFrames(40);
                 driven.gameObject.SendMessage("OnCollisionEnter", new Collision(wall, new Vector3(0f, 0f, -15f), default, new ContactPoint(driven.transform.position, Vector3.back, driven.GetComponent<Collider>(), wall)));
             }
-            Assert.Equal(70, destructable.GetHealth());
+            Assert.Equal(40, destructable.GetHealth());
             Assert.Same(CabinetKit.Get<Mesh>(destructable, "damagedBodyMesh"), body.sharedMesh);
+            BaseParticle smoke = CabinetKit.Get<BaseParticleInstance>(destructable, "damagedSmokeParticle").spawnTransform.GetComponentInChildren<BaseParticle>();
+            Assert.True(smoke.IsPlaying() && smoke.transform.IsChildOf(driven.transform));
 
             // It drives through the shutter, which opens and closes behind it, into the bay, where it is repaired.
             Collider carCollider = driven.GetComponent<Collider>();
@@ -68,46 +72,40 @@ namespace Game.Tests.Start
             CabinetKit.Get<VehicleTriggerEvent>(repairShop, "shutterDoorTrigger").gameObject.SendMessage("OnTriggerExit", carCollider);
             Assert.True(NetTest.Pump(() => destructable.GetHealth() == 100), string.Join("\n", session.errors));
             Assert.Same(CabinetKit.Get<Mesh>(destructable, "fineBodyMesh"), body.sharedMesh);
+            Assert.False(smoke.IsPlaying());
             Assert.True(session.errors.Count == 0, string.Join("\n", session.errors));
             HostSession.Stop();
         }
 
         [Fact]
-        public void ATrafficCarTakenFromItsDriverThrowsTheDriverOutAsARagdoll()
+        public void TheIslandsTrafficBringsAClothedDriverWhoIsThrownOutAsARagdollWhenTheCarIsTaken()
         {
             Isolated.Run(typeof(RoadVehicleTests), nameof(TrafficBody));
         }
 
         private static void TrafficBody()
         {
-            var session = new HostSession();
-            VehicleAssetReference car = SessionKit.Registered<AllVehiclesAssetReferences>("Game/ScriptableObject/Data/AllVehiclesAssetReferences.asset").GetAllVehicleReferences()[0];
+            string data = Path.Combine(Path.GetTempPath(), "traffic-" + System.Guid.NewGuid().ToString("N"));
+            List<string> errors = MenuPlayer.Boot(data);
+            PlayerController player = MenuPlayer.PlaySolo(errors);
 
-            // A road, where the traffic brings the start's car with its driver.
-            GameObject traffic = EngineLoop.NewPrefab("TrafficManager", typeof(TrafficManager));
-            var vehicles = ScriptableObject.CreateInstance<VehiclesScriptableObject>();
-            CabinetKit.Set(vehicles, "vehiclePrefabReferences", new[] { car.prefab });
-            CabinetKit.Set(traffic.GetComponent<TrafficManager>(), "genericVehiclesData", vehicles);
-            CabinetKit.Set(traffic.GetComponent<TrafficManager>(), "maxVehicles", 1u);
-            GameObject road = CabinetKit.Child(traffic, "Road", new Vector3(0f, 0f, -40f));
-            road.AddComponent<Road>();
-            CabinetKit.Child(road, "From", Vector3.zero).AddComponent<RoadNode>();
-            CabinetKit.Child(road, "To", new Vector3(0f, 0f, -30f)).AddComponent<RoadNode>();
-            session.Start();
-            session.Load(traffic);
-            PlayerController player = CabinetSeat.SpawnLocalPlayer(0);
-            Assert.True(NetTest.Pump(() => player.HasRecievedSave()));
+            // The island's traffic brings a car onto its road, with a driver dressed in the NPCs' clothes.
             PlayerVehicleRoad trafficCar = null;
             PlayerNPCVehicle driver = null;
-            Assert.True(NetTest.Pump(() => (trafficCar = Object.FindObjectOfType<PlayerVehicleRoad>()) && (driver = Object.FindObjectOfType<PlayerNPCVehicle>()) && driver.GetActiveSeat(), 10000), string.Join("\n", session.errors));
+            Assert.True(EngineLoop.RunUntil(() => (driver = Object.FindObjectOfType<PlayerNPCVehicle>()) && driver.GetActiveSeat() && (trafficCar = driver.GetActiveSeat().GetComponentInParent<PlayerVehicleRoad>()), 1200), string.Join("\n", errors));
+            Assert.Contains(Object.FindObjectsOfType<RoadNode>(), x => Vector3.Distance(x.transform.position, trafficCar.transform.position) < 1f);
+            Assert.NotEqual(0, UnitySingleton<TrafficManager>.Instance.GetTrafficCount());
+            CharacterCustomize clothes = driver.GetComponent<CharacterCustomize>();
+            Assert.True(clothes.GetClothingHat() && clothes.GetClothingTop());
 
-            // The player takes the car: the driver is thrown out as a ragdoll.
+            // The player takes the car: the driver is thrown out as a ragdoll in the driver's clothes.
             CabinetSeat.Enter(trafficCar.gameObject, player);
             Assert.Equal(player, trafficCar.GetDriverPlayerController());
-            Assert.True(NetTest.Pump(() => !driver && Object.FindObjectsOfType<CharacterCustomize>().Any(x => x.GetComponent<DynamicObject>())), string.Join("\n", session.errors));
-            NetTest.PumpFrames(10);
-            Assert.True(session.errors.Count == 0, string.Join("\n", session.errors));
-            HostSession.Stop();
+            CharacterCustomize ragdoll = null;
+            Assert.True(EngineLoop.RunUntil(() => !driver && (ragdoll = Object.FindObjectsOfType<CharacterCustomize>().FirstOrDefault(x => x.GetComponent<DynamicObject>())) && ragdoll.GetClothingHat() && ragdoll.GetClothingTop(), 300), string.Join("\n", errors));
+            EngineLoop.Run(10);
+            Assert.Empty(errors);
+            Directory.Delete(data, true);
         }
     }
 }
