@@ -277,6 +277,9 @@ public class WobblyNetworkManager : MonoBehaviour
 		if (serverType != ServerType.None)
 			return;
 
+		// A new join drops any earlier deferred disconnect request.
+		bDisconnectOnceConnected = false;
+
 		serverType = ServerType.Client;
 		Debug.Log(GetClientTag() + "Attempting to connect to " + ipAddress + ":" + port);
 

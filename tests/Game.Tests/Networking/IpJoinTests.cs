@@ -40,16 +40,19 @@ namespace Game.Tests.Networking
 
         /// <summary>
         /// Types the address into the IP field and presses the local join button; as a join from an
-        /// invite, the first world (a new one, not saved yet) and its first player are picked first,
-        /// and the player answers No to the tutorial.
+        /// invite, the first world and its first player are picked first, and the player answers No
+        /// to the tutorial when the world asks (a new one, not saved with its answer yet).
         /// </summary>
-        public static void Join(string address)
+        public static void Join(string address, bool tutorialAsked = true)
         {
             var (ip, join) = MainMenu();
             ip.text = address;
             MenuPlayer.Press(join);
             MenuPlayer.PickWorldAndPlayer();
-            MenuPlayer.DeclineTutorial();
+            if (tutorialAsked)
+            {
+                MenuPlayer.DeclineTutorial();
+            }
         }
 
         /// <summary>Waits for the prompt that tells of a failed join, clicks its one button and returns its title.</summary>
@@ -65,20 +68,27 @@ namespace Game.Tests.Networking
         }
 
         /// <summary>
-        /// The client: joins through the main menu (first with the IP field left empty, when
-        /// asked), reports what it sees (and the errors it logged) once the host's place has
-        /// arrived with it (the arcade lobby's objects, or its own character on the island), then
-        /// leaves when told to.
+        /// The client: joins through the main menu (first, when asked, at the address given, which
+        /// fails: with the IP field left empty, or at a port nobody listens on, cancelled on the
+        /// joining notice while it tries), reports what it sees (and the errors it logged) once the
+        /// host's place has arrived with it (the arcade lobby's objects, or its own character on
+        /// the island), then leaves when told to.
         /// </summary>
-        public static string RunClient(int port, bool emptyFirst, Func<bool> leave, Action<string> seen)
+        public static string RunClient(int port, string first, Func<bool> leave, Action<string> seen)
         {
             string data = Boot();
-            if (emptyFirst)
+            if (first != null)
             {
-                Join("");
+                Join(first);
+                if (first != "")
+                {
+                    MenuPlayer.Press(UIPromptsCanvas.Instance.transform.Find("NetworkJoining/Cancel").GetComponent<Button>());
+                }
                 Assert.Equal("Failed to connect", FailedToConnect());
+                Assert.Equal(WobblyNetworkManager.ServerType.None, WobblyNetworkManager.Instance.GetServerType());
             }
-            Join("127.0.0.1:" + port);
+            // A failed join saves the world (at most every 10 s): after the wrong port's tries it is saved with its answer.
+            Join("127.0.0.1:" + port, string.IsNullOrEmpty(first));
 
             string saw = "nothing";
             Guid intro = Guid.Parse(Program.IntroMissionId);
@@ -122,11 +132,11 @@ namespace Game.Tests.Networking
         /// the host's place and the host holds the client's loaded player, checks both, then lets
         /// the client leave and waits until it has gone.
         /// </summary>
-        public static void Visit(ushort port, bool emptyFirst, string expected)
+        public static void Visit(ushort port, string first, string expected)
         {
             bool leave = false;
             string seen = null;
-            var client = NetTest.StartPeer(typeof(IpJoinSession), nameof(RunClient), (int)port, emptyFirst, (Func<bool>)(() => leave), (Action<string>)(x => seen = x));
+            var client = NetTest.StartPeer(typeof(IpJoinSession), nameof(RunClient), (int)port, first, (Func<bool>)(() => leave), (Action<string>)(x => seen = x));
             HawkNetworkManager host = HawkNetworkManager.DefaultInstance;
             PlayerController Remote() => UnityEngine.Object.FindObjectsOfType<PlayerController>().FirstOrDefault(x => !x.IsLocal());
             // The client's controller reports to the host that its player has loaded.
@@ -149,15 +159,15 @@ namespace Game.Tests.Networking
         [Fact]
         public void AClientJoinsByIpFromTheMainMenuAndGetsTheHostsLobby() => Isolated.Run(typeof(IpJoinTests), nameof(HostAndJoin));
 
-        private static void HostAndJoin() => HostLobbyAndJoin(false);
+        private static void HostAndJoin() => HostLobbyAndJoin(null);
 
         [Fact]
         public void AClientThatJoinsWithTheIpFieldEmptyIsToldAndThenJoinsAtTheRightAddress() => Isolated.Run(typeof(IpJoinTests), nameof(EmptyFieldThenJoin));
 
-        private static void EmptyFieldThenJoin() => HostLobbyAndJoin(true);
+        private static void EmptyFieldThenJoin() => HostLobbyAndJoin("");
 
         // The host: what the arcade menu's host button starts, at the address typed into the IP field; the game asks whether to play the tutorial, the player answers No.
-        private static void HostLobbyAndJoin(bool emptyFirst)
+        private static void HostLobbyAndJoin(string first)
         {
             string data = IpJoinSession.Boot();
             ushort port = NetTest.FreePort();
@@ -168,7 +178,7 @@ namespace Game.Tests.Networking
             CabinetKit.Get<List<GameObject>>(prompt, "buttons")[1].GetComponent<Button>().onClick.Invoke();
             string lobbyScene = UnitySingleton<GameInstance>.Instance.GetSceneData(LoadScene.Arcade_Lobby).GetPath();
             Assert.True(NetTest.Pump(() => SceneManager.GetActiveScene().path == lobbyScene && UnityEngine.Object.FindObjectOfType<PlayerController>()));
-            IpJoinSession.Visit(port, emptyFirst, "scene " + lobbyScene + ", lobby True, controllers 2 (own 1), game state True; errors: ");
+            IpJoinSession.Visit(port, first, "scene " + lobbyScene + ", lobby True, controllers 2 (own 1), game state True; errors: ");
             Directory.Delete(data, true);
         }
 
@@ -186,22 +196,14 @@ namespace Game.Tests.Networking
             MenuPlayer.PickWorldAndPlayer();
             MenuPlayer.DeclineTutorial();
             MenuPlayer.IslandPlayer(NetTest.Errors);
-            IpJoinSession.Visit(port, false, "scene " + Program.WobblyIslandScene + ", character True, controllers 2 (own 1), game state True; errors: ");
+            IpJoinSession.Visit(port, null, "scene " + Program.WobblyIslandScene + ", character True, controllers 2 (own 1), game state True; errors: ");
             Directory.Delete(data, true);
         }
 
         [Fact]
-        public void AJoinAtAPortNobodyListensOnShowsTheFailedToConnectPrompt() => Isolated.Run(typeof(IpJoinTests), nameof(WrongPort));
+        public void AJoinAtAPortNobodyListensOnCancelledShowsTheFailedToConnectPromptAndTheNextJoinStays() => Isolated.Run(typeof(IpJoinTests), nameof(WrongPort));
 
-        private static void WrongPort()
-        {
-            string data = IpJoinSession.Boot();
-            IpJoinSession.Join("127.0.0.1:" + NetTest.FreePort());
-            Assert.Equal("Failed to connect", IpJoinSession.FailedToConnect());
-            Assert.Equal(WobblyNetworkManager.ServerType.None, WobblyNetworkManager.Instance.GetServerType());
-            Assert.Empty(NetTest.Errors);
-            Directory.Delete(data, true);
-        }
+        private static void WrongPort() => HostLobbyAndJoin("127.0.0.1:" + NetTest.FreePort());
 
         [Fact]
         public void RichPresenceLetsALiteNetLibHostConnect() => Isolated.Run(typeof(IpJoinTests), nameof(RichPresenceOnLiteConnect));

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.Loader;
 using System.Threading;
 using System.Threading.Tasks;
 using HawkNetworking;
@@ -226,7 +227,11 @@ namespace Game.Tests.Networking
             {
                 try
                 {
-                    return (string)run.Invoke(null, args);
+                    // Types named at run time (the save files' BinaryFormatter) resolve in the peer's own context, not its starter's.
+                    using (AssemblyLoadContext.GetLoadContext(run.DeclaringType.Assembly).EnterContextualReflection())
+                    {
+                        return (string)run.Invoke(null, args);
+                    }
                 }
                 catch (TargetInvocationException e)
                 {
