@@ -121,8 +121,9 @@ public static partial class Program
         // looking straight down from above the island.
         MinimapIconRenderer icons = SceneRoot("MinimapIconRenderer", roots).AddComponent<MinimapIconRenderer>();
         SetField(icons, "defaultCategory", MinimapCategory.Player | MinimapCategory.Jobs | MinimapCategory.Shop | MinimapCategory.Gameplay | MinimapCategory.Waypoint | MinimapCategory.Mission);
-        SetField(icons, "defaultMaterial", new Material(Shader.Find("Unlit/Transparent")));
-        SetField(SceneRoot("MinimapNavigationRenderer", roots).AddComponent<MinimapNavigationRenderer>(), "waypointLineMaterial", new Material(Shader.Find("Unlit/Transparent")));
+        Material unlit = new Material(Shader.Find("Unlit/Transparent"));
+        SetField(icons, "defaultMaterial", unlit);
+        SetField(SceneRoot("MinimapNavigationRenderer", roots).AddComponent<MinimapNavigationRenderer>(), "waypointLineMaterial", unlit);
         WobblyMap map = SceneRoot("WobblyMap", roots).AddComponent<WobblyMap>();
         Camera mapCamera = EngineLoop.NewPrefab("MapCamera", typeof(Camera), typeof(MapCamera)).GetComponent<Camera>();
         mapCamera.orthographic = true;

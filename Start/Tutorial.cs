@@ -99,9 +99,12 @@ public static partial class Program
     private static string BlankSprite(string address)
     {
         string id = IdOf(address).ToString();
-        Addressables.Register(id, Sprite.Create(new Texture2D(2, 2), new Rect(0f, 0f, 2f, 2f), Vector2.zero));
+        Addressables.Register(id, BlankSprite());
         return id;
     }
+
+    /// <summary>A blank sprite, where a picture would be.</summary>
+    private static Sprite BlankSprite() => Sprite.Create(new Texture2D(2, 2), new Rect(0f, 0f, 2f, 2f), Vector2.zero);
 
     /// <summary>
     /// The job giver by the players' start: the dispensor the tutorial's first job comes from,

@@ -27,7 +27,8 @@ namespace Game.Tests.Start
         [Fact]
         public void TheMapOpensAndClosesWithItsButtonEachTimeAndDrawsAWaypointPlacedAtItsCursorOrPointer() => Isolated.Run(typeof(PlayerUITests), nameof(Map));
 
-        private static void OnTheIsland(Action<PlayerController, List<string>> play)
+        /// <summary>A new solo world's player on the island plays; no error may be logged.</summary>
+        internal static void OnTheIsland(Action<PlayerController, List<string>> play)
         {
             string data = Path.Combine(Path.GetTempPath(), "player-ui-" + Guid.NewGuid().ToString("N"));
             List<string> errors = MenuPlayer.Boot(data);

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using Game.Tests.Cabinets;
 using Game.Tests.Networking;
@@ -83,12 +82,8 @@ namespace Game.Tests.Start
             Isolated.Run(typeof(RoadVehicleTests), nameof(TrafficBody));
         }
 
-        private static void TrafficBody()
+        private static void TrafficBody() => PlayerUITests.OnTheIsland((player, errors) =>
         {
-            string data = Path.Combine(Path.GetTempPath(), "traffic-" + System.Guid.NewGuid().ToString("N"));
-            List<string> errors = MenuPlayer.Boot(data);
-            PlayerController player = MenuPlayer.PlaySolo(errors);
-
             // The island's traffic brings a car onto its road, with a driver dressed in the NPCs' clothes.
             PlayerVehicleRoad trafficCar = null;
             PlayerNPCVehicle driver = null;
@@ -104,8 +99,6 @@ namespace Game.Tests.Start
             CharacterCustomize ragdoll = null;
             Assert.True(EngineLoop.RunUntil(() => !driver && (ragdoll = Object.FindObjectsOfType<CharacterCustomize>().FirstOrDefault(x => x.GetComponent<DynamicObject>())) && ragdoll.GetClothingHat() && ragdoll.GetClothingTop(), 300), string.Join("\n", errors));
             EngineLoop.Run(10);
-            Assert.Empty(errors);
-            Directory.Delete(data, true);
-        }
+        });
     }
 }
