@@ -26,6 +26,13 @@ public static partial class Program
     /// <summary>Where the job giver (the jelly man) stands, by the players' start, and where the house's wardrobe stands.</summary>
     private static readonly Vector3 JobGiverPosition = new Vector3(10f, 0f, 3f), HouseWardrobePosition = new Vector3(-3f, 0f, 6f);
 
+    /// <summary>
+    /// The tutorial's places: the jelly's spawn point, the delivery point, where the vehicle and the
+    /// ATM spawn, the vehicle's boot button (on the vehicle), the mall's entrance and the house for sale.
+    /// </summary>
+    private static readonly Vector3 JellyPosition = new Vector3(20f, 0f, 3f), DeliveryPointPosition = new Vector3(120f, 0f, 40f), VehiclePosition = new Vector3(15f, 0f, 8f),
+        ATMPosition = new Vector3(5f, 0f, 12f), BootButtonPosition = new Vector3(0f, 1f, -2f), MallPosition = new Vector3(30f, 0f, 3f), HouseForSalePosition = new Vector3(-20f, 0f, 15f);
+
     private static JellyDeliveryJobMission jellyJob;
     private static PlayerVehicle tutorialVehicle;
     private static GameObject tutorialATM;
@@ -48,17 +55,18 @@ public static partial class Program
         jellyJob = job.GetComponent<JellyDeliveryJobMission>();
         SetField(jellyJob, "deliveryItemsData", new[] { item });
         GameObject itemPoint = Part(job, "JellySpawn");
-        itemPoint.transform.position = new Vector3(20f, 0f, 3f);
+        itemPoint.transform.position = JellyPosition;
         SetField(jellyJob, "deliveryItemSpawnPoints", new[] { itemPoint.transform });
         GameObject endpoint = Part(job, "Endpoint", typeof(BoxCollider), typeof(DeliveryEndpointTrigger));
         endpoint.GetComponent<BoxCollider>().isTrigger = true;
-        endpoint.transform.position = new Vector3(120f, 0f, 40f);
+        endpoint.transform.position = DeliveryPointPosition;
         SetField(jellyJob, "deliveryEndpointTrigger", endpoint.GetComponent<DeliveryEndpointTrigger>());
+        SetField(jellyJob, "deliveryEndpointIconSprite", BlankSprite());
 
         GameObject vehicle = RoadVehicle(NetworkPrefab(gameNetworkPrefabs, "Game/Prefabs/Vehicles/TutorialVan.prefab", typeof(PlayerVehicleRoad), typeof(PlayerVehicleRoadMovement), typeof(PlayerVehicleRoadInput), typeof(HawkTransformSync), typeof(ActionEnterExitInteract), typeof(BoxCollider)));
         // The boot's button, pressed by a hand grabbing it.
         GameObject button = Part(vehicle, "BootButton", typeof(BoxCollider), typeof(GrabInteract), typeof(TouchInteractButton));
-        button.transform.localPosition = new Vector3(0f, 1f, -2f);
+        button.transform.localPosition = BootButtonPosition;
         tutorialVehicle = vehicle.GetComponent<PlayerVehicle>();
 
         tutorialATM = NetworkPrefab(gameNetworkPrefabs, "Game/Prefabs/Bank/ATM.prefab", typeof(Bank));
@@ -106,6 +114,14 @@ public static partial class Program
     /// <summary>A blank sprite, where a picture would be.</summary>
     private static Sprite BlankSprite() => Sprite.Create(new Texture2D(2, 2), new Rect(0f, 0f, 2f, 2f), Vector2.zero);
 
+    /// <summary>A minimap icon of the category, with a blank sprite where its picture would be.</summary>
+    private static MinimapIcon BlankIcon(MinimapIcon icon, MinimapCategory category)
+    {
+        SetField(icon, "iconSprite", BlankSprite());
+        SetField(icon, "minimapCategory", category);
+        return icon;
+    }
+
     /// <summary>
     /// The job giver by the players' start: the dispensor the tutorial's first job comes from,
     /// dispensing the jelly delivery, and the jelly man, whom a player talks to for its job.
@@ -116,6 +132,7 @@ public static partial class Program
         giver.transform.position = JobGiverPosition;
         giver.AddComponent<GenericJobDispensor>().GetComponent<GUIDComponent>().SetGUID(JobGiverDispensorId);
         SetField(giver.GetComponent<GenericJobDispensor>(), "jobMissionPrefabs", new JobMission[] { jellyJob });
+        BlankIcon(giver.AddComponent<MinimapIcon>(), MinimapCategory.Jobs);
         GameObject jellyMan = Part(giver, "JellyMan", typeof(CapsuleCollider), typeof(JobDispensorActionInteract));
         SetField(jellyMan.GetComponent<JobDispensorActionInteract>(), "jobDispensorGUID", JobGiverDispensorId);
     }
@@ -129,6 +146,7 @@ public static partial class Program
         wardrobe.AddComponent<Wardrobe>();
         CameraFocusLookAt focus = Part(wardrobe, "CameraFocus", typeof(CameraFocusLookAt)).GetComponent<CameraFocusLookAt>();
         focus.transform.localPosition = new Vector3(0f, 1f, 2f);
+        focus.transform.LookAt(wardrobe.transform.position + Vector3.up);
         SetField(Seat(wardrobe.AddComponent<ActionEnterExitInteract>()), "cameraFocus", focus);
     }
 
@@ -155,19 +173,23 @@ public static partial class Program
         {
             Slot<CameraFocusLookAt>(tutorial, camera);
         }
-        // The cameras on the jelly man and on the house's wardrobe, each looking at its front from a few steps away.
-        foreach ((string camera, Vector3 target) in new[] { ("jellyManCamera", JobGiverPosition), ("wardrobeCamera", HouseWardrobePosition) })
+        // The cameras on the jelly man, the jelly, the vehicle, the delivery point, the house's wardrobe, the ATM and the
+        // house for sale, each looking at its front from a few steps away, and on the vehicle's boot button, from behind.
+        foreach ((string camera, Vector3 target) in new[] { ("jellyManCamera", JobGiverPosition), ("jellyCamera", JellyPosition), ("vehicleCamera", VehiclePosition),
+            ("deliverPointCamera", DeliveryPointPosition), ("wardrobeCamera", HouseWardrobePosition), ("atmCamera", ATMPosition), ("forSaleHouseCamera", HouseForSalePosition) })
         {
             prefab.transform.Find(camera).position = target + new Vector3(0f, 2f, 4f);
             prefab.transform.Find(camera).LookAt(target);
         }
-        foreach ((string field, Vector3 position) in new[] { ("vehicleSpawnPoint", new Vector3(15f, 0f, 8f)), ("atmSpawnPoint", new Vector3(5f, 0f, 12f)) })
+        prefab.transform.Find("vehicleButtonCamera").position = VehiclePosition + BootButtonPosition + new Vector3(0f, 1f, -3f);
+        prefab.transform.Find("vehicleButtonCamera").LookAt(VehiclePosition + BootButtonPosition);
+        foreach ((string field, Vector3 position) in new[] { ("vehicleSpawnPoint", VehiclePosition), ("atmSpawnPoint", ATMPosition) })
         {
             SetField(tutorial, field, Part(prefab, field).transform);
             prefab.transform.Find(field).position = position;
         }
         // The vehicle's boot where it spawns, the house's door and the mall's entrance.
-        foreach ((string field, Vector3 position) in new[] { ("vehicleBootTrigger", new Vector3(15f, 1f, 6f)), ("outSideTrigger", new Vector3(0f, 0f, 20f)), ("insideMallTrigger", new Vector3(30f, 0f, 3f)) })
+        foreach ((string field, Vector3 position) in new[] { ("vehicleBootTrigger", VehiclePosition + BootButtonPosition), ("outSideTrigger", new Vector3(0f, 0f, 20f)), ("insideMallTrigger", MallPosition) })
         {
             GameObject trigger = Part(prefab, field, typeof(BoxCollider), typeof(ColliderTriggerEvent));
             trigger.GetComponent<BoxCollider>().isTrigger = true;
@@ -178,12 +200,14 @@ public static partial class Program
         SetField(tutorial, "forceField_Job", Part(prefab, "ForceField_Job", typeof(BoxCollider)));
         // The chunk of the job giver, kept loaded while the camera looks at the delivery point.
         Slot<WorldKeepChunkLoadedLock>(tutorial, "jellyManChunk").transform.position = JobGiverPosition;
-        foreach (string icon in new[] { "bankMinimapIcon", "houseForSaleMinimapIcon", "wardrobeMinimapIcon" })
+        // The minimap icons it shows: the bank at the ATM, the house for sale, the wardrobe and the shop in the mall.
+        foreach ((string icon, Vector3 position) in new[] { ("bankMinimapIcon", ATMPosition), ("houseForSaleMinimapIcon", HouseForSalePosition), ("wardrobeMinimapIcon", HouseWardrobePosition) })
         {
-            Slot<MinimapIcon>(tutorial, icon);
+            BlankIcon(Slot<MinimapIcon>(tutorial, icon), MinimapCategory.Gameplay).transform.position = position;
         }
-        prefab.transform.Find("wardrobeMinimapIcon").position = HouseWardrobePosition;
-        SetField(tutorial, "shopMinimapIcons", new[] { Part(prefab, "ShopMinimapIcon", typeof(MinimapIcon)).GetComponent<MinimapIcon>() });
+        MinimapIcon shop = BlankIcon(Part(prefab, "ShopMinimapIcon", typeof(MinimapIcon)).GetComponent<MinimapIcon>(), MinimapCategory.Shop);
+        shop.transform.position = MallPosition;
+        SetField(tutorial, "shopMinimapIcons", new[] { shop });
 
         var dialog = new MissionDialogData[TutorialDialogLines];
         for (int i = 0; i < dialog.Length; i++)

@@ -55,8 +55,11 @@ namespace Game.Tests.Start
             character.SetPlayerPositionAndRotation(jelly.transform.position + Vector3.back, Quaternion.identity);
             tutorial.ReadTo(18);
             character.GetPlayerBody().GetLeftHand().ForceGrab(jelly.gameObject, null, true);
-            tutorial.ReadTo(21);
+            // The van comes, and the view turns to it.
+            tutorial.ReadUntil(19);
             PlayerVehicle van = UnityEngine.Object.FindObjectOfType<PlayerVehicleRoad>();
+            Assert.True(EngineLoop.RunUntil(() => LooksAt(player, van.transform.position), 60), "the view is not on the van");
+            tutorial.ReadTo(21);
             GameObject bootButton = van.GetComponentInChildren<TouchInteractButton>().gameObject;
             character.GetPlayerBody().GetRightHand().ForceGrab(bootButton, null, true);
             tutorial.ReadTo(22);
@@ -69,6 +72,10 @@ namespace Game.Tests.Start
             // The player gets in the van and drives to the delivery point, gets out and delivers the jelly: paid, and rewarded the jelly hat.
             tutorial.ReadTo(25);
             CabinetSeat.Enter(van.gameObject, player);
+            // The view turns to the delivery point, which the minimap shows.
+            tutorial.ReadUntil(27);
+            Vector3 deliveryPoint = job.GetDeliveryEndpointTrigger().transform.position;
+            Assert.True(EngineLoop.RunUntil(() => LooksAt(player, deliveryPoint) && MinimapShows(player, deliveryPoint, MinimapCategory.ActiveJob), 60), "the view or the minimap is not on the delivery point");
             tutorial.ReadTo(27);
             // At the wheel, the van's controls: a row for each, its text and its input's glyph.
             UIMissionControlsText[] rows = player.GetPlayerBasedUI().GetUIMissionCanvas().GetComponentsInChildren<UIMissionControlsText>();
@@ -91,7 +98,10 @@ namespace Game.Tests.Start
             MenuPlayer.Press(wardrobe.transform.Find("applyButton").GetComponent<Button>());
             tutorial.Enter("outSideTrigger", character.GetPlayerBody().GetComponent<Collider>());
 
-            // The tour of the map, to the prompt that the tutorial is complete.
+            // The tour of the map, which shows the job giver, to the prompt that the tutorial is complete.
+            tutorial.ReadUntil(40);
+            Vector3 jobGiver = UnityEngine.Object.FindObjectOfType<GenericJobDispensor>().transform.position;
+            Assert.True(EngineLoop.RunUntil(() => MinimapShows(player, jobGiver, MinimapCategory.Jobs), 60), "the minimap does not show the job giver");
             tutorial.ReadTo(48);
             Assert.True(EngineLoop.RunUntil(() => prompt.IsShowing(), 600), "no tutorial-complete prompt: " + string.Join(" | ", errors));
             Assert.Equal("Tutorial complete", CabinetKit.Get<TMPro.TextMeshProUGUI>(prompt, "titleText").text);
@@ -123,6 +133,20 @@ namespace Game.Tests.Start
             input.SetButtonStandIn(action, false);
             input.SetAxisStandIn(action, 0f);
             Assert.True(held, action + " did not do it");
+        }
+
+        /// <summary>Whether the player's view looks at the place.</summary>
+        private static bool LooksAt(PlayerController player, Vector3 place)
+        {
+            Transform view = player.GetGameplayCamera().transform;
+            return Vector3.Angle(view.forward, place - view.position) < 1f;
+        }
+
+        /// <summary>Whether the minimap's renderer holds an icon of the category at the place, with its picture, and shows the category to the player.</summary>
+        private static bool MinimapShows(PlayerController player, Vector3 place, MinimapCategory category)
+        {
+            MinimapIconRenderer renderer = UnitySingleton<MinimapIconRenderer>.Instance;
+            return renderer.IsShowingCategory(player, category) && CabinetKit.Get<List<MinimapIconData>>(renderer, "iconDatas").Exists(x => x.position == place && x.category == category && x.texture);
         }
 
         /// <summary>The tutorial a player plays: its dialog, read on with the submit button, and its places.</summary>
@@ -158,6 +182,19 @@ namespace Game.Tests.Start
                         EngineLoop.Step();
                 }
                 Assert.True(read && !canvas.IsShowingDialog(), "the tutorial's dialog did not reach line " + line + ", at '" + (canvas.IsShowingDialog() ? text.text : "") + "' after '" + text.text + "': " + string.Join(" | ", errors));
+            }
+
+            /// <summary>The player reads the dialog on until it shows the line.</summary>
+            public void ReadUntil(int line)
+            {
+                for (int i = 0; i < 3000 && !ShowsLine(line); i++)
+                {
+                    if (canvas.IsShowingDialog())
+                        MenuPlayer.Tap(input, "UISubmit");
+                    else
+                        EngineLoop.Step();
+                }
+                Assert.True(ShowsLine(line), "the tutorial's dialog did not show line " + line + ", at '" + text.text + "': " + string.Join(" | ", errors));
             }
 
             /// <summary>The collider enters one of the tutorial's triggers, a while after the dialog closed.</summary>
