@@ -73,6 +73,11 @@ public class UISaveSlotSelector : UIElement
     {
         UISaveSlotButton button = Instantiate(saveSlotButtonPrefab, buttonsParent ? buttonsParent : transform);
         button.SetSaveSlot(this, saveSlot, slotInfo);
+        if (slotInfo == null && emptyTitle != null)
+        {
+            // An empty slot's title (its first text, the world's name) reads as the caller's empty title.
+            button.GetComponentInChildren<TextMeshProUGUI>(true).text = emptyTitle;
+        }
         button.onPressed += OnSlotPressed;
         buttons.Add(button);
         SetEmptyTextVisible(false);

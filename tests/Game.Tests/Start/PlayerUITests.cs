@@ -3,17 +3,24 @@ using System.Collections.Generic;
 using System.IO;
 using Game.Tests.Cabinets;
 using Game.Tests.Island;
+using Game.Tests.Networking;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
 namespace Game.Tests.Start
 {
-    /// <summary>The start's player UI on the island, reached from Program.Run: the job offer, the wardrobe's list, the money HUD, the to-do list and the map.</summary>
+    /// <summary>The start's player UI on the island, reached from Program.Run: the job offer, the job's quit dialog, the race's countdown, the wardrobe's list, the money HUD, the to-do list and the map.</summary>
     public class PlayerUITests
     {
         [Fact]
         public void AJobOfferedIsTakenByClickingItsAcceptButton() => Isolated.Run(typeof(PlayerUITests), nameof(JobOffer));
+
+        [Fact]
+        public void AJobIsKeptOnNoAndQuitOnYesWhenThePlayerTalksToTheJobGiverAgain() => Isolated.Run(typeof(PlayerUITests), nameof(JobQuit));
+
+        [Fact]
+        public void TheRaceJobsCountdownIsShownAtItsStart() => Isolated.Run(typeof(PlayerUITests), nameof(RaceCountdown));
 
         [Fact]
         public void APieceIsPutOnFromTheWardrobesList() => Isolated.Run(typeof(PlayerUITests), nameof(WardrobeList));
@@ -51,6 +58,54 @@ namespace Game.Tests.Start
 
             Assert.True(EngineLoop.RunUntil(() => player.GetPlayerControllerEmployment().GetActiveJob() is QuizMasterJobMission quiz && quiz.IsJobStarted(), 300), string.Join("\n", errors));
             Assert.False(offer.GetActiveJobInfo().IsShowing());
+        });
+
+        private static void JobQuit() => OnTheIsland((player, errors) =>
+        {
+            // The player takes the jelly man's job at his offer.
+            JobDispensorActionInteract jellyMan = UnityEngine.Object.FindObjectOfType<JobDispensorActionInteract>();
+            MenuPlayer.Interact(player, jellyMan);
+            UIJobInfo offer = player.GetPlayerBasedUI().GetUIJobCanvas().GetUIJobInfo();
+            Assert.True(EngineLoop.RunUntil(() => offer.GetActiveJobInfo() && offer.GetActiveJobInfo().IsShowing(), 60), string.Join("\n", errors));
+            MenuPlayer.Press(CabinetKit.Get<Button>(offer.GetActiveJobInfo(), "acceptJobButton"));
+            PlayerControllerEmployment employment = player.GetPlayerControllerEmployment();
+            Assert.True(EngineLoop.RunUntil(() => employment.GetActiveJob(), 300), string.Join("\n", errors));
+            JobMission job = employment.GetActiveJob();
+
+            // Talking to him again asks whether to quit: No keeps the job on, Yes quits it.
+            UIJobRequestQuit quit = player.GetPlayerBasedUI().GetComponentInChildren<UIJobRequestQuit>(true);
+            MenuPlayer.Interact(player, jellyMan);
+            Assert.True(EngineLoop.RunUntil(quit.IsShowing, 60), "no quit dialog: " + string.Join("\n", errors));
+            MenuPlayer.Press(CabinetKit.Get<Button>(quit, "noButton"));
+            EngineLoop.Run(60);
+            Assert.Same(job, employment.GetActiveJob());
+            MenuPlayer.Interact(player, jellyMan);
+            Assert.True(EngineLoop.RunUntil(quit.IsShowing, 60), "no quit dialog");
+            MenuPlayer.Press(CabinetKit.Get<Button>(quit, "yesButton"));
+            Assert.True(EngineLoop.RunUntil(() => !employment.GetActiveJob(), 300), string.Join("\n", errors));
+        });
+
+        private static void RaceCountdown() => OnTheIsland((player, errors) =>
+        {
+            // The race's course: its mission, with one start point and the start's car to race in, and its dispensor.
+            GameObject race = SessionKit.NetworkPrefab("Game/Prefabs/Job/RaceJobMission.prefab", typeof(RaceJobMission));
+            GameObject startPoints = CabinetKit.Child(race, "StartPoints", Vector3.zero);
+            CabinetKit.Child(startPoints, "Start0", new Vector3(0f, 0f, 10f));
+            CabinetKit.Set(race.GetComponent<RaceJobMission>(), "playerStartPoints", startPoints.transform);
+            CabinetKit.Set(race.GetComponent<RaceJobMission>(), "defaultVehicle", SessionKit.Registered<GameObject>("Game/Prefabs/Vehicles/Car.prefab").GetComponent<PlayerVehicle>());
+            GameObject dispensor = SessionKit.NetworkPrefab("Game/Prefabs/Job/RaceGroundJobDispensor.prefab", typeof(RaceGroundJobDispensor));
+            CabinetKit.Set(dispensor.GetComponent<RaceGroundJobDispensor>(), "jobMissionPrefabs", new[] { race.GetComponent<RaceJobMission>() });
+            IslandJobKit.TakeJob(CabinetSeat.Place(dispensor).GetComponent<RaceGroundJobDispensor>(), player);
+
+            // At its start the countdown shows, counts three, two, one and go on the session's clock (milliseconds of
+            // real time), then hides.
+            UIRaceJobComponentJobStartCountdown countdown = player.GetPlayerBasedUI().GetUIJobCanvas().GetUIRaceJobComponentCanvas().GetStartCountdown();
+            Assert.True(EngineLoop.RunUntil(countdown.IsShowing, 300), "no countdown: " + string.Join("\n", errors));
+            foreach (string image in new[] { "threeImage", "twoImage", "oneImage", "goImage" })
+            {
+                Assert.True(NetTest.Pump(() => CabinetKit.Get<GameObject>(countdown, image).activeSelf, 4000), image + " not shown");
+            }
+            Assert.True(NetTest.Pump(() => !countdown.IsShowing(), 2000));
         });
 
         private static void WardrobeList() => OnTheIsland((player, errors) =>

@@ -77,8 +77,9 @@ namespace Game.Tests.Start
         {
             UISaveSlotButton world = null;
             Assert.True(EngineLoop.RunUntil(() => (world = UnityEngine.Object.FindObjectOfType<UISaveSlotButton>()) != null, 60), "no world to pick");
-            // The list reads as the start's entries say: its title, and each world's name with its number.
-            Assert.Equal(("Select a world", "World 1"), (CabinetKit.Get<TMPro.TextMeshProUGUI>(UnityEngine.Object.FindObjectOfType<UISaveSlotSelector>(), "titleText").text, CabinetKit.Get<TMPro.TextMeshProUGUI>(world, "worldText").text));
+            // The list reads as the start's entries say: its title, and each world's name with its number, an empty one's "New game".
+            string title = CabinetKit.Get<SaveSlotInfoData>(world, "slotInfo") == null ? "New game" : "World 1";
+            Assert.Equal(("Select a world", title), (CabinetKit.Get<TMPro.TextMeshProUGUI>(UnityEngine.Object.FindObjectOfType<UISaveSlotSelector>(), "titleText").text, CabinetKit.Get<TMPro.TextMeshProUGUI>(world, "worldText").text));
             Press(CabinetKit.Get<Button>(world, "button"));
             UISavePlayerSlot player = null;
             Assert.True(EngineLoop.RunUntil(() => (player = UnityEngine.Object.FindObjectOfType<UISavePlayerSlot>()) != null, 60), "no player to pick");
