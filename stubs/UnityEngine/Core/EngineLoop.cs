@@ -54,7 +54,7 @@ namespace UnityEngine
             return condition();
         }
 
-        /// <summary>One frame: scene loads, fixed steps, Start, Update, Invoke, coroutines, LateUpdate, end of frame, destroys.</summary>
+        /// <summary>One frame: scene loads, fixed steps, Start, Update, Invoke, coroutines, LateUpdate, the camera canvases' layout, end of frame, destroys.</summary>
         public static void Step(float deltaTime = DefaultDeltaTime)
         {
             Time.BeginFrame(deltaTime);
@@ -76,6 +76,7 @@ namespace UnityEngine
             RunInvokes();
             Coroutines.Resume(Coroutines.Phase.Update);
             ForEachRunning("LateUpdate");
+            Canvas.LayOutCameraCanvases();
             SceneManager.ProcessPending();
             Coroutines.Resume(Coroutines.Phase.EndOfFrame);
             RunDestroys();

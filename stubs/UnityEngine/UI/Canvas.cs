@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's UI module and the Unity UI package (UnityEngine.Canvas, CanvasGroup, CanvasRenderer; UnityEngine.UI.CanvasScaler, GraphicRaycaster): settings held, nothing drawn.
+// Stand-in for the Unity engine's UI module and the Unity UI package (UnityEngine.Canvas, CanvasGroup, CanvasRenderer; UnityEngine.UI.CanvasScaler, GraphicRaycaster): settings held, a screen-space camera canvas laid out to its camera's view, nothing drawn.
 using System.Collections.Generic;
 using UnityEngine.EventSystems;
 
@@ -50,6 +50,22 @@ namespace UnityEngine
 
         public static void ForceUpdateCanvases()
         {
+        }
+
+        // As the engine does before each frame is drawn: a root screen-space camera canvas faces its camera at the plane
+        // distance, its rect the camera's pixel rect, scaled to fill the camera's current view.
+        internal static void LayOutCameraCanvases()
+        {
+            foreach (Canvas canvas in FindObjectsOfType<Canvas>())
+            {
+                Camera camera = canvas.worldCamera;
+                if (canvas.renderMode != RenderMode.ScreenSpaceCamera || camera == null || !canvas.isRootCanvas) continue;
+                Rect view = camera.pixelRect;
+                float height = camera.orthographic ? 2f * camera.orthographicSize : 2f * canvas.planeDistance * Mathf.Tan(camera.fieldOfView * Mathf.Deg2Rad * 0.5f);
+                canvas.transform.SetPositionAndRotation(camera.transform.position + camera.transform.forward * canvas.planeDistance, camera.transform.rotation);
+                canvas.transform.localScale = Vector3.one * (height / view.height * canvas.scaleFactor);
+                ((RectTransform)canvas.transform).sizeDelta = view.size / canvas.scaleFactor;
+            }
         }
     }
 

@@ -25,7 +25,7 @@ namespace Game.Tests.Start
         public void TheToDoListShowsTheGlyphsOfAPadTouched() => Isolated.Run(typeof(PlayerUITests), nameof(ToDoGlyphs));
 
         [Fact]
-        public void TheMapOpensAndClosesWithItsButtonEachTimeAndDrawsAWaypointPlacedAtItsCursorOrPointer() => Isolated.Run(typeof(PlayerUITests), nameof(Map));
+        public void TheMapOpensAndClosesWithItsButtonEachTimeAndDrawsAWaypointPlacedAtItsCursorOrPointerAtAnyFieldOfViewAndTheMinimapDrawsThePlayerAndTheWaypoint() => Isolated.Run(typeof(PlayerUITests), nameof(Map));
 
         /// <summary>A new solo world's player on the island plays; no error may be logged.</summary>
         internal static void OnTheIsland(Action<PlayerController, List<string>> play)
@@ -136,6 +136,22 @@ namespace Game.Tests.Start
             Assert.False(map.IsShowing());
             Assert.True(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
 
+            // The minimap camera, above the player, draws the player's marker and the waypoint's icon where they are.
+            MinimapCamera minimap = player.GetMinimapCamera();
+            Assert.True(Draws(player, minimap.gameObject, player.GetPlayerTransform().position), "the player's marker is not drawn on the minimap");
+            Assert.True(Draws(player, minimap.gameObject, waypoint), "the waypoint's icon is not drawn on the minimap");
+
+            // The player sets the field of view to 90 on the options' settings page and applies it.
+            MenuPlayer.Tap(input, "UIPause");
+            MenuPlayer.Press(UnitySingleton<UIPauseMenuCanvas>.Instance.transform.Find("Options").GetComponent<Button>());
+            Transform options = UnitySingleton<UIOptionsCanvas>.Instance.transform;
+            MenuPlayer.Press(options.Find("Tabs/UIOptionsSettingsPage").GetComponent<Button>());
+            UIOptionsMenuSettingSlider fov = Array.Find(options.Find("UIOptionsSettingsPage/Layout").GetComponentsInChildren<UIOptionsMenuSettingSlider>(), row => CabinetKit.Get<TMPro.TMP_Text>(row, "titleText").text == "Field of view");
+            CabinetKit.Get<Slider>(fov, "slider").value = 90f;
+            MenuPlayer.Press(options.Find("Apply").GetComponent<Button>());
+            MenuPlayer.Press(UnitySingleton<UIPauseMenuCanvas>.Instance.transform.Find("Resume").GetComponent<Button>());
+            Assert.Equal(90f, player.GetGameplayCamera().GetFOV());
+
             // With the mouse the map opens again; the waypoint button takes the old waypoint away, then places one
             // under the pointer, at 90% across and 80% up the map's view, which the map camera draws.
             input.controllers.SetLastActiveControllerStandIn(input.controllers.Mouse);
@@ -149,23 +165,28 @@ namespace Game.Tests.Start
             MinimapIcon icon = CabinetKit.Get<MinimapIcon>(player.GetPlayerControllerWaypoint(), "waypointIconLocal");
             Vector3 expected = camera.transform.position + new Vector3(0.8f * camera.orthographicSize * camera.aspect, 0f, 0.6f * camera.orthographicSize);
             Assert.True(OnTheMap(expected, icon.transform.position), icon.transform.position + " is not under the pointer at " + expected);
-            // What the minimap's renderer draws for the player, each time the map camera is about to draw.
+            Assert.True(Draws(player, camera.gameObject, icon.transform.position), "the waypoint's icon is not drawn");
+        });
+
+        /// <summary>Whether the minimap's renderer, each time the camera is about to draw, draws an icon for the player centred on the point.</summary>
+        private static bool Draws(PlayerController player, GameObject camera, Vector3 point)
+        {
             object meshes = CabinetKit.Get<Array>(UnitySingleton<MinimapIconRenderer>.Instance, "batchedIconsMesh").GetValue(player.GetLocalPlayerid());
-            Assert.True(EngineLoop.RunUntil(() =>
+            return EngineLoop.RunUntil(() =>
             {
-                camera.gameObject.SendMessage("OnPreCull");
+                camera.SendMessage("OnPreCull");
                 List<Mesh> drawn = CabinetKit.Get<List<Mesh>>(meshes, "meshes").GetRange(0, CabinetKit.Get<int>(meshes, "activeMeshCount"));
-                // Each icon is a quad of four corners; the waypoint's is centred on it.
+                // Each icon is a quad of four corners, centred on its point.
                 return drawn.Exists(mesh =>
                 {
                     for (int i = 0; i + 3 < mesh.vertices.Length; i += 4)
                     {
-                        if (OnTheMap((mesh.vertices[i] + mesh.vertices[i + 2]) / 2f, icon.transform.position)) return true;
+                        if (OnTheMap((mesh.vertices[i] + mesh.vertices[i + 2]) / 2f, point)) return true;
                     }
                     return false;
                 });
-            }, 30), "the waypoint's icon is not drawn");
-        });
+            }, 30);
+        }
 
         /// <summary>The two points are one on the map (seen from above: x and z).</summary>
         private static bool OnTheMap(Vector3 a, Vector3 b) => Vector2.Distance(new Vector2(a.x, a.z), new Vector2(b.x, b.z)) < 0.01f;
