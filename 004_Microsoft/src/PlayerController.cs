@@ -543,7 +543,7 @@ public class PlayerController : HawkNetworkBehaviour
 
                 ServerLoadSavedClothesOnActivePlayer();
 
-                networkObject.SendRPC(RPC_CLIENT_PLAYER_CHARACTER_SPAWNED, true, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), playerCharacter.networkObject.GetNetworkID());
+                networkObject.SendRPC(RPC_CLIENT_PLAYER_CHARACTER_SPAWNED, true, RPCRecievers.AllBuffered, HawkNetworkManager.DefaultInstance.GetTimestep(), playerCharacter.networkObject.GetNetworkID());
             }
 
             onSpawned?.Invoke(playerCharacter);
@@ -1148,7 +1148,7 @@ public class PlayerController : HawkNetworkBehaviour
         HawkNetworkBehaviour networkBehaviour = playerTransform.GetComponentElseParent<HawkNetworkBehaviour>();
         if (networkBehaviour != null)
             networkObject.SendRPC(RPC_CLIENT_UPDATE_PLAYER_TRANSFORM, true,
-                RPCRecievers.All, 
+                RPCRecievers.AllBuffered, 
                 HawkNetworkManager.DefaultInstance.GetTimestep(),
                 networkBehaviour.networkObject.GetNetworkID());
     }
@@ -1612,7 +1612,7 @@ public class PlayerController : HawkNetworkBehaviour
             return;
 
         this.playerName = playerName;
-        networkObject.SendRPC(RPC_CLIENT_NAME_UPDATE, true, RPCRecievers.Others, HawkNetworkManager.DefaultInstance.GetTimestep(), playerName);
+        networkObject.SendRPC(RPC_CLIENT_NAME_UPDATE, true, RPCRecievers.OthersBuffered, HawkNetworkManager.DefaultInstance.GetTimestep(), playerName);
         OnPlayerNameUpdated(playerName);
     }
 

@@ -72,9 +72,9 @@ namespace Game.Tests.Networking
         /// fails: with the IP field left empty, or at a port nobody listens on, cancelled on the
         /// joining notice while it tries), reports what it sees (and the errors it logged) once the
         /// host's place has arrived with it (the arcade lobby's objects, or its own character on
-        /// the island), then leaves when told to.
+        /// the island) with every player's controller, then leaves when told to.
         /// </summary>
-        public static string RunClient(int port, string first, Func<bool> leave, Action<string> seen)
+        public static string RunClient(int port, string first, int players, Func<bool> leave, Action<string> seen)
         {
             string data = Boot();
             if (first != null)
@@ -108,11 +108,14 @@ namespace Game.Tests.Networking
                 }
                 bool introDone = missions && missions.GetMission(intro) && !missions.IsMissionActive(intro);
                 bool arrived = lobby ? lobby.networkObject != null : own && own.GetPlayerCharacter() && introDone;
+                // Each controller knows its player's name and follows its character, which knows the controller.
+                int linked = controllers.Count(x => x.GetPlayerName() != null && x.GetPlayerCharacter() && x.GetPlayerCharacter().GetPlayerController() == x
+                    && x.GetPlayerTransform() == x.GetPlayerCharacter().GetPlayerTransform());
                 saw = "scene " + SceneManager.GetActiveScene().path
                     + (lobby ? ", lobby " : ", character ") + arrived
-                    + ", controllers " + controllers.Length + " (own " + controllers.Count(x => x.IsLocal()) + ")"
+                    + ", controllers " + controllers.Length + " (own " + controllers.Count(x => x.IsLocal()) + ", linked " + linked + ")"
                     + ", game state " + gameState;
-                return arrived && controllers.Length == 2 && gameState;
+                return arrived && controllers.Length == players && linked == players && gameState;
             }, 20000);
             seen(saw + "; errors: " + string.Join(" | ", NetTest.Errors));
 
@@ -130,13 +133,14 @@ namespace Game.Tests.Networking
         /// <summary>
         /// The host's side of a client's visit: starts the client, waits until the client has seen
         /// the host's place and the host holds the client's loaded player, checks both, then lets
-        /// the client leave and waits until it has gone.
+        /// the client leave and waits until it has gone. When a later client's sight is expected, a
+        /// second client joins once the first has its character and checks what it sees, then both leave.
         /// </summary>
-        public static void Visit(ushort port, string first, string expected)
+        public static void Visit(ushort port, string first, string expected, string laterExpected = null)
         {
             bool leave = false;
             string seen = null;
-            var client = NetTest.StartPeer(typeof(IpJoinSession), nameof(RunClient), (int)port, first, (Func<bool>)(() => leave), (Action<string>)(x => seen = x));
+            var client = NetTest.StartPeer(typeof(IpJoinSession), nameof(RunClient), (int)port, first, 2, (Func<bool>)(() => leave), (Action<string>)(x => seen = x));
             HawkNetworkManager host = HawkNetworkManager.DefaultInstance;
             PlayerController Remote() => UnityEngine.Object.FindObjectsOfType<PlayerController>().FirstOrDefault(x => !x.IsLocal());
             // The client's controller reports to the host that its player has loaded.
@@ -145,9 +149,16 @@ namespace Game.Tests.Networking
             // The client's character stays with it on the host.
             NetTest.PumpFrames(120);
             Assert.True(Remote().GetPlayerCharacter(), "host: no character for the client");
+            string laterSeen = null;
+            var later = laterExpected == null ? null : NetTest.StartPeer(typeof(IpJoinSession), nameof(RunClient), (int)port, null, 3, (Func<bool>)(() => leave), (Action<string>)(x => laterSeen = x));
+            if (later != null)
+            {
+                Assert.True(NetTest.Pump(() => laterSeen != null || later.IsCompleted, 60000), "later client: running");
+                Assert.Equal(laterExpected, laterSeen ?? later.Result);
+            }
 
             leave = true;
-            Assert.True(NetTest.Pump(() => client.IsCompleted && host.GetPlayers().Count == 1 && !Remote(), 10000));
+            Assert.True(NetTest.Pump(() => client.IsCompleted && (later == null || later.IsCompleted) && host.GetPlayers().Count == 1 && !Remote(), 10000));
             Assert.Equal("left", client.Result);
             Assert.Empty(NetTest.Errors);
         }
@@ -178,7 +189,7 @@ namespace Game.Tests.Networking
             CabinetKit.Get<List<GameObject>>(prompt, "buttons")[1].GetComponent<Button>().onClick.Invoke();
             string lobbyScene = UnitySingleton<GameInstance>.Instance.GetSceneData(LoadScene.Arcade_Lobby).GetPath();
             Assert.True(NetTest.Pump(() => SceneManager.GetActiveScene().path == lobbyScene && UnityEngine.Object.FindObjectOfType<PlayerController>()));
-            IpJoinSession.Visit(port, first, "scene " + lobbyScene + ", lobby True, controllers 2 (own 1), game state True; errors: ");
+            IpJoinSession.Visit(port, first, "scene " + lobbyScene + ", lobby True, controllers 2 (own 1, linked 2), game state True; errors: ");
             Directory.Delete(data, true);
         }
 
@@ -196,7 +207,8 @@ namespace Game.Tests.Networking
             MenuPlayer.PickWorldAndPlayer();
             MenuPlayer.DeclineTutorial();
             MenuPlayer.IslandPlayer(NetTest.Errors);
-            IpJoinSession.Visit(port, null, "scene " + Program.WobblyIslandScene + ", character True, controllers 2 (own 1), game state True; errors: ");
+            IpJoinSession.Visit(port, null, "scene " + Program.WobblyIslandScene + ", character True, controllers 2 (own 1, linked 2), game state True; errors: ",
+                "scene " + Program.WobblyIslandScene + ", character True, controllers 3 (own 1, linked 3), game state True; errors: ");
             Directory.Delete(data, true);
         }
 
