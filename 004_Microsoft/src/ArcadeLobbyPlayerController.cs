@@ -164,7 +164,7 @@ public class ArcadeLobbyPlayerController : PlayerController
             yield return new WaitForSeconds(0.1f);
             // The timestep is written before the payload, and the receiver reads them in that
             // order.
-            networkObject.SendRPC(RPC_CLIENT_UPDATE_ARCADE_PLAYER, true, RPCRecievers.All, 
+            networkObject.SendRPC(RPC_CLIENT_UPDATE_ARCADE_PLAYER, true, RPCRecievers.AllBuffered, 
                 HawkNetworkManager.DefaultInstance.GetTimestep(), 
                 arcadePlayer.SerializeNonAlloc());
 

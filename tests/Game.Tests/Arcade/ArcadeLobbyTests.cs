@@ -35,7 +35,7 @@ namespace Game.Tests.Arcade
         }
 
         /// <summary>The player stands on a ready plate of the start's lobby.</summary>
-        private static void StandOnPlate(int plate, PlayerController player)
+        public static void StandOnPlate(int plate, PlayerController player)
         {
             PlayerStandButton[] plates = CabinetKit.Get<PlayerStandButton[]>(UnityEngine.Object.FindObjectOfType<LobbyReadySystem>(), "standButtons");
             plates[plate].GetComponentInChildren<WobblyPlayerCharacterTrigger>().gameObject.SendMessage("OnTriggerEnter", player.GetPlayerCharacter().GetPlayerBody().GetComponent<Collider>());

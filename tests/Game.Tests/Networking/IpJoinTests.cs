@@ -111,11 +111,13 @@ namespace Game.Tests.Networking
                 // Each controller knows its player's name and follows its character, which knows the controller.
                 int linked = controllers.Count(x => x.GetPlayerName() != null && x.GetPlayerCharacter() && x.GetPlayerCharacter().GetPlayerController() == x
                     && x.GetPlayerTransform() == x.GetPlayerCharacter().GetPlayerTransform());
+                // In the lobby, the host stood on a ready plate before the client came.
+                bool hostReady = controllers.Any(x => x is ArcadeLobbyPlayerController arcade && !x.IsLocal() && arcade.IsArcadePlayerReady());
                 saw = "scene " + SceneManager.GetActiveScene().path
-                    + (lobby ? ", lobby " : ", character ") + arrived
+                    + (lobby ? ", lobby " + arrived + ", host ready " + hostReady : ", character " + arrived)
                     + ", controllers " + controllers.Length + " (own " + controllers.Count(x => x.IsLocal()) + ", linked " + linked + ")"
                     + ", game state " + gameState;
-                return arrived && controllers.Length == players && linked == players && gameState;
+                return arrived && controllers.Length == players && linked == players && gameState && (!lobby || hostReady);
             }, 20000);
             seen(saw + "; errors: " + string.Join(" | ", NetTest.Errors));
 
@@ -188,8 +190,12 @@ namespace Game.Tests.Networking
             EngineLoop.Run(30);
             CabinetKit.Get<List<GameObject>>(prompt, "buttons")[1].GetComponent<Button>().onClick.Invoke();
             string lobbyScene = UnitySingleton<GameInstance>.Instance.GetSceneData(LoadScene.Arcade_Lobby).GetPath();
-            Assert.True(NetTest.Pump(() => SceneManager.GetActiveScene().path == lobbyScene && UnityEngine.Object.FindObjectOfType<PlayerController>()));
-            IpJoinSession.Visit(port, first, "scene " + lobbyScene + ", lobby True, controllers 2 (own 1, linked 2), game state True; errors: ");
+            PlayerController player = null;
+            Assert.True(NetTest.Pump(() => SceneManager.GetActiveScene().path == lobbyScene && (player = UnityEngine.Object.FindObjectOfType<PlayerController>()) && player.GetPlayerCharacter()));
+            NetTest.PumpFrames(60);
+            Game.Tests.Arcade.ArcadeLobbyTests.StandOnPlate(0, player);
+            Assert.True(NetTest.Pump(() => ((ArcadeLobbyPlayerController)player).IsArcadePlayerReady(), 3000), "the host is not ready on its plate");
+            IpJoinSession.Visit(port, first, "scene " + lobbyScene + ", lobby True, host ready True, controllers 2 (own 1, linked 2), game state True; errors: ");
             Directory.Delete(data, true);
         }
 
