@@ -191,10 +191,11 @@ namespace Game.Tests.Start
             Assert.False(map.IsShowing());
             Assert.True(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
 
-            // The minimap camera, above the player, draws the player's marker and the waypoint's icon where they are.
+            // The minimap camera, above the player, draws the player's marker, the waypoint's icon and the job giver's where they are.
             MinimapCamera minimap = player.GetMinimapCamera();
             Assert.True(Draws(player, minimap.gameObject, player.GetPlayerTransform().position), "the player's marker is not drawn on the minimap");
             Assert.True(Draws(player, minimap.gameObject, waypoint), "the waypoint's icon is not drawn on the minimap");
+            Assert.True(Draws(player, minimap.gameObject, UnityEngine.Object.FindObjectOfType<GenericJobDispensor>().transform.position), "the job giver's icon is not drawn on the minimap");
 
             // The player sets the field of view to 90 on the options' settings page and applies it.
             MenuPlayer.Tap(input, "UIPause");
