@@ -50,8 +50,7 @@ public static partial class Program
     /// <summary>
     /// The main menu: its canvas with the menu, its buttons and IP field, the world canvas (solo, host,
     /// tutorial, search), the arcade canvas (solo, host, search) and the menu camera with its
-    /// animator. The engine stand-in's animator runs no state machine, so the camera's states
-    /// show no canvas: all three canvases are shown from the start.
+    /// animator, whose controller's states show one canvas at a time.
     /// </summary>
     public static List<GameObject> MainMenu()
     {
@@ -95,7 +94,32 @@ public static partial class Program
         MenuButton(arcadeObject, "Back", arcade.OnBackButtonClicked);
         SetField(arcade, "firstSelected", arcadeSolo.gameObject);
 
+        // The camera's controller: a state for each canvas, whose behaviour shows it on entering and
+        // hides it on leaving; play entered on bPlay, arcade on bArcade, each back to main when cleared.
+        var controller = new RuntimeAnimatorController();
+        RuntimeAnimatorController.State main = MenuState(controller, "Main", MainMenuAnimationStateMachine.MainMenuStateMask.MainMenu);
+        RuntimeAnimatorController.State playState = MenuState(controller, "Play", MainMenuAnimationStateMachine.MainMenuStateMask.World);
+        RuntimeAnimatorController.State arcadeState = MenuState(controller, "Arcade", MainMenuAnimationStateMachine.MainMenuStateMask.Arcade);
+        main.transitions.Add(("bPlay", true, playState));
+        main.transitions.Add(("bArcade", true, arcadeState));
+        playState.transitions.Add(("bPlay", false, main));
+        arcadeState.transitions.Add(("bArcade", false, main));
+        cameraObject.GetComponent<Animator>().runtimeAnimatorController = controller;
+        // The play and arcade canvases are saved hidden, to wake when their state shows them.
+        roots.Remove(worldObject);
+        roots.Remove(arcadeObject);
+
         return roots;
+    }
+
+    /// <summary>A state of the main menu camera's controller, showing the canvases of the mask while in it.</summary>
+    private static RuntimeAnimatorController.State MenuState(RuntimeAnimatorController controller, string name, MainMenuAnimationStateMachine.MainMenuStateMask mask)
+    {
+        var behaviour = ScriptableObject.CreateInstance<MainMenuAnimationStateMachine>();
+        SetField(behaviour, "showMask", mask);
+        var state = new RuntimeAnimatorController.State { name = name, behaviours = new StateMachineBehaviour[] { behaviour } };
+        controller.states.Add(state);
+        return state;
     }
 
     /// <summary>

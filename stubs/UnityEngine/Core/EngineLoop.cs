@@ -54,7 +54,7 @@ namespace UnityEngine
             return condition();
         }
 
-        /// <summary>One frame: scene loads, fixed steps, Start, Update, Invoke, coroutines, LateUpdate, the camera canvases' layout, end of frame, destroys.</summary>
+        /// <summary>One frame: scene loads, fixed steps, Start, Update, Invoke, coroutines, the animators, LateUpdate, the camera canvases' layout, end of frame, destroys.</summary>
         public static void Step(float deltaTime = DefaultDeltaTime)
         {
             Time.BeginFrame(deltaTime);
@@ -75,6 +75,7 @@ namespace UnityEngine
             ForEachRunning("Update");
             RunInvokes();
             Coroutines.Resume(Coroutines.Phase.Update);
+            Animator.UpdateAll();
             ForEachRunning("LateUpdate");
             Canvas.LayOutCameraCanvases();
             SceneManager.ProcessPending();

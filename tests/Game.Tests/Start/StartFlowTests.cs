@@ -143,6 +143,20 @@ namespace Game.Tests.Start
             List<string> errors = MenuPlayer.Boot(data);
             Assert.True(UnityEngine.Object.FindObjectOfType<UIMainMenu>().IsShowing());
 
+            // One screen at a time (the main menu, play, arcade): the main menu from the boot; Play
+            // and Arcade show theirs in its place, and their Back brings the main menu back.
+            static bool Shows<T>() where T : UICanvas => UnityEngine.Object.FindObjectOfType<T>(true).IsShowing();
+            (bool, bool, bool) Screens() => (Shows<UIMainMenuCanvas>(), Shows<UIMainMenuWorldCanvas>(), Shows<UIMainMenuArcadeCanvas>());
+            Assert.Equal((true, false, false), Screens());
+            MenuPlayer.Press("MainMenu-Canvas/MainMenu/Content/Play");
+            Assert.Equal((false, true, false), Screens());
+            MenuPlayer.Press("World-Canvas/Back");
+            Assert.Equal((true, false, false), Screens());
+            MenuPlayer.Press("MainMenu-Canvas/MainMenu/Content/Arcade");
+            Assert.Equal((false, false, true), Screens());
+            MenuPlayer.Press("Arcade-Canvas/Back");
+            Assert.Equal((true, false, false), Screens());
+
             PlayerCharacter character = MenuPlayer.PlaySolo(errors).GetPlayerCharacter();
             Assert.Equal(Program.WobblyIslandScene, SceneManager.GetActiveScene().path);
             Assert.True(Vector3.Distance(UnityEngine.Object.FindObjectOfType<PlayerCharacterSpawnPoint>().transform.position, character.GetCenterFeetPosition()) < 0.001f);

@@ -1,4 +1,7 @@
-// Stand-in for the Unity engine (AnimationModule: AnimationClip, RuntimeAnimatorController, StateMachineBehaviour): plain assets, held as given.
+// Stand-in for the Unity engine (AnimationModule: AnimationClip, RuntimeAnimatorController, StateMachineBehaviour): plain assets, held as given;
+// a controller holds its states with their behaviours and their transitions on bool parameters.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public partial class AnimationClip : Object
@@ -9,6 +12,16 @@ namespace UnityEngine
 
     public partial class RuntimeAnimatorController : Object
     {
+        // Stand-in only: the controller asset's states, the first its default state, as the start or a test fills them.
+        public readonly List<State> states = new List<State>();
+
+        // Stand-in only: a state with its behaviours, and its transitions, each taken when a bool parameter holds the value.
+        public sealed class State
+        {
+            public string name;
+            public StateMachineBehaviour[] behaviours = new StateMachineBehaviour[0];
+            public readonly List<(string parameter, bool value, State to)> transitions = new List<(string parameter, bool value, State to)>();
+        }
     }
 
     public abstract partial class StateMachineBehaviour : ScriptableObject

@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine (AnimationModule: UnityEngine.Animator): real parameters and current states held per layer; no poses are evaluated.
+// Stand-in for the Unity engine (AnimationModule: UnityEngine.Animator): real parameters and current states held per layer; its controller's
+// states entered on their transitions' bool parameters, with their behaviours' OnStateEnter/OnStateExit, in the animation pass; no poses are evaluated.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -59,6 +60,10 @@ namespace UnityEngine
         private readonly Dictionary<int, bool> m_Bools = new Dictionary<int, bool>();
         private readonly Dictionary<int, LayerState> m_Layers = new Dictionary<int, LayerState>();
 
+        // The controller's state the animator is in; a copy starts from the default state, as a new instance does.
+        [System.NonSerialized]
+        private RuntimeAnimatorController.State m_State;
+
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public float speed { get; set; } = 1f;
         public AnimatorCullingMode cullingMode { get; set; }
@@ -107,7 +112,7 @@ namespace UnityEngine
 
         public bool GetBool(int id) => m_Bools.TryGetValue(id, out bool value) && value;
 
-        // Triggers are bools that stay set until a transition (none here) or ResetTrigger consumes them.
+        // Triggers are bools that stay set until ResetTrigger consumes them (the stand-in's transitions take bools alone).
         public void SetTrigger(string name) => SetTrigger(StringToHash(name));
 
         public void SetTrigger(int id) => m_Bools[id] = true;
@@ -156,8 +161,40 @@ namespace UnityEngine
 
         public int GetNextAnimatorClipInfoCount(int layerIndex) => 0;
 
+        // The controller's default state is entered on the first update; then, when a transition's bool parameter
+        // holds its value, the state is left and the next entered, calling their behaviours as the engine does.
         public void Update(float deltaTime)
         {
+            List<RuntimeAnimatorController.State> states = runtimeAnimatorController?.states;
+            if (states == null || states.Count == 0) return;
+            if (m_State == null)
+            {
+                Enter(states[0]);
+                return;
+            }
+            foreach ((string parameter, bool value, RuntimeAnimatorController.State to) in m_State.transitions)
+            {
+                if (GetBool(parameter) != value) continue;
+                foreach (StateMachineBehaviour behaviour in m_State.behaviours) behaviour.OnStateExit(this, GetCurrentAnimatorStateInfo(0), 0);
+                Enter(to);
+                return;
+            }
+        }
+
+        private void Enter(RuntimeAnimatorController.State state)
+        {
+            m_State = state;
+            Play(state.name, 0, 0f);
+            foreach (StateMachineBehaviour behaviour in state.behaviours) behaviour.OnStateEnter(this, GetCurrentAnimatorStateInfo(0), 0);
+        }
+
+        // The engine's animation pass, after Update and its coroutines: every enabled animator updates.
+        internal static void UpdateAll()
+        {
+            foreach (Animator animator in FindObjectsOfType<Animator>())
+            {
+                if (animator.enabled) EngineLoop.Logged(() => animator.Update(Time.deltaTime));
+            }
         }
     }
 }
