@@ -51,7 +51,9 @@ public static partial class Program
         JobDeliveryItemData item = ScriptableObject.CreateInstance<JobDeliveryItemData>();
         SetField(item, "deliveryItemAssetReferencePrefab", new AssetReference(jelly.GetComponent<HawkNetworkBehaviour>().GetAssetIdRaw()));
         SetField(item, "deliveryItemSpriteReference", new AssetReferenceT<Sprite>(BlankSprite("Game/Sprites/Jelly")));
-        GameObject job = NetworkPrefab(gameNetworkPrefabs, "Game/Prefabs/Job/JellyDeliveryJobMission.prefab", typeof(JellyDeliveryJobMission));
+        // The job's objective (with its icon, a blank placeholder), which JobMission's Reset gives every job.
+        GameObject job = NetworkPrefab(gameNetworkPrefabs, "Game/Prefabs/Job/JellyDeliveryJobMission.prefab", typeof(JellyDeliveryJobMission), typeof(JobMissionObjective));
+        SetField(job.GetComponent<JobMissionObjective>(), "jobIcon", BlankSprite());
         jellyJob = job.GetComponent<JellyDeliveryJobMission>();
         SetField(jellyJob, "deliveryItemsData", new[] { item });
         GameObject itemPoint = Part(job, "JellySpawn");

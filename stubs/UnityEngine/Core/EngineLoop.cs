@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's player loop: the frame loop that tests and the start drive (Step, Run, Reset),
-// and the script lifecycle (Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnDisable, OnDestroy) found by name.
+// and the script lifecycle (Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, the cameras' OnPreCull, OnPreRender and OnPostRender,
+// OnDisable, OnDestroy) found by name.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -54,7 +55,7 @@ namespace UnityEngine
             return condition();
         }
 
-        /// <summary>One frame: scene loads, fixed steps, Start, Update, Invoke, coroutines, LateUpdate, the camera canvases' layout, end of frame, destroys.</summary>
+        /// <summary>One frame: scene loads, fixed steps, Start, Update, Invoke, coroutines, LateUpdate, the camera canvases' layout, the cameras' render callbacks, end of frame, destroys.</summary>
         public static void Step(float deltaTime = DefaultDeltaTime)
         {
             Time.BeginFrame(deltaTime);
@@ -77,6 +78,10 @@ namespace UnityEngine
             Coroutines.Resume(Coroutines.Phase.Update);
             ForEachRunning("LateUpdate");
             Canvas.LayOutCameraCanvases();
+            // Each enabled camera renders, by depth: its running behaviours hear it cull and render.
+            foreach (Camera camera in Camera.allCameras)
+                foreach (string message in new[] { "OnPreCull", "OnPreRender", "OnPostRender" })
+                    foreach (MonoBehaviour mb in camera.GetComponents<MonoBehaviour>()) if (mb.m_Started && mb.isActiveAndEnabled) Call(mb, message);
             SceneManager.ProcessPending();
             Coroutines.Resume(Coroutines.Phase.EndOfFrame);
             RunDestroys();

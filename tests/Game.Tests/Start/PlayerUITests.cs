@@ -72,6 +72,18 @@ namespace Game.Tests.Start
             Assert.True(EngineLoop.RunUntil(() => employment.GetActiveJob(), 300), string.Join("\n", errors));
             JobMission job = employment.GetActiveJob();
 
+            // The player turns until the view takes in the delivery point: its marker shows on the gameplay canvas where the camera sees it.
+            Camera view = player.GetGameplayCamera().GetCamera();
+            Vector3 endpoint = ((DeliveryJobMission)job).GetDeliveryEndpointTrigger().transform.position;
+            Rewired.Player input = player.GetPlayerControllerInputManager().GetRewiredPlayer();
+            input.SetAxisStandIn("LookDeltaX", 1f);
+            Assert.True(EngineLoop.RunUntil(() => view.WorldToViewportPoint(endpoint).x < 0.9f, 600), "the view does not turn to the delivery point");
+            input.SetAxisStandIn("LookDeltaX", 0f);
+            UIPlayerBasedWorldIcon marker = player.GetPlayerBasedUI().GetUIGameplayCanvas().GetComponentInChildren<UIPlayerBasedWorldIcon>();
+            Assert.True(CabinetKit.Get<RectTransform>(marker, "target").gameObject.activeSelf);
+            Vector3 shown = view.WorldToScreenPoint(player.GetGameplayCamera().GetCanvasRectTransform().TransformPoint(((RectTransform)marker.transform).anchoredPosition));
+            Assert.True(Vector2.Distance(shown, view.WorldToScreenPoint(endpoint)) < 0.5f, shown + " is not the delivery point's screen point " + view.WorldToScreenPoint(endpoint));
+
             // Talking to him again asks whether to quit: No keeps the job on, Yes quits it.
             UIJobRequestQuit quit = player.GetPlayerBasedUI().GetComponentInChildren<UIJobRequestQuit>(true);
             MenuPlayer.Interact(player, jellyMan);
@@ -106,6 +118,14 @@ namespace Game.Tests.Start
                 Assert.True(NetTest.Pump(() => CabinetKit.Get<GameObject>(countdown, image).activeSelf, 4000), image + " not shown");
             }
             Assert.True(NetTest.Pump(() => !countdown.IsShowing(), 2000));
+
+            // The race's minute runs from the go: the job's timer shows the seconds left, counting down.
+            UIJobComponentJobTimer timer = player.GetPlayerBasedUI().GetUIJobCanvas().GetUIJobComponentCanvas().GetJobTimer();
+            TMPro.TextMeshProUGUI timeLeft = CabinetKit.Get<TMPro.TextMeshProUGUI>(timer, "timerText");
+            Assert.True(timer.IsShowing());
+            int seconds = int.Parse(timeLeft.text);
+            Assert.InRange(seconds, 50, 59);
+            Assert.True(NetTest.Pump(() => int.Parse(timeLeft.text) == seconds - 1, 2000), "the time left stays at " + timeLeft.text);
         });
 
         private static void WardrobeList() => OnTheIsland((player, errors) =>
@@ -192,10 +212,9 @@ namespace Game.Tests.Start
             Assert.True(player.GetPlayerControllerInputManager().IsGameplayInputEnabled());
 
             // The minimap camera, above the player, draws the player's marker, the waypoint's icon and the job giver's where they are.
-            MinimapCamera minimap = player.GetMinimapCamera();
-            Assert.True(Draws(player, minimap.gameObject, player.GetPlayerTransform().position), "the player's marker is not drawn on the minimap");
-            Assert.True(Draws(player, minimap.gameObject, waypoint), "the waypoint's icon is not drawn on the minimap");
-            Assert.True(Draws(player, minimap.gameObject, UnityEngine.Object.FindObjectOfType<GenericJobDispensor>().transform.position), "the job giver's icon is not drawn on the minimap");
+            Assert.True(Draws(player, player.GetPlayerTransform().position), "the player's marker is not drawn on the minimap");
+            Assert.True(Draws(player, waypoint), "the waypoint's icon is not drawn on the minimap");
+            Assert.True(Draws(player, UnityEngine.Object.FindObjectOfType<GenericJobDispensor>().transform.position), "the job giver's icon is not drawn on the minimap");
 
             // The player sets the field of view to 90 on the options' settings page and applies it.
             MenuPlayer.Tap(input, "UIPause");
@@ -221,16 +240,15 @@ namespace Game.Tests.Start
             MinimapIcon icon = CabinetKit.Get<MinimapIcon>(player.GetPlayerControllerWaypoint(), "waypointIconLocal");
             Vector3 expected = camera.transform.position + new Vector3(0.8f * camera.orthographicSize * camera.aspect, 0f, 0.6f * camera.orthographicSize);
             Assert.True(OnTheMap(expected, icon.transform.position), icon.transform.position + " is not under the pointer at " + expected);
-            Assert.True(Draws(player, camera.gameObject, icon.transform.position), "the waypoint's icon is not drawn");
+            Assert.True(Draws(player, icon.transform.position), "the waypoint's icon is not drawn");
         });
 
-        /// <summary>Whether the minimap's renderer, each time the camera is about to draw, draws an icon for the player centred on the point.</summary>
-        private static bool Draws(PlayerController player, GameObject camera, Vector3 point)
+        /// <summary>Whether the minimap's renderer, as the player's map cameras draw, draws an icon for the player centred on the point.</summary>
+        private static bool Draws(PlayerController player, Vector3 point)
         {
             object meshes = CabinetKit.Get<Array>(UnitySingleton<MinimapIconRenderer>.Instance, "batchedIconsMesh").GetValue(player.GetLocalPlayerid());
             return EngineLoop.RunUntil(() =>
             {
-                camera.SendMessage("OnPreCull");
                 List<Mesh> drawn = CabinetKit.Get<List<Mesh>>(meshes, "meshes").GetRange(0, CabinetKit.Get<int>(meshes, "activeMeshCount"));
                 // Each icon is a quad of four corners, centred on its point.
                 return drawn.Exists(mesh =>

@@ -42,6 +42,8 @@ namespace Game.Tests.Start
             placed[0].GetComponent<ActionEnterExitInteract>().RequestEnter(player);
             PlayerVehicleRoad driven = null;
             Assert.True(NetTest.Pump(() => (driven = Object.FindObjectsOfType<PlayerVehicleRoad>().FirstOrDefault(x => x.gameObject != placed[0] && x.networkObject != null && x.GetDriverPlayerController() == player))), string.Join("\n", session.errors));
+            // The driver's camera follows the car.
+            Assert.Same(driven.GetComponent<CameraFocusVehicle>(), player.GetCurrentCameraFocus());
             Rewired.Player input = player.GetPlayerControllerInputManager().GetRewiredPlayer();
             input.SetAxisStandIn("Acceleration", 1f);
             NetTest.PumpFrames(10);
