@@ -17,8 +17,9 @@ namespace emotitron.Compression
 
     /// <summary>
     /// Smallest-three encoding: 2 bits name the largest component, the other three are quantised
-    /// over [-1/sqrt2, 1/sqrt2] with (total - 2) / 3 bits each. The largest is rebuilt from unit
-    /// length and taken positive (q and -q are the same rotation).
+    /// over [-1/sqrt2, 1/sqrt2] with (total - 2) / 3 bits each, on a grid centred on zero (so an
+    /// unrotated quaternion comes back exact). The largest is rebuilt from unit length and taken
+    /// positive (q and -q are the same rotation).
     /// </summary>
     public partial class QuatCrusher
     {
@@ -66,7 +67,7 @@ namespace emotitron.Compression
             float sign = q[largest] < 0 ? -1f : 1f;
 
             BitIO.Write((ulong)largest, buffer, ref bitposition, 2);
-            ulong steps = (1UL << componentBits) - 1;
+            ulong half = (1UL << (componentBits - 1)) - 1;
             for (int i = 0; i < 4; i++)
             {
                 if (i == largest)
@@ -74,7 +75,7 @@ namespace emotitron.Compression
                 float v = q[i] * sign;
                 if (v < -Range) v = -Range;
                 if (v > Range) v = Range;
-                ulong c = (ulong)Math.Round((v + Range) / (2 * Range) * steps);
+                ulong c = (ulong)Math.Round(v / Range * half + half);
                 BitIO.Write(c, buffer, ref bitposition, componentBits);
             }
         }
@@ -82,7 +83,7 @@ namespace emotitron.Compression
         public Quaternion Read(byte[] buffer, ref int bitposition)
         {
             int largest = (int)BitIO.Read(buffer, ref bitposition, 2);
-            ulong steps = (1UL << componentBits) - 1;
+            ulong half = (1UL << (componentBits - 1)) - 1;
             float[] q = new float[4];
             float sum = 0;
             for (int i = 0; i < 4; i++)
@@ -90,7 +91,7 @@ namespace emotitron.Compression
                 if (i == largest)
                     continue;
                 ulong c = BitIO.Read(buffer, ref bitposition, componentBits);
-                q[i] = (float)c / steps * 2 * Range - Range;
+                q[i] = ((float)c - half) / half * Range;
                 sum += q[i] * q[i];
             }
             q[largest] = (float)Math.Sqrt(Math.Max(0, 1 - sum));

@@ -67,14 +67,27 @@ namespace Game.Tests.Networking
             return title;
         }
 
+        /// <summary>Every character this peer holds, by network id: where its body is and the name on its tag.</summary>
+        public static string Characters()
+        {
+            return string.Join(", ", UnityEngine.Object.FindObjectsOfType<PlayerCharacter>().Where(x => x.networkObject != null).OrderBy(x => x.networkObject.GetNetworkID())
+                .Select(x => "#" + x.networkObject.GetNetworkID() + " at " + x.GetPlayerPosition().ToString("F1") + " named " + NameOn(x)));
+        }
+
+        private static string NameOn(PlayerCharacter character)
+        {
+            return CabinetKit.Get<CharacterNameTag>(character, "characterNameTag")?.GetComponent<TMPro.TextMeshPro>().text;
+        }
+
         /// <summary>
         /// The client: joins through the main menu (first, when asked, at the address given, which
         /// fails: with the IP field left empty, or at a port nobody listens on, cancelled on the
         /// joining notice while it tries), reports what it sees (and the errors it logged) once the
         /// host's place has arrived with it (the arcade lobby's objects, or its own character on
-        /// the island) with every player's controller, then leaves when told to.
+        /// the island) with every player's controller and every character where the host has it,
+        /// then leaves when told to.
         /// </summary>
-        public static string RunClient(int port, string first, int players, Func<bool> leave, Action<string> seen)
+        public static string RunClient(int port, string first, int players, Func<string> hostCharacters, Func<bool> leave, Action<string> seen)
         {
             string data = Boot();
             if (first != null)
@@ -108,16 +121,17 @@ namespace Game.Tests.Networking
                 }
                 bool introDone = missions && missions.GetMission(intro) && !missions.IsMissionActive(intro);
                 bool arrived = lobby ? lobby.networkObject != null : own && own.GetPlayerCharacter() && introDone;
-                // Each controller knows its player's name and follows its character, which knows the controller.
+                // Each controller knows its player's name and follows its character, which knows the controller and shows the name on its tag.
                 int linked = controllers.Count(x => x.GetPlayerName() != null && x.GetPlayerCharacter() && x.GetPlayerCharacter().GetPlayerController() == x
-                    && x.GetPlayerTransform() == x.GetPlayerCharacter().GetPlayerTransform());
+                    && x.GetPlayerTransform() == x.GetPlayerCharacter().GetPlayerTransform() && NameOn(x.GetPlayerCharacter()) == x.GetPlayerName());
+                string characters = Characters(), host = hostCharacters();
                 // In the lobby, the host stood on a ready plate before the client came.
                 bool hostReady = controllers.Any(x => x is ArcadeLobbyPlayerController arcade && !x.IsLocal() && arcade.IsArcadePlayerReady());
                 saw = "scene " + SceneManager.GetActiveScene().path
                     + (lobby ? ", lobby " + arrived + ", host ready " + hostReady : ", character " + arrived)
                     + ", controllers " + controllers.Length + " (own " + controllers.Count(x => x.IsLocal()) + ", linked " + linked + ")"
-                    + ", game state " + gameState;
-                return arrived && controllers.Length == players && linked == players && gameState && (!lobby || hostReady);
+                    + ", game state " + gameState + ", characters " + (characters == host ? "as on the host" : characters + " (host: " + host + ")");
+                return arrived && controllers.Length == players && linked == players && gameState && (!lobby || hostReady) && characters == host;
             }, 20000);
             seen(saw + "; errors: " + string.Join(" | ", NetTest.Errors));
 
@@ -142,20 +156,23 @@ namespace Game.Tests.Networking
         {
             bool leave = false;
             string seen = null;
-            var client = NetTest.StartPeer(typeof(IpJoinSession), nameof(RunClient), (int)port, first, 2, (Func<bool>)(() => leave), (Action<string>)(x => seen = x));
+            // Where the host has each character, as the host's frames leave it.
+            string characters = Characters();
+            var client = NetTest.StartPeer(typeof(IpJoinSession), nameof(RunClient), (int)port, first, 2, (Func<string>)(() => characters), (Func<bool>)(() => leave), (Action<string>)(x => seen = x));
             HawkNetworkManager host = HawkNetworkManager.DefaultInstance;
             PlayerController Remote() => UnityEngine.Object.FindObjectsOfType<PlayerController>().FirstOrDefault(x => !x.IsLocal());
             // The client's controller reports to the host that its player has loaded.
-            Assert.True(NetTest.Pump(() => seen != null && Remote() && Remote().HasPlayerLoaded(), 60000), "host: players " + host.GetPlayers().Count + ", client: " + (client.IsCompleted ? client.Result : seen ?? "running"));
+            Assert.True(NetTest.Pump(() => (characters = Characters()) != null && seen != null && Remote() && Remote().HasPlayerLoaded(), 60000), "host: players " + host.GetPlayers().Count + ", client: " + (client.IsCompleted ? client.Result : seen ?? "running"));
             Assert.Equal(expected, seen);
-            // The client's character stays with it on the host.
+            // The client's character stays with it on the host, with its name on its tag.
             NetTest.PumpFrames(120);
             Assert.True(Remote().GetPlayerCharacter(), "host: no character for the client");
+            Assert.Equal(Remote().GetPlayerName(), NameOn(Remote().GetPlayerCharacter()));
             string laterSeen = null;
-            var later = laterExpected == null ? null : NetTest.StartPeer(typeof(IpJoinSession), nameof(RunClient), (int)port, null, 3, (Func<bool>)(() => leave), (Action<string>)(x => laterSeen = x));
+            var later = laterExpected == null ? null : NetTest.StartPeer(typeof(IpJoinSession), nameof(RunClient), (int)port, null, 3, (Func<string>)(() => characters), (Func<bool>)(() => leave), (Action<string>)(x => laterSeen = x));
             if (later != null)
             {
-                Assert.True(NetTest.Pump(() => laterSeen != null || later.IsCompleted, 60000), "later client: running");
+                Assert.True(NetTest.Pump(() => (characters = Characters()) != null && (laterSeen != null || later.IsCompleted), 60000), "later client: running");
                 Assert.Equal(laterExpected, laterSeen ?? later.Result);
             }
 
@@ -195,7 +212,7 @@ namespace Game.Tests.Networking
             NetTest.PumpFrames(60);
             Game.Tests.Arcade.ArcadeLobbyTests.StandOnPlate(0, player);
             Assert.True(NetTest.Pump(() => ((ArcadeLobbyPlayerController)player).IsArcadePlayerReady(), 3000), "the host is not ready on its plate");
-            IpJoinSession.Visit(port, first, "scene " + lobbyScene + ", lobby True, host ready True, controllers 2 (own 1, linked 2), game state True; errors: ");
+            IpJoinSession.Visit(port, first, "scene " + lobbyScene + ", lobby True, host ready True, controllers 2 (own 1, linked 2), game state True, characters as on the host; errors: ");
             Directory.Delete(data, true);
         }
 
@@ -212,9 +229,10 @@ namespace Game.Tests.Networking
             MenuPlayer.Press("World-Canvas/Host");
             MenuPlayer.PickWorldAndPlayer();
             MenuPlayer.DeclineTutorial();
-            MenuPlayer.IslandPlayer(NetTest.Errors);
-            IpJoinSession.Visit(port, null, "scene " + Program.WobblyIslandScene + ", character True, controllers 2 (own 1, linked 2), game state True; errors: ",
-                "scene " + Program.WobblyIslandScene + ", character True, controllers 3 (own 1, linked 3), game state True; errors: ");
+            // The host's character moved as the engine's physics moves it: its hip's rigidbody.
+            MenuPlayer.IslandPlayer(NetTest.Errors).GetPlayerCharacter().GetHipRigidbody().position = new Vector3(12f, 1.5f, -7f);
+            IpJoinSession.Visit(port, null, "scene " + Program.WobblyIslandScene + ", character True, controllers 2 (own 1, linked 2), game state True, characters as on the host; errors: ",
+                "scene " + Program.WobblyIslandScene + ", character True, controllers 3 (own 1, linked 3), game state True, characters as on the host; errors: ");
             Directory.Delete(data, true);
         }
 
