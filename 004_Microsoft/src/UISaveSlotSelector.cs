@@ -31,8 +31,8 @@ public class UISaveSlotSelector : UIElement
             titleText.text = title;
         }
 
-        Refresh();
         Show();
+        Refresh();
     }
 
     public override void Hide()
@@ -67,6 +67,12 @@ public class UISaveSlotSelector : UIElement
                 }
             }, saveSlot);
         }
+
+        // Each world leads a pad up and down to its neighbours.
+        for (int i = 0; i < buttons.Count; i++)
+        {
+            buttons[i].SetNavigation(i > 0 ? buttons[i - 1].GetSelectable() : null, i + 1 < buttons.Count ? buttons[i + 1].GetSelectable() : null);
+        }
     }
 
     private void AddButton(int saveSlot, SaveSlotInfoData slotInfo)
@@ -84,7 +90,7 @@ public class UISaveSlotSelector : UIElement
 
         if (buttons.Count == 1)
         {
-            SetSelected(button.gameObject);
+            SetSelected(button.GetSelectable().gameObject);
         }
     }
 

@@ -47,7 +47,7 @@ namespace Game.Tests.Arcade
             List<string> errors = MenuPlayer.Boot(data);
             ArcadeLobbyPlayerController controller = HostLobby(errors);
 
-            // A second player picks up a pad, joins and picks a player of the world.
+            // A second player picks up a pad, joins and picks a player of the world with it: from the first down to the second.
             Rewired.Player second = Rewired.ReInput.players.GetPlayer(1);
             Rewired.Joystick pad = Rewired.ReInput.controllers.ConnectJoystickStandIn("Pad", Guid.NewGuid());
             second.controllers.AddController(pad, true);
@@ -57,7 +57,11 @@ namespace Game.Tests.Arcade
             second.SetButtonStandIn("UILocalPlayerJoin", false);
             UISavePlayerSelector selector = UnityEngine.Object.FindObjectOfType<UISavePlayerSelector>();
             Assert.True(EngineLoop.RunUntil(() => selector.IsShowing(), 60), "no player to pick: " + string.Join(" | ", errors));
-            MenuPlayer.Press(CabinetKit.Get<UISavePlayerSlot[]>(selector, "playerSlots")[1].GetComponent<Button>());
+            ConstantEventSystem shared = UnitySingleton<ConstantEventSystem>.Instance;
+            Assert.Equal("Player0", shared.GetSelected().name);
+            MenuPlayer.Push(second, "UIVertical", -1f);
+            Assert.Equal("Player1", shared.GetSelected().name);
+            MenuPlayer.Submit(second, shared);
             ArcadeLobbyPlayerController other = null;
             Assert.True(NetTest.Pump(() => (other = UnityEngine.Object.FindObjectsOfType<ArcadeLobbyPlayerController>().FirstOrDefault(x => x != controller)) && other.GetPlayerCharacter(), 10000), "no second player: " + string.Join(" | ", errors));
 

@@ -40,11 +40,21 @@ namespace Game.Tests.Start
         }
 
         /// <summary>The player presses a button and lets go.</summary>
-        public static void Tap(Rewired.Player input, string action)
+        public static void Tap(Rewired.Player input, string action) => Push(input, action, 1f);
+
+        /// <summary>The player presses submit on their pad once the selection takes it (shown and interactable).</summary>
+        public static void Submit(Rewired.Player input, PlayerEventSystem events)
         {
-            input.SetButtonStandIn(action, true);
+            Assert.True(EngineLoop.RunUntil(() => events.GetSelected() && events.GetSelected().GetComponent<Selectable>().IsInteractable(), 300), "nothing to submit");
+            Tap(input, "UISubmit");
+        }
+
+        /// <summary>The player pushes an axis one way (a pad's stick: 1 right or up, -1 left or down) and lets go.</summary>
+        public static void Push(Rewired.Player input, string action, float value)
+        {
+            input.SetAxisStandIn(action, value);
             EngineLoop.Run(2);
-            input.SetButtonStandIn(action, false);
+            input.SetAxisStandIn(action, 0f);
             EngineLoop.Run(1);
         }
 
@@ -136,6 +146,81 @@ namespace Game.Tests.Start
     {
         [Fact]
         public void PlayingSoloFromTheMainMenuReachesTheIslandAndExitingReturnsToTheMenu() => Isolated.Run(typeof(StartFlowTests), nameof(SoloOnTheIslandAndBack));
+
+        [Fact]
+        public void APlayerWithAPadAloneAnswersTheMenusToTheIslandAndTheIslandsScreens() => Isolated.Run(typeof(StartFlowTests), nameof(PadAlone));
+
+        private static void PadAlone()
+        {
+            string data = Path.Combine(Path.GetTempPath(), "start-pad-" + Guid.NewGuid().ToString("N"));
+            List<string> errors = MenuPlayer.Boot(data);
+            // The player picks up a pad, the one controller they play with.
+            Rewired.Player input = Rewired.ReInput.players.GetPlayer(0);
+            input.controllers.SetLastActiveControllerStandIn(Rewired.ReInput.controllers.ConnectJoystickStandIn("Pad", Guid.NewGuid()));
+            ConstantEventSystem shared = UnitySingleton<ConstantEventSystem>.Instance;
+
+            // The main menu's buttons are neighbours: from Play down to Arcade and back up.
+            Assert.True(EngineLoop.RunUntil(() => shared.GetSelected() && shared.GetSelected().name == "Play", 60));
+            MenuPlayer.Push(input, "UIVertical", -1f);
+            Assert.Equal("Arcade", shared.GetSelected().name);
+            MenuPlayer.Push(input, "UIVertical", 1f);
+
+            // Each menu starts on its first button: Play, Solo, the first world (a new one), the first player; the
+            // tutorial's prompt on Yes, from which the pad goes right to No.
+            foreach (string first in new[] { "Play", "Solo", "button", "Player0" })
+            {
+                Assert.True(EngineLoop.RunUntil(() => shared.GetSelected() && shared.GetSelected().name == first, 60), first + " is not selected but " + shared.GetSelected());
+                MenuPlayer.Submit(input, shared);
+            }
+            UIGenericPrompt prompt = CabinetKit.Get<UIGenericPrompt>(UIPromptsCanvas.Instance, "genericPrompt");
+            Assert.True(EngineLoop.RunUntil(() => prompt.IsShowing(), 60), "no tutorial prompt");
+            Assert.Equal("Yes", shared.GetSelected().GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+            MenuPlayer.Push(input, "UIHorizontal", 1f);
+            Assert.Equal("No", shared.GetSelected().GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+            MenuPlayer.Submit(input, shared);
+            PlayerController player = MenuPlayer.IslandPlayer(errors);
+            PlayerEventSystem own = player.GetPlayerBasedUI().GetPlayerEventSystem();
+            EngineLoop.Run(60);
+
+            // The jelly man offers his job: the pad starts on Accept and goes down to Decline.
+            JobDispensorActionInteract jellyMan = UnityEngine.Object.FindObjectOfType<JobDispensorActionInteract>();
+            UIJobInfo offer = player.GetPlayerBasedUI().GetUIJobCanvas().GetUIJobInfo();
+            MenuPlayer.Interact(player, jellyMan);
+            Assert.True(EngineLoop.RunUntil(() => offer.GetActiveJobInfo() && offer.GetActiveJobInfo().IsShowing(), 60), string.Join("\n", errors));
+            Assert.Equal("acceptJobButton", own.GetSelected().name);
+            MenuPlayer.Push(input, "UIVertical", -1f);
+            Assert.Equal("declineJobButton", own.GetSelected().name);
+            MenuPlayer.Submit(input, own);
+            Assert.True(EngineLoop.RunUntil(() => !offer.GetActiveJobInfo().IsShowing(), 60));
+            Assert.Null(player.GetPlayerControllerEmployment().GetActiveJob());
+
+            // Offered again, the player accepts; talking to him then asks whether to quit, which the pad answers No.
+            MenuPlayer.Interact(player, jellyMan);
+            Assert.True(EngineLoop.RunUntil(() => offer.GetActiveJobInfo().IsShowing(), 60), string.Join("\n", errors));
+            MenuPlayer.Submit(input, own);
+            Assert.True(EngineLoop.RunUntil(() => player.GetPlayerControllerEmployment().GetActiveJob(), 300), string.Join("\n", errors));
+            UIJobRequestQuit quit = player.GetPlayerBasedUI().GetComponentInChildren<UIJobRequestQuit>(true);
+            MenuPlayer.Interact(player, jellyMan);
+            Assert.True(EngineLoop.RunUntil(quit.IsShowing, 60), "no quit dialog: " + string.Join("\n", errors));
+            Assert.Equal("noButton", own.GetSelected().name);
+            MenuPlayer.Submit(input, own);
+            Assert.False(quit.IsShowing());
+            Assert.True(player.GetPlayerControllerEmployment().GetActiveJob());
+
+            // The pause menu starts on Resume; the pad goes down its buttons to Exit, which returns to the main menu.
+            MenuPlayer.Tap(input, "UIPause");
+            Assert.Equal("Resume", shared.GetSelected().name);
+            foreach (string option in new[] { "Respawn", "Map", "Options", "Controls", "Exit" })
+            {
+                MenuPlayer.Push(input, "UIVertical", -1f);
+                Assert.Equal(option, shared.GetSelected().name);
+            }
+            MenuPlayer.Submit(input, shared);
+            Assert.True(EngineLoop.RunUntil(() => SceneManager.GetActiveScene().path == Program.MainMenuScene && UnityEngine.Object.FindObjectOfType<UIMainMenu>() && UnityEngine.Object.FindObjectOfType<UIMainMenu>().IsShowing(), 600));
+            Assert.True(errors.Count == 0, string.Join("\n", errors));
+
+            Directory.Delete(data, true);
+        }
 
         private static void SoloOnTheIslandAndBack()
         {
