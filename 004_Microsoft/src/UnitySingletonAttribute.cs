@@ -4,8 +4,7 @@ using System;
 /// Says how UnitySingleton&lt;T&gt; gets hold of the one instance of T: found in the loaded scenes,
 /// loaded from a Resources prefab, created on a new GameObject, or waited for (placed in a scene or
 /// spawned over the network, then registered). The types are tried in one fixed order:
-/// find, then load, then create. An instance is kept across scene loads when destroyOnLoad is false
-/// or a persistent type is named.
+/// find, then load, then create. An instance is kept across scene loads when destroyOnLoad is false.
 /// </summary>
 [AttributeUsage(AttributeTargets.Class, Inherited = true, AllowMultiple = false)]
 public class UnitySingletonAttribute : Attribute
@@ -35,13 +34,13 @@ public class UnitySingletonAttribute : Attribute
         PrefabInstance,
         RootCanvasComponent,
 
-        // Found in the loaded scenes only, and kept across scene loads.
+        // Found in the loaded scenes only.
         Persistent,
-        // Found, loaded or created as Global, and kept across scene loads.
+        // Found, loaded or created as Global.
         PersistentBetweenScenes,
         PersistsBetweenScenes,
         DoNotDestroyOnLoad,
-        // Found in the loaded scenes, and kept across scene loads.
+        // Found in the loaded scenes only.
         StayAlwaysActive,
 
         // Placed in a scene or spawned over the network: found only, else waited for.
@@ -165,22 +164,6 @@ public class UnitySingletonAttribute : Attribute
 
     public bool KeepsAcrossSceneLoads()
     {
-        if (!destroyOnLoad)
-        {
-            return true;
-        }
-        foreach (Type type in singletonTypePriority)
-        {
-            switch (type)
-            {
-                case Type.Persistent:
-                case Type.PersistentBetweenScenes:
-                case Type.PersistsBetweenScenes:
-                case Type.DoNotDestroyOnLoad:
-                case Type.StayAlwaysActive:
-                    return true;
-            }
-        }
-        return false;
+        return !destroyOnLoad;
     }
 }

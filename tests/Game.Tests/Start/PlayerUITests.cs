@@ -17,7 +17,7 @@ namespace Game.Tests.Start
         public void AJobOfferedIsTakenByClickingItsAcceptButton() => Isolated.Run(typeof(PlayerUITests), nameof(JobOffer));
 
         [Fact]
-        public void AJobIsKeptOnNoAndQuitOnYesWhenThePlayerTalksToTheJobGiverAgain() => Isolated.Run(typeof(PlayerUITests), nameof(JobQuit));
+        public void AJobIsKeptOnNoAndQuitOnYesWhenThePlayerTalksToTheJobGiverAgainAndTheNextIslandsMinimapDrawsHimAfterLeavingDuringTheJob() => Isolated.Run(typeof(PlayerUITests), nameof(JobQuit));
 
         [Fact]
         public void TheRaceJobsCountdownIsShownAtItsStart() => Isolated.Run(typeof(PlayerUITests), nameof(RaceCountdown));
@@ -95,6 +95,18 @@ namespace Game.Tests.Start
             Assert.True(EngineLoop.RunUntil(quit.IsShowing, 60), "no quit dialog");
             MenuPlayer.Press(CabinetKit.Get<Button>(quit, "yesButton"));
             Assert.True(EngineLoop.RunUntil(() => !employment.GetActiveJob(), 300), string.Join("\n", errors));
+
+            // The player takes the job again and leaves to the main menu during it; on the island played again, the minimap draws the job giver's icon.
+            MenuPlayer.Interact(player, jellyMan);
+            Assert.True(EngineLoop.RunUntil(() => offer.GetActiveJobInfo().IsShowing(), 60), string.Join("\n", errors));
+            MenuPlayer.Press(CabinetKit.Get<Button>(offer.GetActiveJobInfo(), "acceptJobButton"));
+            Assert.True(EngineLoop.RunUntil(() => employment.GetActiveJob(), 300), string.Join("\n", errors));
+            MenuPlayer.ExitToMenu(player);
+            MenuPlayer.Press("MainMenu-Canvas/MainMenu/Content/Play");
+            MenuPlayer.Press("World-Canvas/Solo");
+            MenuPlayer.PickWorldAndPlayer();
+            PlayerController again = MenuPlayer.IslandPlayer(errors);
+            Assert.True(Draws(again, UnityEngine.Object.FindObjectOfType<GenericJobDispensor>().transform.position), "the second island's minimap does not draw the job giver's icon");
         });
 
         private static void RaceCountdown() => OnTheIsland((player, errors) =>
