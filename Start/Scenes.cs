@@ -350,12 +350,12 @@ public static partial class Program
         SetField(gamemode, "modPlayerCharacterPrefab", character);
         SetField(gamemode, "spawnPoint", Part(gamemode.gameObject, "Spawn").AddComponent<ModPlayerCharacterSpawnPoint>());
 
-        // The day-night cycle and weather, with their sandbox menus: noon, and the rain.
+        // The day-night cycle and weather, with their sandbox menus: noon and midnight (90 and 270 of the cycle's 360), and each weather.
         GameObject world = DayNightCycleObject(roots, typeof(DayNightCycleSandboxMenu), typeof(WeatherSystemSandboxMenu));
-        Weathers(world);
+        WeatherData[] weathers = Weathers(world);
         SetField(world.GetComponent<WeatherSystem>(), "bAuto", false);
-        SetField(world.GetComponent<DayNightCycleSandboxMenu>(), "menuDatas", new[] { new DayNightCycleSandboxMenuData { title = new LocalizedString("Sandbox", "Noon"), timeOfDay = 180f } });
-        SetField(world.GetComponent<WeatherSystemSandboxMenu>(), "menuDatas", new[] { new WeatherSystemSandboxMenuData { title = new LocalizedString("Sandbox", "Rain"), weatherIndex = 1 } });
+        SetField(world.GetComponent<DayNightCycleSandboxMenu>(), "menuDatas", new[] { new DayNightCycleSandboxMenuData { title = new LocalizedString("Sandbox", "Noon"), timeOfDay = 90f }, new DayNightCycleSandboxMenuData { title = new LocalizedString("Sandbox", "Midnight"), timeOfDay = 270f } });
+        SetField(world.GetComponent<WeatherSystemSandboxMenu>(), "menuDatas", Array.ConvertAll(weathers, x => new WeatherSystemSandboxMenuData { title = new LocalizedString("Sandbox", x.data.name), weatherIndex = Array.IndexOf(weathers, x) }));
         return roots;
     }
 

@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 
 /// <summary>
 /// Lists the save worlds (slots 1 to Max_Save_Slots) as buttons, optionally with the empty ones;
-/// picking one loads (or, for an empty one, creates) the slot and hands it to the caller.
+/// picking one loads (or, for an empty one, creates) the slot and hands it to the caller. It belongs to the
+/// screen whose button opened it: it closes with that screen, and UICancel closes it back to that button.
 /// </summary>
-public class UISaveSlotSelector : UIElement
+public class UISaveSlotSelector : UIElement, ICancelHandler
 {
     [SerializeField] private UISaveSlotButton saveSlotButtonPrefab;
     [SerializeField] private Transform buttonsParent;
@@ -19,6 +21,7 @@ public class UISaveSlotSelector : UIElement
     private Action<SaveSlotInfoData> onLoaded;
     private bool bShowEmptySlots;
     private string emptyTitle;
+    private GameObject opener;
 
     public void Show(Action<SaveSlotInfoData> onLoaded, string title, bool bShowEmptySlots, string emptyTitle = null)
     {
@@ -31,8 +34,32 @@ public class UISaveSlotSelector : UIElement
             titleText.text = title;
         }
 
+        // The shown button it is opened from (shown again from the hidden player list, it keeps its opener).
+        GameObject selected = GetSelected();
+        if (selected && selected.activeInHierarchy && !selected.transform.IsChildOf(transform))
+        {
+            opener = selected;
+        }
+
         Show();
         Refresh();
+    }
+
+    private void Update()
+    {
+        if (opener && !opener.activeInHierarchy)
+        {
+            Hide();
+        }
+    }
+
+    public void OnCancel(BaseEventData eventData)
+    {
+        Hide();
+        if (opener)
+        {
+            SetSelected(opener);
+        }
     }
 
     public override void Hide()

@@ -55,7 +55,7 @@ namespace UnityEngine
             return condition();
         }
 
-        /// <summary>One frame: scene loads, fixed steps, Start, Update, Invoke, coroutines, the animators, LateUpdate, the camera canvases' layout, the cameras' render callbacks, end of frame, destroys.</summary>
+        /// <summary>One frame: scene loads, fixed steps, Start, Update, Invoke, coroutines, the animators, LateUpdate, the camera canvases' layout, the layout groups', the cameras' render callbacks, end of frame, destroys.</summary>
         public static void Step(float deltaTime = DefaultDeltaTime)
         {
             Time.BeginFrame(deltaTime);
@@ -79,6 +79,7 @@ namespace UnityEngine
             Animator.UpdateAll();
             ForEachRunning("LateUpdate");
             Canvas.LayOutCameraCanvases();
+            UI.LayoutGroup.LayOutAll();
             // Each enabled camera renders, by depth: its running behaviours hear it cull and render.
             foreach (Camera camera in Camera.allCameras)
                 foreach (string message in new[] { "OnPreCull", "OnPreRender", "OnPostRender" })

@@ -38,10 +38,10 @@ namespace Game.Tests.Sandbox
                 Assert.Equal(2, SandboxUI.IconButtons(canvas).Count);
                 SandboxUI.Back(canvas);
                 SandboxUI.Choose(canvas, "Time of day");
-                Assert.Equal(new[] { "Noon" }, SandboxUI.Entries(canvas));
+                Assert.Equal(new[] { "Noon", "Midnight" }, SandboxUI.Entries(canvas));
                 SandboxUI.Back(canvas);
                 SandboxUI.Choose(canvas, "Weather");
-                Assert.Equal(new[] { "Rain" }, SandboxUI.Entries(canvas));
+                Assert.Equal(new[] { "Clear", "Rain" }, SandboxUI.Entries(canvas));
                 SandboxUI.Back(canvas);
 
                 // Back from the main page closes the menu and gives gameplay input back.

@@ -54,13 +54,16 @@ namespace Game.Tests.Sandbox
 
                 SandboxUI.Press(canvas, "SandboxMenu");
                 SandboxUI.Choose(canvas, "Time of day");
-                SandboxUI.Choose(canvas, "Noon");
-                Assert.InRange(rig.dayNightCycle.GetTimeOfDay(), SandboxRig.TimeOfDayNoon, SandboxRig.TimeOfDayNoon + 1f);
+                SandboxUI.Choose(canvas, "Midnight");
+                Assert.InRange(rig.dayNightCycle.GetTimeOfDay(), SandboxRig.TimeOfDayMidnight, SandboxRig.TimeOfDayMidnight + 1f);
 
                 SandboxUI.Back(canvas);
                 SandboxUI.Choose(canvas, "Weather");
                 SandboxUI.Choose(canvas, "Rain");
                 Assert.Same(rig.weatherSystem.GetWeatherDataByIndex(SandboxRig.RainIndex), rig.weatherSystem.GetCurrentWeatherData());
+                // Clear brings the clear weather back.
+                SandboxUI.Choose(canvas, "Clear");
+                Assert.Same(rig.weatherSystem.GetWeatherDataByIndex(0), rig.weatherSystem.GetCurrentWeatherData());
             }
         }
 
@@ -86,7 +89,7 @@ namespace Game.Tests.Sandbox
                 clientManager.ClientIncreasePlayerJump(clientPlayer, characterOnClient, 0.5f);
                 // The host's world menus, asked with the client's controller.
                 ModdablePlayerController clientPlayerOnHost = rig.ClientPlayerOnHost;
-                rig.dayNightCycle.GetComponent<DayNightCycleSandboxMenu>().ClientSetTimeOfDay(clientPlayerOnHost, SandboxRig.TimeOfDayNoon);
+                rig.dayNightCycle.GetComponent<DayNightCycleSandboxMenu>().ClientSetTimeOfDay(clientPlayerOnHost, SandboxRig.TimeOfDayMidnight);
                 rig.dayNightCycle.GetComponent<WeatherSystemSandboxMenu>().ClientSetWeatherIndex(clientPlayerOnHost, SandboxRig.RainIndex);
                 NetTest.PumpFrames(30);
 

@@ -27,7 +27,7 @@ namespace Game.Tests.Sandbox
     public sealed class SandboxRig : IDisposable
     {
         public const string SandboxManagerAddress = "Arcade/Sandbox/Prefabs/Manager/SandboxManager.prefab";
-        public const float TimeOfDayNoon = 180f;
+        public const float TimeOfDayMidnight = 270f;
         public const int RainIndex = 1;
 
         public LiteNetworkManager host;
@@ -213,6 +213,8 @@ namespace Game.Tests.Sandbox
                 { "Me", "Me" },
                 { "ClearAll", "Clear all" },
                 { "Noon", "Noon" },
+                { "Midnight", "Midnight" },
+                { "Clear", "Clear" },
                 { "Rain", "Rain" },
             };
             Locale locale = LocalizationSettings.AvailableLocales.GetLocale(new LocaleIdentifier("en"));

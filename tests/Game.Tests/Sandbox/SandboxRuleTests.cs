@@ -104,7 +104,7 @@ namespace Game.Tests.Sandbox
                 NetTest.PumpFrames(2);
                 Assert.Null(rig.CanvasOf(player));
 
-                rig.dayNightCycle.GetComponent<DayNightCycleSandboxMenu>().ClientSetTimeOfDay(player, SandboxRig.TimeOfDayNoon);
+                rig.dayNightCycle.GetComponent<DayNightCycleSandboxMenu>().ClientSetTimeOfDay(player, SandboxRig.TimeOfDayMidnight);
                 rig.dayNightCycle.GetComponent<WeatherSystemSandboxMenu>().ClientSetWeatherIndex(player, SandboxRig.RainIndex);
                 Assert.InRange(rig.dayNightCycle.GetTimeOfDay(), time, time + 1f);
                 Assert.Same(weather, rig.weatherSystem.GetCurrentWeatherData());

@@ -133,13 +133,16 @@ namespace Game.Tests.Start
             return player;
         }
 
-        /// <summary>A shop with its one seat and the display its customer sees.</summary>
-        private static GameObject Shop(System.Type shop, System.Type display)
+        /// <summary>A shop with its one seat and the display its customer sees, if it has one.</summary>
+        internal static GameObject Shop(System.Type shop, System.Type display = null)
         {
             GameObject prefab = SessionKit.NetworkPrefab("Game/Prefabs/Shops/" + shop.Name + ".prefab", shop);
             PlayerSeat seat = CabinetKit.Child(prefab, "Seat", Vector3.zero).AddComponent<PlayerSeat>();
             CabinetKit.Set(CabinetKit.Get<object>(prefab.GetComponent<ActionEnterExitInteract>(), "seatAllocation"), "playerSeats", new[] { seat });
-            CabinetKit.Set(prefab.GetComponent(shop), display == typeof(TelephoneBoxVehicleDisplay) ? "vehicleDisplayPrefab" : "displayPrefab", EngineLoop.NewPrefab(display.Name, display).GetComponent(display));
+            if (display != null)
+            {
+                CabinetKit.Set(prefab.GetComponent(shop), display == typeof(TelephoneBoxVehicleDisplay) ? "vehicleDisplayPrefab" : "displayPrefab", EngineLoop.NewPrefab(display.Name, display).GetComponent(display));
+            }
             return prefab;
         }
     }

@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Game.Tests.Cabinets;
 using UnityEngine;
+using UnityEngine.AddressableAssets;
 using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
 using UnityEngine.UI;
@@ -159,11 +161,40 @@ namespace Game.Tests.Start
             input.controllers.SetLastActiveControllerStandIn(Rewired.ReInput.controllers.ConnectJoystickStandIn("Pad", Guid.NewGuid()));
             ConstantEventSystem shared = UnitySingleton<ConstantEventSystem>.Instance;
 
-            // The main menu's buttons are neighbours: from Play down to Arcade and back up.
+            // The main menu's buttons are neighbours: from Play down to Arcade and Options, whose game page starts on its
+            // first row; the pad goes down every row and changes the last, and UICancel discards it, back on Play.
             Assert.True(EngineLoop.RunUntil(() => shared.GetSelected() && shared.GetSelected().name == "Play", 60));
             MenuPlayer.Push(input, "UIVertical", -1f);
             Assert.Equal("Arcade", shared.GetSelected().name);
-            MenuPlayer.Push(input, "UIVertical", 1f);
+            MenuPlayer.Push(input, "UIVertical", -1f);
+            MenuPlayer.Submit(input, shared);
+            UIOptionsMenuSettingSelection[] rows = UnitySingleton<UIOptionsCanvas>.Instance.transform.Find("UIOptionsGamePage/Layout").GetComponentsInChildren<UIOptionsMenuSettingSelection>();
+            Assert.Equal(7, rows.Length);
+            Assert.Same(rows[0].gameObject, shared.GetSelected());
+            foreach (UIOptionsMenuSettingSelection row in rows[1..])
+            {
+                MenuPlayer.Push(input, "UIVertical", -1f);
+                Assert.Same(row.gameObject, shared.GetSelected());
+            }
+            int distance = rows[^1].GetCurrentOption();
+            MenuPlayer.Push(input, "UIHorizontal", 1f);
+            Assert.NotEqual(distance, rows[^1].GetCurrentOption());
+            MenuPlayer.Tap(input, "UICancel");
+            Assert.True(EngineLoop.RunUntil(() => shared.GetSelected() && shared.GetSelected().name == "Play", 60));
+
+            // Solo opens the world list on its first world; UICancel closes it back to Solo, from which the pad goes down to Back.
+            MenuPlayer.Submit(input, shared);
+            MenuPlayer.Submit(input, shared);
+            Assert.True(EngineLoop.RunUntil(() => shared.GetSelected() && shared.GetSelected().name == "button", 60));
+            MenuPlayer.Tap(input, "UICancel");
+            Assert.False(UnityEngine.Object.FindObjectOfType<UISaveSlotSelector>(true).IsShowing());
+            Assert.Equal("Solo", shared.GetSelected().name);
+            foreach (string button in new[] { "Host", "Tutorial", "SearchGames", "Back" })
+            {
+                MenuPlayer.Push(input, "UIVertical", -1f);
+                Assert.Equal(button, shared.GetSelected().name);
+            }
+            MenuPlayer.Submit(input, shared);
 
             // Each menu starts on its first button: Play, Solo, the first world (a new one), the first player; the
             // tutorial's prompt on Yes, from which the pad goes right to No.
@@ -207,7 +238,71 @@ namespace Game.Tests.Start
             Assert.False(quit.IsShowing());
             Assert.True(player.GetPlayerControllerEmployment().GetActiveJob());
 
-            // The pause menu starts on Resume; the pad goes down its buttons to Exit, which returns to the main menu.
+            // The prop shop sells three props, the first chosen, which Buy starts on: the pad goes up from Buy to the third, picks it and buys it,
+            // which brings the third's prop (the only one with a prop).
+            GameObject prop = SessionKit.NetworkPrefab("Game/Prefabs/Props/Third.prefab", typeof(StaticObject));
+            var items = new AssetReferenceT<ShopPropItem>[3];
+            for (int i = 0; i < items.Length; i++)
+            {
+                ShopPropItem item = ScriptableObject.CreateInstance<ShopPropItem>();
+                item.propPrefabRef = i == 2 ? new AssetReference(prop.GetComponent<StaticObject>().GetAssetIdRaw()) : null;
+                items[i] = new AssetReferenceT<ShopPropItem>(Guid.NewGuid().ToString());
+                Addressables.Register(items[i].AssetGUID, item);
+            }
+            ShopPropCatalog catalog = ScriptableObject.CreateInstance<ShopPropCatalog>();
+            CabinetKit.Set(catalog, "propItemRefs", items);
+            GameObject propShop = ShopTests.Shop(typeof(PropShop));
+            CabinetKit.Set(propShop.GetComponent<PropShop>(), "propCatalog", catalog);
+            CabinetKit.Set(propShop.GetComponent<PropShop>(), "propSpawnPoint", propShop.transform);
+            CabinetSeat.Enter(CabinetSeat.Place(propShop), player);
+            Assert.True(EngineLoop.RunUntil(() => own.GetSelected() && own.GetSelected().name == "buyButton" && own.GetSelected().GetComponent<Button>().IsInteractable(), 60), string.Join("\n", errors));
+            MenuPlayer.Push(input, "UIVertical", 1f);
+            UIPropShopItemButton[] itemButtons = player.GetPlayerBasedUI().GetComponentsInChildren<UIPropShopItemButton>();
+            Assert.Same(itemButtons[2].gameObject, own.GetSelected());
+            MenuPlayer.Submit(input, own);
+            MenuPlayer.Push(input, "UIVertical", -1f);
+            Assert.Equal("buyButton", own.GetSelected().name);
+            MenuPlayer.Submit(input, own);
+            Assert.True(EngineLoop.RunUntil(() => UnityEngine.Object.FindObjectsOfType<StaticObject>().Any(x => x.networkObject != null && x.GetAssetIdRaw() == prop.GetComponent<StaticObject>().GetAssetIdRaw()), 300), string.Join("\n", errors));
+
+            // At the dye shop the pad goes down the dye screen's buttons to the hue's slider, and moves it.
+            GameObject dyeShop = ShopTests.Shop(typeof(DyeShop));
+            CabinetKit.Set(dyeShop.GetComponent<ActionEnterExitInteract>(), "cameraFocus", CabinetKit.Child(dyeShop, "Camera", new Vector3(0f, 1f, 3f)).AddComponent<CameraFocusLookAt>());
+            GameObject dye = CabinetSeat.Place(dyeShop);
+            CabinetSeat.Enter(dye, player);
+            UIPlayerBasedShopDyeClothes dyeScreen = player.GetPlayerBasedUI().GetComponentInChildren<UIPlayerBasedShopDyeClothes>(true);
+            Assert.True(EngineLoop.RunUntil(() => own.GetSelected() == dyeScreen.gameObject, 60), string.Join("\n", errors));
+            foreach (string button in new[] { "cancelButton", "buyButton", "hatButton", "topButton", "bottomButton", "lbButton", "rbButton", "defaultButton", "hueUISlider" })
+            {
+                MenuPlayer.Push(input, "UIVertical", -1f);
+                Assert.Equal(button, own.GetSelected().name);
+            }
+            Slider hue = CabinetKit.Get<Slider>(dyeScreen, "hueSlider");
+            float before = hue.value;
+            MenuPlayer.Push(input, "UIHorizontal", 1f);
+            Assert.True(hue.value > before, "the hue stays at " + before);
+            CabinetSeat.Exit(dye, player);
+
+            // The pause menu starts on Resume; the pad goes down its buttons to Controls, and on the remap list up to Discard
+            // and right to Controls, the controls screen, whose OK closes it.
+            MenuPlayer.Tap(input, "UIPause");
+            Assert.Equal("Resume", shared.GetSelected().name);
+            foreach (string option in new[] { "Respawn", "Map", "Options", "Controls" })
+            {
+                MenuPlayer.Push(input, "UIVertical", -1f);
+                Assert.Equal(option, shared.GetSelected().name);
+            }
+            MenuPlayer.Submit(input, shared);
+            foreach ((string action, string button) in new[] { ("UIVertical", "discardButton"), ("UIHorizontal", "Controls") })
+            {
+                MenuPlayer.Push(input, action, 1f);
+                Assert.Equal(button, shared.GetSelected().name);
+            }
+            MenuPlayer.Submit(input, shared);
+            Assert.Equal("okButton", shared.GetSelected().name);
+            MenuPlayer.Submit(input, shared);
+
+            // Paused again, the pad goes down to Exit, which returns to the main menu.
             MenuPlayer.Tap(input, "UIPause");
             Assert.Equal("Resume", shared.GetSelected().name);
             foreach (string option in new[] { "Respawn", "Map", "Options", "Controls", "Exit" })
@@ -235,8 +330,13 @@ namespace Game.Tests.Start
             Assert.Equal((true, false, false), Screens());
             MenuPlayer.Press("MainMenu-Canvas/MainMenu/Content/Play");
             Assert.Equal((false, true, false), Screens());
+            // Solo opens the world list, which closes with the play screen.
+            MenuPlayer.Press("World-Canvas/Solo");
+            UISaveSlotSelector worlds = UnityEngine.Object.FindObjectOfType<UISaveSlotSelector>();
+            Assert.True(worlds);
             MenuPlayer.Press("World-Canvas/Back");
             Assert.Equal((true, false, false), Screens());
+            Assert.False(worlds.IsShowing());
             MenuPlayer.Press("MainMenu-Canvas/MainMenu/Content/Arcade");
             Assert.Equal((false, false, true), Screens());
             MenuPlayer.Press("Arcade-Canvas/Back");
