@@ -615,7 +615,7 @@ public class ActionEnterExitInteract : BaseActionEnterExitInteract
         // Waits one frame before sending. This is where the updates are merged.
         yield return null;
         if(networkObject != null && networkObject.IsServer()) {
-            networkObject.SendRPC(RPC_CLIENT_VEHICLE_INFO_UPDATE, true, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), vehicleInfo.SerializeNonAlloc());
+            networkObject.SendRPC(RPC_CLIENT_VEHICLE_INFO_UPDATE, true, RPCRecievers.AllBuffered, HawkNetworkManager.DefaultInstance.GetTimestep(), vehicleInfo.SerializeNonAlloc());
         }
         serverSendInfoCoroutine = null;
     }
@@ -709,7 +709,7 @@ public class ActionEnterExitInteract : BaseActionEnterExitInteract
 
         this.bInteractable = bInteractable;
         if(networkObject != null) {
-            networkObject.SendRPC(RPC_CLIENT_INTERACTABLE, true, RPCRecievers.All, bInteractable, HawkNetworkManager.DefaultInstance.GetTimestep());
+            networkObject.SendRPC(RPC_CLIENT_INTERACTABLE, true, RPCRecievers.AllBuffered, bInteractable, HawkNetworkManager.DefaultInstance.GetTimestep());
         }
         else
         {

@@ -1,4 +1,4 @@
-// Stand-in for the TextMesh Pro package (TMPro.TMP_Text, TextMeshProUGUI, TextMeshPro, TMP_TextInfo, FontStyles): text held and reported; nothing laid out or drawn.
+// Stand-in for the TextMesh Pro package (TMPro.TMP_Text, TextMeshProUGUI, TextMeshPro with the MeshRenderer it requires, TMP_TextInfo, FontStyles): text held and reported; nothing laid out or drawn.
 using System;
 using System.Text;
 using UnityEngine;
@@ -220,6 +220,7 @@ namespace TMPro
     {
     }
 
+    [RequireComponent(typeof(MeshRenderer))]
     public partial class TextMeshPro : TMP_Text
     {
     }

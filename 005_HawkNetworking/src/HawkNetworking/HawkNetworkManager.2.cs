@@ -3243,8 +3243,10 @@ namespace HawkNetworking
         }
 
         /// <summary>
-        /// Iterates backwards so RemoveAt is safe. Spawns for another scene hash stay queued until
-        /// that scene is current, and spawns awaiting another object wait until it exists.
+        /// Spawns in the order the host sent them (the order it made them in), so that the buffered
+        /// RPCs an object gets as it is made find the objects made before it (a vehicle's riders).
+        /// Spawns for another scene hash stay queued until that scene is current, and spawns
+        /// awaiting another object wait until it exists.
         /// </summary>
         void UpdatePendSpawnedPrefabs()
         {
@@ -3253,7 +3255,7 @@ namespace HawkNetworking
                 return;
             }
 
-            for (int i = pendPrefabs.Count - 1; i >= 0; i--)
+            for (int i = 0; i < pendPrefabs.Count; i++)
             {
                 var data = pendPrefabs[i];
                 if (data.sceneHash == currentSceneHash)
@@ -3267,7 +3269,7 @@ namespace HawkNetworking
                     }
 
                     SpawnNetworkPrefabMessage(data);
-                    pendPrefabs.RemoveAt(i);
+                    pendPrefabs.RemoveAt(i--);
                 }
             }
         }

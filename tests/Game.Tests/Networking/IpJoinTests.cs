@@ -55,8 +55,8 @@ namespace Game.Tests.Networking
             }
         }
 
-        /// <summary>Waits for the prompt that tells of a failed join, clicks its one button and returns its title.</summary>
-        public static string FailedToConnect()
+        /// <summary>Waits for the prompt that tells of a failed join or a kick, clicks its one button and returns its title.</summary>
+        public static string OneButtonPrompt()
         {
             UIGenericPrompt prompt = CabinetKit.Get<UIGenericPrompt>(UIPromptsCanvas.Instance, "genericPrompt");
             Assert.True(NetTest.Pump(() => prompt.IsShowing(), 10000), "no prompt: " + string.Join(" | ", NetTest.Errors));
@@ -67,11 +67,39 @@ namespace Game.Tests.Networking
             return title;
         }
 
-        /// <summary>Every character this peer holds, by network id: where its body is and the name on its tag.</summary>
+        /// <summary>Every character this peer holds, by network id: where its body is, the name on its tag and the vehicle it drives.</summary>
         public static string Characters()
         {
             return string.Join(", ", UnityEngine.Object.FindObjectsOfType<PlayerCharacter>().Where(x => x.networkObject != null).OrderBy(x => x.networkObject.GetNetworkID())
-                .Select(x => "#" + x.networkObject.GetNetworkID() + " at " + x.GetPlayerPosition().ToString("F1") + " named " + NameOn(x)));
+                .Select(x => "#" + x.networkObject.GetNetworkID() + " at " + x.GetPlayerPosition().ToString("F1") + " named " + NameOn(x)
+                    + (Driven(x.GetPlayerController()) ? " driving #" + Driven(x.GetPlayerController()).networkObject.GetNetworkID() : "")));
+        }
+
+        /// <summary>The vehicle (an enter/exit action) that this peer has the player drive, if any.</summary>
+        private static ActionEnterExitInteract Driven(PlayerController player)
+        {
+            return UnityEngine.Object.FindObjectsOfType<ActionEnterExitInteract>().FirstOrDefault(x => player && x.networkObject != null && x.GetDriverController() == player);
+        }
+
+        /// <summary>
+        /// Runs a second's frames (a camera comes down from high above to its player first) and returns whose name tags
+        /// this peer's camera rendered in the last (a tag renders when its renderers are not forced off): its own
+        /// player's, and how many of the others'.
+        /// </summary>
+        public static string Tags()
+        {
+            string tags = null;
+            Action<GameplayCamera> rendered = camera =>
+            {
+                bool Shown(PlayerCharacter x) => CabinetKit.Get<CharacterNameTag>(x, "characterNameTag").GetComponentsInChildren<Renderer>().Any(y => !y.forceRenderingOff);
+                PlayerCharacter own = camera.GetPlayerController() ? camera.GetPlayerController().GetPlayerCharacter() : null;
+                PlayerCharacter[] others = UnityEngine.Object.FindObjectsOfType<PlayerCharacter>().Where(x => x != own).ToArray();
+                tags = "own tag " + (own && Shown(own) ? "shown" : "hidden") + ", others' shown " + others.Count(Shown) + " of " + others.Length;
+            };
+            GameplayCameraManager.Instance.onCameraPreRender.AddCallback(rendered);
+            NetTest.PumpFrames(60);
+            GameplayCameraManager.Instance.onCameraPreRender.RemoveCallback(rendered);
+            return tags;
         }
 
         private static string NameOn(PlayerCharacter character)
@@ -97,7 +125,7 @@ namespace Game.Tests.Networking
                 {
                     MenuPlayer.Press(UIPromptsCanvas.Instance.transform.Find("NetworkJoining/Cancel").GetComponent<Button>());
                 }
-                Assert.Equal("Failed to connect", FailedToConnect());
+                Assert.Equal("Failed to connect", OneButtonPrompt());
                 Assert.Equal(WobblyNetworkManager.ServerType.None, WobblyNetworkManager.Instance.GetServerType());
             }
             // A failed join saves the world (at most every 10 s): after the wrong port's tries it is saved with its answer.
@@ -121,9 +149,9 @@ namespace Game.Tests.Networking
                 }
                 bool introDone = missions && missions.GetMission(intro) && !missions.IsMissionActive(intro);
                 bool arrived = lobby ? lobby.networkObject != null : own && own.GetPlayerCharacter() && introDone;
-                // Each controller knows its player's name and follows its character, which knows the controller and shows the name on its tag.
+                // Each controller knows its player's name and follows its character (or the vehicle it drives), which knows the controller and shows the name on its tag.
                 int linked = controllers.Count(x => x.GetPlayerName() != null && x.GetPlayerCharacter() && x.GetPlayerCharacter().GetPlayerController() == x
-                    && x.GetPlayerTransform() == x.GetPlayerCharacter().GetPlayerTransform() && NameOn(x.GetPlayerCharacter()) == x.GetPlayerName());
+                    && x.GetPlayerTransform() == (Driven(x) ? Driven(x).transform : x.GetPlayerCharacter().GetPlayerTransform()) && NameOn(x.GetPlayerCharacter()) == x.GetPlayerName());
                 string characters = Characters(), host = hostCharacters();
                 // In the lobby, the host stood on a ready plate before the client came.
                 bool hostReady = controllers.Any(x => x is ArcadeLobbyPlayerController arcade && !x.IsLocal() && arcade.IsArcadePlayerReady());
@@ -133,26 +161,37 @@ namespace Game.Tests.Networking
                     + ", game state " + gameState + ", characters " + (characters == host ? "as on the host" : characters + " (host: " + host + ")");
                 return arrived && controllers.Length == players && linked == players && gameState && (!lobby || hostReady) && characters == host;
             }, 20000);
-            seen(saw + "; errors: " + string.Join(" | ", NetTest.Errors));
+            seen(saw + ", " + Tags() + "; errors: " + string.Join(" | ", NetTest.Errors));
 
-            while (!leave())
+            while (!leave() && WobblyNetworkManager.Instance.GetServerType() != WobblyNetworkManager.ServerType.None)
             {
                 EngineLoop.Step();
                 Thread.Sleep(1);
             }
-            WobblyNetworkManager.Instance.Disconnect();
-            NetTest.PumpFrames(10);
+            string result = "left";
+            if (leave())
+            {
+                WobblyNetworkManager.Instance.Disconnect();
+                NetTest.PumpFrames(10);
+            }
+            else
+            {
+                // Kicked: back on the main menu, where a prompt says so.
+                Assert.True(NetTest.Pump(() => SceneManager.GetActiveScene().path == Program.MainMenuScene && UnityEngine.Object.FindObjectOfType<UIMainMenu>() && UnityEngine.Object.FindObjectOfType<UIMainMenu>().IsShowing(), 10000), "not back on the main menu");
+                result = "kicked, told: " + OneButtonPrompt() + "; errors: " + string.Join(" | ", NetTest.Errors);
+            }
             Directory.Delete(data, true);
-            return "left";
+            return result;
         }
 
         /// <summary>
         /// The host's side of a client's visit: starts the client, waits until the client has seen
         /// the host's place and the host holds the client's loaded player, checks both, then lets
         /// the client leave and waits until it has gone. When a later client's sight is expected, a
-        /// second client joins once the first has its character and checks what it sees, then both leave.
+        /// second client joins once the first has its character and the host has done what it does
+        /// meanwhile, and checks what it sees; then the host kicks the first (see Kick) and the second leaves.
         /// </summary>
-        public static void Visit(ushort port, string first, string expected, string laterExpected = null)
+        public static void Visit(ushort port, string first, string expected, string laterExpected = null, Action meanwhile = null)
         {
             bool leave = false;
             string seen = null;
@@ -168,18 +207,58 @@ namespace Game.Tests.Networking
             NetTest.PumpFrames(120);
             Assert.True(Remote().GetPlayerCharacter(), "host: no character for the client");
             Assert.Equal(Remote().GetPlayerName(), NameOn(Remote().GetPlayerCharacter()));
+            Assert.Equal("own tag hidden, others' shown 1 of 1", Tags());
+            PlayerController visitor = Remote();
+            meanwhile?.Invoke();
             string laterSeen = null;
             var later = laterExpected == null ? null : NetTest.StartPeer(typeof(IpJoinSession), nameof(RunClient), (int)port, null, 3, (Func<string>)(() => characters), (Func<bool>)(() => leave), (Action<string>)(x => laterSeen = x));
             if (later != null)
             {
                 Assert.True(NetTest.Pump(() => (characters = Characters()) != null && (laterSeen != null || later.IsCompleted), 60000), "later client: running");
                 Assert.Equal(laterExpected, laterSeen ?? later.Result);
+                Kick(visitor);
+                Assert.True(NetTest.Pump(() => client.IsCompleted && host.GetPlayers().Count == 2, 10000), "the kicked client: " + (client.IsCompleted ? client.Result : "running"));
+                // The Multiplayer menu's players are the two left.
+                UIMultiplayerMenuPlayerButton[] buttons = CabinetKit.Get<UIMultiplayerMenuPlayerButton[]>(UnitySingleton<UIMultiplayerMenuCanvas>.Instance, "playerButtons");
+                Assert.Equal(2, UnitySingleton<GameInstance>.Instance.GetPlayerControllers().Count);
+                Assert.Equal(UnitySingleton<GameInstance>.Instance.GetPlayerControllers(), buttons.Where(x => x.transform.Find("playerButton").gameObject.activeSelf).Select(x => CabinetKit.Get<PlayerController>(x, "playerController")));
             }
 
             leave = true;
             Assert.True(NetTest.Pump(() => client.IsCompleted && (later == null || later.IsCompleted) && host.GetPlayers().Count == 1 && !Remote(), 10000));
-            Assert.Equal("left", client.Result);
+            // The kicked client is back on the main menu, told why.
+            Assert.Equal(later == null ? "left" : "kicked, told: Kicked; errors: ", client.Result);
             Assert.Empty(NetTest.Errors);
+        }
+
+        /// <summary>
+        /// The host, by pad, pauses (the pause menu lists each player by name), opens the Multiplayer menu, which
+        /// starts on the host's own player, goes down to the visitor's player, whose menu starts on Back, goes up to
+        /// Kick and presses it.
+        /// </summary>
+        private static void Kick(PlayerController visitor)
+        {
+            Rewired.Player input = UnitySingleton<GameInstance>.Instance.GetFirstLocalPlayerController().GetPlayerControllerInputManager().GetRewiredPlayer();
+            input.controllers.SetLastActiveControllerStandIn(Rewired.ReInput.controllers.ConnectJoystickStandIn("Pad", Guid.NewGuid()));
+            ConstantEventSystem shared = UnitySingleton<ConstantEventSystem>.Instance;
+            MenuPlayer.Tap(input, "UIPause");
+            Assert.Equal(UnitySingleton<GameInstance>.Instance.GetPlayerControllers().Select(x => x.GetPlayerName()),
+                UnitySingleton<UIPauseMenuCanvas>.Instance.GetComponentsInChildren<UIPauseMenuPlayerData>().Select(x => CabinetKit.Get<TMPro.TextMeshProUGUI>(x, "playerNameText").text));
+            foreach (string option in new[] { "Respawn", "Map", "MultiplayerMenu" })
+            {
+                MenuPlayer.Push(input, "UIVertical", -1f);
+                Assert.Equal(option, shared.GetSelected().name);
+            }
+            MenuPlayer.Submit(input, shared);
+            UIMultiplayerMenuPlayerButton Player() => shared.GetSelected().GetComponentInParent<UIMultiplayerMenuPlayerButton>();
+            Assert.Equal(UnitySingleton<GameInstance>.Instance.GetFirstLocalPlayerController(), CabinetKit.Get<PlayerController>(Player(), "playerController"));
+            MenuPlayer.Push(input, "UIVertical", -1f);
+            Assert.Equal(visitor, CabinetKit.Get<PlayerController>(Player(), "playerController"));
+            MenuPlayer.Submit(input, shared);
+            Assert.Equal("backButton", shared.GetSelected().name);
+            MenuPlayer.Push(input, "UIVertical", 1f);
+            Assert.Equal("kickButton", shared.GetSelected().name);
+            MenuPlayer.Submit(input, shared);
         }
     }
 
@@ -212,7 +291,7 @@ namespace Game.Tests.Networking
             NetTest.PumpFrames(60);
             Game.Tests.Arcade.ArcadeLobbyTests.StandOnPlate(0, player);
             Assert.True(NetTest.Pump(() => ((ArcadeLobbyPlayerController)player).IsArcadePlayerReady(), 3000), "the host is not ready on its plate");
-            IpJoinSession.Visit(port, first, "scene " + lobbyScene + ", lobby True, host ready True, controllers 2 (own 1, linked 2), game state True, characters as on the host; errors: ");
+            IpJoinSession.Visit(port, first, "scene " + lobbyScene + ", lobby True, host ready True, controllers 2 (own 1, linked 2), game state True, characters as on the host, own tag hidden, others' shown 1 of 1; errors: ");
             Directory.Delete(data, true);
         }
 
@@ -231,8 +310,18 @@ namespace Game.Tests.Networking
             MenuPlayer.DeclineTutorial();
             // The host's character moved as the engine's physics moves it: its hip's rigidbody.
             MenuPlayer.IslandPlayer(NetTest.Errors).GetPlayerCharacter().GetHipRigidbody().position = new Vector3(12f, 1.5f, -7f);
-            IpJoinSession.Visit(port, null, "scene " + Program.WobblyIslandScene + ", character True, controllers 2 (own 1, linked 2), game state True, characters as on the host; errors: ",
-                "scene " + Program.WobblyIslandScene + ", character True, controllers 3 (own 1, linked 3), game state True, characters as on the host; errors: ");
+            IpJoinSession.Visit(port, null, "scene " + Program.WobblyIslandScene + ", character True, controllers 2 (own 1, linked 2), game state True, characters as on the host, own tag hidden, others' shown 1 of 1; errors: ",
+                "scene " + Program.WobblyIslandScene + ", character True, controllers 3 (own 1, linked 3), game state True, characters as on the host, own tag hidden, others' shown 1 of 2; errors: ", () =>
+                {
+                    // Meanwhile the host gets into the car that the island's traffic brought onto its road, 30 m off the
+                    // players' start: beyond the 20 m within which the later client's camera shows the host's tag.
+                    PlayerController host = UnitySingleton<GameInstance>.Instance.GetFirstLocalPlayerController();
+                    PlayerNPCVehicle driver = null;
+                    PlayerVehicleRoad car = null;
+                    Assert.True(NetTest.Pump(() => (driver = UnityEngine.Object.FindObjectOfType<PlayerNPCVehicle>()) && driver.GetActiveSeat() && (car = driver.GetActiveSeat().GetComponentInParent<PlayerVehicleRoad>()), 20000), "no traffic");
+                    MenuPlayer.Interact(host, car.GetComponent<ActionEnterExitInteract>());
+                    Assert.True(NetTest.Pump(() => car.GetDriverPlayerController() == host), "the host is not driving");
+                });
             Directory.Delete(data, true);
         }
 
