@@ -86,7 +86,7 @@ public class PlayerVehicleCustomizeColour : PlayerVehicleCustomize
 
     public void SetPrimaryColour(Color color, bool bServerReplicate = true)
     {
-        // Colour intensity is normalised to 1, and alpha always comes from the default colour,
+        // Colour intensity is brought down to 1 (HDR), and alpha always comes from the default colour,
         // never from the input.
         UnityExtensions.SetColorHDR(ref color, 1f);
         color.a = defaultPrimaryColor.a;

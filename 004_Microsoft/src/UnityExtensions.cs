@@ -70,11 +70,11 @@ public static class UnityExtensions
         return null;
     }
 
-    /// <summary>Scales the colour's RGB so its brightest channel equals intensity; alpha is kept.</summary>
+    /// <summary>Brings a colour brighter than intensity (HDR) down until its brightest channel equals intensity; a colour within it, and alpha, are kept.</summary>
     public static void SetColorHDR(ref Color color, float intensity)
     {
         float max = Mathf.Max(color.r, Mathf.Max(color.g, color.b));
-        if (max <= 0f)
+        if (max <= intensity)
         {
             return;
         }

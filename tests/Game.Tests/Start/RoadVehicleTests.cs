@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Game.Tests.Start
 {
-    /// <summary>The start's road vehicles on the island: a placed car driven, crashed and repaired, and the island's traffic car taken from its driver.</summary>
+    /// <summary>The start's road vehicles on the island: a placed car driven, crashed and repaired, and the island's traffic car, in a random colour, taken from its driver.</summary>
     public class RoadVehicleTests
     {
         [Fact]
@@ -94,6 +94,9 @@ namespace Game.Tests.Start
             Assert.NotEqual(0, UnitySingleton<TrafficManager>.Instance.GetTrafficCount());
             CharacterCustomize clothes = driver.GetComponent<CharacterCustomize>();
             Assert.True(clothes.GetClothingHat() && clothes.GetClothingTop());
+            // Its paint is a random colour: full saturation, brightness at least 0.7.
+            Color.RGBToHSV(trafficCar.GetComponent<PlayerVehicleCustomizeColour>().GetPrimaryColour(), out _, out float saturation, out float brightness);
+            Assert.True(saturation > 0.99f && brightness >= 0.7f, "the traffic car's colour is " + trafficCar.GetComponent<PlayerVehicleCustomizeColour>().GetPrimaryColour());
 
             // The player takes the car: the driver is thrown out as a ragdoll in the driver's clothes.
             CabinetSeat.Enter(trafficCar.gameObject, player);
