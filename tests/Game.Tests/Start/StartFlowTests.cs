@@ -161,24 +161,27 @@ namespace Game.Tests.Start
             input.controllers.SetLastActiveControllerStandIn(Rewired.ReInput.controllers.ConnectJoystickStandIn("Pad", Guid.NewGuid()));
             ConstantEventSystem shared = UnitySingleton<ConstantEventSystem>.Instance;
 
-            // The main menu's buttons are neighbours: from Play down to Arcade and Options, whose game page starts on its
-            // first row; the pad goes down every row and changes the last, and UICancel discards it, back on Play.
+            // The main menu's buttons are neighbours: from Play down to Arcade and Options; RB twice shows its longest page,
+            // graphics, on its first row (of 15: SMAA quality shows with SMAA); the pad goes down every row and changes the last,
+            // and UICancel discards it, back on Play.
             Assert.True(EngineLoop.RunUntil(() => shared.GetSelected() && shared.GetSelected().name == "Play", 60));
             MenuPlayer.Push(input, "UIVertical", -1f);
             Assert.Equal("Arcade", shared.GetSelected().name);
             MenuPlayer.Push(input, "UIVertical", -1f);
             MenuPlayer.Submit(input, shared);
-            UIOptionsMenuSettingSelection[] rows = UnitySingleton<UIOptionsCanvas>.Instance.transform.Find("UIOptionsGamePage/Layout").GetComponentsInChildren<UIOptionsMenuSettingSelection>();
-            Assert.Equal(7, rows.Length);
+            MenuPlayer.Tap(input, "UIRB");
+            MenuPlayer.Tap(input, "UIRB");
+            UIOptionsMenuSettingBase[] rows = UnitySingleton<UIOptionsCanvas>.Instance.transform.Find("UIOptionsGraphicsPage/Layout").GetComponentsInChildren<UIOptionsMenuSettingBase>();
+            Assert.Equal(15, rows.Length);
             Assert.Same(rows[0].gameObject, shared.GetSelected());
-            foreach (UIOptionsMenuSettingSelection row in rows[1..])
+            foreach (UIOptionsMenuSettingBase row in rows[1..])
             {
                 MenuPlayer.Push(input, "UIVertical", -1f);
                 Assert.Same(row.gameObject, shared.GetSelected());
             }
-            int distance = rows[^1].GetCurrentOption();
+            float contrast = ((UIOptionsMenuSettingSlider)rows[^1]).GetCurrentOption();
             MenuPlayer.Push(input, "UIHorizontal", 1f);
-            Assert.NotEqual(distance, rows[^1].GetCurrentOption());
+            Assert.NotEqual(contrast, ((UIOptionsMenuSettingSlider)rows[^1]).GetCurrentOption());
             MenuPlayer.Tap(input, "UICancel");
             Assert.True(EngineLoop.RunUntil(() => shared.GetSelected() && shared.GetSelected().name == "Play", 60));
 
