@@ -14,6 +14,12 @@ namespace UnityEngine
     [RequireComponent(typeof(RectTransform))]
     public sealed partial class Canvas : Behaviour
     {
+        public delegate void WillRenderCanvases();
+
+        // A field-like event, as the engine's: its private static backing field of the same name is what a caller
+        // reads by reflection. Nothing is drawn, so nothing raises it.
+        public static event WillRenderCanvases willRenderCanvases;
+
         public RenderMode renderMode { get; set; }
         public Camera worldCamera { get; set; }
         public float planeDistance { get; set; } = 100f;

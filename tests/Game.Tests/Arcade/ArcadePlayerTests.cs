@@ -104,6 +104,12 @@ namespace Game.Tests.Arcade
                 return racers.Count == 2 && racers.TrueForAll(x => x is WobbleRunPlayerController && x.GetPlayerControllerRaw().GetPlayerCharacter());
             }, 10000), string.Join("\n", session.errors));
             Assert.Contains(racers, x => x.GetPlayerControllerRaw().GetLocalPlayerid() == 1 && x.GetPlayerControllerRaw().IsLocal());
+            // The first player pauses: the pause menu lists both, each with their own picture; and resumes.
+            List<PlayerController> players = UnitySingleton<GameInstance>.Instance.GetPlayerControllers();
+            MenuPlayer.Tap(UnitySingleton<GameInstance>.Instance.GetFirstLocalPlayerController().GetPlayerControllerInputManager().GetRewiredPlayer(), "UIPause");
+            Assert.Equal(2, players.Select(IpJoinSession.Portrait).Distinct().Count());
+            Assert.Equal(players.Select(IpJoinSession.Portrait), UnitySingleton<UIPauseMenuCanvas>.Instance.GetComponentsInChildren<UIPauseMenuPlayerData>().Select(x => CabinetKit.Get<RawImage>(x, "playerIconImage").texture));
+            MenuPlayer.Press(UnitySingleton<UIPauseMenuCanvas>.Instance.transform.Find("Resume").GetComponent<Button>());
 
             // Both race from the intro to the finish, then the podium and the host's question of playing again.
             Assert.True(NetTest.Pump(() => racers.TrueForAll(x => ((WobbleRunPlayerController)x).GetControllerStopWatch().GetDuration() > 0), 15000), string.Join("\n", session.errors));

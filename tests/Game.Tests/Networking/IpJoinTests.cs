@@ -102,6 +102,26 @@ namespace Game.Tests.Networking
             return tags;
         }
 
+        /// <summary>The picture of the player's character: its portrait camera's render texture.</summary>
+        internal static Texture Portrait(PlayerController player)
+        {
+            return player.GetPlayerCharacter().GetPlayerRenderTextureCamera().GetRenderTexture();
+        }
+
+        /// <summary>
+        /// The pictures over the players on this peer's gameplay canvas: how many of the others have one holding their portrait,
+        /// and whether one shows over its own player.
+        /// </summary>
+        private static string Pictures()
+        {
+            PlayerController own = UnityEngine.Object.FindObjectsOfType<PlayerController>().First(x => x.IsLocal());
+            var pictures = CabinetKit.Get<UIPlayerBasedGameplayPlayerCharacterCamManager>(own.GetPlayerBasedUI().GetUIGameplayCanvas(), "characterCamManager");
+            PlayerCharacter[] others = UnityEngine.Object.FindObjectsOfType<PlayerCharacter>().Where(x => x != own.GetPlayerCharacter()).ToArray();
+            bool Over(PlayerCharacter x) => pictures.GetCharacterCam(x) && CabinetKit.Get<RawImage>(pictures.GetCharacterCam(x), "rawImage").texture == Portrait(x.GetPlayerController());
+            bool Shown(PlayerCharacter x) => pictures.GetCharacterCam(x) && CabinetKit.Get<RectTransform>(pictures.GetCharacterCam(x), "playerUI").gameObject.activeInHierarchy;
+            return "others' pictures " + others.Count(Over) + " of " + others.Length + ", own picture " + (Shown(own.GetPlayerCharacter()) ? "shown" : "hidden");
+        }
+
         private static string NameOn(PlayerCharacter character)
         {
             return CabinetKit.Get<CharacterNameTag>(character, "characterNameTag")?.GetComponent<TMPro.TextMeshPro>().text;
@@ -161,7 +181,7 @@ namespace Game.Tests.Networking
                     + ", game state " + gameState + ", characters " + (characters == host ? "as on the host" : characters + " (host: " + host + ")");
                 return arrived && controllers.Length == players && linked == players && gameState && (!lobby || hostReady) && characters == host;
             }, 20000);
-            seen(saw + ", " + Tags() + "; errors: " + string.Join(" | ", NetTest.Errors));
+            seen(saw + ", " + Tags() + ", " + Pictures() + "; errors: " + string.Join(" | ", NetTest.Errors));
 
             while (!leave() && WobblyNetworkManager.Instance.GetServerType() != WobblyNetworkManager.ServerType.None)
             {
@@ -232,9 +252,9 @@ namespace Game.Tests.Networking
         }
 
         /// <summary>
-        /// The host, by pad, pauses (the pause menu lists each player by name), opens the Multiplayer menu, which
-        /// starts on the host's own player, goes down to the visitor's player, whose menu starts on Back, goes up to
-        /// Kick and presses it.
+        /// The host, by pad, pauses (the pause menu lists each player by name and picture, a picture of their own),
+        /// opens the Multiplayer menu, which starts on the host's own player (a button per player with their picture),
+        /// goes down to the visitor's player, whose menu (with their picture) starts on Back, goes up to Kick and presses it.
         /// </summary>
         private static void Kick(PlayerController visitor)
         {
@@ -242,20 +262,27 @@ namespace Game.Tests.Networking
             input.controllers.SetLastActiveControllerStandIn(Rewired.ReInput.controllers.ConnectJoystickStandIn("Pad", Guid.NewGuid()));
             ConstantEventSystem shared = UnitySingleton<ConstantEventSystem>.Instance;
             MenuPlayer.Tap(input, "UIPause");
-            Assert.Equal(UnitySingleton<GameInstance>.Instance.GetPlayerControllers().Select(x => x.GetPlayerName()),
-                UnitySingleton<UIPauseMenuCanvas>.Instance.GetComponentsInChildren<UIPauseMenuPlayerData>().Select(x => CabinetKit.Get<TMPro.TextMeshProUGUI>(x, "playerNameText").text));
+            List<PlayerController> players = UnitySingleton<GameInstance>.Instance.GetPlayerControllers();
+            UIPauseMenuPlayerData[] rows = UnitySingleton<UIPauseMenuCanvas>.Instance.GetComponentsInChildren<UIPauseMenuPlayerData>();
+            Assert.Equal(players.Select(x => x.GetPlayerName()), rows.Select(x => CabinetKit.Get<TMPro.TextMeshProUGUI>(x, "playerNameText").text));
+            Assert.Equal(players.Count, players.Select(Portrait).Distinct().Count());
+            Assert.Equal(players.Select(Portrait), rows.Select(x => CabinetKit.Get<RawImage>(x, "playerIconImage").texture));
             foreach (string option in new[] { "Respawn", "Map", "MultiplayerMenu" })
             {
                 MenuPlayer.Push(input, "UIVertical", -1f);
                 Assert.Equal(option, shared.GetSelected().name);
             }
             MenuPlayer.Submit(input, shared);
+            UIMultiplayerMenuCanvas menu = UnitySingleton<UIMultiplayerMenuCanvas>.Instance;
+            Assert.Equal(players.Select(Portrait), CabinetKit.Get<UIMultiplayerMenuPlayerButton[]>(menu, "playerButtons").Where(x => x.transform.Find("playerButton").gameObject.activeSelf)
+                .Select(x => CabinetKit.Get<RawImage>(x, "playerRenderImage").texture));
             UIMultiplayerMenuPlayerButton Player() => shared.GetSelected().GetComponentInParent<UIMultiplayerMenuPlayerButton>();
             Assert.Equal(UnitySingleton<GameInstance>.Instance.GetFirstLocalPlayerController(), CabinetKit.Get<PlayerController>(Player(), "playerController"));
             MenuPlayer.Push(input, "UIVertical", -1f);
             Assert.Equal(visitor, CabinetKit.Get<PlayerController>(Player(), "playerController"));
             MenuPlayer.Submit(input, shared);
             Assert.Equal("backButton", shared.GetSelected().name);
+            Assert.Same(Portrait(visitor), CabinetKit.Get<RawImage>(CabinetKit.Get<UIMultiplayerMenuPlayerMenu>(menu, "playerMenu"), "playerImage").texture);
             MenuPlayer.Push(input, "UIVertical", 1f);
             Assert.Equal("kickButton", shared.GetSelected().name);
             MenuPlayer.Submit(input, shared);
@@ -291,7 +318,7 @@ namespace Game.Tests.Networking
             NetTest.PumpFrames(60);
             Game.Tests.Arcade.ArcadeLobbyTests.StandOnPlate(0, player);
             Assert.True(NetTest.Pump(() => ((ArcadeLobbyPlayerController)player).IsArcadePlayerReady(), 3000), "the host is not ready on its plate");
-            IpJoinSession.Visit(port, first, "scene " + lobbyScene + ", lobby True, host ready True, controllers 2 (own 1, linked 2), game state True, characters as on the host, own tag hidden, others' shown 1 of 1; errors: ");
+            IpJoinSession.Visit(port, first, "scene " + lobbyScene + ", lobby True, host ready True, controllers 2 (own 1, linked 2), game state True, characters as on the host, own tag hidden, others' shown 1 of 1, others' pictures 1 of 1, own picture hidden; errors: ");
             Directory.Delete(data, true);
         }
 
@@ -310,8 +337,8 @@ namespace Game.Tests.Networking
             MenuPlayer.DeclineTutorial();
             // The host's character moved as the engine's physics moves it: its hip's rigidbody.
             MenuPlayer.IslandPlayer(NetTest.Errors).GetPlayerCharacter().GetHipRigidbody().position = new Vector3(12f, 1.5f, -7f);
-            IpJoinSession.Visit(port, null, "scene " + Program.WobblyIslandScene + ", character True, controllers 2 (own 1, linked 2), game state True, characters as on the host, own tag hidden, others' shown 1 of 1; errors: ",
-                "scene " + Program.WobblyIslandScene + ", character True, controllers 3 (own 1, linked 3), game state True, characters as on the host, own tag hidden, others' shown 1 of 2; errors: ", () =>
+            IpJoinSession.Visit(port, null, "scene " + Program.WobblyIslandScene + ", character True, controllers 2 (own 1, linked 2), game state True, characters as on the host, own tag hidden, others' shown 1 of 1, others' pictures 1 of 1, own picture hidden; errors: ",
+                "scene " + Program.WobblyIslandScene + ", character True, controllers 3 (own 1, linked 3), game state True, characters as on the host, own tag hidden, others' shown 1 of 2, others' pictures 2 of 2, own picture hidden; errors: ", () =>
                 {
                     // Meanwhile the host gets into the car that the island's traffic brought onto its road, 30 m off the
                     // players' start: beyond the 20 m within which the later client's camera shows the host's tag.
