@@ -80,10 +80,8 @@ namespace UnityEngine
             ForEachRunning("LateUpdate");
             Canvas.LayOutCameraCanvases();
             UI.LayoutGroup.LayOutAll();
-            // Each enabled camera renders, by depth: its running behaviours hear it cull and render.
-            foreach (Camera camera in Camera.allCameras)
-                foreach (string message in new[] { "OnPreCull", "OnPreRender", "OnPostRender" })
-                    foreach (MonoBehaviour mb in camera.GetComponents<MonoBehaviour>()) if (mb.m_Started && mb.isActiveAndEnabled) Call(mb, message);
+            // Each enabled camera renders, by depth: the camera callbacks and its running behaviours hear it cull and render.
+            foreach (Camera camera in Camera.allCameras) camera.Render();
             SceneManager.ProcessPending();
             Coroutines.Resume(Coroutines.Phase.EndOfFrame);
             RunDestroys();

@@ -110,6 +110,18 @@ namespace Game.Tests.Arcade
             Assert.Equal(2, players.Select(IpJoinSession.Portrait).Distinct().Count());
             Assert.Equal(players.Select(IpJoinSession.Portrait), UnitySingleton<UIPauseMenuCanvas>.Instance.GetComponentsInChildren<UIPauseMenuPlayerData>().Select(x => CabinetKit.Get<RawImage>(x, "playerIconImage").texture));
             MenuPlayer.Press(UnitySingleton<UIPauseMenuCanvas>.Instance.transform.Find("Resume").GetComponent<Button>());
+            // After a clothes change the first player's portrait renders with them alone on the Visible layer; then each is back on its own.
+            PlayerCharacter[] characters = players.Select(x => x.GetPlayerCharacter()).ToArray();
+            int[] Layers() => characters.Select(x => x.GetPlayerCharacterCustomize().GetSkinnedMeshRenderer().gameObject.layer).ToArray();
+            Camera portrait = characters[0].GetPlayerRenderTextureCamera().GetComponent<Camera>();
+            int[] rendered = null;
+            Camera.CameraCallback look = cam => rendered = cam == portrait ? Layers() : rendered;
+            Camera.onPreCull += look;
+            characters[0].GetPlayerCharacterCustomize().RemoveClothing(ClothingSelectionType.Hat);
+            Assert.True(NetTest.Pump(() => rendered != null, 600), "the portrait never rendered");
+            Camera.onPreCull -= look;
+            Assert.Equal(new[] { LayerMask.NameToLayer("Visible"), LayerMask.NameToLayer("Invisible") }, rendered);
+            Assert.Equal(characters.Select(x => x.gameObject.layer), Layers());
 
             // Both race from the intro to the finish, then the podium and the host's question of playing again.
             Assert.True(NetTest.Pump(() => racers.TrueForAll(x => ((WobbleRunPlayerController)x).GetControllerStopWatch().GetDuration() > 0), 15000), string.Join("\n", session.errors));

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (CoreModule: UnityEngine.Camera): nothing is rendered; projections between world, viewport and screen are computed for real from the transform, fov and screen.
+// Stand-in for the Unity engine (CoreModule: UnityEngine.Camera): nothing is drawn, a render raises its callbacks; projections between world, viewport and screen are computed for real from the transform, fov and screen.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -152,9 +152,14 @@ namespace UnityEngine
             return m;
         }
 
-        // Nothing is rendered.
+        // Nothing is drawn: the render raises each stage's static callback for this camera beside its running behaviours' message of that name.
         public void Render()
         {
+            foreach ((CameraCallback callback, string message) in new[] { (onPreCull, "OnPreCull"), (onPreRender, "OnPreRender"), (onPostRender, "OnPostRender") })
+            {
+                callback?.Invoke(this);
+                foreach (MonoBehaviour mb in GetComponents<MonoBehaviour>()) if (mb.m_Started && mb.isActiveAndEnabled) EngineLoop.Call(mb, message);
+            }
         }
 
         public Vector3 WorldToViewportPoint(Vector3 position)
