@@ -180,13 +180,13 @@ public class ArcadeMachineSuperShoppingGame : MonoBehaviour
 
         for (int x = 0; x < width; x++)
         {
+            sourceY = 0;
             for (int y = horizon; y < height; y++)
             {
                 Color32 color = skyboxPixels[(sourceY * rawWidth) + sourceX];
                 color.a = 255;
                 displayPixels[(y * width) + x] = color;
-                // sourceY is not reset per column, so rows continue across columns unless the sky
-                // height divides the drawn height.
+                // sourceY is reset per column, so every column starts from the same sky row.
                 sourceY++;
                 if(sourceY >= rawHeight)
                 {
