@@ -108,6 +108,14 @@ public class ActionInteractLever : HawkNetworkBehaviour
             animation.PlayQueued(bPulled ? pulledClip.name : unpulledClip.name);
         }
         SetRendererInteractable(false);
+        if (!animation)
+        {
+            // With no animation component there are no events, so commit the state now.
+            if (bPulled)
+                AnimationEvent_OnLeverPulled();
+            else
+                AnimationEvent_OnLeverUnpulled();
+        }
     }
 
     /// <summary>
