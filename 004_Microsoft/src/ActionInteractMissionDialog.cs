@@ -49,6 +49,10 @@ public class ActionInteractMissionDialog : MonoBehaviour, IActionEnterExitIntera
                 if (playingDialogController)
                 {
                     worldMissionManager.StopCutscene(this, playingDialogController);
+                    PlayerBasedUI playerBasedUI = playingDialogController.GetPlayerBasedUI();
+                    if (playerBasedUI) {
+                        playerBasedUI.GetUIMissionCanvas()?.HideMissionDialog(0.0f);
+                    }
                 }
             }
             playingDialogControllers.Clear();
@@ -74,7 +78,7 @@ public class ActionInteractMissionDialog : MonoBehaviour, IActionEnterExitIntera
                 yield return OnPrePlayDialog(playerController); // Pre Print Dialogue
                 // Ends early if the player controller is destroyed mid-dialog; a null dialog array
                 // skips straight to the post steps.
-                while (dialog != null && dialogIndex < dialog.Length && playerController) {
+                while (dialog != null && dialogIndex < dialog.Length && playerController && missionCanvas) {
                     missionCanvas.ShowMissionDialog(dialog[dialogIndex], true);
                     
                     yield return OnDialogLinePlayed(playerController, dialogIndex); // Play Dialog
@@ -83,7 +87,7 @@ public class ActionInteractMissionDialog : MonoBehaviour, IActionEnterExitIntera
                     
                     // Also returns if the canvas is destroyed while waiting, so the loop cannot
                     // hang on a missing canvas.
-                    yield return new WaitUntil(() => missionCanvas && missionCanvas.HasRequestedNextMissionDialog());
+                    yield return new WaitUntil(() => !missionCanvas || missionCanvas.HasRequestedNextMissionDialog());
                 }
                 
                 if (missionCanvas)
