@@ -50,6 +50,12 @@ public class AllClothingAssetReferences : ScriptableObject {
         if (!clothingAssetReference.clothingPrefab.IsValid()) {
             return false;
         }
+
+        string prefabRefGuid = clothingAssetReference.clothingPrefab.GetReferenceGuid();
+        if (!string.IsNullOrEmpty(prefabRefGuid) && clothingDicByAssetReference.ContainsKey(prefabRefGuid)) {
+            Debug.LogError("Failed to bake clothing because there is already a clothing with the same prefab reference" + prefabRefGuid);
+            return false;
+        }
         
         // An entry whose guid string does not parse is still indexed by selection type and prefab,
         // but cannot be found by guid.
@@ -72,8 +78,7 @@ public class AllClothingAssetReferences : ScriptableObject {
             clothingDicSelection.Add(clothingAssetReference.selectionType, listByType);
         }
         
-        // Dictionary.Add throws if two entries share a prefab reference guid, which would abort
-        // the rest of the bake.
+        // Entries sharing a prefab reference guid were rejected above, so Add cannot throw here.
         if (!string.IsNullOrEmpty(clothingAssetReference.clothingPrefab.GetReferenceGuid())) {
             clothingDicByAssetReference.Add(clothingAssetReference.clothingPrefab.GetReferenceGuid(), clothingAssetReference);
         }
