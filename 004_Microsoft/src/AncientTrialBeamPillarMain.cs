@@ -303,7 +303,7 @@ public class AncientTrialBeamPillarMain : HawkNetworking.HawkNetworkBehaviour
         {
             if (networkObject.IsServer())
             {
-                networkObject.SendRPC(RPC_CLIENT_PLAY_CHECKING_SOUND, HawkNetworking.RPCRecievers.Server);
+                networkObject.SendRPC(RPC_CLIENT_PLAY_CHECKING_SOUND, HawkNetworking.RPCRecievers.All);
             }
         }
 
@@ -354,7 +354,7 @@ public class AncientTrialBeamPillarMain : HawkNetworking.HawkNetworkBehaviour
 
                 if (allCorrect)
                 {
-                    networkObject.SendRPC(RPC_CLIENT_SHOOT_COMPLETE_BEAM, HawkNetworking.RPCRecievers.Server);
+                    networkObject.SendRPC(RPC_CLIENT_SHOOT_COMPLETE_BEAM, true, HawkNetworking.RPCRecievers.All);
                 }
                 else
                 {
