@@ -30,7 +30,7 @@ public class AncientTrialBeamPillarWobblySetBoolToggle : HawkNetworking.HawkNetw
     {
         if (networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_ACTIVATE, HawkNetworking.RPCRecievers.Server);
+            networkObject.SendRPC(RPC_CLIENT_ACTIVATE, HawkNetworking.RPCRecievers.All);
         }
     }
 
