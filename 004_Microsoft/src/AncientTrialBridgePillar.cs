@@ -35,7 +35,7 @@ public class AncientTrialBridgePillar : HawkNetworkBehaviour
     {
         if (networkObject.IsServer())
         {
-            networkObject.SendRPC(RPC_CLIENT_ACTIVATE, HawkNetworking.RPCRecievers.Server);
+            networkObject.SendRPC(RPC_CLIENT_ACTIVATE, HawkNetworking.RPCRecievers.All);
         }
     }
 
