@@ -63,6 +63,12 @@ public class AncientTrialMissionPostTrials : HawkNetworking.HawkNetworkSubBehavi
             yield return null;
         }
 
+        if(!playerCharacter)
+        {
+            cutsceneCoroutine = null;
+            yield break;
+        }
+
         PlayerController localController = playerCharacter.GetPlayerController();
 
         List<PlayerController> controllers = controllersRadius.GetPlayerControllers(true);
