@@ -109,7 +109,8 @@ public class ArtStudioModel : HawkNetworkBehaviour
             modelWrongs[i].Hide();
         }
 
-        modelBlock.onServerBlockCompleted += OnServerBlockCompleted;
+        if (modelBlock)
+            modelBlock.onServerBlockCompleted += OnServerBlockCompleted;
     }
 
     private Coroutine serverSendModelDataCoroutine;
