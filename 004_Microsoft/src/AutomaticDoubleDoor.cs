@@ -370,7 +370,7 @@ public class AutomaticDoubleDoor : AutomaticDoor, IHawkNetworkSubBehaviour
             return;
         }
 
-        if (!IsAllowedToOpen(collider))
+        if (!objectsInTrigger.Contains(collider.gameObject) && !IsAllowedToOpen(collider))
             return;
 
         if (objectsInTrigger.RemoveAll((GameObject x) => !x || x == collider.gameObject) > 0)
