@@ -128,13 +128,13 @@ public class AutomaticGate : HawkNetworkBehaviour
 	//========================================================================================================================
 	private void OnFirstTriggerEntered()
 	{
-		if (!bIsOpen)
+		if (!bIsOpen && !bIsLocked)
 		{
 			// Mirrors progress so a reversal mid-travel resumes from the current spot: closing at
 			// 0.3 means 0.7 of the way shut, which becomes 0.3 into the opening lerp.
 			progress = 1.0f - progress;
 			bIsOpen = true;
-			// While locked the gate is marked open but does not move.
+			// While locked the gate stays shut; Unlock opens it for anyone still inside.
 			bIsMoving = !bIsLocked;
 		}
 	}
