@@ -303,6 +303,10 @@ public class AutomaticSingleDoor : AutomaticDoor, IHawkNetworkSubBehaviour
 
 		if (bIsOpen || bIsLocked)
 		{
+			if (bIsOpen && !bIsLocked)
+			{
+				bPending = false;
+			}
 			return;
 		}
 
@@ -389,7 +393,10 @@ public class AutomaticSingleDoor : AutomaticDoor, IHawkNetworkSubBehaviour
 		progress = 1.0f - progress;
 
 		yield return new WaitForSeconds(openDelay);
-		SetMoving(true);
+		if (enabled)
+		{
+			SetMoving(true);
+		}
 	}
 
 	//========================================================================================================================
@@ -401,7 +408,10 @@ public class AutomaticSingleDoor : AutomaticDoor, IHawkNetworkSubBehaviour
 		progress = 1.0f - progress;
 
 		yield return new WaitForSeconds(closeDelay);
-		SetMoving(true);
+		if (enabled)
+		{
+			SetMoving(true);
+		}
 	}
 
 	//========================================================================================================================
