@@ -58,6 +58,11 @@ public class BankKeyCardReader : HawkNetworkBehaviour
 
     private void ClientUnlocked(HawkNetReader reader, HawkRPCInfo info)
     {
+        if (bUnlocked)
+        {
+            return;
+        }
+
         bUnlocked = true;
         if (animator)
         {
