@@ -331,9 +331,9 @@ public abstract class BaseGamemode : MonoBehaviour {
 
     public void SpawnAllPlayerCharacters() {
         IteratePlayerControllers((x) => {
-            // Passing a null Transform takes the playerSpawn branch that returns null, so this
-            // call spawns no characters.
-            SpawnPlayerCharacter(x, null, (Transform)null);
+            // Each character is placed at the point from GetPlayerSpawnPoint; with none, nothing
+            // is spawned for that controller.
+            SpawnPlayerCharacter(x);
         });
     }
 
