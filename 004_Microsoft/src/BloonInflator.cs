@@ -52,6 +52,7 @@ public class BloonInflator : HawkNetworking.HawkNetworkBehaviour
         HawkNetworking.HawkNetworkBehaviour behavour = bloonPrefabs[randomIndex];
         if (behavour && limitSpawner)
         {
+            bIsInflating = true;
             // Shifts the balloon so its inflate pivot, not its origin, sits at the spawn point,
             // and holds it kinematic so it stays put while it grows.
             limitSpawner.ServerSpawn(behavour.gameObject, (placedObject) => {
