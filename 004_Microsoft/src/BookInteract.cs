@@ -81,6 +81,7 @@ public class BookInteract : HawkNetworkBehaviour
     private IEnumerator DelaySpawnBook(PlayerController controller)
     {
         yield return new WaitForSeconds(1.5f);
+        Coroutine own = delayUI[controller];
         PlayerBasedUI playerBasedUI = controller.GetPlayerBasedUI();
         if (playerBasedUI)
         {
@@ -89,15 +90,22 @@ public class BookInteract : HawkNetworkBehaviour
             {
                 uiGameplayCanvas.CreateAddressable(bookCanvasPrefab, x =>
                 {
-                    // The callback runs once the Addressable loads; an exit during loading does
-                    // not remove this entry later.
+                    // The callback runs once the Addressable loads; if the player exited during
+                    // loading, delayUI no longer holds this entry and the canvas is released.
+                    if (!delayUI.TryGetValue(controller, out Coroutine current) || current != own)
+                    {
+                        AddressablesHelper.DestroyRelease(x.gameObject);
+                        return;
+                    }
+                    delayUI.Remove(controller);
                     spawnedUI.Add(controller, x.gameObject);
                     x.Show();
                 });
+                yield break;
             }
         }
-        // Runs after the load is only requested, so delayUI no longer tracks the player while the
-        // canvas is still loading.
+        // Runs only when no load was requested; otherwise delayUI tracks the player until the
+        // canvas has loaded.
         delayUI.Remove(controller);
     }
     private void OnPlayerExited(PlayerController controller)
