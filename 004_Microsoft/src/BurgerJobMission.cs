@@ -229,7 +229,7 @@ public class BurgerJobMission : JobMission
             DynamicObject dynamicObject = collider.GetComponentElseParent<DynamicObject>();
             // orderIndex starts at -1 until ServerJobStarted. After the last order it equals
             // orders.Length, so nothing more is counted.
-            if (dynamicObject && orderIndex < orders.Length)
+            if (dynamicObject && orderIndex >= 0 && orderIndex < orders.Length)
             {
                 // Whatever lands on the plate is used up, whether or not it is a burger. A wrong
                 // item still ends the current order as a failure.
