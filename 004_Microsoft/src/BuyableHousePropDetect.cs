@@ -24,6 +24,8 @@ public class BuyableHousePropDetect : ColliderTriggerEvent
     /// </summary>
     private Dictionary<PlayerCharacter, int> playerCharacters_CollidersCount = new Dictionary<PlayerCharacter, int>();
 
+    private Dictionary<BuyableHouseProp, int> props_CollidersCount = new Dictionary<BuyableHouseProp, int>();
+
     private void Awake()
     {
         house = GetComponentInParent<BuyableHouse>();
@@ -88,6 +90,12 @@ public class BuyableHousePropDetect : ColliderTriggerEvent
     /// </summary>
     private void OnHousePropEntered(BuyableHouseProp prop)
     {
+        if (props_CollidersCount.TryGetValue(prop, out var count))
+        {
+            props_CollidersCount[prop] = count + 1;
+            return;
+        }
+        props_CollidersCount.Add(prop, 1);
         prop.OnHouseAssigned(house);
         props.Add(prop);
         var lockProp = prop as BuyableHouseLock;
@@ -106,6 +114,12 @@ public class BuyableHousePropDetect : ColliderTriggerEvent
     
     private void OnHousePropExited(BuyableHouseProp prop)
     {
+        if (props_CollidersCount.TryGetValue(prop, out var count) && count > 1)
+        {
+            props_CollidersCount[prop] = count - 1;
+            return;
+        }
+        props_CollidersCount.Remove(prop);
         prop.OnHouseAssigned(null);
         props.Remove(prop);
     }
