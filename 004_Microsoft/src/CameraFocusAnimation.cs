@@ -75,7 +75,8 @@ public class CameraFocusAnimation : CameraFocusTransition
             // each cycle.
             if (loopCameras.Length == 1)
             {
-                loopCameras[0].FocusCamera(playerController, true);
+                currentCamera = loopCameras[0];
+                currentCamera.FocusCamera(playerController, true);
                 while (true)
                 {
                     yield return null;
