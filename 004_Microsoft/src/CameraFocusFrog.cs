@@ -72,7 +72,7 @@ public class CameraFocusFrog : CameraFocus
 
         Vector3 currentPosition = transformSync.transform.position;
 
-        if(lookVertical > 0.05f || lookHorizontal >= 0.05f)
+        if(Mathf.Abs(lookVertical) > 0.05f || Mathf.Abs(lookHorizontal) >= 0.05f)
         {
             timeSinceMouseDeltaMoved = Time.time;
         }
