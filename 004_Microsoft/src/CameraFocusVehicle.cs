@@ -85,7 +85,7 @@ public class CameraFocusVehicle : CameraFocus
 
         Vector3 currentPosition = transformSync.transform.position;
 
-        if(lookVertical > 0.05f || lookHorizontal >= 0.05f)
+        if(Mathf.Abs(lookVertical) > 0.05f || Mathf.Abs(lookHorizontal) >= 0.05f)
         {
             timeSinceMouseDeltaMoved = Time.time;
         }
