@@ -267,6 +267,11 @@ public class CharacterCustomize : HawkNetworkSubBehaviour
             DirtyClothes();
         }
 
+        if (CameraManager == null)
+        {
+            CameraManager = UnitySingleton<GameplayCameraManager>.Instance;
+        }
+
         if (bAllowUseCharacterCutoff && CameraManager != null)
         {
             CameraManager.onCameraPreCull.AddCallback(OnCameraPreCull);
@@ -278,11 +283,6 @@ public class CharacterCustomize : HawkNetworkSubBehaviour
             {
                 attachedClothing[i].Show();
             }
-        }
-
-        if (CameraManager == null)
-        {
-            CameraManager = UnitySingleton<GameplayCameraManager>.Instance;
         }
 
         if (ClothingManager == null)
