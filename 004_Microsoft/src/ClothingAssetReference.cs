@@ -56,6 +56,8 @@ public class ClothingAssetReferenceObject<T>
         {
             if (handle.IsValid())
             {
+                ++loadRef;
+
                 if (handle.Status == AsyncOperationStatus.None)
                 {
                     awaitingCallbacks.Add(onComplete);
