@@ -28,7 +28,12 @@ public class ClothingBananaBackpack : ClothingCustom
 
 	private void OnDisable()
 	{
-		serverBananaCoroutine = null;
+		if (serverBananaCoroutine != null)
+		{
+			serverBananaCoroutine = null;
+			SetCustomBit(1, false);
+			SetCustomBit(0, false);
+		}
 
 		SetInputHintVisible(false);
 	}
@@ -183,7 +188,8 @@ public class ClothingBananaBackpack : ClothingCustom
 		{
 			// Bit 1 stays set until the backpack clip finishes; the banana spawns from its
 			// animation event.
-			return backpackAnimator.GetCurrentAnimatorStateInfo(0).normalizedTime > 1f;
+			AnimatorStateInfo stateInfo = backpackAnimator.GetCurrentAnimatorStateInfo(0);
+			return stateInfo.IsName("Play") && stateInfo.normalizedTime > 1f;
 		});
 
 		SetCustomBit(1, false);
