@@ -54,6 +54,8 @@ public class ClothingRocket : ClothingCustom
             if(rocketCoroutine != null)
             {
                 StopCoroutine(rocketCoroutine);
+                // The stopped run can no longer end its cooldown, so bit 1 is cleared here.
+                SetCustomBit(1, false);
             }
             if(ragdollCoroutine != null)
             {
