@@ -46,6 +46,7 @@ public class ClothingWeatherDataHat : ClothingCustom
 
     protected override void OnClothesDestroy(ClothingPiece clothingPiece, CharacterCustomize characterCustomize)
     {
+        SetInputHintVisible(false);
         base.OnClothesDestroy(clothingPiece, characterCustomize);
         if(scanningParticle)
         {
