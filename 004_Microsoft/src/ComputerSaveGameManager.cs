@@ -5,6 +5,7 @@ using UnityEngine;
 using System.IO;
 using Steamworks;
 using Steamworks.Data;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO.Compression;
 using Rewired;
@@ -329,6 +330,7 @@ public class ComputerSaveGameManager : SaveGameManager //This should work on Win
                 else
                 {
                     BinaryFormatter bf = new BinaryFormatter();
+                    bf.Binder = new SaveTypeBinder(typeof(T).Assembly);
                     using (FileStream fs = File.Open(fullPath, FileMode.OpenOrCreate, FileAccess.Read))
                     {
                         data = (T)bf.Deserialize(fs);
@@ -442,5 +444,52 @@ public class ComputerSaveGameManager : SaveGameManager //This should work on Win
         }
 
         return base.GetUserPath();
+    }
+    private sealed class SaveTypeBinder : SerializationBinder
+    {
+        private readonly System.Reflection.Assembly saveAssembly;
+
+        public SaveTypeBinder(System.Reflection.Assembly saveAssembly)
+        {
+            this.saveAssembly = saveAssembly;
+        }
+
+        public override Type BindToType(string assemblyName, string typeName)
+        {
+            Type type = Type.GetType(typeName + ", " + assemblyName);
+            if (type == null || !IsAllowed(type))
+            {
+                throw new SerializationException("Type not allowed in save data: " + typeName);
+            }
+            return type;
+        }
+
+        private bool IsAllowed(Type type)
+        {
+            if (type.IsArray)
+            {
+                return IsAllowed(type.GetElementType());
+            }
+            if (type.IsGenericType)
+            {
+                foreach (Type arg in type.GetGenericArguments())
+                {
+                    if (!IsAllowed(arg))
+                    {
+                        return false;
+                    }
+                }
+                type = type.GetGenericTypeDefinition();
+            }
+            if (type.Assembly == saveAssembly || type.Assembly == typeof(ComputerSaveGameManager).Assembly)
+            {
+                return true;
+            }
+            if (type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime) || type == typeof(TimeSpan) || type == typeof(Guid) || type == typeof(Nullable<>))
+            {
+                return true;
+            }
+            return type.Namespace == "System.Collections.Generic";
+        }
     }
 }
