@@ -141,6 +141,10 @@ public class ConstructionDestructable : HawkNetworkBehaviour, IExplode, IModExpl
                         }
                     }, spawnTransform.position, spawnTransform.rotation);
                 }
+                else
+                {
+                    --waitingFor;
+                }
             }
 
             // Wait for all objects to be spawned first
@@ -151,7 +155,10 @@ public class ConstructionDestructable : HawkNetworkBehaviour, IExplode, IModExpl
 
             // This deactivates the object, but the code below still runs because there is no
             // further yield.
-            OnDestructed();
+            if (bDestructed)
+            {
+                OnDestructed();
+            }
             
             // Send one rpc to trigger the deactivation client-side and recieve the spawned data objects
             if (bDestructed)
