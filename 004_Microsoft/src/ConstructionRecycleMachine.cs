@@ -244,7 +244,7 @@ public class ConstructionRecycleMachine : HawkNetworkBehaviour
                 readyToBeDeposited.Add(dynamicObject, 1);
                 // Only the first queued object starts a deposit; later ones wait until the current
                 // run ends.
-                if (readyToBeDeposited.Count == 1)
+                if (readyToBeDeposited.Count == 1 && networkObject != null && networkObject.IsServer())
                 {
                     OnDepositReady();
                 }
