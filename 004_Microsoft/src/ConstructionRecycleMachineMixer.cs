@@ -151,6 +151,7 @@ public class ConstructionRecycleMachineMixer : ConstructionRecycleMachineType {
 
         // The next turn-on starts from fresh progress and rotation values.
         inputData = new ConstructionRecycleMachineMixerInputData();
+        CheckUI();
     }
 
     private IEnumerator CementMovement() {
