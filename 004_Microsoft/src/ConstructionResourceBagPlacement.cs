@@ -125,6 +125,9 @@ public class ConstructionResourceBagPlacement : HawkNetworkBehaviour, IProcessSc
         {
             if (networkObject != null && networkObject.IsServer())
             {
+                this.bagsVisible = bagsVisible;
+                OnBagsVisibleChanged();
+
                 // The timestep travels with the count, so receivers can drop older updates.
                 networkObject.SendRPC(RPC_CLIENT_ON_BAGS_VISIBLE_CHANGED, true, RPCRecievers.Others,
                     HawkNetworkManager.DefaultInstance.GetTimestep(), bagsVisible);
