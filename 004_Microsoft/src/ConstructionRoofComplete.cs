@@ -41,6 +41,7 @@ public class ConstructionRoofComplete : HawkNetworkSubBehaviour
 
     private ConstructionRoofData[] roofDatas;
     private bool bComplete;
+    private bool bAnimating;
     private List<Coroutine> completeCoroutines = new List<Coroutine>();
 
     public override void RegisterRPCs(HawkNetworkObject networkObject)
@@ -104,6 +105,7 @@ public class ConstructionRoofComplete : HawkNetworkSubBehaviour
         // Integer division: 10 roof pieces give 2 per segment, with segments starting at pieces 0,
         // 2, 4 and 6.
         int countPerSeg = roofDatas.Length / 4;
+        bAnimating = true;
         onRoofCompleteStart?.Invoke();
 
         yield return ShowScaffolding();
@@ -144,7 +146,8 @@ public class ConstructionRoofComplete : HawkNetworkSubBehaviour
         // All four segments run in parallel. Each one delays its own start according to its index.
         for (int i = 0; i < 4; i++)
         {
-            coroutines.Add(StartCoroutine(CompleteRoofAnimation_Internal(i * countPerSeg, countPerSeg)));
+            int segCount = i == 3 ? roofDatas.Length - (3 * countPerSeg) : countPerSeg;
+            coroutines.Add(StartCoroutine(CompleteRoofAnimation_Internal(i * countPerSeg, segCount)));
         }
         // Kept so that SetRoofComplete_Internal can stop the segment animations when the state
         // changes.
@@ -164,6 +167,7 @@ public class ConstructionRoofComplete : HawkNetworkSubBehaviour
         }
 
         yield return HideScaffolding();
+        bAnimating = false;
         onRoofCompleteEnd?.Invoke();
     }
 
@@ -242,9 +246,9 @@ public class ConstructionRoofComplete : HawkNetworkSubBehaviour
     /// </summary>
     private IEnumerator CompleteRoofAnimation_Internal(int start, int count)
     {
-        // start / count is the integer segment index, so segments 0 to 3 start at 0, 0.15, 0.3 and
-        // 0.45 s.
-        var wait = new WaitForSeconds(0.3f * (start / count) * 0.5f);
+        // start / (roofDatas.Length / 4) is the integer segment index, so segments 0 to 3 start at
+        // 0, 0.15, 0.3 and 0.45 s.
+        var wait = new WaitForSeconds(0.3f * (start / (roofDatas.Length / 4)) * 0.5f);
         yield return wait;
 
         if (roofDatas.Length > start)
@@ -321,11 +325,30 @@ public class ConstructionRoofComplete : HawkNetworkSubBehaviour
 
         // Stops any running sequence first, so an old animation cannot move pieces after they are
         // reset.
+        bool bInterrupted = bAnimating;
         for (int i = 0; i < completeCoroutines.Count; i++)
         {
             StopCoroutine(completeCoroutines[i]);
         }
         completeCoroutines.Clear();
+
+        // An interrupted sequence clears its scaffolding and workers; its end, which completes the
+        // job, is not reported.
+        if (bInterrupted)
+        {
+            bAnimating = false;
+            foreach (var item in scaffoldingObjects)
+            {
+                item.SetActive(false);
+            }
+            for (int i = 0; i < scaffoldingNPCs.Length; i++)
+            {
+                if (scaffoldingNPCs[i])
+                {
+                    VanishComponent.VanishLocal(scaffoldingNPCs[i].gameObject);
+                }
+            }
+        }
 
         // An incomplete roof returns to its recorded poses and is hidden.
         if (!bComplete)
