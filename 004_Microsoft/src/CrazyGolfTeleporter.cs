@@ -32,6 +32,12 @@ public class CrazyGolfTeleporter : HawkNetworkSubBehaviour
     
     private void OnTriggerEnter(Collider other)
     {
+        // Only the server moves the ball and broadcasts, so all receivers agree on one point.
+        if (networkObject == null || !networkObject.IsServer())
+        {
+            return;
+        }
+
         var golfBall = other.GetComponentElseParent<GolfBall>();
         if (!golfBall)
         {
