@@ -885,6 +885,7 @@ public class DayNightCycle : HawkNetworkBehaviour, IProcessSceneChunkObjects
             if (newTime >= 270f || newTime < timeOfDay)
             {
                 ServerTriggerNextDay();
+                bNextDaySent = newTime >= 270f;
             }
         }
 

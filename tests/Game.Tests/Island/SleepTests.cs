@@ -34,8 +34,11 @@ namespace Game.Tests.Island
             PlayerController player = character.GetPlayerController();
             GameObject bed = PlaceBed();
 
-            // The player goes to bed at midnight and is still in bed at midday.
+            // Midnight begins the next day, once; the player goes to bed then and is still in bed at midday.
+            int night = cycle.GetDayNum();
             cycle.SetMidnight();
+            EngineLoop.Run(10);
+            Assert.Equal(night + 1, cycle.GetDayNum());
             CabinetSeat.Enter(bed, player);
             Assert.True(player.GetPlayerCharacter().IsInBedForSleeping());
             cycle.SetMidday();
