@@ -144,6 +144,16 @@ public class DeliveryJobMission : JobMission
                         }
                     }, itemSpawnPoint.position, itemSpawnPoint.rotation, null /*Set the owner*/, false, true, false, true);
                 }
+                else
+                {
+                    // A skipped item counts as answered so job information is still sent.
+                    spawnedCount++;
+
+                    if (spawnedCount == deliveryItemsData.Length)
+                    {
+                        ServerSendJobInformation();
+                    }
+                }
             }
         }
 
