@@ -160,10 +160,10 @@ public class DestructableDynamicObject : HawkNetworkSubBehaviour, IExplode, IMod
             if (!string.IsNullOrEmpty(brakeSound))
                 RuntimeManager.PlayOneShot(brakeSound, transform.position);
 
-            Rigidbody[] rigidBodies = GetComponentsInChildren<Rigidbody>();
+            Rigidbody[] rigidBodies = x.GetComponentsInChildren<Rigidbody>();
             for (int i = 0; i < rigidBodies.Length; i++)
             {
-                Vector3 localOffset = x.transform.InverseTransformVector(rigidBodies[i].position);
+                Vector3 localOffset = rigidBodies[i].position - x.transform.position;
                 rigidBodies[i].position = transformPosition + localOffset;
             }
 
