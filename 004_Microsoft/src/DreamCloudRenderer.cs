@@ -134,9 +134,9 @@ public class DreamCloudRenderer : PlayerVisibilityRenderer
             }
         }
 
-        // A ushort counter and 16-bit indices cap the grid at 65535 vertices. For example, a 256
+        // 16-bit indices cap the grid at 65535 vertices. For example, a 256
         // by 256 grid would wrap.
-        ushort vert = 0;
+        int vert = 0;
         for (int z = 0; z < verticesLength - 1; z++)
         {
             for (int x = 0; x < verticesWidth - 1; x++)
