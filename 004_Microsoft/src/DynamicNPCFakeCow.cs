@@ -68,9 +68,9 @@ public class DynamicNPCFakeCow : HawkNetworkSubBehaviour, IExplode, IModExplode,
                 }
 
                 RuntimeManager.PlayOneShotAttached(impactCowSound, networkBehaviour.gameObject);
-                // The owner plays the sound and hides its own fake cow, since the server has
+                // The other clients play the sound and hide their own fake cow, since the server has
                 // already done both here.
-                networkObject.SendRPC(RPC_CLIENT_DYNAMIC_COW_SPAWNED, RPCRecievers.Owner, networkBehaviour.networkObject.GetNetworkID());
+                networkObject.SendRPC(RPC_CLIENT_DYNAMIC_COW_SPAWNED, RPCRecievers.Others, networkBehaviour.networkObject.GetNetworkID());
 
                 // The dynamic cow removes itself after 5 seconds and the fake cow after 3.
                 networkBehaviour.networkObject.Destroy(5f);
