@@ -353,9 +353,9 @@ public class Elevator : StaticObject, IGrabInteract, IModGrabbable
 
         if (bLoop)
         {
-            // With 3 floors, current 2 and offset 1, this gives 0. Larger offsets also wrap to 0,
-            // so looping only tries floor 0 after the top.
-            num = currentFloorIndex + offset > elevatorFloors.Length - 1 ? 0 : currentFloorIndex + offset;
+            // With 3 floors, current 2 and offset 1, this gives 0. Larger offsets keep wrapping,
+            // so looping tries floor 1 and upward after floor 0.
+            num = elevatorFloors.Length > 0 ? (currentFloorIndex + offset) % elevatorFloors.Length : 0;
         }
         else
         {
@@ -415,7 +415,9 @@ public class Elevator : StaticObject, IGrabInteract, IModGrabbable
         int num;
         if (bLoop)
         {
-            num = currentFloorIndex - offset < 0 ? elevatorFloors.Length - 1 : currentFloorIndex - offset;
+            num = elevatorFloors.Length > 0
+                ? ((currentFloorIndex - offset) % elevatorFloors.Length + elevatorFloors.Length) % elevatorFloors.Length
+                : -1;
         }
         else
         {
