@@ -77,7 +77,7 @@ public class FanPhysics : HawkNetworkBehaviour, IWobblySetBool
 	{
 		// The force loop starts only when the first body enters and stops when the last leaves, so
 		// an empty fan costs nothing.
-		if (triggerEvent.GetRigidbodies().Count == 1)
+		if (bOn && triggerEvent.GetRigidbodies().Count == 1)
 		{
 			if (serverFixedUpdateCoroutine != null)
 			{
@@ -129,6 +129,17 @@ public class FanPhysics : HawkNetworkBehaviour, IWobblySetBool
 		{
 			bool bValue = reader.ReadBoolean();
 			Set_Internal(bValue);
+			if ((bool)fanSoundEmitter && !fanSoundEmitter.IsUsingColliderTriggers())
+			{
+				if (!bValue)
+				{
+					fanSoundEmitter.Stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
+				}
+				else if ((bool)soundTrigger && soundTrigger.ContainsCameras())
+				{
+					fanSoundEmitter.Play();
+				}
+			}
 		}
 	}
 
