@@ -65,8 +65,8 @@ public class FarmCrop : HawkNetworkBehaviour
 			networkObject.SendRPC(RPC_CLIENT_HARVEST, RPCRecievers.Others, false);
 			OnHarvestCrop(null);
 		}
-		// Returns false on every path, including a successful harvest.
-		return false;
+		// Returns true once the harvest has gone ahead.
+		return true;
 	}
 
 	public void Grow(float startScale, float endScale, float time)
