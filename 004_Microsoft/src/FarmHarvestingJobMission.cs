@@ -221,6 +221,11 @@ public class FarmHarvestingJobMission : FarmDisplacementJobMission
 
     private void OnCropDeliveryTrigger(ColliderTriggerEvent colliderTriggerEvent, Collider collider)
     {
+        if (networkObject == null || !networkObject.IsServer())
+        {
+            return;
+        }
+
         // Deliveries are ignored until every crop has been harvested.
         if (jobInformation.cropsLeftToHarvest.Count != 0)
         {
