@@ -58,9 +58,9 @@ public class FerrisWheel : MonoBehaviour
 		kartStartPositions = new Vector3[kartsRigidbody.Length];
 		for (int i = 0; i < kartsRigidbody.Length; i++)
 		{
-			// Offsets are stored as wheel minus kart, and applied below as wheel plus rotated
-			// offset, so karts are mirrored through the wheel centre.
-			kartStartPositions[i] = wheelRigidbody.transform.position - kartsRigidbody[i].transform.position;
+			// Offsets are stored as kart minus wheel, and applied below as wheel plus rotated
+			// offset, so karts keep their place on the wheel.
+			kartStartPositions[i] = kartsRigidbody[i].transform.position - wheelRigidbody.transform.position;
 		}
 	}
 
