@@ -130,11 +130,11 @@ public class BurningFlame : HawkNetworkBehaviour, IExplode, IModExplode
     private void SetHealth(float health)
     {
         if (networkObject == null || !networkObject.IsServer()) return;
-        // A negative result is dropped outright, so a hit larger than the remaining health leaves
-        // the fire unchanged.
+        // A negative result is clamped to zero, so a hit larger than the remaining health puts
+        // the fire out.
         if (health < 0)
         {
-            return;
+            health = 0;
         }
         // For example 40 of 100 health is sent as 0.4.
         flameUpdate.healthInput = health / initalHealth;
