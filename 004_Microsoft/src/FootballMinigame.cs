@@ -241,7 +241,7 @@ public class FootballMinigame : HawkNetworkBehaviour, IWobblySetBool
             }
 
             //Tell clients a goal was scored, do current goal effects
-            networkObject.SendRPC(RPC_CLIENT_GOAL_SCORED, RPCRecievers.Server, (byte)team);
+            networkObject.SendRPC(RPC_CLIENT_GOAL_SCORED, RPCRecievers.All, (byte)team);
         }
     }
 
