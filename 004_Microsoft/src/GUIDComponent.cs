@@ -124,20 +124,27 @@ public class GUIDComponent : MonoBehaviour
         // the stored string is left unchanged.
         onPreGUIDChanged?.Invoke(this);
 
-        if (!Guid.TryParse(guidString, out guid))
+        Guid parsedGuid;
+        if (!Guid.TryParse(guidString, out parsedGuid))
         {
             Debug.LogError("GUID isn't valid", gameObject);
         }
         else
         {
+            // When already registered, the entry is removed and added again so the manager indexes
+            // it under the new GUID.
+            bool bWasAssigned = bReady && GUIDComponentManager.Instance;
+            if (bWasAssigned)
+            {
+                GUIDComponentManager.GetRawInstance().Unassign(this);
+            }
+
+            this.guid = parsedGuid;
             this.bTryParsed = true;
             this.guidString = guidString;
 
-            // When already registered, the entry is removed and added again so the manager indexes
-            // it under the new GUID.
-            if (bReady && GUIDComponentManager.Instance)
+            if (bWasAssigned)
             {
-                GUIDComponentManager.GetRawInstance().Unassign(this);
                 GUIDComponentManager.GetRawInstance().Assign(this);
             }
         }
