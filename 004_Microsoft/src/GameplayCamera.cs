@@ -508,9 +508,9 @@ public class GameplayCamera : MonoBehaviour
         {
             localDistanceTime = Time.time;
             float newLocalDistanceToWorld = localDistanceToWorld;
-            // The raycast scheduled on the previous interval is read here before its handle is
-            // completed below. The height therefore lags one interval, 0.3 seconds, behind the
-            // camera.
+            // The raycast scheduled on the previous interval is completed and read here. The
+            // height therefore lags one interval, 0.3 seconds, behind the camera.
+            updateLocalDistanceToWorld_Handle.Complete();
             RaycastHit oldHitResults = updateLocalDistanceToWorld_Results[0];
             if (oldHitResults.collider != null)
             {
