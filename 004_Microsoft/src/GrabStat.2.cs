@@ -185,9 +185,9 @@ public class GrabStatSynced : GrabStat, IHawkNetworkSubBehaviour
         if (packet.charactersData.Count == 0)
         {
             // With nobody holding the object, the buffered packet is dropped so late joiners do
-            // not replay stale grabs, and the send goes only to the server.
+            // not replay stale grabs, and the empty list is sent unbuffered to everyone.
             networkObject.ClearBuffered(RPC_CLIENT_UPDATE_PACKET);
-            networkObject.SendRPC(RPC_CLIENT_UPDATE_PACKET, RPCRecievers.Server, HawkNetworkManager.DefaultInstance.GetTimestep(), packet.SerializeNonAlloc());
+            networkObject.SendRPC(RPC_CLIENT_UPDATE_PACKET, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), packet.SerializeNonAlloc());
         }
         else
         {
