@@ -493,13 +493,18 @@ public class HawkMasterTransformSync : MonoBehaviour
 			// Each sent packet takes the next sequence id. Clients detect loss and order from gaps
 			// in this number.
 			ushort num = uniqueid++;
+			WorldTransformsSyncMessage pooledMessage;
+			lock (waitTillCachedMessageLock)
+			{
+				pooledMessage = cachedMessageQueue.Dequeue();
+			}
 			if (i != 1)
 			{
-				SendTransformSyncMessagesAll(currentMessages, num, cachedMessageQueue.Dequeue(), activeCachedMessagesMinRequired == 1);
+				SendTransformSyncMessagesAll(currentMessages, num, pooledMessage, activeCachedMessagesMinRequired == 1);
 			}
 			else
 			{
-				SendTransformSyncMessagesAll(optimizedPhysicsMessages, num, cachedMessageQueue.Dequeue(), bAsync: true);
+				SendTransformSyncMessagesAll(optimizedPhysicsMessages, num, pooledMessage, bAsync: true);
 			}
 		}
 		// After sending, the new state becomes the previous state for the next tick's
