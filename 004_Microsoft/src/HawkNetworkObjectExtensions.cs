@@ -13,7 +13,10 @@ public static class HawkNetworkObjectExtensions
 		{
 			for (int i = 0; i < controllers.Count; i++)
 			{
-				networkObject.SendRPC(rpc, controllers[i].networkObject.GetOwner(), controllers[i].networkObject.GetNetworkID(), args);
+				object[] rpcArgs = new object[args.Length + 1];
+				rpcArgs[0] = controllers[i].networkObject.GetNetworkID();
+				args.CopyTo(rpcArgs, 1);
+				networkObject.SendRPC(rpc, controllers[i].networkObject.GetOwner(), rpcArgs);
 			}
 		}
 		else
