@@ -433,6 +433,11 @@ public class IceCreamJobMission : JobMission
     #region Callbacks
     private void OnDeliveryTriggerEnter(ColliderTriggerEvent arg0, Collider collider)
     {
+        if ((object)networkObject == null || !networkObject.IsServer())
+        {
+            return;
+        }
+
         IceCreamBucket iceCreamBucket = collider.GetComponentElseParent<IceCreamBucket>();
         if (iceCreamBucket)
         {
