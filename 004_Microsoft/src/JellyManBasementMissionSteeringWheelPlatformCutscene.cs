@@ -105,9 +105,8 @@ public class JellyManBasementMissionSteeringWheelPlatformCutscene : HawkNetworkB
 
         if (wheelCamera)
         {
-            // The camera takes every controller that has played so far, not just the one in this
-            // coroutine.
-            yield return wheelCamera.SetToCamera(playedControllers, true);
+            // The camera takes only the controller in this coroutine.
+            yield return wheelCamera.SetToCamera(controllers, true);
         }
 
         yield return new WaitForSeconds(3f);
