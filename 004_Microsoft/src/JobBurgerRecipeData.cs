@@ -98,9 +98,9 @@ public class JobBurgerRecipeData : ScriptableObject
             {
                 var ingredient = ingredients[i];
 
-                // Gives the state group, but dividing by 18 makes it 0 for every non-negative
-                // value, so the loop below checks j*6 offsets from the ingredient's own value.
-                var ingredientType = (sbyte)ingredient / maxEnv;
+                // Gives the state group (raw, cooked or burnt), so the loop below checks every
+                // state of the same base ingredient.
+                var ingredientType = (sbyte)ingredient / IngredientCount;
 
                 var totalIngredients = (maxEnv) / 6;
                 for (int j = 0; j < totalIngredients; j++)
