@@ -443,7 +443,7 @@ public abstract class JobDispensor<T> : JobDispensorBehaviour where T : JobMissi
                     AddressablesManager.LoadAssetAsync_Fix(jobAssetReference, loadedReference =>
                     {
                         T jobMission = loadedReference is GameObject jobObject ? jobObject.GetComponent<T>() : null;
-                        if (!jobMission)
+                        if (!jobMission || !IsServerAllowedDispenseJob())
                         {
                             AddressablesManager.ReleaseAssetAsync_Fix(jobAssetReference);
                             return;
