@@ -137,20 +137,26 @@ public class JobMissionStopwatch : JobMissionComponent
             }
         }
 
-        StartStopwatch();
+        StartStopwatch(GetJobStartedTimestep());
     }
 
     protected override void OnClientJobFinished(PlayerController playerController)
     {
         base.OnClientJobFinished(playerController);
+        MissionStopwatchPlayerData playerStopwatch = playersData.Find(x => x.GetPlayerController() == playerController);
         UIPlayerBasedJobCanvas uiJobCanvas = playerController.GetPlayerBasedUI().GetUIJobCanvas();
 
         if (uiJobCanvas) {
             UIJobComponentCanvas componentCanvas = uiJobCanvas.GetUIJobComponentCanvas();
             if (componentCanvas) {
+                if (playerStopwatch != null) {
+                    playerStopwatch.onStopwatchUpdated -= componentCanvas.SetJobStopwatch;
+                }
                 componentCanvas.HideJobStopwatch();
             }
         }
+
+        RemoveData(playerController);
     }
 
     private MissionStopwatchPlayerData GetOrCreateData(PlayerController playerController)
