@@ -153,10 +153,10 @@ public class JobMissionTimer : JobMissionComponent
             {
                 if (currentUI)
                 {
+                    currentUI.SetTimerText(playerData.ToString());
                     Addressables.ReleaseInstance(currentUI.gameObject);
                 }
                 timerUIOverride.Remove(playerController);
-                currentUI.SetTimerText(playerData.ToString());
             }
 
             // Add a Null entry so we know that we've spawned this asynchronously
@@ -412,8 +412,8 @@ public class JobMissionTimer : JobMissionComponent
     {
         if (networkObject != null && networkObject.IsServer())
         {
-            // The value is sent addressed to the server itself. It is not sent to the clients.
-            networkObject.SendRPC(RPC_CLIENT_SET_TIMER_SECONDS, RPCRecievers.Server, seconds);
+            // The value is sent to every peer, the server included.
+            networkObject.SendRPC(RPC_CLIENT_SET_TIMER_SECONDS, RPCRecievers.All, seconds);
         }
     }
 
