@@ -216,7 +216,7 @@ public class LabPC : HawkNetworkBehaviour
             }
         }
 
-        yield return new WaitForSeconds(toScreenCamera.GetDuration());
+        yield return new WaitForSeconds(toScreenCamera ? toScreenCamera.GetDuration() : 0f);
 
         yield return new WaitForSeconds(1f);
 
@@ -237,7 +237,7 @@ public class LabPC : HawkNetworkBehaviour
             }
         }
 
-        yield return new WaitForSeconds(toButtonCamera.GetDuration());
+        yield return new WaitForSeconds(toButtonCamera ? toButtonCamera.GetDuration() : 0f);
 
         yield return new WaitForSeconds(1f);
 
