@@ -159,7 +159,7 @@ public class LabShrinkMachine : HawkNetworkBehaviour
         // the trigger is settled.
         yield return new WaitUntil(() =>
         {
-            return doors && doors.HasFinished();
+            return doors == null || doors.HasFinished();
         });
 
         UnitySingleton<WorldManager>.Instance.LoadSpecialScene(sceneToLoad);
@@ -256,8 +256,8 @@ public class LabShrinkMachine : HawkNetworkBehaviour
                             if (shrinkCamera)
                             {
                                 controller.SetOwnerCameraFocus(shrinkCamera, true);
-                                controllersInSmallAffected.Add(controller);
                             }
+                            controllersInSmallAffected.Add(controller);
 
                             PlayerControllerInputManager controllerInputManager = controller.GetPlayerControllerInputManager();
                             if (controllerInputManager)
@@ -297,8 +297,8 @@ public class LabShrinkMachine : HawkNetworkBehaviour
                                 if (shrinkCamera)
                                 {
                                     controller.SetOwnerCameraFocus(shrinkCamera, true);
-                                    controllersInLargeAffected.Add(controller);
                                 }
+                                controllersInLargeAffected.Add(controller);
 
                                 PlayerControllerInputManager controllerInputManager = controller.GetPlayerControllerInputManager();
                                 if (controllerInputManager)
@@ -447,7 +447,7 @@ public class LabShrinkMachine : HawkNetworkBehaviour
         // opening.
         yield return new WaitUntil(() =>
         {
-            return doors && doors.HasFinished();
+            return doors == null || doors.HasFinished();
         });
 
         if (shrinkMachineLarge)
