@@ -433,6 +433,7 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
         // Buffered dent batches from before the fill are dropped, so late joiners do not replay
         // dents onto fresh ground.
         networkObject.ClearBuffered(RPC_CLIENT_GROUND_UPDATE);
+        updatePacket.impactPixels.Clear();
 
         bApplyTexture = true;
 
@@ -607,6 +608,9 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
     {
         // Received batches are decoded into the shared packet, which is also the server's outgoing
         // batch, so this is only valid on clients.
+        if (networkObject.IsServer())
+            return;
+
         updatePacket.Deserialize(reader.ReadBytesAndSize());
 
         if (allowed == MeshGroundAllowed.None)
@@ -708,7 +712,7 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
                 for (int i = 0; i < pixels.Length; i++)
                 {
                     if (pixels[i].r < 127)
-                        pixels[i] = Color.black;
+                        pixels[i] = new Color32(0, 0, 0, 0);
                     else
                         pixels[i] = Color.white;
                 }
@@ -737,7 +741,7 @@ public class MeshGroundDisplacement : HawkNetworkBehaviour
         // Values are capped at bumpyNess, so with the default 0.49 they stay just below 127 and
         // count as flattened.
         byte rndValue = (byte)(Mathf.Clamp(UnityEngine.Random.value, 0, bumpyNess) * 255);
-        return new Color32(rndValue, rndValue, rndValue, 255);
+        return new Color32(rndValue, rndValue, rndValue, rndValue);
     }
 
     public WobblySurface GetWobblySurface()
