@@ -76,7 +76,7 @@ public class MetalDetectorFrame : HawkNetworkBehaviour
 	private void OnDetectionEventEnter(ColliderTriggerEvent arg0, Collider arg1)
 	{
 		// Entries during an active cycle are ignored, so each cycle runs once.
-		if (this.detectionCoroutine == null && this.networkObject != null)
+		if (this.detectionCoroutine == null && this.networkObject != null && this.networkObject.IsServer())
 		{
 			this.detectionCoroutine = this.StartCoroutine(DetectionSystem());
 		}
