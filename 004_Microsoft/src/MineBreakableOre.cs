@@ -70,10 +70,9 @@ public class MineBreakableOre : HawkNetworkBehaviour, IExplode, IModExplode
         // Guards against a second explosion or hit in the same frame spawning ore twice.
         if (bMined || networkObject == null) return;
 
-        bMined = true;
-
         if (networkObject.IsServer())
         {
+            bMined = true;
             OnMined(data);
             // OthersBut skips the server, which has already run OnMined itself just above.
             networkObject.SendRPC(RPC_CLIENT_ON_MINED, RPCRecievers.Others);
@@ -98,7 +97,8 @@ public class MineBreakableOre : HawkNetworkBehaviour, IExplode, IModExplode
     {
         if (networkObject == null) return;
 
-        SpawnRandomPrefab();
+        if (networkObject.IsServer())
+            SpawnRandomPrefab();
 
         if (destroyParticle)
             destroyParticle.PlayAndDestroy();
