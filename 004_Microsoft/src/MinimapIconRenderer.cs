@@ -475,6 +475,10 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
         {
             return -1;
         }
+        if (num >= 0 && lhs.category == MinimapCategory.Mission && rhs.category != MinimapCategory.Mission)
+        {
+            return 1;
+        }
         return num;
     }
 
