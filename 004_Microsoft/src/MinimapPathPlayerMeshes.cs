@@ -98,10 +98,10 @@ class MinimapPathPlayerRenderer
 
                 // Sideways unit vector on XZ; the points at ±4 make the line 8 units wide.
                 Vector3 normalized = Vector3.Cross(Vector3.up, b - a).normalized;
-                // The first pair uses the end of segment 0, which is also what the first loop pass
-                // writes, so the first quad has no length.
-                Vector3 point = b + normalized * 4f;
-                Vector3 point2 = b + normalized * -4f;
+                // The first pair uses the start of segment 0, so the first loop pass closes the
+                // first quad at the segment's end.
+                Vector3 point = a + normalized * 4f;
+                Vector3 point2 = a + normalized * -4f;
 
                 vertices[vertexIndex++] = point2;
                 vertices[vertexIndex++] = point;
