@@ -94,7 +94,7 @@ public class MissionCommonComponentAnimation : MonoBehaviour
             return;
         }
 
-        if (UnitySingleton<WorldMissionManager>.Instance.IsMissionCompleted(i) && string.IsNullOrEmpty(completedStateName) == false)
+        if (UnitySingleton<WorldMissionManager>.Instance.IsMissionCompleted(i) && (animationMode == MissionCommonComponentAnimationMode.Animator ? string.IsNullOrEmpty(completedStateName) == false : completedStateNameClip != null))
         {
             if (animationMode == MissionCommonComponentAnimationMode.Animator)
             {
@@ -249,6 +249,8 @@ public class MissionCommonComponentAnimation : MonoBehaviour
                 }
             }
         }
+
+        PlayState();
 
         
     }
