@@ -22,6 +22,7 @@ public class MissionCommonComponentNotRequiredCutscene : MonoBehaviour
     private float waitTime;
 
     private Coroutine cutsceneCoroutine;
+    private List<PlayerController> cutsceneControllers;
 
     private void OnEnable()
     {
@@ -45,6 +46,18 @@ public class MissionCommonComponentNotRequiredCutscene : MonoBehaviour
     
     private void OnDisable()
     {
+        if (cutsceneCoroutine != null)
+        {
+            StopCoroutine(cutsceneCoroutine);
+            cutsceneCoroutine = null;
+            // The raw instance, so a manager already gone with the scene is not made again.
+            WorldMissionManager worldMissionManager = UnitySingleton<WorldMissionManager>.GetRawInstance();
+            if (worldMissionManager)
+            {
+                worldMissionManager.EndCutscene(this, cutsceneControllers);
+            }
+        }
+
         try
         {
             if (requirements != null)
@@ -77,6 +90,7 @@ public class MissionCommonComponentNotRequiredCutscene : MonoBehaviour
 
         // The player list is taken once, so players entering later are not added to this cutscene.
         List<PlayerController> localControllers = cutsceneRadius.GetPlayerControllers(true);
+        cutsceneControllers = localControllers;
         cutsceneCoroutine = StartCoroutine(Cutscene(localControllers));
     }
 
