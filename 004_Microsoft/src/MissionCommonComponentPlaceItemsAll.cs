@@ -96,7 +96,7 @@ public class MissionCommonComponentPlaceItemsAllData
         {
             preCompleteAnimation.PlayState();
             // The null check also ends the wait if the animation object is destroyed.
-            yield return new WaitUntil(() => preCompleteAnimation && !preCompleteAnimation.IsAnimationPlaying());
+            yield return new WaitUntil(() => !preCompleteAnimation || !preCompleteAnimation.IsAnimationPlaying());
         }
 
         if (localControllers.Count > 0 && !string.IsNullOrEmpty(completeAnimationSound) && soundTransform)
@@ -114,7 +114,7 @@ public class MissionCommonComponentPlaceItemsAllData
         if (postCompleteAnimation)
         {
             postCompleteAnimation.PlayState();
-            yield return new WaitUntil(() => postCompleteAnimation && !postCompleteAnimation.IsAnimationPlaying());
+            yield return new WaitUntil(() => !postCompleteAnimation || !postCompleteAnimation.IsAnimationPlaying());
         }
 
         UnitySingleton<WorldMissionManager>.Instance.EndCutscene(this, localControllers);
