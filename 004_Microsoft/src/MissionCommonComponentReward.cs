@@ -50,9 +50,9 @@ public class MissionCommonComponentRewardData
 
     public void Check(bool bPreviousComplete, bool bMissionCompleted)
     {
-        // With bUnlockOnce, a previously completed mission does not hand out the rewards a second
-        // time.
-        if (bIsUnlockedTriggered && bUnlockOnce && bPreviousComplete)
+        // With bUnlockOnce, a group that has already unlocked hands out the rewards again only on
+        // the mission's first completion, not on a variable change or a repeated completion.
+        if (bIsUnlockedTriggered && bUnlockOnce && (bPreviousComplete || !bMissionCompleted))
             return;
 
         // Mission completion alone is enough, even if the requirements now fail.
