@@ -11,6 +11,7 @@ public class MissionCommonComponentVariableSetOnLoad : MonoBehaviour
     MissionCommonVarSetter[] varSetters;
 
     bool bTriggeredOnce;
+    bool bMissionLoadedWithData;
 
     void Awake()
     {
@@ -53,6 +54,11 @@ public class MissionCommonComponentVariableSetOnLoad : MonoBehaviour
 
     private void OnMissionLoaded(WorldMission worldMission, object activeSaveData)
     {
+        if (activeSaveData != null)
+            bMissionLoadedWithData = true;
+        if (!bMissionLoadedWithData)
+            return;
+
         // Waits for the loading screen to hide; the hide event calls this again.
         if (UnitySingleton<UILoadingCanvas>.Instance.IsShowingLoading())
             return;
