@@ -30,6 +30,7 @@ public class MissionMuseumCollectionData : MonoBehaviour, ISerializationCallback
 	private bool bUnlocked = false;
 	private WorldMissionMuseum museumMission = null;
 	private Coroutine completeCoroutine = null;
+	private bool bUnlockRunning = false;
 
 	void Awake()
 	{
@@ -129,7 +130,12 @@ public class MissionMuseumCollectionData : MonoBehaviour, ISerializationCallback
 		// Runs on NetworkCoroutine so the sequence does not depend on this object staying enabled.
 		// bUnlocked is set after this line, and the coroutine's first check still sees the earlier
 		// value.
-		completeCoroutine = NetworkCoroutine.Instance.StartCoroutine(Unlock(!bAlreadyUnlocked, bAlreadyUnlocked));
+		bUnlockRunning = true;
+		Coroutine unlockCoroutine = NetworkCoroutine.Instance.StartCoroutine(Unlock(!bAlreadyUnlocked, bAlreadyUnlocked));
+		if (bUnlockRunning)
+		{
+			completeCoroutine = unlockCoroutine;
+		}
 		bUnlocked = true;
 	}
 
@@ -220,6 +226,7 @@ public class MissionMuseumCollectionData : MonoBehaviour, ISerializationCallback
 			}
 		}
 
+		bUnlockRunning = false;
 		completeCoroutine = null;
 	}
 
