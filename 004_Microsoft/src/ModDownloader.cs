@@ -203,6 +203,7 @@ public class ModDownloader : UnitySingleton<ModDownloader>
             // Subscribe before downloading so the item stays installed for this account.
             await itemInfo.Value.Subscribe();
 
+            CancellationTokenSource downloadTokenSource = tokenSource;
             Task<bool> task = itemInfo.Value.DownloadAsync((progress) =>
             {
                 // Progress arrives in the 0 to 1 range from DownloadAsync; the -0.1 sent before
@@ -211,6 +212,12 @@ public class ModDownloader : UnitySingleton<ModDownloader>
             }, 60, tokenSource.Token);
 
             await task;
+
+            // A download that was stopped or replaced while running reports nothing for the current state.
+            if (downloadTokenSource != tokenSource)
+            {
+                return;
+            }
 
             // DownloadAsync returns false on failure, timeout or cancellation; all of these report
             // as a failed download.
