@@ -102,6 +102,11 @@ public class ModManager : UnitySingleton<ModManager>
         catch(Exception e)
         {
             Debug.LogError(e.ToString());
+
+            if (loadedMods.TryGetValue(uri.AbsolutePath, out ModLoaded current) && current == loaded)
+            {
+                loadedMods.Remove(uri.AbsolutePath);
+            }
         }
 
         if(asyncHost != null)
@@ -129,6 +134,7 @@ public class ModManager : UnitySingleton<ModManager>
                     asyncHost.Result.UnloadMod();
                 }
                 loaded.modHost = null;
+                loadedMods.Remove(uri.AbsolutePath);
                 loaded.onComplete?.Invoke(null);
             }
             else
