@@ -124,6 +124,7 @@ public class MountainBaseLiquidMachine : MountainBaseScienceMachineBit
             }
         }
         // Clearing this makes IsDone true again.
+        yield return null;
         coroutine = null;
     }
 
@@ -148,7 +149,7 @@ public class MountainBaseLiquidMachine : MountainBaseScienceMachineBit
             return;
         }
 
-        SetSelectedScience((ScienceLiquid)reader.ReadByte());
+        SetSelectedScience_Internal((ScienceLiquid)reader.ReadByte());
     }
 
     /// <summary>
