@@ -86,6 +86,19 @@ public class NPCNavigationNode_PlaceObject : NPCNavigationNode
         NPCNavigationObject_PickupPlaced objectTransform = holder.GetPickupPlacedObject();
         holder.UnholdItem();
 
+        // With nothing to place, the NPC moves on as after a placement, a frame later so that its
+        // own arrival check has run.
+        if (objectTransform == null)
+        {
+            yield return null;
+            coroutine = null;
+            if (navigation)
+            {
+                navigation.MoveToNextNode();
+            }
+            yield break;
+        }
+
         Vector3 startPos = objectTransform.transform.position;
         Quaternion startRot = objectTransform.transform.rotation;
 
