@@ -228,9 +228,9 @@ public class NetworkPrefab : MonoBehaviour
                 bounds.Encapsulate(CollidersListCache[i].bounds);
             }
 
-            // Axis-aligned bounds are used with the object's rotation, so a rotated object checks
-            // a box that differs from its true outline.
-            int found = Physics.OverlapBoxNonAlloc(bounds.center, bounds.extents, CollidersListCacheArray, gameObject.transform.rotation, int.MaxValue, QueryTriggerInteraction.Collide);
+            // The bounds are already axis-aligned in world space, so the box is checked without
+            // any further rotation.
+            int found = Physics.OverlapBoxNonAlloc(bounds.center, bounds.extents, CollidersListCacheArray, Quaternion.identity, int.MaxValue, QueryTriggerInteraction.Collide);
 
             for (int i = 0; i < found; i++)
             {
