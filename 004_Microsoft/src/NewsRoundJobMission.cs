@@ -110,6 +110,13 @@ public class NewsRoundJobMission : JobMission
 
     public  override void StartJob(JobDispensorBehaviour jobDispensor, List<PlayerController> controllers)
     {
+        currentMoneyPerPlayer = 0;
+        deilveredCount = 0;
+        foreach (var trigger in triggers)
+        {
+            if (trigger) trigger.gameObject.SetActive(true);
+        }
+
         base.StartJob(jobDispensor, controllers);
 
         if (controllers.Count > MaxPlayers)
@@ -187,10 +194,17 @@ public class NewsRoundJobMission : JobMission
     {
         base.OnClientJobStarted(controller, jobStartedTimeStep);
 
+        if (!networkObject.IsServer())
+        {
+            currentMoneyPerPlayer = 0;
+            deilveredCount = 0;
+        }
+
         foreach (var trigger in triggers)
         {
             if (trigger)
             {
+                trigger.gameObject.SetActive(true);
                 var minimapIcon = trigger.gameObject.GetComponent<MinimapIcon>();
                 // The icon is created once and reused on later runs. HideAll keeps it hidden from
                 // players who are not on the job.
