@@ -124,7 +124,7 @@ public class OcclusionComponent : MonoBehaviour
         int cameraCount = cameras.Count;
         // The arrays are rebuilt only when the camera count changes. Each camera needs two
         // commands and one distance, so 3 cameras need 6 commands, 6 hits and 3 distances.
-        if (cameraCountJob != cameraCount)
+        if (cameraCountJob != cameraCount || !commands.IsCreated)
         {
             if (commands.IsCreated)
             {
