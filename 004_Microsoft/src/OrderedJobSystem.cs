@@ -89,7 +89,7 @@ public class OrderedJobSystem : HawkNetworkBehaviour
     {
         if (bRandomStart)
         {
-            activeJobDispensorIndex = (sbyte)UnityEngine.Random.Range(0, orderedDispensors.Length);
+            activeJobDispensorIndex = (sbyte)(UnityEngine.Random.Range(0, orderedDispensors.Length) - 1);
         }
 
         ServerNextJobDispensor();
