@@ -49,6 +49,7 @@ public class ParachuteTerminalParachuteStormArea : ParachuteTerminalArea
         yield return new WaitForSeconds(0.6f);
         teleportEnter.Enter(playerController, (x) =>
         {
+            bool bFadeHandled = false;
             if (x && teleportEnter)
             {
                 TeleportExit teleportExit = teleportEnter.GetTeleportExit();
@@ -79,17 +80,27 @@ public class ParachuteTerminalParachuteStormArea : ParachuteTerminalArea
                                             actionInteract.RequestEnter(playerController);
                                             networkObject.SendRPC(RPC_CLIENT_FADE, playerController.networkObject.GetOwner(), playerController.networkObject.GetNetworkID(), false);
                                         }
+                                        else if (playerController)
+                                        {
+                                            networkObject.SendRPC(RPC_CLIENT_FADE, playerController.networkObject.GetOwner(), playerController.networkObject.GetNetworkID(), false);
+                                        }
                                     }
                                 );
+                                bFadeHandled = true;
                             }
                         }
                         else
                         {
                             actionInteract.RequestEnter(playerController);
                             networkObject.SendRPC(RPC_CLIENT_FADE, playerController.networkObject.GetOwner(), playerController.networkObject.GetNetworkID(), false);
+                            bFadeHandled = true;
                         }
                     }
                 }
+            }
+            if (!bFadeHandled && playerController)
+            {
+                networkObject.SendRPC(RPC_CLIENT_FADE, playerController.networkObject.GetOwner(), playerController.networkObject.GetNetworkID(), false);
             }
         }, true);
     }
