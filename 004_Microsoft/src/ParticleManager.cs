@@ -181,9 +181,9 @@ public class ParticleManager : UnitySingleton<ParticleManager>
                     if (keyValuePair.Key)
                     {
                         // A probability of 1 or more always plays. Otherwise the play happens when
-                        // the roll exceeds the value. Example: 0.3 plays roughly 70% of the time
-                        // and 0 plays almost always.
-                        if(playParticleTimerData.probability >= 1 || UnityEngine.Random.value > playParticleTimerData.probability)
+                        // the roll is below the value. Example: 0.3 plays roughly 30% of the time
+                        // and 0 never plays.
+                        if(playParticleTimerData.probability >= 1 || UnityEngine.Random.value < playParticleTimerData.probability)
                         {
                             if(keyValuePair.Value.bIsPlaying)
                                 keyValuePair.Key.Play();
