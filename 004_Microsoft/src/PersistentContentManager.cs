@@ -150,6 +150,7 @@ public class PersistentContentManager : UnitySingleton<PersistentContentManager>
         allVehiclesReferencesGroup.Completed += OnAllVehiclesReferencesGroupCompleted;
 
         // Waiting on a handle that has already completed continues without extra delay.
+        yield return errorDataHandle;
         yield return networkhandle;
         yield return controllerHandle;
         yield return characterHandle;
