@@ -70,6 +70,7 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 	{
 		base.NetworkStart(networkObject);
 		petBed = GetComponent<PetBed>();
+		networkObject.SendRPC(RPC_SERVER_REQUEST_PETS, RPCRecievers.Server);
 	}
 
 	/// <summary>
