@@ -131,6 +131,7 @@ public class PetMovement : MonoBehaviour
         targetGroundMask = ~LayerMask.GetMask("Ragdoll", "Vehicle", "Audio", "Tunnel");
 
         targetRotation = transform.rotation;
+        target = transform.position;
         animator = GetComponentInChildren<Animator>();
 
         bPetFollowing = true;
@@ -235,8 +236,9 @@ public class PetMovement : MonoBehaviour
         }
 
         bool validPosition = false;
-        // Zero is the fallback target when the owner has neither a loose transform nor a
+        // The previous target is kept when the owner has neither a loose transform nor a
         // character.
+        Vector3 previousTarget = target;
         target = Vector3.zero;
         // A player transform outside a PlayerCharacter (for example a vehicle) supplies the
         // height, while the character's feet supply x and z.
@@ -260,6 +262,11 @@ public class PetMovement : MonoBehaviour
             }
 
             validPosition = true;
+        }
+
+        if (!validPosition)
+        {
+            target = previousTarget;
         }
     }
 
@@ -534,12 +541,13 @@ public class PetMovement : MonoBehaviour
 
     protected virtual void OnPetOwnerChanged(PlayerController petOwner)
     {
-        // The first owner is kept; later owner changes are ignored, and OnDestroy unsubscribes
-        // only from that one.
+        // The previous owner is unsubscribed before the new one is taken, so OnDestroy
+        // unsubscribes only from the current one.
         if(this.petOwner)
         {
-            return;
+            this.petOwner.onPlayerSpawned -= OnPlayerSpawned;
         }
+        ownerCharacter = null;
 
         this.petOwner = petOwner;
         if (petOwner)
