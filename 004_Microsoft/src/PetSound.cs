@@ -123,6 +123,7 @@ public class PetSound : MonoBehaviour
         }
         // The started instance is released and its handle dropped at once, so it plays to the end
         // alone and the next call creates another.
+        StopPetSound();
         StartPetSound();
         WobblySoundRoomManager.ReleaseInstance(soundRoom, petSoundInstance);
         petSoundInstance.clearHandle();
