@@ -185,7 +185,8 @@ public class PlayerCharacterAnimController : MonoBehaviour
     {
         // Any running emote is ended first, so bPlayingEmote is always false at the next check and
         // a new emote replaces the old one.
-        StopEmote();
+        if (bPlayingEmote)
+            StopEmote();
 
         if (bPlayingEmote)
             return;
