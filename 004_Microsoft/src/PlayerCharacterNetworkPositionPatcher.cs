@@ -26,12 +26,13 @@ public class PlayerCharacterNetworkPositionPatcher : MonoBehaviour
             playerCharacter.registerRPCs.AddCallback(RegisterRPCs);
         }
 
-        // Entries are added only for non-null transforms, so a null slot shortens the list and
-        // later index i no longer matches the array slot.
+        // Every slot gets an entry, zero for a null transform, so index i matches the array slot.
         foreach (var item in transformsToSyncPosition)
         {
             if (item)
                 transformPositions.Add(new(item.localPosition));
+            else
+                transformPositions.Add(new(Vector3.zero));
         }
     }
 
