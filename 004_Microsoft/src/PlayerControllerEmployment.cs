@@ -145,9 +145,9 @@ public class PlayerControllerEmployment : HawkNetworkSubBehaviour
     {
         ShowJobMarkers();
 
-        // Reads activeJob, which the callers have already cleared, so only jobMission carries the
-        // finished job here.
-        UnitySingleton<RichPresenceManager>.Instance.OnJobFinished(playerController, activeJob);
+        // The callers have already cleared activeJob, so only jobMission carries the finished job
+        // here.
+        UnitySingleton<RichPresenceManager>.Instance.OnJobFinished(playerController, jobMission);
 
         if (UnitySingleton<MinimapIconRenderer>.InstanceExists)
         {
