@@ -384,11 +384,13 @@ public class PlayerControllerInputHint : MonoBehaviour
     { 
         // A HashSet means adding the same handle twice needs only one ShowInputHints call to undo.
         // The change only takes effect on the next rebuild.
-        hideInputHintHandles.Add(handle);
+        if (hideInputHintHandles.Add(handle))
+            bHintsDirty = true;
     }
 
     public void ShowInputHints(object handle)
     { 
-        hideInputHintHandles.Remove(handle);
+        if (hideInputHintHandles.Remove(handle))
+            bHintsDirty = true;
     }
 }
