@@ -46,7 +46,7 @@ public class PlayerControllerSettings : HawkNetworkSubBehaviour
 
     void SettingsUpdated()
     {
-        if (!playerController)
+        if (!playerController || networkObject == null || !networkObject.IsOwner())
             return;
 
         playerSettingsData = SaveGameManager.Instance.GetPlayerSettingsData(playerController.GetPlayerSaveSelectedSlot());
