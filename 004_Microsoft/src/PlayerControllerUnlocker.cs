@@ -359,7 +359,7 @@ public class PlayerControllerUnlocker : MonoBehaviour
         if (persistentData != null)
         {
             List<Guid> guids = persistentData.HousesData.GetHouses(scene);
-            if (guids == null || guids.Count <= PlayerControllerUnlocker.MAX_HOUSES_PER_SCENE)
+            if (guids == null || guids.Count < PlayerControllerUnlocker.MAX_HOUSES_PER_SCENE)
             {
                 success = persistentData.HousesData.AddHouse(scene, houseGUID);
             }
