@@ -88,6 +88,12 @@ public class PlayerEventInstance
         // Blocks any later camera assignment from recreating instances.
         bCleanupAll = true;
         
+        if(UnitySingleton<GameplayCameraManager>.InstanceExists)
+        {
+            UnitySingleton<GameplayCameraManager>.Instance.onCameraAssigned.RemoveCallback(OnCameraAssigned);
+            UnitySingleton<GameplayCameraManager>.Instance.onCameraUnassigned.RemoveCallback(OnCameraUnassigned);
+        }
+        
         foreach (EventInstance instance in instances)
         {
             Cleanup(instance);
@@ -270,9 +276,28 @@ public class PlayerEventInstance
         if (playerController)
         {
             int index = playerController.GetLocalPlayerid();
-            // Cleanup clears only the struct copy, so the array slot keeps the released handle and
-            // isValid reports it as invalid.
+            // The slot is stopped, released and cleared so a later assignment creates a new instance.
+            Stop(instances[index], STOP_MODE.ALLOWFADEOUT);
             Cleanup(instances[index]);
+            instances[index].clearHandle();
+            
+            // The remaining copies share the volume of a single instance.
+            int count = 0;
+            for (int i = 0; i < instances.Length; ++i)
+            {
+                if (instances[i].isValid())
+                {
+                    ++count;
+                }
+            }
+            for (int i = 0; i < instances.Length; ++i)
+            {
+                EventInstance instance = instances[i];
+                if (instance.isValid())
+                {
+                    instance.setVolume(1.0f / count);
+                }
+            }
         }
     }
 
