@@ -268,7 +268,7 @@ public class PlayerEventSystem : MonoBehaviour
 
                 successiveMovements += 1;
 
-            } while (invalidSelection && successiveMovements <= Iteration);
+            } while (invalidSelection && newSelection && successiveMovements <= Iteration);
 
             if (currentSelectedObject)
             {
