@@ -46,11 +46,12 @@ public class PlayerHotAirBalloonLever : GrabInteract
 
         // Grabbers are kept in order; only the first becomes the driver and the next one takes
         // over when it lets go.
+        bool droppedStale = controllersDriving.RemoveAll(x => !x) > 0;
         controllersDriving.Add(controller);
 
-        if (controllersDriving.Count == 1)
+        if (controllersDriving.Count == 1 || droppedStale)
         {
-            airBalloon.SetBalloonDriver(controller);
+            airBalloon.SetBalloonDriver(controllersDriving[0]);
         }
     }
 
