@@ -72,7 +72,7 @@ public abstract class PlayerRumbleInstance
     }
     public void Stop()
     {
-        if (!bIsPlaying || bIsReleased)
+        if (!bIsPlaying)
         {
             return;
         }
