@@ -276,7 +276,7 @@ public class PlayerTrainMovement : PlayerVehicleLandMovement
         SimulateWheels();
 
         // Every peer spins its wheels from currentSpeed, but only the server sends that speed out.
-        if (networkObject.IsServer())
+        if (networkObject != null && networkObject.IsServer())
         {
             UpdateVehicleInfo();
         }
