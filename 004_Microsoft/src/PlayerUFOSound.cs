@@ -66,6 +66,9 @@ public class PlayerUFOSound : PlayerVehicleSound
             DestroyAudioEvent_Stop(engineInstance, FMOD.Studio.STOP_MODE.IMMEDIATE);
             engineInstance.release();
         }
+
+        // Unity stops coroutines on disable, so drop the stale handle to allow a restart.
+        vehicleUpdateCoroutine = null;
     }
 
     /// <summary>
