@@ -107,6 +107,11 @@ public class PlayerVehicleAmbulance : MonoBehaviour
                 ambulance.rightDoorJoint.spring = this.rightDoorSpring;
                 ambulance.leftDoorJoint.transform.localRotation = leftDoorJoint.transform.localRotation;
                 ambulance.rightDoorJoint.transform.localRotation = rightDoorJoint.transform.localRotation;
+                ambulance.leftDoorSpring = this.leftDoorSpring;
+                ambulance.rightDoorSpring = this.rightDoorSpring;
+                ambulance.rotation = this.rotation;
+                ambulance.bIsOpening = this.bIsOpening;
+                ambulance.bIsMoving = this.bIsMoving;
             }
         }
     }
