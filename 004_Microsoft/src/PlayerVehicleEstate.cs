@@ -94,6 +94,8 @@ public class PlayerVehicleEstate : MonoBehaviour {
 			PlayerVehicleEstate estate = netBehaviour.GetComponent<PlayerVehicleEstate>();
 			if( estate && doorJoint ) {
 				estate.doorJoint.spring = spring;
+				estate.spring = spring;
+				estate.bIsOpening = bIsOpening;
 				estate.doorJoint.transform.localRotation = doorJoint.transform.localRotation;
 			}
 		}
