@@ -471,6 +471,9 @@ public class PlayerVehicleRoadMovement : PlayerVehicleLandMovement, IPlayerVehic
 		else if (!wheelSurfaceJobHandle.IsCompleted)
 			return;
 
+		// A finished job must still be completed before its results are read.
+		wheelSurfaceJobHandle.Complete();
+
 		// Results of last job
 		for (int i = 0; i < wheelSurfaceHits.Length; i++)
 		{
@@ -1011,6 +1014,15 @@ public class PlayerVehicleRoadMovement : PlayerVehicleLandMovement, IPlayerVehic
 			// Example: 20 mph at 60 fps turns the wheel 5 degrees a frame.
 			float effectiveSpeed = speed * 15f * Time.deltaTime;
 			float effectiveTorque = Time.deltaTime * HillStartForce;
+
+			touchingDisplacements.Clear();
+			// While still touching displacement meshes it checks every frame so exits are
+			// caught at once; otherwise it probes for new contacts at most every 0.1 s.
+			bool bExitCheck = previousDisplacements.Count > 0 || (Time.time - lastMeshGroundDisplacementCheck >= NetVehicleUpdate);
+			bExitCheck &= bCalculateDisplacements;
+			if (bExitCheck)
+				lastMeshGroundDisplacementCheck = Time.time;
+
 			for (int i = 0; i < axleInfos.Count; i++)
 			{
 				AxleInfo axleInfo = axleInfos[i];
@@ -1024,14 +1036,6 @@ public class PlayerVehicleRoadMovement : PlayerVehicleLandMovement, IPlayerVehic
 					ApplyLocalPositionToVisuals(axleInfo.rightWheel, ref axleInfo.rightWheelRot,
 						ref axleInfo.rightWheelSteer, out var rightVisualTransform, effectiveSpeed,
 						effectiveTorque);
-
-					touchingDisplacements.Clear();
-					// While still touching displacement meshes it checks every frame so exits are
-					// caught at once; otherwise it probes for new contacts at most every 0.1 s.
-					bool bExitCheck = previousDisplacements.Count > 0 || (Time.time - lastMeshGroundDisplacementCheck >= NetVehicleUpdate);
-					bExitCheck &= bCalculateDisplacements;
-					if (bExitCheck)
-						lastMeshGroundDisplacementCheck = Time.time;
 
 					// Left wheel hit info
 					if (axleInfo.leftWheel.GetGroundHit(out WheelHit hit))
@@ -1069,51 +1073,51 @@ public class PlayerVehicleRoadMovement : PlayerVehicleLandMovement, IPlayerVehic
 					currentVehicleUpdate.wheelPositions[currentWheelPositionIndex + 1] =
 						rightVisualTransform.localPosition;
 
-					// Walks backwards because entries are removed. Meshes no longer touched get an
-					// exit; the ones still touched are removed here so the next loop sends an
-					// enter only for new ones.
-					for (int j = previousDisplacements.Count - 1; j >= 0; j--)
-					{
-						MeshGroundDisplacement displacement = previousDisplacements[j];
-						if (displacement == null)
-							continue;
-						if (!touchingDisplacements.Contains(displacement))
-							displacement.CollisionExitHit(gameObject);
-						else
-						{
-							if (groundSurface == WobblySurface.General)
-							{
-								groundSurface = displacement.GetWobblySurface();
-								bDesertSurface = true;
-							}
-
-							previousDisplacements.RemoveAt(j);
-						}
-					}
-
-					for (int j = 0; j < touchingDisplacements.Count; j++)
-					{
-						if (previousDisplacements.Contains(touchingDisplacements[j]))
-							continue;
-						touchingDisplacements[j].CollisionEnterHit(gameObject);
-						if (groundSurface == WobblySurface.General)
-						{
-							groundSurface = touchingDisplacements[j].GetWobblySurface();
-							bDesertSurface = true;
-						}
-					}
-
-					// The shared lists are rebuilt for each enabled axle, so with more than one
-					// axle only the last axle's contacts carry to the next call.
-					previousDisplacements.Clear();
-					previousDisplacements.AddRange(touchingDisplacements);
-
 					// The index moves only for enabled axles, yet the replicated branch below
 					// steps through all of them; both stay aligned only while every axle is
 					// enabled.
 					currentWheelPositionIndex += 2;
 				}
 			}
+
+			// Walks backwards because entries are removed. Meshes no longer touched get an
+			// exit and are removed here, so the next loop sends an enter only for new ones.
+			for (int j = previousDisplacements.Count - 1; j >= 0; j--)
+			{
+				MeshGroundDisplacement displacement = previousDisplacements[j];
+				if (displacement == null)
+					continue;
+				if (!touchingDisplacements.Contains(displacement))
+				{
+					displacement.CollisionExitHit(gameObject);
+					previousDisplacements.RemoveAt(j);
+				}
+				else
+				{
+					if (groundSurface == WobblySurface.General)
+					{
+						groundSurface = displacement.GetWobblySurface();
+						bDesertSurface = true;
+					}
+				}
+			}
+
+			for (int j = 0; j < touchingDisplacements.Count; j++)
+			{
+				if (previousDisplacements.Contains(touchingDisplacements[j]))
+					continue;
+				touchingDisplacements[j].CollisionEnterHit(gameObject);
+				if (groundSurface == WobblySurface.General)
+				{
+					groundSurface = touchingDisplacements[j].GetWobblySurface();
+					bDesertSurface = true;
+				}
+			}
+
+			// The shared lists gather the contacts of every enabled axle, and all of them
+			// carry to the next call.
+			previousDisplacements.Clear();
+			previousDisplacements.AddRange(touchingDisplacements);
 
 			if (playerVehicleSound != null)
 				playerVehicleSound.SetDrivingThroughThickSurface(bDesertSurface, groundSurface);
