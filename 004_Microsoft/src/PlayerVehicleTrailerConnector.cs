@@ -28,6 +28,7 @@ public class PlayerVehicleTrailerConnector : MonoBehaviour
         // The vehicle is recorded only when the part reports a successful connection.
         if (connectorPart.Connect(this))
         {
+            connectedPart = connectorPart;
             connectedVehicle = connectorPart.GetPlayerVehicle();
         }
     }
