@@ -24,14 +24,13 @@ public class PowerPlantJobToxicMonsterAnimation : MonoBehaviour
     private void Awake()
     {
         // Both this and MonsterEnter create the sound only when none is valid, so just one
-        // instance plays.
+        // instance exists; it only starts playing once MonsterEnter is called.
         if (!soundInstance.isValid())
         {
             soundInstance = WobblySoundRoomManager.CreateInstance(soundRoom, sound);
             if (soundInstance.isValid())
             {
                 RuntimeManager.AttachInstanceToGameObject(soundInstance, monsterAnimator.transform);
-                soundInstance.start();
             }
         }
     }
@@ -95,6 +94,14 @@ public class PowerPlantJobToxicMonsterAnimation : MonoBehaviour
             if (soundInstance.isValid())
             {
                 RuntimeManager.AttachInstanceToGameObject(soundInstance, monsterAnimator.transform);
+                soundInstance.start();
+            }
+        }
+        else
+        {
+            soundInstance.getPlaybackState(out PLAYBACK_STATE playbackState);
+            if (playbackState == PLAYBACK_STATE.STOPPED)
+            {
                 soundInstance.start();
             }
         }
