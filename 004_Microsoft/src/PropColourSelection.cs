@@ -75,6 +75,13 @@ public class PropColourSelection : PropColour
                 // Only the host should ever make it random
                 propColour.MarkHasBeenReplaced();
 
+                // Carry the current pick over to the replacement locally
+                propColour.selectedIndex = this.selectedIndex;
+                if (colors != null && colors.Length > selectedIndex)
+                {
+                    propColour.SetPrimaryColour(colors[selectedIndex], false);
+                }
+
                 // Also notify the other clients of the result
                 if (propColour.networkObject != null && propColour.networkObject.IsServer())
                 {
