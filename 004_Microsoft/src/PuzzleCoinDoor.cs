@@ -200,6 +200,13 @@ public class PuzzleCoinDoor : HawkNetworkSubBehaviour
         // Throws the held coin out the same way a wrong coin is thrown.
         if (currentDynamicObject)
         {
+            var parentConstraint = currentDynamicObject.GetComponent<ParentConstraint>();
+            if (parentConstraint)
+            {
+                parentConstraint.constraintActive = false;
+                Destroy(parentConstraint);
+            }
+
             var rb = currentDynamicObject.GetRigidbody();
             if (rb)
             {
