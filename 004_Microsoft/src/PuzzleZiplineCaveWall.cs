@@ -37,7 +37,7 @@ public class PuzzleZiplineCaveWall : HawkNetworkBehaviour
 
 	public bool ServerNextWall()
 	{
-		if (currentIndex >= walls.Length)
+		if (currentIndex + 1 >= walls.Length)
 		{
 			return false;
 		}
@@ -54,7 +54,7 @@ public class PuzzleZiplineCaveWall : HawkNetworkBehaviour
 
 	public bool IsNextWallAvaliable()
 	{
-		if (currentIndex >= walls.Length)
+		if (currentIndex + 1 >= walls.Length)
 		{
 			return false;
 		}
