@@ -200,7 +200,7 @@ public class RaceJobMission : JobMission
         }
 
         PlayerCharacterSpawnPoint spawnPoint = null;
-        if (completedControllers.Contains(playerController))
+        if (completedControllers.Remove(playerController))
         {
             // Player completed the race, use the overrid success spawn point if there is one, else just leave them in their current vehicle
             spawnPoint = overrideSuccessSpawnPoint;
