@@ -187,7 +187,8 @@ public class RagdollAnimTarget : MonoBehaviour
         if (!bIsHip)
         {
             // Sets both the transform and the body rotation so they stay in step.
-            rigidbody.rotation = transform.localRotation = target.localRotation;
+            transform.localRotation = target.localRotation;
+            rigidbody.rotation = transform.rotation;
         }
     }
 
