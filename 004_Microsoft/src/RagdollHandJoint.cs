@@ -243,7 +243,7 @@ public class RagdollHandJoint : HawkNetworking.HawkNetworkSubBehaviour
             // search goes on.
             IModGrabbable grabbable = easyGrabbingObject.GetEasyGrabTransform().GetComponentElseParent<IModGrabbable>();
 
-            if (!grabbable.IsGrabbable())
+            if (grabbable == null || !grabbable.IsGrabbable())
             {
                 easyGrabbingObject = null;
                 continue;
