@@ -57,8 +57,8 @@ public class RagdollJointTargeter : MonoBehaviour
     {
         if (joint)
         {
-            // Every component is overwritten below, so this read only seeds the vector.
-            Vector3 targeting = target.localRotation.eulerAngles;
+            // Every component is overwritten below, so the vector only needs a starting value.
+            Vector3 targeting = Vector3.zero;
             // Angles come back in 0..360, so inverting 350 yields -350, which Quaternion.Euler
             // treats the same as 10.
             targeting.x = GetTargetAxis(xAxis) * (bXInverted ? -1 : 1); 
