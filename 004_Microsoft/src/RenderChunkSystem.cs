@@ -22,6 +22,7 @@ public class RenderChunkSystem : UnitySingleton<RenderChunkSystem>
 
     private void OnEnable()
     {
+        visibleChunks.Clear();
         if (UnitySingleton<GameplayCameraManager>.Instance)
         {
             // Cameras created before this system enabled are registered here, since they raised
