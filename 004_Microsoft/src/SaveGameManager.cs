@@ -138,8 +138,8 @@ public abstract class SaveGameManager : MonoBehaviour {
     {
         if (Time.time - saveTime >= SaveIntervalSeconds || bForceSaveNextFrame)
         {
-            bForceSaveNextFrame = false;
             SaveAll();
+            bForceSaveNextFrame = false;
         }
     }
     public virtual void LoadAll() {
@@ -256,6 +256,10 @@ public abstract class SaveGameManager : MonoBehaviour {
         }
 
         LoadOrCreateSlot((SaveSlotInfoData x) => {
+            if (x == null)
+            {
+                return;
+            }
             activeSlotInfoData = x;
             OnActiveSlotChanged(activeSlotInfoData);
             x.Load_Internal(onActiveSlotSet);
