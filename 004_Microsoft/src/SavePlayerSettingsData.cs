@@ -29,6 +29,7 @@ public class SavePlayerSettingsData : ISaveGame
 
     public void PreSave()
     {
+        version = CurrentVersion;
     }
 
     /// <summary>
