@@ -115,6 +115,7 @@ public class ScienceMachineJobMission : JobMission
         if(pipeDelivery)
         {
             pipeDelivery.onDelivery -= OnDelivery;
+            pipeDelivery = null;
         }
     }
 
