@@ -358,6 +358,9 @@ public class SewerTenticle : HawkNetworkBehaviour
         if (holdingJoint)
             Destroy(holdingJoint);
 
+        holdingRigidbody = null;
+        holdingJoint = null;
+
         if (holdingOnBehaviour)
         {
             PlayerCharacter capturedPlayer = holdingOnBehaviour as PlayerCharacter;
