@@ -61,9 +61,10 @@ public class SewerWaterStreamShallow : MonoBehaviour
                 Rigidbody cachedRigidbody = rigidbodies[i];
 
                 // Destroyed or deactivated bodies are dropped here because they will never raise
-                // OnTriggerExit; their dictionary entry stays.
+                // OnTriggerExit; their dictionary entry is dropped too.
                 if (!cachedRigidbody || !cachedRigidbody.gameObject.activeSelf)
                 {
+                    rigidbodiesDic.Remove(cachedRigidbody);
                     rigidbodies.RemoveAt(i);
                     continue;
                 }
@@ -71,6 +72,13 @@ public class SewerWaterStreamShallow : MonoBehaviour
                 // Acceleration is proportional to the velocity gap: at streamAcceleration 5, a
                 // body at rest gets 25 m/s² toward 5 m/s, easing off as it nears stream speed.
                 cachedRigidbody.AddForce((forwardSpeed - cachedRigidbody.velocity) * streamAcceleration, ForceMode.Acceleration);
+            }
+
+            // Stop Stream
+            if (rigidbodiesDic.Count == 0)
+            {
+                coroutine = null;
+                yield break;
             }
         }
     }
