@@ -208,6 +208,8 @@ public class ShutterDoor : HawkNetworkSubBehaviour
 
     private void OnDisable()
     {
+        updaeCoroutine = null;
+
         if (soundInstance.isValid())
         {
             soundInstance.stop(FMOD.Studio.STOP_MODE.IMMEDIATE);
