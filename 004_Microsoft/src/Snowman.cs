@@ -58,6 +58,12 @@ public class Snowman : StaticObject, IVehicleDamageOverride
 
     private void OnParticleCollision(GameObject other)
     {
+        // This is just a server thing
+        if (networkObject == null || !networkObject.IsServer() || !gameObject.activeInHierarchy)
+        {
+            return;
+        }
+
         // Cheach for collision
         IWaterDamage waterDamage = other.GetComponentElseParent<IWaterDamage>();
         if (waterDamage != null)
@@ -170,7 +176,10 @@ public class Snowman : StaticObject, IVehicleDamageOverride
 
             StartCoroutine(NetworkCoroutine.WaitUntillNetworkObjectAvaliable(headNetworkId, (HawkNetworkBehaviour object_) =>
             {
-                snowManParticle.PlayAndDestroy();
+                if (snowManParticle)
+                {
+                    snowManParticle.PlayAndDestroy();
+                }
                 gameObject.SetActive(false);
             }));
         }
