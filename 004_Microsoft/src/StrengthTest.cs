@@ -112,6 +112,10 @@ public class StrengthTest : HawkNetworkBehaviour
 
     private void OnPlateCollisionEnter(CollisionEvent arg0, Collision arg1)
     {
+        // Only the server runs the bell simulation.
+        if (networkObject == null || !networkObject.IsServer())
+            return;
+
         // Hits are ignored while a run is in progress.
         if (bellUpdateCoroutine != null)
             return;
