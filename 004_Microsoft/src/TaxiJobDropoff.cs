@@ -233,7 +233,7 @@ public class TaxiJobDropoff : HawkNetworkBehaviour
                 int randomIndex = UnityEngine.Random.Range(0, availablePositionIndicies.Count);
                 int chosenIndex = availablePositionIndicies[randomIndex];
 
-                var npcCharacter = npcControllers[chosenIndex].GetComponent<CharacterCustomize>();
+                var npcCharacter = npcControllers[chosenIndex] ? npcControllers[chosenIndex].GetComponent<CharacterCustomize>() : null;
                 if (npcCharacter)
                 {
                     npcCharacter.SetClothesData(dropOffData.npcClothes[i]);
