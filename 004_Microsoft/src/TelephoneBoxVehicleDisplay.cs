@@ -72,6 +72,7 @@ public class TelephoneBoxVehicleDisplay : MonoBehaviour
         }
 
         // Starts on the first unlocked vehicle; with an empty or null list nothing loads.
+        currentIndex = 0;
         SetVehicleIndex(0);
     }
 
