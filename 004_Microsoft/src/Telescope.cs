@@ -46,8 +46,9 @@ public class Telescope : HawkNetworkBehaviour
                     {
                         var uiPlayerBasedCanvas = uiElement as UIPlayerBasedCanvas;
                         // If the player exited before the load finished, the key is gone and the
-                        // loaded instance is released instead of shown.
-                        if (uiPlayerBasedCanvas && loadedCanvases.ContainsKey(playerController))
+                        // loaded instance is released instead of shown. The same happens if another
+                        // load for this player already filled the entry.
+                        if (uiPlayerBasedCanvas && loadedCanvases.TryGetValue(playerController, out UIPlayerBasedCanvas existing) && existing == null)
                         {
                             loadedCanvases[playerController] = uiPlayerBasedCanvas;
                             uiPlayerBasedCanvas.Show();
