@@ -94,7 +94,7 @@ public class ToggleDoor : HawkNetworkBehaviour, IWobblySetBool
         this.movingCoroutine = null;
         WaitForFixedUpdate fixedUpdate = new WaitForFixedUpdate();
 
-        Quaternion targetRotation = this.startRotation * Quaternion.AngleAxis(bIsOpen ? openAngle : closedAngle, axisRotation);
+        Quaternion targetRotation = (transform.parent ? transform.parent.rotation : Quaternion.identity) * this.startRotation * Quaternion.AngleAxis(bIsOpen ? openAngle : closedAngle, axisRotation);
 
         Rigidbody rigidbody = GetComponent<Rigidbody>();
 
