@@ -486,10 +486,16 @@ public class TreasureJobMission : JobMission
 
                 if (moneyBag == null)
                 {
-                    // When even the smallest value no longer fits, the first array entry is used.
+                    // When even the smallest value no longer fits, the first array entry is used,
+                    // or a bag of the smallest value if that entry is empty.
                     // The budget can then go below zero, which ends the loop, so the payout is at
                     // least the budget.
                     moneyBag = treasurePrefabs[0];
+
+                    if (moneyBag == null)
+                    {
+                        moneyBag = sorts[0].prefabs[0];
+                    }
                 }
 
                 if (moneyBag != null)
