@@ -213,7 +213,7 @@ public class TreasureSpot : HawkNetworkBehaviour
 			return;
 		}
 		treasureDug.Play(bLocal);
-		OnDug();
+		bDigged = true;
 		AddressablesHelper.DestroyRelease(base.gameObject);
 	}
 
