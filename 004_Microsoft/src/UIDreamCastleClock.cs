@@ -110,7 +110,7 @@ public class UIDreamCastleClock : UIElement {
 
     void OnRanOutOfTime(DreamAlarmClock alarmClock) {
         if (animator) {
-            animator.ResetTrigger(animator_tFail);   
+            animator.SetTrigger(animator_tFail);   
         }
     }
 
