@@ -329,12 +329,15 @@ public class UIElement : MonoBehaviour, IUIElement
     /// </summary>
     public virtual void Show(float delayTime)
     {
-        StartCoroutine(ShowDelayed());
+        NetworkCoroutine.Instance.StartCoroutine(ShowDelayed());
         
         IEnumerator ShowDelayed()
         {
             yield return new WaitForSecondsRealtime(delayTime);
-            Show();
+            // Run on the shared runner, so that a hidden (inactive) element can start it; one
+            // destroyed meanwhile is not shown.
+            if (this)
+                Show();
         }
     }
 
