@@ -106,6 +106,8 @@ public class UIJobComponentJobMiner : UIElement
         pendingData.Clear();
         if (allDisplays!=null)
         {
+            // Every ForceHide below returns its display to the pool, so start from an empty pool.
+            avaliableDisplays.Clear();
             foreach (UIJobMinerOreDisplay display in allDisplays)
             {
                 if (display)
