@@ -28,7 +28,7 @@ public class UIMissionCanvas : UICanvas
 			{
 				cutscene.Show();
 				// The null check covers the cutscene being destroyed while it is still showing.
-				yield return new WaitUntil(() => (bool)cutscene && !cutscene.IsShowing());
+				yield return new WaitUntil(() => !cutscene || !cutscene.IsShowing());
 				Addressables.ReleaseInstance(handle);
 				onComplete?.Invoke();
 				yield break;
