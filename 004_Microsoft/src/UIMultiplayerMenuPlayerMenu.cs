@@ -117,6 +117,7 @@ public class UIMultiplayerMenuPlayerMenu : UIElement
             // Releases the render camera that was shown for this menu before the reference is
             // cleared.
             OnPlayerDestroy(playerController, playerController.GetPlayerCharacter());
+            playerController.onPlayerSpawned -= OnPlayerSpawned;
             playerController = null;
         }
     }
