@@ -29,7 +29,7 @@ public class UIPlayerBasedEffectsTelescope : UIPlayerBasedCanvas
     [SerializeField][EventRef] private string missionSound = null;
 
     private const float Senitivity = 1000;
-    private Image[] objectImages;
+    private Image[] objectImages = new Image[0];
     private DayNightCycle dayNightCycle;
 
     private FMOD.Studio.EventInstance lookingInstance;
@@ -217,7 +217,7 @@ public class UIPlayerBasedEffectsTelescope : UIPlayerBasedCanvas
                     starsImage.enabled = false;
                 }
 
-                // Assumes objectsParent was set; with none, objectImages is null.
+                // With no objectsParent set, objectImages is empty.
                 for(int i = 0; i < objectImages.Length; i++)
                 {
                     objectImages[i].enabled = false;
