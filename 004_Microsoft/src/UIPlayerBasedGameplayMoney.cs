@@ -33,6 +33,8 @@ public class UIPlayerBasedGameplayMoney : UIPlayerBasedElement {
 
     private AsyncOperationHandle<Sprite> counterImageHandle;
 
+    private PlayerControllerEmployment employment;
+
     protected override void Awake() {
         base.Awake();
 
@@ -65,6 +67,10 @@ public class UIPlayerBasedGameplayMoney : UIPlayerBasedElement {
     }
 
     private void OnDestroy() {
+        if (employment) {
+            employment.onLocalMoneyChanged -= OnLocalMoneyChanged;
+        }
+
         if (counterImageHandle.IsValid()) {
             Addressables.Release(counterImageHandle);
         }
@@ -73,7 +79,11 @@ public class UIPlayerBasedGameplayMoney : UIPlayerBasedElement {
     public override void AssignPlayerController(PlayerController playerController) {
         base.AssignPlayerController(playerController);
 
-        PlayerControllerEmployment employment = playerController.GetPlayerControllerEmployment();
+        if (employment) {
+            employment.onLocalMoneyChanged -= OnLocalMoneyChanged;
+        }
+
+        employment = playerController.GetPlayerControllerEmployment();
         if (employment) {
             employment.onLocalMoneyChanged += OnLocalMoneyChanged;
         }
