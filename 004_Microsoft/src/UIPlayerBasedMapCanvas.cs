@@ -540,8 +540,8 @@ public class UIPlayerBasedMapCanvas : UIPlayerBasedCanvas
                 }
                 else
                 {
-                    normalized.x += mapImage.texture.width * 0.5f;
-                    normalized.y += mapImage.texture.height * 0.5f;
+                    normalized.x = point.x + mapImage.texture.width * 0.5f;
+                    normalized.y = point.y + mapImage.texture.height * 0.5f;
                 }
 
                 var pos = mapCamera.ScreenToWorld(normalized);
