@@ -168,6 +168,11 @@ public class UIPlayerBasedModMachineSelectModCanvas : UIPlayerBasedCanvas
                 Task<ResultPage?> queryTask = query.GetPageAsync(++pageNumber);
                 await queryTask;
 
+                if (!queryTask.Result.HasValue)
+                {
+                    break;
+                }
+
                 // Paging ends once the collected result count reaches the reported total. For a
                 // total of 120 at 50 per page, it fetches three pages.
                 numberOfResults += queryTask.Result.Value.ResultCount;
