@@ -506,6 +506,11 @@ public class UIPlayerBasedModMachineUploadModCanvas : UIPlayerBasedCanvas
             // Pages are numbered from 1. Counts are summed until they reach TotalCount; for
             // example, a total of 120 returned 50 per page ends after three pages (50, 100, 120).
             ResultPage? pageResult = await query.GetPageAsync(currentPage);
+            if (!pageResult.HasValue)
+            {
+                break;
+            }
+
             currentPage++;
             ResultPage page = pageResult.Value;
             resultCount += page.ResultCount;
