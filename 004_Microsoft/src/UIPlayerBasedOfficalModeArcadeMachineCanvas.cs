@@ -309,7 +309,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineCanvas : UIPlayerBasedCanvas
                         Texture texture = x as Texture;
                         // The load completes asynchronously, and the canvas may be destroyed by
                         // then; in that case, or if the asset is not a Texture, the load is
-                        // released right away.
+                        // released right away unless it was already released.
                         if (texture && this && gameObject)
                         {
                             if (previewImage)
@@ -317,9 +317,9 @@ public class UIPlayerBasedOfficalModeArcadeMachineCanvas : UIPlayerBasedCanvas
                                 previewImage.texture = texture;
                             }
                         }
-                        else
+                        else if (ReferenceEquals(loadedImageReference, texRef))
                         {
-                            AddressablesManager.ReleaseAssetAsync_Fix(texRef);
+                            ReleaseLoadedImage();
                         }
                     });
             }
