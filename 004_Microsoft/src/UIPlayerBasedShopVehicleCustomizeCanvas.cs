@@ -48,7 +48,7 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 
     protected override void Awake()
     {
-        base.Start();
+        base.Awake();
         if ((bool)hueSliderBackground)
         {
             hueSliderBackground.texture = CreateHueTexture();
