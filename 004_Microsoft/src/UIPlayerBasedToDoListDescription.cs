@@ -74,6 +74,7 @@ public class UIPlayerBasedToDoListDescription : UIPlayerBasedElement
         // Unity stops coroutines on disable, so the handle is dropped here or IsAnimating would
         // keep returning true.
         showHideCoroutine = null;
+        bShowing = false;
         ForceHide();
     }
 
@@ -93,7 +94,7 @@ public class UIPlayerBasedToDoListDescription : UIPlayerBasedElement
             return;
         }
         this.todoList = todoList;
-        if(!IsShowing())
+        if(!IsShowing() || showHideCoroutine != null)
         {
             Show();
             if(showHideCoroutine != null)
