@@ -192,9 +192,14 @@ public class UIPromptsCanvas : UnitySingleton<UIPromptsCanvas>, IUICanvas
         return this.gameObject.activeSelf;
     }
 
-	// Does nothing unless canvasGroup has been assigned. This class never assigns it.
+	// Fetches the required canvasGroup on first use.
 	public void SetInteractable(bool bInteractable)
 	{
+		if (!canvasGroup)
+		{
+			canvasGroup = GetComponent<CanvasGroup>();
+		}
+
 		if (canvasGroup)
 		{
 			canvasGroup.interactable = bInteractable;
