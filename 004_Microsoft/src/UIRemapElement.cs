@@ -270,7 +270,8 @@ public class UIRemapElement : UIElement
                                 {
                                     // we don't care about remapping full axes (eg analog stick axis) because we want them to share that,
                                     // we only care about digital presses, both positive and negative
-                                    if (actionElementMap.axisContribution == inputMappedEventData.actionElementMap.axisContribution)
+                                    if (actionElementMap.axisRange != AxisRange.Full &&
+                                        actionElementMap.axisContribution == inputMappedEventData.actionElementMap.axisContribution)
                                     {
                                         // Deleting while enumerating is safe only if
                                         // GetElementMapsWithAction returns a separate collection.
