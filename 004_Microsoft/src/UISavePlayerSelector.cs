@@ -179,6 +179,7 @@ public class UISavePlayerSelector : UIElement
         // Focus is restored before the callback runs, so anything the callback selects is not
         // overwritten afterwards.
         PreHide();
+        previousSelected = null;
 
         onSelectedIndex?.Invoke(playerCharacterSlotIndex);
         Hide();
