@@ -240,6 +240,7 @@ public class VehicleTriggerEvent : MonoBehaviour, IPhysicsCullingCallback
 		// The keys are copied first because the exit handlers may change the dictionary.
 		foreach (PlayerVehicle pv in vehicles.Keys.ToArray())
 		{
+            vehicles.Remove(pv);
             OnVehicleExitedTrigger(pv);
 		}
 
