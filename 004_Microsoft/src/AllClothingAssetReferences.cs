@@ -79,8 +79,8 @@ public class AllClothingAssetReferences : ScriptableObject {
         }
         
         // Entries sharing a prefab reference guid were rejected above, so Add cannot throw here.
-        if (!string.IsNullOrEmpty(clothingAssetReference.clothingPrefab.GetReferenceGuid())) {
-            clothingDicByAssetReference.Add(clothingAssetReference.clothingPrefab.GetReferenceGuid(), clothingAssetReference);
+        if (!string.IsNullOrEmpty(prefabRefGuid)) {
+            clothingDicByAssetReference.Add(prefabRefGuid, clothingAssetReference);
         }
 
         return true;

@@ -330,7 +330,7 @@ public class ComputerSaveGameManager : SaveGameManager //This should work on Win
                 else
                 {
                     BinaryFormatter bf = new BinaryFormatter();
-                    bf.Binder = new SaveTypeBinder(typeof(T).Assembly);
+                    bf.Binder = new SaveTypeBinder();
                     using (FileStream fs = File.Open(fullPath, FileMode.OpenOrCreate, FileAccess.Read))
                     {
                         data = (T)bf.Deserialize(fs);
@@ -447,13 +447,6 @@ public class ComputerSaveGameManager : SaveGameManager //This should work on Win
     }
     private sealed class SaveTypeBinder : SerializationBinder
     {
-        private readonly System.Reflection.Assembly saveAssembly;
-
-        public SaveTypeBinder(System.Reflection.Assembly saveAssembly)
-        {
-            this.saveAssembly = saveAssembly;
-        }
-
         public override Type BindToType(string assemblyName, string typeName)
         {
             Type type = Type.GetType(typeName + ", " + assemblyName);
@@ -481,7 +474,8 @@ public class ComputerSaveGameManager : SaveGameManager //This should work on Win
                 }
                 type = type.GetGenericTypeDefinition();
             }
-            if (type.Assembly == saveAssembly || type.Assembly == typeof(ComputerSaveGameManager).Assembly)
+            // The save data's own types live in this assembly.
+            if (type.Assembly == typeof(ComputerSaveGameManager).Assembly)
             {
                 return true;
             }

@@ -325,7 +325,6 @@ public class ConstructionRoofComplete : HawkNetworkSubBehaviour
 
         // Stops any running sequence first, so an old animation cannot move pieces after they are
         // reset.
-        bool bInterrupted = bAnimating;
         for (int i = 0; i < completeCoroutines.Count; i++)
         {
             StopCoroutine(completeCoroutines[i]);
@@ -334,7 +333,7 @@ public class ConstructionRoofComplete : HawkNetworkSubBehaviour
 
         // An interrupted sequence clears its scaffolding and workers; its end, which completes the
         // job, is not reported.
-        if (bInterrupted)
+        if (bAnimating)
         {
             bAnimating = false;
             foreach (var item in scaffoldingObjects)

@@ -508,8 +508,9 @@ public class GameplayCamera : MonoBehaviour
         {
             localDistanceTime = Time.time;
             float newLocalDistanceToWorld = localDistanceToWorld;
-            // The raycast scheduled on the previous interval is completed and read here. The
-            // height therefore lags one interval, 0.3 seconds, behind the camera.
+            // The raycast scheduled on the previous interval is completed and read here, which also
+            // frees the command and result arrays for the next batch. The height therefore lags one
+            // interval, 0.3 seconds, behind the camera.
             updateLocalDistanceToWorld_Handle.Complete();
             RaycastHit oldHitResults = updateLocalDistanceToWorld_Results[0];
             if (oldHitResults.collider != null)
@@ -520,9 +521,6 @@ public class GameplayCamera : MonoBehaviour
             {
                 newLocalDistanceToWorld = 0;
             }
-            // The previous batch has to finish before the command and result arrays are reused;
-            // without this the job system rejects writing into buffers a running job still owns.
-            updateLocalDistanceToWorld_Handle.Complete();
             // The ray has no length limit and uses only the World, WorldLarge and Terrain layers,
             // so the height is measured to level geometry and never to players or props.
             updateLocalDistanceToWorld_Commands[0] = new RaycastCommand(transform.position, Vector3.down, float.PositiveInfinity, worldMask);

@@ -78,9 +78,8 @@ public class ParachuteTerminalParachuteStormArea : ParachuteTerminalArea
                                         if (actionInteract && playerController)
                                         {
                                             actionInteract.RequestEnter(playerController);
-                                            networkObject.SendRPC(RPC_CLIENT_FADE, playerController.networkObject.GetOwner(), playerController.networkObject.GetNetworkID(), false);
                                         }
-                                        else if (playerController)
+                                        if (playerController)
                                         {
                                             networkObject.SendRPC(RPC_CLIENT_FADE, playerController.networkObject.GetOwner(), playerController.networkObject.GetNetworkID(), false);
                                         }

@@ -259,15 +259,7 @@ public class PlayerEventInstance
 
         // Volume is split evenly so the copies together stay at the level of a single instance.
         // With 2 cameras, each copy plays at 0.5.
-        float volume = 1.0f / UnitySingleton<GameplayCameraManager>.Instance.Count();
-        for (int i = 0; i < instances.Length; ++i)
-        {
-            EventInstance instance = instances[i];
-            if (instance.isValid())
-            {
-                instance.setVolume(volume);
-            }
-        }
+        SetVolumeAll(1.0f / UnitySingleton<GameplayCameraManager>.Instance.Count());
     }
 
     private void OnCameraUnassigned(GameplayCamera camera)
@@ -290,13 +282,18 @@ public class PlayerEventInstance
                     ++count;
                 }
             }
-            for (int i = 0; i < instances.Length; ++i)
+            SetVolumeAll(1.0f / count);
+        }
+    }
+
+    private void SetVolumeAll(float volume)
+    {
+        for (int i = 0; i < instances.Length; ++i)
+        {
+            EventInstance instance = instances[i];
+            if (instance.isValid())
             {
-                EventInstance instance = instances[i];
-                if (instance.isValid())
-                {
-                    instance.setVolume(1.0f / count);
-                }
+                instance.setVolume(volume);
             }
         }
     }

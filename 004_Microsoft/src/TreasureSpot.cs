@@ -213,7 +213,6 @@ public class TreasureSpot : HawkNetworkBehaviour
 			return;
 		}
 		treasureDug.Play(bLocal);
-		bDigged = true;
 		AddressablesHelper.DestroyRelease(base.gameObject);
 	}
 
