@@ -126,6 +126,7 @@ public class ComputerSaveGameManager : SaveGameManager //This should work on Win
                 else
                 {
                     BinaryFormatter bf = new BinaryFormatter();
+                    bf.Binder = new SaveTypeBinder();
                     using (FileStream fs = File.Open(backupFilePath, FileMode.OpenOrCreate, FileAccess.Read))
                     {
                         data = (T)bf.Deserialize(fs);
