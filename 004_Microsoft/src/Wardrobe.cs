@@ -143,6 +143,7 @@ public class Wardrobe : StaticObject
 		if(playerTargetCamera)
 		{
 			Destroy(playerTargetCamera.gameObject);
+			playerTargetCamera = null;
 			if(playerRenderTexture)
 			{
 				playerRenderTexture.Release();
