@@ -59,6 +59,10 @@ public class WaterSlide : StaticObject
         // no event outlives the slide.
         foreach(var item in slidingInstances)
         {
+            if (item.Key && item.Key.networkObject != null)
+            {
+                item.Key.networkObject.onDestroy.RemoveCallback(OnNetworkBehaviourDestroyed);
+            }
             item.Value.soundInstance.stop(FMOD.Studio.STOP_MODE.IMMEDIATE);
             item.Value.soundInstance.release();
         }
@@ -208,6 +212,10 @@ public class WaterSlide : StaticObject
             entry.soundInstance.stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
             entry.soundInstance.release();
             slidingInstances.Remove(networkBehaviour);
+            if (networkBehaviour.networkObject != null)
+            {
+                networkBehaviour.networkObject.onDestroy.RemoveCallback(OnNetworkBehaviourDestroyed);
+            }
         }
 
         PlayerCharacterSound playerCharacterSound = networkBehaviour.GetComponent<PlayerCharacterSound>();
