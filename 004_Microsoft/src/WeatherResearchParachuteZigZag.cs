@@ -45,6 +45,6 @@ public class WeatherResearchParachuteZigZag : WeatherResearchParachuteOpenOnAwak
 
 		//Lerp back to max speed
 		speed = Mathf.Lerp(speed, MaxSpeed, Time.fixedDeltaTime * 3f);
-		velocity = Vector3.ClampMagnitude(velocity, speed);
+		velocity = velocity.normalized * speed;
 	}
 }
