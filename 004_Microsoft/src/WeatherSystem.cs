@@ -444,10 +444,14 @@ public class WeatherSystem : UnitySingleton<WeatherSystem>, IHawkNetworkSubBehav
     {
         previousWeatherData = currentWeatherData;
         float totalWeights = 0.0f;
-        // Unlike the second loop, this loop does not skip null entries.
+        // Like the second loop, this loop skips null entries.
         for( int i = 0; i < weatherDatas.Length; ++i )
         {
             var current = weatherDatas[i];
+            if( current == null )
+            {
+                continue;
+            }
             totalWeights += current.pickWeight;
         }
         float cummulativeWeight = 0.0f;
