@@ -33,7 +33,7 @@ public class WizardEffectMakePlayerSleep : MonoBehaviour
                 controller.GetPlayerControllerInputManager()?.DisablePlayerTransformInput(this);
             }
 
-            // A player already in bed is left as is, and OnDestroy then skips everything, so its
+            // A player already in bed is left as is, and OnDestroy then only restores input, so its
             // sleep is not ended early.
             bSleepingBefore = playerCharacter.IsInBedForSleeping();
             if (!bSleepingBefore)
@@ -85,6 +85,14 @@ public class WizardEffectMakePlayerSleep : MonoBehaviour
 
     private void OnDestroy()
     {
+        // Input is re-enabled with this component as the key, matching the disable calls in
+        // Start.
+        if (controller && controller.IsLocal())
+        {
+            controller.GetPlayerControllerInteractor()?.SetActionInteractEnabled(this, true);
+            controller.GetPlayerControllerInputManager()?.EnablePlayerTransformInput(this);
+        }
+
         // NPCs always reach this, because bSleepingBefore stays false when there is no
         // PlayerCharacter.
         if (!bSleepingBefore)
@@ -93,14 +101,6 @@ public class WizardEffectMakePlayerSleep : MonoBehaviour
             if (playerCharacter)
             {
                 playerCharacter.SetIsInBed(false, CharacterBedMode.Sleeping);
-            }
-
-            // Input is re-enabled with this component as the key, matching the disable calls in
-            // Start.
-            if (controller && controller.IsLocal())
-            {
-                controller.GetPlayerControllerInteractor()?.SetActionInteractEnabled(this, true);
-                controller.GetPlayerControllerInputManager()?.EnablePlayerTransformInput(this);
             }
 
             // wake up ragdoll
