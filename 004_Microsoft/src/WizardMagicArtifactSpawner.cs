@@ -57,7 +57,7 @@ public class WizardMagicArtifactSpawner : HawkNetworkBehaviour, IWizardPropSmash
 		{
 			// Sent to the server as well, so the host also plays the clip and isPlaying becomes
 			// true before the wait.
-			networkObject.SendRPC(RPC_CLIENT_TRIGGER, RPCRecievers.Server);
+			networkObject.SendRPC(RPC_CLIENT_TRIGGER, RPCRecievers.All);
 			StartCoroutine(SpawnArtifactAfterAnimation());
 		}
 	}
