@@ -85,10 +85,9 @@ public class WizardPresentFinder : HawkNetworkBehaviour
 			}
 		}
 
-		// Resumes immediately: every button callback clears the flag rather than setting it, so
-		// this does not wait for the player's choice. While the prompt is up the flag stays true,
-		// which blocks interaction.
-		yield return new WaitUntil(() => bAwaitingLocalInput);
+		// Waits until a button callback clears the flag, so this waits for the player's choice.
+		// While the prompt is up the flag stays true, which blocks interaction.
+		yield return new WaitUntil(() => !bAwaitingLocalInput);
 	}
 
 	private IEnumerator DialogCutscene_PromptNewPresent(PlayerController controller)
@@ -120,7 +119,7 @@ public class WizardPresentFinder : HawkNetworkBehaviour
 			}
 		}
 
-		yield return new WaitUntil(() => bAwaitingLocalInput);
+		yield return new WaitUntil(() => !bAwaitingLocalInput);
 	}
 
 	private IEnumerator DialogCutscene(PlayerController controller)
