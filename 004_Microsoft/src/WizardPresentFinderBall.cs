@@ -52,6 +52,7 @@ public class WizardPresentFinderBall : MonoBehaviour
 		{
 			renderer.GetPropertyBlock(propertyBlock);
 			propertyBlock.SetTexture(ShaderID_PresentLocation, handle.Result);
+			propertyBlock.SetFloat("_LocationBlend", renderer.sharedMaterial.GetFloat("_LocationBlend"));
 			renderer.SetPropertyBlock(propertyBlock);
 		}
 	}
