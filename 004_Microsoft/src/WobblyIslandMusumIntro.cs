@@ -77,14 +77,22 @@ public class WobblyIslandMusumIntro : HawkNetworkBehaviour
 
     private IEnumerator Intro(WorldMissionWobblyIslandMuseumIntro museumIntro, List<PlayerController> controllers)
     {
-        // If any player is already in a cutscene the intro stops, but players earlier in the list
-        // keep the cutscene already started for them.
+        // If any player is already in a cutscene the intro stops, and the cutscene already started
+        // for players earlier in the list is stopped again.
         for (int i = 0; i < controllers.Count; ++i)
         {
             if (controllers[i])
             {
                 if (UnitySingleton<WorldMissionManager>.Instance.IsPlayingCutscene(controllers[i]))
                 {
+                    for (int j = 0; j < i; ++j)
+                    {
+                        UnitySingleton<WorldMissionManager>.Instance.StopCutscene(this, controllers[j]);
+                    }
+
+                    // Wait a frame so the field is assigned before it is cleared.
+                    yield return null;
+                    cutsceneCoroutine = null;
                     yield break;
                 }
             }
@@ -121,9 +129,9 @@ public class WobblyIslandMusumIntro : HawkNetworkBehaviour
         {
             if (controllers[i])
             {
-                // previousCameras is only filled when cameraFocus_MuseumGuy is set; the restore
-                // loop indexes it on every path.
-                if (previousCameras[i])
+                // previousCameras is only filled when cameraFocus_MuseumGuy is set; otherwise the
+                // player's own camera focus is restored.
+                if (i < previousCameras.Count && previousCameras[i])
                 {
                     controllers[i].SetOwnerCameraFocus(previousCameras[i]);
                 }
