@@ -51,7 +51,7 @@ public class WobblyMapDataScriptableObject : ScriptableObject
 
         // Only one instantiation runs at a time; players joining meanwhile are just added to the
         // set.
-        if(bLoading)
+        if(bLoading || mapInstance)
         {
             return;
         }
@@ -96,9 +96,9 @@ public class WobblyMapDataScriptableObject : ScriptableObject
             wobblyMap.RemoveFromArea(playerController, this);
         }
 
-        // The instance is destroyed when any listed player unloads, even if others still reference
-        // it.
-        if (loadRef.Remove(playerController))
+        // The instance is destroyed when the last listed player unloads, so others still referencing
+        // it keep it.
+        if (loadRef.Remove(playerController) && loadRef.Count <= 0)
         {
             if (mapInstance)
             {
