@@ -123,6 +123,7 @@ public class WobblyPlayerCharacterTriggerBase : HawkNetworkSubBehaviour, IPhysic
         }
         // Also drops destroyed entries, which the loop skips.
         overlappingPlayers.Clear();
+        triggerData.charactersNetworkids.Clear();
 
         // True if anyone was inside, so the caller knows a resync is needed.
         return c > 0;
