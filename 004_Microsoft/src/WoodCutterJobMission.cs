@@ -125,7 +125,7 @@ public class WoodCutterJobMission : JobMission
     }
 
     /// <summary>
-    /// Spawn points are gathered only on the server, so SpawnTrees does nothing on clients because
+    /// The spawn point list is made only on the server, so SpawnTrees does nothing on clients because
     /// the list stays null.
     /// </summary>
     protected override void NetworkStart(HawkNetworkObject networkObject)
@@ -135,11 +135,6 @@ public class WoodCutterJobMission : JobMission
         if (treeSpawnPointsParent != null && networkObject.IsServer())
         {
             potentailSpawnPoints = new List<Transform>(treeSpawnPointsParent.childCount);
-
-            foreach (Transform child in treeSpawnPointsParent)
-            {
-                potentailSpawnPoints.Add(child);
-            }
         }
     }
 
@@ -189,6 +184,8 @@ public class WoodCutterJobMission : JobMission
     {
         base.StartJob(jobDispensor, controllers);
 
+        planksDelivered = 0;
+
         SpawnTrees();
 
         if (dynamicAxePrefabs != null && dynamicAxePrefabs.Length > 0)
@@ -233,8 +230,8 @@ public class WoodCutterJobMission : JobMission
     }
 
     /// <summary>
-    /// Picks up to maxTrees distinct spawn points at random; each chosen point is removed so no two
-    /// trees share one.
+    /// Picks up to maxTrees distinct spawn points at random from all of them; each chosen point is
+    /// removed so no two trees share one.
     /// </summary>
     void SpawnTrees()
     {
@@ -243,8 +240,15 @@ public class WoodCutterJobMission : JobMission
             return;
         }
 
+        potentailSpawnPoints.Clear();
+        foreach (Transform child in treeSpawnPointsParent)
+        {
+            potentailSpawnPoints.Add(child);
+        }
+
         int spawnCount = 0;
         spawnedTreeInstances = new List<HawkNetworkBehaviour>(maxTrees);
+        jobInformation.treeNetworkids.Clear();
 
         // spawnCount only grows inside the spawn callback. The loop still ends because every pass
         // removes a point, and a null point leaves the list unchanged.
