@@ -31,6 +31,7 @@ public class WorldDynamicObjectManager : UnitySingleton<WorldDynamicObjectManage
     private void LateUpdate()
     {
         int numUpdated = 0;
+        int steps = 0;
         int index = lastIndex;
         int count = worldDynamicObjects.Count;
 
@@ -45,7 +46,7 @@ public class WorldDynamicObjectManager : UnitySingleton<WorldDynamicObjectManage
         while (numUpdated < UpdatePerFrame)
         {
             // Stops after one full lap so small lists are not updated twice in a frame.
-            if (index == lastIndex && numUpdated != 0)
+            if (steps++ >= count)
                 break;
 
             if (worldDynamicObjects.Count == 0)
