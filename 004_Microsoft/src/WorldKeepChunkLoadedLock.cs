@@ -53,7 +53,7 @@ public class WorldKeepChunkLoadedLock : MonoBehaviour
 
    private void OnDisable()
    {
-      if (UnitySingleton<WorldManager>.InstanceExists)
+      if (UnitySingleton<WorldManager>.InstanceExists && chunksLoaded != null)
       {
          // This releases exactly the chunks recorded in OnEnable, one removal per add.
          for (int i = 0; i < chunksLoaded.Count; i++)
@@ -61,5 +61,6 @@ public class WorldKeepChunkLoadedLock : MonoBehaviour
             UnitySingleton<WorldManager>.GetRawInstance().RemoveKeepChunkLoaded(chunksLoaded[i]);
          }   
       }
+      chunksLoaded = null;
    }
 }
