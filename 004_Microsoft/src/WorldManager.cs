@@ -712,12 +712,11 @@ public class WorldManager : UnitySingleton<WorldManager>
 	    Vector2Int minChunkPos = WorldToChunkSpace(min);
 	    Vector2Int maxChunkPos = WorldToChunkSpace(max);
 
-	    // The max corner is exclusive while the min corner is inclusive. A player at (50,50) with
-	    // a 150 radius gets min -100 -> chunk -1 and max 200 -> chunk 2, so chunks -1 to 1 load, a
-	    // 3x3 block.
-	    for (int x = minChunkPos.x; x < maxChunkPos.x; x++)
+	    // Both corners are inclusive. A player at (50,50) with a 150 radius gets min -100 -> chunk
+	    // -1 and max 200 -> chunk 2, so chunks -1 to 2 load, a 4x4 block.
+	    for (int x = minChunkPos.x; x <= maxChunkPos.x; x++)
 	    {
-		    for (int y = minChunkPos.y; y < maxChunkPos.y; y++)
+		    for (int y = minChunkPos.y; y <= maxChunkPos.y; y++)
 		    {
 			    LoadChunk(new Vector2Int(x, y));
 		    }
@@ -738,7 +737,7 @@ public class WorldManager : UnitySingleton<WorldManager>
 
 	    foreach (Vector2Int chunk in chunksLoaded)
 	    {
-		    // Bounds here are inclusive, unlike the loading loop, which adds one more ring of
+		    // Bounds here are inclusive, as in the loading loop, and the wider distance adds
 		    // margin before a chunk counts as distant.
 		    if (chunk.x < minChunkPos.x || chunk.x > maxChunkPos.x || chunk.y < minChunkPos.y || chunk.y > maxChunkPos.y)
 		    {
@@ -1137,7 +1136,7 @@ public class WorldManager : UnitySingleton<WorldManager>
 	    viewDistance = Mathf.Clamp(viewDistance, MinViewDistance, MaxViewDistance);
 	    this.viewDistance = viewDistance;
 	    // Half the view distance in world units, taken on each side of a player. At the minimum of
-	    // 3 this is 150, so a player at x=50 loads chunks -1 to 1; at the maximum of 5 it is 250.
+	    // 3 this is 150, so a player at x=50 loads chunks -1 to 2; at the maximum of 5 it is 250.
 	    viewDistanceHalfMulChunkSize = (int)((viewDistance * 0.5f) * ChunkSize);
 	    // Unload distance is 10% wider than the load distance, so a chunk loaded near the edge is
 	    // not unloaded on the next tick. At view distance 3 this gives 165 against 150, and at 5
