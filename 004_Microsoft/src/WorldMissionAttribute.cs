@@ -15,14 +15,14 @@ public class WorldMissionAttribute : PropertyAttribute
 
     public bool IsCorrectType(WorldMission worldMission)
     {
-        // With no types given, every mission passes. Otherwise every listed type must be
-        // assignable to the mission's own type; a single failure rejects it.
+        // With no types given, every mission passes. Otherwise the mission's own type must be
+        // assignable to every listed type; a single failure rejects it.
         if (missionOverrideTypes != null)
         {
             Type worldMissionType = worldMission.GetType();
             for (int i = 0; i < missionOverrideTypes.Length; i++)
             {
-                if (!worldMissionType.IsAssignableFrom(missionOverrideTypes[i]))
+                if (!missionOverrideTypes[i].IsAssignableFrom(worldMissionType))
                 {
                     return false;
                 }
