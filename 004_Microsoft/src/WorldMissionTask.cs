@@ -34,7 +34,7 @@ public class WorldMissionTask
 
 	public string GetTaskText()
 	{
-		if (taskText.IsEmpty)
+		if (taskText == null || taskText.IsEmpty)
 		{
 			// Placeholder for tasks built from a prefab or with no string assigned, so the UI
 			// never shows blank text.
