@@ -187,6 +187,7 @@ public class WorldMissionWobblyIslandWizardCollectAllPresents : WorldMission
 			yield return UnitySingleton<UIMissionCanvas>.Instance.PlayCutscene(comicCutscenePrefab);
 		}
 
+		GameObject spawnedWorld = null;
 		if (worldPrefab != null && worldPrefab.RuntimeKeyIsValid())
 		{
 			if (!worldSpawnTransform)
@@ -200,7 +201,8 @@ public class WorldMissionWobblyIslandWizardCollectAllPresents : WorldMission
 				true);
 
 			yield return worldHandle;
-			worldInstance = worldHandle.Result;
+			spawnedWorld = worldHandle.Result;
+			worldInstance = spawnedWorld;
 			if (worldInstance)
 			{
 				worldInstance.transform.localPosition = Vector3.zero;
@@ -212,18 +214,18 @@ public class WorldMissionWobblyIslandWizardCollectAllPresents : WorldMission
 		// drives its own cutscene.
 		UnitySingleton<WorldMissionManager>.Instance.StopCutscene(this, playerController);
 
-		if (worldInstance)
+		if (spawnedWorld)
 		{
-			MissionCommonComponentCutsceneSequence mission = worldInstance.GetComponentInChildren<MissionCommonComponentCutsceneSequence>();
+			MissionCommonComponentCutsceneSequence mission = spawnedWorld.GetComponentInChildren<MissionCommonComponentCutsceneSequence>();
 			if (mission)
 			{
 				yield return mission.CutsceneManual(new List<PlayerController>() { playerController });
 			}
 		}
 
-		if (worldInstance)
+		if (spawnedWorld)
 		{
-			AddressablesHelper.DestroyRelease(worldInstance);
+			AddressablesHelper.DestroyRelease(spawnedWorld);
 		}
 
 		if (playerController)
