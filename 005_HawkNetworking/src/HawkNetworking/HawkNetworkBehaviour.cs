@@ -99,9 +99,9 @@ namespace HawkNetworking
             for (int i = behaviours.Count - 1; i >= 0; i--)
             {
                 HawkNetworkBehaviour behaviour = behaviours[i].GetGameObject().GetComponent<HawkNetworkBehaviour>(); 
-                // The `is null` check bypasses Unity's overloaded null, so it tests only for no
+                // Unity's overloaded == null also treats the editor's placeholder object as no
                 // component being found.
-                if (behaviour is null)
+                if (behaviour == null)
                 {
                     behaviour = behaviours[i].GetGameObject().GetComponentInParent<HawkNetworkBehaviour>(true);
                 }
