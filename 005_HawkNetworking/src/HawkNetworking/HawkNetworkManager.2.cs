@@ -119,6 +119,7 @@ namespace HawkNetworking
 
         protected bool bJoinable = true;
         HashSet<object> joinableLockHandles = new HashSet<object>();
+        HashSet<HawkConnection> notJoinableConnections = new HashSet<HawkConnection>();
 
         protected HawkPublicType publicType;
 
@@ -509,6 +510,7 @@ namespace HawkNetworking
 
             if (IsServer() && !IsJoinable() && !connection.Me)
             {
+                notJoinableConnections.Add(connection);
                 StartCoroutine(Coroutine());
                 IEnumerator Coroutine()
                 {
@@ -576,6 +578,7 @@ namespace HawkNetworking
             }
 
             connections.Remove(connection);
+            notJoinableConnections.Remove(connection);
             queuedPackets[(byte)HawkDeliveryMethod.Unreliable].Remove(connection);
             queuedPackets[(byte)HawkDeliveryMethod.Reliable].Remove(connection);
 
@@ -666,6 +669,7 @@ namespace HawkNetworking
             }
 
             connections.Clear();
+            notJoinableConnections.Clear();
             players.Clear();
             pendReliableNetworkObjectMessages.Clear();
             pendPrefabs.Clear();
@@ -2268,6 +2272,10 @@ namespace HawkNetworking
                     onComplete?.Invoke(null);
                 }
             }
+            else
+            {
+                onComplete?.Invoke(null);
+            }
         }
 
         /// <summary>
@@ -3146,7 +3154,7 @@ namespace HawkNetworking
                 for (int i = connections.Count - 1; i >= 0; i--)
                 {
                     var connection = connections[i];
-                    if (!connection.Authenticated)
+                    if (!connection.Authenticated && !notJoinableConnections.Contains(connection))
                     {
                         ServerSendAuthenticationCheck(connection);
                     }
