@@ -505,7 +505,7 @@ namespace HawkNetworking
             {
 
                 case Recievers.Owner:
-                    if (IsOwner())
+                    if (IsOwner() || IsServer())
                     {
                         HandleMessage(sender, packet);
                     }
@@ -625,13 +625,14 @@ namespace HawkNetworking
 
                 if(packet.recievers == Recievers.All || packet.recievers == Recievers.Others)
                 {
-                    DoSend(packet.messageid, packet.recievers, packet.bReliable? HawkDeliveryMethod.Reliable : HawkDeliveryMethod.Unreliable, packet.payload);
+                    DoSend(packet.messageid, packet.recievers == Recievers.Others ? Recievers.OthersExcept : packet.recievers, packet.bReliable? HawkDeliveryMethod.Reliable : HawkDeliveryMethod.Unreliable, packet.payload, sender);
                 }
                 else if(packet.recievers == Recievers.Owner)
                 {
                     if (!IsOwner())
                     {
-                        DoSend(packet.messageid, Recievers.OthersExcept, packet.bReliable ? HawkDeliveryMethod.Reliable : HawkDeliveryMethod.Unreliable, packet.payload, sender);
+                        DoSend(packet.messageid, Recievers.Owner, packet.bReliable ? HawkDeliveryMethod.Reliable : HawkDeliveryMethod.Unreliable, packet.payload);
+                        return;
                     }
                 }
 

@@ -60,6 +60,12 @@ namespace Game.Tests.Networking
                 Assert.True(NetTest.Pump(() => clientBox.Count("others:True") == 1));
                 Assert.Equal(0, hostBox.Count("others:True"));
 
+                // Client to others: the server runs it and the sender does not get its own back.
+                clientBox.networkObject.SendRPC(clientBox.RPC_TO_OTHERS, RPCRecievers.Others, false);
+                Assert.True(NetTest.Pump(() => hostBox.Count("others:False") == 1));
+                NetTest.PumpFrames(20);
+                Assert.Equal(0, clientBox.Count("others:False"));
+
                 // Ownership moves to the client; then an Owner RPC reaches only it.
                 hostBox.networkObject.AssignOwnership(host.GetPlayers().Find(p => !p.Me));
                 Assert.True(NetTest.Pump(() => clientBox.networkObject.IsOwner()));
@@ -68,6 +74,11 @@ namespace Game.Tests.Networking
 
                 hostBox.networkObject.SendRPC(hostBox.RPC_TO_OWNER, RPCRecievers.Owner, new Vector3(4, 5, 6));
                 Assert.True(NetTest.Pump(() => clientBox.received.Exists(x => x.StartsWith("owner:"))));
+                Assert.False(hostBox.received.Exists(x => x.StartsWith("owner:")));
+
+                // A client's Owner RPC goes through the server, which hands it to the owner.
+                clientBox.networkObject.SendRPC(clientBox.RPC_TO_OWNER, RPCRecievers.Owner, Vector3.one);
+                Assert.True(NetTest.Pump(() => clientBox.received.FindAll(x => x.StartsWith("owner:")).Count == 2));
                 Assert.False(hostBox.received.Exists(x => x.StartsWith("owner:")));
 
                 // The host takes it back.
