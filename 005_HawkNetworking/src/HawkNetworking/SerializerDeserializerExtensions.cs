@@ -181,7 +181,7 @@ namespace HawkNetworking
         public static ArraySegment<byte> Copy(this ArraySegment<byte> source)
         {
             byte[] array = new byte[source.Count];
-            Array.Copy(source.Array, 0, array, 0, array.Length);
+            Array.Copy(source.Array, source.Offset, array, 0, array.Length);
 
             return new ArraySegment<byte>(array, 0, array.Length);
         }
