@@ -50,17 +50,19 @@ public class UIPlayerBasedWobbleRunGameplayPosition : UIPlayerBasedElement
         }
 
         WobbleRunPlayerController wobbleRacePlayerController = playerController.GetModPlayerController() as WobbleRunPlayerController;
-        if (wobbleRacePlayerController)
+        if (!wobbleRacePlayerController)
         {
-            // Once the player has finished, the position freezes at its last value.
-            if (wobbleRacePlayerController.HasCompletedRace())
-            {
-                return;
-            }
+            return;
+        }
+
+        // Once the player has finished, the position freezes at its last value.
+        if (wobbleRacePlayerController.HasCompletedRace())
+        {
+            return;
         }
 
         // This assumes the controller is a WobbleRunPlayerController. A non-race controller
-        // reaches this point as null.
+        // returns before this point.
         Vector3 lastLinePosition = wobbleRacePlayerController.GetLastPosition();
         float percentageThroughLine = positionLineSystem.GetPercentageThroughLine(lastLinePosition);
 
