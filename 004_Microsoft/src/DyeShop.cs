@@ -138,6 +138,7 @@ public class DyeShop : HawkNetworkBehaviour
 			// The render texture is freed only when a camera existed, since both are created
 			// together in StartDye.
 			Destroy(this.playerTargetCamera.gameObject);
+			this.playerTargetCamera = null;
 
 			if (this.playerRenderTexture)
 			{
