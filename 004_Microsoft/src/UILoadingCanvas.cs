@@ -1,63 +1,296 @@
-using FMODUnity;
-using PELLANOR.DWP2.WaterData;
 using System;
+using System.Collections;
+using System.Collections.Generic;
+
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using UnityEngine.UI;
+using UnityEngine.AddressableAssets;
 
-public class LoadingHandle
+using HawkNetworking;
+
+/// <summary>
+/// Holds the shared loading screen up while any caller's handle is pending; handles are keyed by
+/// the caller's own object, so one caller owns at most one entry.
+/// </summary>
+[DisallowMultipleComponent]
+[UnitySingleton(UnitySingletonAttribute.Type.FindOrCreate, false, "Prefabs/UI/Loading-Canvas", false, true)]
+public class UILoadingCanvas : UnitySingleton<UILoadingCanvas>, IUIElement
 {
-    private object handle;
+    [SerializeField] private GameObject blackGameObject = null;
+    [SerializeField] private UILoadingGame uILoadingGame = null;
 
-    private Func<bool> loadFunc;
+    public Action onLoadingScreenShow = null;
+    public Action onLoadingScreenHide = null;
 
-    private bool bMusic;
+    private List<LoadingHandle> loadingHandles = new List<LoadingHandle>();
+    private bool bPlayingLoadingMusic = false;
+    private Coroutine loadingCoroutine = null;
 
-    public LoadingHandle(object handle, Func<bool> loadFunc = null, bool bMusic = true)
+    /// <summary>
+    /// Hooks the inner screen's show and hide so the black backdrop and the public callbacks follow
+    /// it, then starts hidden.
+    /// </summary>
+    protected override void Awake()
     {
-        this.handle = handle;
-        this.loadFunc = loadFunc;
-        this.bMusic = bMusic;
+        base.Awake();
+
+        if (uILoadingGame)
+        {
+            uILoadingGame.onShow += () =>
+            {
+                if (blackGameObject)
+                {
+                    blackGameObject.SetActive(true);
+                }
+
+                onLoadingScreenShow?.Invoke();
+            };
+            uILoadingGame.onHide += () =>
+            {
+                if (blackGameObject)
+                {
+                    blackGameObject.SetActive(false);
+                }
+
+                onLoadingScreenHide?.Invoke();
+            };
+            // Forced rather than normal Hide, so the screen starts hidden whatever state the
+            // prefab was saved in.
+            uILoadingGame.ForceHide();
+        }
+    }
+    
+    /// <summary>
+    /// Re-registering the same handle replaces it and moves it to the back of the queue, so a
+    /// caller can update its load check or music choice. A null loadFuc is passed on to
+    /// LoadingHandle unchanged.
+    /// </summary>
+    public void ShowLoadingScreen(object handle, Func<bool> loadFuc = null, bool bPlayLoadingMusic = true)
+    {
+        // Check if handle was already given to us, and remove it.
+        for(int i = 0; i < loadingHandles.Count; ++i)
+        {
+            if (loadingHandles[i].IsHandle(handle))
+            {
+                loadingHandles.RemoveAt(i);
+                break;
+            }
+        }
+
+        // Register the new handle and start the show screen coroutine
+        var loadingHandle = new LoadingHandle(handle, loadFuc, bPlayLoadingMusic);
+        loadingHandles.Add(loadingHandle);
+
+        // Only one coroutine runs; later calls just add to the list it is already draining.
+        if (loadingCoroutine == null)
+        {
+            loadingCoroutine = StartCoroutine(UpdateLoading());
+        }
     }
 
     /// <summary>
-    /// Returns true when loading is done. A null or destroyed Unity object counts as finished, so a
-    /// destroyed owner never blocks loading.
+    /// Removes at most one entry. Unknown handles are ignored, and the screen only hides once the
+    /// coroutine sees an empty list.
     /// </summary>
-    public bool Invoke()
+    public void HideLoadingScreen(object handle)
     {
-        if (handle == null)
+        for (int i = loadingHandles.Count - 1; i >= 0; --i)
         {
-            return true;
+            if (loadingHandles[i].IsHandle(handle))
+            {
+                loadingHandles.RemoveAt(i);
+                break;
+            }
         }
-        // The cast-then-compare uses Unity's overloaded equality, which treats destroyed objects
-        // as null. A non-Unity handle also casts to null and returns true.
-        if (handle as UnityEngine.Object == null)
-        {
-            return true;
-        }
-
-        if (loadFunc != null)
-        {
-            return loadFunc();
-        }
-
-        // A live handle with no load function is never reported done.
-        return false;
     }
 
-    public bool IsHandle(object handle)
+    /// <summary>
+    /// Handles are served first in, first out. The screen stays up until every handle reports done,
+    /// or is removed by HideLoadingScreen, and only then hides.
+    /// </summary>
+    private IEnumerator UpdateLoading()
     {
-        return this.handle == handle;
+        if (!uILoadingGame)
+        {
+            yield break;
+        }
+
+        var waitSecond = new WaitForSeconds(1.0f);
+        var waitMiliSecond = new WaitForSeconds(0.1f);
+
+        while (loadingHandles.Count > 0)
+        {
+            var loadingHandle = loadingHandles[0];
+
+            // Music follows the front handle: it stops when that handle disallows it and plays
+            // again for the next one that allows it.
+            bool bShouldPlayLoadingMusic = loadingHandle.IsMusicAllowed();
+            if (bPlayingLoadingMusic && !bShouldPlayLoadingMusic)
+            {
+                bPlayingLoadingMusic = false;
+                UnitySingleton<LoadingMusicManager>.Instance.StopLoadingMusic();
+            }
+             
+            if (bShouldPlayLoadingMusic)
+            {
+                bPlayingLoadingMusic = true;
+                UnitySingleton<LoadingMusicManager>.Instance.PlayLoadingMusic();
+            }
+
+            // Ensure show.
+            uILoadingGame.Show();
+            
+            // Ensure we give at least a bit of time for the fade to start.
+            yield return waitMiliSecond; 
+
+            // Wait for a delay before removing loading screen.
+            if (loadingHandle.Invoke())
+            {
+                // Done must still be true a second later, and the same handle must still be at the
+                // front. This covers a check that flips back, or a handle that was removed or
+                // re-registered during the wait.
+                yield return waitSecond;
+
+                if(loadingHandle.Invoke() && 
+                    loadingHandles.Count > 0 && loadingHandles[0] == loadingHandle)
+                {
+                    loadingHandles.RemoveAt(0);
+                }
+            }
+        }
+
+        if (bPlayingLoadingMusic)
+        {
+            bPlayingLoadingMusic = false;
+            UnitySingleton<LoadingMusicManager>.Instance.StopLoadingMusic();
+        }
+
+        // Cleared last, so a ShowLoadingScreen call made after this point starts a fresh
+        // coroutine.
+        uILoadingGame.Hide();
+        loadingCoroutine = null;
     }
 
-    public bool IsMusicAllowed()
+    /// <summary>
+    /// Done only when content, all async scenes and audio banks have loaded, then 0.5 s have passed
+    /// with all three loaded, and, if a network game is connected, the network has flushed and
+    /// registered its objects.
+    /// </summary>
+    public void ShowLoadingScreenTillScenesNetworkAndLoadingHasFinished(object handle, bool bPlayLoadingMusic = true)
     {
-        return bMusic;
+        var networkManager = HawkNetworkManager.DefaultInstance;
+        // Reset to now whenever any load is still running, so the 0.5 s counts from the last
+        // moment something was loading. For example, if loading ends at t=10.0, done is first
+        // returned at t≥10.5.
+        var timeSinceLoadingCompleted = Time.time;
+
+        ShowLoadingScreen(handle, () =>
+        {
+
+            if (!UnitySingleton<PersistentContentManager>.Instance.IsLoaded())
+            {
+                timeSinceLoadingCompleted = Time.time;
+                return false;
+            }
+            
+            if (!HawkSceneManager.HasFinishedAllSceneAsyncLoading())
+            {
+                timeSinceLoadingCompleted = Time.time;
+                return false;
+            }
+
+            if (UnitySingleton<AudioBankLoader>.Instance && UnitySingleton<AudioBankLoader>.Instance.IsLoading())
+            {
+                timeSinceLoadingCompleted = Time.time;
+                return false;
+            }
+
+            // Wait a bit after loading has completed.
+            if (Time.time - timeSinceLoadingCompleted < 0.5f)
+            {
+                return false;
+            }
+
+            // Do not delay for non networked games.
+            if (!networkManager || !networkManager.IsConnected())
+            {
+                return true;
+            }
+
+            // Once we have finished registering network objects and finished instantiating scene networked objects, start the game.
+            if (networkManager.HasFlushed() && networkManager.HasFinishedRegisteringNetworkObjects())
+            {
+                return true;
+            }
+
+            return false;
+
+        }, bPlayLoadingMusic);
     }
-}
 
-public class UILoadingCanvasInstance : UnitySingleton<UILoadingCanvas>
-{
+    public void SetLoadingScreen(AssetReference loadingScreenPrefab)
+    {
+        if (uILoadingGame)
+        {
+            uILoadingGame.SetLoadingScreen(loadingScreenPrefab);
+        }
+    }
 
+    /// <summary>
+    /// Static check that returns false instead of creating the singleton when no instance exists.
+    /// </summary>
+    private static bool ModIsShowingLoading()
+    {
+        if (!UnitySingleton<UILoadingCanvas>.Instance)
+        {
+            return false;
+        }
+
+        return UnitySingleton<UILoadingCanvas>.Instance.IsShowingLoading();
+    }
+
+    public bool IsShowingLoading()
+    {
+        if (!uILoadingGame)
+        {
+            return false;
+        }
+
+        return uILoadingGame.IsShowing();
+    }
+
+    public virtual bool IsShowing()
+    {
+        return gameObject.activeInHierarchy;
+    }
+
+    public virtual void Show()
+    {
+        if (IsShowing())
+        {
+            return;
+        }
+
+        gameObject.SetActive(true);
+    }
+
+    public virtual void Hide()
+    {
+        if (!IsShowing())
+        {
+            return;
+        }
+
+        gameObject.SetActive(false);
+    }
+
+    public virtual void Toggle()
+    {
+        if (IsShowing())
+        {
+            Hide();
+            return;
+        }
+
+        Show();
+    }
 }
