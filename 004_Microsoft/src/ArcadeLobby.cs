@@ -36,7 +36,7 @@ public class ArcadeLobby : HawkNetworkBehaviour
     {
         base.Start();
         lobbyInfoInstance = UnitySingleton<ArcadeInstance>.Instance.GetLobbyInstance();
-        if ((bool)lobbyInfoInstance)
+        if (lobbyInfoInstance)
         {
             // A valid selection is kept when the lobby opens. Otherwise only the mod is cleared,
             // and the official index and map stay.
@@ -73,7 +73,7 @@ public class ArcadeLobby : HawkNetworkBehaviour
     private void OnAssignedPlayerController(PlayerController playerController)
     {
         ArcadeLobbyPlayerController arcadeLobbyPlayerController = playerController as ArcadeLobbyPlayerController;
-        if ((bool)arcadeLobbyPlayerController)
+        if (arcadeLobbyPlayerController)
         {
             OnArcadePlayerUpdated(arcadeLobbyPlayerController, arcadeLobbyPlayerController.GetArcadeLobbyPlayer());
             arcadeLobbyPlayerController.onArcadePlayerUpdated += OnArcadePlayerUpdated;
@@ -83,7 +83,7 @@ public class ArcadeLobby : HawkNetworkBehaviour
     private void OnUnassignedPlayerController(PlayerController playerController)
     {
         ArcadeLobbyPlayerController arcadeLobbyPlayerController = playerController as ArcadeLobbyPlayerController;
-        if ((bool)arcadeLobbyPlayerController)
+        if (arcadeLobbyPlayerController)
         {
             arcadeLobbyPlayerController.onArcadePlayerUpdated -= OnArcadePlayerUpdated;
         }
@@ -121,7 +121,7 @@ public class ArcadeLobby : HawkNetworkBehaviour
     private IEnumerator Countdown(ulong timestep)
     {
         float lerp = 0f;
-        if ((bool)largeScreen)
+        if (largeScreen)
         {
             largeScreen.SetCountdownVisible(bVisible: true);
             largeScreen.SetCountdownText(3.ToString() ?? "");
@@ -164,7 +164,7 @@ public class ArcadeLobby : HawkNetworkBehaviour
         yield return new WaitForSeconds(1f);
         // After a one-second hold at full fade, only the host switches to Game mode, and that
         // reaches everyone through the lobby info.
-        if (IsServer() && (bool)lobbyInfoInstance)
+        if (IsServer() && lobbyInfoInstance)
         {
             lobbyInfoInstance.ServerSetArcadeMode(ArcadeMode.Game);
         }
@@ -172,22 +172,22 @@ public class ArcadeLobby : HawkNetworkBehaviour
 
     private IEnumerator Countdown_Reverse()
     {
-        if ((bool)largeScreen)
+        if (largeScreen)
         {
             largeScreen.SetCountdownVisible(bVisible: false);
         }
         float lerp = 0f;
         PlayerController firstLocalPlayerController = UnitySingleton<GameInstance>.Instance.GetFirstLocalPlayerController();
-        if ((bool)firstLocalPlayerController)
+        if (firstLocalPlayerController)
         {
             PlayerBasedUI playerBasedUI = firstLocalPlayerController.GetPlayerBasedUI();
-            if ((bool)playerBasedUI)
+            if (playerBasedUI)
             {
                 UIPlayerBasedEffectsCanvas uIEffectsCanvas = playerBasedUI.GetUIEffectsCanvas();
-                if ((bool)uIEffectsCanvas)
+                if (uIEffectsCanvas)
                 {
                     UIPlayerBasedEffectsFade uIPlayerBasedEffectsFade = uIEffectsCanvas.GetFadeCircleEffect();
-                    if ((bool)uIPlayerBasedEffectsFade)
+                    if (uIPlayerBasedEffectsFade)
                     {
                         lerp = uIPlayerBasedEffectsFade.GetFadeAmount();
                     }
@@ -219,10 +219,10 @@ public class ArcadeLobby : HawkNetworkBehaviour
                 continue;
             }
             UIPlayerBasedEffectsCanvas uIEffectsCanvas = playerBasedUI.GetUIEffectsCanvas();
-            if ((bool)uIEffectsCanvas)
+            if (uIEffectsCanvas)
             {
                 UIPlayerBasedEffectsFade uIPlayerBasedEffectsFade = uIEffectsCanvas.GetFadeCircleEffect();
-                if ((bool)uIPlayerBasedEffectsFade)
+                if (uIPlayerBasedEffectsFade)
                 {
                     uIPlayerBasedEffectsFade.SetFadeAmount(amount);
                 }
@@ -251,7 +251,7 @@ public class ArcadeLobby : HawkNetworkBehaviour
             {
                 countdownCoroutine = StartCoroutine(Countdown_Reverse());
             }
-            if ((bool)machineEmitter)
+            if (machineEmitter)
             {
                 FMOD.Studio.EventInstance eventInstance = machineEmitter.GetEventInstance();
                 if (eventInstance.isValid())
@@ -272,7 +272,7 @@ public class ArcadeLobby : HawkNetworkBehaviour
         foreach (PlayerController playerController in UnitySingleton<GameInstance>.Instance.GetPlayerControllers())
         {
             // Players whose controller is not an arcade controller do not block the start.
-            if (playerController is ArcadeLobbyPlayerController arcadeLobbyPlayerController && (bool)arcadeLobbyPlayerController && !arcadeLobbyPlayerController.IsArcadePlayerReadyToPlay())
+            if (playerController is ArcadeLobbyPlayerController arcadeLobbyPlayerController && arcadeLobbyPlayerController && !arcadeLobbyPlayerController.IsArcadePlayerReadyToPlay())
             {
                 return false;
             }

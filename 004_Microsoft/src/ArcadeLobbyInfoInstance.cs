@@ -75,7 +75,7 @@ public class ArcadeLobbyInfoInstance : MonoBehaviour
     {
         // The network manager can be missing, and then the network handlers are not attached at
         // all. The scene and downloader handlers are attached either way.
-        if ((bool)HawkNetworkManager.DefaultInstance)
+        if (HawkNetworkManager.DefaultInstance)
         {
             HawkNetworkManager hawkNetworkManager = HawkNetworkManager.DefaultInstance;
             hawkNetworkManager.onMessageRecieved = (HawkNetworkManager.MessageRecievedEvent)global::System.Delegate.Combine(hawkNetworkManager.onMessageRecieved, new HawkNetworkManager.MessageRecievedEvent(OnHawkMessageRecieved));
@@ -92,7 +92,7 @@ public class ArcadeLobbyInfoInstance : MonoBehaviour
 
     private void OnDisable()
     {
-        if ((bool)HawkNetworkManager.DefaultInstance)
+        if (HawkNetworkManager.DefaultInstance)
         {
             HawkNetworkManager hawkNetworkManager = HawkNetworkManager.DefaultInstance;
             // Delegate.Remove matches on target and method, so a new delegate built from the same
@@ -307,10 +307,10 @@ public class ArcadeLobbyInfoInstance : MonoBehaviour
             UnitySingleton<PersistentContentManager>.Instance.AwaitLoad(delegate
             {
                 AllArcadeOfficalModesData allArcadeOfficalModesData = UnitySingleton<PersistentContentManager>.Instance.GetAllArcadeOfficalModesData();
-                if ((bool)allArcadeOfficalModesData)
+                if (allArcadeOfficalModesData)
                 {
                     ArcadeOfficalModeData arcadeModeAtIndex = allArcadeOfficalModesData.GetArcadeModeAtIndex(lobbyData.officalArcadeModeIndex);
-                    if ((bool)arcadeModeAtIndex)
+                    if (arcadeModeAtIndex)
                     {
                         ArcadeOfficalModeSceneData officalMap = null;
                         if (modeInfo == null)

@@ -64,7 +64,7 @@ public class CarryRigidbodies : MonoBehaviour
 		}
 		Vector3 vector;
 		Quaternion quaternion;
-		if ((bool)rigidbody)
+		if (rigidbody)
 		{
 			// The rigidbody pose is preferred when there is one, since it holds this step's
 			// physics result.
@@ -98,7 +98,7 @@ public class CarryRigidbodies : MonoBehaviour
 			Rigidbody[] componentsInChildren = key.GetComponentsInChildren<Rigidbody>();
 			foreach (Rigidbody rigidbody in componentsInChildren)
 			{
-				if ((bool)rigidbody)
+				if (rigidbody)
 				{
 					// The rotation is applied as three Euler-axis turns about the new platform
 					// position, then the translation follows. A body 1 m off a platform that
@@ -142,7 +142,7 @@ public class CarryRigidbodies : MonoBehaviour
 	public void OnSensorColliderEnter(Collider collider)
 	{
 		Rigidbody rigidbodyFromCollider = GetRigidbodyFromCollider(collider);
-		if ((bool)rigidbodyFromCollider)
+		if (rigidbodyFromCollider)
 		{
 			Add(collider, rigidbodyFromCollider);
 		}
@@ -151,7 +151,7 @@ public class CarryRigidbodies : MonoBehaviour
 	public void OnSensorColliderExit(Collider collider)
 	{
 		Rigidbody rigidbodyFromCollider = GetRigidbodyFromCollider(collider);
-		if ((bool)rigidbodyFromCollider)
+		if (rigidbodyFromCollider)
 		{
 			Remove(collider, rigidbodyFromCollider);
 		}
@@ -163,7 +163,7 @@ public class CarryRigidbodies : MonoBehaviour
 		// A PlayerBody's own rigidbody is used as the key, so all its limb colliders count toward
 		// one entry.
 		PlayerBody componentElseParent = collider.GetComponentElseParent<PlayerBody>();
-		if ((bool)componentElseParent)
+		if (componentElseParent)
 		{
 			result = componentElseParent.GetComponent<Rigidbody>();
 		}

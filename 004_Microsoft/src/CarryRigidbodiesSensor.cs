@@ -11,7 +11,7 @@ public class CarryRigidbodiesSensor : MonoBehaviour
 
 	private void OnTriggerEnter(Collider other)
 	{
-		if ((bool)master)
+		if (master)
 		{
 			master.OnSensorColliderEnter(other);
 		}
@@ -19,7 +19,7 @@ public class CarryRigidbodiesSensor : MonoBehaviour
 
 	private void OnTriggerExit(Collider other)
 	{
-		if ((bool)master)
+		if (master)
 		{
 			master.OnSensorColliderExit(other);
 		}

@@ -8,10 +8,10 @@ public class ChangeCenterOfMass : MonoBehaviour
 
 	private void Awake()
 	{
-		if ((bool)centerOfMassTransform)
+		if (centerOfMassTransform)
 		{
 			Rigidbody component = GetComponent<Rigidbody>();
-			if ((bool)component)
+			if (component)
 			{
 				// This uses localPosition, so the marker must be a direct child of this body.
 				component.centerOfMass = centerOfMassTransform.localPosition;

@@ -809,7 +809,7 @@ public class CharacterCustomize : HawkNetworkSubBehaviour
 
                     // Stored customisation is applied after attaching, so it goes onto a piece
                     // that is already bound to the skeleton.
-                    if ((bool)currentClothing && data != null)
+                    if (currentClothing && data != null)
                     {
                         currentClothing.ImportClothingPieceData(data.Value);
                     }
@@ -845,7 +845,7 @@ public class CharacterCustomize : HawkNetworkSubBehaviour
         // Startup attached
         AttachClothing(currentClothing);
 
-        if ((bool)currentClothing && data != null)
+        if (currentClothing && data != null)
         {
             currentClothing.ImportClothingPieceData(data.Value);
         }

@@ -130,13 +130,13 @@ public class ClothingLightsAndSound : ClothingCustom
 	{
 		if (bLights)
 		{
-			if ((bool)lightRenderer)
+			if (lightRenderer)
 			{
 				lightRenderer.sharedMaterial = litMaterial;
 			}
 			// The validity check keeps repeated mask updates from stacking a second looping
 			// instance; no sound starts until a PlayerBody has been found.
-			if (!soundInstance.isValid() && !string.IsNullOrEmpty(sound) && (bool)playerBody)
+			if (!soundInstance.isValid() && !string.IsNullOrEmpty(sound) && playerBody)
 			{
 				soundInstance = FMODUnity.RuntimeManager.CreateInstance(sound);
 				FMODUnity.RuntimeManager.AttachInstanceToGameObject(soundInstance, ((Component)playerBody).transform);
@@ -145,7 +145,7 @@ public class ClothingLightsAndSound : ClothingCustom
 		}
 		else
 		{
-			if ((bool)lightRenderer)
+			if (lightRenderer)
 			{
 				lightRenderer.sharedMaterial = defaultMaterial;
 			}

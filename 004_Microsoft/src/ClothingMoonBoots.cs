@@ -43,7 +43,7 @@ public class ClothingMoonBoots : ClothingCustom
 		skinnedMesh = clothingPiece.GetSkinnedMeshRenderer();
 		input = null;
 		movement = ((Component)characterCustomize).gameObject.GetComponent<PlayerCharacterMovement>();
-		if ((bool)movement)
+		if (movement)
 		{
 			movement.onJumpCallback += OnJump;
 			input = ((Component)movement).GetComponent<PlayerCharacterInput>();
@@ -55,7 +55,7 @@ public class ClothingMoonBoots : ClothingCustom
 	protected override void OnClothesDestroy(ClothingPiece clothingPiece, CharacterCustomize characterCustomize)
 	{
 		base.OnClothesDestroy(clothingPiece, characterCustomize);
-		if ((bool)movement)
+		if (movement)
 		{
 			movement.onJumpCallback -= OnJump;
 		}
@@ -90,7 +90,7 @@ public class ClothingMoonBoots : ClothingCustom
 		bool bInputOff = false;
 		// Runs until the player can jump from the ground again, the boots stop being allowed, or
 		// movement is gone.
-		while ((bool)movement && (!movement.IsGrounded() || !movement.CanJump()) && IsAllowedCustom())
+		while (movement && (!movement.IsGrounded() || !movement.CanJump()) && IsAllowedCustom())
 		{
 			yield return fixedUpdate;
 			float timeSinceJump2 = Time.time - timeSinceJump;
@@ -166,7 +166,7 @@ public class ClothingMoonBoots : ClothingCustom
 		{
 			baseParticles[i].Play();
 		}
-		if (!string.IsNullOrEmpty(sound) && (bool)movement)
+		if (!string.IsNullOrEmpty(sound) && movement)
 		{
 			FMODUnity.RuntimeManager.PlayOneShotAttached(sound, ((Component)movement.GetPlayerBody()).gameObject);
 			return;
@@ -179,7 +179,7 @@ public class ClothingMoonBoots : ClothingCustom
 		// Progress 1 while the custom is allowed and 0 otherwise, written to material slot 1 of
 		// the skinned mesh.
 		propertyBlock.SetFloat(Shader_Progress_ID, IsAllowedCustom() ? 1 : 0);
-		if ((bool)skinnedMesh)
+		if (skinnedMesh)
 		{
 			((Renderer)skinnedMesh).SetPropertyBlock(propertyBlock, 1);
 		}

@@ -99,7 +99,7 @@ public class ClothingOneshotParticle : ClothingCustom
 	{
 		for (int i = 0; i < hideWhenNotReady.Length; i++)
 		{
-			if ((bool)hideWhenNotReady[i])
+			if (hideWhenNotReady[i])
 			{
 				hideWhenNotReady[i].enabled = !bHide;
 			}
@@ -111,7 +111,7 @@ public class ClothingOneshotParticle : ClothingCustom
 		float duration = 0f;
 		for (int i = 0; i < particles.Length; i++)
 		{
-			if ((bool)particles[i])
+			if (particles[i])
 			{
 				float longestDuration = particles[i].GetLongestDuration();
 				if (longestDuration >= duration)

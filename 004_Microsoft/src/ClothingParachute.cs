@@ -65,7 +65,7 @@ public class ClothingParachute : ClothingCustom
 	{
 		base.Update();
 		bool flag = false;
-		if ((bool)movement)
+		if (movement)
 		{
 			Vector3 velocity = movement.GetVelocity();
 			// Records the last time vertical speed was above -0.5; IsFalling is true once that is
@@ -85,9 +85,9 @@ public class ClothingParachute : ClothingCustom
 			{
 				loopInstance.setParameterByName("Speed", velocity.sqrMagnitude);
 			}
-			if (IsChuteOut() && (bool)parachuteTransform && (bool)parachuteAnimator)
+			if (IsChuteOut() && parachuteTransform && parachuteAnimator)
 			{
-				if ((bool)ragdollController && ragdollController.IsActiveRagdoll())
+				if (ragdollController && ragdollController.IsActiveRagdoll())
 				{
 					((Component)parachuteTransform).transform.rotation = Quaternion.AngleAxis(((Component)((Component)parachuteAnimator).transform).transform.eulerAngles.y, Vector3.up);
 				}
@@ -105,7 +105,7 @@ public class ClothingParachute : ClothingCustom
 		}
 		// Server closes the chute on landing or when the custom is disallowed, and may switch back
 		// to the saved top first.
-		if (!IsAllowedCustom() || ((bool)movement && movement.IsGrounded() && !IsFalling()))
+		if (!IsAllowedCustom() || (movement && movement.IsGrounded() && !IsFalling()))
 		{
 			TryReplaceClothing();
 			SetChuteOut(bChuteOut: false);
@@ -114,16 +114,16 @@ public class ClothingParachute : ClothingCustom
 
 	public void AnimationEvent_ChuteOut()
 	{
-		if ((bool)clothingPiece)
+		if (clothingPiece)
 		{
 			CharacterCustomize characterCustomize = clothingPiece.GetCharacterCustomize();
-			if ((bool)characterCustomize)
+			if (characterCustomize)
 			{
 				PlayerCharacter component = ((Component)characterCustomize).GetComponent<PlayerCharacter>();
-				if ((bool)component)
+				if (component)
 				{
 					PlayerController playerController = component.GetPlayerController();
-					if ((bool)playerController && playerController.IsLocal() && (bool)chuteOutRumbleData)
+					if (playerController && playerController.IsLocal() && chuteOutRumbleData)
 					{
 						chuteOutRumbleData.PlayOneShot(playerController);
 					}
@@ -161,7 +161,7 @@ public class ClothingParachute : ClothingCustom
 			return;
 		}
 		PlayerControllerInteractor playerControllerInteractor = playerController.GetPlayerControllerInteractor();
-		if ((bool)playerControllerInteractor && !playerControllerInteractor.HasEnteredAction())
+		if (playerControllerInteractor && !playerControllerInteractor.HasEnteredAction())
 		{
 			SavePlayerPersistentData playerPersistentData = playerController.GetPlayerPersistentData();
 			// Reloads the saved top only when it differs from this piece.
@@ -196,18 +196,18 @@ public class ClothingParachute : ClothingCustom
 		bHasHadChuteOutBefore = false;
 		ragdollController = ((Component)characterCustomize).GetComponent<RagdollController>();
 		movement = ((Component)characterCustomize).GetComponent<PlayerCharacterMovement>();
-		if ((bool)movement)
+		if (movement)
 		{
 			movement.onSimulateInput += OnSimulateInput;
 		}
 		PlayerCharacter component = ((Component)characterCustomize).GetComponent<PlayerCharacter>();
-		if ((bool)component)
+		if (component)
 		{
 			PlayerController playerController = component.GetPlayerController();
-			if ((bool)playerController)
+			if (playerController)
 			{
 				PlayerControllerInteractor playerControllerInteractor = playerController.GetPlayerControllerInteractor();
-				if ((bool)playerControllerInteractor)
+				if (playerControllerInteractor)
 				{
 					playerControllerInteractor.onEnteredAction += OnEnteredAction;
 				}
@@ -222,19 +222,19 @@ public class ClothingParachute : ClothingCustom
 		// Looks movement up again from the character so the handler is unhooked from the body it
 		// was added to.
 		movement = ((Component)characterCustomize).GetComponent<PlayerCharacterMovement>();
-		if ((bool)movement)
+		if (movement)
 		{
 			movement.onSimulateInput -= OnSimulateInput;
 			movement.RemoveStopMovement(this);
 		}
 		PlayerCharacter component = ((Component)characterCustomize).GetComponent<PlayerCharacter>();
-		if ((bool)component)
+		if (component)
 		{
 			PlayerController playerController = component.GetPlayerController();
-			if ((bool)playerController)
+			if (playerController)
 			{
 				PlayerControllerInteractor playerControllerInteractor = playerController.GetPlayerControllerInteractor();
-				if ((bool)playerControllerInteractor)
+				if (playerControllerInteractor)
 				{
 					playerControllerInteractor.onEnteredAction -= OnEnteredAction;
 				}
@@ -267,7 +267,7 @@ public class ClothingParachute : ClothingCustom
 		if (!(hipRigidbody == null))
 		{
 			Vector3 velocity = hipRigidbody.velocity;
-			if ((bool)ragdollController && ragdollController.IsActiveRagdoll())
+			if (ragdollController && ragdollController.IsActiveRagdoll())
 			{
 				// Steering is done in hip-local space: local x eases to 5 × speed mul × horizontal
 				// input, local z to 8 × (sprint or normal mul) × vertical input.
@@ -287,7 +287,7 @@ public class ClothingParachute : ClothingCustom
 
 	protected override void OnCustomMaskUpdated(byte customMask)
 	{
-		if ((bool)parachuteAnimator)
+		if (parachuteAnimator)
 		{
 			string name = "bChuteOut";
 			bool flag = IsChuteOut();
@@ -300,11 +300,11 @@ public class ClothingParachute : ClothingCustom
 			if (parachuteAnimator.GetBool(name) != flag)
 			{
 				parachuteAnimator.SetBool(name, flag);
-				if ((bool)movement)
+				if (movement)
 				{
 					if (flag)
 					{
-						if ((bool)ragdollController && IsServer())
+						if (ragdollController && IsServer())
 						{
 							// Only the server wakes the ragdoll when the chute opens.
 							ragdollController.Wakeup(true);
@@ -398,7 +398,7 @@ public class ClothingParachute : ClothingCustom
 		}
 		for (int i = 0; i < trailRenderers.Length; i++)
 		{
-			if ((bool)trailRenderers[i])
+			if (trailRenderers[i])
 			{
 				trailRenderers[i].emitting = bEmitting;
 			}

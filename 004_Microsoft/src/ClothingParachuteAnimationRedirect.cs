@@ -10,7 +10,7 @@ public class ClothingParachuteAnimationRedirect : MonoBehaviour
 
 	private void AnimationEvent_ChuteOut()
 	{
-		if ((bool)clothingParachute)
+		if (clothingParachute)
 		{
 			clothingParachute.AnimationEvent_ChuteOut();
 		}
@@ -18,7 +18,7 @@ public class ClothingParachuteAnimationRedirect : MonoBehaviour
 
 	private void AnimationEvent_StartParachuteLoopSound()
 	{
-		if ((bool)clothingParachute)
+		if (clothingParachute)
 		{
 			clothingParachute.AnimationEvent_StartParachuteLoopSound();
 		}
@@ -26,7 +26,7 @@ public class ClothingParachuteAnimationRedirect : MonoBehaviour
 
 	private void AnimationEvent_StopParachuteLoopSound()
 	{
-		if ((bool)clothingParachute)
+		if (clothingParachute)
 		{
 			clothingParachute.AnimationEvent_StopParachuteLoopSound();
 		}

@@ -80,10 +80,10 @@ public class ClothingPotteryArmour : ClothingCustom
 				ParticleSystem[] array = particleSystems;
 				foreach (ParticleSystem particleSystem in array)
 				{
-					if ((bool)particleSystem)
+					if (particleSystem)
 					{
 						ParticleSystemRenderer component = ((Component)particleSystem).GetComponent<ParticleSystemRenderer>();
-						if ((bool)component)
+						if (component)
 						{
 							((Renderer)component).SetPropertyBlock(propertyBlock);
 						}
@@ -110,7 +110,7 @@ public class ClothingPotteryArmour : ClothingCustom
 
 	private void SetLocalClothingVisible(bool bClothingVisible)
 	{
-		if ((bool)clothingPiece)
+		if (clothingPiece)
 		{
 			if (bClothingVisible)
 			{

@@ -35,7 +35,7 @@ public class ClothingWizardMagicCape : ClothingCustom
 		}
 		bool flag = IsAllowedCustom() && bInputEnabled && !bInEnteredAction && !GetCustomBit(0);
 		// Hide the prompt unless the ragdoll controller reports the active-ragdoll state.
-		if ((bool)ragdollController && !ragdollController.IsActiveRagdoll())
+		if (ragdollController && !ragdollController.IsActiveRagdoll())
 		{
 			flag = false;
 		}
@@ -120,7 +120,7 @@ public class ClothingWizardMagicCape : ClothingCustom
 		NetworkPrefab.SpawnNetworkPrefab(doorPrefab, delegate(HawkNetworkBehaviour x)
 		{
 			bPendSpawn = false;
-			if ((bool)x)
+			if (x)
 			{
 				if (x is ClothingWizardMagicCapeDoor clothingWizardMagicCapeDoor)
 				{
@@ -134,7 +134,7 @@ public class ClothingWizardMagicCape : ClothingCustom
 			}
 		}, position, quaternion, null, false, true, false, true);
 		// Closes the door currently held so only one door per cape stays open.
-		if ((bool)capeDoor)
+		if (capeDoor)
 		{
 			capeDoor.ServerHide();
 		}
@@ -153,7 +153,7 @@ public class ClothingWizardMagicCape : ClothingCustom
 		base.OnClothesDestroy(clothingPiece, characterCustomize);
 		SetInputHintVisible(bVisible: false);
 		SetCustomBit(0, bOn: false);
-		if ((bool)capeDoor)
+		if (capeDoor)
 		{
 			capeDoor.ServerHide();
 		}
@@ -172,10 +172,10 @@ public class ClothingWizardMagicCape : ClothingCustom
 
 	private void SetInputHintVisible(bool bVisible)
 	{
-		if ((bool)playerController && playerController.IsLocal())
+		if (playerController && playerController.IsLocal())
 		{
 			PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
-			if ((bool)playerControllerInputHint)
+			if (playerControllerInputHint)
 			{
 				if (bVisible)
 				{

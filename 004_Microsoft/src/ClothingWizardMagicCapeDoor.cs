@@ -57,7 +57,7 @@ public class ClothingWizardMagicCapeDoor : HawkNetworkBehaviour
 	private System.Collections.IEnumerator ServerHide_Enumerator()
 	{
 		TransitionDoor componentInChildren = GetComponentInChildren<TransitionDoor>();
-		if ((bool)componentInChildren)
+		if (componentInChildren)
 		{
 			// Stop players passing through while the door is closing.
 			componentInChildren.isPlayerAllowedThroughTrigger.AddCallback((PlayerController x) => false);
@@ -71,7 +71,7 @@ public class ClothingWizardMagicCapeDoor : HawkNetworkBehaviour
 
 	private void ClientHide(HawkNetReader reader, HawkRPCInfo info)
 	{
-		if ((bool)animation && (bool)hideDoorClip)
+		if (animation && hideDoorClip)
 		{
 			animation.Play(hideDoorClip.name);
 		}

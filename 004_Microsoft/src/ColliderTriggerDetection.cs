@@ -22,7 +22,7 @@ public class ColliderTriggerDetection : MonoBehaviour
 	private void Awake()
 	{
 		Collider component = GetComponent<Collider>();
-		if ((bool)component)
+		if (component)
 		{
 			// Forced to be a trigger so the trigger callbacks fire.
 			component.isTrigger = true;

@@ -31,7 +31,7 @@ public class ColliderTriggerStay : MonoBehaviour
 		// gets no exit event.
 		for (int num = colliders.Count - 1; num >= 0; num--)
 		{
-			if ((bool)colliders[num])
+			if (colliders[num])
 			{
 				onTriggerStay(this, colliders[num]);
 			}

@@ -286,7 +286,7 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 				// Spawn points and prefabs wrap around by index, so there can be fewer of them
 				// than bags.
 				Transform transform = this.resourceBagSpawns[i % this.resourceBagSpawns.Length];
-				if ((bool)transform)
+				if (transform)
 				{
 					bool bSpawned = false;
 					NetworkPrefab.SpawnNetworkPrefab(this.resourceBagPrefabs[i % this.resourceBagPrefabs.Length], delegate(HawkNetworkBehaviour x)
@@ -324,7 +324,7 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 			for (int i = 0; i < spawnCount; i++)
 			{
 				Transform transform = this.hammerSpawns[i % this.hammerSpawns.Length];
-				if ((bool)transform)
+				if (transform)
 				{
 					bool bSpawned = false;
 					NetworkPrefab.SpawnNetworkPrefab(this.hammerPrefabs[i % this.hammerPrefabs.Length], delegate(HawkNetworkBehaviour x)
@@ -348,7 +348,7 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 	private void OnServerResourceBagSpawned(HawkNetworkBehaviour networkBehaviour)
 	{
 		ConstructionResourceBag component = networkBehaviour.GetComponent<ConstructionResourceBag>();
-		if ((bool)component)
+		if (component)
 		{
 			// A bag destroyed while this callback is attached fails the job. Emptying the bag
 			// detaches the callback, so an emptied bag can be destroyed freely.
@@ -360,7 +360,7 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 	private void OnServerSuccessfullyEmpiedResourceBag(ConstructionResourceBag resourceBag)
 	{
 		HawkNetworkBehaviour component = resourceBag.gameObject.GetComponent<HawkNetworkBehaviour>();
-		if ((bool)component)
+		if (component)
 		{
 			component.onDestroy.RemoveCallback(OnResourceBagDestroyedWhenNotSupposeTo);
 		}
@@ -392,7 +392,7 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 				minimapIcon.SetIcon(this.resourceBagMinimapSprite, MinimapCategory.ActiveJob);
 				minimapIcon.HideAll();
 			}
-			if ((bool)minimapIcon)
+			if (minimapIcon)
 			{
 				minimapIcon.Show(playerController);
 			}
@@ -409,15 +409,15 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 		base.OnClientJobFinished(playerController);
 		foreach (HawkNetworkBehaviour resourceBag in this.jobInformation.resourceBags)
 		{
-			if ((bool)resourceBag)
+			if (resourceBag)
 			{
 				PointingArrow pointingArrow = resourceBag.GetComponentInChildren<PointingArrow>();
-				if ((bool)pointingArrow)
+				if (pointingArrow)
 				{
 					pointingArrow.Hide(playerController);
 				}
 				MinimapIcon component = resourceBag.GetComponent<MinimapIcon>();
-				if ((bool)component)
+				if (component)
 				{
 					component.Hide(playerController);
 				}
@@ -435,7 +435,7 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 
 	private IEnumerator FinishDialogCutscene(PlayerController playerController)
 	{
-		if ((bool)this.finishedDialogCamera)
+		if (this.finishedDialogCamera)
 		{
 			// Detached so the camera outlives the mission. It is destroyed by hand once the dialog
 			// ends.
@@ -448,7 +448,7 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 			yield return null;
 		}
 		yield return UnitySingleton<WorldMissionManager>.Instance.PlaySimpleCutscene(UnitySingleton<WorldMissionManager>.Instance, new List<PlayerController> { playerController }, this.finishedDialogCamera, this.finishedDialog, null);
-		if ((bool)this.finishedDialogCamera)
+		if (this.finishedDialogCamera)
 		{
 			UnityEngine.Object.Destroy(this.finishedDialogCamera.gameObject);
 		}
@@ -474,7 +474,7 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 	public override void ServerJobFailed(string failedMessage)
 	{
 		base.ServerJobFailed(failedMessage);
-		if ((bool)this.house)
+		if (this.house)
 		{
 			this.house.ServerSetCurrentMode(ConstructionHouseMode.None);
 		}
@@ -498,7 +498,7 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 		{
 			this.ServerUnsetupHouse();
 		}
-		if ((bool)this.roofComplete)
+		if (this.roofComplete)
 		{
 			this.roofComplete.onRoofCompleteStart -= new Action(this.OnRoofCompleteStart);
 			this.roofComplete.onRoofCompleteEnd -= new Action(this.OnRoofCompleteEnd);

@@ -69,7 +69,7 @@ public class ConstructionDestructionJobMission : ConstructionBaseJobMission
 			{
 				Transform transform = this.desturctToolSpawns[i % this.desturctToolSpawns.Length];
 				AssetReference prefab = this.destructToolPrefabs[i % this.destructToolPrefabs.Length];
-				if ((bool)transform)
+				if (transform)
 				{
 					bool bSpawned = false;
 					NetworkPrefab.SpawnNetworkPrefab(prefab, delegate(HawkNetworkBehaviour x)
@@ -77,9 +77,9 @@ public class ConstructionDestructionJobMission : ConstructionBaseJobMission
 						// The flag is set even when no object came back, so the spawn loop cannot
 						// stall.
 						bSpawned = true;
-						if ((bool)x)
+						if (x)
 						{
-							if ((bool)this && (bool)base.gameObject)
+							if (this && base.gameObject)
 							{
 								this.spawnedTools.Add(x);
 							}
@@ -101,7 +101,7 @@ public class ConstructionDestructionJobMission : ConstructionBaseJobMission
 	{
 		for (int i = 0; i < this.spawnedTools.Count; i++)
 		{
-			if ((bool)this.spawnedTools[i])
+			if (this.spawnedTools[i])
 			{
 				VanishComponent.VanishAndDestroy(this.spawnedTools[i].gameObject);
 			}
@@ -138,7 +138,7 @@ public class ConstructionDestructionJobMission : ConstructionBaseJobMission
 	{
 		// Checked after every destructed part. The job completes only once the whole house is
 		// done.
-		if ((bool)this.house && this.house.IsDestructionComplete())
+		if (this.house && this.house.IsDestructionComplete())
 		{
 			this.ServerJobCompleted();
 		}

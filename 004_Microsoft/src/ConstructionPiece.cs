@@ -108,7 +108,7 @@ public class ConstructionPiece : HawkNetworkBehaviour
 		propertyBlock.SetFloat(Shader_ConstructedValueID, value);
 		for (int i = 0; i < renderers.Length; i++)
 		{
-			if ((bool)renderers[i])
+			if (renderers[i])
 			{
 				renderers[i].SetPropertyBlock(propertyBlock);
 			}
@@ -145,7 +145,7 @@ public class ConstructionPiece : HawkNetworkBehaviour
 
 	private void OnHammerHit(Vector3 point)
 	{
-		if ((bool)hammerHitParticlePrefab && UnitySingleton<ParticleManager>.InstanceExists)
+		if (hammerHitParticlePrefab && UnitySingleton<ParticleManager>.InstanceExists)
 		{
 			UnitySingleton<ParticleManager>.Instance.PopPlayPush(hammerHitParticlePrefab, point, Quaternion.identity, 1f, SoundRoom.None);
 		}
@@ -160,7 +160,7 @@ public class ConstructionPiece : HawkNetworkBehaviour
 			HandTool componentElseParent = collision.collider.gameObject.GetComponentElseParent<HandTool>();
 			// TryHit is called only after the tool type check and may consume the tool's hit. The
 			// contactCount test guards GetContact(0).
-			if ((bool)componentElseParent && componentElseParent.IsToolType(HandTool.HandToolType.Hammer) && componentElseParent.TryHit() && collision.contactCount > 0)
+			if (componentElseParent && componentElseParent.IsToolType(HandTool.HandToolType.Hammer) && componentElseParent.TryHit() && collision.contactCount > 0)
 			{
 				ContactPoint contact = collision.GetContact(0);
 				ServerOnHammerHit(contact.point);
@@ -181,10 +181,10 @@ public class ConstructionPiece : HawkNetworkBehaviour
 			return;
 		}
 		HawkNetworkBehaviour componentElseParent = other.GetComponentElseParent<HawkNetworkBehaviour>();
-		if ((bool)componentElseParent)
+		if (componentElseParent)
 		{
 			ConstructionResourceBag component = componentElseParent.GetComponent<ConstructionResourceBag>();
-			if ((bool)component && isResourcesAllowed.Invoke(this, componentElseParent))
+			if (component && isResourcesAllowed.Invoke(this, componentElseParent))
 			{
 				// The bag's mesh advances and the resources are marked placed.
 				// ServerSetHasResources is a no-op on clients.
@@ -239,11 +239,11 @@ public class ConstructionPiece : HawkNetworkBehaviour
 		{
 			RuntimeManager.PlayOneShot(resourcesPlacedSound, base.transform.position);
 		}
-		if ((bool)material && renderers != null)
+		if (material && renderers != null)
 		{
 			for (int i = 0; i < renderers.Length; i++)
 			{
-				if ((bool)renderers[i])
+				if (renderers[i])
 				{
 					Material[] sharedMaterials = renderers[i].sharedMaterials;
 					if (sharedMaterials.Length > 1)
@@ -278,7 +278,7 @@ public class ConstructionPiece : HawkNetworkBehaviour
 				scaleColliderCoroutine = StartCoroutine(ScaleColliderCoroutine());
 			}
 		}
-		else if ((bool)colliderScaleGameObject)
+		else if (colliderScaleGameObject)
 		{
 			colliderScaleGameObject.transform.localScale = Vector3.one;
 		}
@@ -294,7 +294,7 @@ public class ConstructionPiece : HawkNetworkBehaviour
 		float time = Time.fixedTime;
 		Vector3 start = new Vector3(1f, 0f, 1f);
 		Vector3 end = new Vector3(1f, 1f, 1f);
-		if ((bool)colliderScaleGameObject)
+		if (colliderScaleGameObject)
 		{
 			colliderScaleGameObject.transform.localScale = start;
 		}
@@ -305,7 +305,7 @@ public class ConstructionPiece : HawkNetworkBehaviour
 		{
 			yield return fixedUpdate;
 			progress = (Time.fixedTime - time) / 1f;
-			if ((bool)colliderScaleGameObject)
+			if (colliderScaleGameObject)
 			{
 				colliderScaleGameObject.transform.localScale = Vector3.Lerp(start, end, progress);
 			}
@@ -317,7 +317,7 @@ public class ConstructionPiece : HawkNetworkBehaviour
 	{
 		for (int i = 0; i < showOnComplete.Length; i++)
 		{
-			if ((bool)showOnComplete[i])
+			if (showOnComplete[i])
 			{
 				showOnComplete[i].SetActive(bIsComplete);
 			}

@@ -107,7 +107,7 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 	protected override void OnTurnOn()
 	{
 		base.OnTurnOn();
-		if ((bool)woodGameObject)
+		if (woodGameObject)
 		{
 			woodGameObject.SetActive(value: true);
 		}
@@ -124,7 +124,7 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 		{
 			playerInputCoroutine = StartCoroutine(UpdatePlayerInput());
 		}
-		if ((bool)blade)
+		if (blade)
 		{
 			blade.TurnOn();
 		}
@@ -139,7 +139,7 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 	protected override void OnTurnOff()
 	{
 		base.OnTurnOff();
-		if ((bool)woodGameObject)
+		if (woodGameObject)
 		{
 			woodGameObject.SetActive(value: false);
 		}
@@ -166,7 +166,7 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 			StopCoroutine(playerInputCoroutine);
 			playerInputCoroutine = null;
 		}
-		if ((bool)blade)
+		if (blade)
 		{
 			blade.TurnOff();
 		}
@@ -187,7 +187,7 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 		ServerSetReadyToCut(bReadyToCut: false);
 		for (int i = 0; i < woodRenderers.Length; i++)
 		{
-			if ((bool)woodRenderers[i])
+			if (woodRenderers[i])
 			{
 				woodRenderers[i].enabled = false;
 			}
@@ -210,10 +210,10 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 			if (flag)
 			{
 				PlayerController driverController = GetDriverController();
-				if ((bool)driverController && driverController.IsLocal())
+				if (driverController && driverController.IsLocal())
 				{
 					PlayerControllerInputManager playerControllerInputManager = driverController.GetPlayerControllerInputManager();
-					if ((bool)playerControllerInputManager)
+					if (playerControllerInputManager)
 					{
 						Player rewiredPlayer = playerControllerInputManager.GetRewiredPlayer();
 						if (rewiredPlayer != null && rewiredPlayer.GetButtonDown("Jump"))
@@ -223,7 +223,7 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 					}
 				}
 			}
-			if ((bool)uiConstruction)
+			if (uiConstruction)
 			{
 				if (flag)
 				{
@@ -331,7 +331,7 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 
 	private void UpdateUI()
 	{
-		if ((bool)uiConstruction)
+		if (uiConstruction)
 		{
 			// Progress is the cut index over (plank count - 1). With 4 planks and index 3 this
 			// reads 1.
@@ -366,7 +366,7 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 	private void ClientSetIsReadyToCut(HawkNetReader reader, HawkRPCInfo info)
 	{
 		// Only values sent by the host are applied.
-		if (!(bool)info.sender.IsHost)
+		if (!info.sender.IsHost)
 		{
 			return;
 		}
@@ -375,7 +375,7 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 
 	private void ClientSetCurrentWoodIndex(HawkNetReader reader, HawkRPCInfo info)
 	{
-		if (!(bool)info.sender.IsHost)
+		if (!info.sender.IsHost)
 		{
 			return;
 		}
@@ -383,7 +383,7 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 		for (int i = 0; i < woodRenderers.Length; i++)
 		{
 			MeshFilter component = woodRenderers[i].GetComponent<MeshFilter>();
-			if ((bool)component)
+			if (component)
 			{
 				// Planks before the index, and always the last plank, show the cut mesh. The plank
 				// at the index shows the ready mesh, and later ones the uncut mesh.

@@ -141,7 +141,7 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
 
 	public void Cut()
 	{
-		if ((bool)playerController && playerController.IsLocal() && networkObject != null)
+		if (playerController && playerController.IsLocal() && networkObject != null)
 		{
 			// Correct when the blade is within 0.11 of the centre (value 0), judged on the
 			// driver's own copy of the blade position.
@@ -207,7 +207,7 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
 			yield return null;
 			if (bOn)
 			{
-				if ((bool)playerController)
+				if (playerController)
 				{
 					if (playerController.networkObject.IsOwner())
 					{
@@ -252,7 +252,7 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
 	{
 		// Sends at most every 1/30 s, and only from the mover: the driver's owner, or the server
 		// when no one drives.
-		if (Time.time - clientBladeLastSentTime > 0.033333335f && (!playerController || playerController.networkObject.IsOwner()) && ((bool)playerController || networkObject.IsServer()))
+		if (Time.time - clientBladeLastSentTime > 0.033333335f && (!playerController || playerController.networkObject.IsOwner()) && (playerController || networkObject.IsServer()))
 		{
 			clientBladeLastSentTime = Time.time;
 			if (networkObject.IsServer())
@@ -269,7 +269,7 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
 	private void ServerUpdateBlade(HawkNetReader reader, HawkRPCInfo info)
 	{
 		// Accepts updates only from the client that owns the current driver.
-		if (!networkObject.IsServer() || !(bool)playerController || playerController.networkObject.GetOwner() != info.sender)
+		if (!networkObject.IsServer() || !playerController || playerController.networkObject.GetOwner() != info.sender)
 		{
 			return;
 		}
@@ -313,9 +313,9 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
 
 	private void ClientCut(HawkNetReader reader, HawkRPCInfo info)
 	{
-		if ((bool)info.sender.IsHost)
+		if (info.sender.IsHost)
 		{
-			if ((bool)bladeHolderAnimator)
+			if (bladeHolderAnimator)
 			{
 				bool flag = reader.ReadBoolean();
 				bPendingCut = true;
@@ -335,7 +335,7 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
 	{
 		// Drops cuts from anyone but the driver's owner, and any that arrive during a cut or its
 		// cooldown.
-		if (networkObject.IsServer() && (bool)playerController && playerController.networkObject.GetOwner() == info.sender && !IsPendingCut())
+		if (networkObject.IsServer() && playerController && playerController.networkObject.GetOwner() == info.sender && !IsPendingCut())
 		{
 			bool flag = reader.ReadBoolean();
 			networkObject.SendRPC(RPC_CLIENT_CUT, RPCRecievers.All, flag);

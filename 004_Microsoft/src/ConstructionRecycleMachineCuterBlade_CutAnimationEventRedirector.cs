@@ -10,7 +10,7 @@ public class ConstructionRecycleMachineCuterBlade_CutAnimationEventRedirector : 
 	public void AnimationEvent_CutCorrect()
 	{
 		ConstructionRecycleMachineCuterBlade componentInParent = GetComponentInParent<ConstructionRecycleMachineCuterBlade>();
-		if ((bool)componentInParent)
+		if (componentInParent)
 		{
 			componentInParent.AnimationEvent_CutCorrect();
 		}
@@ -19,7 +19,7 @@ public class ConstructionRecycleMachineCuterBlade_CutAnimationEventRedirector : 
 	public void AnimationEvent_CutWrong()
 	{
 		ConstructionRecycleMachineCuterBlade componentInParent = GetComponentInParent<ConstructionRecycleMachineCuterBlade>();
-		if ((bool)componentInParent)
+		if (componentInParent)
 		{
 			componentInParent.AnimationEvent_CutWrong();
 		}
@@ -28,7 +28,7 @@ public class ConstructionRecycleMachineCuterBlade_CutAnimationEventRedirector : 
 	public void AnimationEvent_CutFinished()
 	{
 		ConstructionRecycleMachineCuterBlade componentInParent = GetComponentInParent<ConstructionRecycleMachineCuterBlade>();
-		if ((bool)componentInParent)
+		if (componentInParent)
 		{
 			componentInParent.AnimationEvent_CutFinished();
 		}

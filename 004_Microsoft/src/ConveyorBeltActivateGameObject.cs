@@ -27,14 +27,14 @@ public class ConveyorBeltActivateGameObject : MonoBehaviour
 		{
 			for (int i = 0; i < onGameObjects.Length; i++)
 			{
-				if ((bool)onGameObjects[i])
+				if (onGameObjects[i])
 				{
 					onGameObjects[i].SetActive(value: true);
 				}
 			}
 			for (int j = 0; j < offGameObjects.Length; j++)
 			{
-				if ((bool)offGameObjects[j])
+				if (offGameObjects[j])
 				{
 					offGameObjects[j].SetActive(value: false);
 				}
@@ -43,14 +43,14 @@ public class ConveyorBeltActivateGameObject : MonoBehaviour
 		}
 		for (int k = 0; k < onGameObjects.Length; k++)
 		{
-			if ((bool)onGameObjects[k])
+			if (onGameObjects[k])
 			{
 				onGameObjects[k].SetActive(value: false);
 			}
 		}
 		for (int l = 0; l < offGameObjects.Length; l++)
 		{
-			if ((bool)offGameObjects[l])
+			if (offGameObjects[l])
 			{
 				offGameObjects[l].SetActive(value: true);
 			}

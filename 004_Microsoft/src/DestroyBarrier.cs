@@ -44,7 +44,7 @@ public class DestroyBarrier : MonoBehaviour
 		else if (networkBehaviour is PlayerVehicle playerVehicle && bDestroyVehicles)
 		{
 			// Wheel colliders are ignored, so a vehicle is removed only when its body enters.
-			if ((bool)other.GetComponentElseParent<WheelCollider>() || !playerVehicle)
+			if (other.GetComponentElseParent<WheelCollider>() || !playerVehicle)
 			{
 				return;
 			}

@@ -20,7 +20,7 @@ public class DestroyNetworkBehaviourOnTriggerGUID : MonoBehaviour
 	{
 		// A 0.2 s cooldown makes several colliders of one player fire once. Because time starts at
 		// 0, triggers in the first 0.2 s are ignored.
-		if (!(Time.time - time < 0.2f) && (bool)other.GetComponentInParent<PlayerCharacter>())
+		if (!(Time.time - time < 0.2f) && other.GetComponentInParent<PlayerCharacter>())
 		{
 			time = Time.time;
 			if (destroyBehaviours == null)
@@ -31,7 +31,7 @@ public class DestroyNetworkBehaviourOnTriggerGUID : MonoBehaviour
 			HawkNetworkBehaviour[] array = destroyBehaviours;
 			foreach (HawkNetworkBehaviour hawkNetworkBehaviour in array)
 			{
-				if ((bool)hawkNetworkBehaviour && hawkNetworkBehaviour.networkObject != null)
+				if (hawkNetworkBehaviour && hawkNetworkBehaviour.networkObject != null)
 				{
 					hawkNetworkBehaviour.networkObject.Destroy();
 				}
@@ -49,7 +49,7 @@ public class DestroyNetworkBehaviourOnTriggerGUID : MonoBehaviour
 					// Only GUID objects that carry a HawkNetworkBehaviour on the same GameObject
 					// are destroyed.
 					HawkNetworkBehaviour component2 = item.GetComponent<HawkNetworkBehaviour>();
-					if ((bool)component2 && component2.networkObject != null)
+					if (component2 && component2.networkObject != null)
 					{
 						component2.networkObject.Destroy();
 					}

@@ -117,7 +117,7 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 			RuntimeManager.AttachInstanceToGameObject(clockInstance, base.transform);
 			clockInstance.start();
 		}
-		if ((bool)sphereRadiusTransform)
+		if (sphereRadiusTransform)
 		{
 			sphereRadiusTransform.gameObject.SetActive(true);
 		}
@@ -168,7 +168,7 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 			float num2 = clockRadius * 2f;
 			sphereRadiusTransform.transform.localScale = new Vector3(num2, num2, num2);
 		}
-		if ((bool)sphereRadiusTransform)
+		if (sphereRadiusTransform)
 		{
 			sphereRadiusTransform.gameObject.SetActive(false);
 		}
@@ -190,13 +190,13 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 	{
 		// Only dynamic bodies count, and the key must be spawned from the configured key prefab
 		// and still active.
-		if ((bool)collider.attachedRigidbody && !collider.attachedRigidbody.isKinematic)
+		if (collider.attachedRigidbody && !collider.attachedRigidbody.isKinematic)
 		{
 			HawkNetworkBehaviour componentInParent = collider.GetComponentInParent<HawkNetworkBehaviour>();
-			if ((bool)componentInParent && componentInParent.GetAssetIdRaw() == keyPrefab.AssetGUID && componentInParent.gameObject.activeInHierarchy)
+			if (componentInParent && componentInParent.GetAssetIdRaw() == keyPrefab.AssetGUID && componentInParent.gameObject.activeInHierarchy)
 			{
 				DreamAlarmClockKey component = componentInParent.GetComponent<DreamAlarmClockKey>();
-				if ((bool)component)
+				if (component)
 				{
 					component.ServerUse(this);
 				}
@@ -279,13 +279,13 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 	private void ClientTriggerBadArea(HawkNetReader reader, HawkRPCInfo info)
 	{
 		PlayerNPCDialog component = GetComponent<PlayerNPCDialog>();
-		if ((bool)component)
+		if (component)
 		{
 			byte b = reader.ReadByte();
 			if (badAreaDialogs != null && badAreaDialogs.Length > b)
 			{
 				NPCDialogScriptableObject nPCDialogScriptableObject = badAreaDialogs[b];
-				if ((bool)nPCDialogScriptableObject)
+				if (nPCDialogScriptableObject)
 				{
 					component.PlayDialog(nPCDialogScriptableObject, NPCDialogType.Normal, bClearPrevious: false, this);
 				}
@@ -325,14 +325,14 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 		{
 			secondsLeftCoroutine = StartCoroutine(UpdateSecondsLeft());
 		}
-		if ((bool)animator)
+		if (animator)
 		{
 			int integer = animator.GetInteger("addTimeAnim");
 			integer++;
 			animator.SetInteger("addTimeAnim", integer);
 		}
 		// Listeners may have destroyed this component, so it is checked again before notifying.
-		if ((bool)this)
+		if (this)
 		{
 			onTimeAdded?.Invoke(this);
 		}

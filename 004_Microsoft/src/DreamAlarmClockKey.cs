@@ -13,7 +13,7 @@ public class DreamAlarmClockKey : HawkNetworkSubBehaviour
 	{
 		if (networkObject != null && networkObject.IsServer() && base.gameObject.activeInHierarchy)
 		{
-			if ((bool)dreamAlarmClock)
+			if (dreamAlarmClock)
             {
 				dreamAlarmClock.ServerSetTime(addAlarmClockSeconds);
             }

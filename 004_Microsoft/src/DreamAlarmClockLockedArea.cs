@@ -14,7 +14,7 @@ public class DreamAlarmClockLockedArea : MonoBehaviour
 		if (!other.isTrigger)
 		{
 			DreamAlarmClock componentInParent = other.GetComponentInParent<DreamAlarmClock>();
-			if ((bool)componentInParent)
+			if (componentInParent)
 			{
 				if (clockColliders.ContainsKey(componentInParent))
 				{
@@ -32,7 +32,7 @@ public class DreamAlarmClockLockedArea : MonoBehaviour
 		if (!other.isTrigger)
 		{
 			DreamAlarmClock componentInParent = other.GetComponentInParent<DreamAlarmClock>();
-			if ((bool)componentInParent && clockColliders.ContainsKey(componentInParent))
+			if (componentInParent && clockColliders.ContainsKey(componentInParent))
 			{
 				Dictionary<DreamAlarmClock, int> obj = clockColliders;
 				int num = obj[componentInParent] - 1;
@@ -54,7 +54,7 @@ public class DreamAlarmClockLockedArea : MonoBehaviour
 	{
 		foreach (KeyValuePair<DreamAlarmClock, int> clockCollider in clockColliders)
 		{
-			if ((bool)clockCollider.Key)
+			if (clockCollider.Key)
 			{
 				clockCollider.Key.OnServerExitedBadArea();
 			}

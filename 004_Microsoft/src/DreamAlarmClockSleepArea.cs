@@ -77,7 +77,7 @@ public class DreamAlarmClockSleepArea : HawkNetworkBehaviour
 	{
 		foreach (KeyValuePair<PlayerCharacter, UIDreamCastle> localUIInstance in localUIInstances)
 		{
-			if ((bool)localUIInstance.Value)
+			if (localUIInstance.Value)
             {
 				localUIInstance.Value.SetClock(alarmClock);
             }
@@ -90,7 +90,7 @@ public class DreamAlarmClockSleepArea : HawkNetworkBehaviour
 		PlayerCharacter[] array = ignorePlayers.ToArray();
 		foreach (PlayerCharacter playerCharacter in array)
 		{
-			if ((bool)playerCharacter)
+			if (playerCharacter)
             {
 				RemoveIgnorePlayer(playerCharacter);
             }
@@ -103,7 +103,7 @@ public class DreamAlarmClockSleepArea : HawkNetworkBehaviour
 		dreamAlarmClockPlayerData.playerCharacter = playerCharacter;
 		playerSleepData.Add(dreamAlarmClockPlayerData);
 		PlayerController playerController = playerCharacter.GetPlayerController();
-		if ((bool)playerController)
+		if (playerController)
 		{
 			// The placeholder marks the player as expected. If they leave before the async UI
 			// finishes loading, the callback sees the missing key and releases the instance.
@@ -111,11 +111,11 @@ public class DreamAlarmClockSleepArea : HawkNetworkBehaviour
 			if (dreamCastleUIPrefab.RuntimeKeyIsValid())
 			{
 				PlayerControllerUI playerControllerUI = playerController.GetPlayerControllerUI();
-				if ((bool)playerControllerUI)
+				if (playerControllerUI)
 				{
 					playerControllerUI.CreateUIOnGameplayCanvas(dreamCastleUIPrefab, delegate(UIElement x)
 					{
-						if ((bool)x)
+						if (x)
 						{
 							if (!localUIInstances.ContainsKey(playerCharacter))
 							{
@@ -124,10 +124,10 @@ public class DreamAlarmClockSleepArea : HawkNetworkBehaviour
 							else
 							{
 								UIDreamCastle uIDreamCastle = x as UIDreamCastle;
-								if ((bool)uIDreamCastle)
+								if (uIDreamCastle)
 								{
 									DreamAlarmClock dreamAlarmClock = spawner.GetDreamAlarmClock();
-									if ((bool)dreamAlarmClock)
+									if (dreamAlarmClock)
 									{
 										uIDreamCastle.SetClock(dreamAlarmClock);
 									}
@@ -148,7 +148,7 @@ public class DreamAlarmClockSleepArea : HawkNetworkBehaviour
 		playerSleepData.RemoveAll((DreamAlarmClockPlayerData x) => x.playerCharacter == playerCharacter);
 		if (localUIInstances.TryGetValue(playerCharacter, out var value))
 		{
-			if ((bool)value)
+			if (value)
 			{
 				AddressablesHelper.DestroyRelease(value.gameObject);
 			}
@@ -192,7 +192,7 @@ public class DreamAlarmClockSleepArea : HawkNetworkBehaviour
 	private void OnIgnorePlayerDestroyed(HawkNetworkBehaviour networkBehaviour)
 	{
 		PlayerCharacter playerCharacter = networkBehaviour as PlayerCharacter;
-		if ((bool)playerCharacter)
+		if (playerCharacter)
 		{
 			RemoveIgnorePlayer(playerCharacter);
 		}
@@ -203,7 +203,7 @@ public class DreamAlarmClockSleepArea : HawkNetworkBehaviour
 		while (true)
 		{
 			yield return null;
-			if ((bool)spawner)
+			if (spawner)
 			{
 				// Iterates backwards because entries are removed during the loop.
 				for (int i = playerSleepData.Count - 1; i >= 0; i--)
@@ -222,7 +222,7 @@ public class DreamAlarmClockSleepArea : HawkNetworkBehaviour
 					if (!flag)
 					{
 						DreamAlarmClock dreamAlarmClock = spawner.GetDreamAlarmClock();
-						if ((bool)dreamAlarmClock && dreamAlarmClock.GetSecondsLeft() > 0f && Vector3.Distance(dreamAlarmClock.transform.position, playerCharacter.GetCenterFeetPosition()) <= dreamAlarmClock.GetClockRadius())
+						if (dreamAlarmClock && dreamAlarmClock.GetSecondsLeft() > 0f && Vector3.Distance(dreamAlarmClock.transform.position, playerCharacter.GetCenterFeetPosition()) <= dreamAlarmClock.GetClockRadius())
 						{
 							flag = true;
 						}
@@ -248,7 +248,7 @@ public class DreamAlarmClockSleepArea : HawkNetworkBehaviour
 						// the server.
 						networkObject.SendRPC(RPC_SERVER_PLAYER_SLEEP_RESPAWN, RPCRecievers.Server | RPCRecievers.Owner, playerCharacter.networkObject.GetNetworkID());
 					}
-					if (localUIInstances.TryGetValue(playerCharacter, out var value) && (bool)value)
+					if (localUIInstances.TryGetValue(playerCharacter, out var value) && value)
 					{
 						value.SetSleepFade(dreamAlarmClockPlayerData.sleepValue);
 					}
@@ -259,16 +259,16 @@ public class DreamAlarmClockSleepArea : HawkNetworkBehaviour
 
 	private IEnumerator ServerSleepingPlayerRespawn(PlayerCharacter playerCharacter)
 	{
-		if ((bool)playerCharacter)
+		if (playerCharacter)
 		{
 			PlayerCharacterInput playerCharacterInput = playerCharacter.GetPlayerCharacterInput();
-			if ((bool)playerCharacterInput)
+			if (playerCharacterInput)
 			{
 				playerCharacterInput.DisableControls(playerCharacter.GetPlayerController());
 			}
 			playerCharacter.SetIsInBed(bIsInBed: true, CharacterBedMode.None);
 			RagdollController ragdollController = playerCharacter.GetRagdollController();
-			if ((bool)ragdollController)
+			if (ragdollController)
 			{
 				ragdollController.Ragdoll();
 				ragdollController.LockRagdollState();
@@ -276,21 +276,21 @@ public class DreamAlarmClockSleepArea : HawkNetworkBehaviour
 		}
 		// Leaves the ragdoll lying for 4 seconds before respawning.
 		yield return new WaitForSeconds(4f);
-		if ((bool)playerCharacter)
+		if (playerCharacter)
 		{
 			PlayerController playerController = playerCharacter.GetPlayerController();
-			if ((bool)playerController)
+			if (playerController)
 			{
 				networkObject.SendRPC(RPC_CLIENT_PLAYER_GONE_TO_SLEEP, playerController.networkObject.GetOwner(), playerController.networkObject.GetNetworkID());
 				// Respawns at the clock only when it is at least 10 units from the regular spawn
 				// and still running. Otherwise a normal respawn is requested.
-				if ((bool)spawner && spawner.GetClockDistanceFromSpawn() >= 10f)
+				if (spawner && spawner.GetClockDistanceFromSpawn() >= 10f)
 				{
 					DreamAlarmClock dreamAlarmClock = spawner.GetDreamAlarmClock();
-					if ((bool)dreamAlarmClock && dreamAlarmClock.GetSecondsLeft() > 0f)
+					if (dreamAlarmClock && dreamAlarmClock.GetSecondsLeft() > 0f)
 					{
 						BaseGamemode gamemode = UnitySingleton<GameInstance>.Instance.GetGamemode();
-						if ((bool)gamemode)
+						if (gamemode)
 						{
 							gamemode.DestroyPlayerCharacter(playerController);
 							gamemode.SpawnPlayerCharacter(playerController, null, dreamAlarmClock.transform);
@@ -312,7 +312,7 @@ public class DreamAlarmClockSleepArea : HawkNetworkBehaviour
 	private void ClientPlayerGoneToSleep(HawkNetReader reader, HawkRPCInfo info)
 	{
 		PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
-		if ((bool)playerControllerByNetworkID && playerControllerByNetworkID.IsLocal())
+		if (playerControllerByNetworkID && playerControllerByNetworkID.IsLocal())
 		{
 			onPlayerGoneToSleep?.Invoke(playerControllerByNetworkID);
 		}
@@ -324,7 +324,7 @@ public class DreamAlarmClockSleepArea : HawkNetworkBehaviour
 		{
 			PlayerCharacter playerCharacterByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerCharacterByNetworkID(reader.ReadUInt32());
 			// Only the owner of the character may trigger its sleep respawn.
-			if ((bool)playerCharacterByNetworkID && playerCharacterByNetworkID.networkObject.GetOwner() == info.sender)
+			if (playerCharacterByNetworkID && playerCharacterByNetworkID.networkObject.GetOwner() == info.sender)
 			{
 				StartCoroutine(ServerSleepingPlayerRespawn(playerCharacterByNetworkID));
 			}

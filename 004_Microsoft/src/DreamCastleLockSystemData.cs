@@ -65,7 +65,7 @@ public struct DreamCastleLockSystemData
 			for (int i = 0; i < array.Length; i++)
 			{
 				GameObject gameObject = array[i];
-				if ((bool)gameObject)
+				if (gameObject)
 				{
 					gameObject.SetActive(bLocked);
 				}
@@ -77,7 +77,7 @@ public struct DreamCastleLockSystemData
 			for (int i = 0; i < array.Length; i++)
 			{
 				GameObject gameObject2 = array[i];
-				if ((bool)gameObject2)
+				if (gameObject2)
 				{
 					gameObject2.SetActive(!bLocked);
 				}
@@ -91,7 +91,7 @@ public struct DreamCastleLockSystemData
 				for (int j = 0; j < array2.Length; j++)
 				{
 					BaseParticle baseParticle = array2[j];
-					if ((bool)baseParticle)
+					if (baseParticle)
 					{
 						baseParticle.Play();
 					}
@@ -103,7 +103,7 @@ public struct DreamCastleLockSystemData
 				for (int j = 0; j < array2.Length; j++)
 				{
 					BaseParticle baseParticle2 = array2[j];
-					if ((bool)baseParticle2)
+					if (baseParticle2)
 					{
 						baseParticle2.Stop();
 					}
@@ -118,7 +118,7 @@ public struct DreamCastleLockSystemData
 				for (int j = 0; j < array2.Length; j++)
 				{
 					BaseParticle baseParticle3 = array2[j];
-					if ((bool)baseParticle3)
+					if (baseParticle3)
 					{
 						baseParticle3.Stop();
 					}
@@ -130,7 +130,7 @@ public struct DreamCastleLockSystemData
 				for (int j = 0; j < array2.Length; j++)
 				{
 					BaseParticle baseParticle4 = array2[j];
-					if ((bool)baseParticle4)
+					if (baseParticle4)
 					{
 						baseParticle4.Play();
 					}
@@ -144,7 +144,7 @@ public struct DreamCastleLockSystemData
 				Door[] array3 = doors;
 				foreach (Door door in array3)
 				{
-					if ((bool)door)
+					if (door)
 					{
 						door.Lock();
 					}
@@ -155,7 +155,7 @@ public struct DreamCastleLockSystemData
 				Door[] array3 = doors;
 				foreach (Door door2 in array3)
 				{
-					if ((bool)door2)
+					if (door2)
 					{
 						door2.Unlock();
 					}

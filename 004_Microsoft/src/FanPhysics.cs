@@ -59,7 +59,7 @@ public class FanPhysics : HawkNetworkBehaviour, IWobblySetBool
 
 	private void OnSoundTriggerFirstCameraEnter(GameplayCamera gameplayCamera)
 	{
-		if (bOn && (bool)fanSoundEmitter && !fanSoundEmitter.IsUsingColliderTriggers())
+		if (bOn && fanSoundEmitter && !fanSoundEmitter.IsUsingColliderTriggers())
 		{
 			fanSoundEmitter.Play();
 		}
@@ -67,7 +67,7 @@ public class FanPhysics : HawkNetworkBehaviour, IWobblySetBool
 
 	private void OnSoundTriggerLastCameraExit(GameplayCamera gameplayCamera)
 	{
-		if ((bool)fanSoundEmitter && !fanSoundEmitter.IsUsingColliderTriggers())
+		if (fanSoundEmitter && !fanSoundEmitter.IsUsingColliderTriggers())
 		{
 			fanSoundEmitter.Stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
 		}
@@ -110,7 +110,7 @@ public class FanPhysics : HawkNetworkBehaviour, IWobblySetBool
 			for (int i = rigidbodies.Count - 1; i >= 0; i--)
 			{
 				Rigidbody rigidbody = rigidbodies[i];
-				if ((bool)rigidbody)
+				if (rigidbody)
 				{
 					rigidbody.AddForce(force);
 				}
@@ -129,13 +129,13 @@ public class FanPhysics : HawkNetworkBehaviour, IWobblySetBool
 		{
 			bool bValue = reader.ReadBoolean();
 			Set_Internal(bValue);
-			if ((bool)fanSoundEmitter && !fanSoundEmitter.IsUsingColliderTriggers())
+			if (fanSoundEmitter && !fanSoundEmitter.IsUsingColliderTriggers())
 			{
 				if (!bValue)
 				{
 					fanSoundEmitter.Stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
 				}
-				else if ((bool)soundTrigger && soundTrigger.ContainsCameras())
+				else if (soundTrigger && soundTrigger.ContainsCameras())
 				{
 					fanSoundEmitter.Play();
 				}
@@ -154,11 +154,11 @@ public class FanPhysics : HawkNetworkBehaviour, IWobblySetBool
 			{
 				// Bodies already inside when switched on get no enter event, so the force loop is
 				// started here.
-				if ((bool)rigidbodyTriggerEvent && rigidbodyTriggerEvent.GetRigidbodies().Count > 0 && serverFixedUpdateCoroutine == null)
+				if (rigidbodyTriggerEvent && rigidbodyTriggerEvent.GetRigidbodies().Count > 0 && serverFixedUpdateCoroutine == null)
 				{
 					serverFixedUpdateCoroutine = StartCoroutine(ServerFixedUpdate());
 				}
-				if ((bool)soundTrigger && soundTrigger.ContainsCameras() && !fanSoundEmitter.IsUsingColliderTriggers())
+				if (soundTrigger && soundTrigger.ContainsCameras() && !fanSoundEmitter.IsUsingColliderTriggers())
 				{
 					fanSoundEmitter.Play();
 				}
@@ -170,7 +170,7 @@ public class FanPhysics : HawkNetworkBehaviour, IWobblySetBool
 					StopCoroutine(serverFixedUpdateCoroutine);
 					serverFixedUpdateCoroutine = null;
 				}
-				if ((bool)fanSoundEmitter && !fanSoundEmitter.IsUsingColliderTriggers())
+				if (fanSoundEmitter && !fanSoundEmitter.IsUsingColliderTriggers())
 				{
 					fanSoundEmitter.Stop(FMOD.Studio.STOP_MODE.ALLOWFADEOUT);
 				}
@@ -181,7 +181,7 @@ public class FanPhysics : HawkNetworkBehaviour, IWobblySetBool
 	private void Set_Internal(bool bValue)
 	{
 		bOn = bValue;
-		if ((bool)animator)
+		if (animator)
 		{
 			animator.SetBool("bOn", bValue);
 		}

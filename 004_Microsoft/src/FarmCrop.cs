@@ -46,13 +46,13 @@ public class FarmCrop : HawkNetworkBehaviour
 		// The crop object is destroyed after a 3 second delay, leaving time for clients to handle
 		// the harvest RPC.
 		networkObject.Destroy(3f);
-		if ((bool)spawnPoint)
+		if (spawnPoint)
 		{
-			if ((bool)harvestVersionPrefab)
+			if (harvestVersionPrefab)
 			{
 				NetworkPrefab.SpawnNetworkPrefab(harvestVersionPrefab, delegate(HawkNetworkBehaviour networkBehaviour)
 				{
-					if ((bool)networkBehaviour)
+					if (networkBehaviour)
 					{
 						networkObject.SendRPC(RPC_CLIENT_HARVEST, RPCRecievers.Others, true, networkBehaviour.networkObject.GetNetworkID());
 						OnHarvestCrop(networkBehaviour);
@@ -72,7 +72,7 @@ public class FarmCrop : HawkNetworkBehaviour
 	public void Grow(float startScale, float endScale, float time)
 	{
 		Vector2Int vector2Int = WorldManager.WorldToChunkSpace(base.transform.position);
-		if ((bool)WorldManager.Instance && WorldManager.Instance.IsChunkLoaded(vector2Int) && networkObject != null && networkObject.IsServer())
+		if (WorldManager.Instance && WorldManager.Instance.IsChunkLoaded(vector2Int) && networkObject != null && networkObject.IsServer())
 		{
 			// Growth is sent only while the crop's chunk is loaded; the host itself does not run
 			// it here.
@@ -82,22 +82,22 @@ public class FarmCrop : HawkNetworkBehaviour
 
 	private void OnHarvestCrop(HawkNetworkBehaviour cropBehaviour)
 	{
-		if ((bool)harvestParticle)
+		if (harvestParticle)
 		{
 			harvestParticle.PlayAndDestroy();
 		}
 		// Deactivating also makes IsAllowedToHarvest false, preventing a second harvest.
 		base.gameObject.SetActive(false);
-		if ((bool)cropBehaviour)
+		if (cropBehaviour)
 		{
 			Grow grow = cropBehaviour.gameObject.AddComponent<Grow>();
-			if ((bool)grow)
+			if (grow)
 			{
 				// Spawned crop scales from 0 to 1 over half a second.
 				grow.Set(0f, 1f, 0.5f);
 			}
 			Rigidbody component = cropBehaviour.GetComponent<Rigidbody>();
-			if ((bool)component)
+			if (component)
 			{
 				component.collisionDetectionMode = CollisionDetectionMode.Continuous;
 			}
@@ -126,7 +126,7 @@ public class FarmCrop : HawkNetworkBehaviour
 	private void ClientGrow(HawkNetReader reader, HawkRPCInfo info)
 	{
 		Grow orAddComponent = base.gameObject.GetOrAddComponent<Grow>();
-		if ((bool)orAddComponent)
+		if (orAddComponent)
 		{
 			orAddComponent.Set(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
 		}

@@ -73,10 +73,10 @@ public class Fence : HawkNetworkBehaviour, IExplode, ModWobblyLife.IModExplode, 
 			return;
 		}
 		// With spawnObjectPercentage 0.25, roughly one break in four spawns a random prefab.
-		if (spawnObjectPercentage > 0f && (bool)fenceParticleSpawnTransform && Random.value <= spawnObjectPercentage && randomObjectPrefabs != null && randomObjectPrefabs.Length != 0)
+		if (spawnObjectPercentage > 0f && fenceParticleSpawnTransform && Random.value <= spawnObjectPercentage && randomObjectPrefabs != null && randomObjectPrefabs.Length != 0)
 		{
 			GameObject gameObject = randomObjectPrefabs[Random.Range(0, randomObjectPrefabs.Length)];
-			if ((bool)gameObject)
+			if (gameObject)
 			{
 				NetworkPrefab.SpawnNetworkPrefab(gameObject, null, fenceParticleSpawnTransform.position, fenceParticleSpawnTransform.rotation);
 			}
@@ -104,18 +104,18 @@ public class Fence : HawkNetworkBehaviour, IExplode, ModWobblyLife.IModExplode, 
 		{
 			return;
 		}
-		if ((bool)collision.rigidbody)
+		if (collision.rigidbody)
 		{
 			// Impact threshold is speed times mass against 80; a 10 kg body at 8 m/s just breaks
 			// it.
 			if (collision.relativeVelocity.magnitude * collision.rigidbody.mass >= 80f)
 			{
 				PlayerVehicleMovement componentElseParent = collision.gameObject.GetComponentElseParent<PlayerVehicleMovement>();
-				if ((bool)componentElseParent && !bAllowVehicles)
+				if (componentElseParent && !bAllowVehicles)
 				{
 					return;
 				}
-				if ((bool)componentElseParent)
+				if (componentElseParent)
 				{
 					// The vehicle's previous velocity is reapplied so it drives through instead of
 					// being stopped by the fence.
@@ -123,10 +123,10 @@ public class Fence : HawkNetworkBehaviour, IExplode, ModWobblyLife.IModExplode, 
 				}
 				BrakeFence();
 			}
-			if ((bool)handToolHitParticlePrefab)
+			if (handToolHitParticlePrefab)
 			{
 				HandTool componentElseParent2 = collision.collider.gameObject.GetComponentElseParent<HandTool>();
-				if ((bool)componentElseParent2 && componentElseParent2.IsToolType(allowedHandToolType) && componentElseParent2.TryHit())
+				if (componentElseParent2 && componentElseParent2.IsToolType(allowedHandToolType) && componentElseParent2.TryHit())
 				{
 					// Hits counted on the host only; reaching exactly zero breaks it, and further
 					// hits underflow the byte rather than breaking again.
@@ -202,7 +202,7 @@ public class Fence : HawkNetworkBehaviour, IExplode, ModWobblyLife.IModExplode, 
 	private void ClientFenceDestroy(HawkNetReader reader, HawkRPCInfo info)
 	{
 		bDestroyed = true;
-		if ((bool)fenceParticlePrefab && (bool)fenceParticleSpawnTransform)
+		if (fenceParticlePrefab && fenceParticleSpawnTransform)
 		{
 			ParticleManager.Instance.PopPlayPush(fenceParticlePrefab, fenceParticleSpawnTransform.position, fenceParticleSpawnTransform.rotation);
 		}

@@ -9,7 +9,7 @@ public class FenceCollision : MonoBehaviour
 	private void OnCollisionEnter(Collision collision)
 	{
 		Fence componentElseParent = UnityExtensions.GetComponentElseParent<Fence>(base.gameObject);
-		if ((bool)componentElseParent)
+		if (componentElseParent)
 		{
 			componentElseParent.OnFenceCollisionEnter(collision);
 		}

@@ -82,7 +82,7 @@ public class FerrisWheel : MonoBehaviour
 
 	private void Start()
 	{
-		if ((bool)wheelRigidbody)
+		if (wheelRigidbody)
 		{
 			currentWheelRotation = wheelRigidbody.rotation.eulerAngles;
 		}
@@ -109,13 +109,13 @@ public class FerrisWheel : MonoBehaviour
 			{
 				SetRunning(bRunning: false);
 			}
-			if ((bool)wheelRigidbody)
+			if (wheelRigidbody)
 			{
 				// 10 degrees per second around local x; a full turn takes 36 seconds.
 				currentWheelRotation.x += 10f * Time.fixedDeltaTime;
 				wheelRigidbody.MoveRotation(Quaternion.Euler(currentWheelRotation));
 			}
-			if (kartsRigidbody != null && kartsRigidbody.Length != 0 && (bool)wheelRigidbody)
+			if (kartsRigidbody != null && kartsRigidbody.Length != 0 && wheelRigidbody)
 			{
 				// Rotation relative to the base, so offsets captured at Awake follow only the
 				// wheel's spin.
@@ -135,7 +135,7 @@ public class FerrisWheel : MonoBehaviour
 			return;
 		}
 		// Clients do not simulate; they place karts from the synced wheel transform every frame.
-		if (!staticObject.networkObject.IsServer() && kartsRigidbody != null && kartsRigidbody.Length != 0 && (bool)wheelRigidbody)
+		if (!staticObject.networkObject.IsServer() && kartsRigidbody != null && kartsRigidbody.Length != 0 && wheelRigidbody)
 		{
 			Quaternion quaternion = wheelRigidbody.transform.rotation * Quaternion.Inverse(base.transform.rotation);
 			for (int i = 0; i < kartsRigidbody.Length; i++)
@@ -159,7 +159,7 @@ public class FerrisWheel : MonoBehaviour
 		{
 			networkObject.SendRPC(RPC_CLIENT_STATE_RUNNING, bClearBuffered: true, RPCRecievers.OthersBuffered, bRunning);
 		}
-		if ((bool)wheelRigidbody)
+		if (wheelRigidbody)
 		{
 			if (bRunning)
 			{

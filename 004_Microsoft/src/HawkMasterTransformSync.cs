@@ -226,7 +226,7 @@ public class HawkMasterTransformSync : MonoBehaviour
 		while (true)
 		{
 			yield return fixedUpdate;
-			if ((bool)networkManager && networkManager.IsConnected() && !networkManager.IsOffline() && networkManager.HasPlayersConnected())
+			if (networkManager && networkManager.IsConnected() && !networkManager.IsOffline() && networkManager.HasPlayersConnected())
 			{
 				try
 				{
@@ -266,7 +266,7 @@ public class HawkMasterTransformSync : MonoBehaviour
 		if (!worldManager && UnitySingleton<WorldManager>.InstanceExists)
 		{
 			worldManager = UnitySingleton<WorldManager>.Instance;
-			if ((bool)worldManager)
+			if (worldManager)
 			{
 				OnWorldManagerInitalize(worldManager);
 			}
@@ -627,7 +627,7 @@ public class HawkMasterTransformSync : MonoBehaviour
 
 	private void ClientRequestWorldInit()
 	{
-		if ((bool)networkManager && !networkManager.IsServer())
+		if (networkManager && !networkManager.IsServer())
 		{
 			networkManager.HawkSendMessageServer(HawkDeliveryMethod.Reliable, 102, default(ArraySegment<byte>));
 		}

@@ -45,7 +45,7 @@ public abstract class InputBufferMonoBehaviour<T> : HawkNetworkSubBehaviour, IIn
 
 			if (IsControlsEnabled() && networkObject != null)
 			{
-				if ((bool)loadingCanvasInstance && !loadingCanvasInstance.IsShowingLoading())
+				if (loadingCanvasInstance && !loadingCanvasInstance.IsShowingLoading())
 				{
 					HandleInput();
 				}

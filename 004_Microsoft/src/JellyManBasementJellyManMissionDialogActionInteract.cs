@@ -107,7 +107,7 @@ public class JellyManBasementJellyManMissionDialogActionInteract : ActionInterac
 
 	private IEnumerator JellyCarNotBuiltDialogIndexPlayed(int dialogIndex, List<PlayerController> controllers)
 	{
-		if (dialogIndex == 1 && (bool)carButtonCamera)
+		if (dialogIndex == 1 && carButtonCamera)
 		{
 			yield return carButtonCamera.SetToCamera(controllers);
 		}
@@ -115,7 +115,7 @@ public class JellyManBasementJellyManMissionDialogActionInteract : ActionInterac
 
 	private IEnumerator SteeringWheelFindingDialogIndexPlayed(int dialogIndex, List<PlayerController> controllers)
 	{
-		if (dialogIndex == 1 && (bool)steeringWheelConveyerCamera)
+		if (dialogIndex == 1 && steeringWheelConveyerCamera)
 		{
 			yield return steeringWheelConveyerCamera.SetToCamera(controllers);
 		}
@@ -123,7 +123,7 @@ public class JellyManBasementJellyManMissionDialogActionInteract : ActionInterac
 
 	private IEnumerator CollectingJelliesDialogIndexPlayed(int dialogIndex, List<PlayerController> controllers)
 	{
-		if (dialogIndex == 1 && (bool)houseChuteCamera)
+		if (dialogIndex == 1 && houseChuteCamera)
 		{
 			yield return houseChuteCamera.SetToCamera(controllers);
 		}
@@ -134,13 +134,13 @@ public class JellyManBasementJellyManMissionDialogActionInteract : ActionInterac
 		switch (dialogIndex)
 		{
 		case 1:
-			if ((bool)basementChuteCamera)
+			if (basementChuteCamera)
 			{
 				yield return basementChuteCamera.SetToCamera(controllers);
 			}
 			break;
 		case 2:
-			if ((bool)conveyerCamera)
+			if (conveyerCamera)
 			{
 				yield return conveyerCamera.SetToCamera(controllers);
 			}
@@ -150,7 +150,7 @@ public class JellyManBasementJellyManMissionDialogActionInteract : ActionInterac
 
 	private IEnumerator EngineTestDialogIndexPlayed(int dialogIndex, List<PlayerController> controllers)
 	{
-		if (dialogIndex == 2 && (bool)doorCamera)
+		if (dialogIndex == 2 && doorCamera)
 		{
 			yield return doorCamera.SetToCamera(controllers);
 		}
@@ -158,7 +158,7 @@ public class JellyManBasementJellyManMissionDialogActionInteract : ActionInterac
 
 	private IEnumerator FindingWheelDialogIndexPlayed(int dialogIndex, List<PlayerController> controllers)
 	{
-		if (dialogIndex == 1 && (bool)missionIntro)
+		if (dialogIndex == 1 && missionIntro)
 		{
 			yield return missionIntro.WheelAppearCutscene(controllers);
 		}

@@ -31,7 +31,7 @@ public class JellyManBasementJellyManMissionEngineRoomDialogActionInteract : Act
 	protected override void OnInteract(PlayerController playerController)
 	{
 		// If roomSystem isn't set, the completed dialog plays.
-		if ((bool)roomSystem && !roomSystem.IsCompleted())
+		if (roomSystem && !roomSystem.IsCompleted())
 		{
 			StartCoroutine(PlayDialog(engineTestDialog, playerController, EngineTestDialogIndexPlayed));
 		}
@@ -46,13 +46,13 @@ public class JellyManBasementJellyManMissionEngineRoomDialogActionInteract : Act
 		switch (dialogPlayed)
 		{
 		case 1:
-			if ((bool)startButtonCamera)
+			if (startButtonCamera)
 			{
 				yield return startButtonCamera.SetToCamera(controllers);
 			}
 			break;
 		case 2:
-			if ((bool)controlsCamera)
+			if (controlsCamera)
 			{
 				yield return controlsCamera.SetToCamera(controllers);
 			}

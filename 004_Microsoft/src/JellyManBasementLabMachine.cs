@@ -76,7 +76,7 @@ public class JellyManBasementLabMachine : HawkNetworkBehaviour
 	{
 		// Only the server dyes. The colour change is network-synced, so clients get it from the
 		// server.
-		if ((object)base.networkObject != null && base.networkObject.IsServer() && (bool)dyeCenterTransform)
+		if ((object)base.networkObject != null && base.networkObject.IsServer() && dyeCenterTransform)
 		{
 			// The int.MaxValue mask covers layers 0–30. Collide includes trigger colliders.
 			Collider[] array = Physics.OverlapSphere(dyeCenterTransform.position, dyeRadius, int.MaxValue, QueryTriggerInteraction.Collide);
@@ -85,7 +85,7 @@ public class JellyManBasementLabMachine : HawkNetworkBehaviour
 			for (int i = 0; i < array.Length; i++)
 			{
 				CharacterCustomize componentElseParent = array[i].GetComponentElseParent<CharacterCustomize>();
-				if ((bool)componentElseParent)
+				if (componentElseParent)
 				{
 					hashSet.Add(componentElseParent);
 				}
@@ -102,7 +102,7 @@ public class JellyManBasementLabMachine : HawkNetworkBehaviour
 		// The button stays off for dyeTimeSeconds after the animation ends, then can be pressed
 		// again.
 		yield return new WaitForSeconds(dyeTimeSeconds);
-		if ((bool)touchButton)
+		if (touchButton)
 		{
 			touchButton.SetOn(bOn: true, bSyncNetwork: true, bPlaySounds: true);
 		}
@@ -114,7 +114,7 @@ public class JellyManBasementLabMachine : HawkNetworkBehaviour
 		{
 			return;
 		}
-		if ((bool)touchButton)
+		if (touchButton)
 		{
 			// The button is switched off so it can't be pressed again while the machine runs.
 			touchButton.SetOn(bOn: false, bSyncNetwork: true, bPlaySounds: true);
@@ -125,10 +125,10 @@ public class JellyManBasementLabMachine : HawkNetworkBehaviour
 	private void ClientPlayDialog(HawkNetReader reader, HawkRPCInfo info)
 	{
 		byte b = reader.ReadByte();
-		if ((bool)npcDialogController && b >= 0 && b < dialogs.Length)
+		if (npcDialogController && b >= 0 && b < dialogs.Length)
 		{
 			NPCDialogScriptableObject nPCDialogScriptableObject = dialogs[b];
-			if ((bool)nPCDialogScriptableObject)
+			if (nPCDialogScriptableObject)
 			{
 				npcDialogController.PlayDialog(nPCDialogScriptableObject, NPCDialogType.Interrupt, bClearPrevious: true, this);
 			}
@@ -138,7 +138,7 @@ public class JellyManBasementLabMachine : HawkNetworkBehaviour
 	private void ClientActivate(HawkNetReader reader, HawkRPCInfo info)
 	{
 		// Only calls sent by the host start the animation.
-		if (info.sender.IsHost && (bool)animator)
+		if (info.sender.IsHost && animator)
 		{
 			animator.Play("Start");
 		}
@@ -146,7 +146,7 @@ public class JellyManBasementLabMachine : HawkNetworkBehaviour
 
 	private void OnDrawGizmosSelected()
 	{
-		if ((bool)dyeCenterTransform)
+		if (dyeCenterTransform)
 		{
 			Gizmos.color = Color.red;
 			Gizmos.DrawWireSphere(dyeCenterTransform.position, dyeRadius);

@@ -45,7 +45,7 @@ public class JellyManBasementPipeSpray : HawkNetworkBehaviour, IWobblySetBool
 	private void Set_Internal(bool bOn)
 	{
 		this.bOn = bOn;
-		if ((bool)baseParticle)
+		if (baseParticle)
 		{
 			if (bOn)
 			{

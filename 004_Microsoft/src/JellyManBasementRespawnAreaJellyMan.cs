@@ -66,7 +66,7 @@ public class JellyManBasementRespawnAreaJellyMan : HawkNetworkBehaviour
 	{
 		PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
 		// If the mission GUID doesn't parse, no cutscene plays.
-		if ((bool)playerControllerByNetworkID && playerControllerByNetworkID.IsLocal() && Guid.TryParse(jellyBasementMission, out var result))
+		if (playerControllerByNetworkID && playerControllerByNetworkID.IsLocal() && Guid.TryParse(jellyBasementMission, out var result))
 		{
 			if (UnitySingleton<WorldMissionManager>.Instance.IsMissionCompleted(result))
 			{

@@ -61,9 +61,9 @@ public class JellyManBasementSecretDoorInteract : HawkNetworkSubBehaviour
 	private IEnumerator ScanningEnumerator(PlayerController playerController)
 	{
 		PlayerCharacter playerCharacter = playerController.GetPlayerCharacter();
-		if ((bool)playerCharacter)
+		if (playerCharacter)
 		{
-			if ((bool)actionEnterExitInteract)
+			if (actionEnterExitInteract)
 			{
 				// Locked during the scan so the seat can't change hands mid-check.
 				actionEnterExitInteract.SetLocked(bLocked: true);
@@ -80,11 +80,11 @@ public class JellyManBasementSecretDoorInteract : HawkNetworkSubBehaviour
 			// Waits for the Success/Failed animation's finish event, which clears
 			// bAnimationPlaying.
 			yield return new WaitUntil(() => !bAnimationPlaying);
-			if (bSuccess && (bool)automaticSingle)
+			if (bSuccess && automaticSingle)
 			{
 				automaticSingle.OpenDoor();
 			}
-			if ((bool)actionEnterExitInteract)
+			if (actionEnterExitInteract)
 			{
 				actionEnterExitInteract.SetLocked(bLocked: false);
 				// Everyone is moved out after every scan. On success the seat is locked again
@@ -103,7 +103,7 @@ public class JellyManBasementSecretDoorInteract : HawkNetworkSubBehaviour
 	private void OnDriverChanged(ActionEnterExitInteract actionInteract, PlayerController previousDriver, PlayerController currentDriver)
 	{
 		// A null currentDriver means the seat was left, so that doesn't start a scan.
-		if (networkObject.IsServer() && scanningCoroutine == null && !bAnimationPlaying && (bool)currentDriver)
+		if (networkObject.IsServer() && scanningCoroutine == null && !bAnimationPlaying && currentDriver)
 		{
 			scanningCoroutine = StartCoroutine(ScanningEnumerator(currentDriver));
 		}
@@ -116,7 +116,7 @@ public class JellyManBasementSecretDoorInteract : HawkNetworkSubBehaviour
 
 	private void ClientFailure(HawkNetReader reader, HawkRPCInfo info)
 	{
-		if (info.sender.IsHost && (bool)animator)
+		if (info.sender.IsHost && animator)
 		{
 			bAnimationPlaying = true;
 			animator.Play("Failed");
@@ -125,7 +125,7 @@ public class JellyManBasementSecretDoorInteract : HawkNetworkSubBehaviour
 
 	private void ClientSuccess(HawkNetReader reader, HawkRPCInfo info)
 	{
-		if (info.sender.IsHost && (bool)animator)
+		if (info.sender.IsHost && animator)
 		{
 			bAnimationPlaying = true;
 			animator.Play("Success");

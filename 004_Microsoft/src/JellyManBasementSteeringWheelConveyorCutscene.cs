@@ -38,7 +38,7 @@ public class JellyManBasementSteeringWheelConveyorCutscene : MonoBehaviour
 
 	public void StartCutscene()
 	{
-		if ((bool)steeringWheelGameObject && (bool)startTransform)
+		if (steeringWheelGameObject && startTransform)
 		{
 			steeringWheelGameObject.transform.SetPositionAndRotation(startTransform.position, startTransform.rotation);
 			steeringWheelGameObject.SetActive(value: true);
@@ -47,9 +47,9 @@ public class JellyManBasementSteeringWheelConveyorCutscene : MonoBehaviour
 
 	public IEnumerator Cutscene()
 	{
-		if ((bool)startTransform && (bool)endTransform)
+		if (startTransform && endTransform)
 		{
-			if ((bool)conveyorBelt)
+			if (conveyorBelt)
 			{
 				// Only one sound instance at a time.
 				if (!cutsceneSoundInstance.isValid())
@@ -69,13 +69,13 @@ public class JellyManBasementSteeringWheelConveyorCutscene : MonoBehaviour
 				{
 					yield return null;
 					percentage = (Time.time - time) / duration;
-					if ((bool)steeringWheelGameObject)
+					if (steeringWheelGameObject)
 					{
 						steeringWheelGameObject.transform.position = Vector3.Lerp(startTransform.position, endTransform.position, percentage);
 					}
 				}
 			}
-			if ((bool)conveyorBelt)
+			if (conveyorBelt)
 			{
 				conveyorBelt.SetIsOn_Internal(bOn: false);
 				if (cutsceneSoundInstance.isValid())
@@ -92,7 +92,7 @@ public class JellyManBasementSteeringWheelConveyorCutscene : MonoBehaviour
 
 	public void EndCutscene()
 	{
-		if ((bool)steeringWheelGameObject)
+		if (steeringWheelGameObject)
 		{
 			steeringWheelGameObject.SetActive(value: false);
 		}

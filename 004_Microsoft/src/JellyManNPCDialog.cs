@@ -47,7 +47,7 @@ public class JellyManNPCDialog : PlayerNPCDialogTrigger
 			WorldMissionWobblyIslandJellyManBasement activeMission = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission<WorldMissionWobblyIslandJellyManBasement>(result2);
 			// The active-mission dialog is used only after the basement intro. Before that the
 			// after-tutorial dialog is used.
-			if ((bool)activeMission && activeMission.HasCompletedBasementIntro())
+			if (activeMission && activeMission.HasCompletedBasementIntro())
 			{
 				dialog = activeMissionDialog;
 			}

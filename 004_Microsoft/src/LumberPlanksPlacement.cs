@@ -49,7 +49,7 @@ public class LumberPlanksPlacement : HawkNetworkBehaviour
 		// active state they already have.
 		for (int i = ((this.plankGameObjects.Length <= 64) ? this.plankGameObjects.Length : 64), j = 0; j < i; j++)
 		{
-			if ((bool)this.plankGameObjects[j])
+			if (this.plankGameObjects[j])
 			{
 				// Example: j = 3 gives mask bit 0b1000, so plank 3 is shown only if that bit is
 				// set.
@@ -70,7 +70,7 @@ public class LumberPlanksPlacement : HawkNetworkBehaviour
 
 	private void UpdateMeshCombiner()
 	{
-		if ((bool)this.meshCombiner)
+		if (this.meshCombiner)
 		{
 			this.meshCombiner.DestroyCombinedObjects();
 			this.meshCombiner.CombineAll();

@@ -55,12 +55,12 @@ public class LumberTree : HawkNetworkBehaviour
 		{
 			return;
 		}
-		if ((bool)collision.rigidbody)
+		if (collision.rigidbody)
 		{
 			HandTool handTool = collision.collider.gameObject.GetComponentElseParent<HandTool>();
 			// A hit counts only when there is a hit particle prefab and at least one contact, so a
 			// missing prefab means the tree can never be cut.
-			if ((bool)handTool && handTool.TryHit() && (bool)this.handToolHitParticlePrefab && collision.contactCount > 0)
+			if (handTool && handTool.TryHit() && this.handToolHitParticlePrefab && collision.contactCount > 0)
 			{
 				this.handToolHitsLeft--;
 				ContactPoint contact = collision.GetContact(0);
@@ -79,7 +79,7 @@ public class LumberTree : HawkNetworkBehaviour
 		{
 			return;
 		}
-		if ((bool)this.handToolHitParticlePrefab)
+		if (this.handToolHitParticlePrefab)
 		{
 			UnitySingleton<ParticleManager>.Instance.PopPlayPush(this.handToolHitParticlePrefab, point, Quaternion.identity);
 		}
@@ -104,10 +104,10 @@ public class LumberTree : HawkNetworkBehaviour
 		// so a failed spawn leaves the static tree disabled for input but still visible.
 		NetworkPrefab.SpawnNetworkPrefab(this.lumberTreeDynamicPrefab, delegate(HawkNetworkBehaviour networkBehaviour)
 		{
-			if ((bool)networkBehaviour)
+			if (networkBehaviour)
 			{
 				Rigidbody component = networkBehaviour.GetComponent<Rigidbody>();
-				if ((bool)component)
+				if (component)
 				{
 					component.WakeUp();
 					Vector3 vector = (lastPoint - component.position).normalized;
@@ -127,7 +127,7 @@ public class LumberTree : HawkNetworkBehaviour
 
 	private void OnTreeCutdown()
 	{
-		if ((bool)this.lumberTreeGameObject)
+		if (this.lumberTreeGameObject)
 		{
 			this.lumberTreeGameObject.SetActive(value: false);
 		}

@@ -39,7 +39,7 @@ public class MainMenuAnimationStateMachine : StateMachineBehaviour
 		if ((showMask & MainMenuStateMask.MainMenu) != 0)
 		{
 			UIMainMenuCanvas uIMainMenuCanvas = UnityEngine.Object.FindObjectOfType<UIMainMenuCanvas>(true);
-			if ((bool)uIMainMenuCanvas)
+			if (uIMainMenuCanvas)
 			{
 				uIMainMenuCanvas.Hide();
 			}
@@ -47,7 +47,7 @@ public class MainMenuAnimationStateMachine : StateMachineBehaviour
 		if ((showMask & MainMenuStateMask.World) != 0)
 		{
 			UIMainMenuWorldCanvas uIMainMenuWorldCanvas = UnityEngine.Object.FindObjectOfType<UIMainMenuWorldCanvas>(true);
-			if ((bool)uIMainMenuWorldCanvas)
+			if (uIMainMenuWorldCanvas)
 			{
 				uIMainMenuWorldCanvas.Hide();
 			}
@@ -55,7 +55,7 @@ public class MainMenuAnimationStateMachine : StateMachineBehaviour
 		if ((showMask & MainMenuStateMask.Arcade) != 0)
 		{
 			UIMainMenuArcadeCanvas uIMainMenuArcadeCanvas = UnityEngine.Object.FindObjectOfType<UIMainMenuArcadeCanvas>(true);
-			if ((bool)uIMainMenuArcadeCanvas)
+			if (uIMainMenuArcadeCanvas)
 			{
 				uIMainMenuArcadeCanvas.Hide();
 			}
@@ -68,7 +68,7 @@ public class MainMenuAnimationStateMachine : StateMachineBehaviour
 		if ((showMask & MainMenuStateMask.MainMenu) != 0)
 		{
 			UIMainMenuCanvas uIMainMenuCanvas = UnityEngine.Object.FindObjectOfType<UIMainMenuCanvas>(true);
-			if ((bool)uIMainMenuCanvas)
+			if (uIMainMenuCanvas)
 			{
 				uIMainMenuCanvas.Show();
 			}
@@ -76,7 +76,7 @@ public class MainMenuAnimationStateMachine : StateMachineBehaviour
 		if ((showMask & MainMenuStateMask.World) != 0)
 		{
 			UIMainMenuWorldCanvas uIMainMenuWorldCanvas = UnityEngine.Object.FindObjectOfType<UIMainMenuWorldCanvas>(true);
-			if ((bool)uIMainMenuWorldCanvas)
+			if (uIMainMenuWorldCanvas)
 			{
 				uIMainMenuWorldCanvas.Show();
 			}
@@ -84,7 +84,7 @@ public class MainMenuAnimationStateMachine : StateMachineBehaviour
 		if ((showMask & MainMenuStateMask.Arcade) != 0)
 		{
 			UIMainMenuArcadeCanvas uIMainMenuArcadeCanvas = UnityEngine.Object.FindObjectOfType<UIMainMenuArcadeCanvas>(true);
-			if ((bool)uIMainMenuArcadeCanvas)
+			if (uIMainMenuArcadeCanvas)
 			{
 				uIMainMenuArcadeCanvas.Show();
 			}

@@ -39,7 +39,7 @@ public class MainMenuPet : MonoBehaviour
 
 	private void OnEnable()
 	{
-		if ((bool)SaveGameManager.Instance)
+		if (SaveGameManager.Instance)
 		{
 			// The save can load after Start, so the pet is respawned whenever new data arrives.
 			SaveGameManager.Instance.onLastSelectedPlayerPersistentDataLoaded += OnLoaded;
@@ -60,10 +60,10 @@ public class MainMenuPet : MonoBehaviour
 		{
 			this.time = Time.time;
 			this.timeFlourish = UnityEngine.Random.Range(this.minFlourish, this.maxFlourish);
-			if ((bool)this.pet)
+			if (this.pet)
 			{
 				PetMovement petMovement = this.pet.GetPetMovement();
-				if ((bool)petMovement)
+				if (petMovement)
 				{
 					petMovement.TriggerFlourish(false);
 				}
@@ -73,7 +73,7 @@ public class MainMenuPet : MonoBehaviour
 
 	private void OnLoaded(SavePlayerPersistentData data)
 	{
-		if ((bool)this.pet)
+		if (this.pet)
 		{
 			UnityEngine.Object.Destroy(this.pet.gameObject);
 		}
@@ -84,16 +84,16 @@ public class MainMenuPet : MonoBehaviour
 			{
 				PetAssetReference petPrefab = UnitySingleton<PetManager>.Instance.GetPetPrefab(selectedPet.Value.guid);
 				// Spawning requires a pet prefab, a spawn point and an asset GUID that parses.
-				if (petPrefab != null && (bool)this.spawnPoint && Guid.TryParse(petPrefab.prefab.AssetGUID, out var result))
+				if (petPrefab != null && this.spawnPoint && Guid.TryParse(petPrefab.prefab.AssetGUID, out var result))
 				{
 					HawkNetworkManager.DefaultInstance.InstantiateNonNetworkedPrefab(result, delegate(HawkNetworkBehaviour x)
 					{
 						Pet pet = x as Pet;
-						if ((bool)pet)
+						if (pet)
 						{
 							// Loads can overlap, so any pet that spawned in the meantime is
 							// destroyed before the new one is kept.
-							if ((bool)this.pet)
+							if (this.pet)
 							{
 								UnityEngine.Object.Destroy(this.pet.gameObject);
 							}
@@ -109,7 +109,7 @@ public class MainMenuPet : MonoBehaviour
 
 	private void OnDrawGizmos()
 	{
-		if ((bool)this.spawnPoint)
+		if (this.spawnPoint)
 		{
 			Gizmos.color = Color.yellow;
 			Gizmos.DrawWireCube(base.transform.position + Vector3.up * 0.5f, Vector3.one);

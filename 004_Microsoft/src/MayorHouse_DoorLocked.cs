@@ -43,7 +43,7 @@ public class MayorHouse_DoorLocked : HawkNetworkBehaviour
 			// The door is not networked yet, so locking waits for its parent's network setup and
 			// one more frame, in case a later step would override the lock.
 			HawkNetworkBehaviour componentInParent = this.door.GetComponentInParent<HawkNetworkBehaviour>();
-			if ((bool)componentInParent)
+			if (componentInParent)
 			{
 				componentInParent.networkPost.AddCallback(delegate
 				{
@@ -61,7 +61,7 @@ public class MayorHouse_DoorLocked : HawkNetworkBehaviour
 	{
 		HawkNetworkBehaviour componentInParent = collider.GetComponentInParent<HawkNetworkBehaviour>();
 		// Matching is by asset GUID, so any instance of the set prefab unlocks the door.
-		if ((bool)componentInParent && componentInParent.gameObject.activeInHierarchy && componentInParent.GetAssetIdRaw() == this.objectToUnlockPrefab.AssetGUID)
+		if (componentInParent && componentInParent.gameObject.activeInHierarchy && componentInParent.GetAssetIdRaw() == this.objectToUnlockPrefab.AssetGUID)
 		{
 			VanishComponent.VanishAndDestroy(componentInParent.gameObject);
 			// Buffered broadcast, so the sender and late joiners also run the unlock.
@@ -72,15 +72,15 @@ public class MayorHouse_DoorLocked : HawkNetworkBehaviour
 	private void ClientUnlocked(HawkNetReader reader, HawkRPCInfo info)
 	{
 		this.fxUnlocked.PopPlayPush();
-		if ((bool)this.turnOffOnceUnlocked)
+		if (this.turnOffOnceUnlocked)
 		{
 			this.turnOffOnceUnlocked.SetActive(value: false);
 		}
-		if ((bool)this.door)
+		if (this.door)
 		{
 			this.door.Unlock();
 		}
-		if ((bool)this.colliderTrigger)
+		if (this.colliderTrigger)
 		{
 			this.colliderTrigger.gameObject.SetActive(value: false);
 		}
@@ -89,7 +89,7 @@ public class MayorHouse_DoorLocked : HawkNetworkBehaviour
 	private IEnumerator LockAfterFrame()
 	{
 		yield return null;
-		if ((bool)this.door)
+		if (this.door)
 		{
 			this.door.Lock();
 		}

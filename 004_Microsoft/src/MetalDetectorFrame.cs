@@ -110,11 +110,11 @@ public class MetalDetectorFrame : HawkNetworkBehaviour
 			Material[] sharedMaterials2 = this.meshRenderer.sharedMaterials;
 			sharedMaterials2[this.materialIndex] = this.defaultMaterial;
 			this.meshRenderer.sharedMaterials = sharedMaterials2;
-			if ((bool)this.badLightObject)
+			if (this.badLightObject)
 			{
 				this.badLightObject.SetActive(value: false);
 			}
-			if ((bool)this.goodLightObject)
+			if (this.goodLightObject)
 			{
 				this.goodLightObject.SetActive(value: false);
 			}
@@ -126,11 +126,11 @@ public class MetalDetectorFrame : HawkNetworkBehaviour
 			sharedMaterials[this.materialIndex] = this.badMaterial;
 			this.meshRenderer.sharedMaterials = sharedMaterials;
 			WobblySoundRoomManager.PlayOneShot(this.soundRoom, this.badSound, base.transform.position);
-			if ((bool)this.badLightObject)
+			if (this.badLightObject)
 			{
 				this.badLightObject.SetActive(value: true);
 			}
-			if ((bool)this.goodLightObject)
+			if (this.goodLightObject)
 			{
 				this.goodLightObject.SetActive(value: false);
 			}
@@ -142,11 +142,11 @@ public class MetalDetectorFrame : HawkNetworkBehaviour
 			sharedMaterials3[this.materialIndex] = this.goodMaterial;
 			this.meshRenderer.sharedMaterials = sharedMaterials3;
 			WobblySoundRoomManager.PlayOneShot(this.soundRoom, this.goodSound, base.transform.position);
-			if ((bool)this.badLightObject)
+			if (this.badLightObject)
 			{
 				this.badLightObject.SetActive(value: false);
 			}
-			if ((bool)this.goodLightObject)
+			if (this.goodLightObject)
 			{
 				this.goodLightObject.SetActive(value: true);
 			}

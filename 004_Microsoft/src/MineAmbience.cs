@@ -22,14 +22,14 @@ public class MineAmbience : MonoBehaviour
 	private void Awake()
 	{
 		HawkNetworkBehaviour component = base.GetComponent<HawkNetworkBehaviour>();
-		if ((bool)component)
+		if (component)
 		{
 			// Hooks into the sibling network behaviour because this is a plain MonoBehaviour.
 			component.networkStart.AddCallback(NetworkStart);
 			component.registerRPCs.AddCallback(RegisterRPCs);
 		}
 		this.soundEmitter = base.GetComponent<WobblySoundEmitter>();
-		if ((bool)this.soundEmitter)
+		if (this.soundEmitter)
 		{
 			this.soundEmitter.onFirstCameraEntered += OnFirstCameraEntered;
 		}
@@ -58,7 +58,7 @@ public class MineAmbience : MonoBehaviour
 	private void SetSecret_Internal(bool bOn)
 	{
 		this.bSecret = bOn;
-		if ((bool)this.soundEmitter)
+		if (this.soundEmitter)
 		{
 			EventInstance eventInstance = this.soundEmitter.GetEventInstance();
 			// The event may not exist yet, so the value is stored and reapplied when the first

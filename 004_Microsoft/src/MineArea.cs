@@ -37,7 +37,7 @@ public class MineArea : StaticObject
 		// exit event would fire.
 		playerCharacter.networkObject.onDestroy.AddCallback(OnObjectDestroy);
 		CharacterCustomize playerCharacterCustomize = playerCharacter.GetPlayerCharacterCustomize();
-		if ((bool)playerCharacterCustomize)
+		if (playerCharacterCustomize)
 		{
 			playerCharacterCustomize.ServerSetAllowCustoms(this, bAllowedCustoms: false);
 		}
@@ -47,7 +47,7 @@ public class MineArea : StaticObject
 	{
 		playerCharacter.networkObject.onDestroy.RemoveCallback(OnObjectDestroy);
 		CharacterCustomize playerCharacterCustomize = playerCharacter.GetPlayerCharacterCustomize();
-		if ((bool)playerCharacterCustomize)
+		if (playerCharacterCustomize)
 		{
 			playerCharacterCustomize.ServerSetAllowCustoms(this, bAllowedCustoms: true);
 		}
@@ -55,11 +55,11 @@ public class MineArea : StaticObject
 
 	public void OnGhostRockGrabbed()
 	{
-		if ((bool)this.normalFogParticle)
+		if (this.normalFogParticle)
 		{
 			this.normalFogParticle.Stop();
 		}
-		if ((bool)this.ghostFogParticle)
+		if (this.ghostFogParticle)
 		{
 			this.ghostFogParticle.Play();
 		}
@@ -72,7 +72,7 @@ public class MineArea : StaticObject
 	private void OnTriggerEnter(Collider other)
 	{
 		PlayerCharacter componentElseParent = other.gameObject.GetComponentElseParent<PlayerCharacter>();
-		if ((bool)componentElseParent)
+		if (componentElseParent)
 		{
 			if (this.characters.TryGetValue(componentElseParent, out var value))
 			{
@@ -87,7 +87,7 @@ public class MineArea : StaticObject
 	private void OnTriggerExit(Collider other)
 	{
 		PlayerCharacter componentElseParent = other.gameObject.GetComponentElseParent<PlayerCharacter>();
-		if ((bool)componentElseParent && this.characters.TryGetValue(componentElseParent, out var value) && --this.characters[componentElseParent] <= 0)
+		if (componentElseParent && this.characters.TryGetValue(componentElseParent, out var value) && --this.characters[componentElseParent] <= 0)
 		{
 			this.characters.Remove(componentElseParent);
 			this.OnCharacterExit(componentElseParent);
@@ -124,9 +124,9 @@ public class MineArea : StaticObject
 				num = 0;
 			}
 			Transform transform = this.teleportTransforms[num];
-			if ((bool)transform)
+			if (transform)
 			{
-				if ((bool)character.Key.GetPlayerController())
+				if (character.Key.GetPlayerController())
 				{
 					// Any interaction is ended before the teleport so the player does not stay
 					// attached to it.

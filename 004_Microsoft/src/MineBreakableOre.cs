@@ -83,7 +83,7 @@ public class MineBreakableOre : HawkNetworkBehaviour, IExplode, IModExplode
     void SpawnRandomPrefab()
     {
         // Falls back to the rock's own transform when no destroy particle is assigned.
-        var destroyParticleTransform = ((bool)destroyParticle ? destroyParticle.transform : transform);
+        var destroyParticleTransform = destroyParticle ? destroyParticle.transform : transform;
         if (spawnObjectPercentage > 0 && destroyParticleTransform && UnityEngine.Random.value <= spawnObjectPercentage && randomObjectPrefabs != null && randomObjectPrefabs.Length > 0)
         {
             var spawnPrefab = randomObjectPrefabs[UnityEngine.Random.Range(0, randomObjectPrefabs.Length)];

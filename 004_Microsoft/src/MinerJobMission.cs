@@ -90,7 +90,7 @@ public class MinerJobMission : JobMission
 		rockMachineGUID = Guid.Parse(rockMachineGUIDStr);
 		secretTempleRoomGUID = Guid.Parse(secretTempleRoomGUIDStr);
 		missionTimer = GetComponent<JobMissionTimer>();
-		if ((bool)missionTimer)
+		if (missionTimer)
 		{
 			missionTimer.onTimerFinishedShouldJobSuccess += OnTimerFinishedShouldJobSuccess;
 		}
@@ -99,20 +99,20 @@ public class MinerJobMission : JobMission
 	protected override void OnEnable()
 	{
 		base.OnEnable();
-		if ((bool)UnitySingleton<GUIDComponentManager>.Instance)
+		if (UnitySingleton<GUIDComponentManager>.Instance)
 		{
 			GUIDComponent firstGUIDComponent = UnitySingleton<GUIDComponentManager>.Instance.GetFirstGUIDComponent(ironDoorsGUID);
-			if ((bool)firstGUIDComponent)
+			if (firstGUIDComponent)
 			{
 				OnIronDoorsAssigned(firstGUIDComponent);
 			}
 			firstGUIDComponent = UnitySingleton<GUIDComponentManager>.Instance.GetFirstGUIDComponent(rockMachineGUID);
-			if ((bool)firstGUIDComponent)
+			if (firstGUIDComponent)
 			{
 				OnRockMachineAssigned(firstGUIDComponent);
 			}
 			firstGUIDComponent = UnitySingleton<GUIDComponentManager>.Instance.GetFirstGUIDComponent(secretTempleRoomGUID);
-			if ((bool)firstGUIDComponent)
+			if (firstGUIDComponent)
 			{
 				OnSecretTempleRoomAssigned(firstGUIDComponent);
 			}
@@ -139,7 +139,7 @@ public class MinerJobMission : JobMission
 		if (networkObject.IsServer())
 		{
 			WorldManager instance = UnitySingleton<WorldManager>.Instance;
-			if ((bool)instance)
+			if (instance)
 			{
 				instance.LoadSpecialScene(specialScene);
 			}
@@ -192,7 +192,7 @@ public class MinerJobMission : JobMission
 		{
 			uiInstances[controller] = null;
 			PlayerControllerUI playerControllerUI = controller.GetPlayerControllerUI();
-			if ((bool)playerControllerUI)
+			if (playerControllerUI)
 			{
 				Transform leftTransform = playerControllerUI.GetPlayerBasedUI().GetUIJobCanvas().GetUIJobComponentCanvas()
 					.GetLeftTransform();
@@ -202,10 +202,10 @@ public class MinerJobMission : JobMission
 					{
 						if (uiInstances.ContainsKey(controller))
 						{
-							if ((bool)x.Result)
+							if (x.Result)
 							{
 								UIJobComponentJobMiner component = x.Result.GetComponent<UIJobComponentJobMiner>();
-								if ((bool)component)
+								if (component)
 								{
 									component.ShowJobMiner(controller, OnMinerJobUIAnimationFin);
 									uiInstances[controller] = component;
@@ -216,7 +216,7 @@ public class MinerJobMission : JobMission
 								}
 							}
 						}
-						else if ((bool)x.Result)
+						else if (x.Result)
 						{
 							Addressables.ReleaseInstance(x.Result.gameObject);
 						}
@@ -234,7 +234,7 @@ public class MinerJobMission : JobMission
 
 	private void SetObjectiveMoney(PlayerController playerController, int money)
 	{
-		if ((bool)objective)
+		if (objective)
 		{
 			string text = objectiveString.GetLocalizedString(money);
 			objective.SetJobObjective(text, playerController, true);
@@ -246,7 +246,7 @@ public class MinerJobMission : JobMission
 		base.OnClientJobFinished(playerController);
 		if (uiInstances.TryGetValue(playerController, out var value))
 		{
-			if ((bool)value)
+			if (value)
 			{
 				AddressablesHelper.DestroyRelease(value.gameObject);
 			}
@@ -264,7 +264,7 @@ public class MinerJobMission : JobMission
 	public override void ServerJobCompleted()
 	{
 		MineArea obj = UnityEngine.Object.FindObjectOfType<MineArea>();
-		if ((bool)obj && obj.gameObject.activeInHierarchy)
+		if (obj && obj.gameObject.activeInHierarchy)
 		{
 			obj.Exit();
 			obj.gameObject.SetActive(value: false);
@@ -275,7 +275,7 @@ public class MinerJobMission : JobMission
 	public override void ServerJobFailed(string failedMessage)
 	{
 		MineArea obj = UnityEngine.Object.FindObjectOfType<MineArea>();
-		if ((bool)obj && obj.gameObject.activeInHierarchy)
+		if (obj && obj.gameObject.activeInHierarchy)
 		{
 			obj.Exit();
 			obj.gameObject.SetActive(value: false);
@@ -297,7 +297,7 @@ public class MinerJobMission : JobMission
 	protected override void OnServerJobFinished()
 	{
 		base.OnServerJobFinished();
-		if ((bool)ironDoor)
+		if (ironDoor)
 		{
 			ironDoor.SetOpen(bOpen: false);
 		}
@@ -318,7 +318,7 @@ public class MinerJobMission : JobMission
 				minerClothesReward.Reward(new[] { playerController });
 			}
 			Transform playerTransform = playerController.GetPlayerTransform();
-			if ((bool)playerTransform)
+			if (playerTransform)
 			{
 				UnitySingleton<RewardManager>.Instance.ServerReward(playerController, RewardType.MoneyBag, num, playerTransform.position + Vector3.up * 0.8f, Quaternion.identity);
 			}
@@ -336,10 +336,10 @@ public class MinerJobMission : JobMission
 
 	private void SetupMiningClothes(PlayerController playerController, PlayerCharacter playerCharacter)
 	{
-		if ((bool)playerCharacter)
+		if (playerCharacter)
 		{
 			CharacterCustomize characterCustomize = playerCharacter.GetPlayerCharacterCustomize();
-			if ((bool)characterCustomize)
+			if (characterCustomize)
 			{
 				characterCustomize.SetClothingPiece(minerHatPrefab.GetClothingSelectionType(), minerHatPrefab, null);
 			}
@@ -348,7 +348,7 @@ public class MinerJobMission : JobMission
 
 	private void SetupDefaultClothes(PlayerController playerController, PlayerCharacter playerCharacter)
 	{
-		if ((bool)playerCharacter && (bool)playerController)
+		if (playerCharacter && playerController)
 		{
 			playerController.ServerRequestLoadSave();
 		}
@@ -359,7 +359,7 @@ public class MinerJobMission : JobMission
 		base.OnDestroy();
 		foreach (KeyValuePair<PlayerController, UIJobComponentJobMiner> uiInstance in uiInstances)
 		{
-			if ((bool)uiInstance.Value)
+			if (uiInstance.Value)
 			{
 				AddressablesHelper.DestroyRelease(uiInstance.Value.gameObject);
 			}
@@ -368,12 +368,12 @@ public class MinerJobMission : JobMission
 		if (networkObject != null && networkObject.IsServer())
 		{
 			WorldManager instance = UnitySingleton<WorldManager>.Instance;
-			if ((bool)instance)
+			if (instance)
 			{
 				instance.UnloadSpecialScene(specialScene);
 			}
 		}
-		if ((bool)ironDoor)
+		if (ironDoor)
 		{
 			ironDoor.SetOpen(bOpen: false);
 		}
@@ -382,7 +382,7 @@ public class MinerJobMission : JobMission
 	private void OnSecretTempleRoomAssigned(GUIDComponent guid)
 	{
 		mineSecretRoom = guid.GetComponent<MineSecretRoom>();
-		if ((bool)mineSecretRoom)
+		if (mineSecretRoom)
 		{
 			mineSecretRoom.OnReadySpawnGhostGraveStone(this);
 		}
@@ -391,7 +391,7 @@ public class MinerJobMission : JobMission
 	private void OnIronDoorsAssigned(GUIDComponent guid)
 	{
 		ironDoor = guid.GetComponent<IronDoor>();
-		if ((bool)ironDoor)
+		if (ironDoor)
 		{
 			ironDoor.SetOpen(bOpen: true);
 		}
@@ -400,7 +400,7 @@ public class MinerJobMission : JobMission
 	private void OnRockMachineAssigned(GUIDComponent guid)
 	{
 		rockMachine = guid.GetComponent<RockMachine>();
-		if ((bool)rockMachine)
+		if (rockMachine)
 		{
 			rockMachine.AssignJob(this);
 		}
@@ -435,10 +435,10 @@ public class MinerJobMission : JobMission
 	private void ClientOnOreSuccessful(HawkNetReader reader, HawkRPCInfo info)
 	{
 		PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
-		if ((bool)playerControllerByNetworkID && playerControllerByNetworkID.IsLocal())
+		if (playerControllerByNetworkID && playerControllerByNetworkID.IsLocal())
 		{
 			MineJobDataSuccessOre successOre = reader.ReadBytesAndSize().Deserialize<MineJobDataSuccessOre>();
-			if (uiInstances.TryGetValue(playerControllerByNetworkID, out var value) && (bool)value)
+			if (uiInstances.TryGetValue(playerControllerByNetworkID, out var value) && value)
 			{
 				value.EnqueueDisplay(successOre);
 			}

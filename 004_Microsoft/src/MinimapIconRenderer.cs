@@ -154,7 +154,7 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
 
     private void OnMinimapCameraAssigned(MinimapCamera minimapCamera)
     {
-        if ((bool)minimapCamera)
+        if (minimapCamera)
         {
             minimapCamera.onPreCull += OnPreCullMinimapCamera;
         }
@@ -162,7 +162,7 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
 
     private void OnMinimapCameraUnassigned(MinimapCamera minimapCamera)
     {
-        if ((bool)minimapCamera)
+        if (minimapCamera)
         {
             minimapCamera.onPreCull -= OnPreCullMinimapCamera;
         }
@@ -209,7 +209,7 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
 
     public void RenderIcons(PlayerController playerController, Camera camera, bool bUseClampingMinimap, bool bUseThreads = true)
     {
-        if ((bool)camera)
+        if (camera)
         {
             int localPlayerid = playerController.GetLocalPlayerid();
             BakeIcons(playerController, camera, bUseClampingMinimap, bUseThreads);
@@ -515,7 +515,7 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
         for (int i = 0; i < this.icons.Count; i++)
         {
             MinimapIconData minimapIconData = this.icons[i].GetMinimapIconData();
-            if (minimapIconData.bGlobalVisible && (bool)this.icons[i])
+            if (minimapIconData.bGlobalVisible && this.icons[i])
             {
                 // Distance is compared squared on XZ; closestDist comes back squared too.
                 float sqrMagnitude = (new Vector2(minimapIconData.position.x, minimapIconData.position.z) - worldPositionXZ).sqrMagnitude;
@@ -527,7 +527,7 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
             }
         }
         // Unity's bool conversion also returns false when the found icon has been destroyed.
-        return (bool)minimapIcon;
+        return minimapIcon;
     }
 
     public void HideCatergory(PlayerController playerController, int minimapCategory)

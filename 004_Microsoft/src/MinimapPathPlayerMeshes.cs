@@ -207,12 +207,12 @@ class MinimapPathPlayerRenderer
         {
             return;
         }
-        if ((bool)this.mesh)
+        if (this.mesh)
         {
             UnityEngine.Object.Destroy(mesh);
             this.mesh = null;
         }
-        if ((bool)this.renderer)
+        if (this.renderer)
         {
             UnityEngine.Object.Destroy(this.renderer.gameObject);
         }

@@ -75,7 +75,7 @@ public class MissionCommonComponentChangeLocalPlayerClothes : MissionCommonCompo
 		for (int i = 0; i < playerControllers.Count; i++)
 		{
 			PlayerController playerController = playerControllers[i];
-			if ((bool)playerController)
+			if (playerController)
 			{
 				// Each player rolls separately, so two players can end up in different outfits or
 				// the same one.

@@ -51,10 +51,10 @@ public class MissionCommonComponentCounter : MonoBehaviour
 		for (int i = 0; i < playerControllers.Count; i++)
 		{
 			PlayerController playerController = playerControllers[i];
-			if ((bool)playerController && playerController.IsLocal())
+			if (playerController && playerController.IsLocal())
 			{
 				PlayerControllerUI playerControllerUI = playerController.GetPlayerControllerUI();
-				if ((bool)playerControllerUI)
+				if (playerControllerUI)
 				{
 					playerControllerUI.PromptCounter(counterDisplay, variableValue, outof);
 				}

@@ -123,7 +123,7 @@ public class MissionCommonComponentCutscene : HawkNetworkSubBehaviour
 			{
 				foreach (PlayerCharacter item in overlappingLocalPlayers)
 				{
-					if ((bool)item)
+					if (item)
 					{
 						OnLocalPlayerEnter(item);
 					}
@@ -136,7 +136,7 @@ public class MissionCommonComponentCutscene : HawkNetworkSubBehaviour
 				{
 					foreach (PlayerCharacter item2 in overlappingPlayers)
 					{
-						if ((bool)item2)
+						if (item2)
 						{
 							OnServerPlayerEnter(item2);
 						}
@@ -227,7 +227,7 @@ public class MissionCommonComponentCutscene : HawkNetworkSubBehaviour
 				localControllers = new List<PlayerController>();
 				foreach (PlayerCharacter overlappingLocalPlayer in triggerEvent.GetOverlappingLocalPlayers())
 				{
-					if ((bool)overlappingLocalPlayer && (bool)overlappingLocalPlayer.GetPlayerController() && !localControllers.Contains(overlappingLocalPlayer.GetPlayerController()))
+					if (overlappingLocalPlayer && overlappingLocalPlayer.GetPlayerController() && !localControllers.Contains(overlappingLocalPlayer.GetPlayerController()))
 					{
 						localControllers.Add(overlappingLocalPlayer.GetPlayerController());
 					}
@@ -273,11 +273,11 @@ public class MissionCommonComponentCutscene : HawkNetworkSubBehaviour
 				yield return new WaitForSeconds(initialDelay);
 			}
 			startDialogVar.Apply(false);
-			if ((bool)componentAnimation)
+			if (componentAnimation)
 			{
 				componentAnimation.PlayState();
 			}
-			if ((bool)cameraFocus)
+			if (cameraFocus)
 			{
 				yield return cameraFocus.SetToCamera(localControllers, true);
 			}
@@ -285,22 +285,22 @@ public class MissionCommonComponentCutscene : HawkNetworkSubBehaviour
 			// it, or the animation is awaited first and the dialog follows.
 			if (bPlayAnimationAlongSideDialog)
 			{
-				if ((bool)missionDialog)
+				if (missionDialog)
 				{
 					yield return missionDialog.PlayDialogLocally(localControllers, OnPlayedDialogIndex);
 				}
-				if ((bool)componentAnimation && bWaitForAnimationAfterDialog)
+				if (componentAnimation && bWaitForAnimationAfterDialog)
 				{
 					yield return new WaitUntil(() => !componentAnimation.IsAnimationPlaying());
 				}
 			}
 			else
 			{
-				if ((bool)componentAnimation)
+				if (componentAnimation)
 				{
 					yield return new WaitUntil(() => !componentAnimation.IsAnimationPlaying());
 				}
-				if ((bool)missionDialog)
+				if (missionDialog)
 				{
 					yield return missionDialog.PlayDialogLocally(localControllers, OnPlayedDialogIndex);
 				}
@@ -309,7 +309,7 @@ public class MissionCommonComponentCutscene : HawkNetworkSubBehaviour
 			{
 				yield return new WaitForSeconds(cutsceneWaitTimeEnd);
 			}
-			if ((bool)componentAnimationEnd)
+			if (componentAnimationEnd)
 			{
 				componentAnimationEnd.PlayState();
 				if (bWaitForAnimationAfterDialog_EndAnimation)

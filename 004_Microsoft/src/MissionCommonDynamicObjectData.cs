@@ -62,7 +62,7 @@ public class MissionCommonDynamicObjectData
 			bool flag = false;
 			foreach (GUIDComponent item in Cache)
 			{
-				if ((bool)item && item.GetGUIDString() == requiredGUIDStr)
+				if (item && item.GetGUIDString() == requiredGUIDStr)
 				{
 					flag = true;
 					break;

@@ -63,7 +63,7 @@ public class Pet : HawkNetworkBehaviour
 		base.Awake();
 		petMovement = GetComponent<PetMovement>();
 		petRenderer = GetComponent<PetRenderer>();
-		if ((bool)petMovement)
+		if (petMovement)
 		{
 			petMovement.onPetFollowingChanged += OnPetFollowingChanged;
 		}
@@ -72,7 +72,7 @@ public class Pet : HawkNetworkBehaviour
 	protected override void OnDestroy()
 	{
 		base.OnDestroy();
-		if ((bool)petNameTag)
+		if (petNameTag)
 		{
 			Addressables.ReleaseInstance(petNameTag.gameObject);
 		}
@@ -103,7 +103,7 @@ public class Pet : HawkNetworkBehaviour
 	{
 		this.petOwner = petOwner;
 		onPetOwnerChanged?.Invoke(petOwner);
-		if ((bool)petMovement)
+		if (petMovement)
 		{
 			OnPetFollowingChanged(petMovement.IsPetFollowing());
 		}
@@ -111,7 +111,7 @@ public class Pet : HawkNetworkBehaviour
 
 	private void OnApplySettings()
 	{
-		if ((bool)SaveGameManager.Instance)
+		if (SaveGameManager.Instance)
 		{
 			SaveOptionsData optionsData = SaveGameManager.Instance.GetOptionsData();
 			if (optionsData != null)
@@ -129,7 +129,7 @@ public class Pet : HawkNetworkBehaviour
 	{
 		if (bPetFollowing)
 		{
-			if ((bool)minimapIcon)
+			if (minimapIcon)
 			{
 				UnityEngine.Object.Destroy(minimapIcon);
 				minimapIcon = null;
@@ -147,7 +147,7 @@ public class Pet : HawkNetworkBehaviour
 				// other players never see it.
 				minimapIcon.HideAll();
 			}
-			if ((bool)minimapIcon && (bool)petOwner)
+			if (minimapIcon && petOwner)
 			{
 				minimapIcon.SetIcon(minimapIconSprite, MinimapCategory.Gameplay);
 				minimapIcon.SetClampToMinimap(bClampToMinimap: true);
@@ -180,7 +180,7 @@ public class Pet : HawkNetworkBehaviour
 		{
 			propColour = GetComponent<PropColour>();
 		}
-		if ((bool)propColour)
+		if (propColour)
 		{
 			propColour.SetPrimaryColour(color, true);
 		}
@@ -237,7 +237,7 @@ public class Pet : HawkNetworkBehaviour
 
 	private void SetPetNameVisible_Internal(bool bPetNameVisible)
 	{
-		if ((bool)petNameTag)
+		if (petNameTag)
 		{
 			petNameTag.SetVisibleAll(bPetNameVisible);
 		}
@@ -260,7 +260,7 @@ public class Pet : HawkNetworkBehaviour
 		{
 			mapInfo.SetTitle(petName);
 		}
-		if ((bool)petNameTag)
+		if (petNameTag)
 		{
 			petNameTag.SetText(petName);
 			return;
@@ -287,19 +287,19 @@ public class Pet : HawkNetworkBehaviour
 				{
 					bPetNameCreation = false;
 					petNameTag = x.Result.GetComponent<CharacterNameTag>();
-					if ((bool)petNameTag)
+					if (petNameTag)
 					{
 						// The pet is moved to the origin and the height anchor reset so that the
 						// measured bounds are in pet-local space; both are restored right after.
 						Vector3 position = base.transform.position;
 						base.transform.position = Vector3.zero;
 						Transform transform = null;
-						if ((bool)petMovement)
+						if (petMovement)
 						{
 							transform = petMovement.GetHeightAnchor();
 						}
 						Vector3 localPosition = Vector3.zero;
-						if ((bool)transform)
+						if (transform)
 						{
 							localPosition = transform.transform.localPosition;
 							transform.transform.localPosition = Vector3.zero;
@@ -319,17 +319,17 @@ public class Pet : HawkNetworkBehaviour
 							}
 						}
 						base.transform.position = position;
-						if ((bool)transform)
+						if (transform)
 						{
 							transform.transform.localPosition = localPosition;
 						}
-						if ((bool)transform)
+						if (transform)
 						{
 							petNameTag.transform.parent = transform;
 						}
 						petNameTag.transform.localScale = Vector3.one;
 						petNameTag.gameObject.SetActive(bPetNameVisible);
-						if ((bool)petNameOverrideAnchor)
+						if (petNameOverrideAnchor)
 						{
 							petNameTag.transform.parent = petNameOverrideAnchor.transform;
 							petNameTag.transform.localPosition = Vector3.zero;
@@ -353,10 +353,10 @@ public class Pet : HawkNetworkBehaviour
 	public bool IsUnlocked(PlayerController playerController)
 	{
 		PetLocked component = GetComponent<PetLocked>();
-		if ((bool)component && (bool)component.GetLockedHintSprite() && (bool)playerController)
+		if (component && component.GetLockedHintSprite() && playerController)
 		{
 			PlayerControllerPet playerControllerPet = playerController.GetPlayerControllerPet();
-			if ((bool)playerControllerPet)
+			if (playerControllerPet)
 			{
 				return playerControllerPet.IsPetUnlocked(this);
 			}
@@ -370,7 +370,7 @@ public class Pet : HawkNetworkBehaviour
 		{
 			guidComponent = GetComponent<GUIDComponent>();
 		}
-		if ((bool)guidComponent)
+		if (guidComponent)
 		{
 			return guidComponent.GetGUID();
 		}

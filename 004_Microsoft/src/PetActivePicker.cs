@@ -12,7 +12,7 @@ public class PetActivePicker : MonoBehaviour
 	private void Awake()
 	{
 		actionInteract = GetComponent<ActionEnterExitInteract>();
-		if ((bool)actionInteract)
+		if (actionInteract)
 		{
 			actionInteract.onPlayerEntered += OnPlayerEntered;
 			actionInteract.onPlayerExited += OnPlayerExited;
@@ -35,10 +35,10 @@ public class PetActivePicker : MonoBehaviour
 			return;
 		}
 		UIPlayerBasedPromptCanvas uIPromptCanvas = playerBasedUI.GetUIPromptCanvas();
-		if ((bool)uIPromptCanvas)
+		if (uIPromptCanvas)
 		{
 			UIPlayerBasedPromptPetSlotPicker petSlotPicker = uIPromptCanvas.GetPetSlotPicker();
-			if ((bool)petSlotPicker)
+			if (petSlotPicker)
 			{
 				petSlotPicker.ShowPetSlotPicker(LocalizationSettings.StringDatabase.GetLocalizedString("Gameplay", "UI_PetSlotPicker_SelectYourActivePet"), OnSlotButtonClicked, OnCancelButtonClicked);
 			}
@@ -48,17 +48,17 @@ public class PetActivePicker : MonoBehaviour
 	private void OnSlotButtonClicked(int slotIndex, UIPlayerBasedPromptPetSlotPicker ui)
 	{
 		PlayerController playerController = ui.GetPlayerController();
-		if ((bool)playerController)
+		if (playerController)
 		{
 			PlayerControllerPet playerControllerPet = playerController.GetPlayerControllerPet();
-			if ((bool)playerControllerPet)
+			if (playerControllerPet)
 			{
 				playerControllerPet.SetActivePet(slotIndex);
 			}
 		}
 		// The exit is requested even when no PlayerControllerPet was found, so the player is never
 		// left inside the station.
-		if ((bool)actionInteract)
+		if (actionInteract)
 		{
 			actionInteract.RequestExit(ui.GetPlayerController());
 		}
@@ -66,7 +66,7 @@ public class PetActivePicker : MonoBehaviour
 
 	private void OnCancelButtonClicked(UIPlayerBasedPromptPetSlotPicker ui)
 	{
-		if ((bool)actionInteract)
+		if (actionInteract)
 		{
 			actionInteract.RequestExit(ui.GetPlayerController());
 		}

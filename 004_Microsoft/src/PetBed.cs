@@ -19,7 +19,7 @@ public class PetBed : HawkNetworkBehaviour
 	{
 		base.Awake();
 		BuyableHouseLock component = GetComponent<BuyableHouseLock>();
-		if ((bool)component)
+		if (component)
 		{
 			component.onLocked += OnHouseLocked;
 		}
@@ -69,7 +69,7 @@ public class PetBed : HawkNetworkBehaviour
 	private void OnHouseLocked()
 	{
 		PetBedActionInteract component = GetComponent<PetBedActionInteract>();
-		if ((bool)component)
+		if (component)
 		{
 			component.EvaculateAllPets();
 		}

@@ -39,7 +39,7 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 
 	private void OnEnable()
 	{
-		if ((bool)UnitySingleton<GameplayCameraManager>.Instance)
+		if (UnitySingleton<GameplayCameraManager>.Instance)
 		{
 			UnitySingleton<GameplayCameraManager>.Instance.onCameraPreCull.AddCallback(OnCameraPreCull);
 			UnitySingleton<GameplayCameraManager>.Instance.onCameraPostRender.AddCallback(OnCameraPostRender);
@@ -86,10 +86,10 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 		if (IsPetInBed(playerController))
 		{
 			PlayerControllerPet playerControllerPet = playerController.GetPlayerControllerPet();
-			if ((bool)playerControllerPet)
+			if (playerControllerPet)
 			{
 				Pet activePet = playerControllerPet.GetActivePet();
-				if ((bool)activePet)
+				if (activePet)
 				{
 					UnassignPet(activePet);
 				}
@@ -98,10 +98,10 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 		else if (IsPetFollowingThem(playerController))
 		{
 			PlayerControllerPet playerControllerPet2 = playerController.GetPlayerControllerPet();
-			if ((bool)playerControllerPet2 && (bool)petSeatTransform)
+			if (playerControllerPet2 && petSeatTransform)
 			{
 				Pet activePet2 = playerControllerPet2.GetActivePet();
-				if ((bool)activePet2)
+				if (activePet2)
 				{
 					AssignPet(activePet2);
 				}
@@ -226,7 +226,7 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 	/// </summary>
 	public void AssignPet(Pet pet)
 	{
-		if ((bool)pet)
+		if (pet)
 		{
 			pet.networkObject.onDestroy.AddCallback(OnPetDestroyed);
 			pets.Add(pet);
@@ -235,7 +235,7 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 			if (networkObject.IsServer())
 			{
 				PetMovement petMovement = pet.GetPetMovement();
-				if ((bool)petMovement)
+				if (petMovement)
 				{
 					pet.transform.SetPositionAndRotation(petSeatTransform.position, petSeatTransform.rotation);
 					petMovement.SetPetFollowing(bPetFollowing: false);
@@ -247,14 +247,14 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 
 	public void UnassignPet(Pet pet)
 	{
-		if ((bool)pet)
+		if (pet)
 		{
 			pet.networkObject.onDestroy.RemoveCallback(OnPetDestroyed);
 			pets.Remove(pet);
 			if (networkObject.IsServer())
 			{
 				PetMovement petMovement = pet.GetPetMovement();
-				if ((bool)petMovement)
+				if (petMovement)
 				{
 					petMovement.SetPetFollowing(bPetFollowing: true);
 				}
@@ -303,7 +303,7 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 		for (int i = 0; i < pets.Count; i++)
 		{
 			Pet pet = pets[i];
-			if ((bool)pet)
+			if (pet)
 			{
 				networkObject.SendRPC(RPC_CLIENT_ASSIGN_PET, info.sender, pet.networkObject.GetNetworkID());
 			}
@@ -314,7 +314,7 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 	{
 		PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
 		// Only the player's owning connection or the host may act for that player.
-		if ((bool)playerControllerByNetworkID && (playerControllerByNetworkID.networkObject.GetOwner() == info.sender || info.sender.IsHost))
+		if (playerControllerByNetworkID && (playerControllerByNetworkID.networkObject.GetOwner() == info.sender || info.sender.IsHost))
 		{
 			PetEnterExited(playerControllerByNetworkID);
 		}
@@ -323,10 +323,10 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 	private void ClientRequestFailed(HawkNetReader reader, HawkRPCInfo info)
 	{
 		PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
-		if ((bool)playerControllerByNetworkID)
+		if (playerControllerByNetworkID)
 		{
 			PlayerControllerInteractor playerControllerInteractor = playerControllerByNetworkID.GetPlayerControllerInteractor();
-			if ((bool)playerControllerInteractor)
+			if (playerControllerInteractor)
 			{
 				playerControllerInteractor.OnFailedActionRequest(this);
 			}
@@ -336,10 +336,10 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 	private void ClientRequestSucceeded(HawkNetReader reader, HawkRPCInfo info)
 	{
 		PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
-		if ((bool)playerControllerByNetworkID)
+		if (playerControllerByNetworkID)
 		{
 			PlayerControllerInteractor playerControllerInteractor = playerControllerByNetworkID.GetPlayerControllerInteractor();
-			if ((bool)playerControllerInteractor)
+			if (playerControllerInteractor)
 			{
 				playerControllerInteractor.OnEnteredAction(this);
 			}
@@ -351,7 +351,7 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 		if (!networkObject.IsServer())
 		{
 			Pet pet = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour<Pet>(reader.ReadUInt32());
-			if ((bool)pet)
+			if (pet)
 			{
 				UnassignPet(pet);
 			}
@@ -368,7 +368,7 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 		{
 			NetworkCoroutine.Instance.StartCoroutine(NetworkCoroutine.WaitUntillNetworkObjectAvaliable<Pet>(reader.ReadUInt32(), delegate(Pet x)
 			{
-				if ((bool)this && (bool)base.gameObject && (bool)x)
+				if (this && base.gameObject && x)
 				{
 					AssignPet(x);
 				}
@@ -389,10 +389,10 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 	public bool IsPetInBed(PlayerController playerController)
 	{
 		PlayerControllerPet playerControllerPet = playerController.GetPlayerControllerPet();
-		if ((bool)playerControllerPet)
+		if (playerControllerPet)
 		{
 			Pet activePet = playerControllerPet.GetActivePet();
-			if ((bool)activePet && pets.Contains(activePet))
+			if (activePet && pets.Contains(activePet))
 			{
 				return true;
 			}
@@ -403,13 +403,13 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 	public bool IsPetFollowingThem(PlayerController playerController)
 	{
 		PlayerControllerPet playerControllerPet = playerController.GetPlayerControllerPet();
-		if ((bool)playerControllerPet)
+		if (playerControllerPet)
 		{
 			Pet activePet = playerControllerPet.GetActivePet();
-			if ((bool)activePet)
+			if (activePet)
 			{
 				PetMovement petMovement = activePet.GetPetMovement();
-				if ((bool)petMovement)
+				if (petMovement)
 				{
 					return petMovement.IsPetFollowing();
 				}
@@ -421,9 +421,9 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 	public bool HasActivePet(PlayerController playerController)
 	{
 		PlayerControllerPet playerControllerPet = playerController.GetPlayerControllerPet();
-		if ((bool)playerControllerPet)
+		if (playerControllerPet)
 		{
-			return (bool)playerControllerPet.GetActivePet();
+			return playerControllerPet.GetActivePet();
 		}
 		return false;
 	}
@@ -488,7 +488,7 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 
 	private void OnDrawGizmos()
 	{
-		if ((bool)petSeatTransform)
+		if (petSeatTransform)
 		{
 			Gizmos.color = Color.blue;
 			Gizmos.DrawWireCube(petSeatTransform.transform.position + Vector3.up * 0.5f, Vector3.one);

@@ -16,7 +16,7 @@ public class PlayerBumperBoat : PlayerVehicleSea
     {
         base.OnPlayerDriverChanged(actionInteract, previousDriver, currentDriver);
 
-        if ((bool)currentDriver)
+        if (currentDriver)
         {
             TurnEngineOn();
         }

@@ -70,7 +70,7 @@ public class PlayerBumperBoatMovement : PlayerVehicleSeaMovement
 
     private void OnEngineOff()
     {
-        if ((bool)joint)
+        if (joint)
         {
             joint.angularXDrive = default(JointDrive);
         }
@@ -78,7 +78,7 @@ public class PlayerBumperBoatMovement : PlayerVehicleSeaMovement
 
     private void OnEngineOn()
     {
-        if ((bool)joint)
+        if (joint)
         {
             joint.angularXDrive = moveDrive;
         }
@@ -92,7 +92,7 @@ public class PlayerBumperBoatMovement : PlayerVehicleSeaMovement
         }
         base.FixedUpdate_Special();
 
-        if (networkObject.IsServer() && (bool)playerBumper.GetDriverPlayerController() && (bool)playerBumperInput)
+        if (networkObject.IsServer() && playerBumper.GetDriverPlayerController() && playerBumperInput)
         {
             SimulateInput(playerBumperInput.GetLatestInput());
         }
@@ -107,7 +107,7 @@ public class PlayerBumperBoatMovement : PlayerVehicleSeaMovement
 
         if (IsInWater())
         {
-            if ((bool)joint)
+            if (joint)
             {
                 Quaternion rotation = Quaternion.AngleAxis(input.cameraY, Vector3.up);
                 joint.SetTargetRotationLocal(rotation, startRotation);
@@ -168,11 +168,11 @@ public class PlayerBumperBoatMovement : PlayerVehicleSeaMovement
         PlayerBumperBoatMovement collisionMovement = collision.gameObject.GetComponentElseParent<PlayerBumperBoatMovement>();
 
         // Keeps one contact from bouncing many times; at most once per 0.1 s on this boat.
-        if ((bool)collisionMovement && Time.time - bounceTime >= BounceInterval)
+        if (collisionMovement && Time.time - bounceTime >= BounceInterval)
         {
             bounceTime = Time.time;
 
-            if ((bool)rigidbody && (bool)collisionMovement.GetRigidbody())
+            if (rigidbody && collisionMovement.GetRigidbody())
             {
                 Rigidbody otherRigidbody = collisionMovement.GetRigidbody();
                 if (!otherRigidbody)
@@ -193,13 +193,13 @@ public class PlayerBumperBoatMovement : PlayerVehicleSeaMovement
                     PlayBounce();
 
                     PlayerBumperBoat otherBumper = collisionMovement.GetComponent<PlayerBumperBoat>();
-                    if ((bool)otherBumper)
+                    if (otherBumper)
                     {
                         // A driven boat gets an impulse of 200 and an empty one 50, each
                         // multiplied by the horizontal speed. For example, 5 m/s with a driver
                         // gives 1000.
-                        float force = (!(bool)playerBumper.GetDriverPlayerController()) ? 50f : 200f;
-                        float force2 = (!(bool)otherBumper.GetDriverPlayerController()) ? 50f : 200f;
+                        float force = (!playerBumper.GetDriverPlayerController()) ? 50f : 200f;
+                        float force2 = (!otherBumper.GetDriverPlayerController()) ? 50f : 200f;
 
                         // Both velocities are zeroed first so the impulses fully decide the
                         // rebound.

@@ -118,14 +118,14 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 
 	protected virtual void OnDisable() {
 		onDisable?.Invoke(this);
-		if ((bool)sleepingParticle) {
+		if (sleepingParticle) {
 			sleepingParticle.Stop();
 		}
 		// Disabling the character forces the controller's interactor to exit, so the player is not
 		// left inside an action with an inactive body.
-		if ((bool)playerController) {
+		if (playerController) {
 			PlayerControllerInteractor playerControllerInteractor = playerController.GetPlayerControllerInteractor();
-			if ((bool)playerControllerInteractor) {
+			if (playerControllerInteractor) {
 				playerControllerInteractor.ForceRequestExit();
 			}
 		}
@@ -141,10 +141,10 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 		// The mod network object is destroyed together with this network object. OnDestroy does
 		// the same in case the component dies first.
 		networkObject.onDestroy.AddCallback(OnNetworkDestroy);
-		if ((bool)modPlayerCharacter) {
+		if (modPlayerCharacter) {
 			modPlayerCharacter.AssignPlayerCharacter(this);
 		}
-		if ((bool)GameInstance.Instance) {
+		if (GameInstance.Instance) {
 			GameInstance.Instance.Assign(this);
 		}
 		// This stores the spawn time from Time.time, not an elapsed duration.
@@ -181,7 +181,7 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 	
 	private void AssignCallbacks(PlayerController playerController) {
 		PlayerControllerInputManager inputManager = playerController.GetPlayerControllerInputManager();
-		if ((bool)inputManager) {
+		if (inputManager) {
 			// If the Rewired player or the camera already exists, the handler runs at once.
 			// Subscribing also catches any later assignment. UnassignCallbacks removes the same
 			// two handlers.
@@ -192,14 +192,14 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 		}
 		GameplayCamera gameplayCamera = playerController.GetGameplayCamera();
 		playerController.onGameplayCameraCreated += OnGameplayCameraCreated;
-		if ((bool)gameplayCamera) {
+		if (gameplayCamera) {
 			OnGameplayCameraCreated(playerController, gameplayCamera);
 		}
 	}
 	
 	private void UnassignCallbacks(PlayerController playerController) {
 		PlayerControllerInputManager inputManager = playerController.GetPlayerControllerInputManager();
-		if ((bool)inputManager) {
+		if (inputManager) {
 			inputManager.onRewiredPlayerAssigned -= OnRewiredPlayerAssigned;
 		}
 		playerController.onGameplayCameraCreated -= OnGameplayCameraCreated;
@@ -221,26 +221,26 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 		}
 		// The ragdoll is locked before destruction so the body stays limp for the whole delay
 		// given by timeInSeconds.
-		if ((bool)ragdollController) {
+		if (ragdollController) {
 			ragdollController.Ragdoll();
 			ragdollController.LockRagdollState();
 		}
 		// Clients learn of the death through this reliable RPC, which RegisterRPCs accepts only
 		// from the server.
 		networkObject.SendRPC(RPC_CLIENT_DEAD, bClearBuffered: true, RPCRecievers.All);
-		if ((bool)playerController) {
+		if (playerController) {
 			// The death is reported when the network object is actually destroyed, not now, and
 			// only if the controller still points at this character. A controller that has already
 			// moved on to a new character is not told about the old one.
 			networkObject.onDestroy.AddCallback(delegate {
-				if ((bool)playerController && playerController.GetPlayerCharacter() == this) {
+				if (playerController && playerController.GetPlayerCharacter() == this) {
 					playerController.OnServerPlayerDied(this);
 				}
 			});
 		}
 		// During a delayed destroy the body is made ungrabbable and lets go of everything, so
 		// nothing stays attached while it waits. With a delay of zero this step is skipped.
-		if (timeInSeconds > 0f && (bool)playerBody) {
+		if (timeInSeconds > 0f && playerBody) {
 			playerBody.SetGrabable(false);
 			playerBody.ForceLetGoEverything();
 		}
@@ -256,7 +256,7 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 	}
 	
 	private void OnNetworkDestroy(HawkNetworkObject networkObject) {
-		if ((bool)modPlayerCharacter) {
+		if (modPlayerCharacter) {
 			modPlayerCharacter.modNetworkObject.Destroy();
 		}
 	}
@@ -264,14 +264,14 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 	protected override void OnDestroy() {
 		base.OnDestroy();
 		bIsDestroyed = true;
-		if ((bool)modPlayerCharacter) {
+		if (modPlayerCharacter) {
 			modPlayerCharacter.modNetworkObject.Destroy();
 		}
 		// The body is destroyed explicitly along with this component.
-		if ((bool)playerBody) {
+		if (playerBody) {
 			UnityEngine.Object.Destroy(playerBody.gameObject);
 		}
-		if ((bool)playerController) {
+		if (playerController) {
 			UnassignCallbacks(playerController);
 		}
 		if (GameInstance.InstanceExists) {
@@ -299,15 +299,15 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 	}
 	
 	public void SetPlayerName(string playerName) {
-		if ((bool)characterNameTag) {
+		if (characterNameTag) {
 			characterNameTag.SetText(playerName);
 		}
 	}
 
 	public bool HasEnteredAction() {
-		if ((bool)playerController) {
+		if (playerController) {
 			PlayerControllerInteractor playerControllerInteractor = playerController.GetPlayerControllerInteractor();
-			if ((bool)playerControllerInteractor) {
+			if (playerControllerInteractor) {
 				return playerControllerInteractor.HasEnteredAction();
 			}
 		}
@@ -425,7 +425,7 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 	private void SetIsInBed_Internal(bool bIsInBed, CharacterBedMode bedMode) {
 		this.bIsInBed = bIsInBed;
 		this.bedMode = bedMode;
-		if ((bool)sleepingParticle) {
+		if (sleepingParticle) {
 			if (bIsInBed) {
 				sleepingParticle.Play();
 			} else {
@@ -433,7 +433,7 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 			}
 		}
 		CharacterFace characterFace = GetComponent<CharacterFace>();
-		if ((bool)characterFace) {
+		if (characterFace) {
 			if (bIsInBed) {
 				characterFace.SetFaceExpression(CharacterFaceState.CloseEyes);
 			} else {
@@ -528,29 +528,29 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 		VanishComponent.Vanish(playerCharacter.gameObject);
 		VanishComponent.SetVisibleLocal(playerCharacter.gameObject, true);
 		VanishComponent vanishComponent = playerCharacter.GetComponentInChildren<VanishComponent>();
-		if ((bool)vanishComponent) {
+		if (vanishComponent) {
 			vanishComponent.gameObject.SetActive(true);
 			CharacterCustomize characterCustomize = playerCharacter.GetPlayerCharacterCustomize();
-			if ((bool)characterCustomize) {
+			if (characterCustomize) {
 				characterCustomize.RemoveAllClothes(true);
 				characterCustomize.enabled = false;
 				// Any later change of clothes strips them again, so the hidden body stays bare.
 				characterCustomize.onClothesChanged += delegate(CharacterCustomize x) {
-					if ((bool)x && (bool)characterCustomize) {
+					if (x && characterCustomize) {
 						characterCustomize.RemoveAllClothes(true);
 					}
 				};
 			}
 			PlayerCharacterSound characterSound = playerCharacter.GetComponent<PlayerCharacterSound>();
-			if ((bool)characterSound) {
+			if (characterSound) {
 				characterSound.enabled = false;
 			}
 			PlayerCharacterMovement characterMovement = playerCharacter.GetComponent<PlayerCharacterMovement>();
-			if ((bool)characterMovement) {
+			if (characterMovement) {
 				characterMovement.enabled = false;
 			}
 			SkinnedMeshEnableDisable skinnedMeshEnableDisable = playerCharacter.GetComponentInChildren<SkinnedMeshEnableDisable>();
-			if ((bool)skinnedMeshEnableDisable) {
+			if (skinnedMeshEnableDisable) {
 				skinnedMeshEnableDisable.gameObject.SetActive(value: false);
 			}
 			foreach (RagdollAnimTarget animTarget in playerCharacter.GetPlayerBody().GetComponentsInChildren<RagdollAnimTarget>()) {
@@ -572,9 +572,9 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 			// The tiny sphere collider is set to ignore every collider under target, so it does
 			// not push the object the body is pinned to.
 			SphereCollider sphereCollider = playerCharacter.GetPlayerBody().gameObject.AddComponent<SphereCollider>();
-			if ((bool)sphereCollider) {
+			if (sphereCollider) {
 				sphereCollider.radius = 0.0001f;
-				if ((bool)target) {
+				if (target) {
 					foreach (Collider collider2 in target.GetComponentsInChildren<Collider>()) {
 						Physics.IgnoreCollision(collider2, sphereCollider);
 					}					
@@ -589,9 +589,9 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 			WaitForFixedUpdate wait = new WaitForFixedUpdate();
 			while (true) {
 				yield return wait;
-				if ((bool)target && (bool)playerCharacter) {
+				if (target && playerCharacter) {
 					PlayerBody playerBody = playerCharacter.GetPlayerBody();
-					if ((bool)playerBody) {
+					if (playerBody) {
 						Vector3 position = target.position;
 						foreach (RagdollPart part in playerBody.GetRagdollParts()) {
 							part.GetRigidbody().transform.position = part.GetRigidbody().position = position;
@@ -613,7 +613,7 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 		bool bInCutscene = reader.ReadBoolean();
 		// Entering a cutscene zeroes the ragdoll velocity so the body does not keep drifting.
 		// Leaving a cutscene changes nothing here.
-		if (bInCutscene && (bool)playerBody) {
+		if (bInCutscene && playerBody) {
 			playerBody.SetRagdollVelocity(Vector3.zero);
 		}
 	}
@@ -650,9 +650,9 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 		if (!info.sender.IsHost) {
 			return;
 		}
-		if ((bool)dialog) {
+		if (dialog) {
 			string emoteKey = reader.ReadString();
-			if ((bool)emoteDataScriptableObject) {
+			if (emoteDataScriptableObject) {
 				EmoteData emoteData = emoteDataScriptableObject.GetEmoteData(emoteKey);
 				if (emoteData != null) {
 					// The speech line, the sound and the animation are each optional and checked
@@ -672,7 +672,7 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 					if (!string.IsNullOrEmpty(emoteData.emoteSound)) {
 						RuntimeManager.PlayOneShotAttached(emoteData.emoteSound, GetPlayerBody().gameObject);
 					}
-					if ((bool)playerCharacterAnimController) {
+					if (playerCharacterAnimController) {
 						emoteData.PlayEmote(playerCharacterAnimController);
 					}
 				}

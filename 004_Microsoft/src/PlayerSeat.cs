@@ -27,10 +27,10 @@ public class PlayerSeat : MonoBehaviour
     {
         // Converts a mod seat by reusing an existing PlayerSeat or adding one. A null input gives
         // null.
-        if ((bool)modPlayerSeat)
+        if (modPlayerSeat)
         {
             PlayerSeat playerSeat = modPlayerSeat.GetComponent<PlayerSeat>();
-            if (!(bool)playerSeat)
+            if (!playerSeat)
             {
                 // Settings are copied only when the component is new, so an existing seat keeps
                 // its own values.

@@ -14,7 +14,7 @@ public class PlayerTransportBoat : MonoBehaviour
 
     private void Awake()
     {
-        if ((bool)vehicleTriggerEvent)
+        if (vehicleTriggerEvent)
         {
             vehicleTriggerEvent.onFirstVehicleEntered += OnFirstVehicleEntered;
             vehicleTriggerEvent.onLastVehicleExited += OnLastVehicleExited;
@@ -23,7 +23,7 @@ public class PlayerTransportBoat : MonoBehaviour
 
     private void OnFirstVehicleEntered(PlayerVehicle playerVehicle)
     {
-        if ((bool)transportDoorHinge)
+        if (transportDoorHinge)
         {
             // JointSpring is a struct, so it must be copied, edited and assigned back for the
             // change to take effect.
@@ -35,7 +35,7 @@ public class PlayerTransportBoat : MonoBehaviour
 
     private void OnLastVehicleExited(PlayerVehicle playerVehicle)
     {
-        if ((bool)transportDoorHinge)
+        if (transportDoorHinge)
         {
             JointSpring spring = transportDoorHinge.spring;
             spring.targetPosition = 0f;

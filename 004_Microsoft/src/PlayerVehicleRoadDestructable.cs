@@ -104,7 +104,7 @@ public class PlayerVehicleRoadDestructable : PlayerVehicleDestructable
         base.OnVehicleReplacement(replacement);
         // Carries the one-shot flags over so the replacement does not replay the damage bursts
         // already shown.
-        if ((bool)replacement && replacement is PlayerVehicleRoadDestructable playerVehicleRoadDestructable)
+        if (replacement && replacement is PlayerVehicleRoadDestructable playerVehicleRoadDestructable)
         {
             playerVehicleRoadDestructable.bPlayedBodyDamagedParticleOneShots = bPlayedBodyDamagedParticleOneShots;
             playerVehicleRoadDestructable.bPlayedJointFallenParticleOneShots = bPlayedJointFallenParticleOneShots;
@@ -137,7 +137,7 @@ public class PlayerVehicleRoadDestructable : PlayerVehicleDestructable
         base.OnVehicleEnabledChanged(bVehicleEnabled);
         // Health may have changed while the vehicle was disabled, so the engine sound is resynced
         // on enable.
-        if (bVehicleEnabled && (bool)roadSound)
+        if (bVehicleEnabled && roadSound)
         {
             roadSound.SetDamage(GetHealth());
         }
@@ -206,7 +206,7 @@ public class PlayerVehicleRoadDestructable : PlayerVehicleDestructable
     protected override void OnHealthUpdated(short health)
     {
         base.OnHealthUpdated(health);
-        if ((bool)roadSound)
+        if (roadSound)
         {
             roadSound.SetDamage(health);
         }
@@ -285,7 +285,7 @@ public class PlayerVehicleRoadDestructable : PlayerVehicleDestructable
         }
         if (flag4)
         {
-            if (flag3 && !string.IsNullOrEmpty(damagedMeshChangeSound) && (bool)roadSound)
+            if (flag3 && !string.IsNullOrEmpty(damagedMeshChangeSound) && roadSound)
             {
                 roadSound.PlayOneShot(damagedMeshChangeSound, true, true, true, null);
             }
@@ -294,7 +294,7 @@ public class PlayerVehicleRoadDestructable : PlayerVehicleDestructable
             if (!bDisabledLights)
             {
                 bDisabledLights = true;
-                if ((bool)roadLight)
+                if (roadLight)
                 {
                     roadLight.DisableLights(this);
                 }
@@ -314,7 +314,7 @@ public class PlayerVehicleRoadDestructable : PlayerVehicleDestructable
         else if (bDisabledLights)
         {
             bDisabledLights = false;
-            if ((bool)roadLight)
+            if (roadLight)
             {
                 roadLight.EnableLights(this);
             }
@@ -342,13 +342,13 @@ public class PlayerVehicleRoadDestructable : PlayerVehicleDestructable
     {
         yield return new WaitForSeconds(6f);
         PlayerVehicle playerVehicle = GetComponent<PlayerVehicle>();
-        if ((bool)playerVehicle)
+        if (playerVehicle)
         {
             if (destroyedVehiclePrefab.RuntimeKeyIsValid())
             {
                 NetworkPrefab.SpawnNetworkPrefab(destroyedVehiclePrefab, delegate (HawkNetworkBehaviour x)
                 {
-                    if ((bool)x)
+                    if (x)
                     {
                         ActionEnterExitInteract component = GetComponent<ActionEnterExitInteract>();
                         ActionEnterExitInteract component2 = x.GetComponent<ActionEnterExitInteract>();

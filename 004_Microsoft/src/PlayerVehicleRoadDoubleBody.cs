@@ -60,7 +60,7 @@ public class PlayerVehicleRoadDoubleBody : HawkNetworkSubBehaviour
     {
         PlayerVehicleRoadMovement movement = GetComponent<PlayerVehicleRoadMovement>();
         // Without a body transform the coroutine ends at once and nothing is animated.
-        if ((bool)bodyTransform)
+        if (bodyTransform)
         {
             while (true)
             {

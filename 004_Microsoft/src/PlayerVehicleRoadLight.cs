@@ -63,7 +63,7 @@ public class PlayerVehicleRoadLight : HawkNetworkSubBehaviour
         onUpdateLights = UpdateLights;
         playerVehicleRoad = GetComponent<PlayerVehicleRoad>();
         tunnelComponent = GetComponentInChildren<TunnelComponent>();
-        if ((bool)playerVehicleRoad)
+        if (playerVehicleRoad)
         {
             OnEngineStateChanged(playerVehicleRoad.IsEngineOn());
             playerVehicleRoad.onEngineStateChanged.AddCallback(OnEngineStateChanged);
@@ -72,12 +72,12 @@ public class PlayerVehicleRoadLight : HawkNetworkSubBehaviour
         {
             dayNightCycle = DayNightCycle.Instance;
         }
-        if ((bool)tunnelComponent)
+        if (tunnelComponent)
         {
             tunnelComponent.onEnterTunnel.AddCallback(onUpdateLights);
             tunnelComponent.onExitTunnel.AddCallback(onUpdateLights);
         }
-        if ((bool)dayNightCycle)
+        if (dayNightCycle)
         {
             dayNightCycle.onDay.AddCallback(onUpdateLights);
             dayNightCycle.onNight.AddCallback(onUpdateLights);
@@ -90,11 +90,11 @@ public class PlayerVehicleRoadLight : HawkNetworkSubBehaviour
         // Night is assumed when it is not day or the vehicle is in a tunnel; with neither
         // component present, day lighting is used.
         bool flag = false;
-        if ((bool)dayNightCycle)
+        if (dayNightCycle)
         {
             flag |= !dayNightCycle.IsDayFast();
         }
-        if ((bool)tunnelComponent)
+        if (tunnelComponent)
         {
             flag |= tunnelComponent.IsInTunnel();
         }
@@ -222,12 +222,12 @@ public class PlayerVehicleRoadLight : HawkNetworkSubBehaviour
 
     protected virtual void OnDestroy()
     {
-        if ((bool)dayNightCycle)
+        if (dayNightCycle)
         {
             dayNightCycle.onDay.RemoveCallback(onUpdateLights);
             dayNightCycle.onNight.RemoveCallback(onUpdateLights);
         }
-        if ((bool)tunnelComponent)
+        if (tunnelComponent)
         {
             tunnelComponent.onEnterTunnel.RemoveCallback(onUpdateLights);
             tunnelComponent.onExitTunnel.RemoveCallback(onUpdateLights);
@@ -249,7 +249,7 @@ public class PlayerVehicleRoadLight : HawkNetworkSubBehaviour
         for (int i = 0; i < reverseLightRenderers.Length; i++)
         {
             MeshRenderer meshRenderer = reverseLightRenderers[i];
-            if ((bool)meshRenderer)
+            if (meshRenderer)
             {
                 meshRenderer.sharedMaterial = material;
             }
@@ -263,7 +263,7 @@ public class PlayerVehicleRoadLight : HawkNetworkSubBehaviour
         {
             mode = RoadVehicleBrakeLight.Full;
         }
-        else if (!bEngineOn || ((bool)dayNightCycle && dayNightCycle.IsDayFast()))
+        else if (!bEngineOn || (dayNightCycle && dayNightCycle.IsDayFast()))
         {
             mode = RoadVehicleBrakeLight.Off;
         }
@@ -304,7 +304,7 @@ public class PlayerVehicleRoadLight : HawkNetworkSubBehaviour
         for (int i = 0; i < brakeLightRenderers.Length; i++)
         {
             MeshRenderer meshRenderer = brakeLightRenderers[i];
-            if ((bool)meshRenderer)
+            if (meshRenderer)
             {
                 meshRenderer.sharedMaterial = material;
             }
@@ -325,7 +325,7 @@ public class PlayerVehicleRoadLight : HawkNetworkSubBehaviour
         for (int i = 0; i < headLightRenderers.Length; i++)
         {
             MeshRenderer meshRenderer = headLightRenderers[i];
-            if ((bool)meshRenderer)
+            if (meshRenderer)
             {
                 meshRenderer.sharedMaterial = material;
             }
@@ -341,7 +341,7 @@ public class PlayerVehicleRoadLight : HawkNetworkSubBehaviour
         for (int i = 0; i < nightObjects.Length; i++)
         {
             GameObject gameObject = nightObjects[i];
-            if ((bool)gameObject)
+            if (gameObject)
             {
                 gameObject.SetActive(bOn);
             }

@@ -66,7 +66,7 @@ public class PortableHosePipeFiller : HawkNetworkBehaviour
 			return;
 		}
 		PortableHosePipe componentInParent = collider.GetComponentInParent<PortableHosePipe>();
-		if ((bool)componentInParent)
+		if (componentInParent)
 		{
 			if (!componentInParent.IsAllowedToGoInFiller())
 			{
@@ -85,7 +85,7 @@ public class PortableHosePipeFiller : HawkNetworkBehaviour
 	private void ServerLockHose(PortableHosePipe hosePipe)
 	{
 		// Docking state lives only on the server; on clients this does nothing.
-		if ((bool)hosePipe && networkObject != null && networkObject.IsServer())
+		if (hosePipe && networkObject != null && networkObject.IsServer())
 		{
 			this.hosePipe = hosePipe;
 			previousHose = hosePipe;
@@ -97,12 +97,12 @@ public class PortableHosePipeFiller : HawkNetworkBehaviour
 			hosePipe.ServerStopDeploymentProcess();
 			networkObject.SendRPC(RPC_CLIENT_ON_DOCKED, RPCRecievers.All);
 			DynamicObject component = hosePipe.GetComponent<DynamicObject>();
-			if ((bool)component)
+			if (component)
 			{
 				component.ForceUngrabAll();
 			}
 			GrabStat orAddComponent = hosePipe.gameObject.GetOrAddComponent<GrabStat>();
-			if ((bool)orAddComponent)
+			if (orAddComponent)
 			{
 				// The first grab after docking is what releases the hose, so that handler unlocks
 				// it.
@@ -119,12 +119,12 @@ public class PortableHosePipeFiller : HawkNetworkBehaviour
 
 	private void ServerUnlockHose(PortableHosePipe hosePipe)
 	{
-		if ((bool)hosePipe)
+		if (hosePipe)
 		{
 			// Recorded for the 1 second redock cooldown in OnColliderTriggerEnter.
 			timeSinceUnhooked = Time.time;
 			hosePipe.ServerSetInteractable(b: true);
-			if ((bool)hosePipeLockJoint)
+			if (hosePipeLockJoint)
 			{
 				Object.Destroy(hosePipeLockJoint);
 			}
@@ -136,10 +136,10 @@ public class PortableHosePipeFiller : HawkNetworkBehaviour
 
 	private void OnFirstGrabHose(PlayerCharacter arg1, RagdollHandJoint handJoint)
 	{
-		if ((bool)hosePipe)
+		if (hosePipe)
 		{
 			GrabStat orAddComponent = hosePipe.gameObject.GetOrAddComponent<GrabStat>();
-			if ((bool)orAddComponent)
+			if (orAddComponent)
 			{
 				// Unsubscribe first so a later first grab does not unlock this filler again.
 				orAddComponent.onFirstGrab -= OnFirstGrabHose;
@@ -150,7 +150,7 @@ public class PortableHosePipeFiller : HawkNetworkBehaviour
 
 	private void ServerStartRefuel()
 	{
-		if (networkObject != null && networkObject.IsServer() && (bool)hosePipe)
+		if (networkObject != null && networkObject.IsServer() && hosePipe)
 		{
 			// A second press restarts the refill instead of running two coroutines at once.
 			if (serverRefuelCoroutine != null)
@@ -172,7 +172,7 @@ public class PortableHosePipeFiller : HawkNetworkBehaviour
 			{
 				StopCoroutine(serverRefuelCoroutine);
 			}
-			if (pipeRefuelCoroutine != null && (bool)hosePipe)
+			if (pipeRefuelCoroutine != null && hosePipe)
 			{
 				hosePipe.StopCoroutine(pipeRefuelCoroutine);
 			}
@@ -215,7 +215,7 @@ public class PortableHosePipeFiller : HawkNetworkBehaviour
 	{
 		// Turn the button off while filling so it cannot be pressed again mid-refill.
 		touchButton.SetOn(bOn: false, bPlaySounds: true, bSyncNetwork: true);
-		if ((bool)hosePipe)
+		if (hosePipe)
 		{
 			pipeRefuelCoroutine = hosePipe.ServerRefuel(timeItTakesForFullRefuel);
 			if (pipeRefuelCoroutine != null)

@@ -447,7 +447,7 @@ public class PowerPlantJobMission : JobMission
             for (int i = toMouthBodies.Count - 1; i >= 0; i--)
             {
                 Rigidbody toMouthBody = toMouthBodies[i];
-                if (toMouthBody && (bool)toMouthBody)
+                if (toMouthBody && toMouthBody)
                 {
                     Vector3 nextPosition = Vector3.MoveTowards(toMouthBody.position, mouthPosition, Time.fixedDeltaTime * ToMouthSpeed);
 

@@ -48,7 +48,7 @@ public class PowerPlantPipes : HawkNetworkBehaviour
 			return;
 		}
 		this.bShaking = bShaking;
-		if ((bool)animator)
+		if (animator)
 		{
 			animator.SetBool("bShaking", bShaking);
 		}

@@ -75,7 +75,7 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 		RndColour();
 		// When bCodeHandledGenerateid is set, other code registers this present with
 		// PresentManager.
-		if (!bCodeHandledGenerateid && (bool)UnitySingleton<PresentManager>.Instance)
+		if (!bCodeHandledGenerateid && UnitySingleton<PresentManager>.Instance)
 		{
 			UnitySingleton<PresentManager>.GetRawInstance().Assign(this);
 		}
@@ -110,7 +110,7 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 
 	private void ApplyMaterialProperty()
 	{
-		if (propertyBlock != null && (bool)meshRenderer)
+		if (propertyBlock != null && meshRenderer)
 		{
 			meshRenderer.SetPropertyBlock(propertyBlock);
 		}
@@ -187,13 +187,13 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 	private void OnTriggerEnter(Collider other)
 	{
 		PlayerBody component = other.GetComponent<PlayerBody>();
-		if ((bool)component)
+		if (component)
 		{
 			PlayerCharacter playerCharacter = component.GetPlayerCharacter();
-			if ((bool)playerCharacter)
+			if (playerCharacter)
 			{
 				PlayerController playerController = playerCharacter.GetPlayerController();
-				if ((bool)playerController)
+				if (playerController)
 				{
 					UnlockPresent(playerController);
 				}
@@ -220,7 +220,7 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 
 	private void OnPostGUIDChanged(GUIDComponent guidComponent)
 	{
-		if ((bool)UnitySingleton<PresentManager>.Instance)
+		if (UnitySingleton<PresentManager>.Instance)
 		{
 			UnitySingleton<PresentManager>.GetRawInstance().Assign(this);
 		}
@@ -230,14 +230,14 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 	{
 		uint networkID = reader.ReadUInt32();
 		PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(networkID);
-		if ((bool)playerControllerByNetworkID)
+		if (playerControllerByNetworkID)
 		{
 			PlayerControllerUnlocker playerControllerUnlocker = playerControllerByNetworkID.GetPlayerControllerUnlocker();
-			if ((bool)playerControllerUnlocker)
+			if (playerControllerUnlocker)
 			{
 				playerControllerUnlocker.LockPresent(this);
 			}
-			if ((bool)playerVisibility)
+			if (playerVisibility)
 			{
 				playerVisibility.Show(playerControllerByNetworkID);
 			}
@@ -256,18 +256,18 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 			if (!flag)
 			{
 				PlayerControllerUnlocker playerControllerUnlocker = playerControllerByNetworkID.GetPlayerControllerUnlocker();
-				if ((bool)playerControllerUnlocker)
+				if (playerControllerUnlocker)
 				{
 					playerControllerUnlocker.UnlockPresent(this);
 				}
 				GameplayCamera gameplayCamera = playerControllerByNetworkID.GetGameplayCamera();
-				if ((bool)gameplayCamera)
+				if (gameplayCamera)
 				{
 					if (!particleTransform)
 					{
 						particleTransform = base.transform;
 					}
-					if ((bool)collectionParticlePrefab)
+					if (collectionParticlePrefab)
 					{
 						BaseParticle baseParticle = UnitySingleton<ParticleManager>.Instance.Pop(collectionParticlePrefab, SoundRoom.None);
 						ParticleSystem[] particleSystems = baseParticle.GetParticleSystems();
@@ -289,7 +289,7 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 				}
 				RuntimeManager.PlayOneShot(presentUnlockSound, base.transform.position);
 			}
-			if ((bool)playerVisibility)
+			if (playerVisibility)
 			{
 				playerVisibility.Show(collectedMaterial, playerControllerByNetworkID);
 			}
@@ -336,7 +336,7 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 	public Guid GetGUID()
 	{
 		GUIDComponent gUIDComponent = GetGUIDComponent();
-		if ((bool)gUIDComponent)
+		if (gUIDComponent)
 		{
 			return gUIDComponent.GetGUID();
 		}
@@ -346,7 +346,7 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 	public string GetGUIDString()
 	{
 		GUIDComponent gUIDComponent = GetGUIDComponent();
-		if ((bool)gUIDComponent)
+		if (gUIDComponent)
 		{
 			return gUIDComponent.GetGUIDString();
 		}

@@ -77,11 +77,11 @@ public class PuzzleTempleSymbolButton : HawkNetworkBehaviour
 
 	private void OnButtonPressed()
 	{
-		if ((bool)pressedMesh)
+		if (pressedMesh)
 		{
 			pressedMesh.SetActive(value: true);
 		}
-		if ((bool)unpressedMesh)
+		if (unpressedMesh)
 		{
 			unpressedMesh.SetActive(value: false);
 		}
@@ -91,11 +91,11 @@ public class PuzzleTempleSymbolButton : HawkNetworkBehaviour
 
 	private void OnButtonUnpressed()
 	{
-		if ((bool)pressedMesh)
+		if (pressedMesh)
 		{
 			pressedMesh.SetActive(value: false);
 		}
-		if ((bool)unpressedMesh)
+		if (unpressedMesh)
 		{
 			unpressedMesh.SetActive(value: true);
 		}
@@ -139,7 +139,7 @@ public class PuzzleTempleSymbolButton : HawkNetworkBehaviour
 	private void ClientButtonSetDisabled(HawkNetReader reader, HawkRPCInfo info)
 	{
 		bDisabled = reader.ReadBoolean();
-		if ((bool)disabledMesh)
+		if (disabledMesh)
 		{
 			disabledMesh.gameObject.SetActive(bDisabled);
 		}
@@ -147,16 +147,16 @@ public class PuzzleTempleSymbolButton : HawkNetworkBehaviour
 		{
 			// Disabling while shown pressed unpresses visually first, which also fires
 			// onButtonUnpressed.
-			if ((bool)pressedMesh && pressedMesh.gameObject.activeInHierarchy)
+			if (pressedMesh && pressedMesh.gameObject.activeInHierarchy)
 			{
 				OnButtonUnpressed();
 			}
-			if ((bool)unpressedMesh)
+			if (unpressedMesh)
 			{
 				unpressedMesh.SetActive(value: false);
 			}
 		}
-		else if ((bool)unpressedMesh)
+		else if (unpressedMesh)
 		{
 			unpressedMesh.SetActive(value: true);
 		}

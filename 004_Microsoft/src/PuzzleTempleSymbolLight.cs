@@ -41,15 +41,15 @@ public class PuzzleTempleSymbolLight : MonoBehaviour
 
 	private void Set(bool bLit, bool bFail)
 	{
-		if ((bool)litGameObject)
+		if (litGameObject)
 		{
 			litGameObject.SetActive(bLit && !bFail);
 		}
-		if ((bool)failGameObject)
+		if (failGameObject)
 		{
 			failGameObject.SetActive(bLit && bFail);
 		}
-		if ((bool)unlitGameObject)
+		if (unlitGameObject)
 		{
 			unlitGameObject.SetActive(!bLit);
 		}

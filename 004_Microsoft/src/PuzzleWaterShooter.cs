@@ -40,7 +40,7 @@ public class PuzzleWaterShooter : HawkNetworkBehaviour
 	protected override void NetworkStart(HawkNetworkObject networkObject)
 	{
 		base.NetworkStart(networkObject);
-		if (networkObject.IsServer() && (bool)rigidbodyTrigger && (bool)particle)
+		if (networkObject.IsServer() && rigidbodyTrigger && particle)
 		{
 			StartCoroutine(ServerUpdate());
 		}
@@ -71,13 +71,13 @@ public class PuzzleWaterShooter : HawkNetworkBehaviour
 			for (int i = 0; i < rigidbodies.Count; i++)
 			{
 				Rigidbody rigidbody = rigidbodies[i];
-				if ((bool)rigidbody)
+				if (rigidbody)
 				{
 					// Acceleration mode ignores mass. It is applied once per rendered frame from
 					// this coroutine, not once per physics step.
 					rigidbody.AddForce(particle.transform.forward * force, ForceMode.Acceleration);
 					RagdollController ragdollController = rigidbody.GetComponentInParent<RagdollController>();
-					if ((bool)ragdollController)
+					if (ragdollController)
 					{
 						ragdollController.Knockout();
 					}
@@ -88,7 +88,7 @@ public class PuzzleWaterShooter : HawkNetworkBehaviour
 
 	private void ClientSetOn(HawkNetReader reader, HawkRPCInfo info)
 	{
-		if ((bool)particle)
+		if (particle)
 		{
 			bOn = reader.ReadBoolean();
 			if (bOn)

@@ -22,12 +22,12 @@ public class PuzzleWheel : MonoBehaviour
 		startRotation = base.transform.rotation;
 		// An unparsable string leaves the default Guid.
 		System.Guid.TryParse(wheelRotatorGuidStr, out wheelRotatorGuid);
-		if ((bool)UnitySingleton<GUIDComponentManager>.Instance)
+		if (UnitySingleton<GUIDComponentManager>.Instance)
 		{
 			// Covers a rotator that was already registered. The callback below covers one assigned
 			// later.
 			GUIDComponent firstGUIDComponent = UnitySingleton<GUIDComponentManager>.Instance.GetFirstGUIDComponent(wheelRotatorGuid);
-			if ((bool)firstGUIDComponent)
+			if (firstGUIDComponent)
 			{
 				OnAssigned(firstGUIDComponent);
 			}
@@ -41,7 +41,7 @@ public class PuzzleWheel : MonoBehaviour
 		{
 			UnitySingleton<GUIDComponentManager>.GetRawInstance().RemoveAssignedCallback(wheelRotatorGuid, OnAssigned);
 		}
-		if ((bool)rotator)
+		if (rotator)
 		{
 			rotator.onUpdatedRotation -= OnUpdatedRotation;
 		}
@@ -50,10 +50,10 @@ public class PuzzleWheel : MonoBehaviour
 	private void OnAssigned(GUIDComponent component)
 	{
 		// The callback can arrive after this object is destroyed; Unity's null check filters that.
-		if ((bool)this)
+		if (this)
 		{
 			rotator = component.GetComponent<PuzzleWheelRotator>();
-			if ((bool)rotator)
+			if (rotator)
 			{
 				rotator.onUpdatedRotation += OnUpdatedRotation;
 			}
@@ -74,10 +74,10 @@ public class PuzzleWheel : MonoBehaviour
 		{
 			return;
 		}
-		if ((bool)rotator)
+		if (rotator)
 		{
 			Rigidbody rigidbody = rotator.GetRigidbody();
-			if ((bool)rigidbody && (bool)this.rigidbody)
+			if (rigidbody && this.rigidbody)
 			{
 				// Applies the rotator's rotation inside the wheel's start frame.
 				this.rigidbody.MoveRotation(startRotation * rigidbody.rotation);
@@ -92,10 +92,10 @@ public class PuzzleWheel : MonoBehaviour
 		{
 			return;
 		}
-		if ((bool)rotator)
+		if (rotator)
 		{
 			Rigidbody rigidbody = rotator.GetRigidbody();
-			if ((bool)rigidbody && (bool)this.rigidbody)
+			if (rigidbody && this.rigidbody)
 			{
 				this.rigidbody.transform.rotation = startRotation * rigidbody.transform.rotation;
 			}

@@ -31,7 +31,7 @@ public class PuzzleWheelMechanics : HawkNetworkBehaviour
 		ColliderTriggerEvent[] array = triggerEvents;
 		foreach (ColliderTriggerEvent colliderTriggerEvent in array)
 		{
-			if ((bool)colliderTriggerEvent)
+			if (colliderTriggerEvent)
 			{
 				colliderTriggerEvent.onTriggerEnter.AddListener(OnColliderTriggerEnter);
 			}
@@ -41,7 +41,7 @@ public class PuzzleWheelMechanics : HawkNetworkBehaviour
 	protected override void OnDestroy()
 	{
 		base.OnDestroy();
-		if ((bool)keyInstance)
+		if (keyInstance)
 		{
 			// Unhooks so a key destroyed later does not call back into this destroyed object.
 			keyInstance.networkObject.onDestroy.RemoveCallback(OnKeyInstanceDestroyed);
@@ -59,12 +59,12 @@ public class PuzzleWheelMechanics : HawkNetworkBehaviour
 
 	private void RespawnKey()
 	{
-		if (networkObject != null && networkObject.IsServer() && (bool)spawnPoint && !bRespawningKey)
+		if (networkObject != null && networkObject.IsServer() && spawnPoint && !bRespawningKey)
 		{
 			// Blocks a second spawn while the asynchronous spawn is pending. Destroying the old
 			// key fires OnKeyInstanceDestroyed, and this flag stops that re-entering RespawnKey.
 			bRespawningKey = true;
-			if ((bool)keyInstance && keyInstance.networkObject != null)
+			if (keyInstance && keyInstance.networkObject != null)
 			{
 				keyInstance.networkObject.Destroy();
 			}
@@ -80,7 +80,7 @@ public class PuzzleWheelMechanics : HawkNetworkBehaviour
 	private void OnColliderTriggerEnter(ColliderTriggerEvent triggerEvent, Collider collider)
 	{
 		// Only the current key counts; other colliders are ignored.
-		if ((bool)keyInstance && keyInstance.gameObject == collider.gameObject)
+		if (keyInstance && keyInstance.gameObject == collider.gameObject)
 		{
 			RespawnKey();
 		}

@@ -30,7 +30,7 @@ public class PuzzleCaveWhirlPoolFloaty : HawkNetworkBehaviour
 	protected override void NetworkStart(HawkNetworkObject networkObject)
 	{
 		base.NetworkStart(networkObject);
-		if ((bool)animator)
+		if (animator)
 		{
 			// Only the server animates; on clients the animator stays off.
 			animator.enabled = networkObject.IsServer();

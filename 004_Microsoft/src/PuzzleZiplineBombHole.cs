@@ -60,7 +60,7 @@ public class PuzzleZiplineBombHole : HawkNetworkBehaviour
 	protected override void NetworkStart(HawkNetworkObject networkObject)
 	{
 		base.NetworkStart(networkObject);
-		if (networkObject.IsServer() && (bool)bombTriggerEvent)
+		if (networkObject.IsServer() && bombTriggerEvent)
 		{
 			// Only the server listens, so only the server detects bombs.
 			bombTriggerEvent.onTriggerEnter.AddListener(OnBombTriggerEnter);
@@ -75,7 +75,7 @@ public class PuzzleZiplineBombHole : HawkNetworkBehaviour
 			return;
 		}
 		HawkNetworkBehaviour bombBehaviour = bomb.GetComponent<HawkNetworkBehaviour>();
-		if ((bool)bombBehaviour && bombBehaviour.networkObject != null)
+		if (bombBehaviour && bombBehaviour.networkObject != null)
 		{
 			bombBehaviour.networkObject.Destroy();
 			// Deactivating at once makes any further contact from this bomb fail the
@@ -90,7 +90,7 @@ public class PuzzleZiplineBombHole : HawkNetworkBehaviour
 	{
 		// shakeCoroutine stays set for the whole shake, so bombs arriving during it, or after the
 		// last wall, cause no shake.
-		if (networkObject != null && networkObject.IsServer() && shakeCoroutine == null && (bool)caveWall && caveWall.IsNextWallAvaliable())
+		if (networkObject != null && networkObject.IsServer() && shakeCoroutine == null && caveWall && caveWall.IsNextWallAvaliable())
 		{
 			shakeCoroutine = StartCoroutine(ShakingCoroutine());
 		}
@@ -105,7 +105,7 @@ public class PuzzleZiplineBombHole : HawkNetworkBehaviour
 			// caveShakeParticleDelay, 2.4 s by default.
 			yield return new WaitForSeconds(caveShakeParticleDelay);
 			networkObject.SendRPC(RPC_CLIENT_PLAY_CAVE_PARTICLES, RPCRecievers.All);
-			if ((bool)caveWall)
+			if (caveWall)
 			{
 				caveWall.ServerNextWall();
 			}
@@ -131,13 +131,13 @@ public class PuzzleZiplineBombHole : HawkNetworkBehaviour
 		{
 			for (int i = 0; i < caveParticles.Length; i++)
 			{
-				if ((bool)caveParticles[i])
+				if (caveParticles[i])
 				{
 					caveParticles[i].Play();
 				}
 			}
 		}
-		if (!string.IsNullOrEmpty(caveShakeSound) && (bool)caveShakeSoundTransform)
+		if (!string.IsNullOrEmpty(caveShakeSound) && caveShakeSoundTransform)
 		{
 			WobblySoundRoomManager.PlayOneShot(soundRoomData, caveShakeSound, caveShakeSoundTransform.position);
 		}
@@ -150,7 +150,7 @@ public class PuzzleZiplineBombHole : HawkNetworkBehaviour
 		System.Collections.Generic.List<PlayerController> playerControllersWithinRadius = UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(playerCameraShakeTransform.position, playerCameraShakeRadius, true);
 		for (int j = 0; j < playerControllersWithinRadius.Count; j++)
 		{
-			if ((bool)playerControllersWithinRadius[j])
+			if (playerControllersWithinRadius[j])
 			{
 				playerControllersWithinRadius[j].ShakeCamera(shakeSettings);
 			}
@@ -159,7 +159,7 @@ public class PuzzleZiplineBombHole : HawkNetworkBehaviour
 
 	private void ClientPlayBombTriggerSound(HawkNetReader reader, HawkRPCInfo info)
 	{
-		if (!string.IsNullOrEmpty(bombHitsTargetSound) && (bool)bombTriggerEvent)
+		if (!string.IsNullOrEmpty(bombHitsTargetSound) && bombTriggerEvent)
 		{
 			WobblySoundRoomManager.PlayOneShot(soundRoomData, bombHitsTargetSound, bombTriggerEvent.transform.position);
 		}
@@ -167,7 +167,7 @@ public class PuzzleZiplineBombHole : HawkNetworkBehaviour
 
 	private void OnDrawGizmosSelected()
 	{
-		if ((bool)playerCameraShakeTransform)
+		if (playerCameraShakeTransform)
 		{
 			Gizmos.color = Color.red;
 			// Shows the camera shake radius in the editor.

@@ -75,13 +75,13 @@ public class PuzzleZiplineCaveWall : HawkNetworkBehaviour
 		// Hides all walls, then shows the chosen one, so at most one is visible.
 		for (int i = 0; i < walls.Length; i++)
 		{
-			if ((bool)walls[i].wallGameObject)
+			if (walls[i].wallGameObject)
 			{
 				walls[i].wallGameObject.SetActive(value: false);
 			}
 		}
 		GameObject wallGameObject = walls[index].wallGameObject;
-		if ((bool)wallGameObject)
+		if (wallGameObject)
 		{
 			wallGameObject.SetActive(value: true);
 			if (!string.IsNullOrEmpty(walls[index].wallChangeSound))
@@ -90,7 +90,7 @@ public class PuzzleZiplineCaveWall : HawkNetworkBehaviour
 			}
 		}
 		BaseParticle particle = walls[index].particle;
-		if ((bool)particle)
+		if (particle)
 		{
 			particle.Play();
 		}

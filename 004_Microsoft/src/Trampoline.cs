@@ -76,15 +76,15 @@ public class Trampoline : HawkNetworkSubBehaviour, IPlayerCharacterNonKnockout, 
 		// part was hit.
 		rigidbodies.Clear();
 		PlayerBody hitPlayerBody = collision.gameObject.GetComponentElseParent<PlayerBody>();
-		GameObject hitObject = ((bool)hitPlayerBody ? hitPlayerBody.gameObject : collision.gameObject);
-		if ((bool)hitObject)
+		GameObject hitObject = hitPlayerBody ? hitPlayerBody.gameObject : collision.gameObject;
+		if (hitObject)
 		{
 			hitObject.GetComponentsInChildren<Rigidbody>(rigidbodies);
 		}
 		// For a vehicle, riders' bodies are added too so they leave with it instead of being left
 		// behind.
 		ActionEnterExitInteract enterExitInteract = hitObject.GetComponentElseParent<ActionEnterExitInteract>();
-		if ((bool)enterExitInteract)
+		if (enterExitInteract)
 		{
 			for (int i = 0; i < enterExitInteract.GetSeatCount(); i++)
 			{
@@ -104,27 +104,27 @@ public class Trampoline : HawkNetworkSubBehaviour, IPlayerCharacterNonKnockout, 
 					continue;
 				}
 				PlayerBody playerBody = playerCharacter.GetPlayerBody();
-				if ((bool)playerBody)
+				if (playerBody)
 				{
 					playerBody.GetComponentsInChildren<Rigidbody>(rigidbodies);
 				}
 			}
 		}
 		// Held objects go up with the player only if they are dynamic objects.
-		if ((bool)hitPlayerBody)
+		if (hitPlayerBody)
 		{
 			RagdollHandJoint leftHand = hitPlayerBody.GetLeftHand();
 			RagdollHandJoint rightHand = hitPlayerBody.GetRightHand();
-			if ((bool)leftHand && leftHand.IsGrabbingObject() && (bool)leftHand.GetGrabbingObject().GetComponentElseParent<DynamicObject>())
+			if (leftHand && leftHand.IsGrabbingObject() && leftHand.GetGrabbingObject().GetComponentElseParent<DynamicObject>())
 			{
 				rigidbodies.Add(leftHand.GetGrabbingObjectRigidbody());
 			}
-			if ((bool)rightHand && rightHand.IsGrabbingObject() && (bool)rightHand.GetGrabbingObject().GetComponentElseParent<DynamicObject>())
+			if (rightHand && rightHand.IsGrabbingObject() && rightHand.GetGrabbingObject().GetComponentElseParent<DynamicObject>())
 			{
 				rigidbodies.Add(rightHand.GetGrabbingObjectRigidbody());
 			}
 		}
-		if ((bool)collision.rigidbody)
+		if (collision.rigidbody)
 		{
 			// The directly hit body is removed from the launched set so a fresh contact can launch
 			// it again in the same step.
@@ -189,7 +189,7 @@ public class Trampoline : HawkNetworkSubBehaviour, IPlayerCharacterNonKnockout, 
 		{
 			soundTransform = base.transform;
 		}
-		if ((bool)soundTransform)
+		if (soundTransform)
 		{
 			RuntimeManager.PlayOneShotAttached(bounceSound, soundTransform.gameObject);
 		}
@@ -202,7 +202,7 @@ public class Trampoline : HawkNetworkSubBehaviour, IPlayerCharacterNonKnockout, 
 	/// </summary>
 	public bool IsPlayerAllowedToJump(PlayerCharacter playerCharacter, Collider standingOnCollider)
 	{
-		if ((bool)standingOnCollider.GetComponentElseParent<CollisionEvent>())
+		if (standingOnCollider.GetComponentElseParent<CollisionEvent>())
 		{
 			return false;
 		}

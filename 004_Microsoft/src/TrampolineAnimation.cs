@@ -20,7 +20,7 @@ public class TrampolineAnimation : HawkNetworkSubBehaviour
 
 	private void OnBounce()
 	{
-		if ((bool)animation && (bool)animationClip)
+		if (animation && animationClip)
 		{
 			animation.Play(animationClip.name);
 		}

@@ -22,7 +22,7 @@ public class TrampolineAnimator : HawkNetworkSubBehaviour
 
 	private void OnBounce()
 	{
-		if (!string.IsNullOrEmpty(triggerAnimationid) && (bool)animator)
+		if (!string.IsNullOrEmpty(triggerAnimationid) && animator)
 		{
 			animator.SetTrigger(triggerAnimationid);
 		}

@@ -30,7 +30,7 @@ public class TrampolineParticle : HawkNetworkSubBehaviour
 				particleSpawnTransform = base.transform;
 			}
 			BaseParticle baseParticle = randomParticlesPrefabs[index];
-			if ((bool)baseParticle)
+			if (baseParticle)
 			{
 				UnitySingleton<ParticleManager>.Instance.PopPlayPush(baseParticle, particleSpawnTransform.position, particleSpawnTransform.rotation, 1f, SoundRoom.None);
 			}

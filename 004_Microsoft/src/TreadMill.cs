@@ -39,11 +39,11 @@ public class TreadMill : MonoBehaviour
 
 	private void OnConveyorBeltOnChanged(bool bIsOn)
 	{
-		if ((bool)onGameObject)
+		if (onGameObject)
 		{
 			onGameObject.SetActive(bIsOn);
 		}
-		if ((bool)offGameObject)
+		if (offGameObject)
 		{
 			offGameObject.SetActive(!bIsOn);
 		}
@@ -62,7 +62,7 @@ public class TreadMill : MonoBehaviour
 
 	private void OnServerFirstPlayerEnter(PlayerCharacter playerCharacter)
 	{
-		if ((bool)conveyorBelt)
+		if (conveyorBelt)
 		{
 			conveyorBelt.SetIsOn(isOn: true);
 		}
@@ -70,7 +70,7 @@ public class TreadMill : MonoBehaviour
 
 	private void OnServerLastPlayerExit(PlayerCharacter playerCharacter)
 	{
-		if ((bool)conveyorBelt)
+		if (conveyorBelt)
 		{
 			conveyorBelt.SetIsOn(isOn: false);
 		}

@@ -85,22 +85,22 @@ public class TreasureDug : HawkNetworkBehaviour
 	/// </summary>
 	private IEnumerator RewardEnumerator()
 	{
-		if (networkObject != null && networkObject.IsServer() && dugRewards != null && (bool)rewardSpawnTransform)
+		if (networkObject != null && networkObject.IsServer() && dugRewards != null && rewardSpawnTransform)
 		{
 			float percentPer = 180f / (float)dugRewards.Length;
 			for (int i = 0; i < dugRewards.Length; i++)
 			{
 				TreasureDugReward treasureDugReward = dugRewards[i];
-				if ((bool)treasureDugReward.dynamicObjectPrefab)
+				if (treasureDugReward.dynamicObjectPrefab)
 				{
 					Quaternion rotation = rewardSpawnTransform.rotation;
 					rotation *= Quaternion.AngleAxis((float)(i + 1) * percentPer, Vector3.up);
 					NetworkPrefab.SpawnNetworkPrefab(treasureDugReward.dynamicObjectPrefab.gameObject, delegate(HawkNetworkBehaviour networkBehaviour)
 					{
-						if ((bool)networkBehaviour)
+						if (networkBehaviour)
 						{
 							Rigidbody body = networkBehaviour.GetComponent<Rigidbody>();
-							if ((bool)body)
+							if (body)
 							{
 								body.velocity = rotation * new Vector3(0f, 1f, 1f) * rewardForce;
 							}

@@ -24,7 +24,7 @@ public class TreasureDugChest : MonoBehaviour
 		{
 			RuntimeManager.PlayOneShot(openSound, base.transform.position);
 		}
-		if ((bool)openParticle)
+		if (openParticle)
 		{
 			openParticle.Play();
 		}
@@ -36,7 +36,7 @@ public class TreasureDugChest : MonoBehaviour
 		{
 			RuntimeManager.PlayOneShot(closeSound, base.transform.position);
 		}
-		if ((bool)openParticle)
+		if (openParticle)
 		{
 			openParticle.Stop();
 		}
@@ -49,7 +49,7 @@ public class TreasureDugChest : MonoBehaviour
 	private void OnReward()
 	{
 		TreasureDug treasureDug = GetComponentInParent<TreasureDug>();
-		if ((bool)treasureDug)
+		if (treasureDug)
 		{
 			treasureDug.Reward();
 		}

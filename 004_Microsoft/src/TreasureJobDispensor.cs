@@ -49,10 +49,10 @@ public class TreasureJobDispensor : JobDispensor<TreasureJobMission>
 			StartJob(playerControllerByNetworkID, delegate(JobMission x)
 			{
 				TreasureJobMission treasureJobMission = x as TreasureJobMission;
-				if ((bool)treasureJobMission)
+				if (treasureJobMission)
 				{
 					PlayerControllerEmployment playerControllerEmployment = playerControllerByNetworkID.GetPlayerControllerEmployment();
-					if ((bool)playerControllerEmployment)
+					if (playerControllerEmployment)
 					{
 						playerControllerEmployment.UpdateMoney(-treasureSettings.cost);
 					}
@@ -76,7 +76,7 @@ public class TreasureJobDispensor : JobDispensor<TreasureJobMission>
 	public bool CanAfford(PlayerController playerController, TreasureDifficulty difficulty)
 	{
 		PlayerControllerEmployment playerControllerEmployment = playerController.GetPlayerControllerEmployment();
-		if ((bool)playerControllerEmployment)
+		if (playerControllerEmployment)
 		{
 			TreasureDifficultySettings treasureSettings = GetTreasureSettings(difficulty);
 			if (treasureSettings != null)

@@ -53,13 +53,13 @@ public class TreasureShovel : MonoBehaviour
 		// default prefab is used.
 		for (int i = 0; i < treasureShovelDatas.Count; i++)
 		{
-			if (treasureShovelDatas[i].wobblySurface == wobblySurface && (bool)treasureShovelDatas[i].digParticlePrefab)
+			if (treasureShovelDatas[i].wobblySurface == wobblySurface && treasureShovelDatas[i].digParticlePrefab)
 			{
 				UnitySingleton<ParticleManager>.Instance.PopPlayPush(treasureShovelDatas[i].digParticlePrefab, particleTransform.position, particleTransform.rotation, 1f, SoundRoom.None);
 				return;
 			}
 		}
-		if ((bool)defaultShovelDigPrefab)
+		if (defaultShovelDigPrefab)
 		{
 			UnitySingleton<ParticleManager>.Instance.PopPlayPush(defaultShovelDigPrefab, particleTransform.position, particleTransform.rotation, 1f, SoundRoom.None);
 		}

@@ -47,7 +47,7 @@ public class TreasureSpot : HawkNetworkBehaviour
 	{
 		base.Start();
 		// Offline (fake-initialized) spots register here; networked ones register in NetworkStart.
-		if (IsFakeInitalized() && (bool)UnitySingleton<TreasureSpotManager>.Instance)
+		if (IsFakeInitalized() && UnitySingleton<TreasureSpotManager>.Instance)
 		{
 			UnitySingleton<TreasureSpotManager>.GetRawInstance().Assign(this);
 		}
@@ -64,7 +64,7 @@ public class TreasureSpot : HawkNetworkBehaviour
 	protected override void NetworkStart(HawkNetworkObject networkObject)
 	{
 		base.NetworkStart(networkObject);
-		if ((bool)UnitySingleton<TreasureSpotManager>.Instance)
+		if (UnitySingleton<TreasureSpotManager>.Instance)
 		{
 			UnitySingleton<TreasureSpotManager>.GetRawInstance().Assign(this);
 		}
@@ -84,7 +84,7 @@ public class TreasureSpot : HawkNetworkBehaviour
 		PlayerVisibility playerMask = PlayerVisibilityRenderer.GetPlayerMask(playerController);
 		// Visibility is a per-player bit mask: Show sets that player's bit, Hide clears it.
 		visibility |= playerMask;
-		if ((bool)minimapIcon)
+		if (minimapIcon)
 		{
 			minimapIcon.SetVisibility(visibility);
 		}
@@ -94,7 +94,7 @@ public class TreasureSpot : HawkNetworkBehaviour
 	{
 		PlayerVisibility playerMask = PlayerVisibilityRenderer.GetPlayerMask(playerController);
 		visibility &= ~playerMask;
-		if ((bool)minimapIcon)
+		if (minimapIcon)
 		{
 			minimapIcon.SetVisibility(visibility);
 		}
@@ -103,7 +103,7 @@ public class TreasureSpot : HawkNetworkBehaviour
 	public void ShowAll()
 	{
 		visibility = PlayerVisibility.All;
-		if ((bool)minimapIcon)
+		if (minimapIcon)
 		{
 			minimapIcon.SetVisibility(visibility);
 		}
@@ -112,7 +112,7 @@ public class TreasureSpot : HawkNetworkBehaviour
 	public void HideAll()
 	{
 		visibility = PlayerVisibility.None;
-		if ((bool)minimapIcon)
+		if (minimapIcon)
 		{
 			minimapIcon.SetVisibility(visibility);
 		}
@@ -159,7 +159,7 @@ public class TreasureSpot : HawkNetworkBehaviour
 			return;
 		}
 		Transform playerTransform = playerController.GetPlayerTransform();
-		if ((bool)playerTransform && !(Vector3.Distance(base.transform.position, playerTransform.position) > 8.5f))
+		if (playerTransform && !(Vector3.Distance(base.transform.position, playerTransform.position) > 8.5f))
 		{
 			// Marked dug before spawning so repeated dig RPCs are ignored.
 			bDigged = true;
@@ -201,7 +201,7 @@ public class TreasureSpot : HawkNetworkBehaviour
 	private void OnTreasureSpawned(HawkNetworkBehaviour x, bool bLocal)
 	{
 		TreasureDug treasureDug = x as TreasureDug;
-		if ((bool)treasureDug)
+		if (treasureDug)
 		{
 			SetTreasureDugRewards(treasureDug, dugRewards);
 		}
@@ -224,7 +224,7 @@ public class TreasureSpot : HawkNetworkBehaviour
 		}
 		PlayerController playerController = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(reader.ReadUInt32());
 		// Only the owner of the named player controller may dig with it.
-		if ((bool)playerController && playerController.networkObject.GetOwner() == info.sender)
+		if (playerController && playerController.networkObject.GetOwner() == info.sender)
 		{
 			Dig_Internal(playerController, bLocal: false);
 		}
@@ -272,7 +272,7 @@ public class TreasureSpot : HawkNetworkBehaviour
 		{
 			for (int i = 0; i < dugRewards.Length; i++)
 			{
-				if ((bool)dugRewards[i].dynamicObjectPrefab && (bool)dugRewards[i].dynamicObjectPrefab.gameObject.GetComponent<MuseumArtifact>())
+				if (dugRewards[i].dynamicObjectPrefab && dugRewards[i].dynamicObjectPrefab.gameObject.GetComponent<MuseumArtifact>())
 				{
 					return true;
 				}

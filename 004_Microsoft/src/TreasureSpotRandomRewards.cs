@@ -35,7 +35,7 @@ public class TreasureSpotRandomRewards : MonoBehaviour
 			return;
 		}
 		TreasureSpot treasureSpot = GetComponent<TreasureSpot>();
-		if ((bool)treasureSpot)
+		if (treasureSpot)
 		{
 			treasureSpot.SetRewards(rewards.ToArray());
 		}

@@ -39,15 +39,15 @@ public class UIConstructionRecycleMachine : UIPlayerBasedCanvas
 	protected override void Awake()
 	{
 		base.Awake();
-		if ((bool)buttonGameObject)
+		if (buttonGameObject)
 		{
 			buttonGameObject.SetActive(false);
 		}
-		if ((bool)mouseSpinnerPrompt)
+		if (mouseSpinnerPrompt)
 		{
 			mouseSpinnerPrompt.SetActive(false);
 		}
-		if ((bool)gamepadSpinnerPrompt)
+		if (gamepadSpinnerPrompt)
 		{
 			gamepadSpinnerPrompt.SetActive(false);
 		}
@@ -55,7 +55,7 @@ public class UIConstructionRecycleMachine : UIPlayerBasedCanvas
 
 	public void SetProgressValue(float value)
 	{
-		if ((bool)progressSlider)
+		if (progressSlider)
 		{
 			progressSlider.value = value;
 		}
@@ -64,7 +64,7 @@ public class UIConstructionRecycleMachine : UIPlayerBasedCanvas
 	public void ShowButtonPrompt(string actionName)
 	{
 		buttonActionName = actionName;
-		if ((bool)buttonGameObject)
+		if (buttonGameObject)
 		{
 			buttonGameObject.SetActive(true);
 			UpdateButtonPrompt();
@@ -73,7 +73,7 @@ public class UIConstructionRecycleMachine : UIPlayerBasedCanvas
 
 	public void HideButtonPrompt()
 	{
-		if ((bool)buttonGameObject)
+		if (buttonGameObject)
 		{
 			buttonGameObject.SetActive(false);
 		}
@@ -89,11 +89,11 @@ public class UIConstructionRecycleMachine : UIPlayerBasedCanvas
 	public void HideSpinnerPrompt()
 	{
 		bSpinnerActive = false;
-		if ((bool)mouseSpinnerPrompt)
+		if (mouseSpinnerPrompt)
 		{
 			mouseSpinnerPrompt.SetActive(false);
 		}
-		if ((bool)gamepadSpinnerPrompt)
+		if (gamepadSpinnerPrompt)
 		{
 			gamepadSpinnerPrompt.SetActive(false);
 		}
@@ -111,7 +111,7 @@ public class UIConstructionRecycleMachine : UIPlayerBasedCanvas
 
 	private void UpdateButtonPrompt()
 	{
-		if ((bool)buttonImage && buttonImage.gameObject.activeInHierarchy && !string.IsNullOrEmpty(buttonActionName))
+		if (buttonImage && buttonImage.gameObject.activeInHierarchy && !string.IsNullOrEmpty(buttonActionName))
 		{
 			buttonImage.sprite = InputGlyphs.GetGlyph(GetRewiredPlayer(), buttonActionName);
 		}
@@ -128,26 +128,26 @@ public class UIConstructionRecycleMachine : UIPlayerBasedCanvas
 		// the mouse prompt.
 		if (activeControllerType == ControllerType.Joystick || activeControllerType == ControllerType.Custom)
 		{
-			if ((bool)mouseSpinnerPrompt)
+			if (mouseSpinnerPrompt)
 			{
 				mouseSpinnerPrompt.SetActive(false);
 			}
-			if ((bool)gamepadSpinnerPrompt)
+			if (gamepadSpinnerPrompt)
 			{
 				gamepadSpinnerPrompt.SetActive(true);
 			}
-			if ((bool)gamepadSpinnerImage && gamepadSpinnerImage.gameObject.activeInHierarchy && !string.IsNullOrEmpty(spinnerActionName))
+			if (gamepadSpinnerImage && gamepadSpinnerImage.gameObject.activeInHierarchy && !string.IsNullOrEmpty(spinnerActionName))
 			{
 				gamepadSpinnerImage.sprite = InputGlyphs.GetGlyph(GetRewiredPlayer(), spinnerActionName);
 			}
 		}
 		else
 		{
-			if ((bool)mouseSpinnerPrompt)
+			if (mouseSpinnerPrompt)
 			{
 				mouseSpinnerPrompt.SetActive(true);
 			}
-			if ((bool)gamepadSpinnerPrompt)
+			if (gamepadSpinnerPrompt)
 			{
 				gamepadSpinnerPrompt.SetActive(false);
 			}
@@ -156,7 +156,7 @@ public class UIConstructionRecycleMachine : UIPlayerBasedCanvas
 
 	public bool IsShowingButtonPrompt()
 	{
-		return (bool)buttonGameObject && buttonGameObject.activeInHierarchy;
+		return buttonGameObject && buttonGameObject.activeInHierarchy;
 	}
 
 	public bool IsShowingSpinnerPrompt()

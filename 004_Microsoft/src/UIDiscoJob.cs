@@ -14,7 +14,7 @@ public class UIDiscoJob : UIPlayerBasedCanvas
 
 	public void SetDiscoSuccessValue(float value)
 	{
-		if ((bool)slider)
+		if (slider)
 		{
 			slider.value = value;
 		}
@@ -22,7 +22,7 @@ public class UIDiscoJob : UIPlayerBasedCanvas
 
 	public void TriggerWrongMove()
 	{
-		if ((bool)animator)
+		if (animator)
 		{
 			// The trigger and bool names must match the parameters in the Animator controller.
 			animator.SetTrigger("tWrongMove");
@@ -31,7 +31,7 @@ public class UIDiscoJob : UIPlayerBasedCanvas
 
 	public void SetDoingWell(bool bDoingWell)
 	{
-		if ((bool)animator)
+		if (animator)
 		{
 			animator.SetBool("bDoingWell", bDoingWell);
 		}

@@ -28,15 +28,15 @@ public class UIJobInfoElementTreasure : UIJobInfoElement
 	protected override void Awake()
 	{
 		base.Awake();
-		if ((bool)easyButton)
+		if (easyButton)
 		{
 			easyButton.onClick.AddListener(OnEasyButtonClicked);
 		}
-		if ((bool)midButton)
+		if (midButton)
 		{
 			midButton.onClick.AddListener(OnMidButtonClicked);
 		}
-		if ((bool)hardButton)
+		if (hardButton)
 		{
 			hardButton.onClick.AddListener(OnHardButtonClicked);
 		}
@@ -56,7 +56,7 @@ public class UIJobInfoElementTreasure : UIJobInfoElement
 	{
 		// Direct cast assumes this element is only shown for a TreasureJobDispensor; a missing
 		// settings entry leaves the old text in place.
-		if ((bool)textMesh && ((TreasureJobDispensor)base.jobDispensor).GetTreasureSettings(difficulty) is TreasureDifficultySettings treasureDifficultySettings)
+		if (textMesh && ((TreasureJobDispensor)base.jobDispensor).GetTreasureSettings(difficulty) is TreasureDifficultySettings treasureDifficultySettings)
 		{
 			// A cost of zero reads "Free"; any other cost shows as "$" plus the number, e.g. 250
 			// becomes "$250".
@@ -75,7 +75,7 @@ public class UIJobInfoElementTreasure : UIJobInfoElement
 	{
 		// The affordability check here is client side; the request still goes through the
 		// dispenser, and a failed check only shows a prompt.
-		if (base.jobDispensor is TreasureJobDispensor treasureJobDispensor && (bool)treasureJobDispensor)
+		if (base.jobDispensor is TreasureJobDispensor treasureJobDispensor && treasureJobDispensor)
 		{
 			if (treasureJobDispensor.CanAfford(base.playerController, TreasureDifficulty.Easy))
 			{
@@ -93,7 +93,7 @@ public class UIJobInfoElementTreasure : UIJobInfoElement
 	/// </summary>
 	private void OnMidButtonClicked()
 	{
-		if (base.jobDispensor is TreasureJobDispensor treasureJobDispensor && (bool)treasureJobDispensor)
+		if (base.jobDispensor is TreasureJobDispensor treasureJobDispensor && treasureJobDispensor)
 		{
 			if (treasureJobDispensor.CanAfford(base.playerController, TreasureDifficulty.Medium))
 			{
@@ -111,7 +111,7 @@ public class UIJobInfoElementTreasure : UIJobInfoElement
 	/// </summary>
 	private void OnHardButtonClicked()
 	{
-		if (base.jobDispensor is TreasureJobDispensor treasureJobDispensor && (bool)treasureJobDispensor)
+		if (base.jobDispensor is TreasureJobDispensor treasureJobDispensor && treasureJobDispensor)
 		{
 			if (treasureJobDispensor.CanAfford(base.playerController, TreasureDifficulty.Hard))
 			{

@@ -22,11 +22,11 @@ public class UIJobRequestQuit : UIPlayerBasedElement
 	protected override void Awake()
 	{
 		base.Awake();
-		if ((bool)yesButton)
+		if (yesButton)
 		{
 			yesButton.onClick.AddListener(OnYesButtonClicked);
 		}
-		if ((bool)noButton)
+		if (noButton)
 		{
 			noButton.onClick.AddListener(OnNoButtonClicked);
 		}
@@ -60,7 +60,7 @@ public class UIJobRequestQuit : UIPlayerBasedElement
 		// Hides first so gameplay input is back on before the callback runs, then clears the
 		// button's selected look.
 		Hide();
-		if ((bool)yesButton)
+		if (yesButton)
 		{
 			yesButton.OnDeselect(new BaseEventData(EventSystem.current));
 		}
@@ -70,7 +70,7 @@ public class UIJobRequestQuit : UIPlayerBasedElement
 	private void OnNoButtonClicked()
 	{
 		Hide();
-		if ((bool)noButton)
+		if (noButton)
 		{
 			noButton.OnDeselect(new BaseEventData(EventSystem.current));
 		}

@@ -24,7 +24,7 @@ public class UIMainMenuArcadeCanvas : UICanvas
 	protected override void Awake()
 	{
 		base.Awake();
-		if ((bool)onlyFriendsButton)
+		if (onlyFriendsButton)
 		{
 			((UnityEvent)onlyFriendsButton.onClick).AddListener((UnityAction)OnOnlyFriendsButtonClicked);
 		}
@@ -47,7 +47,7 @@ public class UIMainMenuArcadeCanvas : UICanvas
 	private void OnOnlyFriendsCheckboxUpdated()
 	{
 		SaveOptionsData optionsData = SaveGameManager.Instance.GetOptionsData();
-		if (optionsData != null && (bool)onlyFriendsImage)
+		if (optionsData != null && onlyFriendsImage)
 		{
 			if (optionsData.bOnlyFriends)
 			{
@@ -76,7 +76,7 @@ public class UIMainMenuArcadeCanvas : UICanvas
 		// exists at that point.
 		UnitySingleton<UISaveSystemCanvas>.Instance.PlaySlotSelectionSystem(delegate
 		{
-			if ((bool)UnitySingleton<GameInstance>.Instance)
+			if (UnitySingleton<GameInstance>.Instance)
 			{
 				UnitySingleton<GameInstance>.Instance.Play(false, LoadScene.Arcade_Lobby, WobblyNetworkFilter.Arcade);
 			}
@@ -86,7 +86,7 @@ public class UIMainMenuArcadeCanvas : UICanvas
 	public void OnBackButtonClicked()
 	{
 		MainMenuCamera mainMenuCamera = Object.FindObjectOfType<MainMenuCamera>();
-		if ((bool)mainMenuCamera)
+		if (mainMenuCamera)
 		{
 			mainMenuCamera.GoToMain();
 		}
@@ -96,7 +96,7 @@ public class UIMainMenuArcadeCanvas : UICanvas
 	{
 		UnitySingleton<UISaveSystemCanvas>.Instance.PlaySlotSelectionSystem(delegate
 		{
-			if ((bool)UnitySingleton<GameInstance>.Instance)
+			if (UnitySingleton<GameInstance>.Instance)
 			{
 				UnitySingleton<GameInstance>.Instance.Play(true, LoadScene.Arcade_Lobby, WobblyNetworkFilter.Arcade);
 			}
@@ -110,7 +110,7 @@ public class UIMainMenuArcadeCanvas : UICanvas
 		UnitySingleton<UISaveSystemCanvas>.Instance.PlaySlotSelectionSystem_HostOwnIfTutorial(delegate
 		{
 			LobbySelectCanvas lobbySelectCanvas = Object.FindObjectOfType<LobbySelectCanvas>(true);
-			if ((bool)lobbySelectCanvas)
+			if (lobbySelectCanvas)
 			{
 				lobbySelectCanvas.Show(this, WobblyNetworkFilter.Arcade);
 			}

@@ -39,7 +39,7 @@ public class UIMainMenuCanvas : UICanvas
 
 	public void ShowMainMenu()
 	{
-		if ((bool)uIMainMenu)
+		if (uIMainMenu)
 		{
 			uIMainMenu.Show();
 		}
@@ -47,7 +47,7 @@ public class UIMainMenuCanvas : UICanvas
 
 	public void HideMainMenu()
 	{
-		if ((bool)uIMainMenu)
+		if (uIMainMenu)
 		{
 			uIMainMenu.Hide();
 		}

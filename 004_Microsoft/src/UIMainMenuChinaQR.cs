@@ -31,7 +31,7 @@ internal class MainMenuChinaQRDataImage
 		if (!bLoadTriggered && !bShow)
 		{
 			bShow = true;
-			if ((bool)image)
+			if (image)
 			{
 				image.enabled = false;
 			}
@@ -49,7 +49,7 @@ internal class MainMenuChinaQRDataImage
 						Addressables.Release(handle);
 						handle = default(AsyncOperationHandle<Sprite>);
 					}
-					else if ((bool)image)
+					else if (image)
 					{
 						image.sprite = x.Result;
 						image.enabled = true;
@@ -61,7 +61,7 @@ internal class MainMenuChinaQRDataImage
 
 	public void Hide()
 	{
-		if ((bool)image)
+		if (image)
 		{
 			image.enabled = false;
 			image.sprite = null;

@@ -23,7 +23,7 @@ public class UIMainMenuElement : UIElement
 	public MainMenuCamera GetMainMenuCamera()
 	{
 		MainMenuCamera result = null;
-		if ((bool)mainMenuCanvas)
+		if (mainMenuCanvas)
 		{
 			result = mainMenuCanvas.GetMainMenuCamera();
 		}

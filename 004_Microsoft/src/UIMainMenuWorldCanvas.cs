@@ -20,7 +20,7 @@ public class UIMainMenuWorldCanvas : UICanvas
 	protected override void Awake()
 	{
 		base.Awake();
-		if ((bool)onlyFriendsButton)
+		if (onlyFriendsButton)
 		{
 			((UnityEvent)onlyFriendsButton.onClick).AddListener((UnityAction)OnOnlyFriendsButtonClicked);
 		}
@@ -39,7 +39,7 @@ public class UIMainMenuWorldCanvas : UICanvas
 	private void OnOnlyFriendsCheckboxUpdated()
 	{
 		SaveOptionsData optionsData = SaveGameManager.Instance.GetOptionsData();
-		if (optionsData != null && (bool)onlyFriendsImage)
+		if (optionsData != null && onlyFriendsImage)
 		{
 			if (optionsData.bOnlyFriends)
 			{
@@ -62,7 +62,7 @@ public class UIMainMenuWorldCanvas : UICanvas
 	{
 		UnitySingleton<UISaveSystemCanvas>.Instance.PlaySlotSelectionSystem(delegate
 		{
-			if ((bool)UnitySingleton<GameInstance>.Instance)
+			if (UnitySingleton<GameInstance>.Instance)
 			{
 				UnitySingleton<GameInstance>.Instance.Play(false, LoadScene.WobblyIsland, WobblyNetworkFilter.Game, true);
 			}
@@ -73,7 +73,7 @@ public class UIMainMenuWorldCanvas : UICanvas
 	{
 		UnitySingleton<UISaveSystemCanvas>.Instance.PlaySlotSelectionSystem_HostOwnIfTutorial(delegate
 		{
-			if ((bool)UnitySingleton<GameInstance>.Instance)
+			if (UnitySingleton<GameInstance>.Instance)
 			{
 				UnitySingleton<GameInstance>.Instance.Play(false, LoadScene.WobblyIsland, WobblyNetworkFilter.Game);
 			}
@@ -83,7 +83,7 @@ public class UIMainMenuWorldCanvas : UICanvas
 	public void OnBackButtonClicked()
 	{
 		MainMenuCamera mainMenuCamera = Object.FindObjectOfType<MainMenuCamera>();
-		if ((bool)mainMenuCamera)
+		if (mainMenuCamera)
 		{
 			mainMenuCamera.GoToMain();
 		}
@@ -93,7 +93,7 @@ public class UIMainMenuWorldCanvas : UICanvas
 	{
 		UnitySingleton<UISaveSystemCanvas>.Instance.PlaySlotSelectionSystem_HostOwnIfTutorial(delegate
 		{
-			if ((bool)UnitySingleton<GameInstance>.Instance)
+			if (UnitySingleton<GameInstance>.Instance)
 			{
 				UnitySingleton<GameInstance>.Instance.Play(true, LoadScene.WobblyIsland, WobblyNetworkFilter.Game);
 			}
@@ -105,7 +105,7 @@ public class UIMainMenuWorldCanvas : UICanvas
 		UnitySingleton<UISaveSystemCanvas>.Instance.PlaySlotSelectionSystem_HostOwnIfTutorial(delegate
 		{
 			LobbySelectCanvas lobbySelectCanvas = Object.FindObjectOfType<LobbySelectCanvas>(true);
-			if ((bool)lobbySelectCanvas)
+			if (lobbySelectCanvas)
 			{
 				lobbySelectCanvas.Show(this, WobblyNetworkFilter.Game);
 			}

@@ -24,7 +24,7 @@ public class UIMissionCanvas : UICanvas
 		if (handle.Status == AsyncOperationStatus.Succeeded)
 		{
 			UIMissionCutscenePages cutscene = handle.Result.GetComponent<UIMissionCutscenePages>();
-			if ((bool)cutscene)
+			if (cutscene)
 			{
 				cutscene.Show();
 				// The null check covers the cutscene being destroyed while it is still showing.

@@ -17,7 +17,7 @@ public class UIMissionCutscenePage : UIElement
 	/// </summary>
 	public void Next()
 	{
-		if ((bool)animator)
+		if (animator)
 		{
 			animator.SetTrigger("tNext");
 		}

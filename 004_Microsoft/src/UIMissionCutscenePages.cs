@@ -34,7 +34,7 @@ public class UIMissionCutscenePages : UIElement
 	protected override void OnEnable()
 	{
 		base.OnEnable();
-		if ((bool)alphaFader)
+		if (alphaFader)
 		{
 			alphaFader.onAlphaFadeFinished += OnAlphaFadeFinished;
 		}
@@ -43,7 +43,7 @@ public class UIMissionCutscenePages : UIElement
 	protected override void OnDisable()
 	{
 		base.OnDisable();
-		if ((bool)alphaFader)
+		if (alphaFader)
 		{
 			alphaFader.onAlphaFadeFinished -= OnAlphaFadeFinished;
 		}
@@ -79,7 +79,7 @@ public class UIMissionCutscenePages : UIElement
 		{
 			return;
 		}
-		if ((bool)promptText)
+		if (promptText)
 		{
 			TMP_SpriteAsset spriteAsset;
 			// The prompt is rebuilt every frame so the glyphs follow the device the player is
@@ -92,14 +92,14 @@ public class UIMissionCutscenePages : UIElement
 			return;
 		}
 		UIMissionCutscenePage uIMissionCutscenePage = pages[currentPageIndex];
-		if ((bool)uIMissionCutscenePage)
+		if (uIMissionCutscenePage)
 		{
 			currentPageIndex++;
 			// On the last page the page is not hidden; the fade covers it and the sound is cued,
 			// then released.
 			if (pages.Length <= currentPageIndex)
 			{
-				if ((bool)alphaFader && !alphaFader.IsRunning())
+				if (alphaFader && !alphaFader.IsRunning())
 				{
 					alphaFader.SetAlphaFadeState(UIImageAlphaFade.UIImageAlphaFadeState.ToFullAlpha);
 				}
@@ -133,7 +133,7 @@ public class UIMissionCutscenePages : UIElement
 			eventInstance = RuntimeManager.CreateInstance(soundEvent);
 			eventInstance.start();
 		}
-		if ((bool)alphaFader)
+		if (alphaFader)
 		{
 			alphaFader.SetAlphaFadeState(UIImageAlphaFade.UIImageAlphaFadeState.ToNoAlpha);
 		}

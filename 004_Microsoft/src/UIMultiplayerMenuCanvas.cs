@@ -34,15 +34,15 @@ public class UIMultiplayerMenuCanvas : UICanvas
 	protected override void Awake()
 	{
 		base.Awake();
-		if ((bool)backButton)
+		if (backButton)
 		{
 			((UnityEvent)backButton.onClick).AddListener((UnityAction)OnBackButtonClicked);
 		}
-		if ((bool)friendsOnlyButton)
+		if (friendsOnlyButton)
 		{
 			friendsOnlyButton.onCheckboxUpdated += OnFriendsOnlyUpdated;
 		}
-		if ((bool)inviteButton)
+		if (inviteButton)
 		{
 			((UnityEvent)inviteButton.onClick).AddListener((UnityAction)OnInviteButtonClicked);
 		}
@@ -51,13 +51,13 @@ public class UIMultiplayerMenuCanvas : UICanvas
 			UIMultiplayerMenuPlayerButton[] array = playerButtons;
 			foreach (UIMultiplayerMenuPlayerButton uIMultiplayerMenuPlayerButton in array)
 			{
-				if ((bool)uIMultiplayerMenuPlayerButton)
+				if (uIMultiplayerMenuPlayerButton)
 				{
 					uIMultiplayerMenuPlayerButton.onPlayerButtonClicked += OnPlayerButtonClicked;
 				}
 			}
 		}
-		if ((bool)playerMenu)
+		if (playerMenu)
 		{
 			// Both menus start hidden so nothing shows until Show(previousShowing) is called.
 			playerMenu.ForceHide();
@@ -100,7 +100,7 @@ public class UIMultiplayerMenuCanvas : UICanvas
 		{
 			PlayerController playerController = playerControllers[i];
 			UIMultiplayerMenuPlayerButton uIMultiplayerMenuPlayerButton = playerButtons[i];
-			if ((bool)uIMultiplayerMenuPlayerButton && (bool)playerController)
+			if (uIMultiplayerMenuPlayerButton && playerController)
 			{
 				uIMultiplayerMenuPlayerButton.Set(playerController);
 			}
@@ -108,7 +108,7 @@ public class UIMultiplayerMenuCanvas : UICanvas
 		for (; i < playerButtons.Length; i++)
 		{
 			UIMultiplayerMenuPlayerButton uIMultiplayerMenuPlayerButton2 = playerButtons[i];
-			if ((bool)uIMultiplayerMenuPlayerButton2)
+			if (uIMultiplayerMenuPlayerButton2)
 			{
 				uIMultiplayerMenuPlayerButton2.Set(null);
 			}
@@ -119,14 +119,14 @@ public class UIMultiplayerMenuCanvas : UICanvas
 		int num2 = ((playerButtons.Length <= maxPlayers) ? playerButtons.Length : maxPlayers);
 		for (int j = 0; j < num2; j++)
 		{
-			if ((bool)playerButtons[j])
+			if (playerButtons[j])
 			{
 				playerButtons[j].gameObject.SetActive(value: true);
 			}
 		}
 		for (int k = num2; k < playerButtons.Length; k++)
 		{
-			if ((bool)playerButtons[k])
+			if (playerButtons[k])
 			{
 				playerButtons[k].gameObject.SetActive(value: false);
 			}
@@ -139,13 +139,13 @@ public class UIMultiplayerMenuCanvas : UICanvas
 	public void Show(UIElement previousShowing)
 	{
 		this.previousShowing = previousShowing;
-		if ((bool)previousShowing)
+		if (previousShowing)
 		{
 			previousShowing.Hide();
 		}
 		UpdateButtons();
 		bool flag = HawkNetworkManager.DefaultInstance.IsServer();
-		if ((bool)friendsOnlyButton)
+		if (friendsOnlyButton)
 		{
 			SaveOptionsData optionsData = SaveGameManager.Instance.GetOptionsData();
 			if (optionsData != null)
@@ -153,7 +153,7 @@ public class UIMultiplayerMenuCanvas : UICanvas
 				friendsOnlyButton.SetChecked(optionsData.bOnlyFriends);
 			}
 		}
-		if ((bool)friendsOnlyTransform)
+		if (friendsOnlyTransform)
 		{
 			// The friends-only option is shown only to the server.
 			friendsOnlyTransform.gameObject.SetActive(flag);
@@ -180,11 +180,11 @@ public class UIMultiplayerMenuCanvas : UICanvas
 	{
 		base.Hide();
 		ResumeInput();
-		if ((bool)playerMenu)
+		if (playerMenu)
 		{
 			playerMenu.Hide();
 		}
-		if ((bool)previousShowing)
+		if (previousShowing)
 		{
 			previousShowing.Show();
 		}
@@ -214,7 +214,7 @@ public class UIMultiplayerMenuCanvas : UICanvas
 	private void OnPlayerButtonClicked(PlayerController playerController)
 	{
 		// Opens the player menu only for a networked player who has a character.
-		if ((bool)playerController && playerController.networkObject != null && (bool)playerMenu && (bool)playerController.GetPlayerCharacter())
+		if (playerController && playerController.networkObject != null && playerMenu && playerController.GetPlayerCharacter())
 		{
 			SetFirstSelected();
 			playerMenu.Show(playerController);

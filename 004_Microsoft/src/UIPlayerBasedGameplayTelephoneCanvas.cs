@@ -21,16 +21,16 @@ public class UIPlayerBasedGameplayTelephoneCanvas : UIPlayerBasedCanvas
         // The canvas is shown before choosing what gets selected, so the selection step runs on an
         // active canvas.
         Show();
-        if ((bool)vehicleDisplay)
+        if (vehicleDisplay)
         {
             if (vehicleDisplay.HasVehicles())
             {
-                if ((bool)selectionTransform)
+                if (selectionTransform)
                 {
                     selectionTransform.gameObject.SetActive(value: true);
                 }
 
-                if ((bool)noVehiclesText)
+                if (noVehiclesText)
                 {
                     noVehiclesText.gameObject.SetActive(value: false);
                 }
@@ -42,17 +42,17 @@ public class UIPlayerBasedGameplayTelephoneCanvas : UIPlayerBasedCanvas
                 return;
             }
 
-            if ((bool)selectionTransform)
+            if (selectionTransform)
             {
                 selectionTransform.gameObject.SetActive(value: false);
             }
 
-            if ((bool)noVehiclesText)
+            if (noVehiclesText)
             {
                 noVehiclesText.gameObject.SetActive(value: true);
             }
 
-            if ((bool)cancelButton)
+            if (cancelButton)
             {
                 SetSelected(cancelButton.gameObject);
             }
@@ -64,11 +64,11 @@ public class UIPlayerBasedGameplayTelephoneCanvas : UIPlayerBasedCanvas
         base.Show();
         SetCursorVisible(bVisible: true);
         SetGameplayInputEnabled(bEnabled: false);
-        if ((bool)playerController)
+        if (playerController)
         {
             playerController.SetMinimapVisible(bVisible: false);
             PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
-            if ((bool)playerControllerInputHint)
+            if (playerControllerInputHint)
             {
                 playerControllerInputHint.HideInputHints(this);
             }
@@ -80,11 +80,11 @@ public class UIPlayerBasedGameplayTelephoneCanvas : UIPlayerBasedCanvas
         base.Hide();
         SetCursorVisible(bVisible: false);
         SetGameplayInputEnabled(bEnabled: true);
-        if ((bool)playerController)
+        if (playerController)
         {
             playerController.SetMinimapVisible(bVisible: true);
             PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
-            if ((bool)playerControllerInputHint)
+            if (playerControllerInputHint)
             {
                 playerControllerInputHint.ShowInputHints(this);
             }
@@ -94,7 +94,7 @@ public class UIPlayerBasedGameplayTelephoneCanvas : UIPlayerBasedCanvas
     public void Apply()
     {
         // The null-conditional is a plain reference check. A destroyed but still assigned Unity
-        // object gets through it, unlike the (bool) checks used elsewhere.
+        // object gets through it, unlike the bool checks used elsewhere.
         vehicleDisplay?.Apply();
     }
 

@@ -34,7 +34,7 @@ public class UIPlayerBasedJobCanvas : UIPlayerBasedCanvas
 	{
 		// A missing reference is skipped silently, so every entry point here is a no-op when the
 		// panel is not assigned.
-		if ((bool)uIJobInfo)
+		if (uIJobInfo)
 		{
 			uIJobInfo.Show();
 			uIJobInfo.ShowJobInfo(jobDispensor, acceptJobAction, declineJobAction);
@@ -43,7 +43,7 @@ public class UIPlayerBasedJobCanvas : UIPlayerBasedCanvas
 
 	public void HideJobInfoUI()
 	{
-		if ((bool)uIJobInfo)
+		if (uIJobInfo)
 		{
 			uIJobInfo.HideJobInfo();
 		}
@@ -51,7 +51,7 @@ public class UIPlayerBasedJobCanvas : UIPlayerBasedCanvas
 
 	public void ShowJobRequestQuit(System.Action<PlayerController> onYesClicked, System.Action<PlayerController> onNoClicked)
 	{
-		if ((bool)uIJobRequestQuit)
+		if (uIJobRequestQuit)
 		{
 			uIJobRequestQuit.Show(onYesClicked, onNoClicked);
 		}
@@ -59,7 +59,7 @@ public class UIPlayerBasedJobCanvas : UIPlayerBasedCanvas
 
 	public void HideJobRequestQuit()
 	{
-		if ((bool)uIJobRequestQuit)
+		if (uIJobRequestQuit)
 		{
 			uIJobRequestQuit.Hide();
 		}

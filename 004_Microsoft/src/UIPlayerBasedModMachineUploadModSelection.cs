@@ -38,11 +38,11 @@ public class UIPlayerBasedModMachineUploadModSelection : UIElement
 			this.selection = selection;
 			// Clamped so an out-of-range starting index still shows a valid entry.
 			this.currentIndex = Mathf.Clamp(currentIndex, 0, selection.Length - 1);
-			if ((bool)titleText)
+			if (titleText)
 			{
 				titleText.text = title;
 			}
-			if ((bool)selectionText)
+			if (selectionText)
 			{
 				selectionText.text = selection[this.currentIndex];
 			}
@@ -73,7 +73,7 @@ public class UIPlayerBasedModMachineUploadModSelection : UIElement
 
 	private void OnChanged()
 	{
-		if ((bool)selectionText)
+		if (selectionText)
 		{
 			selectionText.text = selection[currentIndex];
 		}

@@ -24,7 +24,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineMapSelect : UIPlayerBasedEleme
 	protected override void Awake()
 	{
 		base.Awake();
-		if ((bool)backButton)
+		if (backButton)
 		{
 			backButton.onClick.AddListener(OnBackButtonClicked);
 		}
@@ -54,7 +54,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineMapSelect : UIPlayerBasedEleme
 				// Instantiated with worldPositionStays false so the card takes the grid's layout
 				// instead of the prefab's world position.
 				UIPlayerBasedOfficalModeArcadeMachineMapSelectOption uIPlayerBasedOfficalModeArcadeMachineMapSelectOption = Object.Instantiate(selectOptionPrefab, content, false);
-				if ((bool)uIPlayerBasedOfficalModeArcadeMachineMapSelectOption)
+				if (uIPlayerBasedOfficalModeArcadeMachineMapSelectOption)
 				{
 					uIPlayerBasedOfficalModeArcadeMachineMapSelectOption.Set(sceneData.GetMapDisplayName(), sceneData.GetPreviewTextureReference());
 					// The lambda captures the per-iteration sceneData, so each card reports its
@@ -70,7 +70,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineMapSelect : UIPlayerBasedEleme
 		// Explicit navigation is wired only when the content uses a GridLayoutGroup, and
 		// constraintCount is taken as the column count.
 		GridLayoutGroup component = content.GetComponent<GridLayoutGroup>();
-		if ((bool)component)
+		if (component)
 		{
 			int constraintCount = component.constraintCount;
 			for (int j = 0; j < selectOptions.Count; j++)
@@ -107,7 +107,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineMapSelect : UIPlayerBasedEleme
 				{
 					button5 = backButton;
 				}
-				if ((bool)button)
+				if (button)
 				{
 					Navigation navigation = button.navigation;
 					navigation.mode = Navigation.Mode.Explicit;
@@ -119,7 +119,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineMapSelect : UIPlayerBasedEleme
 				}
 			}
 		}
-		if ((bool)backButton)
+		if (backButton)
 		{
 			Navigation navigation2 = backButton.navigation;
 			navigation2.mode = Navigation.Mode.Explicit;
@@ -133,11 +133,11 @@ public class UIPlayerBasedOfficalModeArcadeMachineMapSelect : UIPlayerBasedEleme
 		}
 		// Focus starts on the first card, or on the back button when there are no cards.
 		UIPlayerBasedOfficalModeArcadeMachineMapSelectOption option = GetOption(0);
-		if ((bool)option && (bool)option.GetButton())
+		if (option && option.GetButton())
 		{
 			SetFirstSelected(option.GetButton().gameObject, bForceSelected: true);
 		}
-		else if ((bool)backButton)
+		else if (backButton)
 		{
 			SetFirstSelected(backButton.gameObject, bForceSelected: true);
 		}
@@ -163,7 +163,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineMapSelect : UIPlayerBasedEleme
 
 	private void OnMapSelected(ArcadeOfficalModeSceneData sceneData)
 	{
-		if ((bool)officalModeCanvas)
+		if (officalModeCanvas)
 		{
 			officalModeCanvas.SetSelectedMap(sceneData);
 		}
@@ -176,7 +176,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineMapSelect : UIPlayerBasedEleme
 	private void ReturnBack()
 	{
 		Hide();
-		if ((bool)officalModeCanvas)
+		if (officalModeCanvas)
 		{
 			officalModeCanvas.Hide();
 			officalModeCanvas.Show();

@@ -24,7 +24,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineMapSelectOption : MonoBehaviou
 
 	private void Awake()
 	{
-		if ((bool)button)
+		if (button)
 		{
 			button.onClick.AddListener(OnButtonPressed);
 		}
@@ -71,7 +71,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineMapSelectOption : MonoBehaviou
 		{
 			Debug.LogError("Texture is null");
 		}
-		else if ((bool)mapImage)
+		else if (mapImage)
 		{
 			mapImage.texture = texture;
 		}
@@ -79,7 +79,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineMapSelectOption : MonoBehaviou
 
 	private void SetMapTitleText(string text)
 	{
-		if ((bool)mapTitle)
+		if (mapTitle)
 		{
 			mapTitle.text = text;
 		}

@@ -23,7 +23,7 @@ public abstract class UIPlayerBasedOfficalModeArcadeMachineSetting : UIElement
 	/// </summary>
 	public void SetSettingValue(object value)
 	{
-		if ((bool)machineSettings)
+		if (machineSettings)
 		{
 			machineSettings.SetSetting(setting, value);
 		}

@@ -29,7 +29,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettingSelection : UIPlayerBas
 	protected override void Awake()
 	{
 		base.Awake();
-		if ((bool)buttonSelection)
+		if (buttonSelection)
 		{
 			buttonSelection.onLeftButtonClicked += OnLeftButtonClicked;
 			buttonSelection.onRightButtonClicked += OnRightButtonClicked;
@@ -77,7 +77,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettingSelection : UIPlayerBas
 			// Any odd sum maps to 1, so stepping from 0 by -1 gives -1 % 2 == -1, which is
 			// nonzero, and becomes 1.
 			currentIndex = ((currentIndex % 2 != 0) ? 1 : 0);
-			if ((bool)itemText)
+			if (itemText)
 			{
 				if (currentIndex == 1)
 				{
@@ -105,7 +105,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettingSelection : UIPlayerBas
 			}
 			// Wraps past the end: with 4 values, 4 becomes 0. An empty value list throws here.
 			currentIndex %= values.Length;
-			if ((bool)itemText)
+			if (itemText)
 			{
 				itemText.text = values[currentIndex].GetLocalizedString();
 			}
@@ -115,7 +115,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettingSelection : UIPlayerBas
 	public override void AssignSetting(UIPlayerBasedOfficalModeArcadeMachineSettings machineSettings, ArcadeGamemodeSettingsData setting)
 	{
 		base.AssignSetting(machineSettings, setting);
-		if ((bool)titleText)
+		if (titleText)
 		{
 			titleText.text = setting.GetDisplayName();
 		}

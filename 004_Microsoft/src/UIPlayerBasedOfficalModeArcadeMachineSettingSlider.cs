@@ -22,7 +22,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettingSlider : UIPlayerBasedO
 	protected override void Awake()
 	{
 		base.Awake();
-		if ((bool)slider)
+		if (slider)
 		{
 			slider.onValueChanged.AddListener(OnValueChanged);
 		}
@@ -31,7 +31,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettingSlider : UIPlayerBasedO
 	public override void AssignSetting(UIPlayerBasedOfficalModeArcadeMachineSettings machineSettings, ArcadeGamemodeSettingsData setting)
 	{
 		base.AssignSetting(machineSettings, setting);
-		if ((bool)titleText)
+		if (titleText)
 		{
 			titleText.text = setting.GetDisplayName();
 		}
@@ -44,7 +44,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettingSlider : UIPlayerBasedO
 			slider.wholeNumbers = true;
 			slider.minValue = arcadeGamemodeSettingsIntData.GetMinValue();
 			slider.maxValue = arcadeGamemodeSettingsIntData.GetMaxValue();
-			if ((bool)uISlider)
+			if (uISlider)
 			{
 				// Speed is a fifth of the range, so a range of 0 to 100 gives 20.
 				uISlider.SetSliderSpeed((arcadeGamemodeSettingsIntData.GetMaxValue() - arcadeGamemodeSettingsIntData.GetMinValue()) / 5f);
@@ -59,7 +59,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettingSlider : UIPlayerBasedO
 			slider.wholeNumbers = false;
 			slider.minValue = arcadeGamemodeSettingsFloatData.GetMinValue();
 			slider.maxValue = arcadeGamemodeSettingsFloatData.GetMaxValue();
-			if ((bool)uISlider)
+			if (uISlider)
 			{
 				uISlider.SetSliderSpeed((arcadeGamemodeSettingsFloatData.GetMaxValue() - arcadeGamemodeSettingsFloatData.GetMinValue()) / 5f);
 			}
@@ -73,12 +73,12 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettingSlider : UIPlayerBasedO
 	{
 		if (setting is ArcadeGamemodeSettingsIntData)
 		{
-			if ((bool)numberText)
+			if (numberText)
 			{
 				numberText.text = ((int)value).ToString();
 			}
 		}
-		else if ((bool)numberText)
+		else if (numberText)
 		{
 			numberText.text = $"{value:0.00}";
 		}
@@ -86,7 +86,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettingSlider : UIPlayerBasedO
 
 	public override void Apply()
 	{
-		if ((bool)machineSettings)
+		if (machineSettings)
 		{
 			if (setting is ArcadeGamemodeSettingsIntData)
 			{

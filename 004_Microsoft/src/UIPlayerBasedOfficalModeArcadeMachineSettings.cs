@@ -36,15 +36,15 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettings : UIPlayerBasedElemen
 	protected override void Awake()
 	{
 		base.Awake();
-		if ((bool)applyButton)
+		if (applyButton)
 		{
 			applyButton.onClick.AddListener(OnApplyButtonPressed);
 		}
-		if ((bool)defaultButton)
+		if (defaultButton)
 		{
 			defaultButton.onClick.AddListener(OnDefaultButtonPressed);
 		}
-		if ((bool)cancelButton)
+		if (cancelButton)
 		{
 			cancelButton.onClick.AddListener(OnCancelButtonPressed);
 		}
@@ -86,7 +86,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettings : UIPlayerBasedElemen
 			this.currentMap = currentMap;
 			modifiedSettings.Clear();
 			ArcadeLobbyInfoInstance lobbyInstance = UnitySingleton<ArcadeInstance>.Instance.GetLobbyInstance();
-			if ((bool)lobbyInstance)
+			if (lobbyInstance)
 			{
 				ArcadeActiveModeInfo activeModeInfo = lobbyInstance.GetActiveModeInfo();
 				// Current overrides are loaded only when this map and mode are the ones active in
@@ -94,7 +94,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettings : UIPlayerBasedElemen
 				if (activeModeInfo != null && activeModeInfo.sceneData == currentMap)
 				{
 					ArcadeGamemodeSettingsManager instance = UnitySingleton<ArcadeGamemodeSettingsManager>.Instance;
-					if ((bool)instance && instance.GetMode() == modeData)
+					if (instance && instance.GetMode() == modeData)
 					{
 						instance.GetModifiedSettings(modifiedSettings);
 					}
@@ -124,14 +124,14 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettings : UIPlayerBasedElemen
 			return;
 		}
 		ArcadeGamemodeSettings settings = currentMap.GetSettings();
-		if ((bool)settings)
+		if (settings)
 		{
 			ArcadeGamemodeSettingsData[] settings2 = settings.GetSettings();
 			if (settings2 != null)
 			{
 				for (int i = 0; i < settings2.Length; i++)
 				{
-					if ((bool)settings2[i])
+					if (settings2[i])
 					{
 						// If one setting fails to build, it is logged and the other rows are still
 						// created.
@@ -163,7 +163,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettings : UIPlayerBasedElemen
 				{
 					selectable3 = cancelButton;
 				}
-				if ((bool)selectable2)
+				if (selectable2)
 				{
 					Navigation navigation = selectable2.navigation;
 					navigation.mode = Navigation.Mode.Explicit;
@@ -220,7 +220,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettings : UIPlayerBasedElemen
 			return;
 		}
 		UIPlayerBasedOfficalModeArcadeMachineSetting uIPlayerBasedOfficalModeArcadeMachineSetting2 = UnityEngine.Object.Instantiate(uIPlayerBasedOfficalModeArcadeMachineSetting, content, false);
-		if ((bool)uIPlayerBasedOfficalModeArcadeMachineSetting2)
+		if (uIPlayerBasedOfficalModeArcadeMachineSetting2)
 		{
 			uIPlayerBasedOfficalModeArcadeMachineSetting2.AssignSetting(this, settingsData);
 			options.Add(uIPlayerBasedOfficalModeArcadeMachineSetting2);
@@ -235,7 +235,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettings : UIPlayerBasedElemen
 		if (modifiedSettings.Count > 0)
 		{
 			ArcadeGamemodeSettingsManager instance = UnitySingleton<ArcadeGamemodeSettingsManager>.Instance;
-			if ((bool)instance)
+			if (instance)
 			{
 				instance.ApplyModifiedSettings(modifiedSettings);
 			}
@@ -248,7 +248,7 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettings : UIPlayerBasedElemen
 	{
 		modifiedSettings.Clear();
 		ArcadeGamemodeSettingsManager instance = UnitySingleton<ArcadeGamemodeSettingsManager>.Instance;
-		if ((bool)instance)
+		if (instance)
 		{
 			instance.ClearModifiedSettings();
 		}

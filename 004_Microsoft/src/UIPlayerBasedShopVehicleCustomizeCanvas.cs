@@ -49,12 +49,12 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
     protected override void Awake()
     {
         base.Awake();
-        if ((bool)hueSliderBackground)
+        if (hueSliderBackground)
         {
             hueSliderBackground.texture = CreateHueTexture();
         }
 
-        if ((bool)valueSliderBackground)
+        if (valueSliderBackground)
         {
             valueSliderBackground.texture = CreateValueTexture();
         }
@@ -64,27 +64,27 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
         SetSaturationColour(GetHueColour());
         // Listeners are added after the textures are built. A change raised while the display is
         // still null only redraws the bar and tints nothing.
-        if ((bool)hueSlider)
+        if (hueSlider)
         {
             hueSlider.onValueChanged.AddListener(OnHueSliderChanged);
         }
 
-        if ((bool)saturationSlider)
+        if (saturationSlider)
         {
             saturationSlider.onValueChanged.AddListener(OnSaturationSliderChanged);
         }
 
-        if ((bool)valueSlider)
+        if (valueSlider)
         {
             valueSlider.onValueChanged.AddListener(OnValueSliderChanged);
         }
 
-        if ((bool)buyButton)
+        if (buyButton)
         {
             buyButton.onClick.AddListener(Buy);
         }
 
-        if ((bool)cancelButton)
+        if (cancelButton)
         {
             cancelButton.onClick.AddListener(Cancel);
         }
@@ -112,7 +112,7 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 
     private void OnColourChanged()
     {
-        if ((bool)customizeDisplay)
+        if (customizeDisplay)
         {
             customizeDisplay.SetColour(GetHSVColour());
         }
@@ -137,7 +137,7 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
         // RGB to HSV is not one-to-one. A grey or black colour comes back with hue 0, so the hue
         // slider jumps to red even though the shown colour stays the same.
         SetColour(customizeDisplay.GetColour());
-        if ((bool)priceText)
+        if (priceText)
         {
             // Zero and negative costs both show the localized "free" text. Only a positive cost
             // gets a "$" prefix, for example 250 shows as "$250".
@@ -171,20 +171,20 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
         // ShowMoney and HideMoney, and the input-hint calls, pass this canvas as the caller, so
         // each Show needs a matching Hide with the same caller.
         UIPlayerBasedGameplayCanvas gameplayCanvas = playerBasedUI.GetUIGameplayCanvas();
-        if ((bool)gameplayCanvas)
+        if (gameplayCanvas)
         {
             UIPlayerBasedGameplayGenericCanvas genericCanvas = gameplayCanvas.GetGenericCanvas();
-            if ((bool)genericCanvas)
+            if (genericCanvas)
             {
                 genericCanvas.ShowMoney(this);
             }
         }
 
-        if ((bool)playerController)
+        if (playerController)
         {
             playerController.SetMinimapVisible(bVisible: false);
             PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
-            if ((bool)playerControllerInputHint)
+            if (playerControllerInputHint)
             {
                 playerControllerInputHint.HideInputHints(this);
             }
@@ -195,20 +195,20 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
     {
         base.Hide();
         UIPlayerBasedGameplayCanvas gameplayCanvas = playerBasedUI.GetUIGameplayCanvas();
-        if ((bool)gameplayCanvas)
+        if (gameplayCanvas)
         {
             UIPlayerBasedGameplayGenericCanvas genericCanvas = gameplayCanvas.GetGenericCanvas();
-            if ((bool)genericCanvas)
+            if (genericCanvas)
             {
                 genericCanvas.HideMoney(this);
             }
         }
 
-        if ((bool)playerController)
+        if (playerController)
         {
             playerController.SetMinimapVisible(bVisible: true);
             PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
-            if ((bool)playerControllerInputHint)
+            if (playerControllerInputHint)
             {
                 playerControllerInputHint.ShowInputHints(this);
             }
@@ -217,7 +217,7 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 
     private void Cancel()
     {
-        if ((bool)customizeDisplay)
+        if (customizeDisplay)
         {
             customizeDisplay.Cancel(GetPlayerController());
         }
@@ -225,7 +225,7 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
 
     private void Buy()
     {
-        if ((bool)customizeDisplay)
+        if (customizeDisplay)
         {
             customizeDisplay.Buy(GetPlayerController());
         }
@@ -292,14 +292,14 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
         }
 
         UnityEngine.Color[] colors = new UnityEngine.Color[2] { UnityEngine.Color.white, hueColor };
-        if ((bool)saturationTexture)
+        if (saturationTexture)
         {
             saturationTexture.SetPixels(colors);
             saturationTexture.wrapMode = UnityEngine.TextureWrapMode.Clamp;
             saturationTexture.Apply();
         }
 
-        if ((bool)saturationSliderBackground)
+        if (saturationSliderBackground)
         {
             saturationSliderBackground.texture = saturationTexture;
         }
@@ -339,17 +339,17 @@ public class UIPlayerBasedShopVehicleCustomizeCanvas : UIPlayerBasedCanvas
     public void SetColour(UnityEngine.Color color)
     {
         UnityEngine.Color.RGBToHSV(color, out var H, out var S, out var V);
-        if ((bool)hueSlider)
+        if (hueSlider)
         {
             hueSlider.value = H;
         }
 
-        if ((bool)saturationSlider)
+        if (saturationSlider)
         {
             saturationSlider.value = S;
         }
 
-        if ((bool)valueSlider)
+        if (valueSlider)
         {
             valueSlider.value = V;
         }

@@ -33,22 +33,22 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
     protected override void Awake()
     {
         base.Awake();
-        if ((bool)buyButton)
+        if (buyButton)
         {
             buyButton.onClick.AddListener(Buy);
         }
 
-        if ((bool)cancelButton)
+        if (cancelButton)
         {
             cancelButton.onClick.AddListener(Cancel);
         }
 
-        if ((bool)nextButton)
+        if (nextButton)
         {
             nextButton.onClick.AddListener(NextVehicle);
         }
 
-        if ((bool)backButton)
+        if (backButton)
         {
             backButton.onClick.AddListener(PreviousVehicle);
         }
@@ -61,7 +61,7 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
     public void Show(VehicleShopDisplay vehicleShopDisplay)
     {
         this.vehicleShopDisplay = vehicleShopDisplay;
-        if ((bool)vehicleShopDisplay)
+        if (vehicleShopDisplay)
         {
             vehicleShopDisplay.onCurrentItemChanged += CheckCurrent;
         }
@@ -75,7 +75,7 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
     /// </summary>
     public void Hide(VehicleShopDisplay vehicleShopDisplay)
     {
-        if ((bool)vehicleShopDisplay)
+        if (vehicleShopDisplay)
         {
             vehicleShopDisplay.onCurrentItemChanged -= CheckCurrent;
         }
@@ -102,13 +102,13 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
             // left.
             canAfford |= currentItem.price == 0;
             PlayerControllerEmployment playerControllerEmployment = playerController.GetPlayerControllerEmployment();
-            if ((bool)playerControllerEmployment)
+            if (playerControllerEmployment)
             {
                 canAfford |= playerControllerEmployment.GetLocalMoney() - currentItem.price >= 0;
             }
 
             PlayerControllerUnlocker playerControllerUnlocker = playerController.GetPlayerControllerUnlocker();
-            if ((bool)playerControllerUnlocker)
+            if (playerControllerUnlocker)
             {
                 // The owned check needs both the unlocker and a registered vehicle reference. If
                 // either is missing, the item counts as not owned.
@@ -142,7 +142,7 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
             canBuy = false;
         }
 
-        if ((bool)buyButton)
+        if (buyButton)
         {
             buyButton.interactable = canBuy;
         }
@@ -152,7 +152,7 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
             text = notAvailableLocalizedText.GetLocalizedString();
         }
 
-        if ((bool)displayText)
+        if (displayText)
         {
             displayText.text = text;
         }
@@ -166,16 +166,16 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
         base.Show();
         SetCursorVisible(bVisible: true);
         SetGameplayInputEnabled(bEnabled: false);
-        if ((bool)playerController)
+        if (playerController)
         {
             playerController.SetMinimapVisible(bVisible: false);
         }
 
         UIPlayerBasedGameplayCanvas gameplayCanvas = playerBasedUI.GetUIGameplayCanvas();
-        if ((bool)gameplayCanvas)
+        if (gameplayCanvas)
         {
             UIPlayerBasedGameplayGenericCanvas genericCanvas = gameplayCanvas.GetGenericCanvas();
-            if ((bool)genericCanvas)
+            if (genericCanvas)
             {
                 genericCanvas.ShowMoney(this);
             }
@@ -187,16 +187,16 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
         base.Hide();
         SetCursorVisible(bVisible: false);
         SetGameplayInputEnabled(bEnabled: true);
-        if ((bool)playerController)
+        if (playerController)
         {
             playerController.SetMinimapVisible(bVisible: true);
         }
 
         UIPlayerBasedGameplayCanvas gameplayCanvas = playerBasedUI.GetUIGameplayCanvas();
-        if ((bool)gameplayCanvas)
+        if (gameplayCanvas)
         {
             UIPlayerBasedGameplayGenericCanvas genericCanvas = gameplayCanvas.GetGenericCanvas();
-            if ((bool)genericCanvas)
+            if (genericCanvas)
             {
                 genericCanvas.HideMoney(this);
             }
@@ -205,7 +205,7 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
 
     private void Buy()
     {
-        if ((bool)vehicleShopDisplay)
+        if (vehicleShopDisplay)
         {
             vehicleShopDisplay.Buy();
         }
@@ -213,7 +213,7 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
 
     private void Cancel()
     {
-        if ((bool)vehicleShopDisplay)
+        if (vehicleShopDisplay)
         {
             vehicleShopDisplay.Cancel();
         }
@@ -221,7 +221,7 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
 
     private void NextVehicle()
     {
-        if ((bool)vehicleShopDisplay)
+        if (vehicleShopDisplay)
         {
             vehicleShopDisplay.NextVehicle();
         }
@@ -229,7 +229,7 @@ public class UIPlayerBasedShopVehiclesCanvas : UIPlayerBasedCanvas
 
     private void PreviousVehicle()
     {
-        if ((bool)vehicleShopDisplay)
+        if (vehicleShopDisplay)
         {
             vehicleShopDisplay.PreviousVehicle();
         }

@@ -97,7 +97,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 		sizeDelta.y = missionListHeight_Close;
 		missionListTransform.sizeDelta = sizeDelta;
 		SetShowWhenVisible(bVisible: false);
-		if ((bool)content)
+		if (content)
 		{
 			content.gameObject.SetActive(value: false);
 		}
@@ -115,7 +115,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 		LocalizeStringEvent[] array2 = localizeStringEvents;
 		foreach (LocalizeStringEvent localizeStringEvent in array2)
 		{
-			if ((bool)localizeStringEvent)
+			if (localizeStringEvent)
 			{
 				// Localised text can change width or height after layout, so a rebuild is queued
 				// for the next LateUpdate.
@@ -158,7 +158,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 			}
 			for (int i = 0; i < rebuildLayoutOnVisible.Length; i++)
 			{
-				if ((bool)rebuildLayoutOnVisible[i])
+				if (rebuildLayoutOnVisible[i])
 				{
 					LayoutRebuilder.ForceRebuildLayoutImmediate(rebuildLayoutOnVisible[i]);
 				}
@@ -174,10 +174,10 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 	{
 		GameObject selected = GetSelected();
 		// Selections inside the description itself are ignored so browsing it does not close it.
-		if (!(currentSelected == selected) && (bool)selected && !selected.GetComponentElseParent<UIPlayerBasedToDoListDescription>())
+		if (!(currentSelected == selected) && selected && !selected.GetComponentElseParent<UIPlayerBasedToDoListDescription>())
 		{
 			UIPlayerBasedToDoListMissionButton componentElseParent = selected.GetComponentElseParent<UIPlayerBasedToDoListMissionButton>();
-			if ((bool)description && description.IsShowing())
+			if (description && description.IsShowing())
 			{
 				if (description.IsAnimating())
 				{
@@ -202,12 +202,12 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 	/// </summary>
 	private void SetActiveButton(UIPlayerBasedToDoListMissionButton button, bool bDeselectButton)
 	{
-		if ((bool)activeButton)
+		if (activeButton)
 		{
 			activeButton.SetToDoSelected(bToDoSelected: false, bDeselectButton);
 		}
 		activeButton = button;
-		if ((bool)activeButton)
+		if (activeButton)
 		{
 			activeButton.SetToDoSelected(bToDoSelected: true, true);
 		}
@@ -236,7 +236,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 			missionListCoroutine = null;
 		}
 		bIsShowing = false;
-		if ((bool)description)
+		if (description)
 		{
 			description.HideDescription(this);
 		}
@@ -274,16 +274,16 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 		Vector2 sizeDelta = missionListTransform.sizeDelta;
 		sizeDelta.y = missionListHeight_Close;
 		missionListTransform.sizeDelta = sizeDelta;
-		if ((bool)content)
+		if (content)
 		{
 			content.gameObject.SetActive(value: false);
 		}
-		if ((bool)missionListScrollView)
+		if (missionListScrollView)
 		{
 			missionListScrollView.gameObject.SetActive(value: false);
 		}
 		SetShowWhenVisible(bVisible: false);
-		if ((bool)description)
+		if (description)
 		{
 			yield return new WaitUntil(() => !description.IsAnimating());
 		}
@@ -304,11 +304,11 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 			missionListTransform.sizeDelta = sizeDelta;
 		}
 		SetShowWhenVisible(bVisible: true);
-		if ((bool)content)
+		if (content)
 		{
 			content.gameObject.SetActive(value: true);
 		}
-		if ((bool)missionListScrollView)
+		if (missionListScrollView)
 		{
 			missionListScrollView.gameObject.SetActive(value: true);
 		}
@@ -325,7 +325,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 		SetShowWhenVisible(bVisible: false);
 		// Blocks mission button presses until the shrink animation ends.
 		bClosingTodoList = true;
-		if ((bool)description)
+		if (description)
 		{
 			yield return new WaitUntil(() => !description.IsAnimating());
 		}
@@ -351,11 +351,11 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 
 	private void HideInstant(bool bCollapseTodoList = true)
 	{
-		if ((bool)content)
+		if (content)
 		{
 			content.gameObject.SetActive(value: false);
 		}
-		if ((bool)missionListScrollView)
+		if (missionListScrollView)
 		{
 			missionListScrollView.gameObject.SetActive(value: false);
 		}
@@ -377,7 +377,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 			return;
 		}
 		ClearAllMissions();
-		if ((bool)UnitySingleton<WorldMissionManager>.Instance && (bool)missionButtonPrefab)
+		if (UnitySingleton<WorldMissionManager>.Instance && missionButtonPrefab)
 		{
 			List<WorldMission> activeMissions = UnitySingleton<WorldMissionManager>.Instance.GetActiveMissions();
 			List<WorldMissionTask> list = new List<WorldMissionTask>();
@@ -391,7 +391,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 					if (categoryContentsDic.TryGetValue(missionCategory, out var value))
 					{
 						UIPlayerBasedToDoListMissionButton uIPlayerBasedToDoListMissionButton = UnityEngine.Object.Instantiate(missionButtonPrefab, content, worldPositionStays: false);
-						if ((bool)uIPlayerBasedToDoListMissionButton)
+						if (uIPlayerBasedToDoListMissionButton)
 						{
 							// Placing each new button right after its category header puts later
 							// missions above earlier ones in the same category.
@@ -419,7 +419,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 				// Completed missions are shown whatever their category, after the completed header
 				// and in reverse order like active ones.
 				UIPlayerBasedToDoListMissionButton uIPlayerBasedToDoListMissionButton2 = UnityEngine.Object.Instantiate(missionButtonCompletedPrefab, content, worldPositionStays: false);
-				if ((bool)uIPlayerBasedToDoListMissionButton2)
+				if (uIPlayerBasedToDoListMissionButton2)
 				{
 					int siblingIndex2 = completedMissionContentChild.transform.GetSiblingIndex();
 					uIPlayerBasedToDoListMissionButton2.Setup(completedMission, this);
@@ -430,7 +430,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 			}
 			HandleControllerSupport();
 		}
-		if ((bool)content)
+		if (content)
 		{
 			LayoutRebuilder.MarkLayoutForRebuild(content);
 		}
@@ -457,11 +457,11 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 			{
 				UIPlayerBasedToDoListMissionButton uIPlayerBasedToDoListMissionButton = componentsInChildren[i];
 				UIPlayerBasedToDoListMissionButton uIPlayerBasedToDoListMissionButton2 = componentsInChildren[i + 1];
-				if ((bool)uIPlayerBasedToDoListMissionButton && (bool)uIPlayerBasedToDoListMissionButton2)
+				if (uIPlayerBasedToDoListMissionButton && uIPlayerBasedToDoListMissionButton2)
 				{
 					Button button = uIPlayerBasedToDoListMissionButton.GetButton();
 					Button button2 = uIPlayerBasedToDoListMissionButton2.GetButton();
-					if ((bool)button && (bool)button2)
+					if (button && button2)
 					{
 						Navigation navigation = button.navigation;
 						Navigation navigation2 = button2.navigation;
@@ -476,11 +476,11 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 			}
 			UIPlayerBasedToDoListMissionButton uIPlayerBasedToDoListMissionButton3 = componentsInChildren[0];
 			UIPlayerBasedToDoListMissionButton uIPlayerBasedToDoListMissionButton4 = componentsInChildren[componentsInChildren.Length - 1];
-			if ((bool)uIPlayerBasedToDoListMissionButton3 && (bool)uIPlayerBasedToDoListMissionButton4)
+			if (uIPlayerBasedToDoListMissionButton3 && uIPlayerBasedToDoListMissionButton4)
 			{
 				Button button3 = uIPlayerBasedToDoListMissionButton3.GetButton();
 				Button button4 = uIPlayerBasedToDoListMissionButton4.GetButton();
-				if ((bool)button3 && (bool)button4)
+				if (button3 && button4)
 				{
 					Navigation navigation3 = button3.navigation;
 					Navigation navigation4 = button4.navigation;
@@ -510,7 +510,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 		{
 			StopCoroutine(tryingToShowCoroutine);
 		}
-		if ((bool)description)
+		if (description)
 		{
 			// Pressing the highlighted mission while its description is open or animating hides
 			// it; otherwise its description is shown.
@@ -529,7 +529,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 		// so the two never overlap.
 		System.Collections.IEnumerator TryToShowCoroutine()
 		{
-			if ((bool)description)
+			if (description)
 			{
 				description.HideDescription(this);
 				yield return new WaitUntil(() => !description.IsAnimating());
@@ -556,7 +556,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 
 	public void OnUIRightMove(AxisEventData axisEvent)
 	{
-		if ((bool)description && description.IsShowing() && !description.IsAnimating())
+		if (description && description.IsShowing() && !description.IsAnimating())
 		{
 			description.OnUIRightMove(axisEvent);
 		}
@@ -574,7 +574,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 		{
 			for (int i = 0; i < showWhenVisible.Length; i++)
 			{
-				if ((bool)showWhenVisible[i])
+				if (showWhenVisible[i])
 				{
 					showWhenVisible[i].SetActive(bVisible);
 				}
@@ -586,7 +586,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 		}
 		for (int j = 0; j < rebuildLayoutOnVisible.Length; j++)
 		{
-			if ((bool)rebuildLayoutOnVisible[j])
+			if (rebuildLayoutOnVisible[j])
 			{
 				LayoutRebuilder.ForceRebuildLayoutImmediate(rebuildLayoutOnVisible[j]);
 			}
@@ -604,7 +604,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 	/// </summary>
 	public UIMoveDirectionHold GetHoldingRightButtonDirection()
 	{
-		if ((bool)description && description.IsShowing() && !description.IsAnimating())
+		if (description && description.IsShowing() && !description.IsAnimating())
 		{
 			return UIMoveDirectionHold.Horizontal;
 		}

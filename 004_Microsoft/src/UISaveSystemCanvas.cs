@@ -35,12 +35,12 @@ public class UISaveSystemCanvas : UICanvas
 	protected override void Awake()
 	{
 		base.Awake();
-		if ((bool)saveSystemLoad)
+		if (saveSystemLoad)
 		{
 			saveSystemLoad.ForceHide();
 		}
 
-		if ((bool)playerSelector)
+		if (playerSelector)
 		{
 			playerSelector.ForceHide();
 		}
@@ -52,12 +52,12 @@ public class UISaveSystemCanvas : UICanvas
 	public void ShowSaveSlotSelector( Action<SaveSlotInfoData> onLoaded, string title, bool bShowEmptySlots,
 	                                  string emptyTitle = null )
 	{
-		if ( (bool)playerSelector )
+		if ( playerSelector )
 		{
 			playerSelector.Hide();
 		}
 
-		if ( (bool)saveSystemLoad )
+		if ( saveSystemLoad )
 		{
 			saveSystemLoad.Show( onLoaded, title, bShowEmptySlots, emptyTitle );
 		}
@@ -66,14 +66,14 @@ public class UISaveSystemCanvas : UICanvas
 	public void ShowPlayerSelector( Action<int> onSlotPicked, SaveSlotInfoData slotInfo,
 	                                PlayerController playerController = null, Action onBackButtonPressed = null )
 	{
-		if ( (bool)saveSystemLoad )
+		if ( saveSystemLoad )
 		{
 			saveSystemLoad.Hide();
 		}
 
 		// A null slotInfo leaves neither selector visible, because the world list is already
 		// hidden above.
-		if ( slotInfo != null && (bool)playerSelector )
+		if ( slotInfo != null && playerSelector )
 		{
 			playerSelector.Show( slotInfo, onSlotPicked, playerController, onBackButtonPressed );
 		}

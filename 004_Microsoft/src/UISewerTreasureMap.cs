@@ -19,7 +19,7 @@ internal class UISewerTreasureMapPiece
 
 	public void Apply()
 	{
-		if ((bool)image)
+		if (image)
 		{
 			// A piece with no requirement always counts as found.
 			image.sprite = ((foundRequirement == null || foundRequirement.IsRequirementsMet()) ? foundSprite : notFoundSprite);

@@ -34,13 +34,13 @@ public class VanishComponent : HawkNetworkSubBehaviour
 	public static void VanishAndDestroy(GameObject gameObject, float seconds)
 	{
 		VanishComponent componentInChildren = gameObject.GetComponentInChildren<VanishComponent>(true);
-		if ((bool)componentInChildren && componentInChildren.enabled)
+		if (componentInChildren && componentInChildren.enabled)
 		{
 			componentInChildren.VanishAndDestroyDelay(gameObject, seconds);
 			return;
 		}
 		HawkNetworkBehaviour component = gameObject.GetComponent<HawkNetworkBehaviour>();
-		if ((bool)component)
+		if (component)
 		{
 			if (component.networkObject != null && component.networkObject.IsServer())
 			{
@@ -60,13 +60,13 @@ public class VanishComponent : HawkNetworkSubBehaviour
 	public static void VanishAndDestroy(GameObject gameObject)
 	{
 		VanishComponent componentInChildren = gameObject.GetComponentInChildren<VanishComponent>(true);
-		if ((bool)componentInChildren && componentInChildren.enabled)
+		if (componentInChildren && componentInChildren.enabled)
 		{
 			componentInChildren.ServerVanishAndDestroy(gameObject);
 			return;
 		}
 		HawkNetworkBehaviour component = gameObject.GetComponent<HawkNetworkBehaviour>();
-		if ((bool)component)
+		if (component)
 		{
 			if (component.networkObject != null && component.networkObject.IsServer())
 			{
@@ -86,7 +86,7 @@ public class VanishComponent : HawkNetworkSubBehaviour
 	public static void VanishLocal(GameObject gameObject)
 	{
 		VanishComponent componentInChildren = gameObject.GetComponentInChildren<VanishComponent>(true);
-		if ((bool)componentInChildren && componentInChildren.enabled)
+		if (componentInChildren && componentInChildren.enabled)
 		{
 			componentInChildren.Vanish_Internal(gameObject);
 		}
@@ -99,7 +99,7 @@ public class VanishComponent : HawkNetworkSubBehaviour
 	public static void ReappearLocal(GameObject gameObject)
 	{
 		VanishComponent componentInChildren = gameObject.GetComponentInChildren<VanishComponent>(true);
-		if ((bool)componentInChildren && componentInChildren.enabled)
+		if (componentInChildren && componentInChildren.enabled)
 		{
 			componentInChildren.Reappear_Internal(gameObject);
 		}
@@ -115,7 +115,7 @@ public class VanishComponent : HawkNetworkSubBehaviour
 	public static void Vanish(GameObject gameObject)
 	{
 		VanishComponent componentInChildren = gameObject.GetComponentInChildren<VanishComponent>(true);
-		if ((bool)componentInChildren)
+		if (componentInChildren)
 		{
 			componentInChildren.ServerVanish(gameObject);
 		}
@@ -128,7 +128,7 @@ public class VanishComponent : HawkNetworkSubBehaviour
 	public static void Reappear(GameObject gameObject)
 	{
 		VanishComponent componentInChildren = gameObject.GetComponentInChildren<VanishComponent>(true);
-		if ((bool)componentInChildren)
+		if (componentInChildren)
 		{
 			componentInChildren.ServerReappear(gameObject);
 		}
@@ -141,7 +141,7 @@ public class VanishComponent : HawkNetworkSubBehaviour
 	public static void SetVisible(GameObject gameObject, bool bVisible)
 	{
 		VanishComponent componentInChildren = gameObject.GetComponentInChildren<VanishComponent>(true);
-		if ((bool)componentInChildren)
+		if (componentInChildren)
 		{
 			componentInChildren.ServerSetVisible(gameObject, bVisible);
 		}
@@ -154,13 +154,13 @@ public class VanishComponent : HawkNetworkSubBehaviour
 	public static void SetVisibleLocal(GameObject gameObject, bool bVisible)
 	{
 		VanishComponent componentInChildren = gameObject.GetComponentInChildren<VanishComponent>(true);
-		if ((bool)componentInChildren)
+		if (componentInChildren)
 		{
 			componentInChildren.SetVisible_Internal(gameObject, bVisible);
 			return;
 		}
 		HawkNetworkBehaviour component = gameObject.GetComponent<HawkNetworkBehaviour>();
-		if ((bool)component)
+		if (component)
 		{
 			component.gameObject.SetActive(bVisible);
 		}
@@ -267,7 +267,7 @@ public class VanishComponent : HawkNetworkSubBehaviour
 			overrideParticleTransform = base.transform;
 		}
 		// No particle while a loading screen shows or after this object itself is hidden.
-		if ((bool)vanishParticlePrefab && base.gameObject.activeInHierarchy && UnitySingleton<ParticleManager>.InstanceExists && !UnitySingleton<UILoadingCanvas>.Instance.IsShowingLoading())
+		if (vanishParticlePrefab && base.gameObject.activeInHierarchy && UnitySingleton<ParticleManager>.InstanceExists && !UnitySingleton<UILoadingCanvas>.Instance.IsShowingLoading())
 		{
 			UnitySingleton<ParticleManager>.Instance.PopPlayPush(vanishParticlePrefab, overrideParticleTransform.position, overrideParticleTransform.rotation);
 		}

@@ -74,7 +74,7 @@ public class VehicleInfo : IHawkMessage
     {
         writer.Write(driverController != null);
 
-        if ((bool)driverController)
+        if (driverController)
         {
             writer.Write(driverController.networkObject.GetNetworkID());
         }

@@ -104,7 +104,7 @@ public class WaterCan : HawkNetworkSubBehaviour
 	private void ClientSetOn(HawkNetReader reader, HawkRPCInfo info)
 	{
 		bool bOn = reader.ReadBoolean();
-		if ((bool)waterParticle)
+		if (waterParticle)
 		{
 			waterParticle.SetPlaying(bOn);
 		}

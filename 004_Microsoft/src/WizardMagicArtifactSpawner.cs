@@ -70,7 +70,7 @@ public class WizardMagicArtifactSpawner : HawkNetworkBehaviour, IWizardPropSmash
 		{
 			yield return null;
 		}
-		if ((bool)artifactSpawnTransform && artifactPrefab.RuntimeKeyIsValid())
+		if (artifactSpawnTransform && artifactPrefab.RuntimeKeyIsValid())
 		{
 			NetworkPrefab.SpawnNetworkPrefab(artifactPrefab, null, artifactSpawnTransform.position, artifactSpawnTransform.rotation, null, true, true, false, true);
 		}
@@ -78,7 +78,7 @@ public class WizardMagicArtifactSpawner : HawkNetworkBehaviour, IWizardPropSmash
 
 	private void ClientTrigger(HawkNetReader reader, HawkRPCInfo info)
 	{
-		if ((bool)animation && (bool)spawnArtifactClip)
+		if (animation && spawnArtifactClip)
 		{
 			animation.Play(spawnArtifactClip.name);
 		}

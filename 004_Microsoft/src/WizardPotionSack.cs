@@ -66,10 +66,10 @@ public class WizardPotionSack : HawkNetworkSubBehaviour
 	/// </summary>
 	private void UpdateTextOffset()
 	{
-		if ((bool)displayText)
+		if (displayText)
 		{
 			Renderer componentInChildren = GetComponentInChildren<Renderer>();
-			if ((bool)componentInChildren)
+			if (componentInChildren)
 			{
 				Vector3 center = componentInChildren.bounds.center;
 				this.center = base.transform.InverseTransformPoint(center);
@@ -107,12 +107,12 @@ public class WizardPotionSack : HawkNetworkSubBehaviour
 			return;
 		}
 		WizardPotionIdentifier componentInParent = collider.GetComponentInParent<WizardPotionIdentifier>();
-		if ((bool)componentInParent)
+		if (componentInParent)
 		{
 			HawkNetworkBehaviour hawkNetworkBehaviour = componentInParent.GetComponent<HawkNetworkBehaviour>();
 			// Only live networked potions count; their asset id is what gets stored, then the
 			// original is removed.
-			if ((bool)hawkNetworkBehaviour && hawkNetworkBehaviour.gameObject.activeInHierarchy && hawkNetworkBehaviour.networkObject != null)
+			if (hawkNetworkBehaviour && hawkNetworkBehaviour.gameObject.activeInHierarchy && hawkNetworkBehaviour.networkObject != null)
 			{
 				System.Guid assetId = hawkNetworkBehaviour.GetAssetId();
 				ServerSetPotion(assetId);
@@ -152,7 +152,7 @@ public class WizardPotionSack : HawkNetworkSubBehaviour
 			return;
 		}
 		DynamicObject component = GetComponent<DynamicObject>();
-		if ((bool)component)
+		if (component)
 		{
 			component.ForceUngrabAll();
 		}
@@ -193,10 +193,10 @@ public class WizardPotionSack : HawkNetworkSubBehaviour
 				if (x.Status == AsyncOperationStatus.Succeeded)
 				{
 					GameObject result = x.Result;
-					if ((bool)result)
+					if (result)
 					{
 						WizardPotionIdentifier component = result.GetComponent<WizardPotionIdentifier>();
-						if ((bool)component)
+						if (component)
 						{
 							LocalizedString localizedString = component.GetNameOfPotion();
 							if (localizedString != null)

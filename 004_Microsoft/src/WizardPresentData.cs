@@ -24,7 +24,7 @@ public class WizardPresent
 	{
 		get
 		{
-			if ((bool)presentMinimapPositionOverride)
+			if (presentMinimapPositionOverride)
 			{
 				return presentMinimapPositionOverride.position;
 			}
@@ -34,7 +34,7 @@ public class WizardPresent
 
 	public bool HasOverridePosition()
 	{
-		return (bool)presentMinimapPositionOverride;
+		return presentMinimapPositionOverride;
 	}
 }
 public class WizardPresentData : MonoBehaviour

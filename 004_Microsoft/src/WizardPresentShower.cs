@@ -13,7 +13,7 @@ internal class WizardPlayerPresent
 
 	public void Destroy()
 	{
-		if ((bool)minimapIcon)
+		if (minimapIcon)
 		{
 			UnityEngine.Object.Destroy(minimapIcon.gameObject);
 		}
@@ -50,7 +50,7 @@ internal class WizardPlayerPresentShower
 		if (!wizardPresent.HasOverridePosition())
 		{
 			GUIDComponent firstGUIDComponent = UnitySingleton<GUIDComponentManager>.Instance.GetFirstGUIDComponent(presentGuid);
-			if ((bool)firstGUIDComponent)
+			if (firstGUIDComponent)
 			{
 				minimapIcon.SetIconTransform(firstGUIDComponent.transform);
 			}
@@ -140,7 +140,7 @@ public class WizardPresentShower : MonoBehaviour
 			OnPersistentDataLoaded(playerController, playerPersistentData);
 		}
 		PlayerControllerUnlocker playerControllerUnlocker = playerController.GetPlayerControllerUnlocker();
-		if ((bool)playerControllerUnlocker)
+		if (playerControllerUnlocker)
 		{
 			playerControllerUnlocker.onPresentCollected += OnPresentCollected;
 		}
@@ -159,7 +159,7 @@ public class WizardPresentShower : MonoBehaviour
 			wizardMissingPresentDic.Remove(playerController);
 		}
 		PlayerControllerUnlocker playerControllerUnlocker = playerController.GetPlayerControllerUnlocker();
-		if ((bool)playerControllerUnlocker)
+		if (playerControllerUnlocker)
 		{
 			playerControllerUnlocker.onPresentCollected -= OnPresentCollected;
 		}

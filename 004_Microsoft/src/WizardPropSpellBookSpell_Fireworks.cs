@@ -24,7 +24,7 @@ public class WizardPropSpellBookSpell_Fireworks : WizardPropSpellBookSpell
 			fxSpawnTransform = base.transform;
 		}
 		BaseParticle baseParticle = fireworkPrefabs[num];
-		if ((bool)baseParticle)
+		if (baseParticle)
 		{
 			UnitySingleton<ParticleManager>.Instance.PopPlayPush(baseParticle, fxSpawnTransform.position, fxSpawnTransform.rotation, 1f, SoundRoom.None);
 		}

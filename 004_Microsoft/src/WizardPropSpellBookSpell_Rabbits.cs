@@ -22,10 +22,10 @@ public class WizardPropSpellBookSpell_Rabbits : WizardPropSpellBookSpell
 			{
 				NetworkPrefab.SpawnNetworkPrefab(assetReference, delegate(HawkNetworkBehaviour x)
 				{
-					if ((bool)x)
+					if (x)
 					{
 						Pet pet = x as Pet;
-						if ((bool)pet)
+						if (pet)
 						{
 							// Pets are steered toward the book's position at cast time, not where
 							// they spawned.

@@ -21,7 +21,7 @@ internal class WizardPropSpellBookSpell_RainingPropsData
 		}
 		// An empty prefab list or a missing spawn point skips this tick silently instead of
 		// throwing.
-		if (prefabs.Length != 0 && (bool)spawnPoint)
+		if (prefabs.Length != 0 && spawnPoint)
 		{
 			int num = UnityEngine.Random.Range(0, prefabs.Length);
 			AssetReference assetReference = prefabs[num];
@@ -29,7 +29,7 @@ internal class WizardPropSpellBookSpell_RainingPropsData
 			{
 				NetworkPrefab.SpawnNetworkPrefab(assetReference, delegate(HawkNetworkBehaviour x)
 				{
-					if ((bool)x)
+					if (x)
 					{
 						// Spawned props vanish after lastForSeconds, so a long shower never piles
 						// up indefinitely.

@@ -14,14 +14,14 @@ public class WizardPropSpellBookSpell_Tenticle : WizardPropSpellBookSpell
 	private void AnimationEvent_HideTenticle()
 	{
 		SewerTenticle componentInChildren = GetComponentInChildren<SewerTenticle>();
-		if ((bool)componentInChildren)
+		if (componentInChildren)
 		{
 			componentInChildren.ServerSetTenticleVisible(bVisible: false);
 		}
 		GameObject[] array = turnOffObjectsWhenHide;
 		foreach (GameObject gameObject in array)
 		{
-			if ((bool)gameObject)
+			if (gameObject)
 			{
 				gameObject.SetActive(value: false);
 			}

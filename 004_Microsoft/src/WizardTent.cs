@@ -34,7 +34,7 @@ public class WizardTent : HawkNetworkBehaviour
 	private void OnServerFirstPlayerEnter_KeepLoadedTrigger(PlayerCharacter playerCharacter)
 	{
 		WizardTentManager wizardTentManager = Object.FindObjectOfType<WizardTentManager>();
-		if ((bool)wizardTentManager)
+		if (wizardTentManager)
 		{
 			wizardTentManager.AddStopChangeLocation(this);
 		}
@@ -43,7 +43,7 @@ public class WizardTent : HawkNetworkBehaviour
 	private void OnServerLastPlayerExit_KeepLoadedTrigger(PlayerCharacter playerCharacter)
 	{
 		WizardTentManager wizardTentManager = Object.FindObjectOfType<WizardTentManager>();
-		if ((bool)wizardTentManager)
+		if (wizardTentManager)
 		{
 			wizardTentManager.RemoveStopChangeLocation(this);
 		}

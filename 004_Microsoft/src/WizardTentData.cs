@@ -20,11 +20,11 @@ internal class WizardTentData
 
 	public void Spawn()
 	{
-		if (!HawkNetworkManager.DefaultInstance.IsServer() || bSpawned || bSpawning || (bool)spawnedInstance)
+		if (!HawkNetworkManager.DefaultInstance.IsServer() || bSpawned || bSpawning || spawnedInstance)
 		{
 			return;
 		}
-		if ((bool)spawnTransform && tentPrefab != null && tentPrefab.RuntimeKeyIsValid())
+		if (spawnTransform && tentPrefab != null && tentPrefab.RuntimeKeyIsValid())
 		{
 			bSpawning = true;
 			// Set before the async spawn so a repeat Spawn is ignored and a Destroy during loading
@@ -33,7 +33,7 @@ internal class WizardTentData
 			NetworkPrefab.SpawnNetworkPrefab(tentPrefab, delegate(HawkNetworkBehaviour x)
 			{
 				bSpawning = false;
-				if ((bool)x)
+				if (x)
 				{
 					// Destroy ran while loading cleared this flag, so the late instance is removed
 					// right away.
@@ -56,7 +56,7 @@ internal class WizardTentData
 		{
 			return;
 		}
-		if ((bool)spawnedInstance)
+		if (spawnedInstance)
 		{
 			VanishComponent.VanishAndDestroy(spawnedInstance.gameObject);
 			spawnedInstance = null;

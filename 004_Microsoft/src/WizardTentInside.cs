@@ -19,10 +19,10 @@ public class WizardTentInside : HawkNetworkBehaviour, IProcessSceneChunkObjects
 	{
 		base.Awake();
 		tentManager = FindObjectOfType<WizardTentManager>();
-		if ((bool)tentManager)
+		if (tentManager)
 		{
 			HawkNetworkBehaviour wizardTentWagon = tentManager.GetWizardTentWagon();
-			if ((bool)wizardTentWagon)
+			if (wizardTentWagon)
 			{
 				// Without a prefab, a bare lock is made at the wagon position and parented here so
 				// it lives and dies with this object.
@@ -63,7 +63,7 @@ public class WizardTentInside : HawkNetworkBehaviour, IProcessSceneChunkObjects
 		base.OnDestroy();
 		// Drops this object's block on destroy so a tent torn down with players inside cannot
 		// stall the manager for good.
-		if ((bool)tentManager)
+		if (tentManager)
 		{
 			tentManager.RemoveStopChangeLocation(this);
 		}
@@ -71,7 +71,7 @@ public class WizardTentInside : HawkNetworkBehaviour, IProcessSceneChunkObjects
 
 	private void OnFirstPlayerEnter(PlayerCharacter playerCharacter)
 	{
-		if ((bool)tentManager)
+		if (tentManager)
 		{
 			tentManager.AddStopChangeLocation(this);
 		}
@@ -79,7 +79,7 @@ public class WizardTentInside : HawkNetworkBehaviour, IProcessSceneChunkObjects
 
 	private void OnLastPlayerExit(PlayerCharacter playerCharacter)
 	{
-		if ((bool)tentManager)
+		if (tentManager)
 		{
 			tentManager.RemoveStopChangeLocation(this);
 		}

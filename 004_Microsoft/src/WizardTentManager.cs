@@ -49,7 +49,7 @@ public class WizardTentManager : HawkNetworkBehaviour
 
 	private void OnEnable()
 	{
-		if ((bool)DayNightCycle.Instance)
+		if (DayNightCycle.Instance)
 		{
 			DayNightCycle.Instance.onNextDay += OnNextDay;
 		}

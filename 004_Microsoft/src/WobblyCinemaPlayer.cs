@@ -132,7 +132,7 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 
 	private void OnCameraEntered(GameplayCamera gameplayCamera)
 	{
-		if ((bool)showWhenPlayingVis)
+		if (showWhenPlayingVis)
 		{
 			showWhenPlayingVis.Show(gameplayCamera.GetPlayerController());
 		}
@@ -143,7 +143,7 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 
 	private void OnCameraExited(GameplayCamera gameplayCamera)
 	{
-		if ((bool)showWhenPlayingVis)
+		if (showWhenPlayingVis)
 		{
 			showWhenPlayingVis.Hide(gameplayCamera.GetPlayerController());
 		}
@@ -336,7 +336,7 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 		bPlayingVideo = reader.ReadBoolean();
 		if (bPlayingVideo)
 		{
-			if ((bool)ambientTrigger)
+			if (ambientTrigger)
 			{
 				ambientTrigger.SetAmbientColor(playingAmbient);
 			}
@@ -350,7 +350,7 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 			{
 				cinemaClips[currentClipIndex].Load(videoPlayer, OnMovieLoaded, soundRoom);
 			}
-			if ((bool)showWhenPlayingVis)
+			if (showWhenPlayingVis)
 			{
 				showWhenPlayingVis.SetGlobalVisible(true);
 			}
@@ -375,11 +375,11 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 		else
 		{
 			blendScreenColor_Coroutine = StartCoroutine(BlendScreenColor(normalEmission, 1f, false));
-			if ((bool)ambientTrigger)
+			if (ambientTrigger)
 			{
 				ambientTrigger.SetAmbientColor(normalAmbient);
 			}
-			if ((bool)showWhenPlayingVis)
+			if (showWhenPlayingVis)
 			{
 				showWhenPlayingVis.SetGlobalVisible(false);
 			}

@@ -70,7 +70,7 @@ public class WobblyCinemaPlayerSpotLight : HawkNetworkSubBehaviour
 
 	private void OnDestroy()
 	{
-		if ((bool)readPixelTex)
+		if (readPixelTex)
 		{
 			UnityEngine.Object.Destroy(readPixelTex);
 			readPixelTex = null;
@@ -94,7 +94,7 @@ public class WobblyCinemaPlayerSpotLight : HawkNetworkSubBehaviour
 			if (Time.time - time >= 0.1f)
 			{
 				time = Time.time;
-				if ((bool)videoPlayer.texture)
+				if (videoPlayer.texture)
 				{
 					// The read assumes the video outputs to a RenderTexture. ReadPixels copies
 					// from whatever RenderTexture.active is, and it is reset afterwards.

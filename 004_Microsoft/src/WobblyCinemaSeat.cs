@@ -22,7 +22,7 @@ public class WobblyCinemaSeat : HawkNetworkSubBehaviour
 
 	private void OnPlayerEntered(PlayerController controller)
 	{
-		if ((bool)controller && controller.IsLocal())
+		if (controller && controller.IsLocal())
 		{
 			controller.SetMinimapVisible(bVisible: false);
 			// Locking the minimap with this seat as the key keeps other code from showing it again
@@ -30,7 +30,7 @@ public class WobblyCinemaSeat : HawkNetworkSubBehaviour
 			controller.LockMinimap(this);
 		}
 		PlayerCharacter playerCharacter = controller.GetPlayerCharacter();
-		if ((bool)playerCharacter && (bool)colliderParent)
+		if (playerCharacter && colliderParent)
 		{
 			Collider[] componentsInChildren = playerCharacter.GetComponentsInChildren<Collider>();
 			Collider[] componentsInChildren2 = colliderParent.GetComponentsInChildren<Collider>();
@@ -51,13 +51,13 @@ public class WobblyCinemaSeat : HawkNetworkSubBehaviour
 
 	private void OnPlayerExited(PlayerController controller)
 	{
-		if ((bool)controller && controller.IsLocal())
+		if (controller && controller.IsLocal())
 		{
 			controller.UnlockMinimap(this);
 			controller.SetMinimapVisible(bVisible: true);
 		}
 		PlayerCharacter playerCharacter = controller.GetPlayerCharacter();
-		if ((bool)playerCharacter && (bool)colliderParent)
+		if (playerCharacter && colliderParent)
 		{
 			Collider[] componentsInChildren = playerCharacter.GetComponentsInChildren<Collider>();
 			Collider[] componentsInChildren2 = colliderParent.GetComponentsInChildren<Collider>();

@@ -86,7 +86,7 @@ public class ZipLine : HawkNetworkSubBehaviour, IHandJointOverride
 
 	private void SetupZipLine()
 	{
-		if ((bool)startOfLine && (bool)ziplineHandle)
+		if (startOfLine && ziplineHandle)
 		{
 			ziplineHandle.transform.position = startOfLine.transform.position;
 			// Faces the handle at the end so its local z is the line direction, the only axis the
@@ -97,13 +97,13 @@ public class ZipLine : HawkNetworkSubBehaviour, IHandJointOverride
 			{
 				zipLineMoverRigidbody = ziplineHandle.gameObject.AddComponent<Rigidbody>();
 			}
-			if ((bool)zipLineMoverRigidbody)
+			if (zipLineMoverRigidbody)
 			{
 				zipLineMoverRigidbody.isKinematic = false;
 				zipLineMoverRigidbody.interpolation = RigidbodyInterpolation.Interpolate;
 				moverJoint = zipLineMoverRigidbody.gameObject.AddComponent<ConfigurableJoint>();
 			}
-			if ((bool)moverJoint)
+			if (moverJoint)
 			{
 				moverJoint.xMotion = ConfigurableJointMotion.Locked;
 				moverJoint.yMotion = ConfigurableJointMotion.Locked;
@@ -124,11 +124,11 @@ public class ZipLine : HawkNetworkSubBehaviour, IHandJointOverride
 				moverEndPosition = -zipLineMoverRigidbody.transform.InverseTransformVector(endOfLine.position - startOfLine.position);
 			}
 		}
-		if ((bool)ziplineHandle && (bool)zipLineMoverRigidbody)
+		if (ziplineHandle && zipLineMoverRigidbody)
 		{
 			ziplineHandle.transform.parent = zipLineMoverRigidbody.transform;
 			GrabInteract grabInteract = ziplineHandle.gameObject.AddComponent<GrabInteract>();
-			if ((bool)grabInteract)
+			if (grabInteract)
 			{
 				grabInteract.onPlayerArmGrab += OnPlayerArmGrab;
 				grabInteract.onPlayerArmRelease += OnPlayerArmRelease;
@@ -220,10 +220,10 @@ public class ZipLine : HawkNetworkSubBehaviour, IHandJointOverride
 			return;
 		}
 		handled.Add(playerCharacter);
-		if ((bool)playerCharacter)
+		if (playerCharacter)
 		{
 			RagdollController ragdollController = playerCharacter.GetRagdollController();
-			if ((bool)ragdollController)
+			if (ragdollController)
 			{
 				// Every linked player is ragdolled so the chain hangs from the handle.
 				ragdollController.Ragdoll();
@@ -239,13 +239,13 @@ public class ZipLine : HawkNetworkSubBehaviour, IHandJointOverride
 			}
 			PlayerBody grabbingPlayer;
 			RagdollHandJoint leftHand = playerBody.GetLeftHand();
-			if ((bool)leftHand && (bool)(grabbingPlayer = leftHand.GetGrabbingPlayer()))
+			if (leftHand && (grabbingPlayer = leftHand.GetGrabbingPlayer()))
 			{
 				OnPlayersArmGrabRecursive(handled, grabbingPlayer.GetPlayerCharacter());
 			}
 			PlayerBody grabbingPlayer2;
 			RagdollHandJoint rightHand = playerBody.GetRightHand();
-			if ((bool)rightHand && (bool)(grabbingPlayer2 = rightHand.GetGrabbingPlayer()))
+			if (rightHand && (grabbingPlayer2 = rightHand.GetGrabbingPlayer()))
 			{
 				OnPlayersArmGrabRecursive(handled, grabbingPlayer2.GetPlayerCharacter());
 			}
@@ -259,16 +259,16 @@ public class ZipLine : HawkNetworkSubBehaviour, IHandJointOverride
 			return;
 		}
 		GameObject gameObject = GameObject.CreatePrimitive(PrimitiveType.Cube);
-		if ((bool)gameObject)
+		if (gameObject)
 		{
 			MeshRenderer component = gameObject.GetComponent<MeshRenderer>();
-			if ((bool)component)
+			if (component)
 			{
 				component.sharedMaterial = colorMaterial;
 				component.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 			}
 			BoxCollider component2 = gameObject.GetComponent<BoxCollider>();
-			if ((bool)component2)
+			if (component2)
 			{
 				Object.Destroy(component2);
 				component2 = null;
