@@ -82,18 +82,16 @@ public class BankAlarmSystem : HawkNetworkBehaviour
 		this.bOn = reader.ReadBoolean();
 		if (this.showWhenNotActive != null)
 		{
-			GameObject[] array = this.showWhenNotActive;
-			for (int i = 0; i < array.Length; i++)
+			foreach (GameObject showObject in this.showWhenNotActive)
 			{
-				array[i].SetActive(!this.bOn);
+				showObject.SetActive(!this.bOn);
 			}
 		}
 		if (this.showWhenActive != null)
 		{
-			GameObject[] array = this.showWhenActive;
-			for (int i = 0; i < array.Length; i++)
+			foreach (GameObject showObject in this.showWhenActive)
 			{
-				array[i].SetActive(this.bOn);
+				showObject.SetActive(this.bOn);
 			}
 		}
 		if (this.bOn)

@@ -77,8 +77,7 @@ public class ClothingPotteryArmour : ClothingCustom
 				// match the worn armour.
 				ParticleSystem[] particleSystems = breakFXInstance.GetParticleSystems();
 				MaterialPropertyBlock propertyBlock = clothingPiece.GetPropertyBlock();
-				ParticleSystem[] array = particleSystems;
-				foreach (ParticleSystem particleSystem in array)
+				foreach (ParticleSystem particleSystem in particleSystems)
 				{
 					if (particleSystem)
 					{

@@ -28,16 +28,14 @@ public class DestroyNetworkBehaviourOnTriggerGUID : MonoBehaviour
 				// A null behaviour array also skips the GUID list.
 				return;
 			}
-			HawkNetworkBehaviour[] array = destroyBehaviours;
-			foreach (HawkNetworkBehaviour hawkNetworkBehaviour in array)
+			foreach (HawkNetworkBehaviour hawkNetworkBehaviour in destroyBehaviours)
 			{
 				if (hawkNetworkBehaviour && hawkNetworkBehaviour.networkObject != null)
 				{
 					hawkNetworkBehaviour.networkObject.Destroy();
 				}
 			}
-			string[] array2 = destroyGUIDs;
-			foreach (string key in array2)
+			foreach (string key in destroyGUIDs)
 			{
 				List<GUIDComponent> gUIDComponents = GUIDComponentManager.Instance.GetGUIDComponents(key);
 				if (gUIDComponents == null)

@@ -87,8 +87,7 @@ public class DreamAlarmClockSleepArea : HawkNetworkBehaviour
 	protected override void OnDestroy()
 	{
 		base.OnDestroy();
-		PlayerCharacter[] array = ignorePlayers.ToArray();
-		foreach (PlayerCharacter playerCharacter in array)
+		foreach (PlayerCharacter playerCharacter in ignorePlayers.ToArray())
 		{
 			if (playerCharacter)
             {

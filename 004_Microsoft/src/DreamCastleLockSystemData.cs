@@ -61,10 +61,8 @@ public struct DreamCastleLockSystemData
 	{
 		if (showWhenLocked != null)
 		{
-			GameObject[] array = showWhenLocked;
-			for (int i = 0; i < array.Length; i++)
+			foreach (GameObject gameObject in showWhenLocked)
 			{
-				GameObject gameObject = array[i];
 				if (gameObject)
 				{
 					gameObject.SetActive(bLocked);
@@ -73,13 +71,11 @@ public struct DreamCastleLockSystemData
 		}
 		if (showWhenUnlocked != null)
 		{
-			GameObject[] array = showWhenUnlocked;
-			for (int i = 0; i < array.Length; i++)
+			foreach (GameObject gameObject in showWhenUnlocked)
 			{
-				GameObject gameObject2 = array[i];
-				if (gameObject2)
+				if (gameObject)
 				{
-					gameObject2.SetActive(!bLocked);
+					gameObject.SetActive(!bLocked);
 				}
 			}
 		}
@@ -87,10 +83,8 @@ public struct DreamCastleLockSystemData
 		{
 			if (lockedParticles != null)
 			{
-				BaseParticle[] array2 = lockedParticles;
-				for (int j = 0; j < array2.Length; j++)
+				foreach (BaseParticle baseParticle in lockedParticles)
 				{
-					BaseParticle baseParticle = array2[j];
 					if (baseParticle)
 					{
 						baseParticle.Play();
@@ -99,13 +93,11 @@ public struct DreamCastleLockSystemData
 			}
 			if (unlockedParticles != null)
 			{
-				BaseParticle[] array2 = unlockedParticles;
-				for (int j = 0; j < array2.Length; j++)
+				foreach (BaseParticle baseParticle in unlockedParticles)
 				{
-					BaseParticle baseParticle2 = array2[j];
-					if (baseParticle2)
+					if (baseParticle)
 					{
-						baseParticle2.Stop();
+						baseParticle.Stop();
 					}
 				}
 			}
@@ -114,25 +106,21 @@ public struct DreamCastleLockSystemData
 		{
 			if (lockedParticles != null)
 			{
-				BaseParticle[] array2 = lockedParticles;
-				for (int j = 0; j < array2.Length; j++)
+				foreach (BaseParticle baseParticle in lockedParticles)
 				{
-					BaseParticle baseParticle3 = array2[j];
-					if (baseParticle3)
+					if (baseParticle)
 					{
-						baseParticle3.Stop();
+						baseParticle.Stop();
 					}
 				}
 			}
 			if (unlockedParticles != null)
 			{
-				BaseParticle[] array2 = unlockedParticles;
-				for (int j = 0; j < array2.Length; j++)
+				foreach (BaseParticle baseParticle in unlockedParticles)
 				{
-					BaseParticle baseParticle4 = array2[j];
-					if (baseParticle4)
+					if (baseParticle)
 					{
-						baseParticle4.Play();
+						baseParticle.Play();
 					}
 				}
 			}
@@ -141,8 +129,7 @@ public struct DreamCastleLockSystemData
 		{
 			if (bLocked)
 			{
-				Door[] array3 = doors;
-				foreach (Door door in array3)
+				foreach (Door door in doors)
 				{
 					if (door)
 					{
@@ -152,12 +139,11 @@ public struct DreamCastleLockSystemData
 			}
 			else
 			{
-				Door[] array3 = doors;
-				foreach (Door door2 in array3)
+				foreach (Door door in doors)
 				{
-					if (door2)
+					if (door)
 					{
-						door2.Unlock();
+						door.Unlock();
 					}
 				}
 			}

@@ -154,8 +154,7 @@ public class MineArea : StaticObject
 		Gizmos.color = Color.black;
 		if (this.teleportTransforms != null)
 		{
-			Transform[] array = this.teleportTransforms;
-			foreach (Transform transform in array)
+			foreach (Transform transform in this.teleportTransforms)
 			{
 				Gizmos.DrawWireCube(transform.position + Vector3.up * 0.5f, Vector3.one);
 			}

@@ -73,8 +73,7 @@ public class MissionCommonComponentCutsceneSequence : HawkNetworkSubBehaviour
 
 	private IEnumerator Cutscene_Invoke(List<PlayerController> controllers)
 	{
-		MissionCommonComponentCutscene[] array = cutscenes;
-		foreach (MissionCommonComponentCutscene missionCommonComponentCutscene in array)
+		foreach (MissionCommonComponentCutscene missionCommonComponentCutscene in cutscenes)
 		{
 			yield return missionCommonComponentCutscene.Cutscene(controllers);
 		}

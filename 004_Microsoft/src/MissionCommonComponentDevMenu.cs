@@ -23,8 +23,7 @@ public class MissionCommonComponentDevMenu : MonoBehaviour
 
 	public void SetupDevMenu(MissionDevMenuAdd addToDevMenu, MissionDevMenuRemove removeFromDevMenu)
 	{
-		MissionCommonComponentDevMenuData[] array = menuDatas;
-		foreach (MissionCommonComponentDevMenuData menuData in array)
+		foreach (MissionCommonComponentDevMenuData menuData in menuDatas)
 		{
 			// Copied into a local so each callback keeps its own entry.
 			MissionCommonComponentDevMenuData selectedData = menuData;
@@ -34,8 +33,7 @@ public class MissionCommonComponentDevMenu : MonoBehaviour
 			{
 				addToDevMenu(selectedData.title, delegate
 				{
-					MissionCommonVarSetter[] array2 = selectedData.applyVarSetters;
-					foreach (MissionCommonVarSetter missionCommonVarSetter in array2)
+					foreach (MissionCommonVarSetter missionCommonVarSetter in selectedData.applyVarSetters)
 					{
 						missionCommonVarSetter.Apply(true);
 					}

@@ -13,8 +13,7 @@ public class PuzzleMaze : MonoBehaviour
 		Collider[] componentsInChildren = GetComponentsInChildren<Collider>();
 		foreach (Collider collider in componentsInChildren)
 		{
-			Collider[] array = componentsInChildren;
-			foreach (Collider collider2 in array)
+			foreach (Collider collider2 in componentsInChildren)
 			{
 				Physics.IgnoreCollision(collider, collider2);
 			}

@@ -28,8 +28,7 @@ public class PuzzleWheelMechanics : HawkNetworkBehaviour
 		{
 			return;
 		}
-		ColliderTriggerEvent[] array = triggerEvents;
-		foreach (ColliderTriggerEvent colliderTriggerEvent in array)
+		foreach (ColliderTriggerEvent colliderTriggerEvent in triggerEvents)
 		{
 			if (colliderTriggerEvent)
 			{

@@ -48,8 +48,7 @@ public class UIMultiplayerMenuCanvas : UICanvas
 		}
 		if (playerButtons != null)
 		{
-			UIMultiplayerMenuPlayerButton[] array = playerButtons;
-			foreach (UIMultiplayerMenuPlayerButton uIMultiplayerMenuPlayerButton in array)
+			foreach (UIMultiplayerMenuPlayerButton uIMultiplayerMenuPlayerButton in playerButtons)
 			{
 				if (uIMultiplayerMenuPlayerButton)
 				{

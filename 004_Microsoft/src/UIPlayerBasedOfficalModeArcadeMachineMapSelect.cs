@@ -45,10 +45,8 @@ public class UIPlayerBasedOfficalModeArcadeMachineMapSelect : UIPlayerBasedEleme
 	private void PopulateOptions(ArcadeOfficalModeSceneData[] sceneDatas)
 	{
 		ClearOptions();
-		ArcadeOfficalModeSceneData[] array = sceneDatas;
-		for (int i = 0; i < array.Length; i++)
+		foreach (ArcadeOfficalModeSceneData sceneData in sceneDatas)
 		{
-			ArcadeOfficalModeSceneData sceneData = array[i];
 			if (sceneData != null)
 			{
 				// Instantiated with worldPositionStays false so the card takes the grid's layout

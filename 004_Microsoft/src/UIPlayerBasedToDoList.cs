@@ -101,8 +101,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 		{
 			content.gameObject.SetActive(value: false);
 		}
-		UIToDoMissionCategoryContent[] array = categoryContents;
-		foreach (UIToDoMissionCategoryContent uIToDoMissionCategoryContent in array)
+		foreach (UIToDoMissionCategoryContent uIToDoMissionCategoryContent in categoryContents)
 		{
 			// Each category must appear once; a duplicate category makes Dictionary.Add throw and
 			// stops the rest of Awake.
@@ -112,8 +111,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 		{
 			return;
 		}
-		LocalizeStringEvent[] array2 = localizeStringEvents;
-		foreach (LocalizeStringEvent localizeStringEvent in array2)
+		foreach (LocalizeStringEvent localizeStringEvent in localizeStringEvents)
 		{
 			if (localizeStringEvent)
 			{

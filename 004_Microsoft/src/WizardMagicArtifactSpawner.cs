@@ -44,8 +44,7 @@ public class WizardMagicArtifactSpawner : HawkNetworkBehaviour, IWizardPropSmash
 		// Potions are matched by the addressable GUID they were spawned from.
 		string assetIdRaw = potion.networkObject.GetNetworkBehaviour().GetAssetIdRaw();
 		bool flag = false;
-		AssetReference[] array = potionPrefabsToTrigger;
-		foreach (AssetReference assetReference in array)
+		foreach (AssetReference assetReference in potionPrefabsToTrigger)
 		{
 			if (assetReference.AssetGUID == assetIdRaw)
 			{

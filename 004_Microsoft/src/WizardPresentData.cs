@@ -55,8 +55,7 @@ public class WizardPresentData : MonoBehaviour
 			return;
 		}
 		wizardPresentsDic = new Dictionary<Guid, WizardPresent>(wizardPresents.Length);
-		WizardPresent[] array = wizardPresents;
-		foreach (WizardPresent wizardPresent in array)
+		foreach (WizardPresent wizardPresent in wizardPresents)
 		{
 			if (Guid.TryParse(wizardPresent.presentGuidStr, out var result))
 			{

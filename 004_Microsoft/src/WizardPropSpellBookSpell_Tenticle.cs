@@ -18,8 +18,7 @@ public class WizardPropSpellBookSpell_Tenticle : WizardPropSpellBookSpell
 		{
 			componentInChildren.ServerSetTenticleVisible(bVisible: false);
 		}
-		GameObject[] array = turnOffObjectsWhenHide;
-		foreach (GameObject gameObject in array)
+		foreach (GameObject gameObject in turnOffObjectsWhenHide)
 		{
 			if (gameObject)
 			{

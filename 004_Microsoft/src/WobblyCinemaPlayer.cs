@@ -251,8 +251,7 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 			{
 				continue;
 			}
-			Renderer[] array = screenRenderers;
-			foreach (Renderer obj in array)
+			foreach (Renderer obj in screenRenderers)
 			{
 				obj.GetPropertyBlock(propertyBlock);
 				propertyBlock.SetFloat(ShaderPropertyID_Emission, value);
@@ -356,8 +355,7 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 			}
 			if (showWhenPlaying != null)
 			{
-				GameObject[] array = showWhenPlaying;
-				foreach (GameObject obj in array)
+				foreach (GameObject obj in showWhenPlaying)
 				{
 					obj.SetActive(value: true);
 				}
@@ -366,8 +364,7 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 			{
 				return;
 			}
-			GameObject[] array2 = showWhenNotPlaying;
-			foreach (GameObject obj2 in array2)
+			foreach (GameObject obj2 in showWhenNotPlaying)
 			{
 				obj2.SetActive(value: false);
 			}
@@ -385,8 +382,7 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 			}
 			if (showWhenPlaying != null)
 			{
-				GameObject[] array3 = showWhenPlaying;
-				foreach (GameObject obj3 in array3)
+				foreach (GameObject obj3 in showWhenPlaying)
 				{
 					obj3.SetActive(value: false);
 				}
@@ -395,8 +391,7 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 			{
 				return;
 			}
-			GameObject[] array4 = showWhenNotPlaying;
-			foreach (GameObject obj4 in array4)
+			foreach (GameObject obj4 in showWhenNotPlaying)
 			{
 				obj4.SetActive(value: true);
 			}

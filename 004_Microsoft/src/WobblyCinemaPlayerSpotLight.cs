@@ -110,8 +110,7 @@ public class WobblyCinemaPlayerSpotLight : HawkNetworkSubBehaviour
 			// Using deltaTime as the Lerp factor gives a slow exponential ease, about 1.6% per
 			// frame at 60 fps.
 			color = Color.Lerp(color, colorTarget, Time.deltaTime);
-			Light[] array = lights;
-			foreach (Light light in array)
+			foreach (Light light in lights)
 			{
 				light.color = color;
 			}
@@ -119,8 +118,7 @@ public class WobblyCinemaPlayerSpotLight : HawkNetworkSubBehaviour
 			{
 				continue;
 			}
-			Renderer[] array2 = renderers;
-			foreach (Renderer obj in array2)
+			foreach (Renderer obj in renderers)
 			{
 				obj.GetPropertyBlock(propertyBlock);
 				propertyBlock.SetColor(ShaderPropertyID_Emission, color);

@@ -34,11 +34,9 @@ public class WobblyCinemaSeat : HawkNetworkSubBehaviour
 		{
 			Collider[] componentsInChildren = playerCharacter.GetComponentsInChildren<Collider>();
 			Collider[] componentsInChildren2 = colliderParent.GetComponentsInChildren<Collider>();
-			Collider[] array = componentsInChildren;
-			foreach (Collider collider in array)
+			foreach (Collider collider in componentsInChildren)
 			{
-				Collider[] array2 = componentsInChildren2;
-				foreach (Collider collider2 in array2)
+				foreach (Collider collider2 in componentsInChildren2)
 				{
 					// Every pair of character and seat colliders is ignored, so the cost is the
 					// product of the two counts. Exit restores the same pairs, which is why
@@ -61,11 +59,9 @@ public class WobblyCinemaSeat : HawkNetworkSubBehaviour
 		{
 			Collider[] componentsInChildren = playerCharacter.GetComponentsInChildren<Collider>();
 			Collider[] componentsInChildren2 = colliderParent.GetComponentsInChildren<Collider>();
-			Collider[] array = componentsInChildren;
-			foreach (Collider collider in array)
+			foreach (Collider collider in componentsInChildren)
 			{
-				Collider[] array2 = componentsInChildren2;
-				foreach (Collider collider2 in array2)
+				foreach (Collider collider2 in componentsInChildren2)
 				{
 					Physics.IgnoreCollision(collider, collider2, ignore: false);
 				}
