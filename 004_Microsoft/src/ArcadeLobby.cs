@@ -124,7 +124,7 @@ public class ArcadeLobby : HawkNetworkBehaviour
         if (largeScreen)
         {
             largeScreen.SetCountdownVisible(bVisible: true);
-            largeScreen.SetCountdownText(3.ToString() ?? "");
+            largeScreen.SetCountdownText(3.ToString());
         }
         // Starts at 4 so the first computed value, 3, differs and plays a beep.
         int countdown = 4;
@@ -138,15 +138,15 @@ public class ArcadeLobby : HawkNetworkBehaviour
             }
             // The timestep is treated as milliseconds. 1500 elapsed gives 1.5 s, shows 2, and the
             // fade is 0.5.
-            float num = (float)(HawkNetworkManager.DefaultInstance.GetTimestep() - timestep) / 1000f;
-            if (num < 0f)
+            float elapsedSeconds = (HawkNetworkManager.DefaultInstance.GetTimestep() - timestep) / 1000f;
+            if (elapsedSeconds < 0f)
             {
-                num = 0f;
+                elapsedSeconds = 0f;
             }
-            int num2 = 3 - (int)num;
-            if (num2 != countdown)
+            int secondsLeft = 3 - (int)elapsedSeconds;
+            if (secondsLeft != countdown)
             {
-                countdown = num2;
+                countdown = secondsLeft;
                 if (countdown == 0)
                 {
                     largeScreen.PlayCountdownEnd();
@@ -157,8 +157,8 @@ public class ArcadeLobby : HawkNetworkBehaviour
                 }
             }
             // The loop ends when the fade passes 1, which is after 3 s.
-            lerp = num / 3f;
-            largeScreen.SetCountdownText(num2.ToString() ?? "");
+            lerp = elapsedSeconds / 3f;
+            largeScreen.SetCountdownText(secondsLeft.ToString());
             SetLocalPlayerFade(lerp);
         }
         yield return new WaitForSeconds(1f);

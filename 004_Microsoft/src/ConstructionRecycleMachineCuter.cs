@@ -109,7 +109,7 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 		base.OnTurnOn();
 		if (woodGameObject)
 		{
-			woodGameObject.SetActive(value: true);
+			woodGameObject.SetActive(true);
 		}
 		ResetWood();
 		if (runningCoroutine == null && networkObject.IsServer())
@@ -141,7 +141,7 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 		base.OnTurnOff();
 		if (woodGameObject)
 		{
-			woodGameObject.SetActive(value: false);
+			woodGameObject.SetActive(false);
 		}
 		if (machineSoundInstance.isValid())
 		{

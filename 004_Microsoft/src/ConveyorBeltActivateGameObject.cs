@@ -29,14 +29,14 @@ public class ConveyorBeltActivateGameObject : MonoBehaviour
 			{
 				if (onGameObjects[i])
 				{
-					onGameObjects[i].SetActive(value: true);
+					onGameObjects[i].SetActive(true);
 				}
 			}
 			for (int j = 0; j < offGameObjects.Length; j++)
 			{
 				if (offGameObjects[j])
 				{
-					offGameObjects[j].SetActive(value: false);
+					offGameObjects[j].SetActive(false);
 				}
 			}
 			return;
@@ -45,14 +45,14 @@ public class ConveyorBeltActivateGameObject : MonoBehaviour
 		{
 			if (onGameObjects[k])
 			{
-				onGameObjects[k].SetActive(value: false);
+				onGameObjects[k].SetActive(false);
 			}
 		}
 		for (int l = 0; l < offGameObjects.Length; l++)
 		{
 			if (offGameObjects[l])
 			{
-				offGameObjects[l].SetActive(value: true);
+				offGameObjects[l].SetActive(true);
 			}
 		}
 	}

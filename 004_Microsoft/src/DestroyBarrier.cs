@@ -59,6 +59,6 @@ public class DestroyBarrier : MonoBehaviour
 			return;
 		}
 		// Every branch that acted also hides the object, so it stops interacting at once.
-		networkBehaviour.gameObject.SetActive(value: false);
+		networkBehaviour.gameObject.SetActive(false);
 	}
 }

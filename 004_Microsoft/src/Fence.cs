@@ -206,6 +206,6 @@ public class Fence : HawkNetworkBehaviour, IExplode, ModWobblyLife.IModExplode, 
 		{
 			ParticleManager.Instance.PopPlayPush(fenceParticlePrefab, fenceParticleSpawnTransform.position, fenceParticleSpawnTransform.rotation);
 		}
-		base.gameObject.SetActive(value: false);
+		base.gameObject.SetActive(false);
 	}
 }

@@ -41,7 +41,7 @@ public class JellyManBasementSteeringWheelConveyorCutscene : MonoBehaviour
 		if (steeringWheelGameObject && startTransform)
 		{
 			steeringWheelGameObject.transform.SetPositionAndRotation(startTransform.position, startTransform.rotation);
-			steeringWheelGameObject.SetActive(value: true);
+			steeringWheelGameObject.SetActive(true);
 		}
 	}
 
@@ -94,7 +94,7 @@ public class JellyManBasementSteeringWheelConveyorCutscene : MonoBehaviour
 	{
 		if (steeringWheelGameObject)
 		{
-			steeringWheelGameObject.SetActive(value: false);
+			steeringWheelGameObject.SetActive(false);
 		}
 	}
 }

@@ -129,7 +129,7 @@ public class LumberTree : HawkNetworkBehaviour
 	{
 		if (this.lumberTreeGameObject)
 		{
-			this.lumberTreeGameObject.SetActive(value: false);
+			this.lumberTreeGameObject.SetActive(false);
 		}
 		// Disabling the component stops it handling further collisions.
 		base.enabled = false;

@@ -74,7 +74,7 @@ public class MayorHouse_DoorLocked : HawkNetworkBehaviour
 		this.fxUnlocked.PopPlayPush();
 		if (this.turnOffOnceUnlocked)
 		{
-			this.turnOffOnceUnlocked.SetActive(value: false);
+			this.turnOffOnceUnlocked.SetActive(false);
 		}
 		if (this.door)
 		{
@@ -82,7 +82,7 @@ public class MayorHouse_DoorLocked : HawkNetworkBehaviour
 		}
 		if (this.colliderTrigger)
 		{
-			this.colliderTrigger.gameObject.SetActive(value: false);
+			this.colliderTrigger.gameObject.SetActive(false);
 		}
 	}
 

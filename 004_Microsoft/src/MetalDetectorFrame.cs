@@ -112,11 +112,11 @@ public class MetalDetectorFrame : HawkNetworkBehaviour
 			this.meshRenderer.sharedMaterials = sharedMaterials2;
 			if (this.badLightObject)
 			{
-				this.badLightObject.SetActive(value: false);
+				this.badLightObject.SetActive(false);
 			}
 			if (this.goodLightObject)
 			{
-				this.goodLightObject.SetActive(value: false);
+				this.goodLightObject.SetActive(false);
 			}
 			break;
 		}
@@ -128,11 +128,11 @@ public class MetalDetectorFrame : HawkNetworkBehaviour
 			WobblySoundRoomManager.PlayOneShot(this.soundRoom, this.badSound, base.transform.position);
 			if (this.badLightObject)
 			{
-				this.badLightObject.SetActive(value: true);
+				this.badLightObject.SetActive(true);
 			}
 			if (this.goodLightObject)
 			{
-				this.goodLightObject.SetActive(value: false);
+				this.goodLightObject.SetActive(false);
 			}
 			break;
 		}
@@ -144,11 +144,11 @@ public class MetalDetectorFrame : HawkNetworkBehaviour
 			WobblySoundRoomManager.PlayOneShot(this.soundRoom, this.goodSound, base.transform.position);
 			if (this.badLightObject)
 			{
-				this.badLightObject.SetActive(value: false);
+				this.badLightObject.SetActive(false);
 			}
 			if (this.goodLightObject)
 			{
-				this.goodLightObject.SetActive(value: true);
+				this.goodLightObject.SetActive(true);
 			}
 			break;
 		}

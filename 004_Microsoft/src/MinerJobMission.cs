@@ -267,7 +267,7 @@ public class MinerJobMission : JobMission
 		if (obj && obj.gameObject.activeInHierarchy)
 		{
 			obj.Exit();
-			obj.gameObject.SetActive(value: false);
+			obj.gameObject.SetActive(false);
 		}
 		base.ServerJobCompleted();
 	}
@@ -278,7 +278,7 @@ public class MinerJobMission : JobMission
 		if (obj && obj.gameObject.activeInHierarchy)
 		{
 			obj.Exit();
-			obj.gameObject.SetActive(value: false);
+			obj.gameObject.SetActive(false);
 		}
 		base.ServerJobFailed(failedMessage);
 	}

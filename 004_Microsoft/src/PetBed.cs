@@ -55,12 +55,12 @@ public class PetBed : HawkNetworkBehaviour
 
 	private void OnSceneChunkLoaded(Vector2Int chunk)
 	{
-		base.gameObject.SetActive(value: true);
+		base.gameObject.SetActive(true);
 	}
 
 	private void OnSceneChunkUnloaded(Vector2Int chunk)
 	{
-		base.gameObject.SetActive(value: false);
+		base.gameObject.SetActive(false);
 	}
 
 	/// <summary>

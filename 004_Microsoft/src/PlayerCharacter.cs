@@ -551,7 +551,7 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 			}
 			SkinnedMeshEnableDisable skinnedMeshEnableDisable = playerCharacter.GetComponentInChildren<SkinnedMeshEnableDisable>();
 			if (skinnedMeshEnableDisable) {
-				skinnedMeshEnableDisable.gameObject.SetActive(value: false);
+				skinnedMeshEnableDisable.gameObject.SetActive(false);
 			}
 			foreach (RagdollAnimTarget animTarget in playerCharacter.GetPlayerBody().GetComponentsInChildren<RagdollAnimTarget>()) {
 				animTarget.enabled = false;

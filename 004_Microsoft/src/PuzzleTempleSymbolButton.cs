@@ -79,11 +79,11 @@ public class PuzzleTempleSymbolButton : HawkNetworkBehaviour
 	{
 		if (pressedMesh)
 		{
-			pressedMesh.SetActive(value: true);
+			pressedMesh.SetActive(true);
 		}
 		if (unpressedMesh)
 		{
-			unpressedMesh.SetActive(value: false);
+			unpressedMesh.SetActive(false);
 		}
 		WobblySoundRoomManager.PlayOneShot(soundRoom, sound, base.transform.position);
 		onButtonPressed?.Invoke(this);
@@ -93,11 +93,11 @@ public class PuzzleTempleSymbolButton : HawkNetworkBehaviour
 	{
 		if (pressedMesh)
 		{
-			pressedMesh.SetActive(value: false);
+			pressedMesh.SetActive(false);
 		}
 		if (unpressedMesh)
 		{
-			unpressedMesh.SetActive(value: true);
+			unpressedMesh.SetActive(true);
 		}
 		onButtonUnpressed?.Invoke(this);
 	}
@@ -153,12 +153,12 @@ public class PuzzleTempleSymbolButton : HawkNetworkBehaviour
 			}
 			if (unpressedMesh)
 			{
-				unpressedMesh.SetActive(value: false);
+				unpressedMesh.SetActive(false);
 			}
 		}
 		else if (unpressedMesh)
 		{
-			unpressedMesh.SetActive(value: true);
+			unpressedMesh.SetActive(true);
 		}
 	}
 

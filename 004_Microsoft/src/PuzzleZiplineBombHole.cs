@@ -80,7 +80,7 @@ public class PuzzleZiplineBombHole : HawkNetworkBehaviour
 			bombBehaviour.networkObject.Destroy();
 			// Deactivating at once makes any further contact from this bomb fail the
 			// activeInHierarchy check above.
-			bombBehaviour.gameObject.SetActive(value: false);
+			bombBehaviour.gameObject.SetActive(false);
 			// The bomb is consumed even when no shake starts.
 			OnBombEntered();
 		}

@@ -77,13 +77,13 @@ public class PuzzleZiplineCaveWall : HawkNetworkBehaviour
 		{
 			if (walls[i].wallGameObject)
 			{
-				walls[i].wallGameObject.SetActive(value: false);
+				walls[i].wallGameObject.SetActive(false);
 			}
 		}
 		GameObject wallGameObject = walls[index].wallGameObject;
 		if (wallGameObject)
 		{
-			wallGameObject.SetActive(value: true);
+			wallGameObject.SetActive(true);
 			if (!string.IsNullOrEmpty(walls[index].wallChangeSound))
 			{
 				WobblySoundRoomManager.PlayOneShot(soundRoomData, walls[index].wallChangeSound, wallGameObject.transform.position);

@@ -120,14 +120,14 @@ public class UIMultiplayerMenuCanvas : UICanvas
 		{
 			if (playerButtons[j])
 			{
-				playerButtons[j].gameObject.SetActive(value: true);
+				playerButtons[j].gameObject.SetActive(true);
 			}
 		}
 		for (int k = num2; k < playerButtons.Length; k++)
 		{
 			if (playerButtons[k])
 			{
-				playerButtons[k].gameObject.SetActive(value: false);
+				playerButtons[k].gameObject.SetActive(false);
 			}
 		}
 	}

@@ -60,12 +60,12 @@ public abstract class UIOptionsMenuSetting<T> : UIOptionsMenuSettingBase
 
 	public override void Hide()
 	{
-		base.gameObject.SetActive(value: false);
+		base.gameObject.SetActive(false);
 	}
 
 	public override void Show()
 	{
-		base.gameObject.SetActive(value: true);
+		base.gameObject.SetActive(true);
 	}
 
 	public override void OnUIMove(AxisEventData axisEvent)

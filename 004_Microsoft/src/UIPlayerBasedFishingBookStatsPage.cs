@@ -30,7 +30,7 @@ public class UIPlayerBasedFishingBookStatsPage : MonoBehaviour
 		}
 
 		if (totalFishCaughtText) {
-			totalFishCaughtText.text = totalFishCaughted.ToString() ?? "";
+			totalFishCaughtText.text = totalFishCaughted.ToString();
 		}
 	}
 }

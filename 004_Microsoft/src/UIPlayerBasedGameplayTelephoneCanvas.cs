@@ -27,12 +27,12 @@ public class UIPlayerBasedGameplayTelephoneCanvas : UIPlayerBasedCanvas
             {
                 if (selectionTransform)
                 {
-                    selectionTransform.gameObject.SetActive(value: true);
+                    selectionTransform.gameObject.SetActive(true);
                 }
 
                 if (noVehiclesText)
                 {
-                    noVehiclesText.gameObject.SetActive(value: false);
+                    noVehiclesText.gameObject.SetActive(false);
                 }
 
                 // With vehicles, selection goes to the canvas's first selectable. With none, it
@@ -44,12 +44,12 @@ public class UIPlayerBasedGameplayTelephoneCanvas : UIPlayerBasedCanvas
 
             if (selectionTransform)
             {
-                selectionTransform.gameObject.SetActive(value: false);
+                selectionTransform.gameObject.SetActive(false);
             }
 
             if (noVehiclesText)
             {
-                noVehiclesText.gameObject.SetActive(value: true);
+                noVehiclesText.gameObject.SetActive(true);
             }
 
             if (cancelButton)

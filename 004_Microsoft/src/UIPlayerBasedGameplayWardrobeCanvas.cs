@@ -182,22 +182,22 @@ public class UIPlayerBasedGameplayWardrobeCanvas : UIPlayerBasedCanvas
 		{
 			if (lbButton != null)
 			{
-				lbButton.gameObject.SetActive(value: true);
+				lbButton.gameObject.SetActive(true);
 			}
 			if (rbButton != null)
 			{
-				rbButton.gameObject.SetActive(value: true);
+				rbButton.gameObject.SetActive(true);
 			}
 		}
 		else
 		{
 			if (lbButton != null)
 			{
-				lbButton.gameObject.SetActive(value: false);
+				lbButton.gameObject.SetActive(false);
 			}
 			if (rbButton != null)
 			{
-				rbButton.gameObject.SetActive(value: false);
+				rbButton.gameObject.SetActive(false);
 			}
 		}
 	}

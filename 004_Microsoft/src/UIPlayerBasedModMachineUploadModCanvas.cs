@@ -359,7 +359,7 @@ public class UIPlayerBasedModMachineUploadModCanvas : UIPlayerBasedCanvas
                     LocalizationSettings.StringDatabase.GetLocalizedString("General", "UI_Ok");
 
                 UnitySingleton<UIPromptsCanvas>.Instance.ShowGenericPrompt(prompt_title_error,
-                    publishResult.Result.ToString() ?? "",
+                    publishResult.Result.ToString(),
                     new[]
                     {
                         new PromptButtonAction(prompt_ok, null)

@@ -99,7 +99,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 		SetShowWhenVisible(bVisible: false);
 		if (content)
 		{
-			content.gameObject.SetActive(value: false);
+			content.gameObject.SetActive(false);
 		}
 		foreach (UIToDoMissionCategoryContent uIToDoMissionCategoryContent in categoryContents)
 		{
@@ -274,11 +274,11 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 		missionListTransform.sizeDelta = sizeDelta;
 		if (content)
 		{
-			content.gameObject.SetActive(value: false);
+			content.gameObject.SetActive(false);
 		}
 		if (missionListScrollView)
 		{
-			missionListScrollView.gameObject.SetActive(value: false);
+			missionListScrollView.gameObject.SetActive(false);
 		}
 		SetShowWhenVisible(bVisible: false);
 		if (description)
@@ -304,11 +304,11 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 		SetShowWhenVisible(bVisible: true);
 		if (content)
 		{
-			content.gameObject.SetActive(value: true);
+			content.gameObject.SetActive(true);
 		}
 		if (missionListScrollView)
 		{
-			missionListScrollView.gameObject.SetActive(value: true);
+			missionListScrollView.gameObject.SetActive(true);
 		}
 		// Missions are built only once the list is fully open, so buttons are not laid out at a
 		// partial height.
@@ -351,11 +351,11 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 	{
 		if (content)
 		{
-			content.gameObject.SetActive(value: false);
+			content.gameObject.SetActive(false);
 		}
 		if (missionListScrollView)
 		{
-			missionListScrollView.gameObject.SetActive(value: false);
+			missionListScrollView.gameObject.SetActive(false);
 		}
 		ClearAllMissions();
 		if (bCollapseTodoList)

@@ -22,7 +22,7 @@ public class WizardPropSpellBookSpell_Tenticle : WizardPropSpellBookSpell
 		{
 			if (gameObject)
 			{
-				gameObject.SetActive(value: false);
+				gameObject.SetActive(false);
 			}
 		}
 	}

@@ -357,7 +357,7 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 			{
 				foreach (GameObject obj in showWhenPlaying)
 				{
-					obj.SetActive(value: true);
+					obj.SetActive(true);
 				}
 			}
 			if (showWhenNotPlaying == null)
@@ -366,7 +366,7 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 			}
 			foreach (GameObject obj2 in showWhenNotPlaying)
 			{
-				obj2.SetActive(value: false);
+				obj2.SetActive(false);
 			}
 		}
 		else
@@ -384,7 +384,7 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 			{
 				foreach (GameObject obj3 in showWhenPlaying)
 				{
-					obj3.SetActive(value: false);
+					obj3.SetActive(false);
 				}
 			}
 			if (showWhenNotPlaying == null)
@@ -393,7 +393,7 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 			}
 			foreach (GameObject obj4 in showWhenNotPlaying)
 			{
-				obj4.SetActive(value: true);
+				obj4.SetActive(true);
 			}
 		}
 	}

@@ -77,7 +77,7 @@ public class WobbleRunWinningStage : ModNetworkBehaviour
             {
                 if (timersText[i])
                 {
-                    timersText[i].gameObject.SetActive(value: false);
+                    timersText[i].gameObject.SetActive(false);
                 }
             }
         }
@@ -105,7 +105,7 @@ public class WobbleRunWinningStage : ModNetworkBehaviour
         // Disable other cameras
         for (int i = 1; i < array.Length; i++)
         {
-            array[i].gameObject.SetActive(value: false);
+            array[i].gameObject.SetActive(false);
         }
     }
 
