@@ -72,7 +72,7 @@ public class ClothingLightsAndSound : ClothingCustom
 	protected override void OnClothesReady(ClothingPiece clothingPiece, CharacterCustomize characterCustomize)
 	{
 		base.OnClothesReady(clothingPiece, characterCustomize);
-		playerBody = ((Component)characterCustomize).gameObject.GetComponentInChildren<PlayerBody>();
+		playerBody = characterCustomize.gameObject.GetComponentInChildren<PlayerBody>();
 		SetLightsOn(bLights: false);
 	}
 
@@ -139,7 +139,7 @@ public class ClothingLightsAndSound : ClothingCustom
 			if (!soundInstance.isValid() && !string.IsNullOrEmpty(sound) && playerBody)
 			{
 				soundInstance = FMODUnity.RuntimeManager.CreateInstance(sound);
-				FMODUnity.RuntimeManager.AttachInstanceToGameObject(soundInstance, ((Component)playerBody).transform);
+				FMODUnity.RuntimeManager.AttachInstanceToGameObject(soundInstance, playerBody.transform);
 				soundInstance.start();
 			}
 		}

@@ -42,11 +42,11 @@ public class ClothingMoonBoots : ClothingCustom
 		base.OnClothesReady(clothingPiece, characterCustomize);
 		skinnedMesh = clothingPiece.GetSkinnedMeshRenderer();
 		input = null;
-		movement = ((Component)characterCustomize).gameObject.GetComponent<PlayerCharacterMovement>();
+		movement = characterCustomize.gameObject.GetComponent<PlayerCharacterMovement>();
 		if (movement)
 		{
 			movement.onJumpCallback += OnJump;
-			input = ((Component)movement).GetComponent<PlayerCharacterInput>();
+			input = movement.GetComponent<PlayerCharacterInput>();
 		}
 		propertyBlock = clothingPiece.GetPropertyBlock();
 		OnClothingAllowedCustomChanged(IsAllowedCustom());
@@ -168,7 +168,7 @@ public class ClothingMoonBoots : ClothingCustom
 		}
 		if (!string.IsNullOrEmpty(sound) && movement)
 		{
-			FMODUnity.RuntimeManager.PlayOneShotAttached(sound, ((Component)movement.GetPlayerBody()).gameObject);
+			FMODUnity.RuntimeManager.PlayOneShotAttached(sound, movement.GetPlayerBody().gameObject);
 			return;
 		}
 	}

@@ -83,7 +83,7 @@ public class ClothingOneshotParticle : ClothingCustom
 		{
 			// StartCoroutine needs an active object; when inactive, nothing plays and the
 			// renderers stay as they are.
-			if (((Component)this).gameObject.activeInHierarchy)
+			if (gameObject.activeInHierarchy)
 			{
 				coroutine = StartCoroutine(AwaitParticles());
 				HideWhenNotReadyRenderer(bHide: true);

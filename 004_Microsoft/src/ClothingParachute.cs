@@ -64,7 +64,7 @@ public class ClothingParachute : ClothingCustom
 	protected override void Update()
 	{
 		base.Update();
-		bool flag = false;
+		bool bEmitTrails = false;
 		if (movement)
 		{
 			Vector3 velocity = movement.GetVelocity();
@@ -74,12 +74,12 @@ public class ClothingParachute : ClothingCustom
 			{
 				timeSinceFalling = Time.time;
 			}
-			Vector3 vector = velocity;
-			vector.y = 0f;
+			Vector3 horizontalVelocity = velocity;
+			horizontalVelocity.y = 0f;
 			// Trails show above about 17.3 units/s of horizontal speed, since 17.3² ≈ 300.
-			if (IsChuteOut() && vector.sqrMagnitude > 300f)
+			if (IsChuteOut() && horizontalVelocity.sqrMagnitude > 300f)
 			{
-				flag = true;
+				bEmitTrails = true;
 			}
 			if (loopInstance.isValid())
 			{
@@ -89,16 +89,16 @@ public class ClothingParachute : ClothingCustom
 			{
 				if (ragdollController && ragdollController.IsActiveRagdoll())
 				{
-					((Component)parachuteTransform).transform.rotation = Quaternion.AngleAxis(((Component)((Component)parachuteAnimator).transform).transform.eulerAngles.y, Vector3.up);
+					parachuteTransform.rotation = Quaternion.AngleAxis(parachuteAnimator.transform.eulerAngles.y, Vector3.up);
 				}
 				else
 				{
 					// Without an active ragdoll the canopy faces the horizontal travel direction.
-					parachuteTransform.rotation = Quaternion.FromToRotation(Vector3.forward, vector.normalized);
+					parachuteTransform.rotation = Quaternion.FromToRotation(Vector3.forward, horizontalVelocity.normalized);
 				}
 			}
 		}
-		SetTrailRenderersEmitting(flag);
+		SetTrailRenderersEmitting(bEmitTrails);
 		if (!IsServer())
 		{
 			return;
@@ -119,10 +119,10 @@ public class ClothingParachute : ClothingCustom
 			CharacterCustomize characterCustomize = clothingPiece.GetCharacterCustomize();
 			if (characterCustomize)
 			{
-				PlayerCharacter component = ((Component)characterCustomize).GetComponent<PlayerCharacter>();
-				if (component)
+				PlayerCharacter playerCharacter = characterCustomize.GetComponent<PlayerCharacter>();
+				if (playerCharacter)
 				{
-					PlayerController playerController = component.GetPlayerController();
+					PlayerController playerController = playerCharacter.GetPlayerController();
 					if (playerController && playerController.IsLocal() && chuteOutRumbleData)
 					{
 						chuteOutRumbleData.PlayOneShot(playerController);
@@ -174,15 +174,15 @@ public class ClothingParachute : ClothingCustom
 
 	protected override void ClothingUpdate(Rewired.Player player, bool bInputEnabled, bool bInEnteredAction)
 	{
-		bool flag = IsFalling();
-		bool flag2 = IsChuteOut();
+		bool bIsFalling = IsFalling();
+		bool bIsChuteOut = IsChuteOut();
 		// Deploy is offered while falling with input enabled and outside an action, and stays
 		// offered while the chute is out.
-		bool bSet = (!bInEnteredAction && bInputEnabled && flag) || flag2;
+		bool bSet = (!bInEnteredAction && bInputEnabled && bIsFalling) || bIsChuteOut;
 		bSet &= IsAllowedCustom();
 		SetCustomBit(0, bSet);
 		// Entering an action closes an open chute.
-		if (flag2 && bInEnteredAction)
+		if (bIsChuteOut && bInEnteredAction)
 		{
 			SetChuteOut(bChuteOut: false);
 		}
@@ -194,16 +194,16 @@ public class ClothingParachute : ClothingCustom
 		SetCustomBit(0, bOn: false);
 		SetChuteOut(bChuteOut: false);
 		bHasHadChuteOutBefore = false;
-		ragdollController = ((Component)characterCustomize).GetComponent<RagdollController>();
-		movement = ((Component)characterCustomize).GetComponent<PlayerCharacterMovement>();
+		ragdollController = characterCustomize.GetComponent<RagdollController>();
+		movement = characterCustomize.GetComponent<PlayerCharacterMovement>();
 		if (movement)
 		{
 			movement.onSimulateInput += OnSimulateInput;
 		}
-		PlayerCharacter component = ((Component)characterCustomize).GetComponent<PlayerCharacter>();
-		if (component)
+		PlayerCharacter playerCharacter = characterCustomize.GetComponent<PlayerCharacter>();
+		if (playerCharacter)
 		{
-			PlayerController playerController = component.GetPlayerController();
+			PlayerController playerController = playerCharacter.GetPlayerController();
 			if (playerController)
 			{
 				PlayerControllerInteractor playerControllerInteractor = playerController.GetPlayerControllerInteractor();
@@ -221,16 +221,16 @@ public class ClothingParachute : ClothingCustom
 		base.OnClothesDestroy(clothingPiece, characterCustomize);
 		// Looks movement up again from the character so the handler is unhooked from the body it
 		// was added to.
-		movement = ((Component)characterCustomize).GetComponent<PlayerCharacterMovement>();
+		movement = characterCustomize.GetComponent<PlayerCharacterMovement>();
 		if (movement)
 		{
 			movement.onSimulateInput -= OnSimulateInput;
 			movement.RemoveStopMovement(this);
 		}
-		PlayerCharacter component = ((Component)characterCustomize).GetComponent<PlayerCharacter>();
-		if (component)
+		PlayerCharacter playerCharacter = characterCustomize.GetComponent<PlayerCharacter>();
+		if (playerCharacter)
 		{
-			PlayerController playerController = component.GetPlayerController();
+			PlayerController playerController = playerCharacter.GetPlayerController();
 			if (playerController)
 			{
 				PlayerControllerInteractor playerControllerInteractor = playerController.GetPlayerControllerInteractor();
@@ -271,13 +271,13 @@ public class ClothingParachute : ClothingCustom
 			{
 				// Steering is done in hip-local space: local x eases to 5 × speed mul × horizontal
 				// input, local z to 8 × (sprint or normal mul) × vertical input.
-				velocity = ((Component)hipRigidbody).transform.InverseTransformVector(velocity);
+				velocity = hipRigidbody.transform.InverseTransformVector(velocity);
 				// Blend factor is fixedDeltaTime × 3, e.g. 0.02 s steps give 0.06 per step.
 				float t = Time.fixedDeltaTime * 3f;
-				float num = (playerInput.bSprint ? movementSprintSpeedMul : movementSpeedMul);
+				float forwardSpeedMul = playerInput.bSprint ? movementSprintSpeedMul : movementSpeedMul;
 				velocity.x = Mathf.Lerp(velocity.x, movementSpeedMul * 5f * playerInput.horizontal, t);
-				velocity.z = Mathf.Lerp(velocity.z, num * 8f * playerInput.vertical, t);
-				velocity = ((Component)hipRigidbody).transform.TransformVector(velocity);
+				velocity.z = Mathf.Lerp(velocity.z, forwardSpeedMul * 8f * playerInput.vertical, t);
+				velocity = hipRigidbody.transform.TransformVector(velocity);
 			}
 			// Caps falling speed at 3 units/s down; upward speed is left unchanged.
 			velocity.y = Mathf.Clamp(velocity.y, -3f, velocity.y);
@@ -290,19 +290,19 @@ public class ClothingParachute : ClothingCustom
 		if (parachuteAnimator)
 		{
 			string name = "bChuteOut";
-			bool flag = IsChuteOut();
-			if (flag)
+			bool bIsChuteOut = IsChuteOut();
+			if (bIsChuteOut)
 			{
 				bHasHadChuteOutBefore = true;
 			}
 			// Acts only on a real change so AddStopMovement and RemoveStopMovement stay paired for
 			// this owner.
-			if (parachuteAnimator.GetBool(name) != flag)
+			if (parachuteAnimator.GetBool(name) != bIsChuteOut)
 			{
-				parachuteAnimator.SetBool(name, flag);
+				parachuteAnimator.SetBool(name, bIsChuteOut);
 				if (movement)
 				{
-					if (flag)
+					if (bIsChuteOut)
 					{
 						if (ragdollController && IsServer())
 						{

@@ -51,7 +51,7 @@ public class ClothingPotteryArmour : ClothingCustom
 	protected override void OnClothesReady(ClothingPiece clothingPiece, CharacterCustomize characterCustomize)
 	{
 		base.OnClothesReady(clothingPiece, characterCustomize);
-		ragdollController = ((Component)characterCustomize).GetComponent<RagdollController>();
+		ragdollController = characterCustomize.GetComponent<RagdollController>();
 		SetCustomBit(0, bOn: false);
 		SetLocalClothingVisible(bClothingVisible: true);
 	}
@@ -81,7 +81,7 @@ public class ClothingPotteryArmour : ClothingCustom
 				{
 					if (particleSystem)
 					{
-						ParticleSystemRenderer component = ((Component)particleSystem).GetComponent<ParticleSystemRenderer>();
+						ParticleSystemRenderer component = particleSystem.GetComponent<ParticleSystemRenderer>();
 						if (component)
 						{
 							((Renderer)component).SetPropertyBlock(propertyBlock);

@@ -33,27 +33,27 @@ public class ClothingWizardMagicCape : ClothingCustom
 		{
 			SetCustomBit(0, bOn: false);
 		}
-		bool flag = IsAllowedCustom() && bInputEnabled && !bInEnteredAction && !GetCustomBit(0);
+		bool bShowHint = IsAllowedCustom() && bInputEnabled && !bInEnteredAction && !GetCustomBit(0);
 		// Hide the prompt unless the ragdoll controller reports the active-ragdoll state.
 		if (ragdollController && !ragdollController.IsActiveRagdoll())
 		{
-			flag = false;
+			bShowHint = false;
 		}
 		// A null scene list allows every scene; an empty list allows none.
-		if (flag && allowedScenes != null)
+		if (bShowHint && allowedScenes != null)
 		{
-			flag = false;
+			bShowHint = false;
 			LoadScene activeLoadScene = UnitySingleton<GameInstance>.Instance.GetActiveLoadScene();
 			for (int i = 0; i < allowedScenes.Length; i++)
 			{
 				if (activeLoadScene == allowedScenes[i])
 				{
-					flag = true;
+					bShowHint = true;
 					break;
 				}
 			}
 		}
-		SetInputHintVisible(flag);
+		SetInputHintVisible(bShowHint);
 	}
 
 	protected override void OnCustomMaskUpdated(byte customMask)
@@ -69,39 +69,39 @@ public class ClothingWizardMagicCape : ClothingCustom
 		{
 			return;
 		}
-		PlayerCharacterMovement component = characterCustomize.GetComponent<PlayerCharacterMovement>();
-		if (!component)
+		PlayerCharacterMovement movement = characterCustomize.GetComponent<PlayerCharacterMovement>();
+		if (!movement)
 		{
 			return;
 		}
-		Vector3 centerFeetPosition = component.GetCenterFeetPosition();
+		Vector3 centerFeetPosition = movement.GetCenterFeetPosition();
 		// Cast from one unit above the feet so the forward line doesn't graze the floor.
-		Vector3 vector = component.GetCenterFeetPosition() + Vector3.up;
-		Vector3 vector2 = vector + component.GetPlayerBody().transform.forward * preferredDoorDistance;
-		Vector3 position = vector2;
+		Vector3 castStart = movement.GetCenterFeetPosition() + Vector3.up;
+		Vector3 castEnd = castStart + movement.GetPlayerBody().transform.forward * preferredDoorDistance;
+		Vector3 position = castEnd;
 		int mask = LayerMask.GetMask("World", "WorldLarge", "Terrain", "Default", "Building", "MeshDisplacement");
 		if (doorPrefab == null || !doorPrefab.RuntimeKeyIsValid())
 		{
 			return;
 		}
-		bool flag = false;
+		bool bFoundSurface = false;
 		Vector3 up = Vector3.up;
-		if (Physics.Linecast(vector, vector2, out var hitInfo, mask, QueryTriggerInteraction.Ignore))
+		if (Physics.Linecast(castStart, castEnd, out var hitInfo, mask, QueryTriggerInteraction.Ignore))
 		{
 			// On hitting a wall, back off one unit along its normal before dropping to the ground
 			// below.
 			position = hitInfo.point + hitInfo.normal;
 			up = hitInfo.normal;
-			flag = true;
+			bFoundSurface = true;
 		}
 		// Look for ground up to 5 units below the chosen point.
 		if (Physics.Raycast(position, Vector3.down, out hitInfo, 5f, mask, QueryTriggerInteraction.Ignore))
 		{
 			position = hitInfo.point;
 			up = hitInfo.normal;
-			flag = true;
+			bFoundSurface = true;
 		}
-		if (!flag)
+		if (!bFoundSurface)
 		{
 			return;
 		}
@@ -110,12 +110,12 @@ public class ClothingWizardMagicCape : ClothingCustom
 		{
 			return;
 		}
-		Quaternion quaternion = Quaternion.FromToRotation(Vector3.up, up);
-		Vector3 vector3 = position - centerFeetPosition;
+		Quaternion doorRotation = Quaternion.FromToRotation(Vector3.up, up);
+		Vector3 offsetFromFeet = position - centerFeetPosition;
 		// Yaw faces the door away from the wearer's feet, in degrees. An offset of (1, 0, 1) gives
 		// 45.
-		float y = Mathf.Atan2(vector3.x, vector3.z) * 57.29578f;
-		quaternion *= Quaternion.AngleAxis(y, Vector3.up);
+		float y = Mathf.Atan2(offsetFromFeet.x, offsetFromFeet.z) * Mathf.Rad2Deg;
+		doorRotation *= Quaternion.AngleAxis(y, Vector3.up);
 		bPendSpawn = true;
 		NetworkPrefab.SpawnNetworkPrefab(doorPrefab, delegate(HawkNetworkBehaviour x)
 		{
@@ -132,7 +132,7 @@ public class ClothingWizardMagicCape : ClothingCustom
 					x.networkObject.Destroy();
 				}
 			}
-		}, position, quaternion, null, false, true, false, true);
+		}, position, doorRotation, null, false, true, false, true);
 		// Closes the door currently held so only one door per cape stays open.
 		if (capeDoor)
 		{
