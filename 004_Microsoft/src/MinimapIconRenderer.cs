@@ -324,7 +324,7 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
     {
         // Running y offset; each drawn icon sits 0.01 above the previous one, so later icons in
         // sort order draw on top without z-fighting.
-        float num = 0f;
+        float iconHeight = 0f;
         threadData.Clear();
         List<MinimapIconData> list = null;
         if (bOnMainThread)
@@ -382,53 +382,52 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
             float playerScaleOffset = minimapIconData.playerScaleOffsets[localplayerid];
             // Example: iconScale 1.5 and a player offset of 2 give 1.5 * 30 * 2 = 90 world units
             // per side.
-            float num2 = minimapIconData.iconScale * 30f * playerScaleOffset;
-            Vector4 vector = matrixVP.MultiplyPoint(position);
-            bool flag = false;
+            float iconSize = minimapIconData.iconScale * 30f * playerScaleOffset;
+            Vector4 clipPosition = matrixVP.MultiplyPoint(position);
+            bool bOnScreen = false;
             // Icons with a scale above 1 skip the on-screen test, so their edges still show when
             // the centre is off screen.
             if (minimapIconData.iconScale <= 1f)
             {
-                flag |= vector.w >= 0f && vector.x >= -1f && vector.x <= 1f && vector.y >= -1f && vector.y <= 1f;
+                bOnScreen |= clipPosition.w >= 0f && clipPosition.x >= -1f && clipPosition.x <= 1f && clipPosition.y >= -1f && clipPosition.y <= 1f;
             }
             else
             {
-                flag = true;
+                bOnScreen = true;
             }
-            bool flag2 = (minimapIconData.clampedMinimap & playerMask) != 0;
+            bool bClamped = (minimapIconData.clampedMinimap & playerMask) != 0;
             // Off-screen icons are dropped unless this player's clamp bit is set; without
             // clamping, nothing is culled here.
-            if (!(flag2 || flag) && bUseClampingMinimap)
+            if (!(bClamped || bOnScreen) && bUseClampingMinimap)
             {
                 continue;
             }
             bool bInsideMinimapRadius = true;
-            if (flag2 && bUseClampingMinimap)
+            if (bClamped && bUseClampingMinimap)
             {
-                vector = GetClampedClipPosition(vector, out bInsideMinimapRadius);
+                clipPosition = GetClampedClipPosition(clipPosition, out bInsideMinimapRadius);
             }
             else
             {
-                bInsideMinimapRadius = !(((Vector2)vector).sqrMagnitude > this.minimapRadiusClamp);
+                bInsideMinimapRadius = !(((Vector2)clipPosition).sqrMagnitude > this.minimapRadiusClamp);
             }
             // The clamped clip position is turned back to world space so the quad is built in the
             // mesh's world space.
-            position = inverseMatrixVP.MultiplyPoint(vector);
-            position.y = num;
-            num += 0.01f;
-            Quaternion quaternion = ((!minimapIconData.bUsingCameraRotation) ? Quaternion.AngleAxis(minimapIconData.yRotation, Vector3.up) : Quaternion.AngleAxis(cameraEulers.y, Vector3.up));
+            position = inverseMatrixVP.MultiplyPoint(clipPosition);
+            position.y = iconHeight;
+            iconHeight += 0.01f;
+            Quaternion iconRotation = minimapIconData.bUsingCameraRotation ? Quaternion.AngleAxis(cameraEulers.y, Vector3.up) : Quaternion.AngleAxis(minimapIconData.yRotation, Vector3.up);
             // Quad corners start at -size/2 on X and Z so the icon is centred on its position
             // before rotation.
-            Vector3 vector2 = new Vector3(-1f, 0f, -1f) * (num2 * 0.5f);
-            vector2.y = playerScaleOffset;
-            Vector3 vector3 = vector2;
-            Vector3 vector4 = vector2 + Vector3.forward * num2;
-            Vector3 vector5 = vector2 + (Vector3.forward + Vector3.right) * num2;
-            Vector3 vector6 = vector2 + Vector3.right * num2;
-            meshData.vertices.Add(quaternion * vector3 + position);
-            meshData.vertices.Add(quaternion * vector4 + position);
-            meshData.vertices.Add(quaternion * vector5 + position);
-            meshData.vertices.Add(quaternion * vector6 + position);
+            Vector3 bottomLeft = new Vector3(-1f, 0f, -1f) * (iconSize * 0.5f);
+            bottomLeft.y = playerScaleOffset;
+            Vector3 topLeft = bottomLeft + Vector3.forward * iconSize;
+            Vector3 topRight = bottomLeft + (Vector3.forward + Vector3.right) * iconSize;
+            Vector3 bottomRight = bottomLeft + Vector3.right * iconSize;
+            meshData.vertices.Add(iconRotation * bottomLeft + position);
+            meshData.vertices.Add(iconRotation * topLeft + position);
+            meshData.vertices.Add(iconRotation * topRight + position);
+            meshData.vertices.Add(iconRotation * bottomRight + position);
             Vector4 spriteUV = minimapIconData.spriteUV;
             // spriteUV holds x, y as the offset and z, w as the width and height of the sprite in
             // its atlas.
@@ -470,16 +469,16 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
     /// </summary>
     private int SortOrderid(MinimapIconData lhs, MinimapIconData rhs)
     {
-        int num = rhs.orderid.CompareTo(lhs.orderid);
-        if (num <= 0 && rhs.category == MinimapCategory.Mission && lhs.category != MinimapCategory.Mission)
+        int order = rhs.orderid.CompareTo(lhs.orderid);
+        if (order <= 0 && rhs.category == MinimapCategory.Mission && lhs.category != MinimapCategory.Mission)
         {
             return -1;
         }
-        if (num >= 0 && lhs.category == MinimapCategory.Mission && rhs.category != MinimapCategory.Mission)
+        if (order >= 0 && lhs.category == MinimapCategory.Mission && rhs.category != MinimapCategory.Mission)
         {
             return 1;
         }
-        return num;
+        return order;
     }
 
     private void PostBakeIcons_MainThread(MinimapThreadData threadData, int localplayerid)
@@ -492,17 +491,16 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
 
     private Vector3 GetClampedClipPosition(Vector3 positionViewport, out bool bInsideMinimapRadius)
     {
-        Vector2 vector = positionViewport;
-        float sqrMagnitude = vector.sqrMagnitude;
+        Vector2 positionXY = positionViewport;
+        float sqrMagnitude = positionXY.sqrMagnitude;
         bInsideMinimapRadius = true;
         // Example: clip (1, 1) has a squared length of 2 > 0.81 and is pulled to (0.636, 0.636),
         // on radius 0.9, with z kept.
         if (sqrMagnitude > this.minimapRadiusClamp)
         {
             bInsideMinimapRadius = false;
-            Vector2 vector2 = vector.normalized;
             float z = positionViewport.z;
-            positionViewport = vector2 * this.minimapRadiusClamp;
+            positionViewport = positionXY.normalized * this.minimapRadiusClamp;
             positionViewport.z = z;
         }
         return positionViewport;
@@ -534,9 +532,9 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
     {
         lock (this.playerActiveCategoriesLock)
         {
-            int num = (int)this.playerActiveCategories[playerController.GetLocalPlayerid()];
-            num &= ~minimapCategory;
-            this.playerActiveCategories[playerController.GetLocalPlayerid()] = (MinimapCategory)num;
+            int categories = (int)this.playerActiveCategories[playerController.GetLocalPlayerid()];
+            categories &= ~minimapCategory;
+            this.playerActiveCategories[playerController.GetLocalPlayerid()] = (MinimapCategory)categories;
         }
     }
 
@@ -562,9 +560,9 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
     {
         lock (this.playerActiveCategoriesLock)
         {
-            int num = (int)this.playerActiveCategories[playerController.GetLocalPlayerid()];
-            num |= minimapCategory;
-            this.playerActiveCategories[playerController.GetLocalPlayerid()] = (MinimapCategory)num;
+            int categories = (int)this.playerActiveCategories[playerController.GetLocalPlayerid()];
+            categories |= minimapCategory;
+            this.playerActiveCategories[playerController.GetLocalPlayerid()] = (MinimapCategory)categories;
         }
     }
 
