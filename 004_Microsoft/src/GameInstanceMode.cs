@@ -58,7 +58,7 @@ public class GameInstanceMode : MonoBehaviour
     {
         // Message 104 carries the match type; only clients apply it, so the server never
         // overwrites its own value from the network.
-        if(messageid == 104 && !HawkNetworkManager.DefaultInstance.IsServer())
+        if(messageid == WobblyNetworkMessages.SERVERTYPEGANE_CHANGED && !HawkNetworkManager.DefaultInstance.IsServer())
         {
             ServerTypeGame desierializedTypeGame = data.Deserialize<ServerTypeGameMessage>().serverType;
 
@@ -83,7 +83,7 @@ public class GameInstanceMode : MonoBehaviour
 
             // Reliable ordered delivery to everyone but the server, so a type change is not lost
             // or reordered.
-            HawkNetworkManager.DefaultInstance.HawkSendMessageOthers(HawkDeliveryMethod.Reliable, 104, message.SerializeNonAlloc());
+            HawkNetworkManager.DefaultInstance.HawkSendMessageOthers(HawkDeliveryMethod.Reliable, WobblyNetworkMessages.SERVERTYPEGANE_CHANGED, message.SerializeNonAlloc());
         }
     }
 
@@ -98,7 +98,7 @@ public class GameInstanceMode : MonoBehaviour
             };
 
             // Sent only to the connecting player, who missed earlier broadcasts.
-            HawkNetworkManager.DefaultInstance.HawkSendMessage(HawkDeliveryMethod.Reliable, 104, message.SerializeNonAlloc(), new HawkConnection[] { networkingPlayer });
+            HawkNetworkManager.DefaultInstance.HawkSendMessage(HawkDeliveryMethod.Reliable, WobblyNetworkMessages.SERVERTYPEGANE_CHANGED, message.SerializeNonAlloc(), new HawkConnection[] { networkingPlayer });
         }
     }
 

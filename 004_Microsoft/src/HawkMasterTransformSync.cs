@@ -30,7 +30,7 @@ public class HawkMasterTransformSync : MonoBehaviour
 
 	private List<HawkTransformSyncNonUnity> lowPriorityTransformsSyncs = new List<HawkTransformSyncNonUnity>(1000);
 
-	private Queue<WorldTransformsSyncMessage> worldSyncCache = new Queue<WorldTransformsSyncMessage>(60);
+	private Queue<WorldTransformsSyncMessage> worldSyncCache = new Queue<WorldTransformsSyncMessage>(WorldSyncCacheSize);
 
 	private HawkNetReader networkReader = new HawkNetReader();
 
@@ -103,12 +103,12 @@ public class HawkMasterTransformSync : MonoBehaviour
 
 		// Fills the pools up front to reduce allocation during play: 60 snapshots and 10 outgoing
 		// messages.
-		for (int i = 0; i < 60; i++)
+		for (int i = 0; i < WorldSyncCacheSize; i++)
 		{
 			worldSyncCache.Enqueue(new WorldTransformsSyncMessage());
 		}
 
-		for (int j = 0; j < 10; j++)
+		for (int j = 0; j < CacheMessageQueueSize; j++)
 		{
 			cachedMessageQueue.Enqueue(new WorldTransformsSyncMessage());
 		}
@@ -200,8 +200,8 @@ public class HawkMasterTransformSync : MonoBehaviour
 		{
 			return;
 		}
-		int num = 0;
-		while (num < 10)
+		int checkedCount = 0;
+		while (checkedCount < 10)
 		{
 			if (transformSyncs.Count == 0)
 			{
@@ -215,7 +215,7 @@ public class HawkMasterTransformSync : MonoBehaviour
 			{
 				transformSyncs.RemoveAt(index);
 			}
-			num++;
+			checkedCount++;
 			index--;
 		}
 	}
@@ -280,7 +280,7 @@ public class HawkMasterTransformSync : MonoBehaviour
 			serverSyncDataTime = Time.time;
 			// Clamped so the value fits the byte field.
 			serverSyncData.serverFPS = (byte)Mathf.Min(UnitySingleton<GameInstance>.Instance.GetFPS(), 255);
-			networkManager.HawkSendMessageOthers(HawkDeliveryMethod.Unreliable, 110, serverSyncData.SerializeNonAlloc());
+			networkManager.HawkSendMessageOthers(HawkDeliveryMethod.Unreliable, WobblyNetworkMessages.WORLD_TRANSFORM_SYNC_SERVER_DATA, serverSyncData.SerializeNonAlloc());
 		}
 	}
 
@@ -302,7 +302,7 @@ public class HawkMasterTransformSync : MonoBehaviour
 			worldSyncCache.Enqueue(new WorldTransformsSyncMessage());
 		}
 
-		if (messageid == 101)
+		if (messageid == WobblyNetworkMessages.WORLD_TRANSFORM_SYNC)
 		{
 			WorldTransformsSyncMessage worldTransformsSyncMessage = worldSyncCache.Dequeue();
 			// Deserializes off the main thread and then passes the result to OnClientReceive
@@ -312,7 +312,7 @@ public class HawkMasterTransformSync : MonoBehaviour
 		}
 		// Message 102 is two-way. Clients receive the full world state, and the server treats it
 		// as a request from a remote player.
-		if (messageid == 102)
+		if (messageid == WobblyNetworkMessages.WORLD_TRANSFORM_SYNC_INIT)
 		{
 			if (!networkManager.IsServer())
 			{
@@ -330,7 +330,7 @@ public class HawkMasterTransformSync : MonoBehaviour
 			}
 			return;
 		}
-		if (messageid == 110)
+		if (messageid == WobblyNetworkMessages.WORLD_TRANSFORM_SYNC_SERVER_DATA)
 		{
 			serverSyncData.Deserialize(data);
 			CalculateAmountOfLostFixedUpdates(serverSyncData.serverFPS);
@@ -345,11 +345,11 @@ public class HawkMasterTransformSync : MonoBehaviour
 		}
 		// Fixed steps per server frame. Example: with a 50 Hz fixed step and a 10 FPS server the
 		// ratio is 5, giving 1/(5-2+1) = 0.25.
-		int num = (int)(1f / Time.fixedDeltaTime) / serverFPS;
-		if (num > 2)
+		int fixedStepsPerServerFrame = (int)(1f / Time.fixedDeltaTime) / serverFPS;
+		if (fixedStepsPerServerFrame > 2)
 		{
-			int num2 = num - 2;
-			sendRateTickAdjusted = 1f / (float)(num2 + 1);
+			int skippedTicks = fixedStepsPerServerFrame - 2;
+			sendRateTickAdjusted = 1f / (skippedTicks + 1);
 		}
 		else
 		{
@@ -407,14 +407,14 @@ public class HawkMasterTransformSync : MonoBehaviour
 	{
 		// The 40 message cap is shared, so lower priority lists are skipped once higher ones have
 		// filled it.
-		if (newMessages.Count >= 40)
+		if (newMessages.Count >= MaxTransformSendInSinglePacket)
 		{
 			return;
 		}
-		int num = 0;
+		int checkedCount = 0;
 		int count = hawkTransforms.Count;
-		int num2 = -1;
-		bool flag = false;
+		int nextStartIndex = -1;
+		bool bCheckedEnough = false;
 		for (int i = 0; i < count; i++)
 		{
 			// The cursor wraps, so successive ticks resume where the last one stopped and every
@@ -428,30 +428,30 @@ public class HawkMasterTransformSync : MonoBehaviour
 			// The start index is captured each step until 100 objects have been checked. After
 			// that, HasChangedSinceLastUpdate gets true and the later cursor position is kept as
 			// the next start.
-			if (!flag)
+			if (!bCheckedEnough)
 			{
-				flag = num >= 100;
-				num2 = transformSyncIndex;
+				bCheckedEnough = checkedCount >= MaxTransformSyncCheckPerFrameLocal;
+				nextStartIndex = transformSyncIndex;
 			}
-			if (!hawkTransformSyncNonUnity.bDontSync && !hawkTransformSyncNonUnity.bDestroyed && transformSync.HasChangedSinceLastUpdate(flag))
+			if (!hawkTransformSyncNonUnity.bDontSync && !hawkTransformSyncNonUnity.bDestroyed && transformSync.HasChangedSinceLastUpdate(bCheckedEnough))
 			{
 				newMessages.Add(transformSync.GetNewMessage());
 				previousMessages.Add(transformSync.GetPreviousMessage());
 				currentMessages.Add(transformSync.GetCurrentMessage());
 				optimizedPhysicsMessages.Add(transformSync.GetOptimizedPhysicsMessage());
 			}
-			num++;
+			checkedCount++;
 			// Caps changed objects per packet at 40 across all three priority lists together.
 			// Lower priorities get only the room left after higher ones.
-			if (newMessages.Count >= 40)
+			if (newMessages.Count >= MaxTransformSendInSinglePacket)
 			{
 				break;
 			}
 			transformSyncIndex++;
 		}
-		if (flag)
+		if (bCheckedEnough)
 		{
-			transformSyncIndex = num2;
+			transformSyncIndex = nextStartIndex;
 		}
 	}
 
@@ -465,34 +465,34 @@ public class HawkMasterTransformSync : MonoBehaviour
 			float t = (float)(i + 1) / (float)activeCachedMessagesMinRequired;
 			for (int j = 0; j < previousMessages.Count; j++)
 			{
-				TransformsSyncMessage transformsSyncMessage = newMessages[j];
-				TransformsSyncMessage transformsSyncMessage2 = previousMessages[j];
-				TransformsSyncMessage transformsSyncMessage3 = currentMessages[j];
-				TransformsSyncMessage transformsSyncMessage4 = optimizedPhysicsMessages[j];
-				for (int k = 0; k < transformsSyncMessage2.transformsMessages.Count; k++)
+				TransformsSyncMessage newMessage = newMessages[j];
+				TransformsSyncMessage previousMessage = previousMessages[j];
+				TransformsSyncMessage currentMessage = currentMessages[j];
+				TransformsSyncMessage optimizedMessage = optimizedPhysicsMessages[j];
+				for (int k = 0; k < previousMessage.transformsMessages.Count; k++)
 				{
-					TransformMessage transformMessage = transformsSyncMessage.transformsMessages[k];
-					TransformMessage transformMessage2 = transformsSyncMessage2.transformsMessages[k];
-					TransformMessage transformMessage3 = transformsSyncMessage3.transformsMessages[k];
-					TransformMessage transformMessage4 = transformsSyncMessage3.transformsMessages[k];
-					transformMessage3.position = Vector3.Lerp(transformMessage2.position, transformMessage.position, t);
-					transformMessage3.rotation = Quaternion.Slerp(transformMessage2.rotation, transformMessage.rotation, t);
-					transformMessage3.scale = Vector3.Lerp(transformMessage2.scale, transformMessage.scale, t);
-					transformsSyncMessage.transformsMessages[k] = transformMessage;
-					transformsSyncMessage2.transformsMessages[k] = transformMessage2;
-					transformsSyncMessage3.transformsMessages[k] = transformMessage3;
+					TransformMessage newTransform = newMessage.transformsMessages[k];
+					TransformMessage previousTransform = previousMessage.transformsMessages[k];
+					TransformMessage currentTransform = currentMessage.transformsMessages[k];
+					TransformMessage optimizedTransform = currentMessage.transformsMessages[k];
+					currentTransform.position = Vector3.Lerp(previousTransform.position, newTransform.position, t);
+					currentTransform.rotation = Quaternion.Slerp(previousTransform.rotation, newTransform.rotation, t);
+					currentTransform.scale = Vector3.Lerp(previousTransform.scale, newTransform.scale, t);
+					newMessage.transformsMessages[k] = newTransform;
+					previousMessage.transformsMessages[k] = previousTransform;
+					currentMessage.transformsMessages[k] = currentTransform;
 					if (i == 1)
 					{
-						transformMessage4.position = transformMessage3.position;
-						transformMessage4.rotation = transformMessage3.rotation;
-						transformMessage4.scale = transformMessage3.scale;
-						transformsSyncMessage4.transformsMessages[k] = transformMessage4;
+						optimizedTransform.position = currentTransform.position;
+						optimizedTransform.rotation = currentTransform.rotation;
+						optimizedTransform.scale = currentTransform.scale;
+						optimizedMessage.transformsMessages[k] = optimizedTransform;
 					}
 				}
 			}
 			// Each sent packet takes the next sequence id. Clients detect loss and order from gaps
 			// in this number.
-			ushort num = uniqueid++;
+			ushort sequenceId = uniqueid++;
 			WorldTransformsSyncMessage pooledMessage;
 			lock (waitTillCachedMessageLock)
 			{
@@ -500,11 +500,11 @@ public class HawkMasterTransformSync : MonoBehaviour
 			}
 			if (i != 1)
 			{
-				SendTransformSyncMessagesAll(currentMessages, num, pooledMessage, activeCachedMessagesMinRequired == 1);
+				SendTransformSyncMessagesAll(currentMessages, sequenceId, pooledMessage, activeCachedMessagesMinRequired == 1);
 			}
 			else
 			{
-				SendTransformSyncMessagesAll(optimizedPhysicsMessages, num, pooledMessage, bAsync: true);
+				SendTransformSyncMessagesAll(optimizedPhysicsMessages, sequenceId, pooledMessage, bAsync: true);
 			}
 		}
 		// After sending, the new state becomes the previous state for the next tick's
@@ -544,7 +544,7 @@ public class HawkMasterTransformSync : MonoBehaviour
 			}
 			// Full-state sends are split into packets of 40. The remainder goes out in
 			// SyncInitMovedObjectsSendTarget.
-			if (message.Count >= 40)
+			if (message.Count >= MaxTransformSendInSinglePacket)
 			{
 				SendTransformSyncMessagesTarget(target, message, uniqueid);
 				message.Clear();
@@ -588,21 +588,21 @@ public class HawkMasterTransformSync : MonoBehaviour
 					serverSentBytes = bytesAsync.Count;
 					if (bytesAsync.Count > 0)
 					{
-						networkManager.HawkSendMessageOthers(HawkDeliveryMethod.Unreliable, 101, bytesAsync, bQueuePacket: false);
+						networkManager.HawkSendMessageOthers(HawkDeliveryMethod.Unreliable, WobblyNetworkMessages.WORLD_TRANSFORM_SYNC, bytesAsync, bQueuePacket: false);
 					}
 				}
 			}, bMainThreadAfterSerialize: true);
 			return;
 		}
-		ArraySegment<byte> array = localMessage.SerializeNonAlloc();
+		ArraySegment<byte> data = localMessage.SerializeNonAlloc();
 		lock (waitTillCachedMessageLock)
 		{
 			cachedMessageQueue.Enqueue(localMessage);
 		}
-		serverSentBytes = array.Count;
-		if (array.Count > 0)
+		serverSentBytes = data.Count;
+		if (data.Count > 0)
 		{
-			networkManager.HawkSendMessageOthers(HawkDeliveryMethod.Unreliable, 101, array, bQueuePacket: false);
+			networkManager.HawkSendMessageOthers(HawkDeliveryMethod.Unreliable, WobblyNetworkMessages.WORLD_TRANSFORM_SYNC, data, bQueuePacket: false);
 		}
 	}
 
@@ -618,10 +618,10 @@ public class HawkMasterTransformSync : MonoBehaviour
 		worldTransformsSyncMessage.transformMessages.Clear();
 		worldTransformsSyncMessage.transformMessages.AddRange(transformMessages);
 		worldTransformsSyncMessage.uniqueid = uniqueid;
-		ArraySegment<byte> array = worldTransformsSyncMessage.SerializeNonAlloc();
-		if (array.Count > 0)
+		ArraySegment<byte> data = worldTransformsSyncMessage.SerializeNonAlloc();
+		if (data.Count > 0)
 		{
-			networkManager.HawkSendMessage(HawkDeliveryMethod.Reliable, 102, array, new HawkConnection[1] { target });
+			networkManager.HawkSendMessage(HawkDeliveryMethod.Reliable, WobblyNetworkMessages.WORLD_TRANSFORM_SYNC_INIT, data, new HawkConnection[1] { target });
 		}
 	}
 
@@ -629,7 +629,7 @@ public class HawkMasterTransformSync : MonoBehaviour
 	{
 		if (networkManager && !networkManager.IsServer())
 		{
-			networkManager.HawkSendMessageServer(HawkDeliveryMethod.Reliable, 102, default(ArraySegment<byte>));
+			networkManager.HawkSendMessageServer(HawkDeliveryMethod.Reliable, WobblyNetworkMessages.WORLD_TRANSFORM_SYNC_INIT, default(ArraySegment<byte>));
 		}
 	}
 
@@ -639,26 +639,26 @@ public class HawkMasterTransformSync : MonoBehaviour
 		{
 			return;
 		}
-		ushort num = uniqueid;
-		ushort num2 = nextSnapshot.uniqueid;
+		ushort expectedId = uniqueid;
+		ushort receivedId = nextSnapshot.uniqueid;
 		packetsRecieved++;
 		// Both ids are ushort promoted to int, so the gap is the plain difference with no
 		// wraparound handling. Example: expected 7 and received 10 gives 3, meaning snapshots 7, 8
 		// and 9 never arrived.
-		long num3 = num2 - num;
+		long gap = receivedId - expectedId;
 		predictedCount = 0;
-		if (num3 >= 0)
+		if (gap >= 0)
 		{
-			packetsLostSec += (ushort)num3;
+			packetsLostSec += (ushort)gap;
 			// A gap above 10 is too wide to rebuild. Buffered snapshots go back to the pool, the
 			// buffer restarts from this snapshot and the expected id jumps past it.
-			if (num3 > 10)
+			if (gap > MaxReconstructPackets)
 			{
-				for (int num4 = interpolationBuffer.Count, i = 0; i < num4; i++)
+				for (int bufferedCount = interpolationBuffer.Count, i = 0; i < bufferedCount; i++)
 				{
 					worldSyncCache.Enqueue(interpolationBuffer.Dequeue());
 				}
-				uniqueid = (ushort)(num2 + 1);
+				uniqueid = (ushort)(receivedId + 1);
 				interpolationBuffer.ClearBuffer();
 				interpolationBuffer.Enqueue(nextSnapshot);
 				return;
@@ -669,32 +669,32 @@ public class HawkMasterTransformSync : MonoBehaviour
 			// A late or repeated snapshot is offered to the buffer by id. If the buffer refuses it
 			// and it is more than 10 behind, the client resyncs its expected id to this sender's
 			// sequence.
-			if (!interpolationBuffer.Insert(nextSnapshot) && num3 < -10)
+			if (!interpolationBuffer.Insert(nextSnapshot) && gap < -10)
 			{
-				uniqueid = (ushort)(num2 + 1);
+				uniqueid = (ushort)(receivedId + 1);
 			}
 			return;
 		}
-		uniqueid = (ushort)(num2 + 1);
-		if (num2 == num)
+		uniqueid = (ushort)(receivedId + 1);
+		if (receivedId == expectedId)
 		{
 			interpolationBuffer.Enqueue(nextSnapshot);
 			clientLastEnqueuedMessage = nextSnapshot;
 		}
-		else if (num3 > 0 && num2 > num)
+		else if (gap > 0 && receivedId > expectedId)
 		{
 			// Rebuilds from the newest buffered snapshot, or from the last enqueued one if the
 			// buffer has drained. With neither available, only the new snapshot is queued.
-			WorldTransformsSyncMessage worldTransformsSyncMessage = ((interpolationBuffer.Count > 0) ? interpolationBuffer.PeekEnd() : clientLastEnqueuedMessage);
-			if (worldTransformsSyncMessage != null)
+			WorldTransformsSyncMessage lastSnapshot = ((interpolationBuffer.Count > 0) ? interpolationBuffer.PeekEnd() : clientLastEnqueuedMessage);
+			if (lastSnapshot != null)
 			{
-				for (uint num5 = 1u; num5 <= num3; num5++)
+				for (uint lostOffset = 1u; lostOffset <= gap; lostOffset++)
 				{
 					// Spreads rebuilt snapshots evenly between the last known snapshot and the new
 					// one. Example: a gap of 3 gives fractions 0.25, 0.5 and 0.75.
-					float packetLossLerp = (float)num5 / ((float)num3 + 1f);
-					WorldTransformsSyncMessage worldTransformsSyncMessage2 = RecreateLostSnapshot(worldTransformsSyncMessage, nextSnapshot, packetLossLerp, (ushort)(worldTransformsSyncMessage.uniqueid + num5));
-					interpolationBuffer.Enqueue(worldTransformsSyncMessage2);
+					float packetLossLerp = (float)lostOffset / ((float)gap + 1f);
+					WorldTransformsSyncMessage rebuiltSnapshot = RecreateLostSnapshot(lastSnapshot, nextSnapshot, packetLossLerp, (ushort)(lastSnapshot.uniqueid + lostOffset));
+					interpolationBuffer.Enqueue(rebuiltSnapshot);
 				}
 			}
 			interpolationBuffer.Enqueue(nextSnapshot);
@@ -773,7 +773,7 @@ public class HawkMasterTransformSync : MonoBehaviour
 	{
 		// Predicts at most 3 snapshots in a row. predictedCount resets on every received snapshot,
 		// and prediction needs two ordered past snapshots.
-		if (interpolationBuffer.Count == 0 && predictedCount < 3 && clientLastSnapMessage != null && clientLastSnapMessagePrevious != null && clientLastSnapMessagePrevious.uniqueid < clientLastSnapMessage.uniqueid)
+		if (interpolationBuffer.Count == 0 && predictedCount < MaxPredicted && clientLastSnapMessage != null && clientLastSnapMessagePrevious != null && clientLastSnapMessagePrevious.uniqueid < clientLastSnapMessage.uniqueid)
 		{
 			predictedCount++;
 			// A fraction of 2 with unclamped lerp extrapolates one more step along the last
@@ -800,10 +800,10 @@ public class HawkMasterTransformSync : MonoBehaviour
 				HawkNetworkBehaviour networkBehaviour = hawkNetworkObject.GetNetworkBehaviour();
 				if (networkBehaviour != null)
 				{
-					HawkTransformSync component = networkBehaviour.GetComponent<HawkTransformSync>();
-					if (component)
+					HawkTransformSync transformSync = networkBehaviour.GetComponent<HawkTransformSync>();
+					if (transformSync)
 					{
-						component.OnSnapshot(transformsMessage, lastFixedDeltaTimeTick, bSkipping);
+						transformSync.OnSnapshot(transformsMessage, lastFixedDeltaTimeTick, bSkipping);
 					}
 				}
 			}
@@ -825,8 +825,8 @@ public class HawkMasterTransformSync : MonoBehaviour
 		foreach (TransformsSyncMessage newMessage in newMessages)
 		{
 			HawkNetworkBehaviour hawkNetworkBehaviour = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(newMessage.networkObjectid);
-			string text = (hawkNetworkBehaviour ? hawkNetworkBehaviour.gameObject.name : "NULL");
-			Debug.LogError("Synced: " + text, hawkNetworkBehaviour);
+			string objectName = hawkNetworkBehaviour ? hawkNetworkBehaviour.gameObject.name : "NULL";
+			Debug.LogError("Synced: " + objectName, hawkNetworkBehaviour);
 		}
 	}
 
