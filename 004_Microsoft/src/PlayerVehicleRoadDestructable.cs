@@ -176,9 +176,9 @@ public class PlayerVehicleRoadDestructable : PlayerVehicleDestructable
     private void UpdateJointPieces()
     {
         float currentSpeed = roadMovement.GetCurrentSpeed();
-        float num = Mathf.Sign(currentSpeed);
+        float speedSign = Mathf.Sign(currentSpeed);
         // Per-frame limit of 15 times gravity magnitude; at 9.81 and 60 fps that is about 2.45.
-        float maxDelta = (0f - Physics.gravity.y) * Time.deltaTime * 15f;
+        float maxDelta = -Physics.gravity.y * Time.deltaTime * 15f;
         currentSpeed = Mathf.Abs(currentSpeed);
         // Speeds under 10 in either direction give no swing; above, 10 is taken off the magnitude
         // and the sign restored, so 25 gives 15 and -25 gives -15.
@@ -188,18 +188,18 @@ public class PlayerVehicleRoadDestructable : PlayerVehicleDestructable
         }
         else
         {
-            currentSpeed -= 10f * num;
-            currentSpeed *= num;
+            currentSpeed -= 10f * speedSign;
+            currentSpeed *= speedSign;
         }
-        float num2 = (0f - currentSpeed) * Time.deltaTime * 15f;
+        float swing = -currentSpeed * Time.deltaTime * 15f;
         // Drops tiny swing values so pieces settle instead of jittering.
-        if (Mathf.Abs(num2) < 0.1f)
+        if (Mathf.Abs(swing) < 0.1f)
         {
-            num2 = 0f;
+            swing = 0f;
         }
         for (int i = 0; i < jointPieces.Length; i++)
         {
-            jointPieces[i].Update(num2, maxDelta);
+            jointPieces[i].Update(swing, maxDelta);
         }
     }
 
@@ -210,9 +210,9 @@ public class PlayerVehicleRoadDestructable : PlayerVehicleDestructable
         {
             roadSound.SetDamage(health);
         }
-        bool value = false;
-        bool value2 = false;
-        bool value3 = false;
+        bool bDamagedSmoke = false;
+        bool bVeryDamagedSmoke = false;
+        bool bDestroyedSmoke = false;
         Mesh mesh = null;
         switch (currentDestructableStage)
         {
@@ -226,31 +226,31 @@ public class PlayerVehicleRoadDestructable : PlayerVehicleDestructable
                 break;
             case RoadDestructableStage.Damaged:
                 mesh = damagedBodyMesh;
-                value = true;
+                bDamagedSmoke = true;
                 roadMovement.SetDamageSpeedMul(1f);
                 break;
             case RoadDestructableStage.VeryDamaged:
                 mesh = damagedBodyMesh;
-                value2 = true;
+                bVeryDamagedSmoke = true;
                 roadMovement.SetDamageSpeedMul(0.8f);
                 break;
             case RoadDestructableStage.Destroyed:
                 mesh = damagedBodyMesh;
-                value3 = true;
+                bDestroyedSmoke = true;
                 roadMovement.SetDamageSpeedMul(0.6f);
                 break;
         }
         // Joint pieces hang loose only for stages whose value is in (30, 75]; below that they have
         // fallen off.
-        bool flag = (int)currentDestructableStage <= 75 && (int)currentDestructableStage > 30;
+        bool bJointsHanging = currentDestructableStage <= RoadDestructableStage.MinorDamaged && currentDestructableStage > RoadDestructableStage.VeryDamaged;
         for (int i = 0; i < jointPieces.Length; i++)
         {
-            jointPieces[i].SetVisible(flag);
+            jointPieces[i].SetVisible(bJointsHanging);
         }
         // True once the pieces have fallen off; Fine is excluded because the pieces are intact
         // there.
-        bool flag2 = !flag && currentDestructableStage != RoadDestructableStage.Fine;
-        if (flag2 && !bPlayedJointFallenParticleOneShots)
+        bool bJointsFallen = !bJointsHanging && currentDestructableStage != RoadDestructableStage.Fine;
+        if (bJointsFallen && !bPlayedJointFallenParticleOneShots)
         {
             bPlayedJointFallenParticleOneShots = true;
             for (int j = 0; j < jointFallenParticleOneShots.Length; j++)
@@ -262,30 +262,30 @@ public class PlayerVehicleRoadDestructable : PlayerVehicleDestructable
         {
             for (int k = 0; k < hideWhenJointsFallOff.Length; k++)
             {
-                hideWhenJointsFallOff[k].SetActive(!flag2);
+                hideWhenJointsFallOff[k].SetActive(!bJointsFallen);
             }
         }
-        damagedSmokeParticle.SetPlaying(value);
-        veryDamagedSmokeParticle.SetPlaying(value2);
-        destroyedSmokeParticle.SetPlaying(value3);
+        damagedSmokeParticle.SetPlaying(bDamagedSmoke);
+        veryDamagedSmokeParticle.SetPlaying(bVeryDamagedSmoke);
+        destroyedSmokeParticle.SetPlaying(bDestroyedSmoke);
         // Compared before assigning so the change sound and event fire only on a real mesh swap.
-        bool flag3 = bodyFilter.sharedMesh != mesh;
+        bool bMeshChanged = bodyFilter.sharedMesh != mesh;
         bodyFilter.sharedMesh = mesh;
-        bool flag4 = mesh == damagedBodyMesh;
-        if (flag3)
+        bool bBodyDamaged = mesh == damagedBodyMesh;
+        if (bMeshChanged)
         {
             if (externalDamgeMeshes != null)
             {
                 for (int l = 0; l < externalDamgeMeshes.Length; l++)
                 {
-                    externalDamgeMeshes[l].SetDamaged(flag4);
+                    externalDamgeMeshes[l].SetDamaged(bBodyDamaged);
                 }
             }
-            onVehicleMeshDamagedChanged?.Invoke(flag4);
+            onVehicleMeshDamagedChanged?.Invoke(bBodyDamaged);
         }
-        if (flag4)
+        if (bBodyDamaged)
         {
-            if (flag3 && !string.IsNullOrEmpty(damagedMeshChangeSound) && roadSound)
+            if (bMeshChanged && !string.IsNullOrEmpty(damagedMeshChangeSound) && roadSound)
             {
                 roadSound.PlayOneShot(damagedMeshChangeSound, true, true, true, null);
             }
@@ -323,7 +323,7 @@ public class PlayerVehicleRoadDestructable : PlayerVehicleDestructable
         {
             for (int n = 0; n < hideWhenBodyIsDamaged.Length; n++)
             {
-                hideWhenBodyIsDamaged[n].SetActive(!flag4);
+                hideWhenBodyIsDamaged[n].SetActive(!bBodyDamaged);
             }
         }
         // Only the server burns the vehicle out, and only once while the coroutine reference is
@@ -350,9 +350,9 @@ public class PlayerVehicleRoadDestructable : PlayerVehicleDestructable
                 {
                     if (x)
                     {
-                        ActionEnterExitInteract component = GetComponent<ActionEnterExitInteract>();
-                        ActionEnterExitInteract component2 = x.GetComponent<ActionEnterExitInteract>();
-                        ActionEnterExitInteract.Transfer(component, component2);
+                        ActionEnterExitInteract interact = GetComponent<ActionEnterExitInteract>();
+                        ActionEnterExitInteract replacementInteract = x.GetComponent<ActionEnterExitInteract>();
+                        ActionEnterExitInteract.Transfer(interact, replacementInteract);
                         onServerDestructableVehicleReplaced?.Invoke(this, x);
                     }
                     // Runs even if the spawn returns nothing, so the burnt vehicle is always
