@@ -78,7 +78,7 @@ public class ArcadeLobbyInfoInstance : MonoBehaviour
         if (HawkNetworkManager.DefaultInstance)
         {
             HawkNetworkManager hawkNetworkManager = HawkNetworkManager.DefaultInstance;
-            hawkNetworkManager.onMessageRecieved = (HawkNetworkManager.MessageRecievedEvent)global::System.Delegate.Combine(hawkNetworkManager.onMessageRecieved, new HawkNetworkManager.MessageRecievedEvent(OnHawkMessageRecieved));
+            hawkNetworkManager.onMessageRecieved += OnHawkMessageRecieved;
             HawkNetworkManager.DefaultInstance.onPlayerAccepted += OnServerPlayerAccepted;
         }
         HawkSceneManager.onFinishedAllSceneLoadingAsync += OnFinishedAllSceneLoadingAsync;
@@ -97,7 +97,7 @@ public class ArcadeLobbyInfoInstance : MonoBehaviour
             HawkNetworkManager hawkNetworkManager = HawkNetworkManager.DefaultInstance;
             // Delegate.Remove matches on target and method, so a new delegate built from the same
             // handler removes the one added in OnEnable.
-            hawkNetworkManager.onMessageRecieved = (HawkNetworkManager.MessageRecievedEvent)global::System.Delegate.Remove(hawkNetworkManager.onMessageRecieved, new HawkNetworkManager.MessageRecievedEvent(OnHawkMessageRecieved));
+            hawkNetworkManager.onMessageRecieved -= OnHawkMessageRecieved;
             HawkNetworkManager.DefaultInstance.onPlayerAccepted -= OnServerPlayerAccepted;
         }
         HawkSceneManager.onFinishedAllSceneLoadingAsync -= OnFinishedAllSceneLoadingAsync;

@@ -43,10 +43,10 @@ public class BankPrinter : HawkNetworkBehaviour {
         this.enableWhenOn.SetActive(false);
 
 
-        this.actionInteract.onInteract += new Action<PlayerController>(this.OnInteract);
-        this.actionInteract.isAllowedToInteract.AddCallback(new Func<PlayerController, bool>(this.IsAllowedToInteract));
+        this.actionInteract.onInteract += this.OnInteract;
+        this.actionInteract.isAllowedToInteract.AddCallback(this.IsAllowedToInteract);
 
-        this.printerNode.AddReachedNodeCallback(new Action<NPCNavigationNodeBase, PlayerNPCNavigation>(this.OnReachedPrinterNode));
+        this.printerNode.AddReachedNodeCallback(this.OnReachedPrinterNode);
     }
 
     private void OnReachedPrinterNode(NPCNavigationNodeBase nodeBase, PlayerNPCNavigation navigation) {

@@ -55,7 +55,7 @@ public class Bath : HawkNetworkBehaviour {
     protected override void NetworkStart(HawkNetworkObject networkObject) {
         base.NetworkStart(networkObject);
 
-        this.interactBasic.onInteract += new System.Action<PlayerController>(this.OnInteract);
+        this.interactBasic.onInteract += this.OnInteract;
 
         // Water starts hidden at fill 0 and is shown only when filling begins.
         this.waterTransform.gameObject.SetActive(false);

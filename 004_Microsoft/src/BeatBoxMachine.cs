@@ -26,8 +26,8 @@ public class BeatBoxMachine : GrabStat, IHawkNetworkSubBehaviour {
         this.networkBehaviour = this.GetComponent<HawkNetworkBehaviour>();
         // Callbacks are added from inside NetworkStart itself, so RegisterRPCs and NetworkStart
         // only run through these callbacks after the first NetworkStart call.
-        this.networkBehaviour.networkStart.AddCallback(new System.Action<HawkNetworkObject>(this.NetworkStart));
-        this.networkBehaviour.registerRPCs.AddCallback(new Action<HawkNetworkObject>(this.RegisterRPCs));
+        this.networkBehaviour.networkStart.AddCallback(this.NetworkStart);
+        this.networkBehaviour.registerRPCs.AddCallback(this.RegisterRPCs);
 
         this.worldDynamicObject = this.GetComponent<WorldDynamicObject>();
     }

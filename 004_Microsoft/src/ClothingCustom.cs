@@ -153,7 +153,7 @@ public abstract class ClothingCustom : MonoBehaviour
             PlayerController targetPlayerController = playerCharacter.GetPlayerController();
             if (targetPlayerController == null)
             {
-                playerCharacter.onPlayerControllerAssigned += new System.Action<PlayerController>(OnPlayerControllerAssigned);
+                playerCharacter.onPlayerControllerAssigned += OnPlayerControllerAssigned;
             }
             else
             {
@@ -215,13 +215,13 @@ public abstract class ClothingCustom : MonoBehaviour
         PlayerCharacter playerCharacter = playerController.GetPlayerCharacter();
         if (playerCharacter != null)
         {
-            playerCharacter.onPlayerControllerAssigned -= new System.Action<PlayerController>(OnPlayerControllerAssigned);
+            playerCharacter.onPlayerControllerAssigned -= OnPlayerControllerAssigned;
         }
 
         PlayerControllerInputManager inputManager = playerController.GetPlayerControllerInputManager();
         if (inputManager != null)
         {
-            inputManager.onRewiredPlayerAssigned += new System.Action<Rewired.Player>(OnInputManagerRewiredPlayerAssigned);
+            inputManager.onRewiredPlayerAssigned += OnInputManagerRewiredPlayerAssigned;
             // Called directly as well, since the Rewired player may already be assigned before
             // subscribing.
             OnInputManagerRewiredPlayerAssigned(inputManager.GetRewiredPlayer());
@@ -233,13 +233,13 @@ public abstract class ClothingCustom : MonoBehaviour
         PlayerCharacter playerCharacter = playerController.GetPlayerCharacter();
         if (playerCharacter != null)
         {
-            playerCharacter.onPlayerControllerAssigned -= new System.Action<PlayerController>(OnPlayerControllerAssigned);
+            playerCharacter.onPlayerControllerAssigned -= OnPlayerControllerAssigned;
         }
 
         PlayerControllerInputManager inputManager = playerController.GetPlayerControllerInputManager();
         if (inputManager != null)
         {
-            inputManager.onRewiredPlayerAssigned -= new System.Action<Rewired.Player>(OnInputManagerRewiredPlayerAssigned);
+            inputManager.onRewiredPlayerAssigned -= OnInputManagerRewiredPlayerAssigned;
             OnInputManagerRewiredPlayerUnassigned(inputManager.GetRewiredPlayer());
         }
     }

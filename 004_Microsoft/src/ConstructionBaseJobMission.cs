@@ -35,7 +35,7 @@ public abstract class ConstructionBaseJobMission : JobMission
 			}
 			// Registered after the immediate lookup, so a house that registers later is still
 			// picked up.
-			UnitySingleton<GUIDComponentManager>.Instance.AddAssignedCallback(this.constructionHouseGUID, new Action<GUIDComponent>(this.OnConstructionHouseAssigned));
+			UnitySingleton<GUIDComponentManager>.Instance.AddAssignedCallback(this.constructionHouseGUID, this.OnConstructionHouseAssigned);
 		}
 	}
 
@@ -44,7 +44,7 @@ public abstract class ConstructionBaseJobMission : JobMission
 		base.OnDestroy();
 		if (UnitySingleton<GUIDComponentManager>.InstanceExists)
 		{
-			UnitySingleton<GUIDComponentManager>.Instance.RemoveAssignedCallback(this.constructionHouseGUID, new Action<GUIDComponent>(this.OnConstructionHouseAssigned));
+			UnitySingleton<GUIDComponentManager>.Instance.RemoveAssignedCallback(this.constructionHouseGUID, this.OnConstructionHouseAssigned);
 		}
 	}
 

@@ -107,7 +107,7 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 			{
 				this.OnResourceBagPlacementAssigned(firstGUIDComponent);
 			}
-			UnitySingleton<GUIDComponentManager>.Instance.AddAssignedCallback(this.resourceBagPlacementGuid, new Action<GUIDComponent>(this.OnResourceBagPlacementAssigned));
+			UnitySingleton<GUIDComponentManager>.Instance.AddAssignedCallback(this.resourceBagPlacementGuid, this.OnResourceBagPlacementAssigned);
 		}
 	}
 
@@ -133,8 +133,8 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 		this.roofComplete = house.GetComponent<ConstructionRoofComplete>();
 		if (this.roofComplete)
 		{
-			this.roofComplete.onRoofCompleteStart += new Action(this.OnRoofCompleteStart);
-			this.roofComplete.onRoofCompleteEnd += new Action(this.OnRoofCompleteEnd);
+			this.roofComplete.onRoofCompleteStart += this.OnRoofCompleteStart;
+			this.roofComplete.onRoofCompleteEnd += this.OnRoofCompleteEnd;
 		}
 	}
 
@@ -230,12 +230,12 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 		if (this.house)
 		{
 			ConstructionPiece[] constructionPieces = this.house.GetConstructionPieces();
-			foreach (ConstructionPiece obj in constructionPieces)
+			foreach (ConstructionPiece constructionPiece in constructionPieces)
 			{
 				// Each piece reports back to this job. IsResourcesAllowed limits each piece to
 				// this job's own bags.
-				obj.onComplete = (Action<ConstructionPiece>)Delegate.Combine(obj.onComplete, new Action<ConstructionPiece>(this.OnConstructionPieceComplete));
-				obj.isResourcesAllowed.AddCallback(new Func<ConstructionPiece, HawkNetworkBehaviour, bool>(this.IsResourcesAllowed));
+				constructionPiece.onComplete += OnConstructionPieceComplete;
+				constructionPiece.isResourcesAllowed.AddCallback(this.IsResourcesAllowed);
 			}
 		}
 	}
@@ -259,10 +259,10 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 		if (this.house)
 		{
 			ConstructionPiece[] constructionPieces = this.house.GetConstructionPieces();
-			foreach (ConstructionPiece obj in constructionPieces)
+			foreach (ConstructionPiece constructionPiece in constructionPieces)
 			{
-				obj.onComplete = (Action<ConstructionPiece>)Delegate.Remove(obj.onComplete, new Action<ConstructionPiece>(this.OnConstructionPieceComplete));
-				obj.isResourcesAllowed.RemoveCallback(new Func<ConstructionPiece, HawkNetworkBehaviour, bool>(this.IsResourcesAllowed));
+				constructionPiece.onComplete -= OnConstructionPieceComplete;
+				constructionPiece.isResourcesAllowed.RemoveCallback(this.IsResourcesAllowed);
 			}
 		}
 		foreach (HawkNetworkBehaviour resourceBag2 in this.jobInformation.resourceBags)
@@ -347,22 +347,22 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 
 	private void OnServerResourceBagSpawned(HawkNetworkBehaviour networkBehaviour)
 	{
-		ConstructionResourceBag component = networkBehaviour.GetComponent<ConstructionResourceBag>();
-		if (component)
+		ConstructionResourceBag resourceBag = networkBehaviour.GetComponent<ConstructionResourceBag>();
+		if (resourceBag)
 		{
 			// A bag destroyed while this callback is attached fails the job. Emptying the bag
 			// detaches the callback, so an emptied bag can be destroyed freely.
 			networkBehaviour.onDestroy.AddCallback(OnResourceBagDestroyedWhenNotSupposeTo);
-			component.onSuccessfullyEmpied += OnServerSuccessfullyEmpiedResourceBag;
+			resourceBag.onSuccessfullyEmpied += OnServerSuccessfullyEmpiedResourceBag;
 		}
 	}
 
 	private void OnServerSuccessfullyEmpiedResourceBag(ConstructionResourceBag resourceBag)
 	{
-		HawkNetworkBehaviour component = resourceBag.gameObject.GetComponent<HawkNetworkBehaviour>();
-		if (component)
+		HawkNetworkBehaviour networkBehaviour = resourceBag.gameObject.GetComponent<HawkNetworkBehaviour>();
+		if (networkBehaviour)
 		{
-			component.onDestroy.RemoveCallback(OnResourceBagDestroyedWhenNotSupposeTo);
+			networkBehaviour.onDestroy.RemoveCallback(OnResourceBagDestroyedWhenNotSupposeTo);
 		}
 	}
 
@@ -416,10 +416,10 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 				{
 					pointingArrow.Hide(playerController);
 				}
-				MinimapIcon component = resourceBag.GetComponent<MinimapIcon>();
-				if (component)
+				MinimapIcon minimapIcon = resourceBag.GetComponent<MinimapIcon>();
+				if (minimapIcon)
 				{
-					component.Hide(playerController);
+					minimapIcon.Hide(playerController);
 				}
 			}
 		}
@@ -500,8 +500,8 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 		}
 		if (this.roofComplete)
 		{
-			this.roofComplete.onRoofCompleteStart -= new Action(this.OnRoofCompleteStart);
-			this.roofComplete.onRoofCompleteEnd -= new Action(this.OnRoofCompleteEnd);
+			this.roofComplete.onRoofCompleteStart -= this.OnRoofCompleteStart;
+			this.roofComplete.onRoofCompleteEnd -= this.OnRoofCompleteEnd;
 		}
 	}
 

@@ -116,8 +116,8 @@ public class ConstructionDestructionJobMission : ConstructionBaseJobMission
 		{
 			foreach (ConstructionDestructable constructionDestructable in this.house.GetConstructionDestructables())
 			{
-				constructionDestructable.onDestructed = (Action<ConstructionDestructable>)Delegate.Combine(constructionDestructable.onDestructed, new Action<ConstructionDestructable>(this.OnDestructableDestructed));
-				constructionDestructable.isNotDestructableOverride.AddCallback(new Func<bool>(this.IsNotDestructableOverride));
+				constructionDestructable.onDestructed += OnDestructableDestructed;
+				constructionDestructable.isNotDestructableOverride.AddCallback(this.IsNotDestructableOverride);
 			}
 		}
 	}
@@ -128,8 +128,8 @@ public class ConstructionDestructionJobMission : ConstructionBaseJobMission
 		{
 			foreach (ConstructionDestructable constructionDestructable in this.house.GetConstructionDestructables())
 			{
-				constructionDestructable.onDestructed = (Action<ConstructionDestructable>)Delegate.Remove(constructionDestructable.onDestructed, new Action<ConstructionDestructable>(this.OnDestructableDestructed));
-				constructionDestructable.isNotDestructableOverride.RemoveCallback(new Func<bool>(this.IsNotDestructableOverride));
+				constructionDestructable.onDestructed -= OnDestructableDestructed;
+				constructionDestructable.isNotDestructableOverride.RemoveCallback(this.IsNotDestructableOverride);
 			}
 		}
 	}

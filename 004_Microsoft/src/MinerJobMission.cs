@@ -171,14 +171,14 @@ public class MinerJobMission : JobMission
 				}
 			}
 		}
-		MineJobDataSuccessOre obj = new MineJobDataSuccessOre
+		MineJobDataSuccessOre successMessage = new MineJobDataSuccessOre
 		{
 			mineOreType = mineOreData.mineOreType,
 			money = mineOreData.worthMoney
 		};
 		totalEarnt += mineOreData.worthMoney;
-		obj.total = totalEarnt;
-		ArraySegment<byte> data = HawkNetworking.SerializerDeserializerExtensions.SerializeNonAlloc(obj);
+		successMessage.total = totalEarnt;
+		ArraySegment<byte> data = successMessage.SerializeNonAlloc();
 		IterateControllersOnJob(delegate(PlayerController x)
 		{
 			networkObject.SendRPC(RPC_CLIENT_ON_ORE_SUCCESSFUL, x.networkObject.GetOwner(), x.networkObject.GetNetworkID(), data);
@@ -204,11 +204,11 @@ public class MinerJobMission : JobMission
 						{
 							if (x.Result)
 							{
-								UIJobComponentJobMiner component = x.Result.GetComponent<UIJobComponentJobMiner>();
-								if (component)
+								UIJobComponentJobMiner minerUI = x.Result.GetComponent<UIJobComponentJobMiner>();
+								if (minerUI)
 								{
-									component.ShowJobMiner(controller, OnMinerJobUIAnimationFin);
-									uiInstances[controller] = component;
+									minerUI.ShowJobMiner(controller, OnMinerJobUIAnimationFin);
+									uiInstances[controller] = minerUI;
 								}
 								else
 								{
@@ -236,8 +236,8 @@ public class MinerJobMission : JobMission
 	{
 		if (objective)
 		{
-			string text = objectiveString.GetLocalizedString(money);
-			objective.SetJobObjective(text, playerController, true);
+			string objectiveText = objectiveString.GetLocalizedString(money);
+			objective.SetJobObjective(objectiveText, playerController, true);
 		}
 	}
 
@@ -263,22 +263,22 @@ public class MinerJobMission : JobMission
 
 	public override void ServerJobCompleted()
 	{
-		MineArea obj = UnityEngine.Object.FindObjectOfType<MineArea>();
-		if (obj && obj.gameObject.activeInHierarchy)
+		MineArea mineArea = UnityEngine.Object.FindObjectOfType<MineArea>();
+		if (mineArea && mineArea.gameObject.activeInHierarchy)
 		{
-			obj.Exit();
-			obj.gameObject.SetActive(false);
+			mineArea.Exit();
+			mineArea.gameObject.SetActive(false);
 		}
 		base.ServerJobCompleted();
 	}
 
 	public override void ServerJobFailed(string failedMessage)
 	{
-		MineArea obj = UnityEngine.Object.FindObjectOfType<MineArea>();
-		if (obj && obj.gameObject.activeInHierarchy)
+		MineArea mineArea = UnityEngine.Object.FindObjectOfType<MineArea>();
+		if (mineArea && mineArea.gameObject.activeInHierarchy)
 		{
-			obj.Exit();
-			obj.gameObject.SetActive(false);
+			mineArea.Exit();
+			mineArea.gameObject.SetActive(false);
 		}
 		base.ServerJobFailed(failedMessage);
 	}
@@ -310,8 +310,8 @@ public class MinerJobMission : JobMission
 			yield break;
 		}
 		yield return null;
-		int num = totalEarnt / divAmount;
-		if (num > 0)
+		int moneyBags = totalEarnt / divAmount;
+		if (moneyBags > 0)
 		{
 			if (minerClothesReward != null)
 			{
@@ -320,7 +320,7 @@ public class MinerJobMission : JobMission
 			Transform playerTransform = playerController.GetPlayerTransform();
 			if (playerTransform)
 			{
-				UnitySingleton<RewardManager>.Instance.ServerReward(playerController, RewardType.MoneyBag, num, playerTransform.position + Vector3.up * 0.8f, Quaternion.identity);
+				UnitySingleton<RewardManager>.Instance.ServerReward(playerController, RewardType.MoneyBag, moneyBags, playerTransform.position + Vector3.up * 0.8f, Quaternion.identity);
 			}
 		}
 	}

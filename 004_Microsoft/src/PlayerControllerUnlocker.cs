@@ -59,8 +59,8 @@ public class PlayerControllerUnlocker : MonoBehaviour
     private void Awake()
     {
         this.playerController = base.GetComponent<PlayerController>();
-        this.playerController.networkStart.AddCallback(new Action<HawkNetworkObject>(this.NetworkStart));
-        this.playerController.registerRPCs.AddCallback(new Action<HawkNetworkObject>(this.RegisterCustomRPCs));
+        this.playerController.networkStart.AddCallback(this.NetworkStart);
+        this.playerController.registerRPCs.AddCallback(this.RegisterCustomRPCs);
         this.playerController.onPlayerBasedUIAssigned += this.OnPlayerBasedUIAssigned;
         this.playerController.onPersistentDataLoaded += this.OnPersistentDataLoaded;
 

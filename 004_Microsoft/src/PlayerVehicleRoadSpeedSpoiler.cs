@@ -23,7 +23,7 @@ public class PlayerVehicleRoadSpeedSpoiler : HawkNetworkSubBehaviour
 		base.NetworkStart(networkObject);
 		PlayerVehicle component = base.GetComponent<PlayerVehicle>();
 		this.OnVehicleEnabledChanged(component.IsVehicleEnabled());
-		component.onVehicleEnabledChanged = (PlayerVehicle.OnVehicleEnabledDelegate)Delegate.Combine(component.onVehicleEnabledChanged, new PlayerVehicle.OnVehicleEnabledDelegate(this.OnVehicleEnabledChanged));
+		component.onVehicleEnabledChanged += OnVehicleEnabledChanged;
 	}
 
 	/// <summary>

@@ -44,9 +44,9 @@ public class PlayerVehicleRoadToxicWaste : HawkNetworkSubBehaviour
 	{
 		base.NetworkStart(networkObject);
 		this.playerVehicleRoad = base.GetComponent<PlayerVehicleRoad>();
-		this.playerVehicleRoad.onEngineOn.AddCallback(new Action(this.OnEngineOn));
-		this.playerVehicleRoad.onEngineOff.AddCallback(new Action(this.OnEngineOff));
-		this.playerVehicleRoad.onHornStateChanged.AddCallback(new Action<bool>(this.OnHornChanged));
+		this.playerVehicleRoad.onEngineOn.AddCallback(this.OnEngineOn);
+		this.playerVehicleRoad.onEngineOff.AddCallback(this.OnEngineOff);
+		this.playerVehicleRoad.onHornStateChanged.AddCallback(this.OnHornChanged);
 		this.roadMovement = base.GetComponent<PlayerVehicleRoadMovement>();
 		if (this.playerVehicleRoad.IsEngineOn())
 		{

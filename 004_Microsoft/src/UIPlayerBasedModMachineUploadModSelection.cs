@@ -24,8 +24,8 @@ public class UIPlayerBasedModMachineUploadModSelection : UIElement
 	{
 		base.Awake();
 		UIButtonSelection component = GetComponent<UIButtonSelection>();
-		component.onLeftButtonClicked = (Action)Delegate.Combine(component.onLeftButtonClicked, new Action(OnLeftButtonClicked));
-		component.onRightButtonClicked = (Action)Delegate.Combine(component.onRightButtonClicked, new Action(OnRightButtonClicked));
+		component.onLeftButtonClicked += OnLeftButtonClicked;
+		component.onRightButtonClicked += OnRightButtonClicked;
 	}
 
 	public void Set(string title, int currentIndex, string[] selection, Action<int> onChanged)
