@@ -195,40 +195,40 @@ public class PlayerVehicleRoadSound : PlayerVehicleSound
 		{
 			return;
 		}
-		bool flag = false;
+		bool bChanged = false;
 		if (!bDrivingThrough)
 		{
 			if (this.e_VehicleThickSurface.isValid())
 			{
 				this.DestroyAudioEvent_Stop(this.e_VehicleThickSurface, STOP_MODE.ALLOWFADEOUT);
 				this.e_VehicleThickSurface.clearHandle();
-				flag = true;
+				bChanged = true;
 			}
 		}
 		else if (!this.e_VehicleThickSurface.isValid() || this.previousThickSurface != wobblySurface)
 		{
 			this.previousThickSurface = wobblySurface;
-			string text = null;
+			string surfaceEvent = null;
 			if (this.e_VehicleThickSurface.isValid())
 			{
 				this.DestroyAudioEvent_Stop(this.e_VehicleThickSurface, STOP_MODE.ALLOWFADEOUT);
 				this.e_VehicleThickSurface.clearHandle();
-				flag = true;
+				bChanged = true;
 			}
 			if (wobblySurface == WobblySurface.Snow)
 			{
-				text = this.vehicleThickSnowEvent;
+				surfaceEvent = this.vehicleThickSnowEvent;
 			}
-			if (text != null)
+			if (surfaceEvent != null)
 			{
-				this.e_VehicleThickSurface = this.CreateAudioEvent(text, true, true, false);
+				this.e_VehicleThickSurface = this.CreateAudioEvent(surfaceEvent, true, true, false);
 				this.e_VehicleThickSurface.start();
-				flag = true;
+				bChanged = true;
 			}
 		}
 		// Only the server broadcasts. Clients run this same method from the RPC but do not send it
 		// back out.
-		if (flag && this.networkObject.IsServer())
+		if (bChanged && this.networkObject.IsServer())
 		{
 			this.networkObject.SendRPC(this.RPC_CLIENT_UPDATE_THICK_SURFACE, RPCRecievers.All, new object[] { bDrivingThrough, (byte)wobblySurface });
 		}
@@ -337,9 +337,9 @@ public class PlayerVehicleRoadSound : PlayerVehicleSound
 			// event can play its ignition part.
 			this.e_VehicleEngine.setParameterByID(this.p_VehicleEngine_IsEngineOn, (float)Convert.ToInt32(bBypassEngineIgnition), false);
 			this.e_VehicleEngine.setParameterByID(this.p_VehicleEngine_VehicleDamage, (float)this.damage, false);
-			float num;
-			this.e_VehicleEngine.getPitch(out num);
-			this.e_VehicleEngine.setPitch(num + this.randomPitchOffset);
+			float pitch;
+			this.e_VehicleEngine.getPitch(out pitch);
+			this.e_VehicleEngine.setPitch(pitch + this.randomPitchOffset);
 			Action<PlayerVehicleRoadSound> action = this.onEngineOn;
 			if (action != null)
 			{
@@ -462,9 +462,9 @@ public class PlayerVehicleRoadSound : PlayerVehicleSound
 		{
 			return;
 		}
-		bool flag = reader.ReadBoolean();
+		bool bDrivingThrough = reader.ReadBoolean();
 		WobblySurface wobblySurface = (WobblySurface)reader.ReadByte();
-		this.SetDrivingThroughThickSurface(flag, wobblySurface);
+		this.SetDrivingThroughThickSurface(bDrivingThrough, wobblySurface);
 	}
 
 	public EventInstance GetEngineInstance()

@@ -165,15 +165,15 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 		// Elapsed time is in milliseconds since the server started the clip. For example, a
 		// timestep of 125000 against a start of 120000 gives 5000 ms, so video seeks to 5.0 s and
 		// FMOD to position 5000. The int cast assumes the gap fits in 32 bits.
-		int num = (int)(HawkNetworkManager.DefaultInstance.GetTimestep() - startTimestamp);
-		float time = (float)num / 1000f;
+		int elapsedMs = (int)(HawkNetworkManager.DefaultInstance.GetTimestep() - startTimestamp);
+		float time = elapsedMs / 1000f;
 		videoPlayer.time = time;
 		if (cinemaClips != null && cinemaClips.Length > currentClipIndex)
 		{
 			FMOD.Studio.EventInstance eventInstance = cinemaClips[currentClipIndex].GetEventInstance();
 			if (eventInstance.isValid())
 			{
-				eventInstance.setTimelinePosition(num);
+				eventInstance.setTimelinePosition(elapsedMs);
 			}
 		}
 		if (syncAudio_Coroutine != null)
@@ -236,27 +236,26 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 		{
 			yield return null;
 			progress = (Time.time - time) / seconds;
-			float value = Mathf.Lerp(currentEmission, targetEmission, progress);
-			float value2;
+			float emission = Mathf.Lerp(currentEmission, targetEmission, progress);
+			float onFraction;
 			if (bOn)
 			{
-				value2 = progress;
+				onFraction = progress;
 			}
 			else
 			{
-				float num = progress;
-				value2 = 1f - num;
+				onFraction = 1f - progress;
 			}
 			if (screenRenderers == null)
 			{
 				continue;
 			}
-			foreach (Renderer obj in screenRenderers)
+			foreach (Renderer screenRenderer in screenRenderers)
 			{
-				obj.GetPropertyBlock(propertyBlock);
-				propertyBlock.SetFloat(ShaderPropertyID_Emission, value);
-				propertyBlock.SetFloat(ShaderPropertyID_On, value2);
-				obj.SetPropertyBlock(propertyBlock);
+				screenRenderer.GetPropertyBlock(propertyBlock);
+				propertyBlock.SetFloat(ShaderPropertyID_Emission, emission);
+				propertyBlock.SetFloat(ShaderPropertyID_On, onFraction);
+				screenRenderer.SetPropertyBlock(propertyBlock);
 			}
 		}
 	}
@@ -355,18 +354,18 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 			}
 			if (showWhenPlaying != null)
 			{
-				foreach (GameObject obj in showWhenPlaying)
+				foreach (GameObject shownObject in showWhenPlaying)
 				{
-					obj.SetActive(true);
+					shownObject.SetActive(true);
 				}
 			}
 			if (showWhenNotPlaying == null)
 			{
 				return;
 			}
-			foreach (GameObject obj2 in showWhenNotPlaying)
+			foreach (GameObject shownObject in showWhenNotPlaying)
 			{
-				obj2.SetActive(false);
+				shownObject.SetActive(false);
 			}
 		}
 		else
@@ -382,18 +381,18 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 			}
 			if (showWhenPlaying != null)
 			{
-				foreach (GameObject obj3 in showWhenPlaying)
+				foreach (GameObject shownObject in showWhenPlaying)
 				{
-					obj3.SetActive(false);
+					shownObject.SetActive(false);
 				}
 			}
 			if (showWhenNotPlaying == null)
 			{
 				return;
 			}
-			foreach (GameObject obj4 in showWhenNotPlaying)
+			foreach (GameObject shownObject in showWhenNotPlaying)
 			{
-				obj4.SetActive(true);
+				shownObject.SetActive(true);
 			}
 		}
 	}
