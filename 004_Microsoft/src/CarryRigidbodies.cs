@@ -62,27 +62,27 @@ public class CarryRigidbodies : MonoBehaviour
 		{
 			return;
 		}
-		Vector3 vector;
-		Quaternion quaternion;
+		Vector3 positionDelta;
+		Quaternion rotationDelta;
 		if (rigidbody)
 		{
 			// The rigidbody pose is preferred when there is one, since it holds this step's
 			// physics result.
-			vector = rigidbody.position - lastPosition;
+			positionDelta = rigidbody.position - lastPosition;
 			// This is the rotation made since the last step. For example, a turn from 30° to 40°
 			// about y gives a 10° delta.
-			quaternion = rigidbody.rotation * Quaternion.Inverse(lastRotation);
+			rotationDelta = rigidbody.rotation * Quaternion.Inverse(lastRotation);
 			lastPosition = rigidbody.position;
 			lastRotation = rigidbody.rotation;
 		}
 		else
 		{
-			vector = base.transform.position - lastPosition;
-			quaternion = base.transform.rotation * Quaternion.Inverse(lastRotation);
+			positionDelta = base.transform.position - lastPosition;
+			rotationDelta = base.transform.rotation * Quaternion.Inverse(lastRotation);
 			lastPosition = base.transform.position;
 			lastRotation = base.transform.rotation;
 		}
-		string text = "";
+		string carriedNames = "";
 		foreach (Rigidbody key in rigidbodies.Keys)
 		{
 			if (!key)
@@ -91,7 +91,7 @@ public class CarryRigidbodies : MonoBehaviour
 			}
 			if (bDebug)
 			{
-				text = text + key.gameObject.name + " ";
+				carriedNames = carriedNames + key.gameObject.name + " ";
 			}
 			// Every rigidbody under a carried key moves, so a body built from several rigidbodies
 			// travels as one.
@@ -103,24 +103,24 @@ public class CarryRigidbodies : MonoBehaviour
 					// The rotation is applied as three Euler-axis turns about the new platform
 					// position, then the translation follows. A body 1 m off a platform that
 					// turned 10° keeps its 1 m offset.
-					RotateRigidBodyAroundPoint(rigidbody, lastPosition, new Vector3(1f, 0f, 0f), quaternion.eulerAngles.x);
-					RotateRigidBodyAroundPoint(rigidbody, lastPosition, new Vector3(0f, 1f, 0f), quaternion.eulerAngles.y);
-					RotateRigidBodyAroundPoint(rigidbody, lastPosition, new Vector3(0f, 0f, 1f), quaternion.eulerAngles.z);
-					rigidbody.MovePosition(rigidbody.position + vector);
+					RotateRigidBodyAroundPoint(rigidbody, lastPosition, new Vector3(1f, 0f, 0f), rotationDelta.eulerAngles.x);
+					RotateRigidBodyAroundPoint(rigidbody, lastPosition, new Vector3(0f, 1f, 0f), rotationDelta.eulerAngles.y);
+					RotateRigidBodyAroundPoint(rigidbody, lastPosition, new Vector3(0f, 0f, 1f), rotationDelta.eulerAngles.z);
+					rigidbody.MovePosition(rigidbody.position + positionDelta);
 				}
 			}
 		}
 		if (bDebug)
 		{
-			Debug.Log(text);
+			Debug.Log(carriedNames);
 		}
 	}
 
 	private void RotateRigidBodyAroundPoint(Rigidbody rb, Vector3 origin, Vector3 axis, float angle)
 	{
-		Quaternion quaternion = Quaternion.AngleAxis(angle, axis);
-		rb.MovePosition(quaternion * (rb.position - origin) + origin);
-		rb.MoveRotation(rb.rotation * quaternion);
+		Quaternion rotation = Quaternion.AngleAxis(angle, axis);
+		rb.MovePosition(rotation * (rb.position - origin) + origin);
+		rb.MoveRotation(rb.rotation * rotation);
 	}
 
 	private void OnCollisionEnter(Collision collision)

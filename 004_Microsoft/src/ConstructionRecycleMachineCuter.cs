@@ -206,8 +206,8 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 			yield return null;
 			// Input and the prompt are allowed only while a plank is in place and the blade is
 			// neither playing a cut nor in its one-second cooldown.
-			bool flag = !blade.IsPendingCut() && bReadyToCut;
-			if (flag)
+			bool bCanCut = !blade.IsPendingCut() && bReadyToCut;
+			if (bCanCut)
 			{
 				PlayerController driverController = GetDriverController();
 				if (driverController && driverController.IsLocal())
@@ -225,7 +225,7 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 			}
 			if (uiConstruction)
 			{
-				if (flag)
+				if (bCanCut)
 				{
 					uiConstruction.ShowButtonPrompt("Jump");
 				}
@@ -254,8 +254,7 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 			// Cleared before advancing so one success cannot also count for the next plank.
 			bCorrectCut = false;
 			ServerSetCurrentWoodIndex((byte)(woodIndex + 1));
-			int num = woodIndex + 1;
-			woodIndex = num;
+			woodIndex++;
 		}
 		if (woodRenderers.Length != 0)
 		{
@@ -303,20 +302,20 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 		while (true)
 		{
 			yield return null;
-			Vector3 position = woodVisibleIn.position;
-			Vector3 position2 = woodVisibleOut.position;
-			Vector3 forward = woodVisibleIn.forward;
-			Vector3 forward2 = woodVisibleOut.forward;
+			Vector3 inPosition = woodVisibleIn.position;
+			Vector3 outPosition = woodVisibleOut.position;
+			Vector3 inForward = woodVisibleIn.forward;
+			Vector3 outForward = woodVisibleOut.forward;
 			for (int i = 0; i < woodRenderers.Length; i++)
 			{
 				MeshRenderer meshRenderer = woodRenderers[i];
-				Vector3 position3 = meshRenderer.transform.position;
-				Vector3 lhs = position3 - position;
-				Vector3 lhs2 = position3 - position2;
-				bool flag = false;
-				flag = flag || !(Vector3.Dot(lhs, forward) > 0f);
-				flag = flag || !(Vector3.Dot(lhs2, -forward2) > 0f);
-				meshRenderer.enabled = !flag;
+				Vector3 woodPosition = meshRenderer.transform.position;
+				Vector3 fromIn = woodPosition - inPosition;
+				Vector3 fromOut = woodPosition - outPosition;
+				bool bHidden = false;
+				bHidden = bHidden || !(Vector3.Dot(fromIn, inForward) > 0f);
+				bHidden = bHidden || !(Vector3.Dot(fromOut, -outForward) > 0f);
+				meshRenderer.enabled = !bHidden;
 			}
 		}
 	}
@@ -382,22 +381,22 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 		currentCutWoodIndex = reader.ReadByte();
 		for (int i = 0; i < woodRenderers.Length; i++)
 		{
-			MeshFilter component = woodRenderers[i].GetComponent<MeshFilter>();
-			if (component)
+			MeshFilter meshFilter = woodRenderers[i].GetComponent<MeshFilter>();
+			if (meshFilter)
 			{
 				// Planks before the index, and always the last plank, show the cut mesh. The plank
 				// at the index shows the ready mesh, and later ones the uncut mesh.
 				if ((int)currentCutWoodIndex > i || i == woodRenderers.Length - 1)
 				{
-					component.sharedMesh = woodCutMesh;
+					meshFilter.sharedMesh = woodCutMesh;
 				}
 				else if ((int)currentCutWoodIndex == i)
 				{
-					component.sharedMesh = woodReadyToCutMesh;
+					meshFilter.sharedMesh = woodReadyToCutMesh;
 				}
 				else
 				{
-					component.sharedMesh = woodMesh;
+					meshFilter.sharedMesh = woodMesh;
 				}
 			}
 		}

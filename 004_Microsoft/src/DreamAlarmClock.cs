@@ -146,27 +146,27 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 			littleHandTransform.localEulerAngles = euler;
 			euler.z = Mathf.Cos(Time.time * 30f) * 20f;
 			ringerTransform.localEulerAngles = euler;
-			float num;
+			float amount;
 			// Radius stays full until the last 5 seconds, then shrinks linearly: 2.5 seconds left
 			// gives half the default radius. The same factor drives the FMOD "Amount" parameter.
 			if (secondsLeft <= 5f)
 			{
-				num = secondsLeft / 5f;
+				amount = secondsLeft / 5f;
 			}
 			else
 			{
-				num = 1f;
+				amount = 1f;
 			}
-			float b = Mathf.Lerp(0f, defaultClockRadius, num);
+			float b = Mathf.Lerp(0f, defaultClockRadius, amount);
 			// Eases toward the target, so a refill grows the sphere smoothly instead of snapping
 			// it.
 			clockRadius = Mathf.Lerp(clockRadius, b, Time.deltaTime * 10f);
 			if (clockInstance.isValid())
 			{
-				clockInstance.setParameterByName("Amount", num, ignoreseekspeed: false);
+				clockInstance.setParameterByName("Amount", amount, ignoreseekspeed: false);
 			}
-			float num2 = clockRadius * 2f;
-			sphereRadiusTransform.transform.localScale = new Vector3(num2, num2, num2);
+			float diameter = clockRadius * 2f;
+			sphereRadiusTransform.transform.localScale = new Vector3(diameter, diameter, diameter);
 		}
 		if (sphereRadiusTransform)
 		{
@@ -195,10 +195,10 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 			HawkNetworkBehaviour componentInParent = collider.GetComponentInParent<HawkNetworkBehaviour>();
 			if (componentInParent && componentInParent.GetAssetIdRaw() == keyPrefab.AssetGUID && componentInParent.gameObject.activeInHierarchy)
 			{
-				DreamAlarmClockKey component = componentInParent.GetComponent<DreamAlarmClockKey>();
-				if (component)
+				DreamAlarmClockKey key = componentInParent.GetComponent<DreamAlarmClockKey>();
+				if (key)
 				{
-					component.ServerUse(this);
+					key.ServerUse(this);
 				}
 			}
 		}
@@ -278,8 +278,8 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 
 	private void ClientTriggerBadArea(HawkNetReader reader, HawkRPCInfo info)
 	{
-		PlayerNPCDialog component = GetComponent<PlayerNPCDialog>();
-		if (component)
+		PlayerNPCDialog npcDialog = GetComponent<PlayerNPCDialog>();
+		if (npcDialog)
 		{
 			byte b = reader.ReadByte();
 			if (badAreaDialogs != null && badAreaDialogs.Length > b)
@@ -287,7 +287,7 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 				NPCDialogScriptableObject nPCDialogScriptableObject = badAreaDialogs[b];
 				if (nPCDialogScriptableObject)
 				{
-					component.PlayDialog(nPCDialogScriptableObject, NPCDialogType.Normal, bClearPrevious: false, this);
+					npcDialog.PlayDialog(nPCDialogScriptableObject, NPCDialogType.Normal, bClearPrevious: false, this);
 				}
 			}
 		}
@@ -295,14 +295,14 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 
 	private void ClientSetBadAreaMul(HawkNetReader reader, HawkRPCInfo info)
 	{
-		ulong num = reader.ReadUInt64();
+		ulong timestep = reader.ReadUInt64();
 		// Ignores updates stamped no later than the last one applied, so a stale enter or exit
 		// can't overwrite a newer level.
-		if (badAreaMulTimestep >= num)
+		if (badAreaMulTimestep >= timestep)
 		{
 			return;
 		}
-		badAreaMulTimestep = num;
+		badAreaMulTimestep = timestep;
 		byte b = badAreaMul;
 		badAreaMul = reader.ReadByte();
 		// The draining sound plays only when the level rises from 0 to 1.

@@ -109,7 +109,7 @@ class MinimapPathPlayerRenderer
                 uvs[uvIndex++] = new Vector2(0f, 0f);
                 uvs[uvIndex++] = new Vector2(1f, 0f);
 
-                int num = 1;
+                int pointV = 1;
 
                 for (int i = 0; i < count - 1; i++)
                 {
@@ -121,28 +121,28 @@ class MinimapPathPlayerRenderer
                     point = b + normalized * 4f;
                     point2 = b + normalized * -4f;
 
-                    int num2 = vertexIndex;
+                    int newVertex = vertexIndex;
                     vertices[vertexIndex++] = point2;
                     vertices[vertexIndex++] = point;
 
                     // V counts up by one per point, so the texture repeats once per path segment.
-                    uvs[uvIndex++] = new Vector2(0f, num);
-                    uvs[uvIndex++] = new Vector2(1f, num);
+                    uvs[uvIndex++] = new Vector2(0f, pointV);
+                    uvs[uvIndex++] = new Vector2(1f, pointV);
 
-                    num++;
+                    pointV++;
 
                     // Append quad to mesh
                     // Append new quad to the previous one because we're drawing a connected line
-                    int num3 = num2 - 2;
-                    int num4 = num2 - 1;
-                    int num5 = num2 + 1;
+                    int previousVertex = newVertex - 2;
+                    int previousVertexNext = newVertex - 1;
+                    int newVertexNext = newVertex + 1;
 
-                    triangles[triangleIndex++] = num2;
-                    triangles[triangleIndex++] = num5;
-                    triangles[triangleIndex++] = num3;
-                    triangles[triangleIndex++] = num5;
-                    triangles[triangleIndex++] = num4;
-                    triangles[triangleIndex++] = num3;
+                    triangles[triangleIndex++] = newVertex;
+                    triangles[triangleIndex++] = newVertexNext;
+                    triangles[triangleIndex++] = previousVertex;
+                    triangles[triangleIndex++] = newVertexNext;
+                    triangles[triangleIndex++] = previousVertexNext;
+                    triangles[triangleIndex++] = previousVertex;
                 }
             }
 

@@ -104,12 +104,12 @@ public class PlayerVehicleSensors : MonoBehaviour
             
             // Ray 0 runs sideways from the left sensor to the right one, so its length is exactly
             // the sensor gap and it catches anything lying between them at bumper level.
-            Vector3 vector = rightPos - leftPos;
+            Vector3 rayDirection = rightPos - leftPos;
 
             commands[0] = new RaycastCommand(
                 leftPos, 
-                vector.normalized,
-                vector.magnitude,
+                rayDirection.normalized,
+                rayDirection.magnitude,
                 Layermask_Forward);
             commands[1] = new RaycastCommand(
                 centerPos, 
@@ -130,16 +130,16 @@ public class PlayerVehicleSensors : MonoBehaviour
             // Corner rays lean outward by a fixed sideways amount: forward ± 0.3 * right,
             // normalized, is about 16.7 degrees off straight ahead for a unit forward and right.
             Vector3 dir2 = transform.right * SensorCorner;
-            vector = forward - dir2;
+            rayDirection = forward - dir2;
             commands[4] = new RaycastCommand(
                 leftPos, 
-                vector.normalized,
+                rayDirection.normalized,
                 SensorCornerLength, 
                 Layermask_Forward);
-            vector = forward + dir2;
+            rayDirection = forward + dir2;
             commands[5] = new RaycastCommand(
                 rightPos, 
-                vector.normalized,
+                rayDirection.normalized,
                 SensorCornerLength, 
                 Layermask_Forward);
             
@@ -338,9 +338,9 @@ public class PlayerVehicleSensors : MonoBehaviour
             Vector3 dir = transform.right * SensorCorner;
             // Rear-left leans toward +right because the base direction is reversed; this mirrors
             // the forward-left ray.
-            Vector3 vector = -transform.forward + dir;
+            Vector3 rayDirection = -transform.forward + dir;
             
-            if (Physics.Raycast(backLeftCornerSensor.transform.position, vector.normalized, out RaycastHit hit, 
+            if (Physics.Raycast(backLeftCornerSensor.transform.position, rayDirection.normalized, out RaycastHit hit, 
                 SensorCornerLength, Layermask, QueryTriggerInteraction.Ignore) && !hit.collider.transform.IsChildOf(transform))
             {
                 distance = hit.distance;
@@ -359,9 +359,9 @@ public class PlayerVehicleSensors : MonoBehaviour
         if (backRightCornerSensor)
         {
             Vector3 dir = transform.right * SensorCorner;
-            Vector3 vector = -transform.forward - dir;
+            Vector3 rayDirection = -transform.forward - dir;
             
-            if (Physics.Raycast(backRightCornerSensor.transform.position, vector.normalized, out RaycastHit hit, 
+            if (Physics.Raycast(backRightCornerSensor.transform.position, rayDirection.normalized, out RaycastHit hit, 
                 SensorCornerLength, Layermask, QueryTriggerInteraction.Ignore) && !hit.collider.transform.IsChildOf(transform))
             {
                 distance = hit.distance;
@@ -378,9 +378,9 @@ public class PlayerVehicleSensors : MonoBehaviour
         if (forwardLeftCornerSensor)
         {
             Vector3 dir = transform.right * SensorCorner;
-            Vector3 vector = transform.forward - dir;
+            Vector3 rayDirection = transform.forward - dir;
             
-            if (Physics.Raycast(forwardLeftCornerSensor.transform.position, vector.normalized, out RaycastHit hit,
+            if (Physics.Raycast(forwardLeftCornerSensor.transform.position, rayDirection.normalized, out RaycastHit hit,
                 SensorCornerLength, Layermask, QueryTriggerInteraction.Ignore) && !hit.collider.transform.IsChildOf(transform))
             {
                 distance = hit.distance;
@@ -397,9 +397,9 @@ public class PlayerVehicleSensors : MonoBehaviour
         if (forwardRightCornerSensor)
         {
             Vector3 dir = transform.right * SensorCorner;
-            Vector3 vector = transform.forward + dir;
+            Vector3 rayDirection = transform.forward + dir;
 
-            if (Physics.Raycast(forwardRightCornerSensor.transform.position, vector.normalized, out RaycastHit hit,
+            if (Physics.Raycast(forwardRightCornerSensor.transform.position, rayDirection.normalized, out RaycastHit hit,
                     SensorCornerLength, Layermask, QueryTriggerInteraction.Ignore) && !hit.collider.transform.IsChildOf(transform))
             {
                 distance = hit.distance;
