@@ -349,20 +349,20 @@ public class Elevator : StaticObject, IGrabInteract, IModGrabbable
     /// </summary>
     private void NextFloor_Internal(int offset = 1, bool bLoop = true)
     {
-        int num;
+        int floorIndex;
 
         if (bLoop)
         {
             // With 3 floors, current 2 and offset 1, this gives 0. Larger offsets keep wrapping,
             // so looping tries floor 1 and upward after floor 0.
-            num = elevatorFloors.Length > 0 ? (currentFloorIndex + offset) % elevatorFloors.Length : 0;
+            floorIndex = elevatorFloors.Length > 0 ? (currentFloorIndex + offset) % elevatorFloors.Length : 0;
         }
         else
         {
-            num = currentFloorIndex + offset;
+            floorIndex = currentFloorIndex + offset;
         }
 
-        if (num >= elevatorFloors.Length)
+        if (floorIndex >= elevatorFloors.Length)
         {
             return;
         }
@@ -373,12 +373,12 @@ public class Elevator : StaticObject, IGrabInteract, IModGrabbable
             return;
         }
 
-        var floor = elevatorFloors[num];
+        var floor = elevatorFloors[floorIndex];
         if (floor.floorTransform)
         {
             if (floor.canReachedPredicate == null || floor.canReachedPredicate.IsTrue())
             {
-                GoToFloor(num);
+                GoToFloor(floorIndex);
             }
             else
             {
@@ -412,19 +412,19 @@ public class Elevator : StaticObject, IGrabInteract, IModGrabbable
     /// </summary>
     private void PreviousFloor_Internal(int offset = 1, bool bLoop = true)
     {
-        int num;
+        int floorIndex;
         if (bLoop)
         {
-            num = elevatorFloors.Length > 0
+            floorIndex = elevatorFloors.Length > 0
                 ? ((currentFloorIndex - offset) % elevatorFloors.Length + elevatorFloors.Length) % elevatorFloors.Length
                 : -1;
         }
         else
         {
-            num = currentFloorIndex - offset;
+            floorIndex = currentFloorIndex - offset;
         }
 
-        if (num < 0)
+        if (floorIndex < 0)
         {
             return;
         }
@@ -435,12 +435,12 @@ public class Elevator : StaticObject, IGrabInteract, IModGrabbable
             return;
         }
 
-        var floor = elevatorFloors[num];
+        var floor = elevatorFloors[floorIndex];
         if (floor.floorTransform)
         {
             if (floor.canReachedPredicate == null || floor.canReachedPredicate.IsTrue())
             {
-                GoToFloor(num);
+                GoToFloor(floorIndex);
             }
             else
             {

@@ -483,10 +483,10 @@ public class UIPlayerBasedShopClothesCanvas : UIPlayerBasedCanvas
         // create placeholder until the grid has enough item slots for every line
         while (clothingIconInstances.Count < minIconSlots)
         {
-            GameObject obj = Instantiate(uiEmptyClothingIconPrefab, content, false);
-            if (obj)
+            GameObject iconInstance = Instantiate(uiEmptyClothingIconPrefab, content, false);
+            if (iconInstance)
             {
-                clothingIconInstances.Add(obj);
+                clothingIconInstances.Add(iconInstance);
             }
         }
     }
@@ -519,13 +519,13 @@ public class UIPlayerBasedShopClothesCanvas : UIPlayerBasedCanvas
 
         for (int i = 0; i < buttons.Count; i++)
         {
-            GameObject obj = buttons[i];
-            if (!obj)
+            GameObject buttonObject = buttons[i];
+            if (!buttonObject)
             {
                 continue;
             }
 
-            Button button = obj.GetComponentInChildren<Button>();
+            Button button = buttonObject.GetComponentInChildren<Button>();
             if (!button)
             {
                 continue;
@@ -674,10 +674,10 @@ public class UIPlayerBasedShopClothesCanvas : UIPlayerBasedCanvas
     {
         for (int i = 0; i < clothingIconInstances.Count; i++)
         {
-            GameObject obj = clothingIconInstances[i];
-            if (obj)
+            GameObject iconInstance = clothingIconInstances[i];
+            if (iconInstance)
             {
-                Destroy(obj);
+                Destroy(iconInstance);
             }
         }
 

@@ -290,15 +290,15 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 			FMODUnity.RuntimeManager.PlayOneShot(openSound);
 		}
 		float time = Time.time;
-		float num = 0f;
+		float lerp = 0f;
 		// Runs until num passes 1, so the last Lerp clamps to the open height; e.g. 0.1 s gives
 		// num 0.5, halfway.
-		while (num <= 1f)
+		while (lerp <= 1f)
 		{
 			yield return null;
-			num = (Time.time - time) / 0.2f;
+			lerp = (Time.time - time) / 0.2f;
 			sizeDelta = missionListTransform.sizeDelta;
-			sizeDelta.y = Mathf.Lerp(missionListHeight_Close, missionListHeight_Open, num);
+			sizeDelta.y = Mathf.Lerp(missionListHeight_Close, missionListHeight_Open, lerp);
 			missionListTransform.sizeDelta = sizeDelta;
 		}
 		SetShowWhenVisible(bVisible: true);
@@ -332,16 +332,16 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 			FMODUnity.RuntimeManager.PlayOneShot(closeSound);
 		}
 		float time = Time.time;
-		float num = 0f;
+		float lerp = 0f;
 		// Content is removed before the shrink, but the height is left for the loop below to
 		// animate.
 		HideInstant(bCollapseTodoList: false);
-		while (num <= 1f)
+		while (lerp <= 1f)
 		{
 			yield return null;
-			num = (Time.time - time) / 0.2f;
+			lerp = (Time.time - time) / 0.2f;
 			sizeDelta = missionListTransform.sizeDelta;
-			sizeDelta.y = Mathf.Lerp(missionListHeight_Open, missionListHeight_Close, num);
+			sizeDelta.y = Mathf.Lerp(missionListHeight_Open, missionListHeight_Close, lerp);
 			missionListTransform.sizeDelta = sizeDelta;
 		}
 		bClosingTodoList = false;

@@ -39,12 +39,12 @@ public class VanishComponent : HawkNetworkSubBehaviour
 			componentInChildren.VanishAndDestroyDelay(gameObject, seconds);
 			return;
 		}
-		HawkNetworkBehaviour component = gameObject.GetComponent<HawkNetworkBehaviour>();
-		if (component)
+		HawkNetworkBehaviour networkBehaviour = gameObject.GetComponent<HawkNetworkBehaviour>();
+		if (networkBehaviour)
 		{
-			if (component.networkObject != null && component.networkObject.IsServer())
+			if (networkBehaviour.networkObject != null && networkBehaviour.networkObject.IsServer())
 			{
-				component.networkObject.Destroy(seconds);
+				networkBehaviour.networkObject.Destroy(seconds);
 			}
 		}
 		else
@@ -65,13 +65,13 @@ public class VanishComponent : HawkNetworkSubBehaviour
 			componentInChildren.ServerVanishAndDestroy(gameObject);
 			return;
 		}
-		HawkNetworkBehaviour component = gameObject.GetComponent<HawkNetworkBehaviour>();
-		if (component)
+		HawkNetworkBehaviour networkBehaviour = gameObject.GetComponent<HawkNetworkBehaviour>();
+		if (networkBehaviour)
 		{
-			if (component.networkObject != null && component.networkObject.IsServer())
+			if (networkBehaviour.networkObject != null && networkBehaviour.networkObject.IsServer())
 			{
-				component.gameObject.SetActive(false);
-				component.networkObject.Destroy();
+				networkBehaviour.gameObject.SetActive(false);
+				networkBehaviour.networkObject.Destroy();
 			}
 		}
 		else
@@ -159,10 +159,10 @@ public class VanishComponent : HawkNetworkSubBehaviour
 			componentInChildren.SetVisible_Internal(gameObject, bVisible);
 			return;
 		}
-		HawkNetworkBehaviour component = gameObject.GetComponent<HawkNetworkBehaviour>();
-		if (component)
+		HawkNetworkBehaviour networkBehaviour = gameObject.GetComponent<HawkNetworkBehaviour>();
+		if (networkBehaviour)
 		{
-			component.gameObject.SetActive(bVisible);
+			networkBehaviour.gameObject.SetActive(bVisible);
 		}
 		else
 		{

@@ -151,10 +151,10 @@ public class WizardPotionSack : HawkNetworkSubBehaviour
 		{
 			return;
 		}
-		DynamicObject component = GetComponent<DynamicObject>();
-		if (component)
+		DynamicObject dynamicObject = GetComponent<DynamicObject>();
+		if (dynamicObject)
 		{
-			component.ForceUngrabAll();
+			dynamicObject.ForceUngrabAll();
 		}
 		if (potionGuid.HasValue)
 		{
@@ -169,14 +169,14 @@ public class WizardPotionSack : HawkNetworkSubBehaviour
 
 	private void ClientSetPotion(HawkNetReader reader, HawkRPCInfo info)
 	{
-		ulong num = reader.ReadUInt64();
+		ulong timestep = reader.ReadUInt64();
 		// Stale messages with an older timestep are ignored, so out-of-order delivery cannot undo
 		// a newer state.
-		if (num < hasPotionTimestep)
+		if (timestep < hasPotionTimestep)
 		{
 			return;
 		}
-		hasPotionTimestep = num;
+		hasPotionTimestep = timestep;
 		bHasPotion = reader.ReadBoolean();
 		// Any earlier load is released before starting another so handles do not leak.
 		if (potionLoadHandle.IsValid())
@@ -195,10 +195,10 @@ public class WizardPotionSack : HawkNetworkSubBehaviour
 					GameObject result = x.Result;
 					if (result)
 					{
-						WizardPotionIdentifier component = result.GetComponent<WizardPotionIdentifier>();
-						if (component)
+						WizardPotionIdentifier potionIdentifier = result.GetComponent<WizardPotionIdentifier>();
+						if (potionIdentifier)
 						{
-							LocalizedString localizedString = component.GetNameOfPotion();
+							LocalizedString localizedString = potionIdentifier.GetNameOfPotion();
 							if (localizedString != null)
 							{
 								// The name is applied a frame later, after this callback returns.
@@ -254,11 +254,11 @@ public class WizardPotionSack : HawkNetworkSubBehaviour
 		extents = base.transform.InverseTransformVector(extents);
 		// If the full or empty model is taller than before, the sack is lifted by the difference
 		// so it does not clip into the ground.
-		float num2 = extents.y - previousExtents.y;
-		if (num2 > 0f)
+		float heightGrowth = extents.y - previousExtents.y;
+		if (heightGrowth > 0f)
 		{
 			Vector3 position = base.transform.position;
-			position.y += num2;
+			position.y += heightGrowth;
 			base.transform.position = position;
 		}
 	}

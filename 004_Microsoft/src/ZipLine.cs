@@ -160,8 +160,8 @@ public class ZipLine : HawkNetworkSubBehaviour, IHandJointOverride
 		if (!bRetracting)
 		{
 			endPosition = Vector3.MoveTowards(endPosition, moverEndPosition, Time.fixedDeltaTime * zipSpeed);
-			float num = Vector3.Distance(endPosition, moverEndPosition);
-			if (num > 50f)
+			float distanceToEnd = Vector3.Distance(endPosition, moverEndPosition);
+			if (distanceToEnd > 50f)
 			{
 				zipSpeed += Time.fixedDeltaTime * (5f / (float)playersCount);
 			}
@@ -169,12 +169,12 @@ public class ZipLine : HawkNetworkSubBehaviour, IHandJointOverride
 			{
 				// Within 50 units speed falls in line with distance, e.g. 25 units left gives at
 				// most 20, never rising and never under 5.
-				zipSpeed = Mathf.Clamp(num / 50f * 40f, 0f, zipSpeed);
+				zipSpeed = Mathf.Clamp(distanceToEnd / 50f * 40f, 0f, zipSpeed);
 				zipSpeed = Mathf.Clamp(zipSpeed, 5f, zipSpeed);
 			}
 			zipSpeed = Mathf.Clamp(zipSpeed, 0f, 40f);
 			// Snaps into retracting within half a unit of the end, restarting from zero speed.
-			if (num <= 0.5f)
+			if (distanceToEnd <= 0.5f)
 			{
 				bRetracting = true;
 				zipSpeed = 0f;
@@ -258,29 +258,28 @@ public class ZipLine : HawkNetworkSubBehaviour, IHandJointOverride
 		{
 			return;
 		}
-		GameObject gameObject = GameObject.CreatePrimitive(PrimitiveType.Cube);
-		if (gameObject)
+		GameObject lineObject = GameObject.CreatePrimitive(PrimitiveType.Cube);
+		if (lineObject)
 		{
-			MeshRenderer component = gameObject.GetComponent<MeshRenderer>();
-			if (component)
+			MeshRenderer meshRenderer = lineObject.GetComponent<MeshRenderer>();
+			if (meshRenderer)
 			{
-				component.sharedMaterial = colorMaterial;
-				component.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+				meshRenderer.sharedMaterial = colorMaterial;
+				meshRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
 			}
-			BoxCollider component2 = gameObject.GetComponent<BoxCollider>();
-			if (component2)
+			BoxCollider boxCollider = lineObject.GetComponent<BoxCollider>();
+			if (boxCollider)
 			{
-				Object.Destroy(component2);
-				component2 = null;
+				Object.Destroy(boxCollider);
+				boxCollider = null;
 			}
-			gameObject.transform.parent = base.transform;
-			gameObject.transform.position = (startOfLine.position + endOfLine.position) / 2f;
+			lineObject.transform.parent = base.transform;
+			lineObject.transform.position = (startOfLine.position + endOfLine.position) / 2f;
 			float z = Vector3.Distance(startOfLine.position, endOfLine.position);
 			// A unit cube stretched to the line length, 0.1 thick, centred between both ends.
-			Vector3 vector3 = new Vector3(0.1f, 0.1f, 1f * z);
-			gameObject.transform.localScale = vector3;
+			lineObject.transform.localScale = new Vector3(0.1f, 0.1f, 1f * z);
 			Vector3 forward = endOfLine.position - startOfLine.position;
-			gameObject.transform.rotation = Quaternion.LookRotation(forward, Vector3.up);
+			lineObject.transform.rotation = Quaternion.LookRotation(forward, Vector3.up);
 		}
 	}
 
