@@ -91,9 +91,9 @@ public class ConstructionDestructable : HawkNetworkBehaviour, IExplode, IModExpl
         // Push points from the blast centre to the piece and is scaled to data.force. With force
         // 10 and the piece 2 m to the right, the push is (10,0,0). A piece exactly at the centre
         // gets a zero vector.
-        var vector = this.transform.position - data.position;
-        vector = vector.normalized * data.force;
-        Destruct(vector);
+        var force = this.transform.position - data.position;
+        force = force.normalized * data.force;
+        Destruct(force);
     }
 
     private IEnumerator ServerHandleDestruct(Vector3 force)

@@ -229,8 +229,7 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
 					break;
 				}
 			}
-			Quaternion quaternion = Quaternion.AngleAxis(currentBladeRotationSpeed * Time.deltaTime, bladeRotationAxis);
-			bladeTranform.localRotation *= quaternion;
+			bladeTranform.localRotation *= Quaternion.AngleAxis(currentBladeRotationSpeed * Time.deltaTime, bladeRotationAxis);
 			// Maps -1..1 onto 0..1 between the start and end points, so 0 is the midpoint.
 			bladeTranform.position = Vector3.Lerp(bladeTranformStart.position, bladeTranformEnd.position, (bladeUpdate.bladeValue + 1f) / 2f);
 		}
@@ -297,10 +296,10 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
 		{
 			return;
 		}
-		bool flag = reader.ReadBoolean();
-		if (bOn != flag)
+		bool bTurnedOn = reader.ReadBoolean();
+		if (bOn != bTurnedOn)
 		{
-			if (flag)
+			if (bTurnedOn)
 			{
 				OnTurnOn();
 			}
@@ -317,9 +316,9 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
 		{
 			if (bladeHolderAnimator)
 			{
-				bool flag = reader.ReadBoolean();
+				bool bCorrect = reader.ReadBoolean();
 				bPendingCut = true;
-				if (flag)
+				if (bCorrect)
 				{
 					bladeHolderAnimator.SetTrigger("tCutCorrect");
 				}
@@ -337,8 +336,8 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
 		// cooldown.
 		if (networkObject.IsServer() && playerController && playerController.networkObject.GetOwner() == info.sender && !IsPendingCut())
 		{
-			bool flag = reader.ReadBoolean();
-			networkObject.SendRPC(RPC_CLIENT_CUT, RPCRecievers.All, flag);
+			bool bCorrect = reader.ReadBoolean();
+			networkObject.SendRPC(RPC_CLIENT_CUT, RPCRecievers.All, bCorrect);
 		}
 	}
 

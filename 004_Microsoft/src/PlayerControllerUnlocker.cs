@@ -206,8 +206,8 @@ public class PlayerControllerUnlocker : MonoBehaviour
                         SavePlayerPersistentData persistentData = this.playerController.GetPlayerPersistentData();
                         if (persistentData != null && persistentData.MiscData != null)
                         {
-                            ushort num = persistentData.MiscData.GetWobblyStat(WobblyPlayerStat.SnowmanDestroyed);
-                            this.PromptCounter(miscData.GetCounterData(counterType), num);
+                            ushort counterValue = persistentData.MiscData.GetWobblyStat(WobblyPlayerStat.SnowmanDestroyed);
+                            this.PromptCounter(miscData.GetCounterData(counterType), counterValue);
                         }
                         break;
                     }
@@ -216,14 +216,14 @@ public class PlayerControllerUnlocker : MonoBehaviour
                         SavePlayerPersistentData persistentData = this.playerController.GetPlayerPersistentData();
                         if (persistentData != null && persistentData.MiscData != null)
                         {
-                            int num = persistentData.MiscData.GetWobblyStat(WobblyPlayerStat.ToxicWasteBarrelsFed);
-                            if (num < 25)
+                            int counterValue = persistentData.MiscData.GetWobblyStat(WobblyPlayerStat.ToxicWasteBarrelsFed);
+                            if (counterValue < 25)
                             {
-                                this.PromptCounter(miscData.GetCounterData(PromptCounterType.ToxicWasteBarrelsFed), num, 25);
+                                this.PromptCounter(miscData.GetCounterData(PromptCounterType.ToxicWasteBarrelsFed), counterValue, 25);
                             }
                             else
                             {
-                                this.PromptCounter(miscData.GetCounterData(PromptCounterType.ToxicWasteBarrelsFed), num, 50);
+                                this.PromptCounter(miscData.GetCounterData(PromptCounterType.ToxicWasteBarrelsFed), counterValue, 50);
                             }
                         }
                         break;
@@ -233,8 +233,8 @@ public class PlayerControllerUnlocker : MonoBehaviour
                         SavePlayerPersistentData persistentData = this.playerController.GetPlayerPersistentData();
                         if (persistentData != null && persistentData.MiscData != null)
                         {
-                            ushort num = persistentData.MiscData.GetWobblyStat(WobblyPlayerStat.CandyCanes);
-                            this.PromptCounter(miscData.GetCounterData(counterType), num);
+                            ushort counterValue = persistentData.MiscData.GetWobblyStat(WobblyPlayerStat.CandyCanes);
+                            this.PromptCounter(miscData.GetCounterData(counterType), counterValue);
                         }
                         break;
                     }
@@ -457,10 +457,10 @@ public class PlayerControllerUnlocker : MonoBehaviour
                     {
                         if (x)
                         {
-                            PlayerVehicle component = x.GetComponent<PlayerVehicle>();
-                            if (component && vehiclesData != null)
+                            PlayerVehicle vehicle = x.GetComponent<PlayerVehicle>();
+                            if (vehicle && vehiclesData != null)
                             {
-                                vehiclesData.UnlockVehicle(component);
+                                vehiclesData.UnlockVehicle(vehicle);
                             }
                             x.gameObject.SetActive(false);
                             Addressables.ReleaseInstance(x.gameObject);

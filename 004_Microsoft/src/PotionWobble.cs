@@ -73,11 +73,11 @@ public class PotionWobble : MonoBehaviour
 		float t = deltaTime * 0.2f;
 		potionXAdd = Mathf.Lerp(potionXAdd, 0f, t);
 		potionZAdd = Mathf.Lerp(potionZAdd, 0f, t);
-		float num = (float)Math.PI * 2f;
+		float angularFrequency = Mathf.PI * 2f;
 		time += deltaTime;
 		// The wave runs at 1 Hz, and faster movement (factor clamped to 1..10) pulls the smoothed
 		// value toward it sooner.
-		sinewave = Mathf.Lerp(sinewave, Mathf.Sin(num * time), deltaTime * Mathf.Clamp(velocity.magnitude + angularVelocity.magnitude, 1f, 10f));
+		sinewave = Mathf.Lerp(sinewave, Mathf.Sin(angularFrequency * time), deltaTime * Mathf.Clamp(velocity.magnitude + angularVelocity.magnitude, 1f, 10f));
 		potionX = potionXAdd * sinewave;
 		potionZ = potionZAdd * sinewave;
 		// Each frame adds at most ±0.03, and the total is capped at ±1.5 below.
@@ -94,25 +94,25 @@ public class PotionWobble : MonoBehaviour
 
 	internal static Vector3 GetAngularVelocity(Quaternion foreLastFrameRotation, Quaternion lastFrameRotation)
 	{
-		Quaternion quaternion = lastFrameRotation * Quaternion.Inverse(foreLastFrameRotation);
+		Quaternion deltaRotation = lastFrameRotation * Quaternion.Inverse(foreLastFrameRotation);
 		// For rotations this small, return zero so the division by sin of a near-zero angle is
 		// never reached.
-		if (Mathf.Abs(quaternion.w) > 0.9995117f)
+		if (Mathf.Abs(deltaRotation.w) > 0.9995117f)
 		{
 			return new Vector3(0f, 0f, 0f);
 		}
-		float num;
+		float angularSpeed;
 		// Negative w is handled through -w so the shorter rotation is used.
-		if (quaternion.w < 0f)
+		if (deltaRotation.w < 0f)
 		{
-			float num2 = Mathf.Acos(0f - quaternion.w);
-			num = -2f * num2 / (Mathf.Sin(num2) * Time.deltaTime);
+			float halfAngle = Mathf.Acos(-deltaRotation.w);
+			angularSpeed = -2f * halfAngle / (Mathf.Sin(halfAngle) * Time.deltaTime);
 		}
 		else
 		{
-			float num3 = Mathf.Acos(quaternion.w);
-			num = 2f * num3 / (Mathf.Sin(num3) * Time.deltaTime);
+			float halfAngle = Mathf.Acos(deltaRotation.w);
+			angularSpeed = 2f * halfAngle / (Mathf.Sin(halfAngle) * Time.deltaTime);
 		}
-		return new Vector3(quaternion.x * num, quaternion.y * num, quaternion.z * num);
+		return new Vector3(deltaRotation.x * angularSpeed, deltaRotation.y * angularSpeed, deltaRotation.z * angularSpeed);
 	}
 }

@@ -93,37 +93,37 @@ public class UIMultiplayerMenuCanvas : UICanvas
 		List<PlayerController> playerControllers = UnitySingleton<GameInstance>.Instance.GetPlayerControllers();
 		// Fills up to min(buttons, players), e.g. 8 buttons and 3 players fill 3, and the
 		// remaining 5 are cleared.
-		int num = ((playerButtons.Length >= playerControllers.Count) ? playerControllers.Count : playerButtons.Length);
+		int filledCount = playerButtons.Length >= playerControllers.Count ? playerControllers.Count : playerButtons.Length;
 		int i;
-		for (i = 0; i < num; i++)
+		for (i = 0; i < filledCount; i++)
 		{
 			PlayerController playerController = playerControllers[i];
-			UIMultiplayerMenuPlayerButton uIMultiplayerMenuPlayerButton = playerButtons[i];
-			if (uIMultiplayerMenuPlayerButton && playerController)
+			UIMultiplayerMenuPlayerButton playerButton = playerButtons[i];
+			if (playerButton && playerController)
 			{
-				uIMultiplayerMenuPlayerButton.Set(playerController);
+				playerButton.Set(playerController);
 			}
 		}
 		for (; i < playerButtons.Length; i++)
 		{
-			UIMultiplayerMenuPlayerButton uIMultiplayerMenuPlayerButton2 = playerButtons[i];
-			if (uIMultiplayerMenuPlayerButton2)
+			UIMultiplayerMenuPlayerButton playerButton = playerButtons[i];
+			if (playerButton)
 			{
-				uIMultiplayerMenuPlayerButton2.Set(null);
+				playerButton.Set(null);
 			}
 		}
 		int maxPlayers = HawkNetworkManager.DefaultInstance.GetServerInformation().maxPlayers;
 		// Only the first min(buttons, maxPlayers) buttons stay active, e.g. 8 buttons with
 		// maxPlayers 4 leaves 4 visible.
-		int num2 = ((playerButtons.Length <= maxPlayers) ? playerButtons.Length : maxPlayers);
-		for (int j = 0; j < num2; j++)
+		int visibleCount = playerButtons.Length <= maxPlayers ? playerButtons.Length : maxPlayers;
+		for (int j = 0; j < visibleCount; j++)
 		{
 			if (playerButtons[j])
 			{
 				playerButtons[j].gameObject.SetActive(true);
 			}
 		}
-		for (int k = num2; k < playerButtons.Length; k++)
+		for (int k = visibleCount; k < playerButtons.Length; k++)
 		{
 			if (playerButtons[k])
 			{
@@ -143,7 +143,7 @@ public class UIMultiplayerMenuCanvas : UICanvas
 			previousShowing.Hide();
 		}
 		UpdateButtons();
-		bool flag = HawkNetworkManager.DefaultInstance.IsServer();
+		bool bServer = HawkNetworkManager.DefaultInstance.IsServer();
 		if (friendsOnlyButton)
 		{
 			SaveOptionsData optionsData = SaveGameManager.Instance.GetOptionsData();
@@ -155,7 +155,7 @@ public class UIMultiplayerMenuCanvas : UICanvas
 		if (friendsOnlyTransform)
 		{
 			// The friends-only option is shown only to the server.
-			friendsOnlyTransform.gameObject.SetActive(flag);
+			friendsOnlyTransform.gameObject.SetActive(bServer);
 		}
 		Show();
 	}
