@@ -128,17 +128,17 @@ public class ArcadeLobbyInfoInstance : MonoBehaviour
         // not an official mode scene clears the arcade mode once.
         if (!IsInLobbyScene())
         {
-            bool flag = true;
+            bool bNotInArcade = true;
             LoadUnloadSceneData activeSceneData = HawkSceneManager.GetActiveSceneData();
             AllArcadeOfficalModesData allArcadeOfficalModesData = UnitySingleton<PersistentContentManager>.Instance.GetAllArcadeOfficalModesData();
-            if ((Object)allArcadeOfficalModesData != (Object)null && activeSceneData != null && allArcadeOfficalModesData.IsSceneAMode(activeSceneData.GetPathRaw()))
+            if (allArcadeOfficalModesData != null && activeSceneData != null && allArcadeOfficalModesData.IsSceneAMode(activeSceneData.GetPathRaw()))
             {
-                flag = false;
+                bNotInArcade = false;
             }
-            if (bPreviousNotInArcade != flag)
+            if (bPreviousNotInArcade != bNotInArcade)
             {
-                bPreviousNotInArcade = flag;
-                if (flag)
+                bPreviousNotInArcade = bNotInArcade;
+                if (bNotInArcade)
                 {
                     ServerSetArcadeMode(ArcadeMode.None, null);
                 }
@@ -499,7 +499,7 @@ public class ArcadeLobbyInfoInstance : MonoBehaviour
             }
             if (!string.IsNullOrEmpty(activeModDirectory))
             {
-                string text = null;
+                string modPath = null;
                 FileAttributes attributes = global::System.IO.File.GetAttributes(activeModDirectory);
                 if ((attributes & FileAttributes.Directory) != 0)
                 {
@@ -511,14 +511,14 @@ public class ArcadeLobbyInfoInstance : MonoBehaviour
                         Debug.LogError("Mod: " + activeModDirectory + " either has no or more then 1 mod file");
                         return;
                     }
-                    text = files[0];
+                    modPath = files[0];
                 }
                 else
                 {
-                    text = activeModDirectory;
+                    modPath = activeModDirectory;
                 }
                 bLoadingMod = true;
-                UnitySingleton<ModManager>.Instance.LoadModRaw(text, delegate(ModHost x)
+                UnitySingleton<ModManager>.Instance.LoadModRaw(modPath, delegate(ModHost x)
                 {
                     // Any falsy host, such as a failed load, marks an error. The error is sent in
                     // later progress reports.

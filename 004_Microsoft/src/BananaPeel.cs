@@ -39,10 +39,10 @@ public class BananaPeel : HawkNetworkBehaviour
 		// The launch keeps horizontal speed, adds an upward 2, then is scaled by 1.5; moving at
 		// (4,0,3) gives (6,3,4.5).
 		velocity.y = 0f;
-		Vector3 vector = velocity;
-		vector.y = 0f;
+		Vector3 slipDirection = velocity;
+		slipDirection.y = 0f;
 		// The flattened, normalised direction is what clients use to aim the slip effect.
-		vector.Normalize();
+		slipDirection.Normalize();
 		velocity.y = 2f;
 		PlayerBody playerBody = playerCharacterMovement.GetPlayerBody();
 		if (playerBody)
@@ -56,7 +56,7 @@ public class BananaPeel : HawkNetworkBehaviour
 		}
 		this.networkObject.SendRPC(this.RPC_CLIENT_TRIGGER, RPCRecievers.All, new object[]
 		{
-			vector
+			slipDirection
 		});
 		// The delay gives the RPC and effect time to play before the object is removed.
 		this.networkObject.Destroy(1f);

@@ -100,7 +100,7 @@ public class ClothingLightsAndSound : ClothingCustom
 		if (!(playerController == null) && playerController.IsLocal())
 		{
 			PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
-			if ((UnityEngine.Object)playerControllerInputHint != (UnityEngine.Object)null)
+			if (playerControllerInputHint != null)
 			{
 				if (bVisible)
 				{

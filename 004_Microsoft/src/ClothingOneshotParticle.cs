@@ -136,7 +136,7 @@ public class ClothingOneshotParticle : ClothingCustom
 		if (!(playerController == null) && playerController.IsLocal())
 		{
 			PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
-			if ((UnityEngine.Object)playerControllerInputHint != (UnityEngine.Object)null)
+			if (playerControllerInputHint != null)
 			{
 				if (bVisible)
 				{

@@ -330,7 +330,7 @@ public class ClothingParachute : ClothingCustom
 		if (!(playerController == null) && playerController.IsLocal())
 		{
 			PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
-			if ((UnityEngine.Object)playerControllerInputHint != (UnityEngine.Object)null)
+			if (playerControllerInputHint != null)
 			{
 				if (bVisible)
 				{
@@ -356,7 +356,7 @@ public class ClothingParachute : ClothingCustom
 		if (!(playerController == null) && playerController.IsLocal())
 		{
 			PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
-			if ((UnityEngine.Object)playerControllerInputHint != (UnityEngine.Object)null)
+			if (playerControllerInputHint != null)
 			{
 				if (bVisible)
 				{

@@ -215,18 +215,18 @@ public class DreamAlarmClockSleepArea : HawkNetworkBehaviour
 					}
 					// Safe zone, ignore list, cutscene and bed all count as awake, the same as
 					// being inside a running clock's radius.
-					bool flag = safeZoneTrigger.ContainsPlayer(playerCharacter) || ignorePlayers.Contains(playerCharacter);
-					flag |= UnitySingleton<WorldMissionManager>.Instance.IsPlayingCutscene(playerCharacter.GetPlayerController());
-					flag |= playerCharacter.IsInBed();
-					if (!flag)
+					bool bAwake = safeZoneTrigger.ContainsPlayer(playerCharacter) || ignorePlayers.Contains(playerCharacter);
+					bAwake |= UnitySingleton<WorldMissionManager>.Instance.IsPlayingCutscene(playerCharacter.GetPlayerController());
+					bAwake |= playerCharacter.IsInBed();
+					if (!bAwake)
 					{
 						DreamAlarmClock dreamAlarmClock = spawner.GetDreamAlarmClock();
 						if (dreamAlarmClock && dreamAlarmClock.GetSecondsLeft() > 0f && Vector3.Distance(dreamAlarmClock.transform.position, playerCharacter.GetCenterFeetPosition()) <= dreamAlarmClock.GetClockRadius())
 						{
-							flag = true;
+							bAwake = true;
 						}
 					}
-					if (flag)
+					if (bAwake)
 					{
 						// With the default multipliers, falling asleep takes 1 second outside and
 						// waking up takes a third of a second near the clock.

@@ -109,7 +109,7 @@ public class MineArea : StaticObject
 		{
 			return;
 		}
-		int num = 0;
+		int teleportIndex = 0;
 		foreach (KeyValuePair<PlayerCharacter, int> character in this.characters)
 		{
 			if (!character.Key)
@@ -119,12 +119,12 @@ public class MineArea : StaticObject
 			this.OnCharacterExit(character.Key);
 			// Players are spread across the teleport points in turn. Example: 3 points and 5
 			// players use points 0,1,2,0,1.
-			if (num >= this.teleportTransforms.Length)
+			if (teleportIndex >= this.teleportTransforms.Length)
 			{
-				num = 0;
+				teleportIndex = 0;
 			}
-			Transform transform = this.teleportTransforms[num];
-			if (transform)
+			Transform teleportTransform = this.teleportTransforms[teleportIndex];
+			if (teleportTransform)
 			{
 				if (character.Key.GetPlayerController())
 				{
@@ -132,9 +132,9 @@ public class MineArea : StaticObject
 					// attached to it.
 					character.Key.GetPlayerController().GetPlayerControllerInteractor().ForceRequestExit();
 				}
-				character.Key?.SetPlayerPositionAndRotation(transform.position, transform.rotation, true);
+				character.Key?.SetPlayerPositionAndRotation(teleportTransform.position, teleportTransform.rotation, true);
 			}
-			num++;
+			teleportIndex++;
 		}
 		// Cleared after the loop, because removing entries while iterating the dictionary would
 		// throw.

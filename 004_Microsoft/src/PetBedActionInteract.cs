@@ -151,20 +151,20 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 		{
 			return;
 		}
-		bool flag = false;
+		bool bActivePetInBed = false;
 		for (int i = 0; i < pets.Count; i++)
 		{
 			Pet pet = pets[i];
 			if (!(pet is null))
 			{
-				flag = pet == playerControllerPet.GetActivePet();
-				if (flag)
+				bActivePetInBed = pet == playerControllerPet.GetActivePet();
+				if (bActivePetInBed)
 				{
 					break;
 				}
 			}
 		}
-		if (flag)
+		if (bActivePetInBed)
 		{
 			for (int j = 0; j < pets.Count; j++)
 			{
@@ -266,9 +266,9 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 	public void EvaculateAllPets()
 	{
 		// Walks backwards because UnassignPet removes each entry from the list.
-		for (int num = pets.Count - 1; num >= 0; num--)
+		for (int i = pets.Count - 1; i >= 0; i--)
 		{
-			UnassignPet(pets[num]);
+			UnassignPet(pets[i]);
 		}
 	}
 

@@ -180,15 +180,15 @@ public class PlayerBumperBoatMovement : PlayerVehicleSeaMovement
                     return;
                 }
 
-                Vector3 vector3 = -rigidbody.velocity;
-                vector3.y = 0f;
+                Vector3 ownVelocity = -rigidbody.velocity;
+                ownVelocity.y = 0f;
 
-                Vector3 vector4 = otherRigidbody.velocity;
-                vector4.y = 0f;
+                Vector3 otherVelocity = otherRigidbody.velocity;
+                otherVelocity.y = 0f;
 
                 // Only the boat hitting harder resolves the bounce, so one collision isn't handled
                 // from both sides. Ties do nothing.
-                if (vector3.magnitude > vector4.magnitude)
+                if (ownVelocity.magnitude > otherVelocity.magnitude)
                 {
                     PlayBounce();
 
@@ -199,15 +199,15 @@ public class PlayerBumperBoatMovement : PlayerVehicleSeaMovement
                         // multiplied by the horizontal speed. For example, 5 m/s with a driver
                         // gives 1000.
                         float force = (!playerBumper.GetDriverPlayerController()) ? 50f : 200f;
-                        float force2 = (!otherBumper.GetDriverPlayerController()) ? 50f : 200f;
+                        float otherForce = (!otherBumper.GetDriverPlayerController()) ? 50f : 200f;
 
                         // Both velocities are zeroed first so the impulses fully decide the
                         // rebound.
                         rigidbody.velocity = Vector3.zero;
                         otherRigidbody.velocity = Vector3.zero;
 
-                        rigidbody.AddForce(vector3 * force, ForceMode.Impulse);
-                        otherRigidbody.AddForce(-vector3 * force2, ForceMode.Impulse);
+                        rigidbody.AddForce(ownVelocity * force, ForceMode.Impulse);
+                        otherRigidbody.AddForce(-ownVelocity * otherForce, ForceMode.Impulse);
                     }
                 }
             }
