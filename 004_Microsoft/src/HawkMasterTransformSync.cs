@@ -511,20 +511,20 @@ public class HawkMasterTransformSync : MonoBehaviour
 		// interpolation.
 		for (int l = 0; l < previousMessages.Count; l++)
 		{
-			TransformsSyncMessage transformsSyncMessage5 = newMessages[l];
-			TransformsSyncMessage transformsSyncMessage6 = previousMessages[l];
-			TransformsSyncMessage transformsSyncMessage7 = currentMessages[l];
-			for (int m = 0; m < transformsSyncMessage6.transformsMessages.Count; m++)
+			TransformsSyncMessage newMessage = newMessages[l];
+			TransformsSyncMessage previousMessage = previousMessages[l];
+			TransformsSyncMessage currentMessage = currentMessages[l];
+			for (int m = 0; m < previousMessage.transformsMessages.Count; m++)
 			{
-				TransformMessage transformMessage5 = transformsSyncMessage5.transformsMessages[m];
-				TransformMessage transformMessage6 = transformsSyncMessage6.transformsMessages[m];
-				TransformMessage transformMessage7 = transformsSyncMessage7.transformsMessages[m];
-				transformMessage6.position = transformMessage5.position;
-				transformMessage6.rotation = transformMessage5.rotation;
-				transformMessage6.scale = transformMessage5.scale;
-				transformsSyncMessage5.transformsMessages[m] = transformMessage5;
-				transformsSyncMessage6.transformsMessages[m] = transformMessage6;
-				transformsSyncMessage7.transformsMessages[m] = transformMessage7;
+				TransformMessage newTransform = newMessage.transformsMessages[m];
+				TransformMessage previousTransform = previousMessage.transformsMessages[m];
+				TransformMessage currentTransform = currentMessage.transformsMessages[m];
+				previousTransform.position = newTransform.position;
+				previousTransform.rotation = newTransform.rotation;
+				previousTransform.scale = newTransform.scale;
+				newMessage.transformsMessages[m] = newTransform;
+				previousMessage.transformsMessages[m] = previousTransform;
+				currentMessage.transformsMessages[m] = currentTransform;
 			}
 		}
 	}
@@ -713,21 +713,21 @@ public class HawkMasterTransformSync : MonoBehaviour
 		worldTransformsSyncMessage.uniqueid = uniqueid;
 		for (int i = 0; i < nextSnapshot.transformMessages.Count; i++)
 		{
-			TransformsSyncMessage transformsSyncMessage = nextSnapshot.transformMessages[i];
-			TransformsSyncMessage transformsSyncMessage2 = null;
+			TransformsSyncMessage nextMessage = nextSnapshot.transformMessages[i];
+			TransformsSyncMessage previousMessage = null;
 			// Matches objects by network id. An object missing from the previous snapshot is left
 			// out of the rebuilt one, since there is nothing to interpolate from.
 			for (int j = 0; j < previousSnapshot.transformMessages.Count; j++)
 			{
-				if (previousSnapshot.transformMessages[j].networkObjectid == transformsSyncMessage.networkObjectid)
+				if (previousSnapshot.transformMessages[j].networkObjectid == nextMessage.networkObjectid)
 				{
-					transformsSyncMessage2 = previousSnapshot.transformMessages[j];
+					previousMessage = previousSnapshot.transformMessages[j];
 					break;
 				}
 			}
-			if (transformsSyncMessage2 != null)
+			if (previousMessage != null)
 			{
-				worldTransformsSyncMessage.transformMessages.Add(ReconstructLostSnapshot(transformsSyncMessage2, transformsSyncMessage, packetLossLerp));
+				worldTransformsSyncMessage.transformMessages.Add(ReconstructLostSnapshot(previousMessage, nextMessage, packetLossLerp));
 			}
 		}
 		return worldTransformsSyncMessage;

@@ -519,46 +519,46 @@ public class UIPlayerBasedGameplayWardrobeCanvas : UIPlayerBasedCanvas
 		}
 		if (applyButton != null)
 		{
-			Navigation navigation2 = applyButton.navigation;
-			navigation2.mode = Navigation.Mode.Explicit;
-			navigation2.selectOnLeft = backButton;
-			navigation2.selectOnRight = GetButtonAtIndex(0);
-			if (navigation2.selectOnRight == null)
+			Navigation applyNavigation = applyButton.navigation;
+			applyNavigation.mode = Navigation.Mode.Explicit;
+			applyNavigation.selectOnLeft = backButton;
+			applyNavigation.selectOnRight = GetButtonAtIndex(0);
+			if (applyNavigation.selectOnRight == null)
 			{
-				navigation2.selectOnRight = backButton;
+				applyNavigation.selectOnRight = backButton;
 			}
 			// Up from Apply goes to the randomise button when present, otherwise to the last icon.
-			navigation2.selectOnUp = ((rndButton != null) ? rndButton : GetButtonAtIndex(buttons.Count - 1));
-			navigation2.selectOnDown = GetButtonAtIndex(0);
-			applyButton.navigation = navigation2;
+			applyNavigation.selectOnUp = ((rndButton != null) ? rndButton : GetButtonAtIndex(buttons.Count - 1));
+			applyNavigation.selectOnDown = GetButtonAtIndex(0);
+			applyButton.navigation = applyNavigation;
 		}
 		if (rndButton != null)
 		{
-			Navigation navigation3 = rndButton.navigation;
-			navigation3.mode = Navigation.Mode.Explicit;
-			navigation3.selectOnLeft = GetButtonAtIndex(0);
-			navigation3.selectOnRight = GetButtonAtIndex(0);
-			if (navigation3.selectOnRight == null)
+			Navigation randomiseNavigation = rndButton.navigation;
+			randomiseNavigation.mode = Navigation.Mode.Explicit;
+			randomiseNavigation.selectOnLeft = GetButtonAtIndex(0);
+			randomiseNavigation.selectOnRight = GetButtonAtIndex(0);
+			if (randomiseNavigation.selectOnRight == null)
 			{
-				navigation3.selectOnRight = backButton;
+				randomiseNavigation.selectOnRight = backButton;
 			}
-			navigation3.selectOnUp = applyButton;
-			navigation3.selectOnDown = applyButton;
-			rndButton.navigation = navigation3;
+			randomiseNavigation.selectOnUp = applyButton;
+			randomiseNavigation.selectOnDown = applyButton;
+			rndButton.navigation = randomiseNavigation;
 		}
 		if (backButton != null)
 		{
-			Navigation navigation4 = backButton.navigation;
-			navigation4.mode = Navigation.Mode.Explicit;
-			navigation4.selectOnRight = applyButton;
-			navigation4.selectOnLeft = GetButtonAtIndex(0);
-			if (navigation4.selectOnLeft == null)
+			Navigation backNavigation = backButton.navigation;
+			backNavigation.mode = Navigation.Mode.Explicit;
+			backNavigation.selectOnRight = applyButton;
+			backNavigation.selectOnLeft = GetButtonAtIndex(0);
+			if (backNavigation.selectOnLeft == null)
 			{
-				navigation4.selectOnLeft = backButton;
+				backNavigation.selectOnLeft = backButton;
 			}
-			navigation4.selectOnUp = GetButtonAtIndex(buttons.Count - 1);
-			navigation4.selectOnDown = GetButtonAtIndex(0);
-			backButton.navigation = navigation4;
+			backNavigation.selectOnUp = GetButtonAtIndex(buttons.Count - 1);
+			backNavigation.selectOnDown = GetButtonAtIndex(0);
+			backButton.navigation = backNavigation;
 		}
 	}
 

@@ -74,60 +74,60 @@ public class UIPlayerBasedOfficalModeArcadeMachineMapSelect : UIPlayerBasedEleme
 			for (int j = 0; j < selectOptions.Count; j++)
 			{
 				// Column within the row; with 3 columns, index 4 is column 1.
-				int num = j % constraintCount;
+				int column = j % constraintCount;
 				Button button = null;
-				Button button2 = null;
-				Button button3 = null;
-				Button button4 = null;
-				Button button5 = null;
+				Button rightButton = null;
+				Button leftButton = null;
+				Button upButton = null;
+				Button downButton = null;
 				// Only the first and last columns get neighbours here, so a card in a middle
 				// column gets no left or right link.
-				if (num == 0)
+				if (column == 0)
 				{
 					button = GetOption(j)?.GetButton();
-					button2 = GetOption(j + 1)?.GetButton();
-					button4 = GetOption(j - constraintCount)?.GetButton();
-					button5 = GetOption(j + constraintCount)?.GetButton();
+					rightButton = GetOption(j + 1)?.GetButton();
+					upButton = GetOption(j - constraintCount)?.GetButton();
+					downButton = GetOption(j + constraintCount)?.GetButton();
 				}
-				else if (num == constraintCount - 1)
+				else if (column == constraintCount - 1)
 				{
 					button = GetOption(j)?.GetButton();
-					button3 = GetOption(j - 1)?.GetButton();
-					button4 = GetOption(j - constraintCount)?.GetButton();
-					button5 = GetOption(j + constraintCount)?.GetButton();
+					leftButton = GetOption(j - 1)?.GetButton();
+					upButton = GetOption(j - constraintCount)?.GetButton();
+					downButton = GetOption(j + constraintCount)?.GetButton();
 				}
 				// Moving up from the top row or down from the bottom row lands on the back button.
-				if (!button4)
+				if (!upButton)
 				{
-					button4 = backButton;
+					upButton = backButton;
 				}
-				if (!button5)
+				if (!downButton)
 				{
-					button5 = backButton;
+					downButton = backButton;
 				}
 				if (button)
 				{
 					Navigation navigation = button.navigation;
 					navigation.mode = Navigation.Mode.Explicit;
-					navigation.selectOnLeft = button3;
-					navigation.selectOnRight = button2;
-					navigation.selectOnUp = button4;
-					navigation.selectOnDown = button5;
+					navigation.selectOnLeft = leftButton;
+					navigation.selectOnRight = rightButton;
+					navigation.selectOnUp = upButton;
+					navigation.selectOnDown = downButton;
 					button.navigation = navigation;
 				}
 			}
 		}
 		if (backButton)
 		{
-			Navigation navigation2 = backButton.navigation;
-			navigation2.mode = Navigation.Mode.Explicit;
-			navigation2.selectOnLeft = null;
-			navigation2.selectOnRight = null;
+			Navigation backNavigation = backButton.navigation;
+			backNavigation.mode = Navigation.Mode.Explicit;
+			backNavigation.selectOnLeft = null;
+			backNavigation.selectOnRight = null;
 			// Up from back goes to the last card and down goes to the first, so focus loops
 			// through the grid.
-			navigation2.selectOnUp = GetOption(selectOptions.Count - 1)?.GetButton();
-			navigation2.selectOnDown = GetOption(0)?.GetButton();
-			backButton.navigation = navigation2;
+			backNavigation.selectOnUp = GetOption(selectOptions.Count - 1)?.GetButton();
+			backNavigation.selectOnDown = GetOption(0)?.GetButton();
+			backButton.navigation = backNavigation;
 		}
 		// Focus starts on the first card, or on the back button when there are no cards.
 		UIPlayerBasedOfficalModeArcadeMachineMapSelectOption option = GetOption(0);

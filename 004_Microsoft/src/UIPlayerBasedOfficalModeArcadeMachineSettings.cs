@@ -152,38 +152,38 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettings : UIPlayerBasedElemen
 		{
 			for (int j = 0; j < options.Count; j++)
 			{
-				Selectable selectable = GetSelectable(j - 1);
-				Selectable selectable2 = GetSelectable(j);
-				Selectable selectable3 = GetSelectable(j + 1);
-				if (!selectable)
+				Selectable above = GetSelectable(j - 1);
+				Selectable current = GetSelectable(j);
+				Selectable below = GetSelectable(j + 1);
+				if (!above)
 				{
-					selectable = cancelButton;
+					above = cancelButton;
 				}
-				if (!selectable3)
+				if (!below)
 				{
-					selectable3 = cancelButton;
+					below = cancelButton;
 				}
-				if (selectable2)
+				if (current)
 				{
-					Navigation navigation = selectable2.navigation;
+					Navigation navigation = current.navigation;
 					navigation.mode = Navigation.Mode.Explicit;
-					navigation.selectOnUp = selectable;
-					navigation.selectOnDown = selectable3;
-					selectable2.navigation = navigation;
+					navigation.selectOnUp = above;
+					navigation.selectOnDown = below;
+					current.navigation = navigation;
 				}
 			}
 		}
 		// The cancel button's up and down both go to the last row.
-		Selectable selectable4 = GetSelectable(options.Count - 1);
-		if (!selectable4 || !cancelButton)
+		Selectable lastSelectable = GetSelectable(options.Count - 1);
+		if (!lastSelectable || !cancelButton)
 		{
 			return;
 		}
-		Navigation navigation2 = cancelButton.navigation;
-		navigation2.mode = Navigation.Mode.Explicit;
-		navigation2.selectOnUp = selectable4;
-		navigation2.selectOnDown = selectable4;
-		cancelButton.navigation = navigation2;
+		Navigation cancelNavigation = cancelButton.navigation;
+		cancelNavigation.mode = Navigation.Mode.Explicit;
+		cancelNavigation.selectOnUp = lastSelectable;
+		cancelNavigation.selectOnDown = lastSelectable;
+		cancelButton.navigation = cancelNavigation;
 	}
 
 	private Selectable GetSelectable(int index)
@@ -219,11 +219,11 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettings : UIPlayerBasedElemen
 			Debug.LogError(settingsData.name + "isn't supported");
 			return;
 		}
-		UIPlayerBasedOfficalModeArcadeMachineSetting uIPlayerBasedOfficalModeArcadeMachineSetting2 = UnityEngine.Object.Instantiate(uIPlayerBasedOfficalModeArcadeMachineSetting, content, false);
-		if (uIPlayerBasedOfficalModeArcadeMachineSetting2)
+		UIPlayerBasedOfficalModeArcadeMachineSetting settingInstance = UnityEngine.Object.Instantiate(uIPlayerBasedOfficalModeArcadeMachineSetting, content, false);
+		if (settingInstance)
 		{
-			uIPlayerBasedOfficalModeArcadeMachineSetting2.AssignSetting(this, settingsData);
-			options.Add(uIPlayerBasedOfficalModeArcadeMachineSetting2);
+			settingInstance.AssignSetting(this, settingsData);
+			options.Add(settingInstance);
 		}
 	}
 

@@ -388,16 +388,16 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 					WorldMissionCategory missionCategory = item.GetMissionCategory();
 					if (categoryContentsDic.TryGetValue(missionCategory, out var value))
 					{
-						UIPlayerBasedToDoListMissionButton uIPlayerBasedToDoListMissionButton = UnityEngine.Object.Instantiate(missionButtonPrefab, content, worldPositionStays: false);
-						if (uIPlayerBasedToDoListMissionButton)
+						UIPlayerBasedToDoListMissionButton missionButton = UnityEngine.Object.Instantiate(missionButtonPrefab, content, worldPositionStays: false);
+						if (missionButton)
 						{
 							// Placing each new button right after its category header puts later
 							// missions above earlier ones in the same category.
 							int siblingIndex = value.transform.GetSiblingIndex() + 1;
-							uIPlayerBasedToDoListMissionButton.Setup(item, this);
-							uIPlayerBasedToDoListMissionButton.onButtonPressed += OnMissionItemButtonPressed;
-							uIPlayerBasedToDoListMissionButton.transform.SetSiblingIndex(siblingIndex);
-							showingButtons.Add(uIPlayerBasedToDoListMissionButton);
+							missionButton.Setup(item, this);
+							missionButton.onButtonPressed += OnMissionItemButtonPressed;
+							missionButton.transform.SetSiblingIndex(siblingIndex);
+							showingButtons.Add(missionButton);
 						}
 					}
 					else if (missionCategory != 0)
@@ -416,14 +416,14 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 				completedMission.GetMissionTasks(list);
 				// Completed missions are shown whatever their category, after the completed header
 				// and in reverse order like active ones.
-				UIPlayerBasedToDoListMissionButton uIPlayerBasedToDoListMissionButton2 = UnityEngine.Object.Instantiate(missionButtonCompletedPrefab, content, worldPositionStays: false);
-				if (uIPlayerBasedToDoListMissionButton2)
+				UIPlayerBasedToDoListMissionButton missionButton = UnityEngine.Object.Instantiate(missionButtonCompletedPrefab, content, worldPositionStays: false);
+				if (missionButton)
 				{
-					int siblingIndex2 = completedMissionContentChild.transform.GetSiblingIndex();
-					uIPlayerBasedToDoListMissionButton2.Setup(completedMission, this);
-					uIPlayerBasedToDoListMissionButton2.onButtonPressed += OnMissionItemButtonPressed;
-					uIPlayerBasedToDoListMissionButton2.transform.SetSiblingIndex(siblingIndex2 + 1);
-					showingButtons.Add(uIPlayerBasedToDoListMissionButton2);
+					int siblingIndex = completedMissionContentChild.transform.GetSiblingIndex();
+					missionButton.Setup(completedMission, this);
+					missionButton.onButtonPressed += OnMissionItemButtonPressed;
+					missionButton.transform.SetSiblingIndex(siblingIndex + 1);
+					showingButtons.Add(missionButton);
 				}
 			}
 			HandleControllerSupport();
@@ -453,41 +453,41 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 		{
 			for (int i = 0; i < componentsInChildren.Length - 1; i++)
 			{
-				UIPlayerBasedToDoListMissionButton uIPlayerBasedToDoListMissionButton = componentsInChildren[i];
-				UIPlayerBasedToDoListMissionButton uIPlayerBasedToDoListMissionButton2 = componentsInChildren[i + 1];
-				if (uIPlayerBasedToDoListMissionButton && uIPlayerBasedToDoListMissionButton2)
+				UIPlayerBasedToDoListMissionButton missionButton = componentsInChildren[i];
+				UIPlayerBasedToDoListMissionButton nextMissionButton = componentsInChildren[i + 1];
+				if (missionButton && nextMissionButton)
 				{
-					Button button = uIPlayerBasedToDoListMissionButton.GetButton();
-					Button button2 = uIPlayerBasedToDoListMissionButton2.GetButton();
-					if (button && button2)
+					Button button = missionButton.GetButton();
+					Button nextButton = nextMissionButton.GetButton();
+					if (button && nextButton)
 					{
 						Navigation navigation = button.navigation;
-						Navigation navigation2 = button2.navigation;
+						Navigation nextNavigation = nextButton.navigation;
 						navigation.mode = Navigation.Mode.Explicit;
-						navigation2.mode = Navigation.Mode.Explicit;
-						navigation.selectOnDown = button2;
-						navigation2.selectOnUp = button;
+						nextNavigation.mode = Navigation.Mode.Explicit;
+						navigation.selectOnDown = nextButton;
+						nextNavigation.selectOnUp = button;
 						button.navigation = navigation;
-						button2.navigation = navigation2;
+						nextButton.navigation = nextNavigation;
 					}
 				}
 			}
-			UIPlayerBasedToDoListMissionButton uIPlayerBasedToDoListMissionButton3 = componentsInChildren[0];
-			UIPlayerBasedToDoListMissionButton uIPlayerBasedToDoListMissionButton4 = componentsInChildren[componentsInChildren.Length - 1];
-			if (uIPlayerBasedToDoListMissionButton3 && uIPlayerBasedToDoListMissionButton4)
+			UIPlayerBasedToDoListMissionButton firstMissionButton = componentsInChildren[0];
+			UIPlayerBasedToDoListMissionButton lastMissionButton = componentsInChildren[componentsInChildren.Length - 1];
+			if (firstMissionButton && lastMissionButton)
 			{
-				Button button3 = uIPlayerBasedToDoListMissionButton3.GetButton();
-				Button button4 = uIPlayerBasedToDoListMissionButton4.GetButton();
-				if (button3 && button4)
+				Button firstButton = firstMissionButton.GetButton();
+				Button lastButton = lastMissionButton.GetButton();
+				if (firstButton && lastButton)
 				{
-					Navigation navigation3 = button3.navigation;
-					Navigation navigation4 = button4.navigation;
-					navigation3.selectOnUp = button4;
-					navigation3.mode = Navigation.Mode.Explicit;
-					navigation4.selectOnDown = button3;
-					navigation4.mode = Navigation.Mode.Explicit;
-					button3.navigation = navigation3;
-					button4.navigation = navigation4;
+					Navigation firstNavigation = firstButton.navigation;
+					Navigation lastNavigation = lastButton.navigation;
+					firstNavigation.selectOnUp = lastButton;
+					firstNavigation.mode = Navigation.Mode.Explicit;
+					lastNavigation.selectOnDown = firstButton;
+					lastNavigation.mode = Navigation.Mode.Explicit;
+					firstButton.navigation = firstNavigation;
+					lastButton.navigation = lastNavigation;
 				}
 			}
 		}
