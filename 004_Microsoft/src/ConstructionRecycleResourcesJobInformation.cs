@@ -15,26 +15,26 @@ public class ConstructionRecycleResourcesJobInformation : IHawkMessage
 
 	public void Deserialize(HawkNetReader reader)
 	{
-		byte b = reader.ReadByte();
+		byte count = reader.ReadByte();
 		this.rawResources.Clear();
-		for (int i = 0; i < (int)b; i++)
+		for (int i = 0; i < count; i++)
 		{
-			HawkNetworkBehaviour hawkNetworkBehaviour = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(reader.ReadUInt32());
+			HawkNetworkBehaviour rawResource = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(reader.ReadUInt32());
 			// IDs that do not resolve on the receiver are skipped, so each list can come out
 			// shorter than its count.
-			if (hawkNetworkBehaviour)
+			if (rawResource)
 			{
-				this.rawResources.Add(hawkNetworkBehaviour);
+				this.rawResources.Add(rawResource);
 			}
 		}
-		b = reader.ReadByte();
+		count = reader.ReadByte();
 		this.resources.Clear();
-		for (int j = 0; j < (int)b; j++)
+		for (int j = 0; j < count; j++)
 		{
-			HawkNetworkBehaviour hawkNetworkBehaviour2 = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(reader.ReadUInt32());
-			if (hawkNetworkBehaviour2)
+			HawkNetworkBehaviour resource = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(reader.ReadUInt32());
+			if (resource)
 			{
-				this.resources.Add(hawkNetworkBehaviour2);
+				this.resources.Add(resource);
 			}
 		}
 	}
@@ -42,19 +42,19 @@ public class ConstructionRecycleResourcesJobInformation : IHawkMessage
 	public void Serialize(HawkNetWriter writer)
 	{
 		// Each count is a single byte, so each list must hold at most 255 entries.
-		byte b = (byte)this.rawResources.Count;
-		writer.Write(b);
-		for (int i = 0; i < (int)b; i++)
+		byte count = (byte)this.rawResources.Count;
+		writer.Write(count);
+		for (int i = 0; i < count; i++)
 		{
-			HawkNetworkBehaviour hawkNetworkBehaviour = this.rawResources[i];
-			writer.Write(hawkNetworkBehaviour.networkObject.GetNetworkID());
+			HawkNetworkBehaviour rawResource = this.rawResources[i];
+			writer.Write(rawResource.networkObject.GetNetworkID());
 		}
-		b = (byte)this.resources.Count;
-		writer.Write(b);
-		for (int j = 0; j < (int)b; j++)
+		count = (byte)this.resources.Count;
+		writer.Write(count);
+		for (int j = 0; j < count; j++)
 		{
-			HawkNetworkBehaviour hawkNetworkBehaviour2 = this.resources[j];
-			writer.Write(hawkNetworkBehaviour2.networkObject.GetNetworkID());
+			HawkNetworkBehaviour resource = this.resources[j];
+			writer.Write(resource.networkObject.GetNetworkID());
 		}
 	}
 }

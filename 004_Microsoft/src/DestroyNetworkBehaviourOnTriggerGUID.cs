@@ -46,10 +46,10 @@ public class DestroyNetworkBehaviourOnTriggerGUID : MonoBehaviour
 				{
 					// Only GUID objects that carry a HawkNetworkBehaviour on the same GameObject
 					// are destroyed.
-					HawkNetworkBehaviour component2 = item.GetComponent<HawkNetworkBehaviour>();
-					if (component2 && component2.networkObject != null)
+					HawkNetworkBehaviour networkBehaviour = item.GetComponent<HawkNetworkBehaviour>();
+					if (networkBehaviour && networkBehaviour.networkObject != null)
 					{
-						component2.networkObject.Destroy();
+						networkBehaviour.networkObject.Destroy();
 					}
 				}
 			}

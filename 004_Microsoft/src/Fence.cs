@@ -110,23 +110,23 @@ public class Fence : HawkNetworkBehaviour, IExplode, ModWobblyLife.IModExplode, 
 			// it.
 			if (collision.relativeVelocity.magnitude * collision.rigidbody.mass >= 80f)
 			{
-				PlayerVehicleMovement componentElseParent = collision.gameObject.GetComponentElseParent<PlayerVehicleMovement>();
-				if (componentElseParent && !bAllowVehicles)
+				PlayerVehicleMovement vehicleMovement = collision.gameObject.GetComponentElseParent<PlayerVehicleMovement>();
+				if (vehicleMovement && !bAllowVehicles)
 				{
 					return;
 				}
-				if (componentElseParent)
+				if (vehicleMovement)
 				{
 					// The vehicle's previous velocity is reapplied so it drives through instead of
 					// being stopped by the fence.
-					componentElseParent.ApplyPreviousVelocity();
+					vehicleMovement.ApplyPreviousVelocity();
 				}
 				BrakeFence();
 			}
 			if (handToolHitParticlePrefab)
 			{
-				HandTool componentElseParent2 = collision.collider.gameObject.GetComponentElseParent<HandTool>();
-				if (componentElseParent2 && componentElseParent2.IsToolType(allowedHandToolType) && componentElseParent2.TryHit())
+				HandTool handTool = collision.collider.gameObject.GetComponentElseParent<HandTool>();
+				if (handTool && handTool.IsToolType(allowedHandToolType) && handTool.TryHit())
 				{
 					// Hits counted on the host only; reaching exactly zero breaks it, and further
 					// hits underflow the byte rather than breaking again.

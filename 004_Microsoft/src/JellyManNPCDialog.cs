@@ -33,18 +33,18 @@ public class JellyManNPCDialog : PlayerNPCDialogTrigger
 		dialogType = NPCDialogType.Normal;
 		bReplacePreviousDialog = false;
 		// The tutorial check comes first. If its GUID doesn't parse, the basement mission decides.
-		if (Guid.TryParse(tutorialMission, out var result) && !UnitySingleton<WorldMissionManager>.Instance.IsMissionCompleted(result))
+		if (Guid.TryParse(tutorialMission, out var tutorialGuid) && !UnitySingleton<WorldMissionManager>.Instance.IsMissionCompleted(tutorialGuid))
 		{
 			dialog = beforeTutorialDialog;
 		}
-		else if (Guid.TryParse(basementMission, out var result2))
+		else if (Guid.TryParse(basementMission, out var basementGuid))
 		{
-			if (UnitySingleton<WorldMissionManager>.Instance.IsMissionCompleted(result2))
+			if (UnitySingleton<WorldMissionManager>.Instance.IsMissionCompleted(basementGuid))
 			{
 				dialog = afterMissionDialog;
 				return;
 			}
-			WorldMissionWobblyIslandJellyManBasement activeMission = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission<WorldMissionWobblyIslandJellyManBasement>(result2);
+			WorldMissionWobblyIslandJellyManBasement activeMission = UnitySingleton<WorldMissionManager>.Instance.GetActiveMission<WorldMissionWobblyIslandJellyManBasement>(basementGuid);
 			// The active-mission dialog is used only after the basement intro. Before that the
 			// after-tutorial dialog is used.
 			if (activeMission && activeMission.HasCompletedBasementIntro())

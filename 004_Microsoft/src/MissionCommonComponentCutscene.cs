@@ -121,11 +121,11 @@ public class MissionCommonComponentCutscene : HawkNetworkSubBehaviour
 			List<PlayerCharacter> overlappingLocalPlayers = triggerEvent.GetOverlappingLocalPlayers();
 			if (overlappingLocalPlayers != null)
 			{
-				foreach (PlayerCharacter item in overlappingLocalPlayers)
+				foreach (PlayerCharacter playerCharacter in overlappingLocalPlayers)
 				{
-					if (item)
+					if (playerCharacter)
 					{
-						OnLocalPlayerEnter(item);
+						OnLocalPlayerEnter(playerCharacter);
 					}
 				}
 			}
@@ -134,11 +134,11 @@ public class MissionCommonComponentCutscene : HawkNetworkSubBehaviour
 				List<PlayerCharacter> overlappingPlayers = triggerEvent.GetOverlappingPlayers();
 				if (overlappingPlayers != null)
 				{
-					foreach (PlayerCharacter item2 in overlappingPlayers)
+					foreach (PlayerCharacter playerCharacter in overlappingPlayers)
 					{
-						if (item2)
+						if (playerCharacter)
 						{
-							OnServerPlayerEnter(item2);
+							OnServerPlayerEnter(playerCharacter);
 						}
 					}
 				}

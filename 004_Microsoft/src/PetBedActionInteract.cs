@@ -168,11 +168,11 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 		{
 			for (int j = 0; j < pets.Count; j++)
 			{
-				Pet pet2 = pets[j];
-				if (!(pet2 is null))
+				Pet pet = pets[j];
+				if (!(pet is null))
 				{
-					PetRenderer petRenderer = pet2.GetPetRenderer();
-					if (pet2 == playerControllerPet.GetActivePet())
+					PetRenderer petRenderer = pet.GetPetRenderer();
+					if (pet == playerControllerPet.GetActivePet())
 					{
 						petRenderer.SetVisible(bVisible: true);
 					}
@@ -189,17 +189,17 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 			{
 				return;
 			}
-			Pet pet3 = pets[0];
-			if (!(pet3 is null))
+			Pet pet = pets[0];
+			if (!(pet is null))
 			{
-				pet3.GetPetRenderer().SetVisible(bVisible: true);
+				pet.GetPetRenderer().SetVisible(bVisible: true);
 			}
 			for (int k = 1; k < pets.Count; k++)
 			{
-				pet3 = pets[k];
-				if (!(pet3 is null))
+				pet = pets[k];
+				if (!(pet is null))
 				{
-					pet3.GetPetRenderer().SetVisible(bVisible: false);
+					pet.GetPetRenderer().SetVisible(bVisible: false);
 				}
 			}
 		}

@@ -126,18 +126,18 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettings : UIPlayerBasedElemen
 		ArcadeGamemodeSettings settings = currentMap.GetSettings();
 		if (settings)
 		{
-			ArcadeGamemodeSettingsData[] settings2 = settings.GetSettings();
-			if (settings2 != null)
+			ArcadeGamemodeSettingsData[] settingsDatas = settings.GetSettings();
+			if (settingsDatas != null)
 			{
-				for (int i = 0; i < settings2.Length; i++)
+				for (int i = 0; i < settingsDatas.Length; i++)
 				{
-					if (settings2[i])
+					if (settingsDatas[i])
 					{
 						// If one setting fails to build, it is logged and the other rows are still
 						// created.
 						try
 						{
-							CreateOption(settings2[i]);
+							CreateOption(settingsDatas[i]);
 						}
 						catch (Exception ex)
 						{
@@ -279,9 +279,9 @@ public class UIPlayerBasedOfficalModeArcadeMachineSettings : UIPlayerBasedElemen
 				// value. A stored value of another type throws on the cast.
 				return (T)value;
 			}
-			if (UnitySingleton<ArcadeGamemodeSettingsManager>.Instance.GetDefaultSetting<T>(settingsData.GetSettingKey(), out var value2) && value2 != null)
+			if (UnitySingleton<ArcadeGamemodeSettingsManager>.Instance.GetDefaultSetting<T>(settingsData.GetSettingKey(), out var defaultValue) && defaultValue != null)
 			{
-				return value2;
+				return defaultValue;
 			}
 			return (T)settingsData.GetValue();
 		}

@@ -32,16 +32,16 @@ public class WobblyCinemaSeat : HawkNetworkSubBehaviour
 		PlayerCharacter playerCharacter = controller.GetPlayerCharacter();
 		if (playerCharacter && colliderParent)
 		{
-			Collider[] componentsInChildren = playerCharacter.GetComponentsInChildren<Collider>();
-			Collider[] componentsInChildren2 = colliderParent.GetComponentsInChildren<Collider>();
-			foreach (Collider collider in componentsInChildren)
+			Collider[] characterColliders = playerCharacter.GetComponentsInChildren<Collider>();
+			Collider[] seatColliders = colliderParent.GetComponentsInChildren<Collider>();
+			foreach (Collider collider in characterColliders)
 			{
-				foreach (Collider collider2 in componentsInChildren2)
+				foreach (Collider seatCollider in seatColliders)
 				{
 					// Every pair of character and seat colliders is ignored, so the cost is the
 					// product of the two counts. Exit restores the same pairs, which is why
 					// colliderParent must not change while seated.
-					Physics.IgnoreCollision(collider, collider2, ignore: true);
+					Physics.IgnoreCollision(collider, seatCollider, ignore: true);
 				}
 			}
 		}
@@ -57,13 +57,13 @@ public class WobblyCinemaSeat : HawkNetworkSubBehaviour
 		PlayerCharacter playerCharacter = controller.GetPlayerCharacter();
 		if (playerCharacter && colliderParent)
 		{
-			Collider[] componentsInChildren = playerCharacter.GetComponentsInChildren<Collider>();
-			Collider[] componentsInChildren2 = colliderParent.GetComponentsInChildren<Collider>();
-			foreach (Collider collider in componentsInChildren)
+			Collider[] characterColliders = playerCharacter.GetComponentsInChildren<Collider>();
+			Collider[] seatColliders = colliderParent.GetComponentsInChildren<Collider>();
+			foreach (Collider collider in characterColliders)
 			{
-				foreach (Collider collider2 in componentsInChildren2)
+				foreach (Collider seatCollider in seatColliders)
 				{
-					Physics.IgnoreCollision(collider, collider2, ignore: false);
+					Physics.IgnoreCollision(collider, seatCollider, ignore: false);
 				}
 			}
 		}
