@@ -66,15 +66,15 @@ public class BananaPeel : HawkNetworkBehaviour
 	{
 		float time = Time.time;
 		float t = 0f;
-		Vector3 startScale = base.transform.localScale;
+		Vector3 startScale = transform.localScale;
 		// Scales from the start size down to zero over the given seconds, then hides the object.
 		while (t <= 1f)
 		{
 			yield return null;
 			t = (Time.time - time) / seconds;
-			base.transform.localScale = Vector3.Lerp(startScale, Vector3.zero, t);
+			transform.localScale = Vector3.Lerp(startScale, Vector3.zero, t);
 		}
-		base.gameObject.SetActive(false);
+		gameObject.SetActive(false);
 		yield break;
 	}
 
@@ -99,7 +99,7 @@ public class BananaPeel : HawkNetworkBehaviour
 		{
 			return;
 		}
-		if (!base.gameObject.activeInHierarchy)
+		if (!gameObject.activeInHierarchy)
 		{
 			return;
 		}
@@ -120,7 +120,7 @@ public class BananaPeel : HawkNetworkBehaviour
 			baseParticle.Play();
 			this.slipParticleInstance.Push();
 		}
-		base.gameObject.SetActive(false);
+		gameObject.SetActive(false);
 	}
 
 	private byte RPC_CLIENT_TRIGGER;

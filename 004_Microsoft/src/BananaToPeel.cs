@@ -105,7 +105,7 @@ public class BananaToPeel : HawkNetworkSubBehaviour
 			{
 				WobblySoundRoomManager.PlayOneShot(this.soundRoom, this.splitSound, x.transform.position);
 			}
-			base.gameObject.SetActive(false);
+			gameObject.SetActive(false);
 		}));
 	}
 

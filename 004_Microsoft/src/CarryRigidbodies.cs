@@ -34,7 +34,7 @@ public class CarryRigidbodies : MonoBehaviour
 	// Start is called before the first frame update
 	private void Start()
 	{
-		lastPosition = base.transform.position;
+		lastPosition = transform.position;
 		// Without sensors, this object's own collision callbacks fill the carried set instead.
 		if (!bUseSensors)
 		{
@@ -77,10 +77,10 @@ public class CarryRigidbodies : MonoBehaviour
 		}
 		else
 		{
-			positionDelta = base.transform.position - lastPosition;
-			rotationDelta = base.transform.rotation * Quaternion.Inverse(lastRotation);
-			lastPosition = base.transform.position;
-			lastRotation = base.transform.rotation;
+			positionDelta = transform.position - lastPosition;
+			rotationDelta = transform.rotation * Quaternion.Inverse(lastRotation);
+			lastPosition = transform.position;
+			lastRotation = transform.rotation;
 		}
 		string carriedNames = "";
 		foreach (Rigidbody key in rigidbodies.Keys)

@@ -104,7 +104,7 @@ public class ClothingAncientTrialHat : ClothingCustom
 	{
 		// Runs on every peer when the bit turns on, so each one plays its own effects; the
 		// inactive check avoids StartCoroutine failing on a disabled object.
-		if (IsHatActivated(customMask) && IsHatReadyToActivate() && base.gameObject.activeInHierarchy)
+		if (IsHatActivated(customMask) && IsHatReadyToActivate() && gameObject.activeInHierarchy)
 		{
 			hatActivationProcessCoroutine = StartCoroutine(HatActivation_Process());
 		}

@@ -32,7 +32,7 @@ public class ColliderTriggerDetection : MonoBehaviour
 	private void OnTriggerEnter(Collider other)
 	{
 		// Skips this object's own ancestors, so the owner's body never counts as an overlap.
-		if (!base.transform.IsChildOf(other.transform))
+		if (!transform.IsChildOf(other.transform))
 		{
 			// A collider that enters twice is listed twice, and each exit removes one entry.
 			collision.Add(other);
@@ -42,7 +42,7 @@ public class ColliderTriggerDetection : MonoBehaviour
 
 	private void OnTriggerExit(Collider other)
 	{
-		if (!base.transform.IsChildOf(other.transform))
+		if (!transform.IsChildOf(other.transform))
 		{
 			collision.Remove(other);
 			onTriggerExit?.Invoke(this, other);

@@ -293,7 +293,7 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 					{
 						// If this mission is gone when the bag arrives, the bag is removed. The
 						// coroutine ends with this object, so the unset flag is never waited on.
-						if (!this || !base.gameObject)
+						if (!this || !gameObject)
 						{
 							VanishComponent.VanishAndDestroy(x.gameObject);
 						}
@@ -329,7 +329,7 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 					bool bSpawned = false;
 					NetworkPrefab.SpawnNetworkPrefab(this.hammerPrefabs[i % this.hammerPrefabs.Length], delegate(HawkNetworkBehaviour x)
 					{
-						if (!this || !base.gameObject)
+						if (!this || !gameObject)
 						{
 							x.networkObject.Destroy();
 						}

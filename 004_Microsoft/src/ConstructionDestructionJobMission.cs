@@ -79,7 +79,7 @@ public class ConstructionDestructionJobMission : ConstructionBaseJobMission
 						bSpawned = true;
 						if (x)
 						{
-							if (this && base.gameObject)
+							if (this && gameObject)
 							{
 								this.spawnedTools.Add(x);
 							}

@@ -155,7 +155,7 @@ public class ConstructionPiece : HawkNetworkBehaviour
 	{
 		// Hits are counted only on the server, only up to the required count, and only while a hit
 		// particle is assigned.
-		if (!(networkObject == null) && networkObject.IsServer() && base.gameObject.activeInHierarchy && currentHit < hitsRequiredForComplete && !(hammerHitParticlePrefab == null))
+		if (!(networkObject == null) && networkObject.IsServer() && gameObject.activeInHierarchy && currentHit < hitsRequiredForComplete && !(hammerHitParticlePrefab == null))
 		{
 			HandTool componentElseParent = collision.collider.gameObject.GetComponentElseParent<HandTool>();
 			// TryHit is called only after the tool type check and may consume the tool's hit. The
@@ -237,7 +237,7 @@ public class ConstructionPiece : HawkNetworkBehaviour
 		Material material = ((!bHasResources) ? noResourcesMaterial : hasResourcesMaterial);
 		if (bHasResources && !string.IsNullOrEmpty(resourcesPlacedSound))
 		{
-			RuntimeManager.PlayOneShot(resourcesPlacedSound, base.transform.position);
+			RuntimeManager.PlayOneShot(resourcesPlacedSound, transform.position);
 		}
 		if (material && renderers != null)
 		{
@@ -273,7 +273,7 @@ public class ConstructionPiece : HawkNetworkBehaviour
 		}
 		if (bHasResources)
 		{
-			if (scaleColliderCoroutine == null && base.gameObject.activeInHierarchy)
+			if (scaleColliderCoroutine == null && gameObject.activeInHierarchy)
 			{
 				scaleColliderCoroutine = StartCoroutine(ScaleColliderCoroutine());
 			}
@@ -324,7 +324,7 @@ public class ConstructionPiece : HawkNetworkBehaviour
 		}
 		if (bIsComplete && !string.IsNullOrEmpty(builtSound))
 		{
-			RuntimeManager.PlayOneShot(builtSound, base.transform.position);
+			RuntimeManager.PlayOneShot(builtSound, transform.position);
 		}
 	}
 

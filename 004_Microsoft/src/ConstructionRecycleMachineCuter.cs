@@ -131,7 +131,7 @@ public class ConstructionRecycleMachineCuter : ConstructionRecycleMachineType
 		if (!string.IsNullOrEmpty(machineIdleSound) && !machineSoundInstance.isValid())
 		{
 			machineSoundInstance = WobblySoundRoomManager.CreateInstance(soundRoom, machineIdleSound, 1f);
-			machineSoundInstance.set3DAttributes(base.transform.position.To3DAttributes());
+			machineSoundInstance.set3DAttributes(transform.position.To3DAttributes());
 			machineSoundInstance.start();
 		}
 	}

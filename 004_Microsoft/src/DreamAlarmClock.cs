@@ -114,7 +114,7 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 		if (!clockInstance.isValid() && !string.IsNullOrEmpty(clockSound))
 		{
 			clockInstance = RuntimeManager.CreateInstance(clockSound);
-			RuntimeManager.AttachInstanceToGameObject(clockInstance, base.transform);
+			RuntimeManager.AttachInstanceToGameObject(clockInstance, transform);
 			clockInstance.start();
 		}
 		if (sphereRadiusTransform)
@@ -270,7 +270,7 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 	{
 		if (!string.IsNullOrEmpty(clockFailedOneshotSound))
 		{
-			RuntimeManager.PlayOneShotAttached(clockFailedOneshotSound, base.gameObject);
+			RuntimeManager.PlayOneShotAttached(clockFailedOneshotSound, gameObject);
 		}
 		bFailed = true;
 		onRanOutOfTime?.Invoke(this);
@@ -308,7 +308,7 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 		// The draining sound plays only when the level rises from 0 to 1.
 		if (b < badAreaMul && badAreaMul == 1 && !string.IsNullOrEmpty(drainingOneshotSound))
 		{
-			RuntimeManager.PlayOneShotAttached(drainingOneshotSound, base.gameObject);
+			RuntimeManager.PlayOneShotAttached(drainingOneshotSound, gameObject);
 		}
 	}
 
@@ -321,7 +321,7 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 		{
 			StopCoroutine(secondsLeftCoroutine);
 		}
-		if (base.gameObject.activeInHierarchy)
+		if (gameObject.activeInHierarchy)
 		{
 			secondsLeftCoroutine = StartCoroutine(UpdateSecondsLeft());
 		}

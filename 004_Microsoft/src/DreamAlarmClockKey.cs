@@ -11,14 +11,14 @@ public class DreamAlarmClockKey : HawkNetworkSubBehaviour
 
 	public void ServerUse(DreamAlarmClock dreamAlarmClock)
 	{
-		if (networkObject != null && networkObject.IsServer() && base.gameObject.activeInHierarchy)
+		if (networkObject != null && networkObject.IsServer() && gameObject.activeInHierarchy)
 		{
 			if (dreamAlarmClock)
             {
 				dreamAlarmClock.ServerSetTime(addAlarmClockSeconds);
             }
 			// The key is consumed even when no clock is given.
-			VanishComponent.VanishAndDestroy(base.gameObject);
+			VanishComponent.VanishAndDestroy(gameObject);
 			serverOnUsed?.Invoke(this);
 		}
 	}

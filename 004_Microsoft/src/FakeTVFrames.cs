@@ -169,7 +169,7 @@ public class FakeTVFrames : HawkNetworkSubBehaviour
 	{
 		// Turning on while inactive is refused, since coroutines cannot start on an inactive
 		// object; turning off still runs.
-		if (bOn && !base.gameObject.activeInHierarchy)
+		if (bOn && !gameObject.activeInHierarchy)
 		{
 			return;
 		}
@@ -178,7 +178,7 @@ public class FakeTVFrames : HawkNetworkSubBehaviour
 		{
 			if (bPlayOnOffSounds && !string.IsNullOrEmpty(onSound))
 			{
-				RuntimeManager.PlayOneShot(onSound, base.transform.position);
+				RuntimeManager.PlayOneShot(onSound, transform.position);
 			}
 			// An existing valid instance is reused, so repeated on calls do not stack loop sounds.
 			if (!string.IsNullOrEmpty(sound) && !soundInstance.isValid())
@@ -186,11 +186,11 @@ public class FakeTVFrames : HawkNetworkSubBehaviour
 				soundInstance = WobblySoundRoomManager.CreateInstance(soundRoom, bOcclusion, sound, 1f);
 				if (bAttachSoundToGameObject)
 				{
-					RuntimeManager.AttachInstanceToGameObject(soundInstance, base.transform, GetComponent<Rigidbody>());
+					RuntimeManager.AttachInstanceToGameObject(soundInstance, transform, GetComponent<Rigidbody>());
 				}
 				else
 				{
-					soundInstance.set3DAttributes(RuntimeUtils.To3DAttributes(base.transform.position));
+					soundInstance.set3DAttributes(RuntimeUtils.To3DAttributes(transform.position));
 				}
 				soundInstance.start();
 			}
@@ -203,7 +203,7 @@ public class FakeTVFrames : HawkNetworkSubBehaviour
 		{
 			if (bPlayOnOffSounds && !string.IsNullOrEmpty(offSound))
 			{
-				RuntimeManager.PlayOneShot(offSound, base.transform.position);
+				RuntimeManager.PlayOneShot(offSound, transform.position);
 			}
 			if (soundInstance.isValid())
 			{

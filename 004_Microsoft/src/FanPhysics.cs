@@ -104,7 +104,7 @@ public class FanPhysics : HawkNetworkBehaviour, IWobblySetBool
 			// Forces are applied after each physics step, once per fixed update.
 			yield return fixedUpdate;
 			List<Rigidbody> rigidbodies = rigidbodyTriggerEvent.GetRigidbodies();
-			Vector3 force = base.transform.up * upForce;
+			Vector3 force = transform.up * upForce;
 			// Iterates backwards so destroyed bodies can be removed from the shared list without
 			// skipping entries.
 			for (int i = rigidbodies.Count - 1; i >= 0; i--)

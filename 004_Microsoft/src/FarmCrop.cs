@@ -71,7 +71,7 @@ public class FarmCrop : HawkNetworkBehaviour
 
 	public void Grow(float startScale, float endScale, float time)
 	{
-		Vector2Int vector2Int = WorldManager.WorldToChunkSpace(base.transform.position);
+		Vector2Int vector2Int = WorldManager.WorldToChunkSpace(transform.position);
 		if (WorldManager.Instance && WorldManager.Instance.IsChunkLoaded(vector2Int) && networkObject != null && networkObject.IsServer())
 		{
 			// Growth is sent only while the crop's chunk is loaded; the host itself does not run
@@ -87,7 +87,7 @@ public class FarmCrop : HawkNetworkBehaviour
 			harvestParticle.PlayAndDestroy();
 		}
 		// Deactivating also makes IsAllowedToHarvest false, preventing a second harvest.
-		base.gameObject.SetActive(false);
+		gameObject.SetActive(false);
 		if (cropBehaviour)
 		{
 			Grow grow = cropBehaviour.gameObject.AddComponent<Grow>();
@@ -125,7 +125,7 @@ public class FarmCrop : HawkNetworkBehaviour
 
 	private void ClientGrow(HawkNetReader reader, HawkRPCInfo info)
 	{
-		Grow orAddComponent = base.gameObject.GetOrAddComponent<Grow>();
+		Grow orAddComponent = gameObject.GetOrAddComponent<Grow>();
 		if (orAddComponent)
 		{
 			orAddComponent.Set(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
@@ -139,7 +139,7 @@ public class FarmCrop : HawkNetworkBehaviour
 
 	public bool IsAllowedToHarvest()
 	{
-		if (!base.gameObject.activeInHierarchy)
+		if (!gameObject.activeInHierarchy)
 		{
 			return false;
 		}

@@ -8,7 +8,7 @@ public class FenceCollision : MonoBehaviour
 {
 	private void OnCollisionEnter(Collision collision)
 	{
-		Fence componentElseParent = UnityExtensions.GetComponentElseParent<Fence>(base.gameObject);
+		Fence componentElseParent = UnityExtensions.GetComponentElseParent<Fence>(gameObject);
 		if (componentElseParent)
 		{
 			componentElseParent.OnFenceCollisionEnter(collision);

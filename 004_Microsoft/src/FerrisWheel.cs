@@ -54,7 +54,7 @@ public class FerrisWheel : MonoBehaviour
 		staticObject.networkStart.AddCallback(NetworkStart);
 		hawkTransformSync = GetComponent<HawkTransformSync>();
 		rigidbody = GetComponent<Rigidbody>();
-		chunkPosition = WorldManager.WorldToChunkSpace(base.transform.position);
+		chunkPosition = WorldManager.WorldToChunkSpace(transform.position);
 		kartStartPositions = new Vector3[kartsRigidbody.Length];
 		for (int i = 0; i < kartsRigidbody.Length; i++)
 		{
@@ -119,7 +119,7 @@ public class FerrisWheel : MonoBehaviour
 			{
 				// Rotation relative to the base, so offsets captured at Awake follow only the
 				// wheel's spin.
-				Quaternion quaternion = wheelRigidbody.rotation * Quaternion.Inverse(base.transform.rotation);
+				Quaternion quaternion = wheelRigidbody.rotation * Quaternion.Inverse(transform.rotation);
 				for (int i = 0; i < kartsRigidbody.Length; i++)
 				{
 					kartsRigidbody[i].MovePosition(wheelRigidbody.position + quaternion * kartStartPositions[i]);
@@ -137,7 +137,7 @@ public class FerrisWheel : MonoBehaviour
 		// Clients do not simulate; they place karts from the synced wheel transform every frame.
 		if (!staticObject.networkObject.IsServer() && kartsRigidbody != null && kartsRigidbody.Length != 0 && wheelRigidbody)
 		{
-			Quaternion quaternion = wheelRigidbody.transform.rotation * Quaternion.Inverse(base.transform.rotation);
+			Quaternion quaternion = wheelRigidbody.transform.rotation * Quaternion.Inverse(transform.rotation);
 			for (int i = 0; i < kartsRigidbody.Length; i++)
 			{
 				kartsRigidbody[i].transform.position = wheelRigidbody.transform.position + quaternion * kartStartPositions[i];

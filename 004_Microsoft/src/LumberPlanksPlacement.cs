@@ -61,7 +61,7 @@ public class LumberPlanksPlacement : HawkNetworkBehaviour
 		// sound even if no plank changed.
 		if (this.visibleMask != 0L)
 		{
-			RuntimeManager.PlayOneShot(this.placementSound, base.transform.position);
+			RuntimeManager.PlayOneShot(this.placementSound, transform.position);
 		}
 		// Recombining is deferred through the main thread queue so the combined mesh is rebuilt
 		// after the planks' active states change.

@@ -51,7 +51,7 @@ public class LumberTree : HawkNetworkBehaviour
 	private void OnCollisionEnter(Collision collision)
 	{
 		// Only the server counts hits, and never after the tree is down.
-		if (this.bTreeCutdown || this.networkObject == null || !this.networkObject.IsServer() || !base.gameObject.activeInHierarchy)
+		if (this.bTreeCutdown || this.networkObject == null || !this.networkObject.IsServer() || !gameObject.activeInHierarchy)
 		{
 			return;
 		}
@@ -132,12 +132,12 @@ public class LumberTree : HawkNetworkBehaviour
 			this.lumberTreeGameObject.SetActive(false);
 		}
 		// Disabling the component stops it handling further collisions.
-		base.enabled = false;
+		enabled = false;
 	}
 
 	private void ClientOnTreeChopped(HawkNetReader reader, HawkRPCInfo info)
 	{
-		RuntimeManager.PlayOneShot(this.treeChoppedSound, base.transform.position);
+		RuntimeManager.PlayOneShot(this.treeChoppedSound, transform.position);
 	}
 
 	private void ClientOnTreeCutdown(HawkNetReader reader, HawkRPCInfo info)

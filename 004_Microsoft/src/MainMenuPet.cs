@@ -112,7 +112,7 @@ public class MainMenuPet : MonoBehaviour
 		if (this.spawnPoint)
 		{
 			Gizmos.color = Color.yellow;
-			Gizmos.DrawWireCube(base.transform.position + Vector3.up * 0.5f, Vector3.one);
+			Gizmos.DrawWireCube(transform.position + Vector3.up * 0.5f, Vector3.one);
 		}
 	}
 }

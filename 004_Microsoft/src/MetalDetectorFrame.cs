@@ -125,7 +125,7 @@ public class MetalDetectorFrame : HawkNetworkBehaviour
 			Material[] sharedMaterials = this.meshRenderer.sharedMaterials;
 			sharedMaterials[this.materialIndex] = this.badMaterial;
 			this.meshRenderer.sharedMaterials = sharedMaterials;
-			WobblySoundRoomManager.PlayOneShot(this.soundRoom, this.badSound, base.transform.position);
+			WobblySoundRoomManager.PlayOneShot(this.soundRoom, this.badSound, transform.position);
 			if (this.badLightObject)
 			{
 				this.badLightObject.SetActive(true);
@@ -141,7 +141,7 @@ public class MetalDetectorFrame : HawkNetworkBehaviour
 			Material[] sharedMaterials3 = this.meshRenderer.sharedMaterials;
 			sharedMaterials3[this.materialIndex] = this.goodMaterial;
 			this.meshRenderer.sharedMaterials = sharedMaterials3;
-			WobblySoundRoomManager.PlayOneShot(this.soundRoom, this.goodSound, base.transform.position);
+			WobblySoundRoomManager.PlayOneShot(this.soundRoom, this.goodSound, transform.position);
 			if (this.badLightObject)
 			{
 				this.badLightObject.SetActive(false);

@@ -203,7 +203,7 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
             BakeIcons(playerController, camera, bUseClampingMinimap, bUseThreads);
             // The mesh drawn here is whatever was last applied on the main thread; a threaded bake
             // from this call shows up in a later frame.
-            this.batchedIconsMesh[localPlayerid].Render(buffer, Matrix4x4.TRS(base.transform.position, base.transform.rotation, Vector3.one));
+            this.batchedIconsMesh[localPlayerid].Render(buffer, Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one));
         }
     }
 
@@ -213,7 +213,7 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
         {
             int localPlayerid = playerController.GetLocalPlayerid();
             BakeIcons(playerController, camera, bUseClampingMinimap, bUseThreads);
-            this.batchedIconsMesh[localPlayerid].Render(camera, Matrix4x4.TRS(base.transform.position, base.transform.rotation, Vector3.one), layer);
+            this.batchedIconsMesh[localPlayerid].Render(camera, Matrix4x4.TRS(transform.position, transform.rotation, Vector3.one), layer);
         }
     }
 

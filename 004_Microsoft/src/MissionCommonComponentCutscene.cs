@@ -174,7 +174,7 @@ public class MissionCommonComponentCutscene : HawkNetworkSubBehaviour
 		}
 		catch
 		{
-			Debug.LogError(string.Concat("Something went wrong with ", GetType().Name, " gameobject: ", base.gameObject.name), base.gameObject);
+			Debug.LogError(string.Concat("Something went wrong with ", GetType().Name, " gameobject: ", gameObject.name), gameObject);
 		}
 	}
 
@@ -192,7 +192,7 @@ public class MissionCommonComponentCutscene : HawkNetworkSubBehaviour
 		}
 		catch
 		{
-			Debug.LogError(string.Concat("Something went wrong with ", GetType().Name, " gameobject: ", base.gameObject.name), base.gameObject);
+			Debug.LogError(string.Concat("Something went wrong with ", GetType().Name, " gameobject: ", gameObject.name), gameObject);
 		}
 	}
 
@@ -369,11 +369,11 @@ public class MissionCommonComponentCutscene : HawkNetworkSubBehaviour
 	protected override void OnValidate()
 	{
 		base.OnValidate();
-		if (!base.gameObject.GetComponentElseParent<HawkNetworkBehaviour>())
+		if (!gameObject.GetComponentElseParent<HawkNetworkBehaviour>())
 		{
-			if (base.gameObject.scene.IsValid())
+			if (gameObject.scene.IsValid())
 			{
-				Debug.LogError(base.gameObject.name + " needs a " + typeof(HawkNetworkBehaviour)?.ToString() + " to function properly", base.gameObject);
+				Debug.LogError(gameObject.name + " needs a " + typeof(HawkNetworkBehaviour)?.ToString() + " to function properly", gameObject);
 			}
 		}
 	}

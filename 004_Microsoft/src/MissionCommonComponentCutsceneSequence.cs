@@ -63,7 +63,7 @@ public class MissionCommonComponentCutsceneSequence : HawkNetworkSubBehaviour
 	{
 		if (mode != MissionCommonComponentCutscene.MissionCommonComponentCutsceneMode.ScriptActivated)
 		{
-			Debug.LogError("Cutscene " + base.name + " is not mode " + MissionCommonComponentCutscene.MissionCommonComponentCutsceneMode.ScriptActivated);
+			Debug.LogError("Cutscene " + name + " is not mode " + MissionCommonComponentCutscene.MissionCommonComponentCutsceneMode.ScriptActivated);
 		}
 		else
 		{

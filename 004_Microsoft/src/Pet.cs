@@ -140,7 +140,7 @@ public class Pet : HawkNetworkBehaviour
 		{
 			if (!minimapIcon)
 			{
-				minimapIcon = base.gameObject.AddComponent<MinimapIcon>();
+				minimapIcon = gameObject.AddComponent<MinimapIcon>();
 				mapInfo = new MinimapIconMapInfo(GetPetName(), "", null);
 				minimapIcon.SetOverrideInfoData(mapInfo);
 				// The marker starts hidden to everyone and is shown only to the owner below, so
@@ -279,7 +279,7 @@ public class Pet : HawkNetworkBehaviour
 			{
 				// The pet may have been destroyed while loading; the instance is then released so
 				// it is not leaked.
-				if (!this || componentsInChildren == null || !base.gameObject)
+				if (!this || componentsInChildren == null || !gameObject)
 				{
 					Addressables.ReleaseInstance(x.Result);
 				}

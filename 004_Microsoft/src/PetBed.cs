@@ -28,7 +28,7 @@ public class PetBed : HawkNetworkBehaviour
 	protected override void NetworkStart(HawkNetworkObject networkObject)
 	{
 		base.NetworkStart(networkObject);
-		chunkPosition = WorldManager.WorldToChunkSpace(base.transform.position);
+		chunkPosition = WorldManager.WorldToChunkSpace(transform.position);
 		worldManager = UnitySingleton<WorldManager>.Instance;
 		if (worldManager != null)
 		{
@@ -55,12 +55,12 @@ public class PetBed : HawkNetworkBehaviour
 
 	private void OnSceneChunkLoaded(Vector2Int chunk)
 	{
-		base.gameObject.SetActive(true);
+		gameObject.SetActive(true);
 	}
 
 	private void OnSceneChunkUnloaded(Vector2Int chunk)
 	{
-		base.gameObject.SetActive(false);
+		gameObject.SetActive(false);
 	}
 
 	/// <summary>

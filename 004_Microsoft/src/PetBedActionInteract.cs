@@ -368,7 +368,7 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 		{
 			NetworkCoroutine.Instance.StartCoroutine(NetworkCoroutine.WaitUntillNetworkObjectAvaliable<Pet>(reader.ReadUInt32(), delegate(Pet x)
 			{
-				if (this && base.gameObject && x)
+				if (this && gameObject && x)
 				{
 					AssignPet(x);
 				}
@@ -478,7 +478,7 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 
 	public GameObject GetGameObject()
 	{
-		return base.gameObject;
+		return gameObject;
 	}
 
 	public bool IsAvaliableToEnter(PlayerController playerController)

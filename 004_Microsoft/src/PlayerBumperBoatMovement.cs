@@ -43,7 +43,7 @@ public class PlayerBumperBoatMovement : PlayerVehicleSeaMovement
 
         playerBumper = GetComponent<PlayerBumperBoat>();
         playerBumperInput = GetComponent<PlayerBumperBoatInput>();
-        startRotation = base.transform.localRotation;
+        startRotation = transform.localRotation;
 
         joint = GetComponent<ConfigurableJoint>();
         // The joint's axes are set so the angular X drive turns the hull about world up.
@@ -129,7 +129,7 @@ public class PlayerBumperBoatMovement : PlayerVehicleSeaMovement
 
     private void PlayBounce()
     {
-        RuntimeManager.PlayOneShotAttached(bounceImpactSound, base.gameObject);
+        RuntimeManager.PlayOneShotAttached(bounceImpactSound, gameObject);
 
         if (networkObject != null && networkObject.IsServer())
         {

@@ -74,7 +74,7 @@ public class PlayerPlaneMovement : PlayerVehicleAirMovement
 
         // Build a mask of the plane's own layer plus Ragdoll, then invert it so the grounded check
         // ignores the plane itself and ragdolled players.
-        layerMask = (1 << base.gameObject.layer);
+        layerMask = (1 << gameObject.layer);
         layerMask |= 1 << LayerMask.NameToLayer("Ragdoll");
         // Hits on these layers never destroy the plane, whatever the impact force.
         nonCollisionMask = LayerMask.GetMask(new string[] { "Ragdoll", "DynamicObject" });
@@ -165,7 +165,7 @@ public class PlayerPlaneMovement : PlayerVehicleAirMovement
         if (bVehicleEnabled && networkObject.IsServer())
         {
             // Take Current MPH
-            float localForwardVelocity = base.transform.InverseTransformDirection(rigidbody.velocity).z;
+            float localForwardVelocity = transform.InverseTransformDirection(rigidbody.velocity).z;
             currentSpeed = localForwardVelocity;
         }
     }

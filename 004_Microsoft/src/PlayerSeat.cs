@@ -55,7 +55,7 @@ public class PlayerSeat : MonoBehaviour
 
     public Transform GetSeatTransform()
     {
-        return base.transform;
+        return transform;
     }
 
     public Transform GetSeatExitTransform()
@@ -83,7 +83,7 @@ public class PlayerSeat : MonoBehaviour
         if (!seatRigidbody)
         {
             // Looked up lazily and cached; the search goes up to a parent.
-            seatRigidbody = base.gameObject.GetComponentElseParent<Rigidbody>();
+            seatRigidbody = gameObject.GetComponentElseParent<Rigidbody>();
         }
         return seatRigidbody;
     }

@@ -155,7 +155,7 @@ public class PlayerVehicleRoadDestructable : PlayerVehicleDestructable
                 updateJointPhysicsCoroutine = null;
             }
         }
-        else if (updateJointPhysicsCoroutine == null && base.gameObject.activeInHierarchy)
+        else if (updateJointPhysicsCoroutine == null && gameObject.activeInHierarchy)
         {
             updateJointPhysicsCoroutine = StartCoroutine(UpdateJointPhysicsVehicle());
         }
@@ -358,7 +358,7 @@ public class PlayerVehicleRoadDestructable : PlayerVehicleDestructable
                     // Runs even if the spawn returns nothing, so the burnt vehicle is always
                     // removed.
                     playerVehicle.DestroyGameObject();
-                }, base.transform.position, base.transform.rotation, null, true, true, false, true);
+                }, transform.position, transform.rotation, null, true, true, false, true);
             }
             else
             {

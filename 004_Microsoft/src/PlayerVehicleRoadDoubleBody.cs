@@ -114,7 +114,7 @@ public class PlayerVehicleRoadDoubleBody : HawkNetworkSubBehaviour
         if (!string.IsNullOrEmpty(bodyTurnSound))
         {
             bodyRotateInstance = RuntimeManager.CreateInstance(bodyTurnSound);
-            RuntimeManager.AttachInstanceToGameObject(bodyRotateInstance, base.transform, (Rigidbody)null);
+            RuntimeManager.AttachInstanceToGameObject(bodyRotateInstance, transform, (Rigidbody)null);
             bodyRotateInstance.start();
         }
     }
@@ -124,7 +124,7 @@ public class PlayerVehicleRoadDoubleBody : HawkNetworkSubBehaviour
         if (bVehicleEnabled)
         {
             // StartCoroutine needs an active object; the null check prevents a second loop.
-            if (updateWheelsCoroutine == null && base.gameObject.activeInHierarchy)
+            if (updateWheelsCoroutine == null && gameObject.activeInHierarchy)
             {
                 updateWheelsCoroutine = StartCoroutine(UpdateWheels());
             }

@@ -403,7 +403,7 @@ public class PlayerVehicleRoadSound : PlayerVehicleSound
 		if (eventInstance.isValid())
 		{
 			eventInstance.setParameterByName("VehicleSpeed", vehicleSpeed, false);
-			eventInstance.set3DAttributes(RuntimeUtils.To3DAttributes(base.transform.position));
+			eventInstance.set3DAttributes(RuntimeUtils.To3DAttributes(transform.position));
 			eventInstance.start();
 			this.DestroyAudioEvent(eventInstance);
 		}

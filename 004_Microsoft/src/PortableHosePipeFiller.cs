@@ -233,7 +233,7 @@ public class PortableHosePipeFiller : HawkNetworkBehaviour
 	{
 		if (!string.IsNullOrEmpty(dockedOneshot))
 		{
-			RuntimeManager.PlayOneShot(dockedOneshot, base.transform.position);
+			RuntimeManager.PlayOneShot(dockedOneshot, transform.position);
 		}
 	}
 

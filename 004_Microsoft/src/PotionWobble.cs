@@ -86,10 +86,10 @@ public class PotionWobble : MonoBehaviour
 		potionXAdd = Mathf.Clamp(potionXAdd, -1.5f, 1.5f);
 		potionZAdd = Mathf.Clamp(potionZAdd, -1.5f, 1.5f);
 		// Velocities are taken after they have been used, so the slosh responds one frame late.
-		angularVelocity = GetAngularVelocity(previousRotation, base.transform.rotation);
-		velocity = (previousPosition - base.transform.position) / deltaTime;
-		previousRotation = base.transform.rotation;
-		previousPosition = base.transform.position;
+		angularVelocity = GetAngularVelocity(previousRotation, transform.rotation);
+		velocity = (previousPosition - transform.position) / deltaTime;
+		previousRotation = transform.rotation;
+		previousPosition = transform.position;
 	}
 
 	internal static Vector3 GetAngularVelocity(Quaternion foreLastFrameRotation, Quaternion lastFrameRotation)

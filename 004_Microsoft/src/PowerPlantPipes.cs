@@ -59,7 +59,7 @@ public class PowerPlantPipes : HawkNetworkBehaviour
 				soundInstance = RuntimeManager.CreateInstance(sound);
 				if (soundInstance.isValid())
 				{
-					soundInstance.set3DAttributes(RuntimeUtils.To3DAttributes(base.transform.position));
+					soundInstance.set3DAttributes(RuntimeUtils.To3DAttributes(transform.position));
 					soundInstance.start();
 				}
 			}

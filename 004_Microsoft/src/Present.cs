@@ -50,7 +50,7 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 
 	private void Reset()
 	{
-		base.gameObject.layer = LayerMask.NameToLayer("OnlyRagdoll");
+		gameObject.layer = LayerMask.NameToLayer("OnlyRagdoll");
 	}
 
 	protected override void RegisterRPCs(HawkNetworkObject networkObject)
@@ -265,7 +265,7 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 				{
 					if (!particleTransform)
 					{
-						particleTransform = base.transform;
+						particleTransform = transform;
 					}
 					if (collectionParticlePrefab)
 					{
@@ -287,7 +287,7 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 						UnitySingleton<ParticleManager>.Instance.Push(collectionParticlePrefab, baseParticle);
 					}
 				}
-				RuntimeManager.PlayOneShot(presentUnlockSound, base.transform.position);
+				RuntimeManager.PlayOneShot(presentUnlockSound, transform.position);
 			}
 			if (playerVisibility)
 			{
@@ -370,6 +370,6 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 
 	public GameObject GetGameObject()
 	{
-		return base.gameObject;
+		return gameObject;
 	}
 }

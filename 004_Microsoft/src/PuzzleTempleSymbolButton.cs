@@ -85,7 +85,7 @@ public class PuzzleTempleSymbolButton : HawkNetworkBehaviour
 		{
 			unpressedMesh.SetActive(false);
 		}
-		WobblySoundRoomManager.PlayOneShot(soundRoom, sound, base.transform.position);
+		WobblySoundRoomManager.PlayOneShot(soundRoom, sound, transform.position);
 		onButtonPressed?.Invoke(this);
 	}
 

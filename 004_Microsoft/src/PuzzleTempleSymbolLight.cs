@@ -56,7 +56,7 @@ public class PuzzleTempleSymbolLight : MonoBehaviour
 		// Only a successful light plays the sound; the fail state is silent.
 		if (bLit && !bFail)
 		{
-			WobblySoundRoomManager.PlayOneShot(soundRoom, sound, base.transform.position);
+			WobblySoundRoomManager.PlayOneShot(soundRoom, sound, transform.position);
 		}
 	}
 

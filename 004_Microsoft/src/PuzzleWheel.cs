@@ -19,7 +19,7 @@ public class PuzzleWheel : MonoBehaviour
 	private void Start()
 	{
 		rigidbody = GetComponent<Rigidbody>();
-		startRotation = base.transform.rotation;
+		startRotation = transform.rotation;
 		// An unparsable string leaves the default Guid.
 		System.Guid.TryParse(wheelRotatorGuidStr, out wheelRotatorGuid);
 		if (UnitySingleton<GUIDComponentManager>.Instance)
@@ -57,13 +57,13 @@ public class PuzzleWheel : MonoBehaviour
 			{
 				rotator.onUpdatedRotation += OnUpdatedRotation;
 			}
-			base.enabled = true;
+			enabled = true;
 		}
 	}
 
 	private void OnUpdatedRotation()
 	{
-		base.enabled = true;
+		enabled = true;
 	}
 
 	private void FixedUpdate()
@@ -83,7 +83,7 @@ public class PuzzleWheel : MonoBehaviour
 				this.rigidbody.MoveRotation(startRotation * rigidbody.rotation);
 			}
 		}
-		base.enabled = false;
+		enabled = false;
 	}
 
 	private void Update()
@@ -100,6 +100,6 @@ public class PuzzleWheel : MonoBehaviour
 				this.rigidbody.transform.rotation = startRotation * rigidbody.transform.rotation;
 			}
 		}
-		base.enabled = false;
+		enabled = false;
 	}
 }

@@ -51,7 +51,7 @@ public class PuzzleWheelRotator : StaticObject
 			if (!moveInstance.isValid())
 			{
 				moveInstance = RuntimeManager.CreateInstance(playOnMove);
-				RuntimeManager.AttachInstanceToGameObject(moveInstance, base.transform, rigidbody);
+				RuntimeManager.AttachInstanceToGameObject(moveInstance, transform, rigidbody);
 				moveInstance.start();
 				time = Time.time;
 			}

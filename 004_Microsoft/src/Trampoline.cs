@@ -68,7 +68,7 @@ public class Trampoline : HawkNetworkSubBehaviour, IPlayerCharacterNonKnockout, 
 	/// </summary>
 	public void OnTrampolineCollisionEnter(CollisionEvent collisionEvent, Collision collision)
 	{
-		if (networkObject == null || !networkObject.IsServer() || !base.enabled || !(Vector3.Dot(-collision.relativeVelocity, base.transform.up) >= 0f))
+		if (networkObject == null || !networkObject.IsServer() || !enabled || !(Vector3.Dot(-collision.relativeVelocity, transform.up) >= 0f))
 		{
 			return;
 		}
@@ -133,10 +133,10 @@ public class Trampoline : HawkNetworkSubBehaviour, IPlayerCharacterNonKnockout, 
 		// Keep only the local up speed. Example: 10 units/s downward gives upVelocity 10 up, and
 		// with 1.3 the bounce is 13, clamped to between 5 and 40.
 		Vector3 relativeVelocity = collision.relativeVelocity;
-		Vector3 localVelocity = base.transform.InverseTransformDirection(relativeVelocity);
+		Vector3 localVelocity = transform.InverseTransformDirection(relativeVelocity);
 		localVelocity.x = 0f;
 		localVelocity.z = 0f;
-		Vector3 upVelocity = base.transform.up * localVelocity.magnitude;
+		Vector3 upVelocity = transform.up * localVelocity.magnitude;
 		relativeVelocity += upVelocity;
 		Vector3 bounce = upVelocity * 1.3f;
 		bounce = Vector3.ClampMagnitude(bounce, maxBounceMag);
@@ -187,7 +187,7 @@ public class Trampoline : HawkNetworkSubBehaviour, IPlayerCharacterNonKnockout, 
 	{
 		if (!soundTransform)
 		{
-			soundTransform = base.transform;
+			soundTransform = transform;
 		}
 		if (soundTransform)
 		{

@@ -27,7 +27,7 @@ public class TrampolineParticle : HawkNetworkSubBehaviour
 			// Falls back to this transform's position and rotation when no spawn point is set.
 			if (!particleSpawnTransform)
 			{
-				particleSpawnTransform = base.transform;
+				particleSpawnTransform = transform;
 			}
 			BaseParticle baseParticle = randomParticlesPrefabs[index];
 			if (baseParticle)

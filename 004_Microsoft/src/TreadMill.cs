@@ -51,12 +51,12 @@ public class TreadMill : MonoBehaviour
 		{
 			if (!string.IsNullOrEmpty(onSound))
 			{
-				RuntimeManager.PlayOneShot(onSound, base.transform.position);
+				RuntimeManager.PlayOneShot(onSound, transform.position);
 			}
 		}
 		else if (!string.IsNullOrEmpty(offSound))
 		{
-			RuntimeManager.PlayOneShot(offSound, base.transform.position);
+			RuntimeManager.PlayOneShot(offSound, transform.position);
 		}
 	}
 

@@ -39,7 +39,7 @@ public class TreasureDug : HawkNetworkBehaviour
 	protected override void OnDestroy()
 	{
 		base.OnDestroy();
-		AddressablesHelper.DestroyRelease(base.gameObject);
+		AddressablesHelper.DestroyRelease(gameObject);
 	}
 
 	public void Play(bool bLocal)
@@ -50,7 +50,7 @@ public class TreasureDug : HawkNetworkBehaviour
 		{
 			// The local copy destroys itself; for the networked copy only the server may destroy
 			// it.
-			Object.Destroy(base.gameObject, (float)(director.duration + 1.0));
+			Object.Destroy(gameObject, (float)(director.duration + 1.0));
 		}
 		else if (networkObject.IsServer())
 		{
@@ -66,15 +66,15 @@ public class TreasureDug : HawkNetworkBehaviour
 	public void PlayTimelineSound()
 	{
 		// Sounds play only when some player is within 20 units.
-		if (UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(base.transform.position, 20f, true).Count > 0)
+		if (UnitySingleton<GameInstance>.Instance.GetPlayerControllersWithinRadius(transform.position, 20f, true).Count > 0)
 		{
 			if (!string.IsNullOrEmpty(timelineSound))
 			{
-				RuntimeManager.PlayOneShot(timelineSound, base.transform.position);
+				RuntimeManager.PlayOneShot(timelineSound, transform.position);
 			}
 			if (!string.IsNullOrEmpty(timelineSoundSting))
 			{
-				RuntimeManager.PlayOneShot(timelineSoundSting, base.transform.position);
+				RuntimeManager.PlayOneShot(timelineSoundSting, transform.position);
 			}
 		}
 	}

@@ -22,7 +22,7 @@ public class TreasureDugChest : MonoBehaviour
 	{
 		if (!string.IsNullOrEmpty(openSound))
 		{
-			RuntimeManager.PlayOneShot(openSound, base.transform.position);
+			RuntimeManager.PlayOneShot(openSound, transform.position);
 		}
 		if (openParticle)
 		{
@@ -34,7 +34,7 @@ public class TreasureDugChest : MonoBehaviour
 	{
 		if (!string.IsNullOrEmpty(closeSound))
 		{
-			RuntimeManager.PlayOneShot(closeSound, base.transform.position);
+			RuntimeManager.PlayOneShot(closeSound, transform.position);
 		}
 		if (openParticle)
 		{

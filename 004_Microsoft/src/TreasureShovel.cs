@@ -30,11 +30,11 @@ public class TreasureShovel : MonoBehaviour
 			return;
 		}
 		WobblySurface wobblySurface = WobblySurface.General;
-		if (Physics.Raycast(base.transform.position, Vector3.down, out var hitInfo, 5f, int.MaxValue, QueryTriggerInteraction.Ignore))
+		if (Physics.Raycast(transform.position, Vector3.down, out var hitInfo, 5f, int.MaxValue, QueryTriggerInteraction.Ignore))
 		{
 			if (hitInfo.collider.TryGetComponent<Terrain>(out var terrain))
 			{
-				TerrainLayer terrainLayer = WobblyTerrainSurfaceMaterial.GetTerrainLayer(terrain, base.transform.position);
+				TerrainLayer terrainLayer = WobblyTerrainSurfaceMaterial.GetTerrainLayer(terrain, transform.position);
 				wobblySurface = UnitySingleton<TerrainLayerSurfaceManager>.Instance.GetWobblySurface(terrainLayer);
 			}
 			else

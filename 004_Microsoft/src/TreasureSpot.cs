@@ -159,7 +159,7 @@ public class TreasureSpot : HawkNetworkBehaviour
 			return;
 		}
 		Transform playerTransform = playerController.GetPlayerTransform();
-		if (playerTransform && !(Vector3.Distance(base.transform.position, playerTransform.position) > 8.5f))
+		if (playerTransform && !(Vector3.Distance(transform.position, playerTransform.position) > 8.5f))
 		{
 			// Marked dug before spawning so repeated dig RPCs are ignored.
 			bDigged = true;
@@ -178,7 +178,7 @@ public class TreasureSpot : HawkNetworkBehaviour
 			}
 			// The TreasureDug faces the digger, with no tilt since the height difference is
 			// dropped.
-			Vector3 direction = playerTransform.position - base.transform.position;
+			Vector3 direction = playerTransform.position - transform.position;
 			direction.y = 0f;
 			Quaternion rotation = Quaternion.LookRotation(direction, Vector3.up);
 			if (bLocal)
@@ -186,14 +186,14 @@ public class TreasureSpot : HawkNetworkBehaviour
 				HawkNetworkManager.DefaultInstance.InstantiateNonNetworkedPrefab(treasureDug.gameObject, delegate(HawkNetworkBehaviour x)
 				{
 					OnTreasureSpawned(x, bLocal: true);
-				}, base.transform.position, rotation);
+				}, transform.position, rotation);
 			}
 			else
 			{
 				NetworkPrefab.SpawnNetworkPrefab(treasureDug.gameObject, delegate(HawkNetworkBehaviour x)
 				{
 					OnTreasureSpawned(x, bLocal: false);
-				}, base.transform.position, rotation, null, bUseChunkSystem: false, bSendTransform: true, bCheckChunk: false, bMarkAsReplaced: true);
+				}, transform.position, rotation, null, bUseChunkSystem: false, bSendTransform: true, bCheckChunk: false, bMarkAsReplaced: true);
 			}
 		}
 	}
@@ -243,7 +243,7 @@ public class TreasureSpot : HawkNetworkBehaviour
 			float radius = reader.ReadSingle();
 			mapOffset = reader.ReadVector2();
 			GameObject gameObject = new GameObject("MinimapIcon");
-			gameObject.transform.parent = base.transform;
+			gameObject.transform.parent = transform;
 			gameObject.transform.localPosition = new Vector3(mapOffset.x, 0f, mapOffset.y) * radius;
 			gameObject.transform.localRotation = Quaternion.identity;
 			minimapIcon = gameObject.AddComponent<MinimapIcon>();

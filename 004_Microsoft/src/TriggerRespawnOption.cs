@@ -20,7 +20,7 @@ public class TriggerRespawnOption : RespawnOption
             return this.spawnPoint.transform.position;
         }
         
-        return base.transform.position;
+        return transform.position;
     }
 
     private void OnTriggerEnter(Collider other)

@@ -60,12 +60,12 @@ public abstract class UIOptionsMenuSetting<T> : UIOptionsMenuSettingBase
 
 	public override void Hide()
 	{
-		base.gameObject.SetActive(false);
+		gameObject.SetActive(false);
 	}
 
 	public override void Show()
 	{
-		base.gameObject.SetActive(true);
+		gameObject.SetActive(true);
 	}
 
 	public override void OnUIMove(AxisEventData axisEvent)

@@ -12,6 +12,6 @@ public class VanishAndDestroyAfter : HawkNetworkSubBehaviour
 	public override void NetworkStart(HawkNetworkObject networkObject)
 	{
 		base.NetworkStart(networkObject);
-		VanishComponent.VanishAndDestroy(base.gameObject, seconds);
+		VanishComponent.VanishAndDestroy(gameObject, seconds);
 	}
 }

@@ -264,7 +264,7 @@ public class VanishComponent : HawkNetworkSubBehaviour
 		// Falls back to this object's own transform when no override is set.
 		if (!overrideParticleTransform)
 		{
-			overrideParticleTransform = base.transform;
+			overrideParticleTransform = transform;
 		}
 		// No particle while a loading screen shows or after this object itself is hidden.
 		if (vanishParticlePrefab && base.gameObject.activeInHierarchy && UnitySingleton<ParticleManager>.InstanceExists && !UnitySingleton<UILoadingCanvas>.Instance.IsShowingLoading())

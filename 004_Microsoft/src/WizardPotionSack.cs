@@ -72,12 +72,12 @@ public class WizardPotionSack : HawkNetworkSubBehaviour
 			if (componentInChildren)
 			{
 				Vector3 center = componentInChildren.bounds.center;
-				this.center = base.transform.InverseTransformPoint(center);
+				this.center = transform.InverseTransformPoint(center);
 				offset = displayText.transform.position - center;
 				previousExtents = componentInChildren.bounds.extents;
 				// Extents are stored in local space so they can be compared against the post-swap
 				// extents regardless of rotation.
-				previousExtents = base.transform.InverseTransformVector(previousExtents);
+				previousExtents = transform.InverseTransformVector(previousExtents);
 			}
 		}
 	}
@@ -124,7 +124,7 @@ public class WizardPotionSack : HawkNetworkSubBehaviour
 	private void Update()
 	{
 		// Keeps the label beside the sack's visual centre while staying unrotated by the offset.
-		displayText.transform.position = base.transform.position + base.transform.TransformVector(center) + offset;
+		displayText.transform.position = transform.position + transform.TransformVector(center) + offset;
 	}
 
 	private void OnInteract(PlayerController controller)
@@ -230,36 +230,36 @@ public class WizardPotionSack : HawkNetworkSubBehaviour
 		{
 			if (!string.IsNullOrEmpty(sackFullOneshot))
 			{
-				RuntimeManager.PlayOneShotAttached(sackFullOneshot, base.gameObject);
+				RuntimeManager.PlayOneShotAttached(sackFullOneshot, gameObject);
 			}
 		}
 		else if (!string.IsNullOrEmpty(sackEmptyOneshot))
 		{
-			RuntimeManager.PlayOneShotAttached(sackEmptyOneshot, base.gameObject);
+			RuntimeManager.PlayOneShotAttached(sackEmptyOneshot, gameObject);
 		}
 		if (!networkObject.IsServer())
 		{
 			return;
 		}
 		// Levels the sack to upright yaw only, so the size comparison below uses a level sack.
-		Vector3 eulerAngles = base.transform.eulerAngles;
+		Vector3 eulerAngles = transform.eulerAngles;
 		eulerAngles.x = (eulerAngles.z = 0f);
-		base.transform.eulerAngles = eulerAngles;
+		transform.eulerAngles = eulerAngles;
 		Renderer componentInChildren = GetComponentInChildren<Renderer>();
 		if (!componentInChildren)
 		{
 			return;
 		}
 		Vector3 extents = componentInChildren.bounds.extents;
-		extents = base.transform.InverseTransformVector(extents);
+		extents = transform.InverseTransformVector(extents);
 		// If the full or empty model is taller than before, the sack is lifted by the difference
 		// so it does not clip into the ground.
 		float heightGrowth = extents.y - previousExtents.y;
 		if (heightGrowth > 0f)
 		{
-			Vector3 position = base.transform.position;
+			Vector3 position = transform.position;
 			position.y += heightGrowth;
-			base.transform.position = position;
+			transform.position = position;
 		}
 	}
 
@@ -270,11 +270,11 @@ public class WizardPotionSack : HawkNetworkSubBehaviour
 		{
 			timeSinceInteract = Time.time;
 			ServerSetPotion(null);
-			VanishComponent.VanishAndDestroy(base.gameObject);
+			VanishComponent.VanishAndDestroy(gameObject);
 			AssetReference networkAssetReference = HawkNetworkManager.DefaultInstance.GetNetworkAssetReference(potionGuid);
 			if (networkAssetReference != null)
 			{
-				NetworkPrefab.SpawnNetworkPrefab(networkAssetReference, null, base.transform.position, base.transform.rotation, null, true, true, false, true);
+				NetworkPrefab.SpawnNetworkPrefab(networkAssetReference, null, transform.position, transform.rotation, null, true, true, false, true);
 			}
 		}
 	}

@@ -21,7 +21,7 @@ public class WizardPropSpellBookSpell_Fireworks : WizardPropSpellBookSpell
 		// shots reuse it.
 		if (!fxSpawnTransform)
 		{
-			fxSpawnTransform = base.transform;
+			fxSpawnTransform = transform;
 		}
 		BaseParticle baseParticle = fireworkPrefabs[num];
 		if (baseParticle)

@@ -29,14 +29,14 @@ public class WizardPropSpellBookSpell_Rabbits : WizardPropSpellBookSpell
 						{
 							// Pets are steered toward the book's position at cast time, not where
 							// they spawned.
-							pet.GetPetMovement().ServerSetTarget(base.transform.position);
+							pet.GetPetMovement().ServerSetTarget(transform.position);
 						}
 						// Each spawned object lasts its own random 15 to 25 seconds before
 						// vanishing.
 						float num2 = UnityEngine.Random.Range(15f, 25f);
 						VanishComponent.VanishAndDestroy(x.gameObject, num2);
 					}
-				}, base.transform.position, null, null, true, true, false, true);
+				}, transform.position, null, null, true, true, false, true);
 			}
 		}
 	}

@@ -9,8 +9,8 @@ public class WizardTent : HawkNetworkBehaviour
 	protected override void Awake()
 	{
 		base.Awake();
-		VanishComponent.SetVisibleLocal(base.gameObject, bVisible: false);
-		VanishComponent.ReappearLocal(base.gameObject);
+		VanishComponent.SetVisibleLocal(gameObject, bVisible: false);
+		VanishComponent.ReappearLocal(gameObject);
 	}
 
 	protected override void NetworkPost(HawkNetworkObject networkObject)

@@ -9,7 +9,7 @@ public class WizardTentAccordianBroadcaster : MonoBehaviour
 	{
 		// Pins this object to the world origin before enabling its collider, regardless of where
 		// it was placed.
-		base.transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
+		transform.SetPositionAndRotation(Vector3.zero, Quaternion.identity);
 		worldCollider.SetActive(true);
 	}
 }

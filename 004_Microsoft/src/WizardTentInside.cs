@@ -33,13 +33,13 @@ public class WizardTentInside : HawkNetworkBehaviour, IProcessSceneChunkObjects
 						transform =
 						{
 							position = wizardTentWagon.transform.position,
-							parent = base.transform
+							parent = transform
 						}
 					}.gameObject.AddComponent<WorldKeepChunkLoadedLock>();
 				}
 				else
 				{
-					Object.Instantiate(keepChunkLoadedPrefab, wizardTentWagon.transform.position, Quaternion.identity, base.transform);
+					Object.Instantiate(keepChunkLoadedPrefab, wizardTentWagon.transform.position, Quaternion.identity, transform);
 				}
 			}
 		}

@@ -34,7 +34,7 @@ public class WobblyVideoPlayer : HawkNetworkBehaviour
 			return;
 		}
 		bool bVisible = false;
-		Vector3 position = base.transform.position;
+		Vector3 position = transform.position;
 		UnitySingleton<GameplayCameraManager>.Instance.IterateGameplayCameras(delegate(GameplayCamera x)
 		{
 			bVisible = bVisible || Vector3.Distance(position, x.transform.position) <= visibleDistance;

@@ -81,7 +81,7 @@ public class ZipLine : HawkNetworkSubBehaviour, IHandJointOverride
 	{
 		base.NetworkStart(networkObject);
 		// Disabled until someone grabs; SetZiplineMoving switches it on and off with the ride.
-		base.enabled = false;
+		enabled = false;
 	}
 
 	private void SetupZipLine()
@@ -273,7 +273,7 @@ public class ZipLine : HawkNetworkSubBehaviour, IHandJointOverride
 				Object.Destroy(boxCollider);
 				boxCollider = null;
 			}
-			lineObject.transform.parent = base.transform;
+			lineObject.transform.parent = transform;
 			lineObject.transform.position = (startOfLine.position + endOfLine.position) / 2f;
 			float z = Vector3.Distance(startOfLine.position, endOfLine.position);
 			// A unit cube stretched to the line length, 0.1 thick, centred between both ends.
@@ -306,7 +306,7 @@ public class ZipLine : HawkNetworkSubBehaviour, IHandJointOverride
 			return;
 		}
 		bZipLineMoving = zipLineMoving;
-		base.enabled = zipLineMoving;
+		enabled = zipLineMoving;
 		if (zipLineMoving)
 		{
 			zipLineSoundEvent = RuntimeManager.CreateInstance(zipLineSound);
