@@ -24,10 +24,10 @@ public class ArtStudioLargeEaselPaintObjective : UIElement
 		}
 		if (countText)
 		{
-			byte b = data.GetTargetHits();
+			byte targetHits = data.GetTargetHits();
 			// Negative hit counts are shown as 0.
 			hits = (sbyte)Mathf.Clamp((int)hits, 0, (int)hits);
-			countText.text = hits.ToString() + " / " + b.ToString();
+			countText.text = hits.ToString() + " / " + targetHits.ToString();
 		}
 	}
 }

@@ -18,14 +18,14 @@ public class ConstructionBuildingJobInformation : IHawkMessage
 	{
 		// IDs that do not resolve on the receiver are skipped, so the list can be shorter than the
 		// count.
-		byte b = reader.ReadByte();
+		byte count = reader.ReadByte();
 		this.resourceBags.Clear();
-		for (int i = 0; i < (int)b; i++)
+		for (int i = 0; i < count; i++)
 		{
-			HawkNetworkBehaviour hawkNetworkBehaviour = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(reader.ReadUInt32());
-			if (hawkNetworkBehaviour)
+			HawkNetworkBehaviour resourceBag = HawkNetworkManager.DefaultInstance.FindNetworkBehaviour(reader.ReadUInt32());
+			if (resourceBag)
 			{
-				this.resourceBags.Add(hawkNetworkBehaviour);
+				this.resourceBags.Add(resourceBag);
 			}
 		}
 	}
@@ -33,12 +33,12 @@ public class ConstructionBuildingJobInformation : IHawkMessage
 	public void Serialize(HawkNetWriter writer)
 	{
 		// The count is written as a single byte, so the list must hold at most 255 bags.
-		byte b = (byte)this.resourceBags.Count;
-		writer.Write(b);
-		for (int i = 0; i < (int)b; i++)
+		byte count = (byte)this.resourceBags.Count;
+		writer.Write(count);
+		for (int i = 0; i < count; i++)
 		{
-			HawkNetworkBehaviour hawkNetworkBehaviour = this.resourceBags[i];
-			writer.Write(hawkNetworkBehaviour.networkObject.GetNetworkID());
+			HawkNetworkBehaviour resourceBag = this.resourceBags[i];
+			writer.Write(resourceBag.networkObject.GetNetworkID());
 		}
 	}
 }

@@ -220,16 +220,16 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 		{
 			// Entering one more overlapping area raises the level by one. The dialog plays only on
 			// the first level, at most once per 0.5 seconds.
-			byte b = (byte)(badAreaMul + 1);
-			if (b == 1 && Time.time - serverTimeSinceLastBadAreaDialog >= 0.5f)
+			byte nextMul = (byte)(badAreaMul + 1);
+			if (nextMul == 1 && Time.time - serverTimeSinceLastBadAreaDialog >= 0.5f)
 			{
 				serverTimeSinceLastBadAreaDialog = Time.time;
 				// The index is sent as a byte, so only the first 256 dialogs can be picked.
-				byte b2 = (byte)UnityEngine.Random.Range(0, badAreaDialogs.Length);
-				networkObject.SendRPC(RPC_CLIENT_TRIGGER_BAD_AREA, RPCRecievers.All, b2);
+				byte dialogIndex = (byte)UnityEngine.Random.Range(0, badAreaDialogs.Length);
+				networkObject.SendRPC(RPC_CLIENT_TRIGGER_BAD_AREA, RPCRecievers.All, dialogIndex);
 			}
 			// A timestep is attached so clients can drop out-of-order updates.
-			networkObject.SendRPC(RPC_CLIENT_SET_BAD_AREA_MUL, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), b);
+			networkObject.SendRPC(RPC_CLIENT_SET_BAD_AREA_MUL, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), nextMul);
 		}
 	}
 
@@ -237,12 +237,12 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 	{
 		if (networkObject != null && networkObject.IsServer())
 		{
-			byte b = 0;
+			byte nextMul = 0;
 			if (badAreaMul > 0)
 			{
-				b = (byte)(badAreaMul - 1);
+				nextMul = (byte)(badAreaMul - 1);
 			}
-			networkObject.SendRPC(RPC_CLIENT_SET_BAD_AREA_MUL, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), b);
+			networkObject.SendRPC(RPC_CLIENT_SET_BAD_AREA_MUL, RPCRecievers.All, HawkNetworkManager.DefaultInstance.GetTimestep(), nextMul);
 		}
 	}
 
@@ -281,10 +281,10 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 		PlayerNPCDialog npcDialog = GetComponent<PlayerNPCDialog>();
 		if (npcDialog)
 		{
-			byte b = reader.ReadByte();
-			if (badAreaDialogs != null && badAreaDialogs.Length > b)
+			byte dialogIndex = reader.ReadByte();
+			if (badAreaDialogs != null && badAreaDialogs.Length > dialogIndex)
 			{
-				NPCDialogScriptableObject nPCDialogScriptableObject = badAreaDialogs[b];
+				NPCDialogScriptableObject nPCDialogScriptableObject = badAreaDialogs[dialogIndex];
 				if (nPCDialogScriptableObject)
 				{
 					npcDialog.PlayDialog(nPCDialogScriptableObject, NPCDialogType.Normal, bClearPrevious: false, this);
@@ -303,10 +303,10 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 			return;
 		}
 		badAreaMulTimestep = timestep;
-		byte b = badAreaMul;
+		byte previousMul = badAreaMul;
 		badAreaMul = reader.ReadByte();
 		// The draining sound plays only when the level rises from 0 to 1.
-		if (b < badAreaMul && badAreaMul == 1 && !string.IsNullOrEmpty(drainingOneshotSound))
+		if (previousMul < badAreaMul && badAreaMul == 1 && !string.IsNullOrEmpty(drainingOneshotSound))
 		{
 			RuntimeManager.PlayOneShotAttached(drainingOneshotSound, gameObject);
 		}

@@ -10,8 +10,8 @@ public class DreamCastleLockSystemDataMessage : IHawkMessage
 	{
 		unlockedKeys.Clear();
 		// The count is one byte, so at most 255 keys fit in one message.
-		byte b = reader.ReadByte();
-		for (int i = 0; i < b; i++)
+		byte count = reader.ReadByte();
+		for (int i = 0; i < count; i++)
 		{
 			unlockedKeys.Add(reader.ReadByte());
 		}

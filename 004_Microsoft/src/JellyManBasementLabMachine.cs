@@ -124,10 +124,10 @@ public class JellyManBasementLabMachine : HawkNetworkBehaviour
 
 	private void ClientPlayDialog(HawkNetReader reader, HawkRPCInfo info)
 	{
-		byte b = reader.ReadByte();
-		if (npcDialogController && b >= 0 && b < dialogs.Length)
+		byte dialogIndex = reader.ReadByte();
+		if (npcDialogController && dialogIndex >= 0 && dialogIndex < dialogs.Length)
 		{
-			NPCDialogScriptableObject nPCDialogScriptableObject = dialogs[b];
+			NPCDialogScriptableObject nPCDialogScriptableObject = dialogs[dialogIndex];
 			if (nPCDialogScriptableObject)
 			{
 				npcDialogController.PlayDialog(nPCDialogScriptableObject, NPCDialogType.Interrupt, bClearPrevious: true, this);

@@ -278,8 +278,7 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 			networkObject.SendRPC(RPC_CLIENT_SET_CLIP, true, RPCRecievers.All, true, clipIndex, HawkNetworkManager.DefaultInstance.GetTimestep());
 			yield return new WaitForSeconds(cinemaClips[clipIndex].GetDuration() + 1f);
 			networkObject.SendRPC(RPC_CLIENT_MOVIE_FINISHED, RPCRecievers.All);
-			byte b = clipIndex;
-			clipIndex = (byte)(b + 1);
+			clipIndex++;
 			clipIndex = (byte)(clipIndex % cinemaClips.Length);
 			yield return second;
 			// The "stopped" message carries only the false flag, so the client must not read an
