@@ -67,27 +67,22 @@ public class BananaToPeel : HawkNetworkSubBehaviour
 		}
 		// Turns the peel to lie flat on the surface, then spins it by a random angle around the
 		// normal.
-		Quaternion quaternion = Quaternion.LookRotation(contact.normal, Vector3.up) * Quaternion.AngleAxis(90f, Vector3.right);
-		float num = UnityEngine.Random.Range(0f, 360f);
-		quaternion *= Quaternion.AngleAxis(num, contact.normal);
+		Quaternion peelRotation = Quaternion.LookRotation(contact.normal, Vector3.up) * Quaternion.AngleAxis(90f, Vector3.right);
+		float spinAngle = UnityEngine.Random.Range(0f, 360f);
+		peelRotation *= Quaternion.AngleAxis(spinAngle, contact.normal);
 		this.networkObject.Destroy(2f);
 		this.bSpawning = true;
 		NetworkPrefab.SpawnNetworkPrefab(this.bananaPeelPrefab.gameObject, delegate(HawkNetworkBehaviour x)
 		{
 			if (x)
 			{
-				Action<HawkNetworkBehaviour> action = this.onServerBananaPeelSpawned;
-				if (action != null)
-				{
-					action(x);
-				}
+				this.onServerBananaPeelSpawned?.Invoke(x);
 				this.networkObject.SendRPC(this.RPC_CLIENT_REPLACE, RPCRecievers.All, new object[]
 				{
 					x.networkObject.GetNetworkID()
 				});
 			}
-			return;
-		}, new Vector3?(contact.point), new Quaternion?(quaternion), null, true, true, false, true);
+		}, contact.point, peelRotation, null, true, true, false, true);
 	}
 
 	private void ClientReplace(HawkNetReader reader, HawkRPCInfo info)

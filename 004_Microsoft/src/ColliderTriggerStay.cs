@@ -29,15 +29,15 @@ public class ColliderTriggerStay : MonoBehaviour
 		}
 		// Walks backwards so RemoveAt leaves the unvisited indices valid. A destroyed collider
 		// gets no exit event.
-		for (int num = colliders.Count - 1; num >= 0; num--)
+		for (int i = colliders.Count - 1; i >= 0; i--)
 		{
-			if (colliders[num])
+			if (colliders[i])
 			{
-				onTriggerStay(this, colliders[num]);
+				onTriggerStay(this, colliders[i]);
 			}
 			else
 			{
-				colliders.RemoveAt(num);
+				colliders.RemoveAt(i);
 			}
 		}
 	}

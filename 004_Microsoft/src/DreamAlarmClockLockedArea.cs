@@ -13,16 +13,16 @@ public class DreamAlarmClockLockedArea : MonoBehaviour
 	{
 		if (!other.isTrigger)
 		{
-			DreamAlarmClock componentInParent = other.GetComponentInParent<DreamAlarmClock>();
-			if (componentInParent)
+			DreamAlarmClock alarmClock = other.GetComponentInParent<DreamAlarmClock>();
+			if (alarmClock)
 			{
-				if (clockColliders.ContainsKey(componentInParent))
+				if (clockColliders.ContainsKey(alarmClock))
 				{
-					clockColliders[componentInParent]++;
+					clockColliders[alarmClock]++;
 					return;
 				}
-				clockColliders.Add(componentInParent, 1);
-				componentInParent.OnServerEnteredBadArea();
+				clockColliders.Add(alarmClock, 1);
+				alarmClock.OnServerEnteredBadArea();
 			}
 		}
 	}
@@ -31,16 +31,15 @@ public class DreamAlarmClockLockedArea : MonoBehaviour
 	{
 		if (!other.isTrigger)
 		{
-			DreamAlarmClock componentInParent = other.GetComponentInParent<DreamAlarmClock>();
-			if (componentInParent && clockColliders.ContainsKey(componentInParent))
+			DreamAlarmClock alarmClock = other.GetComponentInParent<DreamAlarmClock>();
+			if (alarmClock && clockColliders.ContainsKey(alarmClock))
 			{
-				Dictionary<DreamAlarmClock, int> obj = clockColliders;
-				int num = obj[componentInParent] - 1;
-				obj[componentInParent] = num;
-				if (num <= 0)
+				int colliderCount = clockColliders[alarmClock] - 1;
+				clockColliders[alarmClock] = colliderCount;
+				if (colliderCount <= 0)
 				{
-					clockColliders.Remove(componentInParent);
-					componentInParent.OnServerExitedBadArea();
+					clockColliders.Remove(alarmClock);
+					alarmClock.OnServerExitedBadArea();
 				}
 			}
 		}

@@ -119,10 +119,10 @@ public class FerrisWheel : MonoBehaviour
 			{
 				// Rotation relative to the base, so offsets captured at Awake follow only the
 				// wheel's spin.
-				Quaternion quaternion = wheelRigidbody.rotation * Quaternion.Inverse(transform.rotation);
+				Quaternion wheelRotation = wheelRigidbody.rotation * Quaternion.Inverse(transform.rotation);
 				for (int i = 0; i < kartsRigidbody.Length; i++)
 				{
-					kartsRigidbody[i].MovePosition(wheelRigidbody.position + quaternion * kartStartPositions[i]);
+					kartsRigidbody[i].MovePosition(wheelRigidbody.position + wheelRotation * kartStartPositions[i]);
 				}
 			}
 		}
@@ -137,10 +137,10 @@ public class FerrisWheel : MonoBehaviour
 		// Clients do not simulate; they place karts from the synced wheel transform every frame.
 		if (!staticObject.networkObject.IsServer() && kartsRigidbody != null && kartsRigidbody.Length != 0 && wheelRigidbody)
 		{
-			Quaternion quaternion = wheelRigidbody.transform.rotation * Quaternion.Inverse(transform.rotation);
+			Quaternion wheelRotation = wheelRigidbody.transform.rotation * Quaternion.Inverse(transform.rotation);
 			for (int i = 0; i < kartsRigidbody.Length; i++)
 			{
-				kartsRigidbody[i].transform.position = wheelRigidbody.transform.position + quaternion * kartStartPositions[i];
+				kartsRigidbody[i].transform.position = wheelRigidbody.transform.position + wheelRotation * kartStartPositions[i];
 			}
 		}
 	}

@@ -89,16 +89,16 @@ public class PlayerVehicleRoadLight : HawkNetworkSubBehaviour
     {
         // Night is assumed when it is not day or the vehicle is in a tunnel; with neither
         // component present, day lighting is used.
-        bool flag = false;
+        bool bNight = false;
         if (dayNightCycle)
         {
-            flag |= !dayNightCycle.IsDayFast();
+            bNight |= !dayNightCycle.IsDayFast();
         }
         if (tunnelComponent)
         {
-            flag |= tunnelComponent.IsInTunnel();
+            bNight |= tunnelComponent.IsInTunnel();
         }
-        if (flag)
+        if (bNight)
         {
             OnNight();
         }

@@ -156,12 +156,7 @@ public class PlayerVehicleRoadSound : PlayerVehicleSound
 			{
 				this.DestroyAudioEvent_Stop(this.e_VehicleHorn, STOP_MODE.ALLOWFADEOUT);
 				this.e_VehicleHorn.clearHandle();
-				Action<bool> action = this.onHornChanged;
-				if (action == null)
-				{
-					return;
-				}
-				action(false);
+				this.onHornChanged?.Invoke(false);
 			}
 			return;
 		}
@@ -177,12 +172,7 @@ public class PlayerVehicleRoadSound : PlayerVehicleSound
 		}
 		this.e_VehicleHorn.setParameterByName(PlayerVehicleRoadSound.FMOD_DAMAGE_PARAMETER, (float)this.damage, false);
 		this.e_VehicleHorn.start();
-		Action<bool> action2 = this.onHornChanged;
-		if (action2 == null)
-		{
-			return;
-		}
-		action2(true);
+		this.onHornChanged?.Invoke(true);
 	}
 
 	/// <summary>
@@ -340,11 +330,7 @@ public class PlayerVehicleRoadSound : PlayerVehicleSound
 			float pitch;
 			this.e_VehicleEngine.getPitch(out pitch);
 			this.e_VehicleEngine.setPitch(pitch + this.randomPitchOffset);
-			Action<PlayerVehicleRoadSound> action = this.onEngineOn;
-			if (action != null)
-			{
-				action(this);
-			}
+			this.onEngineOn?.Invoke(this);
 			// onEngineOn is invoked before start(), so listeners can still change the instance
 			// before it is heard.
 			this.e_VehicleEngine.start();

@@ -39,10 +39,10 @@ public class VehicleInfo : IHawkMessage
         }
         // Entries whose controller has been destroyed are pruned on every removal.
         controllersInVehicle.RemoveAll((PlayerControllerMessage x) => x.controller == null);
-        int num = controllersInVehicle.FindIndex((PlayerControllerMessage x) => x.controller == playerController);
-        if (num >= 0)
+        int controllerIndex = controllersInVehicle.FindIndex((PlayerControllerMessage x) => x.controller == playerController);
+        if (controllerIndex >= 0)
         {
-            controllersInVehicle.RemoveAt(num);
+            controllersInVehicle.RemoveAt(controllerIndex);
             return true;
         }
         return false;

@@ -40,11 +40,11 @@ public class VehicleUpdate : IHawkMessage
         {
             // Uses the first child of each wheel, which is expected to be the visual wheel whose
             // local position is sent.
-            Transform transform = axleInfos[i].leftWheel.transform.GetChild(0);
-            Transform transform2 = axleInfos[i].rightWheel.transform.GetChild(0);
-            int num = i * 2;
-            wheelPositions[num] = transform.localPosition;
-            wheelPositions[num + 1] = transform2.localPosition;
+            Transform leftVisualWheel = axleInfos[i].leftWheel.transform.GetChild(0);
+            Transform rightVisualWheel = axleInfos[i].rightWheel.transform.GetChild(0);
+            int wheelIndex = i * 2;
+            wheelPositions[wheelIndex] = leftVisualWheel.localPosition;
+            wheelPositions[wheelIndex + 1] = rightVisualWheel.localPosition;
         }
     }
 

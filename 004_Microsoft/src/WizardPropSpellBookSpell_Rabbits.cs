@@ -16,8 +16,8 @@ public class WizardPropSpellBookSpell_Rabbits : WizardPropSpellBookSpell
 		// expected.
 		for (int i = 0; i < amountOfRabbits; i++)
 		{
-			int num = UnityEngine.Random.Range(0, petPrefabs.Length);
-			AssetReference assetReference = petPrefabs[num];
+			int prefabIndex = UnityEngine.Random.Range(0, petPrefabs.Length);
+			AssetReference assetReference = petPrefabs[prefabIndex];
 			if (assetReference != null)
 			{
 				NetworkPrefab.SpawnNetworkPrefab(assetReference, delegate(HawkNetworkBehaviour x)
@@ -33,8 +33,8 @@ public class WizardPropSpellBookSpell_Rabbits : WizardPropSpellBookSpell
 						}
 						// Each spawned object lasts its own random 15 to 25 seconds before
 						// vanishing.
-						float num2 = UnityEngine.Random.Range(15f, 25f);
-						VanishComponent.VanishAndDestroy(x.gameObject, num2);
+						float vanishSeconds = UnityEngine.Random.Range(15f, 25f);
+						VanishComponent.VanishAndDestroy(x.gameObject, vanishSeconds);
 					}
 				}, transform.position, null, null, true, true, false, true);
 			}

@@ -23,8 +23,8 @@ internal class WizardPropSpellBookSpell_RainingPropsData
 		// throwing.
 		if (prefabs.Length != 0 && spawnPoint)
 		{
-			int num = UnityEngine.Random.Range(0, prefabs.Length);
-			AssetReference assetReference = prefabs[num];
+			int prefabIndex = UnityEngine.Random.Range(0, prefabs.Length);
+			AssetReference assetReference = prefabs[prefabIndex];
 			if (assetReference != null && assetReference.RuntimeKeyIsValid())
 			{
 				NetworkPrefab.SpawnNetworkPrefab(assetReference, delegate(HawkNetworkBehaviour x)
@@ -93,11 +93,11 @@ public class WizardPropSpellBookSpell_RainingProps : WizardPropSpellBookSpell
 			{
 				time = Time.time;
 				seconds = UnityEngine.Random.Range(spawnRateSecondsMin, spawnRateSecondsMax);
-				int num = UnityEngine.Random.Range(0, spawnbleProps.Length);
+				int propIndex = UnityEngine.Random.Range(0, spawnbleProps.Length);
 				// Range(0, 0) returns 0, so the length check must guard the index, not the draw.
 				if (spawnbleProps.Length != 0)
 				{
-					spawnbleProps[num]?.Spawn(lastForSeconds);
+					spawnbleProps[propIndex]?.Spawn(lastForSeconds);
 				}
 			}
 		}

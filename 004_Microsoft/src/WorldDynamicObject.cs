@@ -318,13 +318,13 @@ public class WorldDynamicObject : HawkNetworkSubBehaviour, IGrabInteract, IModGr
         }
         else
         {
-            bool flag = false;
+            bool bCancelled = false;
             foreach (OnPreDestory function in onPreDestory.GetInvocationList())
             {
-                flag |= !function(networkObject.GetNetworkBehaviour());
+                bCancelled |= !function(networkObject.GetNetworkBehaviour());
             }
 
-            if(!flag)
+            if(!bCancelled)
                 networkObject.Destroy();
         }
     }
