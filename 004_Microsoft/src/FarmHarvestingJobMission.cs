@@ -201,8 +201,8 @@ public class FarmHarvestingJobMission : FarmDisplacementJobMission
                         c.Grow(0f, 1f, 15f);
                     }
                 },  // call the onSpawned method
-                    new Vector3?(jobCrop.transform.position),
-                    new Quaternion?(jobCrop.transform.rotation),
+                    jobCrop.transform.position,
+                    jobCrop.transform.rotation,
                     null,
                     false,
                     true); // force a network update

@@ -123,7 +123,7 @@ public class PuzzleFallingFloor : StaticObject
 				this.networkObject.Destroy(0.5f);
 
 				return;
-			}, new Vector3?(transform.position), new Quaternion?(transform.rotation));
+			}, transform.position, transform.rotation);
 		}
 		else
 		{
