@@ -222,7 +222,7 @@ public class ArcadeLobbyInfoInstance : MonoBehaviour
         // OnHawkMessageRecieved. Offline, it applies the change directly.
         if (HawkNetworkManager.DefaultInstance.IsConnected())
         {
-            HawkNetworkManager.DefaultInstance.HawkSendMessageAll(HawkDeliveryMethod.Reliable, 111, lobbyData.SerializeNonAlloc());
+            HawkNetworkManager.DefaultInstance.HawkSendMessageAll(HawkDeliveryMethod.Reliable, ARCADE_LOBBY_INFO_UPDATE_ID, lobbyData.SerializeNonAlloc());
         }
         else
         {
@@ -370,7 +370,7 @@ public class ArcadeLobbyInfoInstance : MonoBehaviour
         {
             // A newly accepted player gets the current state only when a mode is active. In mode
             // None the player gets no state.
-            HawkNetworkManager.DefaultInstance.HawkSendMessage(HawkDeliveryMethod.Reliable, 111, lobbyData.SerializeNonAlloc(), connection);
+            HawkNetworkManager.DefaultInstance.HawkSendMessage(HawkDeliveryMethod.Reliable, ARCADE_LOBBY_INFO_UPDATE_ID, lobbyData.SerializeNonAlloc(), connection);
         }
     }
 
@@ -467,7 +467,7 @@ public class ArcadeLobbyInfoInstance : MonoBehaviour
         // A load error seen before stays set in every later report.
         downloadProgress.bError |= bError;
         PreviousRefCount = (downloadProgress.refCount = PreviousRefCount + 1);
-        HawkNetworkManager.DefaultInstance.HawkSendMessageServer(deliveryMethod, 112, downloadProgress.SerializeNonAlloc());
+        HawkNetworkManager.DefaultInstance.HawkSendMessageServer(deliveryMethod, ARCADE_LOBBY_MODDOWNLOAD_ID, downloadProgress.SerializeNonAlloc());
     }
 
     private void UpdateModChange()
@@ -590,11 +590,11 @@ public class ArcadeLobbyInfoInstance : MonoBehaviour
 
     private void OnHawkMessageRecieved(HawkConnection sender, int messageid, global::System.ArraySegment<byte> data)
     {
-        if (messageid == 111)
+        if (messageid == ARCADE_LOBBY_INFO_UPDATE_ID)
         {
             ClientRecievedLobbyInfo(sender, messageid, data);
         }
-        else if (messageid == 112)
+        else if (messageid == ARCADE_LOBBY_MODDOWNLOAD_ID)
         {
             ClientRecievedDownloadProgress(sender, messageid, data);
         }

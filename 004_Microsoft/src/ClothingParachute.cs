@@ -77,7 +77,7 @@ public class ClothingParachute : ClothingCustom
 			Vector3 horizontalVelocity = velocity;
 			horizontalVelocity.y = 0f;
 			// Trails show above about 17.3 units/s of horizontal speed, since 17.3² ≈ 300.
-			if (IsChuteOut() && horizontalVelocity.sqrMagnitude > 300f)
+			if (IsChuteOut() && horizontalVelocity.sqrMagnitude > TrailShowSpeedSqr)
 			{
 				bEmitTrails = true;
 			}
@@ -280,7 +280,7 @@ public class ClothingParachute : ClothingCustom
 				velocity = hipRigidbody.transform.TransformVector(velocity);
 			}
 			// Caps falling speed at 3 units/s down; upward speed is left unchanged.
-			velocity.y = Mathf.Clamp(velocity.y, -3f, velocity.y);
+			velocity.y = Mathf.Clamp(velocity.y, -MaxFall, velocity.y);
 			hipRigidbody.velocity = velocity;
 		}
 	}

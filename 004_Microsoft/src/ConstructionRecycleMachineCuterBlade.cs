@@ -251,7 +251,7 @@ public class ConstructionRecycleMachineCuterBlade : HawkNetworkSubBehaviour
 	{
 		// Sends at most every 1/30 s, and only from the mover: the driver's owner, or the server
 		// when no one drives.
-		if (Time.time - clientBladeLastSentTime > 0.033333335f && (!playerController || playerController.networkObject.IsOwner()) && (playerController || networkObject.IsServer()))
+		if (Time.time - clientBladeLastSentTime > BladeUpdateInterval && (!playerController || playerController.networkObject.IsOwner()) && (playerController || networkObject.IsServer()))
 		{
 			clientBladeLastSentTime = Time.time;
 			if (networkObject.IsServer())

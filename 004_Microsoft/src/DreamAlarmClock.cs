@@ -149,9 +149,9 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 			float amount;
 			// Radius stays full until the last 5 seconds, then shrinks linearly: 2.5 seconds left
 			// gives half the default radius. The same factor drives the FMOD "Amount" parameter.
-			if (secondsLeft <= 5f)
+			if (secondsLeft <= SecondsForRadiusToGetSmaller)
 			{
-				amount = secondsLeft / 5f;
+				amount = secondsLeft / SecondsForRadiusToGetSmaller;
 			}
 			else
 			{

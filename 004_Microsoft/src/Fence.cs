@@ -108,7 +108,7 @@ public class Fence : HawkNetworkBehaviour, IExplode, ModWobblyLife.IModExplode, 
 		{
 			// Impact threshold is speed times mass against 80; a 10 kg body at 8 m/s just breaks
 			// it.
-			if (collision.relativeVelocity.magnitude * collision.rigidbody.mass >= 80f)
+			if (collision.relativeVelocity.magnitude * collision.rigidbody.mass >= BreakForce)
 			{
 				PlayerVehicleMovement vehicleMovement = collision.gameObject.GetComponentElseParent<PlayerVehicleMovement>();
 				if (vehicleMovement && !bAllowVehicles)

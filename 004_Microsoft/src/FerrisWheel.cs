@@ -105,14 +105,14 @@ public class FerrisWheel : MonoBehaviour
 		if (staticObject.networkObject.IsServer())
 		{
 			// Auto-stop after 60 seconds of running, measured from the last SetRunning.
-			if (Time.time - time >= 60f)
+			if (Time.time - time >= RunningTime)
 			{
 				SetRunning(bRunning: false);
 			}
 			if (wheelRigidbody)
 			{
 				// 10 degrees per second around local x; a full turn takes 36 seconds.
-				currentWheelRotation.x += 10f * Time.fixedDeltaTime;
+				currentWheelRotation.x += RotationSpeed * Time.fixedDeltaTime;
 				wheelRigidbody.MoveRotation(Quaternion.Euler(currentWheelRotation));
 			}
 			if (kartsRigidbody != null && kartsRigidbody.Length != 0 && wheelRigidbody)

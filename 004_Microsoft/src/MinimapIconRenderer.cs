@@ -382,7 +382,7 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
             float playerScaleOffset = minimapIconData.playerScaleOffsets[localplayerid];
             // Example: iconScale 1.5 and a player offset of 2 give 1.5 * 30 * 2 = 90 world units
             // per side.
-            float iconSize = minimapIconData.iconScale * 30f * playerScaleOffset;
+            float iconSize = minimapIconData.iconScale * ICON_SIZE * playerScaleOffset;
             Vector4 clipPosition = matrixVP.MultiplyPoint(position);
             bool bOnScreen = false;
             // Icons with a scale above 1 skip the on-screen test, so their edges still show when
@@ -438,7 +438,7 @@ public class MinimapIconRenderer : UnitySingleton<MinimapIconRenderer>
             Color value = MinimapIconRenderer.DefaultTint;
             // The dimming applies only on the clamped minimap and only to icons inside the radius,
             // so clamped edge icons keep their full colour.
-            if (bUseClampingMinimap && bInsideMinimapRadius && !minimapIconData.bDisableHeightBand && Mathf.Abs(cameraPos.y - minimapIconData.position.y) >= 15f)
+            if (bUseClampingMinimap && bInsideMinimapRadius && !minimapIconData.bDisableHeightBand && Mathf.Abs(cameraPos.y - minimapIconData.position.y) >= HEIGHT_BANDS)
             {
                 value = MinimapIconRenderer.HeightTint;
             }

@@ -114,14 +114,13 @@ public class PlayerBumperBoatMovement : PlayerVehicleSeaMovement
             }
 
             Vector3 velocity = rigidbody.velocity;
-            // The literals match AcclerationSpeed and MaxSpeed. At 50 Hz, full input adds 60 ×
-            // 0.02 = 1.2 m/s per step.
-            velocity += transform.forward * input.acceleration * 60f * Time.fixedDeltaTime;
-            velocity += transform.right * input.horizontal * 60f * Time.fixedDeltaTime;
+            // At 50 Hz, full input adds 60 × 0.02 = 1.2 m/s per step.
+            velocity += transform.forward * input.acceleration * AcclerationSpeed * Time.fixedDeltaTime;
+            velocity += transform.right * input.horizontal * AcclerationSpeed * Time.fixedDeltaTime;
             // Horizontal speed is clamped to 10 m/s, then vertical speed is restored so buoyancy
             // and gravity are left alone.
             velocity.y = 0f;
-            velocity = Vector3.ClampMagnitude(velocity, 10f);
+            velocity = Vector3.ClampMagnitude(velocity, MaxSpeed);
             velocity.y = rigidbody.velocity.y;
             rigidbody.velocity = velocity;
         }

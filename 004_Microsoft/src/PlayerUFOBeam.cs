@@ -279,7 +279,7 @@ public class PlayerUFOBeam : MonoBehaviour
                 // Starts the recharge sound partway through so it lines up with the charge already
                 // regained: 3 seconds still owed starts it at 7 seconds (7000 ms). This is only
                 // read when a new instance is created.
-                float playTime = 10.0f - this.timeSinceBeamOn;
+                float playTime = BEAM_MAX_TIME - this.timeSinceBeamOn;
                 this.SetRechargeSound(true, playTime);
             }
         }

@@ -340,7 +340,7 @@ public class PlayerVehicleRoadDestructable : PlayerVehicleDestructable
     /// </summary>
     private IEnumerator OnFire()
     {
-        yield return new WaitForSeconds(6f);
+        yield return new WaitForSeconds(TimeTillExplodeWhenOnFire);
         PlayerVehicle playerVehicle = GetComponent<PlayerVehicle>();
         if (playerVehicle)
         {

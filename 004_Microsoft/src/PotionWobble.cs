@@ -81,10 +81,10 @@ public class PotionWobble : MonoBehaviour
 		potionX = potionXAdd * sinewave;
 		potionZ = potionZAdd * sinewave;
 		// Each frame adds at most ±0.03, and the total is capped at ±1.5 below.
-		potionXAdd += Mathf.Clamp((velocity.x + velocity.y * 0.2f + angularVelocity.z + angularVelocity.y) * 0.03f, -0.03f, 0.03f);
-		potionZAdd += Mathf.Clamp((velocity.z + velocity.y * 0.2f + angularVelocity.x + angularVelocity.y) * 0.03f, -0.03f, 0.03f);
-		potionXAdd = Mathf.Clamp(potionXAdd, -1.5f, 1.5f);
-		potionZAdd = Mathf.Clamp(potionZAdd, -1.5f, 1.5f);
+		potionXAdd += Mathf.Clamp((velocity.x + velocity.y * 0.2f + angularVelocity.z + angularVelocity.y) * 0.03f, -MaxWobble, MaxWobble);
+		potionZAdd += Mathf.Clamp((velocity.z + velocity.y * 0.2f + angularVelocity.x + angularVelocity.y) * 0.03f, -MaxWobble, MaxWobble);
+		potionXAdd = Mathf.Clamp(potionXAdd, -MaxWobbleVelocity, MaxWobbleVelocity);
+		potionZAdd = Mathf.Clamp(potionZAdd, -MaxWobbleVelocity, MaxWobbleVelocity);
 		// Velocities are taken after they have been used, so the slosh responds one frame late.
 		angularVelocity = GetAngularVelocity(previousRotation, transform.rotation);
 		velocity = (previousPosition - transform.position) / deltaTime;

@@ -138,7 +138,7 @@ public class Trampoline : HawkNetworkSubBehaviour, IPlayerCharacterNonKnockout, 
 		localVelocity.z = 0f;
 		Vector3 upVelocity = transform.up * localVelocity.magnitude;
 		relativeVelocity += upVelocity;
-		Vector3 bounce = upVelocity * 1.3f;
+		Vector3 bounce = upVelocity * TrampolineStrengthCo;
 		bounce = Vector3.ClampMagnitude(bounce, maxBounceMag);
 		if (bounce.magnitude < minBounceMag)
 		{
@@ -174,7 +174,7 @@ public class Trampoline : HawkNetworkSubBehaviour, IPlayerCharacterNonKnockout, 
 	/// </summary>
 	private void PlayBounceSound()
 	{
-		if (networkObject == null || Time.time - time < 0.5f || !networkObject.IsServer())
+		if (networkObject == null || Time.time - time < Sound_Interval || !networkObject.IsServer())
 		{
 			return;
 		}

@@ -440,7 +440,7 @@ public class UIPlayerBasedMapCanvas : UIPlayerBasedCanvas
                 {
                     // Hover radius scales with the icon size. For an icon scale of 1 the radius is
                     // 1 × 30 × 5 = 150 units.
-                    float factor = minimapIcon.GetIconScale() * 30.0f * 5.0f;
+                    float factor = minimapIcon.GetIconScale() * MinimapIconRenderer.ICON_SIZE * 5.0f;
                     if (distance <= factor)
                     {
                         // While the popup animates, open or close requests would be ignored, so

@@ -24,7 +24,7 @@ public class WobblyVideoPlayer : HawkNetworkBehaviour
 	private void Update()
 	{
 		// Checks run at most every 0.1 seconds, not every frame.
-		if (Time.time - time < 0.1f)
+		if (Time.time - time < UpdateInterval)
 		{
 			return;
 		}

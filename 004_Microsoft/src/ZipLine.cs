@@ -161,18 +161,18 @@ public class ZipLine : HawkNetworkSubBehaviour, IHandJointOverride
 		{
 			endPosition = Vector3.MoveTowards(endPosition, moverEndPosition, Time.fixedDeltaTime * zipSpeed);
 			float distanceToEnd = Vector3.Distance(endPosition, moverEndPosition);
-			if (distanceToEnd > 50f)
+			if (distanceToEnd > ZipLineSlowDownDistance)
 			{
-				zipSpeed += Time.fixedDeltaTime * (5f / (float)playersCount);
+				zipSpeed += Time.fixedDeltaTime * (ZipLineAccleration / playersCount);
 			}
 			else
 			{
 				// Within 50 units speed falls in line with distance, e.g. 25 units left gives at
 				// most 20, never rising and never under 5.
-				zipSpeed = Mathf.Clamp(distanceToEnd / 50f * 40f, 0f, zipSpeed);
-				zipSpeed = Mathf.Clamp(zipSpeed, 5f, zipSpeed);
+				zipSpeed = Mathf.Clamp(distanceToEnd / ZipLineSlowDownDistance * ZipLineSpeedMax, 0f, zipSpeed);
+				zipSpeed = Mathf.Clamp(zipSpeed, ZipLineSpeedMin, zipSpeed);
 			}
-			zipSpeed = Mathf.Clamp(zipSpeed, 0f, 40f);
+			zipSpeed = Mathf.Clamp(zipSpeed, 0f, ZipLineSpeedMax);
 			// Snaps into retracting within half a unit of the end, restarting from zero speed.
 			if (distanceToEnd <= 0.5f)
 			{
@@ -182,8 +182,8 @@ public class ZipLine : HawkNetworkSubBehaviour, IHandJointOverride
 		}
 		else
 		{
-			zipSpeed += Time.fixedDeltaTime * (5f / (float)playersCount);
-			zipSpeed = Mathf.Clamp(zipSpeed, 0f, 40f);
+			zipSpeed += Time.fixedDeltaTime * (ZipLineRetractAccleration / playersCount);
+			zipSpeed = Mathf.Clamp(zipSpeed, 0f, ZipLineRetractSpeedMax);
 			// Zero is the joint target at the start of the line.
 			endPosition = Vector3.MoveTowards(endPosition, Vector3.zero, Time.fixedDeltaTime * zipSpeed);
 			if (Vector3.Distance(endPosition, Vector3.zero) <= 0.5f)
