@@ -97,7 +97,7 @@ public class ClothingLightsAndSound : ClothingCustom
 
 	private void SetInputHintVisible(bool bVisible)
 	{
-		if (!(playerController == null) && playerController.IsLocal())
+		if (playerController != null && playerController.IsLocal())
 		{
 			PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
 			if (playerControllerInputHint != null)

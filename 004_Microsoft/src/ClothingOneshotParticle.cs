@@ -133,7 +133,7 @@ public class ClothingOneshotParticle : ClothingCustom
 
 	private void SetInputHintVisible(bool bVisible)
 	{
-		if (!(playerController == null) && playerController.IsLocal())
+		if (playerController != null && playerController.IsLocal())
 		{
 			PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
 			if (playerControllerInputHint != null)

@@ -264,7 +264,7 @@ public class ClothingParachute : ClothingCustom
 			return;
 		}
 		Rigidbody hipRigidbody = movement.GetHipRigidbody();
-		if (!(hipRigidbody == null))
+		if (hipRigidbody != null)
 		{
 			Vector3 velocity = hipRigidbody.velocity;
 			if (ragdollController && ragdollController.IsActiveRagdoll())
@@ -327,7 +327,7 @@ public class ClothingParachute : ClothingCustom
 
 	private void SetInputHintVisible_UseParachute(bool bVisible)
 	{
-		if (!(playerController == null) && playerController.IsLocal())
+		if (playerController != null && playerController.IsLocal())
 		{
 			PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
 			if (playerControllerInputHint != null)
@@ -353,7 +353,7 @@ public class ClothingParachute : ClothingCustom
 
 	private void SetInputHintVisible_Boost(bool bVisible)
 	{
-		if (!(playerController == null) && playerController.IsLocal())
+		if (playerController != null && playerController.IsLocal())
 		{
 			PlayerControllerInputHint playerControllerInputHint = playerController.GetPlayerControllerInputHint();
 			if (playerControllerInputHint != null)

@@ -91,7 +91,7 @@ public class ConstructionPiece : HawkNetworkBehaviour
 	{
 		// Unchanged values are skipped, so repeated resets send no RPCs and do not replay the
 		// completion callbacks.
-		if (currentHit != hit && !(networkObject == null) && networkObject.IsServer())
+		if (currentHit != hit && networkObject != null && networkObject.IsServer())
 		{
 			networkObject.SendRPC(RPC_CLIENT_SET_HIT, true, RPCRecievers.All, hit);
 			OnHitChanged(hit);
@@ -135,7 +135,7 @@ public class ConstructionPiece : HawkNetworkBehaviour
 
 	private void ServerOnHammerHit(Vector3 point)
 	{
-		if (!(networkObject == null) && networkObject.IsServer())
+		if (networkObject != null && networkObject.IsServer())
 		{
 			ServerSetHit((byte)(currentHit + 1));
 			OnHammerHit(point);
@@ -155,7 +155,7 @@ public class ConstructionPiece : HawkNetworkBehaviour
 	{
 		// Hits are counted only on the server, only up to the required count, and only while a hit
 		// particle is assigned.
-		if (!(networkObject == null) && networkObject.IsServer() && gameObject.activeInHierarchy && currentHit < hitsRequiredForComplete && !(hammerHitParticlePrefab == null))
+		if (networkObject != null && networkObject.IsServer() && gameObject.activeInHierarchy && currentHit < hitsRequiredForComplete && hammerHitParticlePrefab != null)
 		{
 			HandTool componentElseParent = collision.collider.gameObject.GetComponentElseParent<HandTool>();
 			// TryHit is called only after the tool type check and may consume the tool's hit. The
@@ -224,7 +224,7 @@ public class ConstructionPiece : HawkNetworkBehaviour
 
 	private void ServerSetHasResources(bool bHasResources)
 	{
-		if (this.bHasResources != bHasResources && !(networkObject == null) && networkObject.IsServer())
+		if (this.bHasResources != bHasResources && networkObject != null && networkObject.IsServer())
 		{
 			networkObject.SendRPC(RPC_CLIENT_SET_HAS_RESOURCES, true, RPCRecievers.All, bHasResources);
 			SetHasResources_Internal(bHasResources);

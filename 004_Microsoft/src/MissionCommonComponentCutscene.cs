@@ -198,7 +198,7 @@ public class MissionCommonComponentCutscene : HawkNetworkSubBehaviour
 
 	public void ServerTriggerCutscene()
 	{
-		if (!(networkObject == null) && networkObject.IsServer() && mode == MissionCommonComponentCutsceneMode.ScriptActivated)
+		if (networkObject != null && networkObject.IsServer() && mode == MissionCommonComponentCutsceneMode.ScriptActivated)
 		{
 			networkObject.SendRPC(RPC_CLIENT_SCRIPT_TRIGGER, RPCRecievers.All);
 		}

@@ -84,7 +84,7 @@ public class NetworkBehaviourTrigger : MonoBehaviour
         HawkNetworkBehaviour networkBehaviour = null;
         if (bAllowedDynamicObjects && networkBehaviour is null) networkBehaviour = other.GetComponentElseParent<DynamicObject>();
         if (bAllowedVehicles && networkBehaviour is null) networkBehaviour = other.GetComponentElseParent<PlayerVehicle>();
-        if (!(networkBehaviour is null))
+        if (networkBehaviour is not null)
         {
             if (behaviourDict.TryGetValue(networkBehaviour, out int count))
             {

@@ -155,7 +155,7 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 		for (int i = 0; i < pets.Count; i++)
 		{
 			Pet pet = pets[i];
-			if (!(pet is null))
+			if (pet is not null)
 			{
 				bActivePetInBed = pet == playerControllerPet.GetActivePet();
 				if (bActivePetInBed)
@@ -169,7 +169,7 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 			for (int j = 0; j < pets.Count; j++)
 			{
 				Pet pet = pets[j];
-				if (!(pet is null))
+				if (pet is not null)
 				{
 					PetRenderer petRenderer = pet.GetPetRenderer();
 					if (pet == playerControllerPet.GetActivePet())
@@ -190,14 +190,14 @@ public class PetBedActionInteract : HawkNetworkSubBehaviour, IActionEnterExitInt
 				return;
 			}
 			Pet pet = pets[0];
-			if (!(pet is null))
+			if (pet is not null)
 			{
 				pet.GetPetRenderer().SetVisible(bVisible: true);
 			}
 			for (int k = 1; k < pets.Count; k++)
 			{
 				pet = pets[k];
-				if (!(pet is null))
+				if (pet is not null)
 				{
 					pet.GetPetRenderer().SetVisible(bVisible: false);
 				}

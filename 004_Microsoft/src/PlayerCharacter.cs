@@ -250,7 +250,7 @@ public class PlayerCharacter : HawkNetworkBehaviour {
 	public void PlayEmote(string emoteKey) {
 		// Only the server or the owner may start an emote. The request goes to the server, which
 		// checks the sender and rebroadcasts it.
-		if (!(networkObject == null) && (networkObject.IsServer() || networkObject.IsOwner())) {
+		if (networkObject != null && (networkObject.IsServer() || networkObject.IsOwner())) {
 			networkObject.SendRPC(RPC_SERVER_EMOTE, RPCRecievers.Server | RPCRecievers.Others, emoteKey);
 		}
 	}

@@ -118,7 +118,7 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 
 	public void ClientUnlocked(PlayerController playerController)
 	{
-		if (!(playerController == null) && networkObject != null)
+		if (playerController != null && networkObject != null)
 		{
 			networkObject.SendRPC(RPC_SERVER_PRESENT_UNLOCKED, RPCRecievers.Server, playerController.networkObject.GetNetworkID());
 		}
@@ -126,7 +126,7 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 
 	public void ClientLocked(PlayerController playerController)
 	{
-		if (!(playerController == null) && networkObject != null)
+		if (playerController != null && networkObject != null)
 		{
 			networkObject.SendRPC(RPC_SERVER_PRESENT_LOCKED, RPCRecievers.Server, playerController.networkObject.GetNetworkID());
 		}
@@ -141,7 +141,7 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 	{
 		// The Contains check means a player is rewarded at most once until LockPresent removes
 		// them.
-		if (!(playerController == null) && networkObject != null && networkObject.IsServer() && !controllersUnlocked.Contains(playerController))
+		if (playerController != null && networkObject != null && networkObject.IsServer() && !controllersUnlocked.Contains(playerController))
 		{
 			controllersUnlocked.Add(playerController);
 			if (!bAlreadyUnlocked)
@@ -161,7 +161,7 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 
 	private void LockPresent_Internal(PlayerController playerController)
 	{
-		if (!(playerController == null) && networkObject != null && networkObject.IsServer())
+		if (playerController != null && networkObject != null && networkObject.IsServer())
 		{
 			controllersUnlocked.Remove(playerController);
 			networkObject.SendRPC(RPC_CLIENT_PRESENT_LOCKED, playerController.networkObject.GetOwner(), playerController.networkObject.GetNetworkID());
@@ -177,7 +177,7 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 		PlayerController[] arg = new PlayerController[1] { playerController };
 		foreach (RewardData rewardData in rewards)
 		{
-			if (!(rewardData == null))
+			if (rewardData != null)
 			{
 				rewardData.Reward(arg);
 			}
@@ -249,7 +249,7 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 		uint networkID = reader.ReadUInt32();
 		bool flag = reader.ReadBoolean();
 		PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(networkID);
-		if (!(playerControllerByNetworkID == null) && playerControllerByNetworkID.IsLocal() && info.sender.IsHost)
+		if (playerControllerByNetworkID != null && playerControllerByNetworkID.IsLocal() && info.sender.IsHost)
 		{
 			// bAlreadyUnlocked is true when restoring a saved unlock, so there is no particle,
 			// sound or reward, only the collected look.
@@ -303,7 +303,7 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 			uint networkID = reader.ReadUInt32();
 			PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(networkID);
 			// A client can only report unlocks for a controller it owns.
-			if (!(playerControllerByNetworkID == null) && playerControllerByNetworkID.networkObject.GetOwner() == info.sender)
+			if (playerControllerByNetworkID != null && playerControllerByNetworkID.networkObject.GetOwner() == info.sender)
 			{
 				// Passed as already unlocked, so client-reported state never grants rewards.
 				UnlockPresent_Internal(playerControllerByNetworkID, bAlreadyUnlocked: true);
@@ -317,7 +317,7 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 		{
 			uint networkID = reader.ReadUInt32();
 			PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(networkID);
-			if (!(playerControllerByNetworkID == null) && playerControllerByNetworkID.networkObject.GetOwner() == info.sender)
+			if (playerControllerByNetworkID != null && playerControllerByNetworkID.networkObject.GetOwner() == info.sender)
 			{
 				LockPresent_Internal(playerControllerByNetworkID);
 			}

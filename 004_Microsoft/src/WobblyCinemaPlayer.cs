@@ -118,7 +118,7 @@ public class WobblyCinemaPlayer : HawkNetworkBehaviour
 
 	public void ServerNextMovie()
 	{
-		if (!(networkObject == null) && networkObject.IsServer())
+		if (networkObject != null && networkObject.IsServer())
 		{
 			if (serverClipRunner_Coroutine != null)
 			{
