@@ -10,11 +10,11 @@ public class ChangeCenterOfMass : MonoBehaviour
 	{
 		if (centerOfMassTransform)
 		{
-			Rigidbody component = GetComponent<Rigidbody>();
-			if (component)
+			Rigidbody rigidbody = GetComponent<Rigidbody>();
+			if (rigidbody)
 			{
 				// This uses localPosition, so the marker must be a direct child of this body.
-				component.centerOfMass = centerOfMassTransform.localPosition;
+				rigidbody.centerOfMass = centerOfMassTransform.localPosition;
 			}
 		}
 		// Removes itself once applied.

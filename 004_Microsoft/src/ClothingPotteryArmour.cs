@@ -81,10 +81,10 @@ public class ClothingPotteryArmour : ClothingCustom
 				{
 					if (particleSystem)
 					{
-						ParticleSystemRenderer component = particleSystem.GetComponent<ParticleSystemRenderer>();
-						if (component)
+						ParticleSystemRenderer particleSystemRenderer = particleSystem.GetComponent<ParticleSystemRenderer>();
+						if (particleSystemRenderer)
 						{
-							((Renderer)component).SetPropertyBlock(propertyBlock);
+							((Renderer)particleSystemRenderer).SetPropertyBlock(propertyBlock);
 						}
 						ParticleSystem.MainModule main = particleSystem.main;
 						main.startColor = clothingPiece.GetPrimaryColor();

@@ -183,12 +183,12 @@ public class ConstructionPiece : HawkNetworkBehaviour
 		HawkNetworkBehaviour componentElseParent = other.GetComponentElseParent<HawkNetworkBehaviour>();
 		if (componentElseParent)
 		{
-			ConstructionResourceBag component = componentElseParent.GetComponent<ConstructionResourceBag>();
-			if (component && isResourcesAllowed.Invoke(this, componentElseParent))
+			ConstructionResourceBag constructionResourceBag = componentElseParent.GetComponent<ConstructionResourceBag>();
+			if (constructionResourceBag && isResourcesAllowed.Invoke(this, componentElseParent))
 			{
 				// The bag's mesh advances and the resources are marked placed.
 				// ServerSetHasResources is a no-op on clients.
-				component.ServerNextResourceMesh();
+				constructionResourceBag.ServerNextResourceMesh();
 				ServerSetHasResources(bHasResources: true);
 			}
 		}

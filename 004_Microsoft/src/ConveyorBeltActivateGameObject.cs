@@ -12,11 +12,11 @@ public class ConveyorBeltActivateGameObject : MonoBehaviour
 
 	private void Awake()
 	{
-		ConveyorBeltPlatform component = GetComponent<ConveyorBeltPlatform>();
+		ConveyorBeltPlatform conveyorBeltPlatform = GetComponent<ConveyorBeltPlatform>();
 		// The current state is applied before subscribing, so the objects are correct even if no
 		// change event ever comes.
-		OnConveyorBeltOnChanged(component.IsOn());
-		component.onConveyorBeltOnChanged += OnConveyorBeltOnChanged;
+		OnConveyorBeltOnChanged(conveyorBeltPlatform.IsOn());
+		conveyorBeltPlatform.onConveyorBeltOnChanged += OnConveyorBeltOnChanged;
 	}
 
 	private void OnConveyorBeltOnChanged(bool bOn)

@@ -96,10 +96,10 @@ public class FarmCrop : HawkNetworkBehaviour
 				// Spawned crop scales from 0 to 1 over half a second.
 				grow.Set(0f, 1f, 0.5f);
 			}
-			Rigidbody component = cropBehaviour.GetComponent<Rigidbody>();
-			if (component)
+			Rigidbody rigidbody = cropBehaviour.GetComponent<Rigidbody>();
+			if (rigidbody)
 			{
-				component.collisionDetectionMode = CollisionDetectionMode.Continuous;
+				rigidbody.collisionDetectionMode = CollisionDetectionMode.Continuous;
 			}
 		}
 		onCropHarvested?.Invoke(this, cropBehaviour);

@@ -21,12 +21,12 @@ public class MineAmbience : MonoBehaviour
 
 	private void Awake()
 	{
-		HawkNetworkBehaviour component = base.GetComponent<HawkNetworkBehaviour>();
-		if (component)
+		HawkNetworkBehaviour hawkNetworkBehaviour = base.GetComponent<HawkNetworkBehaviour>();
+		if (hawkNetworkBehaviour)
 		{
 			// Hooks into the sibling network behaviour because this is a plain MonoBehaviour.
-			component.networkStart.AddCallback(NetworkStart);
-			component.registerRPCs.AddCallback(RegisterRPCs);
+			hawkNetworkBehaviour.networkStart.AddCallback(NetworkStart);
+			hawkNetworkBehaviour.registerRPCs.AddCallback(RegisterRPCs);
 		}
 		this.soundEmitter = base.GetComponent<WobblySoundEmitter>();
 		if (this.soundEmitter)

@@ -352,8 +352,8 @@ public class Pet : HawkNetworkBehaviour
 	/// </summary>
 	public bool IsUnlocked(PlayerController playerController)
 	{
-		PetLocked component = GetComponent<PetLocked>();
-		if (component && component.GetLockedHintSprite() && playerController)
+		PetLocked petLocked = GetComponent<PetLocked>();
+		if (petLocked && petLocked.GetLockedHintSprite() && playerController)
 		{
 			PlayerControllerPet playerControllerPet = playerController.GetPlayerControllerPet();
 			if (playerControllerPet)

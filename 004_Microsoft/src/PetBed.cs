@@ -18,10 +18,10 @@ public class PetBed : HawkNetworkBehaviour
 	protected override void Awake()
 	{
 		base.Awake();
-		BuyableHouseLock component = GetComponent<BuyableHouseLock>();
-		if (component)
+		BuyableHouseLock buyableHouseLock = GetComponent<BuyableHouseLock>();
+		if (buyableHouseLock)
 		{
-			component.onLocked += OnHouseLocked;
+			buyableHouseLock.onLocked += OnHouseLocked;
 		}
 	}
 
@@ -68,10 +68,10 @@ public class PetBed : HawkNetworkBehaviour
 	/// </summary>
 	private void OnHouseLocked()
 	{
-		PetBedActionInteract component = GetComponent<PetBedActionInteract>();
-		if (component)
+		PetBedActionInteract petBedActionInteract = GetComponent<PetBedActionInteract>();
+		if (petBedActionInteract)
 		{
-			component.EvaculateAllPets();
+			petBedActionInteract.EvaculateAllPets();
 		}
 	}
 }

@@ -41,10 +41,10 @@ public class PlayerVehicleRoadDoubleBody : HawkNetworkSubBehaviour
     public override void NetworkStart(HawkNetworkObject networkObject)
     {
         base.NetworkStart(networkObject);
-        PlayerVehicle component = GetComponent<PlayerVehicle>();
+        PlayerVehicle playerVehicle = GetComponent<PlayerVehicle>();
         // Applies the current state immediately, since the event only reports later changes.
-        OnVehicleEnabledChanged(component.IsVehicleEnabled());
-        component.onVehicleEnabledChanged += OnVehicleEnabledChanged;
+        OnVehicleEnabledChanged(playerVehicle.IsVehicleEnabled());
+        playerVehicle.onVehicleEnabledChanged += OnVehicleEnabledChanged;
     }
 
     private void OnDestroy()

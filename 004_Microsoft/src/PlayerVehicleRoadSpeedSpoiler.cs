@@ -21,9 +21,9 @@ public class PlayerVehicleRoadSpeedSpoiler : HawkNetworkSubBehaviour
 	public override void NetworkStart(HawkNetworkObject networkObject)
 	{
 		base.NetworkStart(networkObject);
-		PlayerVehicle component = base.GetComponent<PlayerVehicle>();
-		this.OnVehicleEnabledChanged(component.IsVehicleEnabled());
-		component.onVehicleEnabledChanged += OnVehicleEnabledChanged;
+		PlayerVehicle playerVehicle = base.GetComponent<PlayerVehicle>();
+		this.OnVehicleEnabledChanged(playerVehicle.IsVehicleEnabled());
+		playerVehicle.onVehicleEnabledChanged += OnVehicleEnabledChanged;
 	}
 
 	/// <summary>

@@ -96,10 +96,10 @@ public class PortableHosePipeFiller : HawkNetworkBehaviour
 			hosePipe.ServerSetInteractable(b: false);
 			hosePipe.ServerStopDeploymentProcess();
 			networkObject.SendRPC(RPC_CLIENT_ON_DOCKED, RPCRecievers.All);
-			DynamicObject component = hosePipe.GetComponent<DynamicObject>();
-			if (component)
+			DynamicObject dynamicObject = hosePipe.GetComponent<DynamicObject>();
+			if (dynamicObject)
 			{
-				component.ForceUngrabAll();
+				dynamicObject.ForceUngrabAll();
 			}
 			GrabStat orAddComponent = hosePipe.gameObject.GetOrAddComponent<GrabStat>();
 			if (orAddComponent)

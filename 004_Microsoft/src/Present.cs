@@ -186,10 +186,10 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 
 	private void OnTriggerEnter(Collider other)
 	{
-		PlayerBody component = other.GetComponent<PlayerBody>();
-		if (component)
+		PlayerBody playerBody = other.GetComponent<PlayerBody>();
+		if (playerBody)
 		{
-			PlayerCharacter playerCharacter = component.GetPlayerCharacter();
+			PlayerCharacter playerCharacter = playerBody.GetPlayerCharacter();
 			if (playerCharacter)
 			{
 				PlayerController playerController = playerCharacter.GetPlayerController();

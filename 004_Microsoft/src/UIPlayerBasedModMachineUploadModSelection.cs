@@ -23,9 +23,9 @@ public class UIPlayerBasedModMachineUploadModSelection : UIElement
 	protected override void Awake()
 	{
 		base.Awake();
-		UIButtonSelection component = GetComponent<UIButtonSelection>();
-		component.onLeftButtonClicked += OnLeftButtonClicked;
-		component.onRightButtonClicked += OnRightButtonClicked;
+		UIButtonSelection uIButtonSelection = GetComponent<UIButtonSelection>();
+		uIButtonSelection.onLeftButtonClicked += OnLeftButtonClicked;
+		uIButtonSelection.onRightButtonClicked += OnRightButtonClicked;
 	}
 
 	public void Set(string title, int currentIndex, string[] selection, Action<int> onChanged)

@@ -67,10 +67,10 @@ public class UIPlayerBasedOfficalModeArcadeMachineMapSelect : UIPlayerBasedEleme
 		}
 		// Explicit navigation is wired only when the content uses a GridLayoutGroup, and
 		// constraintCount is taken as the column count.
-		GridLayoutGroup component = content.GetComponent<GridLayoutGroup>();
-		if (component)
+		GridLayoutGroup gridLayoutGroup = content.GetComponent<GridLayoutGroup>();
+		if (gridLayoutGroup)
 		{
-			int constraintCount = component.constraintCount;
+			int constraintCount = gridLayoutGroup.constraintCount;
 			for (int j = 0; j < selectOptions.Count; j++)
 			{
 				// Column within the row; with 3 columns, index 4 is column 1.
