@@ -31,7 +31,7 @@ public class BallPit : HawkNetworkBehaviour
 	private void OnPlayerEnter(PlayerCharacter playerCharacter)
 	{
 		// Dictionary.Add throws if the same player enters again without an exit first.
-		this.playingCoroutines.Add(playerCharacter, base.StartCoroutine(this.BallPitPlayer(playerCharacter)));
+		this.playingCoroutines.Add(playerCharacter, StartCoroutine(this.BallPitPlayer(playerCharacter)));
 	}
 
 	private void OnPlayerExit(PlayerCharacter playerCharacter)
@@ -41,7 +41,7 @@ public class BallPit : HawkNetworkBehaviour
 		{
 			return;
 		}
-		base.StopCoroutine(coroutine);
+		StopCoroutine(coroutine);
 		this.playingCoroutines.Remove(playerCharacter);
 	}
 

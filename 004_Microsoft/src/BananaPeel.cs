@@ -103,7 +103,7 @@ public class BananaPeel : HawkNetworkBehaviour
 		{
 			return;
 		}
-		this.shrinkCoroutine = base.StartCoroutine(this.Shrink(reader.ReadSingle()));
+		this.shrinkCoroutine = StartCoroutine(this.Shrink(reader.ReadSingle()));
 	}
 
 	private void ClientTrigger(HawkNetReader reader, HawkRPCInfo info)

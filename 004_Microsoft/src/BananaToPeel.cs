@@ -94,7 +94,7 @@ public class BananaToPeel : HawkNetworkSubBehaviour
 		uint networkID = reader.ReadUInt32();
 		// The peel may not exist on this client yet, so the banana stays visible until it appears,
 		// then plays the sound and hides.
-		base.StartCoroutine(NetworkCoroutine.WaitUntillNetworkObjectAvaliable(networkID, delegate(HawkNetworkBehaviour x)
+		StartCoroutine(NetworkCoroutine.WaitUntillNetworkObjectAvaliable(networkID, delegate(HawkNetworkBehaviour x)
 		{
 			if (x && !string.IsNullOrEmpty(this.splitSound))
 			{

@@ -99,7 +99,7 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 	protected override void NetworkStart(HawkNetworkObject networkObject)
 	{
 		base.NetworkStart(networkObject);
-		this.timer = base.GetComponent<JobMissionTimer>();
+		this.timer = GetComponent<JobMissionTimer>();
 		if (Guid.TryParse(this.resourceBagPlacementGuidStr, out this.resourceBagPlacementGuid))
 		{
 			GUIDComponent firstGUIDComponent = UnitySingleton<GUIDComponentManager>.Instance.GetFirstGUIDComponent(this.resourceBagPlacementGuid);
@@ -151,7 +151,7 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 		if (this.roofCompleteCutscene == null)
 		{
 			UnitySingleton<MusicManager>.Instance.SetJobState(this, MusicManager.MusicJobState.Success, false);
-			this.roofCompleteCutscene = base.StartCoroutine(this.RoofCompleteCutscene());
+			this.roofCompleteCutscene = StartCoroutine(this.RoofCompleteCutscene());
 		}
 		// Only the server stops the timer.
 		if (this.networkObject != null && this.networkObject.IsServer() && this.timer)
@@ -218,8 +218,8 @@ public class ConstructionBuildingJobMission : ConstructionBaseJobMission
 		if (this.house)
 		{
 			this.ServerSetupHouse();
-			base.StartCoroutine(this.ServerSpawnResources());
-			base.StartCoroutine(this.ServerSpawnHammers());
+			StartCoroutine(this.ServerSpawnResources());
+			StartCoroutine(this.ServerSpawnHammers());
 			return;
 		}
 		this.ServerJobFailed("No house");

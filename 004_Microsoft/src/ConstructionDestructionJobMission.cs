@@ -42,7 +42,7 @@ public class ConstructionDestructionJobMission : ConstructionBaseJobMission
 		if (this.house)
 		{
 			this.SetupHouse();
-			base.StartCoroutine(this.SpawnTools());
+			StartCoroutine(this.SpawnTools());
 		}
 		else
 		{

@@ -11,7 +11,7 @@ public class FishingRodAnimation : MonoBehaviour
         // parent.
         if (!fishingRod)
         {
-            fishingRod = base.GetComponentInParent<FishingRod>();
+            fishingRod = GetComponentInParent<FishingRod>();
         }
 
         fishingRod.AnimationEvent_Casting();

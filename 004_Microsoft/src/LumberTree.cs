@@ -147,7 +147,7 @@ public class LumberTree : HawkNetworkBehaviour
 			uint networkid = reader.ReadUInt32();
 			// The client waits until the spawned trunk exists so the static tree is not hidden
 			// before its replacement appears.
-			base.StartCoroutine(this.WaitForCutdownObject(networkid));
+			StartCoroutine(this.WaitForCutdownObject(networkid));
 		}
 	}
 

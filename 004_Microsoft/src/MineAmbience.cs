@@ -21,14 +21,14 @@ public class MineAmbience : MonoBehaviour
 
 	private void Awake()
 	{
-		HawkNetworkBehaviour hawkNetworkBehaviour = base.GetComponent<HawkNetworkBehaviour>();
+		HawkNetworkBehaviour hawkNetworkBehaviour = GetComponent<HawkNetworkBehaviour>();
 		if (hawkNetworkBehaviour)
 		{
 			// Hooks into the sibling network behaviour because this is a plain MonoBehaviour.
 			hawkNetworkBehaviour.networkStart.AddCallback(NetworkStart);
 			hawkNetworkBehaviour.registerRPCs.AddCallback(RegisterRPCs);
 		}
-		this.soundEmitter = base.GetComponent<WobblySoundEmitter>();
+		this.soundEmitter = GetComponent<WobblySoundEmitter>();
 		if (this.soundEmitter)
 		{
 			this.soundEmitter.onFirstCameraEntered += OnFirstCameraEntered;

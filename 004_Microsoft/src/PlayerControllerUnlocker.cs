@@ -58,7 +58,7 @@ public class PlayerControllerUnlocker : MonoBehaviour
 
     private void Awake()
     {
-        this.playerController = base.GetComponent<PlayerController>();
+        this.playerController = GetComponent<PlayerController>();
         this.playerController.networkStart.AddCallback(this.NetworkStart);
         this.playerController.registerRPCs.AddCallback(this.RegisterCustomRPCs);
         this.playerController.onPlayerBasedUIAssigned += this.OnPlayerBasedUIAssigned;

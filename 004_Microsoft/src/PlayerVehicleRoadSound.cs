@@ -310,7 +310,7 @@ public class PlayerVehicleRoadSound : PlayerVehicleSound
 		this.LoadParameters();
 		if (!this.occlusionComponent)
 		{
-			this.occlusionComponent = base.GetComponent<OcclusionComponent>();
+			this.occlusionComponent = GetComponent<OcclusionComponent>();
 		}
 		if (this.occlusionComponent)
 		{

@@ -21,7 +21,7 @@ public class PlayerVehicleRoadSpeedSpoiler : HawkNetworkSubBehaviour
 	public override void NetworkStart(HawkNetworkObject networkObject)
 	{
 		base.NetworkStart(networkObject);
-		PlayerVehicle playerVehicle = base.GetComponent<PlayerVehicle>();
+		PlayerVehicle playerVehicle = GetComponent<PlayerVehicle>();
 		this.OnVehicleEnabledChanged(playerVehicle.IsVehicleEnabled());
 		playerVehicle.onVehicleEnabledChanged += OnVehicleEnabledChanged;
 	}
@@ -49,7 +49,7 @@ public class PlayerVehicleRoadSpeedSpoiler : HawkNetworkSubBehaviour
 	{
 		if (!this.movement)
 		{
-			this.movement = base.GetComponent<PlayerVehicleRoadMovement>();
+			this.movement = GetComponent<PlayerVehicleRoadMovement>();
 		}
 		for (;;)
 		{

@@ -43,18 +43,18 @@ public class PlayerVehicleRoadToxicWaste : HawkNetworkSubBehaviour
 	public override void NetworkStart(HawkNetworkObject networkObject)
 	{
 		base.NetworkStart(networkObject);
-		this.playerVehicleRoad = base.GetComponent<PlayerVehicleRoad>();
+		this.playerVehicleRoad = GetComponent<PlayerVehicleRoad>();
 		this.playerVehicleRoad.onEngineOn.AddCallback(this.OnEngineOn);
 		this.playerVehicleRoad.onEngineOff.AddCallback(this.OnEngineOff);
 		this.playerVehicleRoad.onHornStateChanged.AddCallback(this.OnHornChanged);
-		this.roadMovement = base.GetComponent<PlayerVehicleRoadMovement>();
+		this.roadMovement = GetComponent<PlayerVehicleRoadMovement>();
 		if (this.playerVehicleRoad.IsEngineOn())
 		{
 			this.OnEngineOn();
 		}
 		if (this.rocketTransform)
 		{
-			base.GetComponent<PlayerVehicleRoadMovement>().onAccelerate += this.OnAccelerate;
+			GetComponent<PlayerVehicleRoadMovement>().onAccelerate += this.OnAccelerate;
 		}
 	}
 

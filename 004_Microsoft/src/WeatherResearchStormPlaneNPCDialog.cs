@@ -28,7 +28,7 @@ public class WeatherResearchStormPlaneNPCDialog : HawkNetworkSubBehaviour
     public override void NetworkStart(HawkNetworkObject networkObject)
     {
         base.NetworkStart(networkObject);
-        this.npcDialog = base.GetComponentInParent<PlayerNPCDialog>();
+        this.npcDialog = GetComponentInParent<PlayerNPCDialog>();
     }
 
     private void BakeNPCDialog()
