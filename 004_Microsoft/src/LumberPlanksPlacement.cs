@@ -53,8 +53,8 @@ public class LumberPlanksPlacement : HawkNetworkBehaviour
 			{
 				// Example: j = 3 gives mask bit 0b1000, so plank 3 is shown only if that bit is
 				// set.
-				ulong num = (ulong)(1L << j);
-				this.plankGameObjects[j].SetActive((this.visibleMask & num) != 0L);
+				ulong plankBit = (ulong)(1L << j);
+				this.plankGameObjects[j].SetActive((this.visibleMask & plankBit) != 0L);
 			}
 		}
 		// An empty mask plays no sound, so a reset stays silent, but any other update plays the

@@ -79,8 +79,8 @@ public class MissionCommonComponentChangeLocalPlayerClothes : MissionCommonCompo
 			{
 				// Each player rolls separately, so two players can end up in different outfits or
 				// the same one.
-				int num = Random.Range(0, potentialOutfits.Length);
-				potentialOutfits[num].Apply(playerController);
+				int outfitIndex = Random.Range(0, potentialOutfits.Length);
+				potentialOutfits[outfitIndex].Apply(playerController);
 			}
 		}
 	}

@@ -34,7 +34,7 @@ public class MissionCommonComponentCounter : MonoBehaviour
 	{
 		// The comparison is taken before the stored value is updated, so it holds the real
 		// difference from the last value seen.
-		bool flag = this.variableValue != variableValue;
+		bool bChanged = this.variableValue != variableValue;
 		// The first callback only seeds the stored value and never shows a prompt, so the value
 		// already present on enable never pops a counter.
 		if (!bVariableSetOnce)
@@ -43,7 +43,7 @@ public class MissionCommonComponentCounter : MonoBehaviour
 			return;
 		}
 		this.variableValue = variableValue;
-		if (!flag)
+		if (!bChanged)
 		{
 			return;
 		}

@@ -59,16 +59,16 @@ public class MissionCommonDynamicObjectData
 		{
 			Cache.Clear();
 			networkBehaviour.GetComponentsInChildren(Cache);
-			bool flag = false;
+			bool bFound = false;
 			foreach (GUIDComponent item in Cache)
 			{
 				if (item && item.GetGUIDString() == requiredGUIDStr)
 				{
-					flag = true;
+					bFound = true;
 					break;
 				}
 			}
-			if (!flag)
+			if (!bFound)
 			{
 				return false;
 			}

@@ -86,10 +86,10 @@ public class PlayerUFOSound : PlayerVehicleSound
             yield return fixedUpdate;
 
             Vector3 position = transform.position;
-            float num = (position - previousPosition).magnitude;
+            float distanceMoved = (position - previousPosition).magnitude;
             previousPosition = position;
 
-            SetVehicleSpeed(num * 100f);
+            SetVehicleSpeed(distanceMoved * 100f);
         }
     }
 

@@ -247,13 +247,13 @@ public class Present : HawkNetworkBehaviour, IPresentCount
 	private void ClientPresentUnlocked(HawkNetReader reader, HawkRPCInfo info)
 	{
 		uint networkID = reader.ReadUInt32();
-		bool flag = reader.ReadBoolean();
+		bool bAlreadyUnlocked = reader.ReadBoolean();
 		PlayerController playerControllerByNetworkID = UnitySingleton<GameInstance>.Instance.GetPlayerControllerByNetworkID(networkID);
 		if (playerControllerByNetworkID != null && playerControllerByNetworkID.IsLocal() && info.sender.IsHost)
 		{
 			// bAlreadyUnlocked is true when restoring a saved unlock, so there is no particle,
 			// sound or reward, only the collected look.
-			if (!flag)
+			if (!bAlreadyUnlocked)
 			{
 				PlayerControllerUnlocker playerControllerUnlocker = playerControllerByNetworkID.GetPlayerControllerUnlocker();
 				if (playerControllerUnlocker)

@@ -108,7 +108,7 @@ public class UIMainMenuChinaQR : MonoBehaviour
 
 	private void SelectedLocaleChanged(Locale locale)
 	{
-		bool flag = false;
+		bool bChinaLocale = false;
 		// On console platforms the images are always hidden, whatever the locale.
 		if (!Application.isConsolePlatform)
 		{
@@ -116,12 +116,12 @@ public class UIMainMenuChinaQR : MonoBehaviour
 			{
 				if (chinaLocales[i] == locale)
 				{
-					flag = true;
+					bChinaLocale = true;
 					break;
 				}
 			}
 		}
-		if (flag)
+		if (bChinaLocale)
 		{
 			for (int j = 0; j < dataImages.Length; j++)
 			{

@@ -43,16 +43,16 @@ public class WizardMagicArtifactSpawner : HawkNetworkBehaviour, IWizardPropSmash
 		}
 		// Potions are matched by the addressable GUID they were spawned from.
 		string assetIdRaw = potion.networkObject.GetNetworkBehaviour().GetAssetIdRaw();
-		bool flag = false;
+		bool bTriggers = false;
 		foreach (AssetReference assetReference in potionPrefabsToTrigger)
 		{
 			if (assetReference.AssetGUID == assetIdRaw)
 			{
-				flag = true;
+				bTriggers = true;
 				break;
 			}
 		}
-		if (flag)
+		if (bTriggers)
 		{
 			// Sent to the server as well, so the host also plays the clip and isPlaying becomes
 			// true before the wait.

@@ -78,10 +78,10 @@ public class WizardTentManager : HawkNetworkBehaviour
 		{
 			// Swaps with any index, not only later ones, so some orders come up more often than
 			// others.
-			int num = Random.Range(0, wizardTentDatas.Length);
+			int swapIndex = Random.Range(0, wizardTentDatas.Length);
 			WizardTentData wizardTentData = wizardTentDatas[i];
-			wizardTentDatas[i] = wizardTentDatas[num];
-			wizardTentDatas[num] = wizardTentData;
+			wizardTentDatas[i] = wizardTentDatas[swapIndex];
+			wizardTentDatas[swapIndex] = wizardTentData;
 		}
 	}
 

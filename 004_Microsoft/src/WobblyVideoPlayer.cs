@@ -44,9 +44,9 @@ public class WobblyVideoPlayer : HawkNetworkBehaviour
 			videoPlayer.enabled = true;
 			// The timestep is in milliseconds; wrapped by the clip length, e.g. 125000 ms on a 60
 			// s clip seeks to 5 s.
-			float f = (float)HawkNetworkManager.DefaultInstance.GetTimestep() / 1000f;
-			float num = (float)videoPlayer.length;
-			videoPlayer.time = f % num;
+			float elapsedSeconds = (float)HawkNetworkManager.DefaultInstance.GetTimestep() / 1000f;
+			float clipLength = (float)videoPlayer.length;
+			videoPlayer.time = elapsedSeconds % clipLength;
 		}
 		else
 		{
