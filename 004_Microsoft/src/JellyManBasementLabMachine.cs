@@ -79,20 +79,20 @@ public class JellyManBasementLabMachine : HawkNetworkBehaviour
 		if ((object)base.networkObject != null && base.networkObject.IsServer() && dyeCenterTransform)
 		{
 			// The int.MaxValue mask covers layers 0–30. Collide includes trigger colliders.
-			Collider[] array = Physics.OverlapSphere(dyeCenterTransform.position, dyeRadius, int.MaxValue, QueryTriggerInteraction.Collide);
+			Collider[] colliders = Physics.OverlapSphere(dyeCenterTransform.position, dyeRadius, int.MaxValue, QueryTriggerInteraction.Collide);
 			// A character has several colliders, so the set makes sure each one is dyed once.
-			HashSet<CharacterCustomize> hashSet = new HashSet<CharacterCustomize>();
-			for (int i = 0; i < array.Length; i++)
+			HashSet<CharacterCustomize> dyedCharacters = new HashSet<CharacterCustomize>();
+			for (int i = 0; i < colliders.Length; i++)
 			{
-				CharacterCustomize componentElseParent = array[i].GetComponentElseParent<CharacterCustomize>();
-				if (componentElseParent)
+				CharacterCustomize characterCustomize = colliders[i].GetComponentElseParent<CharacterCustomize>();
+				if (characterCustomize)
 				{
-					hashSet.Add(componentElseParent);
+					dyedCharacters.Add(characterCustomize);
 				}
 			}
-			foreach (CharacterCustomize item in hashSet)
+			foreach (CharacterCustomize characterCustomize in dyedCharacters)
 			{
-				item.SetCharacterColor(playerDyeColor, bSmoothTransition: true, dyeTimeSeconds);
+				characterCustomize.SetCharacterColor(playerDyeColor, bSmoothTransition: true, dyeTimeSeconds);
 			}
 		}
 	}

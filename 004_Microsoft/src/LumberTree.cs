@@ -106,14 +106,14 @@ public class LumberTree : HawkNetworkBehaviour
 		{
 			if (networkBehaviour)
 			{
-				Rigidbody component = networkBehaviour.GetComponent<Rigidbody>();
-				if (component)
+				Rigidbody rigidbody = networkBehaviour.GetComponent<Rigidbody>();
+				if (rigidbody)
 				{
-					component.WakeUp();
-					Vector3 vector = (lastPoint - component.position).normalized;
+					rigidbody.WakeUp();
+					Vector3 pushDirection = (lastPoint - rigidbody.position).normalized;
 					// Pushes away from the last hit point, applied 4 units up so the trunk tips
 					// over instead of sliding.
-					component.AddForceAtPosition(-vector * 100f, component.position + vector + Vector3.up * 4f, ForceMode.Impulse);
+					rigidbody.AddForceAtPosition(-pushDirection * 100f, rigidbody.position + pushDirection + Vector3.up * 4f, ForceMode.Impulse);
 				}
 				// Buffered so late joiners also hide the static tree; the chop sound is not
 				// buffered because it is a one-off event.

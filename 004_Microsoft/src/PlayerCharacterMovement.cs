@@ -438,9 +438,9 @@ public class PlayerCharacterMovement : MonoBehaviour, IWaterInteract, IExplode, 
 		float time = Time.fixedTime;
 		if (fakeDeathBody == null)
 		{
-			GameObject obj = new GameObject("FakeDeathBody");
-			obj.transform.position = hipRigidbody.position;
-			fakeDeathBody = obj.gameObject.AddComponent<Rigidbody>();
+			GameObject fakeDeathObject = new GameObject("FakeDeathBody");
+			fakeDeathObject.transform.position = hipRigidbody.position;
+			fakeDeathBody = fakeDeathObject.AddComponent<Rigidbody>();
 			// A kinematic body joined by an unbreakable FixedJoint drags the hip. It is reused
 			// across drownings and destroyed in OnDestroy.
 			fakeDeathBody.isKinematic = true;

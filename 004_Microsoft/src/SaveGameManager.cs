@@ -23,9 +23,9 @@ public abstract class SaveGameManager : MonoBehaviour {
         get {
             if (!_Instance && !bApplicationQuitting)
             {
-                GameObject obj = new GameObject(ManagerType.Name);
-                DontDestroyOnLoad(obj);
-                _Instance = obj.AddComponent(ManagerType) as SaveGameManager;
+                GameObject managerObject = new GameObject(ManagerType.Name);
+                DontDestroyOnLoad(managerObject);
+                _Instance = managerObject.AddComponent(ManagerType) as SaveGameManager;
             }
             return _Instance;
         }

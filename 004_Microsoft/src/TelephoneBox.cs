@@ -97,8 +97,7 @@ public class TelephoneBox : StaticObject
     {
         if (rotatingProp)
         {
-            Quaternion quaternion = Quaternion.AngleAxis(Time.deltaTime * PropRotationSpeed, this.rotationAxis);
-            rotatingProp.rotation *= quaternion;
+            rotatingProp.rotation *= Quaternion.AngleAxis(Time.deltaTime * PropRotationSpeed, this.rotationAxis);
         }
     }
 
