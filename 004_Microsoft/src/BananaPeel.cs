@@ -24,13 +24,13 @@ public class BananaPeel : HawkNetworkBehaviour
 		{
 			return;
 		}
-		PlayerCharacter componentElseParent = other.GetComponentElseParent<PlayerCharacter>();
-		if (!componentElseParent)
+		PlayerCharacter playerCharacter = other.GetComponentElseParent<PlayerCharacter>();
+		if (!playerCharacter)
 		{
 			return;
 		}
 		this.bTriggered = true;
-		PlayerCharacterMovement playerCharacterMovement = componentElseParent.GetPlayerCharacterMovement();
+		PlayerCharacterMovement playerCharacterMovement = playerCharacter.GetPlayerCharacterMovement();
 		if (!playerCharacterMovement)
 		{
 			return;
@@ -49,7 +49,7 @@ public class BananaPeel : HawkNetworkBehaviour
 		{
 			playerBody.SetRagdollVelocity(velocity * 1.5f);
 		}
-		RagdollController ragdollController = componentElseParent.GetRagdollController();
+		RagdollController ragdollController = playerCharacter.GetRagdollController();
 		if (ragdollController)
 		{
 			ragdollController.Ragdoll();

@@ -40,8 +40,8 @@ public class CarryRigidbodies : MonoBehaviour
 		{
 			return;
 		}
-		CarryRigidbodiesSensor[] componentsInChildren = GetComponentsInChildren<CarryRigidbodiesSensor>();
-		foreach (CarryRigidbodiesSensor carryRigidbodiesSensor in componentsInChildren)
+		CarryRigidbodiesSensor[] carryRigidbodiesSensors = GetComponentsInChildren<CarryRigidbodiesSensor>();
+		foreach (CarryRigidbodiesSensor carryRigidbodiesSensor in carryRigidbodiesSensors)
 		{
 			carryRigidbodiesSensor.SetMaster(this);
 		}
@@ -95,8 +95,8 @@ public class CarryRigidbodies : MonoBehaviour
 			}
 			// Every rigidbody under a carried key moves, so a body built from several rigidbodies
 			// travels as one.
-			Rigidbody[] componentsInChildren = key.GetComponentsInChildren<Rigidbody>();
-			foreach (Rigidbody rigidbody in componentsInChildren)
+			Rigidbody[] keyRigidbodies = key.GetComponentsInChildren<Rigidbody>();
+			foreach (Rigidbody rigidbody in keyRigidbodies)
 			{
 				if (rigidbody)
 				{
@@ -162,10 +162,10 @@ public class CarryRigidbodies : MonoBehaviour
 		Rigidbody result = null;
 		// A PlayerBody's own rigidbody is used as the key, so all its limb colliders count toward
 		// one entry.
-		PlayerBody componentElseParent = collider.GetComponentElseParent<PlayerBody>();
-		if (componentElseParent)
+		PlayerBody playerBody = collider.GetComponentElseParent<PlayerBody>();
+		if (playerBody)
 		{
-			result = componentElseParent.GetComponent<Rigidbody>();
+			result = playerBody.GetComponent<Rigidbody>();
 		}
 		else
 		{

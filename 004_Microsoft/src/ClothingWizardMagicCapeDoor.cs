@@ -56,11 +56,11 @@ public class ClothingWizardMagicCapeDoor : HawkNetworkBehaviour
 
 	private System.Collections.IEnumerator ServerHide_Enumerator()
 	{
-		TransitionDoor componentInChildren = GetComponentInChildren<TransitionDoor>();
-		if (componentInChildren)
+		TransitionDoor transitionDoor = GetComponentInChildren<TransitionDoor>();
+		if (transitionDoor)
 		{
 			// Stop players passing through while the door is closing.
-			componentInChildren.isPlayerAllowedThroughTrigger.AddCallback((PlayerController x) => false);
+			transitionDoor.isPlayerAllowedThroughTrigger.AddCallback((PlayerController x) => false);
 		}
 		yield return new WaitForSeconds(1f);
 		// Destruction waits for the hide clip plus one second, so clients can finish the closing

@@ -157,10 +157,10 @@ public class ConstructionPiece : HawkNetworkBehaviour
 		// particle is assigned.
 		if (networkObject != null && networkObject.IsServer() && gameObject.activeInHierarchy && currentHit < hitsRequiredForComplete && hammerHitParticlePrefab != null)
 		{
-			HandTool componentElseParent = collision.collider.gameObject.GetComponentElseParent<HandTool>();
+			HandTool handTool = collision.collider.gameObject.GetComponentElseParent<HandTool>();
 			// TryHit is called only after the tool type check and may consume the tool's hit. The
 			// contactCount test guards GetContact(0).
-			if (componentElseParent && componentElseParent.IsToolType(HandTool.HandToolType.Hammer) && componentElseParent.TryHit() && collision.contactCount > 0)
+			if (handTool && handTool.IsToolType(HandTool.HandToolType.Hammer) && handTool.TryHit() && collision.contactCount > 0)
 			{
 				ContactPoint contact = collision.GetContact(0);
 				ServerOnHammerHit(contact.point);
@@ -180,11 +180,11 @@ public class ConstructionPiece : HawkNetworkBehaviour
 		{
 			return;
 		}
-		HawkNetworkBehaviour componentElseParent = other.GetComponentElseParent<HawkNetworkBehaviour>();
-		if (componentElseParent)
+		HawkNetworkBehaviour hawkNetworkBehaviour = other.GetComponentElseParent<HawkNetworkBehaviour>();
+		if (hawkNetworkBehaviour)
 		{
-			ConstructionResourceBag constructionResourceBag = componentElseParent.GetComponent<ConstructionResourceBag>();
-			if (constructionResourceBag && isResourcesAllowed.Invoke(this, componentElseParent))
+			ConstructionResourceBag constructionResourceBag = hawkNetworkBehaviour.GetComponent<ConstructionResourceBag>();
+			if (constructionResourceBag && isResourcesAllowed.Invoke(this, hawkNetworkBehaviour))
 			{
 				// The bag's mesh advances and the resources are marked placed.
 				// ServerSetHasResources is a no-op on clients.

@@ -9,28 +9,28 @@ public class ConstructionRecycleMachineCuterBlade_CutAnimationEventRedirector : 
 {
 	public void AnimationEvent_CutCorrect()
 	{
-		ConstructionRecycleMachineCuterBlade componentInParent = GetComponentInParent<ConstructionRecycleMachineCuterBlade>();
-		if (componentInParent)
+		ConstructionRecycleMachineCuterBlade constructionRecycleMachineCuterBlade = GetComponentInParent<ConstructionRecycleMachineCuterBlade>();
+		if (constructionRecycleMachineCuterBlade)
 		{
-			componentInParent.AnimationEvent_CutCorrect();
+			constructionRecycleMachineCuterBlade.AnimationEvent_CutCorrect();
 		}
 	}
 
 	public void AnimationEvent_CutWrong()
 	{
-		ConstructionRecycleMachineCuterBlade componentInParent = GetComponentInParent<ConstructionRecycleMachineCuterBlade>();
-		if (componentInParent)
+		ConstructionRecycleMachineCuterBlade constructionRecycleMachineCuterBlade = GetComponentInParent<ConstructionRecycleMachineCuterBlade>();
+		if (constructionRecycleMachineCuterBlade)
 		{
-			componentInParent.AnimationEvent_CutWrong();
+			constructionRecycleMachineCuterBlade.AnimationEvent_CutWrong();
 		}
 	}
 
 	public void AnimationEvent_CutFinished()
 	{
-		ConstructionRecycleMachineCuterBlade componentInParent = GetComponentInParent<ConstructionRecycleMachineCuterBlade>();
-		if (componentInParent)
+		ConstructionRecycleMachineCuterBlade constructionRecycleMachineCuterBlade = GetComponentInParent<ConstructionRecycleMachineCuterBlade>();
+		if (constructionRecycleMachineCuterBlade)
 		{
-			componentInParent.AnimationEvent_CutFinished();
+			constructionRecycleMachineCuterBlade.AnimationEvent_CutFinished();
 		}
 	}
 }

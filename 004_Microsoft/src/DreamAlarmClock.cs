@@ -192,10 +192,10 @@ public class DreamAlarmClock : HawkNetworkSubBehaviour
 		// and still active.
 		if (collider.attachedRigidbody && !collider.attachedRigidbody.isKinematic)
 		{
-			HawkNetworkBehaviour componentInParent = collider.GetComponentInParent<HawkNetworkBehaviour>();
-			if (componentInParent && componentInParent.GetAssetIdRaw() == keyPrefab.AssetGUID && componentInParent.gameObject.activeInHierarchy)
+			HawkNetworkBehaviour hawkNetworkBehaviour = collider.GetComponentInParent<HawkNetworkBehaviour>();
+			if (hawkNetworkBehaviour && hawkNetworkBehaviour.GetAssetIdRaw() == keyPrefab.AssetGUID && hawkNetworkBehaviour.gameObject.activeInHierarchy)
 			{
-				DreamAlarmClockKey key = componentInParent.GetComponent<DreamAlarmClockKey>();
+				DreamAlarmClockKey key = hawkNetworkBehaviour.GetComponent<DreamAlarmClockKey>();
 				if (key)
 				{
 					key.ServerUse(this);

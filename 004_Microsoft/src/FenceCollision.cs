@@ -8,10 +8,10 @@ public class FenceCollision : MonoBehaviour
 {
 	private void OnCollisionEnter(Collision collision)
 	{
-		Fence componentElseParent = UnityExtensions.GetComponentElseParent<Fence>(gameObject);
-		if (componentElseParent)
+		Fence fence = UnityExtensions.GetComponentElseParent<Fence>(gameObject);
+		if (fence)
 		{
-			componentElseParent.OnFenceCollisionEnter(collision);
+			fence.OnFenceCollisionEnter(collision);
 		}
 	}
 }

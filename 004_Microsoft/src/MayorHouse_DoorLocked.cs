@@ -42,10 +42,10 @@ public class MayorHouse_DoorLocked : HawkNetworkBehaviour
 		{
 			// The door is not networked yet, so locking waits for its parent's network setup and
 			// one more frame, in case a later step would override the lock.
-			HawkNetworkBehaviour componentInParent = this.door.GetComponentInParent<HawkNetworkBehaviour>();
-			if (componentInParent)
+			HawkNetworkBehaviour hawkNetworkBehaviour = this.door.GetComponentInParent<HawkNetworkBehaviour>();
+			if (hawkNetworkBehaviour)
 			{
-				componentInParent.networkPost.AddCallback(delegate
+				hawkNetworkBehaviour.networkPost.AddCallback(delegate
 				{
 					StartCoroutine(LockAfterFrame());
 				});
@@ -59,11 +59,11 @@ public class MayorHouse_DoorLocked : HawkNetworkBehaviour
 
 	private void OnColliderTriggerEnter(ColliderTriggerEvent triggerEvent, Collider collider)
 	{
-		HawkNetworkBehaviour componentInParent = collider.GetComponentInParent<HawkNetworkBehaviour>();
+		HawkNetworkBehaviour hawkNetworkBehaviour = collider.GetComponentInParent<HawkNetworkBehaviour>();
 		// Matching is by asset GUID, so any instance of the set prefab unlocks the door.
-		if (componentInParent && componentInParent.gameObject.activeInHierarchy && componentInParent.GetAssetIdRaw() == this.objectToUnlockPrefab.AssetGUID)
+		if (hawkNetworkBehaviour && hawkNetworkBehaviour.gameObject.activeInHierarchy && hawkNetworkBehaviour.GetAssetIdRaw() == this.objectToUnlockPrefab.AssetGUID)
 		{
-			VanishComponent.VanishAndDestroy(componentInParent.gameObject);
+			VanishComponent.VanishAndDestroy(hawkNetworkBehaviour.gameObject);
 			// Buffered broadcast, so the sender and late joiners also run the unlock.
 			this.networkObject.SendRPC(this.RPC_CLIENT_UNLOCKED, bClearBuffered: true, RPCRecievers.AllBuffered);
 		}

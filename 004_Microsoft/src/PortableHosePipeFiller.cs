@@ -65,20 +65,20 @@ public class PortableHosePipeFiller : HawkNetworkBehaviour
 		{
 			return;
 		}
-		PortableHosePipe componentInParent = collider.GetComponentInParent<PortableHosePipe>();
-		if (componentInParent)
+		PortableHosePipe portableHosePipe = collider.GetComponentInParent<PortableHosePipe>();
+		if (portableHosePipe)
 		{
-			if (!componentInParent.IsAllowedToGoInFiller())
+			if (!portableHosePipe.IsAllowedToGoInFiller())
 			{
 				return;
 			}
 			// The hose that just left cannot redock within 1 second, so pulling it out through the
 			// trigger does not snap it straight back in.
-			if (componentInParent == previousHose && Time.time - timeSinceUnhooked < 1f)
+			if (portableHosePipe == previousHose && Time.time - timeSinceUnhooked < 1f)
 			{
 				return;
 			}
-			ServerLockHose(componentInParent);
+			ServerLockHose(portableHosePipe);
 		}
 	}
 

@@ -25,8 +25,8 @@ public class UIMainMenuCanvas : UICanvas
 	{
 		// Inactive children are included, so hidden elements also get a reference back to this
 		// canvas.
-		UIMainMenuElement[] componentsInChildren = GetComponentsInChildren<UIMainMenuElement>(true);
-		foreach (UIMainMenuElement uIMainMenuElement in componentsInChildren)
+		UIMainMenuElement[] uIMainMenuElements = GetComponentsInChildren<UIMainMenuElement>(true);
+		foreach (UIMainMenuElement uIMainMenuElement in uIMainMenuElements)
 		{
 			uIMainMenuElement.AssignMainMenuUI(this);
 		}

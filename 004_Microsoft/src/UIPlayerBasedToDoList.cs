@@ -174,7 +174,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 		// Selections inside the description itself are ignored so browsing it does not close it.
 		if (!(currentSelected == selected) && selected && !selected.GetComponentElseParent<UIPlayerBasedToDoListDescription>())
 		{
-			UIPlayerBasedToDoListMissionButton componentElseParent = selected.GetComponentElseParent<UIPlayerBasedToDoListMissionButton>();
+			UIPlayerBasedToDoListMissionButton uIPlayerBasedToDoListMissionButton = selected.GetComponentElseParent<UIPlayerBasedToDoListMissionButton>();
 			if (description && description.IsShowing())
 			{
 				if (description.IsAnimating())
@@ -186,9 +186,9 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 				description.HideDescription(this);
 				currentSelected = null;
 			}
-			if (activeButton != componentElseParent)
+			if (activeButton != uIPlayerBasedToDoListMissionButton)
 			{
-				SetActiveButton(componentElseParent, bDeselectButton: true);
+				SetActiveButton(uIPlayerBasedToDoListMissionButton, bDeselectButton: true);
 			}
 			currentSelected = selected;
 		}
@@ -444,17 +444,17 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 		{
 			return;
 		}
-		UIPlayerBasedToDoListMissionButton[] componentsInChildren = content.GetComponentsInChildren<UIPlayerBasedToDoListMissionButton>();
-		if (componentsInChildren.Length == 0)
+		UIPlayerBasedToDoListMissionButton[] missionButtons = content.GetComponentsInChildren<UIPlayerBasedToDoListMissionButton>();
+		if (missionButtons.Length == 0)
 		{
 			return;
 		}
-		if (componentsInChildren.Length > 1)
+		if (missionButtons.Length > 1)
 		{
-			for (int i = 0; i < componentsInChildren.Length - 1; i++)
+			for (int i = 0; i < missionButtons.Length - 1; i++)
 			{
-				UIPlayerBasedToDoListMissionButton missionButton = componentsInChildren[i];
-				UIPlayerBasedToDoListMissionButton nextMissionButton = componentsInChildren[i + 1];
+				UIPlayerBasedToDoListMissionButton missionButton = missionButtons[i];
+				UIPlayerBasedToDoListMissionButton nextMissionButton = missionButtons[i + 1];
 				if (missionButton && nextMissionButton)
 				{
 					Button button = missionButton.GetButton();
@@ -472,8 +472,8 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 					}
 				}
 			}
-			UIPlayerBasedToDoListMissionButton firstMissionButton = componentsInChildren[0];
-			UIPlayerBasedToDoListMissionButton lastMissionButton = componentsInChildren[componentsInChildren.Length - 1];
+			UIPlayerBasedToDoListMissionButton firstMissionButton = missionButtons[0];
+			UIPlayerBasedToDoListMissionButton lastMissionButton = missionButtons[missionButtons.Length - 1];
 			if (firstMissionButton && lastMissionButton)
 			{
 				Button firstButton = firstMissionButton.GetButton();
@@ -492,7 +492,7 @@ public class UIPlayerBasedToDoList : UIPlayerBasedElement, IUIRightMove
 			}
 		}
 		// Focus goes to the first button only when a joystick is the active controller.
-		SetFirstSelected(componentsInChildren[0].GetButton().gameObject, GetActiveControllerType() == Rewired.ControllerType.Joystick);
+		SetFirstSelected(missionButtons[0].GetButton().gameObject, GetActiveControllerType() == Rewired.ControllerType.Joystick);
 	}
 
 	private void OnMissionItemButtonPressed(UIPlayerBasedToDoListMissionButton missionButton, WorldMission mission)

@@ -33,10 +33,10 @@ public class VanishComponent : HawkNetworkSubBehaviour
 	/// </summary>
 	public static void VanishAndDestroy(GameObject gameObject, float seconds)
 	{
-		VanishComponent componentInChildren = gameObject.GetComponentInChildren<VanishComponent>(true);
-		if (componentInChildren && componentInChildren.enabled)
+		VanishComponent vanishComponent = gameObject.GetComponentInChildren<VanishComponent>(true);
+		if (vanishComponent && vanishComponent.enabled)
 		{
-			componentInChildren.VanishAndDestroyDelay(gameObject, seconds);
+			vanishComponent.VanishAndDestroyDelay(gameObject, seconds);
 			return;
 		}
 		HawkNetworkBehaviour networkBehaviour = gameObject.GetComponent<HawkNetworkBehaviour>();
@@ -59,10 +59,10 @@ public class VanishComponent : HawkNetworkSubBehaviour
 	/// </summary>
 	public static void VanishAndDestroy(GameObject gameObject)
 	{
-		VanishComponent componentInChildren = gameObject.GetComponentInChildren<VanishComponent>(true);
-		if (componentInChildren && componentInChildren.enabled)
+		VanishComponent vanishComponent = gameObject.GetComponentInChildren<VanishComponent>(true);
+		if (vanishComponent && vanishComponent.enabled)
 		{
-			componentInChildren.ServerVanishAndDestroy(gameObject);
+			vanishComponent.ServerVanishAndDestroy(gameObject);
 			return;
 		}
 		HawkNetworkBehaviour networkBehaviour = gameObject.GetComponent<HawkNetworkBehaviour>();
@@ -85,10 +85,10 @@ public class VanishComponent : HawkNetworkSubBehaviour
 	/// </summary>
 	public static void VanishLocal(GameObject gameObject)
 	{
-		VanishComponent componentInChildren = gameObject.GetComponentInChildren<VanishComponent>(true);
-		if (componentInChildren && componentInChildren.enabled)
+		VanishComponent vanishComponent = gameObject.GetComponentInChildren<VanishComponent>(true);
+		if (vanishComponent && vanishComponent.enabled)
 		{
-			componentInChildren.Vanish_Internal(gameObject);
+			vanishComponent.Vanish_Internal(gameObject);
 		}
 		else
 		{
@@ -98,10 +98,10 @@ public class VanishComponent : HawkNetworkSubBehaviour
 
 	public static void ReappearLocal(GameObject gameObject)
 	{
-		VanishComponent componentInChildren = gameObject.GetComponentInChildren<VanishComponent>(true);
-		if (componentInChildren && componentInChildren.enabled)
+		VanishComponent vanishComponent = gameObject.GetComponentInChildren<VanishComponent>(true);
+		if (vanishComponent && vanishComponent.enabled)
 		{
-			componentInChildren.Reappear_Internal(gameObject);
+			vanishComponent.Reappear_Internal(gameObject);
 		}
 		else
 		{
@@ -114,10 +114,10 @@ public class VanishComponent : HawkNetworkSubBehaviour
 	/// </summary>
 	public static void Vanish(GameObject gameObject)
 	{
-		VanishComponent componentInChildren = gameObject.GetComponentInChildren<VanishComponent>(true);
-		if (componentInChildren)
+		VanishComponent vanishComponent = gameObject.GetComponentInChildren<VanishComponent>(true);
+		if (vanishComponent)
 		{
-			componentInChildren.ServerVanish(gameObject);
+			vanishComponent.ServerVanish(gameObject);
 		}
 		else
 		{
@@ -127,10 +127,10 @@ public class VanishComponent : HawkNetworkSubBehaviour
 
 	public static void Reappear(GameObject gameObject)
 	{
-		VanishComponent componentInChildren = gameObject.GetComponentInChildren<VanishComponent>(true);
-		if (componentInChildren)
+		VanishComponent vanishComponent = gameObject.GetComponentInChildren<VanishComponent>(true);
+		if (vanishComponent)
 		{
-			componentInChildren.ServerReappear(gameObject);
+			vanishComponent.ServerReappear(gameObject);
 		}
 		else
 		{
@@ -140,10 +140,10 @@ public class VanishComponent : HawkNetworkSubBehaviour
 
 	public static void SetVisible(GameObject gameObject, bool bVisible)
 	{
-		VanishComponent componentInChildren = gameObject.GetComponentInChildren<VanishComponent>(true);
-		if (componentInChildren)
+		VanishComponent vanishComponent = gameObject.GetComponentInChildren<VanishComponent>(true);
+		if (vanishComponent)
 		{
-			componentInChildren.ServerSetVisible(gameObject, bVisible);
+			vanishComponent.ServerSetVisible(gameObject, bVisible);
 		}
 		else
 		{
@@ -153,10 +153,10 @@ public class VanishComponent : HawkNetworkSubBehaviour
 
 	public static void SetVisibleLocal(GameObject gameObject, bool bVisible)
 	{
-		VanishComponent componentInChildren = gameObject.GetComponentInChildren<VanishComponent>(true);
-		if (componentInChildren)
+		VanishComponent vanishComponent = gameObject.GetComponentInChildren<VanishComponent>(true);
+		if (vanishComponent)
 		{
-			componentInChildren.SetVisible_Internal(gameObject, bVisible);
+			vanishComponent.SetVisible_Internal(gameObject, bVisible);
 			return;
 		}
 		HawkNetworkBehaviour networkBehaviour = gameObject.GetComponent<HawkNetworkBehaviour>();

@@ -82,8 +82,8 @@ public class WaterCan : HawkNetworkSubBehaviour
 			return;
 		}
 		bHolding = true;
-		Collider[] componentsInChildren = GetComponentsInChildren<Collider>();
-		handJoint.SetIgnoreUpperArmColliders(true, componentsInChildren);
+		Collider[] colliders = GetComponentsInChildren<Collider>();
+		handJoint.SetIgnoreUpperArmColliders(true, colliders);
 		// Buffered so players joining later see the water running.
 		networkObject.SendRPC(RPC_CLIENT_SET_ON, bClearBuffered: true, RPCRecievers.AllBuffered, true);
 	}
@@ -92,8 +92,8 @@ public class WaterCan : HawkNetworkSubBehaviour
 	{
 		if (snapCoroutine != null || bHolding)
 		{
-			Collider[] componentsInChildren = GetComponentsInChildren<Collider>();
-			handJoint.SetIgnoreUpperArmColliders(false, componentsInChildren);
+			Collider[] colliders = GetComponentsInChildren<Collider>();
+			handJoint.SetIgnoreUpperArmColliders(false, colliders);
 			bHolding = false;
 			// The buffered "on" is cleared so late joiners don't see water after release.
 			networkObject.ClearBuffered(RPC_CLIENT_SET_ON);

@@ -106,10 +106,10 @@ public class WizardPotionSack : HawkNetworkSubBehaviour
 		{
 			return;
 		}
-		WizardPotionIdentifier componentInParent = collider.GetComponentInParent<WizardPotionIdentifier>();
-		if (componentInParent)
+		WizardPotionIdentifier wizardPotionIdentifier = collider.GetComponentInParent<WizardPotionIdentifier>();
+		if (wizardPotionIdentifier)
 		{
-			HawkNetworkBehaviour hawkNetworkBehaviour = componentInParent.GetComponent<HawkNetworkBehaviour>();
+			HawkNetworkBehaviour hawkNetworkBehaviour = wizardPotionIdentifier.GetComponent<HawkNetworkBehaviour>();
 			// Only live networked potions count; their asset id is what gets stored, then the
 			// original is removed.
 			if (hawkNetworkBehaviour && hawkNetworkBehaviour.gameObject.activeInHierarchy && hawkNetworkBehaviour.networkObject != null)

@@ -13,10 +13,10 @@ public class WizardPropSpellBookSpell_Tenticle : WizardPropSpellBookSpell
 	/// </summary>
 	private void AnimationEvent_HideTenticle()
 	{
-		SewerTenticle componentInChildren = GetComponentInChildren<SewerTenticle>();
-		if (componentInChildren)
+		SewerTenticle sewerTenticle = GetComponentInChildren<SewerTenticle>();
+		if (sewerTenticle)
 		{
-			componentInChildren.ServerSetTenticleVisible(bVisible: false);
+			sewerTenticle.ServerSetTenticleVisible(bVisible: false);
 		}
 		foreach (GameObject gameObject in turnOffObjectsWhenHide)
 		{
