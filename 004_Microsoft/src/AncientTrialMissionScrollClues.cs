@@ -92,7 +92,7 @@ public class AncientTrialMissionScrollClues : MonoBehaviour
 
 	private void UpdateScrolls(bool bOverrideComplete = false)
 	{
-		if (mission)
+		if (mission || bOverrideComplete)
 		{
 			for (int i = 0; i < scrollClues.Length; i++)
 			{

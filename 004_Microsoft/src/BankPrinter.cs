@@ -86,9 +86,9 @@ public class BankPrinter : HawkNetworkBehaviour {
             bool isActive = this.enableWhenOn.activeInHierarchy;
             if(!isActive) {
                 isActive = true;
-                // Buffered so late joiners also see the printer on; the owner is left out of this
-                // call.
-                this.networkObject.SendRPC(this.RPC_CLIENT_SET_ON, true, RPCRecievers.OthersBuffered, new object[] { isActive });
+                // Buffered so late joiners also see the printer on; the server gets it too, so it
+                // can turn the printer back off.
+                this.networkObject.SendRPC(this.RPC_CLIENT_SET_ON, true, RPCRecievers.AllBuffered, new object[] { isActive });
             }
         }
     }

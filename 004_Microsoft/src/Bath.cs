@@ -196,8 +196,9 @@ public class Bath : HawkNetworkBehaviour {
     }
 
     private void ServerInteract(HawkNetReader reader, HawkRPCInfo info) {
-        // Buffered so late joiners get the current state; the owner is left out of this call.
-        this.networkObject.SendRPC(this.RPC_CLIENT_SET_FILL, true, RPCRecievers.OthersBuffered, new object[] { !this.bFill });
+        // Buffered so late joiners get the current state; the server gets it too, so its bFill
+        // follows each toggle.
+        this.networkObject.SendRPC(this.RPC_CLIENT_SET_FILL, true, RPCRecievers.AllBuffered, new object[] { !this.bFill });
     }
 
     private void ClientSetFill(HawkNetReader reader, HawkRPCInfo info) {

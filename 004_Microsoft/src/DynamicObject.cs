@@ -312,7 +312,7 @@ public class DynamicObject : HawkNetworkBehaviour, IWaterInteract, IExplode, IMo
 
         onDynamicObjectDestroyed?.Invoke(this);
 
-        DynamicObjectDestroy[] dynamicObjectDestroys = GetComponentsInChildren<DynamicObjectDestroy>();
+        DynamicObjectDestroy[] dynamicObjectDestroys = GetComponentsInChildren<DynamicObjectDestroy>(true);
         for (int i = 0; i < dynamicObjectDestroys.Length; i++)
         {
             dynamicObjectDestroys[i].OnDynamicObjectDestroy(this);

@@ -48,7 +48,7 @@ public class FireWorkMachine : HawkNetworkSubBehaviour
         if (fireworks[nextIndex].rocketRenderer.enabled)
         {
             // The index travels as a byte, so only the first 256 rockets can be addressed.
-            networkObject.SendRPC(RPC_CLIENT_SHOOT_FIREWORK, RPCRecievers.Owner, (byte)nextIndex);
+            networkObject.SendRPC(RPC_CLIENT_SHOOT_FIREWORK, RPCRecievers.All, (byte)nextIndex);
             nextIndex++;
         }
         else

@@ -104,9 +104,8 @@ public class HIFISystem : HawkNetworkBehaviour
         {
             return;
         }
-        // Sent only to clients, so the server's own currentIndex and sound parameter stay as they
-        // are.
-        networkObject.SendRPC(RPC_CLIENT_SET_PLAYLIST_INDEX, true, RPCRecievers.Others, (byte)index);
+        // Sent to the server too, so its own currentIndex and sound parameter follow.
+        networkObject.SendRPC(RPC_CLIENT_SET_PLAYLIST_INDEX, true, RPCRecievers.All, (byte)index);
     }
     private void SetPlaylistIndex_Internal(int index)
     {

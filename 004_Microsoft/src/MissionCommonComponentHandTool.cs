@@ -47,7 +47,7 @@ public class MissionCommonComponentHandTool : HawkNetworkSubBehaviour
             return;
 
         HandTool handTool = collision.collider.GetComponentInParent<HandTool>();
-        if (handTool && handTool.TryHit())
+        if (handTool && handTool.IsToolType(allowType) && handTool.TryHit())
         {
             // The counter resets on completion, so with 3 required hits the 3rd, 6th, 9th... hits
             // each send a completion.

@@ -221,7 +221,7 @@ public class PlayerVehicleTrailerControlSeeder : PlayerVehicleTrailerControl
         }
 
         // The requested state is forwarded unchanged from the request payload.
-        networkObject.SendRPC(RPC_CLIENT_SEEDER_CHANGED, true, RPCRecievers.Others, reader.ReadBoolean());
+        networkObject.SendRPC(RPC_CLIENT_SEEDER_CHANGED, true, RPCRecievers.All, reader.ReadBoolean());
     }
 
     private void ClinetSeederChanged(HawkNetReader reader, HawkRPCInfo info)

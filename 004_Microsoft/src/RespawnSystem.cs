@@ -52,6 +52,22 @@ public class RespawnSystem : HawkNetworkBehaviour
         // the component is present.
         this.characterTrigger = GetComponent<WobblyPlayerCharacterTrigger>();
         this.defaultRespawnOptions = GetComponentsInChildren<DefaultRespawnOption>();
+        // Cache all avaliable respawn options
+        GetComponentsInChildren(this.respawnOptions);
+        if (this.respawnOptions != null)
+        {
+            for (int i = 0; i < this.respawnOptions.Count; i++)
+            {
+                RespawnOption option = this.respawnOptions[i];
+                if (option)
+                {
+                    // Each option learns its own index, so GetIndex() matches its position in
+                    // respawnOptions.
+                    option.SetRespawnSystem(i, this);
+                }
+            }
+        }
+        
         if (this.characterTrigger)
         {
             // Setup callbacks
@@ -67,22 +83,6 @@ public class RespawnSystem : HawkNetworkBehaviour
             }
             this.characterTrigger.onServerPlayerEnter += this.OnServerPlayerEnter;
             this.characterTrigger.onServerPlayerExit += this.OnServerPlayerExit;
-        }
-        
-        // Cache all avaliable respawn options
-        GetComponentsInChildren(this.respawnOptions);
-        if (this.respawnOptions != null)
-        {
-            for (int i = 0; i < this.respawnOptions.Count; i++)
-            {
-                RespawnOption option = this.respawnOptions[i];
-                if (option)
-                {
-                    // Each option learns its own index, so GetIndex() matches its position in
-                    // respawnOptions.
-                    option.SetRespawnSystem(i, this);
-                }
-            }
         }
     }
 

@@ -7,15 +7,36 @@ using UnityEngine.UI;
 /// </summary>
 public class UIRawImageCutoutMask : RawImage
 {
+    private Material cutoutMaterial;
+    private Material cutoutBaseMaterial;
+
     public override Material materialForRendering
     {
         get
         {
-            // Each read of the property builds a new Material copy with the changed stencil
-            // comparison.
-            Material material = new Material(base.materialForRendering);
-            material.SetInt("_StencilComp", (int)UnityEngine.Rendering.CompareFunction.NotEqual);
-            return material;
+            // The copy with the changed stencil comparison is built again only when the base
+            // material changes, and the old copy is destroyed.
+            Material baseMaterial = base.materialForRendering;
+            if (!cutoutMaterial || cutoutBaseMaterial != baseMaterial)
+            {
+                if (cutoutMaterial)
+                {
+                    Destroy(cutoutMaterial);
+                }
+                cutoutMaterial = new Material(baseMaterial);
+                cutoutMaterial.SetInt("_StencilComp", (int)UnityEngine.Rendering.CompareFunction.NotEqual);
+                cutoutBaseMaterial = baseMaterial;
+            }
+            return cutoutMaterial;
+        }
+    }
+
+    protected override void OnDestroy()
+    {
+        base.OnDestroy();
+        if (cutoutMaterial)
+        {
+            Destroy(cutoutMaterial);
         }
     }
 }

@@ -229,7 +229,7 @@ public class WobbleRunGamemode : ModGamemode
                 }
             }, winningStageSpawn.position, winningStageSpawn.rotation);
         }
-        yield return new WaitUntil(() => winningStage && winningStage.IsWinningStageDone());
+        yield return new WaitUntil(() => !winningStageSpawn || (winningStage && winningStage.IsWinningStageDone()));
         // After the stage is done, the results stay up for ReturnToLobbySeconds before the lobby
         // or replay.
         yield return new WaitForSeconds(ReturnToLobbySeconds);

@@ -202,6 +202,49 @@ namespace Game.Tests.Island
             Assert.True(session.errors.Count == 0, string.Join("\n", session.errors));
         }
 
+        [Fact]
+        public void TheBathThePrinterAndTheHifiAHostPlayerUsesChangeThere()
+        {
+            Isolated.Run(typeof(ReceiverTests), nameof(TheBathThePrinterAndTheHifiAHostPlayerUsesChangeThereBody));
+        }
+
+        private static void TheBathThePrinterAndTheHifiAHostPlayerUsesChangeThereBody()
+        {
+            var session = new HostSession();
+            GameObject bath = SessionKit.NetworkPrefab("Game/Prefabs/Mansion/Bath.prefab", typeof(Bath), typeof(ActionInteractBasic));
+            CabinetKit.Set(bath.GetComponent<Bath>(), "interactBasic", bath.GetComponent<ActionInteractBasic>());
+            CabinetKit.Set(bath.GetComponent<Bath>(), "waterTransform", CabinetKit.Child(bath, "Water", Vector3.zero).transform);
+            GameObject printer = SessionKit.NetworkPrefab("Game/Prefabs/Bank/Printer.prefab", typeof(BankPrinter), typeof(ActionInteractBasic));
+            CabinetKit.Set(printer.GetComponent<BankPrinter>(), "actionInteract", printer.GetComponent<ActionInteractBasic>());
+            CabinetKit.Set(printer.GetComponent<BankPrinter>(), "enableWhenOn", CabinetKit.Child(printer, "Paper", Vector3.zero));
+            CabinetKit.Set(printer.GetComponent<BankPrinter>(), "printerNode", CabinetKit.Child(printer, "Node", Vector3.zero).AddComponent<NPCNavigationNode>());
+            GameObject hifi = SessionKit.NetworkPrefab("Game/Prefabs/Mansion/Hifi.prefab", typeof(HIFISystem));
+            session.Start();
+            GameObject[] placed = session.Load(bath, printer, hifi);
+            PlayerController player = CabinetSeat.SpawnLocalPlayer(0);
+
+            // The bath fills, and drains when it is used again.
+            GameObject water = placed[0].GetComponent<Bath>().transform.Find("Water").gameObject;
+            placed[0].GetComponent<ActionInteractBasic>().RequestEnter(player);
+            Assert.True(NetTest.Pump(() => water.activeSelf), string.Join("\n", session.errors));
+            NetTest.PumpFrames(30);
+            placed[0].GetComponent<ActionInteractBasic>().RequestEnter(player);
+            Assert.True(NetTest.Pump(() => !water.activeSelf, 8000));
+
+            // The printer comes on, and it cannot be used again while it is on.
+            ActionInteractBasic printerUse = placed[1].GetComponent<ActionInteractBasic>();
+            printerUse.RequestEnter(player);
+            Assert.True(NetTest.Pump(() => placed[1].transform.Find("Paper").gameObject.activeSelf));
+            Assert.False(printerUse.IsAvaliableToEnter(player));
+
+            // The hifi's next track, twice, plays two tracks on.
+            placed[2].GetComponent<HIFISystem>().NextMusic();
+            NetTest.PumpFrames(5);
+            placed[2].GetComponent<HIFISystem>().NextMusic();
+            Assert.True(NetTest.Pump(() => CabinetKit.Get<int>(placed[2].GetComponent<HIFISystem>(), "currentIndex") == 2));
+            Assert.True(session.errors.Count == 0, string.Join("\n", session.errors));
+        }
+
         private static ActionEnterExitInteract FindDriven(PlayerController driver)
         {
             foreach (ActionEnterExitInteract seat in Object.FindObjectsOfType<ActionEnterExitInteract>())

@@ -116,5 +116,22 @@ namespace Game.Tests.WobbleRun
                 Assert.Empty(WobbleRunRig.RaceErrors());
             }
         }
+
+        [Fact]
+        public void WithoutAWinningStageSpawnTheHostIsStillAskedToPlayAgain()
+        {
+            using (WobbleRunRig rig = WobbleRunRig.Build())
+            {
+                // A course whose stage spawn point is left unassigned.
+                CabinetKit.Set(rig.gamemode, "winningStageSpawn", null);
+                rig.RunToGame();
+                WobbleRunRig.Enter(rig.finish, rig.HostPlayer);
+                WobbleRunRig.Enter(rig.finish, rig.RemotePlayer);
+
+                Assert.True(NetTest.Pump(() => SessionKit.PromptButtons().Count == 2, 8000));
+                Assert.False(UnityEngine.Object.FindObjectOfType<WobbleRunWinningStage>());
+                Assert.Empty(WobbleRunRig.RaceErrors());
+            }
+        }
     }
 }
